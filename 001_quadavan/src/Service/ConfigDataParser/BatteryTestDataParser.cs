@@ -1,0 +1,19 @@
+using System.Text.Json;
+using System.Text.Json.Serialization;
+using System.Text.Json.Serialization.Metadata;
+using Abp.Web.Models;
+using Newtonsoft.Json.Linq;
+using ScpEngine.Utility;
+using quadavan.ServiceCore.Shared;
+using ConfigData = quadavan.Services.ConfigDataParser.ConfigData;
+
+namespace quadavan.Service.ConfigDataParser
+{
+    /// <summary>
+    /// Plain JSON mapping for BatteryTestData; a null string or null object gives null.
+    /// </summary>
+    [ConfigData(DeviceType.BatteryTest)]
+    class BatteryTestDataParser : ConfigDataParserBase<BatteryTestData>, Services.ConfigDataParser.IConfigDataParser
+    {
+    }
+}

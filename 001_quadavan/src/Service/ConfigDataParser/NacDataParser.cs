@@ -1,0 +1,19 @@
+using System.Text.Json;
+using System.Text.Json.Serialization;
+using System.Text.Json.Serialization.Metadata;
+using Abp.Web.Models;
+using Newtonsoft.Json.Linq;
+using ScpEngine.Utility;
+using quadavan.ServiceCore.Shared;
+using ConfigData = quadavan.Services.ConfigDataParser.ConfigData;
+
+namespace quadavan.Service.ConfigDataParser
+{
+    /// <summary>
+    /// NacGroupedData is read and written whole through the base conversion.
+    /// </summary>
+    [ConfigData(DeviceType.Nac)]
+    class NacDataParser : ConfigDataParserBase<NacGroupedData>, Services.ConfigDataParser.IConfigDataParser
+    {
+    }
+}

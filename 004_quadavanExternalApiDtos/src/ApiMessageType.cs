@@ -1,0 +1,15 @@
+namespace quadavan.ExternalApiDtos
+{
+	public enum ApiMessageType
+	{
+		/// <summary>
+		/// First member, so it is the default (0) for any header never given a type.
+		/// </summary>
+		Unknown,
+		OpenConnection,
+		Acknowledge,
+		Control,
+		Config,
+		ReportEvent
+	}
+}

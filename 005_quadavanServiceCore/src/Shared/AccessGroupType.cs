@@ -1,0 +1,9 @@
+namespace quadavan.ServiceCore.Shared;
+
+public enum AccessGroupType
+{
+    NoFilter,
+    AlarmGroup,
+    DoorGroup,
+    FloorGroup,
+}

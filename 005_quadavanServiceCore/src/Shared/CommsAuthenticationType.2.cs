@@ -1,0 +1,10 @@
+namespace quadavan.ServiceCore.Shared;
+
+/// <summary>
+/// Explicit values.
+/// </summary>
+public enum CommsAuthenticationType
+{
+    SecurityPassword = 0
+  , Authentication = 1
+}

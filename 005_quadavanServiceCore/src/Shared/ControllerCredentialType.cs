@@ -1,0 +1,14 @@
+namespace quadavan.ServiceCore.Shared
+{
+    /// <summary>
+    /// PinOnly is 0 here but 16 in CardTechnology, so a cast between the two does not keep the
+    /// meaning.
+    /// </summary>
+    public enum ControllerCredentialType
+    {
+        PinOnly = 0,
+        CardOnly = 1,
+        CardOrPin = 2,
+        CardAndPin = 3
+    }
+}

@@ -1,0 +1,10 @@
+namespace quadavan.ServiceCore.Shared;
+
+/// <summary>
+/// Validation comes before conversion.
+/// </summary>
+public enum ConvertDeviceStep
+{
+    Validate,
+    Convert,
+}

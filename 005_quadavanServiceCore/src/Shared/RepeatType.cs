@@ -1,0 +1,19 @@
+namespace quadavan.ServiceCore.Shared
+{
+    /// <summary>
+    /// default(RepeatType) is Once. Values jump from Periodic at 6 to SpecificDaysOfMonth at 8.
+    /// </summary>
+    public enum RepeatType
+    {
+        Once = 0,
+        Daily = 1,
+        Weekly = 2,
+        Monthly = 3,
+        Weekdays = 4,
+        Weekends = 5,
+        Periodic = 6,
+        SpecificDaysOfMonth = 8,
+        FirstDayOfMonth = 9,
+        LastDayOfMonth = 10
+    }
+}

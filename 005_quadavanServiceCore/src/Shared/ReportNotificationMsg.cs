@@ -1,0 +1,11 @@
+namespace quadavan.ServiceCore.Shared;
+
+public class ReportNotificationMsg
+{
+    public long UserId { get; set; }
+    public int? TenantId { get; set; }
+    public string? ReportName { get; set; }
+    public string? FileName { get; set; }
+    public string? FileType { get; set; }
+    public string? FileToken { get; set; }
+}

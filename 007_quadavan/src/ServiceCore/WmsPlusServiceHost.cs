@@ -1,0 +1,30 @@
+using Abp.Dependency;
+using Microsoft.Extensions.Logging;
+using System;
+using System.Threading.Tasks;
+using quadavan;
+using quadavan.Services;
+
+namespace quadavan.ServiceCore
+{
+    public class WmsPlusServiceHost : IWmsPlusServiceHost, ISingletonDependency
+    {
+        private readonly ILogger<WmsPlusServiceHost> _logger;
+        private readonly IPanelCommsService _panelService;
+        private readonly IServiceResourceManager _serviceResourceManager;
+        
+        public WmsPlusServiceHost(ILogger<WmsPlusServiceHost> logger, IPanelCommsService panelService, IEventService _ES, IAutoActionService _AAS, IServiceResourceManager serviceResourceManager)
+        {
+            _logger = logger;
+            _panelService = panelService;
+            _serviceResourceManager = serviceResourceManager;
+
+            _serviceResourceManager.GetServiceSettings();
+        }
+
+        public void Run()
+        {
+             Task.Run(async () => await _panelService.RunAsync());
+        }
+    }
+}

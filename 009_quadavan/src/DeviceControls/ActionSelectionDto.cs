@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace quadavan.DeviceControls
+{
+    public class ActionSelectionDto
+    {
+        public IList<ActionItem> ActionItems { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace quadavan.DeviceControls.Dtos
+{
+    public class StatusControlRequestDto
+    {
+        public string DeviceUid { get; set; }
+    }
+}

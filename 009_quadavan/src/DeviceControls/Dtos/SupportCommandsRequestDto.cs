@@ -1,0 +1,9 @@
+using quadavan.ServiceCore.Shared;
+
+namespace quadavan.DeviceControls.Dtos
+{
+    public class SupportCommandsRequestDto
+    {
+        public DeviceType DeviceType { get; set; }
+    }
+}

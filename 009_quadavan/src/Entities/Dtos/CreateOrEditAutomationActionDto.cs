@@ -1,0 +1,6 @@
+namespace quadavan.Entities.Dtos
+{
+    public class CreateOrEditAutomationActionDto : AutomationActionDto
+    {
+    }
+}

@@ -1,0 +1,17 @@
+using Abp.Application.Services.Dto;
+using System.ComponentModel.DataAnnotations;
+using quadavan.ServiceCore.Shared;
+
+namespace quadavan.Entities.Dtos
+{
+    /// <summary>
+    /// Name is required, 1 to 100 characters; the format details travel in CustomFormatDto.
+    /// </summary>
+    public class CreateOrEditCustomFormatDto : EntityDto<int?>
+    {
+        [Required]
+        [StringLength(100, MinimumLength = 1)]
+        public string Name { get; set; }
+        public CustomFormatDto CustomFormatDto { get; set; }
+    }
+}

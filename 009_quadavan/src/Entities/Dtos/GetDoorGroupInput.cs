@@ -1,0 +1,11 @@
+namespace quadavan.Entities.Dtos
+{
+    /// <summary>
+    /// A group is found by its number within one controller, so both fields are needed.
+    /// </summary>
+    public class GetDoorGroupInput
+    {
+        public int ControllerId { get; set; }
+        public int DoorGroupNo { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace quadavan.Entities.Dtos
+{
+    public class GetMELLALIOCardHoldersInput : GetAllWmsCommonsInput
+    {
+        public int MELLALIOId { get; set; }
+    }
+}

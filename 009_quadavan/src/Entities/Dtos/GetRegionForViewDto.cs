@@ -1,0 +1,14 @@
+using System.Collections.Generic;
+
+namespace quadavan.Entities.Dtos
+{
+    /// <summary>
+    /// All three members are null unless set.
+    /// </summary>
+    public class GetRegionForViewDto
+    {
+        public RegionDto Region { get; set; }
+        public IList<RegionDto> AssignedRegions { get; set; }
+        public IList<DeviceDto> AssignedDevices { get; set; }
+    }
+}

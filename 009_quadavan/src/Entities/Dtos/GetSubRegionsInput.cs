@@ -1,0 +1,16 @@
+using System.Collections.Generic;
+using Abp.Application.Services.Dto;
+
+namespace quadavan.Entities.Dtos
+{
+    /// <summary>
+    /// Id comes from EntityDto; Filter and StatusFilters may be null.
+    /// </summary>
+    public class GetSubRegionsInput : EntityDto
+    {
+        public string Filter { get; set; }
+        public bool IncludeMatchedChildren { get; set; }
+        public IList<StatusFilter> StatusFilters { get; set; }
+    }
+
+}

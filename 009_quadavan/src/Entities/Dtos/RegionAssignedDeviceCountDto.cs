@@ -1,0 +1,18 @@
+using System.Collections.Generic;
+
+namespace quadavan.Entities.Dtos
+{
+    /// <summary>
+    /// Two counts for one controller, for example Count 3 beside TotalDeviceCount 8.
+    /// </summary>
+    public class RegionControllerAssignedCount
+    {
+        public int ControllerId { get; set; }
+        public int Count { get; set; }
+        public int TotalDeviceCount { get; set; }
+    }
+    public class RegionAssignedDeviceCountDto
+    {
+        public IList<RegionControllerAssignedCount> RegionControllerAssigneds { get; set; }
+    }
+}

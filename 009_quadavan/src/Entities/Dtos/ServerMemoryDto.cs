@@ -1,0 +1,14 @@
+namespace quadavan.Entities.Dtos
+{
+    public class ServerMemoryDto
+    {
+		public long DbTotalMemory { get; set; }
+		public long DbUsedMemory { get; set; }
+		public long DbFreeMemory { get; set; }
+		/// <summary>
+		/// A byte holds 0 to 255, which is enough for a whole percentage but cannot carry
+		/// fractions.
+		/// </summary>
+		public byte DbUsagePercentage { get; set; }
+    }
+}

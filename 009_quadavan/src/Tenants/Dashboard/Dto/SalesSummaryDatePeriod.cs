@@ -1,0 +1,12 @@
+namespace quadavan.Tenants.Dashboard.Dto
+{
+    public enum SalesSummaryDatePeriod
+    {
+        /// <summary>
+        /// Starts at 1, so the default value 0 matches no member.
+        /// </summary>
+        Daily = 1,
+        Weekly,
+        Monthly
+    }
+}

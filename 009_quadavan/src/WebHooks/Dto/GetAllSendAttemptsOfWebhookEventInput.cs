@@ -1,0 +1,7 @@
+namespace quadavan.WebHooks.Dto
+{
+    public class GetAllSendAttemptsOfWebhookEventInput
+    {
+        public string Id { get; set; }
+    }
+}

@@ -1,0 +1,12 @@
+using quadavan.ServiceCommon;
+
+namespace quadavan.Services
+{
+    public interface ICommsCommand
+    {
+        /// <summary>
+        /// Runs over the given connection and reports the result as an ErrorCode.
+        /// </summary>
+        Task<ErrorCode> ExecuteCommandAsync(ICommsConnection commsConnection);
+    }
+}

@@ -1,0 +1,12 @@
+using quadavan.ServiceCommon;
+
+namespace quadavan.Services
+{
+    public interface IPathCommandWithCancel : ICommsCommand
+    {
+        /// <summary>
+        /// This overload lets a long-running command stop when the token is cancelled.
+        /// </summary>
+        Task<ErrorCode> ExecuteCommandAsync(ICommsConnection commsConnection, CancellationToken cts);
+    }
+}

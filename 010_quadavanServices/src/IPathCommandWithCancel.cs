@@ -1,0 +1,19 @@
+using System.Threading;
+using System.Threading.Tasks;
+using quadavan.ServiceCore.Shared;
+
+namespace quadavan.Services
+{
+    public interface ICommsCommand
+    {
+        Task<ErrorCode> ExecuteCommandAsync(ICommsConnection commsConnection);
+    }
+
+    /// <summary>
+    /// Adds a token-taking overload, while the token-less ExecuteCommandAsync remains required.
+    /// </summary>
+    public interface IPathCommandWithCancel : ICommsCommand
+    {
+        Task<ErrorCode> ExecuteCommandAsync(ICommsConnection commsConnection, CancellationToken cts);
+    }
+}

@@ -1,0 +1,14 @@
+using quadavan.ServiceCommon;
+using quadavan.Services.RetrieveConfig;
+
+namespace quadavan.Services.RecallStatus
+{
+    public interface IRecallStatus
+    {
+        /// <summary>
+        /// The returned handler is bound to this connection, so its ExecuteCommandAsync needs no
+        /// arguments.
+        /// </summary>
+        IRetrieveCommand GetRecallHandler(DeviceType deviceType, ICommsConnection commsConnection);
+    }
+}

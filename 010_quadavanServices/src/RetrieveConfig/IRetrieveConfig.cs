@@ -1,0 +1,12 @@
+using quadavan.ServiceCommon;
+
+namespace quadavan.Services.RetrieveConfig
+{
+    public interface IRetrieveConfig
+    {
+        /// <summary>
+        /// Returns the same handler type as status recall, bound to the given connection.
+        /// </summary>
+        IRetrieveCommand GetRetieveConfigHandler(DeviceType deviceType, ICommsConnection commsConnection);
+    }
+}

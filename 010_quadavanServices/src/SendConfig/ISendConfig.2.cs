@@ -1,0 +1,12 @@
+using quadavan.ServiceCommon;
+
+namespace quadavan.Services.SendConfig
+{
+    public interface ISendConfig
+    {
+        /// <summary>
+        /// The returned handler is bound to the given connection for all of its calls.
+        /// </summary>
+        ISendConfigCommand GetSendConfigHandler(DeviceType deviceType, ICommsConnection commsConnection);
+    }
+}

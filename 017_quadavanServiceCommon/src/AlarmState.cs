@@ -1,0 +1,12 @@
+namespace quadavan.ServiceCommon
+{
+    /// <summary>
+    /// The values are implicit, starting at 0. Reordering changes the stored meaning.
+    /// </summary>
+    public enum AlarmState
+    {
+        Unacknowledged,
+        FollowUp,
+        WaitingForFollowUpAck,
+    }
+}

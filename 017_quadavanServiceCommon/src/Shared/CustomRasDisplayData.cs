@@ -1,0 +1,10 @@
+namespace quadavan.ServiceCommon.Shared
+{
+    /// <summary>
+    /// Custom text shown on a RAS display; may be null.
+    /// </summary>
+    public class CustomRasDisplayData
+    {
+        public string? Text { get; set; }
+    }
+}

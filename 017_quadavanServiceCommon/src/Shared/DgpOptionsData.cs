@@ -1,0 +1,17 @@
+namespace quadavan.ServiceCommon.Shared
+{
+    /// <summary>
+    /// DGP option values, also nested in NacAssignedDgpData.
+    /// </summary>
+    public class DgpOptionsData
+    {
+        public short EolResistor { get; set; }
+
+        public short InputResetTimer { get; set; }
+        public short SirenMode { get; set; }
+
+        public short InputExpTypes { get; set; }
+
+
+    }
+}

@@ -1,0 +1,54 @@
+using System.Collections.Generic;
+
+namespace quadavan.ServiceCommon.Shared
+{
+
+
+    /// <summary>
+    /// Lift override and security groups and the location of the security key input.
+    /// </summary>
+    public class NacLiftGeneralData
+    {
+        public ushort OverrideGroup { get; set; }
+        public ushort SecurityGroup { get; set; }
+
+        public NacMappingData SecurityKeyLocation { get; set; }
+
+        public byte LiftFlags { get; set; }
+    }
+
+    /// <summary>
+    /// High level lift interface settings: bank, car, floor count and landing floors.
+    /// </summary>
+    public class NacLiftHLLOptionsData
+    {
+        public byte LiftBank { get; set; }
+
+        public byte LiftCar { get; set; }
+
+        public byte TotalFloors { get; set; }
+
+        public byte LiftFlags { get; set; }
+
+        public List<byte> LandingFloors { get; set; }
+    }
+
+
+  
+
+    /// <summary>
+    /// All lift settings grouped by section; Override and SecurityKeyOverride hold byte lists.
+    /// </summary>
+    public class NacLiftGroupedData 
+    {
+        public NacDoorAccessOptionsData AccessOptionsData { get; set; }
+
+        public NacLiftGeneralData GeneralOptionsData { get; set; }
+
+        public NacLiftHLLOptionsData HLLOptionsData { get; set; }
+
+        public IList<byte> Override { get; set; }
+
+        public IList<byte> SecurityKeyOverride { get; set; }
+    }
+}

@@ -1,0 +1,1056 @@
+using System.Globalization;
+using System.Text;
+using Microsoft.EntityFrameworkCore;
+using quadavan.Entities.Dtos;
+using quadavan.EntityFrameworkCore;
+using quadavan.ServiceCore.Api;
+using quadavan.ServiceCore.Shared;
+using quadavan.Services;
+
+namespace quadavan.Entities;
+
+public partial class WmsCardHoldersAppService :
+    quadavanMELLALIOAppServiceBase<DeviceDto>,
+    IWmsCardHoldersAppService
+{
+    //------------------------------------------------------------------
+    // UAG-change helpers (called from UpdateCardHolderAsync).
+    //------------------------------------------------------------------
+
+    /// <summary>
+    /// Returns the union of every controller currently associated with the
+    /// cardholder's CardholderAccessGroup and CardholderTmp through their
+    /// CurrentUagId — replicates the packet-routing logic for deletes.
+    /// </summary>
+    private async Task<List<int>> GetControllerIdsForCardholderCurrentUagAsync(
+        quadavanDbContext db,
+        CardHolder cardholder)
+    {
+        // Stays empty when UAGId is null or not positive, so only MELLALIO and Tmp rows contribute.
+        var ids = new List<int>();
+
+        // Direct from UAG → if the cardholder has a known UAG, fetch its
+        // ControllerAccessGroups or the full ControllerPanel list.
+        if (cardholder.UAGId.HasValue && cardholder.UAGId.Value > 0)
+        {
+            var mapType = (int)cardHolderUtils.MapTypeBasedOnCurrentGroupType(cardholder);
+            if (mapType == (int)MappingType.ControllerAccessGroup)
+            {
+                ids = await db.ControllerAccessGroups
+                    .Where(x => x.AccessGroupId == cardholder.UAGId)
+                    .Select(x => x.Id)
+                    .ToListAsync();
+            }
+            else if (mapType == (int)MappingType.ControllerPanel)
+            {
+                // As a side effect this fills UAGControllerPanelIds on the passed entity. A null
+                // result adds nothing.
+                await AssignUAGControllerPanelIdsAsync(cardholder, db);
+                if (cardholder.UAGControllerPanelIds != null)
+                    ids.AddRange(cardholder.UAGControllerPanelIds);
+            }
+        }
+
+        // WMSQP CardholderAccessGroup rows (per-credential access-rights precedence).
+        var mellalioControllerIds = await db.CardholderAccessGroups
+            .Where(c => c.CardholderId == cardholder.Id && c.CurrentUagId > 0)
+            .Join(db.ControllerAccessGroups,
+                  c => c.CurrentUagId,
+                  mellalio => mellalio.AccessGroupId,
+                  (c, mellalio) => mellalio.Id)
+            .ToListAsync();
+        ids.AddRange(mellalioControllerIds);
+
+        // CardholderTmp — temporary access rights.
+        var tmpControllerIds = await db.CardholderTmps
+            .Where(t => t.CardHolderId == cardholder.Id && t.CurrentUagId > 0)
+            .Join(db.ControllerAccessGroups,
+                  t => t.CurrentUagId,
+                  mellalio => mellalio.AccessGroupId,
+                  (t, mellalio) => mellalio.Id)
+            .ToListAsync();
+        ids.AddRange(tmpControllerIds);
+
+        // Non-positive ids are dropped, and ids reached through more than one source appear once.
+        return ids.Where(id => id > 0).Distinct().ToList();
+    }
+
+    /// <summary>
+    /// For every controller in the new UAG (incl. CardholderAccessGroup /
+    /// CardholderTmp controllers) that the cardholder isn't already on,
+    /// add a row to ControllerCheck and send an Add packet.
+    /// </summary>
+    private async Task SendAddPacketsForNewControllersAsync(
+        quadavanDbContext db,
+        int cardholderId,
+        int newUagId,
+        List<int> oldControllerIds)
+    {
+        // Soft-deleted rows are hidden by the default query filter here, so their controllers are
+        // treated as new.
+        var existingControllerIds = await db.ControllerChecks
+            .Where(c => c.CardholderId == cardholderId)
+            .Select(c => c.ControllerId)
+            .ToHashSetAsync();
+
+        var newControllerIds = await db.ControllerAccessGroups
+            .Where(x => x.AccessGroupId == newUagId)
+            .Select(x => x.Id)
+            .ToListAsync();
+
+        // Include controllers granted via CardholderAccessGroup / CardholderTmp
+        // for this cardholder — these reach the controller, so a Membership Removed
+        // must be followed by an Add packet to restore access from those rows.
+        var mellalioIds = await db.CardholderAccessGroups
+            .Where(c => c.CardholderId == cardholderId && c.CurrentUagId > 0)
+            .Join(db.ControllerAccessGroups,
+                c => c.CurrentUagId,
+                mellalio => mellalio.AccessGroupId,
+                (c, mellalio) => mellalio.Id)
+            .ToListAsync();
+        newControllerIds.AddRange(mellalioIds);
+
+        var tmpIds = await db.CardholderTmps
+            .Where(t => t.CardHolderId == cardholderId && t.CurrentUagId > 0)
+            .Join(db.ControllerAccessGroups,
+                t => t.CurrentUagId,
+                mellalio => mellalio.AccessGroupId,
+                (t, mellalio) => mellalio.Id)
+            .ToListAsync();
+        newControllerIds.AddRange(tmpIds);
+
+        // Drops non-positive ids, controllers the cardholder already has, and duplicates coming
+        // from the three sources.
+        newControllerIds = newControllerIds
+            .Where(id => id > 0 && !existingControllerIds.Contains(id))
+            .Distinct()
+            .ToList();
+
+        foreach (var controllerId in newControllerIds)
+        {
+            // Query filters are bypassed here, so a soft-deleted row for this pair is revived
+            // rather than duplicated. existingControllerIds was read with filters on, so
+            // soft-deleted pairs still count as new.
+            var check = await db.ControllerChecks
+                .IgnoreQueryFilters()
+                .FirstOrDefaultAsync(c => c.CardholderId == cardholderId && c.ControllerId == controllerId);
+
+            if (check == null)
+            {
+                check = new ControllerCheck
+                {
+                    ControllerId = controllerId,
+                    CardholderId = cardholderId,
+                    TenantId = AbpSession.TenantId
+                };
+                // Added and revived rows are only tracked. Nothing in this method saves db, so
+                // they reach the database when the caller saves.
+                db.ControllerChecks.Add(check);
+            }
+            else
+            {
+                if (check.IsDeleted) check.IsDeleted = false;
+                check.ControllerId = controllerId;
+            }
+
+            var packet = check.ConnectRecord();
+            packet.SetCommand(new AddUsers { Cardholders = new[] { new Cardholder { Id = cardholderId } } });
+            await packet.Send();
+        }
+
+        // Caches are reloaded even when no controller was added.
+        await CachedManager.Instance.ReloadCheckMaps(cardholderId);
+        await CachedManager.Instance.ReloadUserNumberMaps(cardholderId);
+    }
+
+    /// <summary>
+    /// Unified helper for the UAG-change path.
+    ///
+    /// Per-controller decision:
+    ///   - Controller in OLD routing AND missing from NEW routing → Delete (all
+    ///     userNumbers, including priority row) + Membership Removed priority row.
+    ///   - Controller in (NEW routing \ existing ControllerChecks) → Add packet
+    ///     with the cardholder, no credential sync.
+    ///   - Controller in NEW ∩ existing → silent.
+    /// </summary>
+    private async Task SyncUserNumbersForUagChangeAsync(
+        quadavanDbContext db,
+        int cardholderId,
+        int newUagId)
+    {
+        var oldControllerIds = await db.ControllerChecks
+            .Where(c => c.CardholderId == cardholderId)
+            .Select(c => c.ControllerId)
+            .ToHashSetAsync();
+
+        var newControllerIds = new HashSet<int>();
+        await db.ControllerAccessGroups
+            .Where(x => x.AccessGroupId == newUagId)
+            .Select(x => x.Id)
+            .ForEachAsync(id => newControllerIds.Add(id));
+
+        // MELLALIO / CardholderTmp providers reach the controller, so their controllers
+        // count toward "newly routed" too — membership removed packet must NOT fire
+        // for controllers they still cover.
+        var cardholder = new CardHolder { Id = cardholderId, UAGId = newUagId, ControllerCheckMaps = [] };
+        var credentialGroupsInNewUag = new HashSet<int>();
+        // MELLALIO and Tmp group ids are read in one concatenated query. The HashSet drops ids that
+        // appear in both.
+        await foreach (var id in db.CardholderAccessGroups
+            .Where(c => c.CardholderId == cardholderId && c.CurrentUagId > 0)
+            .Select(c => c.CurrentUagId)
+            .Concat(db.CardholderTmps.Where(t => t.CardHolderId == cardholderId && t.CurrentUagId > 0).Select(t => t.CurrentUagId))
+            .AsAsyncEnumerable())
+        {
+            credentialGroupsInNewUag.Add(id);
+            cardholder.CardHolderAccessGroupMaps.Add(new CardholderAccessGroupMap { AccessGroupId = id, SourceAccessGroupId = id });
+        }
+        // The controller lookup is skipped when the cardholder has no MELLALIO or Tmp group.
+        if (credentialGroupsInNewUag.Count > 0)
+        {
+            await AssignCardholderAccessGroupIdsAndControllerIdsAsync(cardholder, db);
+            if (cardholder.CardholderAccessGroupIds != null)
+                foreach (var id in cardholder.CardholderAccessGroupIds)
+                    newControllerIds.Add(id);
+        }
+
+        // Removed: per-controller delete + membership-removed priority row.
+        var removedControllerIds = oldControllerIds
+            .Where(cid => !newControllerIds.Contains(cid))
+            .ToList();
+
+        // These are controllers in the old set that are reached neither by the new UAG nor by any
+        // MELLALIO/Tmp group. Their ControllerChecks rows are not removed in this method.
+        foreach (var controllerId in removedControllerIds)
+        {
+            var userNumbers = await db.UserNumbers
+                .Include(u => u.WmsCredential)
+                .Where(u => u.CardholderId == cardholderId && u.ControllerId == controllerId)
+                .ToListAsync();
+
+            var deleteUserNumbers = userNumbers
+                .Select(u => (IDeviceUserNumber)new DeleteUserNumber { Id = u.Id })
+                .ToList();
+
+            if (deleteUserNumbers.Count > 0)
+            {
+                // A Delete packet goes out only when the cardholder has user numbers on this
+                // controller.
+                var packet = db.Controllers.Where(c => c.Id == controllerId).ConnectRecord();
+                packet.SetCommand(new DeleteUsers
+                {
+                    Cardholders = new[] { new Cardholder { Id = cardholderId, UserNumbers = deleteUserNumbers.ToArray() } }
+                });
+                await packet.Send();
+            }
+
+            // Mirrors WmsCredentialsAppService.RemoveCredentialNumberGroupFromControllerAsync.
+            var userId = int.Parse(cardholder.Id.ToString() + "000");
+            // Sent for every removed controller, even when no user numbers were found for it.
+            var priorityPacket = db.Controllers.Where(c => c.Id == controllerId).ConnectRecord();
+            priorityPacket.SetCommand(new AddUsers
+            {
+                Cardholders = new[]
+                {
+                    new Cardholder { Id = userId, Firstname = "NULL", CardholdersToUnifiedAccessGroups = new[] { new CardholdersToUnifiedAccessGroup { UnifiedAccessGroupId = 0, AccessGroupStatus = (byte)GrantedAccessGroupStatus.CoReaderLoss } } }
+                }
+            });
+            await priorityPacket.Send();
+
+            // Send kills on other user numbers of the same credentials.
+            foreach (var credentialGroup in userNumbers.GroupBy(u => u.CredentialId))
+            {
+                // Rows are grouped by CredentialId, so every row in a group shares one credential.
+                // A group whose first row has no loaded credential is skipped.
+                var credential = credentialGroup.FirstOrDefault()?.WmsCredential;
+                if (credential == null) continue;
+
+                var groupUserIds = (await db.CredentialGroupUserNumbers
+                    .Where(x => x.CredentialGroupId == credential.CredentialGroupId)
+                    .Where(x => x.UserNumberPacketStatus == UserNumberPacketStatus.Send || x.UserNumberPacketStatus == UserNumberPacketStatus.AddedToController)
+                    .Select(x => x.UserId)
+                    .ToListAsync())
+                    .Where(id => id >= 1000 && id <= 99999)
+                    .ToList();
+
+                foreach (var itemUserId in groupUserIds)
+                {
+                    var kp = db.Controllers.Where(c => c.Id == controllerId).ConnectRecord();
+                    kp.SetCommand(new AddUsers
+                    {
+                        Cardholders = new[]
+                        {
+                            new Cardholder { Id = int.Parse(itemUserId.ToString() + "000"), Firstname = "NULL", CardholdersToUnifiedAccessGroups = new[] { new CardholdersToUnifiedAccessGroup { UnifiedAccessGroupId = 0, AccessGroupStatus = (byte)GrantedAccessGroupStatus.CoReaderLoss } } }
+                        }
+                    });
+                    await kp.Send();
+                }
+            }
+        }
+
+        // Runs after the removals. Existing ControllerChecks are re-read inside, so pairs already
+        // present get no Add packet.
+        await SendAddPacketsForNewControllersAsync(db, cardholderId, newUagId, oldControllerIds.ToList());
+    }
+
+    //------------------------------------------------------------------
+    // Department / UAG assignment helpers.
+    //
+    // Rule: a cardholder is either directly assigned to a UAG, or to
+    // groups that hold the UAG (via Department.UAGId → Department.RegionMaps).
+    // Direct membership is stored as CardholderMap with TemplateType.None.
+    // Newly-generated regions (children of a user's active region) receive the
+    // creating user's per-template CardholderGeneratedRegionMaps.
+    //------------------------------------------------------------------
+
+    private async Task BulkAssignRegionAsync(quadavanDbContext db, CardHolder cardholder, int regionId)
+    {
+        // Idempotent: skip if the link already exists.
+        if (await db.RegionMaps.AnyAsync(x =>
+            x.MapType == RegionMapType.CardholderMap &&
+            x.PrimaryId == cardholder.Id &&
+            x.RegionId == regionId))
+            return;
+
+        // Only tracked here. Nothing in this method saves.
+        await db.RegionMaps.AddAsync(new RegionMap
+        {
+            MapType = RegionMapType.CardholderMap,
+            RegionId = regionId,
+            PrimaryId = cardholder.Id
+        });
+
+        // Recalculate cardholder.RegionId to the narrowest region ID from memberships
+        var regionIds = await db.RegionMaps
+            .Where(m => m.MapType == RegionMapType.CardholderMap && m.PrimaryId == cardholder.Id)
+            .Select(m => m.RegionId)
+            .ToListAsync();
+        regionIds.Add(regionId);
+
+        cardholder.RegionId = regionIds.Count == 1 
+            ? regionIds[0] 
+            : await _regionsAppService.GetInternalGeneratedRegionBackgroundAsync(regionIds);
+    }
+
+    /// <summary>
+    /// A no-op when the membership does not exist, which leaves RegionId unchanged.
+    /// </summary>
+    private async Task BulkUnassignRegionAsync(quadavanDbContext db, CardHolder cardholder, int regionId)
+    {
+        var map = await db.RegionMaps.FirstOrDefaultAsync(x =>
+            x.MapType == RegionMapType.CardholderMap && x.PrimaryId == cardholder.Id && x.RegionId == regionId);
+        if (map == null) return;
+        db.RegionMaps.Remove(map);
+
+        // Recalculate cardholder.RegionId to the narrowest region ID from remaining memberships
+        var remainingRegionIds = await db.RegionMaps
+            .Where(m => m.MapType == RegionMapType.CardholderMap && m.PrimaryId == cardholder.Id && m.RegionId != regionId)
+            .Select(m => m.RegionId)
+            .ToListAsync();
+
+        // A cardholder never ends with zero memberships. The system default region is set as
+        // RegionId and is also added as a new membership row.
+        if (remainingRegionIds.Count == 0)
+        {
+            // Fall back to system default region when no memberships remain.
+            cardholder.RegionId = CachedManager.Instance.GetSystemDefaultRegionId();
+            await db.RegionMaps.AddAsync(new RegionMap
+            {
+                MapType = RegionMapType.CardholderMap,
+                RegionId = cardholder.RegionId.Value,
+                PrimaryId = cardholder.Id
+            });
+        }
+        else if (remainingRegionIds.Count == 1)
+        {
+            cardholder.RegionId = remainingRegionIds[0];
+        }
+        else
+        {
+            // Two or more remaining memberships resolve to one generated region.
+            cardholder.RegionId = await _regionsAppService.GetInternalGeneratedRegionBackgroundAsync(remainingRegionIds);
+        }
+    }
+
+    private async Task<string> GetAssignedRegionNamesAsync(quadavanDbContext db, int cardholderId)
+    {
+        // RegionMaps (from Department.RegionMaps when created via buildTempUser,
+        // or directly via BulkAssign).
+        var regionMapIds = await db.RegionMaps
+            .Where(m => m.MapType == RegionMapType.CardholderMap && m.PrimaryId == cardholderId)
+            .Select(m => m.RegionId)
+            .ToListAsync();
+
+        // CardholderMaps directly-assigned (TemplateType.None).
+        var directCardholderMapIds = await db.CardholderMaps
+            .Where(m => m.MapType == MappingType.TemplateType
+                && m.TemplateType == TemplateType.None
+                && m.PrimaryId == cardholderId)
+            .Select(m => m.RegionId)
+            .ToListAsync();
+
+        // Generated regions for this cardholder → their ancestors (children of assigned groups).
+        var generatedRegionIds = await db.CardholderGeneratedRegionMaps
+            .Where(m => m.CardholderId == cardholderId)
+            .Select(m => m.RegionId)
+            .Distinct()
+            .ToListAsync();
+
+        var names = new List<string>();
+        if (regionMapIds.Count > 0)
+        {
+            // Deleted regions are dropped for every source.
+            var list = await db.Regions
+                .Where(r => regionMapIds.Contains(r.Id) && !r.IsDeleted)
+                .Select(r => r.Name)
+                .ToListAsync();
+            names.AddRange(list);
+        }
+        if (directCardholderMapIds.Count > 0)
+        {
+            var list = await db.Regions
+                .Where(r => directCardholderMapIds.Contains(r.Id) && !r.IsDeleted)
+                .Select(r => r.Name)
+                .ToListAsync();
+            names.AddRange(list);
+        }
+
+        if (generatedRegionIds.Count > 0)
+        {
+            // Keeps only those generated region ids that appear as RegionId in any RegionMap,
+            // whatever its MapType. The names read are those of the same regions.
+            var parentMapIds = await db.RegionMaps
+                .Where(m => generatedRegionIds.Contains(m.RegionId))
+                .Select(m => m.RegionId)
+                .Distinct()
+                .ToListAsync();
+            var list = await db.Regions
+                .Where(r => parentMapIds.Contains(r.Id) && !r.IsDeleted)
+                .Select(r => r.Name)
+                .ToListAsync();
+            names.AddRange(list);
+        }
+
+        // A name reached through several sources appears once. An empty string is returned when
+        // there are none.
+        return string.Join("; ", names.Distinct());
+    }
+
+    public async Task ImportCardholderDataFromCvs(ImportCardholderDataInput input)
+    {
+        // A null or empty payload returns silently. Invalid base64 throws FormatException before
+        // any field is set.
+        if (string.IsNullOrEmpty(input.CsvB64)) return;
+
+        var bytes = Convert.FromBase64String(input.CsvB64);
+        _csvContent = Encoding.UTF8.GetString(bytes);
+
+        // This is the header of the run's log. Each row appends one line, plus any WARNING lines.
+        _importedCardholderLog = "Status, Result, Firstname, Lastname, Email, EmployeeId, Detail" + Environment.NewLine;
+
+        _tenantId = AbpSession.TenantId;
+        _userId = (int)GetCurrentUser().Id;
+
+        // Fall back to the system-flagged default department when the caller
+        // didn't pick one.
+        var defaultDepartmentId = input.DefaultDepartmentId;
+        // Zero or negative means no department was chosen. The read-only department is used, or Id
+        // 1 when none exists.
+        if (defaultDepartmentId <= 0)
+        {
+            var systemDefaultDept = await _departmentRepository.FirstOrDefaultAsync(x => x.ReadOnly == true);
+            defaultDepartmentId = systemDefaultDept?.Id ?? 1;
+        }
+
+        // Pre-build custom field map from header row
+        var headerLine = new StringReader(_csvContent).ReadLine();
+        _customFieldMap = headerLine != null
+            ? await BuildCustomFieldMapAsync(ParseCsvLine(headerLine))
+            : new Dictionary<int, (int, CustomDataType)>();
+
+        // StartNew with an async lambda returns a Task<Task>, and awaiting it waits only until the
+        // background method reaches its first incomplete await. The operator event below is
+        // therefore raised while rows are still being imported. The background method reads the
+        // instance fields set above.
+        await Task.Factory.StartNew(() => ProcessImportCardholderDataBackground(defaultDepartmentId), CancellationToken.None);
+
+        var regionIds = await GetRegionIdsByOperatorAsync(AbpSession.UserId.Value);
+        var regionId = await _regionsAppService.GetInternalGeneratedRegionAsync(regionIds);
+        await EventServiceClient.RaiseOperatorEventAsync(EventCode._258_PerformedCardholdersImportCode, _userId, L("PerformedCardholdesImport") ?? "", regionId);
+    }
+
+    private async Task ProcessImportCardholderDataBackground(int defaultDepartmentId)
+    {
+        // Cards parsed from F106 ajax_save for #credential.
+        var createdCardholders = new List<CardHolder>();
+        var createdControllerCheckLists = new List<List<int>>();
+
+        using (var db = new quadavanDbContext())
+        {
+            // Blank lines are dropped and the first remaining line is taken as the header.
+            var lines = _csvContent.Split(new[] { "\r\n", "\n" }, StringSplitOptions.RemoveEmptyEntries);
+            if (lines.Length == 0) return;
+
+            // Use the pre-built custom field map (built in ImportCardholderDataFromCvs)
+            var customFieldMap = _customFieldMap ?? new Dictionary<int, (int FieldId, CustomDataType Type)>();
+
+            for (int i = 1; i < lines.Length; i++)
+            {
+                var fields = ParseCsvLine(lines[i]);
+                if (fields.Length < 3 || string.IsNullOrEmpty(fields[0]) || string.IsNullOrEmpty(fields[1]) || string.IsNullOrEmpty(fields[2]))
+                {
+                    // Rows with fewer than three fields log as Malformed. Rows with three or more
+                    // fields where one of the first three is empty log as Missing.
+                    _importedCardholderLog += (fields != null && fields.Length >= 3 ? $"FAILURE,Missing,{fields[0]},{fields[1]},{fields[2]}" : $"FAILURE,Malformed,,,") + Environment.NewLine;
+                    continue;
+                }
+
+                try
+                {
+                    var firstName = fields[0].Trim();
+                    var surname = fields[1].Trim();
+                    var email = fields[2].Trim();
+                    var employeeId = fields.Length > 3 ? fields[3].Trim() : null;
+
+                    // Card
+                    var credentialGroupName = fields.Length > 4 ? fields[4].Trim() : null;
+                    var rawCardData = fields.Length > 5 ? fields[5].Trim() : "";
+
+                    // Dept/UAG per row (with fallback to user's session template)
+                    var sessionUser = GetCurrentUser();
+                    // The session template sets the fallbacks. Its key is the fallback department
+                    // when the template is Department. It is the fallback UAG only when the
+                    // template is UAG and the key is positive.
+                    var sessionDeptId = (int)sessionUser.TemplateTypeId == (int)TemplateType.Department ? sessionUser.TemplateKeyId : 0;
+                    var sessionUagId = (int)sessionUser.TemplateTypeId == (int)TemplateType.UAG && sessionUser.TemplateKeyId > 0 ? sessionUser.TemplateKeyId : (int?)null;
+                    var (rowDepartmentId, rowUagId, uagManuallyAssigned) = await ResolveDeptAndUagAsync(
+                        db, fields.Length > 6 ? fields[6].Trim() : null,
+                        fields.Length > 7 ? fields[7].Trim() : null,
+                        sessionDeptId == 0 ? defaultDepartmentId : sessionDeptId,
+                        sessionUagId);
+
+                    var cardholder = new CardHolder
+                    {
+                        FirstName = firstName,
+                        LastName = surname,
+                        Email = email,
+                        EmployeeId = employeeId,
+                        Title = fields.Length > 8 ? fields[8].Trim() : null,
+                        Company = fields.Length > 9 ? fields[9].Trim() : null,
+                        UAGId = rowUagId ?? 0,
+                        HasUAGManuallyAssigned = uagManuallyAssigned,
+                        RegionId = 0,
+                        TenantId = _tenantId
+                    };
+                    db.CardHolders.Add(cardholder);
+                    // Saved here to obtain cardholder.Id, which the RegionMap, custom fields and
+                    // credentials below reference. A later failure in the row leaves this
+                    // cardholder stored and logs FAILURE.
+                    await db.SaveChangesAsync();
+
+                    cardholder.PopulateWmsCardholder();
+
+                    // Department: explicit Dept column → otherwise pick a Department attached to this UAG
+                    // (Department.UAGId → Department.RegionMaps); attached dept IDs are cached per UAG across
+                    // successful CSV rows (FillEmployeeIdAndRegion when Cardholder.DepartmentId == 0).
+                    if (uagManuallyAssigned)
+                    {
+                        // With a UAG, DepartmentId is cleared and the resolved department id is
+                        // stored instead as the RegionId of a CardholderMap RegionMap.
+                        cardholder.DepartmentId = 0;
+                        db.RegionMaps.Add(new RegionMap
+                        {
+                            MapType = RegionMapType.CardholderMap,
+                            RegionId = rowDepartmentId,
+                            PrimaryId = cardholder.Id
+                        });
+                        await db.SaveChangesAsync();
+                    }
+                    else
+                    {
+                        cardholder.DepartmentId = rowDepartmentId;
+                    }
+
+                    // Region. For DepartmentRegionMap we mint a child of the dept's
+                    // first region — same pattern as buildTempUser and
+                    // CredentialAppService.AssignRegionIfNeededAsync. Falls through
+                    // to GetInternalGeneratedRegionAsync (parent) if the dept has
+                    // no regions, matching buildTempUser's historical fallback.
+                    if (uagManuallyAssigned)
+                    {
+                        // Reads back the RegionMap written above. RegionId therefore equals
+                        // rowDepartmentId unless no map is found.
+                        cardholder.RegionId = await db.RegionMaps
+                            .Where(m => m.MapType == RegionMapType.CardholderMap && m.PrimaryId == cardholder.Id)
+                            .Select(m => (int?)m.RegionId)
+                            .FirstOrDefaultAsync()
+                            ?? CachedManager.Instance.GetSystemDefaultRegionId();
+                    }
+                    else if (rowDepartmentId <= 0)
+                    {
+                        cardholder.RegionId = CachedManager.Instance.GetSystemDefaultRegionId();
+                    }
+                    else
+                    {
+                        var deptRegionId = await db.DepartmentRegionMaps
+                            .Where(x => x.MapType == DepartmentMapType.Region && x.PrimaryId == rowDepartmentId)
+                            .Select(x => (int?)x.RegionId)
+                            .FirstOrDefaultAsync();
+
+                        // Uses the department's first Region map. Without one, the operator's
+                        // regions are used.
+                        cardholder.RegionId = deptRegionId.HasValue
+                            ? await _regionsAppService.GetInternalGeneratedRegionBackgroundAsync(new List<int> { deptRegionId.Value })
+                            : await _regionsAppService.GetInternalGeneratedRegionBackgroundAsync(
+                                await GetRegionIdsByOperatorAsync(AbpSession.UserId));
+                    }
+                    await db.SaveChangesAsync();
+
+                    await WriteCustomFieldsAsync(db, cardholder.Id, customFieldMap, fields);
+
+                    // A resolved UAG is assigned directly. Otherwise access rights come from the
+                    // provider callback.
+                    if (uagManuallyAssigned && rowUagId.HasValue)
+                        await AssignRegularAccessLevelsAsync(cardholder, rowUagId.Value, db);
+                    else
+                        await CallbackHelper.CallbackToCardholderPovidersAsync(
+                            new DeferredCardholderWmsAccessRightRecomputeExecutor(db),
+                            cardholder, CacheRegistry.EventType.CreateCardHolder);
+
+                    // Send all UnifiedAccessGroups for credential template UAGs
+                    var isCredTemplateUAG = await db.UnifiedAccessGroups
+                        .AsNoTracking()
+                        .Where(x => x.Id == cardholder.UAGId && !x.IsDeleted)
+                        .Select(x => x.IsCredentialTemplateUAG)
+                        .FirstOrDefaultAsync();
+
+                    // This is also false when UAGId is 0 or the group is deleted, because
+                    // FirstOrDefaultAsync yields false when no row matches.
+                    if (isCredTemplateUAG)
+                        // Aggregate MELLALIO + Tmp controllers that CallbackToEnrollmentProvidersAsync
+                        // cached on cardholder.CardholderControllerIds (which is [Ignore]'d and
+                        // doesn't survive entity reload). The send-to-controller flow uses it
+                        // via CachedManager.GetControllerIds(checkDto) to enforce the "same
+                        // controller as existing credentials" rule for CNC/credential-group UAGs.
+                        createdControllerCheckLists.Add(cardholder.CardholderControllerIds ?? new List<int>());
+
+                    // Write imported card to WmsCredential (AddCredentialRow fires inside commit)
+                    if (!string.IsNullOrEmpty(rawCardData))
+                    {
+                        // Card data is a type code followed by '#'-separated segments, whose
+                        // values are split by '|'. Example: "1#12|3456|2" gives type 1,
+                        // FacilityCode 12, CardNumber "3456" and IssueLevel 2.
+                        var parsedData = rawCardData.Split('#');
+                        string encPin = null;
+
+                        // Duplicate PIN check: for PINCompatible credential groups, compare the
+                        // cardholder's target controllers against existing UserNumbers with the
+                        // same PIN. Must run BEFORE creating WmsCredential(s).
+                        if (parsedData[0] == "2")
+                        {
+                            // Matched by exact name among non-deleted groups. An unknown group
+                            // name skips the PIN check.
+                            var credGroup = await db.CredentialGroups
+                                .AsNoTracking()
+                                .FirstOrDefaultAsync(g => g.Name == credentialGroupName && !g.IsDeleted);
+
+                            if (credGroup?.IsPINCompatible == true)
+                            {
+                                var checkDto = new ControllerCheck
+                                {
+                                    WmsCardholder = CloneWmsCardholder(cardholder),
+                                    IsNewCardHolder = false
+                                };
+                                var controllerIds = CachedManager.Instance.GetControllerIds(checkDto);
+                                encPin = await CheckImportPinDuplicateAsync(db, parsedData[1].Trim(), controllerIds, null, cardholder);
+                                // continue skips the rest of this row, so no credential is queued
+                                // and no SUCCESS line is written. The cardholder saved above stays
+                                // in the database.
+                                if (encPin == null) continue; // already logged WARNING, skip card
+                            }
+                        }
+
+                        // Only the first segment that is non-empty and not a recent duplicate is
+                        // used. The break at the end of the loop body stops after it.
+                        for (int c = 1; c < parsedData.Length; c++)
+                        {
+                            if (string.IsNullOrEmpty(parsedData[c])) continue;
+                            var splitData = parsedData[c].Split('|');
+
+                            var addCred = new WmsCredential
+                            {
+                                CardholderId = cardholder.Id,
+                                CredentialType = Convert.ToByte(parsedData[0]),
+                                Status = (byte)CredentialStatus.Active,
+                                CredentialGroupName = credentialGroupName
+                            };
+
+                            switch (parsedData[0])
+                            {
+                                case "0":
+                                    // Missing or unparsable numbers fall back: TapCount and
+                                    // IssueLevel to 1, FacilityCode to 0. IssueLevel is cast to
+                                    // byte without a range check.
+                                    addCred.TapCount = int.TryParse(splitData.ElementAtOrDefault(0), out var tc) ? tc : 1;
+                                    addCred.IssueLevel = (byte)(int.TryParse(splitData.ElementAtOrDefault(1), out var il) ? il : 1);
+                                    break;
+                                case "1":
+                                    addCred.FacilityCode = int.TryParse(splitData.ElementAtOrDefault(0), out var fc) ? fc : 0;
+                                    addCred.CardNumber = splitData.ElementAtOrDefault(1) ?? "";
+                                    addCred.IssueLevel = (byte)(int.TryParse(splitData.ElementAtOrDefault(2), out var il1) ? il1 : 1);
+                                    break;
+                                case "2":
+                                    // encPin is non-null only when the group is PIN-compatible and
+                                    // the duplicate check passed. In every other case PinCode
+                                    // stays null.
+                                    addCred.PinCode = encPin;
+                                    addCred.DuressCode1 = splitData.ElementAtOrDefault(1);
+                                    addCred.DuressCode2 = splitData.ElementAtOrDefault(2);
+                                    addCred.IssueLevel = (byte)(int.TryParse(splitData.ElementAtOrDefault(3), out var il2) ? il2 : 1);
+                                    break;
+                                case "3":
+                                    addCred.Facility = splitData.ElementAtOrDefault(0);
+                                    addCred.CardNumber = splitData.ElementAtOrDefault(1) ?? "";
+                                    addCred.IssueLevel = (byte)(int.TryParse(splitData.ElementAtOrDefault(2), out var il3) ? il3 : 1);
+                                    break;
+                                case "4":
+                                    addCred.Manufacturer = splitData.ElementAtOrDefault(0);
+                                    addCred.CardholderUid = splitData.ElementAtOrDefault(1);
+                                    addCred.IssueLevel = (byte)(int.TryParse(splitData.ElementAtOrDefault(2), out var il4) ? il4 : 1);
+                                    break;
+                                case "5":
+                                    // The first value is read as hexadecimal and stored as decimal
+                                    // text, so "1A" becomes "26". Non-hex input throws, and the
+                                    // row catch logs FAILURE.
+                                    addCred.CardNumber = Convert.ToInt64(splitData[0], 16).ToString() ?? "";
+                                    addCred.DecimalCardNumber = splitData.ElementAtOrDefault(1);
+                                    addCred.IssueLevel = (byte)(int.TryParse(splitData.ElementAtOrDefault(2), out var il5) ? il5 : 1);
+                                    break;
+                                case "6":
+                                    addCred.CardNumber = splitData.ElementAtOrDefault(0) ?? "";
+                                    addCred.IssueLevel = (byte)(int.TryParse(splitData.ElementAtOrDefault(1), out var il6) ? il6 : 1);
+                                    break;
+                            }
+
+                            // Import-specific duplicate window: 2 seconds instead of 2 hours.
+                            var existingCredential = await WmsCredential.Queryable(db, AbpSession)
+                                .FirstOrDefaultAsync(c =>
+                                    c.CredentialType == addCred.CredentialType &&
+                                    c.DecimalCardNumber == addCred.DecimalCardNumber &&
+                                    c.PinCode == addCred.PinCode &&
+                                    c.DuressCode1 == addCred.DuressCode1 &&
+                                    c.DuressCode2 == addCred.DuressCode2 &&
+                                    c.CreationTime.AddSeconds(2) >= addCred.CreationTime &&
+                                    !c.IsCompromised);
+
+                            // A match skips to the next segment, not to the next row.
+                            if (existingCredential != null) continue;
+
+                            // Track parsed cards for the per-cardholder diff/send pass below.
+                            // No DB write here — CredentialAppService.CreateCredentialAsync
+                            // handles persistence + AddCredentialRow via CallbackHelper.
+                            var credObj = Enum.ToObject(typeof(WmsCredential.CredentialTypes), Convert.ToInt32(parsedData[0]));
+                            // Enum.ToObject accepts undefined values. GetName then returns null,
+                            // and the cardholder is not queued for allocation.
+                            var credTypeName = Enum.GetName(typeof(WmsCredential.CredentialTypes), credObj);
+                            if (credTypeName != null)
+                                createdCardholders.Add(cardholder);
+                            break;
+                        }
+                    }
+
+                    _importedCardholderLog += $"SUCCESS,Created,{firstName},{surname},{email},{employeeId},{System.Environment.NewLine}";
+                }
+                catch (Exception ex)
+                {
+                    // The inner exception is preferred because EF Core wraps database errors in
+                    // DbUpdateException.
+                    var detail = ex.InnerException?.Message ?? ex.Message;
+                    _importedCardholderLog += $"FAILURE,Error,{fields[0]},{fields[1]},{fields[2]},{detail}{System.Environment.NewLine}";
+                }
+            }
+
+            // Record the import in WmsImportFile
+            var logFilePath = $"{_tenantId.ToString()}/cardholders/imports";
+            // A day-month-year folder plus a tick count, so names from one user differ between
+            // runs.
+            var logObjectName = $"{DateTime.Now:dd-MM-yyyy}/cardholders_{_tenantId}_{_userId}_{DateTime.Now.Ticks}";
+            var logFile = new WmsImportFile { Path = logFilePath, ObjectName = logObjectName, Type = WmsImportTypes.Cardholders, Source = ImportSources.Admin, CreatedByUserId = _userId, TenantId = _tenantId };
+            db.WmsImportFiles.Add(logFile);
+            await db.SaveChangesAsync();
+        }
+
+        // ------------------------------------------------------------------
+        // Per-cardholder controller allocation pass — runs after the per-row
+        // commits, outside the per-row db scope.
+        // ------------------------------------------------------------------
+
+        void addHelper(int cidIdx, Action op)
+        {
+            var card = createdCardholders[cidIdx];
+            // Skips cardholders without a saved Id.
+            if (card.Id <= 0) return;
+            op();
+        }
+
+        for (int cidIdx = 0; cidIdx < createdCardholders.Count; cidIdx++)
+        {
+            addHelper(cidIdx, () =>
+            {
+                var diffDto = new ControllerCheck()
+                {
+                    WmsCardholder = CloneWmsCardholder(createdCardholders[cidIdx]),
+                    IsNewCardHolder = false
+                };
+                var controllerIds = CachedManager.Instance.GetControllerIds(diffDto);
+
+                // Exactly one controller counts as allocated. More than one raises the
+                // multiple-controller event, and zero does nothing.
+                OperationResult allocationResult = controllerIds.Count > 1
+                    ? OperationResult.TooManyControllerFound
+                    : controllerIds.Count == 0
+                        ? OperationResult.Unallocated
+                        : OperationResult.Allocated;
+
+                switch (allocationResult)
+                {
+                    case OperationResult.TooManyControllerFound:
+                        using (var scopeDb = new quadavanDbContext())
+                        {
+                            var currentUser150 = scopeDb.CardHolders.FirstOrDefault(x => x.TenantId == _tenantId && x.IsAdmin == true);
+                            // The event is attributed to the KeyfobCode of the tenant's first
+                            // admin cardholder.
+                            scopeDb.AddEvent(EventCode._150_MultipleControllerFoundForCardHolderCode, createdCardholders[cidIdx].TenantId, createdCardholders[cidIdx].Id, 0, currentUser150.KeyfobCode, system: true);
+                            scopeDb.SaveChanges();
+                        }
+                        break;
+
+                    case OperationResult.Allocated:
+                        createdControllerCheckLists.Add(controllerIds);
+                        break;
+
+                    case OperationResult.Unallocated:
+                        break;
+                }
+            });
+        }
+
+        // Nothing is dispatched when no row queued a credential.
+        if (createdCardholders.Count == 0) return;
+
+        using var levelDb = new quadavanDbContext();
+        var level = new LevelAdjustment(levelDb);
+
+        // Dispatch in background.
+        _ = Task.Run(() => _ = level.BulkAdd(createdCardholders, createdControllerCheckLists));
+    }
+
+    private async Task<string?> CheckImportPinDuplicateAsync(
+        quadavanDbContext db, string pinCode,
+        List<int> controllerIds, int? excludeCredentialId, CardHolder cardholder)
+    {
+        // With no target controllers there is nothing to compare against, so the PIN is only
+        // encrypted.
+        if (controllerIds.Count == 0)
+        {
+            return CryptoPrivate.EncryptCredential(pinCode);
+        }
+
+        var encPin = CryptoPrivate.EncryptCredential(pinCode);
+
+        // Compares encrypted values, so a match depends on EncryptCredential giving the same
+        // output for the same PIN. A PIN equal to another user number's duress code also counts as
+        // a duplicate.
+        var query = db.UserNumbers
+            .Where(u => controllerIds.Contains(u.ControllerId)
+                && (u.PinCode == encPin || u.DuressCode1 == encPin || u.DuressCode2 == encPin));
+
+        if (excludeCredentialId.HasValue)
+            query = query.Where(u => u.CredentialId != excludeCredentialId.Value);
+
+        if (await query.AnyAsync())
+        {
+            _importedCardholderLog += $"WARNING,PinDuplicate,{cardholder.FirstName},{cardholder.LastName},{cardholder.Email},{cardholder.EmployeeId},PIN already in use on controller{Environment.NewLine}";
+            // null tells the caller to skip the card. The WARNING has already been logged.
+            return null;
+        }
+
+        return encPin;
+    }
+
+    /// <summary>
+    /// Precedence runs: UAG column, then the named department's UAG (only when the UAG column is
+    /// empty), then the session fallback. A name that is not found logs a WARNING and keeps the
+    /// earlier value.
+    /// </summary>
+    private async Task<(int DepartmentId, int? UagId, bool uagManuallyAssigned)> ResolveDeptAndUagAsync(
+        quadavanDbContext db, string? deptName, string? uagName, int fallbackDeptId, int? fallbackUagId)
+    {
+        int departmentId = fallbackDeptId;
+        int? uagId = fallbackUagId;
+        // Any resolved UAG, the fallback included, counts as manually assigned.
+        var uagLinked = fallbackUagId != null;
+
+        if (!string.IsNullOrEmpty(deptName))
+        {
+            // Lookup is by exact name. If names repeat, the first match wins.
+            var dept = await db.Departments.FirstOrDefaultAsync(x => x.IsDeleted == false && x.Name == deptName);
+            if (dept != null)
+            {
+                departmentId = dept.Id;
+                if (string.IsNullOrEmpty(uagName) && dept.UAGId is > 0)
+                {
+                    uagId = dept.UAGId;
+                    uagLinked = true;
+                }
+            }
+            else
+                _importedCardholderLog += $"WARNING,Department '{deptName}' not found{Environment.NewLine}";
+        }
+
+        if (!string.IsNullOrEmpty(uagName))
+        {
+            var uag = await db.UnifiedAccessGroups.FirstOrDefaultAsync(x => x.IsDeleted == false && x.Name == uagName);
+            if (uag != null)
+            {
+                uagId = uag.Id;
+                uagLinked = true;
+            }
+            else
+                _importedCardholderLog += $"WARNING,UAG '{uagName}' not found{Environment.NewLine}";
+        }
+        return (departmentId, uagId, uagLinked);
+    }
+
+    /// <summary>
+    /// Maps each column index to a custom field. Known columns are skipped case-insensitively,
+    /// while a field name must match exactly and belong to a Cardholder field.
+    /// </summary>
+    private async Task<Dictionary<int, (int FieldId, CustomDataType Type)>> BuildCustomFieldMapAsync(string[] headers)
+    {
+        var knownLabels = new[] { "First Name", "Surname", "Email", "Employee ID", "Card Holder Class", "Card Data", "Department", "User Access Group", "User Title", "Company" };
+        var result = new Dictionary<int, (int, CustomDataType)>();
+        for (int i = 0; i < headers.Length; i++)
+        {
+            var label = headers[i].Trim();
+            if (knownLabels.Any(k => k.Equals(label, StringComparison.OrdinalIgnoreCase))) continue;
+
+            // Lookup errors are swallowed, leaving that column unmapped.
+            try
+            {
+                var fields = await _customFieldsAppService.GetAllListAsync(new GetAllWmsCustomFieldsInput { Filter = label, SkipPaging = true });
+                var match = fields.Items.FirstOrDefault(x => x.Name == label && x.ObjectType == ObjectTypes.Cardholder);
+                if (match != null)
+                    result[i] = (match.Id, (CustomDataType)match.DataType);
+            }
+            catch { }
+        }
+        return result;
+    }
+
+    private async Task WriteCustomFieldsAsync(quadavanDbContext db, int cardholderId,
+        Dictionary<int, (int FieldId, CustomDataType Type)> customFieldMap, string[] row)
+    {
+        if (customFieldMap.Count == 0) return;
+
+        // Dates are day-first in any of the four formats. '/' separates date parts, which leaves
+        // '-' free to separate the ends of a range.
+        var culture = new CultureInfo("en-AU");
+        var dateFormats = new[] { "d/MM/yyyy", "dd/MM/yyyy", "d/M/yyyy", "dd/M/yyyy" };
+        var existingMaps = await db.CustomMaps
+            .Where(m => m.MapType == MappingType.CustomField && m.PrimaryId == cardholderId)
+            .ToListAsync();
+
+        bool anyChanged = false;
+
+        foreach (var kvp in customFieldMap)
+        {
+            // A row may be shorter than the header. Missing cells are skipped.
+            if (kvp.Key >= row.Length) continue;
+            var rawValue = row[kvp.Key].Trim();
+            // An empty cell never clears a stored value.
+            if (string.IsNullOrEmpty(rawValue)) continue;
+
+            var (fieldId, fieldType) = kvp.Value;
+
+            var map = existingMaps.FirstOrDefault(m => m.ItemId == fieldId);
+            // A new map row is added even if the value then fails to parse.
+            if (map == null)
+            {
+                map = new CustomMap { MapType = MappingType.CustomField, PrimaryId = cardholderId, ItemId = fieldId, TenantId = _tenantId };
+                db.CustomMaps.Add(map);
+                anyChanged = true;
+            }
+
+            switch (fieldType)
+            {
+                case CustomDataType.Number:
+                    if (int.TryParse(rawValue, out var num) && map.Number != num) { map.Number = num; anyChanged = true; }
+                    break;
+                case CustomDataType.Date:
+                    // DateTime equality ignores Kind, so re-importing the same date counts as
+                    // unchanged.
+                    if (DateTime.TryParseExact(rawValue, dateFormats, culture, DateTimeStyles.None, out var singleDate)
+                        && map.DateTime1 != singleDate)
+                    {
+                        map.DateTime1 = DateTime.SpecifyKind(singleDate, DateTimeKind.Utc);
+                        anyChanged = true;
+                    }
+                    break;
+                case CustomDataType.DateRange:
+                    // Needs exactly two parts. An extra dash anywhere in the value means nothing
+                    // is stored.
+                    var rangeParts = rawValue.Split(new[] { " - ", " -", "- ", "-" }, StringSplitOptions.None);
+                    if (rangeParts.Length == 2
+                        && DateTime.TryParseExact(rangeParts[0].Trim(), dateFormats, culture, DateTimeStyles.None, out var rangeStart)
+                        && DateTime.TryParseExact(rangeParts[1].Trim(), dateFormats, culture, DateTimeStyles.None, out var rangeEnd))
+                    {
+                        if (map.DateTime1 != rangeStart) { map.DateTime1 = DateTime.SpecifyKind(rangeStart, DateTimeKind.Utc); anyChanged = true; }
+                        if (map.DateTime2 != rangeEnd) { map.DateTime2 = DateTime.SpecifyKind(rangeEnd, DateTimeKind.Utc); anyChanged = true; }
+                    }
+                    break;
+                case CustomDataType.TextWithTimeout:
+                    var timeoutParts = rawValue.Split(new[] { " - ", " -", "- ", "-" }, StringSplitOptions.None);
+                    if (timeoutParts.Length == 0) break;
+                    // The text is everything before the first dash. The date, if any, is taken
+                    // from the last part.
+                    if (map.Text != timeoutParts[0].Trim()) { map.Text = timeoutParts[0].Trim(); anyChanged = true; }
+                    if (timeoutParts.Length > 1
+                        && DateTime.TryParseExact(timeoutParts[timeoutParts.Length - 1].Trim(), dateFormats, culture, DateTimeStyles.None, out var to))
+                    {
+                        var toUtc = DateTime.SpecifyKind(to, DateTimeKind.Utc);
+                        if (map.DateTime1 != toUtc) { map.DateTime1 = toUtc; anyChanged = true; }
+                    }
+                    break;
+                default:
+                    if (map.Text != rawValue) { map.Text = rawValue; anyChanged = true; }
+                    break;
+            }
+        }
+
+        // Saves only when a value changed or a map row was added.
+        if (anyChanged)
+            await db.SaveChangesAsync();
+    }
+
+    /// <summary>
+    /// Quotes toggle quoting and are dropped, so commas inside quotes stay in the field. A doubled
+    /// quote inside a quoted field yields nothing, so "a""b" gives ab. An empty line gives one
+    /// empty field.
+    /// </summary>
+    private static string[] ParseCsvLine(string line)
+    {
+        var result = new List<string>();
+        var current = new StringBuilder();
+        bool inQuotes = false;
+
+        foreach (var c in line)
+        {
+            if (c == '"') { inQuotes = !inQuotes; continue; }
+            if (c == ',' && !inQuotes) { result.Add(current.ToString()); current.Clear(); continue; }
+            current.Append(c);
+        }
+        result.Add(current.ToString());
+        return result.ToArray();
+    }
+}

@@ -1,0 +1,14 @@
+using System.Collections.Generic;
+using System.Threading.Tasks;
+using Abp;
+using quadavan.Dto;
+
+namespace quadavan.Gdpr;
+
+public interface IUserCollectedDataProvider
+{
+    /// <summary>
+    /// Returns a list, so one provider may contribute several files for a user.
+    /// </summary>
+    Task<List<FileDto>> GetFiles(UserIdentifier user);
+}

@@ -1,0 +1,10 @@
+namespace quadavan.ServiceCore
+{
+    /// <summary>
+    /// Host that runs the service.
+    /// </summary>
+    public interface IWmsPlusServiceHost
+    {
+        void Run();
+    }
+}

@@ -1,0 +1,10 @@
+namespace ScpEngine;
+
+/// <summary>
+/// The serial driver only uses LogInfo.
+/// </summary>
+public enum LogType
+{
+    Status,
+    LogInfo,
+}
