@@ -11,7 +11,6 @@ using Microsoft.Web.Administration;
 using System.Security.Principal;
 using System.Configuration;
 using System.Text;
-using Abp.Extensions;
 using quadavan.ServiceCore.Shared;
 using quadavan.Services;
 using Process = System.Diagnostics.Process;

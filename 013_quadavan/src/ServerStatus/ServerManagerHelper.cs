@@ -7,7 +7,7 @@ namespace ServerStatus
 {
 	public class ServerManagerHelper
 	{
-		public static void RestartLordaVo()
+		public void RestartLordaVo()
 		{
 			string batchFilePath = "";
 			try
