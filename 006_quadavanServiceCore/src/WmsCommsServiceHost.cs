@@ -57,7 +57,7 @@ namespace quadavan.ServiceCore
         public async Task RunAsync()
         {
             // need to start host service for other services
-            await _serviceDistribution.StartAsync(true);
+            _serviceDistribution.Start(true);
 
             await _panelService.RunAsync();
             await _wmsPlusDataService.RunAsync();

@@ -51,7 +51,7 @@ namespace quadavan.ServiceCore
         {
             // Service distribution is started and awaited before any service runs, and each
             // service starts only after the previous one's RunAsync completes.
-            await _serviceDistribution.StartAsync(true);
+            _serviceDistribution.Start(true);
             await _eventService.RunAsync();            
             await _statusChangedService.RunAsync();
             await _alarmService.RunAsync();

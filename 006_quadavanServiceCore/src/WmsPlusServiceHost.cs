@@ -54,7 +54,7 @@ namespace quadavan.ServiceCore
         public async Task RunAsync()
         {
 
-            await _serviceDistribution.StartAsync(true);
+            _serviceDistribution.Start(true);
 
             await _alarmService.RunAsync();
 

@@ -31,7 +31,7 @@ namespace quadavan.ServiceCore
         {
             // As in the event host, distribution starts before the service. This host has no
             // keep-alive timer.
-            await _serviceDistribution.StartAsync(true);
+            _serviceDistribution.Start(true);
             await _videoService.RunAsync();
         }
     }

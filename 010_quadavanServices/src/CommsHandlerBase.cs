@@ -1,6 +1,6 @@
 using System.Collections.Concurrent;
 using quadavan.ServiceCommon;
-using quadavan.ServiceCommon.Helpers;
+using quadavan.ServiceCore.Shared;
 using quadavan.ServiceCore;
 
 namespace quadavan.Services

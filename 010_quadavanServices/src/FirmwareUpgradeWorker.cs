@@ -1,6 +1,6 @@
 using Microsoft.Extensions.Logging;
 using quadavan.ServiceCommon;
-using quadavan.ServiceCommon.Helpers;
+using quadavan.ServiceCore.Shared;
 using quadavan.ServiceCommon.Shared;
 using quadavan.ServiceCore.Messages;
 using quadavan.Services.FirmwareUpgrade;

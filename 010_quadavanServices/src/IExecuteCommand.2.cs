@@ -1,4 +1,5 @@
 using quadavan.ServiceCommon;
+using quadavan.ServiceCore.Shared;
 
 namespace quadavan.Services
 {

@@ -1,7 +1,7 @@
 using System.Text;
 using System.Text.Json;
 using quadavan.ServiceCommon;
-using quadavan.ServiceCommon.Helpers;
+using quadavan.ServiceCore.Shared;
 using quadavan.ServiceCore.Messages;
 
 namespace quadavan.Services;

@@ -5,7 +5,7 @@ using Microsoft.Extensions.Logging;
 using quadavan.EntityFrameworkCore;
 using quadavan.Entities;
 using quadavan.ServiceCommon;
-using quadavan.ServiceCommon.Helpers;
+using quadavan.ServiceCore.Shared;
 using quadavan.ServiceCommon.Shared;
 using quadavan.ServiceCore;
 using quadavan.ServiceCore.Api;

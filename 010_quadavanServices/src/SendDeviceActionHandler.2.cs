@@ -3,7 +3,7 @@ using System.Text.Json;
 using Microsoft.Extensions.Logging;
 using quadavan.Extensions.Caching;
 using quadavan.ServiceCommon;
-using quadavan.ServiceCommon.Helpers;
+using quadavan.ServiceCore.Shared;
 using quadavan.ServiceCore;
 using quadavan.ServiceCore.Messages;
 using quadavan.ServiceCore.Shared;

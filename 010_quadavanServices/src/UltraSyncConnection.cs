@@ -12,6 +12,7 @@ using System.Threading;
 using Microsoft.Extensions.Logging;
 using quadavan.Configuration;
 using quadavan.ServiceCommon;
+using quadavan.ServiceCore.Shared;
 using quadavan.ServiceCommon.Shared;
 using quadavan.Services.Drivers;
 

@@ -9,7 +9,7 @@ using quadavan.EntityFrameworkCore;
 using quadavan.Extensions.Caching;
 using quadavan.MultiTenancy;
 using quadavan.ServiceCommon;
-using quadavan.ServiceCommon.Helpers;
+using quadavan.ServiceCore.Shared;
 using quadavan.ServiceCommon.Shared;
 using quadavan.ServiceCore;
 using quadavan.ServiceCore.AccessControl;

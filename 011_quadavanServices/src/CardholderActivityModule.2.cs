@@ -231,13 +231,5 @@ namespace quadavan.Services
             return RaiseEventAsync(uid, eventCode, reason);
         }
     }
-    class ActivityInfo
-    {        
-        public int Id { get; set; }   
-        public int CardholderId { get; set; }
-        public DateTime TimeStamped { get; set; }
-        public DateTime? WarningRaised { get; set; }
-        public bool Expired { get; set; }
-        public bool InactivityExempted { get; set; }
-    }
+    // ActivityInfo: one copy, in EventActionService.cs.
 }

@@ -1,3 +1,4 @@
+using GalbevexProtocol = quadavan.ServiceCore.Shared.TecomProtocol;
 using System;
 using System.Text.Json;
 using quadavan.ServiceCore.Messages;
@@ -5,7 +6,7 @@ using quadavan.ServiceCore.Shared;
 
 namespace quadavan.Services
 {
-    internal class CosEventParser
+    internal partial class CosEventParser
     {
         /// <summary>
         /// Turns one stored CommsMsg JSON into an EventCosInfo. Deserialization runs outside the

@@ -6,7 +6,7 @@ using quadavan.ServiceCore.Shared;
 
 namespace quadavan.Services
 {
-    internal class CosEventParser
+    internal partial class CosEventParser
     {
         public static async Task<EventCosInfo> ParseEventAsync(string cosPayload, int workerId)
         {

@@ -6,7 +6,6 @@ using System.IO;
 using System.Linq;
 using System.Text.Json;
 using quadavan.Entities.Dtos;
-using quadavan.Resources;
 using quadavan.ServiceCore;
 using quadavan.ServiceCore.Shared;
 
@@ -47,7 +46,7 @@ namespace quadavan
 
         private void LoadSupportTimezones()
         {
-            string supportTimeZonesJson = ResourceAccessor.Instance.GetString(nameof(SupportTimeZones));
+            string supportTimeZonesJson = ResourceAccessor.Instance.GetString("SupportTimeZones");
             // Uses default serializer options, so JSON property names must match exactly and enums
             // are not read from strings.
             _allSupportTimeZones = JsonSerializer.Deserialize<IList<SupportTimeZoneInfo>>(supportTimeZonesJson);
@@ -188,7 +187,7 @@ namespace quadavan
         /// </summary>
         private void LoadModelSupportLimitsResource()
         {
-            string supportLimitsJson = ResourceAccessor.Instance.GetString(nameof(ModelSupportLimits));
+            string supportLimitsJson = ResourceAccessor.Instance.GetString("ModelSupportLimits");
             var options = new JsonSerializerOptions();
             options.Converters.Add(new System.Text.Json.Serialization.JsonStringEnumConverter(JsonNamingPolicy.CamelCase));
             var modelSupportLimits = JsonSerializer.Deserialize<_ModelSupportLimitsJson>(supportLimitsJson, options);
@@ -254,7 +253,7 @@ namespace quadavan
 
         private void LoadQuadaVanVersion()
         {
-            var str = ResourceAccessor.Instance.GetString(nameof(QuadaVanVersion));
+            var str = ResourceAccessor.Instance.GetString("QuadaVanVersion");
 
             // Default options apply here too; property names are case-sensitive.
             var json = JsonSerializer.Deserialize<QuadaVanVersionJson>(str);
@@ -267,7 +266,7 @@ namespace quadavan
             foreach (var item in supportFormats)
             {
                 // A duplicate Technology overwrites the earlier format.
-                _cachedCardFormatInfo[item.Technology] = item;
+                _cachedCardFormatInfo[(CardTechnology)item.Technology] = item;
             }
         }
 

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Text.Json.Serialization;
 
-namespace quadavan.ServiceCommon {
+namespace quadavan.ServiceCore.Shared {
     /// <summary>
     /// Settings for one event code: how it is shown, which responses it needs, and where it is
     /// sent.

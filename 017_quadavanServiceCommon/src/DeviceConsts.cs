@@ -1,4 +1,4 @@
-namespace quadavan.ServiceCommon {
+namespace quadavan.ServiceCore.Shared {
     /// <summary>
     /// Length limits and option values shared across device handling.
     /// </summary>
@@ -11,6 +11,8 @@ namespace quadavan.ServiceCommon {
         public const int MinNameLength = 1;
         public const int MaxEntityNameLength = 30;
         public const int MaxAppNameLength = 100;
+        public const int MaxNameLength = 100;
+        public const int MaxAddressLength = 10;
         public const int MaxDeviceGuidLength = 100;
 
         // for retrieving event category templates

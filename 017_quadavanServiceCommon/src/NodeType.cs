@@ -1,4 +1,4 @@
-namespace quadavan.ServiceCommon
+namespace quadavan.ServiceCore.Shared
 {
     /// <summary>
     /// Values are fixed; renumbering breaks stored or exchanged node types.

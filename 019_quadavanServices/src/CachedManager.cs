@@ -8,7 +8,7 @@ using Microsoft.EntityFrameworkCore;
 using quadavan.Entities.Dtos;
 using quadavan.Entities;
 using System.Resources;
-using quadavan.ServiceCommon.Helpers;
+using quadavan.ServiceCore.Shared;
 using quadavan.ServiceCommon;
 using Microsoft.Extensions.Logging;
 using quadavan.ServiceCore.Shared;

@@ -11,7 +11,7 @@ using quadavan.Entities;
 using quadavan.Services;
 using Microsoft.EntityFrameworkCore;
 using Abp.UI;
-using quadavan.ServiceCommon.Helpers;
+using quadavan.ServiceCore.Shared;
 using System.Collections.Concurrent;
 using quadavan.ServiceCommon.Shared;
 

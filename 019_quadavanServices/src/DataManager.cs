@@ -8,7 +8,7 @@ using System.Collections.Concurrent;
 using System.Text.Json;
 using quadavan.EntityFrameworkCore;
 using quadavan.ServiceCommon;
-using quadavan.ServiceCommon.Helpers;
+using quadavan.ServiceCore.Shared;
 using quadavan.ServiceCommon.Shared;
 using quadavan.ServiceCore;
 using quadavan.ServiceCore.Messages;

@@ -3,6 +3,7 @@ using System.Text.RegularExpressions;
 using Abp.Localization.Sources;
 using quadavan.Entities;
 using quadavan.ServiceCommon;
+using quadavan.ServiceCore.Shared;
 using quadavan.ServiceCommon.Shared;
 
 namespace quadavan.Services

@@ -1,4 +1,5 @@
 using quadavan.ServiceCommon;
+using quadavan.ServiceCore.Shared;
 using quadavan.ServiceCommon.Shared;
 using System.Collections.Generic;
 using quadavan.ServiceCore.Messages.Notify;

@@ -1,6 +1,7 @@
 using System.Threading.Tasks;
 using quadavan.ServiceCore.Messages;
 using quadavan.ServiceCommon;
+using quadavan.ServiceCore.Shared;
 using quadavan.ServiceCommon.Shared;
 using quadavan.ServiceCore.Messages.Notify;
 

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using quadavan.ServiceCommon;
+using quadavan.ServiceCore.Shared;
 using quadavan.ServiceCommon.Shared;
 using quadavan.ServiceCore.Shared.Services;
 using quadavan.ServiceCore;

@@ -13,7 +13,7 @@ using System.Text.Json;
 using Microsoft.Extensions.Caching.Distributed;
 using quadavan.ServiceCommon;
 using quadavan.ServiceCommon.Shared;
-using quadavan.ServiceCommon.Helpers;
+using quadavan.ServiceCore.Shared;
 using quadavan.DataService;
 
 namespace quadavan.Services

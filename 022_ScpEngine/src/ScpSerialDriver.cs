@@ -1,5 +1,6 @@
 using ScpEngine.Messages;
 using quadavan.ServiceCore.Shared;
+using ScpEngine.Utility;
 using System;
 using System.Collections.Generic;
 using System.IO.Ports;

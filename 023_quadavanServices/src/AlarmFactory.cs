@@ -1,5 +1,6 @@
 using System.Reflection;
 using quadavan.ServiceCommon;
+using quadavan.ServiceCore.Shared;
 using quadavan.ServiceCore.Messages;
 using quadavan.Services.AlarmObjects;
 

@@ -1,6 +1,6 @@
 using RabbitMQ.Client.Events;
 using quadavan.ServiceCommon;
-using quadavan.ServiceCommon.Helpers;
+using quadavan.ServiceCore.Shared;
 using quadavan.ServiceCore;
 using quadavan.ServiceCore.Api;
 using quadavan.ServiceCore.Messages;

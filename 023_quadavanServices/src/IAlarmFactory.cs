@@ -1,5 +1,6 @@
 using quadavan.Services.AlarmObjects;
 using quadavan.ServiceCommon;
+using quadavan.ServiceCore.Shared;
 using quadavan.ServiceCore.Messages;
 
 namespace quadavan.Services;

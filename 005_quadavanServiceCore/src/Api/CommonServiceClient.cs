@@ -67,7 +67,7 @@ public class CommonServiceClient
     /// <param name="priority">Message Priority: 0 (lowest) to 255 (highest)</param>
     /// <returns></returns>
     protected static async Task<bool> PublishPersistMessageAsync(string routingKey, string msg, 
-        byte? priority)
+        byte? priority = null)
     {
         var r = await RmqIpcPublisher.GetInstanceAsync(routingKey, "topic");
         // Priority may be null and is passed through unchanged. Returns false when no publisher

@@ -242,7 +242,7 @@ public class EventServiceClient : CommonServiceClient
 
         // Status requests use the "status.{workerId}.request" key, not the event key, so a
         // separate consumer reads them.
-        return await PublishPersistMessageAsync($"status.{workerId}.request", JsonSerializer.Serialize(message), priority: (byte)RawEventPriority.Simulation);
+        return await PublishPersistMessageAsync($"status.{workerId}.request", JsonSerializer.Serialize(message), priority: (byte)RawEventPriority.StatusChanged);
     }
 
     public static async Task<bool> UpdateStatusAsync(StatusUpdateMsg statusUpdateMsg, int workerId = 0)
@@ -252,7 +252,7 @@ public class EventServiceClient : CommonServiceClient
             Body = statusUpdateMsg
         };
 
-        return await PublishPersistMessageAsync($"status.{workerId}.request", JsonSerializer.Serialize(message), priority: (byte)RawEventPriority.Simulation);
+        return await PublishPersistMessageAsync($"status.{workerId}.request", JsonSerializer.Serialize(message), priority: (byte)RawEventPriority.StatusChanged);
     }
 
     /// <summary>
@@ -267,7 +267,7 @@ public class EventServiceClient : CommonServiceClient
         {
             DeviceUid = auditInfo.EventUid,
             OperatorId = auditInfo.OperatorId,
-            EventCode = auditInfo.DbActionType == DbActionType.Acknowledge ? EventCode.SystemDatabaseItemAccepted : EventCode.SystemDbChanged, //NOTE, better to figure out whether is add/del/Modify according to Uid decipher, but it is used for audit log only
+            EventCode = auditInfo.DbActionType == DbActionType.Acknowledge ? EventCode.OperAckedAlarm : EventCode.PerformDbChange, //NOTE, better to figure out whether is add/del/Modify according to Uid decipher, but it is used for audit log only
             DeviceName = deviceName,
             ParentUid = deviceName,
             SiteId = auditInfo.SiteId,
@@ -389,7 +389,7 @@ public class EventServiceClient : CommonServiceClient
             Body = deviceUid
         };
 
-        return PublishPersistMessageAsync($"event.{workerId}.cos", JsonSerializer.Serialize(message), priority: (byte)RawEventPriority.Simulation);
+        return PublishPersistMessageAsync($"event.{workerId}.cos", JsonSerializer.Serialize(message), priority: (byte)RawEventPriority.StatusChanged);
     }
 
     // This is depreciated, to mark the status as enrolling
@@ -422,7 +422,7 @@ public class EventServiceClient : CommonServiceClient
                 EventCode = eventCode,
                 IsRecalled = true,
                 DeviceUid = deviceUid
-            }, (byte)RawEventPriority.GetStatus, workerId);
+            }, (byte)RawEventPriority.MultiStatusChanged, workerId);
         }
     }
 

@@ -100,7 +100,7 @@ public class PanelCommsServiceClient : CommonServiceClient
             }
             else if (controlCommand == ControlCommand.ActivateServiceMode || controlCommand == ControlCommand.DeactivateServiceMode)
             {
-                var eventCode = controlCommand == ControlCommand.ActivateServiceMode ? EventCode.ServiceMode :EventCode.OutServiceMode;
+                var eventCode = controlCommand == ControlCommand.ActivateServiceMode ? EventCode.InServiceMode :EventCode.OutServiceMode;
 
                 //In service mode event, the parameter (address2 as duration) only returned 0 when controller goes into service mode. SMainRoot-3330
                 int? duration = ControlHelper.ParseParameterNumber(deviceActionMsg.Actions[0].ExtraParameters, ActionParameterType.Duration);

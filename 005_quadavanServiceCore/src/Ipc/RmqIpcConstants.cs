@@ -23,4 +23,6 @@ public class RmqIpcConstants
     public const string DataServiceQueue = "quadavan.DataServiceQueue";
 
     public const string AlarmServiceQueue = "quadavan.AlarmServiceQueue";
+
+    public const string VideoServiceQueue = "lordavo.VideoServiceQueue";
 }

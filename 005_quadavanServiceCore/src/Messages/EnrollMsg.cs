@@ -35,5 +35,7 @@ public class PanelTimezoneMsg
 {
     public int PanelId { get; set; }
 
+    public PanelModel Model { get; set; }
+
     public int TimezoneProtocolId { get; set; }
 }

@@ -126,5 +126,30 @@ public enum IpcMsgType
     UpdateStatusInfo,
     DisconnectVideoSystem,
     DisableVideoIntegration,
-    EnableVideoIntegration
+    EnableVideoIntegration,
+    DeviceAction,
+    InProgressRetrieveDevices,
+
+    // Other names the service clients send these types under.
+    CommsRequestToPanel = SendPanelData,
+    GetDeviceConfiguration = RetrieveDeviceConfig,
+    SendFirmware = FirmwareUpgrade,
+    SendMultipleDeviceConfig = SendMultipleConfig,
+    SendControllerCommand = PanelCommsControl,
+    PublishNotification = SendNotification,
+    NotifyStatusChanged = StatusChangedNotification,
+    NotifyUnknownCard = UnknowCardNotification,
+    NotifySwipeAndShow = SwipeAndShowNotification,
+    RegisterStatusChangedNotifcation = StatusChangedRegistration,
+    RegisterLearnCardNotifcation = LearnCardRegistration,
+    RegisterSwipeAndShowNotifcation = SwipeAndShowRegistration,
+    ReportsGenerated = SendReportCompleteNotification,
+    NotifyAlarmChanged = AlarmChangedNotification,
+    LicenseChanged = LicenseChangedNotification,
+    DiskFull = DiskFullNotification,
+    LordaVoCommOfflineServiceCheck = GetLordaVoCommServiceStatus,
+    RetentionChange = HistoryRetentionChange,
+    LordaVoEventOfflineServiceCheck = GetLordaVoEventServiceStatus,
+    ToastMessage = ToastMessageNotification,
+    EmailOnEvent = SendEmailNotification
 }

@@ -64,6 +64,11 @@ namespace quadavan.ServiceCore.Shared
         GroupFilter = 51,
         EmailAddressList = 52,
         AccessDeviceTypeFilter = 53,
-        ShowOnlyAssignedDevices = 54
+        ShowOnlyAssignedDevices = 54,
+
+        /// <summary>
+        /// The last device uid of a run of devices (TcUtility.CreateUpdateStatusGroupAction).
+        /// </summary>
+        DEVICE_UID = 55,
     }
 }

@@ -259,5 +259,44 @@ namespace quadavan.ServiceCore.Shared
         /// </summary>
         Modal_Camera = 1057,
 
+        /// <summary>
+        /// Device kinds that TcUtility names (status grouping, device type filters, the NAC
+        /// configuration check). No device of this product is created with these types; they sit
+        /// above Modal_Camera so no existing number changes. The range checks in TcUtility rely
+        /// on the order SUPERALARM..SUPER_ALARM16, SUPERPOINT_GROUP_V1..V3 and
+        /// SUPERALARM32_GROUP_V1..V3.
+        /// </summary>
+        SUPER_ALARM = 2000,
+        SUPERALARM = 2001,
+        SUPERALARMV3 = 2002,
+        SUPERALARM8 = 2003,
+        SUPERALARM16 = 2004,
+        SUPERALARM16V3 = 2005,
+        SUPER_ALARM16 = 2006,
+        SUPERPOINT_GROUP = 2010,
+        SUPERPOINT_GROUP_V1 = 2011,
+        SUPERPOINT_GROUP_V2 = 2012,
+        SUPERPOINT_GROUP_V3 = 2013,
+        SUPERALARM32_GROUP = 2020,
+        SUPERALARM32_GROUP_V1 = 2021,
+        SUPERALARM32_GROUP_V2 = 2022,
+        SUPERALARM32_GROUP_V3 = 2023,
+        POINT = 2030,
+        VIRTUAL_POINT = 2031,
+        READER = Reader,
+        READER_V3 = 2041,
+        UNIVERSAL_READER = 2042,
+        READER_TRISTATE = 2043,
+        READER_OFFLINE = 2044,
+        READER_INTELLIGENT = 2045,
+        READER_INTELLIGENT_V2 = 2046,
+        READER_INTELLIGENT_V3 = 2047,
+        READER_WIEGAND = 2048,
+        READER_WIEGAND_V2 = 2049,
+        DOOR = 2050,
+        DOORV3 = 2051,
+        LIFT = 2060,
+        PIN = 2070,
+        RAWPIN = 2071,
     }
 }

@@ -4,6 +4,6 @@ public class ErrorCodeHelper
 {
     public static bool CheckErrorCodeAndContinue(ErrorCode erc)
     {
-        return erc == ErrorCode.Completed || erc == ErrorCode.CommandNotSupported;
+        return erc == ErrorCode.NoError || erc == ErrorCode.CommandNotSupported;
     }
 }

@@ -421,6 +421,30 @@ namespace quadavan.ServiceCore.Shared
         /// This is 334, while IncorrectModelConfigured is 252, so its restore cannot be found by
         /// adding one.
         /// </summary>
-        IncorrectModelConfiguredRestore = 334
+        IncorrectModelConfiguredRestore = 334,
+
+        /// <summary>
+        /// Event kinds that TcUtility.GetEventCodeColor names; no panel of this product reports
+        /// them. They sit above IncorrectModelConfiguredRestore so no existing number changes.
+        /// </summary>
+        Alarm1Activated = 1000,
+        Alarm1Reset = 1001,
+        Alarm1Disabled = 1002,
+        Alarm2Activated = 1003,
+        Alarm2Disabled = 1004,
+        Alarm3Activated = 1005,
+        Alarm3Completed = 1006,
+        Alarm3Disabled = 1007,
+        Alarm4Activated = 1008,
+        PreAlarm1Activated = 1009,
+        PreAlarm1Reset = 1010,
+        PreAlarm2Activated = 1011,
+        PreAlarm2Reset = 1012,
+        PreAlarmOpenDoorActivated = 1013,
+        OpenDoorTooLong = 1014,
+        BatteryFaultActivated = 1015,
+        BatteryFaultReset = 1016,
+        HighLoadShed = 1017,
+        HighLoadShedReset = 1018,
     }
 }

@@ -13,6 +13,14 @@ namespace quadavan.ServiceCore.Shared
         ChPlus = 19,
         NAC_1067 = 20,
         LEPlus = 21,
-        Discovery = 22
+        Discovery = 22,
+
+        /// <summary>
+        /// The network access controller names TcUtility reads are the two NAC models.
+        /// HONEYWELL_SERIES_B is a model no panel of this product reports.
+        /// </summary>
+        NETWORK_ACCESS_CONTROLLER = NAC_1066,
+        NETWORK_ACCESS_CONTROLLER_TSLINK = NAC_1067,
+        HONEYWELL_SERIES_B = 100,
     }
 }

@@ -5,7 +5,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using quadavan.Firmware;
-using quadavan.ServiceCommon.Helpers;
+using quadavan.ServiceCore.Shared;
 using quadavan.Services;
 using quadavan.Services.Host;
 
@@ -36,7 +36,7 @@ namespace quadavan.ServiceCore
 
                     if (!_running)
                     {
-                        _wmsPlusServiceHost.Run();
+                        await _wmsPlusServiceHost.RunAsync();
                         _running = true;
                     }
 

@@ -1,6 +1,7 @@
 namespace quadavan.Services.Controls;
 
 using ServiceCore.Shared;
+using ServiceCore.Shared.Protocol;
 using Services;
 using System.Collections.Generic;
 using System.Threading.Tasks;

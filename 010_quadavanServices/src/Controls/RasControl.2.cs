@@ -1,5 +1,5 @@
 using quadavan.ServiceCommon;
-using quadavan.ServiceCommon.Helpers;
+using quadavan.ServiceCore.Shared;
 
 namespace quadavan.Services.Controls
 {

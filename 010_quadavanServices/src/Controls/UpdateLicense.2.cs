@@ -1,5 +1,6 @@
+using GalbevexProtocol = quadavan.ServiceCore.Shared.TecomProtocol;
 using quadavan.ServiceCommon;
-using quadavan.ServiceCommon.Helpers;
+using quadavan.ServiceCore.Shared;
 
 namespace quadavan.Services.Controls
 {

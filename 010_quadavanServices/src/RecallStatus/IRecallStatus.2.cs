@@ -1,4 +1,5 @@
 using quadavan.ServiceCommon;
+using quadavan.ServiceCore.Shared;
 using quadavan.Services.RetrieveConfig;
 
 namespace quadavan.Services.RecallStatus

@@ -1,5 +1,6 @@
+using TecomProtocol = quadavan.ServiceCore.Shared.TecomProtocol;
 using quadavan.ServiceCommon;
-using quadavan.ServiceCommon.Helpers;
+using quadavan.ServiceCore.Shared;
 using quadavan.ServiceCommon.Shared;
 using quadavan.ServiceCore.Api;
 using quadavan.Services.RetrieveConfig;

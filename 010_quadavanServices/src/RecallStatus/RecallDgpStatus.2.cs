@@ -1,4 +1,5 @@
-using quadavan.ServiceCommon.Helpers;
+using GalbevexProtocol = quadavan.ServiceCore.Shared.TecomProtocol;
+using quadavan.ServiceCore.Shared;
 using quadavan.ServiceCommon;
 using quadavan.ServiceCommon.Shared;
 using quadavan.ServiceCore.Messages;

@@ -1,7 +1,8 @@
+using TecomProtocol = quadavan.ServiceCore.Shared.TecomProtocol;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using quadavan.ServiceCommon;
-using quadavan.ServiceCommon.Helpers;
+using quadavan.ServiceCore.Shared;
 using quadavan.ServiceCore.Api;
 using quadavan.ServiceCore.Messages;
 using quadavan.Services.RetrieveConfig;

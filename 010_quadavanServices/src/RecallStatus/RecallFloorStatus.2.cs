@@ -1,8 +1,9 @@
+using TecomProtocol = quadavan.ServiceCore.Shared.TecomProtocol;
 using System.Linq;
 using quadavan.Entities;
 using quadavan.EntityFrameworkCore;
 using quadavan.ServiceCommon;
-using quadavan.ServiceCommon.Helpers;
+using quadavan.ServiceCore.Shared;
 using quadavan.ServiceCore.Messages;
 using quadavan.Services.RetrieveConfig;
 

@@ -4,12 +4,12 @@ using System.Threading.Tasks;
 using System.Text.Json;
 using quadavan.EntityFrameworkCore;
 using quadavan.ServiceCommon;
-using quadavan.ServiceCommon.Helpers;
+using quadavan.ServiceCore.Shared;
 using quadavan.ServiceCommon.Models;
 using quadavan.ServiceCommon.Shared;
 using quadavan.ServiceCore.Api;
 using quadavan.Services.RetrieveConfig;
-using static quadavan.ServiceCommon.Helpers.TecomProtocol;
+using static quadavan.ServiceCore.Shared.TecomProtocol;
 
 namespace quadavan.Services.RecallStatus
 {

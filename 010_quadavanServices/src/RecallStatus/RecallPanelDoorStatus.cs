@@ -4,7 +4,7 @@ using Microsoft.EntityFrameworkCore;
 using quadavan.Entities;
 using quadavan.EntityFrameworkCore;
 using quadavan.ServiceCommon;
-using quadavan.ServiceCommon.Helpers;
+using quadavan.ServiceCore.Shared;
 using quadavan.ServiceCore.Messages;
 using quadavan.Services.RetrieveConfig;
 

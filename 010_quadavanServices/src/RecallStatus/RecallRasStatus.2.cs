@@ -1,14 +1,15 @@
+using TecomProtocol = quadavan.ServiceCore.Shared.TecomProtocol;
 using System.Collections.Generic;
 using System.Security.Cryptography;
 using System.Threading.Tasks;
 using quadavan.ServiceCommon;
-using quadavan.ServiceCommon.Helpers;
+using quadavan.ServiceCore.Shared;
 using quadavan.ServiceCommon.Shared;
 using quadavan.ServiceCore.Api;
 using quadavan.ServiceCore.Applications;
 using quadavan.ServiceCore.Messages;
 using quadavan.Services.RetrieveConfig;
-using static quadavan.ServiceCommon.Helpers.TecomProtocol;
+using static quadavan.ServiceCore.Shared.TecomProtocol;
 
 namespace quadavan.Services.RecallStatus
 {

@@ -1,3 +1,4 @@
+using GalbevexProtocol = quadavan.ServiceCore.Shared.TecomProtocol;
 using System.Collections.Generic;
 using quadavan.ServiceCore;
 using quadavan.ServiceCore.Messages;

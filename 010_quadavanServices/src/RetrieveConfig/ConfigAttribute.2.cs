@@ -2,6 +2,7 @@
 
 using System;
 using quadavan.ServiceCommon;
+using quadavan.ServiceCore.Shared;
 
 namespace quadavan.Services.RetrieveConfig
 {

@@ -1,4 +1,5 @@
 using quadavan.ServiceCommon;
+using quadavan.ServiceCore.Shared;
 using quadavan.ServiceCore.Messages;
 
 namespace quadavan.Services.RetrieveConfig

@@ -1,9 +1,10 @@
 #nullable enable
 
+using TecomProtocol = quadavan.ServiceCore.Shared.TecomProtocol;
 using System.Text.Json;
 using quadavan.ServiceCommon;
 using quadavan.ServiceCommon.Shared;
-using quadavan.ServiceCommon.Helpers;
+using quadavan.ServiceCore.Shared;
 
 namespace quadavan.Services.RetrieveConfig
 {

@@ -3,7 +3,7 @@ using System.Text.Json;
 using quadavan.Entities;
 using quadavan.ServiceCore.Api;
 using quadavan.ServiceCore.Shared;
-using static quadavan.ServiceCore.Shared.GalbevexProtocol;
+using static quadavan.ServiceCore.Shared.TecomProtocol;
 
 namespace quadavan.Services.RetrieveConfig
 {

@@ -1,6 +1,6 @@
 using System.Text.Json;
 using quadavan.ServiceCore.Shared;
-using static quadavan.ServiceCore.Shared.GalbevexProtocol;
+using static quadavan.ServiceCore.Shared.TecomProtocol;
 
 namespace quadavan.Services.RetrieveConfig
 {

@@ -3,8 +3,8 @@ using quadavan.PanelServices;
 using quadavan.PanelServices.Helpers;
 using quadavan.Services;
 using quadavan.ServiceCommon;
-using quadavan.ServiceCommon.Helpers;
-using quadavan.ServiceCommon.Helpers.TecomProtocol;
+using quadavan.ServiceCore.Shared;
+using static quadavan.ServiceCore.Shared.TecomProtocol;
 using quadavan.ServiceCommon.Shared;
 
 namespace quadavan.Services.RetrieveConfig

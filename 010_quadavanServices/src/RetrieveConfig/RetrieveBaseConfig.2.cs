@@ -1,5 +1,5 @@
 using Abp.Dependency;
-using quadavan.ServiceCommon.Helpers;
+using quadavan.ServiceCore.Shared;
 using System;
 using System.Collections.Generic;
 using System.Linq;

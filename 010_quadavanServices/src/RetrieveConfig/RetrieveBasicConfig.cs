@@ -1,3 +1,4 @@
+using TecomProtocol = quadavan.ServiceCore.Shared.TecomProtocol;
 using Abp.Dependency;
 using Abp.Domain.Uow;
 using Microsoft.EntityFrameworkCore;
@@ -13,7 +14,7 @@ using quadavan.Common;
 using quadavan.Entities;
 using quadavan.EntityFrameworkCore;
 using quadavan.ServiceCommon;
-using quadavan.ServiceCommon.Helpers;
+using quadavan.ServiceCore.Shared;
 using quadavan.ServiceCommon.Shared;
 using quadavan.ServiceCore.Api;
 

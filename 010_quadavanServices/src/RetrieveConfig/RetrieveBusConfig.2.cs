@@ -1,8 +1,8 @@
 using System.Collections.Generic;
 using System.Text.Json;
 using quadavan.ServiceCommon;
-using quadavan.ServiceCommon.Helpers;
-using static quadavan.ServiceCommon.Helpers.GalbevexProtocol;
+using quadavan.ServiceCore.Shared;
+using static quadavan.ServiceCore.Shared.TecomProtocol;
 using quadavan.ServiceCommon.Shared;
 using quadavan.ServiceCore.Shared;
 

@@ -1,9 +1,10 @@
+using GalbevexProtocol = quadavan.ServiceCore.Shared.TecomProtocol;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using quadavan.ServiceCommon;
-using quadavan.ServiceCommon.Helpers;
-using static quadavan.ServiceCommon.Helpers.GalbevexProtocol;
+using quadavan.ServiceCore.Shared;
+using static quadavan.ServiceCore.Shared.TecomProtocol;
 
 namespace quadavan.Services.RetrieveConfig
 {

@@ -1,3 +1,4 @@
+using GalbevexProtocol = quadavan.ServiceCore.Shared.TecomProtocol;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;

@@ -1,10 +1,11 @@
+using GalbevexProtocol = quadavan.ServiceCore.Shared.TecomProtocol;
 using Abp.EntityFrameworkCore.Uow;
 using System.Linq;
 using System.Text.Json;
 using System.Threading.Tasks;
 using quadavan.Entities;
 using quadavan.ServiceCommon;
-using quadavan.ServiceCommon.Helpers;
+using quadavan.ServiceCore.Shared;
 using quadavan.ServiceCommon.Shared;
 using quadavan.ServiceCore.Messages;
 

@@ -3,7 +3,7 @@ using quadavan.Common;
 using quadavan.Entities;
 using quadavan.ServiceCore.Messages;
 using quadavan.ServiceCore.Shared;
-using quadavan.ServiceCore.Shared.GalbevexProtocol;
+using static quadavan.ServiceCore.Shared.TecomProtocol;
 
 namespace quadavan.Services.RetrieveConfig
 {

@@ -15,7 +15,7 @@ using quadavan.Application.Shared.UPnP;
 using quadavan.Entities;
 using quadavan.PanelService.Models;
 using quadavan.ServiceCommon;
-using quadavan.ServiceCommon.Helpers;
+using quadavan.ServiceCore.Shared;
 using quadavan.ServiceCommon.Shared;
 using quadavan.ServiceCore.Shared.Events;
 using quadavan.ServiceCore.Shared.Events.Plugins;

@@ -1,3 +1,4 @@
+using static quadavan.ServiceCore.Shared.TecomProtocol;
 using System.Net;
 using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
@@ -5,7 +6,7 @@ using Microsoft.Extensions.Logging;
 using quadavan.EntityFrameworkCore;
 using quadavan.Entities;
 using quadavan.ServiceCommon;
-using quadavan.ServiceCommon.Helpers;
+using quadavan.ServiceCore.Shared;
 using quadavan.ServiceCommon.Messages;
 using quadavan.ServiceCommon.Shared;
 using quadavan.ServiceCore;

@@ -1,9 +1,10 @@
+using static quadavan.ServiceCore.Shared.TecomProtocol;
 using System.Text.Json;
 using quadavan.Configurations;
 using quadavan.Entities;
 using quadavan.EntityFrameworkCore.Repositories;
 using quadavan.ServiceCommon;
-using quadavan.ServiceCommon.Helpers;
+using quadavan.ServiceCore.Shared;
 using quadavan.ServiceCommon.Shared;
 using quadavan.ServiceCore.Shared;
 

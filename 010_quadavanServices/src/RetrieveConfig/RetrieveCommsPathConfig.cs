@@ -3,7 +3,7 @@ using System.Text.Json;
 using quadavan.Core.Shared;
 using quadavan.ServiceCore.Factory;
 using quadavan.ServiceCore.Shared;
-using quadavan.ServiceCore.Shared.GalbevexProtocol;
+using static quadavan.ServiceCore.Shared.TecomProtocol;
 
 namespace quadavan.Services.RetrieveConfig
 {

@@ -2,6 +2,7 @@ using System.Reflection;
 using quadavan.EntityFrameworkCore.Repositories;
 using quadavan.Entities;
 using quadavan.ServiceCommon;
+using quadavan.ServiceCore.Shared;
 
 namespace quadavan.Services.RetrieveConfig
 {

@@ -1,8 +1,9 @@
+using static quadavan.ServiceCore.Shared.TecomProtocol;
 using System.Text.Json;
 
 using quadavan.Configurations;
 using quadavan.EntityFrameworkCore.Repositories;
-using quadavan.ServiceCommon.Helpers;
+using quadavan.ServiceCore.Shared;
 using quadavan.ServiceCommon.Shared;
 using quadavan.ServiceCore.Shared;
 

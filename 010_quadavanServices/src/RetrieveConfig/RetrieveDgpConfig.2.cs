@@ -1,3 +1,4 @@
+using GalbevexProtocol = quadavan.ServiceCore.Shared.TecomProtocol;
 using System;
 using System.Collections.Generic;
 using System.Data.SqlTypes;
@@ -12,7 +13,7 @@ using Microsoft.EntityFrameworkCore.Storage;
 using quadavan.Entities;
 using quadavan.EntityFrameworkCore;
 using quadavan.ServiceCommon;
-using quadavan.ServiceCommon.Helpers;
+using quadavan.ServiceCore.Shared;
 using quadavan.ServiceCommon.Shared;
 using quadavan.ServiceCore.Api;
 using quadavan.ServiceCore.Messages;

@@ -1,5 +1,6 @@
 namespace quadavan.Services.RetrieveConfig;
 
+using TecomProtocol = quadavan.ServiceCore.Shared.TecomProtocol;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json;
@@ -7,10 +8,10 @@ using System.Threading.Tasks;
 
 using quadavan.Entities;
 using quadavan.ServiceCommon;
-using quadavan.ServiceCommon.Helpers;
+using quadavan.ServiceCore.Shared;
 using quadavan.ServiceCommon.Shared;
 
-using static quadavan.ServiceCommon.Helpers.TecomProtocol;
+using static quadavan.ServiceCore.Shared.TecomProtocol;
 
 [Config(DeviceType.DGPMacro)]
 class RetrieveDgpMacroConfig : RetrieveCommonConfig

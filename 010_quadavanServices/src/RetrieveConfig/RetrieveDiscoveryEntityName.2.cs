@@ -3,9 +3,9 @@ namespace quadavan.Services.RetrieveConfig;
 using System.Threading.Tasks;
 
 using quadavan.ServiceCommon;
-using quadavan.ServiceCommon.Helpers;
+using quadavan.ServiceCore.Shared;
 
-using static quadavan.ServiceCommon.Helpers.TecomProtocol;
+using static quadavan.ServiceCore.Shared.TecomProtocol;
 
 // This class is to retrieve panel entity names only. Temperature entity name retrieval is only supported on
 // discovery coz the panel doesn't save the temperature entity names in database

@@ -1,3 +1,4 @@
+using GalbevexProtocol = quadavan.ServiceCore.Shared.TecomProtocol;
 using System.Threading.Tasks;
 using quadavan.ServiceCore.Shared;
 

@@ -7,12 +7,12 @@ using Microsoft.EntityFrameworkCore;
 
 using quadavan.Entities;
 using quadavan.ServiceCommon;
-using quadavan.ServiceCommon.Helpers;
+using quadavan.ServiceCore.Shared;
 using quadavan.ServiceCommon.Shared;
 using quadavan.ServiceCommon.Utilities;
 using quadavan.ServiceCore.Api;
 
-using static quadavan.ServiceCommon.Helpers.TecomProtocol;
+using static quadavan.ServiceCore.Shared.TecomProtocol;
 
 // Not using the [Config(DeviceType.DoorEventFlagTrigger)] because it's not selected on Discovery
 // This is used to retrieve the entity names only

@@ -1,3 +1,4 @@
+using GalbevexProtocol = quadavan.ServiceCore.Shared.TecomProtocol;
 using Microsoft.EntityFrameworkCore;
 using quadavan.Entities;
 using System;

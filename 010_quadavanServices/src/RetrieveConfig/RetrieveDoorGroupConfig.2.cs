@@ -6,10 +6,10 @@ using System.Text.Json;
 using System.Threading.Tasks;
 
 using quadavan.ServiceCommon;
-using quadavan.ServiceCommon.Helpers;
+using quadavan.ServiceCore.Shared;
 using quadavan.ServiceCommon.Shared;
 
-using static quadavan.ServiceCommon.Helpers.TecomProtocol;
+using static quadavan.ServiceCore.Shared.TecomProtocol;
 
 [Config(DeviceType.DG)]
 class RetrieveDoorGroupConfig : RetrieveCommonConfig

@@ -1,3 +1,4 @@
+using GalbevexProtocol = quadavan.ServiceCore.Shared.TecomProtocol;
 using quadavan.Entities;
 using System;
 using System.Collections.Generic;

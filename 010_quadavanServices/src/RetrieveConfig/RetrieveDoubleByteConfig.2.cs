@@ -3,7 +3,7 @@ namespace quadavan.Services.RetrieveConfig;
 using System.Collections.Generic;
 
 using quadavan.ServiceCommon;
-using quadavan.ServiceCommon.Helpers;
+using quadavan.ServiceCore.Shared;
 
 class RetrieveDoubleByteConfig : RetrieveCommonConfig
 {

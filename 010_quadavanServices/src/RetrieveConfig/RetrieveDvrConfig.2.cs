@@ -4,10 +4,10 @@ using System.Text.Json;
 
 using quadavan.Entities;
 using quadavan.ServiceCommon;
-using quadavan.ServiceCommon.Helpers;
+using quadavan.ServiceCore.Shared;
 using quadavan.ServiceCommon.Shared;
 
-using static quadavan.ServiceCommon.Helpers.TecomProtocol;
+using static quadavan.ServiceCore.Shared.TecomProtocol;
 
 [Config(DeviceType.DVR)]
 class RetrieveDvrConfig : RetrieveCommonConfig

@@ -1,8 +1,9 @@
 namespace quadavan.Services.RetrieveConfig;
 
 using quadavan.ServiceCommon;
+using quadavan.ServiceCore.Shared;
 
-using static quadavan.ServiceCommon.Helpers.TecomProtocol;
+using static quadavan.ServiceCore.Shared.TecomProtocol;
 
 [Config(DeviceType.Floor)]
 class RetrieveFloorConfig : RetrieveNameOnlyConfig

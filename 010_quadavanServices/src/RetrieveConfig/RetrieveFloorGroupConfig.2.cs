@@ -1,10 +1,11 @@
+using TecomProtocol = quadavan.ServiceCore.Shared.TecomProtocol;
 using System;
 using System.Collections.Generic;
 using System.Text.Json;
 using System.Threading.Tasks;
 using quadavan.Services.Communication;
 using quadavan.ServiceCommon;
-using quadavan.ServiceCommon.Helpers;
+using quadavan.ServiceCore.Shared;
 using quadavan.ServiceCommon.Shared;
 
 namespace quadavan.Services.RetrieveConfig

@@ -1,3 +1,4 @@
+using TecomProtocol = quadavan.ServiceCore.Shared.TecomProtocol;
 using System.Text;
 using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
@@ -5,7 +6,7 @@ using quadavan.Entities;
 using quadavan.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using quadavan.ServiceCommon;
-using quadavan.ServiceCommon.Helpers;
+using quadavan.ServiceCore.Shared;
 using quadavan.ServiceCommon.Shared;
 using quadavan.ServiceCore;
 using quadavan.ServiceCore.Api;

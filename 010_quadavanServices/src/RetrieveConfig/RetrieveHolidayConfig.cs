@@ -7,7 +7,7 @@ using Microsoft.EntityFrameworkCore;
 using quadavan.Entities;
 using quadavan.ServiceCore.Api;
 using quadavan.ServiceCore.Shared;
-using quadavan.ServiceCore.Shared.GalbevexProtocol;
+using static quadavan.ServiceCore.Shared.TecomProtocol;
 
 namespace quadavan.Services.RetrieveConfig;
 

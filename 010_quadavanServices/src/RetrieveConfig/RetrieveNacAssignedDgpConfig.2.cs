@@ -2,8 +2,8 @@ using System.Linq.Expressions;
 using System.Text.Json;
 using quadavan.Entities;
 using quadavan.ServiceCommon;
-using quadavan.ServiceCommon.Helpers;
-using quadavan.ServiceCommon.Helpers.TecomProtocol;
+using quadavan.ServiceCore.Shared;
+using static quadavan.ServiceCore.Shared.TecomProtocol;
 using quadavan.ServiceCommon.Shared;
 
 namespace quadavan.Services.RetrieveConfig

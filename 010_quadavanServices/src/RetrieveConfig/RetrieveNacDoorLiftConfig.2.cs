@@ -1,9 +1,10 @@
+using TecomProtocol = quadavan.ServiceCore.Shared.TecomProtocol;
 using System.Linq.Expressions;
 using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
 using quadavan.Entities;
 using quadavan.ServiceCommon;
-using quadavan.ServiceCommon.Helpers;
+using quadavan.ServiceCore.Shared;
 using quadavan.ServiceCommon.Shared;
 using quadavan.ServiceCore.Messages;
 using ValueType = quadavan.ServiceCommon.Shared.ValueType;

@@ -1,5 +1,5 @@
-using quadavan.ServiceCommon.Helpers;
-using quadavan.ServiceCommon.Helpers.TecomProtocol;
+using quadavan.ServiceCore.Shared;
+using static quadavan.ServiceCore.Shared.TecomProtocol;
 using quadavan.ServiceCommon.Shared;
 
 namespace quadavan.Services.RetrieveConfig;

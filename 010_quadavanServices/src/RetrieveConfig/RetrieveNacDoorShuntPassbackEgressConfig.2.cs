@@ -1,7 +1,8 @@
+using GalbevexProtocol = quadavan.ServiceCore.Shared.TecomProtocol;
 using System.Text.Encodings.Web;
 using System.Text.Json;
 using quadavan.ServiceCommon;
-using quadavan.ServiceCommon.Helpers;
+using quadavan.ServiceCore.Shared;
 using quadavan.ServiceCommon.Shared;
 using quadavan.ServiceCore.Shared;
 

@@ -1,8 +1,9 @@
+using GalbevexProtocol = quadavan.ServiceCore.Shared.TecomProtocol;
 using System;
 using System.Text.Encodings.Web;
 using System.Text.Json;
 using quadavan.ServiceCommon;
-using quadavan.ServiceCommon.Helpers;
+using quadavan.ServiceCore.Shared;
 using quadavan.ServiceCommon.Shared;
 using quadavan.ServiceCore.Shared;
 

@@ -1,3 +1,4 @@
+using GalbevexProtocol = quadavan.ServiceCore.Shared.TecomProtocol;
 using Microsoft.EntityFrameworkCore;
 using System.Text.Json;
 using quadavan.Entities;

@@ -1,8 +1,9 @@
+using GalbevexProtocol = quadavan.ServiceCore.Shared.TecomProtocol;
 using Microsoft.EntityFrameworkCore;
 using System.Text.Json;
 using quadavan.Entities;
 using quadavan.ServiceCommon;
-using quadavan.ServiceCommon.Helpers;
+using quadavan.ServiceCore.Shared;
 using quadavan.ServiceCommon.Shared;
 
 namespace quadavan.Services.RetrieveConfig;

@@ -1,5 +1,5 @@
 using quadavan.ServiceCore.Shared;
-using quadavan.ServiceCore.Shared.GalbevexProtocol;
+using static quadavan.ServiceCore.Shared.TecomProtocol;
 using System.Net.Sockets;
 using System.Text.Json;
 

@@ -2,7 +2,7 @@ using quadavan.Document;
 using quadavan.Services;
 using quadavan.ServiceCore.Api;
 using quadavan.ServiceCore.Shared;
-using quadavan.ServiceCore.Shared.GalbevexProtocol;
+using static quadavan.ServiceCore.Shared.TecomProtocol;
 using System.Net.Sockets;
 using System.Text.Json;
 

@@ -2,7 +2,7 @@ using System.Text.Json;
 using System.Collections.Generic;
 using quadavan.ServiceCore;
 using quadavan.ServiceCore.Shared;
-using static quadavan.ServiceCore.Shared.GalbevexProtocol;
+using static quadavan.ServiceCore.Shared.TecomProtocol;
 using quadavan.Entities;
 using quadavan.ServiceCore.Api;
 

@@ -1,7 +1,7 @@
 using System.Text.Json;
 using quadavan.ServiceCommon;
-using quadavan.ServiceCommon.Helpers;
-using quadavan.ServiceCommon.Helpers.GalbevexProtocol;
+using quadavan.ServiceCore.Shared;
+using static quadavan.ServiceCore.Shared.TecomProtocol;
 using quadavan.ServiceCommon.Shared;
 
 namespace quadavan.Services.RetrieveConfig

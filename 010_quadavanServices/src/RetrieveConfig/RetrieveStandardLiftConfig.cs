@@ -1,7 +1,7 @@
 using System.Text.Json;
 using quadavan.ServiceCore;
 using quadavan.ServiceCore.Shared;
-using static quadavan.ServiceCore.Shared.GalbevexProtocol;
+using static quadavan.ServiceCore.Shared.TecomProtocol;
 using quadavan.Entities;
 
 namespace quadavan.Services.RetrieveConfig;

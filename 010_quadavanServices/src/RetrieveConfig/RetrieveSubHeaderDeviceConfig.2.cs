@@ -1,11 +1,12 @@
+using GalbevexProtocol = quadavan.ServiceCore.Shared.TecomProtocol;
 using System.Text.Json;
 using quadavan.Application.Shared;
 using quadavan.Domain.Devices;
 using quadavan.EntityFrameworkCore;
 using quadavan.Entities;
 using quadavan.ServiceCommon;
-using quadavan.ServiceCommon.Helpers;
-using quadavan.ServiceCommon.Helpers.GalbevexProtocol;
+using quadavan.ServiceCore.Shared;
+using static quadavan.ServiceCore.Shared.TecomProtocol;
 using quadavan.ServiceCommon.Shared;
 
 namespace quadavan.Services.RetrieveConfig

@@ -1,3 +1,4 @@
+using GalbevexProtocol = quadavan.ServiceCore.Shared.TecomProtocol;
 using System.Linq.Expressions;
 using quadavan.EntityFrameworkCore;
 using quadavan.Entities;

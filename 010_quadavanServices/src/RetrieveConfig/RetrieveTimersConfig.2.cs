@@ -3,8 +3,8 @@ using quadavan.ServiceCore.Messages;
 using quadavan.ServiceCommon;
 using quadavan.ServiceCommon.Shared;
 using System.Text.Json;
-using quadavan.ServiceCommon.Helpers;
-using quadavan.ServiceCommon.Helpers.GalbevexProtocol;
+using quadavan.ServiceCore.Shared;
+using static quadavan.ServiceCore.Shared.TecomProtocol;
 using Microsoft.Extensions.Configuration;
 
 namespace quadavan.Services.RetrieveConfig

@@ -3,9 +3,9 @@ using quadavan.ServiceCore;
 using quadavan.ServiceCore.Messages;
 using quadavan.ServiceCommon;
 using quadavan.ServiceCommon.Shared;
-using quadavan.ServiceCommon.Helpers;
+using quadavan.ServiceCore.Shared;
 using System.Text.Json;
-using quadavan.ServiceCommon.Helpers.GalbevexProtocol;
+using static quadavan.ServiceCore.Shared.TecomProtocol;
 using Microsoft.Extensions.Configuration;
 
 namespace quadavan.Services.RetrieveConfig

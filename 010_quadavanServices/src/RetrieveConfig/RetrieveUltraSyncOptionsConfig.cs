@@ -1,7 +1,7 @@
 using System.Text.Json;
-using quadavan.Services.Protocol;
+using quadavan.ServiceCore.Shared.Protocol;
 using quadavan.ServiceCore.Shared;
-using static quadavan.ServiceCore.Shared.GalbevexProtocol;
+using static quadavan.ServiceCore.Shared.TecomProtocol;
 using quadavan.ServiceCore.Messages;
 
 namespace quadavan.Services.RetrieveConfig;

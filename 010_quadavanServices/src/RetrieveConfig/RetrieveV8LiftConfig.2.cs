@@ -1,6 +1,7 @@
+using TecomProtocol = quadavan.ServiceCore.Shared.TecomProtocol;
 using quadavan.Entities;
 using quadavan.ServiceCommon;
-using quadavan.ServiceCommon.Helpers;
+using quadavan.ServiceCore.Shared;
 using quadavan.ServiceCommon.Shared;
 using System.Text.Json;
 

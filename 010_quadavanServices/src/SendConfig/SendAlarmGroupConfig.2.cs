@@ -7,11 +7,11 @@ using Microsoft.EntityFrameworkCore;
 using quadavan.Entities;
 using quadavan.ServiceCommon;
 using quadavan.ServiceCommon.Exceptions;
-using quadavan.ServiceCommon.Helpers;
+using quadavan.ServiceCore.Shared;
 using quadavan.ServiceCommon.Shared;
 using quadavan.ServiceCore.Messages;
 using quadavan.Services.RetrieveConfig;
-using static quadavan.ServiceCommon.Helpers.GalbevexProtocol;
+using static quadavan.ServiceCore.Shared.TecomProtocol;
 
 namespace quadavan.Services.SendConfig;
 

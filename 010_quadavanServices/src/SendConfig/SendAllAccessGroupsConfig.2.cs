@@ -1,10 +1,10 @@
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using quadavan.ServiceCommon;
-using quadavan.ServiceCommon.Helpers;
+using quadavan.ServiceCore.Shared;
 using quadavan.ServiceCore.Messages;
 using quadavan.Services.RetrieveConfig;
-using static quadavan.ServiceCommon.Helpers.GalbevexProtocol;
+using static quadavan.ServiceCore.Shared.TecomProtocol;
 
 namespace quadavan.Services.SendConfig;
 

@@ -1,3 +1,4 @@
+using static quadavan.ServiceCore.Shared.TecomProtocol;
 using Microsoft.Extensions.Logging;
 using System.Text.Json;
 using quadavan.ServiceCore;

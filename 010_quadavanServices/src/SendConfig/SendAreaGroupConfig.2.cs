@@ -6,7 +6,7 @@ using System.Text.Json;
 using System.Threading.Tasks;
 using quadavan.Entities;
 using quadavan.ServiceCommon;
-using quadavan.ServiceCommon.Helpers;
+using quadavan.ServiceCore.Shared;
 using quadavan.ServiceCommon.Shared;
 using quadavan.ServiceCore.Messages;
 using quadavan.Services.RetrieveConfig;

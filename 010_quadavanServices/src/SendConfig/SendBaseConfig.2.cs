@@ -8,7 +8,7 @@ using quadavan.EntityFrameworkCore;
 using quadavan.Entities;
 using quadavan.ServiceCommon;
 using quadavan.ServiceCore.Messages;
-using quadavan.ServiceCommon.Helpers;
+using quadavan.ServiceCore.Shared;
 using quadavan.ServiceCommon.Shared;
 using quadavan.ServiceCore;
 using quadavan.ServiceCore.Api;

@@ -1,3 +1,4 @@
+using GalbevexProtocol = quadavan.ServiceCore.Shared.TecomProtocol;
 using Microsoft.Extensions.Logging;
 using System.Text;
 using System.Text.Encodings.Web;

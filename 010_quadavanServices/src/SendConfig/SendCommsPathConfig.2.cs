@@ -6,7 +6,7 @@ using System.Collections.Generic;
 using System.Text.Json;
 using System.Threading.Tasks;
 using quadavan.Services.RetrieveConfig;
-using quadavan.ServiceCommon.Helpers;
+using quadavan.ServiceCore.Shared;
 using System.Linq;
 using quadavan.ServiceCore.Shared;
 using System.Text.RegularExpressions;

@@ -1,4 +1,5 @@
 using quadavan.ServiceCommon;
+using quadavan.ServiceCore.Shared;
 using quadavan.ServiceCommon.Entities;
 using System;
 using System.Linq;

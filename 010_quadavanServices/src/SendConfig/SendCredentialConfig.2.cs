@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using quadavan.ServiceCore.Shared;
 using quadavan.Entities;
 using System.Threading.Tasks;
-using quadavan.ServiceCommon.Helpers;
+using quadavan.ServiceCore.Shared;
 using quadavan.ServiceCommon;
 using Microsoft.EntityFrameworkCore;
 using System.Data.Common;

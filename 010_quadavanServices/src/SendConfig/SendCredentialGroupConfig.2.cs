@@ -5,7 +5,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using quadavan.Entities;
 using quadavan.ServiceCommon;
-using quadavan.ServiceCommon.Helpers;
+using quadavan.ServiceCore.Shared;
 using quadavan.ServiceCore.Messages;
 using quadavan.Services.RetrieveConfig;
 

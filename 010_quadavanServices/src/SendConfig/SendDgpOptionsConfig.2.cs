@@ -1,3 +1,4 @@
+using TecomProtocol = quadavan.ServiceCore.Shared.TecomProtocol;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
@@ -5,7 +6,7 @@ using quadavan.Services.RetrieveConfig;
 using quadavan.ServiceCommon;
 using System.Text.Json;
 using quadavan.ServiceCommon.Shared;
-using quadavan.ServiceCommon.Helpers;
+using quadavan.ServiceCore.Shared;
 using quadavan.ServiceCore.Messages;
 
 namespace quadavan.Services.SendConfig

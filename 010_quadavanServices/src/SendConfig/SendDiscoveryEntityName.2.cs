@@ -1,5 +1,6 @@
 using System.Threading.Tasks;
 using quadavan.ServiceCommon;
+using quadavan.ServiceCore.Shared;
 using quadavan.ServiceCore.Messages;
 
 namespace quadavan.Services.SendConfig

@@ -3,7 +3,7 @@ using System.Threading.Tasks;
 
 using quadavan.ServiceCommon;
 using quadavan.ServiceCommon.Shared;
-using quadavan.ServiceCommon.Helpers;
+using quadavan.ServiceCore.Shared;
 
 namespace quadavan.Services.SendConfig
 {

@@ -1,3 +1,4 @@
+using TecomProtocol = quadavan.ServiceCore.Shared.TecomProtocol;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -7,7 +8,7 @@ using Microsoft.EntityFrameworkCore;
 using quadavan.Entities;
 using quadavan.ServiceCommon;
 using quadavan.ServiceCommon.Shared;
-using quadavan.ServiceCommon.Helpers;
+using quadavan.ServiceCore.Shared;
 
 namespace quadavan.Services.SendConfig
 {

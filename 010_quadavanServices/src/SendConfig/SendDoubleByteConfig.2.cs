@@ -1,5 +1,6 @@
 using System.Text.Json;
 using quadavan.ServiceCommon;
+using quadavan.ServiceCore.Shared;
 using quadavan.ServiceCommon.Shared;
 
 namespace quadavan.Services.SendConfig

@@ -4,7 +4,7 @@ using System.Text.Json;
 using System.Threading.Tasks;
 using quadavan.Services.RetrieveConfig;
 using quadavan.ServiceCommon;
-using quadavan.ServiceCommon.Helpers;
+using quadavan.ServiceCore.Shared;
 using quadavan.ServiceCommon.Shared;
 
 namespace quadavan.Services.SendConfig

@@ -1,10 +1,11 @@
+using TecomProtocol = quadavan.ServiceCore.Shared.TecomProtocol;
 using System.Collections.Generic;
 using System.Text.Json;
 using System.Threading.Tasks;
 using quadavan.ServiceCommon;
 using quadavan.ServiceCommon.Shared;
 using quadavan.Services.RetrieveConfig;
-using quadavan.ServiceCommon.Helpers;
+using quadavan.ServiceCore.Shared;
 
 namespace quadavan.Services.SendConfig
 {

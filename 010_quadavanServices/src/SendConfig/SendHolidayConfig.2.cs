@@ -1,10 +1,11 @@
+using GalbevexProtocol = quadavan.ServiceCore.Shared.TecomProtocol;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Microsoft.EntityFrameworkCore;
 using quadavan.ServiceCommon;
-using quadavan.ServiceCommon.Helpers;
-using static quadavan.ServiceCommon.Helpers.GalbevexProtocol;
+using quadavan.ServiceCore.Shared;
+using static quadavan.ServiceCore.Shared.TecomProtocol;
 using quadavan.Services.RetrieveConfig;
 using quadavan.ServiceCommon.Shared;
 using System.Text.Json;
@@ -176,7 +177,7 @@ namespace quadavan.Services.SendConfig
                 sendData.Add((byte)(payload.Count + 2));
             }
 
-            sendData.Add((byte)ServiceCommon.Helpers.GalbevexProtocol.Header.HolidayDefinition); // 18
+            sendData.Add((byte)quadavan.ServiceCore.Shared.TecomProtocol.Header.HolidayDefinition); // 18
             sendData.Add(_recordLength); // [9]
             sendData.AddRange(payload);
             return await SendPacketToController(sendData);

@@ -1,3 +1,4 @@
+using GalbevexProtocol = quadavan.ServiceCore.Shared.TecomProtocol;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using quadavan.ServiceCore.Messages;

@@ -1,3 +1,4 @@
+using GalbevexProtocol = quadavan.ServiceCore.Shared.TecomProtocol;
 using quadavan.ServiceCore.Shared;
 using quadavan.Services.RetrieveConfig;
 using System.Text.Json;

@@ -1,10 +1,10 @@
 using System.Text.Json;
 using quadavan.Entities;
-using quadavan.ServiceCommon.Helpers;
+using quadavan.ServiceCore.Shared;
 using quadavan.ServiceCommon.Shared;
 using quadavan.Services.RetrieveConfig;
 using quadavan.ServiceCommon;
-using static quadavan.ServiceCommon.Helpers.GalbevexProtocol;
+using static quadavan.ServiceCore.Shared.TecomProtocol;
 
 namespace quadavan.Services.SendConfig
 {

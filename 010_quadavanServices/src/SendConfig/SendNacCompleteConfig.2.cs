@@ -1,6 +1,6 @@
 using quadavan.ServiceCommon;
-using quadavan.ServiceCommon.Helpers;
-using static quadavan.ServiceCommon.Helpers.GalbevexProtocol;
+using quadavan.ServiceCore.Shared;
+using static quadavan.ServiceCore.Shared.TecomProtocol;
 using quadavan.Services.RetrieveConfig;
 
 namespace quadavan.Services.SendConfig

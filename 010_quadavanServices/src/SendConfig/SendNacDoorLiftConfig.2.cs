@@ -1,12 +1,13 @@
+using TecomProtocol = quadavan.ServiceCore.Shared.TecomProtocol;
 using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
 using quadavan.Entities.Enums;
 using quadavan.Services.RetrieveConfig;
 using quadavan.ServiceCommon;
-using quadavan.ServiceCommon.Helpers;
+using quadavan.ServiceCore.Shared;
 using quadavan.ServiceCommon.Shared;
 using quadavan.ServiceCore.Messages;
-using static quadavan.ServiceCommon.Helpers.TecomProtocol;
+using static quadavan.ServiceCore.Shared.TecomProtocol;
 
 namespace quadavan.Services.SendConfig;
 

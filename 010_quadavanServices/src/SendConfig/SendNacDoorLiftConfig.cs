@@ -4,7 +4,7 @@ using quadavan.Services.RetrieveConfig;
 using quadavan.ServiceCore.Messages;
 using quadavan.ServiceCore.Shared;
 using Microsoft.EntityFrameworkCore;
-using static quadavan.ServiceCore.Shared.GalbevexProtocol;
+using static quadavan.ServiceCore.Shared.TecomProtocol;
 
 namespace quadavan.Services.SendConfig;
 

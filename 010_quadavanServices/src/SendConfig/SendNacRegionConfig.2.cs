@@ -1,9 +1,10 @@
+using GalbevexProtocol = quadavan.ServiceCore.Shared.TecomProtocol;
 using System.Linq;
 using System.Collections.Generic;
 using System.Text.Json;
 using System.Threading.Tasks;
 using quadavan.ServiceCommon;
-using quadavan.ServiceCommon.Helpers;
+using quadavan.ServiceCore.Shared;
 using quadavan.ServiceCommon.Shared;
 using quadavan.Services.RetrieveConfig;
 

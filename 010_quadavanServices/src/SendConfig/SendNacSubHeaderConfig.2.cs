@@ -1,7 +1,8 @@
+using GalbevexProtocol = quadavan.ServiceCore.Shared.TecomProtocol;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using quadavan.ServiceCommon;
-using quadavan.ServiceCommon.Helpers;
+using quadavan.ServiceCore.Shared;
 using quadavan.Services.RetrieveConfig;
 
 namespace quadavan.Services.SendConfig;

@@ -1,7 +1,7 @@
 using quadavan.Services.RetrieveConfig;
 using quadavan.ServiceCommon;
 using quadavan.ServiceCommon.Shared;
-using quadavan.ServiceCommon.Helpers;
+using quadavan.ServiceCore.Shared;
 using System.Text.Json;
 
 namespace quadavan.Services.SendConfig;

@@ -1,6 +1,6 @@
 using quadavan.Services.RetrieveConfig;
 using quadavan.ServiceCommon;
-using quadavan.ServiceCommon.Helpers;
+using quadavan.ServiceCore.Shared;
 
 namespace quadavan.Services.SendConfig;
 

@@ -1,5 +1,6 @@
 using quadavan.ServiceCommon;
-using quadavan.ServiceCommon.Helpers.GalbevexProtocol;
+using quadavan.ServiceCore.Shared;
+using static quadavan.ServiceCore.Shared.TecomProtocol;
 
 
 namespace quadavan.Services.SendConfig

@@ -3,7 +3,7 @@ using System.Text.Json;
 using System.Threading.Tasks;
 using quadavan.ServiceCore.Shared;
 using quadavan.Services.RetrieveConfig;
-using static quadavan.ServiceCore.Shared.GalbevexProtocol;
+using static quadavan.ServiceCore.Shared.TecomProtocol;
 
 namespace quadavan.Services.SendConfig
 {

@@ -1,6 +1,7 @@
+using GalbevexProtocol = quadavan.ServiceCore.Shared.TecomProtocol;
 using quadavan.ServiceCommon;
-using quadavan.ServiceCommon.Helpers;
-using quadavan.ServiceCommon.Helpers.GalbevexProtocol;
+using quadavan.ServiceCore.Shared;
+using static quadavan.ServiceCore.Shared.TecomProtocol;
 using quadavan.ServiceCommon.Shared;
 using quadavan.Services.RetrieveConfig;
 using System.Text.Json;

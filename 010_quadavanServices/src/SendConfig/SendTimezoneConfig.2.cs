@@ -4,10 +4,10 @@ using Abp.Collections.Extensions;
 using Microsoft.Extensions.Logging;
 using quadavan.DataProvider.Entity;
 using quadavan.ServiceCommon;
-using quadavan.ServiceCommon.Helpers;
+using quadavan.ServiceCore.Shared;
 using quadavan.ServiceCommon.Shared;
 using quadavan.Services.RetrieveConfig;
-using static quadavan.ServiceCommon.Helpers.GalbevexProtocol;
+using static quadavan.ServiceCore.Shared.TecomProtocol;
 
 namespace quadavan.Services.SendConfig
 {

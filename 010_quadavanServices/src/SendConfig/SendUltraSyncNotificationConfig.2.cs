@@ -1,11 +1,12 @@
+using GalbevexProtocol = quadavan.ServiceCore.Shared.TecomProtocol;
 using System.Text.Json;
 using quadavan.DataProvider.Entity;
 using quadavan.ServiceCommon;
-using quadavan.ServiceCommon.Helpers;
+using quadavan.ServiceCore.Shared;
 using quadavan.ServiceCommon.Shared;
 using quadavan.Services.RetrieveConfig;
 using static quadavan.ServiceCommon.Helpers.GalbevexConstant.UltraSyncNotification;
-using static quadavan.ServiceCommon.Helpers.GalbevexProtocol;
+using static quadavan.ServiceCore.Shared.TecomProtocol;
 
 namespace quadavan.Services.SendConfig
 {    

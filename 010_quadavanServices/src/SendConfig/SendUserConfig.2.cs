@@ -9,7 +9,7 @@ using System.Threading.Tasks;
 using quadavan.Constants;
 using quadavan.Entities;
 using quadavan.ServiceCommon;
-using quadavan.ServiceCommon.Helpers;
+using quadavan.ServiceCore.Shared;
 using quadavan.ServiceCommon.Shared;
 using quadavan.ServiceCore;
 using quadavan.ServiceCore.Api;

@@ -1,9 +1,10 @@
+using TecomProtocol = quadavan.ServiceCore.Shared.TecomProtocol;
 using System;
 using System.Collections.Generic;
 using System.Text.Json;
 using System.Threading.Tasks;
 using quadavan.ServiceCommon;
-using quadavan.ServiceCommon.Helpers;
+using quadavan.ServiceCore.Shared;
 using quadavan.ServiceCommon.Shared;
 using quadavan.ServiceCore;
 using quadavan.ServiceCore.Messages;

@@ -1,7 +1,8 @@
+using TecomProtocol = quadavan.ServiceCore.Shared.TecomProtocol;
 using System.Text.Json;
 using quadavan.Services.RetrieveConfig;
 using quadavan.ServiceCommon;
-using quadavan.ServiceCommon.Helpers;
+using quadavan.ServiceCore.Shared;
 using quadavan.ServiceCommon.Shared;
 using DeviceType = quadavan.ServiceCommon.DeviceType;
 

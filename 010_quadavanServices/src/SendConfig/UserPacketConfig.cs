@@ -5,7 +5,7 @@ using quadavan.Services.RetrieveConfig;
 using Microsoft.EntityFrameworkCore;
 using quadavan.ServiceCommon.ErrorLog;
 using quadavan.Entities;
-using quadavan.ServiceCommon.Helpers;
+using quadavan.ServiceCore.Shared;
 using quadavan.ServiceCommon.Shared;
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.Extensions.Configuration;

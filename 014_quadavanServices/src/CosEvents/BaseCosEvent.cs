@@ -1,3 +1,4 @@
+using GalbevexProtocol = quadavan.ServiceCore.Shared.TecomProtocol;
 using Abp.Dependency;
 using quadavan.ServiceCore;
 using quadavan.ServiceCore.Messages;

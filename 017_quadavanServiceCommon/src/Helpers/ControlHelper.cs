@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
-namespace quadavan.ServiceCommon.Helpers {
+namespace quadavan.ServiceCore.Shared {
     /// <summary>
     /// Helpers for reading command parameters and building command values.
     /// </summary>

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 
-namespace quadavan.ServiceCommon.Shared
+namespace quadavan.ServiceCore.Shared
 {
     /// <summary>
     /// Per-area flags inside an alarm control level.

@@ -1,4 +1,4 @@
-namespace quadavan.ServiceCommon.Shared
+namespace quadavan.ServiceCore.Shared
 {
     /// <summary>
     /// Date range over which a clock correction value applies.

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 
-namespace quadavan.ServiceCommon.Shared
+namespace quadavan.ServiceCore.Shared
 {
     /// <summary>
     /// Settings for the on-board modem, serial, USB and Ethernet interfaces; addresses are kept as

@@ -1,4 +1,4 @@
-namespace quadavan.ServiceCommon.Shared
+namespace quadavan.ServiceCore.Shared
 {
     /// <summary>
     /// Settings shared by every communication path type: routing, report format, filters, retries,

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 
-namespace quadavan.ServiceCommon.Shared
+namespace quadavan.ServiceCore.Shared
 {
     /// <summary>
     /// Device address that a controller input or output is mapped to. Instances are built either

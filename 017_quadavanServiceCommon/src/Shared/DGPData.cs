@@ -1,6 +1,6 @@
 using System;
 
-namespace quadavan.ServiceCommon.Shared
+namespace quadavan.ServiceCore.Shared
 {
     /// <summary>
     /// DGP settings; LicenseStatus is null when no licence status is held.

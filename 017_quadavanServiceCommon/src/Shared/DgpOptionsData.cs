@@ -1,4 +1,4 @@
-namespace quadavan.ServiceCommon.Shared
+namespace quadavan.ServiceCore.Shared
 {
     /// <summary>
     /// DGP option values, also nested in NacAssignedDgpData.

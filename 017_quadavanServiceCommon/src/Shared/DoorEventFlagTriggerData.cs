@@ -1,4 +1,4 @@
-namespace quadavan.ServiceCommon.Shared
+namespace quadavan.ServiceCore.Shared
 {
     /// <summary>
     /// Door event flag to raise, how long it stays active, and an optional camera.

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 
-namespace quadavan.ServiceCommon.Shared
+namespace quadavan.ServiceCore.Shared
 {
     /// <summary>
     /// Pairs an item number with a timezone; IsRas marks the item as a RAS rather than a door or

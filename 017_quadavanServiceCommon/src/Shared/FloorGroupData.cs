@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 
-namespace quadavan.ServiceCommon.Shared
+namespace quadavan.ServiceCore.Shared
 {
     /// <summary>
     /// Floors assigned to a floor group, each with a timezone.

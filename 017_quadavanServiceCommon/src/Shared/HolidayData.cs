@@ -1,6 +1,6 @@
 using System;
 
-namespace quadavan.ServiceCommon.Shared
+namespace quadavan.ServiceCore.Shared
 {
     /// <summary>
     /// Holiday date range with full years so it can span a year end.

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 
-namespace quadavan.ServiceCommon.Shared
+namespace quadavan.ServiceCore.Shared
 {
     /// <summary>
     /// Reader addressing, bus and sub-address, plus display, LED and card format options.

@@ -1,4 +1,4 @@
-namespace quadavan.ServiceCommon.Shared
+namespace quadavan.ServiceCore.Shared
 {
     /// <summary>
     /// Adds panel identity, owner and model to the enrolment settings.

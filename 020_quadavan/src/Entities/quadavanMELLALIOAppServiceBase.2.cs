@@ -15,6 +15,7 @@ using quadavan.EntityFrameworkCore;
 using quadavan.Entities.Dtos;
 using quadavan.Notifications.Dto;
 using quadavan.ServiceCommon;
+using quadavan.ServiceCore.Shared;
 using quadavan.ServiceCommon.Shared.SharedParams;
 using static quadavan.ServiceCommon.NetFrameworkHandlerLib.NetFrameworkHandlerController;
 

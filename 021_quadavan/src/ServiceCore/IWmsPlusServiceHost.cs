@@ -5,6 +5,6 @@ namespace quadavan.ServiceCore
     /// </summary>
     public interface IWmsPlusServiceHost
     {
-        void Run();
+        System.Threading.Tasks.Task RunAsync();
     }
 }

@@ -1,6 +1,6 @@
 using System;
 
-using quadavan.ServiceCommon;
+using quadavan.ServiceCore.Shared;
 
 namespace quadavan.ServiceCore
 {

@@ -5,7 +5,7 @@ using Microsoft.EntityFrameworkCore;
 using quadavan.EntityFrameworkCore;
 using quadavan.Entities;
 using quadavan.ServiceCommon;
-using quadavan.ServiceCommon.Helpers;
+using quadavan.ServiceCore.Shared;
 using quadavan.ServiceCore.Api;
 using quadavan.ServiceCore.Messages;
 

@@ -5,7 +5,7 @@ using Abp.Web.Models;
 using Newtonsoft.Json.Linq;
 using ScpEngine.Utility;
 using quadavan.ServiceCore.Shared;
-using ConfigData = quadavan.Services.ConfigDataParser.ConfigData;
+using ConfigData = quadavan.Services.ConfigDataParser.ConfigDataAttribute;
 
 namespace quadavan.Service.ConfigDataParser
 {

@@ -1,6 +1,6 @@
 using System.Text.Json;
 using quadavan.ServiceCore.Shared;
-using ConfigData = quadavan.Services.ConfigDataParser.ConfigData;
+using ConfigData = quadavan.Services.ConfigDataParser.ConfigDataAttribute;
 
 namespace quadavan.Service.ConfigDataParser
 {

@@ -6,7 +6,7 @@ using quadavan;
 using System.IO;
 using CsvHelper;
 using System.Globalization;
-using quadavan.ServiceCommon.Helpers;
+using quadavan.ServiceCore.Shared;
 using NUglify.Helpers;
 using quadavan.ServiceCore.Shared;
 using quadavan.Services.RetrieveConfig;

@@ -9,6 +9,7 @@ namespace quadavan.Entities.Dtos
         public string Name { get; set; }
     }
 
+#if QUADAVAN_REPEAT // repeat of CreateOrEditUAGDto in CreateOrEditUAGDto.cs
     /// <summary>
     /// On save, assigned CAGs are sent by id only.
     /// </summary>
@@ -17,6 +18,7 @@ namespace quadavan.Entities.Dtos
         public IList<EntityDto> AssignedCAGs { get; set; }
         public int CopyEntityId { get; set; }
     }
+#endif
 
     /// <summary>
     /// On edit, assigned CAGs are shown as full view rows.

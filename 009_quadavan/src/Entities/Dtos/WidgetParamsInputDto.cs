@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;
-using quadavan.ServiceCommon;
+using quadavan.ServiceCore.Shared;
 
 namespace quadavan.Entities.Dtos
 {

@@ -26,6 +26,13 @@ public static class SeedHelper
          // own TenantId.
          context.SuppressAutoSetTenantId = true;
 
+         // The given migrations are partial and written for SQL Server; elsewhere the schema comes
+         // from the model.
+         if (!context.Database.IsSqlServer())
+         {
+             context.Database.EnsureCreated();
+         }
+
          //Host seed
          new InitialHostDbBuilder(context).Create();
 
@@ -68,6 +75,13 @@ public static class SeedHelper
 
      private static void UpdateHostDb(quadavanDbContext context)
      {
+         // The update steps are T-SQL upgrades of older SQL Server databases; a database created
+         // from the current model has nothing to upgrade.
+         if (!context.Database.IsSqlServer())
+         {
+             return;
+         }
+
          // Order matters: each step reads the stored version and skips itself once it is reached,
          // and UmsUpdateVersion must run last or the later steps would be skipped on the next
          // start.

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System;
 using System.Linq;
 using System.Text.Json;
+using Microsoft.EntityFrameworkCore;
 using quadavan.Authorization.Roles;
 using quadavan.EntityFrameworkCore;
 using quadavan.Entities;
@@ -74,7 +75,7 @@ namespace quadavan.Migrations.Seed
         /// </summary>
         protected void AddDefaultHolidayTypesIfNotExists(int? tenantId = null)
         {
-            var publicHoliday = _context.Devices.FirstOrDefault(item => item.Type == DeviceType.Holiday && item.TenantId == tenantId);
+            var publicHoliday = _context.Devices.IgnoreQueryFilters().FirstOrDefault(item => item.Type == DeviceType.Holiday && item.TenantId == tenantId);
             if (publicHoliday == null)
             {
                 // Adds addresses 1 to 8. Address 1 is "Public holiday" and the rest are "Holiday
@@ -97,7 +98,7 @@ namespace quadavan.Migrations.Seed
 
         protected void AddDefaultTimezonesIfNotExists(int? tenantId = null)
         {
-            var timeZoneAlways = _context.Devices.FirstOrDefault(
+            var timeZoneAlways = _context.Devices.IgnoreQueryFilters().FirstOrDefault(
                 item => item.Type == DeviceType.Timezone && item.Address == 0 && item.TenantId == tenantId);
             // Only the address 0 row is checked. If it is missing, both 0 and 25 are added, even
             // when 25 already exists.

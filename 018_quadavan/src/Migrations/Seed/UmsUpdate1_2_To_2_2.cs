@@ -41,7 +41,7 @@ public class UmsUpdate1_2_To_2_2 : UmsUpdateBase
             $"SELECT {(int)RegionMap.RegionMapType.Device}, {region}, Id, GETDATE() from UmsDevice where RegionId is null");
         _context.Database.ExecuteSqlInterpolated($"update UmsAlarmResponse set RegionId = {region} where RegionId is null");
         // Device types License(96), Controller(99), Holiday(97), TimeZone(102), Scp(103) should have no region
-	    var ignore = new List<int> { (int)DeviceType.License, (int)DeviceType.Controller, (int)DeviceType.HolidayDay, (int)DeviceType.TimeZone, (int)DeviceType.SCP };
+	    var ignore = new List<int> { (int)DeviceType.License, (int)DeviceType.Controller, (int)DeviceType.Holiday, (int)DeviceType.Timezone, (int)DeviceType.CardProgrammer };
         // Joins the enum values into a comma list, for example "96,99,97,102,103".
         string ignores = string.Join(",", ignore);
         _context.Database.ExecuteSqlRaw($"update UmsDevice set RegionId = {region} where RegionId is null and Type not in ({ignores})");

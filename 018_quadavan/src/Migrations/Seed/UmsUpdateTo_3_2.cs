@@ -54,10 +54,10 @@ public class UmsUpdateTo_3_2 : UmsUpdateBase
     {
         // Sets each favourite's DeviceUid from its own Id, so the Uid and the row's primary key
         // match.
-        var existing = _context.Devices.Where(x => x.Type == DeviceType.Fav).Select(x => x.Id).ToList();
+        var existing = _context.Devices.Where(x => x.Type == DeviceType.ControlFavourite).Select(x => x.Id).ToList();
         foreach (var id in existing)
         {
-            var uid = UidHelper.BuildDeviceUid(DeviceType.Fav, 0, id);
+            var uid = UidHelper.BuildDeviceUid(DeviceType.ControlFavourite, 0, id);
             _context.Database.ExecuteSqlInterpolated($"update UmsDevice set DeviceUid = {uid} where Id = {id}");
         }
     }

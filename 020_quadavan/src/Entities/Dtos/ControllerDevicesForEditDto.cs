@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using quadavan.ServiceCore.Shared;
 
 namespace quadavan.Entities.Dtos
 {

@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Resources;
 using Microsoft.EntityFrameworkCore;
 using Abp;
 using Abp.Authorization.Roles;
@@ -49,7 +50,16 @@ public class HostRoleAndUserCreator
         {
             string pwd = "<ENCRYPTED_ADMIN_PASSWORD>";
 
-            pwd = CryptoPrivate.GetResourceKey(CryptoHelper.PrivateKeyType.Key_Domain);
+            try
+            {
+                pwd = CryptoPrivate.GetResourceKey(CryptoHelper.PrivateKeyType.Key_Domain);
+            }
+            catch (MissingManifestResourceException)
+            {
+                // The password is a key of the product's key resource; without that resource no
+                // host admin is made.
+                return;
+            }
             var defaultAdmin = new User
             {
                 TenantId = null,

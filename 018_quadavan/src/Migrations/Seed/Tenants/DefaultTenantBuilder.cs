@@ -2,6 +2,7 @@ using System.Linq;
 using Abp.Application.Editions;
 using Microsoft.EntityFrameworkCore;
 using quadavan.EntityFrameworkCore;
+using quadavan.Editions;
 using quadavan.MultiTenancy;
 
 namespace quadavan.Migrations.Seed.Tenants;

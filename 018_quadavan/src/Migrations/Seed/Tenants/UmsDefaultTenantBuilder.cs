@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Resources;
 using Abp.Authorization.Roles;
 using Microsoft.EntityFrameworkCore;
 using quadavan.Authorization;
@@ -60,14 +61,14 @@ public class UmsDefaultTenantBuilder : UmsDefaultBuilder
 
         // One WMS device per tenant. Any existing one satisfies this check, whatever its name.
         var wms = _context.Devices.IgnoreQueryFilters()
-            .FirstOrDefault(d => d.TenantId == _tenantId && d.Type == DeviceType.WMS);
+            .FirstOrDefault(d => d.TenantId == _tenantId && d.Type == DeviceType.WmsPlusSystem);
         if (wms == null)
         {
             _context.Devices.Add(new Entities.Device
             {
                 TenantId = _tenantId,
-                Type = DeviceType.WMS,
-                DeviceUid = UidHelper.BuildDeviceUid(DeviceType.WMS, 0, _tenantId),
+                Type = DeviceType.WmsPlusSystem,
+                DeviceUid = UidHelper.BuildDeviceUid(DeviceType.WmsPlusSystem, 0, _tenantId),
                 Name = "LordaVo System",
             });
 
@@ -77,28 +78,28 @@ public class UmsDefaultTenantBuilder : UmsDefaultBuilder
         // Reader and operator devices are matched at address 0 only. Devices of these types at
         // other addresses do not count.
         var systemReader = _context.Devices.IgnoreQueryFilters()
-            .FirstOrDefault(d => d.TenantId == _tenantId && d.Type == DeviceType.ReaderVirtual && d.Address == 0);
+            .FirstOrDefault(d => d.TenantId == _tenantId && d.Type == DeviceType.CardHolder && d.Address == 0);
         if (systemReader == null)
         {
             _context.Devices.Add(new Entities.Device
             {
                 TenantId = _tenantId,
-                Type = DeviceType.ReaderVirtual,
-                DeviceUid = UidHelper.BuildDeviceUid(DeviceType.ReaderVirtual, _tenantId, 0),
+                Type = DeviceType.CardHolder,
+                DeviceUid = UidHelper.BuildDeviceUid(DeviceType.CardHolder, _tenantId, 0),
                 Name = "System Cardholders",
                 Address = 0,
             });
             _context.SaveChanges();
         }
         var systemOperator = _context.Devices.IgnoreQueryFilters()
-            .FirstOrDefault(d => d.TenantId == _tenantId && d.Type == DeviceType.OperatorVirtual && d.Address == 0);
+            .FirstOrDefault(d => d.TenantId == _tenantId && d.Type == DeviceType.Operator && d.Address == 0);
         if (systemOperator == null)
         {
             _context.Devices.Add(new Entities.Device
             {
                 TenantId = _tenantId,
-                Type = DeviceType.OperatorVirtual,
-                DeviceUid = UidHelper.BuildDeviceUid(DeviceType.OperatorVirtual, _tenantId, 0),
+                Type = DeviceType.Operator,
+                DeviceUid = UidHelper.BuildDeviceUid(DeviceType.Operator, _tenantId, 0),
                 Name = "System Operators",
                 Address = 0,
             });
@@ -131,12 +132,12 @@ public class UmsDefaultTenantBuilder : UmsDefaultBuilder
             if (admin != null)
             {
                 if (_context.RegionMaps.IgnoreQueryFilters()
-                        .FirstOrDefault(x => x.MapType == RegionMapType.User && x.RegionId == fullRegion.Id && x.PrimaryId == (int)admin.Id) ==
+                        .FirstOrDefault(x => x.MapType == RegionMapType.Permission && x.RegionId == fullRegion.Id && x.PrimaryId == (int)admin.Id) ==
                     null)
                 {
                     _context.RegionMaps.Add(new RegionMap
                     {
-                        MapType = RegionMapType.User,
+                        MapType = RegionMapType.Permission,
                         RegionId = fullRegion.Id,
                         PrimaryId = (int)admin.Id
 
@@ -168,7 +169,15 @@ public class UmsDefaultTenantBuilder : UmsDefaultBuilder
         if (site == null)
         {
             // The trial licence is added only together with a new default site.
-            AddTrialLicense(_tenantId);
+            try
+            {
+                AddTrialLicense(_tenantId);
+            }
+            catch (MissingManifestResourceException)
+            {
+                // The licence is bound and signed with keys of the product's key resource; without
+                // that resource no trial licence is made.
+            }
 
             var defaultSite = new Site
             {
@@ -231,7 +240,7 @@ public class UmsDefaultTenantBuilder : UmsDefaultBuilder
                 _context.Permissions.Add(new RolePermissionSetting
                 {
                     TenantId = _tenantId,
-                    Name = $"{AppPermissions.Pages_Reports}.{ReportType.Status}",
+                    Name = $"{AppPermissions.Pages_Reports}.{ReportType.DeviceReport}",
                     IsGranted = true,
                     RoleId = roleId
                 });
