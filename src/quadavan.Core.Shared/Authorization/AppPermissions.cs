@@ -1,0 +1,114 @@
+namespace quadavan.Authorization
+{
+    /// <summary>
+    /// Names of the permissions that [AbpAuthorize], the permission checks and the seed use. Each name is a
+    /// child of the name before its last dot; AppAuthorizationProvider defines them as that tree.
+    /// </summary>
+    public static class AppPermissions
+    {
+        public const string Pages = "Pages";
+        public const string Pages_Administration = "Pages.Administration";
+        public const string Pages_Administration_AlarmResponses = "Pages.Administration.AlarmResponses";
+        public const string Pages_Administration_AlarmResponses_Create = "Pages.Administration.AlarmResponses.Create";
+        public const string Pages_Administration_AlarmResponses_Delete = "Pages.Administration.AlarmResponses.Delete";
+        public const string Pages_Administration_AlarmResponses_Edit = "Pages.Administration.AlarmResponses.Edit";
+        public const string Pages_Administration_CardProgrammers = "Pages.Administration.CardProgrammers";
+        public const string Pages_Administration_CardProgrammers_Create = "Pages.Administration.CardProgrammers.Create";
+        public const string Pages_Administration_CardProgrammers_Delete = "Pages.Administration.CardProgrammers.Delete";
+        public const string Pages_Administration_CardProgrammers_Edit = "Pages.Administration.CardProgrammers.Edit";
+        public const string Pages_Administration_CustomFields = "Pages.Administration.CustomFields";
+        public const string Pages_Administration_CustomFields_Create = "Pages.Administration.CustomFields.Create";
+        public const string Pages_Administration_CustomFields_Delete = "Pages.Administration.CustomFields.Delete";
+        public const string Pages_Administration_CustomFields_Edit = "Pages.Administration.CustomFields.Edit";
+        public const string Pages_Administration_Departments = "Pages.Administration.Departments";
+        public const string Pages_Administration_Departments_Create = "Pages.Administration.Departments.Create";
+        public const string Pages_Administration_Departments_Delete = "Pages.Administration.Departments.Delete";
+        public const string Pages_Administration_Departments_Edit = "Pages.Administration.Departments.Edit";
+        public const string Pages_Administration_HolidayTypes = "Pages.Administration.HolidayTypes";
+        public const string Pages_Administration_License = "Pages.Administration.License";
+        public const string Pages_Administration_License_Update = "Pages.Administration.License.Update";
+        public const string Pages_Administration_Maps = "Pages.Administration.Maps";
+        public const string Pages_Administration_Maps_Create = "Pages.Administration.Maps.Create";
+        public const string Pages_Administration_Maps_Delete = "Pages.Administration.Maps.Delete";
+        public const string Pages_Administration_Maps_Edit = "Pages.Administration.Maps.Edit";
+        public const string Pages_Administration_ReaderConfigCards = "Pages.Administration.ReaderConfigCards";
+        public const string Pages_Administration_Regions = "Pages.Administration.Regions";
+        public const string Pages_Administration_Regions_Create = "Pages.Administration.Regions.Create";
+        public const string Pages_Administration_Regions_Delete = "Pages.Administration.Regions.Delete";
+        public const string Pages_Administration_Regions_Edit = "Pages.Administration.Regions.Edit";
+        public const string Pages_Administration_Sites = "Pages.Administration.Sites";
+        public const string Pages_Administration_Sites_Create = "Pages.Administration.Sites.Create";
+        public const string Pages_Administration_Sites_Delete = "Pages.Administration.Sites.Delete";
+        public const string Pages_Administration_Sites_Edit = "Pages.Administration.Sites.Edit";
+        public const string Pages_Administration_WebhookSubscription = "Pages.Administration.WebhookSubscription";
+        public const string Pages_Alarms = "Pages.Alarms";
+        public const string Pages_Alarms_Delete = "Pages.Alarms.Delete";
+        public const string Pages_Alarms_Edit = "Pages.Alarms.Edit";
+        public const string Pages_Automations = "Pages.Automations";
+        public const string Pages_Automations_Create = "Pages.Automations.Create";
+        public const string Pages_Automations_Delete = "Pages.Automations.Delete";
+        public const string Pages_Automations_Edit = "Pages.Automations.Edit";
+        public const string Pages_CAGs = "Pages.CAGs";
+        public const string Pages_CAGs_Create = "Pages.CAGs.Create";
+        public const string Pages_CAGs_Delete = "Pages.CAGs.Delete";
+        public const string Pages_CAGs_Edit = "Pages.CAGs.Edit";
+        public const string Pages_CardHolders = "Pages.CardHolders";
+        public const string Pages_CardHolders_CanSeeAllCardholders = "Pages.CardHolders.CanSeeAllCardholders";
+        public const string Pages_CardHolders_Create = "Pages.CardHolders.Create";
+        public const string Pages_CardHolders_Delete = "Pages.CardHolders.Delete";
+        public const string Pages_CardHolders_Edit = "Pages.CardHolders.Edit";
+        public const string Pages_CardholderMaintenance = "Pages.CardholderMaintenance";
+        public const string Pages_Controllers = "Pages.Controllers";
+        public const string Pages_Controllers_Create = "Pages.Controllers.Create";
+        public const string Pages_Controllers_Edit = "Pages.Controllers.Edit";
+        public const string Pages_CredentialGroups = "Pages.CredentialGroups";
+        public const string Pages_CredentialGroups_Create = "Pages.CredentialGroups.Create";
+        public const string Pages_CredentialGroups_Delete = "Pages.CredentialGroups.Delete";
+        public const string Pages_CredentialGroups_Edit = "Pages.CredentialGroups.Edit";
+        public const string Pages_Credentials = "Pages.Credentials";
+        public const string Pages_Credentials_Create = "Pages.Credentials.Create";
+        public const string Pages_DeviceControls = "Pages.DeviceControls";
+        public const string Pages_DeviceControls_Favourite = "Pages.DeviceControls.Favourite";
+        public const string Pages_DeviceControls_Favourite_Create = "Pages.DeviceControls.Favourite.Create";
+        public const string Pages_DeviceControls_Favourite_Delete = "Pages.DeviceControls.Favourite.Delete";
+        public const string Pages_DeviceStatuses = "Pages.DeviceStatuses";
+        public const string Pages_Devices = "Pages.Devices";
+        public const string Pages_Devices_Create = "Pages.Devices.Create";
+        public const string Pages_Devices_Delete = "Pages.Devices.Delete";
+        public const string Pages_Devices_Edit = "Pages.Devices.Edit";
+        public const string Pages_ExternalApis = "Pages.ExternalApis";
+        public const string Pages_HistoryLogs = "Pages.HistoryLogs";
+        public const string Pages_Holidays = "Pages.Holidays";
+        public const string Pages_Holidays_Create = "Pages.Holidays.Create";
+        public const string Pages_Holidays_Delete = "Pages.Holidays.Delete";
+        public const string Pages_Holidays_Edit = "Pages.Holidays.Edit";
+        public const string Pages_IntegrationControls = "Pages.IntegrationControls";
+        public const string Pages_IntegrationControls_Disable = "Pages.IntegrationControls.Disable";
+        public const string Pages_IntegrationControls_Enable = "Pages.IntegrationControls.Enable";
+        public const string Pages_Integrations = "Pages.Integrations";
+        public const string Pages_Integrations_Create = "Pages.Integrations.Create";
+        public const string Pages_Integrations_Delete = "Pages.Integrations.Delete";
+        public const string Pages_Integrations_Edit = "Pages.Integrations.Edit";
+        public const string Pages_RegionOccupancy = "Pages.RegionOccupancy";
+        public const string Pages_RegionOccupancy_ResetRegion = "Pages.RegionOccupancy.ResetRegion";
+        public const string Pages_Reports = "Pages.Reports";
+        public const string Pages_SiteMaps = "Pages.SiteMaps";
+        public const string Pages_Tenant = "Pages.Tenant";
+        public const string Pages_Tenant_Dashboard = "Pages.Tenant.Dashboard";
+        public const string Pages_Timezones = "Pages.Timezones";
+        public const string Pages_Timezones_Create = "Pages.Timezones.Create";
+        public const string Pages_Timezones_Edit = "Pages.Timezones.Edit";
+        public const string Pages_UAGs = "Pages.UAGs";
+        public const string Pages_UAGs_Delete = "Pages.UAGs.Delete";
+        public const string Pages_UAGs_Edit = "Pages.UAGs.Edit";
+        public const string Pages_VideoControls = "Pages.VideoControls";
+        public const string Pages_VideoControls_ViewLive = "Pages.VideoControls.ViewLive";
+        public const string Pages_VideoControls_ViewRecorded = "Pages.VideoControls.ViewRecorded";
+        public const string Pages_WMS = "Pages.WMS";
+        public const string Pages_WMS_Card = "Pages.WMS.Card";
+        public const string Pages_WMS_Card_CanSeeAllCards = "Pages.WMS.Card.CanSeeAllCards";
+        public const string Pages_WmsRegions = "Pages.WmsRegions";
+        public const string Pages_WmsRegions_BlockInformation = "Pages.WmsRegions.BlockInformation";
+        public const string Pages_WmsRegions_BlockInformation_Events = "Pages.WmsRegions.BlockInformation.Events";
+    }
+}
