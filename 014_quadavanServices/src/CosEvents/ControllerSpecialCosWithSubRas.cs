@@ -15,7 +15,7 @@ namespace quadavan.Services.CosEvents
         /// <summary>
         /// Parse Special CoS controller packet
         /// </summary>
-        public override ServiceCore.Messages.EventCosInfo ParseCosInfo(int controllerId, byte[] cosPacket)
+        public override System.Threading.Tasks.Task<ServiceCore.Messages.EventCosInfo> ParseCosInfoAsync(int controllerId, byte[] cosPacket)
         {
             // Source area is read first because both the base parse and the sub-area details need
             // it.
@@ -32,7 +32,7 @@ namespace quadavan.Services.CosEvents
             AddDgpSubRasInfo(controllerId, dgpRasSource, subRas);
 
             // Returns the shared record filled in by the base parse and the two additions.
-            return _eventCosInfo;
+            return System.Threading.Tasks.Task.FromResult(_eventCosInfo);
         }
 
     }

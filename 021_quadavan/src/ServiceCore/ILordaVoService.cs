@@ -13,7 +13,7 @@ namespace quadavan.ServiceCore
     /// </summary>
     public interface ILordaVoService
     {
-        void Run();
+        void Run() => RunAsync();
 
         Task RunAsync();
     }

@@ -11,6 +11,6 @@ namespace quadavan.Services
         /// <summary>
         /// controllerId identifies the controller that the packet came from.
         /// </summary>
-        EventCosInfo ParseCosInfo(Int32 controllerId, Byte[] cosPacket);
+        Task<EventCosInfo> ParseCosInfoAsync(Int32 controllerId, Byte[] cosPacket);
     }
 }
