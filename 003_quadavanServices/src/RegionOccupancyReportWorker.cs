@@ -4,7 +4,6 @@ using quadavan.Authorization.Users;
 using quadavan.Entities;
 using quadavan.Entities.Dtos;
 using quadavan.ServiceCore.Shared;
-using quadavan.ServiceDistribution;
 using quadavan.Storage;
 using System.Collections.Generic;
 using System.Globalization;

@@ -15,7 +15,6 @@ using quadavan.EntityFrameworkCore;
 using quadavan.ServiceCore;
 using quadavan.ServiceCore.Messages;
 using quadavan.ServiceCore.Shared;
-using quadavan.ServiceDistribution;
 using quadavan.Storage;
 
 namespace quadavan.Services
@@ -24,7 +23,7 @@ namespace quadavan.Services
     /// Builds report data from the database and dispatches queued report and e-mail messages. Most
     /// reports add a localized "NoResultFound" placeholder instead of returning an empty list.
     /// </summary>
-    public class ReportService : LordavoServiceBase, IReportService
+    public partial class ReportService : LordavoServiceBase, IReportService
     {
         private readonly ILogger _logger;
         private readonly ILocalizationSource _localizationSource;

@@ -47,8 +47,14 @@ namespace quadavan.ServiceCore
             Log.Information("Starting up LordaVo");
 
             // Builds the host with the comms module and "Communications Service", so the Windows
-            // service name becomes "LordaVo Communications Service".
-            var host = CreateHostBuilder<WmsCommsServiceAppModule>(args, "Communications Service").Build();
+            // service name becomes "LordaVo Communications Service"; a first argument of "Event" or
+            // "Video" starts the event or video module instead.
+            var host = (args.Length > 0 ? args[0].ToLowerInvariant() : null) switch
+            {
+                "event" => CreateHostBuilder<WmsEventServiceAppModule>(args, "Event Service").Build(),
+                "video" => CreateHostBuilder<WmsVideoServiceAppModule>(args, "Video Service").Build(),
+                _ => CreateHostBuilder<WmsCommsServiceAppModule>(args, "Communications Service").Build()
+            };
 
             return host.RunAsync();
         }

@@ -43,6 +43,8 @@ namespace quadavan.ServiceCore
             // The null-forgiving operator only silences the warning. A missing "Default"
             // connection string is not caught here.
             Configuration.DefaultNameOrConnectionString = _appConfiguration.GetConnectionString("Default")!;
+            // The RabbitMQ broker of the IPC layer, from "RabbitMQ:HostName" (the default reaches localhost).
+            Configs.RmqConnectionSettings.HostName = _appConfiguration["RabbitMQ:HostName"] ?? Configs.RmqConnectionSettings.HostName;
 
             Configuration.Modules.AspNetZero().LicenseCode = _appConfiguration["AbpZeroLicenseCode"];
 
@@ -106,6 +108,17 @@ namespace quadavan.ServiceCore
 
 
             // 2. SQL Server DistributedCache
+            // PostgreSQL stands in for SQL Server when the DatabaseType setting says so.
+            if (quadavanDbContextConfigurer.IsPostgreSql)
+                serviceCollection.AddDistributedPostgresCache(options =>
+                {
+                    options.ConnectionString = AppSettingsHelper.GetDbConnection();
+                    options.SchemaName = "public";
+                    options.TableName = "UmsCache";
+                    options.CreateIfNotExists = true;
+                    options.DefaultSlidingExpiration = TimeSpan.FromDays(30);
+                });
+            else
             serviceCollection.AddDistributedSqlServerCache(options =>
             {
                 // Configure your connection string

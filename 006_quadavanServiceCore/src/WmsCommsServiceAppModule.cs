@@ -46,6 +46,17 @@ namespace quadavan.ServiceCore
 
             // The cache lives in table dbo.UmsCache of the service database; an entry unused for
             // 30 days expires.
+            // PostgreSQL stands in for SQL Server when the DatabaseType setting says so.
+            if (quadavanDbContextConfigurer.IsPostgreSql)
+                services.AddDistributedPostgresCache(options =>
+                {
+                    options.ConnectionString = quadavan.ServiceCore.Shared.AppSettingsHelper.GetDbConnection();
+                    options.SchemaName = "public";
+                    options.TableName = "UmsCache";
+                    options.CreateIfNotExists = true;
+                    options.DefaultSlidingExpiration = TimeSpan.FromDays(30);
+                });
+            else
             services.AddDistributedSqlServerCache(options =>
             {
                 options.ConnectionString = quadavan.ServiceCore.Shared.AppSettingsHelper.GetDbConnection();

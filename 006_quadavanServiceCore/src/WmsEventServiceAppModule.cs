@@ -66,6 +66,17 @@ namespace quadavan.ServiceCore
             serviceCollection.AddHostedService<WmsBackgroundService>();
 
             // Default hybrid cache size is 32K - WAY TOO SMALL!
+            // PostgreSQL stands in for SQL Server when the DatabaseType setting says so.
+            if (quadavanDbContextConfigurer.IsPostgreSql)
+                serviceCollection.AddDistributedPostgresCache(options =>
+                {
+                    options.ConnectionString = AppSettingsHelper.GetDbConnection();
+                    options.SchemaName = "public";
+                    options.TableName = "UmsCache";
+                    options.CreateIfNotExists = true;
+                    options.DefaultSlidingExpiration = TimeSpan.FromDays(30);
+                });
+            else
             serviceCollection.AddDistributedSqlServerCache(options =>
             {
                 // Cache entries live in dbo.UmsCache of the application database; entries unread

@@ -39,6 +39,17 @@ namespace quadavan.ServiceCore
             IdentityRegistrar.Register(serviceCollection);
             
             // 2. Add SQL Server DistributedCache
+            // PostgreSQL stands in for SQL Server when the DatabaseType setting says so.
+            if (quadavanDbContextConfigurer.IsPostgreSql)
+                serviceCollection.AddDistributedPostgresCache(options =>
+                {
+                    options.ConnectionString = AppSettingsHelper.GetDbConnection();
+                    options.SchemaName = "public";
+                    options.TableName = "UmsCache";
+                    options.CreateIfNotExists = true;
+                    options.DefaultSlidingExpiration = TimeSpan.FromDays(30);
+                });
+            else
             serviceCollection.AddDistributedSqlServerCache(options =>
             {
                 // Configure your connection string

@@ -73,7 +73,7 @@ namespace quadavan.Web.Startup
                     if (Regex.Match(path, pattern, RegexOptions.IgnoreCase).Success)
                     {
                         //check license again
-                        await NotificationServiceClient.NotifyLicenseChangedAsync();
+                        await NotificationServiceClient.NotifyLicenseChangedAsync(null);
                         context.Result = new JsonResult(new AjaxResponse(new ErrorInfo("Error: This action is restricted while LordaVo Event service is offline. Please contact your administrator to resolve the issue and try again."), false));
                         context.HttpContext.Response.StatusCode = 422; // Unprocessable Entity
                         return;

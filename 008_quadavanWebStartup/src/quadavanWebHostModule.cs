@@ -22,18 +22,13 @@ using Microsoft.AspNetCore.Hosting;
 using Microsoft.Extensions.Configuration;
 using System;
 using Abp.AutoMapper;
-using Abp.Runtime.Caching.Redis;
-using Abp.AspNetZeroCore.Web.Authentication.JwtBearer;
 using quadavan.Auditing;
 using quadavan.Authorization.Users.Password;
 using quadavan.Configuration;
-using quadavan.Configure;
 using quadavan.EntityFrameworkCore;
 using quadavan.MultiTenancy.Subscription;
-using quadavan.Meetings;
-using quadavan.Packages;
-using quadavan.Payment.Stripe;
 using Microsoft.AspNetCore.Mvc.Filters;
+using Abp.AspNetCore.Mvc.ExceptionHandling;
 using quadavan.LordaVo;
 using quadavan.Service;
 using System.Threading.Tasks;
@@ -275,7 +270,7 @@ namespace quadavan.Web.Startup
             // Replaces the framework's exception filter with HttpGlobalExceptionFilter, created
             // per use. Replacements like this belong in PreInitialize, before the services are
             // resolved.
-            Configuration.ReplaceService<IExceptionFilter, HttpGlobalExceptionFilter>(DependencyLifeStyle.Transient);
+            Configuration.ReplaceService<AbpExceptionFilter, HttpGlobalExceptionFilter>(DependencyLifeStyle.Transient);
             #endregion REGISTER CUSTOM EXCEPTIONS
         }
 

@@ -22,12 +22,12 @@ namespace quadavan.Services
                 int cosType = GalbevexProtocol.ExtractCosType(cosBytes);
                 // The timestamp is read starting at byte offset 7 of the decoded payload.
                 DateTime cosTime = GalbevexProtocol.ExtractCosDateTime(cosBytes, 7);
-                IEventCosHandler cosHandler = CosEventFactory.Instance.GetEventCosHandler((CosType)cosType);
+                IEventCosHandler cosHandler = CosEventFactory.Instance.GetEventCosHandler((CosType)cosType, 0);
                 EventCosInfo cosInfo = null;
 
                 if (cosHandler != null)
                 {
-                    cosInfo = cosHandler.ParseCosInfo(parsedCommsMsg.ControllerId, cosBytes);
+                    cosInfo = cosHandler.ParseCosInfoAsync(parsedCommsMsg.ControllerId, cosBytes).GetAwaiter().GetResult();
                 }
                 else
                 {

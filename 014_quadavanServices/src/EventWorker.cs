@@ -6,7 +6,6 @@ using Abp.Extensions;
 using Abp.Localization.Sources;
 using Microsoft.Extensions.Logging;
 using quadavan.ServiceCore.Api;
-using quadavan.EventService.Caching;
 using quadavan.Models;
 using quadavan.ServiceCore.Messages;
 using quadavan.ServiceCore.Plugins;

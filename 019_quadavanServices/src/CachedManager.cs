@@ -12,6 +12,7 @@ using quadavan.ServiceCore.Shared;
 using quadavan.ServiceCommon;
 using Microsoft.Extensions.Logging;
 using quadavan.ServiceCore.Shared;
+using quadavan.ServiceCore;
 using quadavan.EntityFrameworkCore;
 using System.Threading;
 using Abp.Dependency;

@@ -1,3 +1,4 @@
+using quadavan.ServiceCore.Api;
 using System.Text.Json;
 using System.Text;
 using Microsoft.Extensions.Caching.Distributed;

@@ -16,12 +16,11 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using quadavan.Application.Shared.KPI;
-using quadavan.Authorization.Permissions;
 using quadavan.ServiceCore.Api;
 using quadavan.ServiceCore.Messages;
 using quadavan.ServiceCore.Shared;
 using quadavan.Entities;
+using quadavan.Authorization;
 
 namespace quadavan
 {

@@ -4,7 +4,6 @@ using Abp.Dependency;
 using quadavan.DeviceControls.Dtos;
 using quadavan.Service;
 using quadavan.ServiceCore.Shared;
-using static Abp.Events.Bus.Handlers.EventHandler;
 
 namespace quadavan.CardProgrammer
 {

@@ -5,7 +5,6 @@ using ScpEngine;
 using quadavan.DeviceControls.Dtos;
 using quadavan.Service;
 using quadavan.ServiceCore.Shared;
-using static Abp.Events.Bus.Handlers.EventHandler;
 
 namespace quadavan.CardProgrammer
 {

@@ -7,6 +7,7 @@ namespace quadavan.ServiceCore.Shared
     {
         EditionLite = 0,
         EditionStandard = 1,
-        EditionAdvanced = 2
+        EditionAdvanced = 2,
+        Unlimited = 3
     }
 }

@@ -14,6 +14,7 @@ namespace quadavan.ServiceCore.Shared
         ModIntegrationCamera = 7,
         ModIntegrationsSupport = 8,
         ModExternalApiVideo = 9,
+        Doors = 10, Cards = 11, Operators = 12,
 
     }
 }

@@ -2,7 +2,6 @@ using quadavan.ServiceCore.Api;
 using quadavan.ServiceCore.Database;
 using quadavan.ServiceCore.Messages;
 using quadavan.ServiceCore.Shared;
-using quadavan.ServiceDistribution.DataClient;
 
 
 namespace quadavan.Services.Controls

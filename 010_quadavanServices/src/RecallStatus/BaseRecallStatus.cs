@@ -1,8 +1,8 @@
+using Microsoft.Extensions.Logging;
 using quadavan.ServiceCore;
 using quadavan.ServiceCore.Api;
 using quadavan.ServiceCore.Messages;
 using quadavan.ServiceCore.Shared;
-using quadavan.ServiceDistribution;
 using quadavan.Services.Controls;
 using quadavan.Services.RetrieveConfig;
 using static quadavan.ServiceCore.Shared.TecomProtocol;

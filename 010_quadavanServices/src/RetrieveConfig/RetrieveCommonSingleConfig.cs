@@ -13,13 +13,11 @@ using quadavan.Core.Services.RetrieveConfig.Common;
 using quadavan.EntityFrameworkCore;
 using quadavan.Application.Shared.UPnP;
 using quadavan.Entities;
-using quadavan.PanelService.Models;
 using quadavan.ServiceCommon;
 using quadavan.ServiceCore.Shared;
 using quadavan.ServiceCommon.Shared;
 using quadavan.ServiceCore.Shared.Events;
 using quadavan.ServiceCore.Shared.Events.Plugins;
-using quadavan.ServiceDistribution.IPC;
 using Device = quadavan.Entities.Device;
 
 namespace quadavan.Services.RetrieveConfig;

@@ -3,7 +3,6 @@ using quadavan.ControllerManager.Infrastructure.Helpers;
 using quadavan.Entities;
 using quadavan.ServiceCore.Messages;
 using quadavan.ServiceCore.Shared;
-using quadavan.ServiceDistribution.Messages;
 using static quadavan.ServiceCore.Shared.TecomProtocol;
 
 namespace quadavan.Services.RetrieveConfig

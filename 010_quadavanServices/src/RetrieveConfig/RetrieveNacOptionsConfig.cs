@@ -4,6 +4,7 @@ using quadavan.Entities;
 using quadavan.Services;
 using quadavan.ServiceCore.Api;
 using quadavan.ServiceCore.Shared;
+using quadavan.ServiceCore;
 using static quadavan.ServiceCore.Shared.TecomProtocol;
 using System.Text;
 using System.Text.Json;

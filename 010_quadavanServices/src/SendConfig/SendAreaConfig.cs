@@ -4,7 +4,6 @@ using System.Text.Json;
 using quadavan.ServiceCore;
 using quadavan.Entities;
 using quadavan.EntityFrameworkCore.EntityFrameworkCore;
-using quadavan.ServiceDistribution;
 using quadavan.ServiceCore.Messages;
 using quadavan.Services.RetrieveConfig;
 using quadavan.ServiceCore.Shared;

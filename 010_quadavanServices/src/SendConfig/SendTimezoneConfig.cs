@@ -1,3 +1,4 @@
+using Microsoft.Extensions.Logging;
 using GalbevexProtocol = quadavan.ServiceCore.Shared.TecomProtocol;
 using System.Text.Json;
 using quadavan.Services.RetrieveConfig;

@@ -7,6 +7,8 @@ using quadavan.Services.Video.Models;
 using quadavan.Services.Video.Providers;
 using quadavan.Services.Video.Providers.Milestone;
 using quadavan.ServiceCore.Shared;
+using quadavan.ServiceCore.Ipc;
+using quadavan.ServiceCore.Messages;
 
 namespace quadavan.Services.Video
 {

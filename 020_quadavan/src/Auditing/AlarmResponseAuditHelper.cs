@@ -25,7 +25,7 @@ public class AlarmResponseAuditHelper : AuditHelper
         AlarmResponseEditDto input,
         AlarmResponse alarmResponse,
         int operatorId,
-        DbActionType actionType = DbActionType.Create)
+        DbActionType actionType = DbActionType.Added)
     {
         if ((input != null ? input.Id : alarmResponse?.Id) is { } id)
         {
@@ -57,7 +57,7 @@ public class AlarmResponseAuditHelper : AuditHelper
             DeviceName = "AlarmResponse",
             EventUid = uid,
             DeviceType = DeviceType.AlarmResponse,
-            DbActionType = DbActionType.Create,
+            DbActionType = DbActionType.Added,
             ChangeLogs = new List<ChangeLog>()
         };
     }

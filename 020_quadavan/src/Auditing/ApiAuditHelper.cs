@@ -25,7 +25,7 @@ public class ApiAuditHelper : AuditHelper
         CreateOrEditApiDto input,
         Device api,
         int operatorId,
-        DbActionType actionType = DbActionType.Create)
+        DbActionType actionType = DbActionType.Added)
     {
         if ((input != null ? input.Id : api?.Id) is { } id
             && (input != null ? input.ApiType : api?.Type) is { } deviceType)

@@ -11,7 +11,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using quadavan;
 using quadavan.Auditing;
-using quadavan.Backgroundjob.Dto;
 using quadavan.Entities;
 using quadavan.Entities.Dtos;
 using quadavan.EntityFrameworkCore;

@@ -10,14 +10,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
-using quadavan.ApplicationCore.MultiTenancy;
 using quadavan.Authorization.Users;
-using quadavan.DirectorySynchronization;
 using quadavan.Entities;
 using quadavan.Entities.Dtos;
-using quadavan.Entities.Dtos.Device;
-using quadavan.Helpers;
-using quadavan.ServiceCore.Entities;
 using quadavan.ServiceCore.Shared;
 
 namespace quadavan.Auditing

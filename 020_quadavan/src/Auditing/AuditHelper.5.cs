@@ -8,7 +8,6 @@ using System.Linq;
 using quadavan.Configuration;
 using quadavan.Entities;
 using quadavan.Entities.Dtos;
-using quadavan.Utils;
 
 namespace quadavan.Auditing
 {

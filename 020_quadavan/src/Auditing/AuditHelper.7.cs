@@ -4,8 +4,6 @@ using Abp.Localization.Sources;
 using Abp.Runtime.Session;
 using quadavan.Entities;
 using quadavan.Entities.Dtos;
-using quadavan.ReportsHelper;
-using quadavan.ReportsHelper.Models;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;

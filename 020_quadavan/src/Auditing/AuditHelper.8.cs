@@ -10,14 +10,9 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Resources;
 using quadavan.Configuration;
-using quadavan.Dashboard.Dto;
 using quadavan.Entities;
-using quadavan.Entities.Auditing;
 using quadavan.Entities.Dtos;
-using quadavan.Services.Auditing.Dto;
 using quadavan.ServiceCore.Shared;
-using UMS.Service.Grpc.ServiceProxies;
-using QuadaVan.Service;
 using System.Web;
 using System.Text;
 

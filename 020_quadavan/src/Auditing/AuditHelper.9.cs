@@ -15,12 +15,8 @@ using quadavan.Authorization.Users;
 using quadavan.Dto;
 using quadavan.Entities;
 using quadavan.Entities.Dtos;
-using quadavan.Extensions;
-using quadavan.FeatureData.Common;
-using quadavan.IdentityFramework;
 using quadavan.Services;
 using quadavan.ServiceCore.Shared;
-using quadavan.SubscriptionSchedule.Dtos;
 
 namespace quadavan.Auditing
 {

@@ -6,7 +6,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json;
 using System.Threading.Tasks;
-using quadavan.Application.Shared.Device;
 using quadavan.Entities;
 using quadavan.Entities.Dtos;
 using quadavan.ServiceCore.Shared;
@@ -43,7 +42,7 @@ namespace quadavan.Auditing
         /// left as it was.
         /// </summary>
         public void InitAutomationAudit(CreateOrEditAutomationDto input, Device automation, int operatorId,
-            DbActionType actionType = DbActionType.Insert)
+            DbActionType actionType = DbActionType.Added)
         {
             _automation = automation;
             var id = input is not null ? input.Id : automation is not null ? automation.Id : (int?)null;
@@ -68,7 +67,7 @@ namespace quadavan.Auditing
         /// Trigger audit. DeviceName carries the parent automation's name, not a trigger name.
         /// </summary>
         public void InitAutomationAudit(CreateOrEditAutomationTriggerDto input, AutomationTrigger trigger, int operatorId,
-            string ParentName, DbActionType actionType = DbActionType.Insert,string OtherInfo=null)
+            string ParentName, DbActionType actionType = DbActionType.Added,string OtherInfo=null)
         {
             _trigger = trigger;
             var id = input is not null ? input.Id : trigger is not null ? trigger.Id : (int?)null;
@@ -92,7 +91,7 @@ namespace quadavan.Auditing
         /// Action audit. DeviceName carries the parent automation's name, as for triggers.
         /// </summary>
         public void InitAutomationAudit(CreateOrEditAutomationActionDto input, AutomationAction action, int operatorId,
-            string ParentName,DbActionType actionType = DbActionType.Insert, string OtherInfo = null)
+            string ParentName,DbActionType actionType = DbActionType.Added, string OtherInfo = null)
         {
             _action = action;
             var id = input is not null ? input.Id : action is not null ? action.Id : (int?)null;

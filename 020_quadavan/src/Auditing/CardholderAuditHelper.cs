@@ -73,7 +73,7 @@ namespace quadavan.Auditing
                     DeviceName = deviceName,
                     EventUid = eventUid,
                     DeviceType = quadavan.ServiceCore.Shared.DeviceType.Cardholder,
-                    DbActionType = quadavan.ServiceCore.Shared.DbActionType.Modify,
+                    DbActionType = quadavan.ServiceCore.Shared.DbActionType.Modified,
                     ChangeLogs = new List<ChangeLog>()
                 };
             }

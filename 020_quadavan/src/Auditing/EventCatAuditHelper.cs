@@ -21,7 +21,7 @@ namespace quadavan.Auditing
         /// here. ExtraInfo pairs the device uid with the event code, so records for different codes
         /// on one device stay apart.
         /// </summary>
-        public void InitEventCatAudit(Device device, EventCode eventCode, int operatorId, string description, DbActionType dbActionType = DbActionType.Update)
+        public void InitEventCatAudit(Device device, EventCode eventCode, int operatorId, string description, DbActionType dbActionType = DbActionType.Modified)
         {
             string eventUid = UidHelper.BuildDeviceUid(DeviceType.Device, 0, device.Id);
             _umsAuditInfo = new()

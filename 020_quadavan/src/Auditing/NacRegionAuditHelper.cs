@@ -5,8 +5,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
-using quadavan.AccessControl;
-using quadavan.AuditLogging.Dto;
 
 namespace quadavan.Auditing
 {

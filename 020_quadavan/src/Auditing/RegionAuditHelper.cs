@@ -35,7 +35,7 @@ namespace quadavan.Auditing
                     DeviceName = input != null ? input.Name : "Region",
                     EventUid = EventUid,
                     DeviceType = DeviceType.Region,
-                    DbActionType = DbActionType.Update,
+                    DbActionType = DbActionType.Modified,
                     ChangeLogs = new System.Collections.Generic.List<ChangeLog>()
                 };
             }
@@ -53,7 +53,7 @@ namespace quadavan.Auditing
                     DeviceName = region.Name,
                     EventUid = EventUid,
                     DeviceType = DeviceType.Region,
-                    DbActionType = DbActionType.Update,
+                    DbActionType = DbActionType.Modified,
                     ChangeLogs = new System.Collections.Generic.List<ChangeLog>()
                 };
             }
@@ -237,7 +237,7 @@ namespace quadavan.Auditing
                 DeviceName = deviceName,
                 EventUid = device.DeviceUid,
                 DeviceType = deviceType,
-                DbActionType = DbActionType.Update,
+                DbActionType = DbActionType.Modified,
                 SiteId = device.SiteId,
                 RegionId = device.RegionId,
                 TenantId = device.TenantId,

@@ -36,7 +36,7 @@ namespace quadavan.Auditing
                     DeviceName = input != null ? input.Role.DisplayName : "Role",
                     EventUid = EventUid,
                     DeviceType = DeviceType.Role,
-                    DbActionType = DbActionType.Update,
+                    DbActionType = DbActionType.Modified,
                     ChangeLogs = new System.Collections.Generic.List<ChangeLog>()
                 };
             }

@@ -21,7 +21,7 @@ namespace quadavan.Auditing
                 DeviceName = scpName,
                 EventUid = EventUid,
                 DeviceType = DeviceType.ScpSetting,
-                DbActionType = DbActionType.Update,
+                DbActionType = DbActionType.Modified,
                 ChangeLogs = new List<ChangeLog>()
             };
         }

@@ -15,7 +15,7 @@ namespace quadavan.Auditing
         /// actionType defaults to Update. A non-null input decides the id alone, and its Name is
         /// used over the site's.
         /// </summary>
-        public void InitSiteAudit(CreateOrEditSiteDto input, Site site, int operatorId, DbActionType actionType = DbActionType.Update)
+        public void InitSiteAudit(CreateOrEditSiteDto input, Site site, int operatorId, DbActionType actionType = DbActionType.Modified)
         {
             int? id = input != null ? input.Id : site?.Id;
             if (id.HasValue)

@@ -2,6 +2,7 @@ using Abp.Authorization;
 using Abp.Authorization.Users;
 using Abp.Extensions;
 using Abp.Localization;
+using Abp.Organizations;
 using System;
 using System.Collections.Generic;
 using quadavan.Authorization.Users;

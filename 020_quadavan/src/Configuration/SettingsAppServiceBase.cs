@@ -3,8 +3,6 @@ using Abp.Runtime.Session;
 using Abp.UI;
 using System.Threading.Tasks;
 using quadavan.Authorization;
-using quadavan.Configuration.Dto;
-using quadavan.Configuration.Host.Dto;
 using Microsoft.Extensions.Configuration;
 using quadavan.Entities;
 using quadavan.ServiceCore.Shared;

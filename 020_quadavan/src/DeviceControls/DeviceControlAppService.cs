@@ -22,9 +22,9 @@ using Abp.Web.Models;
 using static NUglify.Helpers.NUglifyExtensions;
 using quadavan.ServiceDistribution;
 using Abp.Extensions;
-using static quadavan.Core.Shared.AppCommonEnums;
 using quadavan.Authorization.Roles;
 using Abp.Application.Services.Dto;
+using quadavan.Authorization;
 
 namespace quadavan.DeviceControls
 {

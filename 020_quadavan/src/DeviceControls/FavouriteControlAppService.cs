@@ -14,6 +14,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json;
 using System.Threading.Tasks;
+using quadavan.Authorization;
 
 namespace quadavan.DeviceControls
 {
@@ -71,7 +72,7 @@ namespace quadavan.DeviceControls
                 deviceConfigData.ConfigData = JsonSerializer.Serialize(input.DeviceActionStoreTypes);
                 await _deviceConfigRepository.InsertOrUpdateAsync(deviceConfigData);
 
-                await RaiseDbActionEventAsync(input.StoreType, DbActionType.Update, (int)AbpSession.UserId, input.Name);
+                await RaiseDbActionEventAsync(input.StoreType, DbActionType.Modified, (int)AbpSession.UserId, input.Name);
             }
 
         }
@@ -100,7 +101,7 @@ namespace quadavan.DeviceControls
             deviceConfigData.ConfigData = JsonSerializer.Serialize(input.DeviceActionStoreTypes);
             await _deviceConfigRepository.InsertAsync(deviceConfigData);
 
-            await RaiseDbActionEventAsync(input.StoreType, DbActionType.Create, (int)AbpSession.UserId, input.Name);
+            await RaiseDbActionEventAsync(input.StoreType, DbActionType.Added, (int)AbpSession.UserId, input.Name);
         }
 
         public async Task<FavouriteForViewOldDto> GetControlFavouriteForView(int id)

@@ -9,6 +9,7 @@ using quadavan.Entities;
 using quadavan.ServiceCore.Shared;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Http;
+using quadavan.Authorization;
 
 namespace quadavan.DeviceControls
 {

@@ -14,7 +14,6 @@ using quadavan.Authorization;
 using quadavan.Dto;
 using quadavan.Entities;
 using quadavan.Entities.Dtos;
-using quadavan.Extensions;
 using quadavan.Services;
 using quadavan.ServiceCore.Api;
 using quadavan.ServiceCore.Messages;
@@ -95,7 +94,7 @@ namespace quadavan.DeviceControls
 
                 await _deviceConfigRepository.InsertOrUpdateAsync(deviceConfig);
 
-                await RaiseDbActionEventAsync(favourite.Type, DbActionType.Update, (int)AbpSession.UserId.Value, input.Name);
+                await RaiseDbActionEventAsync(favourite.Type, DbActionType.Modified, (int)AbpSession.UserId.Value, input.Name);
             }
         }
 
@@ -170,7 +169,7 @@ namespace quadavan.DeviceControls
 
             await _deviceConfigRepository.InsertAsync(deviceConfig);
 
-            await RaiseDbActionEventAsync(favourite.Type, DbActionType.Insert, (int)AbpSession.UserId.Value, input.Name);
+            await RaiseDbActionEventAsync(favourite.Type, DbActionType.Added, (int)AbpSession.UserId.Value, input.Name);
         }
 
         public async Task<FavouriteForViewDto> GetControlFavouriteForView(int id)

@@ -355,7 +355,7 @@ namespace quadavan.Entities
             {
                 var configData = ProcessAlarmGroupData(input);
                 var deviceInput = new CreateOrEditDeviceDto() { Type = DeviceType.AlarmGroup, Name = input.Name, ConfigData = configData };
-                await _auditHelper.InitAsync(deviceInput, alarmGroup, (int)AbpSession.UserId.Value, _deviceRepository, DbActionType.Changed);
+                await _auditHelper.InitAsync(deviceInput, alarmGroup, (int)AbpSession.UserId.Value, _deviceRepository, DbActionType.Modified);
                 _auditHelper.AddDeviceChangesLog(true);
                 alarmGroup.Name = input.Name;
                 _configUid = alarmGroup.DeviceUid;

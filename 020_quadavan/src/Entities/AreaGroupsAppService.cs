@@ -14,7 +14,6 @@ using AutoMapper;
 using Abp.Localization;
 using System.Text.Json;
 using quadavan.Entities.Dtos;
-using quadavan.Entities.Dtos.Dto.General;
 using Abp.Domain.Uow;
 using quadavan.Entities.AlarmGroups.Dtos;
 
@@ -194,7 +193,7 @@ namespace quadavan.Entities
                     Name = input.Name,
                     ConfigData = configData
                 };
-                await _areaGroupAuditHelper.InitAsync(audiInput, areaGroup, (int)AbpSession.UserId.Value, _deviceRepository, DbActionType.Update);
+                await _areaGroupAuditHelper.InitAsync(audiInput, areaGroup, (int)AbpSession.UserId.Value, _deviceRepository, DbActionType.Modified);
                 _areaGroupAuditHelper.AddDeviceChangesLog();
 
                 areaGroup.Name = input.Name;

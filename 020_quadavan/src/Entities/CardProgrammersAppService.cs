@@ -29,6 +29,7 @@ using quadavan.ServiceCore.Shared;
 using quadavan.Services;
 using quadavan.Services.ConfigDataParser;
 using quadavan.Storage;
+using quadavan.Authorization;
 
 namespace quadavan.Entities
 {
@@ -125,7 +126,7 @@ namespace quadavan.Entities
             }
             
             // Runs after the insert, so the audit sees the final id and DeviceUid.
-            await _scpAuditHelper.InitAsync(input, umsDevice, (int)AbpSession.UserId.Value, _deviceRepository, DbActionType.Created);
+            await _scpAuditHelper.InitAsync(input, umsDevice, (int)AbpSession.UserId.Value, _deviceRepository, DbActionType.Added);
     
  
             
@@ -158,7 +159,7 @@ namespace quadavan.Entities
 
                 // Audit entries are gathered before ObjectMapper.Map overwrites umsDevice.
                 // Otherwise old and new values would be equal.
-                await _scpAuditHelper.InitAsync(input, umsDevice, (int)AbpSession.UserId.Value, _deviceRepository, DbActionType.Updated);
+                await _scpAuditHelper.InitAsync(input, umsDevice, (int)AbpSession.UserId.Value, _deviceRepository, DbActionType.Modified);
 
                 _umsAuditInfo = _scpAuditHelper.GetUmsAuditInfo();
 

@@ -16,8 +16,6 @@ using quadavan.Authorization;
 using quadavan.Entities.Common;
 using quadavan.Entities.Dtos;
 using quadavan.EntityFrameworkCore;
-using quadavan.Exceptions;
-using quadavan.ListAppService;
 using quadavan.Services;
 using quadavan.ServiceCore;
 using quadavan.ServiceCore.Shared;
@@ -27,7 +25,6 @@ using Abp;
 using quadavan.Auditing;
 using System.Linq.Expressions;
 using System.Collections;
-using quadavan.Extension;
 
 namespace quadavan.Entities
 {
@@ -133,7 +130,7 @@ namespace quadavan.Entities
                 }
                 else if (_auditId > 0)
                 {
-                    await RaiseDbActionEventAsync(DeviceType.System, DbActionType.Create, _auditId, L("CardholderMaintenance"));
+                    await RaiseDbActionEventAsync(DeviceType.System, DbActionType.Added, _auditId, L("CardholderMaintenance"));
                 }
             };
 
@@ -181,7 +178,7 @@ namespace quadavan.Entities
                 DeviceName = L("CardholderMaintenance"),
                 EventUid = system.DeviceUid,
                 DeviceType = DeviceType.CardholderMaintenance,
-                DbActionType = DbActionType.Update,
+                DbActionType = DbActionType.Modified,
                 SiteId = system.SiteId,
                 RegionId = system.RegionId,
                 TenantId = system.TenantId,

@@ -130,7 +130,7 @@ namespace quadavan.Entities
             }
             input.Id = insertedId;
 
-            await RaiseDbActionEventAsync(DeviceType.CustomField, DbActionType.CREATE, (int)input.Id, 
+            await RaiseDbActionEventAsync(DeviceType.CustomField, DbActionType.Added, (int)input.Id, 
                 $"{input.CustomType} {JsonSerializer.Serialize(input.ResourceLabelTexts)}");
         }
         /// <summary>
@@ -225,7 +225,7 @@ namespace quadavan.Entities
             if (customField != null)
             {
                _customFieldAuditHelper.InitCustomFieldAudit(input, customField,
-                    userId: (int)AbpSession.UserId, DbActionType.UPDATE);
+                    userId: (int)AbpSession.UserId, DbActionType.Modified);
 
                 var updatedCustomField = new CustomField { Id = input.Id.Value, CustomType = customField.CustomType, TenantId= customField.TenantId,
                     ResourceLabels = TranslateResourceLabels(customField.ResourceLabels) }; // translate resourcelabel before update
@@ -260,7 +260,7 @@ namespace quadavan.Entities
                     await _customFieldRepository.DeleteAsync(input.Id);
                     await DeleteResourceLabelsAsync(customField);
                     await _customMapRepository.GetAll().Where(x => x.MapType == MappingType.UserCustomField && x.ItemId == customField.Id).ExecuteDeleteAsync();
-                    await RaiseDbActionEventAsync(DeviceType.CustomField, DbActionType.DELETE, input.Id,
+                    await RaiseDbActionEventAsync(DeviceType.CustomField, DbActionType.Deleted, input.Id,
                     $"{customField.CustomType} {TranslateResourceLabels(customField.ResourceLabels)}");
                 }
             }
@@ -382,7 +382,7 @@ namespace quadavan.Entities
                         db.CustomFields.Remove(cf);
                         var customFieldAuditHelper = new CustomFieldAuditHelper(_localizationManager);
                         customFieldAuditHelper.InitCustomFieldAudit(null, cf,
-                              userId: _userId, DbActionType.DELETE);
+                              userId: _userId, DbActionType.Deleted);
                         await customFieldAuditHelper.SendAuditLog();
                     }
                     mapList.Add(id);
@@ -541,7 +541,7 @@ namespace quadavan.Entities
                 if (customField != null)
                 {
                     _customFieldAuditHelper.InitCustomFieldAudit(null, customField,
-                      userId: userId, DbActionType.UPDATE);
+                      userId: userId, DbActionType.Modified);
 
                     var listToProcess = await db.CustomMaps.
                         Where(cmap => cmap.MapType == MappingType.Selected && cmap.PrimaryId == userId).ToListAsync();

@@ -20,8 +20,6 @@ using System.Text.Json;
 using System.Threading.Tasks;
 using quadavan;
 using quadavan.Authorization;
-using quadavan.Authorization.Groups;
-using quadavan.Authorization.Permissions;
 using quadavan.Authorization.Users;
 using quadavan.Entities.Dtos;
 using quadavan.ServiceCore.Api;
@@ -397,7 +395,7 @@ namespace quadavan.Entities
             var user = GetCurrentUser().Id;
             var util = await GetCurrentUserAsync();
             // AbpSession.UserId.Value throws if the session has no user.
-            _userAuditHelper.InitUserAudit(util, (int)AbpSession.UserId.Value, DbActionType.Edit);
+            _userAuditHelper.InitUserAudit(util, (int)AbpSession.UserId.Value, DbActionType.Modified);
             var output = await _operatorRepository.GetAll().Where(oper => oper.UserId == user).FirstOrDefaultAsync();
             if (output != null)
             {
@@ -490,7 +488,7 @@ namespace quadavan.Entities
             }
             // widgetName and pageName are used only for this audit text, for example "Doors from
             // Main".
-            await RaiseDbActionEventAsync(DeviceType.DashboardWidget, DbActionType.Delete, 0, widgetName + " from " + pageName);
+            await RaiseDbActionEventAsync(DeviceType.DashboardWidget, DbActionType.Deleted, 0, widgetName + " from " + pageName);
             return new ApiResponse
             {
                 StatusCode = StatusCode.Success

@@ -17,6 +17,7 @@ using NUglify.Helpers;
 using quadavan.Auditing;
 using quadavan.Entities.Dtos;
 using quadavan.ServiceCore.Shared;
+using quadavan.Authorization;
 
 namespace quadavan.Entities
 {
@@ -376,7 +377,7 @@ namespace quadavan.Entities
 
                 // The audit snapshot is taken before Name is overwritten, so old and new values
                 // can both be recorded.
-                await _doorGroupAuditHelper.InitAsync(dto, doorGroup, (int)AbpSession.UserId, _deviceRepository, DbActionType.Update);
+                await _doorGroupAuditHelper.InitAsync(dto, doorGroup, (int)AbpSession.UserId, _deviceRepository, DbActionType.Modified);
                 _doorGroupAuditHelper.AddDeviceChangesLog();
 
                 doorGroup.Name = input.Name;

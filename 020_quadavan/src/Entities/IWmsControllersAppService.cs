@@ -1,7 +1,6 @@
 using System.Threading.Tasks;
 using Abp.Application.Services;
 using Abp.Application.Services.Dto;
-using quadavan.Common;
 using quadavan.Entities.Dtos;
 using quadavan.ServiceCore.Shared;
 

@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 using Abp.Application.Services;
 using Abp.Application.Services.Dto;
 using quadavan.Dto;
-using quadavan.Entities.Common.Dtos;
 using quadavan.Entities.Dtos;
 using quadavan.ServiceCore.Shared;
 

@@ -12,7 +12,6 @@ using Microsoft.EntityFrameworkCore;
 using quadavan.ServiceCore.Shared;
 using quadavan.Entities;
 using quadavan.Entities.Dtos;
-using quadavan.Extensions;
 
 namespace quadavan.Entities
 {

@@ -29,7 +29,6 @@ using quadavan.ServiceCore.Messages;
 
 using quadavan.Auditing;
 using quadavan.Entities.Dtos;
-using quadavan.Messages.Notification;
 using System.Text;
 
 namespace quadavan.Entities
@@ -260,7 +259,7 @@ namespace quadavan.Entities
                     operatorId = (int)GetCurrentUser().Id;
                 }
 
-                await _auditHelper.InitAsync(dto, device, operatorId, _deviceRepository, DbActionType.Delete);
+                await _auditHelper.InitAsync(dto, device, operatorId, _deviceRepository, DbActionType.Deleted);
 
                 if (!string.IsNullOrEmpty(device.DeviceUid))
                 {
@@ -275,7 +274,7 @@ namespace quadavan.Entities
                 {
                     // A device without a UID has nothing on a panel to update, so an operator
                     // event is raised instead.
-                    await RaiseDbActionEventAsync(device.Type, DbActionType.Delete, (int)AbpSession.UserId.Value, device.Name);
+                    await RaiseDbActionEventAsync(device.Type, DbActionType.Deleted, (int)AbpSession.UserId.Value, device.Name);
                 }
 
                 await _deviceRepository.DeleteAsync(id);
@@ -470,7 +469,7 @@ namespace quadavan.Entities
                     _auditHelper = new AuditHelper();
                 }
 
-                await _auditHelper.InitAsync(input, umsDevice, (int)AbpSession.UserId.Value, _deviceRepository, DbActionType.Create);
+                await _auditHelper.InitAsync(input, umsDevice, (int)AbpSession.UserId.Value, _deviceRepository, DbActionType.Added);
                 await _auditHelper.SendAuditLog();
             }
             return umsDevice;

@@ -17,7 +17,6 @@ using NUglify.Helpers;
 using quadavan.Authorization;
 using quadavan.Dto;
 using quadavan.Entities.Dtos;
-using quadavan.Extensions;
 using quadavan.ServiceCore.Shared;
 
 namespace quadavan.Entities

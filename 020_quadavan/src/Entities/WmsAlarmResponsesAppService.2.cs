@@ -166,7 +166,7 @@ namespace quadavan.Entities
                 foreach (var alarmResponse in alarmResponses)
                 {
                     var auditHelper = new AlarmResponseAuditHelper();
-                    auditHelper.InitAlarmResponseAudit(null, alarmResponse, _userId, DbActionType.Delete);
+                    auditHelper.InitAlarmResponseAudit(null, alarmResponse, _userId, DbActionType.Deleted);
                     await auditHelper.SendAuditLog();
                 }
                 
@@ -208,7 +208,7 @@ namespace quadavan.Entities
             input.Id = entityId;
 
             var keyValues = new List<string>() { L("ResponseId") + ": " + input.ResponseId, L("ResponseText") + ": " + input.Text };
-            await  RaiseDbActionEventAsync(DeviceType.ResponseText, DbActionType.Create, input.Id.Value, string.Join(", ", keyValues));
+            await  RaiseDbActionEventAsync(DeviceType.ResponseText, DbActionType.Added, input.Id.Value, string.Join(", ", keyValues));
         }
 
         [AbpAuthorize("Pages.Administration.AlarmResponses.Edit")]
@@ -217,7 +217,7 @@ namespace quadavan.Entities
             var alarmResponse = await _alarmResponseRepository.FirstOrDefaultAsync((int)input.Id);
             if (alarmResponse != null)
             {
-                _alarmResponseAuditHelper.InitAlarmResponseAudit(input, alarmResponse, (int)AbpSession.UserId.Value, DbActionType.Update);
+                _alarmResponseAuditHelper.InitAlarmResponseAudit(input, alarmResponse, (int)AbpSession.UserId.Value, DbActionType.Modified);
 
                 _alarmResponseAuditHelper.AddAlarmResponseTextChangeLog(input, alarmResponse);
                 
@@ -252,7 +252,7 @@ namespace quadavan.Entities
                 await _alarmResponseRepository.DeleteAsync(input.Id);
 
                 var auditHelper = new AlarmResponseAuditHelper();
-                auditHelper.InitAlarmResponseAudit(null, alarmResponse, (int)AbpSession.UserId.Value, DbActionType.Delete);
+                auditHelper.InitAlarmResponseAudit(null, alarmResponse, (int)AbpSession.UserId.Value, DbActionType.Deleted);
                 await auditHelper.SendAuditLog();
             }
         }

@@ -16,12 +16,13 @@ using quadavan.Entities.Dtos;
 using quadavan.EntityFrameworkCore;
 using quadavan.Services;
 using quadavan.ServiceCore.Shared;
+using quadavan.Authorization;
 
 namespace quadavan.Entities
 {
     [AbpAuthorize(
-        PermissionNames.Pages_Administration_AlarmResponses,
-        PermissionNames.Pages_Alarms)]
+        AppPermissions.Pages_Administration_AlarmResponses,
+        AppPermissions.Pages_Alarms)]
     public class WmsAlarmResponsesAppService : quadavanCommonListAppServiceBase, IWmsAlarmResponsesAppService
     {
         private readonly IRepository<AlarmResponse> _alarmResponseRepository;
@@ -153,7 +154,7 @@ namespace quadavan.Entities
 
 
 
-        [AbpAuthorize(PermissionNames.Pages_Administration_AlarmResponses)]
+        [AbpAuthorize(AppPermissions.Pages_Administration_AlarmResponses)]
         public async Task<AlarmResponseEditDto> GetAlarmResponseForEdit(EntityDto input)
         {
             var alarmResponse = await _alarmResponseRepository.FirstOrDefaultAsync(input.Id);
@@ -174,7 +175,7 @@ namespace quadavan.Entities
             return input.Id.Value;
         }
 
-        [AbpAuthorize(PermissionNames.Pages_Administration_AlarmResponses_Create)]
+        [AbpAuthorize(AppPermissions.Pages_Administration_AlarmResponses_Create)]
         protected virtual async Task Create(AlarmResponseEditDto input)
         {
             var alarmResponse = ObjectMapper.Map<AlarmResponse>(input);
@@ -195,7 +196,7 @@ namespace quadavan.Entities
                 input.Id.Value, string.Join(", ", auditValues));
         }
 
-        [AbpAuthorize(PermissionNames.Pages_Administration_AlarmResponses_Edit)]
+        [AbpAuthorize(AppPermissions.Pages_Administration_AlarmResponses_Edit)]
         protected virtual async Task Update(AlarmResponseEditDto input)
         {
             var alarmResponse = await _alarmResponseRepository.FirstOrDefaultAsync((int)input.Id);
@@ -225,7 +226,7 @@ namespace quadavan.Entities
             }
         }
 
-        [AbpAuthorize(PermissionNames.Pages_Administration_AlarmResponses_Delete)]
+        [AbpAuthorize(AppPermissions.Pages_Administration_AlarmResponses_Delete)]
         public async Task Delete(EntityDto input)
         {
             var alarmResponse = await _alarmResponseRepository.FirstOrDefaultAsync(input.Id);

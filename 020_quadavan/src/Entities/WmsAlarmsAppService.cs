@@ -12,7 +12,6 @@ using System.Linq.Dynamic.Core;
 using System.Threading.Tasks;
 using System.Runtime;
 using quadavan.Entities.Dtos;
-using quadavan.UmsCore.Shared;
 using quadavan.ServiceCore.Shared;
 using AutoMapper.Internal.Mappers;
 using System.Linq.Expressions;
@@ -285,7 +284,7 @@ namespace quadavan.Entities
                 var auditHelper = new AlarmAuditHelper();
                 // The audit type is taken from the state before deletion. The entry is sent only
                 // if the alarm service reports success.
-                auditHelper.InitAlarmAudit(alarm.AlarmState == AlarmState.UnAcked ? AlarmType.AlarmsUnAcked : AlarmType.AlarmsFollowUp, new AlarmViewDto() { Id = alarm.Id, AlarmDescription = alarmDesc }, _userId, DbActionType.Delete);
+                auditHelper.InitAlarmAudit(alarm.AlarmState == AlarmState.UnAcked ? AlarmType.AlarmsUnAcked : AlarmType.AlarmsFollowUp, new AlarmViewDto() { Id = alarm.Id, AlarmDescription = alarmDesc }, _userId, DbActionType.Deleted);
                 var result = await AlarmServiceClient.DeleteAlarm(alarm.AlarmUid);
                 if (result)
                 {
@@ -337,7 +336,7 @@ namespace quadavan.Entities
                             if (!string.IsNullOrEmpty(alarmDesc))
                             {
                                 var auditHelper = new AlarmAuditHelper();
-                                auditHelper.InitAlarmAudit(alarm.AlarmState == AlarmState.UnAcked ? AlarmType.AlarmsUnAcked : AlarmType.AlarmsFollowUp, new AlarmViewDto() { Id = alarm.Id, AlarmDescription = alarmDesc }, _userId, DbActionType.Delete);
+                                auditHelper.InitAlarmAudit(alarm.AlarmState == AlarmState.UnAcked ? AlarmType.AlarmsUnAcked : AlarmType.AlarmsFollowUp, new AlarmViewDto() { Id = alarm.Id, AlarmDescription = alarmDesc }, _userId, DbActionType.Deleted);
                                 await auditHelper.SendAuditLog();
                             }
                         }
@@ -372,7 +371,7 @@ namespace quadavan.Entities
                 var auditHelper = new AlarmAuditHelper();
                 // The audit category reflects the state before acknowledging. The response text is
                 // recorded with the entry.
-                auditHelper.InitAlarmAudit(alarm.AlarmState == AlarmState.UnAcked ? AlarmType.AlarmsUnAcked : AlarmType.AlarmsFollowUp, new AlarmViewDto() { Id = alarm.Id, AlarmUid = alarm.AlarmUid, AlarmDescription = alarmDesc }, input.Response, (int)GetCurrentUser().Id, DbActionType.Edit);
+                auditHelper.InitAlarmAudit(alarm.AlarmState == AlarmState.UnAcked ? AlarmType.AlarmsUnAcked : AlarmType.AlarmsFollowUp, new AlarmViewDto() { Id = alarm.Id, AlarmUid = alarm.AlarmUid, AlarmDescription = alarmDesc }, input.Response, (int)GetCurrentUser().Id, DbActionType.Modified);
                 var result = await AlarmServiceClient.AcknowledgeAlarm(new AcknowledgeAlarmMsg() { UserId = (int)GetCurrentUser().Id, AlarmUid = alarm.AlarmUid, ResponseText = input.Response });
                 if (result)
                 {
@@ -413,7 +412,7 @@ namespace quadavan.Entities
                             var alarmDesc = db.AlarmTransactions.Where(e => e.AlarmHeaderId == alarm.Id).Select(x => x.AlarmDescription).FirstOrDefault();
                             var auditHelper = new AlarmAuditHelper();
                             auditHelper.InitAlarmAudit(alarm.AlarmState == AlarmState.UnAcked ? AlarmType.AlarmsUnAcked : AlarmType.AlarmsFollowUp, new 
-                            AlarmViewDto() { Id = alarm.Id, AlarmUid = alarm.AlarmUid, AlarmDescription = alarmDesc }, _response, _userId, DbActionType.Edit);
+                            AlarmViewDto() { Id = alarm.Id, AlarmUid = alarm.AlarmUid, AlarmDescription = alarmDesc }, _response, _userId, DbActionType.Modified);
                             await auditHelper.SendAuditLog();
                         }
                         else 
@@ -462,7 +461,7 @@ namespace quadavan.Entities
                 var auditHelper = new AlarmAuditHelper();
                 // Here the audit entry is sent before the delete and regardless of its result,
                 // unlike the single and batch deletes.
-                auditHelper.InitAlarmAudit(AlarmType.AlarmsAll, new AlarmViewDto() { AlarmUid = allAlarmUid, AlarmDescription = string.Empty }, _userId, DbActionType.Delete);
+                auditHelper.InitAlarmAudit(AlarmType.AlarmsAll, new AlarmViewDto() { AlarmUid = allAlarmUid, AlarmDescription = string.Empty }, _userId, DbActionType.Deleted);
                 await auditHelper.SendAuditLog();
                 await AlarmServiceClient.DeleteAlarm(allAlarmUid);
             }

@@ -13,10 +13,10 @@ using Microsoft.EntityFrameworkCore;
 using Abp.Domain.Repositories;
 using quadavan.ServiceCore.Shared;
 using quadavan.Entities.Dtos;
-using quadavan.Core.Utils;
 using quadavan.Service;
 using quadavan.Services;
 using quadavan.Auditing;
+using quadavan.Authorization;
 
 namespace quadavan.Entities
 {
@@ -145,7 +145,7 @@ namespace quadavan.Entities
 						{
 							await db.Database.ExecuteSqlInterpolatedAsync($"delete from UmsDevice where Id = {id}");
 							var name = dev.Name;
-							await RaiseDbActionEventAsync(dev.Type, DbActionType.Delete, id, name, _userId, _tenantId);
+							await RaiseDbActionEventAsync(dev.Type, DbActionType.Deleted, id, name, _userId, _tenantId);
 						}
 					}
 					mapList.Add(id);
@@ -205,7 +205,7 @@ namespace quadavan.Entities
 			input.Id = api.Id;
 			api.DeviceUid = UidHelper.BuildDeviceUid(input.ApiType, 0, api.Id);
 			_deviceRepository.Update(api);
-			await this.RaiseDbActionEventAsync(input.ApiType, DbActionType.Add, input.Id, input.Name);
+			await this.RaiseDbActionEventAsync(input.ApiType, DbActionType.Added, input.Id, input.Name);
 		}
 
 		[AbpAuthorize(AppPermissions.Pages_ExternalApis)]
@@ -217,7 +217,7 @@ namespace quadavan.Entities
 				throw new UserFriendlyException((int)ApplicationErrorCode.InvalidApiId, L("InvalidApiId"));
 			await CheckAllowedRegionPermission(api.RegionId);
 
-			_apiAuditHelper.InitApiAudit(input, api, (int)AbpSession.UserId.Value, DbActionType.Update);
+			_apiAuditHelper.InitApiAudit(input, api, (int)AbpSession.UserId.Value, DbActionType.Modified);
 			_apiAuditHelper.AddApiNameChangeLog(input, api);
 			_apiAuditHelper.AddApiChangesLog(input, api);
 
@@ -262,7 +262,7 @@ namespace quadavan.Entities
 				await CheckAllowedRegionPermission(api.RegionId);
 				await _deviceRepository.DeleteAsync(input.Id);
 
-				_apiAuditHelper.InitApiAudit(null, api, (int)AbpSession.UserId.Value, DbActionType.Delete);
+				_apiAuditHelper.InitApiAudit(null, api, (int)AbpSession.UserId.Value, DbActionType.Deleted);
 				await _apiAuditHelper.SendAuditLog();
 			}
 		}

@@ -24,7 +24,6 @@ using System.Text.Json;
 using System.Threading.Tasks;
 using System.Transactions;
 using quadavan.Auditing;
-using quadavan.Common;
 using quadavan.DeviceControls;
 using quadavan.DeviceControls.Dtos;
 using quadavan.EntityFrameworkCore;
@@ -32,8 +31,8 @@ using quadavan.Entities;
 using quadavan.Entities.Dtos;
 using quadavan.Organizations;
 using quadavan.Services;
-using quadavan.Services.Dto;
 using quadavan.ServiceCore.Shared;
+using quadavan.Authorization;
 
 namespace quadavan.Entities
 {

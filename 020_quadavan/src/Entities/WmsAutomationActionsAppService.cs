@@ -20,14 +20,12 @@ using System.Threading.Tasks;
 using quadavan.Authorization;
 using quadavan.Auditing;
 using quadavan.DeviceControls;
-using quadavan.DeviceControls.Device.Temperature;
 using quadavan.DeviceControls.Dtos;
 using quadavan.EntityFrameworkCore;
 using quadavan.Entities;
 using quadavan.Entities.Dtos;
 using quadavan.ServiceCore.Shared;
 using quadavan.Services;
-using static quadavan.AppEnums;
 
 namespace quadavan.Entities
 {
@@ -213,7 +211,7 @@ namespace quadavan.Entities
                     {
                         db.AutomationActions.Remove(action);
                         AutomationAuditHelper audit = new AutomationAuditHelper();
-                        audit.InitAutomationAudit(null, action.Copy(), _userId, await GetParentName(action.AutomationId, db), DbActionType.Delete, await Describe(action, db));
+                        audit.InitAutomationAudit(null, action.Copy(), _userId, await GetParentName(action.AutomationId, db), DbActionType.Deleted, await Describe(action, db));
                         await audit.SendAuditLog();
                     }
                     mapList.Add(id);
@@ -358,7 +356,7 @@ namespace quadavan.Entities
                 using (quadavanDbContext db = quadavanServiceDbContext.CreateDbContext())
                 {
                     AutomationAuditHelper auditHelper = new AutomationAuditHelper();
-                    auditHelper.InitAutomationAudit(null, action, _userId, await GetParentName(action.AutomationId, db), DbActionType.Create, await Describe(action, db));
+                    auditHelper.InitAutomationAudit(null, action, _userId, await GetParentName(action.AutomationId, db), DbActionType.Added, await Describe(action, db));
                     await auditHelper.SendAuditLog();
                 }
             };
@@ -405,7 +403,7 @@ namespace quadavan.Entities
                 // The audit is given a copy taken before mapping, so the old values survive for
                 // the change log built after mapping. AbpSession.UserId must have a value here, or
                 // .Value throws.
-                auditHelper.InitAutomationAudit(input, action.Copy(), (int)AbpSession.UserId.Value, await GetParentName(action.AutomationId, null), DbActionType.Update, null);
+                auditHelper.InitAutomationAudit(input, action.Copy(), (int)AbpSession.UserId.Value, await GetParentName(action.AutomationId, null), DbActionType.Modified, null);
 
                 ObjectMapper.Map(input, action);
                 await _automationActionRepository.UpdateAsync(action);
@@ -432,7 +430,7 @@ namespace quadavan.Entities
                     using (quadavanDbContext db = quadavanServiceDbContext.CreateDbContext())
                     {
                         AutomationAuditHelper auditHelper = new AutomationAuditHelper();
-                        auditHelper.InitAutomationAudit(null, action, _userId, await GetParentName(action.AutomationId, db), DbActionType.Delete, await Describe(action, db));
+                        auditHelper.InitAutomationAudit(null, action, _userId, await GetParentName(action.AutomationId, db), DbActionType.Deleted, await Describe(action, db));
                         await auditHelper.SendAuditLog();
                     }
                 };

@@ -15,14 +15,11 @@ using System.ComponentModel.DataAnnotations;
 using System.Linq;
 using System.Linq.Dynamic.Core;
 using System.Threading.Tasks;
-using quadavan.Attribute;
 using quadavan.Auditing;
 using quadavan.Authorization.Users;
-using quadavan.Common;
 using quadavan.Entities.Dtos;
 using quadavan.EntityFrameworkCore;
 using quadavan.Services;
-using quadavan.ServiceCore.Dto;
 using quadavan.ServiceCore.Shared;
 using static quadavan.Auditing.AutomationAuditHelper;
 
@@ -33,7 +30,7 @@ namespace quadavan.Entities
     {
         private readonly IRepository<AutomationTrigger> _automationTriggerRepository;
         private readonly IRepository<Region> _regionRepository;
-        private readonly IUserRepository _userRepository;
+        private readonly IRepository<User, long> _userRepository;
         private AutomationAuditHelper _automationAuditHelper;
         private IWmsEventCatAppService _eventCatAppService;
         private readonly IServiceResourceManager _serviceWmsPlusResourceManager;
@@ -42,7 +39,7 @@ namespace quadavan.Entities
             IUnitOfWorkManager unitOfWorkManager,
             IRepository<Device> deviceRepository,
             IRepository<Region> regionRepository,
-            IUserRepository userRepository,
+            IRepository<User, long> userRepository,
             IServicePermissionManager servicePermissionManager,
             IServiceResourceManager serviceWmsPlusResourceManager,
             IRepository<AutomationTrigger> automationTriggerRepository,
@@ -316,7 +313,7 @@ namespace quadavan.Entities
                     {
                         scope.AutomationTriggers.Remove(trigger);
                         var audit = new AutomationAuditHelper();
-                        audit.InitAutomationAudit(null, trigger.Copy(), _userId, await GetParentName(trigger.AutomationId, scope), DbActionType.Delete, await Describe(trigger, scope));
+                        audit.InitAutomationAudit(null, trigger.Copy(), _userId, await GetParentName(trigger.AutomationId, scope), DbActionType.Deleted, await Describe(trigger, scope));
                         await audit.SendAuditLog();
                     }
 
@@ -472,7 +469,7 @@ namespace quadavan.Entities
                 using (var scope = quadavanServiceDbContext.CreateDbContext())
                 {
                     var audit = new AutomationAuditHelper();
-                    audit.InitAutomationAudit(null, trigger, _userId, await GetParentName(trigger.AutomationId, scope), DbActionType.Insert, await Describe(trigger, scope));
+                    audit.InitAutomationAudit(null, trigger, _userId, await GetParentName(trigger.AutomationId, scope), DbActionType.Added, await Describe(trigger, scope));
                     await audit.SendAuditLog();
                 }
             };
@@ -508,7 +505,7 @@ namespace quadavan.Entities
             {
                 await ValidateInputData(input);
                 var audit = new AutomationAuditHelper();
-                audit.InitAutomationAudit(input, trigger.Copy(), (int)AbpSession.UserId.Value, await GetParentName(trigger.AutomationId, null), DbActionType.Update, null);
+                audit.InitAutomationAudit(input, trigger.Copy(), (int)AbpSession.UserId.Value, await GetParentName(trigger.AutomationId, null), DbActionType.Modified, null);
                 ObjectMapper.Map(input, trigger);
                 await _automationTriggerRepository.UpdateAsync(trigger);
                 await audit.AddDeviceChangesLog(trigger, new AutomationAuditHelper.DeviceNameFromUid(DeviceNameFromUid), new AutomationAuditHelper.TzNameFromId(TzNameFromId));
@@ -531,7 +528,7 @@ namespace quadavan.Entities
                     using (var scope = quadavanServiceDbContext.CreateDbContext())
                     {
                         var audit = new AutomationAuditHelper();
-                        audit.InitAutomationAudit(null, trigger, _userId, await GetParentName(trigger.AutomationId, scope), DbActionType.Delete, await Describe(trigger, scope));
+                        audit.InitAutomationAudit(null, trigger, _userId, await GetParentName(trigger.AutomationId, scope), DbActionType.Deleted, await Describe(trigger, scope));
                         await audit.SendAuditLog();
                     }
                 };

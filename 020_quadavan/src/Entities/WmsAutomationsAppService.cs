@@ -17,6 +17,7 @@ using Abp.Linq.Extensions;
 using NPOI.Util;
 using quadavan.Entities.Dtos;
 using quadavan.Services;
+using quadavan.Authorization;
 
 
 namespace quadavan.Entities
@@ -211,7 +212,7 @@ namespace quadavan.Entities
             // Raised after commit so listeners see the saved row. input.Id now holds the new Id.
             _unitOfWorkManager.Current.Completed += async (sender, args) =>
             {
-                await RaiseDbActionEventAsync(DeviceType.Automation, DbActionType.Created, input.Id, input.Name);
+                await RaiseDbActionEventAsync(DeviceType.Automation, DbActionType.Added, input.Id, input.Name);
             };
         }
 
@@ -226,7 +227,7 @@ namespace quadavan.Entities
 
                 // The snapshot is taken before mapping, because Map below writes the input onto
                 // the tracked entity.
-                audit.InitAutomationAudit(input, automation.Copy(), (int)AbpSession.UserId, DbActionType.Updated);
+                audit.InitAutomationAudit(input, automation.Copy(), (int)AbpSession.UserId, DbActionType.Modified);
 
                 audit.AddDeviceChangesLog(ObjectMapper.Map(input, automation), false);
                 // The audit log is sent only once the changes are committed.

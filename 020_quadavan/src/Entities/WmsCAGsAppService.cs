@@ -22,12 +22,10 @@ using quadavan.EntityFrameworkCore;
 using quadavan.Services;
 using quadavan.ServiceCommon.Shared.Helpers;
 using quadavan.ServiceCore.Api;
-using quadavan.Utilities.Common;
 using ServiceCore.Shared.Utilities;
 using quadavan.Authorization.Users;
 using quadavan.ServiceCore.Messages;
 using Abp.Runtime.Session;
-using quadavan.Entities.Zones.Dtos;
 using static quadavan.ServiceCommon.Shared.Constants.TcDefaultConstants;
 using System.Text.Json;
 using quadavan.ServiceCore.Shared;
@@ -227,7 +225,7 @@ namespace quadavan.Entities
                     DeviceName = input.Name,
                     EventUid = UidHelper.BuildDeviceUid(DeviceType.AccessGroup, mellalio.ControllerId, mellalio.Id),
                     DeviceType = DeviceType.AccessGroup,
-                    DbActionType = DbActionType.Create,
+                    DbActionType = DbActionType.Added,
                     SiteId = controller?.SiteId,
                     RegionId = controller?.RegionId,
                     TenantId = mellalio.TenantId,
@@ -293,7 +291,7 @@ namespace quadavan.Entities
                     DeviceName = input.Name,
                     EventUid = _mellalioUid,
                     DeviceType = DeviceType.AccessGroup,
-                    DbActionType = DbActionType.Update,
+                    DbActionType = DbActionType.Modified,
                     SiteId = controller?.SiteId,
                     RegionId = controller?.RegionId,
                     ChangeLogs = new List<ChangeLog>()
@@ -381,7 +379,7 @@ namespace quadavan.Entities
                     DeviceName = mellalio.Name,
                     EventUid = UidHelper.BuildDeviceUid(DeviceType.AccessGroup, mellalio.ControllerId, mellalio.Id),
                     DeviceType = DeviceType.AccessGroup,
-                    DbActionType = DbActionType.Delete,
+                    DbActionType = DbActionType.Deleted,
                     SiteId = controller?.SiteId,
                     RegionId = controller?.RegionId,
                     ChangeLogs = new List<ChangeLog>()

@@ -14,6 +14,7 @@ namespace quadavan.Entities
 {
     public partial class WmsCardHoldersAppService : quadavanMELLALIOAppServiceBase<DeviceDto>, IWmsCardHoldersAppService
     {
+#if false // repeat of GetCardHolderForView in WmsCardHoldersAppService.2.cs (the copy built)
         public async Task<CardHolderForViewDto> GetCardHolderForView(int id)
         {
             var output = await (
@@ -49,6 +50,7 @@ namespace quadavan.Entities
             }
             return output;
         }
+#endif
 
         // Reader
         public async Task<int> GetControllerAccessGroupCount(int cardholderId)

@@ -11,15 +11,14 @@ using quadavan.Authorization.Users;
 using quadavan.Dto;
 using quadavan.Entities.Dtos;
 using quadavan.EntityFrameworkCore;
-using quadavan.Linq.Extensions;
 using quadavan.ServiceCore.Shared;
 using quadavan.Services;
-using quadavan.Services.Dto;
 
 namespace quadavan.Entities
 {
     public partial class WmsCardHoldersAppService : quadavanMELLALIOAppServiceBase<DeviceDto>, IWmsCardHoldersAppService
     {
+#if false // repeat of GetCardHolderForEdit in WmsCardHoldersAppService.2.cs (the copy built)
         public async Task<CardHolderForEditDto> GetCardHolderForEdit(EntityDto input)
         {
             var cardHolder = await _cardHolderRepository.FirstOrDefaultAsync(input.Id);
@@ -63,6 +62,7 @@ namespace quadavan.Entities
                 throw new UserFriendlyException((int)ExceptionCodeEnum.RecordNotFound, L("RecordNotFoundMessage", recordName, input.Id));
             }
         }
+#endif
 
         public async Task SetControllerPinCodeAsync(SetControllerPinCodeInput input)
         {

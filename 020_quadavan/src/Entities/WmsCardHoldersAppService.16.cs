@@ -82,7 +82,7 @@ namespace quadavan.Entities
 
             if (isDataChanged)
             {
-                await RaiseDbActionEventAsync(DeviceType.CardHolders, DbActionType.Updated, _cardholderId,L("Deleted")+" "+ CardHolderAuditHelper.BuildCardholderName(cardholder) + "'s User Defined Data");
+                await RaiseDbActionEventAsync(DeviceType.CardHolders, DbActionType.Modified, _cardholderId,L("Deleted")+" "+ CardHolderAuditHelper.BuildCardholderName(cardholder) + "'s User Defined Data");
             }
 
             if (userDefinedDataDtos != null)
@@ -107,7 +107,7 @@ namespace quadavan.Entities
                 }
                 if (isChanged)
                 {
-                    await RaiseDbActionEventAsync(DeviceType.CardHolders, DbActionType.Updated, _cardholderId,L("Added")+" "+ CardHolderAuditHelper.BuildCardholderName(cardholder) + "'s User Defined Data");
+                    await RaiseDbActionEventAsync(DeviceType.CardHolders, DbActionType.Modified, _cardholderId,L("Added")+" "+ CardHolderAuditHelper.BuildCardholderName(cardholder) + "'s User Defined Data");
                 }
             }
         }

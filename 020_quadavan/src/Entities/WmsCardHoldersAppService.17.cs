@@ -31,6 +31,7 @@ using quadavan.EntityFrameworkCore;
 using Abp;
 using Abp.Collections.Extensions;
 using System.Text.Json;
+using quadavan.Authorization;
 
 namespace quadavan.Entities
 {

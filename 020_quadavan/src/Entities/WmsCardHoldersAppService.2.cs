@@ -76,7 +76,7 @@ namespace quadavan.Entities
         {
             _cardholderId = cardHolder.Id;
             _cardHolderAuditHelper = new CardHolderAuditHelper(_localizationManager);
-            _cardHolderAuditHelper.InitCardHolderAudit(cardHolderDto, cardHolder, (int)AbpSession.UserId, DbActionType.Edit);
+            _cardHolderAuditHelper.InitCardHolderAudit(cardHolderDto, cardHolder, (int)AbpSession.UserId, DbActionType.Modified);
             _cardHolderAuditHelper.BeginChangeLog(cardHolderDto, cardHolder); //build changelog by comparing
 
             ObjectMapper.Map(cardHolderDto, cardHolder);
@@ -248,7 +248,7 @@ namespace quadavan.Entities
             
             _cardHolderAuditHelper = new CardHolderAuditHelper(_localizationManager);
             _cardHolderAuditHelper.InitCardHolderAudit(input.CardHolderDto, cardholder, (int)AbpSession.UserId,
-                DbActionType.Add);
+                DbActionType.Added);
 
             _cardholderId = -1;
         }
@@ -276,7 +276,7 @@ namespace quadavan.Entities
                 await _credentialRepository.DeleteAsync(x => x.CardHolderId == input.Id);
                 await _mellalioMapRepository.DeleteAsync(x => x.PrimaryId == input.Id && x.MapType == MELLALIOMapType.Cardholder);
 
-                await RaiseCommonDbActionEventAsync(DeviceType.CardHolder, DbActionType.Delete, cardholderId: _cardholderId,
+                await RaiseCommonDbActionEventAsync(DeviceType.CardHolder, DbActionType.Deleted, cardholderId: _cardholderId,
                     cardholderName: CardHolderAuditHelper.BuildCardholderName(cardholder), regionId: cardholder.RegionId,
                     wallId: null, systemData: _cardholderId);
             }
@@ -345,11 +345,11 @@ namespace quadavan.Entities
                 await CheckAllowedRegionPermission(cardholder.RegionId);
                 var blobData = await _blobDataRepository.FirstOrDefaultAsync(x => x.RefId == cardholder.Id && x.BlobType == BlobType.Photo);
 
-                var dataType = DbActionType.Edit;
+                var dataType = DbActionType.Modified;
                 if (blobData == null)
                 {
                     blobData = new BlobData { RefId = input.Id, BlobType = BlobType.Photo };
-                    dataType = DbActionType.Add;
+                    dataType = DbActionType.Added;
                 }
 
                 if (input.Base64Data.Length > 13981017)
@@ -380,11 +380,11 @@ namespace quadavan.Entities
 
                 var blobData = await _blobDataRepository.FirstOrDefaultAsync(x => x.RefId == cardholder.Id && x.BlobType == BlobType.Note);
 
-                var dataType = DbActionType.Edit;
+                var dataType = DbActionType.Modified;
                 if (blobData == null)
                 {
                     blobData = new BlobData { RefId = input.Id, BlobType = BlobType.Note };
-                    dataType = DbActionType.Add;
+                    dataType = DbActionType.Added;
                 }
 
                 if (input.Base64Data != null)
@@ -418,7 +418,7 @@ namespace quadavan.Entities
 
                 await _blobDataRepository.DeleteAsync(x => x.RefId == input.Id && x.BlobType == BlobType.Photo);
 
-                await RaiseCommonDbActionEventAsync(DeviceType.CardHolder, DbActionType.Delete, cardholderId: input.Id,
+                await RaiseCommonDbActionEventAsync(DeviceType.CardHolder, DbActionType.Deleted, cardholderId: input.Id,
                     cardholderName: CardHolderAuditHelper.BuildCardholderName(cardholder) + "'s photo", regionId: cardholder.RegionId,
                     wallId: null, systemData: input.Id);
             }

@@ -20,7 +20,6 @@ using quadavan.Authorization;
 using Microsoft.EntityFrameworkCore;
 using quadavan.ServiceCore.Api;
 using quadavan.Core;
-using quadavan.Entities.Exporting.CardHolders;
 using quadavan.Core.Shared;
 using Microsoft.Extensions.Logging;
 using static quadavan.ServiceCore.Messages.CardHolderServiceMessages;
@@ -28,8 +27,6 @@ using static quadavan.ServiceCore.Messages.EventServiceMessages;
 using Microsoft.AspNetCore.Mvc;
 using System.Collections.Generic;
 using quadavan.ServiceCore.Messages;
-using quadavan.VideoService;
-using quadavan.Vsp.Constants;
 using Abp.Runtime.Session;
 using System.Text.Json;
 using quadavan.EntityFrameworkCore;
@@ -228,10 +225,12 @@ namespace quadavan.Entities
             return isUnassigned;
         }
 
+#if false // repeat of FindControllerUser in WmsCardHoldersAppService.4.2.cs (the copy built, which reads the fields FindControllerUserInput has)
         public async Task<int> FindControllerUser(FindControllerUserInput input)
         {
             return await FindUserAccess(input.Id, input.ControllerId);
         }
+#endif
 
         public async Task ImportCardholderNamesFromCvs(ImportNamesInput importNamesInput)
         {
@@ -791,6 +790,7 @@ namespace quadavan.Entities
             };
         }
 
+#if false // repeat of SetControllerPinCode in WmsCardHoldersAppService.8.2.cs (the copy built, which reads the fields SetControllerPinCodeInput has)
         public async Task SetControllerPinCode(SetControllerPinCodeInput input)
         {
             var credentialId = input.Id;
@@ -812,6 +812,7 @@ namespace quadavan.Entities
                 await StoreControllerPinInCustomMap(userId, credentialId, controllerId, encryptedPin);
             }
         }
+#endif
 
         /// <summary>
         /// PINs are kept per operator. The same credential and controller can hold a separate PIN

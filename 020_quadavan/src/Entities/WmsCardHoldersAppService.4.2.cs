@@ -14,6 +14,7 @@ namespace quadavan.Entities
 {
     public partial class WmsCardHoldersAppService : quadavanMELLALIOAppServiceBase<DeviceDto>, IWmsCardHoldersAppService
     {
+#if false // repeat of GetAllAssignedRegionsQuery in WmsCardHoldersAppService.4.cs (the copy built)
         private async Task<IList<int>> GetAllAssignedRegionsQuery<T>(T param)
         {
             // param must be a ListCommonInput, or input is null here.
@@ -36,7 +37,9 @@ namespace quadavan.Entities
                     .ToListAsync()
             ).Select(x => x.Id).ToList();
         }
+#endif
 
+#if false // repeat of SelectAllUnassigned in WmsCardHoldersAppService.4.cs (the copy built)
         protected override async Task<int> SelectAllUnassigned(ListCommonInput input)
         {
             var result =
@@ -52,7 +55,9 @@ namespace quadavan.Entities
 
             return result.Count;
         }
+#endif
 
+#if false // repeat of GetAllUnassignedRegionsQuery in WmsCardHoldersAppService.4.cs (the copy built)
         private async Task<IList<int>> GetAllUnassignedRegionsQuery<T>(T param)
         {
             var input = param as ListCommonInput;
@@ -73,6 +78,7 @@ namespace quadavan.Entities
                     .ToListAsync()
             ).Select(x => x.Id).ToList();
         }
+#endif
 
         private async Task AddUserDeletePacketsForUag(int newUagId, int cardHolderId)
         {

@@ -13,7 +13,6 @@ using quadavan.Auditing;
 using quadavan.Entities.Common;
 using quadavan.Entities.Dtos;
 using quadavan.EntityFrameworkCore;
-using quadavan.Helpers;
 using quadavan.Notifications;
 using quadavan.Services;
 using quadavan.ServiceCore;
@@ -27,6 +26,7 @@ using System.Linq.Dynamic.Core;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
+using quadavan.Authorization;
 using UserPacket = quadavan.ServiceCore.Shared.UserPacket;
 
 namespace quadavan.Entities
@@ -293,7 +293,7 @@ namespace quadavan.Entities
                         cardholderDto.UAGLinked = true;
                     }
 
-                    auditHelper.InitCardHolderAudit(cardholderDto, cardholder, _userId, DbActionType.Update);
+                    auditHelper.InitCardHolderAudit(cardholderDto, cardholder, _userId, DbActionType.Modified);
                     auditHelper.BeginChangeLog(cardholderDto, cardholder);
 
                     if (input.DepartmentId is > 0)
@@ -425,7 +425,7 @@ namespace quadavan.Entities
                     cardholderDto.UAGId = newUagId;
                     cardholderDto.UAGLinked = true;
 
-                    auditHelper.InitCardHolderAudit(cardholderDto, cardholder, userId, DbActionType.Update);
+                    auditHelper.InitCardHolderAudit(cardholderDto, cardholder, userId, DbActionType.Modified);
                     auditHelper.BeginChangeLog(cardholderDto, cardholder);
 
                     await BulkUpdateUagAsync(db, cardholder, newUagId);

@@ -9,12 +9,10 @@ using Abp.Domain.Repositories;
 using System.Linq.Dynamic.Core;
 using Microsoft.AspNetCore.Mvc;
 using Abp.AspNetCore.Mvc.Authorization;
-using quadavan.CardHolders.Dtos;
 using Microsoft.Extensions.Configuration;
-using quadavan.Enrollments;
 using quadavan.Entities.Common;
-using quadavan.Controllers;
 using quadavan.ServiceCore.Shared;
+using quadavan.Authorization;
 
 namespace quadavan.Entities
 {

@@ -8,18 +8,11 @@ using Abp.Application.Services.Dto;
 using Abp.Authorization;
 using Microsoft.EntityFrameworkCore;
 using quadavan.Authorization;
-using quadavan.Entities.Bridges;
 using quadavan.Entities.Dtos;
-using quadavan.Entities.Dtos.Commons;
 using quadavan.Entities.Exporting;
 using quadavan.ServiceCore;
-using quadavan.ServiceDistribution.ModuleCounters;
-using quadavan.ServiceCore.Moduler;
 using quadavan.ServiceCore.Shared;
-using quadavan.Entities.Dtos.Commons.Medical;
-using quadavan.Entities.Dtos.Commons.CustomValidation;
 using Microsoft.EntityFrameworkCore.Update;
-using quadavan.ServiceCore.PropertyCore;
 using quadavan.Security;
 using Newtonsoft.Json;
 

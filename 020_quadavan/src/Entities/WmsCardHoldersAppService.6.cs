@@ -14,10 +14,7 @@ using System.Linq.Expressions;
 using System.Text.Json;
 using System.Threading.Tasks;
 using quadavan.EntityFrameworkCore;
-using quadavan.Entities.CardholderAccess;
-using quadavan.Entities.CardholderAccess.Dtos;
 using quadavan.Entities.Common;
-using quadavan.Entities.CustomData.Dtos;
 using quadavan.Entities.Dtos;
 using quadavan.ServiceCore.Shared;
 
@@ -192,6 +189,7 @@ namespace quadavan.Entities
                 input.CDataFilterToDate);
         }
 
+#if false // repeat of FindControllerUser in WmsCardHoldersAppService.4.2.cs (the copy built, which reads the fields FindControllerUserInput has)
         /// <summary>
         ///     Get controller users
         /// </summary>
@@ -397,6 +395,7 @@ namespace quadavan.Entities
             }
             return new PagedResultDto<CardHolderForViewDto>(totalCount, filteredForViews);
         }
+#endif
 
         /// <summary>
         ///     Lists cardholders for auto-suggest search

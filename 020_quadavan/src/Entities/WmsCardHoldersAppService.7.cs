@@ -6,7 +6,6 @@ using System.Linq.Expressions;
 using quadavan.Authorization.Users;
 using Microsoft.EntityFrameworkCore;
 using Abp.Domain.Repositories;
-using quadavan.Extensions;
 using quadavan.Dto;
 using quadavan.ServiceCore.Shared;
 

@@ -19,10 +19,6 @@ using quadavan.ServiceCore.Api;
 using quadavan.Dto;
 using quadavan.Entities.Dtos;
 using quadavan.Entities.Exporting;
-using quadavan.Entities.Interfaces;
-using quadavan.Helpers;
-using quadavan.Services.Dtos;
-using quadavan.ServiceCore.Services;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.Extensions.Configuration;
 
@@ -30,6 +26,7 @@ namespace quadavan.Entities
 {
     public partial class WmsCardHoldersAppService : quadavanMELLALIOAppServiceBase<DeviceDto>, IWmsCardHoldersAppService
     {
+#if false // repeat of FindControllerUser in WmsCardHoldersAppService.4.2.cs (the copy built, which reads the fields FindControllerUserInput has)
         public async Task<int> FindControllerUser(FindControllerUserInput input)
         {
             try
@@ -61,6 +58,7 @@ namespace quadavan.Entities
                 throw new UserFriendlyException("Oops! Something unknown is happened.");
             }
         }
+#endif
 
         public async Task<FileDto> GetCardHoldersToCsv(ExportCardHoldersToCsvInput input)
         {

@@ -18,21 +18,17 @@ using quadavan.ServiceCore.Shared;
 using Abp.Application.Features;
 using Abp.Runtime.Session;
 using Abp.UI;
-using quadavan.Core.Cache.Features.Device;
 using quadavan.Configuration;
 using Abp.Authorization.Users;
 using Abp.Timing;
-using Stripe;
 using Abp.Linq.Extensions;
 using quadavan.Core;
 using quadavan.ServiceCore;
-using quadavan.QueryExtensions;
 using Abp.Extensions;
 using Abp.Collections.Extensions;
 using Abp.AutoMapper;
 using Abp.Application.Services;
 using Microsoft.AspNetCore.Mvc;
-using quadavan.Web.Api.Controllers.Core;
 using Microsoft.AspNetCore.RateLimiting;
 using Abp.Domain.Entities;
 using Microsoft.EntityFrameworkCore.Internal;
@@ -104,7 +100,7 @@ namespace quadavan.Entities
             if (deleted)
             {
                 // One audit event covers all deletions in this call.
-                await RaiseDbActionEventAsync(DeviceType.CardholderSdkApi, DbActionType.Edit, _cardholderId, L("Deleted") + " " + CardHolderAuditHelper.BuildCardholderName(cardholder) + "'s User Defined Data");
+                await RaiseDbActionEventAsync(DeviceType.CardholderSdkApi, DbActionType.Modified, _cardholderId, L("Deleted") + " " + CardHolderAuditHelper.BuildCardholderName(cardholder) + "'s User Defined Data");
             }
 
             if (userDefinedDataDtos != null)
@@ -133,7 +129,7 @@ namespace quadavan.Entities
                 // An empty or fully matched list inserts nothing and raises no "Added" event.
                 if (added)
                 {
-                    await RaiseDbActionEventAsync(DeviceType.CardholderSdkApi, DbActionType.Edit, _cardholderId, L("Added") + " " + CardHolderAuditHelper.BuildCardholderName(cardholder) + "'s User Defined Data");
+                    await RaiseDbActionEventAsync(DeviceType.CardholderSdkApi, DbActionType.Modified, _cardholderId, L("Added") + " " + CardHolderAuditHelper.BuildCardholderName(cardholder) + "'s User Defined Data");
                 }
             }
         }

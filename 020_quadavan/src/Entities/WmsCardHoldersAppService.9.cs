@@ -12,26 +12,18 @@ using System.Text.Json;
 using System.Threading.Tasks;
 using quadavan.Authorization.Users;
 using quadavan.Core;
-using quadavan.Core.Dto.SetAccessGroup;
 using quadavan.Entities.Common;
-using quadavan.Entities.Common.Dtos;
-using quadavan.Entities.CredentialAccessLevel.Dtos;
 using quadavan.Entities.Dtos;
-using quadavan.Entities.Manage.Inputs.ResolveConflict;
-using quadavan.Entities.Manage.Outputs.PreviewConflict;
-using quadavan.Entities.Manage.Outputs.ResolveConflict;
-using quadavan.Entities.Setup.Outputs.Distribution;
 using quadavan.EntityFrameworkCore;
 using quadavan.MultiTenancy;
-using quadavan.Outputs.Setup;
 using quadavan.ServiceCore;
-using quadavan.ServiceCore.Common.Dtos;
 using quadavan.ServiceCore.Shared;
 
 namespace quadavan.Entities
 {
     public partial class WmsCardHoldersAppService : quadavanMELLALIOAppServiceBase<DeviceDto>, IWmsCardHoldersAppService
     {
+#if false // repeat of FindControllerUser in WmsCardHoldersAppService.4.2.cs (the copy built, which reads the fields FindControllerUserInput has)
         public async Task<int> FindControllerUser(FindControllerUserInput input)
         {
             // With no raw card data the cardholder is found through the controller's user number;
@@ -51,6 +43,7 @@ namespace quadavan.Entities
             }
             return cardHolderId;
         }
+#endif
 
         public async Task<PagedResultDto<CredentialForViewDto>> GetCredentials(GetCredentialInput input)
         {
@@ -96,6 +89,7 @@ namespace quadavan.Entities
             return new PagedResultDto<CredentialForViewDto>(totalCount, credentialList);
         }
 
+#if false // repeat of GetAll in WmsCardHoldersAppService.cs (the copy built; this one returns a query, not the page the interface names)
         public async Task<IQueryable<CardHolderForViewDto>> GetAll(GetAllWmsCommonsInput input)
         {
             var cardHolderIds = new List<int>();
@@ -142,6 +136,7 @@ namespace quadavan.Entities
 
             return _cardholdersManager.GetAllForView(input, cardholders);
         }
+#endif
 
 
         public async Task<IQueryable<DeviceDto>> GetAllLoggers(ListCommonInput input)

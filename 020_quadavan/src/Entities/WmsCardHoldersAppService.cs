@@ -10,7 +10,6 @@ using Abp.Domain.Uow;
 using Abp.Domain.Repositories;
 using Microsoft.Extensions.Logging;
 using quadavan.Entities.Exporting;
-using quadavan.Entities.Exporting.ExportFilters;
 using quadavan.Notifications;
 using Abp.Domain.Entities.Auditing;
 
@@ -25,7 +24,6 @@ using quadavan.ServiceCore.Api;
 using quadavan.ServiceCore.Messages;
 using Microsoft.AspNetCore.Mvc;
 using quadavan.Storage;
-using quadavan.ServiceCore.Shared.Api;
 using quadavan.Services;
 using quadavan.Entities;
 using quadavan.Entities.Dtos;
@@ -380,7 +378,7 @@ namespace quadavan.Entities
                         await db.Database.ExecuteSqlInterpolatedAsync($"update UmsCredential set IsDeleted = 1, DeleterUserId = {_userId} where CardHolderId = {id}");
                         await db.Database.ExecuteSqlInterpolatedAsync($"update UmsMELLALIOMap set IsDeleted = 1, LastModifierUserId = {_userId} where PrimaryId = {id} and MapType = {(int)MELLALIOMapType.CardHolderMELLALIO}");
 
-                        await RaiseEventAsync(DbActionType.Delete, id, CardHolderAuditHelper.BuildCardholderName(cardholder), cardholder.RegionId);
+                        await RaiseEventAsync(DbActionType.Deleted, id, CardHolderAuditHelper.BuildCardholderName(cardholder), cardholder.RegionId);
 
                         await CardHolderServiceClient.DeleteUserRequestAsync(id);
                     }

@@ -17,7 +17,6 @@ using System.Threading.Tasks;
 using quadavan;
 using quadavan.Authorization;
 using quadavan.Authorization.Roles;
-using quadavan.Core.Common;
 using quadavan.Entities;
 using quadavan.Entities.Common;
 using quadavan.Entities.Dtos;

@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using quadavan.Core.Utils;
 using quadavan.Entities.Common;
 using quadavan.Entities.Dtos;
 using quadavan.ServiceCore.Api;

@@ -8,7 +8,6 @@ using Abp.Domain.Repositories;
 using Abp.Application.Services.Dto;
 using quadavan.Entities.Dtos;
 using quadavan.DeviceControls;
-using quadavan.IPMessaging.Api;
 using Abp.Domain.Uow;
 using quadavan.Authorization.Users;
 using Microsoft.EntityFrameworkCore;
@@ -26,6 +25,7 @@ using Abp.Linq.Extensions;
 using quadavan.EntityFrameworkCore;
 using quadavan.Services;
 using quadavan.ServiceCore.Api;
+using quadavan.Authorization;
 using static quadavan.ServiceCore.Shared.CryptoPrivate;
 
 namespace quadavan.Entities
@@ -106,7 +106,7 @@ namespace quadavan.Entities
             _serviceResourceManager = serviceResourceManager;
         }
 
-        [AbpAuthorize(PermissionNames.Pages_Controllers_Create)]
+        [AbpAuthorize(AppPermissions.Pages_Controllers_Create)]
         public async Task ActivatePendingControllers(EnrolControllerDto enrollControllerDto)
         {
             await TestWriteAccess();

@@ -10,7 +10,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Linq.Dynamic.Core;
 using System.Threading.Tasks;
-using quadavan.Application.Shared.Extensions;
 using quadavan.Entities.Common;
 using quadavan.Entities.Dtos;
 using quadavan.EntityFrameworkCore;
@@ -20,6 +19,7 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using System.Text.Json;
 using quadavan.Services;
+using quadavan.Authorization;
 
 namespace quadavan.Entities
 {
@@ -161,7 +161,7 @@ namespace quadavan.Entities
                         DeviceName = type.Name,
                         EventUid = sysUid,
                         DeviceType = DeviceType.CredentialGroup,
-                        DbActionType = DbActionType.Delete,
+                        DbActionType = DbActionType.Deleted,
                         ChangeLogs = new List<ChangeLog>()
                     };
                     await SendAuditLog();
@@ -219,7 +219,7 @@ namespace quadavan.Entities
             int typeId = await _credGroupRepository.InsertAndGetIdAsync(credType);
             input.Id = typeId;
 
-            await RaiseDbActionEventAsync(DeviceType.CredentialGroup, DbActionType.Add, input.Id.Value, input.Name);
+            await RaiseDbActionEventAsync(DeviceType.CredentialGroup, DbActionType.Added, input.Id.Value, input.Name);
         }
 
         [AbpAuthorize(AppPermissions.Pages_CredentialGroups_Edit)]
@@ -235,7 +235,7 @@ namespace quadavan.Entities
                 DeviceName = input.Name,
                 EventUid = sysUid,
                 DeviceType = DeviceType.CredentialGroup,
-                DbActionType = DbActionType.Edit,
+                DbActionType = DbActionType.Modified,
                 ChangeLogs = new List<ChangeLog>()
             };
 
@@ -276,7 +276,7 @@ namespace quadavan.Entities
                 }
                 await _credGroupRepository.DeleteAsync(input.Id);
 
-                await RaiseDbActionEventAsync(DeviceType.CredentialGroup, DbActionType.Delete, input.Id, name);
+                await RaiseDbActionEventAsync(DeviceType.CredentialGroup, DbActionType.Deleted, input.Id, name);
 
             }
         }
@@ -360,7 +360,7 @@ namespace quadavan.Entities
                 }
                 await _deviceRepository.DeleteAsync(input.Id);
                 await EventServiceClient.ClearDeviceCacheAsync(customFormat.DeviceUid);
-                await RaiseDbActionEventAsync(DeviceType.CustomCardFormat, DbActionType.Delete, input.Id, customFormat.Name);
+                await RaiseDbActionEventAsync(DeviceType.CustomCardFormat, DbActionType.Deleted, input.Id, customFormat.Name);
             }
         }
 

@@ -26,6 +26,7 @@ using quadavan.ServiceCore.Api;
 using quadavan.Core.Shared.Enums;
 using NUglify.Helpers;
 using Microsoft.EntityFrameworkCore.Infrastructure;
+using quadavan.Authorization;
 
 namespace quadavan.Entities
 {
@@ -202,14 +203,14 @@ namespace quadavan.Entities
             {
                 var oldCardholder = await _cardHolderRepository.FirstOrDefaultAsync(credential.CardHolderId.Value);
                 logMessage = GetCredentialDescription(credential, oldCardholder);
-                await RaiseCredentialDbActionEventAsync(DeviceType.Credential, DbActionType.Update, credential.Id, logMessage + " unassigned", credential.CardHolderId);
+                await RaiseCredentialDbActionEventAsync(DeviceType.Credential, DbActionType.Modified, credential.Id, logMessage + " unassigned", credential.CardHolderId);
             }
             var cardholder = input.CardHolderId != null
                   ? await _cardHolderRepository.FirstOrDefaultAsync(input.CardHolderId!.Value)
                   : credential.CardHolderId != null ? await _cardHolderRepository.FirstOrDefaultAsync(credential.CardHolderId.Value) : null;
             logMessage = GetCredentialDescription(credential, cardholder);
             credential.CardHolderId = input.CardHolderId;
-            await RaiseCredentialDbActionEventAsync(DeviceType.Credential, DbActionType.Update, credential.Id, logMessage + (input.CardHolderId != null ? " assigned" : " unassigned"), credential.CardHolderId);
+            await RaiseCredentialDbActionEventAsync(DeviceType.Credential, DbActionType.Modified, credential.Id, logMessage + (input.CardHolderId != null ? " assigned" : " unassigned"), credential.CardHolderId);
             if (input.CardHolderId != null)
             {
                 await _unitOfWorkManager.Current.SaveChangesAsync();
@@ -368,7 +369,7 @@ namespace quadavan.Entities
                 }
                 var cardholder = credential.CardHolderId != null ? await _cardHolderRepository.FirstOrDefaultAsync(credential.CardHolderId.Value) : null;
                 var logMessage = GetCredentialDescription(credential, cardholder);
-                await RaiseCredentialDbActionEventAsync(DeviceType.Credential, DbActionType.Create, input.Id!.Value,
+                await RaiseCredentialDbActionEventAsync(DeviceType.Credential, DbActionType.Added, input.Id!.Value,
                                                     logMessage, credential.CardHolderId);
             }
         }
@@ -445,7 +446,7 @@ namespace quadavan.Entities
                 {
                     await CheckAllowedRegionPermission(cardholder.RegionId);
                 }
-                _credentialAuditHelper.InitCredentialAudit(input, credential, cardholder, (int)AbpSession.UserId!.Value, DbActionType.Update);
+                _credentialAuditHelper.InitCredentialAudit(input, credential, cardholder, (int)AbpSession.UserId!.Value, DbActionType.Modified);
                 _credentialAuditHelper.BeginChangeLog(input, credential);
                 if (credential.CredentialGroupId != input.CredentialGroupId)
                     await HandleCredentialGroupChanged(credential.Id, input.CredentialGroupId);
@@ -608,7 +609,7 @@ namespace quadavan.Entities
 
                 _credentialId = credential.Id;
                 await _credentialRepository.DeleteAsync(input.Id);
-                await RaiseDbActionEventAsync(DeviceType.Credential, DbActionType.Delete, input.Id, description, null);
+                await RaiseDbActionEventAsync(DeviceType.Credential, DbActionType.Deleted, input.Id, description, null);
             }
             else
             {
@@ -819,7 +820,7 @@ namespace quadavan.Entities
                     await db.Database.ExecuteSqlInterpolatedAsync($"update UmsCredential set IsDeleted = 1, DeleterUserId = {_userId} where id = {id}");
                     var cardholder = db.CardHolders.FirstOrDefault(i => credential.CardHolderId != null && i.Id == credential.CardHolderId);
                     var description = GetCredentialDescription(credential, cardholder);
-                    await RaiseDbActionEventAsync(DeviceType.Credential, DbActionType.Delete, id, description, _userId, _tenantId);
+                    await RaiseDbActionEventAsync(DeviceType.Credential, DbActionType.Deleted, id, description, _userId, _tenantId);
 
                     // Here we need send DB event to all the configured controllers directly
                     await PanelCommsServiceClient.SendConfigRequestAsync(new SendConfigMsg
@@ -1016,7 +1017,7 @@ namespace quadavan.Entities
                     if (userNumber.UserNo > 0)
                         _credentialId = input.Id;
                     var logMessage = await GetCredentialPinCodeDescription(input, credential, cardholderName);
-                    await RaiseDbActionEventAsync(DeviceType.Credential, DbActionType.Update, input.Id, logMessage);
+                    await RaiseDbActionEventAsync(DeviceType.Credential, DbActionType.Modified, input.Id, logMessage);
                 }
                 else
                 {
@@ -1032,7 +1033,7 @@ namespace quadavan.Entities
                             newUserNumber.DuressCode1 = duressCode1;
                             newUserNumber.DuressCode2 = duressCode2;
                             var logMessage = await GetCredentialPinCodeDescription(input, credential, cardholderName);
-                            await RaiseDbActionEventAsync(DeviceType.Credential, DbActionType.Create, input.Id, logMessage);
+                            await RaiseDbActionEventAsync(DeviceType.Credential, DbActionType.Added, input.Id, logMessage);
                         }
                     }
                 }

@@ -17,7 +17,6 @@ using System.Threading;
 using NPOI.Util;
 using System.Text.Json;
 using NPOI.SS.Formula.Functions;
-using quadavan.Exporting;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using quadavan.ServiceCore.Shared;
@@ -25,7 +24,6 @@ using quadavan.ServiceCore.Messages;
 using quadavan.ServiceCore.Api;
 using System.Collections.Generic;
 using Abp.Runtime.Session;
-using quadavan.ReportService.Repository;
 using static quadavan.Services.quadavanServiceDbContext;
 using Abp.Domain.Uow;
 
@@ -213,7 +211,7 @@ namespace quadavan.Entities
 
                     //create the audit record
                     var departmentAuditHelper = new DepartmentAuditHelper();
-                    departmentAuditHelper.InitDepartmentAudit(null, department, _userId, DbActionType.Delete);
+                    departmentAuditHelper.InitDepartmentAudit(null, department, _userId, DbActionType.Deleted);
 
                     await departmentAuditHelper.SendAuditLog();
                 }
@@ -307,7 +305,7 @@ namespace quadavan.Entities
                 // Create writes the new id back to input.Id, so the event below and the return
                 // value can cast it.
                 await Create(input);
-                await RaiseDbActionEventAsync(DeviceType.Departments, DbActionType.Insert, (int)input.Id, input.Name);
+                await RaiseDbActionEventAsync(DeviceType.Departments, DbActionType.Added, (int)input.Id, input.Name);
             }
             return (int)input.Id;
         }
@@ -371,7 +369,7 @@ namespace quadavan.Entities
             var department = await _departmentRepository.FirstOrDefaultAsync((int)input.Id);
 
             //create the audit record
-            _departmentAuditHelper.InitDepartmentAudit(input, department, (int)AbpSession.UserId, DbActionType.Update);
+            _departmentAuditHelper.InitDepartmentAudit(input, department, (int)AbpSession.UserId, DbActionType.Modified);
             _departmentAuditHelper.AddDepartmentNameChangeLog(input, department);
             _departmentAuditHelper.AddDepartmentNotesChangeLog(input, department);
 
@@ -405,7 +403,7 @@ namespace quadavan.Entities
 
                     //create the audit record
                     var departmentAuditHelper = new DepartmentAuditHelper();
-                    departmentAuditHelper.InitDepartmentAudit(null, department, (int)AbpSession.UserId, DbActionType.Delete);
+                    departmentAuditHelper.InitDepartmentAudit(null, department, (int)AbpSession.UserId, DbActionType.Deleted);
 
                     await departmentAuditHelper.SendAuditLog();
                 }
@@ -869,11 +867,11 @@ namespace quadavan.Entities
             // event. Saving an identical design raises no event.
             if(oldContent == null)
             {
-                await RaiseDbActionEventAsync(DeviceType.Departments, DbActionType.Insert, input.DepartmentId, $"{department.Name}'s {L("DesignCard")}", _operatorRegionId);
+                await RaiseDbActionEventAsync(DeviceType.Departments, DbActionType.Added, input.DepartmentId, $"{department.Name}'s {L("DesignCard")}", _operatorRegionId);
             }
             else if(cardDesign.Content == null || !cardDesign.Content.SequenceEqual(oldContent))
             {
-                await RaiseDbActionEventAsync(DeviceType.Departments, DbActionType.Update, input.DepartmentId, $"{department.Name}'s {L("DesignCard")}", _operatorRegionId);
+                await RaiseDbActionEventAsync(DeviceType.Departments, DbActionType.Modified, input.DepartmentId, $"{department.Name}'s {L("DesignCard")}", _operatorRegionId);
             }
         }
 

@@ -9,25 +9,14 @@ using Abp.Timing;
 using Asp.Versioning;
 using AutoMapper;
 using AutoMapper.Internal.Mappers;
-using quadavan.Compliance;
-using quadavan.Compliance.Dto;
 using quadavan.Entities;
 using quadavan.Entities.Dtos;
-using quadavan.Entities.Dtos.Common;
 using quadavan.Entities.Common;
 using quadavan.EntityFrameworkCore;
 using quadavan.Services;
 using quadavan.ServiceCore.Api;
 using quadavan.ServiceCore.Shared;
-using quadavan.ServiceDistribution.Dtos.Common;
-using quadavan.ServiceDistribution.Dtos.Config;
-using quadavan.ServiceDistribution.Dtos.Device;
-using quadavan.ServiceDistribution.ReadStruct;
-using quadavan.Sites;
 using quadavan.Storage;
-using quadavan.Validate;
-using quadavan.Wms;
-using quadavan.Wms.Dto;
 using System;
 using System.Linq;
 using System.Text.Json;
@@ -36,7 +25,6 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 using quadavan.Auditing;
 using quadavan.ServiceCore.Messages;
-using quadavan.WebSockets;
 
 namespace quadavan.Entities
 {

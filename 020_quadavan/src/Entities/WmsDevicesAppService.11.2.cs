@@ -13,7 +13,6 @@ using Microsoft.Extensions.Logging;
 using quadavan.Authorization;
 using quadavan.Core;
 using quadavan.Entities.Dtos;
-using quadavan.ServiceCore.Model;
 using Abp.Timing;
 using System.Text.Json;
 using System.Threading.Tasks;

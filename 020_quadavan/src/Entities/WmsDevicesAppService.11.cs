@@ -11,14 +11,13 @@ using quadavan.Entities.Common;
 using quadavan.Entities.Dtos;
 using quadavan.ServiceCore;
 using quadavan.ServiceCore.Shared;
-using quadavan.SimpleAuthorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using System.Linq.Dynamic.Core;
 
 namespace quadavan.Entities
 {
-    public class WmsDevicesAppService : quadavanOperationListAppServiceBase<DeviceDto>, IWmsDevicesAppService
+    public partial class WmsDevicesAppService : quadavanOperationListAppServiceBase<DeviceDto>, IWmsDevicesAppService
     {
         public async Task<PagedResultDto<DeviceDto>> GetAllDevices(GetAllCommonsInput input)
         {

@@ -18,6 +18,7 @@ namespace quadavan.Entities
 {
     public partial class WmsDevicesAppService : quadavanOperationListAppServiceBase<DeviceDto>, IWmsDevicesAppService
     {
+#if false // repeat of LoadNacConfigDataAsync in WmsDevicesAppService.11.2.cs (the copy built)
         private async Task<NacConfigCombinedDto> LoadNacConfigDataAsync(Device device, NacGroupedData groupedData)
         {
             var nacData = new NacConfigCombinedDto();
@@ -138,6 +139,7 @@ namespace quadavan.Entities
 
             return nacData;
         }
+#endif
 
         private async Task<NacDoorCombinedDto> LoadNacDoorConfigDataAsync(Device device, NacDoorGroupedData groupedData)
         {

@@ -5,8 +5,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.EntityFrameworkCore;
 using quadavan.ServiceCore;
-using quadavan.ServiceCore.Dtos;
-using quadavan.ServiceCore.Models;
 using quadavan.ServiceCore.Shared;
 using quadavan.Entities.Dtos;
 using DeviceType = quadavan.ServiceCore.Shared.DeviceType;

@@ -9,7 +9,6 @@ using Abp.Application.Services.Dto;
 using quadavan.Auditing;
 using quadavan.Entities.Common;
 using quadavan.Entities.Dtos;
-using quadavan.Entities.Authorization;
 using quadavan.Services.ConfigDataParser;
 using quadavan.ServiceCore.Shared;
 using Abp.Domain.Uow;
@@ -20,9 +19,7 @@ using Abp.Extensions;
 using Abp.UI;
 using System.Text.Json;
 using quadavan.DeviceControls;
-using quadavan.ModelMapping;
 using Wms = quadavan.Storage.EntityModels;
-using quadavan.Storage.EntityModels;
 
 namespace quadavan.Entities
 {

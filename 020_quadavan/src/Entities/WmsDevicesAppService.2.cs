@@ -17,27 +17,14 @@ using System.Linq;
 using System.Linq.Dynamic.Core;
 using System.Text.Json;
 using System.Threading.Tasks;
-using quadavan.Common;
-using quadavan.Dapper.Repositories;
-using quadavan.Dtos;
 using quadavan.Entities.Common;
 using quadavan.Entities.Dtos;
-using quadavan.Entities.Extensions;
-using quadavan.Entities.Services.Dtos;
-using quadavan.Extensions;
-using quadavan.Interfaces;
-using quadavan.Licensing.Interfaces;
-using quadavan.Licensing.Shared;
-using quadavan.Reports.Dto;
 using quadavan.ServiceCore.Api;
-using quadavan.ServiceCore.Dtos;
 using quadavan.ServiceCore.Messages;
 using quadavan.ServiceCore.Shared;
-using quadavan.ServiceDistribution.Services;
 using quadavan.Services;
 using quadavan.Services.ConfigDataParser;
-using static quadavan.Constants.Enums.Common;
-using static quadavan.Constants.PermissionConstants.GroupConstants;
+using quadavan.Authorization;
 
 namespace quadavan.Entities
 {
@@ -544,7 +531,7 @@ namespace quadavan.Entities
             }
 
             //Write Audit log
-            await RaiseDbActionEventAsync(DeviceType.HolidayType, DbActionType.Modify, (int)AbpSession.UserId, auditLogMsg);
+            await RaiseDbActionEventAsync(DeviceType.HolidayType, DbActionType.Modified, (int)AbpSession.UserId, auditLogMsg);
         }
 
     }

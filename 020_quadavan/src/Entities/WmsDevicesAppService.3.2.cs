@@ -19,19 +19,13 @@ using Abp.Extensions;
 using Abp.Application.Authorize;
 using Abp.Authorization.Users;
 using System.Text.Json.Nodes;
-using quadavan.RedisCaching;
 using Stripe;
 using Abp.UI;
-using Quadavan;
 using quadavan.Services;
-using quadavan.Infrastructure.CommsPackage2.Model;
-using quadavan.ResourceManager;
 using Abp.Dependency;
-using quadavan.Services.RemoteService;
-using quadavan.AuditLogging;
 using Microsoft.EntityFrameworkCore;
-using WECmdLib;
 using quadavan.Services.ConfigDataParser;
+using quadavan.Authorization;
 
 namespace quadavan.Entities
 {

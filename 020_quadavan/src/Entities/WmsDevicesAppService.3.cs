@@ -10,18 +10,10 @@ using Microsoft.AspNetCore.Identity;
 using Microsoft.EntityFrameworkCore;
 using quadavan.Authorization.Roles;
 using quadavan.Authorization.Users;
-using quadavan.Common;
-using quadavan.Core.Common;
-using quadavan.Emails.Dto;
 using quadavan.Entities.Common;
-using quadavan.Entities.Common.Dtos;
-using quadavan.Entities.ConfigData;
-using quadavan.Entities.DtoParameters;
 using quadavan.Entities.Dtos;
-using quadavan.Emails;
 using quadavan.Localization;
 using quadavan.MultiTenancy;
-using quadavan.ProtocolHandler.DataFormats;
 using quadavan.ServiceCore.Shared;
 using quadavan.Services.ConfigDataParser;
 using System;
@@ -33,10 +25,8 @@ using System.Text;
 using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Threading.Tasks;
-using static quadavan.Std.Types;
 using System.Collections;
 using Castle.Core.Internal;
-using quadavan.compliance.Enums;
 
 
 namespace quadavan.Entities
@@ -58,7 +48,7 @@ namespace quadavan.Entities
                 DeviceName = holidayDevice.Name,
                 EventUid = holidayUid,
                 DeviceType = DeviceType.Holidaytype,
-                DbActionType = DbActionType.Update,
+                DbActionType = DbActionType.Modified,
                 ChangeLogs = new List<ChangeLog>()
             };
             AddDeviceNameChangeLog(holidayDevice.Name, oldDevice);
@@ -165,7 +155,7 @@ namespace quadavan.Entities
             try
             {
                 var umsDevice = await _deviceRepository.FirstOrDefaultAsync(input.Id);
-                await _auditHelper.InitAsync(input, umsDevice, (int)AbpSession.UserId, _deviceRepository, DbActionType.Update);
+                await _auditHelper.InitAsync(input, umsDevice, (int)AbpSession.UserId, _deviceRepository, DbActionType.Modified);
 
                 DeviceConfig configObj = await _deviceConfigRepository.FirstOrDefaultAsync(x => x.DeviceId == input.Id && x.SubType == (int)input.Type);
                 if (configObj == null)
@@ -495,7 +485,7 @@ namespace quadavan.Entities
                     ConvertDatetimeToUtc(input);
                     // The log is written while the entity still holds the old values, before the
                     // assignments below overwrite them.
-                    await _auditHelper.AddAssetDetailsLog(input, umsDevice, (int)AbpSession.UserId, _deviceRepository, DbActionType.Update);
+                    await _auditHelper.AddAssetDetailsLog(input, umsDevice, (int)AbpSession.UserId, _deviceRepository, DbActionType.Modified);
 
                     // The tracked entity is changed in place, and the unit of work persists it.
                     umsDevice.AssetType = input.AssetType;

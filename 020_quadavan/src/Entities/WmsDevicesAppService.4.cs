@@ -23,9 +23,6 @@ using quadavan.Entities.Dtos;
 using quadavan.Entities.Exporting;
 using quadavan.Auditing;
 using quadavan.Services.ConfigDataParser;
-using quadavan.Services.ControlCenter.PanelRequest;
-using quadavan.Services.ControlCenter;
-using quadavan.Helpers;
 using quadavan.EntityFrameworkCore.Repositories;
 using Microsoft.Extensions.Logging;
 

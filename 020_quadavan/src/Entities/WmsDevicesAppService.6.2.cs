@@ -18,7 +18,6 @@ using System.Linq.Dynamic.Core;
 using System.Linq.Expressions;
 using System.Text.Json;
 using System.Threading.Tasks;
-using quadavan.Controllers;
 using quadavan.DeviceControls;
 using quadavan.DeviceControls.Dtos;
 using quadavan.Entities.Dtos;
@@ -26,7 +25,6 @@ using quadavan.EntityFrameworkCore;
 using quadavan.Notifications;
 using quadavan.ServiceCore.Shared;
 using quadavan.Services;
-using quadavan.Wms.Base;
 
 namespace quadavan.Entities
 {

@@ -17,9 +17,8 @@ using quadavan.Entities.Dtos;
 using quadavan.ServiceCore.Api;
 using quadavan.ServiceCore.Shared;
 using quadavan.Services;
-using quadavan.Services.AlarmService;
 using quadavan.Services.ConfigDataParser;
-using quadavan.Services.EnrollmentService;
+using quadavan.Authorization;
 using static quadavan.ServiceCore.Shared.ServiceCoreConsts;
 
 namespace quadavan.Entities
@@ -155,14 +154,14 @@ namespace quadavan.Entities
                     case DeviceType.AccessLevelGroup:
                     case DeviceType.ElevatorGroup:
                         _doorGroupAuditHelper = new DoorGroupAuditHelper(_localizationManager, umsDevice.Type == DeviceType.AccessLevelGroup);
-                        await _doorGroupAuditHelper.InitAsync(input, umsDevice, (int)AbpSession.UserId!.Value, _deviceRepository, DbActionType.Edit);
+                        await _doorGroupAuditHelper.InitAsync(input, umsDevice, (int)AbpSession.UserId!.Value, _deviceRepository, DbActionType.Modified);
                         _doorGroupAuditHelper.AddDeviceChangesLog(false);
 
                         break;
 
                     case DeviceType.AreaGroup:
                         _areaGroupAuditHelper = new AreaGroupAuditHelper(_localizationManager);
-                        await _areaGroupAuditHelper.InitAsync(input, umsDevice, (int)AbpSession.UserId!.Value, _deviceRepository, DbActionType.Edit);
+                        await _areaGroupAuditHelper.InitAsync(input, umsDevice, (int)AbpSession.UserId!.Value, _deviceRepository, DbActionType.Modified);
                         _areaGroupAuditHelper.AddDeviceChangesLog(false);
 
                         break;
@@ -170,7 +169,7 @@ namespace quadavan.Entities
             }
             else
             {
-                await _auditHelper.InitAsync(input, umsDevice, (int)AbpSession.UserId!.Value, _deviceRepository, DbActionType.Edit);
+                await _auditHelper.InitAsync(input, umsDevice, (int)AbpSession.UserId!.Value, _deviceRepository, DbActionType.Modified);
                 if (umsDevice.Type == DeviceType.AlarmGroup ||
                     (int)umsDevice.Type == (int)DeviceType.RasBus ||
                     umsDevice.Type == DeviceType.AutomationZone ||

@@ -17,15 +17,10 @@ using System.Text.Json;
 using System.Threading.Tasks;
 using quadavan.Entities.Common;
 using quadavan.Entities.Dtos;
-using quadavan.ReportService.Server;
-using quadavan.ReportService.Utils;
-using quadavan.ReportServiceCore;
-using quadavan.Service.Services.DateTime;
 using quadavan.Services.ConfigDataParser;
 using quadavan.ServiceCore.Api;
 using quadavan.ServiceCore.Messages;
 using quadavan.ServiceCore.Shared;
-using quadavan.Services.MessageWeighScale;
 using static quadavan.AppConsts;
 using static quadavan.ServiceCore.Utils.Constants;
 

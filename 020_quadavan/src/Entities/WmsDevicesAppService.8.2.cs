@@ -23,6 +23,7 @@ namespace quadavan.Entities
 {
     public partial class WmsDevicesAppService: quadavanOperationListAppServiceBase<DeviceDto>, IWmsDevicesAppService
     {
+#if false // repeat of CreateBusConfiguration in WmsDevicesAppService.3.cs (the copy built)
         private async Task CreateBusConfiguration(Device bus, BusConfigData busConfig, int addr)
         {
             // The caller passes the same Device instance for every bus, and the insert fills in
@@ -46,7 +47,9 @@ namespace quadavan.Entities
             busConfigEntry.ConfigData = JsonSerializer.Serialize(busConfig);
             await _deviceConfigRepository.InsertAsync(busConfigEntry);
         }
+#endif
 
+#if false // repeat of SetToNone in WmsDevicesAppService.3.cs (the copy built)
         private void SetToNone(Device path, CommsPathGroupData commsPathData)
         {
             commsPathData.CommonData.Location = (int)PathType.Bus;
@@ -57,6 +60,7 @@ namespace quadavan.Entities
             path.Enabled = false;
             path.Name = "NONE";
         }
+#endif
 
         private async Task<bool> ConvertDiscoveryHelper(Device umsDevice, ConvertDeviceType targetType)
         {

@@ -3,16 +3,13 @@ using System.Linq;
 using System.Text.Json;
 using System.Threading.Tasks;
 using Abp.Authorization;
-using quadavan.Linq.Extensions;
 using Abp.Domain.Repositories;
 using Abp.Events.Bus;
 using Abp.UI;
 using Microsoft.EntityFrameworkCore;
 using quadavan.Authorization;
-using quadavan.Entities.Configurators;
 using quadavan.ServiceCore.Shared;
 using quadavan.Entities.Dtos;
-using quadavan.Authentication.JwtBearer;
 
 namespace quadavan.Entities
 {

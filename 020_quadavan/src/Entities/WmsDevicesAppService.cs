@@ -15,22 +15,17 @@ using Abp.UI;
 using Microsoft.EntityFrameworkCore;
 using quadavan.Auditing;
 using quadavan.Authorization;
-using quadavan.ConfigProfile;
 using quadavan.DeviceControls;
 using quadavan.Dto;
 using quadavan.Entities.Dtos;
-using quadavan.VideoService;
 using Abp.Localization;
 using quadavan.Authorization.Users;
 using quadavan.Configuration;
-using quadavan.Dependency;
-using quadavan.Models;
 using quadavan.Services.ConfigDataParser;
 using quadavan.ServiceCore;
 using quadavan.ServiceCore.Shared;
 using quadavan.WebHooks;
 using WarningLevels = quadavan.Entities.Dtos.WarningLevels;
-using quadavan.MediaServer.Shared;
 using Abp.Domain.Entities;
 
 namespace quadavan.Entities

@@ -20,12 +20,9 @@ using AutoMapper.Internal;
 using quadavan;
 using quadavan.Auditing;
 using quadavan.Authorization.Users;
-using quadavan.DataAvailabilityServices;
 using quadavan.Dto;
 using quadavan.Entities;
 using quadavan.Entities.Dtos;
-using quadavan.Extensions;
-using quadavan.Runtime.DataStorage.Dtos;
 using quadavan.ServiceCore.Shared;
 using quadavan.Services;
 using System.Linq.Expressions;
@@ -521,7 +518,7 @@ namespace quadavan.Entities
             var device = (await _deviceRepository.GetAsync(deviceId));
             // Every insert is audited as Insert against the target device.
             _eventCatAuditHelper.InitEventCatAudit(device, eventCat.EventCode, (int)AbpSession.UserId.Value,
-                GetEventcatDescription(device, eventCat.EventCode), DbActionType.Insert);
+                GetEventcatDescription(device, eventCat.EventCode), DbActionType.Added);
 
             // The changes log is built while eventCat still holds the copied old values, so it
             // must run before the assignments below.
@@ -633,7 +630,7 @@ namespace quadavan.Entities
                     // The audit must be initialised and the changes logged before the fields below
                     // are overwritten, so the log sees the previous values.
                     _eventCatAuditHelper.InitEventCatAudit(device, category.EventCode, (int)AbpSession.UserId.Value,
-                        GetEventcatDescription(device, category.EventCode), DbActionType.Update);
+                        GetEventcatDescription(device, category.EventCode), DbActionType.Modified);
 
                     _eventCatAuditHelper.AddEventCatChangesLog(input, category);
                     if (input.Priority != null)

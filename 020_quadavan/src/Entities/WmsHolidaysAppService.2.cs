@@ -9,10 +9,8 @@ using Abp.Timing;
 using AutoMapper.QueryableExtensions;
 using Microsoft.EntityFrameworkCore;
 using quadavan.EntityFrameworkCore;
-using quadavan.ConfigurationHelper.panelcommsservice;
 using quadavan.Configuration;
 using quadavan.Entities.Dtos;
-using quadavan.Extensions;
 using quadavan.ServiceCore.Shared;
 using System;
 using System.Collections.Generic;
@@ -21,16 +19,12 @@ using System.Linq.Dynamic.Core;
 using System.Threading;
 using System.Threading.Tasks;
 using quadavan.Auditing;
-using quadavan.BackgroundTasks;
-using quadavan.ServiceCore.Services;
 using quadavan.ServiceCore;
 using quadavan.ServiceCore.Api;
 using quadavan.ServiceCore.Messages;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Logging;
-using quadavan.Services.DTO;
 using Abp.Notifications;
-using quadavan.ServiceCore.Auth;
 using Abp.Dependency;
 
 namespace quadavan.Entities

@@ -11,13 +11,12 @@ using System.Threading.Tasks;
 using quadavan.Authorization;
 using quadavan.Entities.Dtos;
 using quadavan.ServiceCore.Messages;
-using quadavan.ServiceCore.Messages.Domain.Entities;
 using quadavan.ServiceCore.Shared;
 
 namespace quadavan.Entities
 {
     [AbpAuthorize("Pages.Holidays", "Pages.Controllers")]
-    public class WmsHolidaysAppService : quadavanHolidaysTimezonesCommonList, IWmsHolidaysAppService
+    public partial class WmsHolidaysAppService : quadavanHolidaysTimezonesCommonList, IWmsHolidaysAppService
     {
         #region for display
         public async Task<ApiResponse> Delete(EntityDto input)
@@ -57,7 +56,7 @@ namespace quadavan.Entities
                 var regionIds = await _regionsAppService.GetRegionIdsByOperatorAsync(_userId);
                 _operatorRegionId = await _regionsAppService.GetInternalGeneratedRegionAsync(regionIds);
 
-                 await RaiseDbActionEventAsync(DeviceType.TimezoneHolidays, DbActionType.Delete, existholiday.Id, existholiday.Name, _operatorRegionId);
+                 await RaiseDbActionEventAsync(DeviceType.TimezoneHolidays, DbActionType.Deleted, existholiday.Id, existholiday.Name, _operatorRegionId);
             }
 
             // OK is returned even when the id is missing or is not a holiday, so repeating a

@@ -23,21 +23,14 @@ namespace quadavan.Entities
   using Microsoft.Extensions.Logging;
   using Newtonsoft.Json;
   using quadavan;
-  using quadavan.Authentication;
   using quadavan.Authorization;
   using quadavan.Configuration;
-  using quadavan.Constant;
-  using quadavan.Custom;
-  using quadavan.GblStructs;
-  using quadavan.Models;
   using quadavan.MultiTenancy.HostDashboard.Dto;
-  using quadavan.Net.Sms;
   using quadavan.ServiceCore.Api;
   using quadavan.ServiceCore.Messages;
   using quadavan.ServiceCore.Shared;
   using quadavan.Services;
   using quadavan.Storage;
-  using quadavan.Ums.TimezoneAccessGroups;
   using static quadavan.AppConsts;
 
   [AbpAuthorize("Pages.Holidays", "Pages.Controllers")]

@@ -51,7 +51,7 @@ namespace quadavan.Entities
 
                     db.Devices.Remove(dev);
 
-                    await RaiseDbActionEventAsync(DeviceType.Controller, DbActionType.Delete, dev.Id, dev.Name, _userId, _tenantId, _operatorRegionId);
+                    await RaiseDbActionEventAsync(DeviceType.Controller, DbActionType.Deleted, dev.Id, dev.Name, _userId, _tenantId, _operatorRegionId);
                 }
 
                 // Ids with no matching device still count toward the batch of ten.

@@ -14,12 +14,12 @@ using System.Linq;
 using System.Linq.Dynamic.Core;
 using System.Text.Json;
 using System.Threading.Tasks;
-using quadavan.ApiClient.WmsService;
 using quadavan.Auditing;
 using quadavan.Entities.Dtos;
 using quadavan.ServiceCore.Api;
 using quadavan.ServiceCore.Messages;
 using quadavan.ServiceCore.Shared;
+using quadavan.Authorization;
 
 namespace quadavan.Entities
 {
@@ -122,7 +122,7 @@ namespace quadavan.Entities
                 _userId = (int)GetCurrentUser().Id;
                 var regionIds = await _regionsAppService.GetRegionIdsByOperatorAsync(_userId);
                 _operatorRegionId = await _regionsAppService.GetInternalGeneratedRegionAsync(regionIds);
-                await RaiseDbActionEventAsync(DeviceType.Holidays, ServiceCore.Shared.DbActionType.Insert, input.Id.Value, input.Name, _operatorRegionId);
+                await RaiseDbActionEventAsync(DeviceType.Holidays, ServiceCore.Shared.DbActionType.Added, input.Id.Value, input.Name, _operatorRegionId);
                 if (input.PanelId.HasValue)
                 {
                     if (input.PanelId.Value != 0)
@@ -139,7 +139,7 @@ namespace quadavan.Entities
                             ControllerId = input.PanelId.Value,
                             Devices = controllerHolidayIds,
                             Address = input.Address,
-                            DbActionType = DbActionType.Insert,
+                            DbActionType = DbActionType.Added,
                             RegionIdInAuditLog = _operatorRegionId,
                         };
                         await CreateOrUpdateControllerHolidays(controllerHolidays);
@@ -181,7 +181,7 @@ namespace quadavan.Entities
                     DeviceName = input.Name,
                     EventUid = _globalHolidayUid,
                     DeviceType = DeviceType.Holidays,
-                    DbActionType = DbActionType.Update,
+                    DbActionType = DbActionType.Modified,
                     RegionId = _operatorRegionId,
                     ChangeLogs = new List<ChangeLog>(),
                 };
@@ -362,9 +362,11 @@ namespace quadavan.Entities
 
         }
 
+#if false // repeat of Delete in WmsHolidaysAppService.5.cs (the copy built)
         [AbpAuthorize(AppPermissions.Pages_Holidays_Delete)]
         public Task<ApiResponse> Delete(EntityDto input)
             => DeleteDevice(input.Id, DeviceType.Holidays);
+#endif
 
         private async Task<IQueryable<UmsDeviceConfigCommon>> GetAllQuery(GetAllWmsCommonsInput input)
         {

@@ -23,6 +23,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using quadavan.ServiceCore.Shared;
 using System.Text.Json;
+using quadavan.Authorization;
 
 namespace quadavan.Entities
 {
@@ -125,7 +126,7 @@ namespace quadavan.Entities
                     });
                 }
             }
-            await RaiseDbActionEventAsync(DeviceType.Map, DbActionType.CREATE, insertedId, input.Name, null);
+            await RaiseDbActionEventAsync(DeviceType.Map, DbActionType.Added, insertedId, input.Name, null);
             return mapInput.Id.Value;
         }
         [AbpAuthorize(AppPermissions.Pages_Administration_Maps_Edit)]
@@ -151,7 +152,7 @@ namespace quadavan.Entities
                 await CheckAllowedRegionPermission(mapInput.RegionId);
                 await CheckAllowedRegionPermission(umsDevice.RegionId);
                 //Audit Log
-                await _auditHelper.InitAsync(mapInput, umsDevice, (int)AbpSession.UserId.Value, _deviceRepository, DbActionType.UPDATE);
+                await _auditHelper.InitAsync(mapInput, umsDevice, (int)AbpSession.UserId.Value, _deviceRepository, DbActionType.Modified);
                 _umsAuditInfo = _auditHelper.GetUmsAuditInfo();
                 AuditHelper.AddTextChangeLog("Name", input.Name, umsDevice.Name, _umsAuditInfo);
                 AuditHelper.AddRegionChangeLog(input.RegionId, umsDevice.RegionId, _umsAuditInfo);
@@ -177,7 +178,7 @@ namespace quadavan.Entities
                 await _mapElementRepository.DeleteAsync(x => x.MapId == input.Id);
                 await _blobDataRepository.DeleteAsync(x => x.BlobType == BlobType.MapImage && x.RefId == input.Id);
 
-                await RaiseDbActionEventAsync(DeviceType.Map, DbActionType.DELETE, mapRecord.Id, mapRecord.Name);
+                await RaiseDbActionEventAsync(DeviceType.Map, DbActionType.Deleted, mapRecord.Id, mapRecord.Name);
                 await _deviceRepository.DeleteAsync(mapRecord.Id);
             }
         }
@@ -259,7 +260,7 @@ namespace quadavan.Entities
                     {
                         await db.Database.ExecuteSqlInterpolatedAsync($"delete from UmsDevice where Id = {id}");
                         var devName = dev.Name;
-                        await RaiseDbActionEventAsync(DeviceType.Map, DbActionType.DELETE, id, devName, _userId, _tenantId);
+                        await RaiseDbActionEventAsync(DeviceType.Map, DbActionType.Deleted, id, devName, _userId, _tenantId);
 
                     }
                     mapList.Add(id);
@@ -285,15 +286,15 @@ namespace quadavan.Entities
                 await CheckAllowedRegionPermission(mapRecord.RegionId);
                 var image = await _blobDataRepository.FirstOrDefaultAsync(x => x.RefId == mapRecord.Id
                                                                            && x.BlobType == BlobType.MapImage);
-                var dbActionType = DbActionType.UPDATE;
+                var dbActionType = DbActionType.Modified;
                 if (image == null)
                 {
                     image = new BlobData { RefId = input.Id, BlobType = BlobType.MapImage };
-                    dbActionType = DbActionType.CREATE;
+                    dbActionType = DbActionType.Added;
                 }
                 else
                 {
-                    dbActionType = DbActionType.UPDATE;
+                    dbActionType = DbActionType.Modified;
                 }
                 if (input.Base64Data.Length > 13981017)
                 {
@@ -409,7 +410,7 @@ namespace quadavan.Entities
                 await _mapElementRepository.DeleteAsync(input.Id);
                 if (map != null)
                 {
-                    await RaiseDbActionEventAsync(DeviceType.MapElement, DbActionType.DELETE, mapeElement.Id, map.Name + " " + mapeElement.Text);
+                    await RaiseDbActionEventAsync(DeviceType.MapElement, DbActionType.Deleted, mapeElement.Id, map.Name + " " + mapeElement.Text);
                 }
             }
         }
@@ -481,7 +482,7 @@ namespace quadavan.Entities
                               select dev.Name;
 
             var devices = string.Join(", ", deviceNames);
-            await RaiseDbActionEventAsync(DeviceType.MapElement, DbActionType.UPDATE, mapId, devices, null);
+            await RaiseDbActionEventAsync(DeviceType.MapElement, DbActionType.Modified, mapId, devices, null);
         }
     }
 }

@@ -19,15 +19,9 @@ using quadavan.Auditing;
 using quadavan.Configuration;
 using quadavan.EntityFrameworkCore;
 using quadavan.Entities;
-using quadavan.Entities.Cards;
 using quadavan.Entities.Common;
-using quadavan.Entities.CustomDataFields;
 using quadavan.Entities.Dtos;
-using quadavan.Extensions;
-using quadavan.Licensing;
-using quadavan.ServiceCore.Shared.Data;
 using quadavan.ServiceCore.Shared;
-using quadavan.ServiceCore.Shared.Helpers;
 using quadavan.Dto;
 using quadavan.Services;
 

@@ -17,10 +17,9 @@ using quadavan.Dto;
 using quadavan.Entities.Common;
 using quadavan.Entities.Dtos;
 using quadavan.EntityFrameworkCore;
-using quadavan.EventBus.Events;
-using quadavan.Extensions;
 using quadavan.ServiceCore.Shared;
 using quadavan.Services;
+using quadavan.Authorization;
 
 namespace quadavan.Entities;
 
@@ -102,7 +101,7 @@ public class WmsRegionOccupancyAppService : quadavanOperationListAppServiceBase<
         {
             // The event is raised before the delete and only when the region was found. The delete
             // below runs either way.
-            await RaiseDbActionEventAsync(DeviceType.Region, DbActionType.Update, regionId, region.Name ?? "");
+            await RaiseDbActionEventAsync(DeviceType.Region, DbActionType.Modified, regionId, region.Name ?? "");
         }
 
         // Only InRegion activity rows are deleted. The region itself is left in place.
@@ -303,7 +302,7 @@ public class WmsRegionOccupancyAppService : quadavanOperationListAppServiceBase<
             {
                 // The event text is "Region: First Last", in the opposite name order to the Name
                 // column.
-                await RaiseDbActionEventAsync(DeviceType.CustomCode, DbActionType.Update, ca.RegionId, region.Name + ": " + cardholderName);
+                await RaiseDbActionEventAsync(DeviceType.CustomCode, DbActionType.Modified, ca.RegionId, region.Name + ": " + cardholderName);
             }
         }
 

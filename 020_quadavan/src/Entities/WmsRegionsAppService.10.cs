@@ -14,7 +14,6 @@ using Abp.Runtime.Session;
 using System;
 using quadavan.ServiceCore.Shared;
 using Abp.Timing;
-using quadavanGateService;
 
 namespace quadavan.Entities
 {

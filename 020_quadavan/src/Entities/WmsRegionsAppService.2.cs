@@ -1,6 +1,5 @@
 using quadavan.Auditing;
 using quadavan.Authorization;
-using quadavan.Common.DataExporting;
 using quadavan.Dto;
 using quadavan.Entities.Dtos;
 using quadavan.EntityFrameworkCore;
@@ -347,7 +346,7 @@ namespace quadavan.Entities
                 // The name is captured before deletion so the delete event can carry it.
                 var itemName = itemInDb.Name;
                 await _regionRepository.DeleteAsync(input.Id);
-                await RaiseDbActionEventAsync(DeviceType.Region, DbActionType.Delete, input.Id, itemName);
+                await RaiseDbActionEventAsync(DeviceType.Region, DbActionType.Deleted, input.Id, itemName);
                 response.StatusCode = StatusCode.Success;
             }
             else

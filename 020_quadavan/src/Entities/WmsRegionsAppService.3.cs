@@ -24,16 +24,10 @@ using System.Threading.Tasks;
 using quadavan.Auditing;
 using quadavan.Authorization.Roles;
 using quadavan.Authorization.Users;
-using quadavan.DeviceServices.DevicesProvider;
-using quadavan.DeviceServices.DevicesProvider.Dtos;
 using quadavan.EntityFrameworkCore;
 using quadavan.Entities.Dtos;
-using quadavan.Enums;
-using quadavan.HardwarePools.DevicePoolProvider;
 using quadavan.ServiceCore.Shared;
 using quadavan.Services;
-using static quadavan.GenericServiceConstant;
-using static quadavan.Models.Common.Enums.Enums;
 
 namespace quadavan.Entities
 {
@@ -141,7 +135,7 @@ namespace quadavan.Entities
 
                 UserAuditHelper userAuditHelper = new();
                 var user = await UserManager.GetUserByIdAsync(userPermissionDto.UserId);
-                userAuditHelper.InitUserAudit(userPermissionDto.UserId, (int)AbpSession.UserId, user?.FullName, DbActionType.Updated);
+                userAuditHelper.InitUserAudit(userPermissionDto.UserId, (int)AbpSession.UserId, user?.FullName, DbActionType.Modified);
 
                 userAuditHelper.AddRegionChangesLog(addedRegions, removedRegions);
 

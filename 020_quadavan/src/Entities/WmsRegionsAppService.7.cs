@@ -1,13 +1,8 @@
-using BeltenorDynamicDto;
 using AutoMapper;
 using AutoMapper.QueryableExtensions;
 using EntityDto = Abp.Application.Services.Dto.EntityDto;
 using quadavan.Entities;
-using quadavan.Entities.Enums;
 using quadavan.Entities.Dtos;
-using quadavan.Entities.Helpers;
-using quadavan.IO;
-using quadavan.Utilities.API;
 using Abp.Application.Services;
 using Abp.Application.Services.Dto;
 using Abp.Authorization;
@@ -24,14 +19,9 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Threading.Tasks;
 using quadavan.Authorization.Users;
-using quadavan.Entities.BiometricCommands;
-using quadavan.Entities.BiometricCommands.Dto;
-using quadavan.Notification;
 using quadavan.ServiceCore.Shared;
 using quadavan.ServiceDistribution;
-using quadavan.Utilities.Messaging;
 using System.Linq.Dynamic.Core;
-using quadavan.Entities.Administration.u5;
 using Microsoft.CSharp;
 
 namespace quadavan.Entities

@@ -12,7 +12,6 @@ using quadavan.Core.Shared;
 using quadavan.Entities.Common;
 using quadavan.Entities.Dtos;
 using quadavan.EntityFrameworkCore;
-using quadavan.Varieties.Dtos;
 using static AutoMapper.Internal.ExpressionFactory;
 using quadavan.ServiceCore.Shared;
 

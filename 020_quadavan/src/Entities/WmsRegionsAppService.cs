@@ -11,7 +11,6 @@ using System.Linq;
 using System.Linq.Dynamic.Core;
 using System.Threading.Tasks;
 using System.Transactions;
-using quadavan.Authorization.Permissions;
 using quadavan.DeviceControls;
 using quadavan.Entities.Dtos;
 using quadavan.Services;
@@ -19,13 +18,12 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using quadavan.ServiceCore.Shared;
 using Abp.Domain.Entities;
-using static quadavan.Helping.SecrutiyHelper;
-using static quadavan.Helping.DateHelper;
 using quadavan.Auditing;
 using quadavan.ServiceCore.Messages;
 using quadavan.ServiceCore.Api;
 using quadavan.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
+using quadavan.Authorization;
 
 namespace quadavan.Entities
 {
@@ -244,7 +242,7 @@ namespace quadavan.Entities
                         // row is left pointing at a removed region.
                         await db.Database.ExecuteSqlInterpolatedAsync($"update UmsDevice set RegionId = null where RegionId = {id}");
                         await db.Database.ExecuteSqlInterpolatedAsync($"delete from UmsRegion where Id = {id}");
-                        await RaiseDbActionEventAsync(DeviceType.Region, DbActionType.Delete, id, name, _userId, _tenantId);
+                        await RaiseDbActionEventAsync(DeviceType.Region, DbActionType.Deleted, id, name, _userId, _tenantId);
                     }
 
                     mapList.Add(id);
@@ -646,7 +644,7 @@ namespace quadavan.Entities
             }
 
             // The create event is raised after the copied links and devices are written.
-            await RaiseDbActionEventAsync(DeviceType.Region, DbActionType.Create, input.Id.Value, input.Name);
+            await RaiseDbActionEventAsync(DeviceType.Region, DbActionType.Added, input.Id.Value, input.Name);
 
             var userPermissions = await _servicePermissionManager.GetUserLoginPermissionAsync((int)AbpSession.UserId.Value);
 

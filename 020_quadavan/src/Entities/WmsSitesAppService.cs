@@ -18,7 +18,6 @@ using quadavan.Entities.Dtos;
 using quadavan.Entities.Exporting;
 using quadavan.Dto;
 using Abp.Linq.Extensions;
-using quadavan.Extensions;
 using Microsoft.AspNetCore.Mvc;
 using System.Threading;
 using Microsoft.EntityFrameworkCore;
@@ -145,7 +144,7 @@ namespace quadavan.Entities
 
                         db.Sites.Remove(site);
                         var auditingHelper = new SiteAuditHelper();
-                        auditingHelper.InitSiteAudit(null, site, _userId, DbActionType.Deletion);
+                        auditingHelper.InitSiteAudit(null, site, _userId, DbActionType.Deleted);
                         await auditingHelper.SendAuditLog();
                     }
                     mapList.Add(id);
@@ -195,14 +194,14 @@ namespace quadavan.Entities
 			
 			var result = await _siteRepository.InsertAndGetIdAsync(site);
             input.Id = result;
-            await RaiseDbActionEventAsync(DeviceType.Site, DbActionType.Create, input.Id.Value, input.Name);
+            await RaiseDbActionEventAsync(DeviceType.Site, DbActionType.Added, input.Id.Value, input.Name);
         }
 
 		[AbpAuthorize(AppPermissions.Pages_Administration_Sites_Edit)]
 		protected virtual async Task Update(CreateOrEditSiteDto input)
 		{
 			var site = await _siteRepository.FirstOrDefaultAsync(input.Id.Value);
-            _siteAuditHelper.InitSiteAudit(input, site, (int)AbpSession.UserId!, DbActionType.Update);
+            _siteAuditHelper.InitSiteAudit(input, site, (int)AbpSession.UserId!, DbActionType.Modified);
             _siteAuditHelper.AddSiteChangesLog(input, site);
             ObjectMapper.Map(input, site);
             await _siteAuditHelper.SendAuditLog();
@@ -277,7 +276,7 @@ namespace quadavan.Entities
                     devices.ForEach((device) => device.SiteId = defaultSite!.Id);
                 }
 
-                _siteAuditHelper.InitSiteAudit(null, site, (int)AbpSession.UserId!, DbActionType.Deletion);
+                _siteAuditHelper.InitSiteAudit(null, site, (int)AbpSession.UserId!, DbActionType.Deleted);
                 await _siteAuditHelper.SendAuditLog();
             }
 		}
@@ -432,7 +431,7 @@ namespace quadavan.Entities
                 if (site != null)
                 {
                     var siteEditDto = ObjectMapper.Map<CreateOrEditSiteDto>(site);
-                    _siteAuditHelper.InitSiteAudit(siteEditDto, site, _userId, DbActionType.Update);
+                    _siteAuditHelper.InitSiteAudit(siteEditDto, site, _userId, DbActionType.Modified);
 
                     var filteredDevices = db.Devices.Where(x => _selectedList.Contains(x.Id) || (x.SiteId == _siteId && x.Type == DeviceType.Controller));
 

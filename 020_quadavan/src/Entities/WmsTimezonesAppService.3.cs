@@ -115,7 +115,7 @@ public partial class WmsTimezonesAppService : quadavanHolidaysTimezonesCommonLis
                 });
                 var device1 = await _deviceRepository
                     .FirstOrDefaultAsync(d => d.Id == curr.DeviceId);
-                _umsAuditInfo = await AuditHelper.CreateUmsAuditInfoBackground(device1, uid, DbActionType.Delete,
+                _umsAuditInfo = await AuditHelper.CreateUmsAuditInfoBackground(device1, uid, DbActionType.Deleted,
                     _deviceRepository, _userId, input.RegionIdInAuditLog);
             }
         }
@@ -214,7 +214,7 @@ public partial class WmsTimezonesAppService : quadavanHolidaysTimezonesCommonLis
                         ConfigCommand = ConfigCommand.Add,
                         DeviceUid = uid
                     });
-                    _umsAuditInfo = await AuditHelper.CreateUmsAuditInfoBackground(_context, uid, CQRSCore.DbActionType.Insert,
+                    _umsAuditInfo = await AuditHelper.CreateUmsAuditInfoBackground(_context, uid, CQRSCore.DbActionType.Added,
                         userId, operatorRegionId);
                 }
             }
@@ -247,7 +247,7 @@ public partial class WmsTimezonesAppService : quadavanHolidaysTimezonesCommonLis
                                 o.t.RecordNo != 0 && TcUtility.IsTimezoneRange(o.t.RecordNo))
                     .Select(i=> (i.t, i.dev))
                     .ToList()
-                    .Select(x => AuditHelper.CreateUmsAuditInfo(x.t, x.dev.Name, CQRSCore.DbActionType.Delete,
+                    .Select(x => AuditHelper.CreateUmsAuditInfo(x.t, x.dev.Name, CQRSCore.DbActionType.Deleted,
                         userId, operatorRegionId));
                 await _context.UmsAuditInfo.AddRangeAsync(auditInfoList);
                 await _context.SaveChangesAsync();

@@ -13,7 +13,6 @@ using quadavan.Entities.Dtos;
 using quadavan.ServiceCore.Api;
 using quadavan.ServiceCore.Shared;
 using quadavan.Authorization;
-using quadavan.Caching;
 using quadavan.Services;
 using Abp.Application.Services;
 using quadavan.ServiceCore.Messages;
@@ -110,7 +109,7 @@ namespace quadavan.Entities
                     var removedDevice = await context.Devices
                         .FirstOrDefaultAsync(d => d.Id == link.DeviceId);
 
-                    _umsAuditInfo = await AuditHelper.CreateUmsAuditInfoBackground(removedDevice, timezoneUid, DbActionType.Delete, context, userId, operatorRegionId);
+                    _umsAuditInfo = await AuditHelper.CreateUmsAuditInfoBackground(removedDevice, timezoneUid, DbActionType.Deleted, context, userId, operatorRegionId);
 
                     await SendAuditLog();
                 }

@@ -10,23 +10,17 @@ using Abp.Extensions;
 using Abp.Authorization;
 using Microsoft.EntityFrameworkCore;
 using Abp.Domain.Entities;
-using quadavan.ServiceCore.Services;
 using quadavan.ServiceCore.Messages;
 using Newtonsoft.Json;
 using quadavan.ServiceCore.Shared;
 using quadavan.Authorization;
-using quadavan.ServiceCore.Enums;
 using quadavan.Entities.Dtos;
-using quadavan.Authentication.External.Wechat;
 using quadavan.ServiceCore;
 using Microsoft.Extensions.Logging;
-using Stripe;
 using quadavan.Configuration;
 using Microsoft.Extensions.Configuration;
-using quadavan.Settings;
 using AutoMapper.Internal.Mappers;
 using Abp.UI;
-using quadavan.ServiceDistribution.Services;
 
 namespace quadavan.Entities
 {
@@ -77,7 +71,7 @@ namespace quadavan.Entities
 				// operator's regions.
 				_operatorRegionId = await _regionsAppService.GetInternalGeneratedRegionAsync(regionIds);
 
-				await RaiseDbActionEventAsync(DeviceType.EacController, DbActionType.Delete, device.Id, device.Name, _operatorRegionId);
+				await RaiseDbActionEventAsync(DeviceType.EacController, DbActionType.Deleted, device.Id, device.Name, _operatorRegionId);
 			}
 			return new ApiResponse { StatusCode = StatusCode.Success };
 		}

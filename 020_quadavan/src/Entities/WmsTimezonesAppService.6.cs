@@ -12,8 +12,6 @@ using Abp.Timing;
 using Abp.Domain.Uow;
 using System.Linq;
 using quadavan.Authorization;
-using quadavan.ServiceCore.Entities;
-using quadavan.ServiceCore.Entities.Dtos;
 using Abp.Authorization.Users;
 using quadavan.Entities.Dtos;
 using Microsoft.AspNetCore.Mvc;
@@ -22,10 +20,8 @@ using Microsoft.AspNetCore.Hosting.Server.Features;
 using Abp.Runtime.Session;
 using quadavan.MultiTenancy;
 using quadavan.ServiceCore.Shared;
-using quadavan.Service.Entities.PublicHelper;
 using System.Text.Json;
 using Newtonsoft.Json;
-using quadavan.Service.Entities;
 
 namespace quadavan.Entities
 {

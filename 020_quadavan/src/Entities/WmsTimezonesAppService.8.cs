@@ -9,6 +9,7 @@ using System.Threading.Tasks;
 using quadavan.Entities.Dtos;
 using quadavan.EntityFrameworkCore;
 using quadavan.ServiceCore.Shared;
+using quadavan.Authorization;
 
 namespace quadavan.Entities
 {

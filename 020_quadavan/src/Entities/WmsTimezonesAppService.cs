@@ -108,7 +108,7 @@ namespace quadavan.Entities
                 _userId = (int)GetCurrentUser().Id;
                 var regionIds = await _regionsAppService.GetRegionIdsByOperatorAsync(_userId);
                 _operatorRegionId = await _regionsAppService.GetInternalGeneratedRegionAsync(regionIds);
-                await RaiseDbActionEventAsync(DeviceType.Timezone, DbActionType.Create, input.Id.Value, input.Name, _operatorRegionId);
+                await RaiseDbActionEventAsync(DeviceType.Timezone, DbActionType.Added, input.Id.Value, input.Name, _operatorRegionId);
 
                 // If input.Panelid is not null or 0, assign the newly created timezone to the controller
                 var panelId = input.PanelId;
@@ -130,7 +130,7 @@ namespace quadavan.Entities
                         ControllerId = panelId.Value,
                         Devices = assignedDevices,
                         Address = input.Address,
-                        DbActionType = DbActionType.Create,
+                        DbActionType = DbActionType.Added,
                         RegionIdInAuditLog = _operatorRegionId
                     };
 
@@ -184,7 +184,7 @@ namespace quadavan.Entities
                     DeviceName = input.Name,
                     EventUid = _globalTimezoneUid,
                     DeviceType = DeviceType.Timezone,
-                    DbActionType = DbActionType.Edit,
+                    DbActionType = DbActionType.Modified,
                     RegionId = _operatorRegionId,
                     ChangeLogs = new List<ChangeLog>()
                 };

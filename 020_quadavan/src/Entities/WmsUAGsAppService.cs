@@ -159,7 +159,7 @@ namespace quadavan.Entities
                         db.UnifiedAccessGroups.Remove(uag);
                         // The operator and tenant are passed explicitly here, unlike Delete,
                         // because this runs as a detached background task.
-                        await RaiseDbActionEventAsync(DeviceType.UAG, DbActionType.Delete, id, uag.Name, _userId, _tenantId);
+                        await RaiseDbActionEventAsync(DeviceType.UAG, DbActionType.Deleted, id, uag.Name, _userId, _tenantId);
                     }
                     mapList.Add(id);
                     // Ids are cleared and saved in batches of 10, including ids whose UAG no
@@ -242,7 +242,7 @@ namespace quadavan.Entities
               DeviceName = input.Name,
               EventUid = guid,
               DeviceType = DeviceType.UAG,
-              DbActionType = DbActionType.Update,
+              DbActionType = DbActionType.Modified,
               ChangeLogs = new List<ChangeLog>(),
             };
 
@@ -277,7 +277,7 @@ namespace quadavan.Entities
                 // The MELLALIO maps go first, so no UAG-type map outlives its group.
                 await _mellalioMapRepository.DeleteAsync(x => x.PrimaryId == input.Id && (int)x.MapType == (int)MELLALIOMapType.UAG);
                 await _uagRepository.DeleteAsync(input.Id);
-                await RaiseDbActionEventAsync(DeviceType.UAG, DbActionType.Delete, input.Id, deletedName.Name);
+                await RaiseDbActionEventAsync(DeviceType.UAG, DbActionType.Deleted, input.Id, deletedName.Name);
             }
             var response = new ApiResponse();
             if (result)
@@ -399,7 +399,7 @@ namespace quadavan.Entities
                             DeviceName = uag.Name,
                             EventUid = guid,
                             DeviceType = DeviceType.UAG,
-                            DbActionType = DbActionType.Update,
+                            DbActionType = DbActionType.Modified,
                             ChangeLogs = new List<ChangeLog>(),
                         };
                     }

@@ -20,7 +20,6 @@ using quadavan.Notifications;
 using quadavan.Entities.Dtos;
 using quadavan.Entities.Common;
 using quadavan.Entities.VideoIntegration;
-using quadavan.Dtos;
 using quadavan.ServiceCore.Shared;
 using quadavan.ServiceCore.Api;
 using quadavan.ServiceCore.Messages;
@@ -213,7 +212,7 @@ namespace quadavan.Entities
 
             var status = await SaveVideoIntegrationConfig(id, device.TenantId, input);
 
-            await RaiseDbActionEventAsync(DeviceType.VideoSystem, DbActionType.Create, id, input.Name);
+            await RaiseDbActionEventAsync(DeviceType.VideoSystem, DbActionType.Added, id, input.Name);
 
             if (input.Enabled)
             {
@@ -294,7 +293,7 @@ namespace quadavan.Entities
                 EventUid = UidHelper.BuildDeviceUid(DeviceType.VideoSystem, 0, input.Id.Value),
                 DeviceName = input.Name,
                 DeviceType = DeviceType.VideoSystem,
-                DbActionType = DbActionType.Update,
+                DbActionType = DbActionType.Modified,
                 ChangeLogs = changeLogs
             };
 
@@ -360,7 +359,7 @@ namespace quadavan.Entities
 
             foreach (var cam in cameras)
             {
-                await RaiseDbActionEventAsync(DeviceType.VideoCamera, DbActionType.Delete, cam.Id, cam.Name, (long)operatorId, tenantId);
+                await RaiseDbActionEventAsync(DeviceType.VideoCamera, DbActionType.Deleted, cam.Id, cam.Name, (long)operatorId, tenantId);
             }
 
             var cameraIds = cameras.Select(c => c.Id).ToList();
@@ -407,7 +406,7 @@ namespace quadavan.Entities
             // Disconnect and delete video integration
             VideoServiceClient.DisconnectVideoIntegrationAsync(input.Id);
 
-            await RaiseDbActionEventAsync(DeviceType.VideoSystem, DbActionType.Delete, input.Id, device.Name, (long)operatorId, tenantId);
+            await RaiseDbActionEventAsync(DeviceType.VideoSystem, DbActionType.Deleted, input.Id, device.Name, (long)operatorId, tenantId);
         }
 
         #endregion
@@ -552,7 +551,7 @@ namespace quadavan.Entities
                     EventUid = UidHelper.BuildDeviceUid(DeviceType.VideoCamera, cam.ParentId ?? 0, cam.Id),
                     DeviceName = cam.Name,
                     DeviceType = DeviceType.VideoCamera,
-                    DbActionType = DbActionType.Update,
+                    DbActionType = DbActionType.Modified,
                     ChangeLogs = new List<ChangeLog>
                     {
                         new ChangeLog { Field = "Licensed", Old = "False", New = "True" }
@@ -580,7 +579,7 @@ namespace quadavan.Entities
                     EventUid = UidHelper.BuildDeviceUid(DeviceType.VideoCamera, cam.ParentId ?? 0, cam.Id),
                     DeviceName = cam.Name,
                     DeviceType = DeviceType.VideoCamera,
-                    DbActionType = DbActionType.Update,
+                    DbActionType = DbActionType.Modified,
                     ChangeLogs = new List<ChangeLog>
                     {
                         new ChangeLog { Field = "Licensed", Old = "True", New = "False" }
@@ -735,7 +734,7 @@ namespace quadavan.Entities
                                 EventUid = existingCam.DeviceUid,
                                 DeviceName = camInfo.Name,
                                 DeviceType = DeviceType.VideoCamera,
-                                DbActionType = DbActionType.Update,
+                                DbActionType = DbActionType.Modified,
                                 ChangeLogs = new List<ChangeLog>
                                 {
                                     new ChangeLog { Field = "Name", Old = oldName, New = camInfo.Name }
@@ -780,7 +779,7 @@ namespace quadavan.Entities
 
                     if (operatorId.HasValue)
                     {
-                        await RaiseDbActionEventAsync(DeviceType.VideoCamera, DbActionType.Create, newId, camInfo.Name, (long)operatorId, tenantId);
+                        await RaiseDbActionEventAsync(DeviceType.VideoCamera, DbActionType.Added, newId, camInfo.Name, (long)operatorId, tenantId);
                     }
                 }
             }
@@ -795,7 +794,7 @@ namespace quadavan.Entities
                 await _deviceRepository.DeleteAsync(cam.Id);
                 if (operatorId.HasValue)
                 {
-                    await RaiseDbActionEventAsync(DeviceType.VideoCamera, DbActionType.Delete, cam.Id, cam.Name, (long)operatorId, tenantId);
+                    await RaiseDbActionEventAsync(DeviceType.VideoCamera, DbActionType.Deleted, cam.Id, cam.Name, (long)operatorId, tenantId);
                 }
             }
 

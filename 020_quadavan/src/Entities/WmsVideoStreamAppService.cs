@@ -12,6 +12,7 @@ using quadavan.Services;
 using quadavan.Services.Video.Models;
 using quadavan.ServiceCore.Shared;
 using Abp.Application.Services.Dto;
+using quadavan.Authorization;
 
 namespace quadavan.Entities
 {
@@ -35,11 +36,11 @@ namespace quadavan.Entities
             _licenseAppService = licenseAppService;
         }
 
-        [AbpAuthorize(PermissionNames.Pages_VideoControls_ViewLive)]
+        [AbpAuthorize(AppPermissions.Pages_VideoControls_ViewLive)]
         public Task<StreamInfoDto> GetLiveStreamUrl(int cameraDeviceId, string streamId, bool supressErrorReporting)
             => InternalGetStreamUrl(cameraDeviceId, streamId, null, supressErrorReporting);
 
-        [AbpAuthorize(PermissionNames.Pages_VideoControls_ViewRecorded)]
+        [AbpAuthorize(AppPermissions.Pages_VideoControls_ViewRecorded)]
         public Task<StreamInfoDto> GetRecordedStreamUrl(int cameraDeviceId, string streamId, DateTime startTime, bool supressErrorReporting)
             => InternalGetStreamUrl(cameraDeviceId, streamId, startTime, supressErrorReporting);
 

@@ -26,7 +26,7 @@ namespace quadavan.Entities
     /// and hand out controller user numbers. A selection list holding 0 means "all selected", and
     /// its other ids are then exclusions.
     /// </summary>
-    public abstract class quadavanCommonListAppServiceBase : quadavanCommonAppServiceBase
+    public abstract partial class quadavanCommonListAppServiceBase : quadavanCommonAppServiceBase
     {
         protected readonly IListAppService _listAppService;
         protected readonly IRepository<CustomMap> _customMapRepository;

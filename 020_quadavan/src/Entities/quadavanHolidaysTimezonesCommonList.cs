@@ -327,7 +327,7 @@ namespace quadavan.Entities
                                 var deviceUid = UidHelper.BuildDeviceUid(_deviceType, id, intRecord);
 
                                 var audit = await AuditHelper.CreateUmsAuditInfoBackground(device, deviceUid,
-                                    DbActionType.Add, db, _userId);
+                                    DbActionType.Added, db, _userId);
 
                                 await AuditHelper.SendAuditLog(audit);
                             }
@@ -437,7 +437,7 @@ namespace quadavan.Entities
 
                             // audit log!
                             var deviceUid = UidHelper.BuildDeviceUid(_deviceType, id, controllerTzHoliday.RecordNo);
-                            var audit = await AuditHelper.CreateUmsAuditInfoBackground(device, deviceUid, DbActionType.Delete, db, _userId);
+                            var audit = await AuditHelper.CreateUmsAuditInfoBackground(device, deviceUid, DbActionType.Deleted, db, _userId);
                             await AuditHelper.SendAuditLog(audit);
 
                         }
@@ -493,7 +493,7 @@ namespace quadavan.Entities
                 return results.Result.Select(x => x.Id).AsQueryable();
             }
 
-            return GetSelectedItemsQuery(_deviceRepository, DeviceType.Controller); // get the correct repository type!
+            return base.GetSelectedItemsQuery(_deviceRepository, DeviceType.Controller); // get the correct repository type!
 
         }
 

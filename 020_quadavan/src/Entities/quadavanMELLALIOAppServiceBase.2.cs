@@ -10,13 +10,10 @@ using System.Linq;
 using System.Net.Sockets;
 using System.Threading.Tasks;
 using quadavan.Auditing;
-using quadavan.ControllersMQTTCom;
 using quadavan.EntityFrameworkCore;
 using quadavan.Entities.Dtos;
-using quadavan.Notifications.Dto;
 using quadavan.ServiceCommon;
 using quadavan.ServiceCore.Shared;
-using quadavan.ServiceCommon.Shared.SharedParams;
 using static quadavan.ServiceCommon.NetFrameworkHandlerLib.NetFrameworkHandlerController;
 
 namespace quadavan.Entities

@@ -1,7 +1,6 @@
 using System.Threading.Tasks;
 using Abp.Application.Services;
 using Abp.Dependency;
-using quadavan.Install.Dto;
 
 namespace quadavan.Install
 {

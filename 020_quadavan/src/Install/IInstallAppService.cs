@@ -1,6 +1,5 @@
 using System.Threading.Tasks;
 using Abp.Application.Services;
-using quadavan.Install.Dto;
 
 namespace quadavan.Install;
 

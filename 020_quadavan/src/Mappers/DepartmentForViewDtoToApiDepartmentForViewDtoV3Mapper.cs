@@ -14,27 +14,10 @@ using Abp.MultiTenancy;
 using Abp.Notifications;
 using Microsoft.Extensions.Configuration;
 using quadavan.Authorization;
-using quadavan.Companies.Dto;
 using quadavan.Core.Shared;
-using quadavan.Devices;
 using quadavan.Entities;
 using quadavan.Entities.Dtos;
-using quadavan.GrowthPartners.Dto;
-using quadavan.MobileDevices.Dto;
-using quadavan.NotificationTemplate.Dto;
 using quadavan.Organizations.Dto;
-using quadavan.Photos;
-using quadavan.Photos.Dto;
-using quadavan.Places.Dto;
-using quadavan.Preferences;
-using quadavan.RegionApprovals.Dto;
-using quadavan.Regions.Dto;
-using quadavan.Request;
-using quadavan.Setups.BreakTimeTypes.Dto;
-using quadavan.Setups.Tags.Dto;
-using quadavan.Visitors;
-using quadavan.Visitors.Dto;
-using quadavan.WorkingHourTimes.Dto;
 
 namespace quadavan.Mappers
 {

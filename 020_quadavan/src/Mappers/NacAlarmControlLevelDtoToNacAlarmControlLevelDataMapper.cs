@@ -18,10 +18,8 @@ namespace quadavan.Mappers
         /// Null-mismatch throwing is off, so a null nullable member mapped onto a non-nullable one
         /// does not raise an exception here.
         /// </summary>
-        [MapDerivedType(typeof(NacAlarmControlLevelData))]
         public override partial NacAlarmControlLevelData Map(NacAlarmControlLevelDto source);
 
-        [MapDerivedType(typeof(NacAlarmControlLevelData))]
         public override partial void Map(NacAlarmControlLevelDto source, NacAlarmControlLevelData destination);
 
 

@@ -14,14 +14,12 @@ namespace quadavan.Mappers
    )]
     public partial class NacAssignedRasDtoToNacAssignedRasDataMapper : MapperBase<NacAssignedRasDto, NacAssignedRasData>
     {
-        [MapDerivedType(typeof(NacAssignedRasData))]
         public override partial NacAssignedRasData Map(NacAssignedRasDto source);
 
         /// <summary>
         /// The caller owns the destination instance; matched members are overwritten and unmatched
         /// ones are left as they were.
         /// </summary>
-        [MapDerivedType(typeof(NacAssignedRasData))]
         public override partial void Map(NacAssignedRasDto source, NacAssignedRasData destination);
 
 

@@ -18,10 +18,8 @@ namespace quadavan.Mappers
         /// Produces a new reader record; nested objects are deep-copied, so later edits to the DTO
         /// do not reach the device data.
         /// </summary>
-        [MapDerivedType(typeof(NacDoorLiftReaderData))]
         public override partial NacDoorLiftReaderData Map(NacDoorLiftReaderDto source);
 
-        [MapDerivedType(typeof(NacDoorLiftReaderData))]
         public override partial void Map(NacDoorLiftReaderDto source, NacDoorLiftReaderData destination);
 
 

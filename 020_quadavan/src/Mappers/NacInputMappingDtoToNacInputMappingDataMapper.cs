@@ -18,10 +18,8 @@ namespace quadavan.Mappers
         /// Creates new device data from the input mapping; members absent from the DTO keep
         /// whatever the target's constructor gives them.
         /// </summary>
-        [MapDerivedType(typeof(NacInputMappingData))]
         public override partial NacInputMappingData Map(NacInputMappingDto source);
 
-        [MapDerivedType(typeof(NacInputMappingData))]
         public override partial void Map(NacInputMappingDto source, NacInputMappingData destination);
 
 

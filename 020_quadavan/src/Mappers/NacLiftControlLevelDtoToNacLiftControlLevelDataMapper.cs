@@ -14,14 +14,12 @@ namespace quadavan.Mappers
    )]
     public partial class NacLiftControlLevelDtoToNacLiftControlLevelDataMapper : MapperBase<NacLiftControlLevelDto, NacLiftControlLevelData>
     {
-        [MapDerivedType(typeof(NacLiftControlLevelData))]
         public override partial NacLiftControlLevelData Map(NacLiftControlLevelDto source);
 
         /// <summary>
         /// Writes into an existing lift control level; destination members with no same-named
         /// source member, ignoring case, keep their prior values.
         /// </summary>
-        [MapDerivedType(typeof(NacLiftControlLevelData))]
         public override partial void Map(NacLiftControlLevelDto source, NacLiftControlLevelData destination);
 
 

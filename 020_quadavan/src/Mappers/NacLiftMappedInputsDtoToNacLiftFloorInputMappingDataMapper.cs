@@ -18,10 +18,8 @@ namespace quadavan.Mappers
         /// The source and target type names differ, so only member names, compared without case,
         /// decide what is copied into the floor input data.
         /// </summary>
-        [MapDerivedType(typeof(NacLiftFloorInputMappingData))]
         public override partial NacLiftFloorInputMappingData Map(NacLiftMappedInputsDto source);
 
-        [MapDerivedType(typeof(NacLiftFloorInputMappingData))]
         public override partial void Map(NacLiftMappedInputsDto source, NacLiftFloorInputMappingData destination);
 
 

@@ -14,14 +14,12 @@ namespace quadavan.Mappers
    )]
     public partial class NacLiftMappedOutputsDtoToNacLiftFloorOutputMappingDataMapper : MapperBase<NacLiftMappedOutputsDto, NacLiftFloorOutputMappingData>
     {
-        [MapDerivedType(typeof(NacLiftFloorOutputMappingData))]
         public override partial NacLiftFloorOutputMappingData Map(NacLiftMappedOutputsDto source);
 
         /// <summary>
         /// Overwrites an existing floor output mapping; members absent from the DTO stay untouched,
         /// and members only on the DTO are dropped without warning.
         /// </summary>
-        [MapDerivedType(typeof(NacLiftFloorOutputMappingData))]
         public override partial void Map(NacLiftMappedOutputsDto source, NacLiftFloorOutputMappingData destination);
 
 

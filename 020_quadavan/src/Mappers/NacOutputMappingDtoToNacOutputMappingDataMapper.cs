@@ -14,14 +14,12 @@ namespace quadavan.Mappers
    )]
     public partial class NacOutputMappingDtoToNacOutputMappingDataMapper : MapperBase<NacOutputMappingDto, NacOutputMappingData>
     {
-        [MapDerivedType(typeof(NacOutputMappingData))]
         public override partial NacOutputMappingData Map(NacOutputMappingDto source);
 
         /// <summary>
         /// Updates an existing output mapping record in place; only members matched by name, in any
         /// case, are written, the rest keep their values.
         /// </summary>
-        [MapDerivedType(typeof(NacOutputMappingData))]
         public override partial void Map(NacOutputMappingDto source, NacOutputMappingData destination);
 
 

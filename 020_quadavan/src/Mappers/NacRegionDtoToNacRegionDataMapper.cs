@@ -18,10 +18,8 @@ namespace quadavan.Mappers
         /// Each call returns a new NacRegionData; nested objects are cloned, so the result shares
         /// no references with the DTO.
         /// </summary>
-        [MapDerivedType(typeof(NacRegionData))]
         public override partial NacRegionData Map(NacRegionDto source);
 
-        [MapDerivedType(typeof(NacRegionData))]
         public override partial void Map(NacRegionDto source, NacRegionData destination);
 
 

@@ -20,6 +20,7 @@ using IListAppService = quadavan.Entities.IListAppService;
 using IHistoryLogsAppService = quadavan.Entities.IHistoryLogsAppService;
 using quadavan.EntityFrameworkCore;
 using NUglify.Helpers;
+using quadavan.Authorization;
 
 namespace quadavan.Reports
 {
@@ -453,7 +454,7 @@ namespace quadavan.Reports
             if (reportTemplate != null)
             {
                 await _deviceRepository.DeleteAsync(t => t.Id == input.Id && t.Type == DeviceType.Report);
-                await RaiseDbActionEventAsync(DeviceType.Report, DbActionType.Del, reportTemplate.Id,
+                await RaiseDbActionEventAsync(DeviceType.Report, DbActionType.Deleted, reportTemplate.Id,
                                  $"{reportTemplate.Type}: {reportTemplate.Name}");
             }
         }
@@ -504,7 +505,7 @@ namespace quadavan.Reports
                 // Serialized again after TemplateUid is set, so the stored JSON carries the uid.
                 reportTemplateDev.Identity = JsonSerializer.Serialize(input);
                 await _deviceRepository.InsertOrUpdateAsync(reportTemplateDev);
-                await RaiseDbActionEventAsync(reportTemplateDev.Type, DbActionType.Upd, (int)AbpSession.UserId, input.TemplateName);
+                await RaiseDbActionEventAsync(reportTemplateDev.Type, DbActionType.Modified, (int)AbpSession.UserId, input.TemplateName);
             }
         }
 
@@ -555,7 +556,7 @@ namespace quadavan.Reports
             // Serialized after Id and TemplateUid are set, so the stored JSON contains both.
             reportTemplateDev.Identity = JsonSerializer.Serialize(input);
             await _deviceRepository.InsertOrUpdateAsync(reportTemplateDev);
-            await RaiseDbActionEventAsync(reportTemplateDev.Type, DbActionType.Add, (int)AbpSession.UserId, input.TemplateName);
+            await RaiseDbActionEventAsync(reportTemplateDev.Type, DbActionType.Added, (int)AbpSession.UserId, input.TemplateName);
         }
     }
 }

@@ -30,7 +30,7 @@ public static class SeedHelper
          // from the model.
          if (!context.Database.IsSqlServer())
          {
-             context.Database.EnsureCreated();
+             context.Database.EnsureModelCreated();
          }
 
          //Host seed

@@ -1,9 +1,7 @@
 using Abp.Dependency;
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using quadavan.Auditing.Dto;
 using quadavan.Dto;
-using quadavan.EntityChanges.Dto;
 
 namespace quadavan.Auditing.Exporting
 {

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using quadavan.Dto;
 using quadavan.Entities.Dtos;
-using quadavan.Services.Reports.Exporting;
 
 namespace quadavan.Entities.Exporting
 {

@@ -1,7 +1,6 @@
 using Abp.Application.Services.Dto;
 using Microsoft.EntityFrameworkCore.Diagnostics;
 using System;
-using quadavan.Cardholders;
 using quadavan.Entities;
 using quadavan.Entities.Dtos;
 

@@ -1,5 +1,4 @@
 using Abp.Application.Services.Dto;
-using quadavan.ExpoTools;
 
 namespace quadavan.LordaVo.ExternalAPIs
 {

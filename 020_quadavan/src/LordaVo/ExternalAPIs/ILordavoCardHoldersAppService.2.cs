@@ -3,7 +3,6 @@ using Abp.Application.Services.Dto;
 using Abp.Dependency;
 using System.Threading.Tasks;
 using quadavan.Entities.Dtos;
-using quadavan.Services.ExternalAPIs.Dto;
 
 namespace quadavan.LordaVo.ExternalAPIs
 {

@@ -6,14 +6,13 @@ using Asp.Versioning;
 using Microsoft.AspNetCore.Mvc;
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using quadavan.Common.Dto;
 using quadavan.DeviceControls;
 using quadavan.Entities;
 using quadavan.Entities.Dtos;
 using quadavan.Service;
 using quadavan.ServiceCore.Shared;
 using quadavan.ServiceDistribution;
-using quadavan.CrossPlatform;
+using quadavan.Authorization;
 
 namespace quadavan.LordaVo.ExternalAPIs
 {

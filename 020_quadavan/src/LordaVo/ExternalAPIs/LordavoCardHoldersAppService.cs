@@ -12,16 +12,11 @@ using System.Linq;
 using System.Linq.Dynamic.Core;
 using System.Threading.Tasks;
 using quadavan.Authorization;
-using quadavan.Commons;
-using quadavan.Controllers;
 using quadavan.Core.Shared;
-using quadavan.Core.Shared.Constant;
 using quadavan.Entities;
 using quadavan.Entities.Dtos;
-using quadavan.Helper;
 using quadavan.Service;
 using quadavan.ServiceCore.Shared;
-using quadavan.ServiceDistribution.Shared.Dtos;
 
 namespace quadavan.LordaVo.ExternalAPIs
 {

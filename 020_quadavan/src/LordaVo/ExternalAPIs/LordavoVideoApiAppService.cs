@@ -16,7 +16,6 @@ using quadavan.ServiceCore.Api;
 using quadavan.ServiceCore.Messages;
 using quadavan.ServiceCore.Shared;
 using quadavan.Services;
-using quadavan.Services.Video.Integration;
 
 namespace quadavan.LordaVo.ExternalAPIs
 {

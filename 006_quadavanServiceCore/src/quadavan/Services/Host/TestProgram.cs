@@ -213,7 +213,7 @@ namespace quadavan.Services.Host
 				CreationTime = System.DateTime.Now,
 				CardHolderId = userInfo.UserId,
 				TenantId = userInfo.TenantId,
-				Status = CredentialStatus.New,
+				Status = CredentialStatus.Normal,
 				Flags = userInfo.UserFlags,
 				RawData = userInfo.RawCardData,
 				SiteCode = userInfo.CardInfo?.SiteCode,
@@ -301,10 +301,10 @@ namespace quadavan.Services.Host
 
 		static async void SendCommand(int id, string data)
         {
-			IpcMsg<CommsMsg> msg = new IpcMsg<CommsMsg>(MessageId.CommsData);
+			IpcMsg<CommsMsg> msg = new IpcMsg<CommsMsg>((int)IpcMsgType.CommsRequestToPanel);
 			msg.Body = new CommsMsg { ControllerId = id, Payload = data };
 
-			string uid = UidHelper.BuildDeviceUid(DeviceType.Panel, 0, id);
+			string uid = UidHelper.BuildDeviceUid(DeviceType.Controller, 0, id);
 			await quadavan.ServiceCore.Api.PanelCommsServiceClient.SendDataAsync(uid, data);
 		}
 
@@ -319,7 +319,7 @@ namespace quadavan.Services.Host
 
 		static async void SendDataToPanel(quadavan.ServiceCore.Ipc.IRmqIpcRequest rpc, int id, string data)
 		{
-			IpcMsg<SendConfigMsg> msg = new IpcMsg<SendConfigMsg>(MessageId.SendConfig);
+			IpcMsg<SendConfigMsg> msg = new IpcMsg<SendConfigMsg>((int)IpcMsgType.SendDeviceConfig);
 			string[] tokens = data.Split('-');
 			int cmd = Convert.ToInt32(tokens[0]);
 			// Throws IndexOutOfRangeException when the data has no '-'.
@@ -329,12 +329,12 @@ namespace quadavan.Services.Host
 				ConfigCommand = (ConfigCommand)cmd,
 				DeviceUid = dev
 			};
-			await rpc.SendRequestMessageAsync(JsonSerializer.Serialize(msg, null));
+			await rpc.SendRequestMessageAsync(JsonSerializer.Serialize(msg, (JsonSerializerOptions)null));
 		}
 
 		public static async Task TestEvents()
 		{
-			string panelList = await quadavan.ServiceCore.Api.DataServiceClient.GetPanelList(ControllerCommsType.IP, true);
+			string panelList = await quadavan.ServiceCore.Api.DataServiceClient.GetPanelList(ControllerCommsType.TcpClient, true);
 			var panels = JsonSerializer.Deserialize<List<PanelData>>(panelList, (JsonSerializerOptions)null);
 			// Publishes one change-of-state event per IP panel, then waits for Enter before the
 			// next round; the loop never ends.
@@ -344,15 +344,15 @@ namespace quadavan.Services.Host
 				{
 					var cosInfo = new EventCosInfo
 					{
-						DeviceUid = UidHelper.BuildDeviceUid(DeviceType.Panel, 0, panel.Id),
-						EventCode = EventCode.ChangeOfState,
+						DeviceUid = UidHelper.BuildDeviceUid(DeviceType.Controller, 0, panel.Id),
+						EventCode = EventCode.Undefined,
 						ControllerId = panel.Id,
 						EventInfoData = new EventInfoData()
 					};
 					var commsMsg = new CommsMsg
 					{
 						ControllerId = panel.Id,
-						EventPriority = RawEventPriority.Normal,
+						EventPriority = RawEventPriority.ChangeOfState,
 						Payload = JsonSerializer.Serialize(cosInfo, (JsonSerializerOptions)null)
 					};
 					string message = JsonSerializer.Serialize(commsMsg, (JsonSerializerOptions)null);
@@ -418,7 +418,7 @@ namespace quadavan.Services.Host
 			// Odd numbers start comms and even numbers stop them.
 			if ((number & 0x1) > 0)
 			{
-				await quadavan.ServiceCore.Api.PanelCommsServiceClient.SendControlActionAsync(ControlCommand.StartComms, "1.0.1", null);
+				await quadavan.ServiceCore.Api.PanelCommsServiceClient.SendControlActionAsync(ControlCommand.StartComms2, "1.0.1", null);
 			}
 			else
 			{
@@ -444,8 +444,8 @@ namespace quadavan.Services.Host
 			else
 			{
 				int controllerId = UidHelper.GetControllerId(input);
-				string startUid = UidHelper.BuildDeviceUid(DeviceType.Ioboard, controllerId, 1);
-				string endUid = UidHelper.BuildDeviceUid(DeviceType.Ioboard, controllerId, 255);
+				string startUid = UidHelper.BuildDeviceUid(DeviceType.IOModule, controllerId, 1);
+				string endUid = UidHelper.BuildDeviceUid(DeviceType.IOModule, controllerId, 255);
 				await quadavan.ServiceCore.Api.PanelCommsServiceClient.RetrieveConfigRequestAsync(startUid, endUid);
 				string cipher = CryptoPrivate.EncryptCredential(input);
 				string pin = CryptoPrivate.DecryptCredential(ByteArrayUtils.ConvertHexStringToByteArray(cipher));

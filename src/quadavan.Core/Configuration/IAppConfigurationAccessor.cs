@@ -1,0 +1,9 @@
+using Microsoft.Extensions.Configuration;
+
+namespace quadavan.Configuration
+{
+    public interface IAppConfigurationAccessor
+    {
+        IConfigurationRoot Configuration { get; }
+    }
+}

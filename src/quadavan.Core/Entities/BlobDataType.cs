@@ -1,0 +1,11 @@
+namespace quadavan.Entities
+{
+    /// <summary>
+    /// What the RefId of a BlobData row refers to.
+    /// </summary>
+    public enum BlobDataType
+    {
+        Unknown = 0,
+        Icon = 1
+    }
+}

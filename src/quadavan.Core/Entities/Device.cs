@@ -1,0 +1,84 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations;
+using System.ComponentModel.DataAnnotations.Schema;
+using Abp.Domain.Entities;
+using Abp.Domain.Entities.Auditing;
+using quadavan.ServiceCore.Shared;
+
+namespace quadavan.Entities
+{
+    /// <summary>
+    /// Every configured item (controller, door, reader, timezone, holiday, licence, automation,
+    /// favourite, ...) is a row of UmsDevice, told apart by Type.
+    /// </summary>
+    [Table("UmsDevice")]
+    public class Device : FullAuditedEntity, IMayHaveTenant
+    {
+        public int? TenantId { get; set; }
+
+        public int? ParentId { get; set; }
+
+        [ForeignKey(nameof(ParentId))]
+        public Device Parent { get; set; }
+
+        public DeviceType Type { get; set; }
+
+        public int? Model { get; set; }
+
+        public string Identity { get; set; }
+
+        [StringLength(100)]
+        public string DeviceUid { get; set; }
+
+        public int? Address { get; set; }
+
+        public string Name { get; set; }
+
+        public int? RegionId { get; set; }
+
+        [ForeignKey(nameof(RegionId))]
+        public Region Region { get; set; }
+
+        public int? SiteId { get; set; }
+
+        [ForeignKey(nameof(SiteId))]
+        public Site Site { get; set; }
+
+        public bool? Enabled { get; set; }
+
+        public string Description { get; set; }
+
+        [StringLength(100)]
+        public string AssetType { get; set; }
+
+        public DateTime? LastServiced { get; set; }
+
+        public DateTime? NextServiceDue { get; set; }
+
+        [StringLength(255)]
+        public string Manufacturer { get; set; }
+
+        [StringLength(255)]
+        public string ModelPartNumber { get; set; }
+
+        [StringLength(255)]
+        public string InstalledBy { get; set; }
+
+        public string SerialNumber { get; set; }
+
+        public int? Camera1 { get; set; }
+
+        public int? Camera2 { get; set; }
+
+        public ICollection<DeviceConfig> DeviceConfigs { get; set; }
+
+        /// <summary>
+        /// A shallow copy, used by the audit helpers to keep the values before an edit.
+        /// </summary>
+        public Device Copy()
+        {
+            return (Device)MemberwiseClone();
+        }
+    }
+}

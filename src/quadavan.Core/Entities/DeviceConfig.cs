@@ -1,0 +1,24 @@
+using System.ComponentModel.DataAnnotations.Schema;
+using Abp.Domain.Entities;
+using Abp.Domain.Entities.Auditing;
+
+namespace quadavan.Entities
+{
+    /// <summary>
+    /// JSON configuration of a device; SubType tells several configs of one device apart.
+    /// </summary>
+    [Table("UmsDeviceConfig")]
+    public class DeviceConfig : FullAuditedEntity, IMayHaveTenant
+    {
+        public int? TenantId { get; set; }
+
+        public int DeviceId { get; set; }
+
+        [ForeignKey(nameof(DeviceId))]
+        public Device Device { get; set; }
+
+        public int? SubType { get; set; }
+
+        public string ConfigData { get; set; }
+    }
+}

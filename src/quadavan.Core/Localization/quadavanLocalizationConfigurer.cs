@@ -1,0 +1,26 @@
+using Abp.Configuration.Startup;
+using Abp.Localization.Dictionaries;
+using Abp.Localization.Dictionaries.Xml;
+using Abp.Reflection.Extensions;
+
+namespace quadavan.Localization
+{
+    public static class quadavanLocalizationConfigurer
+    {
+        /// <summary>
+        /// Adds the "quadavan" source: the XML files embedded from Localization/quadavan (quadavan.xml is the default culture).
+        /// </summary>
+        public static void Configure(ILocalizationConfiguration localizationConfiguration)
+        {
+            localizationConfiguration.Sources.Add(
+                new DictionaryBasedLocalizationSource(
+                    quadavanConsts.LocalizationSourceName,
+                    new XmlEmbeddedFileLocalizationDictionaryProvider(
+                        typeof(quadavanLocalizationConfigurer).GetAssembly(),
+                        "quadavan.Localization.quadavan"
+                    )
+                )
+            );
+        }
+    }
+}
