@@ -19,7 +19,7 @@ using System.Linq;
 
 namespace quadavan.Services
 {
-    internal class TcpConnection : ICommsConnection
+    internal partial class TcpConnection : ICommsConnection
     {
         #region Private fields
         protected readonly IServiceResourceManager _serviceResourceManager;
