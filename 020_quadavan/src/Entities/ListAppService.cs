@@ -99,7 +99,7 @@ namespace quadavan.Entities
         private Task ClearSelection()
         {
             var userId = (int)GetCurrentUser().Id;
-            return _customMapRepository.DeleteAsync(x => x.MapType == MappingType.ListSelect && x.PrimaryId == userId);
+            return _customMapRepository.DeleteAsync(x => x.MapType == MappingType.ListSelection && x.PrimaryId == userId);
         }
 
         public Task<int> GetInProgressCount()
@@ -116,7 +116,7 @@ namespace quadavan.Entities
         {
             var userId = (int)GetCurrentUser().Id; 
             await _customMapRepository.DeleteAsync(x => 
-                (x.MapType == MappingType.ListSelect || x.MapType == MappingType.DeviceInitialisationEntries) && 
+                (x.MapType == MappingType.ListSelection || x.MapType == MappingType.DeviceInitialisationEntries) && 
                 x.PrimaryId == userId);
 
             foreach (var id in list)
@@ -139,7 +139,7 @@ namespace quadavan.Entities
             var userId = (int)GetCurrentUser().Id;
             await _customMapRepository.InsertAsync(new CustomMap
             {
-                MapType = MappingType.ListSelect,
+                MapType = MappingType.ListSelection,
                 PrimaryId = userId,
                 ItemId = 0
             });
@@ -152,7 +152,7 @@ namespace quadavan.Entities
 
             var deleteList = new List<int>();
             var selectAllDb = await _customMapRepository.FirstOrDefaultAsync(x =>
-                x.MapType == MappingType.ListSelect && x.PrimaryId == userId && x.ItemId == 0);
+                x.MapType == MappingType.ListSelection && x.PrimaryId == userId && x.ItemId == 0);
 
             var selectAll = selectAllDb != null;
 
@@ -163,7 +163,7 @@ namespace quadavan.Entities
                 if (selectAll ? !item.Checked : item.Checked)
                 {
                     var db = await _customMapRepository.FirstOrDefaultAsync(x =>
-                        x.MapType == MappingType.ListSelect && 
+                        x.MapType == MappingType.ListSelection && 
                         x.PrimaryId == userId && 
                         x.ItemId == item.Id);
 
@@ -171,7 +171,7 @@ namespace quadavan.Entities
                     {
                         await _customMapRepository.InsertAsync(new CustomMap
                         {
-                            MapType = MappingType.ListSelect,
+                            MapType = MappingType.ListSelection,
                             PrimaryId = userId,
                             ItemId = item.Id
                         });
@@ -186,7 +186,7 @@ namespace quadavan.Entities
             if (deleteList.Count > 0)
             {
                 await _customMapRepository.DeleteAsync(x =>
-                    x.MapType == MappingType.ListSelect && x.PrimaryId == userId && deleteList.Contains(x.ItemId));
+                    x.MapType == MappingType.ListSelection && x.PrimaryId == userId && deleteList.Contains(x.ItemId));
             }
 
             await _unitOfWorkManager.Current.SaveChangesAsync();
@@ -200,7 +200,7 @@ namespace quadavan.Entities
             var userId = (int)GetCurrentUser().Id;
             return _customMapRepository
                 .GetAll()
-                .Where(x => x.MapType == MappingType.ListSelect && x.PrimaryId == userId)
+                .Where(x => x.MapType == MappingType.ListSelection && x.PrimaryId == userId)
                 .Select(x => x.ItemId)
                 .ToListAsync();
         }
@@ -213,7 +213,7 @@ namespace quadavan.Entities
             var userId = (int)GetCurrentUser().Id;
             return _customMapRepository
                 .GetAll()
-                .Where(x => x.MapType == MappingType.ListSelect && x.PrimaryId == userId)
+                .Where(x => x.MapType == MappingType.ListSelection && x.PrimaryId == userId)
                 .Select(x => x.ItemId)
                 .CountAsync();
         }

@@ -1,0 +1,30 @@
+using System;
+using quadavan.ServiceCore.Shared;
+
+namespace quadavan.Services
+{
+    /// <summary>
+    /// The members of ICommsConnection that the first commit's TcpConnection lacks.
+    /// </summary>
+    internal partial class TcpConnection
+    {
+        /// <summary>
+        /// The event worker (event.{n}.*, one per EventWorkerCount, started by EventService) that
+        /// takes this controller's events: one controller always goes to the same worker, so its
+        /// events are handled in order.
+        /// </summary>
+        public int WorkerId
+        {
+            get
+            {
+                var settings = _serviceResourceManager.GetServiceSettings() ?? new ServiceSettings();
+                return ControllerId % Math.Max(1, settings.EventWorkerCount);
+            }
+        }
+
+        public bool IsStopped()
+        {
+            return _commsState == PanelCommsState.Stopped;
+        }
+    }
+}
