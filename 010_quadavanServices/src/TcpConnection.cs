@@ -614,15 +614,8 @@ namespace quadavan.Services
         private async Task<bool> PublishCosEventAsync(int controllerId, byte[] cosPacket)
         {
             _logger.LogDebug($"Preparing message for {controllerId}");
-            var chMsg = JsonSerializer.Serialize<CommsMsg>(new CommsMsg() { ControllerId = controllerId, TimezoneId = _timezoneId, EventPriority = PanelService.GetEventPriority(cosPacket), Payload = BitConverter.ToString(cosPacket).Replace("-", "") });
-            var rmqIpcRequest = RmqIpcRequest.GetInstance("quadavan.CosEvent", "quadavan.default");
-            if (rmqIpcRequest != null)
-            {
-                _logger.LogDebug($"ready to send for {controllerId}");
-                return (await rmqIpcRequest.SendRequestMessageAsync(chMsg) == "Success");
-            }
-            _logger.LogError($"Failed to PublishCosEventAsync {controllerId}");
-            return false;
+            var chMsg = new CommsMsg() { ControllerId = controllerId, TimezoneId = _timezoneId, EventPriority = PanelService.GetEventPriority(cosPacket), Payload = BitConverter.ToString(cosPacket).Replace("-", "") };
+            return await EventServiceClient.RaiseCosEventAsync(chMsg, WorkerId);
         }
 
         private async Task SendNullAcknowledge(byte receivedMsgNum, TecomProtocol.ProtocolHeaderType type)
@@ -2044,14 +2037,7 @@ namespace quadavan.Services
             };
             info.EventInfoData.OtherInfo = reason;
 
-            var rmqCosMsg = JsonSerializer.Serialize<CommsMsg>(
-                new CommsMsg()
-                {
-                    ControllerId = ControllerId,
-                    EventPriority = RawEventPriority.Cos,
-                    Payload = JsonSerializer.Serialize(info)
-                });
-            await RmqIpcPublish.GetInstance("quadavan.CosEvent", "quadavan.default")?.PublishMessageAsync(rmqCosMsg);
+            await EventServiceClient.RaiseEventAsync(info, (byte)RawEventPriority.StatusChanged, WorkerId);
         }
 
         public bool IsOnline()

@@ -428,7 +428,7 @@ namespace quadavan.Services
                     string sqlQ = "delete from [UmsCardholderActivity] where [RegionId] = @RegionId and [ActivityType] = @ActivityType";
                     await db.Database.ExecuteSqlRawAsync(sqlQ,
                         new Microsoft.Data.SqlClient.SqlParameter("@RegionId", regionId),
-                        new Microsoft.Data.SqlClient.SqlParameter("@ActivityType", (int)AcsActivityType.Occupancy));
+                        new Microsoft.Data.SqlClient.SqlParameter("@ActivityType", (int)ActivityType.VehicleRegion));
                 }
             }
         }
@@ -453,7 +453,7 @@ namespace quadavan.Services
                                                         .Where(h__TransparentIdentifier0 => (int)h__TransparentIdentifier0.dev.Type == (int)SupportedDeviceType.Automation && 
                                                                                             h__TransparentIdentifier0.dev.Enabled.HasValue && 
                                                                                             h__TransparentIdentifier0.dev.Enabled == true && 
-                                                                                            h__TransparentIdentifier0.trigger.TriggerType != ConditionalTriggerType.TimeBased)
+                                                                                            h__TransparentIdentifier0.trigger.TriggerType != TriggerType.Time)
                                                         .Select(h__TransparentIdentifier0 => h__TransparentIdentifier0.trigger)
                                                         .ToListAsync();
 
@@ -464,7 +464,7 @@ namespace quadavan.Services
                                                         .Where(h__TransparentIdentifier0 => (int)h__TransparentIdentifier0.dev.Type == (int)SupportedDeviceType.Automation && 
                                                                                             h__TransparentIdentifier0.dev.Enabled.HasValue && 
                                                                                             h__TransparentIdentifier0.dev.Enabled == true && 
-                                                                                            h__TransparentIdentifier0.trigger.TriggerType == ConditionalTriggerType.TimeBased)
+                                                                                            h__TransparentIdentifier0.trigger.TriggerType == TriggerType.Time)
                                                         .Select(h__TransparentIdentifier0 => h__TransparentIdentifier0.trigger)
                                                         .ToListAsync();
 

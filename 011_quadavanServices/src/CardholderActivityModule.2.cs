@@ -195,7 +195,7 @@ namespace quadavan.Services
                     h.user.Id == cardholderId &&
                     !h.user.IsDeleted &&
                     !h.cred.IsDeleted &&
-                    h.cred.Status == CardStatus.Active
+                    h.cred.Status == CredentialStatus.Normal
                 )
                 .Select(h => h.user.Id)
                 .AnyAsync();

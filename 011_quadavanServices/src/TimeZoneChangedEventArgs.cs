@@ -5,6 +5,12 @@ namespace quadavan.Services
     /// </summary>
     class OccupancyInfo
     {
+        public OccupancyInfo(int regionId, int entryType)
+        {
+            RegionId = regionId;
+            EntryType = (EntryType)entryType;
+        }
+
         public int RegionId { get; set; }         
         public EntryType EntryType { get; set; }
     }
@@ -17,5 +23,6 @@ namespace quadavan.Services
         public int CapacityLimit { get; set; }
         public int ActiveCount { get; set; }
         public bool AlarmRaised { get; set; }
+        public bool EnforceHardLimit { get; set; }
     }
 }

@@ -102,9 +102,9 @@ namespace quadavan.Services
 
                     if (result.shrunk)
                     {
-                        _logger.LogInformation($"Transaction log shrunk from {result.oldSize}MB to {result.newSize}MB");
+                        _logger.LogInformation($"Transaction log shrunk from {result.currentSizeMB}MB to {result.targetSizeMB}MB");
 
-                        await RaiseTransactionLogShrinkAuditAsync(0, result.oldSize, result.newSize);
+                        await RaiseTransactionLogShrinkAuditAsync(0, result.currentSizeMB, result.targetSizeMB);
                     }
                 }
             }

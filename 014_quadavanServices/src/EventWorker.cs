@@ -156,7 +156,7 @@ namespace quadavan.Services
             var t = GetDeviceType(eventInfo.DeviceUid);
             if (t == DeviceType.CustomEventCategory)
             {
-                _cachedManager.ClearCustomEventCat(eventInfo.EventInfoData.DeviceInfo);
+                _dataManager.ClearCustomEventCat(eventInfo.EventInfoData.DeviceInfo);
             }
             else
             {
@@ -295,11 +295,11 @@ namespace quadavan.Services
                 {
                     // Cache lookups in this path are not timed, so cacheTicks is reported as 0.
                     _metrics.RecordEvent(
-                        cacheTicks: 0,
-                        alarmTicks: t.Alarm,
-                        historyTicks: t.History,
-                        statusTicks: t.Status,
-                        autoTicks: t.Auto,
+                        cacheLookupsTicks: 0,
+                        alarmServiceTicks: t.Alarm,
+                        historyLogTicks: t.History,
+                        statusUpdateTicks: t.Status,
+                        autoActionTicks: t.Auto,
                         totalTicks: DateTime.UtcNow.Ticks - totalStart);
                 }
             }
@@ -501,11 +501,11 @@ namespace quadavan.Services
             if (_metrics != null)
             {
                 _metrics.RecordEvent(
-                    cacheTicks: cacheTicks,
-                    alarmTicks: t.Alarm,
-                    historyTicks: t.History,
-                    statusTicks: t.Status,
-                    autoTicks: t.Auto,
+                    cacheLookupsTicks: cacheTicks,
+                    alarmServiceTicks: t.Alarm,
+                    historyLogTicks: t.History,
+                    statusUpdateTicks: t.Status,
+                    autoActionTicks: t.Auto,
                     totalTicks: DateTime.UtcNow.Ticks - totalStart);
             }
             return erc;
@@ -528,7 +528,7 @@ namespace quadavan.Services
 
             var compCatKey = CachedManager.GetCCatKey(deviceType, eventCode);
             var compCatInfo = _cachedManager.GetCompCatInfo(compCatKey);
-            var customCatInfo = await _cachedManager.ReadCustomEventCatAsync(customCatUid, eventCode);
+            var customCatInfo = await _dataManager.ReadCustomEventCatAsync(customCatUid, eventCode);
             if (customCatInfo != null)
             {
                 // Custom values override the behaviour flags. Display format, reset list and

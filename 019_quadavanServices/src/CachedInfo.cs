@@ -16,5 +16,7 @@ namespace quadavan.Services
         public short? Model { get; set; }
         public int? FirstAllowedRegionId { get; set; }
         public int? VersionNumber { get; set; }
+        public int? Camera1 { get; set; }
+        public int? Camera2 { get; set; }
     }
 }

@@ -43,6 +43,9 @@ namespace quadavan.Services
         CachedInfo GetDbDeviceInfo(string guid);
         DeviceType GetDbDgpType(int controllerId, int address);
         DeviceType GetDbDoorLiftType(int controllerId, int address);
+        bool InServiceMode(int controllerId);
+        void SetServiceMode(int controllerId, bool inServiceMode);
+        IList<EventCode> GetSwipeAndShowEventList();
     }
     
 }

@@ -4,7 +4,7 @@ using System.Linq;
 
 namespace quadavan.ServiceCore.Shared;
 
-public class ByteArrayUtils
+public static class ByteArrayUtils
 {
     public static bool Compare(byte[] array, byte[] needle, int startIndex)
     {
@@ -63,7 +63,7 @@ public class ByteArrayUtils
         return -1;
     }
 
-    public static byte[]? ConvertHexStringToByteArray(string? hexStr)
+    public static byte[]? ConvertHexStringToByteArray(this string? hexStr)
     {
         try
         {

@@ -2,9 +2,9 @@ using System;
 
 namespace quadavan.ServiceCore.Shared;
 
-public class CommonHelper
+public static class CommonHelper
 {
-    public static DateTime? ApplyUtcDateTimeKind(DateTime? dateTimeIn)
+    public static DateTime? ApplyUtcDateTimeKind(this DateTime? dateTimeIn)
     {
         DateTime? utcDateTime = dateTimeIn;
         if (dateTimeIn != null)

@@ -4,7 +4,7 @@ using System.Linq;
 
 namespace quadavan.ServiceCore.Shared;
 
-public class ControlHelper
+public static class ControlHelper
 {
     private static int? ParseParameterNumber(string? stringValue)
     {
@@ -118,7 +118,7 @@ public class ControlHelper
         return controllerCommands.Contains(controlCommand);
     }
 
-    public static bool DeviceRegionSupport(DeviceType deviceType)
+    public static bool DeviceRegionSupport(this DeviceType deviceType)
     {
         List<DeviceType> deviceTypes = [
                 DeviceType.Controller,

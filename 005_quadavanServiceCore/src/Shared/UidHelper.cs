@@ -2,7 +2,7 @@ using System;
 
 namespace quadavan.ServiceCore.Shared;
 
-public class UidHelper
+public static class UidHelper
 {
     private static int GetUidIndex(string guid, int index)
     {
@@ -21,12 +21,12 @@ public class UidHelper
         return -1;
     }
 
-    public static DeviceType GetDeviceType(string? guid)
+    public static DeviceType GetDeviceType(this string? guid)
     {
         return !string.IsNullOrEmpty(guid) ? (DeviceType)GetUidIndex(guid, 0) : DeviceType.Unknown;
     }
 
-    public static int GetParentNumber(string? guid)
+    public static int GetParentNumber(this string? guid)
     {
         if (!string.IsNullOrEmpty(guid))
         {
@@ -36,12 +36,12 @@ public class UidHelper
         return 0;
     }
 
-    public static int GetControllerId(string? guid)
+    public static int GetControllerId(this string? guid)
     {
         return GetDeviceType(guid) == DeviceType.Controller ? GetDeviceNumber(guid) : GetUidIndex(guid, 1);
     }
 
-    public static int GetDeviceNumber(string? guid)
+    public static int GetDeviceNumber(this string? guid)
     {
         if (!string.IsNullOrEmpty(guid))
         {
@@ -68,7 +68,7 @@ public class UidHelper
         return $"{(int)deviceType}.{parentId}.{parentNumber}.{deviceAddress}";
     }
 
-    public static bool IsValid(string? guid)
+    public static bool IsValid(this string? guid)
     {
         return !string.IsNullOrEmpty(guid) && guid.Split('.').Length >= 3;
     }

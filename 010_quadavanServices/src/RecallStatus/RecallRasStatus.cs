@@ -66,7 +66,7 @@ namespace quadavan.Services.RecallStatus
                     ei.EventInfoData = new EventInfoData();
                     ei.EventInfoData.OtherInfo = version;
 
-                    await Api.EventServiceClient.RaiseEventAsync(ei, version: 90); //Use latest event format to write EventTime
+                    await Api.EventServiceClient.RaiseEventAsync(ei, priority: 90); //Use latest event format to write EventTime
                 }
             }
 

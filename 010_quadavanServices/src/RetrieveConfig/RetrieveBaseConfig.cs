@@ -362,7 +362,7 @@ internal abstract class RetrieveBaseConfig
         }
         else
         {
-            config.DeviceData.IsDeleted = false;
+            config.Device.IsDeleted = false;
             UpdateExistingConfig(packet, config);
         }
     }

@@ -118,7 +118,7 @@ namespace quadavan.Services.RetrieveConfig
                     && x.Address.HasValue
                     && _requestList.Contains(x.Address.Value))
                     .Where(x => x.Address != 16).ToArray();
-                IEnumerable<string> dgpUidList = rdsDevices.Select(x => x.DeviceUid).ToList();
+                List<string> dgpUidList = rdsDevices.Select(x => x.DeviceUid).ToList();
                 // This runs before the transaction below is opened, so it is not part of it.
                 DeleteMapReferences(dgpUidList);
 

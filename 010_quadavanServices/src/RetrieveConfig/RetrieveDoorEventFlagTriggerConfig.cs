@@ -165,7 +165,7 @@ namespace quadavan.Services.RetrieveConfig
             if (packet.Length > 6 && packet[1] + 2 <= packet.Length)
             {
                 int currentPos = 3;
-                dataObj.DoorEventFlag = (int)TcUtility.GetByte(packet, ref currentPos);
+                dataObj.DoorEventFlag = TcUtility.GetByte(packet, ref currentPos);
                 dataObj.ActiveTime = (ushort)TcUtility.GetUInt16(packet, ref currentPos);
                 dataObj.PreferredCamera = (byte)TcUtility.GetByte(packet, ref currentPos);
             }

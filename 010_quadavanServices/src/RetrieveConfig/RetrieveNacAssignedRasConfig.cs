@@ -18,7 +18,7 @@ namespace quadavan.Services.RetrieveConfig
 
         protected override string GetDeviceName(byte[] packet)
         {
-            return TcUtility.GetName(packet, 9);
+            return TcUtility.GetName(packet, 9, packet.Length);
         }
 
         protected override string DecodePacket(byte[] packet)

@@ -41,7 +41,7 @@ namespace quadavan.Services.RetrieveConfig
         protected override string GetDeviceName(byte[] packet)
         {
             // The name starts right after the low security timezone, which ends at byte 30.
-            return TcUtility.GetName(packet, 31);
+            return TcUtility.GetName(packet, 31, packet.Length);
         }
 
         protected override DeviceType GetDeviceType(byte[] packet)

@@ -18,7 +18,7 @@ namespace quadavan.Services.RetrieveConfig
         /// </summary>
         private int _dgpNo = 16;
 
-        public RetrieveNacDoorLiftReadersConfig(ICommsConnection commsConnection) : base(commsConnection, isPaginated: true)
+        public RetrieveNacDoorLiftReadersConfig(ICommsConnection commsConnection) : base(commsConnection)
         {
             _header = GalbevexProtocol.Header.SecurityConfiguration;
             _subHeader = GalbevexProtocol.SubHeader.SecurityAccessReaders;

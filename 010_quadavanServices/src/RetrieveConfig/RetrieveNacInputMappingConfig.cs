@@ -6,7 +6,7 @@ namespace quadavan.Services.RetrieveConfig
 {
     internal class RetrieveNacInputMappingConfig : RetrieveSubHeaderDeviceConfig
     {
-        public RetrieveNacInputMappingConfig(ICommsConnection commsConnection) : base(commsConnection, isPaginated: true)
+        public RetrieveNacInputMappingConfig(ICommsConnection commsConnection) : base(commsConnection)
         {
             _header = GalbevexProtocol.Header.ControllerOutputs;
             _subHeader = GalbevexProtocol.SubHeader.OutputsConfigurationOutputMapping;

@@ -10,7 +10,7 @@ namespace quadavan.Services.RetrieveConfig
     /// </summary>
     internal class RetrieveNacLiftControlLevelConfig : RetrieveSubHeaderDeviceConfig
     {
-        public RetrieveNacLiftControlLevelConfig(ICommsConnection commsConnection) : base(commsConnection, isPaginated: true)
+        public RetrieveNacLiftControlLevelConfig(ICommsConnection commsConnection) : base(commsConnection)
         {
             _header = GalbevexProtocol.Header.ControllerOutputs;
             _subHeader = GalbevexProtocol.SubHeader.OutputsConfigurationLiftControlLevel;

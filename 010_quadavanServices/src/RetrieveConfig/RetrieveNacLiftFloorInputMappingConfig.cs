@@ -21,7 +21,7 @@ namespace quadavan.Services.RetrieveConfig
         /// Not paginated, yet ExecuteCommandAsync still repeats requests until the last record
         /// number is passed or -1 is returned.
         /// </summary>
-        public RetrieveNacLiftFloorInputMappingConfig(ICommsConnection commsConnection) : base(commsConnection, isPaginated: false)
+        public RetrieveNacLiftFloorInputMappingConfig(ICommsConnection commsConnection) : base(commsConnection)
         {
             _header = GalbevexProtocol.Header.ControllerInputs;
             _subHeader = GalbevexProtocol.SubHeader.InputsConfigurationFloorInputMapping;

@@ -142,7 +142,7 @@ namespace quadavan.Services.RetrieveConfig
             // Only the first parsed record is stored. An empty parse still returns TN_OK.
             if (packetList.Count > 0)
             {
-                await StoreRecord(packetList[0]);
+                await StoreRecord(packetList[0], 0);
             }
             return ErrorCode.TN_OK;
         }

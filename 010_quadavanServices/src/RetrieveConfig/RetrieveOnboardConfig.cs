@@ -5,7 +5,7 @@ using static quadavan.ServiceCore.Shared.TecomProtocol;
 namespace quadavan.Services.RetrieveConfig;
 
 [Config(DeviceType.Network)]
-internal class RetrieveOnboardConfig : RetrieveCommonSingleConfig
+internal partial class RetrieveOnboardConfig : RetrieveCommonSingleConfig
 {
     private readonly PanelOnboardData _panelOnboardData;
     /// <summary>

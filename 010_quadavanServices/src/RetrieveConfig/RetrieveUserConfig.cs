@@ -856,7 +856,7 @@ namespace quadavan.Services.RetrieveConfig
             var userNumber = userNoTask.Result.FirstOrDefault(x => x.UserNo == userInfo.UserNumber);
             if (userNumber != null)
             {
-                builtUserId = userNumber.CredentialId;
+                builtUserId = userNumber.CredentialId ?? 0;
                 userInfo.UserId = builtUserId;
                 entity = await _dbContext.CardHolders.FirstOrDefaultAsync(x => x.Id == userNumber.CredentialId);
             }

@@ -38,4 +38,5 @@ public class UserUploadInfo
     public string PanelUserName { get; set; }
     public string Email { get; set; }
     public string WebPassword { get; set; }
+    public int UserId { get; set; }
 }

@@ -96,7 +96,7 @@ namespace quadavan.Services.SendConfig
             buffer.Add(commonData.Timezone);                             /* timezone */
             TcUtility.AddUInt16(buffer, commonData.StationNumber);       /* stationNum */
             // The account number is written as a 3-byte protocol number.
-            TcUtility.AddProtocolNum(buffer, commonData.AccountNumber, 3);  /* accountNum */
+            TcUtility.AddProtocolNum(buffer, (ulong)commonData.AccountNumber, 3);  /* accountNum */
             buffer.Add(commonData.MessageRetries);                       /* messageRetries */
             buffer.Add(commonData.WaitTimeBetweenConnections);           /* waitTimeBetweenConnections */
             TcUtility.AddUInt16(buffer, commonData.MessagAckTimeout);    /* messageAckTimeout */

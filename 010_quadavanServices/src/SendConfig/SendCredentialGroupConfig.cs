@@ -42,7 +42,7 @@ namespace quadavan.Services.SendConfig
                 var numbers = await _dbContext.UserNumbers.Join(
                                     _dbContext.Credentials,
                                     num => new { num.CredentialId, num.ControllerId },
-                                    card => new { CredentialId = card.Id, ControllerId = _controllerId },
+                                    card => new { CredentialId = (int?)card.Id, ControllerId = _controllerId },
                                     (num, card) => new { num, card })
 
                                 .Where(pair => pair.card.CredentialGroupId == credentialGroupId &&

@@ -85,7 +85,7 @@ class SendHolidayConfig : SendNacBaseConfig
         // the recordNo passed in.
         var holidays = await (from dev in _dbContext.Devices
                 join cfg in _dbContext.DeviceConfigs on dev.Id equals cfg.DeviceId
-                where dev.DeviceTypeId == (int)DeviceType.Holiday &&
+                where (int)dev.Type == (int)DeviceType.Holiday &&
                       cfg.SubType == (byte)HolidayType.YearHoliday &&
                       dev.IsDeleted != true
                 select new
@@ -99,7 +99,7 @@ class SendHolidayConfig : SendNacBaseConfig
         {
             if (!string.IsNullOrEmpty(holidayGroup.configData))
             {
-                var holidayData = JsonSerializer.Deserialize<YearHolidayData>(holidayGroup.configData);
+                var holidayData = JsonSerializer.Deserialize<HolidayData>(holidayGroup.configData);
                 if (holidayData != null)
                 {
                     if (TcUtility.IsNACModel(_nodeType))

@@ -190,8 +190,8 @@ class SendV8DoorConfig : SendDoorEventFlagTriggerConfig
 
         foreach (var configData in lstConfigData)
         {
-            // Uses the approval time of the first queued command, or 0 when there is none.
-            var error = await SendConfigData(configData, deviceUid, MsgHelper.EnumerateCommands(_msg.Configs).FirstOrDefault()?.approvedAt ?? 0);
+            // Each frame is sent as built; the first failure is returned.
+            var error = await SendPacketToController(configData.ToList());
             if (error != ErrorCode.NoError)
             {
                 return error;

@@ -26,7 +26,7 @@ class SendNacAlarmControlLevelConfig : SendNacSubHeaderConfig
         devicePacket.AddUInt16(data.Timezone);
 
         // Flags are written as a 3-byte protocol number.
-        devicePacket.AddProtocolNum(data.Flags, 3);
+        devicePacket.AddProtocolNum((ulong)data.Flags, 3);
 
         devicePacket.AddInt32(data.MenuFlags);
 

@@ -48,7 +48,7 @@ internal class SendNacRegionConfig : SendNacSubHeaderConfig
         // Low limit: 3-byte HSU count
         msg.Add(data!.RegionNumber ?? 0); // region ID
         // Limits are 3-byte protocol numbers. The field order below must match the panel layout.
-        TcUtility.AddProtocolNum(msg, data.LowLimit ?? 0, 3);
+        TcUtility.AddProtocolNum(msg, (ulong)(data.LowLimit ?? 0), 3);
 
         // Below-low-limit output mapping
         NacMappingData lowOut = data.BelowLowLimitOutput!;
@@ -59,7 +59,7 @@ internal class SendNacRegionConfig : SendNacSubHeaderConfig
         TcUtility.AddUInt16(msg, lowOut.DeviceNumber ?? 0);
 
         // High limit: 3-byte HSU count
-        TcUtility.AddProtocolNum(msg, data.HighLimit ?? 0, 3);
+        TcUtility.AddProtocolNum(msg, (ulong)(data.HighLimit ?? 0), 3);
         NacMappingData highOut = data.HighLimitOutput!;
         msg.Add(highOut.BusAddress);
         msg.Add(highOut.SubAddress ?? 0);
@@ -69,14 +69,14 @@ internal class SendNacRegionConfig : SendNacSubHeaderConfig
         msg.Add(data.RegionFlags);
 
         // Below-min-HSU limit + output
-        TcUtility.AddProtocolNum(msg, data.MinHsuInRegion ?? 0, 3);
+        TcUtility.AddProtocolNum(msg, (ulong)(data.MinHsuInRegion ?? 0), 3);
         NacMappingData belowMinOut = data.BelowMinHsuOutput!;
         msg.Add(belowMinOut.BusAddress);
         msg.Add(belowMinOut.SubAddress ?? 0);
         TcUtility.AddUInt16(msg, belowMinOut.DeviceNumber ?? 0);
 
         // Max-HSU limit + output
-        TcUtility.AddProtocolNum(msg, data.MaxHsuInRegion ?? 0, 3);
+        TcUtility.AddProtocolNum(msg, (ulong)(data.MaxHsuInRegion ?? 0), 3);
         NacMappingData maxOut = data.MaxHsuOutput!;
         msg.Add(maxOut.BusAddress);
         msg.Add(maxOut.SubAddress ?? 0);

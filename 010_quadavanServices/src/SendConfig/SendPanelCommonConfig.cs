@@ -9,7 +9,7 @@ using quadavan.ServiceCore.Shared;
 
 namespace quadavan.Services.SendConfig
 {
-    internal class SendPanelCommonConfig : SendBaseConfig
+    internal partial class SendPanelCommonConfig : SendBaseConfig
     {
         protected DeviceType _deviceType;
 
@@ -50,7 +50,7 @@ namespace quadavan.Services.SendConfig
             // fixed.
             var thisQuery = await (from dev in _dbContext.Devices
                                    join cfg in _dbContext.DeviceConfigs on dev.Id equals cfg.DeviceId
-                                   where dev.ControllerId == _controllerId && cfg.SubType == (int)_deviceType && !dev.IsDeleted
+                                   where dev.ParentId == _controllerId && cfg.SubType == (int)_deviceType && !dev.IsDeleted
                                    select new { dev.Name, cfg.ConfigData}).FirstOrDefaultAsync();
 
             if (thisQuery != null && !string.IsNullOrEmpty(thisQuery.ConfigData))

@@ -1,3 +1,4 @@
+using Abp.Collections.Extensions;
 using Microsoft.Extensions.Logging;
 using GalbevexProtocol = quadavan.ServiceCore.Shared.TecomProtocol;
 using System.Text.Json;
@@ -20,7 +21,7 @@ namespace quadavan.Services.SendConfig
     }
 
     [Config(DeviceType.TimezoneConfig)]
-    internal class SendTimezoneConfig(ICommsConnection commsConnection) : SendNacBaseConfig(commsConnection)
+    internal partial class SendTimezoneConfig(ICommsConnection commsConnection) : SendNacBaseConfig(commsConnection)
     {
         /// <summary>
         /// Device number 0 means the whole controller. Existing entries are deleted first, then

@@ -15,7 +15,7 @@ namespace quadavan.Services.SendConfig
     /// As long as the controller doesn't return more than 255 on the UCN_UNIT_MAX(0x02) command.
     /// </summary>
     [Config(DeviceType.Card)]
-    class SendUserConfig : SendDoubleByteConfig
+    partial class SendUserConfig : SendDoubleByteConfig
     {
         #region Fields
 

@@ -107,7 +107,7 @@ namespace quadavan.Services.SendConfig
 
             var deviceNumber = UidHelper.GetDeviceNumber(_msg.DeviceUid);
             optionData.Add((byte)deviceNumber);
-            bytesRead.AddUnitShellHeader(deviceNumber);
+            TecomProtocol.AddUnitShellHeader(bytesRead, deviceNumber);
             return bytesRead;
         }
         #endregion

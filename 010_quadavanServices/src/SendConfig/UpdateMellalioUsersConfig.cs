@@ -29,7 +29,7 @@ internal class UpdateMellalioUsersConfig : SendUserConfig
                 map => map.PrimaryId,
                 u => u.UAGId,
                 (map, u) => new { map, u }
-                ).Where(x => x.map.MapType == (int)CardHolderUAGMapTypeEnum.Primary
+                ).Where(x => (int)x.map.MapType == (int)CardHolderUAGMapTypeEnum.Primary
                     && x.u.IsDeleted == false
                     && x.map.MELLALIOId == mellalioId
                     && x.u.UAGLinked == true)
@@ -42,7 +42,7 @@ internal class UpdateMellalioUsersConfig : SendUserConfig
                     map => map.PrimaryId,
                     u => u.Id,
                     (map, u) => new { map, u }
-                ).Where(x => x.map.MapType == (int)CardHolderUAGMapTypeEnum.Additional
+                ).Where(x => (int)x.map.MapType == (int)CardHolderUAGMapTypeEnum.Additional
                     && x.u.IsDeleted == false
                     && x.map.MELLALIOId == mellalioId)
             .Select(x => x.u.Id).ToListAsync();

@@ -31,7 +31,7 @@ internal class UpdateUagUsersConfig : SendCredentialConfig
                 map => map.PrimaryId,
                 u => u.Id,
                 (map, u) => new { map, u }
-                ).Where(x => x.map.MapType == (int)CardHolderUAGMapTypeEnum.Primary
+                ).Where(x => (int)x.map.MapType == (int)CardHolderUAGMapTypeEnum.Primary
                     && x.u.IsDeleted == false
                     && x.map.MELLALIOId == mellalioId
                     && x.u.UAGLinked == true)
@@ -43,7 +43,7 @@ internal class UpdateUagUsersConfig : SendCredentialConfig
                     map => map.PrimaryId,
                     u => u.Id,
                     (map, u) => new { map, u }
-                ).Where(x => x.map.MapType == (int)CardHolderUAGMapTypeEnum.Additional
+                ).Where(x => (int)x.map.MapType == (int)CardHolderUAGMapTypeEnum.Additional
                     && x.u.IsDeleted == false
                     && x.map.MELLALIOId == mellalioId
                     && x.u.UAGLinked == true)
@@ -82,7 +82,7 @@ internal class UpdateUagUsersConfig : SendCredentialConfig
     private async Task<bool> CheckAndApplyDefaultCredentialAsync(int userId)
     {
         // Fetch current credentials for the user (check all groups 1-16)
-        var credGroups = await _dbContext.WmsCredential
+        var credGroups = await _dbContext.Credentials
             .Where(c => c.CardHolderId == userId && c.CredGpNo >= 1 && c.CredGpNo <= 16)
             .Select(c => c.CredGpNo)
             .ToListAsync();

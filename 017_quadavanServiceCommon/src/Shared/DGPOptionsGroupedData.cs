@@ -14,6 +14,8 @@ namespace quadavan.ServiceCore.Shared
     public class DgpOptionsGroupedData: DgpCommonData
     {
         public DgpOptionsData? DgpOptions { get; set; }
+        public IList<BusConfigData> ReaderOptions { get; set; }
+        public IList<OsdpLedOptionsData> OsdpLedFeatures { get; set; }
 
     }
 }

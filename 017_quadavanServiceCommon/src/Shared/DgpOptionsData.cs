@@ -11,6 +11,10 @@ namespace quadavan.ServiceCore.Shared
         public short SirenMode { get; set; }
 
         public short InputExpTypes { get; set; }
+        public short RelayControllerCount { get; set; }
+        public short InternalSirenMode { get; set; }
+        public short StrobeMode { get; set; }
+        public short BatteryChargeLimit { get; set; }
 
 
     }

@@ -28,7 +28,7 @@ public partial class AuditHelper
     /// addresses return the name of the Timezone device linked at that controller and record
     /// number, or null when none matches.
     /// </summary>
-    private async Task<string> GetSchedule24Name(int controllerId, int address)
+    protected async Task<string> GetTimezoneName(int controllerId, int address)
     {
         if (address == 0)
         {

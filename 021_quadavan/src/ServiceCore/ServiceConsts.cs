@@ -19,4 +19,7 @@ public class ServiceConsts
     /// Message is considered expired after 5 minutes
     /// </summary>
     public const long ActionExpiredTicks = 3L * 1000 * 1000000;
+
+    // added for the comms config code: the 30-character device names panels keep
+    public const int THIRTY_NAME = 30;
 }

@@ -17,7 +17,7 @@ public abstract class LordavoRpcServiceBase:LordavoServiceBase
     {
         if (!string.IsNullOrEmpty(_routingKey))
         {
-            _rmqIpcReceiver = new RmqRpcReceiver(_routingKey, _queueName);
+            _rmqIpcReceiver = new RmqRpcReceiver(_routingKey, _queueName, null);
             // This cast always succeeds because the instance was created on the line above.
             var receiver = _rmqIpcReceiver as RmqRpcReceiver;
             receiver!.RpcRequestReceived += OnRpcMessageReceived;

@@ -51,11 +51,14 @@ namespace quadavan.Services
             if (!string.IsNullOrEmpty(_queueName))
             {
                 _rmq = new RmqIpcReceive(_queueName, _supportMultiple);
+                _rmq.ConnectAsync().GetAwaiter().GetResult();
                 // A receiver that is not valid gets no handler; the timer replaces it on a later
                 // check.
-                if (_rmq.IsValid())
+                if (_rmq.IsValid)
                 {
-                    _rmq.RegisterMessageReceiver(OnMessageReceived);
+                    // Each delivery is acknowledged once its handler has run.
+                    var rmq = _rmq;
+                    rmq.RegisterMessageReceiver(async (sender, ea) => { await OnMessageReceived(sender, ea); rmq.AckMessage(ea.DeliveryTag); });
                 }
             }
         }
@@ -77,7 +80,7 @@ namespace quadavan.Services
         {
             // Re-checks the current receiver and builds a new one when it is unset or no longer
             // valid.
-            if (_rmq == null || !_rmq.IsValid())
+            if (_rmq == null || !_rmq.IsValid)
             {
                 InitialiseMQ();
             }

@@ -40,7 +40,9 @@ public abstract class UmsServiceBase
             // new receiver on a later attempt.
             if (_rmq.IsValid)
             {
-                await _rmq.RegisterMessageReceiver(OnMessageReceived);
+                // Each delivery is acknowledged once its handler has run.
+                var rmq = _rmq;
+                await rmq.RegisterMessageReceiver(async (sender, ea) => { await OnMessageReceived(sender, ea); rmq.AckMessage(ea.DeliveryTag); });
             }
         }
     }

@@ -23,7 +23,7 @@ namespace quadavan.Entities
 
         public DateTime TimeStamped { get; set; }
 
-        public bool WarningRaised { get; set; }
+        public DateTime? WarningRaised { get; set; }
 
         public bool Expired { get; set; }
 

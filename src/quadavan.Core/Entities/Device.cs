@@ -71,6 +71,14 @@ namespace quadavan.Entities
 
         public int? Camera2 { get; set; }
 
+        /// <summary>
+        /// Network address and port of a controller that the comms service connects to (020 lists
+        /// them with the device statuses); without a port the enrolment config's NetworkPort is used.
+        /// </summary>
+        public string IPAddress { get; set; }
+
+        public int? PortNumber { get; set; }
+
         public ICollection<DeviceConfig> DeviceConfigs { get; set; }
 
         /// <summary>

@@ -54,6 +54,7 @@ namespace quadavan.EntityFrameworkCore
         public virtual DbSet<Operator> Operators { get; set; }
         public virtual DbSet<HistoryLog> HistoryLogs { get; set; }
         public virtual DbSet<RawEvent> RawEvents { get; set; }
+        public virtual DbSet<AreaMapping> AreaMapping { get; set; }
 
         public virtual DbSet<OpenIddictApplication> Applications { get; set; }
         public virtual DbSet<OpenIddictAuthorization> Authorizations { get; set; }

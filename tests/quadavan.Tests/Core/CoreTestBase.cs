@@ -34,15 +34,23 @@ namespace quadavan.Tests.Core
             Bootstrapper = AbpBootstrapper.Create<CoreTestModule>(options => options.IocManager = new IocManager());
             Bootstrapper.Initialize();
 
+            _ = DatabaseMade.Value;
+            SeedHelper.SeedHostDb(Bootstrapper.IocManager);
+        }
+
+        /// <summary>Once per run, the test database is made anew from the current model.</summary>
+        private static readonly Lazy<bool> DatabaseMade = new Lazy<bool>(() =>
+        {
             var builder = new DbContextOptionsBuilder<quadavanDbContext>();
             quadavanDbContextConfigurer.Configure(builder, ConnectionString);
             using (var context = new quadavanDbContext(builder.Options))
             {
+                context.Database.EnsureDeleted();
                 context.Database.EnsureModelCreated();
             }
 
-            SeedHelper.SeedHostDb(Bootstrapper.IocManager);
-        }
+            return true;
+        });
 
         protected T Resolve<T>() => Bootstrapper.IocManager.Resolve<T>();
 

@@ -25,19 +25,29 @@ namespace quadavan.Tests.Core
     {
         public const string ConnectionString = "Host=localhost;Database=quadavan_tests;Username=quadavan;Password=quadavan";
 
+        /// <summary>
+        /// Once per run, the test database is made anew from the current model (the module seeds only
+        /// a database that exists).
+        /// </summary>
+        private static readonly Lazy<bool> DatabaseMade = new Lazy<bool>(() =>
+        {
+            var builder = new DbContextOptionsBuilder<quadavanDbContext>();
+            quadavanDbContextConfigurer.Configure(builder, ConnectionString);
+            using (var context = new quadavanDbContext(builder.Options))
+            {
+                context.Database.EnsureDeleted();
+                context.Database.EnsureModelCreated();
+            }
+
+            return true;
+        });
+
         private readonly AbpBootstrapper _bootstrapper;
 
         public EntityFrameworkCoreTests()
         {
             quadavanDbContextConfigurer.DatabaseType = "PostgreSQL";
-
-            // The module seeds only a database that exists.
-            var builder = new DbContextOptionsBuilder<quadavanDbContext>();
-            quadavanDbContextConfigurer.Configure(builder, ConnectionString);
-            using (var context = new quadavanDbContext(builder.Options))
-            {
-                context.Database.EnsureModelCreated();
-            }
+            _ = DatabaseMade.Value;
 
             // The EF Core module runs the host seed when it starts.
             _bootstrapper = AbpBootstrapper.Create<EntityFrameworkCoreTestModule>(options => options.IocManager = new IocManager());

@@ -11,7 +11,7 @@ using quadavan.ServiceCore.Shared;
 
 namespace quadavan.ServiceCore.Shared
 {
-    public class TcUtility
+    public static class TcUtility
     {
         public static (string, int) ExtractSerialAndPath(string data)
         {
@@ -78,7 +78,7 @@ namespace quadavan.ServiceCore.Shared
             return item >= 0 && item <= 24 || item >= 42 && item <= 63;
         }
 
-        public static byte GetByte(byte[] packet, ref int offset, byte defaultValue = 0)
+        public static byte GetByte(this byte[] packet, ref int offset, byte defaultValue = 0)
         {
             // Past the end the default is returned and the offset stays, so callers can read past
             // a short packet without an exception.
@@ -99,7 +99,7 @@ namespace quadavan.ServiceCore.Shared
             return (int)(ticks / 10000);
         }
 
-        public static byte GetByte(byte[]? packet, int offset, byte defaultValue = 0)
+        public static byte GetByte(this byte[]? packet, int offset, byte defaultValue = 0)
         {
             // This overload takes offset by value, so the increment has no effect on the caller.
             if (packet != null && packet.Length > offset)
@@ -108,7 +108,7 @@ namespace quadavan.ServiceCore.Shared
                 return defaultValue;
         }
 
-        public static UInt16 GetUInt16(byte[] packet, ref int offset)
+        public static UInt16 GetUInt16(this byte[] packet, ref int offset)
         {
             UInt16 u16 = 0;
             if (packet.Length > offset)
@@ -125,7 +125,7 @@ namespace quadavan.ServiceCore.Shared
             return u16;
         }
 
-        public static Int16 GetInt16(byte[] packet, ref int offset)
+        public static Int16 GetInt16(this byte[] packet, ref int offset)
         {
             Int16 u16 = 0;
             if (packet.Length > offset)
@@ -141,7 +141,7 @@ namespace quadavan.ServiceCore.Shared
             return u16;
         }
 
-        public static UInt16 GetUInt16(byte[] packet, int offset)
+        public static UInt16 GetUInt16(this byte[] packet, int offset)
         {
             return GetUInt16(packet, ref offset);
         }
@@ -164,7 +164,7 @@ namespace quadavan.ServiceCore.Shared
             return (int)num;
         }
 
-        public static UInt32 GetUInt32(byte[] packet, int offset)
+        public static UInt32 GetUInt32(this byte[] packet, int offset)
         {
             UInt32 num = 0;
             for (int shift = 0; shift < 4; shift++)
@@ -224,7 +224,7 @@ namespace quadavan.ServiceCore.Shared
 
             return num;
         }
-        public static string GetName(byte[] packet, int offset, int maxLength)
+        public static string GetName(this byte[] packet, int offset, int maxLength)
         {
             string name = string.Empty;
             if (packet.Length > offset)
@@ -248,7 +248,7 @@ namespace quadavan.ServiceCore.Shared
             segment.StartHour == segment.EndHour && segment.StartMinute == segment.EndMinute;
         }
 
-        public static void AddString(List<byte> payload, string str, int maxLength)
+        public static void AddString(this List<byte> payload, string str, int maxLength)
         {
             // Strings are cut at maxLength bytes, not characters, and shorter ones are padded with
             // NUL, so the field always takes exactly maxLength bytes.
@@ -266,17 +266,17 @@ namespace quadavan.ServiceCore.Shared
             }
         }
 
-        public static void AddUInt16(List<byte> payload, UInt16 value)
+        public static void AddUInt16(this List<byte> payload, UInt16 value)
         {
             AddProtocolNum(payload, value, 2);
         }
 
-        public static void AddInt32(List<byte> payload, Int32 value)
+        public static void AddInt32(this List<byte> payload, Int32 value)
         {
             AddProtocolNum(payload, (uint)value, 4);
         }
 
-        public static void AddProtocolNum(List<byte> payload, UInt64 value, int nbytes)
+        public static void AddProtocolNum(this List<byte> payload, UInt64 value, int nbytes)
         {
             for (int i = 0; i < nbytes; i++)
             {
@@ -316,7 +316,7 @@ namespace quadavan.ServiceCore.Shared
         /// <summary>
         /// Retrieves the BCD Pin .
         /// </summary>
-        public static string GetBCDPin(byte[] packet, ref int offset)
+        public static string GetBCDPin(this byte[] packet, ref int offset)
         {
             string pin = string.Empty;
             if (packet.Length >= offset + 6)
@@ -366,7 +366,7 @@ namespace quadavan.ServiceCore.Shared
             return pin;
         }
 
-        public static string GetBCDPin(byte[] packet, ref int offset, int nDigits)
+        public static string GetBCDPin(this byte[] packet, ref int offset, int nDigits)
         {
             string pin = string.Empty;
             // Only (nDigits+1)/2 bytes are read, but the bounds check asks for nDigits bytes, so a
@@ -572,12 +572,12 @@ namespace quadavan.ServiceCore.Shared
             return (int)((pagUniqueKey >> 16) & 0x000000FF);
         }
 
-        public static bool IsBitSet(int value, int bitPosition)
+        public static bool IsBitSet(this int value, int bitPosition)
         {
             return ((value >> bitPosition) & 0x1) != 0;
         }
 
-        public static bool IsBitSet(long value, int bitPosition)
+        public static bool IsBitSet(this long value, int bitPosition)
         {
             return ((value >> bitPosition) & 0x1) != 0;
         }
@@ -703,7 +703,7 @@ namespace quadavan.ServiceCore.Shared
             return (int)(percentage * limit / 100.0);
         }
 
-        public static byte GetPercentageByte(byte[] packet, ref int offset, byte defaultValue = 0)
+        public static byte GetPercentageByte(this byte[] packet, ref int offset, byte defaultValue = 0)
         {
             return (byte)(ConvertToPercentage(GetByte(packet, ref offset, defaultValue)));
         }
@@ -788,12 +788,12 @@ namespace quadavan.ServiceCore.Shared
             }
         }
 
-        public static bool IsNACModel(PanelModel panelModel)
+        public static bool IsNACModel(this PanelModel panelModel)
         {
             return panelModel == PanelModel.NETWORK_ACCESS_CONTROLLER || panelModel == PanelModel.NETWORK_ACCESS_CONTROLLER_TSLINK;
         }
 
-        public static bool IsSupportedConfig(PanelModel panelModel, DeviceType deviceType)
+        public static bool IsSupportedConfig(this PanelModel panelModel, DeviceType deviceType)
         {
             if(IsNACModel(panelModel))
             {
@@ -1109,7 +1109,7 @@ namespace quadavan.ServiceCore.Shared
             return filteredStringBuilder.ToString();
         }
 
-        public static void AddStringWithFilter(List<byte> payload, string str, int maxLength)
+        public static void AddStringWithFilter(this List<byte> payload, string str, int maxLength)
         {
             string result = FilterTextString(str);
             AddString(payload, result, maxLength);
