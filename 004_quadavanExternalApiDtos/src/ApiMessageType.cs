@@ -10,6 +10,10 @@ namespace quadavan.ExternalApiDtos
 		Acknowledge,
 		Control,
 		Config,
-		ReportEvent
+		ReportEvent,
+		// Named by the callers in 001 (values chosen here).
+		Action = 6,
+		Event = 7,
+		Response = 8,
 	}
 }

@@ -39,7 +39,13 @@ namespace quadavan.DeviceControls
         TS_CHPLUS,
         TS1016LE_PLUS,
         TS1067,
-        TS6000
+        TS6000,
+        // Named by the callers in 020 (values chosen here).
+        ASI = 14,
+        DGP = 15,
+        Dialler = 16,
+        // Other spellings of the members above, named by the callers in 020.
+        Unknow = Unknown,
     }
 }
 namespace quadavan.DeviceControls

@@ -108,7 +108,7 @@ namespace quadavan
             return false;
         }
 
-        protected async Task<List<int>> GetRegionIdsFilterAsync(int? regionIdFilter)
+        protected async Task<List<int>> GetRegionIdsFilterAsync(int? regionIdFilter = null)
         {
             // GetUserId fails when the session has no user. A user id that is not found in the
             // store raises a plain Exception.

@@ -16,3 +16,16 @@ namespace quadavan.Services.Host { }
 namespace quadavan.Services.Devices { }
 namespace quadavan.Services.Core { }
 namespace RequestNetworkMessage { }
+// Named in usings of the event parts (014, 011, 023, 021/Services); no type of theirs lives there.
+namespace quadavan.Application.Shared { }
+namespace quadavan.Core.Utils { }
+namespace quadavan.DataTransferObject { }
+namespace quadavan.Models { }
+namespace quadavan.ServiceCore.Api.UmsServiceClients.Utilities { }
+namespace quadavan.ServiceCore.AspNetCore { }
+namespace quadavan.ServiceCore.Interfaces { }
+namespace quadavan.ServiceCore.Logging { }
+namespace quadavan.ServiceCore.Model { }
+namespace quadavan.ServiceCore.Plugins { }
+namespace quadavan.ServiceCore.Redis { }
+namespace quadavan.ServiceCore.Shared.Common { }

@@ -395,7 +395,9 @@ internal sealed class Panel
         }
         else
         {
-            await SendAsync(TecomProtocol.ResponsePppp.Command, msgNum, RecordReply(asked, unit, body.Skip(1).ToList()));
+            // no kept record in the asked range: NoData, which ends the host's paging
+            var reply = RecordReply(asked, unit, body.Skip(1).ToList());
+            await SendAsync(reply == null ? TecomProtocol.ResponsePppp.NoData : TecomProtocol.ResponsePppp.Command, msgNum, reply);
         }
     }
 
@@ -465,8 +467,8 @@ internal sealed class Panel
     }
 
     /// <summary>
-    /// The first kept record of the type in the asked range, as type, length, data; or an empty
-    /// reply (Response header) when there is none.
+    /// The first kept record of the type in the asked range, as type, length, data; or null when
+    /// there is none.
     /// </summary>
     private byte[] RecordReply(byte asked, string unit, List<byte> range)
     {
@@ -493,7 +495,7 @@ internal sealed class Panel
                 }
             }
         }
-        return new byte[] { (byte)TecomProtocol.Header.Response, 1, 0 };
+        return null;
     }
 
     private void StoreName(List<byte> body)

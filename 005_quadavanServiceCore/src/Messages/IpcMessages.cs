@@ -9,7 +9,46 @@ public enum ConfigCommand
     /// </summary>
     Add,
     Delete,
-    Void
+    Void,
+    // Named by the callers in 010/011/019/020 (values chosen here).
+    AddMultiple = 3,
+    AddToController = 4,
+    AddUser = 5,
+    Assign = 6,
+    ChangeRoute = 7,
+    ConfigDelete = 8,
+    ConfigWrite = 9,
+    Create = 10,
+    DeleteAll = 11,
+    DeleteConfig = 12,
+    DeleteHoliday = 13,
+    DeleteTzLink = 14,
+    DeleteUser = 15,
+    Download = 16,
+    DownloadAll = 17,
+    EncryptionKey = 18,
+    Get = 19,
+    HolidayDelete = 20,
+    Insert = 21,
+    Load = 22,
+    PUT = 23,
+    Query = 24,
+    QueryConfig = 25,
+    Remove = 26,
+    RequestNextMessage = 27,
+    RequestWrite = 28,
+    SEND_ALL = 29,
+    SYNC_DATA = 30,
+    SaveConfig = 31,
+    Send = 32,
+    SendConfig = 33,
+    SendSingleItem = 34,
+    Set = 35,
+    SetData = 36,
+    Unassign = 37,
+    Update = 38,
+    // Other spellings of the members above, named by the callers in 010/011/019/020.
+    DELETE = Delete,
 }
 
 public enum DataModelType
@@ -24,7 +63,20 @@ public enum DataModelType
     E_SendConfigQueue,
     E_CardProgrammer,
     E_RecallStatusQueue,
-    E_ControlActionQueue
+    E_ControlActionQueue,
+    // Named by the callers in 019 (values chosen here).
+    ControlAction = 7,
+    ControllerInfoRequest = 8,
+    DeviceActionRequest = 9,
+    GetCardProgrammerData = 10,
+    GetLicenseData = 11,
+    PanelData = 12,
+    RetrieveConfigData = 13,
+    RetrieveStatus = 14,
+    SendConfigData = 15,
+    SendControllerConfigRequest = 16,
+    UmsPanels = 17,
+    UploadUserData = 18,
 }
 
 public enum DataRequestCommand
@@ -43,20 +95,42 @@ public enum DataRequestCommand
     E_GetCardProgrammerInfo,
     E_EnableDisablePanel,
     E_UpdatePanelEnrollData,
-    E_UpdatePanelTimezone
+    E_UpdatePanelTimezone,
+    // Named by the callers in 019/020 (values chosen here).
+    Add = 11,
+    AddRequest = 12,
+    EnableDisable = 13,
+    EnableDisablePanel = 14,
+    GetById = 15,
+    GetBySerial = 16,
+    GetList = 17,
+    PanelCreate = 18,
+    PanelEnableDisable = 19,
+    PanelEnroll = 20,
+    PanelInfoById = 21,
+    PanelInfoBySN = 22,
+    PanelList = 23,
+    PanelTimezone = 24,
+    UpdateData = 25,
+    UpdateTimezone = 26,
 }
 
 public enum FirmwareCommand
 {
     UpgradeFirmware,
-    CancelTask
+    CancelTask,
+    // Named by the callers in 010 (values chosen here).
+    Request = 2,
+    Start = 3,
 }
 
 //Register to process queue incoming Messages
 public enum InProgressCommand
 {
     Register,
-    Unregister
+    Unregister,
+    // Named by the callers in 019 (values chosen here).
+    Start = 2,
 }
 
 //Queue message types
@@ -151,5 +225,57 @@ public enum IpcMsgType
     RetentionChange = HistoryRetentionChange,
     LordaVoEventOfflineServiceCheck = GetLordaVoEventServiceStatus,
     ToastMessage = ToastMessageNotification,
-    EmailOnEvent = SendEmailNotification
+    EmailOnEvent = SendEmailNotification,
+    // Named by the callers in 001/011/014/019/023 (values chosen here).
+    AlarmChangedNotificationMsg = 63,
+    CheckController = 64,
+    CheckTokenResp = 65,
+    ConvertDevice = 66,
+    CosEvent = 67,
+    DataRequest = 68,
+    DataStore = 69,
+    DiskAlmostFullNotificationMsg = 70,
+    EmailOnEventNotification = 71,
+    EventCosAdded = 72,
+    EventCosInfo = 73,
+    GetCardFormatRequest = 74,
+    GetControllerComponentVersions = 75,
+    GetDeviceInfo_Req = 76,
+    GetDiagnosticsInfo = 77,
+    GetRegisterInfo = 78,
+    GetSystemInfo = 79,
+    HistoryRetentionChangeNotification = 80,
+    InvalidMsgType = 81,
+    IpcClearDeviceCacheReq = 82,
+    IpcRequest = 83,
+    IsEventCommsServerOfflineMsg = 84,
+    IsPanelCommsServerOfflineMsg = 85,
+    LicenseChangedNotificationMsg = 86,
+    MsgType_ClearDeviceCacheInfo = 87,
+    MsgType_Event = 88,
+    MsgType_OperatorActionEventHandling = 89,
+    MsgType_UpdateStatus = 90,
+    NotificationMsg = 91,
+    RecAckAlarmRequest = 92,
+    RecCreateOrUpdateAlarmRequest = 93,
+    RecDeleteAlarmRequest = 94,
+    RecGetAlarmIncidentRequest = 95,
+    RegisterNotificationMsg = 96,
+    RemoveActivePanel = 97,
+    ReportNotificationMsg = 98,
+    RequestUnRegisteredControllers = 99,
+    RetrieveConfig = 100,
+    RetrieveUserData = 101,
+    SendConfig = 102,
+    StatusInfoMsg = 103,
+    StatusUpdate = 104,
+    StatusUpdateInfo = 105,
+    UpdateController_Req = 106,
+    UpdateLicense = 107,
+    UserEvent = 108,
+    VerifyPanelByTuid = 109,
+    // Other spellings of the members above, named by the callers in 001/011/014/019/023.
+    None = Unknown,
+    Null = Unknown,
+    SendMultipleConfigs = SendMultipleConfig,
 }

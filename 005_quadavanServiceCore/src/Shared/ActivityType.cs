@@ -6,6 +6,11 @@ namespace quadavan.ServiceCore.Shared
     public enum ActivityType
     {
         LastAccess = 0,
-        RegionOccupancy = 1
+        RegionOccupancy = 1,
+        // Named by the callers in 011/020 (values chosen here).
+        CardholderAccess = 2,
+        InRegion = 3,
+        NotSpecified = 4,
+        VehicleRegion = 5,
     }
 }

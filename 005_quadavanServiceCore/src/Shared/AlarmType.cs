@@ -8,6 +8,10 @@ namespace quadavan.ServiceCore.Shared
     {
         UnacknowledgedAlarm = 219,
         FollowUpAlarm = 220,
-        AllAlarm=218
+        AllAlarm=218,
+        // Other spellings of the members above, named by the callers in 020.
+        AlarmsAll = AllAlarm,
+        AlarmsFollowUp = FollowUpAlarm,
+        AlarmsUnAcked = UnacknowledgedAlarm,
     }
 }

@@ -9,5 +9,15 @@ namespace quadavan.ServiceCore.Shared
         CardholderApi = 300,
         ThirdPartyApi = 301,
         VideoApi = 302,
+        // Named by the callers in 001/020 (values chosen here).
+        AlarmRx = 303,
+        AlarmTx = 304,
+        ApiReadOnly = 305,
+        Cardholder = 306,
+        LordaVo = 307,
+        RemoteVideoLiveApi = 308,
+        ThirdParty = 309,
+        // Other spellings of the members above, named by the callers in 001/020.
+        Lordavo = LordaVo,
     }
 }

@@ -9,6 +9,16 @@ namespace quadavan.ServiceCore.Shared
         UserNotes = 1,
         MapImage = 2,
         CardDesign = 3,
-        MapElementStaticImage = 4
+        MapElementStaticImage = 4,
+        // Named by the callers in 020 (values chosen here).
+        CardHolderImage = 5,
+        CardHolderPhoto = 6,
+        Departments = 7,
+        Note = 8,
+        Photo = 9,
+        PhotoIdData = 10,
+        StaticImage = 11,
+        // Other spellings of the members above, named by the callers in 020.
+        Notes = Note,
     }
 }

@@ -22,6 +22,8 @@ namespace quadavan.ServiceCore.Shared
         HIDISCS38 = 13,
         Verex36 = 14,
         Verex40 = 15,
-        PinOnly = 16
+        PinOnly = 16,
+        // Named by the callers in 010 (values chosen here).
+        NotDefined = 17,
     }
 }

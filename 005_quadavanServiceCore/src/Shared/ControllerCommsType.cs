@@ -7,6 +7,12 @@ namespace quadavan.ServiceCore.Shared
     {
         TcpClient = 3,
         UltraSync = 5,
-        NotSpecified = 255
+        NotSpecified = 255,
+        // Named by the callers in 014/019 (values chosen here).
+        Halted = 6,
+        Inhibited = 7,
+        Okdio = 8,
+        UltraSyncPlus = 9,
+        WmsSmartAcu = 10,
     }
 }

@@ -9,6 +9,11 @@ namespace quadavan.ServiceCore.Shared
         PinOnly = 0,
         CardOnly = 1,
         CardOrPin = 2,
-        CardAndPin = 3
+        CardAndPin = 3,
+        // Named by the callers in 003/010 (values chosen here).
+        CSN = 4,
+        None = 5,
+        PIN = 6,
+        PhoneCredential = 7,
     }
 }

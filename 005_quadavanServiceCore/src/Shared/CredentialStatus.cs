@@ -8,6 +8,18 @@ namespace quadavan.ServiceCore.Shared
         Normal = 0,
         Void = 1,
         Expired = 2,
-        Pending = 3
+        Pending = 3,
+        // Named by the callers in 010/011/020 (values chosen here).
+        Active = 4,
+        Deleted = 5,
+        Disabled = 6,
+        Idle = 7,
+        Inactive = 8,
+        Processing = 9,
+        Suspended = 10,
+        Terminated = 11,
+        Valid = 12,
+        // Other spellings of the members above, named by the callers in 010/011/020.
+        Delete = Deleted,
     }
 }

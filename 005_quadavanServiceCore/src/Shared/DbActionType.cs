@@ -8,6 +8,19 @@ namespace quadavan.ServiceCore.Shared
         Added = 0,
         Modified = 1,
         Deleted = 2,
-        Acknowledge = 3
+        Acknowledge = 3,
+        // Named by the callers in 011/020 (values chosen here).
+        Cardholder = 4,
+        Create = 5,
+        CreateOrUpdate = 6,
+        INSERT = 7,
+        RegionChange = 8,
+        Trunc = 9,
+        Update = 10,
+        // Other spellings of the members above, named by the callers in 011/020.
+        Add = Added,
+        DELETED = Deleted,
+        Delete = Deleted,
+        Modify = Modified,
     }
 }

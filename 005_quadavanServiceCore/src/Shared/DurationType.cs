@@ -11,6 +11,10 @@ namespace quadavan.ServiceCore.Shared
         Days = 2,
         Weeks = 3,
         Months = 4,
-        Years = 5
+        Years = 5,
+        // Named by the callers in 003/020 (values chosen here).
+        Custom = 6,
+        None = 7,
+        Today = 8,
     }
 }

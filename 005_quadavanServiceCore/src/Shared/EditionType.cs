@@ -8,6 +8,8 @@ namespace quadavan.ServiceCore.Shared
         EditionLite = 0,
         EditionStandard = 1,
         EditionAdvanced = 2,
-        Unlimited = 3
+        Unlimited = 3,
+        // Named by the callers in 018 (values chosen here).
+        Standard = 4,
     }
 }

@@ -19,5 +19,8 @@ public enum AccessGroupType
     NoFilter,
     AlarmGroup,
     DoorGroup,
-    FloorGroup
+    FloorGroup,
+    // Named by the callers in 003 (values chosen here).
+    None = 4,
+    Undefined = 5,
 }

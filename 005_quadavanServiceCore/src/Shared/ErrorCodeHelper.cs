@@ -1,8 +1,8 @@
 namespace quadavan.ServiceCore.Shared;
 
-public class ErrorCodeHelper
+public static class ErrorCodeHelper
 {
-    public static bool CheckErrorCodeAndContinue(ErrorCode erc)
+    public static bool CheckErrorCodeAndContinue(this ErrorCode erc)
     {
         return erc == ErrorCode.NoError || erc == ErrorCode.CommandNotSupported;
     }

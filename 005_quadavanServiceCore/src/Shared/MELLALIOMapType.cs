@@ -6,6 +6,22 @@ namespace quadavan.ServiceCore.Shared
     public enum MELLALIOMapType
     {
         Cardholder = 0,
-        UAG = 1
+        UAG = 1,
+        // Named by the callers in 003/010/020 (values chosen here).
+        AccessControllerGroup = 2,
+        CardHolderMELLALIO = 3,
+        MELLALIO = 4,
+        MELLALIOToOperator = 5,
+        MellalioToCardHolder = 6,
+        MellalioToUag = 7,
+        Personnel = 8,
+        User = 9,
+        UserAccessGroup = 10,
+        card = 11,
+        finger = 12,
+        // Other spellings of the members above, named by the callers in 003/010/020.
+        CardHolder = Cardholder,
+        CardholderMELLALIO = CardHolderMELLALIO,
+        Uags = UAG,
     }
 }

@@ -23,5 +23,21 @@ namespace quadavan.ServiceCore.Shared
         /// on 1 may return either name.
         /// </summary>
         EnrollingMarker = 1,
+        // Named by the callers in 010/011/014 (values chosen here).
+        CARDHOLDER_CARD_EXTRACT = 4,
+        COS = 5,
+        EVENT_COS = 6,
+        EVENT_DATA = 7,
+        EVENT_DATA_LIST = 8,
+        EVENT_EXTRACT_CARD = 9,
+        Normal = 10,
+        OEM_COS = 11,
+        OPERATION_LOG = 12,
+        OPERATION_LOG_2 = 13,
+        SYSTEM_LOG = 14,
+        WIEGAND_COS = 15,
+        // Other spellings of the members above, named by the callers in 010/011/014.
+        Cos = COS,
+        PostEvents = PostEvent,
     }
 }

@@ -14,6 +14,19 @@ namespace quadavan.ServiceCore.Shared
         Periodic = 6,
         SpecificDaysOfMonth = 8,
         FirstDayOfMonth = 9,
-        LastDayOfMonth = 10
+        LastDayOfMonth = 10,
+        // Named by the callers in 011/020 (values chosen here).
+        ExactInterval = 11,
+        HourlyInterval = 12,
+        MonthlyRelative = 13,
+        Recurring = 14,
+        SpecificDaysOfWeek = 15,
+        WeekWise = 16,
+        WeeklyBiWeekly = 17,
+        YearlyRelative = 18,
+        // Other spellings of the members above, named by the callers in 011/020.
+        FirstDaysOfMonth = FirstDayOfMonth,
+        LastDaysOfMonth = LastDayOfMonth,
+        Weekend = Weekends,
     }
 }

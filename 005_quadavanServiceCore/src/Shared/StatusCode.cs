@@ -10,6 +10,23 @@ namespace quadavan.ServiceCore.Shared
         RecordNotExist = 2,
         UnableToAssignToControllers = 3,
         LordaVoServiceOffline = 4,
-        ControllerOffline = 101
+        ControllerOffline = 101,
+        // Named by the callers in 020 (values chosen here).
+        DataNotExist = 5,
+        Error = 6,
+        IncompleteSettings = 7,
+        MissingParams = 8,
+        ModifiedSuccess = 9,
+        ParamConflict = 10,
+        PartialFault = 11,
+        RecordAlreadyExists = 12,
+        RecordInUse = 13,
+        RecordIsReferencedError = 14,
+        ResourceExceedMaximum = 15,
+        UnexpectedCondition = 16,
+        // Other spellings of the members above, named by the callers in 020.
+        OK = Okay,
+        RecordNotExists = RecordNotExist,
+        Success = Okay,
     }
 }

@@ -31,7 +31,12 @@ public enum TriggerType
     /// Region event trigger type.
     /// Intended for individual host detection.
     /// </summary>
-    RegionEvent = 3
+    RegionEvent = 3,
+    // Named by the callers in 020 (values chosen here).
+    EventTrigger = 4,
+    Schedule = 5,
+    ScheduledTrigger = 6,
+    Unspecified = 7,
 }
 
 

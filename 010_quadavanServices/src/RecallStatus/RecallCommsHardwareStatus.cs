@@ -57,7 +57,7 @@ internal class RecallCommsHardwareStatus : BaseRecallStatus
             var dataIdx = 3;
             var length = TcUtility.GetByte(response, ref dataIdx);
             var name = TcUtility.GetName(response, dataIdx, length);
-            var uid = UidHelper.BuildDeviceUid(DeviceType, _controllerData.Id, _currentExpander);
+            var uid = UidHelper.BuildDeviceUid(DeviceType.CommsHardware, _controllerData.Id, _currentExpander);
             EventCosInfo eventCosInfo = new()
             {
                 DeviceUid = uid,
@@ -78,7 +78,7 @@ internal class RecallCommsHardwareStatus : BaseRecallStatus
         _currentExpander = payload.ElementAt(0);
         using var db = quadavanServiceDbContext.CreateDbContext();
         var device = db.Devices
-            .FirstOrDefault(x => x.DeviceUid == UidHelper.BuildDeviceUid(DeviceType, _controllerData.Id, _currentExpander));
+            .FirstOrDefault(x => x.DeviceUid == UidHelper.BuildDeviceUid(DeviceType.CommsHardware, _controllerData.Id, _currentExpander));
 
         // The caller's payload is not forwarded; the panel always receives a single Query byte.
         List<byte> data = [(byte)GpuStatus.Query];

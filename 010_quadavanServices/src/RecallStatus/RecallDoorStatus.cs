@@ -33,9 +33,9 @@ class RecallPanelDoorStatus : RecallDoorStatus
 
             var devices = await dbContext.Devices
                 .Where(x =>
-                    (x.Type == (int)DeviceType.NacDoor ||
-                    x.Type == (int)DeviceType.Lift ||
-                    x.Type == (int)DeviceType.Door) &&
+                    (x.Type == DeviceType.NacDoor ||
+                    x.Type == DeviceType.Lift ||
+                    x.Type == DeviceType.Door) &&
                     x.ParentId == _controllerData.Id &&
                     x.Address >= startNo && x.Address <= endNo &&
                     x.IsDeleted == false)

@@ -112,7 +112,7 @@ namespace quadavan.Services.RecallStatus
                     // AsEnumerable pulls the rows into memory so GetDeviceNumber runs on the
                     // client rather than in SQL.
                     configuredFloors = dbContext.Devices
-                        .Where(x => (x.Type == (int)DeviceType.VirtualLiftFloor || x.Type == (int)DeviceType.VirtualLiftFloorRelay)
+                        .Where(x => (x.Type == DeviceType.VirtualLiftFloor || x.Type == DeviceType.VirtualLiftFloorRelay)
                             && x.ParentId == _controllerData.Id
                             && x.IsDeleted == false)
                         .Select(x => new { x.DeviceUid })
@@ -124,7 +124,7 @@ namespace quadavan.Services.RecallStatus
                 if (deviceType == DeviceType.LiftRelayBoard)
                 {
                     var cfgs = dbContext.Devices.Join(dbContext.DeviceConfigs, device => device.Id, config => config.DeviceId, (device, config) => new { device, config })
-                        .Where(x => x.device.Type == (int)DeviceType.LiftRelayBoard
+                        .Where(x => x.device.Type == DeviceType.LiftRelayBoard
                             && x.device.ParentId == _controllerData.Id
                             && x.device.Address == liftNo
                             && x.device.IsDeleted == false);

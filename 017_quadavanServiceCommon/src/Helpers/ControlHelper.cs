@@ -6,7 +6,7 @@ namespace quadavan.ServiceCore.Shared {
     /// <summary>
     /// Helpers for reading command parameters and building command values.
     /// </summary>
-    public class ControlHelper {
+    public static class ControlHelper {
         /// <summary>
         /// Tries an integer first, then "true" or "false" as 1 or 0. Any other text, or null, gives
         /// null.
@@ -116,7 +116,7 @@ namespace quadavan.ServiceCore.Shared {
                 controlCommand == ControlCommand.StopComms;
         }
 
-        public static bool DeviceRegionSupport(DeviceType deviceType) {
+        public static bool DeviceRegionSupport(this DeviceType deviceType) {
             // Builds a new list on each call.
             return new List<DeviceType>() {
                 DeviceType.Controller,

@@ -14,14 +14,14 @@ namespace quadavan.Auditing
         public void InitAlarmAudit(AlarmType alarmType, AlarmViewDto input, int operatorId, DbActionType actionType = DbActionType.CreateOrUpdate)
         {
             // The uid depends only on alarmType and input.Id.
-            var eventUid = UidHelper.BuildDeviceUid(alarmType, 0, input.Id);
+            var eventUid = UidHelper.BuildDeviceUid((DeviceType)alarmType, 0, input.Id);
             // Replaces any earlier audit info, starting with an empty change log list.
             _umsAuditInfo = new UmsAuditInfo
             {
                 OperatorId = operatorId,
                 DeviceName = input.AlarmDescription,
                 EventUid = eventUid,
-                DeviceType = alarmType,
+                DeviceType = (DeviceType)alarmType,
                 DbActionType = actionType,
                 ExtraInfo = input.AlarmUid,
                 ChangeLogs = new List<ChangeLog>()

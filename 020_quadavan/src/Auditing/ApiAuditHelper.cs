@@ -28,7 +28,7 @@ public class ApiAuditHelper : AuditHelper
         DbActionType actionType = DbActionType.Added)
     {
         if ((input != null ? input.Id : api?.Id) is { } id
-            && (input != null ? input.ApiType : api?.Type) is { } deviceType)
+            && (input != null ? (DeviceType)input.ApiType : api?.Type) is { } deviceType)
         {
             var uid = UidHelper.BuildDeviceUid(deviceType, 0, id);
             _umsAuditInfo = new UmsAuditInfo

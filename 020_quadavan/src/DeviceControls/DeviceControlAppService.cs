@@ -20,7 +20,6 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Abp.Web.Models;
 using static NUglify.Helpers.NUglifyExtensions;
-using quadavan.ServiceDistribution;
 using Abp.Extensions;
 using quadavan.Authorization.Roles;
 using Abp.Application.Services.Dto;
@@ -33,7 +32,7 @@ namespace quadavan.DeviceControls
     /// checks are applied on top of this page permission.
     /// </summary>
     [AbpAuthorize(AppPermissions.Pages_DeviceStatuses)]
-    public class DeviceControlAppService : DeviceControlBase, IDeviceControlAppService
+    public partial class DeviceControlAppService : DeviceControlBase, IDeviceControlAppService
     {
         private readonly IRepository<Device> _deviceRepository;
         private readonly IRepository<CustomMap> _customMapRepository;

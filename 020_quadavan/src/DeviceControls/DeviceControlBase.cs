@@ -35,14 +35,14 @@ namespace quadavan.DeviceControls
                 }
                 else
                 {
-                    throw new UserFriendlyException(ErrorCode.InvalidInformation, L("InvalidEventMacroNumber"));
+                    throw new UserFriendlyException((int)ErrorCode.InvalidInformation, L("InvalidEventMacroNumber"));
                 }
             }
             else
             {
                 if (!IsPermissionGranted(input))
                 {
-                    throw new UserFriendlyException(ErrorCode.PermissionDenied, L("UnauthorisedAction"));
+                    throw new UserFriendlyException((int)ErrorCode.PermissionDenied, L("UnauthorisedAction"));
                 }
 
                 var actionsList = new List<DeviceCommandAction> { input };

@@ -213,7 +213,7 @@ namespace quadavan.DeviceControls
                             }
                             else
                             {
-                                throw new UserFriendlyException(ErrorCode.InvalidInformation, L("ControllerIdNotSpecified"));
+                                throw new UserFriendlyException((int)ErrorCode.InvalidInformation, L("ControllerIdNotSpecified"));
                             }
                         }
                     }

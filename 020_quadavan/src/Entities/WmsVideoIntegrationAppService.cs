@@ -74,7 +74,7 @@ namespace quadavan.Entities
         public async Task<PagedResultDto<VideoSystemForViewDto>> GetAllVideoSystems(GetAllWmsCommonsInput input)
         {
             var userId = AbpSession.UserId!.Value;
-            var regionIds = await GetRegionIdsFilterAsync(userId);
+            var regionIds = await GetRegionIdsFilterAsync() ?? new List<int>();
             var statusFilter = GetStatusFilter(input.Statuses);
 
             var query = _deviceRepository
@@ -417,7 +417,7 @@ namespace quadavan.Entities
         public async Task<PagedResultDto<VideoCameraForViewDto>> GetVideoCameras(GetVideoCamerasInput input)
         {
             var userId = AbpSession.UserId!.Value;
-            var regionIds = await GetRegionIdsFilterAsync(userId);
+            var regionIds = await GetRegionIdsFilterAsync();
 
             var query = _deviceRepository
                 .GetAll()

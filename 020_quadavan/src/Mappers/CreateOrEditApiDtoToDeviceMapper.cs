@@ -1,3 +1,4 @@
+using quadavan.ServiceCore.Shared;
 using Abp.Mapperly;
 using Riok.Mapperly.Abstractions;
 using quadavan.Entities;
@@ -13,14 +14,14 @@ public partial class CreateOrEditApiDtoToDeviceMapper : MapperBase<CreateOrEditA
         var dest = MapInternal(source);
         // Set after MapInternal so that ApiType overrides anything the generated code wrote to
         // Type.
-        dest.Type = source.ApiType; // override
+        dest.Type = (DeviceType)source.ApiType; // override
         return dest;
     }
 
     public override void Map(CreateOrEditApiDto source, Device destination)
     {
         MapInternal(source, destination);
-        destination.Type = source.ApiType; // override
+        destination.Type = (DeviceType)source.ApiType; // override
     }
 
     /// <summary>

@@ -1,3 +1,4 @@
+using quadavan.ServiceCore.Shared;
 using Abp.Mapperly;
 using Riok.Mapperly.Abstractions;
 using quadavan.Entities;
@@ -13,14 +14,14 @@ public partial class DeviceToCreateOrEditApiDtoMapper : MapperBase<Device, Creat
         var dest = MapInternal(source);
         // ApiType is copied by hand because its name differs from Type. Under the Target strategy,
         // every other DTO member needs a matching entity member.
-        dest.ApiType = source.Type;
+        dest.ApiType = (ApiType)source.Type;
         return dest;
     }
 
     public override void Map(Device source, CreateOrEditApiDto destination)
     {
         MapInternal(source, destination);
-        destination.ApiType = source.Type;
+        destination.ApiType = (ApiType)source.Type;
     }
 
     private partial CreateOrEditApiDto MapInternal(Device source);

@@ -12,7 +12,6 @@ using Abp.Localization;
 using Abp.Mapperly;
 using Abp.MultiTenancy;
 using Abp.Notifications;
-using Abp.Object.Accessors;
 using Abp.Timing;
 using Microsoft.Extensions.Configuration;
 using quadavan.Authorization;

@@ -10,14 +10,14 @@ public class ThirtPartyStatusRangeDtoToStatusRangeDtoMapper : MapperBase<ThirtPa
     public override StatusRangeDto Map(ThirtPartyStatusRangeDto source)
     {
         StatusRangeDto destination = MapInternal(source);
-        destination.DeviceType = source.DeviceType;
+        destination.DeviceType = (DeviceType)source.DeviceType;
         return destination;
     }
 
     public override void Map(ThirtPartyStatusRangeDto source, StatusRangeDto destination)
     {
         MapInternal(source, destination);
-        destination.DeviceType = source.DeviceType;
+        destination.DeviceType = (DeviceType)source.DeviceType;
     }
 
     [GeneratedCode("Riok.Mapperly", "4.3.1.0")]

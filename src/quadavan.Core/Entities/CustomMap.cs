@@ -23,7 +23,7 @@ namespace quadavan.Entities
 
         public int? TenantId { get; set; }
 
-        public int MapType { get; set; }
+        public ServiceCore.Shared.MappingType MapType { get; set; }
 
         public int PrimaryId { get; set; }
 

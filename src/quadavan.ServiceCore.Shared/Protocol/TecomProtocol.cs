@@ -301,7 +301,7 @@ namespace quadavan.ServiceCore.Shared
             RetrieveTimezone = 0x11,
             RetrieveUltraSyncHolidayDateData = 0x12,
             RetrieveUsers = 0x17,
-            RetrieveV8DoorConfig = 0x27,
+            RetrieveV8DoorConfig = 0x28,    // the V8 door record SendV8DoorConfig writes (lift: 0x29 both ways)
             RetrieveV8LiftConfig = 0x29,
             RetrieveVaultAreaConfig = 0x41,
             RS485_UNIT_SHELL = 0x7C,
@@ -337,8 +337,8 @@ namespace quadavan.ServiceCore.Shared
             CheckControllerStatus = 0x06,
             CHIP_INFO_HEADER = 0x08,
             CMD_CMD_RECV = 0x09,
-            CMD_ENTITY_RECV = 0x0A,
-            CMD_ENTITY_REQ = 0x0B,
+            CMD_ENTITY_RECV = 0x98,     // entity names reply, as the name request (CMD_ENT_NAME_REQ)
+            CMD_ENTITY_REQ = 0x25,      // the record request (CommandPppp.Request); 0x0B is Protocol.CommandTc
             CMD_MULTI_RECV = 0x0C,
             COMMAND_EXTENSION_3 = 0x0D,
             CommandAt = 0x0E,

@@ -1,4 +1,6 @@
 using System;
+using System.IO;
+using quadavan.Configuration;
 using quadavan.ServiceCore.Shared;
 
 namespace quadavan.Services
@@ -8,6 +10,15 @@ namespace quadavan.Services
     /// </summary>
     internal partial class TcpConnection
     {
+        /// <summary>
+        /// For a connection that opens its stream itself when started (UltraSyncConnection,
+        /// TcpClientConnection).
+        /// </summary>
+        public TcpConnection(IServiceResourceManager serviceResourceManager, IAppConfigurationAccessor appConfigurationAccessor, int pId)
+            : this(serviceResourceManager, appConfigurationAccessor, pId, null)
+        {
+        }
+
         /// <summary>
         /// The event worker (event.{n}.*, one per EventWorkerCount, started by EventService) that
         /// takes this controller's events: one controller always goes to the same worker, so its

@@ -391,7 +391,7 @@ namespace quadavan.Services.Host
 			else
 			{
 				SomeTest.TestParseEvent();
-				var tecomService = new PanelService(port, null);
+				var tecomService = IocManager.Instance.Resolve<IPanelCommsService>();
 
 				tecomService.RunAsync();
 				Console.WriteLine("Press Ctrl + C to cancel!");

@@ -1,0 +1,15 @@
+using quadavan.ServiceCore.Shared;
+
+namespace quadavan.Services
+{
+    /// <summary>
+    /// The device types whose database changes make AutomationActivityModule reload its triggers, by their
+    /// DeviceType numbers (an operator event carries the number in DeviceAddress): automations and the
+    /// relays that they drive.
+    /// </summary>
+    internal enum SupportedDeviceType
+    {
+        Automation = DeviceType.Automation,
+        AlarmRelay = DeviceType.Relay,
+    }
+}

@@ -1,0 +1,186 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text.Json;
+using System.Threading.Tasks;
+using Abp;
+using Abp.Dependency;
+using Abp.Modules;
+using quadavan.Configuration;
+using quadavan.Entities;
+using quadavan.EntityFrameworkCore;
+using quadavan.ServiceCore.Messages;
+using quadavan.ServiceCore.Shared;
+using quadavan.Services;
+using quadavan.Services.Drivers;
+using quadavan.Services.RetrieveConfig;
+using quadavan.Services.SendConfig;
+using Xunit;
+
+namespace quadavan.Tests.Services.CommsConfig
+{
+    /// <summary>
+    /// Retrieve and send configuration through the RetrieveConfig and SendConfig commands, over a
+    /// TCP connection to the panel stand-in (stubs/PanelStandIn), on the Core tests' PostgreSQL.
+    /// </summary>
+    public class CommsConfigTests : IDisposable
+    {
+        private const string ConnectionString = "Host=localhost;Database=quadavan_commsconfig_tests;Username=quadavan;Password=quadavan";
+        private const int ControllerId = 1;
+        private const int DoorNo = 17;       // a V8 door: doors 17 and up sit on DGP units
+        private readonly Process _panel;
+        private readonly AbpBootstrapper _bootstrapper;
+        private readonly TcpClientConnection _connection;
+
+        public CommsConfigTests()
+        {
+            // quadavanServiceDbContext.CreateDbContext reads the connection string from the host's settings file
+            Environment.SetEnvironmentVariable("DOTNET_ENVIRONMENT", "CommsConfigTests");
+            File.WriteAllText(Path.Combine(AppContext.BaseDirectory, "appsettings.CommsConfigTests.json"),
+                JsonSerializer.Serialize(new { ConnectionStrings = new { Default = ConnectionString } }));
+            quadavanDbContextConfigurer.DatabaseType = "PostgreSQL";
+            _bootstrapper = AbpBootstrapper.Create<CommsConfigTestModule>();   // IocManager.Instance, which the commands resolve from
+            _bootstrapper.Initialize();
+            using (var db = quadavanServiceDbContext.CreateDbContext())
+            {
+                db.Database.EnsureDeleted();
+                db.Database.EnsureModelCreated();
+                db.Devices.Add(new Device { DeviceUid = UidHelper.BuildDeviceUid(DeviceType.Controller, 0, ControllerId), Type = DeviceType.Controller, Name = "Controller", Address = 0, Enabled = true });
+                db.SaveChanges();
+            }
+
+            int port = FreePort();
+            _panel = Process.Start(new ProcessStartInfo("dotnet", $"\"{Path.Combine(AppContext.BaseDirectory, "PanelStandIn.dll")}\" --port {port}")
+            { RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false });
+            WaitFor(() => CanConnect(port));
+            _connection = new TcpClientConnection(IocManager.Instance.Resolve<IServiceResourceManager>(),
+                IocManager.Instance.Resolve<IAppConfigurationAccessor>(), ControllerId, "127.0.0.1", port);
+            _connection.Start();
+            WaitFor(_connection.IsOnline);
+        }
+
+        [Fact]
+        public async Task Retrieving_a_door_gives_the_config_the_panel_holds()
+        {
+            // the panel holds door 17 with access time 7 and alarm group 3 (as SendV8DoorConfig writes it)
+            await SendDoorAsync(new V8DoorData { AccessTime = 7, AlarmGroup = 3, Areas = new byte[13].ToList() }, "Front door");
+            using (var stored = quadavanServiceDbContext.CreateDbContext())
+            {
+                // only the panel keeps it now
+                stored.DeviceConfigs.RemoveRange(stored.DeviceConfigs.Where(c => c.Device.DeviceUid == DoorUid));
+                stored.SaveChanges();
+            }
+
+            var handler = RetrieveConfigFactory.Instance.GetRetieveConfigHandler(DeviceType.Door, _connection);
+            await handler.SetParameterAsync(new RetrieveDeviceMsg { StartUid = DoorUid });
+            Assert.Equal(ErrorCode.Success, await handler.ExecuteCommandAsync());
+
+            using var db = quadavanServiceDbContext.CreateDbContext();
+            var config = db.DeviceConfigs.Where(c => c.Device.DeviceUid == DoorUid).OrderByDescending(c => c.Id).First();
+            var door = JsonSerializer.Deserialize<V8DoorData>(config.ConfigData);
+            Assert.Equal(7, door.AccessTime);
+            Assert.Equal(3, door.AlarmGroup);
+            Assert.Equal("Front door", db.Devices.Single(d => d.DeviceUid == DoorUid).Name);
+        }
+
+        [Fact]
+        public async Task Sending_a_changed_door_name_changes_it_in_the_panel()
+        {
+            await SendDoorAsync(new V8DoorData { AccessTime = 5, Areas = new byte[13].ToList() }, "Back door");
+
+            // the name is changed here afterwards; retrieving brings back what the panel holds
+            using (var db = quadavanServiceDbContext.CreateDbContext())
+            {
+                db.Devices.Single(d => d.DeviceUid == DoorUid).Name = "Changed here only";
+                db.SaveChanges();
+            }
+            var handler = RetrieveConfigFactory.Instance.GetRetieveConfigHandler(DeviceType.Door, _connection);
+            await handler.SetParameterAsync(new RetrieveDeviceMsg { StartUid = DoorUid });
+            Assert.Equal(ErrorCode.Success, await handler.ExecuteCommandAsync());
+
+            using var check = quadavanServiceDbContext.CreateDbContext();
+            Assert.Equal("Back door", check.Devices.Single(d => d.DeviceUid == DoorUid).Name);
+        }
+
+        [Fact]
+        public async Task A_disabled_controller_gets_nothing_and_the_send_reports_a_connection_error()
+        {
+            using (var db = quadavanServiceDbContext.CreateDbContext())
+            {
+                db.Devices.Single(d => d.Type == DeviceType.Controller).Enabled = false;
+                db.SaveChanges();
+            }
+            var erc = await SendDoorAsync(new V8DoorData { AccessTime = 9, Areas = new byte[13].ToList() }, "Side door");
+            Assert.Equal(ErrorCode.ConnectionError_1000, erc);
+        }
+
+        private static string DoorUid => UidHelper.BuildDeviceUid(DeviceType.Door, ControllerId, DoorNo);
+
+        /// <summary>Stores the door as the web host does, then sends it with the SendConfig command of its type.</summary>
+        private async Task<ErrorCode> SendDoorAsync(V8DoorData data, string name)
+        {
+            using (var db = quadavanServiceDbContext.CreateDbContext())
+            {
+                var device = db.Devices.FirstOrDefault(d => d.DeviceUid == DoorUid);
+                if (device == null)
+                {
+                    device = new Device { DeviceUid = DoorUid, Type = DeviceType.Door, ParentId = ControllerId, Address = DoorNo, Enabled = true };
+                    db.Devices.Add(device);
+                }
+                device.Name = name;
+                db.SaveChanges();
+                db.DeviceConfigs.RemoveRange(db.DeviceConfigs.Where(c => c.DeviceId == device.Id));
+                db.DeviceConfigs.Add(new DeviceConfig { DeviceId = device.Id, ConfigData = JsonSerializer.Serialize(data) });
+                db.SaveChanges();
+            }
+            var sender = SendConfigFactory.Instance.GetSendConfigHandler(DeviceType.Door, _connection);
+            await sender.SetParameterAsync(new SendConfigMsg { ConfigCommand = ConfigCommand.Get, DeviceUid = DoorUid });
+            return await sender.ExecuteCommandAsync();
+        }
+
+        private static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        private static bool CanConnect(int port)
+        {
+            try { using var c = new TcpClient("127.0.0.1", port); return true; } catch (SocketException) { return false; }
+        }
+
+        private static void WaitFor(Func<bool> condition)
+        {
+            var sw = Stopwatch.StartNew();
+            while (!condition() && sw.Elapsed < TimeSpan.FromSeconds(20)) System.Threading.Thread.Sleep(100);
+            Assert.True(condition());
+        }
+
+        public void Dispose()
+        {
+            _connection?.StopConnection();
+            if (_panel != null && !_panel.HasExited) _panel.Kill();
+            _bootstrapper.Dispose();
+        }
+    }
+
+    [DependsOn(typeof(quadavanServiceModule), typeof(quadavanEntityFrameworkCoreModule))]
+    public class CommsConfigTestModule : AbpModule
+    {
+        public CommsConfigTestModule(quadavanEntityFrameworkCoreModule entityFrameworkCoreModule)
+        {
+            entityFrameworkCoreModule.SkipDbSeed = true;
+        }
+
+        public override void PreInitialize()
+        {
+            Configuration.DefaultNameOrConnectionString = "Host=localhost;Database=quadavan_commsconfig_tests;Username=quadavan;Password=quadavan";
+        }
+    }
+}

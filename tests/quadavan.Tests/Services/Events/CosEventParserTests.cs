@@ -1,0 +1,120 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Text.Json;
+using System.Threading.Tasks;
+using Abp;
+using Abp.Modules;
+using quadavan.Entities;
+using quadavan.EntityFrameworkCore;
+using quadavan.ServiceCore.Messages;
+using quadavan.ServiceCore.Shared;
+using quadavan.Services;
+using Xunit;
+
+namespace quadavan.Tests.Services.Events
+{
+    /// <summary>
+    /// Change-of-state frames as the panel stand-in (stubs/PanelStandIn) sends them, parsed the way EventWorker
+    /// parses what TcpConnection publishes (a CommsMsg with the frame in hex), on PostgreSQL.
+    /// </summary>
+    public class CosEventParserTests : IDisposable
+    {
+        private const string ConnectionString = "Host=localhost;Database=quadavan_events_tests;Username=quadavan;Password=quadavan";
+        private const int ControllerId = 1;
+        private const int DoorNo = 3;
+        private readonly AbpBootstrapper _bootstrapper;
+
+        public CosEventParserTests()
+        {
+            // quadavanServiceDbContext.CreateDbContext reads the connection string from the host's settings file
+            Environment.SetEnvironmentVariable("DOTNET_ENVIRONMENT", "EventsTests");
+            File.WriteAllText(Path.Combine(AppContext.BaseDirectory, "appsettings.EventsTests.json"),
+                JsonSerializer.Serialize(new { ConnectionStrings = new { Default = ConnectionString } }));
+            quadavanDbContextConfigurer.DatabaseType = "PostgreSQL";
+            _bootstrapper = AbpBootstrapper.Create<EventsTestModule>();
+            _bootstrapper.Initialize();
+            using var db = quadavanServiceDbContext.CreateDbContext();
+            db.Database.EnsureDeleted();
+            db.Database.EnsureModelCreated();
+            var controller = new Device { DeviceUid = UidHelper.BuildDeviceUid(DeviceType.Controller, 0, ControllerId), Type = DeviceType.Controller, Name = "Controller", Address = 0, Enabled = true, TenantId = 1 };
+            db.Devices.Add(controller);
+            db.SaveChanges();
+            db.Devices.Add(new Device { DeviceUid = DoorUid, Type = DeviceType.Door, ParentId = controller.Id, Address = DoorNo, Name = "Front door", Enabled = true, TenantId = 1 });
+            db.SaveChanges();
+        }
+
+        [Fact]
+        public async Task A_door_unlocked_frame_gives_the_door_output_event_of_that_door()
+        {
+            var info = await CosEventParser.ParseEventAsync(Msg(CosFrame(134, DoorNo)), 0);   // 134: the panel's DoorUnlocked
+
+            Assert.Equal(EventCode.DoorOutput, info.EventCode);
+            Assert.Equal(DoorUid, info.DeviceUid);
+            Assert.Equal("Front door", info.DeviceName);
+            Assert.Equal(134, info.CosType);
+        }
+
+        [Fact]
+        public async Task A_cos_type_that_no_handler_takes_is_reported_against_the_controller()
+        {
+            var info = await CosEventParser.ParseEventAsync(Msg(CosFrame(96, DoorNo)), 0);    // 96: UserDbFullRestored, no handler
+
+            Assert.Equal(EventCode.Event, info.EventCode);
+            Assert.Equal(UidHelper.BuildDeviceUid(DeviceType.Controller, 0, ControllerId), info.DeviceUid);
+            Assert.Equal("0x60", info.EventInfoData.OtherInfo);
+        }
+
+        [Fact]
+        public async Task A_frame_too_short_for_its_type_gives_a_debug_event()
+        {
+            var frame = CosFrame(134, DoorNo)[..9];
+
+            var info = await CosEventParser.ParseEventAsync(Msg(frame), 0);
+
+            Assert.Equal(EventCode.Debug, info.EventCode);
+            Assert.StartsWith(Convert.ToHexString(frame), info.EventInfoData.OtherInfo);
+        }
+
+        private static string DoorUid => UidHelper.BuildDeviceUid(DeviceType.Door, ControllerId, DoorNo);
+
+        private static CommsMsg Msg(byte[] frame) =>
+            new CommsMsg { ControllerId = ControllerId, Payload = BitConverter.ToString(frame).Replace("-", ""), EventPriority = RawEventPriority.Cos };
+
+        /// <summary>The frame PanelStandIn's SendCosAsync sends: header, 0x0F, length, date (7-10), COS type (11), device (12), 6 bytes, CRC.</summary>
+        private static byte[] CosFrame(int cosType, int device)
+        {
+            var packet = new List<byte>();
+            TecomProtocol.BuildHeader(packet, (TecomProtocol.ProtocolHeaderType)TecomProtocol.ResponsePppp.Command, 1, 0x81);
+            packet.Add((byte)TecomProtocol.Header.CosEvent);
+            packet.Add(12);
+            packet.AddRange(TecomProtocol.ConvertToChDatatime(DateTime.Now));
+            packet.Add((byte)cosType);
+            packet.Add((byte)device);
+            packet.AddRange(new byte[6]);
+            ushort crc = TecomProtocol.ComputeCRC(packet.ToArray());
+            packet.Add((byte)crc);
+            packet.Add((byte)(crc >> 8));
+            return packet.ToArray();
+        }
+
+        public void Dispose()
+        {
+            _bootstrapper.Dispose();
+        }
+    }
+
+    [DependsOn(typeof(quadavanServiceModule), typeof(quadavanEntityFrameworkCoreModule))]
+    public class EventsTestModule : AbpModule
+    {
+        public EventsTestModule(quadavanEntityFrameworkCoreModule entityFrameworkCoreModule)
+        {
+            entityFrameworkCoreModule.SkipDbSeed = true;
+        }
+
+        public override void PreInitialize()
+        {
+            Configuration.DefaultNameOrConnectionString = "Host=localhost;Database=quadavan_events_tests;Username=quadavan;Password=quadavan";
+        }
+    }
+}
