@@ -162,7 +162,7 @@ namespace quadavan.Services
             var groupDevices = await db.Devices
                 .Where(d => d.ParentId != null && controllerIds.Contains(d.ParentId.Value) &&
                     (d.Type == DeviceType.DoorGroup || d.Type == DeviceType.FloorGroup || d.Type == DeviceType.AlarmGroup))
-                .Select(d => new { ControllerId = d.ParentId ?? 0, d.Type, Address = d.Address ?? 0, d.ConfigData })
+                .Select(d => new { ControllerId = d.ParentId ?? 0, d.Type, Address = d.Address ?? 0, ConfigData = d.DeviceConfigs.Select(c => c.ConfigData).FirstOrDefault() })
                 .ToListAsync();
 
             // Any parse error is swallowed. Items added before the failing element are kept, so

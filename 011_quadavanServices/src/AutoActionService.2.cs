@@ -121,7 +121,7 @@ public class AutoActionService : UmsServiceBase, IAutoActionService, ILordaVoSer
             IpcMsgType ipcMsgType = (IpcMsgType)ipcMsg.Header.MessageType;
             if (_serviceSettings.LogMessageQueueOperations) _logger.LogInformation($"{this} Received {ipcMsgType}");
 
-            if (ipcMsgType == IpcMsgType.EventCosAdded)
+            if (ipcMsgType == IpcMsgType.EventLogged)
             {
                 var requestInfoMsg = JsonSerializer.Deserialize<IpcMsg<EventCosInfo>>(message).Body;
                 await ProcessPostEventRequest(requestInfoMsg);

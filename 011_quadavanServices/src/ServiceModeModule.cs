@@ -59,7 +59,7 @@ namespace quadavan.Services
                     // removed anyway.
                     _ = Task.Run(async () =>
                     {
-                        await EventServiceClient.UpdateControllerStatusEvent(item.ControllerId, EventCode.ControllerOutOfServiceMode);
+                        await EventServiceClient.UpdateControllerStatusEvent(item.ControllerId, EventCode.OutServiceMode);
                     });
                 }
                 // The expired entries are removed from the list only; their database rows are left
@@ -269,11 +269,11 @@ namespace quadavan.Services
             try
             {
 
-                if (requestInfoMsg.EventCode == EventCode.ControllerInServiceMode)
+                if (requestInfoMsg.EventCode == EventCode.InServiceMode)
                 {
                     await ProcessInServiceModeEvent(requestInfoMsg);
                 }
-                else if (requestInfoMsg.EventCode == EventCode.ControllerOutOfServiceMode)
+                else if (requestInfoMsg.EventCode == EventCode.OutServiceMode)
                 {
                     await ProcessOutServiceModeEvent(requestInfoMsg);
                 }

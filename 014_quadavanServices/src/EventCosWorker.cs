@@ -183,13 +183,13 @@ public class EventCosWorker : UmsServiceBase, IEventCosWorker
                     case RawEventPriority.CARDHOLDER_CARD_EXTRACT:
                         // The result of RaiseEventAsync is ignored, so these priorities never set
                         // processStatus.
-                        await EventServiceClient.RaiseEventAsync(JsonSerializer.Deserialize<EventCosInfo>(cosMessage.Payload));
+                        await EventServiceClient.RaiseEventAsync(JsonSerializer.Deserialize<EventCosInfo>(cosMessage.Payload), true);
                         break;
                     case RawEventPriority.EVENT_DATA_LIST:
                         var eventList = JsonSerializer.Deserialize<List<EventCosInfo>>(cosMessage.Payload);
                         foreach (var eventItem in eventList)
                         {
-                            await EventServiceClient.RaiseEventAsync(eventItem);
+                            await EventServiceClient.RaiseEventAsync(eventItem, true);
                         }
                         break;
 

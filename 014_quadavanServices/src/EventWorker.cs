@@ -77,17 +77,17 @@ namespace quadavan.Services
                 // Message types not listed here are ignored, and the method still returns true.
                 switch ((IpcMsgType)msg.Header.MessageType)
                 {
-                    case IpcMsgType.IpcRequest:
+                    case IpcMsgType.RaiseEvent:
                         await ProcessEventRequest(qMessage);
                         break;
-                    case IpcMsgType.UserEvent:
+                    case IpcMsgType.RaiseOperatorActionEvent:
                         await ProcessOperatorActionEvent(qMessage);
                         break;
-                    case IpcMsgType.IpcClearDeviceCacheReq:
+                    case IpcMsgType.ClearDeviceCache:
                         await ProcessClearDeviceCacheRequest(qMessage);
                         break;
 
-                    case IpcMsgType.CosEvent:
+                    case IpcMsgType.RaiseCosEvent:
                         var incomingEventMsg = JsonSerializer.Deserialize<IpcMsg<EventMsg>>(qMessage);
                         var evt = incomingEventMsg.Body;
                         var commsMsg = JsonSerializer.Deserialize<CommsMsg>(evt.EventInfo);

@@ -123,12 +123,12 @@ internal class StatusManager : IStatusManager
             if (deviceType == DeviceType.Controller)
             {
                 // Make sure the cached service mode is up to date
-                if (statusInfo.EventCode == EventCode.ACU_ServiceModeOn ||
-                    statusInfo.EventCode == EventCode.ACU_ServiceModeOff)
+                if (statusInfo.EventCode == EventCode.InServiceMode ||
+                    statusInfo.EventCode == EventCode.OutServiceMode)
                 {
                     // Update the cache
                     int controllerId = UidHelper.GetControllerId(statusInfo.DeviceUid);
-                    _cachedManager.SetServiceMode(controllerId, statusInfo.EventCode == EventCode.ACU_ServiceModeOn);
+                    _cachedManager.SetServiceMode(controllerId, statusInfo.EventCode == EventCode.InServiceMode);
                 }
             }
         }

@@ -63,10 +63,10 @@ public class StatusWorker : LordavoServiceBase
             // Message types other than these two are ignored.
             switch ((IpcMsgType)msg.Header.MessageType)
             {
-                case IpcMsgType.StatusUpdate:
+                case IpcMsgType.UpdateDeviceStatus:
                     await ProcessUpdateStatusRequest(qMessage);
                     break;
-                case IpcMsgType.StatusUpdateInfo:
+                case IpcMsgType.UpdateStatusInfo:
                     await ProcessUpdateInfoRequest(qMessage);
                     break;
             }

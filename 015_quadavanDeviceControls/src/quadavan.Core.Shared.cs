@@ -44,6 +44,7 @@ namespace quadavan.DeviceControls
         ASI = 14,
         DGP = 15,
         Dialler = 16,
+        V10 = 17,
         // Other spellings of the members above, named by the callers in 020.
         Unknow = Unknown,
     }

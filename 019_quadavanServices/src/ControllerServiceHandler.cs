@@ -15,6 +15,7 @@ using Abp.UI;
 using quadavan.ServiceCore.Shared;
 using System.Collections.Concurrent;
 using quadavan.ServiceCommon.Shared;
+using StrKey = quadavan.Services.ServiceDistnConsts;
 
 namespace quadavan.Services
 {

@@ -13,6 +13,7 @@ using quadavan.ServiceCommon.Shared;
 using quadavan.ServiceCore;
 using quadavan.ServiceCore.Messages;
 using quadavan.ServiceCore.Shared;
+using IStatusInfo = quadavan.ServiceCore.Shared.IStatusInfo;
 
 namespace quadavan.Services
 {
@@ -217,7 +218,7 @@ namespace quadavan.Services
                 // are returned.
                 var deviceData = (from p in db.Devices
                                   join config in db.DeviceConfigs on p.Id equals config.DeviceId
-                                  where (int)p.Type == (int)quadavan.Entities.DeviceType.Controller &&
+                                  where (int)p.Type == (int)quadavan.ServiceCore.Shared.DeviceType.Controller &&
                                         config.SubType == null && p.IsDeleted == false
                                   select new
                                   {
@@ -291,7 +292,7 @@ namespace quadavan.Services
                 {
                     var ec = await (from x in db.Devices
                                     join cfg in db.EventCategories on x.Id equals cfg.DeviceId
-                                    where x.DeviceUid == deviceUid && cfg.EventCode == (int)eventCode
+                                    where x.DeviceUid == deviceUid && cfg.EventCode == eventCode
                                     select cfg).FirstOrDefaultAsync();
                     if (ec != null)
                     {

@@ -7,6 +7,7 @@ using quadavan.ServiceCore.Shared.Services;
 using quadavan.ServiceCore;
 using quadavan.Application.Shared;
 using System.Security.Cryptography;
+using IStatusInfo = quadavan.ServiceCore.Shared.IStatusInfo;
 
 namespace quadavan.Services
 {

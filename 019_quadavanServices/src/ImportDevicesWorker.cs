@@ -8,6 +8,7 @@ using quadavan.ServiceCore;
 using quadavan.Entities;
 using Microsoft.EntityFrameworkCore;
 
+using Helpers = quadavan.ServiceCore.Shared;
 namespace quadavan.Services
 {
     //typical worker class for a worker thread which handles an assigned task ( either applying device configurations or device status retrieval) and return the results back to caller askin the worker task

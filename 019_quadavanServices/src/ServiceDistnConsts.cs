@@ -7,6 +7,10 @@ namespace quadavan.Services
         public const string RegisteredControllerPrefix = "RegisteredController";
         public const string ControllerInfoPrefix = "ControllerInfo";
         public const string ServiceInProgress = "ServiceInProgress";
+        // The names the service distribution code reads these keys under.
+        public const string RegisteredPanelServers = RegisteredPanelServersKey;
+        public const string RegisteredEventServers = RegisteredEventServersKey;
+        public const string RegisteredController = RegisteredControllerPrefix;
 
         // 10 seconds
         public const int KeepAliveInterval = 10000;

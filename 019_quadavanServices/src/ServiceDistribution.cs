@@ -12,6 +12,7 @@ using quadavan.ServiceCommon.Shared;
 using quadavan.ServiceCore;
 using quadavan.ServiceCore.Api;
 using quadavan.ServiceCore.Messages;
+using ReportCode = quadavan.ServiceCore.Shared.ErrorCode;
 
 namespace quadavan.Services
 {
@@ -35,7 +36,7 @@ namespace quadavan.Services
         private readonly long _startupTicks;
 
         public ServiceDistribution(IDistributedCache distributedCache, IServiceResourceManager serviceResourceManager,
-            ILogger<ServiceDistribution> logger) : base("quadavan.ServiceDistribution", autoDelete: true)
+            ILogger<ServiceDistribution> logger) : base("quadavan.ServiceDistribution", supportMultiple: false)
         {
             _distributedCache = distributedCache;
             _serviceResourceManager = serviceResourceManager;
@@ -191,8 +192,8 @@ namespace quadavan.Services
                 // Runs on every path, including exceptions and null requests, so each delivery
                 // gets a reply; msgType is still None and result empty when parsing failed.
                 // Replaces any headers the request carried.
-                ea.BasicProperties.Headers = new Dictionary<string, object>();
-                ea.BasicProperties.Headers.Add("RequestMessageType", (int)msgType);
+                var replyProperties = new RabbitMQ.Client.BasicProperties(ea.BasicProperties) { Headers = new Dictionary<string, object>() };
+                replyProperties.Headers.Add("RequestMessageType", (int)msgType);
                 _rmq.ReplyToClient(ea, result);
                 _logger.LogDebug($"{this} OnMessageReceived acked tag: {ea.DeliveryTag}");
             }

@@ -79,8 +79,8 @@ namespace quadavan.Services
             {
                 // Headers are replaced, not merged; the reply carries only RequestMessageType,
                 // which stays Null when parsing failed.
-                ea.BasicProperties.Headers = new Dictionary<string, object>();
-                ea.BasicProperties.Headers.Add("RequestMessageType", (int)reqMsgType);
+                var replyProperties = new RabbitMQ.Client.BasicProperties(ea.BasicProperties) { Headers = new Dictionary<string, object>() };
+                replyProperties.Headers.Add("RequestMessageType", (int)reqMsgType);
                 // Replies with an empty string when no handler ran or it threw.
                 _rmq.ReplyToClient(ea, strResponse);
                 _logger.LogInformation($"{this} OnMessageReceived acked tag: {ea.DeliveryTag}");

@@ -1,5 +1,6 @@
 using quadavan.Authorization;
 using Abp.AutoMapper;
+using Abp.Configuration.Startup;
 using Abp.Localization;
 using Abp.Modules;
 using Abp.Reflection.Extensions;

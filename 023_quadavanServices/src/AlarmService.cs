@@ -235,24 +235,24 @@ namespace quadavan.Services
                     _logger.LogInformation($"{this} Received {type}");
                     switch (type)
                     {
-                        case IpcMsgType.RecCreateOrUpdateAlarmRequest:
+                        case IpcMsgType.CreateOrUpdateAlarm:
                             // The reply carries _lastIncident, the highest incident issued, not
                             // the incident returned for this request.
                             await ProcessCreateOrUpdateAlarmRequest(ea.Body.ToArray());
                             _rmq.ReplyToClient(ea, $"{_lastIncident}");
                             break;
 
-                        case IpcMsgType.RecGetAlarmIncidentRequest:
+                        case IpcMsgType.GetAlarmIncident:
                             var incident = await ProcessGetAlarmIncidentRequest(ea.Body.ToArray());
                             _rmq.ReplyToClient(ea, $"{incident}");
                             break;
 
-                        case IpcMsgType.RecDeleteAlarmRequest:
+                        case IpcMsgType.DeleteAlarm:
                             await ProcessDeleteAlarmRequest(ea.Body.ToArray());
                             _rmq.ReplyToClient(ea, "Success");
                             break;
 
-                        case IpcMsgType.RecAckAlarmRequest:
+                        case IpcMsgType.AcknowledgeAlarm:
                             await ProcessAckAlarmRequest(ea.Body.ToArray());
                             _rmq.ReplyToClient(ea, "Success");
                             break;
@@ -376,7 +376,7 @@ namespace quadavan.Services
                 await db.SaveChangesAsync();
                 _alarmList.Clear();
 
-                var alarmUid = UidHelper.BuildDeviceUid(DeviceType.AlarmBank, tenantId);
+                var alarmUid = UidHelper.BuildDeviceUid(DeviceType.AlarmBank, 0, tenantId);
                 _cachedManager.SetAlarmIncident(alarmUid, 0);
             }
         }

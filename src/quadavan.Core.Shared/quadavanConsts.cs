@@ -10,5 +10,10 @@ namespace quadavan
         public const string ConnectionStringName = "Default";
 
         public const bool MultiTenancyEnabled = true;
+
+        /// <summary>
+        /// Upper bound of an operator's alarm snooze timeout (DashboardAppService clamps the setting to it).
+        /// </summary>
+        public const int MaxAlarmSnoozeTimeout = 60;
     }
 }

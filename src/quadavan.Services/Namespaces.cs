@@ -29,3 +29,4 @@ namespace quadavan.ServiceCore.Model { }
 namespace quadavan.ServiceCore.Plugins { }
 namespace quadavan.ServiceCore.Redis { }
 namespace quadavan.ServiceCore.Shared.Common { }
+namespace quadavan.ServiceCore.Database { }

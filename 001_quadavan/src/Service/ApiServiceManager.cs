@@ -55,11 +55,11 @@ namespace quadavan.Service
             var device = await _deviceRepository.FirstOrDefaultAsync(x => x.Identity == apiKey);
             if (device != null)
             {
-                if (await CheckAllowedApiLicense(device.Type))
+                if (await CheckAllowedApiLicense((ApiType)device.Type))
                 {
                     // The licence check and this write are separate steps, so two concurrent
                     // registrations can both pass the check and exceed the licensed count.
-                    _registeredAPIs[userId] = Tuple.Create(apiKey, device.Type);
+                    _registeredAPIs[userId] = Tuple.Create(apiKey, (ApiType)device.Type);
                     return ErrorCode.Success;
                 }
                 return ErrorCode.ApiLicenseNotAvailable;
@@ -74,7 +74,7 @@ namespace quadavan.Service
             // Every type other than AlarmRx is counted against the ApiAlarmTx module.
             var moduleType = (type == ApiType.AlarmRx) ? ModuleType.ApiAlarmRx : ModuleType.ApiAlarmTx;
 
-            if (licenceInfo.Modules != null)
+            if (licenceInfo?.Modules != null)
             {
                 var licModule = licenceInfo.Modules.FirstOrDefault(x => x.ModuleType == moduleType);
                 if (licModule != null)

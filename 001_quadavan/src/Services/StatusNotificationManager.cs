@@ -14,6 +14,7 @@ using quadavan.ServiceCore.Messages;
 using quadavan.ServiceCore.Shared;
 using quadavan.Services.Interfaces;
 using quadavan.Services.RequestMessages;
+using IAppNotifier = quadavan.Notifications.ILordavoAppNotifier;
 
 namespace quadavan.Services
 {

@@ -34,6 +34,9 @@ public class EventServiceClient : CommonServiceClient
         return await PublishPersistMessageAsync($"event.{workerId}.cos", eventMessageStr, priority);
     }
 
+    // The older callers' form (waitForResponse): events are only published now, so it takes no reply.
+    public static Task<bool> RaiseEventAsync(EventCosInfo eventCosInfo, bool waitForResponse) => RaiseEventAsync(eventCosInfo);
+
     public static async Task<bool> RaiseCosEventAsync(CommsMsg commsMsg, int workerId = 0)
     {
         IpcMsg<EventMsg> eventMsg = new IpcMsg<EventMsg>((int)IpcEvents.IED_EVENT_CODE_REPORT_MSG)

@@ -70,6 +70,10 @@ public class AlarmInfoMsg
 
     public bool PersistentAlarm { get; set; }
 
+    public int? Camera1 { get; set; }
+
+    public int? Camera2 { get; set; }
+
     /// <summary>
     /// This is the alarm's current state; CreationTime and DeviceTime are separate timestamps.
     /// </summary>

@@ -1,4 +1,6 @@
 using System.Collections.Generic;
+using System.Text.Json;
+using System.Text.Json.Serialization;
 using quadavan.ServiceCore.Shared;
 
 namespace quadavan.ServiceCore.Messages;
@@ -24,6 +26,28 @@ public class SendConfigMsg
     public long UserId { get; set; }
     public int? TenantId { get; set; }
     public string ConfigData { get; set; }
+
+    /// <summary>
+    /// Another name of DeviceUid.
+    /// </summary>
+    [JsonIgnore]
+    public string ItemUid { get => DeviceUid; set => DeviceUid = value; }
+
+    private object _dataObject;
+
+    /// <summary>
+    /// Setting it stores the object as JSON in ConfigData, as the other senders do.
+    /// </summary>
+    [JsonIgnore]
+    public object DataObject
+    {
+        get => _dataObject;
+        set
+        {
+            _dataObject = value;
+            ConfigData = value == null ? null : JsonSerializer.Serialize(value, value.GetType());
+        }
+    }
 }
 
 /// <summary>

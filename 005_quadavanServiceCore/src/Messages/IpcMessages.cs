@@ -47,6 +47,7 @@ public enum ConfigCommand
     SetData = 36,
     Unassign = 37,
     Update = 38,
+    None = 39,
     // Other spellings of the members above, named by the callers in 010/011/019/020.
     DELETE = Delete,
 }
@@ -65,18 +66,19 @@ public enum DataModelType
     E_RecallStatusQueue,
     E_ControlActionQueue,
     // Named by the callers in 019 (values chosen here).
-    ControlAction = 7,
     ControllerInfoRequest = 8,
     DeviceActionRequest = 9,
-    GetCardProgrammerData = 10,
-    GetLicenseData = 11,
-    PanelData = 12,
-    RetrieveConfigData = 13,
-    RetrieveStatus = 14,
-    SendConfigData = 15,
     SendControllerConfigRequest = 16,
     UmsPanels = 17,
     UploadUserData = 18,
+    // The names 019 DataServiceHandler switches on for the models DataServiceClient sends.
+    ControlAction = E_ControlActionQueue,
+    GetCardProgrammerData = E_CardProgrammer,
+    GetLicenseData = E_LicenseData,
+    PanelData = E_Panel,
+    RetrieveConfigData = E_RetrieveConfigQueue,
+    RetrieveStatus = E_RecallStatusQueue,
+    SendConfigData = E_SendConfigQueue,
 }
 
 public enum DataRequestCommand
@@ -129,8 +131,8 @@ public enum InProgressCommand
 {
     Register,
     Unregister,
-    // Named by the callers in 019 (values chosen here).
-    Start = 2,
+    // 019 ServiceDistribution's name of Register (PanelCommsServiceClient.RegisterRetrieveInProgress sends it).
+    Start = Register,
 }
 
 //Queue message types

@@ -135,7 +135,6 @@ namespace quadavan.ServiceCore.Shared
         FlagValue = 117,
         FreezeAppEndDate = 118,
         FreezeAppStartDate = 119,
-        FullName = 120,
         General = 121,
         GeneratorName = 122,
         GrpDevice = 123,
@@ -184,7 +183,6 @@ namespace quadavan.ServiceCore.Shared
         ReportTargetDevice = 166,
         ReportTimezoneName = 167,
         ReportType = 168,
-        ReportUserCode = 169,
         ReportUserId = 170,
         ReportUsername = 171,
         ScheduledCommandExecutionTime = 172,
@@ -224,5 +222,8 @@ namespace quadavan.ServiceCore.Shared
         SiteCode = SideCode,
         TenantID = TenantId,
         TimeZone = Timezone,
+        // The report request's operator and name: ReportsAppService writes UserId and FullName, the report workers read these.
+        ReportUserCode = UserId,
+        FullName = ReportGeneratorName,
     }
 }

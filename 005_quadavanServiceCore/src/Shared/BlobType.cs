@@ -18,6 +18,9 @@ namespace quadavan.ServiceCore.Shared
         Photo = 9,
         PhotoIdData = 10,
         StaticImage = 11,
+        Card_Image = 12,
+        Card_Note = 13,
+        PhotoImage = 14,
         // Other spellings of the members above, named by the callers in 020.
         Notes = Note,
     }

@@ -63,6 +63,11 @@ public static class ByteArrayUtils
         return -1;
     }
 
+    public static string? ConvertByteArrayToHexString(this byte[]? bytes)
+    {
+        return bytes == null ? null : Convert.ToHexString(bytes);
+    }
+
     public static byte[]? ConvertHexStringToByteArray(this string? hexStr)
     {
         try

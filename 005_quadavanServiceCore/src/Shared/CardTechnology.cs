@@ -25,5 +25,6 @@ namespace quadavan.ServiceCore.Shared
         PinOnly = 16,
         // Named by the callers in 010 (values chosen here).
         NotDefined = 17,
+        Wiegand = 18,
     }
 }

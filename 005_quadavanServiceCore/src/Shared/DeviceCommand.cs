@@ -24,6 +24,25 @@ public class ActionParameter
     public int MaxInputLength { get; set; }
 
     public IList<ActionSelect> Selections { get; set; }
+
+    /// <summary>
+    /// Another name of ActionParameterType.
+    /// </summary>
+    [System.Text.Json.Serialization.JsonIgnore]
+    public ActionParameterType Type { get => ActionParameterType; set => ActionParameterType = value; }
+
+    /// <summary>
+    /// Another name of Value.
+    /// </summary>
+    [System.Text.Json.Serialization.JsonIgnore]
+    public string Text { get => Value; set => Value = value; }
+
+    /// <summary>
+    /// Value read as a number the way ControlHelper reads it: an integer, or "true"/"false" as 1/0;
+    /// anything else gives null.
+    /// </summary>
+    [System.Text.Json.Serialization.JsonIgnore]
+    public int? Number => int.TryParse(Value, out var number) ? number : bool.TryParse(Value, out var flag) ? (flag ? 1 : 0) : null;
 }
 
 // main info

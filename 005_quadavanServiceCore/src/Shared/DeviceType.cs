@@ -2,8 +2,9 @@ namespace quadavan.ServiceCore.Shared
 {
     /// <summary>
     /// Values are explicit and grouped by number range: 0 to 48, 95, 96 to 191, 200 to 242, 300 to
-    /// 302, and 1000 to 1057. default(DeviceType) is Unknown. Changing an existing number changes
-    /// what every integer already held for it maps to.
+    /// 302, and 1000 to 1057; the names added at the end take 49 to 68 (those that callers cast to
+    /// byte, and later additions) and 3000 to 4028. default(DeviceType) is Unknown. Changing an
+    /// existing number changes what every integer already held for it maps to.
     /// </summary>
     public enum DeviceType
     {
@@ -298,7 +299,7 @@ namespace quadavan.ServiceCore.Shared
         LIFT = 2060,
         PIN = 2070,
         RAWPIN = 2071,
-        // Named by the callers in 001/003/010/011/012/014/016/018/019/020/023 (values chosen here).
+        // Named by the callers in 001/003/010/011/012/014/016/018/019/020/023 (values chosen here; NotifyMobileProgress follows the device types, 016 loads resources up to it).
         AA_NAC = 3000,
         ACCESSPaneltype = 3001,
         ACCESS_PANEL = 3002,
@@ -494,7 +495,7 @@ namespace quadavan.ServiceCore.Shared
         CustomOutput = 3192,
         CustomRasDisplayOptions = 3193,
         CustomizedVssSGtype1 = 3194,
-        DATAGATHERPANEL = 3195,
+        DATAGATHERPANEL = 49,
         DAY_Schedule = 3196,
         DCM = 3197,
         DEVICE_FirmwareVersion = 3198,
@@ -540,7 +541,7 @@ namespace quadavan.ServiceCore.Shared
         DevisedSerialLab = 3238,
         DevisedSerialReplacementLab = 3239,
         DevisedSerialSG = 3240,
-        Dgp = 3241,
+        Dgp = 50,
         Dgp232 = 3242,
         Dgp232Door = 3243,
         Dgp232SecondaryDoor = 3244,
@@ -647,7 +648,7 @@ namespace quadavan.ServiceCore.Shared
         FOURDCLIFT = 3345,
         FT9CredentialGroup = 3346,
         Favourites = 3347,
-        FiftyFLex = 3348,
+        FiftyFLex = 51,
         FileContent = 3349,
         Filter = 3350,
         Fingerprint = 3351,
@@ -902,7 +903,7 @@ namespace quadavan.ServiceCore.Shared
         NacRexInput = 3600,
         NacSchedule = 3601,
         NacScheduledAction = 3602,
-        NacScheduledActionItem = 3603,
+        NacScheduledActionItem = 52,
         NacSecondaryDoor = 3604,
         NacSpeechAnnunciators = 3605,
         NacSpeechMessage = 3606,
@@ -1073,8 +1074,8 @@ namespace quadavan.ServiceCore.Shared
         Recall = 3771,
         ReciprocalAccessLevel = 3772,
         ReciprocalLift = 3773,
-        RedLionControl = 3774,
-        RedLionData = 3775,
+        RedLionControl = 53,
+        RedLionData = 54,
         RedM2MAction = 3776,
         RedM2MActionParam = 3777,
         RedM2MTrigger = 3778,
@@ -1328,6 +1329,21 @@ namespace quadavan.ServiceCore.Shared
         RJ45_TwistedPair_Bridge = 4026,
         MODBUS = 4027,
         RESTfulAPI = 4028,
+        // Named by the callers in 010/020 (values chosen here, in the free 55 to 68, below NotifyMobileProgress).
+        ACURD2EXP = 55,
+        AssignedDGP = 56,
+        AssignedRAS = 57,
+        Convertor = 58,
+        DSSV2 = 59,
+        Invalid = 60,
+        LiftControlLevel = 61,
+        NotificationGroupMember = 62,
+        SmartCardProfile = 63,
+        TecomV8Door = 64,
+        TecomV8Lift = 65,
+        TecomVaultArea = 66,
+        TimezoneName = 67,
+        comm = 68,
         // Other spellings of the members above, named by the callers in 001/003/010/011/012/014/016/018/019/020/023.
         AREA = Area,
         AUX = Aux,
@@ -1395,5 +1411,13 @@ namespace quadavan.ServiceCore.Shared
         V8_DOOR = V8Door,
         V8_LIFT = V8Lift,
         doorGroup = DoorGroup,
+        // Other names in 019 PanelDataHandler of the devices 020's copy of it names (Expander, Tenant, ZKTecoCitrus).
+        VirtualLcm = Expander,
+        SmartController = Tenant,
+        Puller = ZKTecoCitrus,
+        // 019 LicenseServiceHandler: the device that holds the licence (Identity).
+        DB_CONFIG = License,
+        NotSet = Unknown,
+        OutPut = Output,
     }
 }

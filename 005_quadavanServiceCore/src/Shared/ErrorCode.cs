@@ -1,7 +1,7 @@
 namespace quadavan.ServiceCore.Shared
 {
     /// <summary>
-    /// There are two ranges, 0 to 17 and 1000 to 1009. default(ErrorCode) is NoError.
+    /// There are two ranges, 0 to 123 and 1000 to 1009. default(ErrorCode) is NoError.
     /// </summary>
     public enum ErrorCode
     {
@@ -38,7 +38,7 @@ namespace quadavan.ServiceCore.Shared
         RetrieveDataInComplete = 1007,
         BufferFull = 1008,
         ControllerDisabled = 1009,
-        // Named by the callers in 001/010/011/014/019/020/023/src (values chosen here).
+        // Named by the callers in 001/010/011/014/019/020/023 and src/quadavan.Services (values chosen here).
         APIInvalidLicense = 18,
         ApiLicenseNotAvailable = 19,
         ApiNotEnabled = 20,
@@ -144,7 +144,8 @@ namespace quadavan.ServiceCore.Shared
         UserAccessGroupsMissing = 120,
         UserHasNoPermission = 121,
         VideoStreamInfoFailed = 122,
-        // Other spellings of the members above, named by the callers in 001/010/011/014/019/020/023/src.
+        CouldNotAccess = 123,
+        // Other spellings of the members above, named by the callers in 001/010/011/014/019/020/023 and src/quadavan.Services.
         DeviceNotSupport_1006 = UnsupportRequest,
         ERROR_CODE_SUCCESS = NoError,
         ErrorNone = NoError,
@@ -163,5 +164,7 @@ namespace quadavan.ServiceCore.Shared
         Success = NoError,
         TN_OK = NoError,
         UnsupportedRequest = UnsupportRequest,
+        // 019 ServiceDistribution: another retrieve holds the in-progress key.
+        ErrorCachingInProgress = Busy,
     }
 }

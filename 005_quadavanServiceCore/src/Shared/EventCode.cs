@@ -1433,6 +1433,15 @@ namespace quadavan.ServiceCore.Shared
         WebAuthFailed = 2983,
         _258_PerformedCardholdersImportCode = 2984,
         privilegedOpenClear = 2985,
+        // Named by the callers in 010/012/020/023 (values chosen here).
+        IntegrationDisabled = 2986,
+        IntegrationEnabled = 2987,
+        CredentialsDownloadFinished = 2988,
+        CredentialsDownloadStarted = 2989,
+        EvtAckAlarmExist = 2990,
+        EvtUnacknowledgedAlarmExist = 2991,
+        UserDownloadFailed = 2992,
+        _150_MultipleControllerFoundForCardHolderCode = 2993,
         // Other spellings of the members above, named by the callers in 001/003/010/011/012/014/019/020/023.
         CardholderChange = CardHolderChanged,
         DGP_AC_FAIL = DgpAcFail,

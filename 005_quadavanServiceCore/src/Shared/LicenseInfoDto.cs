@@ -6,6 +6,12 @@ namespace quadavan.ServiceCore.Shared;
 public class LicenseModule
 {
     public ModuleType ModuleType { get; set; }
+
+    /// <summary>
+    /// Another name of ModuleType, as its number.
+    /// </summary>
+    [System.Text.Json.Serialization.JsonIgnore]
+    public int Id { get => (int)ModuleType; set => ModuleType = (ModuleType)value; }
     public string? Name { get; set; }
     public string? Value { get; set; }
 }

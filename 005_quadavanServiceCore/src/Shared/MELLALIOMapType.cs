@@ -19,6 +19,7 @@ namespace quadavan.ServiceCore.Shared
         UserAccessGroup = 10,
         card = 11,
         finger = 12,
+        ControllerAccessGroup = 13,
         // Other spellings of the members above, named by the callers in 003/010/020.
         CardHolder = Cardholder,
         CardholderMELLALIO = CardHolderMELLALIO,

@@ -59,7 +59,12 @@ namespace quadavan.ServiceCore.Shared
         UserDefaultMapping = 139,
         User_CredentialGroup = 140,
         WmsController = 141,
+        C = 142,
+        Report = 143,
+        TemplateType = 144,
         // Other spellings of the members above, named by the callers in 010/011/020.
         CardHolder = Cardholder,
+        // 019: a credential group mapped to a controller (ItemId = group, PrimaryId = controller).
+        CREDENTIAL_CREDENTIALGROUP = CredentialGroup,
     }
 }

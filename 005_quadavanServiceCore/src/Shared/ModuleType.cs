@@ -36,6 +36,9 @@ namespace quadavan.ServiceCore.Shared
         UiTheme = 30,
         VideoAuditTrail = 31,
         WmsPlus = 32,
+        // Named by the callers in 012 (values chosen here).
+        VmsIntegration = 33,
+        Alarms = 34,
         // Other spellings of the members above, named by the callers in 001/018/019/020.
         Controller = ModController,
         Operator = ModOperator,

@@ -36,6 +36,7 @@ namespace quadavan.ServiceCore.Shared
         WmsController_Junction = 27,
         WmsController_Perimeter = 28,
         user = 29,
+        SmartTableCctvRegion = 30,
         // Other spellings of the members above, named by the callers in 011/020.
         Cardholder = CardHolder,
         Devices = Device,

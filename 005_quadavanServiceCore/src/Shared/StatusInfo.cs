@@ -18,6 +18,7 @@ public class TypeStatusFiltersInfo
 public class StatusInfoRequestDto
 {
     public IList<string> DeviceUids { get; set; }
+    public IList<int> AllowedRegionIds { get; set; }
 }
 
 /// <summary>

@@ -70,5 +70,8 @@ public enum UserCredentialType
     Guard = 0x02,
 
     /// <summary>Visitor credential.</summary>
-    Visitor = 0x04
+    Visitor = 0x04,
+    // Named by the callers in 020 (values chosen here).
+    FESCard = 5,
+    StandardCard = 6,
 }

@@ -9,6 +9,12 @@ public class UserPermissionInfo
 {
     public bool FullAccess { get; set; }
     public IList<int> RegionIds { get; set; }
+
+    /// <summary>
+    /// Another name of FullAccess.
+    /// </summary>
+    [System.Text.Json.Serialization.JsonIgnore]
+    public bool AllSelected { get => FullAccess; set => FullAccess = value; }
 }
 
 public class UserPermissionDto : UserPermissionInfo

@@ -269,7 +269,7 @@ namespace quadavan.ServiceCore.Shared
             return CommonDecryptApi(cipher, CryptoHelper.PrivateKeyType.AppSignature);
         }
 
-        private static string? GetInstallationId()
+        internal static string? GetInstallationId()
         {
             string? result = string.Empty;
             if (!OperatingSystem.IsWindows())

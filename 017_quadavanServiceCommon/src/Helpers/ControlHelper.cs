@@ -33,7 +33,7 @@ namespace quadavan.ServiceCore.Shared {
             return ParseParameterNumber(stringValue);
         }
 
-        public static int? ParseParameterNumber(IList<ActionParameter> actionParameters, ActionParameterType actionParameterType) {
+        public static int? ParseParameterNumber(this IList<ActionParameter> actionParameters, ActionParameterType actionParameterType) {
             string stringValue = ParseParameter(actionParameters, actionParameterType);
             return ParseParameterNumber(stringValue);
         }

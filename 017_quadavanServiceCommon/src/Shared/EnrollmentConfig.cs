@@ -30,5 +30,6 @@ namespace quadavan.ServiceCore.Shared
         public bool? TimezoneIdChanged { get; set; }
         public int UserCapacity { get; set; }
         public int? VersionNumber { get; set; }
+        public int? RexInEnable { get; set; }
     }
 }

@@ -24,5 +24,9 @@ namespace quadavan.ServiceCore.Shared
         public string? EventText { get; set; }
 
         public string? CustomText { get; set; }
+
+        public int? Camera1 { get; set; }
+
+        public int? Camera2 { get; set; }
     }
 }

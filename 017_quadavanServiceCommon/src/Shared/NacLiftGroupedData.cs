@@ -50,5 +50,15 @@ namespace quadavan.ServiceCore.Shared
         public IList<byte> Override { get; set; }
 
         public IList<byte> SecurityKeyOverride { get; set; }
+
+        public NacDoorHardwareOptionsData HardwareOptionsData { get; set; }
+
+        public NacDoorAlarmControlData AlarmControlData { get; set; }
+
+        public IList<TimezoneSegment> OverrideTzSegments { get; set; }
+
+        public IList<TimezoneSegment> LowSecurityTzSegments { get; set; }
+
+        public DoorEventFlagTriggerData? EventFlagTriggerData { get; set; }
     }
 }

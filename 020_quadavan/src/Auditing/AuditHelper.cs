@@ -577,7 +577,7 @@ namespace quadavan.Auditing
             // and is empty when no bit matches.
             for (int i = 1; i <= 8; i++)
             {
-                if (IsBitSet(holidayTypes, i - 1))
+                if (ServiceCore.Shared.TcUtility.IsBitSet(holidayTypes, i - 1))
                 {
                     holidays += $"H{i} ";
                 }

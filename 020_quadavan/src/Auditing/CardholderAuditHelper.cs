@@ -136,7 +136,7 @@ namespace quadavan.Auditing
                 // raw id change is not logged a second time.
                 if(input.DepartmentId != cardHolder.DepartmentId)
                 {
-                    CompareDepartmentName(cardHolder.DepartmentId, input.DepartmentId);
+                    CompareDepartmentName(cardHolder.DepartmentId ?? 0, input.DepartmentId);
 
                 }
                 if (input.UAGId != cardHolder.UAGId)
@@ -209,7 +209,7 @@ namespace quadavan.Auditing
                 LastName = cardHolder.LastName,
                 FirstName = cardHolder.FirstName,
                 Email = cardHolder.Email,
-                DepartmentId = cardHolder.DepartmentId,
+                DepartmentId = cardHolder.DepartmentId ?? 0,
                 EmployeeId = cardHolder.EmployeeId,
                 PersonType = cardHolder.PersonType,
                 UAGId = cardHolder.UAGId,

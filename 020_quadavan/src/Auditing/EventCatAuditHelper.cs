@@ -1,6 +1,5 @@
 using quadavan.Entities.Dtos;
 using quadavan.ServiceCore.Shared;
-using quadavan.ServiceDistribution;
 using quadavan.Entities;
 
 

@@ -4,7 +4,6 @@ using System.Text.Json;
 using System.Threading.Tasks;
 using quadavan.Service;
 using quadavan.ServiceCore.Shared;
-using quadavan.ServiceDistribution;
 
 namespace quadavan.Auditing
 {

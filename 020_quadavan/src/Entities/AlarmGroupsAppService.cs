@@ -464,7 +464,7 @@ namespace quadavan.Entities
         private async Task<UmsDeviceLinkedDto> FindDeviceLinked(UmsDeviceCommonDto alarmGroup)
         {
             var alarmGroups = await GetDeviceConfigByDeviceType(DeviceType.AlarmGroup);
-            var output = new UmsDeviceLinkedDto();
+            var output = new UmsDeviceLinkedDto { DeviceDetailLinkInfos = new List<UmsDeviceCommonDto>() };
             foreach (var ag in alarmGroups)
             {
                 if (!string.IsNullOrEmpty(ag.ConfigData))
@@ -476,8 +476,8 @@ namespace quadavan.Entities
                         data.AlternateAlarmGroup == alarmGroup.Address
                         )
                     {
-                        output.DevicesAdded++;
-                        output.LinkedRecords.Add(new LinkedRecord { Id = ag.Id, Address = ag.Address.Value, Name = ag.Name, DeviceTypeName = ag.DeviceTypeName });
+                        output.LinkedCount++;
+                        output.DeviceDetailLinkInfos.Add(new UmsDeviceCommonDto { Id = ag.Id, Address = ag.Address.Value, Name = ag.Name, DeviceType = ag.DeviceType });
                     }
                 }
             }

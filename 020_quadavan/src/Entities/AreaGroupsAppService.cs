@@ -295,7 +295,7 @@ namespace quadavan.Entities
         public async Task<int> CheckAndCreateAreaGroup(GetMatchedAreaGroupInput input)
         {
             var areaGroupList = await _deviceRepository.GetAll()
-                .Where(dev => dev.ParentId == input.ControllerId && dev.Type == (int)DeviceType.AreaGroup)
+                .Where(dev => dev.ParentId == input.ControllerId && dev.Type == DeviceType.AreaGroup)
                 .Select(dev => new UmsDeviceCommonDto
                 {
                     Name = dev.Name,

@@ -35,7 +35,7 @@ namespace quadavan.Entities
 {
     [AbpAuthorize(AppPermissions.Pages_Administration_ReaderConfigCards, AppPermissions.Pages_Administration_CardProgrammers, AppPermissions.Pages_CardHolders)]
 
-    public class CardProgrammersAppService : quadavanCommonListAppServiceBase, ICardProgrammersAppService
+    public partial class CardProgrammersAppService : quadavanCommonListAppServiceBase, ICardProgrammersAppService
     {
         private readonly ICardProgrammer _cardProgrammer;
         private UpdateSettings _updateSetting;
@@ -600,12 +600,13 @@ namespace quadavan.Entities
     {
         var userId = GetCurrentUser().Id;
 
-        var regionIds = await _servicePermissionManager.GetAllowedRegionsByFeatureAsync(FeatureNames.Pages_Administration_CardProgrammers, userId);
-        // A map with no linked Map passes the region filter. Otherwise the device region has to be
+        var regionIds = await _servicePermissionManager.GetAllowedRegionsByFeatureAsync(AppPermissions.Pages_Administration_CardProgrammers, userId);
+        // A map whose programmer has no region passes the region filter. Otherwise the programmer's region has to be
         // one the user is allowed.
         var temCustomMap = await _customMapRepository.FirstOrDefaultAsync(
             x => x.PrimaryId == userId && x.MapType == MappingType.DefaultProgrammer &&
-                 (x.Map == null || regionIds.Contains(x.Map.RegionId)));
+                 (!_deviceRepository.GetAll().Any(d => d.Id == x.ItemId && d.RegionId != null) ||
+                  _deviceRepository.GetAll().Any(d => d.Id == x.ItemId && regionIds.Contains(d.RegionId.Value))));
 
             var customMap = temCustomMap;
         if (customMap != null)
@@ -630,7 +631,7 @@ namespace quadavan.Entities
 
     private async Task<IQueryable<DeviceDto>> GetAllQuery(GetAllWmsCommonsInput input)
     {
-        var regionIds = await _servicePermissionManager.GetAllowedRegionsByFeatureAsync(FeatureNames.Pages_Administration_CardProgrammers, AbpSession.UserId);
+        var regionIds = await _servicePermissionManager.GetAllowedRegionsByFeatureAsync(AppPermissions.Pages_Administration_CardProgrammers, AbpSession.UserId);
 
         return CreateQuery(regionIds, input);
     }

@@ -1,6 +1,7 @@
 using Abp.Application.Services.Dto;
 using Abp.AutoMapper;
 using Abp.Configuration;
+using quadavan.Configuration;
 using Abp.Domain.Entities;
 using Abp.Domain.Repositories;
 using Abp.Extensions;
@@ -406,7 +407,7 @@ namespace quadavan.Entities
                 output.AlarmSoundPreference = input.AlarmSoundPreference;
                 // Values above the maximum are stored as the maximum, and values at or below it
                 // are kept as given.
-                output.AlarmSnoozeTimeout = Math.Min(input.AlarmSnoozeTimeout,LordavoConsts.MaxAlarmSnoozeTimeout);
+                output.AlarmSnoozeTimeout = Math.Min(input.AlarmSnoozeTimeout,quadavanConsts.MaxAlarmSnoozeTimeout);
                 output.DefaultMapId = input.DefaultMapId;
             }
             else
@@ -416,7 +417,7 @@ namespace quadavan.Entities
                     UserId = user,
                     HideQuickStartGuide = input.HideQuickStartGuide,
                     AlarmSoundPreference = input.AlarmSoundPreference,
-                    AlarmSnoozeTimeout = Math.Min(input.AlarmSnoozeTimeout, LordavoConsts.MaxAlarmSnoozeTimeout),
+                    AlarmSnoozeTimeout = Math.Min(input.AlarmSnoozeTimeout, quadavanConsts.MaxAlarmSnoozeTimeout),
                     DefaultMapId = input.DefaultMapId,
                     IsExternalAPI=false,
                     EmailOnEvent=false,
@@ -443,7 +444,7 @@ namespace quadavan.Entities
         /// </summary>
         public int GetMaxAlarmSnoozeTimeout()
         {
-            return LordavoConsts.MaxAlarmSnoozeTimeout;
+            return quadavanConsts.MaxAlarmSnoozeTimeout;
         }
 
         /// <summary>

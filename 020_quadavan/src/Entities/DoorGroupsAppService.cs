@@ -100,8 +100,8 @@ namespace quadavan.Entities
                                 // not match.
                                 if (inputParam.Timezone == dev.Timezone)
                                     found = true;
-                                else if (!inputParam.Timezone.IsSoftTimezoneRange() && inputParam.Timezone != 0
-                                         && !dev.Timezone.IsSoftTimezoneRange() && dev.Timezone != 0)
+                                else if (!TcUtility.IsSoftTimezoneRange(inputParam.Timezone) && inputParam.Timezone != 0
+                                         && !TcUtility.IsSoftTimezoneRange(dev.Timezone) && dev.Timezone != 0)
                                 {
                                     found = await CompareTimezone(input.ControllerId, inputParam.Timezone,
                                         dev.Timezone, input.DeltaTimeMinute);
@@ -194,7 +194,7 @@ namespace quadavan.Entities
                               dev.Type <= DeviceType.Lift8).Select(dev => dev.Name).FirstOrDefaultAsync();
             // The message station name is tried only when no door-type device uses the address and
             // the address is in the RAS range. The result may still be null.
-            if (deviceName == null && address.IsRasRange())
+            if (deviceName == null && TcUtility.IsRasRange(address))
             {
                 deviceName = await GetDeviceName(controllerId, address, DeviceType.MessageStation);
             }

@@ -63,7 +63,7 @@ namespace quadavan.Entities
         {
             var list = await _deviceRepository.GetAll()
                 .Join(_deviceConfigRepository.GetAll(), dev => dev.Id, cfg => cfg.DeviceId, (dev, cfg) => new { dev, cfg })
-                .Where(x => x.dev.ParentId == input.ControllerId && x.dev.Type == (int)DeviceType.FloorGroup)
+                .Where(x => x.dev.ParentId == input.ControllerId && x.dev.Type == DeviceType.FloorGroup)
                 .Select(x => new UmsDeviceConfigCommon
                 {
                     Name = x.dev.Name,
@@ -145,7 +145,7 @@ namespace quadavan.Entities
         {
             var list = await _deviceRepository.GetAll()
                 .Join(_deviceConfigRepository.GetAll(), dev => dev.Id, cfg => cfg.DeviceId, (dev, cfg) => new { dev, cfg })
-                .Where(x => x.dev.ParentId == input.ControllerId && x.dev.Type == (int)DeviceType.FloorGroup)
+                .Where(x => x.dev.ParentId == input.ControllerId && x.dev.Type == DeviceType.FloorGroup)
                 .Select(x => new UmsDeviceConfigCommon
                 {
                     Name = x.dev.Name,

@@ -10,7 +10,7 @@ namespace quadavan.Entities
     /// Selection, in-progress and execute calls all act on list state kept between requests rather
     /// than passed in each call.
     /// </summary>
-    public interface IListAppService
+    public partial interface IListAppService
     {
         /// <summary>
         /// The selection is cleared for one DeviceType only.

@@ -29,7 +29,7 @@ namespace quadavan.Entities
         public IList<ListItem> ListItems { get; set; }
     }
 
-    public class ListAppService : quadavanAppServiceBase, IListAppService
+    public partial class ListAppService : quadavanAppServiceBase, IListAppService
     {
         private readonly IRepository<CustomMap> _customMapRepository;
         private readonly IUnitOfWorkManager _unitOfWorkManager;

@@ -12,7 +12,6 @@ using quadavan.Auditing;
 using quadavan.Entities.Dtos;
 using quadavan.ServiceCore.Shared;
 using quadavan.ServiceCore;
-using quadavan.ServiceDistribution;
 
 
 

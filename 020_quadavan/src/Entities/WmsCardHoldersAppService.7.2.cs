@@ -23,7 +23,7 @@ namespace quadavan.Entities
                     cagmap => cagmap.MELLALIOId,
                     (mellalio, cagmap) => new { mellalio, cagmap }
                 )
-                .Where(row => row.cagmap.PrimaryId == initListDto.RecordId && row.cagmap.MapType == (int)mellalioMapType);
+                .Where(row => row.cagmap.PrimaryId == initListDto.RecordId && (int)row.cagmap.MapType == (int)mellalioMapType);
             // Only groups mapped to this record are returned, and each is ticked. A group with
             // several matching map rows appears once per row.
             var selectList = await allItems

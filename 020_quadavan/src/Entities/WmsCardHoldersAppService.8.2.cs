@@ -14,7 +14,6 @@ using quadavan.Authorization;
 using quadavan.Entities.Dtos;
 using quadavan.EntityFrameworkCore;
 using quadavan.ServiceCore;
-using quadavan.ServiceDistribution;
 using quadavan.ServiceCore.Shared;
 
 namespace quadavan.Entities

@@ -39,7 +39,7 @@ namespace quadavan.Entities
                         .WhereIf(!string.IsNullOrWhiteSpace(input.Filter), e => e.Name != null && e.Name.ToLower().Contains(input.Filter.ToLower()));
 
             filteredCredGroups = filteredCredGroups
-                        .Where(e => e.CustomMaps.Any(c => c.MapType == (MappingType)(int)UmsPermissionConstants.MapType.ControllerCredGroup && c.PrimaryId == input.Id))
+                        .Where(e => e.CustomMaps.Any(c => c.MapType == (MappingType)(int)MapType.ControllerCredGroup && c.PrimaryId == input.Id))
                         .WhereIf(_selectedList != null && _selectedList.Count > 0, p => _selectedList.Contains(p.Id)) // Allow _selectedList cred groups only if it's not empty.
                         .WhereIf(_deselectedList != null && _deselectedList.Count > 0, p => !_deselectedList.Contains(p.Id)); // Exclude _deselectedList cred groups only if it's not empty.
 
@@ -68,7 +68,7 @@ namespace quadavan.Entities
                 .WhereIf(!string.IsNullOrWhiteSpace(input.Filter), e => e.Name != null && e.Name.ToLower().Contains(input.Filter.ToLower()));
             
             filteredCredGroups = filteredCredGroups
-                .Where(e => !e.CustomMaps.Any(c => c.MapType == (MappingType)(int)UmsPermissionConstants.MapType.ControllerCredGroup && c.PrimaryId == input.Id))
+                .Where(e => !e.CustomMaps.Any(c => c.MapType == (MappingType)(int)MapType.ControllerCredGroup && c.PrimaryId == input.Id))
                 .WhereIf(_selectedList != null && _selectedList.Count > 0, p => _selectedList.Contains(p.Id)) // Allow _selectedList cred groups only if it's not empty.
                 .WhereIf(_deselectedList != null && _deselectedList.Count > 0, p => !_deselectedList.Contains(p.Id)); // Exclude _deselectedList cred groups only if it's not empty.
             
@@ -205,7 +205,7 @@ namespace quadavan.Entities
         private async Task UpdateAssignedCredentialGroupsBackground(int controllerId, int userId, int? tenantId, bool addOrRemove, int regionId)
         {
             using var db = quadavanServiceDbContext.CreateDbContext();
-            await db.CustomMaps.Where(map => map.MapType == (MappingType)(int)UmsPermissionConstants.MapType.ControllerCredGroup && map.PrimaryId == controllerId).Select(map => map.ItemId).ToListAsync();
+            await db.CustomMaps.Where(map => map.MapType == (MappingType)(int)MapType.ControllerCredGroup && map.PrimaryId == controllerId).Select(map => map.ItemId).ToListAsync();
             var updateList = new List<SendConfigMsg>();
             // If the controller is null, maps are still added or removed, but no operator events
             // or config messages are produced.
@@ -228,7 +228,7 @@ namespace quadavan.Entities
                         // Interpolated values are sent as SQL parameters, not spliced into the
                         // text.
                         await db.Database.ExecuteSqlInterpolatedAsync(
-                            $"delete from UmsCustomMap where MapType = {(int)UmsPermissionConstants.MapType.ControllerCredGroup} and PrimaryId = {controllerId} and ItemId = {cmap}");
+                            $"delete from UmsCustomMap where MapType = {(int)MapType.ControllerCredGroup} and PrimaryId = {controllerId} and ItemId = {cmap}");
                         await db.SaveChangesAsync();
                         var credentialGroup = await db.CredentialGroups.FirstOrDefaultAsync(c => c.Id == cmap);
                         // An event and a panel Delete message are produced only when both the
@@ -247,7 +247,7 @@ namespace quadavan.Entities
                         }
                         // Delete from operator accessMap list
                         await db.Database.ExecuteSqlInterpolatedAsync(
-                            $"delete from UmsCustomMap where PrimaryId = {userId} and MapType = {(int)UmsPermissionConstants.MapType.OperatorCredGroup} and ItemId = {cmap}");
+                            $"delete from UmsCustomMap where PrimaryId = {userId} and MapType = {(int)MapType.OperatorCredGroup} and ItemId = {cmap}");
                         await db.SaveChangesAsync();
                     }
                 }
@@ -257,7 +257,7 @@ namespace quadavan.Entities
             {
                 CustomMap cmap = new CustomMap()
                 {
-                    MapType = (MappingType)(int)UmsPermissionConstants.MapType.ControllerCredGroup,
+                    MapType = (MappingType)(int)MapType.ControllerCredGroup,
                     ItemId = item,
                     PrimaryId = controllerId,
                     TenantId = tenantId
@@ -282,7 +282,7 @@ namespace quadavan.Entities
                 
                 // Delete from operator accessMap list
                 await db.Database.ExecuteSqlInterpolatedAsync(
-                    $"delete from UmsCustomMap where PrimaryId = {userId} and MapType = {(int)UmsPermissionConstants.MapType.OperatorCredGroup} and ItemId = {item}");
+                    $"delete from UmsCustomMap where PrimaryId = {userId} and MapType = {(int)MapType.OperatorCredGroup} and ItemId = {item}");
                 await db.SaveChangesAsync();
             }
 
@@ -298,7 +298,7 @@ namespace quadavan.Entities
             
             // Delete from operator accessMap list
             await db.Database.ExecuteSqlInterpolatedAsync(
-                $"delete from UmsCustomMap where PrimaryId = {userId} and MapType = {(int)UmsPermissionConstants.MapType.OperatorCredGroup}");
+                $"delete from UmsCustomMap where PrimaryId = {userId} and MapType = {(int)MapType.OperatorCredGroup}");
             await db.SaveChangesAsync();
         }
         
@@ -478,7 +478,7 @@ namespace quadavan.Entities
                     e => (e.Name != null && e.Name.ToLower().Contains(input.Filter.ToLower())) ||
                          (_filterTrueFalse != null && e.IsActive == _filterTrueFalse))
                 .WhereIf(!_isSuperAdmin, p => _selectedRegions!.Contains(p.RegionId))
-                .Where(e => e.CustomMaps.Any(c => c.MapType == (MappingType)(int)UmsPermissionConstants.MapType.ControllerRegion && c.PrimaryId == input.Id))
+                .Where(e => e.CustomMaps.Any(c => c.MapType == (MappingType)(int)MapType.ControllerRegion && c.PrimaryId == input.Id))
                 .WhereIf(_selectedList != null && _selectedList.Count > 0, p => _selectedList.Contains(p.Id)) // Allow _selectedList regions only if it's not empty.
                 .WhereIf(_deselectedList != null && _deselectedList.Count > 0, p => !_deselectedList.Contains(p.Id)); // Exclude _deselectedList regions only if it's not empty.
 
@@ -512,7 +512,7 @@ namespace quadavan.Entities
                     e => (e.Name != null && e.Name.ToLower().Contains(input.Filter.ToLower())) ||
                          (_filterTrueFalse != null && e.IsActive == _filterTrueFalse))
                 .WhereIf(!_isSuperAdmin, p => _selectedRegions!.Contains(p.RegionId))
-                .Where(e => !e.CustomMaps.Any(c => c.MapType == (MappingType)(int)UmsPermissionConstants.MapType.ControllerRegion && c.PrimaryId == input.Id))
+                .Where(e => !e.CustomMaps.Any(c => c.MapType == (MappingType)(int)MapType.ControllerRegion && c.PrimaryId == input.Id))
                 .WhereIf(_selectedList != null && _selectedList.Count > 0, p => _selectedList.Contains(p.Id)) // Allow _selectedList regions only if it's not empty.
                 .WhereIf(_deselectedList != null && _deselectedList.Count > 0, p => !_deselectedList.Contains(p.Id)); // Exclude _deselectedList regions only if it's not empty.
 

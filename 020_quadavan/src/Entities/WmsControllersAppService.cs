@@ -89,7 +89,7 @@ namespace quadavan.Entities
                   requestQueueRepository: requestQueueRepository,
                   automationActionRepository: automationActionRepository,
                   automationTriggerRepository: automationTriggerRepository,
-                  localizationManager: localizationManager, unitOfWorkManager: unitOfWorkManager)
+                  localizationManager: localizationManager, unitOfWorkManager: unitOfWorkManager, licenseAppService: licenseAppService)
         {
             _licenseAppService = licenseAppService;
             _alarmGroupsAppService = alarmGroupsAppService;

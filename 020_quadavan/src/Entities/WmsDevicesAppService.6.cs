@@ -7,6 +7,8 @@ using System.Threading.Tasks;
 using Abp.Application.Services.Dto;
 using Abp.Authorization;
 using Abp.Domain.Repositories;
+using Abp.Extensions;
+using Abp.Linq.Extensions;
 using Abp.Localization;
 using Abp.Timing;
 using Abp.UI;
@@ -68,7 +70,7 @@ namespace quadavan.Entities
                     if (!umsDevice.Address.HasValue)
                     {
                         //Algorithm for next available address.
-                        var nextAvailableAddress = await GetNextAvailableDeviceNumber(parentId: 0, DeviceType.Controller);
+                        var nextAvailableAddress = await GetNextAvailableDeviceNumber(0, DeviceType.Controller);
                         umsDevice.Address = nextAvailableAddress;
                     }
                     input.Address = umsDevice.Address;
@@ -516,9 +518,9 @@ namespace quadavan.Entities
                 }
                 else if (input.DeviceTypeFilter == DeviceType.Door)
                 {
-                    if (input.ParentId.HasValue)
+                    if (input.ParentIdFilter.HasValue)
                     {
-                        parent = await _deviceRepository.FirstOrDefaultAsync((int)input.ParentId);
+                        parent = await _deviceRepository.FirstOrDefaultAsync((int)input.ParentIdFilter);
                         if (parent != null && parent.Type == DeviceType.Reader)
                         {
                             isReader = true;
@@ -556,16 +558,16 @@ namespace quadavan.Entities
                                 p.Description!.Contains(input.Filter)
                         )
                         .WhereIf(
-                            input.SiteId.HasValue && input.SiteId != 0 && input.SiteId != -10,
-                            p => p.SiteId == input.SiteId // select only top level devices. Not descendants
+                            input.SiteIdFilter.HasValue && input.SiteIdFilter != 0 && input.SiteIdFilter != -10,
+                            p => p.SiteId == input.SiteIdFilter // select only top level devices. Not descendants
                         )
                         .WhereIf(
-                            input.SiteId == -10,
+                            input.SiteIdFilter == -10,
                             p => p.SiteId == null // select only top level devices. Not descendants
                         )
                         .WhereIf(
-                            input.ParentId.HasValue,
-                            p => p.ParentId == input.ParentId
+                            input.ParentIdFilter.HasValue,
+                            p => p.ParentId == input.ParentIdFilter
                         )
                         .WhereIf(
                             input.master == false,
@@ -573,44 +575,44 @@ namespace quadavan.Entities
                         )
                         .WhereIf(
                             input.DeviceTypeFilter == DeviceType.Sensor &&
-                            input.ParentId.HasValue,
+                            input.ParentIdFilter.HasValue,
                             p => p.Address != UmsConsts.Byte32 &&
                             (p.Type != DeviceType.Input && p.Type != DeviceType.Output)
                         )
                         .WhereIf(
                             input.DeviceTypeFilter == DeviceType.Input &&
-                            input.ParentId.HasValue,
+                            input.ParentIdFilter.HasValue,
                             p => p.Address != UmsConsts.Byte32 &&
                             p.Type != DeviceType.DSSV2 &&
                             (p.Type != DeviceType.Output && p.Type != DeviceType.NotificationGroupMember)
                         )
                         .WhereIf(
                             input.DeviceTypeFilter == DeviceType.AccessLevel &&
-                            input.ParentId.HasValue,
+                            input.ParentIdFilter.HasValue,
                             p => p.Address != UmsConsts.Byte32 && p.Type != DeviceType.NAC
                         )
                         .WhereIf(
                             input.DeviceTypeFilter == DeviceType.ReciprocalAccessLevel &&
-                            input.ParentId.HasValue,
+                            input.ParentIdFilter.HasValue,
                             p => p.Address != UmsConsts.Byte32 && p.Type != DeviceType.NAC
                         )
                         .WhereIf(
                             input.DeviceTypeFilter == DeviceType.ElevatorGroup &&
-                            input.ParentId.HasValue,
+                            input.ParentIdFilter.HasValue,
                             p => p.Type != DeviceType.NAC_RAS_Lift
                         )
                         .WhereIf(
                             input.DeviceTypeFilter == DeviceType.AccessLevelGroup &&
-                            input.ParentId.HasValue,
+                            input.ParentIdFilter.HasValue,
                             p => p.Type != DeviceType.NAC
                         )
                         .WhereIf(
                             input.DeviceTypeFilter == DeviceType.LiftOutput &&
-                            input.ParentId.HasValue,
+                            input.ParentIdFilter.HasValue,
                             p => p.Type != DeviceType.OutputType
                         )
                         .WhereIf(
-                            input.ParentId.HasValue && input.DeviceTypeFilter == DeviceType.Reader,
+                            input.ParentIdFilter.HasValue && input.DeviceTypeFilter == DeviceType.Reader,
                             p => p.Type == DeviceType.Reader && (p.Type != DeviceType.SmartCardProfile
                             && p.Type != DeviceType.NAC)
                         )
@@ -628,9 +630,9 @@ namespace quadavan.Entities
                             p => p.Type != DeviceType.ReportTemplate
                         )
                         .WhereIf(
-                        input.SiteId != null && (parent == null || (parent != null && (parent.Type == DeviceType.Reader || parent.Type == DeviceType.CommsConsole))),
+                        input.SiteIdFilter != null && (parent == null || (parent != null && (parent.Type == DeviceType.Reader || parent.Type == DeviceType.CommsConsole))),
                         u =>
-                            (u.SiteId == input.SiteId && fitleredRegionIds.Contains(500)) ||
+                            (u.SiteId == input.SiteIdFilter && fitleredRegionIds.Contains(500)) ||
                             (u.SiteId != null && fitleredRegionIds.Contains((int)u.SiteId!))
                         );
 
@@ -655,8 +657,8 @@ namespace quadavan.Entities
                     var queryFie = deviceRepository.GetAll()
                         .Where(f => (f.Type == DeviceType.Sensor))
                         .WhereIf(
-                            input.SiteId != null,
-                                z => z.SiteId == input.SiteId)
+                            input.SiteIdFilter != null,
+                                z => z.SiteId == input.SiteIdFilter)
                         .OrderBy(input.Sorting ?? "DeviceUid asc")
                         .Skip(input.SkipCount).Take(input.MaxResultCount);
 
@@ -755,8 +757,8 @@ namespace quadavan.Entities
                     var queryFinal = deviceRepository.GetAll()
                         .Where(f => matchedTypelessDevice.Select(x => x.Id).Contains((int)f.Id) || matchedDevices.Select(x => x.Id).Contains((int)f.ParentId!))
                         .WhereIf(
-                            input.SiteId != null,
-                                z => z.SiteId == input.SiteId);
+                            input.SiteIdFilter != null,
+                                z => z.SiteId == input.SiteIdFilter);
 
                     queryFinal = queryFinal
                         .OrderBy(input.Sorting ?? "DeviceUid asc")
@@ -793,8 +795,8 @@ namespace quadavan.Entities
                             .Where(f => (f.Type == DeviceType.Sensor) &&
                        (matchedDevices.Select(x => x.Id).Contains((int)f.ParentId!)))
                             .WhereIf(
-                            input.SiteId != null,
-                                z => z.SiteId == input.SiteId);
+                            input.SiteIdFilter != null,
+                                z => z.SiteId == input.SiteIdFilter);
 
                         var queryF1Final = queryFie
                            .Select(x => new DeviceDto
@@ -842,7 +844,7 @@ namespace quadavan.Entities
                         });
 
                         var queryF1TOJoin = queryF1Final
-                            .UnionAll(queryF2Final);
+                            .Concat(queryF2Final);
 
                         if (sensors.Count() > 0)
                         {
@@ -862,8 +864,8 @@ namespace quadavan.Entities
                         .Where(f => (f.Type == DeviceType.Controller || f.Type == DeviceType.MDM || f.Type == DeviceType.cBridge || f.Type == DeviceType.NAC || f.Type == DeviceType.RasBus || f.Type == DeviceType.Enrolment) &&
                         (matchedDevices.Select(x => x.Id).Contains((int)f.ParentId!)))
                         .WhereIf(
-                       input.SiteId != null,
-                       z => z.SiteId == input.SiteId);
+                       input.SiteIdFilter != null,
+                       z => z.SiteId == input.SiteIdFilter);
 
                         var queryF11Final = queryFie
                             .Select(x => new DeviceDto

@@ -84,8 +84,8 @@ public partial class WmsDevicesAppService : quadavanOperationListAppServiceBase<
     {
         await Task.Yield();
         Check.NotNull(input.TimezoneUid, nameof(input.TimezoneUid));
-        var ctrlid = UidHelper.GetControllerIdFromDeviceUid(input.TimezoneUid);
-        var tzrecordno = UidHelper.GetRecordNoFromDeviceUid(input.TimezoneUid);
+        var ctrlid = UidHelper.GetControllerId(input.TimezoneUid);
+        var tzrecordno = UidHelper.GetDeviceNumber(input.TimezoneUid);
         var tz = await _deviceRepository.FirstOrDefaultAsync(d => d.ParentId == ctrlid && d.Address == tzrecordno && d.Type == DeviceType.Door);
         // A missing row, or one whose AddressType is not Holiday, is rejected with error 8.
         if (tz == null || tz.AddressType != AddressType.Holiday)
@@ -111,8 +111,8 @@ public partial class WmsDevicesAppService : quadavanOperationListAppServiceBase<
     {
         await Task.Yield();
         Check.NotNull(input.HolidayUid, nameof(input.HolidayUid));
-        var ctrlid = UidHelper.GetControllerIdFromDeviceUid(input.HolidayUid);
-        var holidayrecordno = UidHelper.GetRecordNoFromDeviceUid(input.HolidayUid);
+        var ctrlid = UidHelper.GetControllerId(input.HolidayUid);
+        var holidayrecordno = UidHelper.GetDeviceNumber(input.HolidayUid);
         var query = _tzLinkRepository.GetAll().Where(x => x.ControllerId == ctrlid && x.RecordNo == holidayrecordno);
         var output = await query.Select(x => new DeviceDto { Type = DeviceType.Door, RecordNo = x.TimezoneNo, Name = x.Name, Address = x.TimezoneNo, ParentId = x.ControllerId }).ToListAsync();
         PreFilterAndSort(output);

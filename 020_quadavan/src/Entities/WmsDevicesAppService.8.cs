@@ -18,7 +18,6 @@ namespace quadavan.Entities
     using quadavan.Entities.Dtos;
     using quadavan.ServiceCore;
     using quadavan.ServiceCore.Shared;
-    using static quadavan.Entities.LiftMapping;
     public partial class WmsDevicesAppService : quadavanOperationListAppServiceBase<DeviceDto>, IWmsDevicesAppService
     {
         [HttpPost]

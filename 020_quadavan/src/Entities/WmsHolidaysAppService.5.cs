@@ -29,7 +29,7 @@ namespace quadavan.Entities
             };
 
             var existholiday = await _deviceRepository.FirstOrDefaultAsync(input.Id);
-            if (existholiday != null && existholiday.Type == (int)DeviceType.TimezoneHolidays)
+            if (existholiday != null && (int)existholiday.Type == (int)DeviceType.TimezoneHolidays)
             {
                 // A new list per call holds only this holiday's commands.
                 _configHolidays = new List<SendConfigMsg>();
@@ -68,7 +68,7 @@ namespace quadavan.Entities
         {
             var userInfo = await _servicePermissionManager.GetUserLoginPermissionAsync(GetCurrentUser().Id);
             List<quadavan.Entities.Dtos.ControllerDeviceUsageDto> result = new();
-            var controllerDevices = await _deviceRepository.GetAll().Where(dev => dev.Type == (int)DeviceType.Controller &&
+            var controllerDevices = await _deviceRepository.GetAll().Where(dev => (int)dev.Type == (int)DeviceType.Controller &&
                                                                             (!input.Id.HasValue || input.Id.Value == 0 || dev.Id == input.Id) &&
                                                                             (userInfo.FullAccess ||
                                                                              dev.RegionId == default(int?) ||
@@ -76,7 +76,7 @@ namespace quadavan.Entities
             foreach (var controller in controllerDevices)
             {
                 var usedHolidays = await _tzLinkRepository.GetAll().Join(_deviceRepository.GetAll(), link => link.DeviceId, dev => dev.Id, (link, dev) => new {link = link, dev = dev})
-                    .Where(h => h.link.ControllerId == controller.Id && h.dev.Type == (int)DeviceType.TimezoneHolidays).Select(h => h.link.DeviceId).ToArrayAsync();
+                    .Where(h => h.link.ControllerId == controller.Id && (int)h.dev.Type == (int)DeviceType.TimezoneHolidays).Select(h => h.link.DeviceId).ToArrayAsync();
 
                 result.Add(new quadavan.Entities.Dtos.ControllerDeviceUsageDto()
                 {

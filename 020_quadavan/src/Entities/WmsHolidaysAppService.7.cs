@@ -24,7 +24,7 @@ namespace quadavan.Entities
 
             var usedRecordNos = await (from link in _tzLinkRepository.GetAll()
                                        join dev in _deviceRepository.GetAll() on link.DeviceId equals dev.Id
-                                       where link.ControllerId == controllerId && dev.Type == 103
+                                       where link.ControllerId == controllerId && (int)dev.Type == 103
                                        select link.RecordNo).ToListAsync();
 
             // Returns the lowest record number from 1 to the limit that no link uses, or 0 once
@@ -50,7 +50,7 @@ namespace quadavan.Entities
             }
             var usedRecordNos = await (from link in db.TimezoneHolidayLinks
                                        join dev in db.Devices on link.DeviceId equals dev.Id
-                                       where link.ControllerId == controllerId && dev.Type == 103
+                                       where link.ControllerId == controllerId && (int)dev.Type == 103
                                        select link.RecordNo).ToListAsync();
             // Returns 0 when no number is free, the same as GetNextRecordNo.
             return Enumerable.Range(1, maxTimezoneRecords).Except(usedRecordNos).FirstOrDefault();

@@ -50,7 +50,7 @@ namespace quadavan.Entities
         // The current selection is the set of HolidayController map rows held under this
         // operator's id.
         var contIds = await ctx.CustomMaps
-          .Where(x => x.MapType == (int)CustomMapType.HolidayController && x.PrimaryId == _userId)
+          .Where(x => x.MapType == CustomMapType.HolidayController && x.PrimaryId == _userId)
           .Select(x => x.ItemId).ToListAsync();
 
         // Start each call with an empty command list so earlier commands are never sent again.

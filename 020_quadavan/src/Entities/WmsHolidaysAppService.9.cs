@@ -11,7 +11,6 @@ using quadavan.Services;
 using quadavan.ServiceCore.Messages;
 using quadavan.ServiceCore.Api;
 using quadavan.ServiceCore.Shared;
-using quadavan.ServiceDistribution;
 using quadavan.Entities;
 using quadavan.Entities.Dtos;
 

@@ -28,7 +28,7 @@ using quadavan.Authorization;
 namespace quadavan.Entities
 {
     [AbpAuthorize(AppPermissions.Pages_SiteMaps, AppPermissions.Pages_Administration_Maps)]
-    public class WmsMapsAppService : quadavanCommonListAppServiceBase, IWmsMapsAppService
+    public partial class WmsMapsAppService : quadavanCommonListAppServiceBase, IWmsMapsAppService
     {
         private readonly IRepository<Region> _regionRepository;
         private readonly IRepository<BlobData> _blobDataRepository;
@@ -302,7 +302,7 @@ namespace quadavan.Entities
                 }
                 image.Content = GetBase64Bytes(input.Id, input.Base64Data, BlobType.MapImage);
                 await _blobDataRepository.InsertOrUpdateAsync(image);
-                await RaiseCommonDbActionEventAsync(DeviceType.Map, dbActionType, mapRecord.Id, mapRecord.Name + " " + L("MapImage"), mapRecord.RegionId, commandId: image.Id);
+                await RaiseCommonDbActionEventAsync(DeviceType.Map, dbActionType, mapRecord.Id, mapRecord.Name + " " + L("MapImage"), mapRecord.RegionId, null, null, null);
 
             }
             else

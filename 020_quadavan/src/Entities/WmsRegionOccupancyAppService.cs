@@ -123,13 +123,13 @@ public class WmsRegionOccupancyAppService : quadavanOperationListAppServiceBase<
                 RegionId = activity.RegionId,
                 Region = activity.Region.Name,
                 CardholdersInRegion = _cardholderActivityRepository.GetAll().Where(a => a.RegionId == activity.RegionId && a.ActivityType == ActivityType.InRegion).Count(),
-                TimeEntered = activity.TimeEntered,
-                EnteredByDoorName = GetDoorName(activity.EnteredByDoorUid),
+                DateTimeEntered = activity.TimeStamped,
+                DoorName = GetDoorName(activity.DeviceUid),
                 CardholderId = activity.Cardholder.Id,
-                CardholderFirstname = activity.Cardholder.FirstName,
-                CardholderLastname = activity.Cardholder.LastName,
+                FirstName = activity.Cardholder.FirstName,
+                LastName = activity.Cardholder.LastName,
                 CardholderEmployeeId = activity.Cardholder.EmployeeId,
-                Department = activity.Cardholder.Department,
+                Department = activity.Cardholder.Department.Name,
                 Name = (activity.Cardholder.LastName ?? "") + " " + (activity.Cardholder.FirstName ?? ""),
             });
     }
@@ -198,7 +198,7 @@ public class WmsRegionOccupancyAppService : quadavanOperationListAppServiceBase<
         // below are saved only by this method's own SaveChangesAsync.
         using var db = quadavanServiceDbContext.CreateDbContext();
 
-        var queryResults = await db.CustomMaps.Where(x => x.MapType == quadavan.ServiceCore.Shared.DeviceType.InProgressList)
+        var queryResults = await db.CustomMaps.Where(x => x.MapType == MappingType.InprogressPanelList)
         .Where(x => x.PrimaryId == _userId)
         .Select(x => x.ItemId).ToListAsync();
 

@@ -36,7 +36,7 @@ namespace quadavan.Entities
                 // every row gets AddOrRemove = false, which removes it.
                 var deviceRegionUpdateDtos = await context.RegionMaps.
                 Join(context.Devices, map => map.PrimaryId, dev => dev.Id, (map, dev) => new { map, dev }).
-                Where(ir => ir.map.MapType == RegionMapType.Device && ir.dev.Type < 95 && ir.dev.Type != 9 && ir.map.RegionId == _regionId && _selectedList.Contains(ir.map.PrimaryId)).
+                Where(ir => ir.map.MapType == RegionMapType.Device && (int)ir.dev.Type < 95 && (int)ir.dev.Type != 9 && ir.map.RegionId == _regionId && _selectedList.Contains(ir.map.PrimaryId)).
                 Select(ir => new DeviceRegionnUpdateDto { DeviceId = ir.map.PrimaryId, AddOrRemove = false }).
                 ToListAsync();
 

@@ -34,7 +34,7 @@ namespace quadavan.Entities
                     // kept; other selected ids are dropped, as are maps whose device row is gone.
                     var assignedDevices = await (from map in _context.RegionMaps
                                                  join dev in _context.Devices on map.PrimaryId equals dev.Id
-                                                 where map.MapType == (int)regionMapType
+                                                 where (int)map.MapType == (int)regionMapType
                        && map.RegionId == _regionId
                        && _selectedList.Contains(map.PrimaryId)
                                                  select new DeviceRegionnUpdateDto()

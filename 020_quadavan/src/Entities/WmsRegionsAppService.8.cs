@@ -12,7 +12,6 @@ using quadavan.Core.Shared;
 using quadavan.Entities.Common;
 using quadavan.Entities.Dtos;
 using quadavan.EntityFrameworkCore;
-using static AutoMapper.Internal.ExpressionFactory;
 using quadavan.ServiceCore.Shared;
 
 namespace quadavan.Entities
@@ -38,7 +37,7 @@ namespace quadavan.Entities
                 var list = await (from map in _regionMapRepository.GetAll()
                                   join dev in _deviceRepository.GetAll()
                                   on map.PrimaryId equals dev.Id
-                                  where map.MapType == (int)RegionMapType.WmsController && (int)dev.Type < 95 && (int)dev.Type != 9 && map.RegionId == initListDto.RecordId
+                                  where (int)map.MapType == (int)RegionMapType.WmsController && (int)dev.Type < 95 && (int)dev.Type != 9 && map.RegionId == initListDto.RecordId
                                   select new ListItem { Id = map.PrimaryId, Checked = true }).ToListAsync();
 
                 ListSelectionDto listSelectionDto = new ListSelectionDto { ListItems = list };
@@ -66,7 +65,7 @@ namespace quadavan.Entities
                 var list = await (from map in _regionMapRepository.GetAll()
                                   join dev in _deviceRepository.GetAll()
                                   on map.PrimaryId equals dev.Id
-                                  where map.MapType == (int)regionMapType && matchedIngressEgressDeviceTypes.Contains(dev.Type) && map.RegionId == initListDto.RecordId
+                                  where (int)map.MapType == (int)regionMapType && matchedIngressEgressDeviceTypes.Contains(dev.Type) && map.RegionId == initListDto.RecordId
                                   select new ListItem { Id = map.PrimaryId, Checked = true }).ToListAsync();
 
                 ListSelectionDto listSelectionDto = new ListSelectionDto { ListItems = list };

@@ -266,7 +266,7 @@ namespace quadavan.Entities
             if (site != null)
             {
                 var siteName = site.Name;
-                if (site.ReadOnly.GetValueOrDefault())
+                if (site.ReadOnly)
                 throw new UserFriendlyException(8, L("CannotDeleteSystemDefaultRecord"));
 
                 var defaultSite = await _siteRepository.FirstOrDefaultAsync(x => x.ReadOnly == true);
@@ -435,7 +435,7 @@ namespace quadavan.Entities
 
                     var filteredDevices = db.Devices.Where(x => _selectedList.Contains(x.Id) || (x.SiteId == _siteId && x.Type == DeviceType.Controller));
 
-                    var defaultSiteId = await db.Sites.Where(s => s.ReadOnly != null && s.ReadOnly.Value).Select(s => s.Id).FirstOrDefaultAsync();
+                    var defaultSiteId = await db.Sites.Where(s => s.ReadOnly).Select(s => s.Id).FirstOrDefaultAsync();
                     if (defaultSiteId <= 0)
                         throw new UserFriendlyException(10, L("InvalidParameter"));
 

@@ -11,7 +11,6 @@ using System.Threading.Tasks;
 using quadavan.ServiceCore.Api;
 using quadavan.ServiceCore.Messages;
 using quadavan.ServiceCore.Shared;
-using quadavan.ServiceDistribution;
 using quadavan.Services;
 
 namespace quadavan.Entities
@@ -22,7 +21,7 @@ namespace quadavan.Entities
         {
             using var context = quadavanServiceDbContext.CreateDbContext();
 
-            var recordNos = await context.CustomMaps.Where(x => x.MapType == (int)MapType.Timezone && x.PrimaryId == _userId).Select(x => x.ItemId).ToListAsync();
+            var recordNos = await context.CustomMaps.Where(x => (int)x.MapType == (int)MapType.Timezone && x.PrimaryId == _userId).Select(x => x.ItemId).ToListAsync();
             _configMsgs = new List<SendConfigMsg>();
             var inProgGroupIDList = new List<int>();
             foreach (var id in recordNos)

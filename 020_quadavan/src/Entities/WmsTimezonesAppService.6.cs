@@ -61,7 +61,7 @@ namespace quadavan.Entities
                         dev => dev.Id,
                         (link, dev) => new {link, dev}
                     )
-                    .Where(h=> h.link.ControllerId == controller.Id && h.dev.Type == (int)DeviceType.Reader) //count only device normal reader
+                    .Where(h=> h.link.ControllerId == controller.Id && (int)h.dev.Type == (int)DeviceType.Reader) //count only device normal reader
                     .Select(h=>h.link.DeviceId)
                     .Count();
                 
@@ -80,7 +80,7 @@ namespace quadavan.Entities
             return new PagedResultDto<ControllerDeviceUsageDto>(totalCount,output);
         }
         
-        public async Task<ControllerTimezonesDto> GetAllControllerTimezones(EntityDto input)
+        public async Task<ControllerTimezonesDto> GetControllerTimezones(EntityDto input)
         {
             _userId = (int)GetCurrentUser().Id;
             var regionIds = await _regionsAppService.GetRegionIdsByOperatorAsync(_userId);
@@ -95,7 +95,7 @@ namespace quadavan.Entities
                     dev => dev.Id,
                     (link, dev) => new { link, dev }
                 )
-                .Where(h => h.link.ControllerId == input.Id && h.dev.Type == (int)DeviceType.Reader)
+                .Where(h => h.link.ControllerId == input.Id && (int)h.dev.Type == (int)DeviceType.Reader)
                 .Where(h =>
                     (currentPermission != null && currentPermission.FullAccess) ||
                     regionIds.Contains(1) || regionIds.Contains((int)h.dev.RegionId) ||
@@ -147,7 +147,7 @@ namespace quadavan.Entities
                     dev => dev.Id,
                     (link, dev) => new { link, dev }
                 )
-                .Where(h => h.link.ControllerId == controllerId && h.dev.Type == (int)DeviceType.Reader)
+                .Where(h => h.link.ControllerId == controllerId && (int)h.dev.Type == (int)DeviceType.Reader)
                 .Where(h =>
                     (currentPermission != null && currentPermission.FullAccess) ||
                     regionIds.Contains(1) || regionIds.Contains(h.dev.RegionId ?? 1) ||

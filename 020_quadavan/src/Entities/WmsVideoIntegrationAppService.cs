@@ -28,7 +28,7 @@ using quadavan.Services.Video.Models;
 
 namespace quadavan.Entities
 {
-    public class WmsVideoIntegrationAppService : LordavoAppServiceBase, IWmsVideoIntegrationAppService
+    public partial class WmsVideoIntegrationAppService : LordavoAppServiceBase, IWmsVideoIntegrationAppService
     {
         private readonly IRepository<Device> _deviceRepository;
         private readonly IRepository<DeviceConfig> _deviceConfigRepository;

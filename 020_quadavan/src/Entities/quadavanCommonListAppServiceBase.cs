@@ -43,7 +43,7 @@ namespace quadavan.Entities
         protected IWmsRegionsAppService _regionsAppService;
 
         // This is to ensure user number is unique accross all threads
-        private static SemaphoreSlim _sem = new SemaphoreSlim(1);
+        protected static SemaphoreSlim _sem = new SemaphoreSlim(1);
 
         public quadavanCommonListAppServiceBase(IListAppService listAppService,
             IRepository<CustomMap> customMapRepository) 
@@ -154,7 +154,7 @@ namespace quadavan.Entities
 
             return await getCountFunc(input) - excludedCount;
         }
-        protected async Task InitRegionFilterAndSelection(int? regionIdFilter)
+        protected async Task InitRegionFilterAndSelection(int? regionIdFilter = null)
         {
             _fitleredRegionIds = await GetRegionIdsFilterAsync(regionIdFilter);
             _selectedList = await _listAppService.GetSelectedList();

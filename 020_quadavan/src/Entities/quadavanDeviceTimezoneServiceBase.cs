@@ -27,7 +27,7 @@ namespace quadavan.Entities
             return await (
                 from link in _tzLinkRepository.GetAll()
                 join dev in _deviceRepository.GetAll() on link.DeviceId equals dev.Id
-                where (link.ControllerId == controllerId && link.RecordNo == address && dev.Type == EDeviceType.Timezone)
+                where (link.ControllerId == controllerId && link.RecordNo == address && dev.Type == DeviceType.Timezone)
                 select dev.Name
                 ).FirstOrDefaultAsync();
         }
@@ -37,7 +37,7 @@ namespace quadavan.Entities
             return (
                 from link in _tzLinkRepository.GetAll()
                 join dev in _deviceRepository.GetAll() on link.DeviceId equals dev.Id
-                where (link.ControllerId == controllerId && link.RecordNo == address && dev.Type == EDeviceType.Timezone)
+                where (link.ControllerId == controllerId && link.RecordNo == address && dev.Type == DeviceType.Timezone)
                 select dev
                 ).FirstOrDefault()?.Config;
         }

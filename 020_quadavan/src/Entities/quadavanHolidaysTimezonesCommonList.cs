@@ -26,13 +26,13 @@ namespace quadavan.Entities
     /// _recordId. It handles paging and select-all, and assigns or removes that record on the
     /// selected controllers after the request's unit of work completes.
     /// </summary>
-    public abstract class quadavanHolidaysTimezonesCommonList : quadavanOperationListAppServiceBase<DeviceDto>
+    public abstract partial class quadavanHolidaysTimezonesCommonList : quadavanOperationListAppServiceBase<DeviceDto>
     {
 
         readonly IRepository<Site> _siteRepository;
         readonly IRepository<TimezoneHolidayLink> _tzLinkRepository;
         readonly ILogger _logger;
-        readonly DeviceType _deviceType;
+        protected DeviceType _deviceType;
 
         protected quadavanHolidaysTimezonesCommonList(IListAppService listAppService, IRepository<Device> deviceRepository, IRepository<CustomMap> customMapRepository, IRepository<Site> siteRepository, IRepository<TimezoneHolidayLink> tzLinkRepository, ILogger logger, DeviceType deviceType)
             : base(listAppService, customMapRepository)
@@ -178,7 +178,7 @@ namespace quadavan.Entities
         {
 
             // Get all selected items and remove selections
-            var result = await this.UpdateSelectAll<ListCommonInput>(input, GetAllUnassignedItemsQuery<ListCommonInput>, removeFirst: true);
+            var result = await this.UpdateSelectAll<ListCommonInput>(input, GetAllUnassignedItemsQuery<ListCommonInput>, assign: true);
 
             if(result.SelectedAll)
             {

@@ -58,7 +58,7 @@ namespace quadavan.Services
                 {
                     // Each delivery is acknowledged once its handler has run.
                     var rmq = _rmq;
-                    rmq.RegisterMessageReceiver(async (sender, ea) => { await OnMessageReceived(sender, ea); rmq.AckMessage(ea.DeliveryTag); });
+                    rmq.RegisterMessageReceiver(async (sender, ea) => { try { await OnMessageReceived(sender, ea); } finally { rmq.AckMessage(ea.DeliveryTag); } });
                 }
             }
         }

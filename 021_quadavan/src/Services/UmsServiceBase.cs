@@ -42,7 +42,7 @@ public abstract class UmsServiceBase
             {
                 // Each delivery is acknowledged once its handler has run.
                 var rmq = _rmq;
-                await rmq.RegisterMessageReceiver(async (sender, ea) => { await OnMessageReceived(sender, ea); rmq.AckMessage(ea.DeliveryTag); });
+                await rmq.RegisterMessageReceiver(async (sender, ea) => { try { await OnMessageReceived(sender, ea); } finally { rmq.AckMessage(ea.DeliveryTag); } });
             }
         }
     }

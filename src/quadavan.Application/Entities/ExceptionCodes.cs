@@ -57,4 +57,11 @@ namespace quadavan.Entities
     {
         DuplicateRecord = 1009
     }
+
+    public enum UserFriendlyExceptionHandler
+    {
+        InvalidAddressParameter = 1010,
+        MissingControllerId = 1011,
+        JsonException = 1012
+    }
 }

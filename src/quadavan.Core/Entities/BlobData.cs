@@ -9,7 +9,7 @@ namespace quadavan.Entities
     {
         public int? TenantId { get; set; }
 
-        public BlobDataType BlobType { get; set; }
+        public quadavan.ServiceCore.Shared.BlobType BlobType { get; set; }
 
         public int RefId { get; set; }
 

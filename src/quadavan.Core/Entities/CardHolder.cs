@@ -41,5 +41,7 @@ namespace quadavan.Entities
         public bool? InactivityExempted { get; set; }
 
         public ICollection<WmsCredential> Credentials { get; set; }
+
+        public PersonType PersonType { get; set; }
     }
 }

@@ -13,6 +13,9 @@ namespace quadavan.Entities
     {
         public int CardholderId { get; set; }
 
+        [ForeignKey(nameof(CardholderId))]
+        public CardHolder Cardholder { get; set; }
+
         public ActivityType ActivityType { get; set; }
 
         public string DeviceUid { get; set; }
@@ -20,6 +23,9 @@ namespace quadavan.Entities
         public EventCode EventCode { get; set; }
 
         public int RegionId { get; set; }
+
+        [ForeignKey(nameof(RegionId))]
+        public Region Region { get; set; }
 
         public DateTime TimeStamped { get; set; }
 

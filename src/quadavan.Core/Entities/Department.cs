@@ -12,6 +12,8 @@ namespace quadavan.Entities
 
         public string Name { get; set; }
 
+        public string Notes { get; set; }
+
         public bool ReadOnly { get; set; }
 
         public int? UAGId { get; set; }

@@ -79,6 +79,29 @@ namespace quadavan.Entities
 
         public int? PortNumber { get; set; }
 
+        /// <summary>
+        /// Last status of the device as a video-system listing shows it (event code, status, uid of the status row).
+        /// </summary>
+        public int? EventCode { get; set; }
+
+        public int? Status { get; set; }
+
+        public string StatusUid { get; set; }
+
+        /// <summary>
+        /// Listing columns of WmsDevicesAppService.GetDevicesQuery: zone, action state, pending changes,
+        /// owning MDM and source device.
+        /// </summary>
+        public int? Zone { get; set; }
+
+        public int? ActionState { get; set; }
+
+        public bool? PendingChanges { get; set; }
+
+        public int? MDM { get; set; }
+
+        public int? SourceId { get; set; }
+
         public ICollection<DeviceConfig> DeviceConfigs { get; set; }
 
         /// <summary>

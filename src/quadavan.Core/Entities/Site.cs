@@ -17,5 +17,25 @@ namespace quadavan.Entities
         public string Location { get; set; }
 
         public bool ReadOnly { get; set; }
+
+        public string AuthorizedByOrganization { get; set; }
+
+        public string AuthorizedByName { get; set; }
+
+        public string AuthorizedByTitle { get; set; }
+
+        public string AuthorizedBySignature { get; set; }
+
+        public DateTime? AuthorizedByDate { get; set; }
+
+        public string ReceivedByOrganization { get; set; }
+
+        public string ReceivedByName { get; set; }
+
+        public string ReceivedByTitle { get; set; }
+
+        public string ReceivedBySignature { get; set; }
+
+        public DateTime? ReceivedByDate { get; set; }
     }
 }

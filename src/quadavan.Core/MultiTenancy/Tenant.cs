@@ -16,6 +16,8 @@ namespace quadavan.MultiTenancy
 
         public virtual bool IsInTrialPeriod { get; set; }
 
+        public virtual Payments.SubscriptionPaymentType SubscriptionPaymentType { get; set; }
+
         public virtual Guid? CustomCssId { get; set; }
 
         public virtual Guid? DarkLogoId { get; set; }

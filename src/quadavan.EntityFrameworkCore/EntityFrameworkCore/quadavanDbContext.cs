@@ -55,6 +55,11 @@ namespace quadavan.EntityFrameworkCore
         public virtual DbSet<HistoryLog> HistoryLogs { get; set; }
         public virtual DbSet<RawEvent> RawEvents { get; set; }
         public virtual DbSet<AreaMapping> AreaMapping { get; set; }
+        // The services' access and occupancy reports (003 ReportService).
+        public virtual DbSet<ControllerCredential> ControllerCredentials { get; set; }
+        public virtual DbSet<ControllerAccessGroupMapping> ControllerAccessGroupMappings { get; set; }
+        public virtual DbSet<ControllerCardMellalioGroupMap> ControllerCardMellalioGroupMaps { get; set; }
+        public virtual DbSet<RegionOccupancy> RegionOccupancy { get; set; }
 
         public virtual DbSet<OpenIddictApplication> Applications { get; set; }
         public virtual DbSet<OpenIddictAuthorization> Authorizations { get; set; }

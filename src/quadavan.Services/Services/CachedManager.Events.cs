@@ -107,7 +107,7 @@ namespace quadavan.Services
                 var controllerUid = UidHelper.BuildDeviceUid(DeviceType.Controller, 0, id);
                 using (var db = quadavanServiceDbContext.CreateDbContext())
                 {
-                    return db.DeviceStatuses.Any(s => s.StatusUid == controllerUid && s.EventCode == (int)EventCode.ACU_ServiceModeOn);
+                    return db.DeviceStatuses.Any(s => s.StatusUid == controllerUid && s.EventCode == (int)EventCode.InServiceMode);
                 }
             });
         }

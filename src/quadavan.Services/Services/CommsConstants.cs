@@ -3,26 +3,26 @@ using quadavan.ServiceCore.Shared;
 namespace quadavan.Services
 {
     /// <summary>
-    /// RequestType values of the UmsRequestQueue rows that the send workers drain. The rows are
-    /// written by the data service (019 DataServiceHandler) under the QueueRequestType names:
+    /// RequestType values of the UmsRequestQueue rows that the send workers drain: the
+    /// QueueRequestType values that the data service (019 DataServiceHandler) writes them with,
     /// control actions (DeviceActionMsg) for SendActionWorker, send-configuration requests
     /// (SendConfigMsg) for SendDataWorker, and the in-progress marker that SendDataWorker leaves queued.
     /// </summary>
     internal static class RequestType
     {
-        public const short SendAction = (short)QueueRequestType.ControlActionRequest;
-        public const short DeviceCommand = (short)QueueRequestType.SendConfigRequest;
+        public const short SendAction = (short)QueueRequestType.ControlAction;
+        public const short DeviceCommand = (short)QueueRequestType.SendConfiguration;
         public const short SendConfig = (short)QueueRequestType.SendInProgressMarker;
     }
 
     /// <summary>
-    /// RequestType values of the retrieve and recall rows that RetrieveDataWorker drains (the same
-    /// numbers that the data service queues them under).
+    /// RequestType values of the retrieve and recall rows that RetrieveDataWorker drains: the
+    /// values that the data service queues them with (and RetrieveConfigDataHandler for a retrieve).
     /// </summary>
     internal static class CmdTypeDef
     {
-        public const short RetrieveConfigData = (short)QueueRequestType.RetrieveConfigRequest;
-        public const short RecallStatus = (short)QueueRequestType.RecallStatusRequest;
+        public const short RetrieveConfigData = (short)QueueRequestType.RetrieveConfiguration;
+        public const short RecallStatus = (short)QueueRequestType.RetrieveDeviceStatus;
     }
 
     /// <summary>

@@ -11,6 +11,20 @@ namespace quadavan.Entities.Common
         public DeviceType DeviceType { get; set; }
 
         public bool OnlySelected { get; set; }
+
+        public List<int> ControllerIds { get; set; }
+        public List<int> RegionIds { get; set; }
+        public List<int> DeviceGroups { get; set; }
+        public List<int> DeviceInterlockGroups { get; set; }
+        public List<int> DeviceIoLinkGroups { get; set; }
+        public List<int> OnlySelectedIds { get; set; }
+        public bool ExactMatch { get; set; }
+        public int? RecordId { get; set; }
+        public int? RegionId { get; set; }
+        public string SearchKey { get; set; }
+        public bool isMyCards { get; set; }
+        public string mCustomStr1 { get; set; }
+        public int? OnlineId { get; set; }
     }
 
     public class ListOperationInput : ListCommonInput

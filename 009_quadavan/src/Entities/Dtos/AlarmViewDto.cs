@@ -55,5 +55,7 @@ namespace quadavan.Entities.Dtos
         ///  priority as alarm overlay display treatment,  extara field
         /// </summary>
         public bool PriorityAlarmOverlay { get; set; }
+
+        public bool Uncheck { get; set; }
     }
 }

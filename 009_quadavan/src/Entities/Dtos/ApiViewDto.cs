@@ -16,5 +16,9 @@ namespace quadavan.Entities.Dtos
         public int? RegionId { get; set; }
 
         public bool? Enabled { get; set; }
+
+        public DateTime CreationTime { get; set; }
+        public string IdentityAlias { get; set; }
+        public int Type { get; set; }
     }
 }

@@ -13,5 +13,7 @@ namespace quadavan.Entities.Dtos
     {
         public string DeviceName { get; set; }
         public bool Selected { get; set; }
+
+        public string Email { get; set; }
     }
 }

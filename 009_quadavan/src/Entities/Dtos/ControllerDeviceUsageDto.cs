@@ -4,6 +4,10 @@ namespace quadavan.Entities.Dtos
     {
         public int Id { get; set; }
         public int Address { get; set; }
+
+        public int DeviceId { get; set; }
+        public string Name { get; set; }
+        public int RecordNo { get; set; }
     }
 
     public class ControllerDeviceUsageDto

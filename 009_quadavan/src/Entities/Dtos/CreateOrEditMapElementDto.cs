@@ -27,6 +27,7 @@ namespace quadavan.Entities.Dtos
         public int Rotation { get; set; }
         public string DeviceUid { get; set; }
         public string Text { get; set; }
+        public string Data { get; set; }
         public IconType IconType { get; set; }
         public string IconImage { get; set; }
         public IList<LinkMap> LinkMaps { get; set; }

@@ -51,6 +51,15 @@ namespace quadavan.Entities.Dtos
         /// Nullable, so a record may have no modification time.
         /// </summary>
         public DateTime? LastModified { get; set; }
+
+        // Read by the services' assigned-credentials report (003 ReportService).
+        public ControllerCardStatus ControllerCardStatus { get; set; }
+
+        public ControllerCredentialType CredentialType { get; set; }
+
+        public string ReussiId { get; set; }
+
+        public bool UAGLinked { get; set; }
     }
 
     public class ControllerUsersDto : EntityDto

@@ -48,6 +48,24 @@ namespace quadavan.Entities.Dtos
         public string PinCode { get; set; }
 
         public string ControllerName { get; set; }
+
+        /// <summary>
+        /// The row as the device listing of WmsDevicesAppService.GetDevicesQuery projects it.
+        /// DeviceType and IsEnabled are the same values as Type and Enabled.
+        /// </summary>
+        public int? Zone { get; set; }
+        public string SerialNumber { get; set; }
+        public string Description { get; set; }
+        public DeviceType DeviceType { get => Type; set => Type = value; }
+        public bool? IsEnabled { get => Enabled; set => Enabled = value; }
+        public int? ActionState { get; set; }
+        public bool? PendingChanges { get; set; }
+        public int? MDM { get; set; }
+        public string configurationData { get; set; }
+        public int? SourceId { get; set; }
+        public int? RecordNo { get; set; }
+
+        public string IsSelected { get; set; }
     }
 
     /// <summary>

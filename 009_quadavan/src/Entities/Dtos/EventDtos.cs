@@ -17,6 +17,28 @@ namespace quadavan.Entities.Dtos
         public bool Selected { get; set; }
 
         public string EventText { get; set; }
+
+        public bool AckRequired { get; set; }
+        public bool AlarmMonitor { get; set; }
+        public int Color { get; set; }
+        public int ConfirmationTimer { get; set; }
+        public string CustomText { get; set; }
+        public int DeviceId { get; set; }
+        public bool EmailOnEvent { get; set; }
+        public bool Flashing { get; set; }
+        public bool FollowUpAckRequired { get; set; }
+        public string Icon { get; set; }
+        public bool LogToHistory { get; set; }
+        public bool OutputToApi { get; set; }
+        public bool PersistentAlarm { get; set; }
+        public int Priority { get; set; }
+        public bool PriorityAlarmOverlay { get; set; }
+        public bool PushNotification { get; set; }
+        public string ResetList { get; set; }
+        public bool RestoralRequired { get; set; }
+        public bool RestoredType { get; set; }
+        public bool RetainInStatus { get; set; }
+        public int? TenantId { get; set; }
     }
 
     public class EventCatDto : EntityDto
@@ -72,6 +94,11 @@ namespace quadavan.Entities.Dtos
         public string Data { get; set; }
 
         public bool PersistentAlarm { get; set; }
+
+        public int ConfirmationTimer { get; set; }
+        public int DeviceId { get; set; }
+        public int DeviceType { get; set; }
+        public int? TenantId { get; set; }
     }
 
     public class CreateOrEditEventCatDto : EntityDto<int?>

@@ -46,6 +46,42 @@ namespace quadavan.Entities.Dtos
         public string Filter { get; set; }
 
         public bool OnlySelected { get; set; }
+
+        public int? RegionId { get; set; }
+        public string ResponseIdFilter { get; set; }
+        public string TextFilter { get; set; }
+        public List<int> SelectionList { get; set; }
+        public List<int> ControllerIds { get; set; }
+        public int? SiteId { get; set; }
+        public bool AllSelected { get; set; }
+        public IList<string> Statuses { get; set; }
+        public string NameFilter { get; set; }
+        public string NotesFilter { get; set; }
+        public bool ExactMatch { get; set; }
+        public string Keyword { get; set; }
+        public int? SearchId { get; set; }
+        public bool isMyCardHolders { get; set; }
+        public List<int> SelectedItems { get; set; }
+        public bool IncludeDeleted { get; set; }
+        public bool? Filter_Active { get; set; }
+        public bool? Filter_Deactivated { get; set; }
+        public bool? Filter_Expires { get; set; }
+        public bool? Filter_Visitorrecord { get; set; }
+        public string Filter_Firstname { get; set; }
+        public string Filter_Lastname { get; set; }
+        public string Filter_FirstName { get; set; }
+        public string Filter_LastName { get; set; }
+        public string Filter_Email { get; set; }
+        public string Filter_Employeenumber { get; set; }
+        public string Filter_Notificationemail { get; set; }
+        public string Filter_Cardholdertype { get; set; }
+        public string Filter_Status { get; set; }
+        public DateTime? Filter_Start { get; set; }
+        public DateTime? Filter_End { get; set; }
+        public DateTime? Filter_TimeStart { get; set; }
+        public DateTime? Filter_TimeEnd { get; set; }
+        public string Filter_CurrentCredential { get; set; }
+        public string Filter_HasThisCredential { get; set; }
     }
 
     public class GetControllerLinkInput : GetAllWmsCommonsInput

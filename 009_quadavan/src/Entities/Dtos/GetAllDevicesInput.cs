@@ -67,6 +67,25 @@ namespace quadavan.Entities.Dtos
     public class GetWmsDevicesInput : GetWmsDevicesInputBase
     {
         public DeviceType DeviceTypeFilter { get; set; }
+        public string SearchString { get; set; }
+        public List<int> RegionsFilter { get; set; }
+        public DeviceTypeFilterEnum? TypeFilter { get; set; }
+        public List<int> AssignedRegions { get; set; }
+        public bool FilterByKeypadRegion { get; set; }
+        public List<int?> ParentControllerAddress { get; set; }
+        public string HolidayUid { get; set; }
+        public string TimezoneUid { get; set; }
+        public bool? master { get; set; }
+    }
+
+    /// <summary>
+    /// Which controllers a controller listing keeps (GetWmsDevicesInput.TypeFilter).
+    /// </summary>
+    public enum DeviceTypeFilterEnum
+    {
+        ControllerType = 0,
+        ControllerEnrolled = 1,
+        ControllerServiceCard = 2
     }
 
     /// <summary>

@@ -14,5 +14,12 @@ namespace quadavan.Entities.Dtos
     public class RegionAssignedDeviceCountDto
     {
         public IList<RegionControllerAssignedCount> RegionControllerAssigneds { get; set; }
+
+        public int AllAvailbleDevicesCount { get; set; }
+        public List<RegionControllerAssignedCount> Result { get; set; }
+        public int SitesCount { get; set; }
+        public int TotalSelectedItems { get; set; }
+        public List<int> availableIdList { get; set; }
+        public List<int> selectedIdList { get; set; }
     }
 }

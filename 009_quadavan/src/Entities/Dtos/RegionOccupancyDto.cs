@@ -21,6 +21,9 @@ namespace quadavan.Entities.Dtos
         public bool Selected { get; set; }
         public int RegionId { get; set; }
         public string DoorName { get; set; }
+        public string Region { get; set; }
+        public string CardholderEmployeeId { get; set; }
+        public string Department { get; set; }
     }
 
     /// <summary>

@@ -1,3 +1,4 @@
+using System;
 using Abp.Application.Services.Dto;
 using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;
@@ -38,6 +39,16 @@ namespace quadavan.Entities.Dtos
         public string Contact { get; set; }
         public IList<int> AssignedDeviceIds { get; set; }
         public bool Selected { get; set; }
+        public string AuthorizedByOrganization { get; set; }
+        public string AuthorizedByName { get; set; }
+        public string AuthorizedByTitle { get; set; }
+        public bool AuthorizedBySignature { get; set; }
+        public DateTime? AuthorizedByDate { get; set; }
+        public string ReceivedByOrganization { get; set; }
+        public string ReceivedByName { get; set; }
+        public string ReceivedByTitle { get; set; }
+        public bool ReceivedBySignature { get; set; }
+        public DateTime? ReceivedByDate { get; set; }
     }
 
     /// <summary>

@@ -48,6 +48,8 @@ namespace quadavan.Entities.Dtos
         public string UagName { get; set; }
         public string ControllerName { get; set; }
         public string AssignedMellalioName { get; set; }
+        // Read by the services' UAG summary report (003 ReportService.GetUagRecords).
+        public string CardholderName { get; set; }
     }
 
     // API DTOs

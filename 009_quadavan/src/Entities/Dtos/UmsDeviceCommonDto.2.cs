@@ -28,6 +28,7 @@ namespace quadavan.Entities.Dtos
         /// ExactMatched tells an exact match apart from a partial one in search results.
         /// </summary>
         public bool ExactMatched { get; set; }
+        public string CallerID { get; set; }
     }
 
     /// <summary>

@@ -11,7 +11,6 @@ using quadavan.Entities;
 using quadavan.Entities.Dtos;
 using quadavan.Service;
 using quadavan.ServiceCore.Shared;
-using quadavan.ServiceDistribution;
 using quadavan.Authorization;
 
 namespace quadavan.LordaVo.ExternalAPIs

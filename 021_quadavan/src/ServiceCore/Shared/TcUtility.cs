@@ -45,7 +45,7 @@ namespace quadavan.ServiceCore.Shared
             return !string.IsNullOrEmpty(serialNo) && serialNo.StartsWith("291");
         }
 
-        public static (int, int) ExtractIdAndPath(string data)
+        public static (int id, int path) ExtractIdAndPath(string data)
         {
             string[] columns = data.Trim('\"').Split(':');
             int deviceId = 0;

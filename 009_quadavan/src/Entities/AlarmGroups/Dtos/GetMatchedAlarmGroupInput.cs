@@ -18,5 +18,7 @@ namespace quadavan.Entities.AlarmGroups.Dtos
 
         public uint Options { get; set; }
         public uint Menus { get; set; }
+        public uint DeviceFlags { get; set; }
+        public int AssignedAreaNo { get; set; }
     }
 }

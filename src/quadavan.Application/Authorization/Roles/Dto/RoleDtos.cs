@@ -38,5 +38,7 @@ namespace quadavan.Authorization.Roles.Dto
     public class CreateOrUpdateRoleInput
     {
         public RoleEditDto Role { get; set; }
+
+        public List<string> GrantedPermissionNames { get; set; }
     }
 }

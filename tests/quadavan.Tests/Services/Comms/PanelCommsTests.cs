@@ -1,0 +1,409 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Text.Json;
+using System.Threading;
+using System.Threading.Tasks;
+using Abp;
+using Abp.Dependency;
+using Abp.Modules;
+using Microsoft.Extensions.Configuration;
+using quadavan.Configuration;
+using quadavan.DeviceControls;
+using quadavan.Entities;
+using quadavan.EntityFrameworkCore;
+using quadavan.Firmware;
+using quadavan.ServiceCore.Api;
+using quadavan.ServiceCore.Ipc;
+using quadavan.ServiceCore.Messages;
+using quadavan.ServiceCore.Shared;
+using quadavan.Services;
+using RabbitMQ.Client;
+using RabbitMQ.Client.Events;
+using Xunit;
+
+namespace quadavan.Tests.Services.Comms
+{
+    [CollectionDefinition(Name, DisableParallelization = true)]
+    public class PanelCommsCollection : ICollectionFixture<PanelCommsFixture>
+    {
+        public const string Name = "Panel comms (IocManager.Instance)";
+    }
+
+    /// <summary>
+    /// Starts the services module on IocManager.Instance, as the comms host does, on a database of
+    /// its own (made anew), once for the tests of the collection.
+    /// </summary>
+    public sealed class PanelCommsFixture : IDisposable
+    {
+        public const string ConnectionString = "Host=localhost;Database=quadavan_comms_tests;Username=quadavan;Password=quadavan";
+
+        private readonly AbpBootstrapper _bootstrapper;
+
+        public PanelCommsFixture()
+        {
+            // quadavanServiceDbContext.CreateDbContext reads the connection string from the host's settings file
+            Environment.SetEnvironmentVariable("DOTNET_ENVIRONMENT", "CommsTests");
+            File.WriteAllText(Path.Combine(AppContext.BaseDirectory, "appsettings.CommsTests.json"),
+                JsonSerializer.Serialize(new { ConnectionStrings = new { Default = ConnectionString } }));
+            quadavanDbContextConfigurer.DatabaseType = "PostgreSQL";
+            _bootstrapper = AbpBootstrapper.Create<CommsTestModule>();
+            _bootstrapper.Initialize();
+            using var db = quadavanServiceDbContext.CreateDbContext();
+            db.Database.EnsureDeleted();
+            db.Database.EnsureModelCreated();
+        }
+
+        public void Dispose()
+        {
+            _bootstrapper.Dispose();
+        }
+    }
+
+    /// <summary>
+    /// The comms jobs of the panel service against the panel stand-in (stubs/PanelStandIn, started
+    /// on a free port for each test, password 1234): connect, remote control, queued device
+    /// actions, status recall, and the firmware store behind the S3 stand-in. What the service
+    /// reports goes to the event workers' topics, which the test reads from the local RabbitMQ.
+    /// </summary>
+    [Collection(PanelCommsCollection.Name)]
+    public class PanelCommsTests : IDisposable
+    {
+        private const string PanelPassword = "1234";
+
+        private readonly Process _panel;
+        private readonly BlockingCollection<string> _panelOutput = new BlockingCollection<string>();
+        private readonly int _port;
+        private readonly PanelService _panelService;
+        private readonly List<int> _controllers = new List<int>();
+
+        public PanelCommsTests(PanelCommsFixture fixture)
+        {
+            Environment.SetEnvironmentVariable("DOTNET_ENVIRONMENT", "CommsTests");
+            _port = FreePort();
+            _panel = Process.Start(new ProcessStartInfo("dotnet", $"\"{Path.Combine(AppContext.BaseDirectory, "PanelStandIn.dll")}\" --port {_port} --password {PanelPassword}")
+            { RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false });
+            _panel.OutputDataReceived += (_, e) => { if (e.Data != null) _panelOutput.Add(e.Data); };
+            _panel.BeginOutputReadLine();
+            WaitForLine("listening");
+
+            _panelService = new PanelService(IocManager.Instance.Resolve<IServiceResourceManager>(), IocManager.Instance.Resolve<IAppConfigurationAccessor>());
+        }
+
+        [Fact]
+        public async Task Connecting_to_a_controller_at_its_address_brings_it_online()
+        {
+            using var bus = await EventBus.WatchAsync();
+            int controllerId = AddController(PanelPassword);
+
+            await _panelService.StartConnection(controllerId);
+
+            WaitFor(() => _panelService.GetCommsConnection(controllerId)?.IsOnline() == true);
+            Assert.Contains(bus.Events(), e => e.ControllerId == controllerId && e.EventCode == EventCode.EvPanelConnected);
+        }
+
+        [Fact]
+        public async Task A_wrong_password_leaves_the_controller_offline_with_the_reason()
+        {
+            using var bus = await EventBus.WatchAsync();
+            int controllerId = AddController("9999");
+
+            await _panelService.StartConnection(controllerId);
+
+            var refused = bus.WaitFor(e => e.ControllerId == controllerId && e.EventCode == EventCode.EvPanelNotConnected);
+            Assert.Equal("Open connection: Command failed", refused.EventInfoData.OtherInfo);
+            Assert.False(_panelService.GetCommsConnection(controllerId).IsOnline());
+        }
+
+        [Fact]
+        public async Task Remote_control_unlocks_and_locks_a_door_and_the_panel_reports_the_change()
+        {
+            int controllerId = await ConnectAsync();
+            using var bus = await EventBus.WatchAsync();
+
+            await _panelService.ProcessRequestAsync(Request(IpcMsgType.RemoteControl,
+                new DeviceCommandAction { ControlCommand = ControlCommand.DoorOpen, DeviceUid = UidHelper.BuildDeviceUid(DeviceType.Door, controllerId, 3) }));
+            WaitForLine("Door 3 unlocked");
+            // the panel's change of state (DoorUnlocked, 134) goes on to the event workers as sent
+            var cos = bus.WaitForCos(controllerId);
+            Assert.Equal(134, ByteArrayUtils.ConvertHexStringToByteArray(cos.Payload)[11]);
+
+            await _panelService.ProcessRequestAsync(Request(IpcMsgType.RemoteControl,
+                new DeviceCommandAction { ControlCommand = ControlCommand.DoorClose, DeviceUid = UidHelper.BuildDeviceUid(DeviceType.DoorA, controllerId, 3) }));
+            WaitForLine("Door 3 locked");
+        }
+
+        [Fact]
+        public async Task Queued_device_actions_are_sent_when_the_action_worker_starts()
+        {
+            int controllerId = await ConnectAsync();
+            string panelUid = UidHelper.BuildDeviceUid(DeviceType.Panel, 0, controllerId);
+            // queued as the data service queues a DeviceActionRequest
+            using (var db = quadavanServiceDbContext.CreateDbContext())
+            {
+                db.RequestQueues.Add(new RequestQueue
+                {
+                    DeviceUid = panelUid,
+                    RequestType = (short)QueueRequestType.ControlAction,
+                    RequestInfo = JsonSerializer.Serialize(new DeviceActionMsg
+                    {
+                        ControllerId = controllerId,
+                        TimeStamped = DateTime.UtcNow.Ticks,
+                        Actions = new List<DeviceCommandAction>
+                        {
+                            new DeviceCommandAction { ControlCommand = ControlCommand.DoorOpen, DeviceUid = UidHelper.BuildDeviceUid(DeviceType.Door, controllerId, 4) }
+                        }
+                    })
+                });
+                db.SaveChanges();
+            }
+
+            // as PanelCommsServiceClient.StartActionWorkerAsync asks
+            await _panelService.ProcessRequestAsync(Request(IpcMsgType.SendDeviceAction,
+                new DeviceCommandAction { ControlCommand = ControlCommand.None, DeviceUid = UidHelper.BuildDeviceUid(DeviceType.StartCommsWorker, controllerId, 0) }));
+
+            WaitForLine("Door 4 unlocked");
+            WaitFor(() => { using var db = quadavanServiceDbContext.CreateDbContext(); return !db.RequestQueues.Any(r => r.DeviceUid == panelUid); });
+        }
+
+        [Fact]
+        public async Task Recalling_a_door_status_reports_what_the_panel_holds()
+        {
+            int controllerId = await ConnectAsync();
+            await _panelService.ProcessRequestAsync(Request(IpcMsgType.RemoteControl,
+                new DeviceCommandAction { ControlCommand = ControlCommand.DoorOpen, DeviceUid = UidHelper.BuildDeviceUid(DeviceType.Door, controllerId, 2) }));
+            WaitForLine("Door 2 unlocked");
+            string doorUid = UidHelper.BuildDeviceUid(DeviceType.NacDoor, controllerId, 2);
+            // queued as the data service queues a status recall
+            using (var db = quadavanServiceDbContext.CreateDbContext())
+            {
+                db.RequestQueues.Add(new RequestQueue
+                {
+                    DeviceUid = UidHelper.BuildDeviceUid(DeviceType.Panel, 0, controllerId),
+                    RequestType = (short)QueueRequestType.RetrieveDeviceStatus,
+                    RequestInfo = JsonSerializer.Serialize(new RetrieveDeviceMsg { StartUid = doorUid })
+                });
+                db.SaveChanges();
+            }
+            using var bus = await EventBus.WatchAsync();
+
+            await _panelService.ProcessRequestAsync(Request(IpcMsgType.RecallDeviceStatus,
+                new RetrieveDeviceMsg { StartUid = UidHelper.BuildDeviceUid(DeviceType.Recall, controllerId, 0) }));
+
+            var unlocked = bus.WaitFor(e => e.DeviceUid == doorUid && (e.EventCode == EventCode.DoorUnlocked || e.EventCode == EventCode.DoorLocked));
+            Assert.Equal(EventCode.DoorUnlocked, unlocked.EventCode);
+        }
+
+        [Fact]
+        public async Task The_firmware_store_lists_and_hands_out_the_files_of_its_folder()
+        {
+            var folder = Directory.CreateTempSubdirectory("firmware").FullName;
+            Directory.CreateDirectory(Path.Combine(folder, "firmware"));
+            var image = Encoding.ASCII.GetBytes("TS1016 image 10.1.900002");
+            File.WriteAllBytes(Path.Combine(folder, "firmware", "ts1016-10.1.900002.bin"), image);
+            File.WriteAllText(Path.Combine(folder, "firmware", "firmware.json"), JsonSerializer.Serialize(new FirmwareRepoJson
+            {
+                firmware_list = new List<FirmwareInfo>
+                {
+                    new FirmwareInfo { version = "10.1.900002", firmware_type = FirmwareType.TS1016, path = "ts1016-10.1.900002.bin" },
+                    new FirmwareInfo { version = "1.0", firmware_type = FirmwareType.TS1053, path = "ts1053-1.0.bin" },
+                }
+            }));
+            int s3Port = FreePort();
+            using var store = new S3StandIn.ObjectStore(folder, s3Port);
+            using var cts = new CancellationTokenSource();
+            _ = store.RunAsync(cts.Token);
+            var settings = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string>
+            {
+                ["S3Firmware:ServiceUrl"] = $"http://127.0.0.1:{s3Port}",
+                ["S3Firmware:BucketName"] = "firmware",
+            }).Build();
+            var s3Service = new S3ClientService(new ConfigurationAccessor(settings));
+            await s3Service.RunAsync();
+
+            // as the panel service's action worker and the web host ask for them, over the firmware queue
+            var firmwares = await FirmwareServiceClient.GetAvailableFirmwaresAsync(FirmwareType.TS1016);
+            var content = await FirmwareServiceClient.FetchFirmwareContentAsync(Assert.Single(firmwares).path);
+
+            Assert.Equal(image, Convert.FromBase64String(content));
+            cts.Cancel();
+        }
+
+        #region Helpers
+
+        private int AddController(string securityPassword)
+        {
+            using var db = quadavanServiceDbContext.CreateDbContext();
+            var device = new Device { Type = DeviceType.Controller, Name = "Controller", Enabled = true, IPAddress = "127.0.0.1", PortNumber = _port };
+            db.Devices.Add(device);
+            db.SaveChanges();
+            device.DeviceUid = UidHelper.BuildDeviceUid(DeviceType.Controller, 0, device.Id);
+            db.DeviceConfigs.Add(new DeviceConfig
+            {
+                DeviceId = device.Id,
+                ConfigData = JsonSerializer.Serialize(new EnrollmentConfig { CommsType = ControllerCommsType.TcpClient, SecurityPassword = securityPassword })
+            });
+            db.SaveChanges();
+            _controllers.Add(device.Id);
+            return device.Id;
+        }
+
+        private async Task<int> ConnectAsync()
+        {
+            int controllerId = AddController(PanelPassword);
+            await _panelService.StartConnection(controllerId);
+            WaitFor(() => _panelService.GetCommsConnection(controllerId)?.IsOnline() == true);
+            return controllerId;
+        }
+
+        private static byte[] Request<T>(IpcMsgType type, T body)
+        {
+            return Encoding.UTF8.GetBytes(JsonSerializer.Serialize(new IpcMsg<T>((int)type) { Body = body }));
+        }
+
+        private void WaitForLine(string text)
+        {
+            var sw = Stopwatch.StartNew();
+            while (sw.Elapsed < TimeSpan.FromSeconds(20))
+            {
+                if (_panelOutput.TryTake(out var line, 500) && line.Contains(text))
+                    return;
+            }
+            Assert.Fail($"the panel stand-in did not say \"{text}\"");
+        }
+
+        private static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        private static void WaitFor(Func<bool> condition)
+        {
+            var sw = Stopwatch.StartNew();
+            while (!condition() && sw.Elapsed < TimeSpan.FromSeconds(20)) Thread.Sleep(100);
+            Assert.True(condition());
+        }
+
+        public void Dispose()
+        {
+            foreach (var controllerId in _controllers)
+            {
+                _panelService.GetCommsConnection(controllerId)?.StopConnection();
+            }
+            if (_panel != null && !_panel.HasExited) _panel.Kill();
+        }
+
+        private sealed class ConfigurationAccessor : IAppConfigurationAccessor
+        {
+            public ConfigurationAccessor(IConfigurationRoot configuration) => Configuration = configuration;
+
+            public IConfigurationRoot Configuration { get; }
+        }
+
+        /// <summary>
+        /// Reads what the comms code publishes for the event workers (topic event.{worker}.cos).
+        /// </summary>
+        private sealed class EventBus : IDisposable
+        {
+            private readonly IConnection _connection;
+            private readonly IChannel _channel;
+            private readonly BlockingCollection<IpcMsg<EventMsg>> _messages = new BlockingCollection<IpcMsg<EventMsg>>();
+            private readonly List<IpcMsg<EventMsg>> _seen = new List<IpcMsg<EventMsg>>();
+
+            private EventBus(IConnection connection, IChannel channel)
+            {
+                _connection = connection;
+                _channel = channel;
+            }
+
+            public static async Task<EventBus> WatchAsync()
+            {
+                var connection = await new ConnectionFactory { HostName = "localhost" }.CreateConnectionAsync();
+                var channel = await connection.CreateChannelAsync();
+                await channel.ExchangeDeclareAsync(RmqSettings.ExchangeName.Topic, ExchangeType.Topic, durable: true);
+                var queue = await channel.QueueDeclareAsync("", durable: false, exclusive: true, autoDelete: true);
+                await channel.QueueBindAsync(queue.QueueName, RmqSettings.ExchangeName.Topic, "event.#");
+                var bus = new EventBus(connection, channel);
+                var consumer = new AsyncEventingBasicConsumer(channel);
+                consumer.ReceivedAsync += (_, ea) =>
+                {
+                    bus._messages.Add(JsonSerializer.Deserialize<IpcMsg<EventMsg>>(Encoding.UTF8.GetString(ea.Body.ToArray())));
+                    return Task.CompletedTask;
+                };
+                await channel.BasicConsumeAsync(queue.QueueName, autoAck: true, consumer: consumer);
+                return bus;
+            }
+
+            private IpcMsg<EventMsg> Next(Func<IpcMsg<EventMsg>, bool> match)
+            {
+                var found = _seen.FirstOrDefault(match);
+                var sw = Stopwatch.StartNew();
+                while (found == null && sw.Elapsed < TimeSpan.FromSeconds(20))
+                {
+                    if (_messages.TryTake(out var msg, 500))
+                    {
+                        _seen.Add(msg);
+                        if (match(msg)) found = msg;
+                    }
+                }
+                Assert.NotNull(found);
+                return found;
+            }
+
+            /// <summary>The events raised so far (RaiseEventAsync: an EventCosInfo).</summary>
+            public IList<EventCosInfo> Events()
+            {
+                while (_messages.TryTake(out var msg, 1000)) _seen.Add(msg);
+                return _seen.Where(m => m.Header.MessageType == (int)IpcEvents.IED_EVENT_CALLED_MSG)
+                    .Select(m => JsonSerializer.Deserialize<EventCosInfo>(m.Body.EventInfo)).ToList();
+            }
+
+            public EventCosInfo WaitFor(Func<EventCosInfo, bool> match)
+            {
+                var msg = Next(m => m.Header.MessageType == (int)IpcEvents.IED_EVENT_CALLED_MSG
+                    && match(JsonSerializer.Deserialize<EventCosInfo>(m.Body.EventInfo)));
+                return JsonSerializer.Deserialize<EventCosInfo>(msg.Body.EventInfo);
+            }
+
+            /// <summary>A controller's change-of-state packet as the connection passes it on (a CommsMsg).</summary>
+            public CommsMsg WaitForCos(int controllerId)
+            {
+                var msg = Next(m => m.Header.MessageType == (int)IpcEvents.IED_EVENT_CODE_REPORT_MSG
+                    && JsonSerializer.Deserialize<CommsMsg>(m.Body.EventInfo).ControllerId == controllerId);
+                return JsonSerializer.Deserialize<CommsMsg>(msg.Body.EventInfo);
+            }
+
+            public void Dispose()
+            {
+                _channel.Dispose();
+                _connection.Dispose();
+            }
+        }
+
+        #endregion
+    }
+
+    [DependsOn(typeof(quadavanServiceModule), typeof(quadavanEntityFrameworkCoreModule))]
+    public class CommsTestModule : AbpModule
+    {
+        public CommsTestModule(quadavanEntityFrameworkCoreModule entityFrameworkCoreModule)
+        {
+            entityFrameworkCoreModule.SkipDbSeed = true;
+        }
+
+        public override void PreInitialize()
+        {
+            Configuration.DefaultNameOrConnectionString = PanelCommsFixture.ConnectionString;
+        }
+    }
+}
