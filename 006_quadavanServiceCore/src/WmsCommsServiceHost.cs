@@ -13,7 +13,6 @@ using System.Threading.Tasks;
 using quadavan.Firmware;
 using quadavan.Services;
 using quadavan.ServiceCore;
-using quadavan.ServiceCore.Configuration;
 using quadavan.ServiceCore.Messages;
 using quadavan.ServiceCore.Shared;
 

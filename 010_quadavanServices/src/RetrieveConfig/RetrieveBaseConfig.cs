@@ -5,8 +5,6 @@ using Abp.Extensions;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using System.Net.Sockets;
-using quadavan.Application.Shared.Dto.LibraryOperator;
-using quadavan.Application.Shared.Dto.LibraryOperator.Device;
 using quadavan.Entities;
 using quadavan.EntityFrameworkCore;
 using quadavan.ServiceCore.Api;

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using quadavan.ServiceCore;
 using quadavan.ServiceCore.Shared;
-using quadavan.ServiceCore.Shared.EventManagement;
 
 namespace quadavan.Services.RetrieveConfig
 {

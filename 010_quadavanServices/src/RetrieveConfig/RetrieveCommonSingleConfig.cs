@@ -7,17 +7,11 @@ using System.Text.Unicode;
 using System.Threading.Tasks;
 using Microsoft.EntityFrameworkCore;
 using SharpCompress.Compressors.Xz;
-using quadavan.Core.Commons;
-using quadavan.Core.Constants;
-using quadavan.Core.Services.RetrieveConfig.Common;
 using quadavan.EntityFrameworkCore;
-using quadavan.Application.Shared.UPnP;
 using quadavan.Entities;
 using quadavan.ServiceCommon;
 using quadavan.ServiceCore.Shared;
 using quadavan.ServiceCommon.Shared;
-using quadavan.ServiceCore.Shared.Events;
-using quadavan.ServiceCore.Shared.Events.Plugins;
 using Device = quadavan.Entities.Device;
 
 namespace quadavan.Services.RetrieveConfig;

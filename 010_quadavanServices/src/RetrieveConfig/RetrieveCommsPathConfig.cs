@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Text.Json;
 using quadavan.Core.Shared;
-using quadavan.ServiceCore.Factory;
 using quadavan.ServiceCore.Shared;
 using static quadavan.ServiceCore.Shared.TecomProtocol;
 

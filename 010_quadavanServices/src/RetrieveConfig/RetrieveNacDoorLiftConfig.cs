@@ -1,5 +1,4 @@
 using Microsoft.EntityFrameworkCore;
-using quadavan.ControllerManager.Infrastructure.Helpers;
 using quadavan.Entities;
 using quadavan.ServiceCore.Messages;
 using quadavan.ServiceCore.Shared;

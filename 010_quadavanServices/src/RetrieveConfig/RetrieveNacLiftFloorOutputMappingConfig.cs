@@ -1,7 +1,6 @@
 using GalbevexProtocol = quadavan.ServiceCore.Shared.TecomProtocol;
 using Microsoft.EntityFrameworkCore;
 using quadavan.Entities;
-using quadavan.GenericRule;
 using quadavan.ServiceCore.Shared;
 using static quadavan.ServiceCore.Shared.TecomProtocol;
 using System.Text.Json;

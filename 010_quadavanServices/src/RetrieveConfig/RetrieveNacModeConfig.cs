@@ -1,4 +1,3 @@
-using quadavan.Document;
 using quadavan.Services;
 using quadavan.ServiceCore.Api;
 using quadavan.ServiceCore.Shared;

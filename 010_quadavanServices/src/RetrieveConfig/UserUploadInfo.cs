@@ -1,7 +1,6 @@
 using System.Security.Cryptography;
 using System.Text.Json;
 using quadavan.Application.Shared;
-using quadavan.Core.Domain.Devices;
 using quadavan.Services.Devices;
 using quadavan.Services.PanelProfiles;
 using quadavan.Services.SiteUploadInfo;

@@ -2,14 +2,11 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using quadavan.ServiceCore;
 using quadavan.Entities;
-using quadavan.EntityFrameworkCore.EntityFrameworkCore;
 using quadavan.ServiceCore.Api;
 using quadavan.ServiceCore.Messages;
 using quadavan.Services.RetrieveConfig;
 using quadavan.ServiceCore.Shared;
-using static quadavan.ServiceCore.Shared.EnumHelper;
 using static quadavan.ServiceCore.Shared.TecomProtocol;
-using quadavan.ServiceCore.Classes;
 namespace quadavan.Services.SendConfig;
 
 /// <summary>

@@ -1,7 +1,6 @@
 using Microsoft.Extensions.Logging;
 using quadavan.ServiceCore;
 using quadavan.Entities;
-using quadavan.EntityFrameworkCore.EntityFrameworkCore;
 using quadavan.ServiceCore.Api;
 using quadavan.ServiceCore.Messages;
 using quadavan.Services.RetrieveConfig;

@@ -3,7 +3,6 @@ using Microsoft.Extensions.Logging;
 using System.Text.Json;
 using quadavan.ServiceCore;
 using quadavan.Entities;
-using quadavan.EntityFrameworkCore.EntityFrameworkCore;
 using quadavan.ServiceCore.Messages;
 using quadavan.Services.RetrieveConfig;
 using quadavan.ServiceCore.Shared;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Text.Json;
 using System.Threading.Tasks;
 using quadavan.ServiceCore.Shared;
-using quadavan.ServiceCore.Shared.Logger;
 using quadavan.Services.RetrieveConfig;
 
 namespace quadavan.Services.SendConfig
