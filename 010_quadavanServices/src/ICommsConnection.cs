@@ -27,5 +27,7 @@ namespace quadavan.Services
         Task SetConnectionInfo(IConnectionInfo connectionInfo);
         IConnectionInfo GetConnectionInfo();
         Task UpdateLicenseStatusAsync();
+        bool HasMultiMellalio();
+        long? GetGroupCodeA(IList<long?> groupBits);
     }
 }

@@ -78,7 +78,7 @@ public class AutoActionService : UmsServiceBase, IAutoActionService, ILordaVoSer
 
     public AutoActionService(ILogger<AutoActionService> logger, 
         IServiceResourceManager serviceResourceManager, ICardholderActivityService cardholderActivityService, 
-        ICredentialsExpiryService credentialsExpiryService, IAutomationActivityService automationActivityService) : base("quadavan.AutoActionService", true)
+        ICredentialsExpiryService credentialsExpiryService, IAutomationActivityService automationActivityService) : base("quadavan.AutoActionService", true, "notification.event", RabbitMQ.Client.ExchangeType.Fanout)
     {   
         _logger = logger;
         

@@ -152,7 +152,7 @@ namespace quadavan
 
         protected async Task<IReadOnlyList<Permission>> GetAllLicensedPermissions(ILicenseAppService licenseAppService, IRepository<Role> roleRepository, IRepository<Abp.Authorization.Users.UserRole, long> userRoleRepository)
         {
-            var permissions = PermissionManager.GetAllPermissions(tenancy: true);
+            var permissions = PermissionManager.GetAllPermissions(tenancyFilter: true);
             List<Permission> licensedPermissions = new List<Permission>();
 
             var licInfo = await licenseAppService.GetLicenseInfo();

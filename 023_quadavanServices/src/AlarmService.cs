@@ -37,7 +37,7 @@ namespace quadavan.Services
         private readonly ICachedManager _cachedManager = CachedManager.Instance;
 
         public AlarmService(ILogger<AlarmService> logger)
-            : base("quadavan.AlarmServiceQueue", true)
+            : base("quadavan.AlarmServiceQueue", true, "alarm.request")
         {
             _logger = logger;
             _checkLicenseTimer = new System.Threading.Timer(OnIdleTimer, null, CheckInterval, 0);

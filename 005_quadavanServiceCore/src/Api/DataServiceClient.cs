@@ -28,9 +28,9 @@ public class DataServiceClient : CommonServiceClient
             }
         };
 
-        // All requests in this class share "dataservice.request". The receiver tells them apart by
+        // All requests in this class share the data service queue (019 WmsPlusDataService). The receiver tells them apart by
         // MsgIpcType, Model and RequestCommand.
-        return SendRpcMessageAsync("dataservice.request", JsonSerializer.Serialize(msg));
+        return SendRequestMessageAsync("quadavan.DataServiceQueue", JsonSerializer.Serialize(msg));
     }
 
     #endregion
@@ -57,7 +57,7 @@ public class DataServiceClient : CommonServiceClient
                 DataInfo = data
             }
         };
-        return SendRpcMessageAsync("dataservice.request", JsonSerializer.Serialize(msg));
+        return SendRequestMessageAsync("quadavan.DataServiceQueue", JsonSerializer.Serialize(msg));
     }
 
     /// <summary>
@@ -168,7 +168,7 @@ public class DataServiceClient : CommonServiceClient
             }
         };
 
-        return SendRpcMessageAsync("dataservice.request", JsonSerializer.Serialize(msg));
+        return SendRequestMessageAsync("quadavan.DataServiceQueue", JsonSerializer.Serialize(msg));
     }
 
     /// <summary>
@@ -215,7 +215,7 @@ public class DataServiceClient : CommonServiceClient
                 Technology = 0
             }
         };
-        return SendRpcMessageAsync("dataservice.request", JsonSerializer.Serialize(msg));
+        return SendRequestMessageAsync("quadavan.DataServiceQueue", JsonSerializer.Serialize(msg));
 
     }
 
@@ -229,7 +229,7 @@ public class DataServiceClient : CommonServiceClient
                 Technology = cardTechnology
             }
         };
-        return SendRpcMessageAsync("dataservice.request", JsonSerializer.Serialize(msg));
+        return SendRequestMessageAsync("quadavan.DataServiceQueue", JsonSerializer.Serialize(msg));
     }
 
 
@@ -244,6 +244,6 @@ public class DataServiceClient : CommonServiceClient
                 DataInfo = tenantId.ToString()
             }
         };
-        return SendRpcMessageAsync("dataservice.request", JsonSerializer.Serialize(msg));
+        return SendRequestMessageAsync("quadavan.DataServiceQueue", JsonSerializer.Serialize(msg));
     }
 }

@@ -33,6 +33,12 @@ public class SendConfigMsg
     [JsonIgnore]
     public string ItemUid { get => DeviceUid; set => DeviceUid = value; }
 
+    /// <summary>
+    /// Another name of ConfigData.
+    /// </summary>
+    [JsonIgnore]
+    public string DeviceData { get => ConfigData; set => ConfigData = value; }
+
     private object _dataObject;
 
     /// <summary>

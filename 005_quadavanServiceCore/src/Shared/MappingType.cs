@@ -42,7 +42,7 @@ namespace quadavan.ServiceCore.Shared
         DeviceInitialisationEntries = 122,
         DeviceInitialisationList = 123,
         Identifier = 124,
-        InprogressPanelList = 125,
+        InprogressPanelList = DeviceInitialisationEntries, // the in-progress rows ListAppService.StartExecute writes and the list base clears
         MarryPin1Pin2ToCardHolder = 126,
         ModifyingPinList = 127,
         OperatorSelection = 128,

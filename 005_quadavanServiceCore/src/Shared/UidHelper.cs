@@ -68,6 +68,19 @@ public static class UidHelper
         return $"{(int)deviceType}.{parentId}.{parentNumber}.{deviceAddress}";
     }
 
+    /// <summary>
+    /// Uid of credential (or user) number userId on the controller of deviceUid.
+    /// </summary>
+    public static string GetCredentialUid(string? deviceUid, int userId)
+    {
+        return BuildDeviceUid(DeviceType.Credential, GetControllerId(deviceUid), userId);
+    }
+
+    public static string GetUserUid(string? deviceUid, int userId)
+    {
+        return BuildDeviceUid(DeviceType.User, GetControllerId(deviceUid), userId);
+    }
+
     public static bool IsValid(this string? guid)
     {
         return !string.IsNullOrEmpty(guid) && guid.Split('.').Length >= 3;

@@ -28,4 +28,17 @@ public class UserPacket
     public string CardName { get; set; }
     public string Email { get; set; }
     public string WebPassword { get; set; }
+
+    /// <summary>
+    /// Codes of the privilege templates that give the user its access groups when the packet
+    /// carries none (SendUserConfig.GetAccessGroups), with the tenant and creator whose templates count.
+    /// </summary>
+    public List<string> PrivilegeTemplates { get; set; } = new();
+    public int? TenantId { get; set; }
+    public long? CreatorUserId { get; set; }
+
+    /// <summary>
+    /// Nonzero when the credential also makes a user on a UHF credential device (SendCredentialConfig).
+    /// </summary>
+    public int Privileges { get; set; }
 }

@@ -22,5 +22,6 @@ namespace quadavan.Services.Drivers
         int? VersionNumber { get; set; }
 
         int UserCapacity { get; set; }
+        long? AllMellalioValue { get; set; }
     }
 }

@@ -8,7 +8,7 @@ using quadavan.Services.RetrieveConfig;
 namespace quadavan.Services.SendConfig
 {
     [Config(DeviceType.UHFCredential)]
-    class SendCredentialConfig: SendUserConfig
+    partial class SendCredentialConfig: SendUserConfig
     {
         public SendCredentialConfig(ICommsConnection commsConnection) : base(commsConnection)
         {
@@ -53,13 +53,13 @@ namespace quadavan.Services.SendConfig
                         string userUid = UidHelper.GetUserUid(_msg.DeviceUid, user.Id);
                         log.StateId = 12;
                         log.UIDSource = credentialUid;
-                        log.LogData = $"Config, UHF credential sent, {user.UserName.Trim()}";
+                        log.LogData = $"Config, UHF credential sent, {user.PanelUserName.Trim()}";
                         _logService.WriteSendConfigLog(log);
                         if (user.Privileges != 0)
                         {
                             log.StateId = 10;
                             log.UIDSource = userUid;
-                            log.LogData = $"Config, User sent, {user.UserName.Trim()}";
+                            log.LogData = $"Config, User sent, {user.PanelUserName.Trim()}";
                             _logService.WriteSendConfigLog(log);
                         }
                     }

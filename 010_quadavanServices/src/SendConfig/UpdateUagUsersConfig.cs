@@ -83,8 +83,8 @@ internal class UpdateUagUsersConfig : SendCredentialConfig
     {
         // Fetch current credentials for the user (check all groups 1-16)
         var credGroups = await _dbContext.Credentials
-            .Where(c => c.CardHolderId == userId && c.CredGpNo >= 1 && c.CredGpNo <= 16)
-            .Select(c => c.CredGpNo)
+            .Where(c => c.CardHolderId == userId && c.CredentialGroupId >= 1 && c.CredentialGroupId <= 16)
+            .Select(c => c.CredentialGroupId)
             .ToListAsync();
 
         bool needsUpdate = false;

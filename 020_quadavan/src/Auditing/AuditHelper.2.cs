@@ -247,7 +247,7 @@ namespace quadavan.Auditing
 
                                 if (xptValue != actValue)
                                 {
-                                    if (fieldType == FieldType.Flags)
+                                    if (fieldType == FieldType.FLAGS)
                                     {
                                         // Interlock doors are logged in the compact numeric-list
                                         // form under a localized label rather than one line per
@@ -331,7 +331,7 @@ namespace quadavan.Auditing
 
                             if (xptValue != actValue)
                             {
-                                if (fieldType == FieldType.Flags)
+                                if (fieldType == FieldType.FLAGS)
                                 {
                                     // The label carries the full "Item1 Item2 field" path so
                                     // entries from different nested objects stay distinct.
@@ -379,7 +379,7 @@ namespace quadavan.Auditing
 
                         if (xptValue != actValue)
                         {
-                            if (fieldType == FieldType.Flags)
+                            if (fieldType == FieldType.FLAGS)
                             {
                                 AddFlagsChangesLog(flagsEnums, actValue, xptValue);
                             }
@@ -421,7 +421,7 @@ namespace quadavan.Auditing
                 {
                     var xptValue = xptProp.Value.Value<long>();
                     var actValue = actProp.Value.Value<long>();
-                    if (fieldType == FieldType.Flags)
+                    if (fieldType == FieldType.FLAGS)
                     {
                         // These two fields share flag labels with others, so their entries are
                         // prefixed with the field name to tell them apart.

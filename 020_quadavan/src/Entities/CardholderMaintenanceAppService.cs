@@ -19,8 +19,8 @@ using quadavan.EntityFrameworkCore;
 using quadavan.Services;
 using quadavan.ServiceCore;
 using quadavan.ServiceCore.Shared;
-using static quadavan.Entities.CommonDataService;
 using System.Linq.Dynamic.Core;
+using Abp.Linq.Extensions;
 using Abp;
 using quadavan.Auditing;
 using System.Linq.Expressions;
@@ -258,7 +258,7 @@ namespace quadavan.Entities
                        Id = cardholder.Id,
                        FirstName = cardholder.FirstName,
                        LastName = cardholder.LastName,
-                       EmployeeNumber = cardholder.EmployeeNumber,
+                       EmployeeNumber = cardholder.EmployeeId,
                        Remarks = cardholder.Remarks,
                        InactivityExempted = cardholder.InactivityExempted,
                    };
@@ -291,7 +291,7 @@ namespace quadavan.Entities
                        Id = cardholder.Id,
                        FirstName = cardholder.FirstName,
                        LastName = cardholder.LastName,
-                       EmployeeNumber = cardholder.EmployeeNumber,
+                       EmployeeNumber = cardholder.EmployeeId,
                        Remarks = cardholder.Remarks,
                        InactivityExempted = cardholder.InactivityExempted,
                    };
@@ -322,7 +322,7 @@ namespace quadavan.Entities
 
         protected override async Task<int> SelectAllUnassigned(ListCommonInput input)
         {
-            var result = await this.UpdateSelectAll(input, GetAllUnassignedItemsQuery, overrideDeviceCount: true);
+            var result = await this.UpdateSelectAll(input, GetAllUnassignedItemsQuery, assign: true);
 
             if (result.SelectedAll)
             {

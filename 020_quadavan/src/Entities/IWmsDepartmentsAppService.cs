@@ -6,7 +6,7 @@ using quadavan.Entities.Dtos;
 
 namespace quadavan.Entities
 {
-    public interface IWmsDepartmentsAppService
+    public partial interface IWmsDepartmentsAppService
     {
         Task<PagedResultDto<DepartmentForViewDto>> GetAll(GetAllWmsCommonsInput input);
 

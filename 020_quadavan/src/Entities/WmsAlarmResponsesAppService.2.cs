@@ -1,6 +1,7 @@
 using Abp.Application.Services.Dto;
 using Abp.Authorization;
 using Abp.Linq.Extensions;
+using Abp.Extensions;
 using Abp.Domain.Repositories;
 
 using System;
@@ -23,7 +24,7 @@ using quadavan.Auditing;
 namespace quadavan.Entities
 {
     [AbpAuthorize("Pages.Administration.AlarmResponses", "Pages.Alarms")]
-    public class WmsAlarmResponsesAppService : quadavanCommonListAppServiceBase, IWmsAlarmResponsesAppService
+    public partial class WmsAlarmResponsesAppService : quadavanCommonListAppServiceBase, IWmsAlarmResponsesAppService
     {
         private readonly IRepository<AlarmResponse> _alarmResponseRepository;
         private readonly IRepository<Region> _regionRepository;

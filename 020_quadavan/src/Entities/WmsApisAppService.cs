@@ -20,7 +20,7 @@ using quadavan.Authorization;
 
 namespace quadavan.Entities
 {
-	public class WmsApisAppService : quadavanCommonListAppServiceBase, IWmsApisAppService
+	public partial class WmsApisAppService : quadavanCommonListAppServiceBase, IWmsApisAppService
 	{
 		private readonly ILicenseAppService _licenseAppService;
 		private readonly IApiServiceManager _apiServiceManager;
@@ -203,9 +203,9 @@ namespace quadavan.Entities
 			api.Id = await _deviceRepository.InsertAndGetIdAsync(api);
 
 			input.Id = api.Id;
-			api.DeviceUid = UidHelper.BuildDeviceUid(input.ApiType, 0, api.Id);
+			api.DeviceUid = UidHelper.BuildDeviceUid((DeviceType)input.ApiType, 0, api.Id);
 			_deviceRepository.Update(api);
-			await this.RaiseDbActionEventAsync(input.ApiType, DbActionType.Added, input.Id, input.Name);
+			await this.RaiseDbActionEventAsync((DeviceType)input.ApiType, DbActionType.Added, input.Id, input.Name);
 		}
 
 		[AbpAuthorize(AppPermissions.Pages_ExternalApis)]

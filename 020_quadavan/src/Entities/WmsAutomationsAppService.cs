@@ -52,7 +52,7 @@ namespace quadavan.Entities
             var unSelecteditems = await GetAllSelectedAndUnselected(input.Selected);
             int userId = (int)AbpSession.UserId;
             bool allSelected = await IsAllItemsSelected();
-            return from device in _deviceRepository.GetAll().Where(device => device.DeviceType == DeviceType.Automation)
+            return from device in _deviceRepository.GetAll().Where(device => device.Type == DeviceType.Automation)
                    join tran in _automationTriggerRepository.GetAll() on device.Id equals tran.AutomationId into triggerJoined
                    from trantJoined in triggerJoined.DefaultIfEmpty()
                    where (fitleredRegionIds != null && fitleredRegionIds.Count == 0 || (fitleredRegionIds.Contains(device.RegionId) || device.RegionId == null)) && (
@@ -66,7 +66,7 @@ namespace quadavan.Entities
                        Id = device.Id,
                        Name = device.Name,
                        TriggerType = trantJoined.TriggerType,
-                       Enable = device.Enable,
+                       Enable = device.Enabled,
                    };
         }
         public async Task<PagedResultDto<AutomationViewDto>> GetAll(GetAllWmsCommonsInput input)

@@ -61,7 +61,7 @@ namespace quadavan.Entities
             // with several matches the first is used.
             var custom = await (from cust in _customFieldRepository.GetAll()
                                 join map in _customMapRepository.GetAll()
-                                      on new { Id = cust.Id, MapType = MappingType.C }
+                                      on new { Id = cust.Id, MapType = ServiceCore.Shared.MappingType.C }
                                   equals new { Id = map.ItemId, MapType = map.MapType }
                                 where cust.Id == customFieldId && map.PrimaryId == cardHolderId
                                 select new

@@ -77,7 +77,7 @@ namespace quadavan.Entities
                     .Distinct().ToListAsync();
                 foreach (var cardNumber in cardNumbers)
                 {
-                    await StoreControllerPinInCustomMap(userId, cardNumber.CredentialId, cardNumber.ControllerId, pinCode);
+                    await StoreControllerPinInCustomMap(userId, (int)cardNumber.CredentialId, cardNumber.ControllerId, pinCode);
                 }
             }
             else if (!input.CredentialId.HasValue)

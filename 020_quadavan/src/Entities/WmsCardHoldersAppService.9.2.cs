@@ -52,7 +52,7 @@ namespace quadavan.Entities
         {
             // The projection builds new objects that EF Core does not track, so changes reach the
             // database only through the UpdateAsync and DeleteAsync calls below.
-            var dbItems = _customMapRepository.GetAll().Where(map => map.PrimaryId == cardholder.Id && map.MapType == MappingType.UserDefinedData).Select(map => new CustomMap
+            var dbItems = _customMapRepository.GetAll().Where(map => map.PrimaryId == cardholder.Id && map.MapType == ServiceCore.Shared.MappingType.UserDefinedData).Select(map => new CustomMap
             {
                 Id = map.Id,
                 ItemId = map.ItemId,
@@ -114,7 +114,7 @@ namespace quadavan.Entities
                         CreationTime = DateTime.Now,
                         PrimaryId = cardholder.Id,
                         ItemId = userDefinedDataDto.Id,
-                        MapType = MappingType.UserDefinedData,
+                        MapType = ServiceCore.Shared.MappingType.UserDefinedData,
                         Text = userDefinedDataDto.Text,
                         Number = userDefinedDataDto.Number,
                         DateTime1 = userDefinedDataDto.DateTime1,

@@ -269,7 +269,7 @@ namespace quadavan.Entities
                     throw new UserFriendlyException((int)UmsErrorCodes.InvalidOperation, L("CannotDeleteInUseRecord"));
                 }
                 var name = credType.Name;
-                if (credType.ReadOnly.GetValueOrDefault())
+                if (credType.ReadOnly)
                 {
 
                     throw new UserFriendlyException((int)UmsErrorCodes.InvalidOperation, L("CannotDeleteSystemDefaultRecord"));

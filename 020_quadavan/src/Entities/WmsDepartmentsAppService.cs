@@ -33,7 +33,7 @@ namespace quadavan.Entities
     /// Callers need any one of these permissions. Individual methods add stricter ones.
     /// </summary>
     [AbpAuthorize("Pages.Administration.Departments", "Pages.CardHolders", "Pages.Administration.CustomFields")]
-    public class WmsDepartmentsAppService : quadavanOperationListAppServiceBase<CustomFieldDto>, IWmsDepartmentsAppService
+    public partial class WmsDepartmentsAppService : quadavanOperationListAppServiceBase<CustomFieldDto>, IWmsDepartmentsAppService
     {
         private readonly IRepository<Department> _departmentRepository;
         private readonly IRepository<CardHolder> _cardHolderRepository;
@@ -173,7 +173,7 @@ namespace quadavan.Entities
                 }
 
                 // One card holder in any selected department blocks the whole batch.
-                var inuse = await _cardHolderRepository.FirstOrDefaultAsync(x => (_selectedList.Contains(x.DepartmentId)));
+                var inuse = await _cardHolderRepository.FirstOrDefaultAsync(x => (_selectedList.Contains((int)x.DepartmentId)));
                 if (inuse != null)
                 {
                     //UI Message: This Department cannot be deleted because it is currently in use.
@@ -268,7 +268,7 @@ namespace quadavan.Entities
                 {
                     Id = x.Id,
                     TypeId = x.CustomType,
-                    TypeText = x.ResourceLabels.IsNullOrEmpty() ? string.Empty : ResourceLabels.Translate(this, x.ResourceLabels)
+                    TypeText = x.ResourceLabels.IsNullOrEmpty() ? string.Empty : TranslateResourceLabels(x.ResourceLabels)
                 })
                 .ToList();
 
@@ -546,7 +546,7 @@ namespace quadavan.Entities
                                      TypeId = x.CustomType,
                                      TypeText = x.ResourceLabels.IsNullOrEmpty() ?
                                      string.Empty :
-                                     ResourceLabels.Translate(this, x.ResourceLabels)
+                                     TranslateResourceLabels(x.ResourceLabels)
                                  })
                                  .WhereIf(!input.Filter.IsNullOrEmpty(), input.Filter.ToUpper().UpperBetweenExcept(input.ExactMatch));
 
@@ -587,7 +587,7 @@ namespace quadavan.Entities
                                  {
                                      Id = x.Id,
                                      TypeId = x.CustomType,
-                                     TypeText = ResourceLabels.Translate(this, x.ResourceLabels)
+                                     TypeText = TranslateResourceLabels(x.ResourceLabels)
                                  })
                                  .WhereIf(!input.Filter.IsNullOrEmpty(), input.Filter.ToUpper().UpperBetweenExcept(input.ExactMatch));
 

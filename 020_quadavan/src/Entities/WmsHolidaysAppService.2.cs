@@ -161,13 +161,13 @@ namespace quadavan.Entities
         public async Task AssignSelectedHolidaysToDeviceBackground(
             ControllerHolidaysForEditDto assignHolidaysDto, int userId, int operatorRegionId)
         {
-            await CreateOrUpdateControllerHolidaysBackground(assignHolidaysDto, userId, true, operatorRegionId);
+            await CreateOrEdit(assignHolidaysDto, userId, operatorRegionId, true);
         }
 
         public async Task UnassignSelectedHolidaysToDeviceBackground(
             ControllerHolidaysForEditDto assignHolidaysDto, int userId, int operatorRegionId)
         {
-            await CreateOrUpdateControllerHolidaysBackground(assignHolidaysDto, userId, false, operatorRegionId);
+            await CreateOrEdit(assignHolidaysDto, userId, operatorRegionId, false);
         }
 
         public Task<List<UmsDeviceLinkedInput>> GetAssignedControllers(EntityDto input)

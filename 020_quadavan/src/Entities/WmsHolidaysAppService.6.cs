@@ -23,7 +23,7 @@ namespace quadavan.Entities
 
     public partial class WmsHolidaysAppService : quadavanHolidaysTimezonesCommonList, IWmsHolidaysAppService
     {
-        public async Task<PagedResultDto<ControllerDeviceUsageDto>> GetControllerLink(GetControllerLinkInput input)
+        public async Task<PagedResultDto<ControllerDeviceUsageDto>> GetAllControllers(GetControllerLinkInput input)
         {
             var controllers = await _devicesAppService.GetAll(new GetWmsDevicesInput
             {
@@ -68,7 +68,7 @@ namespace quadavan.Entities
 
             return new PagedResultDto<ControllerDeviceUsageDto>(totalCount, controllersDto);
         }
-        public async Task<ControllerDevicesDto> GetDevicesByControllerId(EntityDto input)
+        public async Task<ControllerDevicesDto> GetControllerHolidays(EntityDto input)
         {
             var controllerHolidaysDto = new ControllerDevicesDto
             {
@@ -92,7 +92,7 @@ namespace quadavan.Entities
             return controllerHolidaysDto;
         }
 
-        public async Task<int> GetLimits(int controllerId)
+        public async Task<int> GetHolidayLimitAsync(int controllerId)
         {
             // ABP's GetAsync throws when no device has this id.
             var controller = await _deviceRepository.GetAsync(controllerId);
@@ -106,7 +106,7 @@ namespace quadavan.Entities
         /// Runs the same query as the instance overload but through the given context, so it needs
         /// no injected repositories.
         /// </summary>
-        public static async Task<ControllerDevicesDto> GetDevicesByControllerId(EntityDto input, quadavanDbContext db)
+        public static async Task<ControllerDevicesDto> GetControllerHolidaysBackground(EntityDto input, quadavanDbContext db)
         {
             var controllerHolidaysDto = new ControllerDevicesDto
             {

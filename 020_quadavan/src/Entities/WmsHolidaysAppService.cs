@@ -296,7 +296,7 @@ namespace quadavan.Entities
             }
             catch (Exception ex)
             {
-                throw new UserFriendlyException(ErrorCode.OperationFailed, ex.Message);
+                throw new UserFriendlyException((int)ErrorCode.OperationFailed, ex.Message);
             }
         }
 

@@ -29,7 +29,7 @@ using quadavan.Services;
 
 namespace quadavan.Entities
 {
-    public class WmsSitesAppService : quadavanOperationListAppServiceBase<DeviceDto>, IWmsSitesAppService
+    public partial class WmsSitesAppService : quadavanOperationListAppServiceBase<DeviceDto>, IWmsSitesAppService
 	{
 		private readonly IRepository<Site> _siteRepository;
 		private readonly ISitesExcelExporter _sitesExcelExporter;

@@ -14,7 +14,6 @@ using quadavan.EntityFrameworkCore;
 using quadavan.Entities.Dtos;
 using quadavan.ServiceCommon;
 using quadavan.ServiceCore.Shared;
-using static quadavan.ServiceCommon.NetFrameworkHandlerLib.NetFrameworkHandlerController;
 
 namespace quadavan.Entities
 {

@@ -21,6 +21,8 @@ namespace quadavan.Services
         private const int ReconnectTimeInterval = 10000;
         private string _queueName;
         private readonly bool _supportMultiple;
+        private readonly string _bindingKey;
+        private readonly string _exchangeType;
 
         /// <summary>
         /// One-shot timer that is re-armed by its own callback, so checks never overlap.
@@ -36,10 +38,12 @@ namespace quadavan.Services
         /// A null or empty queue name leaves the receiver unset until SetupRabbitReceiver supplies
         /// one.
         /// </summary>
-        public UmsService(string queueName, bool supportMultiple = false)
+        public UmsService(string queueName, bool supportMultiple = false, string bindingKey = null, string exchangeType = ExchangeType.Topic)
         {
             _queueName = queueName;
             _supportMultiple = supportMultiple;
+            _bindingKey = bindingKey;
+            _exchangeType = exchangeType;
             InitialiseMQ();
             // The first check runs ten seconds after construction, period 0 meaning no automatic
             // repeat.
@@ -50,7 +54,8 @@ namespace quadavan.Services
         {
             if (!string.IsNullOrEmpty(_queueName))
             {
-                _rmq = new RmqIpcReceive(_queueName, _supportMultiple);
+                _rmq = _bindingKey == null ? new RmqIpcReceive(_queueName, _supportMultiple)
+                    : new RmqBoundIpcReceive(_queueName, _supportMultiple, _bindingKey, _exchangeType);
                 _rmq.ConnectAsync().GetAwaiter().GetResult();
                 // A receiver that is not valid gets no handler; the timer replaces it on a later
                 // check.

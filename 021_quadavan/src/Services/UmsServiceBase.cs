@@ -14,13 +14,17 @@ public abstract class UmsServiceBase
     private const int ReconnectTimeInterval = 10*1000;
     private string _queueName;
     private readonly bool _supportMultiple;
+    private readonly string _bindingKey;
+    private readonly string _exchangeType;
     protected IRmqIpcReceive _rmq;
     private readonly Timer _reconnectTimer;
     
-    public UmsServiceBase(string queueName, bool supportMultiple = false)
+    public UmsServiceBase(string queueName, bool supportMultiple = false, string bindingKey = null, string exchangeType = ExchangeType.Topic)
     {
         _queueName = queueName;
         _supportMultiple = supportMultiple;
+        _bindingKey = bindingKey;
+        _exchangeType = exchangeType;
         // One-shot timer with period 0, first firing 10 s after construction even if RunAsync is
         // never called; the callback re-arms it, so callbacks never overlap.
         _reconnectTimer = new Timer(OnTimerActivated, null, ReconnectTimeInterval, 0);
@@ -34,7 +38,8 @@ public abstract class UmsServiceBase
         // SetupRabbitReceiver supplies one.
         if (!string.IsNullOrEmpty(_queueName))
         {
-            _rmq = new RmqIpcReceive(_queueName, _supportMultiple);
+            _rmq = _bindingKey == null ? new RmqIpcReceive(_queueName, _supportMultiple)
+                : new RmqBoundIpcReceive(_queueName, _supportMultiple, _bindingKey, _exchangeType);
             await _rmq.ConnectAsync();
             // The handler is registered only on a valid connection; otherwise the timer builds a
             // new receiver on a later attempt.

@@ -1,6 +1,7 @@
 using System.Threading.Tasks;
 using Abp.UI;
 using quadavan.DeviceControls.Dtos;
+using quadavan.ServiceCore.Api;
 using quadavan.ServiceCore.Messages;
 using quadavan.ServiceCore.Shared;
 

@@ -43,6 +43,12 @@ namespace quadavan.Entities
         Region_NotFoundItemWhileProcessing = 1405
     }
 
+    public enum ApplicationErrorCode
+    {
+        InvalidApiId = 1001,
+        ApiKeyInuse = 1009
+    }
+
     public enum ErrorId
     {
         RecordNotFound = 1001,

@@ -14,6 +14,9 @@ namespace quadavan.Entities
 
         public int? RegionId { get; set; }
 
+        [ForeignKey(nameof(RegionId))]
+        public Region Region { get; set; }
+
         public string ResponseId { get; set; }
 
         public string Text { get; set; }

@@ -89,5 +89,12 @@ namespace quadavan.Entities
         {
             return (AutomationTrigger)MemberwiseClone();
         }
+
+        public bool IsEnabled { get; set; }
+        public bool IsSelected { get; set; }
+        public string RepeatSpecificData { get; set; }
+        public int WeekNumber { get; set; }
+        public int Year { get; set; }
+        public int Month { get; set; }
     }
 }

@@ -43,5 +43,16 @@ namespace quadavan.Entities
         public ICollection<WmsCredential> Credentials { get; set; }
 
         public PersonType PersonType { get; set; }
+
+        /// <summary>
+        /// Priority of the cardholder's events and the event category (EventCategory.Id) whose
+        /// message they carry; a cardholder read from a panel takes them from the tenant's user
+        /// event translation (RetrieveUserConfig).
+        /// </summary>
+        public int? PriorityLevel { get; set; }
+
+        public int? PriorityMessageId { get; set; }
+
+        public string Remarks { get; set; }
     }
 }

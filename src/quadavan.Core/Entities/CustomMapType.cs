@@ -11,8 +11,8 @@ namespace quadavan.Entities
     {
         public const MappingType CardHolder = MappingType.UserDefinedData;
         public const MappingType Cardholder = MappingType.UserDefinedData;
-        public const MappingType Department = MappingType.DepartmentCustField;
-        public const MappingType DeptField = MappingType.DepartmentCustField;
+        public const MappingType Department = MappingType.CardHolderDepartment;
+        public const MappingType DeptField = MappingType.CardHolderDepartment;
         public const MappingType ListInProgress = MappingType.ListInProgress;
         public const MappingType DefaultCredentialGroup = (MappingType)CustomMap.CustomMapType.DefaultCredentialGroup;
         public const MappingType InProgress = (MappingType)301;

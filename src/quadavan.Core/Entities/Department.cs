@@ -14,7 +14,7 @@ namespace quadavan.Entities
 
         public string Notes { get; set; }
 
-        public bool ReadOnly { get; set; }
+        public bool? ReadOnly { get; set; }
 
         public int? UAGId { get; set; }
 

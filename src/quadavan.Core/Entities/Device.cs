@@ -102,6 +102,14 @@ namespace quadavan.Entities
 
         public int? SourceId { get; set; }
 
+        /// <summary>
+        /// Access group of a device that privilege templates name (SendUserConfig.GetAccessGroups):
+        /// its group number and the MELLALIO bits (panel access group) a user holding it gets.
+        /// </summary>
+        public int? GroupNo { get; set; }
+
+        public long? MellalioBit { get; set; }
+
         public ICollection<DeviceConfig> DeviceConfigs { get; set; }
 
         /// <summary>

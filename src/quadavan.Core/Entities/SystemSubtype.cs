@@ -8,6 +8,6 @@ namespace quadavan.Entities
     /// </summary>
     public enum SystemSubtype
     {
-        CardholderMaintenance = DeviceType.CardholderMaintenance,
+        CardholderMaintenance = (int)DeviceType.CardholderMaintenance,
     }
 }

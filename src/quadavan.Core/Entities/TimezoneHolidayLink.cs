@@ -17,5 +17,7 @@ namespace quadavan.Entities
         public int DeviceId { get; set; }
 
         public int RecordNo { get; set; }
+
+        public string Name { get; set; }
     }
 }

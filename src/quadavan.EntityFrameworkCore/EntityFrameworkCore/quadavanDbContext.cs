@@ -60,6 +60,9 @@ namespace quadavan.EntityFrameworkCore
         public virtual DbSet<ControllerAccessGroupMapping> ControllerAccessGroupMappings { get; set; }
         public virtual DbSet<ControllerCardMellalioGroupMap> ControllerCardMellalioGroupMaps { get; set; }
         public virtual DbSet<RegionOccupancy> RegionOccupancy { get; set; }
+        // The privilege templates a user packet names (010 SendUserConfig.GetAccessGroups).
+        public virtual DbSet<PrivilegeTemplate> PrivilegeTemplates { get; set; }
+        public virtual DbSet<PrivilegeTemplateItem> PrivilegeTemplateItems { get; set; }
 
         public virtual DbSet<OpenIddictApplication> Applications { get; set; }
         public virtual DbSet<OpenIddictAuthorization> Authorizations { get; set; }

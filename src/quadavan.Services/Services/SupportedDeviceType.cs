@@ -9,7 +9,7 @@ namespace quadavan.Services
     /// </summary>
     internal enum SupportedDeviceType
     {
-        Automation = DeviceType.Automation,
-        AlarmRelay = DeviceType.Relay,
+        Automation = (int)DeviceType.Automation,
+        AlarmRelay = (int)DeviceType.Relay,
     }
 }

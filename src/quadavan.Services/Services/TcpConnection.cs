@@ -37,5 +37,31 @@ namespace quadavan.Services
         {
             return _commsState == PanelCommsState.Stopped;
         }
+
+        /// <summary>
+        /// A user of a NAC controller holds several access groups (MELLALIO) at once: its user
+        /// record carries 16-bit door and floor group fields, where the other models carry one byte.
+        /// </summary>
+        public bool HasMultiMellalio()
+        {
+            return TcUtility.IsNACModel(_nodeType);
+        }
+
+        /// <summary>
+        /// The panel access group of a user holding all these groups: their MELLALIO bits merged;
+        /// null when none has bits.
+        /// </summary>
+        public long? GetGroupCodeA(IList<long?> groupBits)
+        {
+            long? code = null;
+            foreach (var bits in groupBits)
+            {
+                if (bits != null)
+                {
+                    code = (code ?? 0) | bits.Value;
+                }
+            }
+            return code;
+        }
     }
 }

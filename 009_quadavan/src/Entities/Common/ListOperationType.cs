@@ -9,6 +9,9 @@ namespace quadavan.Entities.Common
     public enum ListOperationType
     {
         Assign,
-        Unassign
+        Unassign,
+        // Other names of the members above.
+        ADD = Assign,
+        REMOVE = Unassign
     }
 }

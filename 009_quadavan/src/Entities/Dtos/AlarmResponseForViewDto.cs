@@ -8,5 +8,9 @@ namespace quadavan.Entities.Dtos
         public string Text { get; set; }
 
         public bool Selected { get; set; }
+
+        public AlarmResponseDto AlarmResponse { get; set; }
+        public string RegionName { get; set; }
+        public bool AllSelected { get; set; }
     }
 }

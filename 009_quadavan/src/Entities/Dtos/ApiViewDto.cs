@@ -20,5 +20,7 @@ namespace quadavan.Entities.Dtos
         public DateTime CreationTime { get; set; }
         public string IdentityAlias { get; set; }
         public int Type { get; set; }
+
+        public bool InProgress { get; set; }
     }
 }

@@ -14,6 +14,12 @@ namespace quadavan.Entities.Dtos
         Device,
         Region, 
         ReportTemplate,
-        Favourite
+        Favourite,
+        // Other names of the members above, and the action kinds the automation actions name (values chosen here).
+        All = Device,
+        Cron = Region,
+        Report = ReportTemplate,
+        Mail = 4,
+        Webhook = 5
     }
 }

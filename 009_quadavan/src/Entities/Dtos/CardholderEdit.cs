@@ -17,6 +17,8 @@ namespace quadavan.Entities.Dtos
         public System.DateTime? DateTime1 { get; set; }
 
         public System.DateTime? DateTime2 { get; set; }
+
+        public int UserDefinedDataId { get; set; }
     }
 
     /// <summary>

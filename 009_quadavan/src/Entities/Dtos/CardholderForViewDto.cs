@@ -38,5 +38,9 @@ namespace quadavan.Entities.Dtos
         public string CustomFieldsInfo { get; set; }
 
         public DateTime? LastModified { get; set; }
+
+        public string EmployeeNumber { get; set; }
+        public string Remarks { get; set; }
+        public bool? InactivityExempted { get; set; }
     }
 }

@@ -19,6 +19,12 @@ namespace quadavan.Entities.Dtos
         /// Count of places that use this time zone.
         /// </summary>
         public int UsageCount { get; set; }
+
+        public int TzId { get; set; }
+        public int DevId { get; set; }
+        public int? DevAddr { get; set; }
+        public string DevName { get; set; }
+        public bool Assigned { get; set; }
     }
 
     public class ControllerTimezonesDto

@@ -19,6 +19,9 @@ namespace quadavan.Entities.Dtos
         public bool Selected {get;set;}
 
         public string TranslatedResText {get;set;}
+
+        public CustomDataType TypeId { get; set; }
+        public string TypeText { get; set; }
     }
 
     #endregion

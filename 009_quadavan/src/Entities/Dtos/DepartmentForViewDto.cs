@@ -15,6 +15,8 @@ namespace quadavan.Entities.Dtos
         public string UagName { get; set; }
         public IList<CustomFieldDto> CustomFieldDtos { get; set; }
         public bool Selected { get; set; }
+
+        public DepartmentDto Department { get; set; }
     }
 
     /// <summary>

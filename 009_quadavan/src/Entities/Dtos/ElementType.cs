@@ -18,6 +18,11 @@ namespace quadavan.Entities.Dtos
         CardholderImage,
         StaticImage,
         PropertyField1,
-        PropertyField2
+        PropertyField2,
+        // Other names of the members above, named by the card design preview.
+        Title = Label,
+        PhotoImage = CardholderImage,
+        Property1 = PropertyField1,
+        Property2 = PropertyField2
     }
 }

@@ -97,6 +97,12 @@ namespace quadavan.Entities.Dtos
     public class GetAutomationTrigger : GetAllWmsCommonsInput
     {
         public int? AutomationId { get; set; }
+
+        public TriggerType TriggerType { get; set; }
+        public EventCode EventCode { get; set; }
+        public bool MarkUnassigned { get; set; }
+        public bool ClearFilter { get; set; }
+        public bool FilterDoneInDb { get; set; }
     }
     
     /// <summary>
@@ -133,6 +139,13 @@ namespace quadavan.Entities.Dtos
         public ApiType? ApiType { get; set; }
 
         public bool OnlySelected { get; set; }
+
+        public List<int> RegionIdsFilter { get; set; }
+        public int? IdFilter { get; set; }
+        public string NameFilter { get; set; }
+        public bool? DisabledFilter { get; set; }
+
+        public DeviceType List { get; set; }
     }
 
     public class GetReportTemplateInput : GetAllWmsCommonsInput

@@ -38,6 +38,10 @@ namespace quadavan.Entities.Dtos
         public bool Selected { get; set; }
 
         public int? RegionId { get; set; }
+
+        public UAGEditDto UAG { get; set; }
+        public string RegionName { get; set; }
+        public string MellalioInfo { get; set; }
     }
 
     /// <summary>

@@ -160,7 +160,7 @@ namespace quadavan.LordaVo.ExternalAPIs
             try
             {
                 mellalio.DoorGroupName = await _deviceRepository.GetAll()
-                    .Where(o => o.Type == (int)DeviceType.DoorGroup && o.ParentId==mellalio.ControllerId && o.Address==mellalio.DoorGroupNo)
+                    .Where(o => (int)o.Type == (int)DeviceType.DoorGroup && o.ParentId==mellalio.ControllerId && o.Address==mellalio.DoorGroupNo)
                     .Select(o=>o.Name)
                     .FirstAsync();
             }
@@ -172,7 +172,7 @@ namespace quadavan.LordaVo.ExternalAPIs
             try
             {
                 mellalio.FloorGroupName = await _deviceRepository.GetAll()
-                    .Where(o => o.Type == (int)DeviceType.FloorGroup && o.ParentId==mellalio.ControllerId && o.Address==mellalio.FloorGroupNo)
+                    .Where(o => (int)o.Type == (int)DeviceType.FloorGroup && o.ParentId==mellalio.ControllerId && o.Address==mellalio.FloorGroupNo)
                     .Select(o=>o.Name)
                     .FirstAsync();
             }
@@ -184,7 +184,7 @@ namespace quadavan.LordaVo.ExternalAPIs
             try
             {
                 mellalio.AlarmGroupName = await _deviceRepository.GetAll()
-                    .Where(o => o.Type == (int)DeviceType.AlarmGroup && o.ParentId==mellalio.ControllerId && o.Address==mellalio.AlarmGroupNo)
+                    .Where(o => (int)o.Type == (int)DeviceType.AlarmGroup && o.ParentId==mellalio.ControllerId && o.Address==mellalio.AlarmGroupNo)
                     .Select(o=>o.Name)
                     .FirstAsync();
             }

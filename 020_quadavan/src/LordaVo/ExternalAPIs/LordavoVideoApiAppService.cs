@@ -15,6 +15,7 @@ using quadavan.Entities.VideoIntegration;
 using quadavan.ServiceCore.Api;
 using quadavan.ServiceCore.Messages;
 using quadavan.ServiceCore.Shared;
+using quadavan.Service;
 using quadavan.Services;
 
 namespace quadavan.LordaVo.ExternalAPIs

@@ -20,5 +20,11 @@ namespace quadavan.Services.Drivers
         public int LocationTimezoneId { get; set; }
         public int? VersionNumber { get; set; }
         public int UserCapacity { get; set; }
+
+        /// <summary>
+        /// The MELLALIO bits of an access group of type All: every bit set, so merging it with any
+        /// other group (GetGroupCodeA) still gives -1.
+        /// </summary>
+        public long? AllMellalioValue { get; set; } = -1;
     }
 }

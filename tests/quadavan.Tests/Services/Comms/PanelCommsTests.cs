@@ -14,6 +14,7 @@ using Abp;
 using Abp.Dependency;
 using Abp.Modules;
 using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.Logging.Abstractions;
 using quadavan.Configuration;
 using quadavan.DeviceControls;
 using quadavan.Entities;
@@ -53,6 +54,8 @@ namespace quadavan.Tests.Services.Comms
             File.WriteAllText(Path.Combine(AppContext.BaseDirectory, "appsettings.CommsTests.json"),
                 JsonSerializer.Serialize(new { ConnectionStrings = new { Default = ConnectionString } }));
             quadavanDbContextConfigurer.DatabaseType = "PostgreSQL";
+            // the logger the service host registers for the comms classes
+            ServiceLogger.Instance.RegisterLogger(NullLogger.Instance);
             _bootstrapper = AbpBootstrapper.Create<CommsTestModule>();
             _bootstrapper.Initialize();
             using var db = quadavanServiceDbContext.CreateDbContext();
@@ -93,7 +96,8 @@ namespace quadavan.Tests.Services.Comms
             _panel.BeginOutputReadLine();
             WaitForLine("listening");
 
-            _panelService = new PanelService(IocManager.Instance.Resolve<IServiceResourceManager>(), IocManager.Instance.Resolve<IAppConfigurationAccessor>());
+            // ServiceResourceManager cannot be made without the system resources, which the first commit lacks
+            _panelService = new PanelService(new ServiceResources(), IocManager.Instance.Resolve<IAppConfigurationAccessor>());
         }
 
         [Fact]
@@ -301,6 +305,24 @@ namespace quadavan.Tests.Services.Comms
                 _panelService.GetCommsConnection(controllerId)?.StopConnection();
             }
             if (_panel != null && !_panel.HasExited) _panel.Kill();
+        }
+
+        /// <summary>
+        /// What the connections read of the system resources: the default service settings and no
+        /// supported time zones (so the panel's location time zone is kept).
+        /// </summary>
+        private sealed class ServiceResources : IServiceResourceManager
+        {
+            public ServiceSettings GetServiceSettings() => new ServiceSettings();
+            public IList<SupportTimeZoneInfo> GetSupportTimeZoneInfos() => new List<SupportTimeZoneInfo>();
+            public IList<SupportCommandInfo> GetAllSupportCommands() => throw new NotSupportedException();
+            public IList<SupportCommandInfo> GetCommandList(DeviceType deviceType) => throw new NotSupportedException();
+            public ISet<DeviceType> GetDeviceTypeList(ControlCommand command) => throw new NotSupportedException();
+            public quadavan.Entities.Dtos.ModelSupportLimitsDto GetModelSupportLimitsInfo(PanelModel panelModel) => throw new NotSupportedException();
+            public IList<ReportTemplateInfo> GetAllReportTemplates() => throw new NotSupportedException();
+            public IList<SupportFormat> GetSupportCardFormats() => throw new NotSupportedException();
+            public SystemInfoDto GetQuadavanSystemInfo() => throw new NotSupportedException();
+            public IList<StatusFiltersInfo> GetStatusFilters(DeviceType deviceType) => throw new NotSupportedException();
         }
 
         private sealed class ConfigurationAccessor : IAppConfigurationAccessor

@@ -4,6 +4,7 @@ using System.IO;
 using System.Text.Json;
 using System.Threading.Tasks;
 using Abp;
+using Abp.Dependency;
 using Abp.Modules;
 using quadavan.Entities;
 using quadavan.EntityFrameworkCore;
@@ -16,8 +17,11 @@ namespace quadavan.Tests.Services.Events
 {
     /// <summary>
     /// Change-of-state frames as the panel stand-in (stubs/PanelStandIn) sends them, parsed the way EventWorker
-    /// parses what TcpConnection publishes (a CommsMsg with the frame in hex), on PostgreSQL.
+    /// parses what TcpConnection publishes (a CommsMsg with the frame in hex), on PostgreSQL. The services' database is
+    /// named by a settings file chosen through DOTNET_ENVIRONMENT, which is process-wide, so the services' test classes
+    /// share one collection and do not run side by side.
     /// </summary>
+    [Collection("Services database")]
     public class CosEventParserTests : IDisposable
     {
         private const string ConnectionString = "Host=localhost;Database=quadavan_events_tests;Username=quadavan;Password=quadavan";
@@ -32,7 +36,7 @@ namespace quadavan.Tests.Services.Events
             File.WriteAllText(Path.Combine(AppContext.BaseDirectory, "appsettings.EventsTests.json"),
                 JsonSerializer.Serialize(new { ConnectionStrings = new { Default = ConnectionString } }));
             quadavanDbContextConfigurer.DatabaseType = "PostgreSQL";
-            _bootstrapper = AbpBootstrapper.Create<EventsTestModule>();
+            _bootstrapper = AbpBootstrapper.Create<EventsTestModule>(options => options.IocManager = new IocManager());
             _bootstrapper.Initialize();
             using var db = quadavanServiceDbContext.CreateDbContext();
             db.Database.EnsureDeleted();
