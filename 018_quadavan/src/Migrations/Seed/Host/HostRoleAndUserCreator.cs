@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using System.Resources;
 using Microsoft.EntityFrameworkCore;
@@ -54,10 +55,10 @@ public class HostRoleAndUserCreator
             {
                 pwd = CryptoPrivate.GetResourceKey(CryptoHelper.PrivateKeyType.Key_Domain);
             }
-            catch (MissingManifestResourceException)
+            catch (Exception e) when (e is MissingManifestResourceException or ArgumentNullException)
             {
-                // The password is a key of the product's key resource; without that resource no
-                // host admin is made.
+                // The password is a key of the product's key resource; without that resource (or
+                // with a resource set that lacks its keys) no host admin is made.
                 return;
             }
             var defaultAdmin = new User

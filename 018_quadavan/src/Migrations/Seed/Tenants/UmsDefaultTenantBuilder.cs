@@ -173,10 +173,10 @@ public class UmsDefaultTenantBuilder : UmsDefaultBuilder
             {
                 AddTrialLicense(_tenantId);
             }
-            catch (MissingManifestResourceException)
+            catch (Exception e) when (e is MissingManifestResourceException or ArgumentNullException)
             {
                 // The licence is bound and signed with keys of the product's key resource; without
-                // that resource no trial licence is made.
+                // that resource (or its keys) no trial licence is made.
             }
 
             var defaultSite = new Site
