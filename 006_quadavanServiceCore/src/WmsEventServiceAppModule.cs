@@ -55,6 +55,7 @@ namespace quadavan.ServiceCore
             serviceCollection.AddSingleton<ICardholderActivityService, CardholderActivityService>();
             serviceCollection.AddSingleton<IEventCosWorker, EventCosWorker>();
             serviceCollection.AddSingleton<IEventService, EventService>();
+            serviceCollection.AddSingleton<IStatusChangedService, StatusChangedService>();
             // Report and distribution services are transient, so each resolution gets a new
             // instance; the workers above are singletons shared across the process.
             serviceCollection.AddTransient<IReportService, ReportService>(); // transient

@@ -26,5 +26,7 @@ namespace quadavan.ServiceCore.Shared
         // Named by the callers in 010 (values chosen here).
         NotDefined = 17,
         Wiegand = 18,
+        // Named by the callers in 020 (value chosen here): a credential group whose card data is custom.
+        CUSTOM = 19,
     }
 }

@@ -494,7 +494,7 @@ namespace quadavan.Entities
             {
                 validationErrors.Add(new ValidationResult("Invalid credential group id supplied", ["credentialGroupId"]));
             }
-            else if (credGroup.Technology == (int)CardFormatTechnology.RAW)
+            else if (credGroup.Technology == (int)CardTechnology.RawData)
             {
                 if (input.RawData.IsNullOrEmpty())
                 {
@@ -509,7 +509,7 @@ namespace quadavan.Entities
                     }
                 }
             }
-            else if (credGroup.Technology == (int)CardFormatTechnology.CUSTOM)
+            else if (credGroup.Technology == (int)CardTechnology.CUSTOM)
             {
                 // Empty for now
                 input.RawData = null;
@@ -669,7 +669,7 @@ namespace quadavan.Entities
             var result = new SupportCardFormatsDto() { SupportFormats = new List<SupportFormatDto>() };
             foreach (var support in supportFormats)
             {
-                if ((CardFormatTechnology)support.Technology == CardFormatTechnology.CUSTOM)
+                if ((CardTechnology)support.Technology == CardTechnology.CUSTOM)
                     continue;
                 result.SupportFormats.Add(new SupportFormatDto()
                 {

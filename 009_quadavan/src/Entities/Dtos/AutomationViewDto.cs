@@ -4,8 +4,7 @@ namespace quadavan.Entities.Dtos
 {
     public class AutomationViewDto : AutomationDto
     {
-
-        public TriggerType TriggerType { get; set; }
+        public TriggerType? TriggerType { get; set; }
         public bool? Enable { get; set; }
     }
 

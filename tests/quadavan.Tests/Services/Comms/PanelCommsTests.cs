@@ -55,7 +55,7 @@ namespace quadavan.Tests.Services.Comms
                 JsonSerializer.Serialize(new { ConnectionStrings = new { Default = ConnectionString } }));
             quadavanDbContextConfigurer.DatabaseType = "PostgreSQL";
             // the logger the service host registers for the comms classes
-            ServiceLogger.Instance.RegisterLogger(NullLogger.Instance);
+            ServiceLogger.Instance.RegisterLogger(new FileLogger());
             _bootstrapper = AbpBootstrapper.Create<CommsTestModule>();
             _bootstrapper.Initialize();
             using var db = quadavanServiceDbContext.CreateDbContext();
@@ -94,7 +94,7 @@ namespace quadavan.Tests.Services.Comms
             { RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false });
             _panel.OutputDataReceived += (_, e) => { if (e.Data != null) _panelOutput.Add(e.Data); };
             _panel.BeginOutputReadLine();
-            WaitForLine("listening");
+            WaitForLine("listening").GetAwaiter().GetResult();
 
             // ServiceResourceManager cannot be made without the system resources, which the first commit lacks
             _panelService = new PanelService(new ServiceResources(), IocManager.Instance.Resolve<IAppConfigurationAccessor>());
@@ -108,7 +108,7 @@ namespace quadavan.Tests.Services.Comms
 
             await _panelService.StartConnection(controllerId);
 
-            WaitFor(() => _panelService.GetCommsConnection(controllerId)?.IsOnline() == true);
+            await WaitFor(() => _panelService.GetCommsConnection(controllerId)?.IsOnline() == true);
             Assert.Contains(bus.Events(), e => e.ControllerId == controllerId && e.EventCode == EventCode.EvPanelConnected);
         }
 
@@ -120,7 +120,7 @@ namespace quadavan.Tests.Services.Comms
 
             await _panelService.StartConnection(controllerId);
 
-            var refused = bus.WaitFor(e => e.ControllerId == controllerId && e.EventCode == EventCode.EvPanelNotConnected);
+            var refused = await bus.WaitFor(e => e.ControllerId == controllerId && e.EventCode == EventCode.EvPanelNotConnected);
             Assert.Equal("Open connection: Command failed", refused.EventInfoData.OtherInfo);
             Assert.False(_panelService.GetCommsConnection(controllerId).IsOnline());
         }
@@ -133,14 +133,14 @@ namespace quadavan.Tests.Services.Comms
 
             await _panelService.ProcessRequestAsync(Request(IpcMsgType.RemoteControl,
                 new DeviceCommandAction { ControlCommand = ControlCommand.DoorOpen, DeviceUid = UidHelper.BuildDeviceUid(DeviceType.Door, controllerId, 3) }));
-            WaitForLine("Door 3 unlocked");
+            await WaitForLine("Door 3 unlocked");
             // the panel's change of state (DoorUnlocked, 134) goes on to the event workers as sent
-            var cos = bus.WaitForCos(controllerId);
+            var cos = await bus.WaitForCos(controllerId);
             Assert.Equal(134, ByteArrayUtils.ConvertHexStringToByteArray(cos.Payload)[11]);
 
             await _panelService.ProcessRequestAsync(Request(IpcMsgType.RemoteControl,
                 new DeviceCommandAction { ControlCommand = ControlCommand.DoorClose, DeviceUid = UidHelper.BuildDeviceUid(DeviceType.DoorA, controllerId, 3) }));
-            WaitForLine("Door 3 locked");
+            await WaitForLine("Door 3 locked");
         }
 
         [Fact]
@@ -172,8 +172,8 @@ namespace quadavan.Tests.Services.Comms
             await _panelService.ProcessRequestAsync(Request(IpcMsgType.SendDeviceAction,
                 new DeviceCommandAction { ControlCommand = ControlCommand.None, DeviceUid = UidHelper.BuildDeviceUid(DeviceType.StartCommsWorker, controllerId, 0) }));
 
-            WaitForLine("Door 4 unlocked");
-            WaitFor(() => { using var db = quadavanServiceDbContext.CreateDbContext(); return !db.RequestQueues.Any(r => r.DeviceUid == panelUid); });
+            await WaitForLine("Door 4 unlocked");
+            await WaitFor(() => { using var db = quadavanServiceDbContext.CreateDbContext(); return !db.RequestQueues.Any(r => r.DeviceUid == panelUid); });
         }
 
         [Fact]
@@ -182,7 +182,7 @@ namespace quadavan.Tests.Services.Comms
             int controllerId = await ConnectAsync();
             await _panelService.ProcessRequestAsync(Request(IpcMsgType.RemoteControl,
                 new DeviceCommandAction { ControlCommand = ControlCommand.DoorOpen, DeviceUid = UidHelper.BuildDeviceUid(DeviceType.Door, controllerId, 2) }));
-            WaitForLine("Door 2 unlocked");
+            await WaitForLine("Door 2 unlocked");
             string doorUid = UidHelper.BuildDeviceUid(DeviceType.NacDoor, controllerId, 2);
             // queued as the data service queues a status recall
             using (var db = quadavanServiceDbContext.CreateDbContext())
@@ -200,7 +200,7 @@ namespace quadavan.Tests.Services.Comms
             await _panelService.ProcessRequestAsync(Request(IpcMsgType.RecallDeviceStatus,
                 new RetrieveDeviceMsg { StartUid = UidHelper.BuildDeviceUid(DeviceType.Recall, controllerId, 0) }));
 
-            var unlocked = bus.WaitFor(e => e.DeviceUid == doorUid && (e.EventCode == EventCode.DoorUnlocked || e.EventCode == EventCode.DoorLocked));
+            var unlocked = await bus.WaitFor(e => e.DeviceUid == doorUid && (e.EventCode == EventCode.DoorUnlocked || e.EventCode == EventCode.DoorLocked));
             Assert.Equal(EventCode.DoorUnlocked, unlocked.EventCode);
         }
 
@@ -262,7 +262,7 @@ namespace quadavan.Tests.Services.Comms
         {
             int controllerId = AddController(PanelPassword);
             await _panelService.StartConnection(controllerId);
-            WaitFor(() => _panelService.GetCommsConnection(controllerId)?.IsOnline() == true);
+            await WaitFor(() => _panelService.GetCommsConnection(controllerId)?.IsOnline() == true);
             return controllerId;
         }
 
@@ -271,12 +271,18 @@ namespace quadavan.Tests.Services.Comms
             return Encoding.UTF8.GetBytes(JsonSerializer.Serialize(new IpcMsg<T>((int)type) { Body = body }));
         }
 
-        private void WaitForLine(string text)
+        /// <summary>
+        /// Waits without holding the thread: a request's answer may come on the thread of the
+        /// worker it started (TaskCompletionSource.SetResult), which has to go on.
+        /// </summary>
+        private async Task WaitForLine(string text)
         {
             var sw = Stopwatch.StartNew();
             while (sw.Elapsed < TimeSpan.FromSeconds(20))
             {
-                if (_panelOutput.TryTake(out var line, 500) && line.Contains(text))
+                if (!_panelOutput.TryTake(out var line))
+                    await Task.Delay(100);
+                else if (line.Contains(text))
                     return;
             }
             Assert.Fail($"the panel stand-in did not say \"{text}\"");
@@ -291,10 +297,10 @@ namespace quadavan.Tests.Services.Comms
             return port;
         }
 
-        private static void WaitFor(Func<bool> condition)
+        private static async Task WaitFor(Func<bool> condition)
         {
             var sw = Stopwatch.StartNew();
-            while (!condition() && sw.Elapsed < TimeSpan.FromSeconds(20)) Thread.Sleep(100);
+            while (!condition() && sw.Elapsed < TimeSpan.FromSeconds(20)) await Task.Delay(100);
             Assert.True(condition());
         }
 
@@ -366,17 +372,19 @@ namespace quadavan.Tests.Services.Comms
                 return bus;
             }
 
-            private IpcMsg<EventMsg> Next(Func<IpcMsg<EventMsg>, bool> match)
+            private async Task<IpcMsg<EventMsg>> Next(Func<IpcMsg<EventMsg>, bool> match)
             {
                 var found = _seen.FirstOrDefault(match);
                 var sw = Stopwatch.StartNew();
                 while (found == null && sw.Elapsed < TimeSpan.FromSeconds(20))
                 {
-                    if (_messages.TryTake(out var msg, 500))
+                    if (!_messages.TryTake(out var msg))
                     {
-                        _seen.Add(msg);
-                        if (match(msg)) found = msg;
+                        await Task.Delay(100);
+                        continue;
                     }
+                    _seen.Add(msg);
+                    if (match(msg)) found = msg;
                 }
                 Assert.NotNull(found);
                 return found;
@@ -390,17 +398,17 @@ namespace quadavan.Tests.Services.Comms
                     .Select(m => JsonSerializer.Deserialize<EventCosInfo>(m.Body.EventInfo)).ToList();
             }
 
-            public EventCosInfo WaitFor(Func<EventCosInfo, bool> match)
+            public async Task<EventCosInfo> WaitFor(Func<EventCosInfo, bool> match)
             {
-                var msg = Next(m => m.Header.MessageType == (int)IpcEvents.IED_EVENT_CALLED_MSG
+                var msg = await Next(m => m.Header.MessageType == (int)IpcEvents.IED_EVENT_CALLED_MSG
                     && match(JsonSerializer.Deserialize<EventCosInfo>(m.Body.EventInfo)));
                 return JsonSerializer.Deserialize<EventCosInfo>(msg.Body.EventInfo);
             }
 
             /// <summary>A controller's change-of-state packet as the connection passes it on (a CommsMsg).</summary>
-            public CommsMsg WaitForCos(int controllerId)
+            public async Task<CommsMsg> WaitForCos(int controllerId)
             {
-                var msg = Next(m => m.Header.MessageType == (int)IpcEvents.IED_EVENT_CODE_REPORT_MSG
+                var msg = await Next(m => m.Header.MessageType == (int)IpcEvents.IED_EVENT_CODE_REPORT_MSG
                     && JsonSerializer.Deserialize<CommsMsg>(m.Body.EventInfo).ControllerId == controllerId);
                 return JsonSerializer.Deserialize<CommsMsg>(msg.Body.EventInfo);
             }

@@ -8,7 +8,6 @@ using Castle.Windsor.MsDependencyInjection;
 using Microsoft.Extensions.DependencyInjection;
 using quadavan.EntityFrameworkCore;
 using quadavan.Identity;
-using quadavan.Migrations.Seed;
 using quadavan.Services;
 using Xunit;
 
@@ -22,7 +21,7 @@ namespace quadavan.Tests.Services.Host
 
     /// <summary>
     /// Starts the services module with the EF Core module, as the service hosts do, on a database of
-    /// its own (made anew and seeded), with the distributed cache the hosts register.
+    /// its own (made anew), with the distributed cache the hosts register.
     /// </summary>
     public sealed class ServicesHostFixture : IDisposable
     {
@@ -44,7 +43,6 @@ namespace quadavan.Tests.Services.Host
             }
             Bootstrapper = AbpBootstrapper.Create<ServicesHostTestModule>(options => options.IocManager = new IocManager());
             Bootstrapper.Initialize();
-            SeedHelper.SeedHostDb(Bootstrapper.IocManager);
         }
 
         public T Resolve<T>() => Bootstrapper.IocManager.Resolve<T>();

@@ -1,0 +1,70 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Text.Json;
+using System.Threading.Tasks;
+using Abp;
+using Abp.Dependency;
+using Microsoft.Extensions.Logging.Abstractions;
+using quadavan.Entities;
+using quadavan.EntityFrameworkCore;
+using quadavan.ServiceCore.Api;
+using quadavan.ServiceCore.Messages;
+using quadavan.ServiceCore.Shared;
+using quadavan.Services;
+using Xunit;
+
+namespace quadavan.Tests.Services.Events
+{
+    /// <summary>
+    /// An input alarm sent the way EventWorker raises it (AlarmServiceClient over the local RabbitMQ) to the AlarmService
+    /// of the event host. No licence is made, so the service answers but must raise no alarm header.
+    /// </summary>
+    [Collection("Services database")]
+    public class AlarmServiceTests : IDisposable
+    {
+        private const string ConnectionString = "Host=localhost;Database=quadavan_events_tests;Username=quadavan;Password=quadavan";
+        private readonly AbpBootstrapper _bootstrapper;
+
+        public AlarmServiceTests()
+        {
+            Environment.SetEnvironmentVariable("DOTNET_ENVIRONMENT", "EventsTests");
+            File.WriteAllText(Path.Combine(AppContext.BaseDirectory, "appsettings.EventsTests.json"),
+                JsonSerializer.Serialize(new { ConnectionStrings = new { Default = ConnectionString } }));
+            quadavanDbContextConfigurer.DatabaseType = "PostgreSQL";
+            _bootstrapper = AbpBootstrapper.Create<EventsTestModule>(options => options.IocManager = new IocManager());
+            _bootstrapper.Initialize();
+            using var db = quadavanServiceDbContext.CreateDbContext();
+            db.Database.EnsureDeleted();
+            db.Database.EnsureModelCreated();
+            // the last incident in the history log, from which the alarm service numbers on
+            db.HistoryLogs.Add(new HistoryLog { CreationTime = DateTime.UtcNow, EventUid = UidHelper.BuildDeviceUid(DeviceType.Input, 1, 1), EventCode = (int)EventCode.InputActive, Incident = 41 });
+            db.SaveChanges();
+        }
+
+        [Fact]
+        public async Task An_input_alarm_reaches_the_alarm_service_and_without_a_licence_raises_no_header()
+        {
+            var alarmService = new AlarmService(NullLogger<AlarmService>.Instance);
+            await alarmService.RunAsync();
+
+            var reply = await AlarmServiceClient.CreateOrUpdateAlarm(new AlarmInfoMsg
+            {
+                AlarmUid = UidHelper.BuildDeviceUid(DeviceType.Input, 1, 2),
+                EventCode = EventCode.InputActive,
+                AlarmEvent = true,
+                Priority = 1,
+                TenantId = 1,
+            });
+
+            Assert.Equal(41, reply);   // the alarm service's answer (its last incident), so the request got there
+            using var db = quadavanServiceDbContext.CreateDbContext();
+            Assert.Empty(db.AlarmHeaders.ToList());
+        }
+
+        public void Dispose()
+        {
+            _bootstrapper.Dispose();
+        }
+    }
+}
