@@ -960,7 +960,7 @@ namespace quadavan.ServiceCore.Shared
         OutputZoneExtender = 3657,
         PANEL_AllConfig = 3658,
         PANEL_CONFIG = 3659,
-        PD171B = 3660,
+        PD171B = DOOR,   // the door SendV8DoorConfig sends and RetrieveV8DoorConfig (Door) retrieves
         PD173B = 3661,
         PIRLiveWalkTest = 3662,
         PageUnit = 3663,

@@ -34,7 +34,7 @@ namespace quadavan.ServiceCore.Shared
         Alpha2 = 109,
         Axiom = 110,
         CH = 111,
-        ChallengerV10 = 112,
+        ChallengerV10 = C10,   // the Challenger V10 is the C10 (model code 16) the controllers report
         DC1600 = 113,
         DC1600L = 114,
         DC3200V2 = 115,

@@ -990,7 +990,7 @@ namespace quadavan.ServiceCore.Shared
                 DeviceType.Holiday => (Header)0x12,
                 DeviceType.DoorGroup => (Header)0x13,
                 DeviceType.FloorGroup => (Header)0x15,
-                DeviceType.StandardDoor or DeviceType.V8Door or DeviceType.PanelDoor => Header.GET_DOOR_NAME,
+                DeviceType.StandardDoor or DeviceType.V8Door or DeviceType.Door or DeviceType.PanelDoor => Header.GET_DOOR_NAME,
                 DeviceType.Input => (Header)0x30,
                 DeviceType.Area => (Header)0x31,
                 DeviceType.StandardDgp => (Header)0x33,

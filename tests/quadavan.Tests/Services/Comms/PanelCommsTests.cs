@@ -55,7 +55,7 @@ namespace quadavan.Tests.Services.Comms
                 JsonSerializer.Serialize(new { ConnectionStrings = new { Default = ConnectionString } }));
             quadavanDbContextConfigurer.DatabaseType = "PostgreSQL";
             // the logger the service host registers for the comms classes
-            ServiceLogger.Instance.RegisterLogger(new FileLogger());
+            ServiceLogger.Instance.RegisterLogger(NullLogger.Instance);
             _bootstrapper = AbpBootstrapper.Create<CommsTestModule>();
             _bootstrapper.Initialize();
             using var db = quadavanServiceDbContext.CreateDbContext();

@@ -9,6 +9,7 @@ using System.Threading.Tasks;
 using Abp;
 using Abp.Dependency;
 using Abp.Modules;
+using Microsoft.Extensions.Logging.Abstractions;
 using quadavan.Configuration;
 using quadavan.Entities;
 using quadavan.EntityFrameworkCore;
@@ -22,44 +23,71 @@ using Xunit;
 
 namespace quadavan.Tests.Services.CommsConfig
 {
-    /// <summary>
-    /// Retrieve and send configuration through the RetrieveConfig and SendConfig commands, over a
-    /// TCP connection to the panel stand-in (stubs/PanelStandIn), on the Core tests' PostgreSQL.
-    /// </summary>
-    public class CommsConfigTests : IDisposable
+    [CollectionDefinition(Name, DisableParallelization = true)]
+    public class CommsConfigCollection : ICollectionFixture<CommsConfigFixture>
     {
-        private const string ConnectionString = "Host=localhost;Database=quadavan_commsconfig_tests;Username=quadavan;Password=quadavan";
-        private const int ControllerId = 1;
-        private const int DoorNo = 17;       // a V8 door: doors 17 and up sit on DGP units
-        private readonly Process _panel;
-        private readonly AbpBootstrapper _bootstrapper;
-        private readonly TcpClientConnection _connection;
+        public const string Name = "Comms config (IocManager.Instance)";
+    }
 
-        public CommsConfigTests()
+    /// <summary>Starts the services module on IocManager.Instance, as the comms host does, once for the tests.</summary>
+    public sealed class CommsConfigFixture : IDisposable
+    {
+        private readonly AbpBootstrapper _bootstrapper;
+
+        public CommsConfigFixture()
         {
             // quadavanServiceDbContext.CreateDbContext reads the connection string from the host's settings file
             Environment.SetEnvironmentVariable("DOTNET_ENVIRONMENT", "CommsConfigTests");
             File.WriteAllText(Path.Combine(AppContext.BaseDirectory, "appsettings.CommsConfigTests.json"),
-                JsonSerializer.Serialize(new { ConnectionStrings = new { Default = ConnectionString } }));
+                JsonSerializer.Serialize(new { ConnectionStrings = new { Default = CommsConfigTests.ConnectionString } }));
             quadavanDbContextConfigurer.DatabaseType = "PostgreSQL";
+            // the logger the service host registers for the comms classes
+            ServiceLogger.Instance.RegisterLogger(NullLogger.Instance);
             _bootstrapper = AbpBootstrapper.Create<CommsConfigTestModule>();   // IocManager.Instance, which the commands resolve from
             _bootstrapper.Initialize();
+        }
+
+        public void Dispose() => _bootstrapper.Dispose();
+    }
+
+    /// <summary>
+    /// Retrieve and send configuration through the RetrieveConfig and SendConfig commands, over the
+    /// connection PanelService opens to the panel stand-in (stubs/PanelStandIn), on PostgreSQL.
+    /// </summary>
+    [Collection(CommsConfigCollection.Name)]
+    public class CommsConfigTests : IDisposable
+    {
+        public const string ConnectionString = "Host=localhost;Database=quadavan_commsconfig_tests;Username=quadavan;Password=quadavan";
+        private const int DoorNo = 17;       // a V8 door: doors 17 and up sit on DGP units
+        private readonly Process _panel;
+        private readonly PanelService _panelService;
+        private readonly int ControllerId;
+        private readonly ICommsConnection _connection;
+
+        public CommsConfigTests(CommsConfigFixture fixture)
+        {
+            Environment.SetEnvironmentVariable("DOTNET_ENVIRONMENT", "CommsConfigTests");
+            int port = FreePort();
             using (var db = quadavanServiceDbContext.CreateDbContext())
             {
                 db.Database.EnsureDeleted();
                 db.Database.EnsureModelCreated();
-                db.Devices.Add(new Device { DeviceUid = UidHelper.BuildDeviceUid(DeviceType.Controller, 0, ControllerId), Type = DeviceType.Controller, Name = "Controller", Address = 0, Enabled = true });
+                var controller = new Device { Type = DeviceType.Controller, Name = "Controller", Address = 0, Enabled = true, IPAddress = "127.0.0.1", PortNumber = port };
+                db.Devices.Add(controller);
+                db.SaveChanges();
+                ControllerId = controller.Id;
+                controller.DeviceUid = UidHelper.BuildDeviceUid(DeviceType.Controller, 0, ControllerId);
+                db.DeviceConfigs.Add(new DeviceConfig { DeviceId = controller.Id, ConfigData = JsonSerializer.Serialize(new EnrollmentConfig { CommsType = ControllerCommsType.TcpClient }) });
                 db.SaveChanges();
             }
 
-            int port = FreePort();
             _panel = Process.Start(new ProcessStartInfo("dotnet", $"\"{Path.Combine(AppContext.BaseDirectory, "PanelStandIn.dll")}\" --port {port}")
             { RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false });
             WaitFor(() => CanConnect(port));
-            _connection = new TcpClientConnection(IocManager.Instance.Resolve<IServiceResourceManager>(),
-                IocManager.Instance.Resolve<IAppConfigurationAccessor>(), ControllerId, "127.0.0.1", port);
-            _connection.Start();
-            WaitFor(_connection.IsOnline);
+            _panelService = new PanelService(IocManager.Instance.Resolve<IServiceResourceManager>(), IocManager.Instance.Resolve<IAppConfigurationAccessor>());
+            _panelService.StartConnection(ControllerId).GetAwaiter().GetResult();
+            _connection = _panelService.GetCommsConnection(ControllerId);
+            WaitFor(() => _connection?.IsOnline() == true);
         }
 
         [Fact]
@@ -117,7 +145,7 @@ namespace quadavan.Tests.Services.CommsConfig
             Assert.Equal(ErrorCode.ConnectionError_1000, erc);
         }
 
-        private static string DoorUid => UidHelper.BuildDeviceUid(DeviceType.Door, ControllerId, DoorNo);
+        private string DoorUid => UidHelper.BuildDeviceUid(DeviceType.Door, ControllerId, DoorNo);
 
         /// <summary>Stores the door as the web host does, then sends it with the SendConfig command of its type.</summary>
         private async Task<ErrorCode> SendDoorAsync(V8DoorData data, string name)
@@ -164,9 +192,8 @@ namespace quadavan.Tests.Services.CommsConfig
 
         public void Dispose()
         {
-            _connection?.StopConnection();
+            _panelService?.StopConnection(ControllerId).GetAwaiter().GetResult();
             if (_panel != null && !_panel.HasExited) _panel.Kill();
-            _bootstrapper.Dispose();
         }
     }
 
@@ -180,7 +207,8 @@ namespace quadavan.Tests.Services.CommsConfig
 
         public override void PreInitialize()
         {
-            Configuration.DefaultNameOrConnectionString = "Host=localhost;Database=quadavan_commsconfig_tests;Username=quadavan;Password=quadavan";
+            Configuration.DefaultNameOrConnectionString = CommsConfigTests.ConnectionString;
         }
     }
 }
+
