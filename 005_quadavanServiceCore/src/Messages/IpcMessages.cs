@@ -121,9 +121,9 @@ public enum FirmwareCommand
 {
     UpgradeFirmware,
     CancelTask,
-    // Named by the callers in 010 (values chosen here).
-    Request = 2,
-    Start = 3,
+    // Named by the handlers in 010: the client sends UpgradeFirmware for a request/start.
+    Request = UpgradeFirmware,
+    Start = UpgradeFirmware,
 }
 
 //Register to process queue incoming Messages

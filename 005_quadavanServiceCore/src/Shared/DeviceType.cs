@@ -1071,7 +1071,7 @@ namespace quadavan.ServiceCore.Shared
         ReaderTerminal = 3768,
         ReaderUnlock = 3769,
         ReaderWiegandSc = 3770,
-        Recall = 3771,
+        Recall = StartCommsWorker,
         ReciprocalAccessLevel = 3772,
         ReciprocalLift = 3773,
         RedLionControl = 53,

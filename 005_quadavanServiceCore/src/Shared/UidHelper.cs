@@ -38,7 +38,7 @@ public static class UidHelper
 
     public static int GetControllerId(this string? guid)
     {
-        return GetDeviceType(guid) == DeviceType.Controller ? GetDeviceNumber(guid) : GetUidIndex(guid, 1);
+        return GetDeviceType(guid) is DeviceType.Controller or DeviceType.Panel ? GetDeviceNumber(guid) : GetUidIndex(guid, 1);
     }
 
     public static int GetDeviceNumber(this string? guid)

@@ -25,27 +25,20 @@ using quadavan.ServiceCore.Ipc;
 using quadavan.ServiceCore.Messages;
 using quadavan.ServiceCore.Shared;
 using quadavan.Services;
+using quadavan.Tests.Services.CommsConfig;
 using RabbitMQ.Client;
 using RabbitMQ.Client.Events;
 using Xunit;
 
 namespace quadavan.Tests.Services.Comms
 {
-    [CollectionDefinition(Name, DisableParallelization = true)]
-    public class PanelCommsCollection : ICollectionFixture<PanelCommsFixture>
-    {
-        public const string Name = "Panel comms (IocManager.Instance)";
-    }
-
     /// <summary>
-    /// Starts the services module on IocManager.Instance, as the comms host does, on a database of
-    /// its own (made anew), once for the tests of the collection.
+    /// A database of its own (made anew) for the tests of the class; the services module runs on
+    /// IocManager.Instance from the comms config collection's fixture, which starts it once.
     /// </summary>
-    public sealed class PanelCommsFixture : IDisposable
+    public sealed class PanelCommsFixture
     {
         public const string ConnectionString = "Host=localhost;Database=quadavan_comms_tests;Username=quadavan;Password=quadavan";
-
-        private readonly AbpBootstrapper _bootstrapper;
 
         public PanelCommsFixture()
         {
@@ -53,19 +46,9 @@ namespace quadavan.Tests.Services.Comms
             Environment.SetEnvironmentVariable("DOTNET_ENVIRONMENT", "CommsTests");
             File.WriteAllText(Path.Combine(AppContext.BaseDirectory, "appsettings.CommsTests.json"),
                 JsonSerializer.Serialize(new { ConnectionStrings = new { Default = ConnectionString } }));
-            quadavanDbContextConfigurer.DatabaseType = "PostgreSQL";
-            // the logger the service host registers for the comms classes
-            ServiceLogger.Instance.RegisterLogger(NullLogger.Instance);
-            _bootstrapper = AbpBootstrapper.Create<CommsTestModule>();
-            _bootstrapper.Initialize();
             using var db = quadavanServiceDbContext.CreateDbContext();
             db.Database.EnsureDeleted();
             db.Database.EnsureModelCreated();
-        }
-
-        public void Dispose()
-        {
-            _bootstrapper.Dispose();
         }
     }
 
@@ -75,8 +58,8 @@ namespace quadavan.Tests.Services.Comms
     /// actions, status recall, and the firmware store behind the S3 stand-in. What the service
     /// reports goes to the event workers' topics, which the test reads from the local RabbitMQ.
     /// </summary>
-    [Collection(PanelCommsCollection.Name)]
-    public class PanelCommsTests : IDisposable
+    [Collection(CommsConfigCollection.Name)]
+    public class PanelCommsTests : IClassFixture<PanelCommsFixture>, IDisposable
     {
         private const string PanelPassword = "1234";
 
@@ -86,7 +69,7 @@ namespace quadavan.Tests.Services.Comms
         private readonly PanelService _panelService;
         private readonly List<int> _controllers = new List<int>();
 
-        public PanelCommsTests(PanelCommsFixture fixture)
+        public PanelCommsTests(CommsConfigFixture services, PanelCommsFixture fixture)
         {
             Environment.SetEnvironmentVariable("DOTNET_ENVIRONMENT", "CommsTests");
             _port = FreePort();
@@ -421,19 +404,5 @@ namespace quadavan.Tests.Services.Comms
         }
 
         #endregion
-    }
-
-    [DependsOn(typeof(quadavanServiceModule), typeof(quadavanEntityFrameworkCoreModule))]
-    public class CommsTestModule : AbpModule
-    {
-        public CommsTestModule(quadavanEntityFrameworkCoreModule entityFrameworkCoreModule)
-        {
-            entityFrameworkCoreModule.SkipDbSeed = true;
-        }
-
-        public override void PreInitialize()
-        {
-            Configuration.DefaultNameOrConnectionString = PanelCommsFixture.ConnectionString;
-        }
     }
 }
