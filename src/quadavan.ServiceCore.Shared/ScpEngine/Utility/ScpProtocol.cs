@@ -115,35 +115,14 @@ public static class ScpProtocol
     }
 
     /// <summary>
-    /// CRC-16/CCITT (polynomial 0x1021, initial value 0xFFFF) of the bytes before stuffing.
+    /// CRC-16/CCITT of the bytes before stuffing: the same as the panel protocol's.
     /// </summary>
-    public static ushort ComputeCRC(byte[] data)
-    {
-        ushort crc = 0xFFFF;
-        foreach (var b in data)
-        {
-            crc ^= (ushort)(b << 8);
-            for (int i = 0; i < 8; i++)
-            {
-                crc = (crc & 0x8000) != 0 ? (ushort)((crc << 1) ^ 0x1021) : (ushort)(crc << 1);
-            }
-        }
-        return crc;
-    }
+    public static ushort ComputeCRC(byte[] data) => quadavan.ServiceCore.Shared.TecomProtocol.ComputeCRC(data);
 
     /// <summary>
-    /// Puts SyncFollower after every Sync but the leading one.
+    /// Puts SyncFollower after every Sync but the leading one, as the panel protocol does.
     /// </summary>
-    public static void AddSyncFollower(List<byte> packet)
-    {
-        for (int i = 1; i < packet.Count; i++)
-        {
-            if (packet[i] == Sync)
-            {
-                packet.Insert(++i, SyncFollower);
-            }
-        }
-    }
+    public static void AddSyncFollower(List<byte> packet) => quadavan.ServiceCore.Shared.TecomProtocol.AddSyncFollower(packet);
 
     /// <summary>
     /// Takes the first whole frame from the first count bytes of buffer: bytes before a Sync are
