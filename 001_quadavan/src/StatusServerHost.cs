@@ -80,7 +80,7 @@ namespace quadavan
             IWmsRegionsAppService wmsRegionsAppService,
             IServiceResourceManager serviceResourceManager,
             HistoryPurgeManager historyPurgeManager)
-          : base("quadavan.NotificationService", true)
+          : base("quadavan.NotificationService", true, "notification.request")
         {
             _appNotifier = appNotifier;
             _onlineClientManager = onlineClientManager;

@@ -22,14 +22,11 @@ using quadavan.EntityFrameworkCore;
 using quadavan.Services;
 using quadavan.ServiceCommon.Shared.Helpers;
 using quadavan.ServiceCore.Api;
-using ServiceCore.Shared.Utilities;
 using quadavan.Authorization.Users;
 using quadavan.ServiceCore.Messages;
 using Abp.Runtime.Session;
-using static quadavan.ServiceCommon.Shared.Constants.TcDefaultConstants;
 using System.Text.Json;
 using quadavan.ServiceCore.Shared;
-using static quadavan.ServiceCore.Shared.TcConstants;
 using quadavan.Auditing;
 using System.Runtime.CompilerServices;
 

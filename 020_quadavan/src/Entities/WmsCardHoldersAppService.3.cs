@@ -22,8 +22,6 @@ using quadavan.ServiceCore.Api;
 using quadavan.Core;
 using quadavan.Core.Shared;
 using Microsoft.Extensions.Logging;
-using static quadavan.ServiceCore.Messages.CardHolderServiceMessages;
-using static quadavan.ServiceCore.Messages.EventServiceMessages;
 using Microsoft.AspNetCore.Mvc;
 using System.Collections.Generic;
 using quadavan.ServiceCore.Messages;
@@ -31,7 +29,6 @@ using Abp.Runtime.Session;
 using System.Text.Json;
 using quadavan.EntityFrameworkCore;
 using quadavan.Services;
-using static quadavan.ServiceCore.Messages.OperatorServiceMessages;
 
 namespace quadavan.Entities
 {

@@ -9,7 +9,6 @@ using quadavan.Entities.Common;
 using quadavan.Entities.Dtos;
 using quadavan.ServiceCore.Api;
 using quadavan.ServiceCore.Shared;
-using quadavan.ServiceDistribution;
 
 namespace quadavan.Entities
 {

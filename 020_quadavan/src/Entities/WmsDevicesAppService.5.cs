@@ -22,7 +22,6 @@ using quadavan.Entities.Dtos;
 using quadavan.EntityFrameworkCore.Repositories;
 using quadavan.ServiceCore.Shared;
 using quadavan.Services;
-using static quadavan.Services.TcpClient.StackTcpClient;
 using quadavan.Services.ConfigDataParser;
 
 namespace quadavan.Entities;
