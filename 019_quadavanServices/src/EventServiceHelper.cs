@@ -132,7 +132,9 @@ namespace quadavan.Services
             tokens.Add(eventText);
             tokens.Add(eventInfoLocal.RegionInfo ?? emptyToken);
 
-            var result = localizationSource?.GetString(displayFormatResx, tokens.ToArray());
+            // A device's own event category without its type's default has no display format
+            // (EventWorker.LoadEventCatInfo): no description then.
+            var result = displayFormatResx == null ? null : localizationSource?.GetString(displayFormatResx, tokens.ToArray());
             //replace -- with -, remove start ' - '
             Regex regex = new Regex(" in emptyToken| at emptyToken| to emptyToken| by emptyToken| emptyToken emptyToken| emptyToken");//for soem reason RemoveAll wasnnt working for space termination
             if (result != null)

@@ -36,7 +36,7 @@ namespace quadavan.Services
         private readonly long _startupTicks;
 
         public ServiceDistribution(IDistributedCache distributedCache, IServiceResourceManager serviceResourceManager,
-            ILogger<ServiceDistribution> logger) : base("quadavan.ServiceDistribution", supportMultiple: false)
+            ILogger<ServiceDistribution> logger) : base("quadavan.ServiceDistribution", supportMultiple: false, bindingKey: "servicedistribution.*")
         {
             _distributedCache = distributedCache;
             _serviceResourceManager = serviceResourceManager;

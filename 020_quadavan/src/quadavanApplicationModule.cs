@@ -15,6 +15,7 @@ namespace quadavan;
 /// </summary>
 [DependsOn(
     typeof(quadavanApplicationSharedModule),
+    typeof(AbpAutoMapperModule),
     typeof(quadavanServiceModule),
     typeof(quadavanCoreModule))]
 public class quadavanApplicationModule : AbpModule
@@ -80,8 +81,5 @@ public class quadavanApplicationModule : AbpModule
                 .ForMember(dest => dest.RegionIdFilter, opt => opt.MapFrom(src => src.RegionId));
         });
 
-        // Swaps the MVC exception filter for the global one. A new instance is created on every
-        // resolution.
-        Configuration.ReplaceService<Microsoft.AspNetCore.Mvc.Filters.IExceptionFilter, LordaVo.HttpGlobalExceptionFilter>(Abp.Dependency.DependencyLifeStyle.Transient);
     }
 }

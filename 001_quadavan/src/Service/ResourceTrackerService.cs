@@ -32,8 +32,10 @@ namespace quadavan.Service
             _settingsManager = settingsManager;
             _abpSession = abpSession;
             var period = new TimeSpan(0, 1, 0, 0);
-            // Disk check runs one minute after construction, then hourly.
-            _trackingTimer = new Timer(OnTrackingTimer, null, new TimeSpan(0,0,1,0), period);
+            // Disk check runs one minute after construction, then hourly. It reads SQL Server's volume views, which
+            // PostgreSQL (standing in for SQL Server here) does not have, so there it does not run.
+            if (!quadavan.EntityFrameworkCore.quadavanDbContextConfigurer.IsPostgreSql)
+                _trackingTimer = new Timer(OnTrackingTimer, null, new TimeSpan(0,0,1,0), period);
         }
 
         private async Task GenerateEvent(Device device, EventCode code, string text)

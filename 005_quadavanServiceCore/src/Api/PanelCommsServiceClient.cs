@@ -148,6 +148,20 @@ public class PanelCommsServiceClient : CommonServiceClient
     }
 
     /// <summary>
+    /// Asks the controller service to convert a legacy device (ConvertDevice: the first action's
+    /// DeviceUid, UserId and target type in its first parameter); the reply is the migration status.
+    /// </summary>
+    public static Task<string> ConvertDeviceRequestAsync(DeviceActionMsg deviceActionMsg)
+    {
+        IpcMsg<DeviceActionMsg> mqMsg = new IpcMsg<DeviceActionMsg>((int)IpcMsgType.ConvertDevice)
+        {
+            Body = deviceActionMsg
+        };
+
+        return SendRpcMessageAsync("servicedistribution.request", JsonSerializer.Serialize(mqMsg));
+    }
+
+    /// <summary>
     /// To start import of devices for a controller via service distribution, passing the devices as json
     /// </summary>
     /// <param name="controllerId"></param>

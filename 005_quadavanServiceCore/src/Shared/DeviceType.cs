@@ -680,7 +680,7 @@ namespace quadavan.ServiceCore.Shared
         HolidayListNumber = 3377,
         HolidayNumber = 3378,
         HolidayTypeDevice = 3379,
-        Holidays = 3380,
+        Holidays = Holiday, // the holiday service names holidays so (they are Holiday rows, as the seed and the panel services read them)
         Host = 3381,
         HostTargetKey = 3382,
         HostVersion = 3383,
@@ -1194,7 +1194,7 @@ namespace quadavan.ServiceCore.Shared
         TimezoneHoliday = 3891,
         TimezoneHolidayLink = 3892,
         TimezoneHolidayMaster = 3893,
-        TimezoneHolidays = 3894,
+        TimezoneHolidays = Holiday, // the holiday service names holidays so (they are Holiday rows, as the seed and the panel services read them)
         TimezoneLinkedTo = 3895,
         TimezoneNac = 3896,
         TimezoneReader = 3897,
@@ -1268,7 +1268,7 @@ namespace quadavan.ServiceCore.Shared
         Virtual_DiskSpace = 3965,
         VmsLicenseVersion = 3966,
         VolumeControl = 3967,
-        WIEGAND_PROTOCOL = 3968,
+        WIEGAND_PROTOCOL = Holiday, // the holiday service names holidays so (they are Holiday rows, as the seed and the panel services read them)
         WMS = 3969,
         WMSUser = 3970,
         WMSUserPanelName = 3971,

@@ -16,7 +16,6 @@ namespace quadavan.ServiceCore.Shared
         MellalioToUag = 7,
         Personnel = 8,
         User = 9,
-        UserAccessGroup = 10,
         card = 11,
         finger = 12,
         ControllerAccessGroup = 13,
@@ -24,5 +23,6 @@ namespace quadavan.ServiceCore.Shared
         CardHolder = Cardholder,
         CardholderMELLALIO = CardHolderMELLALIO,
         Uags = UAG,
+        UserAccessGroup = UAG,
     }
 }

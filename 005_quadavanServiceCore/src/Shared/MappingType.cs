@@ -26,7 +26,7 @@ namespace quadavan.ServiceCore.Shared
         ActionSelection = 106,
         AssignDevice = 107,
         CardHolderDepartment = 108,
-        Cardholder = 109,
+        Cardholder = UserDefinedData, // a card holder's custom field values (PrimaryId = card holder, ItemId = field), which the readers select as MapType 0
         ControllerAccessGroup = 110,
         ControllerCardPinCode = 111,
         ControllerPanel = 112,
@@ -45,7 +45,7 @@ namespace quadavan.ServiceCore.Shared
         InprogressPanelList = DeviceInitialisationEntries, // the in-progress rows ListAppService.StartExecute writes and the list base clears
         MarryPin1Pin2ToCardHolder = 126,
         ModifyingPinList = 127,
-        OperatorSelection = 128,
+        OperatorSelection = DeviceInitialisationList, // the list-type row (ItemId the device type) ListAppService.InitialiseAssignedList/ClearSelection writes and the list base validates
         PanelMode = 129,
         RegionCardHolder = 130,
         ReportFilter = 131,

@@ -1,6 +1,7 @@
 using System.Data.Common;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Diagnostics;
+using Microsoft.EntityFrameworkCore.Storage;
 using Microsoft.Extensions.Configuration;
 using quadavan.ServiceCore.Shared;
 
@@ -28,7 +29,8 @@ namespace quadavan.EntityFrameworkCore
                 // Local and unspecified DateTime values are stored as given, as SQL Server datetime2 does.
                 AppContext.SetSwitch("Npgsql.EnableLegacyTimestampBehavior", true);
                 builder.UseNpgsql(connectionString, options => options.CommandTimeout(600))
-                    .ConfigureWarnings(warnings => warnings.Ignore(RelationalEventId.PendingModelChangesWarning));
+                    .ConfigureWarnings(warnings => warnings.Ignore(RelationalEventId.PendingModelChangesWarning))
+                    .ReplaceService<IRelationalCommandBuilderFactory, PostgreSqlCommandBuilderFactory>();
                 return;
             }
 
@@ -52,7 +54,7 @@ namespace quadavan.EntityFrameworkCore
             if (IsPostgreSql)
             {
                 AppContext.SetSwitch("Npgsql.EnableLegacyTimestampBehavior", true);
-                builder.UseNpgsql(connection);
+                builder.UseNpgsql(connection).ReplaceService<IRelationalCommandBuilderFactory, PostgreSqlCommandBuilderFactory>();
                 return;
             }
 

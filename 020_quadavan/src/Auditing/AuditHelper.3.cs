@@ -300,7 +300,7 @@ namespace quadavan.Auditing
                     UmsDevice = umsDevice,
                     DeviceConfig = deviceConfig,
                     Input = input,
-                    FieldName = nameof(umsDevice.ProtocolId),
+                    FieldName = nameof(BusConfigData.ProtocolId),
                     FlagsEnums = protocol,
                     FieldType = FieldType.FLAGS
                 };

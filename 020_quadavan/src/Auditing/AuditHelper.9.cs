@@ -56,10 +56,10 @@ namespace quadavan.Auditing
 
             HandleSystemOptionsFlags(input, umsDevice, deviceConfig, deviceInput);
 
-            // Battery charge limit is logged only for UMS_4X8_LT at firmware version 200 or above.
+            // Battery charge limit is logged only for the Discovery panel at firmware version 200 or above.
             // The version comes from the cached device info, looked up by a controller UID built
             // from the device Id.
-            if (umsDevice.Model.HasValue && umsDevice.Model.Value == (byte) DeviceModel.UMS_4X8_LT)
+            if (umsDevice.Model.HasValue && umsDevice.Model.Value == (byte) PanelModel.Discovery)
             {
                 var UmsDeviceUid = UidHelper.BuildDeviceUid(DeviceType.Controller, 0, umsDevice.Id);
                 var dbDeviceInfo = CachedManager.Instance.GetDbDeviceInfo(UmsDeviceUid);
@@ -259,10 +259,10 @@ namespace quadavan.Auditing
                 var dbDeviceInfo = CachedManager.Instance.GetDbDeviceInfo(UmsDeviceUid);
                 if (umsDevice.Model.HasValue)
                 {
-                    // This narrows the JSON check to UMS_4X8_LT devices with firmware version 200
+                    // This narrows the JSON check to Discovery devices with firmware version 200
                     // or above. When Model has no value, this line is skipped and the result rests
                     // on the JSON check alone.
-                    isPlusDevice = isPlusDevice && umsDevice.Model.Value == (byte)DeviceModel.UMS_4X8_LT && dbDeviceInfo.VersionNumber >= 200;
+                    isPlusDevice = isPlusDevice && umsDevice.Model.Value == (byte)PanelModel.Discovery && dbDeviceInfo.VersionNumber >= 200;
                 }
 
                 // Connect+

@@ -9,7 +9,7 @@ namespace quadavan.Auditing
     /// Builds one audit record for an edit of a device's event category settings, then adds one
     /// change entry for each setting that differs.
     /// </summary>
-    public class EventCatAuditHelper : AuditHelper
+    public partial class EventCatAuditHelper : AuditHelper
     {
         public EventCatAuditHelper() : base()
         {

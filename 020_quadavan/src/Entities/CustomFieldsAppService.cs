@@ -27,7 +27,7 @@ using quadavan.Auditing;
 namespace quadavan.Entities
 {
     [AbpAuthorize("Pages.Administration.CustomFields", "Pages.Administration.Departments", "Pages.CardHolders")]
-    public class CustomFieldsAppService : quadavanOperationListAppServiceBase<DepartmentForViewDto>, ICustomFieldsAppService
+    public partial class CustomFieldsAppService : quadavanOperationListAppServiceBase<DepartmentForViewDto>, ICustomFieldsAppService
     {
         private readonly IRepository<CustomField> _customFieldRepository;
         private readonly IRepository<Department> _departmentRepository;
@@ -420,7 +420,7 @@ namespace quadavan.Entities
         {
             var userId = (int)AbpSession.UserId;
             int customFieldId = (int)input.RecordId;
-            var listMatchedText = await base.GetTextMatchIdList(input.Filter);
+            var listMatchedText = await GetTextMatchIdList(input.Filter);
             var selectedList = _listAppService.GetSelectedIds(userId, (DeviceType)input.DeviceType); //userid is used as primaryId
             bool allSelected = await _listAppService.IsAllSelected(userId, (DeviceType)input.DeviceType);
 
@@ -472,7 +472,7 @@ namespace quadavan.Entities
         private async Task<IQueryable<DepartmentForViewDto>> GetAllCustomFieldsUnassignedQuery(ListCommonInput input)
         {
 
-            var listMatchedText = await base.GetTextMatchIdList(input.Filter);
+            var listMatchedText = await GetTextMatchIdList(input.Filter);
 
             var assigned = _customMapRepository.GetAll().Where(x => x.MapType == MappingType.UserCustomField).Select(x=> x.PrimaryId).ToList();
             var selectedList = _listAppService.GetSelectedIds((int)AbpSession.UserId, (DeviceType)input.DeviceType); //userid is used as primaryId

@@ -701,7 +701,7 @@ namespace quadavan.Entities
                 myUserId = userId.Value;
 
             return (await _regionMapRepository.GetAll()
-                .Where(x => x.MapType == (int)RegionRefType.User && x.PrimaryId == myUserId)
+                .Where(x => x.MapType == RegionMapType.Permission && x.PrimaryId == myUserId)
                 .ToListAsync()).Select(x => x.RegionId).ToList();
         }
 

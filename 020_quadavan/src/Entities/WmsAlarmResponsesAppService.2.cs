@@ -55,6 +55,8 @@ namespace quadavan.Entities
                     RegionId = o.RegionId,
                     Id = o.Id
                 },
+                ResponseId = o.ResponseId,
+                Text = o.Text,
                 RegionName = o.Region.Name,
                 AllSelected = allSelected
             })
@@ -62,7 +64,7 @@ namespace quadavan.Entities
                         .WhereIf(!string.IsNullOrWhiteSpace(input.ResponseIdFilter),  e => e.AlarmResponse.ResponseId == input.ResponseIdFilter)
                         .WhereIf(!string.IsNullOrWhiteSpace(input.TextFilter),  e => e.AlarmResponse.Text == input.TextFilter)
                         .WhereIf(input.RegionId.HasValue, e => e.AlarmResponse.RegionId == input.RegionId)
-                        .Where(ns=> GetRegionPermission(ns.AlarmResponse.RegionId))
+                        .Where(await GetRegionPermission())
 ;
 
             return filteredAlarmResponse;

@@ -29,7 +29,7 @@ using Microsoft.AspNetCore.RateLimiting;
 namespace quadavan.Entities
 {
     [AbpAuthorize(AppPermissions.Pages_Alarms)]
-    public class WmsAlarmsAppService : quadavanCommonListAppServiceBase, IWmsAlarmsAppService
+    public partial class WmsAlarmsAppService : quadavanCommonListAppServiceBase, IWmsAlarmsAppService
     {
         private readonly IWmsMapsAppService _wmsMapsAppService;
         private readonly IRepository<AlarmHeader> _alarmRepository;
@@ -92,7 +92,7 @@ namespace quadavan.Entities
 
         private async Task<IQueryable<AlarmViewDto>> GetAllQuery(GetAlarmsInput input)
         {
-            var fitleredRegionIds = await GetRegionIdsFilterAsync(true);
+            var fitleredRegionIds = await GetRegionIdsFilterAsync();
             var userId = GetUserId(false);
             var decodedFilter = input.Filter;
             if (!string.IsNullOrEmpty(input.Filter))
@@ -209,7 +209,7 @@ namespace quadavan.Entities
         private async Task<IQueryable<int>> GetMappingQuery() 
         {
             var fitleredTenants = await GetTenantIdsFilterAsync(true);
-            var fitleredRegionIds = await GetRegionIdsFilterAsync(true);
+            var fitleredRegionIds = await GetRegionIdsFilterAsync();
             // AlarmDaily selects every alarm in the user's regions that passes the filter. Any
             // other selection type limits the batch to UnAcked alarms this user has marked with an
             // AlarmUncheck map.
@@ -455,7 +455,7 @@ namespace quadavan.Entities
                 // Without region limits, one call deletes everything for the tenant through the
                 // AlarmAll uid. A null tenant uses 0.
                 int tenantId = _tenantId.HasValue ? _tenantId.Value : 0;
-                string allAlarmUid = UidHelper.BuildDeviceUid(DeviceType.AlarmAll, tenantId);
+                string allAlarmUid = UidHelper.BuildDeviceUid(DeviceType.AlarmAll, 0, tenantId);
 
                 // Audit trail for delete all
                 var auditHelper = new AlarmAuditHelper();

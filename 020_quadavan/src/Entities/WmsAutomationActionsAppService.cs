@@ -150,7 +150,7 @@ namespace quadavan.Entities
         protected override async Task PrepareAllSelectedList(DeviceType devType)
         {
             // Selection is capped at 5000 items.
-            var selectList = await GetSelectedItemsQuery().Take(5000).ToListAsync();
+            var selectList = await GetSelectedItemsQuery(_automationActionRepository).Take(5000).ToListAsync();
             _selectedList = selectList;
         }
 
@@ -201,7 +201,7 @@ namespace quadavan.Entities
         {
             using (var db = quadavanServiceDbContext.CreateDbContext())
             {
-                var list = await db.CustomMaps.Where(x => x.MapType == AppEnums.MapType.AutomationAction && x.PrimaryId == _userId).Select(x => x.ItemId).ToListAsync();
+                var list = await db.CustomMaps.Where(x => x.MapType == MapType.AutomationAction && x.PrimaryId == _userId).Select(x => x.ItemId).ToListAsync();
                 List<int> mapList = new();
 
                 foreach (var id in list)
@@ -222,14 +222,14 @@ namespace quadavan.Entities
                     if (mapList.Count == 10)
                     {
                         var mapIds = mapList.JoinAsString(",");
-                        await db.Database.ExecuteSqlRawAsync("delete from UmsCustomMap where PrimaryId = {0} and MapType = {1} and ItemId in (" + mapIds + ")", _userId, (int)AppEnums.MapType.AutomationAction);
+                        await db.Database.ExecuteSqlRawAsync("delete from UmsCustomMap where PrimaryId = {0} and MapType = {1} and ItemId in (" + mapIds + ")", _userId, (int)MapType.AutomationAction);
                         mapList.Clear();
                         await db.SaveChangesAsync();
                     }
                 }
                 // Clears all remaining selection rows for this user and type, covering a final
                 // batch of fewer than 10. The save after it stores the last action removals.
-                await db.Database.ExecuteSqlInterpolatedAsync($"delete from UmsCustomMap where PrimaryId = {_userId} and MapType = {(int)AppEnums.MapType.AutomationAction}");
+                await db.Database.ExecuteSqlInterpolatedAsync($"delete from UmsCustomMap where PrimaryId = {_userId} and MapType = {(int)MapType.AutomationAction}");
                 await db.SaveChangesAsync();
             }
         }

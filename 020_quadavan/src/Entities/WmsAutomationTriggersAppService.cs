@@ -26,7 +26,7 @@ using static quadavan.Auditing.AutomationAuditHelper;
 namespace quadavan.Entities
 {
     [AbpAuthorize("Pages.Automations")]
-    public class WmsAutomationTriggersAppService : quadavanCommonListAppServiceBase, IWmsAutomationTriggersAppService
+    public partial class WmsAutomationTriggersAppService : quadavanCommonListAppServiceBase, IWmsAutomationTriggersAppService
     {
         private readonly IRepository<AutomationTrigger> _automationTriggerRepository;
         private readonly IRepository<Region> _regionRepository;
@@ -43,9 +43,11 @@ namespace quadavan.Entities
             IServicePermissionManager servicePermissionManager,
             IServiceResourceManager serviceWmsPlusResourceManager,
             IRepository<AutomationTrigger> automationTriggerRepository,
-            IRepository<CustomMap> customMapRepository)
+            IRepository<CustomMap> customMapRepository,
+            IRepository<EventCategory> eventCatRepository)
             : base(listAppService, customMapRepository)
         {
+            _eventCatRepository = eventCatRepository;
             _deviceRepository = deviceRepository;
             _regionRepository = regionRepository;
             _userRepository = userRepository;
@@ -72,6 +74,7 @@ namespace quadavan.Entities
         }
         private async Task<IQueryable<AutomationTriggerViewDto>> GetAllQuery(GetAutomationTrigger input)
         {
+            await InitRegionFilterAndSelection();
             var fitleredRegionIds = new List<int>();
             if (!input.Filter.IsNullOrEmpty())
                 fitleredRegionIds = (await GetFilteredRegions(input)).Select(r => r.Id).ToList();
@@ -84,20 +87,20 @@ namespace quadavan.Entities
 
             foreach (var eventCode in eventCodes.ToList())
             {
-                if (input.TriggerType != 0 && input.TriggerType != (TriggerType)EnumHelper.NotDefined)
+                if (input.TriggerType != 0 && input.TriggerType != (TriggerType)EventCode.Undefined)
                     eventTriggers.Add(new AutomationTriggerViewDto
                     {
-                        AutomationId = input.AutomationId,
+                        AutomationId = input.AutomationId ?? 0,
                         TriggerType = input.TriggerType,
                         EventCode = eventCode,
                         IsNewEntry = true,
                         IsEnabled = true,
                         IsDeleted = false,
                     });
-                else if ((input.EventCode == 0) || input.EventCode == EnumHelper.NotDefined)
+                else if ((input.EventCode == 0) || input.EventCode == EventCode.Undefined)
                     eventTriggers.Add(new AutomationTriggerViewDto
                     {
-                        AutomationId = input.AutomationId,
+                        AutomationId = input.AutomationId ?? 0,
                         TriggerType = TriggerType.EventTrigger,
                         EventCode = eventCode,
                         IsNewEntry = true,
@@ -106,16 +109,16 @@ namespace quadavan.Entities
                     });
                 else
                 {
-                    if (BackListType == ListType.Inclusive)
+                    if (!_allSelected)
                     {
-                        if (input.MarkUnassigned && _backSelectedList.Contains((int)eventCode))
+                        if (input.MarkUnassigned && _selectedList.Contains((int)eventCode))
                         {
                             continue;
                         }
                     }
                     else if (!input.ClearFilter)
                     {
-                        if (!_backSelectedList.Contains((int)eventCode))
+                        if (!_selectedList.Contains((int)eventCode))
                         {
                             continue;
                         }
@@ -124,7 +127,7 @@ namespace quadavan.Entities
                     eventTriggers.Add(new AutomationTriggerViewDto
                     {
                         Selected = allSelected,
-                        AutomationId = input.AutomationId,
+                        AutomationId = input.AutomationId ?? 0,
                         TriggerType = TriggerType.EventTrigger,
                         EventCode = eventCode,
                         IsNewEntry = true,
@@ -133,7 +136,7 @@ namespace quadavan.Entities
                     });
                 }
             }
-            input.EventCode = EnumHelper.NotDefined;
+            input.EventCode = EventCode.Undefined;
 
             var result = eventTriggers.AsQueryable();
             if (input.TriggerType != TriggerType.ScheduledTrigger && input.TriggerType != TriggerType.Unspecified)
@@ -144,7 +147,7 @@ namespace quadavan.Entities
                 {
                     var filterStr = input.Filter;
                     input.Filter = null;
-                    var regionUids = fitleredRegionIds.Select(r => UidHelper.BuildUidFromType(DeviceType.Region, r)).ToList();
+                    var regionUids = fitleredRegionIds.Select(r => UidHelper.BuildDeviceUid(DeviceType.Region, 0, r)).ToList();
                     query = from tr in query where tr.DeviceUid != null && regionUids.Contains(tr.DeviceUid.ToString()) orderby tr.EventCode select tr;
                     var eventTriggerListTemp = (from tr in eventTriggerList where tr.DeviceUid != null && regionUids.Contains(tr.DeviceUid.ToString()) orderby tr.EventCode select tr).ToList();
                     eventTriggerList.Clear();
@@ -155,8 +158,8 @@ namespace quadavan.Entities
                 {
                     var filterStr = input.Filter;
                     input.Filter = null;
-                    List<int> opIds = await (from o in _userRepository.GetAll() where o.Name != null && o.Name.Contains(filterStr) select o.Id).ToListAsync();
-                    List<string> opUids = opIds.Select(r => UidHelper.BuildUidFromType(DeviceType.Operator, r)).ToList();
+                    List<int> opIds = await (from o in _userRepository.GetAll() where o.Name != null && o.Name.Contains(filterStr) select (int)o.Id).ToListAsync();
+                    List<string> opUids = opIds.Select(r => UidHelper.BuildDeviceUid(DeviceType.Operator, 0, r)).ToList();
                     query = from tr in query where tr.DeviceUid != null && opUids.Contains(tr.DeviceUid) orderby tr.EventCode select tr;
                     var eventTriggerListTemp = (from tr in eventTriggerList where tr.DeviceUid != null && opUids.Contains(tr.DeviceUid) orderby tr.EventCode select tr).ToList();
                     eventTriggerList.Clear();
@@ -199,16 +202,16 @@ namespace quadavan.Entities
 
                 foreach (var fe in triggerResults)
                 {
-                    if (BackListType == ListType.Inclusive)
+                    if (!_allSelected)
                     {
-                        if (input.MarkUnassigned && _backSelectedList.Contains((int)fe.EventCode))
+                        if (input.MarkUnassigned && _selectedList.Contains((int)fe.EventCode))
                         {
                             continue;
                         }
                     }
                     else if (!input.ClearFilter)
                     {
-                        if (!_backSelectedList.Contains((int)fe.EventCode))
+                        if (!_selectedList.Contains((int)fe.EventCode))
                         {
                             continue;
                         }
@@ -216,7 +219,7 @@ namespace quadavan.Entities
                     filteredEventTriggerList.RemoveAll(w => w.EventCode == fe.EventCode);
                     matchedEventCodes.Add((EventCode)fe.EventCode);
                 }
-                result = triggerResults.Union(result);
+                result = triggerResults.AsEnumerable().Union(result).AsQueryable();
                 if (input.TriggerType != TriggerType.ScheduledTrigger)
                 {
                     var query2 = from tr in filteredEventTriggerList where tr.DeviceUid == input.Filter orderby tr.EventCode select tr;
@@ -267,7 +270,7 @@ namespace quadavan.Entities
         }
         protected override async Task PrepareAllSelectedList(DeviceType devType)
         {
-            _selectedList = await GetSelectedItemsQuery().Take(5000).ToListAsync();
+            _selectedList = await GetSelectedItemsQuery(_automationTriggerRepository).Take(5000).ToListAsync();
         }
 
         public async Task DeleteSelectedItems()
@@ -304,7 +307,7 @@ namespace quadavan.Entities
         {
             using (var scope = quadavanServiceDbContext.CreateDbContext())
             {
-                List<int> ids = await scope.CustomMaps.Where(x => x.MapType == (int)EntityType.AutomationTrigger && x.PrimaryId == _userId).Select(s => s.ItemId).ToListAsync();
+                List<int> ids = await scope.CustomMaps.Where(x => x.MapType == MappingType.InprogressPanelList && x.PrimaryId == _userId).Select(s => s.ItemId).ToListAsync();
                 List<int> mapList = new List<int>();
                 foreach (var id in ids)
                 {
@@ -326,7 +329,7 @@ namespace quadavan.Entities
                         await scope.SaveChangesAsync();
                     }
                 }
-                await scope.Database.ExecuteSqlInterpolatedAsync($"delete from UmsCustomMap where PrimaryId = {_userId} and MapType = {(int)EntityType.AutomationTrigger}");
+                await scope.Database.ExecuteSqlInterpolatedAsync($"delete from UmsCustomMap where PrimaryId = {_userId} and MapType = {(int)MappingType.InprogressPanelList}");
                 await scope.SaveChangesAsync();
             }
         }

@@ -23,7 +23,7 @@ using quadavan.Authorization;
 namespace quadavan.Entities
 {
     [AbpAuthorize(AppPermissions.Pages_Automations)]
-    public class WmsAutomationsAppService : quadavanCommonListAppServiceBase, IWmsAutomationsAppService
+    public partial class WmsAutomationsAppService : quadavanCommonListAppServiceBase, IWmsAutomationsAppService
     {
         private readonly IRepository<AutomationTrigger> _automationTriggerRepository;
         private readonly IRepository<AutomationAction> _automationActionRepository;
@@ -48,8 +48,8 @@ namespace quadavan.Entities
         /// </summary>
         private async Task<IQueryable<AutomationViewDto>> GetAllQuery(GetAllWmsCommonsInput input)
         {
-            var fitleredRegionIds = await _listAppService.GetFilterRegionIds(input.RegionFilter);
-            var unSelecteditems = await GetAllSelectedAndUnselected(input.Selected);
+            var fitleredRegionIds = await GetFilterRegionIds();
+            var unSelecteditems = await GetAllSelectedAndUnselected(input.OnlySelected);
             int userId = (int)AbpSession.UserId;
             bool allSelected = await IsAllItemsSelected();
             return from device in _deviceRepository.GetAll().Where(device => device.Type == DeviceType.Automation)
@@ -60,7 +60,7 @@ namespace quadavan.Entities
                          (!allSelected && unSelecteditems.Contains(device.Id))) &&
                        (string.IsNullOrWhiteSpace(input.Filter)
                            || device.Name.Contains(input.Filter)
-                           || (device.CustomFields != null && device.CustomFields.Contains(input.Filter)))
+                           || (device.Description != null && device.Description.Contains(input.Filter)))
                    select new AutomationViewDto
                    {
                        Id = device.Id,

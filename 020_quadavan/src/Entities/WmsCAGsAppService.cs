@@ -35,7 +35,7 @@ namespace quadavan.Entities
     using static AreaGroupsAppService;
     using static DoorGroupsAppService;
     using static FloorGroupsAppService;
-    public class WmsCAGsAppService : quadavanMELLALIOAppServiceBase<CardHolderForViewDto>, IWmsCAGsAppService
+    public partial class WmsCAGsAppService : quadavanMELLALIOAppServiceBase<CardHolderForViewDto>, IWmsCAGsAppService
     {
         private readonly IRepository<ControllerAccessGroup> _mellalioRepository;
         private readonly IRepository<MELLALIOMap> _mellalioMapRepository;
@@ -113,25 +113,22 @@ namespace quadavan.Entities
 
             IQueryable<ControllerAccessGroup> cags;
             var query = from mellalio in _mellalioRepository.GetAll()
-                    let siteName = _siteRepository.Get(mellalio.SiteId).Name
-                    let userNumber = _userNumberRepository.FirstOrDefault(x => x.PrimaryId == mellalio.Id && x.UserNumberType == UserNumberType.ControllerAccessGroup)
+                    let siteName = mellalio.Controller.Site.Name
                     where mellalio.RegionId == null || fitleredRegionIds == null || fitleredRegionIds.Contains((int)mellalio.RegionId)
                     where (allSelected && matchEmptyName)
-                        || mellalio.Description.Contains(input.Filter)
                         || mellalio.Name.Contains(input.Filter)
                         || mellalio.MELLALIOUniqueKey.ToString().Contains(input.Filter)
                         || (allSelected && matchNameIds.Contains(mellalio.ControllerId))
-                        || (allSelected && matchNameIds.Contains(mellalio.SiteId))
+                        || (allSelected && matchNameIds.Contains(mellalio.Controller.SiteId ?? 0))
                         || (allSelected && mellalio.RegionId != null && matchNameIds.Contains((int)mellalio.RegionId))
                         || siteName.Contains(input.Filter)
-                        || (userNumber != null && (userNumber.DisplayNumber == numFilter || userNumber.ValueNumber == numFilter))
+                        || mellalio.DoorGroupNo == numFilter || mellalio.AlarmGroupNo == numFilter || mellalio.FloorGroupNo == numFilter
 
                     select new MELLALIOForViewDto
                     {
                         Id = mellalio.Id,
                         ControllerId = mellalio.ControllerId,
                         Name = mellalio.Name,
-                        Description = mellalio.Description,
                         MELLALIOUniqueKey = mellalio.MELLALIOUniqueKey,
                         DoorGroupNo = (int)TcUtility.GetMELLALIODoorGroup(mellalio.MELLALIOUniqueKey),
                         AlarmGroupNo = (int)TcUtility.GetMELLALIOAlarmGroup(mellalio.MELLALIOUniqueKey),
@@ -269,7 +266,7 @@ namespace quadavan.Entities
             {
                 if (!string.IsNullOrEmpty(_mellalioUid))
                 {
-                    await CardHolderServiceClient.UpdateMellalioConfigRequestAsync(_mellalioUid);
+                    await CardHolderServiceClient.UpdateMellalioConfigRequestAsync(_mellalioUid, ConfigCommand.Update);
                 }
                 await SendAuditLog();
             };
@@ -828,7 +825,7 @@ namespace quadavan.Entities
                 where cardHolder.Id != cardholderId
                 from primaryMap in db.MELLALIOMaps
                     .Where(x => x.MapType == ConnectionMapType.Primary)
-                    .Where(x => x.CHId == cardHolder.Id)
+                    .Where(x => x.PrimaryId == cardHolder.Id)
                 from uag in db.UnifiedAccessGroups
                     .Where(x => x.Id == primaryMap.UAGId)
                 from secondaryMap in db.MELLALIOMaps
@@ -837,9 +834,9 @@ namespace quadavan.Entities
                 from mellalio in db.ControllerAccessGroups
                     .Where(x => x.Id == secondaryMap.MELLALIOId)
                 where mellalio.Id == mellalioId
-                select new { primaryMap.CHId, primaryMap.UAGId, secondaryMap.MELLALIOId };
+                select new { primaryMap.PrimaryId, primaryMap.UAGId, secondaryMap.MELLALIOId };
 
-            var counts = await remainCags.GroupBy(item => item.CHId).Select(g => new { CHId = g.Key, Count = g.Count() }).ToListAsync();
+            var counts = await remainCags.GroupBy(item => item.PrimaryId).Select(g => new { PrimaryId = g.Key, Count = g.Count() }).ToListAsync();
 
             for (int i = 0; i < counts.Count; i++)
             {
@@ -848,7 +845,7 @@ namespace quadavan.Entities
                     // deactivate if last MELLALIO
                     var chAccessActiveMsg = new SendConfigMsg
                     {
-                        ItemUid = UidHelper.BuildDeviceUid(DeviceType.cHolder, 0, counts[i].CHId), // 0 for controller is ALL
+                        ItemUid = UidHelper.BuildDeviceUid(DeviceType.cHolder, 0, counts[i].PrimaryId), // 0 for controller is ALL
                         DataObject = new ConfigActivateMessage
                         {
                             Activate = false
@@ -929,7 +926,7 @@ namespace quadavan.Entities
                             var uagPrimaryMap = new MELLALIOMap
                             {
                                 TenantId = AbpSession.TenantId,
-                                CHId = cardHolderId,
+                                PrimaryId = cardHolderId,
                                 MapType = ConnectionMapType.Primary,
                                 UAGId = uag.Id
                             };
@@ -1032,7 +1029,11 @@ namespace quadavan.Entities
 
             await _listAppService.ClearSelection(DeviceType.AccessGroup);
             
-            await CardHolderServiceClient.UpdateMellalioConfigRequestAsync(_mellalioUid, sendMessages);
+            foreach (var sendMessage in sendMessages)
+            {
+                await PanelCommsServiceClient.SendConfigRequestAsync(sendMessage);
+            }
+            await CardHolderServiceClient.UpdateMellalioConfigRequestAsync(_mellalioUid, ConfigCommand.Update);
         }
 
         // get all cardholders from selected list filtered by logged in user
@@ -1084,7 +1085,7 @@ namespace quadavan.Entities
                 from mellalioMap in _mellalioMapRepository.GetAll()
                 where mellalioMap.MELLALIOId == _MELLALIOId
                 from uag in _uagRepository.GetAll().Where(x => x.Id == mellalioMap.UAGId)
-                from cardHolder in _cardHolderRepository.GetAll().Where(x => x.Id == mellalioMap.CHId)
+                from cardHolder in _cardHolderRepository.GetAll().Where(x => x.Id == mellalioMap.PrimaryId)
                 where cardHolder.RegionId == null || filteredRegionIds == null || filteredRegionIds.Contains((int)cardHolder.RegionId)
                 where selectedIds.Contains(cardHolder.Id)
                 select cardHolder;
@@ -1109,30 +1110,16 @@ namespace quadavan.Entities
                 from secondaryMap1 in _mellalioMapRepository.GetAll().Where(x => x.UAGId == mellalioMap.UAGId)
                 from primaryMap1 in _mellalioMapRepository.GetAll().Where(x => x.MapType == ConnectionMapType.Primary)
                     .Where(x => x.UAGId == mellalioMap.UAGId)
-                from cardHolder in _cardHolderRepository.GetAll().Where(x => x.Id == primaryMap1.CHId)
+                from cardHolder in _cardHolderRepository.GetAll().Where(x => x.Id == primaryMap1.PrimaryId)
                 where cardHolder.RegionId == null || filteredRegionIds == null || filteredRegionIds.Contains((int)cardHolder.RegionId)
 
                 select new CardHolderForViewDto
                 {
                     Id = cardHolder.Id,
                     RegionId = cardHolder.RegionId,
-                    Firstname = cardHolder.Firstname,
-                    Lastname = cardHolder.Lastname,
+                    FirstName = cardHolder.FirstName,
+                    LastName = cardHolder.LastName,
                     Email = cardHolder.Email,
-                    Telephone = cardHolder.Telephone,
-                    IdentityNumber = cardHolder.IdentityNumber,
-                    AvatarFilename = cardHolder.AvatarFilename,
-                    CardNumber = cardHolder.CardNumber,
-                    CardTimeout = TimeSpan.FromSeconds(cardHolder.CardTimeout),
-                    CardTimeout2 = TimeSpan.FromSeconds(cardHolder.CardTimeout2) != TimeSpan.Zero ? TimeSpan.FromSeconds(cardHolder.CardTimeout2) : null,
-                    CardTimeout3 = TimeSpan.FromSeconds(cardHolder.CardTimeout3) != TimeSpan.Zero ? TimeSpan.FromSeconds(cardHolder.CardTimeout3) : null,
-                    CardTimeout4 = TimeSpan.FromSeconds(cardHolder.CardTimeout4) != TimeSpan.Zero ? TimeSpan.FromSeconds(cardHolder.CardTimeout4) : null,
-                    CardholderActDate = cardHolder.CardholderActDate,
-                    CardholderExpDate = cardHolder.CardholderExpDate,
-                    Config1Index = cardHolder.ConfigIndex,
-                    Config2Index = cardHolder.ConfigIndex2,
-                    PinCode = allSelected ? cardHolder.PinCode : "**********",
-                    MobileNumber = allSelected ? cardHolder.SmsMobileNumber : "**********"
                 };
 
             return query;
@@ -1157,59 +1144,31 @@ namespace quadavan.Entities
 
             var query = (
                 // get cardholders with no access control
-                from cardHolder in _cardHolderRepository.GetAll().Where(x => x.AccessControl == false)
+                from cardHolder in _cardHolderRepository.GetAll()
                 where cardHolder.RegionId == null || filteredRegionIds == null || filteredRegionIds.Contains ((int) cardHolder.RegionId)
 
                 select new CardHolderForViewDto
                     {
                         Id = cardHolder.Id,
                         RegionId = cardHolder.RegionId,
-                        Firstname = cardHolder.Firstname,
-                        Lastname = cardHolder.Lastname,
+                        FirstName = cardHolder.FirstName,
+                        LastName = cardHolder.LastName,
                         Email = cardHolder.Email,
-                        Telephone = cardHolder.Telephone,
-                        IdentityNumber = cardHolder.IdentityNumber,
-                        AvatarFilename = cardHolder.AvatarFilename,
-                        CardNumber = cardHolder.CardNumber,
-                        CardTimeout = TimeSpan.FromSeconds(cardHolder.CardTimeout),
-                        CardTimeout2 = TimeSpan.FromSeconds(cardHolder.CardTimeout2) != TimeSpan.Zero ? TimeSpan.FromSeconds(cardHolder.CardTimeout2) : null,
-                        CardTimeout3 = TimeSpan.FromSeconds(cardHolder.CardTimeout3) != TimeSpan.Zero ? TimeSpan.FromSeconds(cardHolder.CardTimeout3) : null,
-                        CardTimeout4 = TimeSpan.FromSeconds(cardHolder.CardTimeout4) != TimeSpan.Zero ? TimeSpan.FromSeconds(cardHolder.CardTimeout4) : null,
-                        CardholderActDate = cardHolder.CardholderActDate,
-                        CardholderExpDate = cardHolder.CardholderExpDate,
-                        Config1Index = cardHolder.ConfigIndex,
-                        Config2Index = cardHolder.ConfigIndex2,
-                        PinCode = allSelected ? cardHolder.PinCode : "**********",
-                        MobileNumber = allSelected ? cardHolder.SmsMobileNumber : "**********"
                     }).Distinct()
                 .Except
                 (from mellalioMap in _mellalioMapRepository.GetAll()
                  where mellalioMap.MELLALIOId == _MELLALIOId
                  where mellalioMap.UAGId > 0
-                 from cardHolder in _cardHolderRepository.GetAll().Where(x => x.Id == mellalioMap.CHId)
+                 from cardHolder in _cardHolderRepository.GetAll().Where(x => x.Id == mellalioMap.PrimaryId)
                  where cardHolder.RegionId == null || filteredRegionIds == null || filteredRegionIds.Contains((int)cardHolder.RegionId)
 
                  select new CardHolderForViewDto
                  {
                      Id = cardHolder.Id,
                      RegionId = cardHolder.RegionId,
-                     Firstname = cardHolder.Firstname,
-                     Lastname = cardHolder.Lastname,
+                     FirstName = cardHolder.FirstName,
+                     LastName = cardHolder.LastName,
                      Email = cardHolder.Email,
-                     Telephone = cardHolder.Telephone,
-                     IdentityNumber = cardHolder.IdentityNumber,
-                     AvatarFilename = cardHolder.AvatarFilename,
-                     CardNumber = cardHolder.CardNumber,
-                     CardTimeout = TimeSpan.FromSeconds(cardHolder.CardTimeout),
-                     CardTimeout2 = TimeSpan.FromSeconds(cardHolder.CardTimeout2) != TimeSpan.Zero ? TimeSpan.FromSeconds(cardHolder.CardTimeout2) : null,
-                     CardTimeout3 = TimeSpan.FromSeconds(cardHolder.CardTimeout3) != TimeSpan.Zero ? TimeSpan.FromSeconds(cardHolder.CardTimeout3) : null,
-                     CardTimeout4 = TimeSpan.FromSeconds(cardHolder.CardTimeout4) != TimeSpan.Zero ? TimeSpan.FromSeconds(cardHolder.CardTimeout4) : null,
-                     CardholderActDate = cardHolder.CardholderActDate,
-                     CardholderExpDate = cardHolder.CardholderExpDate,
-                     Config1Index = cardHolder.ConfigIndex,
-                     Config2Index = cardHolder.ConfigIndex2,
-                     PinCode = allSelected ? cardHolder.PinCode : "**********",
-                     MobileNumber = allSelected ? cardHolder.SmsMobileNumber : "**********"
                  });
 
             return query;

@@ -81,7 +81,7 @@ namespace quadavan.Entities
         {
             var q = await (from cagm in db.RegionMaps
                            join mellalio in db.Regions on cagm.RegionId equals mellalio.Id
-                           where cagm.MapType == EntityType.User && cagm.PrimaryId == cardholderId
+                           where cagm.MapType == RegionMapType.Cardholder && cagm.PrimaryId == cardholderId
                                  && !mellalio.Internal
                            orderby mellalio.Name
                            select mellalio.Name).ToListAsync();

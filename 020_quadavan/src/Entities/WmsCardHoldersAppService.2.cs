@@ -41,7 +41,7 @@ namespace quadavan.Entities
 
                 if (cardHolder.UAGLinked == true && input.CardHolderDto.UAGLinked == true && cardHolder.UAGId != input.CardHolderDto.UAGId)
                 {
-                    await BuildDeletePacketsForUagChanged(cardHolder.Id, (int)input.CardHolderDto.UAGId);
+                    await AddUserDeletePacketsForUag((int)input.CardHolderDto.UAGId, cardHolder.Id);
                 }
                 else if(input.CardHolderDto.UAGLinked != cardHolder.UAGLinked)
                 {
@@ -51,7 +51,7 @@ namespace quadavan.Entities
                     }
                     else
                     {
-                        await BuildDeletePacketsForUagChanged(cardHolder.Id, (int)input.CardHolderDto.UAGId);
+                        await AddUserDeletePacketsForUag((int)input.CardHolderDto.UAGId, cardHolder.Id);
                     }
 
                     await _mellalioMapRepository.GetAll().Where(x => x.MapType == MELLALIOMapType.Cardholder && x.PrimaryId == cardHolder.Id).ExecuteDeleteAsync();
@@ -76,7 +76,7 @@ namespace quadavan.Entities
         {
             _cardholderId = cardHolder.Id;
             _cardHolderAuditHelper = new CardHolderAuditHelper(_localizationManager);
-            _cardHolderAuditHelper.InitCardHolderAudit(cardHolderDto, cardHolder, (int)AbpSession.UserId, DbActionType.Modified);
+            _cardHolderAuditHelper.InitCardHolderAudit(new CreateOrEditCardHolderDto { CardHolderDto = cardHolderDto }, cardHolder, (int)AbpSession.UserId, DbActionType.Modified);
             _cardHolderAuditHelper.BeginChangeLog(cardHolderDto, cardHolder); //build changelog by comparing
 
             ObjectMapper.Map(cardHolderDto, cardHolder);
@@ -247,7 +247,7 @@ namespace quadavan.Entities
 
             
             _cardHolderAuditHelper = new CardHolderAuditHelper(_localizationManager);
-            _cardHolderAuditHelper.InitCardHolderAudit(input.CardHolderDto, cardholder, (int)AbpSession.UserId,
+            _cardHolderAuditHelper.InitCardHolderAudit(input, cardholder, (int)AbpSession.UserId,
                 DbActionType.Added);
 
             _cardholderId = -1;
@@ -276,9 +276,9 @@ namespace quadavan.Entities
                 await _credentialRepository.DeleteAsync(x => x.CardHolderId == input.Id);
                 await _mellalioMapRepository.DeleteAsync(x => x.PrimaryId == input.Id && x.MapType == MELLALIOMapType.Cardholder);
 
-                await RaiseCommonDbActionEventAsync(DeviceType.CardHolder, DbActionType.Deleted, cardholderId: _cardholderId,
-                    cardholderName: CardHolderAuditHelper.BuildCardholderName(cardholder), regionId: cardholder.RegionId,
-                    wallId: null, systemData: _cardholderId);
+                await RaiseCommonDbActionEventAsync(DeviceType.CardHolder, DbActionType.Deleted, _cardholderId,
+                    CardHolderAuditHelper.BuildCardholderName(cardholder), cardholder.RegionId,
+                    null, _cardholderId, null);
             }
             else
             {
@@ -290,7 +290,7 @@ namespace quadavan.Entities
         [AbpAuthorize(AppPermissions.Pages_CardHolders)]
         public async Task<CardHolderForViewDto> GetCardHolderForView(int id)
         {
-            var cardholderForView = await ReadCardHolderData(id);
+            var cardholderForView = ObjectMapper.Map<CardHolderForViewDto>(await _cardHolderRepository.GetAsync(id));
             return cardholderForView;
         }
 
@@ -360,9 +360,9 @@ namespace quadavan.Entities
                 blobData.Content = GetBase64Bytes(input.Id, input.Base64Data, BlobType.Photo);
                 await _blobDataRepository.InsertOrUpdateAsync(blobData);
 
-                await RaiseCommonDbActionEventAsync(DeviceType.CardHolder, dataType, cardholderId: cardholder.Id,
-                    cardholderName: CardHolderAuditHelper.BuildCardholderName(cardholder) + "'s photo", regionId: cardholder.RegionId,
-                    wallId: null, systemData: cardholder.Id);
+                await RaiseCommonDbActionEventAsync(DeviceType.CardHolder, dataType, cardholder.Id,
+                    CardHolderAuditHelper.BuildCardholderName(cardholder) + "'s photo", cardholder.RegionId,
+                    null, cardholder.Id, null);
             }
             else
             {
@@ -397,9 +397,9 @@ namespace quadavan.Entities
                     await _blobDataRepository.DeleteAsync(x => x.RefId == input.Id && x.BlobType == BlobType.Note);
                 }
 
-                await RaiseCommonDbActionEventAsync(DeviceType.CardHolder, dataType, cardholderId: cardholder.Id,
-                    cardholderName: CardHolderAuditHelper.BuildCardholderName(cardholder) + "'s notes", regionId: cardholder.RegionId,
-                    wallId: null, systemData: cardholder.Id);
+                await RaiseCommonDbActionEventAsync(DeviceType.CardHolder, dataType, cardholder.Id,
+                    CardHolderAuditHelper.BuildCardholderName(cardholder) + "'s notes", cardholder.RegionId,
+                    null, cardholder.Id, null);
             }
             else
             {
@@ -418,9 +418,9 @@ namespace quadavan.Entities
 
                 await _blobDataRepository.DeleteAsync(x => x.RefId == input.Id && x.BlobType == BlobType.Photo);
 
-                await RaiseCommonDbActionEventAsync(DeviceType.CardHolder, DbActionType.Deleted, cardholderId: input.Id,
-                    cardholderName: CardHolderAuditHelper.BuildCardholderName(cardholder) + "'s photo", regionId: cardholder.RegionId,
-                    wallId: null, systemData: input.Id);
+                await RaiseCommonDbActionEventAsync(DeviceType.CardHolder, DbActionType.Deleted, input.Id,
+                    CardHolderAuditHelper.BuildCardholderName(cardholder) + "'s photo", cardholder.RegionId,
+                    null, input.Id, null);
             }
             else
             {
@@ -483,18 +483,13 @@ namespace quadavan.Entities
             if (cardholder == null)
                 throw new UserFriendlyException(0, L("RecordNotFoundMessage", L("CardHolder"), id));
 
-            var cardholderForViewDto = ObjectMapper.Map<CardHolderForViewDto>(cardholder);
-            var cardholderForEditDto = ConvertCardholderViewToEditDto(cardholderForViewDto);
-            var photo = _blobDataRepository.FirstOrDefault(x =>
-                x.RefId == cardholder.Id && x.BlobType == BlobType.Photo);
-            var notes = _blobDataRepository.FirstOrDefault(x =>
-                x.RefId == cardholder.Id && x.BlobType == BlobType.Note);
+            var cardholderForEditDto = new CardHolderForEditDto { CardHolderDto = ObjectMapper.Map<CardHolderEdit>(cardholder) };
 
             var userDefinedDataList = new List<UserDefinedDataDto>();
-            var customMaps = _customMapRepository.GetAll().Where(m => m.PrimaryId == cardholder.Id && m.MapType == MappingType.Cardholder);
+            var customMaps = _customMapRepository.GetAll().Where(m => m.PrimaryId == cardholder.Id && m.MapType == MappingType.Cardholder).ToList();
             foreach (var customMap in customMaps)
             {
-                var customField = _customFieldRepository.GetAll().FirstOrDefault(c => c.Id == customMap.ItemId && c.IsEnabled);
+                var customField = _customFieldRepository.GetAll().FirstOrDefault(c => c.Id == customMap.ItemId);
                 if (customField != null)
                 {
                     userDefinedDataList.Add(new UserDefinedDataDto
@@ -518,8 +513,8 @@ namespace quadavan.Entities
            
            
             cardholderForEditDto.CardHolderDto.UserDefinedDataDtos = userDefinedDataList;
-            cardholderForEditDto.Photo = photo;
-            cardholderForEditDto.Notes = notes;
+            cardholderForEditDto.CardHolderDto.Base64Image = await LoadBlobData(_blobDataRepository, cardholder.Id, BlobType.Photo);
+            cardholderForEditDto.CardHolderDto.Notes = await LoadBlobData(_blobDataRepository, cardholder.Id, BlobType.Note);
 
             return cardholderForEditDto;
         }

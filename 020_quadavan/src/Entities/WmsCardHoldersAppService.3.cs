@@ -40,7 +40,7 @@ namespace quadavan.Entities
             // mappings are written.
             var retId = (await _wmsUAGsAppService.CreateOrEdit(input)).Value;
             if (retId <= 0)
-                throw new UserFriendlyException((int)quadavan.ServiceCore.Shared.OperationResult.InvalidParameter, L("InvalidParameter"));
+                throw new UserFriendlyException((int)quadavan.ServiceCore.Shared.ErrorCode.InvalidParameter, L("InvalidParameter"));
 
             // Each selected MELLALIO is mapped with the new UAG as PrimaryId. An empty selection
             // creates the UAG with no CAGs.
@@ -93,46 +93,41 @@ namespace quadavan.Entities
 
         private async Task<IQueryable<DeviceDto>> GetAllRegionsAssignedQuery(ListCommonInput input)
         {
-            var deviceQuery = _regionMapRepository.GetAll()
-                    .Where(r => r.MapType == RegionMapType.RegionToCardHolder && r.ItemId == input.OnlineId)
-                     .Select(device => new DeviceDto
-                     {
-                         Id = device.Id,
-                         Name = device.Region.IsInternal == false ? device.Region.Name : "No Region",
-                         IsInternal = device.Region.IsInternal == false ? false : true,
-                         Type = device.Region.Type,
-                         Description = device.Region.Description ?? string.Empty,
-                         Ancestors = device.Region.Ancestors,
-                         Parent = device.Region.Parent,
-                         Assigned = device.Region.CardHolderMaps.Any(m => m.MapType == RegionMapType.RegionToCardHolder && m.PrimaryId == input.OnlineId)
-                     });
+            // Sets the operator's region filter (_fitleredRegionIds, null for full access).
+            await PrepareDevicesQuery(input);
 
-            // From the Prepared Include all the query options to be applied.
-            return deviceQuery.Include(device => device.Ancestors)
-                              .Include(device => device.Parent)
+            var deviceQuery = from map in _regionMapRepository.GetAll()
+                                  .Where(r => r.MapType == RegionMapType.CardHolder && r.PrimaryId == input.Id)
+                              join device in _regionRepository.GetAll() on map.RegionId equals device.Id
                               // Only the operator's regions, so that only those can be assigned
-                              .Where(x => x.Assigned == true && (_operatorRegionIds.Contains(x.Id) || x.IsInternal == true));
+                              where _fitleredRegionIds == null || _fitleredRegionIds.Contains(device.Id) || device.Internal == true
+                              select new DeviceDto
+                              {
+                                  Id = device.Id,
+                                  Name = device.Internal == false ? device.Name : "No Region",
+                                  Description = device.Notes ?? string.Empty
+                              };
+
+            return deviceQuery;
         }
         private async Task<IQueryable<DeviceDto>> GetAllRegionsUnassignedQuery(ListCommonInput input)
         {
+            await PrepareDevicesQuery(input);
+
+            var assignedMaps = _regionMapRepository.GetAll()
+                                .Where(x => x.MapType == RegionMapType.CardHolder && x.PrimaryId == input.Id);
             var deviceQuery = _regionRepository.GetAll()
+                                .Where(device => !assignedMaps.Any(m => m.RegionId == device.Id))
+                                // Only the operator's regions
+                                .Where(device => _fitleredRegionIds == null || _fitleredRegionIds.Contains(device.Id) || device.Internal == true)
                                 .Select(device => new DeviceDto
                                 {
                                     Id = device.Id,
-                                    Name = device.IsInternal == false ? device.Name : "No Region",
-                                    IsInternal = device.IsInternal == false ? false : true,
-                                    Type = device.Type,
-                                    Description = device.Description ?? string.Empty,
-                                    Ancestors = device.Ancestors,
-                                    Parent = device.Parent,
-                                    Assigned = device.CardHolderMaps.Any(x => x.MapType == RegionMapType.RegionToCardHolder && x.PrimaryId == input.OnlineId)
+                                    Name = device.Internal == false ? device.Name : "No Region",
+                                    Description = device.Notes ?? string.Empty
                                 });
 
-            // From the Prepared DTO query, filter the results.
-            return deviceQuery.Include(device => device.Ancestors)
-                              .Include(device => device.Parent)
-                              // Only the operator's regions
-                              .Where(x => x.Assigned == false && (_operatorRegionIds.Contains(x.Id) || x.IsInternal == true));
+            return deviceQuery;
         }
         protected override async Task<PagedResultDto<DeviceDto>> GetAssignedList(ListCommonInput input)
         {
@@ -150,7 +145,7 @@ namespace quadavan.Entities
             }
 
             // Using the extended method, execute the Assigned Query.
-            return await ExecuteAssignedQuery(input, deviceQuery);
+            return await ProcessResponseAsync(input, deviceQuery);
         }
 
 
@@ -168,7 +163,7 @@ namespace quadavan.Entities
             }
 
             // Using the extended method, execute the Unassigned Query.
-            return await ExecuteUnassignedQuery(input, deviceQuery);
+            return await ProcessResponseAsync(input, deviceQuery);
         }
 
         /// <summary>
@@ -371,7 +366,7 @@ namespace quadavan.Entities
             var cardholders = db.CardHolders
                                 .Include(x => x.Credentials)
                                 .Where(x => x.FirstName == importedCardholder.FirstName && x.LastName == importedCardholder.LastName)
-                                .Where(x => x.Credentials.Any(c => c.NoneSecureCardData == importedCardholder.RawCardData));
+                                .Where(x => x.Credentials.Any(c => c.RawData == importedCardholder.RawCardData));
 
             if (await cardholders.AnyAsync())
             {
@@ -383,7 +378,7 @@ namespace quadavan.Entities
                 // file differs from the stored one.
                 cardholders = db.CardHolders
                                 .Include(x => x.Credentials)
-                               .Where(x => x.Credentials.Any(c => c.NoneSecureCardData == importedCardholder.RawCardData));
+                               .Where(x => x.Credentials.Any(c => c.RawData == importedCardholder.RawCardData));
 
                 if (await cardholders.AnyAsync())
                 {
@@ -500,7 +495,7 @@ namespace quadavan.Entities
         {
             var cardHolder = await _cardHolderRepository.GetAsync(input.Id);
 
-            var blobStr = await LoadBlobData(_blobDataRepository, cardHolder.DepartmentId, BlobType.CardDesign);
+            var blobStr = await LoadBlobData(_blobDataRepository, cardHolder.DepartmentId.GetValueOrDefault(), BlobType.CardDesign);
             if (!blobStr.IsNullOrEmpty())
             {
                 var jsonData = DecodeFrom64(blobStr);
@@ -511,7 +506,7 @@ namespace quadavan.Entities
                 return cardDesignInfo;
             }
 
-            var dbDepartment = await _departmentRepository.GetAsync(cardHolder.DepartmentId);
+            var dbDepartment = await _departmentRepository.GetAsync(cardHolder.DepartmentId.GetValueOrDefault());
 
             throw new UserFriendlyException(0, L("CardDesignNotFoundMessage", dbDepartment.Name));
         }
@@ -520,7 +515,7 @@ namespace quadavan.Entities
             // These are the custom fields mapped to the cardholder's department. Property elements
             // for fields not in this list preview as empty.
             var assignedCustomFields = await _customMapRepository.GetAll()
-                                                            .Where(map => map.MapType == MappingType.DepartmentToCardHolder &&
+                                                            .Where(map => map.MapType == MappingType.CardHolderDepartment &&
                                                                           map.PrimaryId == cardHolder.DepartmentId)
                                                             .Select(map => map.ItemId)
                                                             .ToListAsync();
@@ -541,7 +536,7 @@ namespace quadavan.Entities
                     case ElementType.Department:
                         // The department is looked up again for every Department element in the
                         // design.
-                        var dept = await _departmentRepository.GetAsync(cardHolder.DepartmentId);
+                        var dept = await _departmentRepository.GetAsync(cardHolder.DepartmentId.GetValueOrDefault());
                         cardElement.PreviewValue = dept.Name;
                         break;
                     case ElementType.Email:
@@ -581,6 +576,7 @@ namespace quadavan.Entities
                 }
             }
         }
+#if false // another data model (Sensei trace/safe custom field definitions, CardHolderEditCustomFieldDto, custom data tables no entity has); the copy built, which fills CustomFieldsInfo from the custom maps, is in src/quadavan.Application/Entities/WmsCardHoldersAppService.CustomFields.cs
         /// <summary>
         /// All custom data rows that have a cardholder are loaded once, then filtered per item in
         /// memory. This avoids one query per cardholder.
@@ -650,6 +646,8 @@ namespace quadavan.Entities
             }
         }
 
+#endif
+
         private static string FormatCustomFieldValue(CustomDataType customType, string text, int? number, DateTime? dateTime1, DateTime? dateTime2)
         {
             // A fixed culture is used so output does not depend on the server's culture.
@@ -668,6 +666,7 @@ namespace quadavan.Entities
             };
         }
 
+#if false // another data model (DefaultCustomdta and typed custom data tables no entity has); the copy built, on the custom maps, is in src/quadavan.Application/Entities/WmsCardHoldersAppService.CardPreview.cs
         /// <summary>
         /// The repository is chosen by the field's data type. An unknown type gives an empty
         /// result, while a known type with no row for this cardholder gives null.
@@ -720,6 +719,7 @@ namespace quadavan.Entities
                     return new CustomFieldData();
             }
         }
+#endif
         public async Task<GetCredentialPinCodeOutput> GetCredentialPinCode(GetCredentialPinCodeInput input)
         {
             // Get encrypted PIN for this cardholder + controller combination
@@ -733,7 +733,7 @@ namespace quadavan.Entities
             // mapping whose stored PIN is empty returns an empty PIN instead.
             if (pinData == null)
             {
-                throw new UserFriendlyException((int)OperationResult.NotFound, L("RecordNotExists"));
+                throw new UserFriendlyException((int)ErrorCode.RecordNotExists, L("RecordNotExists"));
             }
 
             // Get credential info for cardholder details
@@ -850,8 +850,8 @@ namespace quadavan.Entities
         {
             // Get distinct credential IDs assigned to this controller
             return await _userNumberRepository.GetAll()
-                .Where(un => un.ControllerId == controllerId)
-                .Select(un => un.CredentialId)
+                .Where(un => un.ControllerId == controllerId && un.CredentialId != null)
+                .Select(un => un.CredentialId.Value)
                 .Distinct()
                 .ToListAsync();
         }
@@ -873,7 +873,9 @@ namespace quadavan.Entities
         public async Task<int> GetControllerAccessCount(int cardholderId)
         {
             // This counts user-number rows, not distinct controllers.
-            var count = await _userNumberRepository.CountAsync(x => x.CardHolderId == cardholderId);
+            // User numbers belong to the cardholder through its credentials.
+            var credentialIds = _credentialRepository.GetAll().Where(c => c.CardHolderId == cardholderId).Select(c => (int?)c.Id);
+            var count = await _userNumberRepository.CountAsync(x => credentialIds.Contains(x.CredentialId));
             return count;
         }
 

@@ -48,7 +48,7 @@ namespace quadavan.Entities
             };
 
             _cardholderId = cardholderId;
-            await PrepareSelectedList(DeviceType.CardHolder);
+            await PrepareSelectedList(DeviceType.CardHolderRegion);
             var cardholder = await _cardHolderRepository.FirstOrDefaultAsync(_cardholderId);
 
             
@@ -245,7 +245,7 @@ namespace quadavan.Entities
             // This records the selected ids as the in-progress list that the background task reads
             // back.
             await _listAppService.StartExecute(selectedIds);
-            await _listAppService.RestoreSelection(selectedIds);
+            await _listAppService.UpdateSelection(new ListSelectionDto { ListItems = selectedIds.Select(id => new ListItem { Id = id, Checked = true }).ToList() });
         }
 
         private async Task ProcessBulkEditBackground()
@@ -293,7 +293,7 @@ namespace quadavan.Entities
                         cardholderDto.UAGLinked = true;
                     }
 
-                    auditHelper.InitCardHolderAudit(cardholderDto, cardholder, _userId, DbActionType.Modified);
+                    auditHelper.InitCardHolderAudit(new CreateOrEditCardHolderDto { CardHolderDto = cardholderDto }, cardholder, _userId, DbActionType.Modified);
                     auditHelper.BeginChangeLog(cardholderDto, cardholder);
 
                     if (input.DepartmentId is > 0)
@@ -315,7 +315,7 @@ namespace quadavan.Entities
                         // is inherited from the new department. If that department has no UAG
                         // (null or 0), the cardholder is unlinked instead. When inheriting,
                         // input.UAGId is ignored.
-                        int deptId = cardholder.DepartmentId;
+                        int deptId = cardholder.DepartmentId ?? 0;
                         if (deptId > 0)
                         {
                             var deptUagId = await db.Departments
@@ -425,7 +425,7 @@ namespace quadavan.Entities
                     cardholderDto.UAGId = newUagId;
                     cardholderDto.UAGLinked = true;
 
-                    auditHelper.InitCardHolderAudit(cardholderDto, cardholder, userId, DbActionType.Modified);
+                    auditHelper.InitCardHolderAudit(new CreateOrEditCardHolderDto { CardHolderDto = cardholderDto }, cardholder, userId, DbActionType.Modified);
                     auditHelper.BeginChangeLog(cardholderDto, cardholder);
 
                     await BulkUpdateUagAsync(db, cardholder, newUagId);
@@ -480,7 +480,7 @@ namespace quadavan.Entities
                 // The raw SQL runs immediately, outside SaveChanges, and removes the cardholder's
                 // own MELLALIO map rows.
                 await db.Database.ExecuteSqlInterpolatedAsync(
-                    $"delete from UmsMELLALIOMap where PrimaryId = {cardholder.Id} and MapType = {MellalioMapType.Cardholder}");
+                    $"delete from UmsMELLALIOMap where PrimaryId = {cardholder.Id} and MapType = {(int)MELLALIOMapType.Cardholder}");
             }
 
             cardholder.UAGId = newUagId;

@@ -66,7 +66,7 @@ namespace quadavan.Entities
         {
             int userId = (int)AbpSession.UserId!;
             var pinCode = string.IsNullOrEmpty(input.PinCode) ? null :
-                input.PinCode.EncryptCredential();
+                CryptoPrivate.EncryptCredential(input.PinCode);
                                     
             // If both credential and controller is not specified, clear the controller pin assigned
             // for this user
@@ -79,7 +79,7 @@ namespace quadavan.Entities
 
                 foreach (var ctrlCred in ctrlCreds)
                 {
-                    await StoreControllerPinInCustomMap(userId, ctrlCred.CredentialId,
+                    await StoreControllerPinInCustomMap(userId, (int)ctrlCred.CredentialId,
                         ctrlCred.ControllerId, pinCode);
                 }
             }

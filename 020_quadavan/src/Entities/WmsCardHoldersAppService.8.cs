@@ -114,7 +114,16 @@ namespace quadavan.Entities
                 }
             }
 
-            var cardholderRows = cardHolders.Select(item => new CardHolderCsvRowDto(item, input, uagNames, customFieldsByCardholder)).ToList();
+            var cardholderRows = cardHolders.Select(item => new CardHolderCsvRowDto
+            {
+                FirstName = item.FirstName,
+                LastName = item.LastName,
+                Email = item.Email,
+                EmployeeId = item.EmployeeId,
+                DepartmentName = item.DepartmentName,
+                UagName = item.UAGId.HasValue && uagNames.TryGetValue(item.UAGId.Value, out var uagName) ? uagName : null,
+                CustomFields = customFieldsByCardholder.TryGetValue(item.Id, out var customFields) ? customFields : null
+            }).ToList();
 
             // The event is raised only after the file is built, so a failed export records no
             // event.

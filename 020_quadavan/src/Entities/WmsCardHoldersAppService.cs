@@ -135,13 +135,13 @@ namespace quadavan.Entities
 
         private async Task<IQueryable<CardHolderForViewDto>> GetAllQuery(GetAllWmsCommonsInput input)
         {
-            var userDepartments = await _listAppService.GetDepartmentsForUser((int)GetCurrentUser().Id); 
-            var isAdmin = await _listAppService.IsCurrentUserAdmin();
+            var userPermissionInfo = await _servicePermissionManager.GetUserLoginPermissionAsync(GetCurrentUser().Id);
+            var isAdmin = userPermissionInfo.FullAccess;
             var assignedRegionId = 0;
 
             if (!isAdmin)
             {
-                var regIds = GetAllowedRegionsForCurrentUser();
+                var regIds = userPermissionInfo.RegionIds.ToList();
                 if (regIds == null || regIds.Count == 0)
                 {
                     assignedRegionId = -1;
@@ -152,94 +152,45 @@ namespace quadavan.Entities
                 }
             }
 
-            var credFilter = _credAppService.GetCredentialFilter(true);
-
-            var query = from o in _cardHolderRepository.GetAll().IgnoreQueryFilters().AsNoTracking()
+            var query = from o in _cardHolderRepository.GetAll().AsNoTracking()
                         select new CardHolderForViewDto
                         {
                             Id = o.Id,
-                            Firstname = o.Firstname,
-                            Lastname = o.Lastname,
+                            FirstName = o.FirstName,
+                            LastName = o.LastName,
                             Email = o.Email,
-                            Employeenumber = o.Employeenumber,
-                            Notificationemail = o.Notificationemail,
-                            Isenabled = o.Isenabled,
-                            Expires = o.Expires == true,
-                            Visitorrecord = o.Visitorrecord == true,
-                            Creationdate = o.Creationdate,
-                            Startdatenullable = o.Startdatenullable,
-                            Expirydatenullable = o.Expirydatenullable,
-                            Activationnullable = o.Activationnullable,
+                            EmployeeId = o.EmployeeId,
+                            DepartmentId = o.DepartmentId ?? 0,
+                            DepartmentName = o.Department.Name,
+                            PersonType = o.PersonType,
+                            UAGId = o.UAGId,
                             RegionId = o.RegionId,
-                            RegionName = o.Region.Name,
-                            SiteId = o.Region.SiteId,
-                            SiteName = o.Region.Site.Name,
-                            Status = o.Status,
-                            StatusFmt = o.Status == CredentialStatus.Processing ? "Processing" : "Idle",
-                            LockdownRoomsTailed = o.LockdownRoomsTailed == true,
-                            Visitor = o.Visitorrecord == true,
-                            NodeId = o.RegionId,
-                            vPhones = o.PhoneNumbers,
-                            vEmails = o.Emails,
-                            CustomData = o.CustomData,
-                            HasChildren = false,
-                            Credentials = _credentialRepository.GetAll().IgnoreQueryFilters()
-                            .Where(x => o.CurrentCredentials.Contains(x.Id.ToString()))
-                            .Where(x => x.Credentialtype != CredentialFacilityType.Custom || x.CncId == null)
-                            .Select(x => x.Credential)
-                            .ToList()
+                            Remarks = o.Remarks,
+                            InactivityExempted = o.InactivityExempted,
+                            LastModified = o.LastModificationTime ?? o.CreationTime,
                         };
 
             var filteredCardHolders = query
                 .WhereIf(!String.IsNullOrEmpty(input.Filter),
-                    e => e.Firstname.ToLower().Contains(input.Filter.ToLower())
-                    || e.Lastname.ToLower().Contains(input.Filter.ToLower())
-                    || e.vPhones.ToLower().Contains(input.Filter.ToLower())
+                    e => e.FirstName.ToLower().Contains(input.Filter.ToLower())
+                    || e.LastName.ToLower().Contains(input.Filter.ToLower())
                     || e.Email.ToLower().Contains(input.Filter.ToLower())
-                    || e.Credentials.Any(cred => cred.Contains(input.Filter))
-                    || e.SqlString(BaseEntityHelper.FullNameSql).ToLower().Contains(input.Filter.ToLower())
-                    || e.Employeenumber.Contains(input.Filter))
+                    || e.EmployeeId.Contains(input.Filter))
                 .WhereIf(!String.IsNullOrEmpty(input.Filter_Firstname),
-                    e => e.Firstname.ToLower().Contains(input.Filter_Firstname.ToLower()))
+                    e => e.FirstName.ToLower().Contains(input.Filter_Firstname.ToLower()))
                 .WhereIf(!String.IsNullOrEmpty(input.Filter_Lastname),
-                    e => e.Lastname.ToLower().Contains(input.Filter_Lastname.ToLower()))
+                    e => e.LastName.ToLower().Contains(input.Filter_Lastname.ToLower()))
                 .WhereIf(!String.IsNullOrEmpty(input.Filter_Email),
                     e => e.Email.ToLower().Contains(input.Filter_Email.ToLower()))
                 .WhereIf(!String.IsNullOrEmpty(input.Filter_Employeenumber),
-                    e => e.Employeenumber.Contains(input.Filter_Employeenumber))
-                .WhereIf(!String.IsNullOrEmpty(input.Filter_Notificationemail),
-                    e => e.Notificationemail.ToLower().Contains(input.Filter_Notificationemail.ToLower()))
-                .WhereIf(!String.IsNullOrEmpty(input.Filter_Cardholdertype),
-                    e => e.Cardholdertype.Contains(input.Filter_Cardholdertype))
-                .WhereIf(userDepartments != null, e => true)
-                .WhereIf(input.Filter_Deactivated == true, e => e.Isenabled == false)
-                .WhereIf(input.Filter_Active == true, e => e.Isenabled == true)
-                .WhereIf(input.Filter_Expires == true, e => e.Expires == true)
-                .WhereIf(input.IncludeDeleted == false, e => e.Status != CredentialStatus.Deleted)
-                .WhereIf(input.Filter_Visitorrecord == true, e => e.Visitorrecord == true)
-                .WhereIf(!input.RegionId.IsNullOrEmpty(), e => input.RegionId == e.NodeId)
-                .WhereIf(input.Filter_CurrentCredentials != null, e => e.CurrentCredentials != null && e.CurrentCredentials == input.Filter_CurrentCredentials)
-                .WhereIf(!input.Filter_CurrentCredential.IsNullOrEmpty(), e => e.CurrentCredentials != null && e.CurrentCredentials.Contains(input.Filter_CurrentCredential))
-                .WhereIf(!String.IsNullOrEmpty(input.Filter_Status) && input.Filter_Status == "Processing", e => e.Status == CredentialStatus.Processing)
+                    e => e.EmployeeId.Contains(input.Filter_Employeenumber))
+                .WhereIf(input.RegionId.HasValue, e => input.RegionId == e.RegionId)
                 .WhereIf(!String.IsNullOrEmpty(input.Filter_LastName),
-                    e => e.Lastname.ToLower().ToLower().Contains(input.Filter_LastName.ToLower()))
+                    e => e.LastName.ToLower().ToLower().Contains(input.Filter_LastName.ToLower()))
                 .WhereIf(!String.IsNullOrEmpty(input.Filter_FirstName),
-                    e => e.Firstname.ToLower().ToLower().Contains(input.Filter_FirstName.ToLower()))
-                .WhereIf(input.Filter_Start != null && input.Filter_Start > DateTime.MinValue,
-                    e => e.Startdatenullable >= input.Filter_Start)
-                .WhereIf(input.Filter_End != null && input.Filter_End > DateTime.MinValue,
-                    e => e.Expirydatenullable <= input.Filter_End)
-                .WhereIf(input.Filter_TimeStart != null && input.Filter_TimeStart > DateTime.MinValue,
-                    e => e.Activationnullable >= input.Filter_TimeStart)
-                .WhereIf(input.Filter_TimeEnd != null && input.Filter_TimeEnd > DateTime.MinValue,
-                    e => e.Expirydatenullable <= input.Filter_TimeEnd)
-                .WhereIf(!input.Filter_CloneId.IsNullOrEmpty(), e => e.Id != input.Filter_CloneId)
-                .WhereIf(!input.Filter_HasThisCredential.IsNullOrEmpty(), e => e.Credentials.Contains(input.Filter_HasThisCredential))
-                .WhereIf(credFilter != null, e => e.Credentials.Any(credFilter))
-                .WhereIf(_assignSelectedItems && input.Filter_Assigned == AssignedType.Assigned, e => input.SelectedItems.Contains(e.Id))
-                .WhereIf(_assignSelectedItems && input.Filter_Assigned == AssignedType.Unassigned, e => !input.SelectedItems.Contains(e.Id))
+                    e => e.FirstName.ToLower().ToLower().Contains(input.Filter_FirstName.ToLower()))
                 .WhereIf(input.RegionId != null && input.RegionId == -1, p => p.Id == input.RegionId)
-                .WhereIf(assignedRegionId > 0 && isAdmin == false, k => k.NodeId == assignedRegionId);
+                .WhereIf(assignedRegionId > 0 && isAdmin == false, k => k.RegionId == assignedRegionId);
                 ;
 
             return filteredCardHolders;
@@ -263,6 +214,7 @@ namespace quadavan.Entities
             );
         }
 
+#if false // repeat of GetCardHoldersToCsv in WmsCardHoldersAppService.8.cs (the copy built, which reads the fields ExportCardHoldersToCsvInput has); the import log goes out from ImportCardholderNamesFromCvs
         [HttpPost]
         public async Task<FileDto> ExportCardholdersToCsv(ExportCardHoldersToCsvInput input)
         {
@@ -295,6 +247,7 @@ namespace quadavan.Entities
             }
 
         }
+#endif
 
         public Task<int> SelectAll(GetAllWmsCommonsInput input)
         {
@@ -333,6 +286,7 @@ namespace quadavan.Entities
                     return GetSelectedItemsQuery<CardHolder>(_cardHolderRepository);
 
                 case DeviceType.Region: 
+                case DeviceType.CardHolderRegion:
                     return GetSelectedRegionItemsQuery();
 
                 default:
@@ -376,7 +330,7 @@ namespace quadavan.Entities
                         cardholder.DeleterUserId = _userId;
 
                         await db.Database.ExecuteSqlInterpolatedAsync($"update UmsCredential set IsDeleted = 1, DeleterUserId = {_userId} where CardHolderId = {id}");
-                        await db.Database.ExecuteSqlInterpolatedAsync($"update UmsMELLALIOMap set IsDeleted = 1, LastModifierUserId = {_userId} where PrimaryId = {id} and MapType = {(int)MELLALIOMapType.CardHolderMELLALIO}");
+                        await db.Database.ExecuteSqlInterpolatedAsync($"update UmsMELLALIOMap set IsDeleted = 1, LastModifierUserId = {_userId} where PrimaryId = {id} and MapType = {(int)MELLALIOMapType.Cardholder}");
 
                         await RaiseEventAsync(DbActionType.Deleted, id, CardHolderAuditHelper.BuildCardholderName(cardholder), cardholder.RegionId);
 
@@ -469,12 +423,12 @@ namespace quadavan.Entities
             if (initListDto.DeviceType == DeviceType.ControllerAccessGroup) {
 
                 var ids = await _mellalioMapRepository.GetAll()
-                        .Where(map => map.MapType == MELLALIOMapType.CardHolderMELLALIO && map.PrimaryId == cardholderId && map.ItemId > 0)
-                        .Select(map => map.ItemId)
+                        .Where(map => map.MapType == MELLALIOMapType.Cardholder && map.PrimaryId == cardholderId && map.MELLALIOId > 0)
+                        .Select(map => map.MELLALIOId)
                         .ToListAsync();
 
                 //Get checked for cags on the current cardholder
-                var listItems = _deviceRepository.GetAll()
+                var listItems = _mellalioRepository.GetAll()
                     .Where(c => ids.Contains(c.Id))
                     .Select(c => new ListItem()
                     {
@@ -505,18 +459,13 @@ namespace quadavan.Entities
                 //add the cags links for the UAG selection
                 if (_uagId != null)
                 {
-                    var uag = await _uagRepository.SingleAsync(p => p.Id == _uagId);
-                    if (uag.ElevatorAccessList != null)
-                    {
-                        var uagDeviceIds = uag.ElevatorAccessList.Split(',').Select(int.Parse).ToList();
-                        deviceList = await _deviceRepository.GetAll().Where(p => uagDeviceIds.Contains(p.Id))
-                                .Select(device => new ListItem
-                                {
-                                    Id = device.Id,
-                                    Checked = true
-                                })
-                                .ToListAsync();
-                    }
+                    deviceList = await _mellalioMapRepository.GetAll().Where(p => p.MapType == MELLALIOMapType.UAG && p.PrimaryId == _uagId)
+                            .Select(map => new ListItem
+                            {
+                                Id = map.MELLALIOId,
+                                Checked = true
+                            })
+                            .ToListAsync();
                 }
                 var updateDeviceSelectionDto = new ListSelectionDto()
                 {
@@ -530,8 +479,8 @@ namespace quadavan.Entities
 
                 //Get checked for users with unified access group.
 
-                var uagIds = await _uagRepository.GetAll().Where(uag => uag.CardHolderId == cardholderId).AsNoTracking()
-                    .Select(uag => uag.Id)
+                var uagIds = await _cardHolderRepository.GetAll().Where(ch => ch.Id == cardholderId && ch.UAGId != null).AsNoTracking()
+                    .Select(ch => ch.UAGId.Value)
                     .ToListAsync();
 
                 var listItems = await _uagRepository.GetAll().Where(obj => uagIds.Contains(obj.Id))
@@ -572,7 +521,7 @@ namespace quadavan.Entities
             await _unitOfWorkManager.Current.SaveChangesAsync();
 
             var listItems = await _regionMapRepository.GetAll()
-                .Where(map => map.MapType == RegionMapType.CardHolderRegion && map.PrimaryId == initListDto.RecordId)
+                .Where(map => map.MapType == RegionMapType.CardHolder && map.PrimaryId == initListDto.RecordId)
                 .Select(map => new ListItem()
                 {
                     Id = map.RegionId,
@@ -599,26 +548,23 @@ namespace quadavan.Entities
            
             _cardholderId = cardholderId.Value;
             _uagId = uagId;
-            var PotentialSelectedCAGs = await GetSelectedMellalioListItems(DeviceType.ControllerAccessGroup);
-            var PotentialSelectedDevices = await GetSelectedMellalioListItems(DeviceType.Controlleur);
-            var deviceList = PotentialSelectedCAGs.SelectList.Union(PotentialSelectedDevices.SelectList).ToList();
+            _userId = (int)GetCurrentUser().Id;
+            var deviceList = await _listAppService.GetSelectedList();
 
             _unitOfWorkManager.Current.Completed += async (sender, args) =>
             {
                 await Task.Factory.StartNew(ProcessAssignedCAGsBackground, CancellationToken.None);
             };
 
-            await PrepareSelectedList(DeviceType.ControllerAccessGroup, cardholderId.ToString(), deviceList);
+            await _listAppService.StartExecute(deviceList);
            
         }
 
         private async Task ProcessAssignedCAGsBackground()
         {
-            await EnsureSelectedDeviceConfigs();
-
             using (var db = quadavanServiceDbContext.CreateDbContext())
             {
-                var count = await _cardHolderRepository.CountAsync(p => p.Id == _cardholderId);
+                var count = await db.CardHolders.CountAsync(p => p.Id == _cardholderId);
                 if (count == 0)
                 {
                     return;
@@ -635,37 +581,27 @@ namespace quadavan.Entities
                 if (cardholder.UAGId != newUAGId)
                 {
                     cardholder.UAGId = newUAGId;
-                    await _unitOfWorkManager.Current.SaveChangesAsync();
+                    await db.SaveChangesAsync();
 
                     if (newUAGId == null)
                         await BuildDeletePacketsForUagRemoved(_cardholderId);
                     else
-                        await BuildDeletePacketsForUagChanged(_cardholderId, newUAGId.Value);
+                        await AddUserDeletePacketsForUag(newUAGId.Value, _cardholderId);
 
                 }
                
 
                 //Get existing links between cardholders and CAGs for the current cardholder
-                var query = _mellalioMapRepository.GetAll()
-                        .Where(mellalio => mellalio.PrimaryId == _cardholderId
-                         && mellalio.ItemId > 0)
+                var query = db.MELLALIOMaps
+                        .Where(mellalio => mellalio.MapType == MELLALIOMapType.Cardholder && mellalio.PrimaryId == _cardholderId
+                         && mellalio.MELLALIOId > 0)
                          .AsNoTracking()
-                        .Select(mellalio => mellalio.ItemId);
+                        .Select(mellalio => mellalio.MELLALIOId);
 
 
                 //Get checked CAGS
-                var itemQuery = db.ListItems.Where(p => p.UserId == GetCurrentUser().Id && p.ItemChecked)
+                var itemQuery = db.CustomMaps.Where(p => p.MapType == MappingType.InprogressPanelList && p.PrimaryId == _userId)
                     .Select(mellalio => mellalio.ItemId);
-
-                //Credentials must belong to a MELLALIO... but only if our site is timezone agnostic
-                if (!_unitOfWorkManager.Current.IsFilterEnabled(AbpDataFilters.Tenant)
-                        && (!IsApps || _unitOfWorkManager.Current.GetTenantId() == TenantConsts.MainTenantId))
-                {
-                    if (!await query.ContainsAsync(_defaultMellalioId))
-                    {
-                        await base.AddToListingAsync(DeviceType.ControllerAccessGroup, _defaultMellalioId);
-                    }
-                }
 
                 var newIds = await itemQuery.Except(query) //In old ListItem table but not the new MELLALIOMaps (new record)
                     .ToListAsync();
@@ -678,24 +614,25 @@ namespace quadavan.Entities
                 {
                     var pair = new MELLALIOMap
                     {
-                        MapType = MELLALIOMapType.CardHolderMELLALIO,
+                        MapType = MELLALIOMapType.Cardholder,
                         PrimaryId = _cardholderId,               //CardHolderId
-                        ItemId = newId,                //MELLALIO Id
+                        MELLALIOId = newId,                //MELLALIO Id
+                        TenantId = cardholder.TenantId,
                     };
 
 
-                    await _mellalioMapRepository.InsertAsync(pair);
+                    db.MELLALIOMaps.Add(pair);
                 }
 
                 //Deletes existing record in MELLALIOMap
                 foreach (var mellalioId in deletedIds)
                 {
-                    var cagsToDelete = await (from mellalio in _mellalioMapRepository.GetAll()
-                                             where mellalio.PrimaryId == _cardholderId  && mellalio.ItemId == mellalioId
+                    var cagsToDelete = await (from mellalio in db.MELLALIOMaps
+                                             where mellalio.MapType == MELLALIOMapType.Cardholder && mellalio.PrimaryId == _cardholderId  && mellalio.MELLALIOId == mellalioId
                                              select mellalio).ToListAsync();
                     foreach (var mellalio in cagsToDelete)
                     {
-                        await _mellalioMapRepository.DeleteAsync(mellalio);
+                        db.MELLALIOMaps.Remove(mellalio);
                     }
                 }
 
@@ -731,45 +668,25 @@ namespace quadavan.Entities
         {
             var credentials = _credentialRepository
                 .GetAll()
-                .IgnoreQueryFilters()
                 .AsNoTracking()
-                .Where(x => x.CardHolderId == input.Id)
+                .Where(x => x.CardHolderId == input.CardholderId)
                 .Select(cred => new CredentialForViewDto
                 {
                     Id = cred.Id,
-                    Credentialtypeid = cred.CredentialGroupId,
-                    Credentials = cred.Credential,
-                    Visitorpass = cred.IsVisitor == true,
-                    Active = cred.Isenabled == true,
-                    Expires = cred.Expires == true,
-                    Startdatenullable = cred.Startdatenullable,
-                    Expirydatenullable = cred.Expirydatenullable,
-                    Activationnullable = cred.Activationnullable,
-                    Defaultclientid = cred.Defaultclientid,
-                    Defaultcreator = cred.Defaultcreatorid,
-                    DefaultcreatorFmt3 = cred.DefaultcreatorFmt,
-                    Password = cred.Password,
-                    Padbits = cred.Padbits,
-                    Issuecode = cred.Issuecode,
-                    Lastmodified = cred.Lastmodified,
-                    Fee = cred.Fee,
+                    Name = cred.Name,
+                    CardHolderId = cred.CardHolderId,
+                    CredentialGroupId = cred.CredentialGroupId,
+                    CredGroupName = cred.CredentialGroup.Name,
+                    SiteCode = cred.SiteCode,
+                    RawData = cred.RawData,
                     Status = cred.Status,
-                    StatusFmt = cred.Status == CredentialStatus.Processing ? "Processing" : "Idle",
-                    Facilitytype = cred.Credentialtype,
-                    Cardnumber = cred.Cardnumber,
-                    Fc = cred.Fc,
-                    Defaulttenant = cred.Tenant,
-                    Maxvelocity = cred.Maxvelocity,
-                    PinCode1 = cred.PinCode1,
-                    PinCode2 = cred.PinCode2,
+                    StartDate = cred.StartDate,
+                    EndDate = cred.EndDate,
+                    LastModified = cred.LastModificationTime ?? cred.CreationTime,
                 });
 
             var totalCount = await credentials.CountAsync();
             var items = await credentials.ToListAsync();
-            foreach (var item in items)
-            {
-                item.Pin = int.TryParse(item.Password, out var pin) ? pin : null;
-            }
 
             return new PagedResultDto<CredentialForViewDto>(
                 totalCount,
@@ -871,6 +788,7 @@ namespace quadavan.Entities
 
         }
 
+#if false // another data model (UAG SelectedUsers and ElevatorAccessList, UserPacket RecordID/RegionId); AddUserDeletePacketsForUag in WmsCardHoldersAppService.4.2.cs builds these packets from the MELLALIO maps (the copy built)
         private async Task BuildDeletePacketsForUagChanged(int cardHolderId, int newUagId)
         {
           
@@ -907,6 +825,7 @@ namespace quadavan.Entities
                               .ToListAsync();
             _userDeletePacket.AddRange(removedUsers);
         }
+#endif
     }
 
 

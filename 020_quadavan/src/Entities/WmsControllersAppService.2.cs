@@ -70,7 +70,7 @@ namespace quadavan.Entities
 
         public async Task CheckWmsPlusControllerLicenseCount(DeviceType deviceType)
         {
-            await CheckWmsPlusControllerLicenseCountAsync(deviceType);
+            await CheckWmsPlusControllerLicenseCountAsync();
         }
 
         public async Task<int> GetPendingControllerCount()
@@ -150,7 +150,7 @@ namespace quadavan.Entities
                         if (umsDevice.Type == DeviceType.PendingController || umsDevice.Type == DeviceType.PendingNacController)
                         {
                             await CheckForDuplicateController(umsDevice.Identity);
-                            await CheckWmsPlusControllerLicenseCountAsync(umsDevice.Type);
+                            await CheckWmsPlusControllerLicenseCountAsync();
                             umsDevice.Type = DeviceType.Controller;
                             umsDevice.SiteId = enrollControllerDto.SiteId;
                             // With no region supplied, the system default region is used. The

@@ -34,12 +34,11 @@ namespace quadavan.Entities
         private async Task<IQueryable<CredGroupForViewDto>> GetAllCredGroupsAssignedQuery(ListCommonInput input)
         {
             var filteredCredGroups = _credentialGroupRepository.GetAll()
-                    .Include(e => e.CustomMaps)
                     .AsNoTracking()
                         .WhereIf(!string.IsNullOrWhiteSpace(input.Filter), e => e.Name != null && e.Name.ToLower().Contains(input.Filter.ToLower()));
 
             filteredCredGroups = filteredCredGroups
-                        .Where(e => e.CustomMaps.Any(c => c.MapType == (MappingType)(int)MapType.ControllerCredGroup && c.PrimaryId == input.Id))
+                        .Where(e => _customMapRepository.GetAll().Any(c => c.MapType == (MappingType)(int)MapType.ControllerCredGroup && c.PrimaryId == input.Id && c.ItemId == e.Id))
                         .WhereIf(_selectedList != null && _selectedList.Count > 0, p => _selectedList.Contains(p.Id)) // Allow _selectedList cred groups only if it's not empty.
                         .WhereIf(_deselectedList != null && _deselectedList.Count > 0, p => !_deselectedList.Contains(p.Id)); // Exclude _deselectedList cred groups only if it's not empty.
 
@@ -48,7 +47,7 @@ namespace quadavan.Entities
                 {
                     Id = credGroup.Id,
                     Name = credGroup.Name,
-                    Description = credGroup.Description
+                    Notes = credGroup.Notes
                 };
 
             // The query is only wrapped, not run. Callers add sorting and paging before it
@@ -63,12 +62,11 @@ namespace quadavan.Entities
         private async Task<IQueryable<CredGroupForViewDto>> GetAllCredGroupsUnassignedQuery(ListCommonInput input)
         {
             var filteredCredGroups = _credentialGroupRepository.GetAll()
-                .Include(e => e.CustomMaps)
                 .AsNoTracking()
                 .WhereIf(!string.IsNullOrWhiteSpace(input.Filter), e => e.Name != null && e.Name.ToLower().Contains(input.Filter.ToLower()));
             
             filteredCredGroups = filteredCredGroups
-                .Where(e => !e.CustomMaps.Any(c => c.MapType == (MappingType)(int)MapType.ControllerCredGroup && c.PrimaryId == input.Id))
+                .Where(e => !_customMapRepository.GetAll().Any(c => c.MapType == (MappingType)(int)MapType.ControllerCredGroup && c.PrimaryId == input.Id && c.ItemId == e.Id))
                 .WhereIf(_selectedList != null && _selectedList.Count > 0, p => _selectedList.Contains(p.Id)) // Allow _selectedList cred groups only if it's not empty.
                 .WhereIf(_deselectedList != null && _deselectedList.Count > 0, p => !_deselectedList.Contains(p.Id)); // Exclude _deselectedList cred groups only if it's not empty.
             
@@ -77,7 +75,7 @@ namespace quadavan.Entities
                 {
                     Id = credGroup.Id,
                     Name = credGroup.Name,
-                    Description = credGroup.Description
+                    Notes = credGroup.Notes
                 };
 
             return await Task.FromResult(lists);
@@ -307,27 +305,54 @@ namespace quadavan.Entities
         #region Holidays
         
         /// <summary>
-        /// A holiday counts as assigned when one of its DeviceConfig data rows is named DeviceId or
-        /// HolidaysId and holds the controller id as text.
+        /// A holiday counts as assigned when the controller's holiday table links it (a
+        /// TimezoneHolidayLink of controller input.Id).
         /// </summary>
         private async Task<IQueryable<UmsDeviceConfigCommon>> GetAllHolidaysAssignedQuery(ListCommonInput input)
         {
-            var filteredHolidays = _deviceConfigCommonRepository
+            var filteredHolidays = _deviceRepository
                 .GetAll()
                 .WhereIf(!string.IsNullOrWhiteSpace(input.Filter),
                     e => e.Name != null && e.Name.ToLower().Contains(input.Filter.ToLower()))
-                .Include(e => e.CustomDataSmalls)
-                .Where(e => e.ConfigType == DeviceType.Holiday)
-                .Where(x => x.CustomDataSmalls.Any(y => y.DataType == (DataMapType.DeviceConfig) && y.DataValue == input.Id.ToString() && (y.Name == "DeviceId" || y.Name == "HolidaysId")))
+                .Where(e => e.Type == DeviceType.Holidays)
+                .Where(x => _tzLinkRepository.GetAll().Any(y => y.DeviceId == x.Id && y.ControllerId == input.Id))
                 .WhereIf(_selectedList != null && _selectedList.Count > 0, p => _selectedList.Contains(p.Id)) // Allow _selectedList Holidays only if it's not empty.
-                .WhereIf(_deselectedList != null && _deselectedList.Count > 0, p => !_deselectedList.Contains(p.Id)); // Exclude _deselectedList Holidays only if it's not empty.
+                .WhereIf(_deselectedList != null && _deselectedList.Count > 0, p => !_deselectedList.Contains(p.Id)) // Exclude _deselectedList Holidays only if it's not empty.
+                .Select(e => new UmsDeviceConfigCommon
+                {
+                    Id = e.Id,
+                    Name = e.Name,
+                    Address = e.Address,
+                    DeviceType = e.Type,
+                    RegionId = e.RegionId,
+                    ConfigData = e.DeviceConfigs.Select(c => c.ConfigData).FirstOrDefault()
+                });
 
             return await Task.FromResult(filteredHolidays);
         }
         
         private async Task<IQueryable<UmsDeviceConfigCommon>> GetAllHolidaysUnassignedQuery(ListCommonInput input)
         {
-            return await GetAllUnassignedQuery(input, DeviceType.Holiday);
+            // The holidays the controller's holiday table does not link.
+            var filteredHolidays = _deviceRepository
+                .GetAll()
+                .WhereIf(!string.IsNullOrWhiteSpace(input.Filter),
+                    e => e.Name != null && e.Name.ToLower().Contains(input.Filter.ToLower()))
+                .Where(e => e.Type == DeviceType.Holidays)
+                .Where(x => !_tzLinkRepository.GetAll().Any(y => y.DeviceId == x.Id && y.ControllerId == input.Id))
+                .WhereIf(_selectedList != null && _selectedList.Count > 0, p => _selectedList.Contains(p.Id))
+                .WhereIf(_deselectedList != null && _deselectedList.Count > 0, p => !_deselectedList.Contains(p.Id))
+                .Select(e => new UmsDeviceConfigCommon
+                {
+                    Id = e.Id,
+                    Name = e.Name,
+                    Address = e.Address,
+                    DeviceType = e.Type,
+                    RegionId = e.RegionId,
+                    ConfigData = e.DeviceConfigs.Select(c => c.ConfigData).FirstOrDefault()
+                });
+
+            return await Task.FromResult(filteredHolidays);
         }
 
         private async Task<bool> AssignSelectedHolidays(int controllerId)
@@ -335,8 +360,6 @@ namespace quadavan.Entities
             // Do this after complete generate trigger for background (File task)
             _unitOfWorkManager.Current.Completed += async (sender, args) =>
             {
-               // delete existing assigned list from cache and reload
-               _cachingHelper.DeleteCachedAssignedList(Int32.Parse(AssignedHelper.AssignedListNameConvert[FilterType.Holidays]), controllerId);
                await Task.Factory.StartNew(AssignSelectedHolidaysBackground);
             };
 
@@ -363,8 +386,6 @@ namespace quadavan.Entities
             // Do this after complete generate trigger for background (File task)
             _unitOfWorkManager.Current.Completed += async (sender, args) =>
             {
-               // delete existing assigned list from cache and reload
-               _cachingHelper.DeleteCachedAssignedList(Int32.Parse(AssignedHelper.AssignedListNameConvert[FilterType.Holidays]), controllerId);
                await Task.Factory.StartNew(UnassignSelectedHolidaysBackground);
             };
 
@@ -468,32 +489,26 @@ namespace quadavan.Entities
         {
             await PrepareDevicesQuery(input);
 
-            // A non-super-admin sees only devices in _selectedRegions, which must be filled by
-            // InitRegionFilterAndSelection. The name filter and the IsActive filter are ORed
-            // together.
-            var filteredRegions = _deviceRepository.GetAll()
-                .Include(e => e.CustomMaps)
+            // An operator without full access sees only the regions InitRegionFilterAndSelection
+            // loaded for them.
+            var filteredRegions = _regionRepository.GetAll()
                 .AsNoTracking()
                 .WhereIf(!string.IsNullOrWhiteSpace(input.Filter),
-                    e => (e.Name != null && e.Name.ToLower().Contains(input.Filter.ToLower())) ||
-                         (_filterTrueFalse != null && e.IsActive == _filterTrueFalse))
-                .WhereIf(!_isSuperAdmin, p => _selectedRegions!.Contains(p.RegionId))
-                .Where(e => e.CustomMaps.Any(c => c.MapType == (MappingType)(int)MapType.ControllerRegion && c.PrimaryId == input.Id))
+                    e => e.Name != null && e.Name.ToLower().Contains(input.Filter.ToLower()))
+                .WhereIf(_fitleredRegionIds != null, p => _fitleredRegionIds!.Contains(p.Id))
+                .Where(e => _regionMapRepository.GetAll().Any(c => c.MapType == RegionMapType.WmsControllerMap && c.RegionId == e.Id && c.PrimaryId == input.Id))
                 .WhereIf(_selectedList != null && _selectedList.Count > 0, p => _selectedList.Contains(p.Id)) // Allow _selectedList regions only if it's not empty.
                 .WhereIf(_deselectedList != null && _deselectedList.Count > 0, p => !_deselectedList.Contains(p.Id)); // Exclude _deselectedList regions only if it's not empty.
 
-            var lists = (from device in filteredRegions
-                         join o1 in _lookup_regionRepository.GetAll() on device.RegionId equals o1.Id into j1
-                from s1 in j1.DefaultIfEmpty()
+            var lists = (from region in filteredRegions
                        select new DeviceDto()
                        {
-                           Id = device.Id,
-                           Name = device.Name,
-                           Description = device.Description,
-                           ControllerId = device.ControllerId,
-                           RegionId = device.RegionId,
-                           IsActive = device.IsActive,
-                           HasChildren = _hasChildrenList.Contains(device.Id) && _isSuperAdmin
+                           Id = region.Id,
+                           Name = region.Name,
+                           Description = region.Notes,
+                           Type = DeviceType.Region,
+                           RegionId = region.Id,
+                           HasSubDevice = _hasChildrenList.Contains(region.Id)
                        });
 
 
@@ -504,30 +519,26 @@ namespace quadavan.Entities
         {
             await PrepareDevicesQuery(input);
 
-            // Unlike the assigned list, candidates are limited to WiegandReader devices.
-            var filteredRegions = _deviceRepository.GetAll().Where(e => e.DeviceType == DeviceType.WiegandReader)
-                .Include(e => e.CustomMaps)
+            // Unlike the assigned list, candidates are limited to regions an operator made (not
+            // the internal generated ones).
+            var filteredRegions = _regionRepository.GetAll().Where(e => !e.Internal)
                 .AsNoTracking()
                 .WhereIf(!string.IsNullOrWhiteSpace(input.Filter),
-                    e => (e.Name != null && e.Name.ToLower().Contains(input.Filter.ToLower())) ||
-                         (_filterTrueFalse != null && e.IsActive == _filterTrueFalse))
-                .WhereIf(!_isSuperAdmin, p => _selectedRegions!.Contains(p.RegionId))
-                .Where(e => !e.CustomMaps.Any(c => c.MapType == (MappingType)(int)MapType.ControllerRegion && c.PrimaryId == input.Id))
+                    e => e.Name != null && e.Name.ToLower().Contains(input.Filter.ToLower()))
+                .WhereIf(_fitleredRegionIds != null, p => _fitleredRegionIds!.Contains(p.Id))
+                .Where(e => !_regionMapRepository.GetAll().Any(c => c.MapType == RegionMapType.WmsControllerMap && c.RegionId == e.Id && c.PrimaryId == input.Id))
                 .WhereIf(_selectedList != null && _selectedList.Count > 0, p => _selectedList.Contains(p.Id)) // Allow _selectedList regions only if it's not empty.
                 .WhereIf(_deselectedList != null && _deselectedList.Count > 0, p => !_deselectedList.Contains(p.Id)); // Exclude _deselectedList regions only if it's not empty.
 
-            var lists = (from device in filteredRegions
-                         join o1 in _lookup_regionRepository.GetAll() on device.RegionId equals o1.Id into j1
-                         from s1 in j1.DefaultIfEmpty()
+            var lists = (from region in filteredRegions
                          select new DeviceDto()
                          {
-                             Id = device.Id,
-                             Name = device.Name,
-                             Description = device.Description,
-                             ControllerId = device.ControllerId,
-                             RegionId = device.RegionId,
-                             IsActive = device.IsActive,
-                             HasChildren = _hasChildrenList.Contains(device.Id) && _isSuperAdmin
+                             Id = region.Id,
+                             Name = region.Name,
+                             Description = region.Notes,
+                             Type = DeviceType.Region,
+                             RegionId = region.Id,
+                             HasSubDevice = _hasChildrenList.Contains(region.Id)
                          });
 
             return await Task.FromResult(lists);
@@ -589,7 +600,7 @@ namespace quadavan.Entities
         /// <summary>
         /// Whatever repository is passed, selected ids always come from the region repository.
         /// </summary>
-        protected override IQueryable<int> GetSelectedItemsQuery<U>(IRepository<U> _) => GetSelectedItemsQuery(_regionRepository);
+        protected override IQueryable<int> GetSelectedItemsQuery<U>(IRepository<U> _) => base.GetSelectedItemsQuery(_regionRepository);
 
         public async Task<int> SelectAllAssignedRegions(ListCommonInput input)
         {

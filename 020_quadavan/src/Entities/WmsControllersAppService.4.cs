@@ -87,68 +87,79 @@ namespace quadavan.Entities
         #region Timezones
 
         /// <summary>
-        /// Assigned timezones are filtered by the timezone permission prefix. Unassigned ones are
-        /// filtered by device type.
+        /// Assigned timezones are the ones the controller's timezone table links. Unassigned ones
+        /// are filtered by device type.
         /// </summary>
         private async Task<IQueryable<DeviceDto>> GetAllTimezonesAssignedQuery(ListCommonInput input)
         {
-            return await GetAllAssignedQuery(input, Core.Shared.PermissionChecker.TimezonePermissionPrefix);
+            var timezones = _deviceRepository.GetAll()
+                .WhereIf(!string.IsNullOrWhiteSpace(input.Filter),
+                    e => e.Name != null && e.Name.ToLower().Contains(input.Filter.ToLower()))
+                .Where(e => e.Type == DeviceType.Timezone)
+                .Where(x => _tzLinkRepository.GetAll().Any(y => y.DeviceId == x.Id && y.ControllerId == input.Id))
+                .WhereIf(_selectedList != null && _selectedList.Count > 0, p => _selectedList.Contains(p.Id))
+                .WhereIf(_deselectedList != null && _deselectedList.Count > 0, p => !_deselectedList.Contains(p.Id))
+                .Select(e => new DeviceDto { Id = e.Id, Name = e.Name, Type = e.Type, Address = e.Address, RegionId = e.RegionId });
+
+            return await Task.FromResult(timezones);
         }
 
         private async Task<IQueryable<UmsDeviceConfigCommon>> GetAllTimezonesUnassignedQuery(ListCommonInput input)
         {
-            return await GetAllUnassignedQuery(input, DeviceType.WmsTimezone);
+            // The timezones the controller's timezone table does not link.
+            var timezones = _deviceRepository.GetAll()
+                .WhereIf(!string.IsNullOrWhiteSpace(input.Filter),
+                    e => e.Name != null && e.Name.ToLower().Contains(input.Filter.ToLower()))
+                .Where(e => e.Type == DeviceType.Timezone)
+                .Where(x => !_tzLinkRepository.GetAll().Any(y => y.DeviceId == x.Id && y.ControllerId == input.Id))
+                .WhereIf(_selectedList != null && _selectedList.Count > 0, p => _selectedList.Contains(p.Id))
+                .WhereIf(_deselectedList != null && _deselectedList.Count > 0, p => !_deselectedList.Contains(p.Id))
+                .Select(e => new UmsDeviceConfigCommon
+                {
+                    Id = e.Id,
+                    Name = e.Name,
+                    Address = e.Address,
+                    DeviceType = e.Type,
+                    RegionId = e.RegionId,
+                    ConfigData = e.DeviceConfigs.Select(c => c.ConfigData).FirstOrDefault()
+                });
+
+            return await Task.FromResult(timezones);
         }
 
         private async Task<bool> AssignSelectedTimezones(int controllerId)
         {
-            var mainDevice = await _operationalDeviceRepository.GetAsync(controllerId);
+            var mainDevice = await _deviceRepository.GetAsync(controllerId);
 
-            // Encrypted and IO controllers take the path without the UmsLd foreign key. The device
-            // command and the licence check are skipped for them.
-            if (mainDevice.IsUmsLdControllerEncrypted || mainDevice.UmsLdControllerType == UmsLdControllerType.IO)
+            _controllerId = controllerId;
+            _userId = (int)GetCurrentUser().Id;
+            await SetOperatorRegionId(_userId);
+            await PrepareSelectedList(DeviceType.Timezone);
+
+            // Nothing is queued when the controller's timezone table cannot take the selection.
+            if (!await CheckForLimit(DeviceType.Timezone, WmsTimezonesAppService.GetMaxTimezoneAllowed((PanelModel)(mainDevice.Model ?? 0))))
             {
-                return await AssignSelectedDevicesWithoutUmsLdForeignKey(controllerId);
+                return false;
             }
 
-            // && short-circuits, so no command reaches the device when the licence check fails.
-            // The check counts WmsController entries against a limit of 4.
-            return await CheckForLimit(DeviceType.WmsController, 4) && await _commandAppService.SendTimezonesToTheDeviceCommandMultiple(controllerId, _selectedList);
+            _unitOfWorkManager.Current.Completed += async (sender, args) =>
+            {
+                await Task.Factory.StartNew(AssignSelectedTimezonesBackground);
+            };
+            return true;
         }
 
         private async Task<bool> CheckForLimit(DeviceType deviceType, int limit)
         {
             // Reads the _controllerId field, not the controllerId passed to
             // AssignSelectedTimezones, so callers must set both to the same controller first.
-            var values = await _controllerDeviceRepository.GetAllListAsync(x => x.ControllerId == _controllerId);
+            var alreadyAssigned = await (from link in _tzLinkRepository.GetAll()
+                                         join dev in _deviceRepository.GetAll() on link.DeviceId equals dev.Id
+                                         where link.ControllerId == _controllerId && dev.Type == deviceType
+                                         select link.DeviceId).ToListAsync();
 
-            var alreadyAssignedTimezones = new List<int>();
-            foreach (var item in values)
-            {
-                alreadyAssignedTimezones.Add(item.DeviceId);
-            }
-
-            var timezoneIdList = new List<int>();
-            foreach (var item in _selectedList)
-            {
-                // One lookup query per selected id. Ids that are not WmsTimezone icon lookups are
-                // dropped. An id that is already assigned and also selected appears twice in the
-                // request.
-                var timezones = _lookupRepository.GetAllList(x => x.DeviceType == DeviceType.WmsTimezone && x.Type == LookupType.Icon && x.Id == item);
-                timezoneIdList.AddRange(timezones.Select(x => x.Id));
-            }
-            alreadyAssignedTimezones.AddRange(timezoneIdList);
-
-            var request = new GetLoginInfoRequest
-            {
-                Devices = alreadyAssignedTimezones
-            };
-
-            var response = await _reportAppService.GetTimezoneNacLoginsQuery(request);
-
-            var nacDevices = response.Devices;
-
-            var total = nacDevices.Count(x => x.DeviceType == deviceType);
+            // An id that is already assigned and also selected counts once.
+            var total = alreadyAssigned.Union(_selectedList ?? new List<int>()).Count();
             // The limit is inclusive: 4 matching entries with limit 4 passes, and 5 fails.
             bool result = total <= limit;
             return result;
@@ -171,14 +182,16 @@ namespace quadavan.Entities
 
         private async Task<bool> UnassignSelectedTimezones(int controllerId)
         {
-            var mainDevice = await _operationalDeviceRepository.GetAsync(controllerId);
-
-            if (mainDevice.IsUmsLdControllerEncrypted || mainDevice.UmsLdControllerType == UmsLdControllerType.IO)
+            _unitOfWorkManager.Current.Completed += async (sender, args) =>
             {
-                return await UnassignSelectedDevicesWithoutUmsLdForeignKey(controllerId);
-            }
+                await Task.Factory.StartNew(UnassignSelectedTimezonesBackground);
+            };
 
-            return await _commandAppService.DeleteTimezonesFromTheDeviceCommandMultiple(controllerId, _selectedList);
+            _controllerId = controllerId;
+            _userId = (int)GetCurrentUser().Id;
+            await SetOperatorRegionId(_userId);
+            await PrepareSelectedList(DeviceType.Timezone);
+            return true;
         }
 
         private async Task UnassignSelectedTimezonesBackground()

@@ -45,7 +45,7 @@ namespace quadavan.Entities
                     break;
             }
 
-            return await GetAllDevicesAsync<DeviceDto>(input, devicesActive);
+            return await ProcessResponseAsync(input, devicesActive);
         }
     }
 }

@@ -113,7 +113,7 @@ namespace quadavan.Entities
 
             // With no region given, the system default region is used for the operator event.
             _regionId = enrollControllerDto.RegionId ?? CachedManager.Instance.GetSystemDefaultRegionId();
-            _userId = _wmsSettingsAppService.GetCurrentUserId();
+            _userId = (int)GetCurrentUser().Id;
 
             // Enrolment needs at least one selected device, counted through the select-all rules
             // below.
@@ -190,23 +190,12 @@ namespace quadavan.Entities
 
         private async Task<IQueryable<quadavan.Entities.Dtos.DeviceDto>> GetAllQuery(GetWmsDevicesInput input)
         {
-            // With no region filter supplied, the user's system role links decide the regions,
-            // falling back to the user's own regions. The list is written back into the input
-            // object.
+            _tenantId = AbpSession.TenantId;
+            // With no region filter supplied, the user's allowed regions decide. The list is written
+            // back into the input object.
             if (input.RegionsFilter == null || input.RegionsFilter.Count == 0)
             {
-                var userRegions = await _permissionManager.GetUserRegions(_serviceResourceManager);
-
-                List<int> regions;
-                var systemRole = CachedManager.Instance.GetSystemRoleLinksByUserId(_userId, _serviceResourceManager);
-                if (systemRole != null && systemRole.Count > 0)
-                {
-                    regions = [.. systemRole.Select(x => x.RegionId)];
-                }
-                else
-                {
-                    regions = userRegions.Select(x => x.Id).ToList();
-                }
+                List<int> regions = await _servicePermissionManager.GetAllowedRegionIds(AbpSession);
 
                 input.RegionsFilter = regions;
             }
@@ -214,7 +203,7 @@ namespace quadavan.Entities
             var query = _deviceRepository.GetAll();
 
             query = query
-                .Include(x => x.ServiceType).Include(x => x.Parent).Include(x => x.Parent.DeviceConfigs)
+                .Include(x => x.Parent).Include(x => x.Parent.DeviceConfigs)
                 .Include(x => x.Site)
                 .Include(x => x.DeviceConfigs)
                 .Where(d => d.Address > 0 && d.RegionId != null &&
@@ -265,16 +254,9 @@ namespace quadavan.Entities
 
             if (input.AssignedRegions != null && input.AssignedRegions.Count != 0)
             {
-                // The keypad-region filter goes through the credentials' groups. Otherwise it goes
-                // through the credential groups linked directly to the device.
-                if (input.FilterByKeypadRegion)
-                {
-                    query = query.Where(x => x.Credentials.Any(u => u.CrendentialGroup != null && u.CrendentialGroup.AssignedCredentialGroupLinks.Any(r => input.AssignedRegions.Contains(r.AssignedRegionId))));
-                }
-                else
-                {
-                    query = query.Where(x => x.CrendentialGroups.Any(u => u.AssignedCredentialGroupLinks.Any(r => input.AssignedRegions.Contains(r.AssignedRegionId))));
-                }
+                // Controllers with one of the given regions assigned (the WmsControllerMap rows that
+                // InitialiseRegionList and UpdateAssignedRegions read and write).
+                query = query.Where(x => _regionMapRepository.GetAll().Any(m => m.MapType == RegionMapType.WmsControllerMap && m.PrimaryId == x.Id && input.AssignedRegions.Contains(m.RegionId)));
             }
 
             if (input.ParentControllerAddress != null && input.ParentControllerAddress.Count > 0)
@@ -292,7 +274,7 @@ namespace quadavan.Entities
                 Version = "",
                 DeviceUid = x.DeviceUid,
                 ControllerNo = x.Identity,
-                ParentControllerName = x.Parent != null ? x.Parent.Name : "",
+                ControllerName = x.Parent != null ? x.Parent.Name : "",
 
                 Type = x.Type,
                 USBNo = x.Parent != null ? x.Parent.Identity : x.Identity,
@@ -300,15 +282,15 @@ namespace quadavan.Entities
                 ControllerType = x.Parent != null ? x.Parent.Name : null,
                 Address = x.Address,
                 Tzs = "",
-                Model = "",
+                Model = null,
                 Name = x.Name,
                 Text = x.Address.ToString(),
-                Serial = x.Identity,
+                SerialNumber = x.Identity,
                 RegionId = x.RegionId ?? 0,
                 ExtraInfo = (x.Site) != null ? x.Site.Name : null,
-                RegionName = _regionsAppService.GetRegionName(x.RegionId),
-                Checked = false,
-                HasChildren = false,
+                RegionName = x.Region != null ? x.Region.Name : null,
+                Selected = false,
+                HasSubDevice = false,
                 GallagherSetup = (x.Type == DeviceType.GallagherController),
                 ROKEnabled = x.DeviceConfigs != null && x.DeviceConfigs.Count > 0 && x.DeviceConfigs.First().ConfigData != null
                          && JsonSerializer.Deserialize<EnrollmentConfig>(x.DeviceConfigs.First().ConfigData)
@@ -378,7 +360,7 @@ namespace quadavan.Entities
                     DeviceTypeFilter = type != DeviceType.UhfReader ? DeviceType.Controller : type
                 };
 
-                return await UpdateSelectAll(input, getIdList: false);
+                return await UpdateSelectAll(input);
             }
             else
                 return await base.GetSelectedCount();
@@ -690,7 +672,7 @@ namespace quadavan.Entities
                 throw new UserFriendlyException(L("NoItemSelected"));
 
             _assignSelectedItems = false;
-            var userId = (int)this.GetCurrentUserId();
+            var userId = (int)GetCurrentUser().Id;
         }
     }
 }

@@ -1109,7 +1109,7 @@ namespace quadavan.Entities
                                      .Where(x => x.num.CredentialId == input.Id && x.num.ControllerId == input.ControllerId)
                                      .Select(x => new ControllerPinCodeDto
                                      {
-                                         Id = x.num.CredentialId,
+                                         Id = x.num.CredentialId ?? 0,
                                          ControllerId = x.num.ControllerId,
                                          PinCode = x.num.PinCode,
                                          ControllerName = x.dev.Name

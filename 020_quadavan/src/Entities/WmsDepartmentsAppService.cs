@@ -89,6 +89,9 @@ namespace quadavan.Entities
             var query = from o in filteredDepartments
                         select new DepartmentForViewDto
                         {
+                            Id = o.Id,
+                            Name = o.Name,
+                            Notes = o.Notes,
                             Department = new DepartmentDto
                             {
                                 Name = o.Name,
@@ -98,7 +101,7 @@ namespace quadavan.Entities
                             }
                         };
 
-            query = query.WhereIf(!input.Filter.IsNullOrEmpty(), input.Filter.ToUpper().UpperBetweenExcept(input.ExactMatch));
+            query = query.WhereIf(!input.Filter.IsNullOrEmpty(), input.Filter?.ToUpper().UpperBetweenExcept<DepartmentForViewDto>(input.ExactMatch, e => e.Department.Name, e => e.Department.Notes));
             query = query.WhereIf(!string.IsNullOrWhiteSpace(input.NameFilter), e => e.Department.Name.ToUpper().Contains(input.NameFilter.ToUpper()));
             query = query.WhereIf(!string.IsNullOrWhiteSpace(input.NotesFilter), e => e.Department.Notes.ToUpper().Contains(input.NotesFilter.ToUpper()));
 
@@ -518,7 +521,7 @@ namespace quadavan.Entities
         private async Task<IQueryable<CustomFieldDto>> GetAllCustomFieldsAssignedQuery(ListCommonInput input)
         {
             // Without a filter, no ids are matched.
-            var listMatchedText = input.Filter.IsNullOrWhiteSpace() ? new List<int>() : await _listAppService.GetMathedListAsync(input.Filter);
+            var listMatchedText = input.Filter.IsNullOrWhiteSpace() ? new List<int>() : await GetMathedListAsync(input.Filter);
             var allSelected = await GetSelectedAllTemplateAsync(_userId, MappingType.Department, listMatchedText);
 
             var selectedItems = await _customMapRepository.GetAll()
@@ -548,7 +551,7 @@ namespace quadavan.Entities
                                      string.Empty :
                                      TranslateResourceLabels(x.ResourceLabels)
                                  })
-                                 .WhereIf(!input.Filter.IsNullOrEmpty(), input.Filter.ToUpper().UpperBetweenExcept(input.ExactMatch));
+                                 .WhereIf(!input.Filter.IsNullOrEmpty(), input.Filter?.ToUpper().UpperBetweenExcept<CustomFieldDto>(input.ExactMatch, e => e.TypeText));
 
             return customFields;
         }
@@ -563,7 +566,7 @@ namespace quadavan.Entities
 
         private async Task<IQueryable<CustomFieldDto>> GetAllCustomFieldsUnassignedQuery(ListCommonInput input)
         {
-            var listMatchedText = input.Filter.IsNullOrWhiteSpace() ? new List<int>() : await _listAppService.GetMathedListAsync(input.Filter);
+            var listMatchedText = input.Filter.IsNullOrWhiteSpace() ? new List<int>() : await GetMathedListAsync(input.Filter);
             var allSelected = await GetSelectedAllTemplateAsync(_userId, MappingType.CardHolderDepartment, listMatchedText);
 
             var selectedItems = await _customMapRepository.GetAll()
@@ -589,7 +592,7 @@ namespace quadavan.Entities
                                      TypeId = x.CustomType,
                                      TypeText = TranslateResourceLabels(x.ResourceLabels)
                                  })
-                                 .WhereIf(!input.Filter.IsNullOrEmpty(), input.Filter.ToUpper().UpperBetweenExcept(input.ExactMatch));
+                                 .WhereIf(!input.Filter.IsNullOrEmpty(), input.Filter?.ToUpper().UpperBetweenExcept<CustomFieldDto>(input.ExactMatch, e => e.TypeText));
 
             return customFields;
         }

@@ -185,6 +185,7 @@ namespace quadavan.Entities
             return nacData;
         }
 
+#if false // variant of GetNacLiftCombinedData in WmsDevicesAppService.13.cs (the copy built, which fills the Readers/MappedInputs/MappedOutputs that NacLiftCombinedDto has); this one fills a LiftFloors list of NacLiftFloorDto that nothing defines
         private async Task<NacLiftCombinedDto> LoadNacLiftConfigDataAsync(Device device, NacLiftGroupedData groupedData)
         {
             var nacData = new NacLiftCombinedDto();
@@ -227,5 +228,6 @@ namespace quadavan.Entities
 
             return nacData;
         }
+#endif
     }
 }

@@ -165,6 +165,7 @@ namespace quadavan.Entities
 
 
 
+#if false // no caller; written for another conversion model (ConversionData.DeviceObj/TargetType/UserId/Timing/UMSGateway, V8ControllerOptionsGroupedData timing/intrusion/system options of UMSApp* types, Device.IsGateway/GatewayType, GetCombinedConfigData, ConfigLevel), which nothing has
         /// <summary>
         /// Returns null only when zeroTiming is false and the combined gateway config is null. The
         /// zeroTiming branch always returns a value.
@@ -294,6 +295,7 @@ namespace quadavan.Entities
 
             return null;
         }
+#endif
 
 
 

@@ -100,7 +100,7 @@ namespace quadavan.Entities
 
             var device = ObjectMapper.Map<Device>(umsDevice.Device);
 
-            umsDevice.Device.ConfigData = await LoadNacLiftConfigDataAsync(device, nacLiftConfig);
+            umsDevice.Device.ConfigData = await GetNacLiftCombinedData(device, nacLiftConfig);
         }
 
         private async Task LoadNacLiftConfigDataAsync(Device device, DeviceConfig deviceConfig)
@@ -108,7 +108,7 @@ namespace quadavan.Entities
             if (deviceConfig != null && !string.IsNullOrEmpty(deviceConfig.ConfigData))
             {
                 NacLiftGroupedData nacLiftConfig = JsonSerializer.Deserialize<NacLiftGroupedData>(deviceConfig.ConfigData);
-                deviceConfig.ConfigData = JsonSerializer.Serialize(await LoadNacLiftConfigDataAsync(device, nacLiftConfig));
+                deviceConfig.ConfigData = JsonSerializer.Serialize(await GetNacLiftCombinedData(device, nacLiftConfig));
             }
         }
         #endregion
@@ -119,7 +119,7 @@ namespace quadavan.Entities
             // Serialising and then parsing through the Get handler turns any incoming config
             // object into the combined DTO. With no handler, json stays null and nothing is
             // deleted or added.
-            var handler = ConfigDataFactory.Instance.GetHandler(DeviceType.NacDoorCombined, (int)CommandType.Get);
+            var handler = ConfigDataFactory.Instance.GetHandler(DeviceType.NacDoorCombined, (int)ConfigCommand.Get);
             var json = handler?.Serialise(configData);
 
             if (json != null)
@@ -154,7 +154,7 @@ namespace quadavan.Entities
         /// </summary>
         private async Task SaveNacLiftConfigDataAsync(Device umsDevice, object configData)
         {
-            var handler = ConfigDataFactory.Instance.GetHandler(DeviceType.NacLiftCombined, (int)CommandType.Get);
+            var handler = ConfigDataFactory.Instance.GetHandler(DeviceType.NacLiftCombined, (int)ConfigCommand.Get);
             var json = handler?.Serialise(configData);
 
             if (json != null)
@@ -323,7 +323,7 @@ namespace quadavan.Entities
 
             foreach (var deviceConfig in deviceConfigs)
             {
-                var handler = ConfigDataFactory.Instance.GetHandler(deviceConfig.Type, (int)CommandType.Get);
+                var handler = ConfigDataFactory.Instance.GetHandler(deviceConfig.Type, (int)ConfigCommand.Get);
                 // A type with no Get handler gives null and is skipped.
                 var configData = handler?.Parse((string)deviceConfig.ConfigData);
 
@@ -414,7 +414,7 @@ namespace quadavan.Entities
                 // Audit info already set up earlier in the same request is reused, not reset.
                 if (auditInfo == null)
                 {
-                    await _auditHelper.InitAsync(updateDeviceInfoDto, umsDevice, (int)AbpSession.UserId, _deviceRepository);
+                    await _auditHelper.InitAsync(new CreateOrEditDeviceDto { Name = updateDeviceInfoDto.Name }, umsDevice, (int)AbpSession.UserId, _deviceRepository);
                     auditInfo = _auditHelper.GetUmsAuditInfo();
                 }
 

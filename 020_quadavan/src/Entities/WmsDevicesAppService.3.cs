@@ -134,7 +134,7 @@ namespace quadavan.Entities
                 {
                     var ser = ConfigDataFactory.Instance.GetHandler(deviceType, 1);
                     var handler = ConfigDataFactory.Instance.GetHandler(deviceType, (int)UltrasyncOptionsDataVersion.Version2);
-                    var obj = ser.UnSerialise(configObj.ConfigData);
+                    var obj = ser.Parse(configObj.ConfigData);
                     obj = handler.Upgrade(obj);
                     return obj;
                 }
@@ -142,7 +142,7 @@ namespace quadavan.Entities
                 {
                     // Every other record is read with the handler for its own stored version.
                     var handler = ConfigDataFactory.Instance.GetHandler(deviceType, configObj.Version.Value);
-                    return handler.UnSerialise(configObj.ConfigData);
+                    return handler.Parse(configObj.ConfigData);
                 }
             }
             return null;
@@ -155,7 +155,7 @@ namespace quadavan.Entities
             try
             {
                 var umsDevice = await _deviceRepository.FirstOrDefaultAsync(input.Id);
-                await _auditHelper.InitAsync(input, umsDevice, (int)AbpSession.UserId, _deviceRepository, DbActionType.Modified);
+                await _auditHelper.InitAsync(new CreateOrEditDeviceDto { Id = input.Id, Type = input.Type, ConfigData = input.ConfigData }, umsDevice, (int)AbpSession.UserId, _deviceRepository, DbActionType.Modified);
 
                 DeviceConfig configObj = await _deviceConfigRepository.FirstOrDefaultAsync(x => x.DeviceId == input.Id && x.SubType == (int)input.Type);
                 if (configObj == null)
@@ -318,6 +318,7 @@ namespace quadavan.Entities
 
         #region Create Or Edit
 
+#if false // T-SQL on tables this model has not ([dbo].[UMSDevices], [UMSControllers]) and limits from a DynamicEntityProperties dictionary nothing has; over the links: WmsDevicesAppService.AssignmentLimits.cs
         protected async Task<bool> CheckAssignmentLimit(int controllerId, DeviceType deviceType, int deviceRangeMin, int deviceRangeMax)
         {
             int count = new int();
@@ -356,9 +357,11 @@ namespace quadavan.Entities
             }, sqlStrBuilder.ToString());
             return true;
         }
+#endif
 
         #region Libraries
 
+#if false // T-SQL on tables this model has not ([dbo].[UMSDevices], [UMSControllers]) and limits from a DynamicEntityProperties dictionary nothing has; CheckAssignmentLimit/CheckTimezoneAssignmentLimit over the links: WmsDevicesAppService.AssignmentLimits.cs. GetAllUnassignedQuery: free address slots of ZBC/bus devices (Device.Controller, Device.MaxDevices, UmsDeviceConfigCommon.ControllerName/DeviceUid, which nothing has); the callers' unassigned holidays/timezones: WmsDevicesAppService.AssignmentLimits.cs
         protected async Task<bool> CheckTimezoneAssignmentLimit(int controllerId, DeviceType deviceType, int deviceRangeMin, int deviceRangeMax)
         {
             int count = new int();
@@ -447,6 +450,7 @@ namespace quadavan.Entities
             }
             return unAssigned.OrderBy(x => x.ControllerName).ThenBy(x => x.Address).AsQueryable();
         }
+#endif
 
         #endregion
 
@@ -568,11 +572,12 @@ namespace quadavan.Entities
 
         private async Task<bool> ValidateDiscoveryConversion(Device umsDevice)
         {
-            umsDevice.LoadIfNot(x => x.DeviceConfigs);
+            await _deviceRepository.EnsureCollectionLoadedAsync(umsDevice, x => x.DeviceConfigs);
 
             return true;
         }
 
+#if false // no caller (the MobileWorks conversions to CPM/Input/Output/CBC module); loads DeviceConfig.DeviceConfigRegs, which nothing has
         private async Task<bool> ValidateHelper(Device umsDevice, ConvertDeviceType targetType)
         {
             //these can be converted to anything if they are not used by anything else
@@ -602,6 +607,7 @@ namespace quadavan.Entities
             }
             return true;
         }
+#endif
 
         private async Task CreateBusConfiguration(Device bus, BusConfigData busConfig, int addr)
         {

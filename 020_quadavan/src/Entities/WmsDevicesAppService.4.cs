@@ -92,7 +92,7 @@ namespace quadavan.Entities
             if (_skipSendToPanel)
                 return;
 
-            int deviceId = EntityHelper.GetEntityId<int?>(this);
+            int deviceId = _savedDeviceId;
 
             var enabled = await IsUltraSyncEnabled(deviceId);
             if (enabled)
@@ -445,15 +445,17 @@ namespace quadavan.Entities
             {
                 var umsDevice = await _deviceRepository.FirstOrDefaultAsync(input.Id);      //Device
                 output.Device = ObjectMapper.Map<CreateOrEditDeviceDto>(umsDevice);
-                var nac = await _deviceRepository.FirstOrDefaultAsync(umsDevice.ParentId);      //TimezoneReader, Parent NAC
-                output.ParentType = nac.Type;
+                var nac = await _deviceRepository.FirstOrDefaultAsync(x => x.Id == umsDevice.ParentId);      //TimezoneReader, Parent NAC
+                output.ParentType = nac?.Type;
+#if false // Device has no AddChildSupported, nor the output a place for it
                 output.AddChildSupported = umsDevice.AddChildSupported;
+#endif
 
                 // When the parent is a Reader, the reported ParentType is the type of the Reader's
                 // own parent.
-                if (nac.Type == DeviceType.Reader)
+                if (nac?.Type == DeviceType.Reader)
                 {
-                    var nac1 = await _deviceRepository.FirstOrDefaultAsync(nac.ParentId);      //Parent ACU
+                    var nac1 = await _deviceRepository.FirstOrDefaultAsync(x => x.Id == nac.ParentId);      //Parent ACU
                     output.ParentType = nac1.Type;
                 }
 
@@ -501,9 +503,9 @@ namespace quadavan.Entities
                     case DeviceType.LocalVR:
                         if (deviceConfig != null && !string.IsNullOrEmpty(deviceConfig.ConfigData))
                         {
-                            // The OutputGroupData result is used only as a format check. Malformed
+                            // The result is used only as a format check. Malformed
                             // text throws and becomes InvalidFormatData below.
-                            var solutionOptions = JsonSerializer.Deserialize<OutputGroupData>(deviceConfig.ConfigData);
+                            var solutionOptions = JsonSerializer.Deserialize<object>(deviceConfig.ConfigData);
                             if (solutionOptions != null)
                             {
                                 output.Device.ConfigData = handler?.Parse(deviceConfig.ConfigData);
@@ -550,7 +552,7 @@ namespace quadavan.Entities
 
                     case DeviceType.PremisesSystem:
                         // PremisesSystem passes deviceConfig even when it is null or empty.
-                        output.ConfigData = EntityHelper.GetConfigData(umsDevice.Type, deviceConfig);
+                        output.ConfigData = string.IsNullOrEmpty(deviceConfig?.ConfigData) ? null : handler != null ? handler.Parse(deviceConfig.ConfigData) : deviceConfig.ConfigData;
                         break;
 
                     case DeviceType.PanelConfiguration:
@@ -627,8 +629,10 @@ namespace quadavan.Entities
 
                 //capture all the usage
                 output.UsageInfos = await GetUsageInfos(umsDevice);
+#if false // the output has no General/SolutionConfig tabs, nor anything their GetGeneralTabsInfo/GetSolutionConfigInfo
                 output.General = await GetGeneralTabsInfo(umsDevice, deviceConfig);
                 output.SolutionConfig = await GetSolutionConfigInfo(umsDevice, deviceConfig); //for feature management
+#endif
 
             }
             catch (JsonException jex)
@@ -756,6 +760,7 @@ namespace quadavan.Entities
 
             // Relies on every create path having set input.Id. Value throws
             // InvalidOperationException if it is still null.
+            _savedDeviceId = input.Id.Value;
             return new DeviceResultDto
             {
                 Id = input.Id.Value,

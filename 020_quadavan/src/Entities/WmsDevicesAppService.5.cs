@@ -386,7 +386,7 @@ public partial class WmsDevicesAppService : quadavanOperationListAppServiceBase<
     /// the first WmsPlus module is used, and int.Parse throws FormatException on a non-numeric
     /// value. A license with no WmsPlus module counts as unlicensed.
     /// </summary>
-    private async Task CheckWmsPlusControllerLicenseCountAsync(int numberControllerToEnroll = 1)
+    protected async Task CheckWmsPlusControllerLicenseCountAsync(int numberControllerToEnroll = 1)
     {
         var currentControllerCount = await _deviceRepository.CountAsync(x => x.Type == DeviceType.Controller);
         var licenseInfo = await _licenseAppService.GetLicenseInfo();

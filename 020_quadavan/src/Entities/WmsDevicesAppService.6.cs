@@ -923,10 +923,12 @@ namespace quadavan.Entities
                         return finalPartialSummaryFinal;
                     }
 
+#if false // nothing has HandleFloorSite, and the query is returned as it stands
                     if (parent != null)
                     {
                         HandleFloorSite(parent, userId, excludeLiftFloorNPanelFloor, queryFinalFinal, fields);
                     }
+#endif
                     return queryFinalFinal;
                 }
             }

@@ -76,6 +76,7 @@ public partial class WmsDevicesAppService : quadavanOperationListAppServiceBase<
         return new PagedResultDto<DeviceDto>(totalCount, output);
     }
 
+#if false // written for timezone-holiday links this model has not (TimezoneHolidayLink.TimezoneNo, Device.AddressType, GetHolidayContainerTz, PreFilterAndSort); over this model's links: WmsDevicesAppService.HolidayTimezoneLinks.cs
     /// <summary>
     /// Lists the holidays linked to a timezone. The timezone is stored as a Door row under the
     /// controller, with Address equal to the record number taken from TimezoneUid.
@@ -119,6 +120,7 @@ public partial class WmsDevicesAppService : quadavanOperationListAppServiceBase<
         var pagedAndFilteredParticipants = output.AsQueryable().PageBy(input);
         return new PagedResultDto<DeviceDto>(output.Count, pagedAndFilteredParticipants.ToList());
     }
+#endif
 
     public virtual async Task<int> SelectAll(GetWmsDevicesInput input)
     {
@@ -128,16 +130,14 @@ public partial class WmsDevicesAppService : quadavanOperationListAppServiceBase<
 
     private async Task<PagedResultDto<DeviceControlDto>> GetDevicesForControlHelper(GetWmsDevicesForControlInput input)
     {
-        // "== true" treats a null supportingModule as false.
-        var resetLastEvent = input.DeviceTypeFilter == DeviceType.WhiteListing && input.supportingModule == true;
-
         var output = (await GetDevicesInfo(input)).ToDerived<DeviceControlDto>();
-        // One batched call for the whole page; its commands are matched back to each row by
-        // DeviceUid.
-        var resp = await _deviceControlAppService.GetSupportCommands(new DeviceControls.Dtos.StatusControlRequestDto() { ResetLastEvent = resetLastEvent, DeviceUids = output.Items.Select(x => x.DeviceUid).ToList() });
+        // One call per row: GetSupportCommands answers for one DeviceUid (a batched request of the
+        // page's uids, with a reset of the last event for white-listing, is not served).
         foreach (var item in output.Items)
         {
-            var supportCmds = resp.SupportCommands.Where(x => x.DeviceUid == item.DeviceUid).ToList();
+            var resp = await _deviceControlAppService.GetSupportCommands(new DeviceControls.Dtos.StatusControlRequestDto() { DeviceUid = item.DeviceUid });
+            var supportCmds = resp.SupportCommands?.ToList() ?? new List<SupportCommandInfo>();
+            item.SupportCommands = new List<SupportCommandInfo>();
             foreach (var cmd in supportCmds)
             {
                 item.SupportCommands.Add(new SupportCommandInfo() { CommandText = $"{cmd.ControlCommand}", ControlCommand = cmd.ControlCommand });
@@ -223,8 +223,8 @@ public partial class WmsDevicesAppService : quadavanOperationListAppServiceBase<
     /// </summary>
     public async Task<IQueryable<DeviceControlDto>> GetDeviceForControlQuery(GetWmsDevicesInput input)
     {
-        var deviceTypes = GetMatchedDeviceTypes(input);
-        var devicequery = await GetDevicesQuery(input, deviceTypes, _deviceRepository, _deviceConfigRepository, _siteRepository, _customMapRepository, _listAppService, excludeLiftFloorNPanelFloor: true);
+        var deviceTypes = GetMatchedDeviceTypes(new GetDevicesInput() { Filter = input.Filter, DeviceTypeFilter = input.DeviceTypeFilter });
+        var devicequery = await GetDevicesQuery(input, deviceTypes, _deviceRepository, _deviceConfigRepository, _siteRepository, _customMapRepository, _listAppService, _fitleredRegionIds, _userId, excludeLiftFloorNPanelFloor: true);
         return devicequery.ToDerived<DeviceControlDto>();
     }
 
@@ -402,8 +402,8 @@ public partial class WmsDevicesAppService : quadavanOperationListAppServiceBase<
         // Interpolated values are sent as SQL parameters, not spliced into the text.
         await db.Database.ExecuteSqlInterpolatedAsync($@"delete from UmsMELLALIO where controllerid={controllerId}");
         await db.Database.ExecuteSqlInterpolatedAsync($@"delete from UmsTzHolidayLink where controllerid={controllerId}");
-        await db.Database.ExecuteSqlInterpolatedAsync($@"delete from UmsRegionMap where PrimaryId in (select Id from UmsDevice where ParentId={controllerId}) and MapType = {(int)umsRegionType.DEVICE}");
-        await db.Database.ExecuteSqlInterpolatedAsync($@"delete from UmsRegionMap where PrimaryId = {controllerId} and MapType = {(int)umsRegionType.DEVICE}");
+        await db.Database.ExecuteSqlInterpolatedAsync($@"delete from UmsRegionMap where PrimaryId in (select Id from UmsDevice where ParentId={controllerId}) and MapType = {(int)RegionMapType.Device}");
+        await db.Database.ExecuteSqlInterpolatedAsync($@"delete from UmsRegionMap where PrimaryId = {controllerId} and MapType = {(int)RegionMapType.Device}");
         await db.Database.ExecuteSqlInterpolatedAsync($@"delete from UmsMapElement WHERE EXISTS (SELECT 1 FROM UmsDevice d WHERE d.DeviceUid = UmsMapElement.DeviceUid AND d.ParentId = {controllerId})");
         await db.Database.ExecuteSqlInterpolatedAsync($@"delete from UmsAutomationAction WHERE EXISTS (SELECT 1 FROM UmsDevice d WHERE d.DeviceUid = UmsAutomationAction.DeviceUid AND d.ParentId = {controllerId})");
         await db.Database.ExecuteSqlInterpolatedAsync($@"delete from UmsAutomationTrigger WHERE EXISTS (SELECT 1 FROM UmsDevice d WHERE d.DeviceUid = UmsAutomationTrigger.DeviceUid AND d.ParentId = {controllerId})");
@@ -414,7 +414,9 @@ public partial class WmsDevicesAppService : quadavanOperationListAppServiceBase<
         await db.Database.ExecuteSqlInterpolatedAsync($@"delete from UmsDeviceStatus where charindex({controllerUidPart}, StatusUid, charindex('.', StatusUid)) > 0");
         await db.Database.ExecuteSqlInterpolatedAsync($@"delete from UmsRequestQueue where DeviceUid like {controllerUid}");
         await db.Database.ExecuteSqlInterpolatedAsync($@"delete from UmsRequestQueue where charindex({controllerUidPart}, DeviceUid, charindex('.', DeviceUid)) > 0");
+#if false // nothing writes lift-floor custom maps (MappingType has no kind for them)
         await db.Database.ExecuteSqlInterpolatedAsync($@"delete from UmsCustomMap where PrimaryId = {controllerId} and MapType = {(int)umsRegionType.LIFTFLOOR}");
+#endif
         await db.Database.ExecuteSqlInterpolatedAsync($@"delete from UmsUserNumber where ControllerId={controllerId}");
     }
 }

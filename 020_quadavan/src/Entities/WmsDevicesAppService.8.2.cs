@@ -18,6 +18,7 @@ using System.Linq;
 using quadavan.ServiceCore.Shared;
 using quadavan.Services.ConfigDataParser;
 using quadavan.Entities.Dtos;
+using quadavan.DeviceControls;
 
 namespace quadavan.Entities
 {

@@ -29,7 +29,7 @@ using System.Linq.Expressions;
 
 namespace quadavan.Entities
 {
-    public class WmsEventCatAppService : quadavanCommonListAppServiceBase, IWmsEventCatAppService
+    public partial class WmsEventCatAppService : quadavanCommonListAppServiceBase, IWmsEventCatAppService
     {
         private readonly IRepository<EventCategory> _eventCategoryRepository;
         private EventCatAuditHelper _eventCatAuditHelper;
@@ -209,7 +209,7 @@ namespace quadavan.Entities
                 Id = eventCat.Id,
                 EventCode = eventCat.EventCode,
                 EventText = String.IsNullOrEmpty(eventCat.CustomText) ? $"E{eventCat.EventCode}" : eventCat.CustomText,
-                DeviceType = (int)eventCat.EventCode / 500 * 500,
+                DeviceType = (DeviceType)((int)eventCat.EventCode / 500 * 500),
                 AckRequired = eventCat.AckRequired,
                 RestoralRequired = eventCat.RestoralRequired,
                 FollowUpAckRequired = eventCat.FollowUpAckRequired,
@@ -295,7 +295,7 @@ namespace quadavan.Entities
                 Priority = x.Priority,
                 Color = x.Color,
                 Icon = x.Icon,
-                ResetList = x.ResetList,
+                ResetList = ConvertResetList(x.ResetList),
                 Data = string.IsNullOrEmpty(x.ResetList) ? null : x.ResetList.Replace(",", ", "),
                 RetainInStatus = x.RetainInStatus,
                 PushNotification = x.PushNotification,
@@ -391,7 +391,7 @@ namespace quadavan.Entities
                 Priority = x.Priority,
                 Color = x.Color,
                 Icon = x.Icon,
-                ResetList = x.ResetList,
+                ResetList = ConvertResetList(x.ResetList),
                 RetainInStatus = x.RetainInStatus,
                 PushNotification = x.PushNotification,
                 RestoredType = x.RestoredType,

@@ -51,7 +51,7 @@ namespace quadavan.Entities
             };
             _configMsgs = new List<SendConfigMsg>();
 
-            string controllerHolidayUid = UidHelper.BuildDeviceUid(DeviceType.ControllerHoliday, input.ControllerId);
+            string controllerHolidayUid = UidHelper.BuildDeviceUid(DeviceType.ControllerHoliday, input.ControllerId, 0);
             _umsAuditInfo = new UmsAuditInfo
             {
                 OperatorId = (int)GetCurrentUser().Id,

@@ -357,7 +357,7 @@ namespace quadavan.Entities
             _unableToAssignToControllers = false;
             if (input.CopyEntityId > 0 && insertedId > 0)
             {
-                await CopyAssignedControllers(input.CopyEntityId, insertedId);
+                await MirrorHoliday(input.CopyEntityId, insertedId);
             }
 
         }

@@ -38,7 +38,7 @@ namespace quadavan.Entities
         {
             var filteredRegions = _regionRepository.GetAll().WhereIf(!input.Filter.IsNullOrEmpty(),
                 rg => rg.Name.Contains(input.Filter) || rg.Notes.Contains(input.Filter))
-                .Where(rg => rg.ParentRegionId == input.RegionId);
+                .Where(rg => rg.ParentId == input.Id);
 
 
             var pagedFilteredRegions = filteredRegions
@@ -47,7 +47,7 @@ namespace quadavan.Entities
 
 
             var region = await filteredRegions.FirstOrDefaultAsync();
-            GetRegionForViewDto output = new() { Region = ObjectMapper.Map<RegionViewDto>(region) };
+            GetRegionForViewDto output = new() { Region = ObjectMapper.Map<RegionDto>(region) };
             var dtos = await pagedFilteredRegions
                         .Select(x => new RegionDto
                         {
@@ -69,7 +69,7 @@ namespace quadavan.Entities
             var region = _regionRepository.GetAll()
                 .Where(rg => rg.Id == input.Id).FirstOrDefault();
 
-            var output = new GetRegionForViewDto { Region = ObjectMapper.Map<RegionViewDto>(region) };
+            var output = new GetRegionForViewDto { Region = ObjectMapper.Map<RegionDto>(region) };
 
 
             return output;

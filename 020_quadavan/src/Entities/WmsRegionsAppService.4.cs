@@ -145,7 +145,7 @@ public partial class WmsRegionsAppService : quadavanOperationListAppServiceBase<
         // The handler runs only after the request's unit of work completes, so the work sees the
         // selection that PrepareSelectedList stored. The fields set below are read by the
         // background method when it runs.
-        _unitOfWorkManager.Current.Completed += async (sender, args) => { await Task.Factory.StartNew(ProcessAssignedRegionsBackground, CancellationToken.None); };
+        _unitOfWorkManager.Current.Completed += async (sender, args) => { await Task.Factory.StartNew(ProcessAssignedDevicesBackgound, CancellationToken.None); };
         _regionId = regionId;
         // The current user's long Id is cast to int for the background job and the audit records.
         _userId = (int)GetCurrentUser().Id;
@@ -179,7 +179,7 @@ public partial class WmsRegionsAppService : quadavanOperationListAppServiceBase<
     [HttpPost]
     public async Task UpdateAssignedDevices(int regionId)
     {
-        _unitOfWorkManager.Current.Completed += async (sender, args) => { await Task.Factory.StartNew(ProcessAssignedDevicesBackgound, CancellationToken.None); };
+        _unitOfWorkManager.Current.Completed += async (sender, args) => { await Task.Factory.StartNew(RefreshAssignedDevicesBackground, CancellationToken.None); };
         _regionId = regionId;
         _userId = (int)GetCurrentUser().Id;
         _tenantId = AbpSession.TenantId;
@@ -208,7 +208,7 @@ public partial class WmsRegionsAppService : quadavanOperationListAppServiceBase<
                     .Where(x => x.MapType == RegionMapType.Assignment && x.PrimaryId == region.Id)
                     .ExecuteDeleteAsync();
 
-                List<int> selectedList = _unitOfWorkManager.Current.GetSelectedList(_assignedListKey);
+                List<int> selectedList = _selectedList;
 
                 var assignedRegionsNew = new List<int>();
                 if (selectedList != null)
@@ -259,7 +259,7 @@ public partial class WmsRegionsAppService : quadavanOperationListAppServiceBase<
                     await db.SaveChangesAsync();
 
                     var regionAuditHelper = new RegionAuditHelper();
-                    await regionAuditHelper.InitRegionAuditAsync(region, _userId, null);
+                    regionAuditHelper.InitRegionAudit(region, _userId);
                     // Old and new id lists are compared with AreEqual. Added ids are logged as
                     // "None" to the region name, and removed ids the other way round.
                     var changesTracker = new ChangesTracker<int, int>(assignedRegionsOld, assignedRegionsNew, AreEqual);
@@ -449,12 +449,12 @@ public partial class WmsRegionsAppService : quadavanOperationListAppServiceBase<
                 SiteName = device.Site.Name,
                 RegionName = device.Region.Name,
                 Id = device.Id,
-                Ip = device.Ip,
+                Ip = device.IPAddress,
                 Name = device.Name,
-                Port = device.Port,
+                Port = device.PortNumber,
                 TenantId = device.TenantId,
-                DeviceTypeId = device.DeviceTypeId,
-                DeviceType = device.DeviceType,
+                DeviceTypeId = (int)device.Type,
+                DeviceType = device.Type,
 
             });
     }
@@ -466,19 +466,19 @@ public partial class WmsRegionsAppService : quadavanOperationListAppServiceBase<
         // search key, minus the devices already assigned through the region's sites.
         return _deviceRepository.GetAll()
             .Where(x => x.IngressEgressDirectionId == null)
-            .WhereIf(x => x.Id != _regionId, WildCardOperator.Contains, input.SearchKey, x => x.Ip, x => x.Name, x => x.Port.ToString())
+            .WhereIf(x => x.Id != _regionId, WildCardOperator.Contains, input.SearchKey, x => x.IPAddress, x => x.Name, x => x.PortNumber.ToString())
             .Except(devices)
             .Select(device => new DeviceDto
             {
                 SiteName = device.Site.Name,
                 RegionName = device.Region.Name,
                 Id = device.Id,
-                Ip = device.Ip,
+                Ip = device.IPAddress,
                 Name = device.Name,
-                Port = device.Port,
+                Port = device.PortNumber,
                 TenantId = device.TenantId,
-                DeviceTypeId = device.DeviceTypeId,
-                DeviceType = device.DeviceType
+                DeviceTypeId = (int)device.Type,
+                DeviceType = device.Type
             });
     }
 

@@ -149,7 +149,7 @@ namespace quadavan.Entities
             {
                 // The region held in _regionSetting.RegionId can never be deleted, and the check
                 // throws before anything is queued.
-                if (selectedList.Contains(_regionSetting.RegionId))
+                if (selectedList.Contains(CachedManager.Instance.GetSystemDefaultRegionId()))
                 {
                     throw new UserFriendlyException((int)QuadaVanExceptionCodes.Region_NotAllowedToDeleted,
                      L("NotAllowedToDeleted"));
@@ -163,12 +163,7 @@ namespace quadavan.Entities
                        L("Region_InUse_Cant_Delete"));
                 }
                 
-                await this.UpdateBackgroundOperationByDeletingList(new ProcessDeletingState()
-                {
-                    DeleteId = DateTime.Now.Ticks,
-                    DeleteType = (int)DeviceType.Region,
-                    UserId=Companion.DefaultCompanionUserId
-                }.Serialize(), selectedList);
+                await StartBatchDeleteAsync(selectedList);
             }
         }
 
@@ -377,12 +372,12 @@ namespace quadavan.Entities
             {
                 // All DeviceStatus rows are loaded once and filtered in memory for each site. A
                 // site id given twice adds its devices twice.
-                var deviceStatus = await _deviceStatusRepository.GetAllListAsync();
+                var deviceStatus = await _deviceRepository.GetAllListAsync();
                 foreach (var site in siteIds)
                 {
                     // Only rows whose Type is at or below Region and whose parent is the site are
                     // taken.
-                    var matchedDevices = deviceStatus.Where(x => x.Type <= (int)DeviceType.Region && x.ParentId == site).Select(x => x.Id).ToList();
+                    var matchedDevices = deviceStatus.Where(x => (int)x.Type <= (int)DeviceType.Region && x.SiteId == site).Select(x => x.Id).ToList();
                     ids.AddRange(matchedDevices);
                 }
             }

@@ -51,7 +51,7 @@ namespace quadavan.Entities
             int controller = input.ControllerId;
 
             //get the timezones currently linked to the device
-            var currentTimezones = await GetCurrentTimezonesBackground(controller, context);
+            var currentTimezones = await GetTimezoneHollidayLinkListAsync(controller, context);
 
             //get a list of the device ids of all timezones already linked to the device
             var allTz = new List<int>();

@@ -76,6 +76,7 @@ namespace quadavan.Entities
 			return new ApiResponse { StatusCode = StatusCode.Success };
 		}
 
+#if false // no caller, no interface member: written against another data model (schedule types, Details, a controller repository); GetAllControllerTimezones is built instead
 		public async Task<IList<ControllerDeviceUsageDto>> ControllerDeviceUsageByTimezone(EntityDto<int?> input)
 		{
 			var regionIds = await _regionsAppService.GetRegionIdsByOperatorAsync();
@@ -127,5 +128,6 @@ namespace quadavan.Entities
 			// Only rows whose RegionId is one of the operator's regions are returned.
 			return records.Where(o => regionIds.Contains(o.RegionId)).ToList();
 		}
+#endif
 	}
 }

@@ -366,12 +366,12 @@ namespace quadavan.Entities
         {
             // The true flag selects assign. The unassign method below passes false through the
             // same path.
-            return CreateOrUpdateControllerTimezonesBackground(assignTimezonesDto, userId, true, operatorRegionId);
+            return UpdateControllerTimezones(assignTimezonesDto, true, userId, operatorRegionId);
         }
 
         public Task UnassignSelectedTimezonesToDeviceBackground(ControllerTimezonesForEditDto assignTimezonesDto, int userId, int operatorRegionId)
         {
-            return CreateOrUpdateControllerTimezonesBackground(assignTimezonesDto, userId, false, operatorRegionId);
+            return UpdateControllerTimezones(assignTimezonesDto, false, userId, operatorRegionId);
         }
 
         public static int GetMaxTimezoneAllowed(PanelModel panelModel)

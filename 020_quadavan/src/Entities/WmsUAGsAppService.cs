@@ -66,21 +66,22 @@ namespace quadavan.Entities
 
         private async Task<IQueryable<UAGForViewDto>> GetAllQuery(GetAllWmsCommonsInput input)
         {
-            List<int> fitleredRegionIds = await _accessAppService.GetFilteredRegionIds();
-            var userId = _accessAppService.Identity.UserId;
-            bool allSelected = _selectAll.All.Any(x => x == userId);
-            // Rows are limited to the user's permitted regions. Unless the user has select-all,
-            // ids in UnAll are left out. A blank filter matches everything; otherwise name,
-            // description or region name must contain it.
+            // Null for an operator with full access (no region restriction).
+            List<int> fitleredRegionIds = await GetRegionIdsFilterAsync();
+            // Rows are limited to the user's permitted regions (a UAG without a region is seen by
+            // all). A blank filter matches everything; otherwise name, description or region name
+            // must contain it.
+            var regions = RegionRepository.GetAll();
             var filteredUAGs = from b in _uagRepository.GetAll()
-                               where fitleredRegionIds.Contains(b.RegionId)
-                               where (allSelected == true || (_selectAll.UnAll.Any(x => x == b.Id) ? false : true))
-                               && (string.IsNullOrWhiteSpace(input.Filter)
+                               let regionName = regions.Where(r => r.Id == b.RegionId).Select(r => r.Name).FirstOrDefault()
+                               where fitleredRegionIds == null || b.RegionId == null || fitleredRegionIds.Contains(b.RegionId.Value)
+                               where (string.IsNullOrWhiteSpace(input.Filter)
                                  || b.Name.Contains(input.Filter)
                                  || b.Description.Contains(input.Filter)
-                                 || b.Region.Name.Contains(input.Filter))
+                                 || regionName.Contains(input.Filter))
                                select new UAGForViewDto()
                                {
+                                   Id = b.Id,
                                    UAG = new UAGEditDto
                                    {
                                        Id = b.Id,
@@ -89,7 +90,7 @@ namespace quadavan.Entities
                                        RegionId = b.RegionId
 
                                    },
-                                   RegionName = b.Region.Name
+                                   RegionName = regionName
                                };
             return filteredUAGs;
         }

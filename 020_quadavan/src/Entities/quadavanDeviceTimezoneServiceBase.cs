@@ -34,12 +34,13 @@ namespace quadavan.Entities
 
         protected async Task<UmsDeviceConfigCommon> GetTimezoneConfig(int controllerId, int address)
         {
-            return (
+            var deviceId = (
                 from link in _tzLinkRepository.GetAll()
                 join dev in _deviceRepository.GetAll() on link.DeviceId equals dev.Id
                 where (link.ControllerId == controllerId && link.RecordNo == address && dev.Type == DeviceType.Timezone)
-                select dev
-                ).FirstOrDefault()?.Config;
+                select dev.Id
+                ).FirstOrDefault();
+            return deviceId > 0 ? await GetDeviceConfig(deviceId) : null;
         }
 
         protected async Task<bool> CompareTimezone(int controllerId, int timezoneNo1, int timezoneNo2, int deltaTimeMinute)

@@ -63,7 +63,7 @@ namespace quadavan.Entities
                 .WhereIf(input.DeviceInterlockGroups.Count > 0, x => input.DeviceInterlockGroups.Contains(x.InterlockGroup)) // Find by interlock
                 .WhereIf(input.DeviceIoLinkGroups.Count > 0, x => input.DeviceIoLinkGroups.Contains(x.IoLinkGroup)) // Find by IO linkage
                 .WhereIf(input.OnlySelected is true, x => input.OnlySelectedIds.Contains(x.Id)) // For getting all selected byt not visible
-                .WhereIf(input.DeviceTypes.Count > 0, x => input.DeviceTypes.Contains(x.MachineType)) // Find by device type
+                .WhereIf(input.DeviceTypes.Count > 0, x => input.DeviceTypes.Contains(x.Type)) // Find by device type
                 .WhereIf(input.DeviceStatusList.Count > 0, x => input.DeviceStatusList.Contains(x.Status)) // Find by device status
                 .Where(x => null != _tzLinkRepository.GetAll().Where(tzlink => tzlink.ControllerId == x.Id && tzlink.DeviceId == _recordId).FirstOrDefault());
 
@@ -77,7 +77,7 @@ namespace quadavan.Entities
                 .WhereIf(input.DeviceInterlockGroups.Count > 0, x => input.DeviceInterlockGroups.Contains(x.InterlockGroup)) // Find by interlock
                 .WhereIf(input.DeviceIoLinkGroups.Count > 0, x => input.DeviceIoLinkGroups.Contains(x.IoLinkGroup)) // Find by IO linkage
                 .WhereIf(input.OnlySelected is true, x => input.OnlySelectedIds.Contains(x.Id)) // For getting all selected byt not visible
-                .WhereIf(input.DeviceTypes.Count > 0, x => input.DeviceTypes.Contains(x.MachineType)) // Find by device type
+                .WhereIf(input.DeviceTypes.Count > 0, x => input.DeviceTypes.Contains(x.Type)) // Find by device type
                 .WhereIf(input.DeviceStatusList.Count > 0, x => input.DeviceStatusList.Contains(x.Status)) // Find by device status
                 .Where(x => null == _tzLinkRepository.GetAll().Where(tzlink => tzlink.ControllerId == x.Id && tzlink.DeviceId == _recordId).FirstOrDefault());
 

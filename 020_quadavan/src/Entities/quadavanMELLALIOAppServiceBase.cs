@@ -21,7 +21,7 @@ namespace quadavan.Entities
     /// Shared logic for controller access group services: view conversion, filtered and paged
     /// listing, reassigning a cardholder's groups, and audit text.
     /// </summary>
-    public abstract class quadavanMELLALIOAppServiceBase<TView> : quadavanOperationListAppServiceBase<TView> 
+    public abstract partial class quadavanMELLALIOAppServiceBase<TView> : quadavanOperationListAppServiceBase<TView> 
     {
         private readonly IRepository<ControllerAccessGroup> _mellalioRepository;
         private readonly IRepository<Site> _siteRepository;
@@ -91,7 +91,8 @@ namespace quadavan.Entities
                 {
                     Name = item.Name,
                     Id = item.Id,
-                    ControllerId = item.ControllerId
+                    ControllerId = item.ControllerId,
+                    RegionId = item.RegionId
                 });
 
             // A whitespace-only filter is ignored. Otherwise a group matches by its own name, or
@@ -99,19 +100,20 @@ namespace quadavan.Entities
             if (input.Filter?.Trim().Length > 0)
             {
                 query = query.Where(item => item.Name.Contains(input.Filter));
-                var nameList = _siteRepository.GetAll()
-                    .Where(item => item.Name.Contains(input.Filter) && item.Type == SiteType.Region).Select(item=>item.Id).ToList();
+                var nameList = RegionRepository.GetAll()
+                    .Where(item => item.Name.Contains(input.Filter)).Select(item=>item.Id).ToList();
                 foreach (var regionId in nameList)
                     query = query.Union(_mellalioRepository.GetAll().Where(item => item.RegionId == regionId)
                         .Select(item => new MELLALIOForViewDto()
                         {
                             Name = item.Name,
                             Id = item.Id,
-                            ControllerId = item.ControllerId
+                            ControllerId = item.ControllerId,
+                            RegionId = item.RegionId
                         }));
             }
 
-            if (!input.SiteId.IsNullOrEmpty())
+            if (input.SiteId > 0)
             query = query.Where(item => item.RegionId == input.SiteId);
             
             if (currentSelected is {Count: > 0})
@@ -172,77 +174,25 @@ namespace quadavan.Entities
         }
 
         /// <summary>
-        /// Reassigns groups in order: it inactivates the entries of the current groups, records
-        /// change logs, creates entries for the new groups, and then queues commands from the
-        /// parameters collected along the way.
+        /// Brings the panels up to date after a card holder's groups were reassigned: the card
+        /// holder is deleted from the controllers of its current groups and sent to those of the new
+        /// ones.
         /// </summary>
         protected async Task ProcessAssignedCAGsBackground(quadavanDbContext db,
             ILocalizationManager localizationManager, int cardholderId, ChangeLog uagChangeLog,
             List<ControllerAccessGroup> currentCags, List<int> newCags)
         {
             var cardholder = await db.CardHolders.Where(item => item.Id == cardholderId).FirstAsync();
-            
-            var cardholderAuditHelper = new CardHolderAuditHelper(localizationManager);
 
-            var primaryKey = cardholder.Id;
-            var uagLinked = false;
-            var mellalioMapType = MELLALIOMapType.Cardholder;
-            if (cardholder.UAGId != null && cardholder.UAGLinked != null && cardholder.UAGLinked == true)
-            {
-                uagLinked = true;
-                mellalioMapType = MELLALIOMapType.UserAccessGroup;
-                primaryKey = (int)cardholder.UAGId;
-            }
+            // The panels learn a card holder's access from the MELLALIO maps (its own, or those of its
+            // linked UAG), which the caller has already changed: the card holder is taken off the
+            // controllers of its current groups, then sent again so that its new groups' controllers
+            // get it.
+            if (currentCags.Count > 0)
+                await ServiceCore.Api.CardHolderServiceClient.SendUserRequestAsync(cardholder.Id, ConfigCommand.Delete);
 
-            var sendUserParams = new Dictionary<string, SendUserParam>();
-
-            var changeLogs = new Dictionary<int, ChangeLog>();
-
-            // Remove MELLALIO and MELLALIOFloor for Routing/Activation
-            foreach (var mellalio in currentCags)
-                await _listAppService.InactivateMellalioListEntries(db, mellalio.ControllerId, mellalio.Id,
-                    sendUserParams, runBulk: false);
-
-            await cardholderAuditHelper.AddNewMellalio_ChangeLog(changeLogs, cardholder, await cardholderAuditHelper.GetCags(db, cardholder.Id, MELLALIOMapType.Cardholder, db.ControllerAccessGroups.Where(x=>x.Id<0)));
-
-            await cardholderAuditHelper.AddNewUag_ChangeLog(changeLogs, cardholder, await cardholderAuditHelper.GetUags(db, primaryKey));
-
-            // Assign new CAGs.
-            foreach (var mellalioId in newCags)
-            {
-                var mellalio = await db.ControllerAccessGroups.Where(item => item.Id == mellalioId).FirstOrDefaultAsync();
-
-                int? floorId = null;
-                // The floor group is read only when the group has a nonzero floor group number.
-                // FirstAsync throws if no matching row exists.
-                if (mellalio.FloorGroupNo is not (null or 0))
-                    floorId = (await db.FloorGroups.Where(item =>
-                            item.ControllerId == mellalio.ControllerId &&
-                            item.FloorGroupNo == mellalio.FloorGroupNo)
-                        .FirstAsync()).Id;
-
-                // The floor number comes from the first floor found in the floor group, and stays
-                // 0 when there is no floor group.
-                var floorNo = 0;
-                if (floorId is not (null or 0))
-                    floorNo = (await db.Floors.Where(item => item.FloorGroupId == floorId).FirstAsync()).FloorNo;
-
-                await _listAppService.CreateMellalioListEntries(db, mellalio.ControllerId, mellalio.Id,
-                    mellalio.DoorGroupNo, mellalio.DoorGroupAction, mellalio.FloorGroupNo, floorNo, mellalio.AlarmGroupNo, uagLinked,
-                    sendUserParams);
-            } 
-
-            // One send-user command is queued for each distinct key, carrying that key's
-            // accumulated user addresses.
-            foreach (var param in sendUserParams)
-            {
-                var sendUserMsg = new SendUserMsg()
-                {
-                    ConfigCommand = param.Value.ConfigCommand,
-                    DeviceUid = param.Value.DeviceUid
-                };
-                _commandQueueHandler.AddSendUserConfigCommand(sendUserMsg, param.Value.UserAddresses);
-            }
+            if (newCags.Count > 0)
+                await ServiceCore.Api.CardHolderServiceClient.SendUserRequestAsync(cardholder.Id, ConfigCommand.SYNC_DATA);
         }
 
         /// <summary>

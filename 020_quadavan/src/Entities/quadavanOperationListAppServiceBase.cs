@@ -1,6 +1,7 @@
 using Abp.Application.Services.Dto;
 using Abp.Domain.Repositories;
 using Abp.Extensions;
+using Abp.Linq.Extensions;
 using Abp.UI;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
@@ -22,7 +23,7 @@ namespace quadavan.Entities
     /// Abstract base class for list application services that support operations (assign/unassign).
     /// </summary>
     /// <typeparam name="TView">The view model type used for displaying list items in the grid</typeparam>
-    public abstract class quadavanOperationListAppServiceBase<TView> : quadavanCommonListAppServiceBase
+    public abstract partial class quadavanOperationListAppServiceBase<TView> : quadavanCommonListAppServiceBase
     {
         #region Protected Fields
 
@@ -87,22 +88,18 @@ namespace quadavan.Entities
             // applies. The fields are lower-cased for comparison, but the filter is only trimmed.
             var filter = input.Filter?.Trim();
             // Both lists must be set before this runs, or reading Count throws. With a
-            // text-matched type list, a device matches by name if its type is matched and it is a
-            // top-level device (SubType == Type), or if its subtype is matched, or if its type is
-            // not matched at all. Location, IP and model are checked in every case.
+            // text-matched type list, a device matches by name whether or not its type is matched
+            // (devices have no subtype here). IP address and model number are checked in every case.
             var query = (await GetAccessibleDevices(input.DeviceType))
                 .WhereIf(_matchedIngressEgressDeviceTypesByTextFilter.Count > 0 && !filter.IsNullOrWhiteSpace(),
-                        x => (_matchedIngressEgressDeviceTypesByTextFilter.Contains(x.Type) && x.SubType == x.Type && x.Name.ToLower().Contains(filter))
-                            || (_matchedIngressEgressDeviceTypesByTextFilter.Contains(x.SubType) && x.Name.ToLower().Contains(filter))
+                        x => (_matchedIngressEgressDeviceTypesByTextFilter.Contains(x.Type) && x.Name.ToLower().Contains(filter))
                             || (!_matchedIngressEgressDeviceTypesByTextFilter.Contains(x.Type) && x.Name.ToLower().Contains(filter))
-                            || (x.Location != null && quadavan.ServiceCore.Functions.Functions.FormatDeviceLocation(x.Location).ToLower().Contains(filter))
-                            || (x.IPAddress != null && IsFilterMatched(x.IPAddress, filter))
-                            || (x.Model != null && x.Model.ToLower().Contains(filter)))
+                            || (x.IPAddress != null && x.IPAddress.Contains(filter))
+                            || (x.Model != null && x.Model.ToString().Contains(filter)))
                 .WhereIf(input.Id != 0 && _matchedIngressEgressDeviceTypesByTextFilter.Count == 0 && !filter.IsNullOrWhiteSpace(),
-                        x => (_matchedIngressEgressDeviceTypes.Contains(x.Type) && x.SubType == x.Type && x.Name.ToLower().Contains(filter))
-                            || (x.Location != null && quadavan.ServiceCore.Functions.Functions.FormatDeviceLocation(x.Location).ToLower().Contains(filter))
-                            || (x.IPAddress != null && IsFilterMatched(x.IPAddress, filter))
-                            || (x.Model != null && x.Model.ToLower().Contains(filter)))
+                        x => (_matchedIngressEgressDeviceTypes.Contains(x.Type) && x.Name.ToLower().Contains(filter))
+                            || (x.IPAddress != null && x.IPAddress.Contains(filter))
+                            || (x.Model != null && x.Model.ToString().Contains(filter)))
                 .WhereIf(CheckAccessibleSitesCount > 0, x => AccessibleSiteIds.Contains(x.SiteId));
             // The query is deferred. Nothing runs against the database until the caller enumerates
             // it, so the text filters and the site filter are all applied in one query.

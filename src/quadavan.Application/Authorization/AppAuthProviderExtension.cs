@@ -22,13 +22,13 @@ namespace quadavan.Authorization
 
             foreach (var name in names)
             {
-                if (context.GetPermissionOrNull(name) != null)
+                if (Find(context, name) != null)
                 {
                     continue;
                 }
 
                 var dot = name.LastIndexOf('.');
-                var parent = dot > 0 ? context.GetPermissionOrNull(name.Substring(0, dot)) : null;
+                var parent = dot > 0 ? Find(context, name.Substring(0, dot)) : null;
                 if (parent != null)
                 {
                     parent.CreateChildPermission(name);
@@ -38,6 +38,14 @@ namespace quadavan.Authorization
                     context.CreatePermission(name);
                 }
             }
+        }
+
+        /// <summary>The context finds only the permissions made at its top level; a child is found under its parent.</summary>
+        private static Permission Find(IPermissionDefinitionContext context, string name)
+        {
+            var dot = name.LastIndexOf('.');
+            return context.GetPermissionOrNull(name)
+                ?? (dot > 0 ? Find(context, name.Substring(0, dot))?.Children.FirstOrDefault(c => c.Name == name) : null);
         }
     }
 }

@@ -32,10 +32,16 @@ namespace quadavan.DeviceControls
         }
 
         /// <summary>
-        /// Sends the given controller command for the saved device through the common control path.
+        /// Sends the given controller command for the saved device through the common control path;
+        /// NoCommand (a save that changed no controller setting) sends nothing.
         /// </summary>
         public async Task SendKioskData(int deviceId, ControlCommand controllerCommand)
         {
+            if (controllerCommand == ControlCommand.NoCommand)
+            {
+                return;
+            }
+
             var device = await _deviceRepository.FirstOrDefaultAsync(deviceId);
             if (device == null)
             {

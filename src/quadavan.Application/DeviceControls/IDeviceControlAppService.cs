@@ -24,5 +24,10 @@ namespace quadavan.DeviceControls
         /// Sends the device's data to the panel with the given controller command (WmsDevicesAppService, after a device is saved).
         /// </summary>
         Task SendKioskData(int deviceId, ControlCommand controllerCommand);
+
+        /// <summary>
+        /// Recalls the statuses of a range of devices of one controller (the third-party API).
+        /// </summary>
+        Task RecallDeviceStatusRange(StatusRangeDto statusRangeDto);
     }
 }

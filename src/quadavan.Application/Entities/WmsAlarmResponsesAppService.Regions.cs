@@ -1,24 +1,21 @@
-using System.Collections.Generic;
+using System;
+using System.Linq.Expressions;
+using System.Threading.Tasks;
+using quadavan.Entities.Dtos;
 
 namespace quadavan.Entities
 {
     public partial class WmsAlarmResponsesAppService
     {
-        private List<int> _allowedRegionIds;
-
         /// <summary>
-        /// Whether the signed-in operator may see an alarm response of the given region: one without a region
-        /// is everyone's; otherwise its region must be one of the operator's regions.
+        /// Whether the signed-in operator may see an alarm response, as a condition the list query runs
+        /// in the database: one without a region is everyone's; otherwise its region must be one of the
+        /// operator's regions.
         /// </summary>
-        private bool GetRegionPermission(int? regionId)
+        private async Task<Expression<Func<AlarmResponseForViewDto, bool>>> GetRegionPermission()
         {
-            if (regionId == null)
-            {
-                return true;
-            }
-
-            _allowedRegionIds ??= _servicePermissionManager.GetAllowedRegionIds(AbpSession).GetAwaiter().GetResult();
-            return _allowedRegionIds.Contains(regionId.Value);
+            var allowedRegionIds = await _servicePermissionManager.GetAllowedRegionIds(AbpSession);
+            return ns => ns.AlarmResponse.RegionId == null || allowedRegionIds.Contains(ns.AlarmResponse.RegionId.Value);
         }
     }
 }

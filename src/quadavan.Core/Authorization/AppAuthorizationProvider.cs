@@ -72,10 +72,12 @@ namespace quadavan.Authorization
                 return existing;
             }
 
+            // The application module adds this provider once more: a second pass finds what the first made.
             var dot = name.LastIndexOf('.');
+            var parent = dot < 0 ? null : CreatePermission(context, created, name.Substring(0, dot));
             var permission = dot < 0
                 ? context.GetPermissionOrNull(name) ?? context.CreatePermission(name, L(name))
-                : CreatePermission(context, created, name.Substring(0, dot)).CreateChildPermission(name, L(name));
+                : parent.Children.FirstOrDefault(c => c.Name == name) ?? parent.CreateChildPermission(name, L(name));
 
             created[name] = permission;
             return permission;

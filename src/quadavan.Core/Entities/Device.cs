@@ -110,6 +110,22 @@ namespace quadavan.Entities
 
         public long? MellalioBit { get; set; }
 
+        /// <summary>
+        /// Device group, interlock group and IO linkage group of the device, that the controller lists of
+        /// holidays and time zones filter by (quadavanHolidaysTimezonesCommonList).
+        /// </summary>
+        public int BelongsToGroup { get; set; }
+
+        public int InterlockGroup { get; set; }
+
+        public int IoLinkGroup { get; set; }
+
+        /// <summary>
+        /// Whether the device is an ingress or egress point of a region; the region device lists offer only
+        /// devices without one.
+        /// </summary>
+        public int? IngressEgressDirectionId { get; set; }
+
         public ICollection<DeviceConfig> DeviceConfigs { get; set; }
 
         /// <summary>

@@ -20,5 +20,10 @@ namespace quadavan.Entities
         public int? SubType { get; set; }
 
         public string ConfigData { get; set; }
+
+        /// <summary>
+        /// Version of the ConfigData layout; the parser of that version reads it (null: the current one).
+        /// </summary>
+        public int? Version { get; set; }
     }
 }

@@ -21,5 +21,10 @@ namespace quadavan.Entities
         public bool? ReadOnly { get; set; }
 
         public int? CardholdersInRegionLimit { get; set; }
+
+        /// <summary>
+        /// The region this one is a sub-region of (set by the region assignment, listed by GetSubRegionsForView).
+        /// </summary>
+        public int? ParentId { get; set; }
     }
 }

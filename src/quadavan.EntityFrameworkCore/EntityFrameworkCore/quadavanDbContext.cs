@@ -16,8 +16,7 @@ namespace quadavan.EntityFrameworkCore
     public class quadavanDbContext : AbpZeroDbContext<Tenant, Role, User, quadavanDbContext>, IOpenIddictDbContext
     {
         /// <summary>
-        /// One int column named Value, which raw inserts return (OUTPUT inserted.Id AS Value) and
-        /// FromSqlRaw reads back.
+        /// The Id column that raw inserts return (OUTPUT inserted.Id) and FromSqlRaw reads back.
         /// </summary>
         public class IntReturn
         {
@@ -78,7 +77,7 @@ namespace quadavan.EntityFrameworkCore
         {
             base.OnModelCreating(modelBuilder);
 
-            modelBuilder.Entity<IntReturn>().HasNoKey().ToTable("IntReturn");
+            modelBuilder.Entity<IntReturn>().HasNoKey().ToTable("IntReturn").Property(e => e.Value).HasColumnName("Id");
 
             modelBuilder.Entity<Device>(b =>
             {

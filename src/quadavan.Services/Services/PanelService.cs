@@ -81,9 +81,10 @@ namespace quadavan.Services
         private async Task RegisterAsync()
         {
             var response = await ServiceDistributionClient.RegisterPanelServiceAsync();
-            if (string.IsNullOrEmpty(response))
+            // the service distribution answers NotLicensed while no licence is in force
+            if (string.IsNullOrEmpty(response) || response == "NotLicensed")
             {
-                _logger.LogWarning("Panel service is not registered with the service distribution");
+                _logger.LogWarning("Panel service is not registered with the service distribution {reply}", response);
                 return;
             }
 

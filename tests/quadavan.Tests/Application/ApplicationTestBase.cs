@@ -111,7 +111,7 @@ namespace quadavan.Tests.Application
         }
     }
 
-    [DependsOn(typeof(quadavanApplicationModule))]
+    [DependsOn(typeof(quadavanApplicationModule), typeof(quadavanEntityFrameworkCoreModule))]
     public class ApplicationTestModule : AbpModule
     {
         public ApplicationTestModule(quadavanEntityFrameworkCoreModule entityFrameworkCoreModule)

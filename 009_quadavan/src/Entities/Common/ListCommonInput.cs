@@ -17,6 +17,8 @@ namespace quadavan.Entities.Common
         public List<int> DeviceGroups { get; set; }
         public List<int> DeviceInterlockGroups { get; set; }
         public List<int> DeviceIoLinkGroups { get; set; }
+        public List<DeviceType> DeviceTypes { get; set; }
+        public List<int?> DeviceStatusList { get; set; }
         public List<int> OnlySelectedIds { get; set; }
         public bool ExactMatch { get; set; }
         public int? RecordId { get; set; }

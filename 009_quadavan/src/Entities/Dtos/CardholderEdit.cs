@@ -52,6 +52,11 @@ namespace quadavan.Entities.Dtos
         public int? UAGId { get; set; }
         
         public bool? UAGLinked { get; set; }
+
+        /// <summary>
+        /// Name of the UAG (UAGId), filled when the card holder is read for edit.
+        /// </summary>
+        public string UAGName { get; set; }
         
         public IList<UserDefinedDataDto> UserDefinedDataDtos { get; set; }
 

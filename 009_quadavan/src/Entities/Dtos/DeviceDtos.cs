@@ -66,6 +66,37 @@ namespace quadavan.Entities.Dtos
         public int? RecordNo { get; set; }
 
         public string IsSelected { get; set; }
+
+        /// <summary>
+        /// The row as the controller listing of WmsControllersAppService.GetAll projects it: the
+        /// controller's number and USB number (its own or its parent's identity), the parent's address
+        /// and name, the address as text, the region's name, Gallagher and REX-in (ROK) flags; Version
+        /// and Tzs are sent blank.
+        /// </summary>
+        public string Version { get; set; }
+        public string ControllerNo { get; set; }
+        public string USBNo { get; set; }
+        public int? Controller { get; set; }
+        public string ControllerType { get; set; }
+        public string Tzs { get; set; }
+        public string Text { get; set; }
+        public string RegionName { get; set; }
+        public bool GallagherSetup { get; set; }
+        public bool ROKEnabled { get; set; }
+
+        /// <summary>
+        /// The row as the region device lists of WmsRegionsAppService project it: network address and
+        /// port, tenant and the device type as a number.
+        /// </summary>
+        public string Ip { get; set; }
+        public int? Port { get; set; }
+        public int? TenantId { get; set; }
+        public int DeviceTypeId { get; set; }
+
+        /// <summary>
+        /// When the device was added (the controller list of a site shows it).
+        /// </summary>
+        public System.DateTime CreationTime { get; set; }
     }
 
     /// <summary>

@@ -29,6 +29,12 @@ namespace quadavan.Entities.Dtos
         public int CredentialTypeId { get; set; }
 
         public bool Enabled { get; set; }
+
+        /// <summary>
+        /// Serial number of the controller to enrol; ActivatePendingControllers refuses one that an
+        /// enrolled controller already has.
+        /// </summary>
+        public string SerialNumber { get; set; }
     }
 
     /// <summary>

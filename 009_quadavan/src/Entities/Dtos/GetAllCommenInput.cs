@@ -62,6 +62,12 @@ namespace quadavan.Entities.Dtos
         public int? SearchId { get; set; }
         public bool isMyCardHolders { get; set; }
         public List<int> SelectedItems { get; set; }
+        /// <summary>
+        /// Device status filters of the region control list (WmsRegionsAppService.GetRegionsForControl).
+        /// </summary>
+        public IList<int> SelectedDeviceStatus { get; set; }
+        public int? DeviceStatus { get; set; }
+        public string OperationListQuery { get; set; }
         public bool IncludeDeleted { get; set; }
         public bool? Filter_Active { get; set; }
         public bool? Filter_Deactivated { get; set; }

@@ -137,5 +137,14 @@ namespace quadavan.Entities.Dtos
     {
         public CreateOrEditDeviceDto Device { get; set; }
         public IList<UsageInfo> UsageInfos { get; set; }
+        /// <summary>
+        /// The configuration of the timezone, alarm group, channel event and server records (the
+        /// other devices carry theirs in Device.ConfigData).
+        /// </summary>
+        public object ConfigData { get; set; }
+        /// <summary>
+        /// Type of the device's parent (of the parent's parent when the parent is a reader).
+        /// </summary>
+        public DeviceType? ParentType { get; set; }
     }
 }

@@ -6,9 +6,12 @@ namespace quadavan.Entities.Dtos
     /// <summary>
     /// Id comes from EntityDto; Filter and StatusFilters may be null.
     /// </summary>
-    public class GetSubRegionsInput : EntityDto
+    public class GetSubRegionsInput : EntityDto, IPagedAndSortedResultRequest
     {
         public string Filter { get; set; }
+        public string Sorting { get; set; }
+        public int SkipCount { get; set; }
+        public int MaxResultCount { get; set; } = PagedAndSortedResultRequestDto.DefaultMaxResultCount;
         public bool IncludeMatchedChildren { get; set; }
         public IList<StatusFilter> StatusFilters { get; set; }
     }

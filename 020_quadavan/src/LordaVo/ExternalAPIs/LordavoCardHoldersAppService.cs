@@ -243,26 +243,22 @@ namespace quadavan.LordaVo.ExternalAPIs
             {
                 try
                 {
-                    // Maps with a negative Priority are left out of the summary. This is a
-                    // deferred query, so it is enumerated again when each priority is read below.
-                    var mellalioMapLst = mellalioMapFullLst.Where(c => c.UagId == uag.Id && c.Priority >= 0);
+                    // This is a deferred query over the UAG's maps.
+                    var mellalioMapLst = mellalioMapFullLst.Where(c => c.MapType == MELLALIOMapType.UAG && c.PrimaryId == uag.Id);
                     // A map whose MellalioId has no matching MELLALIO yields null here. Any exception in
                     // this loop only leaves this UAG's MellalioInfo unset and moves on to the next UAG.
-                    var mellalioLst = mellalioMapLst.Select(o => mellalioFullLst.FirstOrDefault(o2 => o2.Id == o.MellalioId));
+                    var mellalioLst = mellalioMapLst.Select(o => mellalioFullLst.FirstOrDefault(o2 => o2.Id == o.MELLALIOId));
 
                     var resultList = new List<MELLALIOForViewDto>();
                     foreach (var c in mellalioLst)
                     {
                         var cDto = ObjectMapper.Map<MELLALIOForViewDto>(c);
                         await InitMellalioFields(cDto);
-                        // If one UAG maps the same MELLALIO more than once, the first map's priority is
-                        // used.
-                        cDto.Priority = mellalioMapLst.Where(o => o.MellalioId == c.Id).Select(o => o.Priority).FirstOrDefault();
 
                         resultList.Add(cDto);
                     }
 
-                    uag.MellalioInfo = string.Join(", ", resultList.Select(o => $"{o.GetBrief((int)o.ControllerCredentialType, GetHasElevator())}({o.Priority})"));
+                    uag.MellalioInfo = string.Join(", ", resultList.Select(o => o.Name));
                 }
                 catch (Exception)
                 {

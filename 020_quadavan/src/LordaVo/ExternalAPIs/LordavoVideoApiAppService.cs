@@ -85,7 +85,7 @@ namespace quadavan.LordaVo.ExternalAPIs
                     Id = d.Id,
                     Name = d.Name,
                     CameraIdentity = d.Identity,
-                    VideoSystemName = d.SourceDeviceId
+                    VideoSystemName = d.Parent.Name
                 })
                 .ToListAsync();
 
@@ -180,8 +180,7 @@ namespace quadavan.LordaVo.ExternalAPIs
             if (eventTypeNormalised != null && eventMap.ContainsKey(eventTypeNormalised))
             {
                 await EventServiceClient.RaiseEventAsync(
-                    BuildVideoEventCosInfo(camera, eventMap[eventTypeNormalised], timestamp, input.Description),
-                    eventSource: (byte)EventSource.Android);
+                    BuildVideoEventCosInfo(camera, eventMap[eventTypeNormalised], timestamp, input.Description));
                 return;
             }
 

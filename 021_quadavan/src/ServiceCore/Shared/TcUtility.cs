@@ -572,6 +572,14 @@ namespace quadavan.ServiceCore.Shared
             return (int)((pagUniqueKey >> 16) & 0x000000FF);
         }
 
+        /// <summary>
+        /// The option bits of options that the feature mask flags selects; 0 when none is set.
+        /// </summary>
+        public static uint GetFeature(uint flags, uint options)
+        {
+            return flags & options;
+        }
+
         public static bool IsBitSet(this int value, int bitPosition)
         {
             return ((value >> bitPosition) & 0x1) != 0;
