@@ -1,3 +1,4 @@
+using quadavan.Services;
 using System;
 using System.Collections.Generic;
 using Abp.AspNetCore;
@@ -49,6 +50,11 @@ namespace quadavan.Web.Startup
 
             IdentityRegistrar.Register(services);
             AuthConfigurer.Configure(services, _appConfiguration);
+
+            // The report and video services that quadavanWebHostModule runs and the app services call, registered as the
+            // service hosts register them.
+            services.AddTransient<IReportService, ReportService>();
+            services.AddSingleton<IVideoService, VideoService>();
 
             // The UmsCache table of the database, as the services use it (SQL Server; PostgreSQL when DatabaseType says so).
             if (quadavanDbContextConfigurer.IsPostgreSql)

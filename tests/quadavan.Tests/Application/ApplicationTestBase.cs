@@ -1,4 +1,6 @@
 using System;
+using System.IO;
+using System.Text.Json;
 using System.Linq;
 using Abp;
 using Abp.Authorization.Users;
@@ -14,6 +16,7 @@ using Microsoft.Extensions.DependencyInjection;
 using quadavan.EntityFrameworkCore;
 using quadavan.Identity;
 using quadavan.Migrations.Seed;
+using quadavan.Services;
 using Xunit;
 
 namespace quadavan.Tests.Application
@@ -41,6 +44,10 @@ namespace quadavan.Tests.Application
         protected ApplicationTestBase()
         {
             quadavanDbContextConfigurer.DatabaseType = "PostgreSQL";
+            // the services' own contexts (quadavanServiceDbContext) read the connection string from the settings files
+            Environment.SetEnvironmentVariable("DOTNET_ENVIRONMENT", "ApplicationTests");
+            File.WriteAllText(Path.Combine(AppContext.BaseDirectory, "appsettings.ApplicationTests.json"),
+                JsonSerializer.Serialize(new { ConnectionStrings = new { Default = ConnectionString } }));
             Bootstrapper = AbpBootstrapper.Create<ApplicationTestModule>(options => options.IocManager = new IocManager());
             Bootstrapper.Initialize();
 
@@ -130,6 +137,10 @@ namespace quadavan.Tests.Application
         {
             var services = new ServiceCollection();
             IdentityRegistrar.Register(services);
+            // as the web host registers them (its Startup)
+            services.AddDistributedMemoryCache();
+            services.AddTransient<IReportService, ReportService>();
+            services.AddSingleton<IVideoService, VideoService>();
             WindsorRegistrationHelper.CreateServiceProvider(IocManager.IocContainer, services);
         }
     }

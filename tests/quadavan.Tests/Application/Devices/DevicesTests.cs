@@ -1,0 +1,207 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text.Json;
+using System.Threading.Tasks;
+using Abp.Application.Services.Dto;
+using Abp.Domain.Uow;
+using Abp.UI;
+using Microsoft.EntityFrameworkCore;
+using quadavan.DeviceControls;
+using quadavan.Entities;
+using quadavan.Entities.Dtos;
+using quadavan.ServiceCore.Messages;
+using quadavan.ServiceCore.Shared;
+using Xunit;
+
+namespace quadavan.Tests.Application.Devices
+{
+    /// <summary>
+    /// Devices of a controller as the device screens drive them (doors, floors, areas, relays: create, edit,
+    /// list), the control list, favourites and a controller's command queue.
+    /// </summary>
+    [Collection(ApplicationDatabaseCollection.Name)]
+    public class DevicesTests : ApplicationTestBase
+    {
+        private IWmsDevicesAppService Service => Resolve<IWmsDevicesAppService>();
+
+        [Fact]
+        public async Task Created_door_is_listed_under_its_controller()
+        {
+            var controllerId = MakeController();
+            var name = UniqueName();
+
+            var id = await Create(DeviceType.Door, controllerId, 1, name);
+
+            var page = await InUnitOfWork(() => Service.GetAll(new GetWmsDevicesInput
+            {
+                DeviceTypeFilter = DeviceType.Door, ParentIdFilter = controllerId, MaxResultCount = 10
+            }));
+            var row = Assert.Single(page.Items);
+            Assert.Equal(id, row.Id);
+            Assert.Equal(name, row.Name);
+            Assert.Equal(UidHelper.BuildDeviceUid(DeviceType.Door, controllerId, 1), row.DeviceUid);
+        }
+
+        [Fact]
+        public async Task Edited_floor_keeps_the_new_name()
+        {
+            var controllerId = MakeController();
+            var id = await Create(DeviceType.LiftFloor, controllerId, 2, UniqueName());
+            var newName = UniqueName();
+
+            await InUnitOfWork(() => Service.CreateOrEdit(new CreateOrEditDeviceDto
+            {
+                Id = id, Type = DeviceType.LiftFloor, ParentId = controllerId, Address = 2, Name = newName
+            }));
+
+            var stored = UsingDbContext(db => db.Devices.IgnoreQueryFilters().Single(d => d.Id == id));
+            Assert.Equal(newName, stored.Name);
+            Assert.Equal(2, stored.Address);
+        }
+
+        [Fact]
+        public async Task Created_area_is_read_for_edit()
+        {
+            var controllerId = MakeController();
+            var name = UniqueName();
+
+            var id = await Create(DeviceType.Area, controllerId, 3, name);
+
+            var edit = await InUnitOfWork(() => Service.GetDeviceForEdit(new EntityDto(id)));
+            Assert.Equal(name, edit.Device.Name);
+            Assert.Equal(DeviceType.Area, edit.Device.Type);
+            Assert.Equal(controllerId, edit.Device.ParentId);
+            Assert.Equal(DeviceType.Controller, edit.ParentType);
+        }
+
+        [Fact]
+        public async Task Created_relay_is_found_by_name()
+        {
+            var controllerId = MakeController();
+            var name = UniqueName();
+
+            var id = await Create(DeviceType.Relay, controllerId, 4, name);
+
+            var page = await InUnitOfWork(() => Service.GetAll(new GetWmsDevicesInput
+            {
+                DeviceTypeFilter = DeviceType.Relay, Filter = name, MaxResultCount = 10
+            }));
+            Assert.Equal(id, Assert.Single(page.Items).Id);
+        }
+
+        [Fact]
+        public async Task Second_door_at_the_same_address_is_refused()
+        {
+            var controllerId = MakeController();
+            await Create(DeviceType.Door, controllerId, 5, UniqueName());
+
+            await Assert.ThrowsAsync<UserFriendlyException>(() => Create(DeviceType.Door, controllerId, 5, UniqueName()));
+
+            Assert.Equal(1, UsingDbContext(db => db.Devices.IgnoreQueryFilters()
+                .Count(d => d.ParentId == controllerId && d.Type == DeviceType.Door && d.Address == 5)));
+        }
+
+        [Fact]
+        public async Task Control_list_carries_the_door_with_its_commands()
+        {
+            var controllerId = MakeController();
+            var id = await Create(DeviceType.Door, controllerId, 6, UniqueName());
+
+            var page = await InUnitOfWork(() => Service.GetDevicesForControl(new GetWmsDevicesForControlInput
+            {
+                DeviceTypeFilter = DeviceType.Door, ParentIdFilter = controllerId, MaxResultCount = 10
+            }));
+            var row = Assert.Single(page.Items);
+            Assert.Equal(id, row.Id);
+            Assert.NotNull(row.SupportCommands);
+        }
+
+        [Fact]
+        public async Task Favourite_is_read_back_with_its_actions()
+        {
+            var favourites = Resolve<IFavouriteControlAppService>();
+            var name = UniqueName();
+
+            var id = await InUnitOfWork(() => favourites.CreateOrEdit(new CreateOrEditFavouriteOldDto
+            {
+                Name = name,
+                StoreType = DeviceType.Favorites,
+                DeviceActionStoreTypes = new List<DeviceActionStoreType>
+                {
+                    new DeviceActionStoreType { DeviceType = DeviceType.Door, DeviceAction = new CommandAction { ControlCommand = ControlCommand.Unlock } }
+                }
+            }));
+
+            var view = await InUnitOfWork(() => favourites.GetControlFavouriteForView(id));
+            Assert.Equal(name, view.Name);
+            var action = Assert.Single(view.DeviceActionTypes);
+            Assert.Equal(ControlCommand.Unlock, action.DeviceAction.ControlCommand);
+        }
+
+        [Fact]
+        public async Task Command_queue_lists_and_clears_a_controllers_requests()
+        {
+            var queue = Resolve<ICommandQueueAppService>();
+            var controllerId = MakeController();
+            var doorUid = UidHelper.BuildDeviceUid(DeviceType.Door, controllerId, 7);
+            UsingDbContext(db =>
+            {
+                db.RequestQueues.Add(new RequestQueue
+                {
+                    TenantId = 1,
+                    DeviceUid = UidHelper.BuildDeviceUid(DeviceType.Controller7000, 0, controllerId),
+                    RequestType = (short)QueueRequestType.SendCommand,
+                    RequestInfo = JsonSerializer.Serialize(new SendConfigMsg { DeviceUid = doorUid, ConfigCommand = ConfigCommand.Add })
+                });
+                return 0;
+            });
+
+            var entries = await InUnitOfWork(() => queue.GetCommandQueueInfo(new EntityDto(controllerId)));
+            var entry = Assert.Single(entries);
+            Assert.Equal(doorUid, entry.DeviceUid);
+            Assert.Equal("7", entry.DeviceInfo);
+
+            await InUnitOfWork(() => queue.DeleteAllCommandQueue(new EntityDto(controllerId)));
+            Assert.Empty(await InUnitOfWork(() => queue.GetCommandQueueInfo(new EntityDto(controllerId))));
+        }
+
+        private Task<int> Create(DeviceType type, int controllerId, int address, string name) =>
+            InUnitOfWork(async () => (await Service.CreateOrEdit(new CreateOrEditDeviceDto
+            {
+                Type = type, ParentId = controllerId, Address = address, Name = name, Enabled = true
+            })).Id);
+
+        /// <summary>A controller row of tenant 1, with the uid the device code builds for it.</summary>
+        private int MakeController() => UsingDbContext(db =>
+        {
+            var controller = new Device { TenantId = 1, Type = DeviceType.Controller, Name = UniqueName(), Enabled = true };
+            db.Devices.Add(controller);
+            db.SaveChanges();
+            controller.Address = controller.Id;
+            controller.DeviceUid = UidHelper.BuildDeviceUid(DeviceType.Controller, 0, controller.Id);
+            return controller.Id;
+        });
+
+        private static string UniqueName() => "Test " + Guid.NewGuid().ToString("N").Substring(0, 8);
+
+        private async Task InUnitOfWork(Func<Task> action)
+        {
+            using (var uow = Resolve<IUnitOfWorkManager>().Begin())
+            {
+                await action();
+                await uow.CompleteAsync();
+            }
+        }
+
+        private async Task<T> InUnitOfWork<T>(Func<Task<T>> action)
+        {
+            using (var uow = Resolve<IUnitOfWorkManager>().Begin())
+            {
+                var result = await action();
+                await uow.CompleteAsync();
+                return result;
+            }
+        }
+    }
+}

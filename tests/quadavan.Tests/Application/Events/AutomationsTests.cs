@@ -1,0 +1,84 @@
+using System.Linq;
+using System.Threading.Tasks;
+using Abp.Runtime.Validation;
+using quadavan.Entities;
+using quadavan.Entities.Dtos;
+using quadavan.ServiceCore.Shared;
+using Xunit;
+
+namespace quadavan.Tests.Application.Events
+{
+    /// <summary>
+    /// An automation with its trigger and action (WmsAutomationsAppService, WmsAutomationTriggersAppService,
+    /// WmsAutomationActionsAppService), as the automation editor builds one.
+    /// </summary>
+    [Collection(ApplicationDatabaseCollection.Name)]
+    public class AutomationsTests : EventsTestBase
+    {
+        [Fact]
+        public async Task Automation_is_created_and_listed()
+        {
+            var name = UniqueName("Lock down");
+
+            var id = await InUnitOfWork(() => Resolve<IWmsAutomationsAppService>().CreateOrEdit(new CreateOrEditAutomationDto { Name = name, Enabled = true }));
+
+            var list = await InUnitOfWork(() => Resolve<IWmsAutomationsAppService>().GetAll(new GetAllWmsCommonsInput { Filter = name }));
+            var row = Assert.Single(list.Items);
+            Assert.Equal(id, row.Id);
+            Assert.Equal(name, row.Name);
+        }
+
+        [Fact]
+        public async Task Event_trigger_is_added_and_listed_for_its_automation()
+        {
+            var automationId = await MakeAutomation();
+            var door = MakeDevice(DeviceType.Door, UniqueName("Door"));
+            var service = Resolve<IWmsAutomationTriggersAppService>();
+
+            var triggerId = await InUnitOfWork(() => service.CreateOrEdit(new CreateOrEditAutomationTriggerDto
+            {
+                AutomationId = automationId, TriggerType = TriggerType.EventTrigger, EventCode = EventCode.DoorForced, DeviceUid = door.DeviceUid
+            }));
+
+            var list = await InUnitOfWork(() => service.GetAll(new GetAutomationTrigger { AutomationId = automationId, TriggerType = TriggerType.EventTrigger, MaxResultCount = 1000 }));
+            var row = Assert.Single(list.Items, x => x.Id == triggerId);
+            Assert.Equal(EventCode.DoorForced, row.EventCode);
+            Assert.Equal(door.DeviceUid, row.DeviceUid);
+            Assert.False(row.IsNewEntry);
+        }
+
+        [Fact]
+        public async Task Weekly_trigger_without_days_is_refused()
+        {
+            var automationId = await MakeAutomation();
+            var service = Resolve<IWmsAutomationTriggersAppService>();
+
+            await Assert.ThrowsAsync<AbpValidationException>(() => InUnitOfWork(() => service.CreateOrEdit(new CreateOrEditAutomationTriggerDto
+            {
+                AutomationId = automationId, TriggerType = TriggerType.Time, RepeatType = RepeatType.Weekly, SpecificDaysOfWeek = 0
+            })));
+            Assert.False(UsingDbContext(db => db.AutomationTriggers.Any(t => t.AutomationId == automationId)));
+        }
+
+        [Fact]
+        public async Task Email_action_is_added_and_listed_with_its_recipient()
+        {
+            var automationId = await MakeAutomation();
+            var service = Resolve<IWmsAutomationActionsAppService>();
+
+            var actionId = await InUnitOfWork(() => service.CreateOrEdit(new CreateOrEditAutomationActionDto
+            {
+                AutomationId = automationId, ControlCommand = ControlCommand.SendEmail, Email = "guard@example.com"
+            }));
+
+            var list = await InUnitOfWork(() => service.GetAll(new GetAutomationTrigger { AutomationId = automationId, MaxResultCount = 1000 }));
+            var row = Assert.Single(list.Items);
+            Assert.Equal(actionId, row.Id);
+            Assert.Equal(ControlCommand.SendEmail, row.ControlCommand);
+            Assert.Equal("guard@example.com", row.Email);
+        }
+
+        private Task<int> MakeAutomation() =>
+            InUnitOfWork(() => Resolve<IWmsAutomationsAppService>().CreateOrEdit(new CreateOrEditAutomationDto { Name = UniqueName("Automation"), Enabled = true }));
+    }
+}

@@ -1,0 +1,43 @@
+using System.Threading.Tasks;
+using quadavan.Entities;
+using quadavan.Entities.ExternalAPIs;
+using quadavan.LordaVo;
+using quadavan.LordaVo.ExternalAPIs;
+using quadavan.ServiceCore.Shared;
+using Xunit;
+
+namespace quadavan.Tests.Application.Events
+{
+    /// <summary>
+    /// The external API (LordavoExternalAPIs) and the third-party API (Lordavo3rdPartyAppService): a key
+    /// is taken only from an API operator, and the API answers only a registered one.
+    /// </summary>
+    [Collection(ApplicationDatabaseCollection.Name)]
+    public class ExternalApisTests : EventsTestBase
+    {
+        [Fact]
+        public async Task Registering_a_key_as_an_operator_who_is_no_api_user_is_refused()
+        {
+            var apiKey = UniqueName("key");
+            UsingDbContext(db =>
+            {
+                db.Devices.Add(new Device { TenantId = 1, Type = DeviceType.ActiveApiDevice, Name = "Api", Identity = apiKey, Enabled = true });
+                return 0;
+            });
+
+            var result = await InUnitOfWork(() => Resolve<ILordavoExternalAPIs>().RegisterApiKey(new RegisterApiInput { ApiKey = apiKey }));
+
+            Assert.Equal(ErrorCode.InvalidApiUser, result);
+        }
+
+        [Fact]
+        public async Task Third_party_api_refuses_an_operator_without_a_registered_key()
+        {
+            var door = MakeDevice(DeviceType.Door, UniqueName("Door"));
+
+            var refused = await Assert.ThrowsAsync<LordavoException>(() =>
+                InUnitOfWork(() => Resolve<Lordavo3rdPartyAppService>().GetDeviceStatusByUid(door.DeviceUid)));
+            Assert.Equal(401, refused.Code);
+        }
+    }
+}

@@ -1,0 +1,41 @@
+using System.Linq;
+using System.Threading.Tasks;
+using Abp.Application.Services.Dto;
+using Abp.Runtime.Validation;
+using quadavan.Entities;
+using quadavan.Entities.Dtos;
+using Xunit;
+
+namespace quadavan.Tests.Application.Regions
+{
+    [Collection(ApplicationDatabaseCollection.Name)]
+    public class RegionsTests : RegionsGroupTestBase
+    {
+        [Fact]
+        public async Task Created_region_is_listed_and_read_back()
+        {
+            var service = Resolve<IWmsRegionsAppService>();
+            var name = NewName("Region");
+
+            var id = await service.CreateOrEdit(new CreateOrEditRegionDto { Name = name, Notes = "north wing" });
+
+            var list = await service.GetAll(new GetAllWmsCommonsInput { Filter = name });
+            var listed = Assert.Single(list.Items);
+            Assert.Equal(id, listed.Id);
+            Assert.Equal("north wing", listed.Notes);
+            var edit = await service.GetRegionForEdit(new EntityDto(id));
+            Assert.Equal(name, edit.Region.Name);
+        }
+
+        [Fact]
+        public async Task Region_without_a_name_is_refused()
+        {
+            var service = Resolve<IWmsRegionsAppService>();
+            var notes = NewName("Nameless");
+
+            await Assert.ThrowsAsync<AbpValidationException>(() => service.CreateOrEdit(new CreateOrEditRegionDto { Name = "", Notes = notes }));
+
+            Assert.False(UsingDbContext(db => db.Regions.Any(r => r.Notes == notes)));
+        }
+    }
+}
