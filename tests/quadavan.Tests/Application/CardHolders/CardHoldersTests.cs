@@ -1,0 +1,197 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using Abp.Application.Services.Dto;
+using Abp.Domain.Uow;
+using Abp.Runtime.Validation;
+using Microsoft.EntityFrameworkCore;
+using quadavan.Entities;
+using quadavan.Entities.Dtos;
+using quadavan.LordaVo;
+using quadavan.LordaVo.ExternalAPIs;
+using quadavan.ServiceCore.Shared;
+using Xunit;
+
+namespace quadavan.Tests.Application.CardHolders
+{
+    /// <summary>
+    /// Card holders as the web client and the external API drive them: create, edit, list, delete, custom field
+    /// values, the card holder maintenance settings, and the external card holder API's registration check.
+    /// </summary>
+    [Collection(ApplicationDatabaseCollection.Name)]
+    public class CardHoldersTests : ApplicationTestBase
+    {
+        private IWmsCardHoldersAppService Service => Resolve<IWmsCardHoldersAppService>();
+
+        [Fact]
+        public async Task Created_card_holder_is_read_for_edit()
+        {
+            var departmentId = MakeDepartment();
+            var name = UniqueName();
+
+            var id = await Create(name, departmentId);
+
+            var edit = await InUnitOfWork(() => Service.GetCardHolderForEdit(new EntityDto(id)));
+            Assert.Equal(name, edit.CardHolderDto.LastName);
+            Assert.Equal("Ann", edit.CardHolderDto.FirstName);
+            Assert.Equal(departmentId, edit.CardHolderDto.DepartmentId);
+        }
+
+        [Fact]
+        public async Task Edited_card_holder_keeps_the_new_name()
+        {
+            var departmentId = MakeDepartment();
+            var id = await Create(UniqueName(), departmentId);
+            var newName = UniqueName();
+
+            await InUnitOfWork(() => Service.CreateOrEdit(new CreateOrEditCardHolderDto
+            {
+                CardHolderDto = new CardHolderEdit { Id = id, LastName = newName, FirstName = "Bea", DepartmentId = departmentId }
+            }));
+
+            var stored = UsingDbContext(db => db.CardHolders.IgnoreQueryFilters().Single(c => c.Id == id));
+            Assert.Equal(newName, stored.LastName);
+            Assert.Equal("Bea", stored.FirstName);
+        }
+
+        [Fact]
+        public async Task List_finds_the_card_holder_by_name()
+        {
+            var departmentId = MakeDepartment();
+            var name = UniqueName();
+            var id = await Create(name, departmentId);
+
+            var page = await InUnitOfWork(() => Service.GetAll(new GetAllWmsCommonsInput { Filter = name }));
+
+            var row = Assert.Single(page.Items);
+            Assert.Equal(id, row.Id);
+            Assert.Equal(1, page.TotalCount);
+        }
+
+        [Fact]
+        public async Task Deleted_card_holder_leaves_the_list()
+        {
+            var name = UniqueName();
+            var id = await Create(name, MakeDepartment());
+
+            await InUnitOfWork(() => Service.Delete(new EntityDto(id)));
+
+            var page = await InUnitOfWork(() => Service.GetAll(new GetAllWmsCommonsInput { Filter = name }));
+            Assert.Empty(page.Items);
+            Assert.True(UsingDbContext(db => db.CardHolders.IgnoreQueryFilters().Single(c => c.Id == id).IsDeleted));
+        }
+
+        [Fact]
+        public async Task Custom_field_value_is_stored_and_read_back()
+        {
+            var fieldId = UsingDbContext(db =>
+            {
+                var field = new CustomField { TenantId = 1, CustomType = CustomDataType.Text };
+                db.Set<CustomField>().Add(field);
+                db.SaveChanges();
+                return field.Id;
+            });
+
+            var id = await InUnitOfWork(() => Service.CreateOrEdit(new CreateOrEditCardHolderDto
+            {
+                CardHolderDto = new CardHolderEdit
+                {
+                    LastName = UniqueName(),
+                    DepartmentId = MakeDepartment(),
+                    UserDefinedDataDtos = new List<UserDefinedDataDto> { new UserDefinedDataDto { Id = fieldId, Text = "Blue" } }
+                }
+            }));
+
+            var edit = await InUnitOfWork(() => Service.GetCardHolderForEdit(new EntityDto(id)));
+            var value = Assert.Single(edit.CardHolderDto.UserDefinedDataDtos);
+            Assert.Equal(fieldId, value.Id);
+            Assert.Equal("Blue", value.Text);
+        }
+
+        [Fact]
+        public async Task Maintenance_settings_are_saved_and_read_for_edit()
+        {
+            UsingDbContext(db =>
+            {
+                if (!db.Devices.IgnoreQueryFilters().Any(d => d.Type == DeviceType.System && d.TenantId == 1))
+                {
+                    db.Devices.Add(new Device { TenantId = 1, Type = DeviceType.System, Name = "System" });
+                }
+
+                return 0;
+            });
+            var service = Resolve<ICardholderMaintenanceAppService>();
+
+            await InUnitOfWork(() => service.CreateOrEdit(new CreateOrEditCardholderMaintenanceDto
+            {
+                AutoVoid = true,
+                InactivityWarningAfter = 10,
+                AutoExpireAfter = 20
+            }));
+
+            var settings = await InUnitOfWork(() => service.GetCardholderMaintenanceForEdit((int)SystemSubtype.CardholderMaintenance));
+            Assert.True(settings.AutoVoid);
+            Assert.Equal(10, settings.InactivityWarningAfter);
+            Assert.Equal(20, settings.AutoExpireAfter);
+        }
+
+        [Fact]
+        public async Task External_api_refuses_a_user_without_a_registered_api_key()
+        {
+            var api = Resolve<ILordavoCardHoldersAppService>();
+
+            var refused = await Assert.ThrowsAsync<LordavoException>(() =>
+                InUnitOfWork(() => api.GetCardholders(new GetAllCommonsInput())));
+            Assert.Equal(401, refused.Code);
+        }
+
+        [Fact]
+        public async Task Card_holder_with_an_unknown_department_is_refused()
+        {
+            var name = UniqueName();
+
+            await Assert.ThrowsAsync<AbpValidationException>(() => InUnitOfWork(() => Service.CreateOrEdit(new CreateOrEditCardHolderDto
+            {
+                CardHolderDto = new CardHolderEdit { LastName = name, DepartmentId = int.MaxValue }
+            })));
+
+            Assert.False(UsingDbContext(db => db.CardHolders.IgnoreQueryFilters().Any(c => c.LastName == name)));
+        }
+
+        private Task<int> Create(string lastName, int departmentId) =>
+            InUnitOfWork(() => Service.CreateOrEdit(new CreateOrEditCardHolderDto
+            {
+                CardHolderDto = new CardHolderEdit { LastName = lastName, FirstName = "Ann", DepartmentId = departmentId }
+            }));
+
+        private int MakeDepartment() => UsingDbContext(db =>
+        {
+            var department = new Department { TenantId = 1, Name = UniqueName() };
+            db.Departments.Add(department);
+            db.SaveChanges();
+            return department.Id;
+        });
+
+        private static string UniqueName() => "Test " + Guid.NewGuid().ToString("N").Substring(0, 8);
+
+        private async Task InUnitOfWork(Func<Task> action)
+        {
+            using (var uow = Resolve<IUnitOfWorkManager>().Begin())
+            {
+                await action();
+                await uow.CompleteAsync();
+            }
+        }
+
+        private async Task<T> InUnitOfWork<T>(Func<Task<T>> action)
+        {
+            using (var uow = Resolve<IUnitOfWorkManager>().Begin())
+            {
+                var result = await action();
+                await uow.CompleteAsync();
+                return result;
+            }
+        }
+    }
+}
