@@ -4,5 +4,8 @@
 set -euo pipefail
 cd "$(dirname "$0")/.."
 bash scripts/setup-services.sh
-dotnet test quadavan.sln
+# The app service tests run in a process of their own: each of their bootstraps leaves the services it made
+# (report, video) listening on RabbitMQ, which would take the requests of the services' own tests.
+dotnet test quadavan.sln --filter "FullyQualifiedName!~quadavan.Tests.Application."
+dotnet test quadavan.sln --no-build --filter "FullyQualifiedName~quadavan.Tests.Application."
 bash scripts/test-serverstatus.sh
