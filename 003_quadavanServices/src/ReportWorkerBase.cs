@@ -72,7 +72,7 @@ abstract partial class ReportWorkerBase : IReportHandler
         var generatorName = string.IsNullOrEmpty(_reportGeneratorName) ? "LordaVo" : _reportGeneratorName;
         // The localization key is the enum name. The same localized text also becomes the PDF file
         // name before ".pdf".
-        var reportName = _localizationSource.GetString($"{reportType}");
+        var reportName = _localizationSource.GetString(reportType.DeclaredName());
 
         string fileToken = null;
         string fileName = null;
@@ -334,7 +334,7 @@ abstract partial class ReportWorkerBase : IReportHandler
     /// </summary>
     public async Task<FileDto> ExportToFile(List<CardholderDeviceAccess> records)
     {
-        var reportNameKey = $"{ReportType.CardholderDeviceAccess}";
+        var reportNameKey = nameof(ReportType.CardholderDeviceAccessReport);
         var reportName = _localizationSource.GetString(reportNameKey);
         var filename = "CardholderDeviceAccessReport.xlsx";
         var items = new List<Dictionary<string, object>>();
@@ -364,7 +364,7 @@ abstract partial class ReportWorkerBase : IReportHandler
     /// </summary>
     public async Task<FileDto> ExportToFile(List<CardholdersInMellalio> records)
     {
-        var reportNameKey = $"{ReportType.CardholdersInMellalio}";
+        var reportNameKey = nameof(ReportType.CardholderInMellalioReport);
         var reportName = _localizationSource.GetString(reportNameKey);
         var filename = "CardholderInMellalioReport.xlsx";
         var items = new List<Dictionary<string, object>>();
@@ -389,7 +389,7 @@ abstract partial class ReportWorkerBase : IReportHandler
     
     public async Task<FileDto> ExportToFile(List<CredentialForViewDto> records)
     {
-        var reportNameKey = $"{ReportType.AssignedCredential}";
+        var reportNameKey = nameof(ReportType.AssignedCredentialReport);
         var reportName = _localizationSource.GetString(reportNameKey);
         var filename = "AssignedCredentialReport" + ".xlsx";
         var items = new List<Dictionary<string, object>>();
@@ -475,7 +475,7 @@ abstract partial class ReportWorkerBase : IReportHandler
 
     public async Task<FileDto> ExportToFile(List<InactiveCardholder> records)
     {
-        var reportNameKey = $"{ReportType.InactiveCardholders}";
+        var reportNameKey = nameof(ReportType.InactiveCardholderReport);
         var reportName = _localizationSource.GetString(reportNameKey);
         var filename = "InactiveCardholderReport" + ".xlsx";
         var items = new List<Dictionary<string, object>>();
@@ -580,7 +580,7 @@ abstract partial class ReportWorkerBase : IReportHandler
                 },
                 {
                     _localizationSource.GetString("DeviceType"),
-                    _localizationSource.GetString($"{historyLog.HistoryLog.DeviceType}")
+                    _localizationSource.GetString(historyLog.HistoryLog.DeviceType.DeclaredName())
                 },
                 { _localizationSource.GetString("DeviceName"), historyLog.HistoryLog.DeviceName },
                 { _localizationSource.GetString("DeviceNumber"), historyLog.HistoryLog.DeviceAddress },

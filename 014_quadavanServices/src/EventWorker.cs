@@ -167,7 +167,7 @@ namespace quadavan.Services
         private void PrepareOperatorEventInfo(EventCosInfo eventInfo)
         {
             var deviceType = GetDeviceType(eventInfo.DeviceUid);
-            var typeResx = _localizationSource.GetString($"{deviceType}");
+            var typeResx = _localizationSource.GetString(deviceType.DeclaredName());
             // The "?? \"\"" applies only when ParentUid is empty. With a parent, the result is,
             // for example, "Door: <parentUid>".
             eventInfo.EventInfoData.DeviceInfo = !string.IsNullOrEmpty(eventInfo.ParentUid) ? typeResx + ": " + eventInfo.ParentUid : typeResx ?? "";
@@ -214,7 +214,7 @@ namespace quadavan.Services
                     eventInfo.DeviceUid.GetDeviceNumber() == 0)
                 {
                     deviceUid = UidHelper.BuildDeviceUid(DeviceType.Controller, 0, eventInfo.DeviceUid.GetControllerId());
-                    var devString = _localizationSource.GetString($"{deviceType}");
+                    var devString = _localizationSource.GetString(deviceType.DeclaredName());
                     eventInfo.EventInfoData.OtherInfo = devString + " " + eventInfo.EventInfoData.OtherInfo;
                 }
                 

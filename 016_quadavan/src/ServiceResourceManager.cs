@@ -76,7 +76,7 @@ namespace quadavan
                 if (deviceType > DeviceType.NotifyMobileProgress && !extraCCats.Contains(deviceType)) continue;
 
                 // Load commands of device and category
-                var resourceRoot = $"{deviceType}";
+                var resourceRoot = deviceType.DeclaredName();
                 var str = ResourceAccessor.Instance.GetString(resourceRoot);
                 // A device type with no resource gets no command entry, and GetCommandList returns
                 // null for it.
@@ -106,7 +106,7 @@ namespace quadavan
                         // example, category permission "P" and command
                         // RemoteAccessControllerUpdate give "P.RemoteAccessControllerUpdate".
                         string overridePermission = cmd.OverridePermission != null ? cmd.OverridePermission : permission;
-                        SupportCommandInfo commandInfo = new SupportCommandInfo { CommandText = cmd.ControlCommand.ToString(), Permission = overridePermission + "." + cmd.ControlCommand.ToString(), ControlCommand = cmd.ControlCommand };
+                        SupportCommandInfo commandInfo = new SupportCommandInfo { CommandText = cmd.ControlCommand.DeclaredName(), Permission = overridePermission + "." + cmd.ControlCommand.DeclaredName(), ControlCommand = cmd.ControlCommand };
 
                         if (cmd.ExtraParameters != null)
                         {
@@ -115,7 +115,7 @@ namespace quadavan
                             {
                                 // Mutates the deserialized parameter objects, setting ResourceText
                                 // to the enum name.
-                                parameter.ResourceText = parameter.ActionParameterType.ToString();
+                                parameter.ResourceText = parameter.ActionParameterType.DeclaredName();
                                 // A MaxInputLength of 0 means it was absent from the resource, and
                                 // it defaults to 256. Report parameters below get no such default.
                                 if (parameter.MaxInputLength == 0)
@@ -229,7 +229,7 @@ namespace quadavan
 
             foreach (var item in reportTemplate.ReportTemplateList)
             {
-                var name = item.ReportType.ToString();
+                var name = item.ReportType.DeclaredName();
                 var info = new ReportTemplateInfo
                 {
                     ReportType = item.ReportType,
@@ -241,7 +241,7 @@ namespace quadavan
                     info.Parameters = new List<ActionParameter>();
                     foreach (var parameter in item.Parameters)
                     {
-                        parameter.ResourceText = parameter.ActionParameterType.ToString();
+                        parameter.ResourceText = parameter.ActionParameterType.DeclaredName();
                         info.Parameters.Add(parameter);
                     }
                 }

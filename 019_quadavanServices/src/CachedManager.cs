@@ -192,7 +192,7 @@ namespace quadavan.Services
                 // null and is skipped.
                 if (deviceType <= DeviceType.AlarmArea || specialTypes.Contains(deviceType))
                 {
-                    var result = ((ResourceManager)ResourceAccessor.Instance).GetString($"{deviceType}");
+                    var result = ((ResourceManager)ResourceAccessor.Instance).GetString(deviceType.DeclaredName());
                     if (result != null) {
                         var cat = JsonSerializer.Deserialize<ComputerCategoryJson>(result, options);
                         if (cat.EventList != null) {

@@ -403,7 +403,7 @@ namespace quadavan.DeviceControls
                 {
                     updateAction.UserId = input.UserId;
                     updateAction.TenantId = input.TenantId;
-                    updateAction.CommandText = L($"C{updateAction.ControlCommand}");
+                    updateAction.CommandText = L($"C{updateAction.ControlCommand.DeclaredName()}");
 
                     var res = await CommonDeviceControl(updateAction);
                     // Only the first device's response is returned. If there are no devices, the

@@ -333,7 +333,7 @@ namespace quadavan.DeviceControls
                 {
                     deviceAction.UserId = userId;
                     deviceAction.TenantId = AbpSession.TenantId;
-                    deviceAction.CommandText = L($"C{deviceAction.ControlCommand}");
+                    deviceAction.CommandText = L($"C{deviceAction.ControlCommand.DeclaredName()}");
 
                     // Send command, and skip permission and extra parameters check
                     await _deviceControlAppService.CommonDeviceControl(deviceAction);

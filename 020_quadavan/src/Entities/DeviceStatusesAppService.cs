@@ -44,52 +44,38 @@ namespace quadavan.Entities
             //if allowed region filtering is not applied, get allowed region ids from logged in user.
             if (input.AllowedRegionIds == null)
                 regionIdList = await _servicePermissionManager.GetAllowedRegionIds(AbpSession);
-            var statusInfos = await StatusServiceClient.GetDeviceStatusesAsync(input, AbpSession.ToUserIdentifier());
+            else
+                regionIdList = input.AllowedRegionIds.ToList();
+            var statusInfos = (await _deviceStatusRepository.GetAll().Where(x => input.DeviceUids.Contains(x.StatusUid)).ToListAsync()).GroupBy(x => x.StatusUid).ToList();
 
             if (statusInfos != null && statusInfos.Count > 0)
             {
-                var dvInfos = _deviceRepository.GetAll().Where(x => statusInfos.Select(x => x.uid).Contains(x.DeviceUid)).Select(p => new
+                var dvInfos = _deviceRepository.GetAll().Where(x => statusInfos.Select(x => x.Key).Contains(x.DeviceUid)).Select(p => new
                 {
                     p.Id,
                     p.DeviceUid,
                     p.Name,
                     p.RegionId,
-                    p.AutoStatus,
-                    p.Model,
-                    p.IPAddress,
-                    p.PortNumber,
-                    p.OemCode,
-                    p.LastConnectedTime,
-                    p.LastOffTime
+                    p.Model
                 }).ToList();
                 if(regionIdList.Count > 0)
-                    dvInfos = dvInfos.Where(x=>regionIdList.Contains(x.RegionId)).ToList();
+                    dvInfos = dvInfos.Where(x=>!x.RegionId.HasValue || regionIdList.Contains(x.RegionId.Value)).ToList();
                 foreach (var dv in dvInfos)
                 {
-                    var sts = statusInfos.FirstOrDefault(x => x.uid == dv.DeviceUid);
+                    var sts = statusInfos.FirstOrDefault(x => x.Key == dv.DeviceUid);
                     if (sts != null)
                     {
                         var devStatus = new DeviceStatusesDto();
                         devStatus.DeviceUid = dv.DeviceUid;
                         devStatus.Name = dv.Name;
-                        devStatus.Model = dv.Model;
-                        devStatus.IPAddress = dv.IPAddress;
-                        devStatus.PortNumber = dv.PortNumber;
-                        devStatus.OemCode = dv.OemCode;
-                        devStatus.LastConnectedTime = dv.LastConnectedTime;
-                        devStatus.LastOffTime = dv.LastOffTime;
-                        devStatus.Statuses = sts.items.Select(item => new StatusDto()
+                        devStatus.Model = (short?)dv.Model;
+                        devStatus.Statuses = sts.Select(item => new StatusDto()
                         {
-                            EventCode = item.status,
-                            EventCategoryId = item.eventCategoryId,
-                            AttributeId = item.attributeId,
-                            DoorId = item.doorId,
-                            TimeStamp = item.timestamp,
-                            DoorNo = "",
-                            StatusText = item.resourceText,
-                            Comment = item.event_name
+                            EventCode = item.EventCode,
+                            StatusText = L(item.ResourceText)
                         }
                         ).ToList();
+#if false // alarm statuses of an auto-status device: Device.AutoStatus, AlarmHeader.DeviceUid/IsResolved/AlarmCategoryId/Title/DoorId, AlarmTransaction.AlarmCategoryId/Details/EventDetailId, EventCategory.DeviceType, EventCategoryEnum and StatusDto.EventCategoryId/AttributeId/DoorId/DoorNo/Comment, which nothing has
                         if (dv.AutoStatus)
                         {
                             var alarms = _alarmRepository.GetAll().Where(x => x.DeviceUid == dv.DeviceUid && !x.IsResolved)
@@ -143,6 +129,7 @@ namespace quadavan.Entities
                                 devStatus.Statuses.Add(statusItem);
                             }
                         }
+#endif
                         devStatuses.Add(devStatus);
                     }
 
@@ -164,7 +151,7 @@ namespace quadavan.Entities
             var devStatus = new DeviceStatusesDto();
             devStatus.DeviceUid = uid;
             devStatus.Name = dev.Name;
-            devStatus.Model = dev.Model;
+            devStatus.Model = (short?)dev.Model;
             var statuses = await _deviceStatusRepository.GetAll().Where(x=>x.StatusUid == uid)
                 .Select(status => new StatusDto()
                 {

@@ -85,7 +85,7 @@ namespace quadavan.Entities
                     output.InstallationId = installationId;
                     foreach (var module in output.Modules)
                     {
-                        module.Name = L(module.ModuleType.ToString());
+                        module.Name = L(module.ModuleType.DeclaredName());
                     }
                     output.LicenseExpired = output.LicenseExpiry < DateTime.Now;
                     output.LicenseInvalid = output.LicenseExpired;
@@ -179,7 +179,7 @@ namespace quadavan.Entities
                     if (int.TryParse(module.Value, out int iCount) &&
                         module.ModuleType != ModuleType.AdvancedFinance)
                     {
-                        string moduleName = L($"{module.ModuleType}");
+                        string moduleName = L(module.ModuleType.DeclaredName());
                         // These two modules are on/off flags: any positive count shows as Yes, and
                         // zero or a negative count shows as No.
                         if (module.ModuleType == ModuleType.VideoAuditTrail)

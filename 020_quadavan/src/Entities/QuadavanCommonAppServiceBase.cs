@@ -589,7 +589,7 @@ namespace quadavan.Entities
                             && deviceType != DeviceType.DoorService && deviceType != DeviceType.EventDispatchService 
                             && deviceType != DeviceType.ListenerService && deviceType != DeviceType.NotificationService)
                         {
-                            var deviceTypeValue = L(deviceType.ToString());
+                            var deviceTypeValue = L(deviceType.DeclaredName());
                             if (deviceTypeValue.Contains(input.Filter, StringComparison.OrdinalIgnoreCase))
                             {
                                 filteredDeviceTypes.Add(deviceType);

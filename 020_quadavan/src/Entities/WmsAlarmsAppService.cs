@@ -64,7 +64,7 @@ namespace quadavan.Entities
                         // Matching uses the localized display name, not the enum name, so a filter
                         // matches the text the user sees. It is a case-insensitive substring test.
                         // An empty or whitespace filter yields an empty list.
-                        if (L(t.ToString()).Contains(filter, StringComparison.OrdinalIgnoreCase)) 
+                        if (L(t.DeclaredName()).Contains(filter, StringComparison.OrdinalIgnoreCase)) 
                         {
                             types.Add(t); 
                         }

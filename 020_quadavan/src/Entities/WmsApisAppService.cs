@@ -133,7 +133,7 @@ namespace quadavan.Entities
 		{
 			using (var db = quadavanServiceDbContext.CreateDbContext())
 			{
-				var mapItemsIds = await db.CustomMaps.Where(x => (int)x.MapType == (int)CustomMapType.InProgress && x.PrimaryId == _userId).Select(x => x.ItemId)
+				var mapItemsIds = await db.CustomMaps.Where(x => (int)x.MapType == (int)MappingType.InprogressPanelList && x.PrimaryId == _userId).Select(x => x.ItemId)
 					.ToListAsync();
 				var mapList = new List<int>();
 				foreach (var id in mapItemsIds)
@@ -156,7 +156,7 @@ namespace quadavan.Entities
 						await db.SaveChangesAsync();
 					}
 				}
-				await db.Database.ExecuteSqlInterpolatedAsync($"delete from UmsCustomMap where PrimaryId = {_userId} and MapType = {(int)CustomMapType.InProgress}");
+				await db.Database.ExecuteSqlInterpolatedAsync($"delete from UmsCustomMap where PrimaryId = {_userId} and MapType = {(int)MappingType.InprogressPanelList}");
 				await db.SaveChangesAsync();
 			}
 		}

@@ -293,7 +293,7 @@ namespace quadavan.Entities
         {
             return new UsageInfo
             {
-                FormName = L(item.Type.ToString()),
+                FormName = L(item.Type.DeclaredName()),
                 FieldName = L(fieldName),
                 Address = item.Address.GetValueOrDefault(),
                 Description = item.Name

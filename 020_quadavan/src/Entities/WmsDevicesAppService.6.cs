@@ -659,8 +659,7 @@ namespace quadavan.Entities
                         .WhereIf(
                             input.SiteIdFilter != null,
                                 z => z.SiteId == input.SiteIdFilter)
-                        .OrderBy(input.Sorting ?? "DeviceUid asc")
-                        .Skip(input.SkipCount).Take(input.MaxResultCount);
+                        .OrderBy(input.Sorting ?? "DeviceUid asc");
 
                     var queryF1Final = queryFie
                            .Select(x => new DeviceDto
@@ -761,8 +760,7 @@ namespace quadavan.Entities
                                 z => z.SiteId == input.SiteIdFilter);
 
                     queryFinal = queryFinal
-                        .OrderBy(input.Sorting ?? "DeviceUid asc")
-                       .Skip(input.SkipCount).Take(input.MaxResultCount);
+                        .OrderBy(input.Sorting ?? "DeviceUid asc");
 
                     var queryFinalFinal = queryFinal.Select(x => new DeviceDto
                     {

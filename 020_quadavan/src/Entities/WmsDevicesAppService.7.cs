@@ -140,7 +140,7 @@ public partial class WmsDevicesAppService : quadavanOperationListAppServiceBase<
             item.SupportCommands = new List<SupportCommandInfo>();
             foreach (var cmd in supportCmds)
             {
-                item.SupportCommands.Add(new SupportCommandInfo() { CommandText = $"{cmd.ControlCommand}", ControlCommand = cmd.ControlCommand });
+                item.SupportCommands.Add(new SupportCommandInfo() { CommandText = cmd.ControlCommand.DeclaredName(), ControlCommand = cmd.ControlCommand });
             }
             // The adjustments run in order. Door groups get KeepOpen after the service's commands,
             // and Appliance rows end with no commands at all.

@@ -595,7 +595,7 @@ namespace quadavan.Entities
                     filterTrueFalse = false;
                 foreach (T eventCode in Enum.GetValues(typeof(T)))
                 {
-                    if (L("E" + eventCode).Contains(Filter, StringComparison.OrdinalIgnoreCase))
+                    if (L("E" + (eventCode as Enum).DeclaredName()).Contains(Filter, StringComparison.OrdinalIgnoreCase))
                     {
                         listOfEnums.Add(eventCode);
                     }

@@ -95,19 +95,19 @@ namespace quadavan.Entities
         public const MELLALIOMapType Secondary = MELLALIOMapType.UAG;
     }
 
-    /// <summary>Per-user CustomMap rows of the holiday lists (numbers after CustomMapType's).</summary>
+    /// <summary>Per-user CustomMap rows of the holiday lists (the in-progress rows and the list-type row).</summary>
     public static class CustomMapTypes
     {
-        public const MappingType HolidayIdMap = (MappingType)320;
+        public const MappingType HolidayIdMap = MappingType.InprogressPanelList;
     }
 
     public static class CustomFieldType
     {
-        public const MappingType AssignedToHoliday = (MappingType)321;
+        public const MappingType AssignedToHoliday = MappingType.InprogressPanelList;
     }
 
     public static class DeviceMapType
     {
-        public const MappingType LinksControllers = (MappingType)322;
+        public const MappingType LinksControllers = MappingType.DeviceInitialisationList;
     }
 }

@@ -22,8 +22,9 @@ namespace quadavan.Entities
         public string ConfigData { get; set; }
 
         /// <summary>
-        /// Version of the ConfigData layout; the parser of that version reads it (null: the current one).
+        /// Version of the ConfigData layout; the parser of that version reads it. 0, the current one, unless
+        /// set (none of the 47 places that make a config sets it, and the readers take Version.Value).
         /// </summary>
-        public int? Version { get; set; }
+        public int? Version { get; set; } = 0;
     }
 }

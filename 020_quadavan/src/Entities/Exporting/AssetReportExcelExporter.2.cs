@@ -39,7 +39,7 @@ namespace quadavan.Entities.Exporting
         /// </summary>
         public async Task<FileDto> ExportToFile(List<AssetReportDto> records)
         {
-            var ReportName = L($"{ReportType.AssetReport}");
+            var ReportName = L(nameof(ReportType.AssetReport));
 
             string fileName = "AssetReport.xlsx";
 

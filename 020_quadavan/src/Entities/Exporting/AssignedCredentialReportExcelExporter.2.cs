@@ -38,7 +38,7 @@ namespace quadavan.Entities.Exporting
         /// </summary>
         public async Task<FileDto> ExportToFile(List<CredentialForViewDto> records)
         {
-            var ReportName = L($"{ReportType.AssignedCredentialReport}");
+            var ReportName = L(nameof(ReportType.AssignedCredentialReport));
 
             string fileName = "AssignedCredentialReport.xlsx";
 

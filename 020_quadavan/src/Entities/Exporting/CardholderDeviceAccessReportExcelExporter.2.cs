@@ -38,7 +38,7 @@ namespace quadavan.Entities.Exporting
         /// </summary>
         public async Task<FileDto> ExportToFile(List<CardholderDeviceAccess> records)
         {
-            var ReportName = L($"{ReportType.CardholderDeviceAccess}");
+            var ReportName = L(nameof(ReportType.CardholderDeviceAccessReport));
 
             string fileName = "CardholderDeviceAccessReport.xlsx";
 

@@ -61,7 +61,7 @@ namespace quadavan.Entities.Exporting
                 {
                     { L("SystemTime"), item.HistoryLog.CreationTime.ToString("dd/MM/yyyy", new CultureInfo("en-AU") ) },
                     { L("DeviceTime"), item.HistoryLog.DeviceTime?.ToString("dd/MM/yyyy", new CultureInfo("en-AU") ) },
-                    { L("DeviceType"), L($"{item.HistoryLog.DeviceType}") },
+                    { L("DeviceType"), L(item.HistoryLog.DeviceType.DeclaredName()) },
                     { L("DeviceName"), item.HistoryLog.DeviceName },
                     { L("DeviceNumber"), item.HistoryLog.DeviceAddress },
                     { L("EventDescription"), item.HistoryLog.EventDescription }

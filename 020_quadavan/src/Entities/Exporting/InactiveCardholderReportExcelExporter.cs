@@ -38,7 +38,7 @@ namespace quadavan.Entities.Exporting
         /// </summary>
         public async Task<FileDto> ExportToFile(List<InactiveCardholder> records)
         {
-            var ReportName = L($"{ReportType.InactiveCardholdersReport}");
+            var ReportName = L(nameof(ReportType.InactiveCardholderReport));
 
             string fileName = "InactiveCardholderReport.xlsx";
 

@@ -91,6 +91,43 @@ namespace quadavan.Tests.Application.Devices
         }
 
         [Fact]
+        public async Task List_counts_all_devices_beyond_the_page()
+        {
+            var controllerId = MakeController();
+            for (var address = 11; address <= 13; address++)
+            {
+                await Create(DeviceType.Relay, controllerId, address, UniqueName());
+            }
+
+            var page = await InUnitOfWork(() => Service.GetAll(new GetWmsDevicesInput
+            {
+                DeviceTypeFilter = DeviceType.Relay, ParentIdFilter = controllerId, MaxResultCount = 2
+            }));
+            Assert.Equal(2, page.Items.Count);
+            Assert.Equal(3, page.TotalCount);
+        }
+
+        [Fact]
+        public async Task Saved_panel_options_are_read_back_for_edit()
+        {
+            var controllerId = MakeController();
+
+            await InUnitOfWork(() => Service.CreateOrEditControllerConfig(new CreateOrEditControllerConfigDto
+            {
+                Id = controllerId, Type = DeviceType.AutoResetOptions,
+                ConfigData = JsonSerializer.Serialize(new AutoResetData { AutoResetTime = 12, AlarmGroup = 3 })
+            }));
+
+            var edit = await InUnitOfWork(() => Service.GetControllerConfigForEdit(new GetConfigForEditInput
+            {
+                Id = controllerId, DeviceType = DeviceType.PanelOptions
+            }));
+            var options = Assert.IsType<AllPanelOptionsData>(edit.Device.ConfigData);
+            Assert.Equal(12, options.AutoReset.AutoResetTime);
+            Assert.Equal(3, options.AutoReset.AlarmGroup);
+        }
+
+        [Fact]
         public async Task Second_door_at_the_same_address_is_refused()
         {
             var controllerId = MakeController();

@@ -1,6 +1,8 @@
+using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Abp.Runtime.Validation;
+using Microsoft.EntityFrameworkCore;
 using quadavan.Entities;
 using quadavan.Entities.Dtos;
 using quadavan.ServiceCore.Shared;
@@ -77,6 +79,32 @@ namespace quadavan.Tests.Application.Events
             Assert.Equal(ControlCommand.SendEmail, row.ControlCommand);
             Assert.Equal("guard@example.com", row.Email);
         }
+
+        [Fact]
+        public async Task Selected_action_is_removed_by_the_batch_delete()
+        {
+            var automationId = await MakeAutomation();
+            var service = Resolve<IWmsAutomationActionsAppService>();
+            var actionId = await InUnitOfWork(() => service.CreateOrEdit(new CreateOrEditAutomationActionDto
+            {
+                AutomationId = automationId, ControlCommand = ControlCommand.SendEmail, Email = "guard@example.com"
+            }));
+            var list = Resolve<IListAppService>();
+            await InUnitOfWork(() => list.ClearSelection(DeviceType.Unknown));
+            await InUnitOfWork(() => list.UpdateSelection(new ListSelectionDto { ListItems = new List<ListItem> { new ListItem { Id = actionId, Checked = true } } }));
+
+            await InUnitOfWork(() => service.DeleteSelectedItems());
+
+            // The delete runs in the background once the request's unit of work has completed.
+            for (var i = 0; i < 100 && !IsDeleted(actionId); i++)
+            {
+                await Task.Delay(200);
+            }
+            Assert.True(IsDeleted(actionId));
+        }
+
+        private bool IsDeleted(int actionId) =>
+            UsingDbContext(db => db.AutomationActions.IgnoreQueryFilters().Single(a => a.Id == actionId).IsDeleted);
 
         private Task<int> MakeAutomation() =>
             InUnitOfWork(() => Resolve<IWmsAutomationsAppService>().CreateOrEdit(new CreateOrEditAutomationDto { Name = UniqueName("Automation"), Enabled = true }));
