@@ -478,7 +478,7 @@ namespace quadavan.Entities
 
                         //When we do device enrol log region map
                         await db.Database.ExecuteSqlRawAsync("insert into UmsRegionMap (MapType, PrimaryId, RegionId, CreationTime, CreatorUserId, LastModificationTime) values " +
-                                                             "({0}, {1}, {2}, {3}, {4}, {5})", (int)MappingType.Device, umsDevice.Id, umsDevice.RegionId, DateTime.Now, _userId, DateTime.Now);
+                                                             "({0}, {1}, {2}, {3}, {4}, {5})", (int)RegionMapType.Device, umsDevice.Id, umsDevice.RegionId, DateTime.Now, _userId, DateTime.Now);
 
                     }
                     // The id counts toward the batch even when no UhfReader or GallagherController
