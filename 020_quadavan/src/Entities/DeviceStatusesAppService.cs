@@ -75,7 +75,7 @@ namespace quadavan.Entities
                             StatusText = L(item.ResourceText)
                         }
                         ).ToList();
-#if false // alarm statuses of an auto-status device: Device.AutoStatus, AlarmHeader.DeviceUid/IsResolved/AlarmCategoryId/Title/DoorId, AlarmTransaction.AlarmCategoryId/Details/EventDetailId, EventCategory.DeviceType, EventCategoryEnum and StatusDto.EventCategoryId/AttributeId/DoorId/DoorNo/Comment, which nothing has
+#if false // alarm statuses of an auto-status device: nothing in the code holds Device.AutoStatus, an alarm header's category, title, door, details or date range (AlarmHeader has AlarmUid, AlarmState, AlarmData), AlarmTransaction.AlarmCategoryId/Details/EventDetailId, EventCategory.DeviceType or EventCategoryEnum
                         if (dv.AutoStatus)
                         {
                             var alarms = _alarmRepository.GetAll().Where(x => x.DeviceUid == dv.DeviceUid && !x.IsResolved)

@@ -576,7 +576,7 @@ namespace quadavan.Entities
                 }
             }
         }
-#if false // another data model (Sensei trace/safe custom field definitions, CardHolderEditCustomFieldDto, custom data tables no entity has); the copy built, which fills CustomFieldsInfo from the custom maps, is in src/quadavan.Application/Entities/WmsCardHoldersAppService.CustomFields.cs
+#if false // Sensei trace/safe custom field definitions (GetAllSenseiStoreCustomFieldDefinitions, GetListByMapType with CustomMapped labels), the Sensei trace data table and CardHolderForViewDto.CardHolderEdit.CustomFieldsList: nothing in the code holds them; the copy built, which fills CustomFieldsInfo from the custom maps, is in src/quadavan.Application/Entities/WmsCardHoldersAppService.CustomFields.cs
         /// <summary>
         /// All custom data rows that have a cardholder are loaded once, then filtered per item in
         /// memory. This avoids one query per cardholder.
@@ -666,60 +666,58 @@ namespace quadavan.Entities
             };
         }
 
-#if false // another data model (DefaultCustomdta and typed custom data tables no entity has); the copy built, on the custom maps, is in src/quadavan.Application/Entities/WmsCardHoldersAppService.CardPreview.cs
         /// <summary>
         /// The repository is chosen by the field's data type. An unknown type gives an empty
         /// result, while a known type with no row for this cardholder gives null.
         /// </summary>
         private async Task<CustomFieldData> GetPropertyFieldData(int cardHolderId, int customFieldId)
         {
-            switch (DefaultCustomdta.GetCustomType(customFieldId))
+            switch ((await _customFieldRepository.FirstOrDefaultAsync(customFieldId))?.CustomType)
             {
                 case CustomDataType.SingleChoice:
-                    return await (from a in _customDataChoiceRepository.GetAll()
-                                  where a.CardHolderId == cardHolderId && a.CustomFieldId == customFieldId
+                    return await (from a in _customMapRepository.GetAll()
+                                  where a.MapType == MappingType.Cardholder && a.PrimaryId == cardHolderId && a.ItemId == customFieldId
                                   select new CustomFieldData()
                                   {
-                                      Property1 = a.Value1,
-                                      Property2 = a.Value2,
+                                      Property1 = a.Text,
+                                      Property2 = a.Number.ToString(),
                                   }).FirstOrDefaultAsync();
                 case CustomDataType.Text:
-                    return await (from a in _customDataTextRepository.GetAll()
-                                  where a.CardHolderId == cardHolderId && a.CustomFieldId == customFieldId
+                    return await (from a in _customMapRepository.GetAll()
+                                  where a.MapType == MappingType.Cardholder && a.PrimaryId == cardHolderId && a.ItemId == customFieldId
                                   select new CustomFieldData()
                                   {
-                                      Property1 = a.Value1,
-                                      Property2 = a.Value2,
+                                      Property1 = a.Text,
+                                      Property2 = a.Number.ToString(),
                                   }).FirstOrDefaultAsync();
                 case CustomDataType.Numeric:
-                    return await (from a in _customDataNumericRepository.GetAll()
-                                  where a.CardHolderId == cardHolderId && a.CustomFieldId == customFieldId
+                    return await (from a in _customMapRepository.GetAll()
+                                  where a.MapType == MappingType.Cardholder && a.PrimaryId == cardHolderId && a.ItemId == customFieldId
                                   select new CustomFieldData()
                                   {
-                                      Property1 = a.Value1,
-                                      Property2 = a.Value2,
+                                      Property1 = a.Text,
+                                      Property2 = a.Number.ToString(),
                                   }).FirstOrDefaultAsync();
                 case CustomDataType.Date:
-                    return await (from a in _customDataDateRepository.GetAll()
-                                  where a.CardHolderId == cardHolderId && a.CustomFieldId == customFieldId
+                    return await (from a in _customMapRepository.GetAll()
+                                  where a.MapType == MappingType.Cardholder && a.PrimaryId == cardHolderId && a.ItemId == customFieldId
                                   select new CustomFieldData()
                                   {
-                                      Property1 = a.Value1,
-                                      Property2 = a.Value2,
+                                      Property1 = a.Text,
+                                      Property2 = a.Number.ToString(),
                                   }).FirstOrDefaultAsync();
                 case CustomDataType.DateRange:
-                    return await (from a in _customDataRangeRepository.GetAll()
-                                  where a.CardHolderId == cardHolderId && a.CustomFieldId == customFieldId
+                    return await (from a in _customMapRepository.GetAll()
+                                  where a.MapType == MappingType.Cardholder && a.PrimaryId == cardHolderId && a.ItemId == customFieldId
                                   select new CustomFieldData()
                                   {
-                                      Property1 = a.Value1,
-                                      Property2 = a.Value2,
+                                      Property1 = a.Text,
+                                      Property2 = a.Number.ToString(),
                                   }).FirstOrDefaultAsync();
                 default:
                     return new CustomFieldData();
             }
         }
-#endif
         public async Task<GetCredentialPinCodeOutput> GetCredentialPinCode(GetCredentialPinCodeInput input)
         {
             // Get encrypted PIN for this cardholder + controller combination

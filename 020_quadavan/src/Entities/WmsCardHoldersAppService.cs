@@ -788,7 +788,7 @@ namespace quadavan.Entities
 
         }
 
-#if false // another data model (UAG SelectedUsers and ElevatorAccessList, UserPacket RecordID/RegionId); AddUserDeletePacketsForUag in WmsCardHoldersAppService.4.2.cs builds these packets from the MELLALIO maps (the copy built)
+#if false // UAG members (UnifiedAccessGroup.SelectedUsers with their credentials), a UAG's ElevatorAccessList and a RegionId per user packet: nothing in the code holds them (card holders point at their UAG by UAGId, its access groups are MELLALIO maps); AddUserDeletePacketsForUag in WmsCardHoldersAppService.4.2.cs builds these packets from the MELLALIO maps (the copy built)
         private async Task BuildDeletePacketsForUagChanged(int cardHolderId, int newUagId)
         {
           

@@ -338,21 +338,17 @@ namespace quadavan.Entities
         {
             var filteredDevices = GetDevicesAssignedQuery(_deviceRepository, input, DeviceType.Controller);
             var query = (from dev in filteredDevices
-#if false // smart switch relays and irrigation valves: another data model (DeviceRelays, IrrigationValveMaps, RelayType) that no entity has
                          join ss in _deviceRepository.GetAll().Where(dev => dev.Type == DeviceType.SmartSwitch) on dev.Id equals ss.ParentId into ssgj
                          from ssj in ssgj.DefaultIfEmpty()
                          let trueRelayCount = ssj == null ? 0 : ssj.DeviceRelays.Count(dr => dr.RelayType == RelayType.On)
                          join ibj in _deviceRepository.GetAll().Where(dev => dev.Type == DeviceType.IrrigationBoard) on dev.Id equals ibj.ParentId into ibgj
                          from ibj in ibgj.DefaultIfEmpty()
                          let trueValveCount = ibj == null ? 0 : ibj.IrrigationValveMaps.Count(dr => dr.OutputType == RelayType.On)
-#endif
                          select new DeviceDto
                          {
                              Id = dev.Id,
                              Name = dev.Name,
-#if false // see above
                              ControllerNumber = trueRelayCount + trueValveCount,
-#endif
                              SiteId = dev.SiteId,
                              CreationTime = dev.CreationTime
                          });

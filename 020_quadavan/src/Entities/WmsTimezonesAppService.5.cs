@@ -76,14 +76,13 @@ namespace quadavan.Entities
 			return new ApiResponse { StatusCode = StatusCode.Success };
 		}
 
-#if false // no caller, no interface member: written against another data model (schedule types, Details, a controller repository); GetAllControllerTimezones is built instead
 		public async Task<IList<ControllerDeviceUsageDto>> ControllerDeviceUsageByTimezone(EntityDto<int?> input)
 		{
-			var regionIds = await _regionsAppService.GetRegionIdsByOperatorAsync();
+			var regionIds = await _regionsAppService.GetRegionIdsByOperatorAsync(null);
 			///< summary>
 			///get user permission within specific region access
 			///< /summary>
-			var userInfo = await _regionsAppService.GetUserPermissionRegionAccessAsync(input.Id);
+			var userInfo = await _regionsAppService.GetUserRegionsPermission(AbpSession.UserId.Value);
 			var records = new List<ControllerDeviceUsageDto>();
 			var devices = await _deviceRepository
 								.GetAll()
@@ -94,22 +93,22 @@ namespace quadavan.Entities
 
 			foreach (var device in devices)
 			{
-				var links = _tzLinkRepository.GetAll().Where(o => o.DeviceId == device.Id);
+				var links = _tzLinkRepository.GetAll().Where(o => o.DeviceId == device.Id).ToList();
 				foreach (var link in links)
 				{
 					// GetAsync throws if a linked controller no longer exists, which aborts the
 					// whole listing.
-					var tz = await _controllerRepository.GetAsync(link.ControllerId);
+					var tz = await _deviceRepository.GetAsync(link.ControllerId);
 					var dto = new ControllerDeviceUsageDto();
-					switch (device.TimezoneType)
+					switch (device.Type)
 					{
-						case TimezoneTypes.Timezone:
+						case DeviceType.Timezone:
 							dto.DisplayType = "时区";
 							break;
-						case TimezoneTypes.WeekPlan:
+						case DeviceType.GlobalTimezone:
 							dto.DisplayType = "周计划";
 							break;
-						case TimezoneTypes.HolidayGroup:
+						case DeviceType.Holiday:
 							dto.DisplayType = "工作时间表";
 							break;
 						// Other schedule types leave DisplayType unset.
@@ -117,9 +116,10 @@ namespace quadavan.Entities
 							break;
 					}
 					dto.ControllerName = tz.Name;
-					dto.DeviceType = device.TimezoneType;
+					dto.RegionId = tz.RegionId ?? 0;
+					dto.DeviceType = device.Type;
 					dto.DeviceName = device.Name;
-					dto.Summary = device.Details;
+					dto.Summary = device.Description;
 					records.Add(dto);
 				}
 
@@ -128,6 +128,5 @@ namespace quadavan.Entities
 			// Only rows whose RegionId is one of the operator's regions are returned.
 			return records.Where(o => regionIds.Contains(o.RegionId)).ToList();
 		}
-#endif
 	}
 }

@@ -128,6 +128,10 @@ namespace quadavan.Entities
 
         public ICollection<DeviceConfig> DeviceConfigs { get; set; }
 
+        public ICollection<DeviceRelay> DeviceRelays { get; set; }
+
+        public ICollection<IrrigationValveMap> IrrigationValveMaps { get; set; }
+
         /// <summary>
         /// A shallow copy, used by the audit helpers to keep the values before an edit.
         /// </summary>

@@ -62,6 +62,9 @@ namespace quadavan.EntityFrameworkCore
         // The privilege templates a user packet names (010 SendUserConfig.GetAccessGroups).
         public virtual DbSet<PrivilegeTemplate> PrivilegeTemplates { get; set; }
         public virtual DbSet<PrivilegeTemplateItem> PrivilegeTemplateItems { get; set; }
+        // Smart switch relays and irrigation valves that the site's controller list counts (020 WmsSitesAppService).
+        public virtual DbSet<DeviceRelay> DeviceRelays { get; set; }
+        public virtual DbSet<IrrigationValveMap> IrrigationValveMaps { get; set; }
 
         public virtual DbSet<OpenIddictApplication> Applications { get; set; }
         public virtual DbSet<OpenIddictAuthorization> Authorizations { get; set; }

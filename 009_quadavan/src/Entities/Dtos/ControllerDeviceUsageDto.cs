@@ -10,7 +10,7 @@ namespace quadavan.Entities.Dtos
         public int RecordNo { get; set; }
     }
 
-    public class ControllerDeviceUsageDto
+    public partial class ControllerDeviceUsageDto
     {
         public int Id { get; set; }
 

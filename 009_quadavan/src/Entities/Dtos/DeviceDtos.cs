@@ -9,7 +9,7 @@ namespace quadavan.Entities.Dtos
     /// <summary>
     /// General device view. It carries PinCode, and so does every class that derives from it.
     /// </summary>
-    public class DeviceDto : Abp.Application.Services.Dto.EntityDto
+    public partial class DeviceDto : Abp.Application.Services.Dto.EntityDto
     {
         public int? ParentId { get; set; }
 

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using Abp.Application.Services.Dto;
+using Abp.Domain.Uow;
 using quadavan.Entities;
 using quadavan.Entities.Dtos;
 using quadavan.ServiceCore.Shared;
@@ -27,6 +28,33 @@ namespace quadavan.Tests.Application.Regions
             Assert.Equal(name, edit.Name);
             var stored = Assert.Single(edit.Segments);
             Assert.Equal((8, 30, 17, 0, 62), ((int)stored.StartHour, (int)stored.StartMinute, (int)stored.EndHour, (int)stored.EndMinute, (int)stored.SegmentDays));
+        }
+
+        [Fact]
+        public async Task Controllers_a_time_zone_is_linked_to_are_listed_in_the_operators_regions()
+        {
+            var name = NewName("Timezone");
+            var timezoneId = UsingDbContext(db =>
+            {
+                var region = new Region { Name = name, TenantId = 1 };
+                db.Regions.Add(region);
+                db.SaveChanges();
+                db.RegionMaps.Add(new RegionMap { MapType = RegionMapType.Permission, PrimaryId = (int)Session.UserId.Value, RegionId = region.Id });
+                var controller = new Device { Type = DeviceType.Controller, Name = name + " panel", RegionId = region.Id, TenantId = 1 };
+                var timezone = new Device { Type = DeviceType.Timezone, Name = name, Description = "Office hours", TenantId = 1 };
+                db.Devices.AddRange(controller, timezone);
+                db.SaveChanges();
+                db.TimezoneHolidayLinks.Add(new TimezoneHolidayLink { ControllerId = controller.Id, DeviceId = timezone.Id, RecordNo = 1, TenantId = 1 });
+                return timezone.Id;
+            });
+
+            var service = (WmsTimezonesAppService)Resolve<IWmsTimezonesAppService>();
+            using (var uow = Resolve<IUnitOfWorkManager>().Begin())
+            {
+                var usage = Assert.Single(await service.ControllerDeviceUsageByTimezone(new EntityDto<int?>(timezoneId)));
+                Assert.Equal((name + " panel", name, "Office hours"), (usage.ControllerName, usage.DeviceName, usage.Summary));
+                await uow.CompleteAsync();
+            }
         }
     }
 }
