@@ -62,6 +62,7 @@ namespace quadavan.ServiceCore.Shared
         C = 142,
         Report = 143,
         TemplateType = 144,
+        LIFTFLOOR = 145, // a controller's (PrimaryId) lift-floor custom maps, which WmsDevicesAppService deletes with the controller
         // Other spellings of the members above, named by the callers in 010/011/020.
         CardHolder = Cardholder,
         // 019: a credential group mapped to a controller (ItemId = group, PrimaryId = controller).

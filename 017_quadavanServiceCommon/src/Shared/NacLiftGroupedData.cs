@@ -39,7 +39,7 @@ namespace quadavan.ServiceCore.Shared
     /// <summary>
     /// All lift settings grouped by section; Override and SecurityKeyOverride hold byte lists.
     /// </summary>
-    public class NacLiftGroupedData 
+    public partial class NacLiftGroupedData 
     {
         public NacDoorAccessOptionsData AccessOptionsData { get; set; }
 

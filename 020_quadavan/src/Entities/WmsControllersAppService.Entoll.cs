@@ -96,12 +96,12 @@ namespace quadavan.Entities
             if (pendingType == DeviceType.FloorControllerToSetEvacuation)
             {
                 moduleType = ModuleType.Lift;
-                numberOfexist = await _deviceRepository.CountAsync(x => x.Type == (byte)DeviceType.Controller && x.Model != null
+                numberOfexist = await _deviceRepository.CountAsync(x => x.Type == DeviceType.Controller && x.Model != null
                  && nacModels.Contains((PanelModel)x.Model));
             }
             else
             {
-                numberOfexist = await _deviceRepository.CountAsync(x => x.Type == (byte)DeviceType.Controller
+                numberOfexist = await _deviceRepository.CountAsync(x => x.Type == DeviceType.Controller
                  && (x.Model == null || !nacModels.Contains((PanelModel)x.Model)));
             }
 
@@ -138,15 +138,15 @@ namespace quadavan.Entities
                 // With no RegionIds, all of the operator's regions are used; otherwise the
                 // requested ids are passed along.
                 var userRegionIds = input.RegionIds == null ? await _regionsAppService.GetRegionIdsByOperatorAsync((int)GetCurrentUser().Id)
-                                                            : await _regionsAppService.GetRegionIdsByOperatorAsync((int)GetCurrentUser().Id, input.RegionIds.ToArray());
+                                                            : (await _regionsAppService.GetRegionIdsByOperatorAsync((int)GetCurrentUser().Id)).Intersect(input.RegionIds).ToList();
 
-                var result = await base.GetCredentialGroupsView(input, userRegionIds);
+                var result = await GetCredentialGroupsView(input, userRegionIds);
 
                 return result;
             }
             catch (Exception ex)
             {
-                this.LogError(ex);
+                Logger.Error(ex.Message, ex);
                 // A bare throw keeps the original stack trace after logging.
                 throw;
             }
@@ -157,13 +157,13 @@ namespace quadavan.Entities
             try
             {
                 var userRegionIds = input.RegionIds == null ? await _regionsAppService.GetRegionIdsByOperatorAsync((int)GetCurrentUser().Id)
-                                                            : await _regionsAppService.GetRegionIdsByOperatorAsync((int)GetCurrentUser().Id, input.RegionIds.ToArray());
+                                                            : (await _regionsAppService.GetRegionIdsByOperatorAsync((int)GetCurrentUser().Id)).Intersect(input.RegionIds).ToList();
 
-                return await base.GetCredentialGroupsView(input, userRegionIds);
+                return await GetCredentialGroupsView(input, userRegionIds);
             }
             catch (Exception ex)
             {
-                this.LogError(ex);
+                Logger.Error(ex.Message, ex);
                 throw;
             }
         }

@@ -216,7 +216,6 @@ namespace quadavan.Entities
             return result;
         }
 
-#if false // no caller; variant of GetNacLiftCombinedData in WmsDevicesAppService.13.cs (the copy built) written for lift data nothing has (NacLiftGroupedData.LiftReleaseData, NacLiftCombinedDto.DestinationLifts, NacDestinationLiftDto)
         /// <summary>
         /// Builds the lift result from the grouped sections plus the NAC's reader and
         /// destination-lift children. Readers and destination lifts come back in separate lists.
@@ -305,6 +304,5 @@ namespace quadavan.Entities
 
             return result;
         }
-#endif
     }
 }

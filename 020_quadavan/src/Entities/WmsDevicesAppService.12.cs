@@ -185,7 +185,6 @@ namespace quadavan.Entities
             return nacData;
         }
 
-#if false // variant of GetNacLiftCombinedData in WmsDevicesAppService.13.cs (the copy built, which fills the Readers/MappedInputs/MappedOutputs that NacLiftCombinedDto has); this one fills a LiftFloors list of NacLiftFloorDto that nothing defines
         private async Task<NacLiftCombinedDto> LoadNacLiftConfigDataAsync(Device device, NacLiftGroupedData groupedData)
         {
             var nacData = new NacLiftCombinedDto();
@@ -228,6 +227,5 @@ namespace quadavan.Entities
 
             return nacData;
         }
-#endif
     }
 }

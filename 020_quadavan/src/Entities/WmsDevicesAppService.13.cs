@@ -165,7 +165,7 @@ namespace quadavan.Entities
 
 
 
-#if false // no caller; written for another conversion model (ConversionData.DeviceObj/TargetType/UserId/Timing/UMSGateway, V8ControllerOptionsGroupedData timing/intrusion/system options of UMSApp* types, Device.IsGateway/GatewayType, GetCombinedConfigData, ConfigLevel), which nothing has
+#if false // no caller; built on a gateway conversion model nothing here has: GetCombinedConfigData and ConfigLevel.Gateway, Device.IsGateway/GatewayType, UMSApp timing/intrusion/system/reader option types (some 40 timer and schedule fields) on V8ControllerOptionsGroupedData and ConversionData.DeviceObj/TargetType/Timing/UMSGateway; no type or member of the code stands for any of them
         /// <summary>
         /// Returns null only when zeroTiming is false and the combined gateway config is null. The
         /// zeroTiming branch always returns a value.

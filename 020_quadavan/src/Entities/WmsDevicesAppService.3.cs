@@ -12,6 +12,8 @@ using quadavan.Authorization.Roles;
 using quadavan.Authorization.Users;
 using quadavan.Entities.Common;
 using quadavan.Entities.Dtos;
+using quadavan.EntityFrameworkCore;
+using Abp.EntityFrameworkCore.Uow;
 using quadavan.Localization;
 using quadavan.MultiTenancy;
 using quadavan.ServiceCore.Shared;
@@ -318,15 +320,15 @@ namespace quadavan.Entities
 
         #region Create Or Edit
 
-#if false // T-SQL on tables this model has not ([dbo].[UMSDevices], [UMSControllers]) and limits from a DynamicEntityProperties dictionary nothing has; over the links: WmsDevicesAppService.AssignmentLimits.cs
         protected async Task<bool> CheckAssignmentLimit(int controllerId, DeviceType deviceType, int deviceRangeMin, int deviceRangeMax)
         {
             int count = new int();
+            var withinLimit = true;
             var sqlStrBuilder = new StringBuilder();
             // The controller is matched by its DeviceUid, and only non-deleted devices of the
             // given type whose address falls in the inclusive range are counted.
             sqlStrBuilder.AppendLine("SELECT  Count([W].[id]) AS [Count] FROM [dbo].[UMSDevices] AS [W] INNER JOIN [dbo].[UMSControllers] AS [C1] ON [W].[ParentId] = [C1].[Id] WHERE ([C1].[DeviceUid] = @controllerId) AND ([W].[Address] >= @deviceRangeMin) AND ([W].[Address] <= @deviceRangeMax) AND ([W].[IsDeleted] = 0) AND ([W].[Type] = @deviceType)");
-            await _dbContextProvider.GetDbContext().Database.ExecuteSqlCommandAsync(async (command, cancellationToken) =>
+            await CurrentUnitOfWork.GetDbContext<quadavanDbContext>().Database.ExecuteSqlCommandAsync(async (command, cancellationToken) =>
             {
                 AddSqlParameter(command, "@controllerId", controllerId);
                 AddSqlParameter(command, "@deviceRangeMin", deviceRangeMin);
@@ -336,38 +338,39 @@ namespace quadavan.Entities
                 while (reader.Read())
                 {
                     count = reader.GetInt32("Count");
-                    // The controller whose id equals the "ControllerLimit" property is held to
-                    // "BoardLimit"; every other one is held to "DeviceLimit".
-                    if (controllerId == (int)DynamicEntityProperties.GetDynamicEntityProperties()["ControllerLimit"])
+                    // A controller whose range reaches past the standard holiday table (a NAC) is
+                    // held to NacHolidayMax; every other one is held to HolidayLimit.
+                    if (deviceRangeMax > ServiceCoreConsts.HolidayLimit)
                     {
-                        if (count >= (int)DynamicEntityProperties.GetDynamicEntityProperties()["BoardLimit"])
+                        if (count >= ServiceCoreConsts.NacHolidayMax)
                         {
+                            withinLimit = false;
                             return;
                         }
                     }
                     else
                     {
-                        if (count >= (int)DynamicEntityProperties.GetDynamicEntityProperties()["DeviceLimit"])
+                        if (count >= ServiceCoreConsts.HolidayLimit)
                         {
+                            withinLimit = false;
                             return;
                         }
                     }
                 }
 
             }, sqlStrBuilder.ToString());
-            return true;
+            return withinLimit;
         }
-#endif
 
         #region Libraries
 
-#if false // T-SQL on tables this model has not ([dbo].[UMSDevices], [UMSControllers]) and limits from a DynamicEntityProperties dictionary nothing has; CheckAssignmentLimit/CheckTimezoneAssignmentLimit over the links: WmsDevicesAppService.AssignmentLimits.cs. GetAllUnassignedQuery: free address slots of ZBC/bus devices (Device.Controller, Device.MaxDevices, UmsDeviceConfigCommon.ControllerName/DeviceUid, which nothing has); the callers' unassigned holidays/timezones: WmsDevicesAppService.AssignmentLimits.cs
         protected async Task<bool> CheckTimezoneAssignmentLimit(int controllerId, DeviceType deviceType, int deviceRangeMin, int deviceRangeMax)
         {
             int count = new int();
+            var withinLimit = true;
             var sqlStrBuilder = new StringBuilder();
             sqlStrBuilder.AppendLine("SELECT  Count([W].[id]) AS [Count] FROM [dbo].[UMSDevices] AS [W] INNER JOIN [dbo].[UMSControllers] AS [C1] ON [W].[ParentId] = [C1].[Id] WHERE ([C1].[DeviceUid] = @controllerId) AND ([W].[Address] >= @deviceRangeMin) AND ([W].[Address] <= @deviceRangeMax) AND ([W].[IsDeleted] = 0) AND ([W].[Type] = @deviceType)");
-            await _dbContextProvider.GetDbContext().Database.ExecuteSqlCommandAsync(async (command, cancellationToken) =>
+            await CurrentUnitOfWork.GetDbContext<quadavanDbContext>().Database.ExecuteSqlCommandAsync(async (command, cancellationToken) =>
             {
                 AddSqlParameter(command, "@controllerId", controllerId);
                 AddSqlParameter(command, "@deviceRangeMin", deviceRangeMin);
@@ -378,14 +381,15 @@ namespace quadavan.Entities
                 {
                     count = reader.GetInt32("Count");
                     // Reaching "TimezoneLimit" counts as full.
-                    if (count >= (int)DynamicEntityProperties.GetDynamicEntityProperties()["TimezoneLimit"])
+                    if (count >= ServiceCoreConsts.TimezoneLimit)
                     {
+                        withinLimit = false;
                         return;
                     }
                 }
 
             }, sqlStrBuilder.ToString());
-            return true;
+            return withinLimit;
         }
 
         /// <summary>
@@ -401,14 +405,14 @@ namespace quadavan.Entities
 
         protected async Task<IQueryable<UmsDeviceConfigCommon>> GetAllUnassignedQuery(ListCommonInput input, DeviceType deviceType)
         {
-            var devices = _deviceRepository.GetAllIncluding(d => d.Controller).Where(x => x.Type == DeviceType.Controller || x.Type == DeviceType.ZBC).ToList();
+            var devices = _deviceRepository.GetAllIncluding(d => d.Parent).Where(x => x.Type == DeviceType.Controller || x.Type == DeviceType.ZBC).ToList();
             var unAssigned = new List<UmsDeviceConfigCommon>();
             foreach (var controller in devices)
             {
                 // The count comes from the controller's type, while step and start come from the
                 // requested device type. A Controller row must have MaxDevices set, or .Value
                 // throws.
-                int limit = controller.Type == DeviceType.ZBC ? 31 : controller.MaxDevices.Value;
+                int limit = controller.Type == DeviceType.ZBC ? 31 : _serviceWmsPlusResourceManager.GetModelSupportLimitsInfo((PanelModel)controller.Model.Value).Max[deviceType];
 
                 int range = 1;
                 switch (deviceType)
@@ -444,13 +448,12 @@ namespace quadavan.Entities
                         Address = host
                     };
                     data.DeviceUid = UidHelper.BuildDeviceUid(deviceType, controller.Id, host);
-                    data.Type = deviceType;
+                    data.DeviceType = deviceType;
                     unAssigned.Add(data);
                 }
             }
             return unAssigned.OrderBy(x => x.ControllerName).ThenBy(x => x.Address).AsQueryable();
         }
-#endif
 
         #endregion
 
@@ -577,7 +580,7 @@ namespace quadavan.Entities
             return true;
         }
 
-#if false // no caller (the MobileWorks conversions to CPM/Input/Output/CBC module); loads DeviceConfig.DeviceConfigRegs, which nothing has
+#if false // no caller; loads a config's registers (DeviceConfig.DeviceConfigRegs, each with a Data row, through a LoadIfNot) and drops them: this model keeps no config registers, nothing reads or writes any, and no entity or table can stand for them
         private async Task<bool> ValidateHelper(Device umsDevice, ConvertDeviceType targetType)
         {
             //these can be converted to anything if they are not used by anything else

@@ -447,9 +447,7 @@ namespace quadavan.Entities
                 output.Device = ObjectMapper.Map<CreateOrEditDeviceDto>(umsDevice);
                 var nac = await _deviceRepository.FirstOrDefaultAsync(x => x.Id == umsDevice.ParentId);      //TimezoneReader, Parent NAC
                 output.ParentType = nac?.Type;
-#if false // Device has no AddChildSupported, nor the output a place for it
                 output.AddChildSupported = umsDevice.AddChildSupported;
-#endif
 
                 // When the parent is a Reader, the reported ParentType is the type of the Reader's
                 // own parent.
@@ -629,7 +627,7 @@ namespace quadavan.Entities
 
                 //capture all the usage
                 output.UsageInfos = await GetUsageInfos(umsDevice);
-#if false // the output has no General/SolutionConfig tabs, nor anything their GetGeneralTabsInfo/GetSolutionConfigInfo
+#if false // nothing tells what the General and SolutionConfig (feature management) tabs hold: no type, member, caller or client names their content, so GetGeneralTabsInfo/GetSolutionConfigInfo can't be written from the code
                 output.General = await GetGeneralTabsInfo(umsDevice, deviceConfig);
                 output.SolutionConfig = await GetSolutionConfigInfo(umsDevice, deviceConfig); //for feature management
 #endif

@@ -921,7 +921,7 @@ namespace quadavan.Entities
                         return finalPartialSummaryFinal;
                     }
 
-#if false // nothing has HandleFloorSite, and the query is returned as it stands
+#if false // HandleFloorSite is named nowhere else: its result is discarded and it can't change the query it is given, so nothing tells what it would do
                     if (parent != null)
                     {
                         HandleFloorSite(parent, userId, excludeLiftFloorNPanelFloor, queryFinalFinal, fields);

@@ -76,7 +76,7 @@ public partial class WmsDevicesAppService : quadavanOperationListAppServiceBase<
         return new PagedResultDto<DeviceDto>(totalCount, output);
     }
 
-#if false // written for timezone-holiday links this model has not (TimezoneHolidayLink.TimezoneNo, Device.AddressType, GetHolidayContainerTz, PreFilterAndSort); over this model's links: WmsDevicesAppService.HolidayTimezoneLinks.cs
+#if false // written for timezones that hold holidays (TimezoneHolidayLink.TimezoneNo, Device.AddressType, GetHolidayContainerTz); here a controller's holidays belong to no timezone: WmsDevicesAppService.HolidayTimezoneLinks.cs lists them over this model's links
     /// <summary>
     /// Lists the holidays linked to a timezone. The timezone is stored as a Door row under the
     /// controller, with Address equal to the record number taken from TimezoneUid.
@@ -414,9 +414,7 @@ public partial class WmsDevicesAppService : quadavanOperationListAppServiceBase<
         await db.Database.ExecuteSqlInterpolatedAsync($@"delete from UmsDeviceStatus where charindex({controllerUidPart}, StatusUid, charindex('.', StatusUid)) > 0");
         await db.Database.ExecuteSqlInterpolatedAsync($@"delete from UmsRequestQueue where DeviceUid like {controllerUid}");
         await db.Database.ExecuteSqlInterpolatedAsync($@"delete from UmsRequestQueue where charindex({controllerUidPart}, DeviceUid, charindex('.', DeviceUid)) > 0");
-#if false // nothing writes lift-floor custom maps (MappingType has no kind for them)
-        await db.Database.ExecuteSqlInterpolatedAsync($@"delete from UmsCustomMap where PrimaryId = {controllerId} and MapType = {(int)umsRegionType.LIFTFLOOR}");
-#endif
+        await db.Database.ExecuteSqlInterpolatedAsync($@"delete from UmsCustomMap where PrimaryId = {controllerId} and MapType = {(int)MappingType.LIFTFLOOR}");
         await db.Database.ExecuteSqlInterpolatedAsync($@"delete from UmsUserNumber where ControllerId={controllerId}");
     }
 }

@@ -24,13 +24,14 @@ namespace quadavan.Entities
     {
         private async Task UnassignedDevicesBackground()
         {
-            var selectedIds = _dataSelectedManager.GetSelectedIdsFromCache<int>();
+            var selectedIds = _selectedList;
 
-            var regionMaps = await _regionmaps.GetAllListAsync();
+            await AddOrRemoveMapToRegionDevices();
 
             return;
         }
 
+#if false // repeat of PrepareIngreeEgressDevicesQuery in quadavanOperationListAppServiceBase.cs (the copy built)
         private async Task<IQueryable<Device>> PrepareIngreeEgressDevicesQuery(ListCommonInput input)
         {
             var currentPermission = CurrentPermission;
@@ -67,38 +68,36 @@ namespace quadavan.Entities
             // enumerated.
             return await Task.FromResult(query);
         }
+#endif
 
         private async Task<IQueryable<DeviceDto>> GetAllIngressEgressDevicesAssignedQuery(ListCommonInput input)
         {
             var userId = AbpSession.UserId;
+            _regionId = input.RegionId ?? input.Id;
 
             var query = await PrepareIngreeEgressDevicesQuery(input);
 
-            var devTypeFiltersList = (IList<DeviceType>)(from item in input.DeviceType.Split(",") where !item.IsNullOrEmpty() select (DeviceType.FromValue(Convert.ToInt32(item)))).ToList<DeviceType>();
+            var devTypeFiltersList = (IList<DeviceType>)(from item in ((int)input.DeviceType).ToString().Split(",") where !item.IsNullOrEmpty() select ((DeviceType)Convert.ToInt32(item))).ToList<DeviceType>();
 
             bool? filterTrueFalse = string.IsNullOrEmpty(input.mCustomStr1) ? null : Convert.ToBoolean(input.mCustomStr1);
 
-            var currentPermission = CurrentPermission;
+            var query3 = query.WhereIf(!input.Filter.IsNullOrEmpty(), x => x.Id.ToString() == input.Filter ||
+                                                 x.Name.ToLower().Contains(input.Filter.ToLower()) ||
+                                                 x.IPAddress.ToLower().Contains(input.Filter.ToLower()));
 
-            var query3 = query.Where(x => x.Id == Convert.ToInt32(input.Filter) ||
-                                                 x.Name.ToLowerInvariant().Contains(input.Filter.ToLowerInvariant()) ||
-                                                 x.Code.ToLowerInvariant().Contains(input.Filter.ToLowerInvariant()));
-
-            // Only devices with a region item in _regionId that belongs to the current user count
-            // as assigned.
+            // Only devices with an ingress (egress) region map to _regionId count as assigned.
             var query4 = from x in query3
 
-                         join regionItem in _regionitems.GetAll().Where(e=>e.RegionId ==_regionId) on x.Id equals regionItem.DeviceId
-                         where regionItem.UserId == userId
-                         select ExtractDevice(x);
+                         join regionItem in _regionMapRepository.GetAll().Where(e=>e.RegionId ==_regionId && e.MapType == (input.DeviceType == DeviceType.Egress ? RegionMapType.Egress : RegionMapType.Ingress)) on x.Id equals regionItem.PrimaryId
+                         select new DeviceDto { Id = x.Id, ParentId = x.ParentId, Type = x.Type, Name = x.Name, Address = x.Address, DeviceUid = x.DeviceUid, RegionId = x.RegionId, SiteId = x.SiteId, SiteName = x.Site.Name, RegionName = x.Region.Name };
 
 
 
             // The three conditions are OR-ed, so a device passes if it has no site, matches the
             // associated site, or has a listed type.
             query4 = query4
-                         .Where(x => x.Site == null || x.Site == (Site) input.AssociatedSites  ||
-                                devTypeFiltersList.Contains(x.DeviceType));
+                         .Where(x => x.SiteId == null || AccessibleSiteIds.Contains(x.SiteId)  ||
+                                devTypeFiltersList.Contains(x.Type));
 
 
             return query4;
@@ -107,36 +106,31 @@ namespace quadavan.Entities
         private async Task<IQueryable<DeviceDto>> GetAllIngressEgressDevicesUnassignedQuery(ListCommonInput input)
         {
             var userId = AbpSession.UserId;
+            _regionId = input.RegionId ?? input.Id;
 
             var query = await PrepareIngreeEgressDevicesQuery(input);
-
-            var currentPermission = CurrentPermission;
-
-
-            var siteIds = await GetUserSites();
             
-            var devTypeFiltersList = (IList<DeviceType>)(from item in input.DeviceType.Split(",") where !item.IsNullOrEmpty() select (DeviceType.FromValue(Convert.ToInt32(item)))).ToList<DeviceType>();
+            var devTypeFiltersList = (IList<DeviceType>)(from item in ((int)input.DeviceType).ToString().Split(",") where !item.IsNullOrEmpty() select ((DeviceType)Convert.ToInt32(item))).ToList<DeviceType>();
             
             bool? filterTrueFalse = string.IsNullOrEmpty(input.mCustomStr1) ? null : Convert.ToBoolean(input.mCustomStr1);
 
-            // Controllers and virtual devices are never offered for assignment. The cast is valid
-            // because the prepared query is over Device.
-            var query3 = query.Where(e=> !((Device)e).Controller && !((Device)e).Virtual).Where(x => x.Id == Convert.ToInt32(input.Filter) ||
-                                                 x.Name.ToLowerInvariant().Contains(input.Filter.ToLowerInvariant()) ||
-                                                 x.Code.ToLowerInvariant().Contains(input.Filter.ToLowerInvariant()));
+            // Controllers are never offered for assignment.
+            var query3 = query.Where(e=> e.Type != DeviceType.Controller).WhereIf(!input.Filter.IsNullOrEmpty(), x => x.Id.ToString() == input.Filter ||
+                                                 x.Name.ToLower().Contains(input.Filter.ToLower()) ||
+                                                 x.IPAddress.ToLower().Contains(input.Filter.ToLower()));
 
             // Left anti-join: casting to int? makes a missing region item come back as null rather
             // than 0, so only devices with no item in _regionId pass.
             var query4 = from x in query3
-                         from y in _regionitems.GetAll().Where(e => e.DeviceId == x.Id && e.RegionId == _regionId).Select(e => (int?)e.DeviceId).DefaultIfEmpty()
+                         from y in _regionMapRepository.GetAll().Where(e => e.PrimaryId == x.Id && e.RegionId == _regionId && e.MapType == (input.DeviceType == DeviceType.Egress ? RegionMapType.Egress : RegionMapType.Ingress)).Select(e => (int?)e.PrimaryId).DefaultIfEmpty()
                          where y == null
-                         select ExtractDevice(x);
+                         select new DeviceDto { Id = x.Id, ParentId = x.ParentId, Type = x.Type, Name = x.Name, Address = x.Address, DeviceUid = x.DeviceUid, RegionId = x.RegionId, SiteId = x.SiteId, SiteName = x.Site.Name, RegionName = x.Region.Name };
 
 
 
             query4 = query4
-                         .Where(x => x.Site == null || x.Site == (Site)input.AssociatedSites  ||
-                                devTypeFiltersList.Contains(x.DeviceType));
+                         .Where(x => x.SiteId == null || AccessibleSiteIds.Contains(x.SiteId)  ||
+                                devTypeFiltersList.Contains(x.Type));
 
 
             return query4;
@@ -229,72 +223,50 @@ namespace quadavan.Entities
         /// </summary>
         private async Task UnassignedEgressDevicesBackground(RegionMapType regionMapType)
         {
-            var selectedIds = _dataSelectedManager.GetSelectedIdsFromCache<int>();
+            using var db = quadavan.Services.quadavanServiceDbContext.CreateDbContext();
+            var selectedIds = _selectedList;
 
 
-            if (_unassignDeviceScope == AssignUnAssignScopeType.Selected)
+            if (!_allSelected)
             {
                 
                 // Matches on region, map type and selected device together, so maps of the other
                 // side or other regions stay.
-                var regionMaps = _regionmaps.GetAll().Where(e => e.RegionId == _regionId && e.RegionMapType == regionMapType && selectedIds.Contains(e.DeviceId));
+                var regionMaps = db.RegionMaps.Where(e => e.RegionId == _regionId && e.MapType == regionMapType && selectedIds.Contains(e.PrimaryId));
                 var regionMapsToRemove = await regionMaps.ToListAsync();
 
                 foreach (var dev in regionMapsToRemove)
                 {
-                    // Only the side matching the map type is reset to 0. An egress unassign leaves
-                    // IngressRegionId as it is.
-                    _storageDevices.Update(dev.DeviceId, dev =>
-                    {
-                        if (regionMapType == RegionMapType.Egress)
-                            dev.EgressRegionId = 0;
-                        else
-                            dev.IngressRegionId = 0;
-                    });
+                    db.RegionMaps.Remove(dev);
 
-                    // The device row is updated before its map is deleted and the region refresh
-                    // is raised.
-                    await _regionmaps.DeleteAsync(dev);
-
-                    _refreshDeviceRegion(dev);
+                    await db.SaveChangesAsync();
                 }
 
                 return;
             }
 
 
-            if(_unassignDeviceScope == AssignUnAssignScopeType.SelectAll)
+            if(_allSelected)
             {
-                var input = _getAllInput;
-
-                var query = GetAllIngressEgressDevicesUnassignedQuery(input);
-
-                var selectedObjects = _dataSelectedManager.GetSelectedIdsFromCache<int>();
+                var selectedObjects = _selectedList;
 
 
                 // With nothing selected, no map is deleted.
                 if (selectedIds.Count == 0) return;
 
-                var regionMaps = _regionmaps.GetAll().Where(e => e.RegionId == _regionId && e.RegionMapType == regionMapType && selectedIds.Contains(e.DeviceId));
+                var regionMaps = db.RegionMaps.Where(e => e.RegionId == _regionId && e.MapType == regionMapType && selectedIds.Contains(e.PrimaryId));
                 var regionMapsToRemove = await regionMaps.ToListAsync();
 
                 foreach (var dev in regionMapsToRemove)
                 {
-                    _storageDevices.Update(dev.DeviceId, dev =>
-                    {
-                        if (regionMapType == RegionMapType.Egress)
-                            dev.EgressRegionId = 0;
-                        else
-                            dev.IngressRegionId = 0;
-                    });
 
-                    await _regionmaps.DeleteAsync(dev);
+                    db.RegionMaps.Remove(dev);
 
-                    _refreshDeviceRegion(dev);
+                    await db.SaveChangesAsync();
                 }
 
                 //empty the cache after consuming the data
-                await ClearSelectionCacheAsync();
+                await ClearInProgessList(db);
                 
                 return;
             }

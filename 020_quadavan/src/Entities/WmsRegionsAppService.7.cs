@@ -20,7 +20,7 @@ using System.Net.Http.Headers;
 using System.Threading.Tasks;
 using quadavan.Authorization.Users;
 using quadavan.ServiceCore.Shared;
-using quadavan.ServiceDistribution;
+using quadavan.Authorization;
 using System.Linq.Dynamic.Core;
 using Microsoft.CSharp;
 
@@ -33,38 +33,38 @@ namespace quadavan.Entities
         /// not mapped to any region that this user may see. An unknown region ID gives empty lists,
         /// but the available devices are still filled.
         /// </summary>
-        [AbpAuthorize(quadavanPermissions.Pages_Tenant_WMS_Regions)]
+        [AbpAuthorize(AppPermissions.Pages_Administration_Regions)]
         public async Task<RegionAssignedDeviceCountDto> GetForController(EntityDto input)
         {
-            var userPermisInfo = await Model._pageInfoReader.RetrievePagePermissionsInfo();
-            var names = new List<string> { quadavanPermissions.Pages_Tenant_WMS_Regions_AssignControllers };
+            var userPermisInfo = await _servicePermissionManager.GetUserLoginPermissionAsync(GetCurrentUser().Id);
+            var names = new List<string> { AppPermissions.Pages_Administration_Regions_Edit };
             var filter = userPermisInfo.getFilter(names);
-            var devicesToFilteurNames = new List<string> { quadavanPermissions.Pages_Tenant_WMS_Regions_AssignControllers_Devices };
+            var devicesToFilteurNames = new List<string> { AppPermissions.Pages_Administration_Regions_Edit };
             var devicesToFilteurfilter = userPermisInfo.getFilter(devicesToFilteurNames);
             HashSet<int>? userDevices = null;
-            // userDevices stays null unless DeviceOptions is ByMapping. The later dereference is
+            // userDevices stays null when the operator has full access. The later dereference is
             // guarded by the same check.
-            if (userPermisInfo.DeviceOptions == ePortalDataFilters.ByMapping)
+            if (!userPermisInfo.FullAccess)
             {
                 userDevices = await Task.Run(() => GetUserDevicesIds());
             }
             var res = new RegionAssignedDeviceCountDto { Result = new List<RegionControllerAssignedCount>(), AllAvailbleDevicesCount = 0 };
             // Gives one row per controller assignment of the region, and only for controllers
             // whose AppCode is "wms".
-            var query = from r in Model.wmsContext.OvRegions
-                        where r.RegionId == input.Id
-                        from z1 in (Model.abpdb.OvControllerRegions.Where(t => t.RegionId == r.RegionId))
-                        join e in Model.abpdb.OvController on z1.ControllerId equals e.ControllerId
-                        where e.AppCode == "wms"
+            var query = from r in _regionRepository.GetAll()
+                        where r.Id == input.Id
+                        from z1 in (_regionMapRepository.GetAll().Where(t => t.RegionId == r.Id && t.MapType == RegionMapType.WmsControllerMap))
+                        join e in _deviceRepository.GetAll() on z1.PrimaryId equals e.Id
+                        where e.Type == DeviceType.Controller
                         select new { z1, e };
             var List = await query.Select(z => new RegionControllerAssignedCount
             {
-                AssignedRegionId = z.z1.AssignedRegionId,
-                VendorDesc = z.e.ControllerName
+                AssignedRegionId = z.z1.Id,
+                VendorDesc = z.e.Name
             }).ToListAsync();
             List<int> selectedRegionDeviceList = new List<int>();
             List<int> availableDeviceList = new List<int>();
-            var t1 = await Model.wmsContext.OvRegionDevicesMapping.Where(f => f.RegionId == input.Id).Select(f => f.DeviceId).ToListAsync();
+            var t1 = await _regionMapRepository.GetAll().Where(f => f.RegionId == input.Id && f.MapType == RegionMapType.Device).Select(f => f.PrimaryId).ToListAsync();
             // Works in batches of 2000 IDs so each Contains query sends a bounded IN list. For
             // example, 4500 IDs run three queries of 2000, 2000 and 500. When nothing is mapped,
             // the loop and its queries are skipped.
@@ -72,13 +72,13 @@ namespace quadavan.Entities
             {
                 List<int> t2 = t1.Take(2000).ToList();
                 t1 = t1.Skip(2000).ToList();
-                var contxt = await Model.wmsContext.OvDevices.OrderBy(p => p.DeviceId).Select(z => new
+                var contxt = await _deviceRepository.GetAll().OrderBy(p => p.Id).Select(z => new
                 {
-                    z.SerialNo,
-                    z.DeviceId,
-                    z.PersistentlyStatus,
+                    SerialNo = z.SerialNumber,
+                    DeviceId = z.Id,
+                    PersistentlyStatus = z.LastModificationTime,
                     z.Region,
-                    z.DeviceType,
+                    DeviceType = z.Type,
                     z.Name
                 })
                     .AsNoTracking()
@@ -89,8 +89,8 @@ namespace quadavan.Entities
                 {
                     SerialNo = z.SerialNo,
                     DeviceId = z.DeviceId,
-                    LastTransaction = z.PersistentlyStatus.ToLogTime(this.GlobalSetting.Tenant.CurrentTimeZone),
-                    Region = z.Region ?? new OvRegions(),
+                    LastTransaction = z.PersistentlyStatus,
+                    Region = z.Region ?? new Region(),
                     hasExecution = false,
                     DeviceType = z.DeviceType,
                     DeviceName = z.Name,
@@ -99,23 +99,22 @@ namespace quadavan.Entities
             }
             // A device is available when its type is in AllDeviceTypesFlags, it passes the device
             // permission filter, and it has no mapping to any region at all.
-            var tAvailable = await Model.wmsContext.OvDevices.Where(d => wmsConstants.AllDeviceTypesFlags.Contains(d.DeviceType))
+            var tAvailable = await _deviceRepository.GetAll().Where(d => (int)d.Type <= (int)DeviceType.Region)
                 .Where(devicesToFilteurfilter)
-                .Where(d => !Model.abpdb.OvRegionDevicesMapping.Any(t => t.DeviceId == d.DeviceId))
-                .Select(f => f.DeviceId).ToListAsync();
+                .Where(d => !_regionMapRepository.GetAll().Any(t => t.MapType == RegionMapType.Device && t.PrimaryId == d.Id))
+                .Select(f => f.Id).ToListAsync();
             while (tAvailable.Count > 0)
             {
                 List<int> t2available = tAvailable.Take(2000).ToList();
                 tAvailable = tAvailable.Skip(2000).ToList();
 
-                var contxt = await Model.abpdb.OvDevices.OrderBy(p => p.DeviceId).Select(z => new
+                var contxt = await _deviceRepository.GetAll().OrderBy(p => p.Id).Select(z => new
                 {
-                    z.SerialNo,
-                    z.DeviceId,
-                    z.PersistentlyStatus,
+                    SerialNo = z.SerialNumber,
+                    DeviceId = z.Id,
+                    PersistentlyStatus = z.LastModificationTime,
                     z.Region,
-                    z.DeviceType,
-                    z.OVRegionDevicesMapping,
+                    DeviceType = z.Type,
                     z.Name
                 })
                     .AsNoTracking()
@@ -126,25 +125,25 @@ namespace quadavan.Entities
                 {
                     SerialNo = z.SerialNo,
                     DeviceId = z.DeviceId,
-                    LastTransaction = z.PersistentlyStatus.ToLogTime(this.GlobalSetting.Tenant.CurrentTimeZone),
-                    Region = z.Region ?? new OvRegions(),
+                    LastTransaction = z.PersistentlyStatus,
+                    Region = z.Region ?? new Region(),
                     hasExecution = false,
                     DeviceType = z.DeviceType,
                     DeviceName = z.Name
                 }).ToList();
-                // With ByMapping, each batch is also narrowed in memory to the user's own devices.
-                if (userPermisInfo.DeviceOptions == ePortalDataFilters.ByMapping)
+                // Without full access, each batch is also narrowed in memory to the user's own devices.
+                if (!userPermisInfo.FullAccess)
                 {
                     availableDeviceListTemp = availableDeviceListTemp.Where(p => userDevices!.Contains(p.DeviceId)).ToList();
                 }
                 availableDeviceList.AddRange(availableDeviceListTemp.Select(z => z.DeviceSerial));
             }
             // The count repeats the three conditions from the available-ID query but not the
-            // user-device narrowing. Under ByMapping it can therefore be larger than the number of
+            // user-device narrowing. Without full access it can therefore be larger than the number of
             // entries in availableIdList.
-            var availabelDevicesIds = await Model.abpdb.OvDevices.Where(d => wmsConstants.AllDeviceTypesFlags.Contains(d.DeviceType))
+            var availabelDevicesIds = await _deviceRepository.GetAll().Where(d => (int)d.Type <= (int)DeviceType.Region)
                 .Where(devicesToFilteurfilter)
-                .Where(d => !Model.abpdb.OvRegionDevicesMapping.Any(t => t.DeviceId == d.DeviceId)).CountAsync();
+                .Where(d => !_regionMapRepository.GetAll().Any(t => t.MapType == RegionMapType.Device && t.PrimaryId == d.Id)).CountAsync();
             res.Result = List;
             res.AllAvailbleDevicesCount = availabelDevicesIds;
             res.selectedIdList = selectedRegionDeviceList;

@@ -14,6 +14,7 @@ using quadavan.Entities.Dtos;
 using quadavan.EntityFrameworkCore;
 using quadavan.ServiceCore.Api;
 using quadavan.ServiceCore.Shared;
+using quadavan.Services;
 
 namespace quadavan.Entities;
 
@@ -23,8 +24,8 @@ public partial class WmsTimezonesAppService : quadavanHolidaysTimezonesCommonLis
     {
         // The controller's occupied record numbers are loaded once, so the slot scan below runs in
         // memory. Only records from 1 up to SoftTimezone count as occupied.
-        var records = await db.View_TimezonesHolidaysLinks
-            .Where(e => e.ControllerId == controllerId && e.RecordNo > 0 && e.RecordNo <= (int)TimezoneType.SoftTimezone)
+        var records = await db.TimezoneHolidayLinks
+            .Where(e => e.ControllerId == controllerId && e.RecordNo > 0 && e.RecordNo <= (int)DeviceType.SoftTimezone)
             .ToListAsync();
 
         // Returns the lowest free record number from 1 to 99. For example, with 1, 2 and 4 in use
@@ -104,7 +105,8 @@ public partial class WmsTimezonesAppService : quadavanHolidaysTimezonesCommonLis
             if (links.Find(item => item.ControllerId == id) != null)
                 continue;
 
-            var nextAvailableNumber = await GetNextAvailableNumber(id);
+            using var db = quadavanServiceDbContext.CreateDbContext();
+            var nextAvailableNumber = await GetNextAvailableNumber(db, id);
 
             // One controller without a free slot fails the whole check, so a multi-controller
             // assignment is refused as a whole.
@@ -124,28 +126,29 @@ public partial class WmsTimezonesAppService : quadavanHolidaysTimezonesCommonLis
 
         var regionIds = await _regionsAppService.GetRegionIdsByOperatorAsync(_userId);
         _operatorRegionId = await _regionsAppService.GetInternalGeneratedRegionAsync((IList<int>)regionIds);
-        var currentPermission = await _userRegionsAppService.GetUserPermissionInfo((IList<int>)regionIds);
+        var currentPermission = await _servicePermissionManager.GetUserLoginPermissionAsync(_userId);
 
-        var tzQuery = _tzRepository.GetAll();
+        var tzQuery = await GetAllQuery(input, false);
         var deviceQuery = _deviceRepository.GetAll();
 
-        // Region matching is a substring test on the device's RegionIds text. Wrapping the id in
-        // brackets stops an id like 12 from matching 123. A blank filter matches every name.
-        var linkedQuery = tzQuery.Join(deviceQuery, tz => tz.DeviceId, dev => dev.Id, (tz, dev) => new { tz, dev })
-            .Where(x => (!input.OnlySelected || x.tz.SelectAll)
-                && x.dev.RegionIds.Contains("[" + currentPermission.InternalRegionIdString + "]")
+        // Only time zones of the operator's regions (or of no region) are kept. A blank filter matches
+        // every name.
+        var linkedQuery = tzQuery.Join(deviceQuery, tz => tz.Id, dev => dev.Id, (tz, dev) => new { tz, dev })
+            .Where(x => (!input.OnlySelected || x.tz.Selected)
+                && (currentPermission.FullAccess || x.dev.RegionId == null || currentPermission.RegionIds.Contains(x.dev.RegionId.Value))
                 && (string.IsNullOrWhiteSpace(input.Filter)
                 || (x.tz.Name.Contains(input.Filter))))
             .Select(x => new
             {
                 x.tz.Id,
                 x.tz.Name,
-                Address = x.tz.MeshTZLink ?? 0,
+                Address = x.tz.Address ?? 0,
                 AlwaysTimezone = 0,
-                x.dev.ControllerName,
-                x.dev.ModelTypeId,
-                x.dev.SerialNumber,
-                DeviceId = x.dev.Id
+                ControllerName = x.dev.Parent.Name,
+                ModelTypeId = x.dev.Parent.Model,
+                SerialNumber = x.dev.Parent.SerialNumber,
+                DeviceId = x.dev.Id,
+                x.tz.Selected
             });
 
         return linkedQuery.Select(x => new TimezoneForViewDto
@@ -157,6 +160,7 @@ public partial class WmsTimezonesAppService : quadavanHolidaysTimezonesCommonLis
             ControllerName = x.ControllerName,
             ModelTypeId = x.ModelTypeId,
             SerialNumber = x.SerialNumber,
+            Selected = x.Selected,
         });
     }
 
@@ -181,10 +185,10 @@ public partial class WmsTimezonesAppService : quadavanHolidaysTimezonesCommonLis
         // When the operator's controller map is in TcDownload or PassbackMode, each row's Address
         // is replaced with its record number on the mapped controller (initCheck.Number). A
         // missing or non-positive record shows as null. This costs one query per row on the page.
-        var initCheck = await _customMapRepository.FirstOrDefaultAsync(x => x.MapType == MapType.Controllers && x.PrimaryId == _userId);
+        var initCheck = await _customMapRepository.FirstOrDefaultAsync(x => x.MapType == DeviceMapType.LinksControllers && x.PrimaryId == _userId);
         if (initCheck != null)
         {
-            if (initCheck.ItemId == (int)CustomMapSwitch.TcDownload || initCheck.ItemId == (int)CustomMapSwitch.PassbackMode)
+            if (initCheck.ItemId == (int)DeviceType.Timezone || initCheck.ItemId == (int)DeviceType.ControllersAssignedTimezones)
             {
                 foreach (var item in results)
                 {
@@ -209,7 +213,7 @@ public partial class WmsTimezonesAppService : quadavanHolidaysTimezonesCommonLis
         // Only the first 200 ids seed the list.
         var list = query.Select(dev => dev.Id).Take(200);
 
-        _listAppService.InitialiseList(await list.ToListAsync(), initListDto.FilterString, initListDto.MenuId);
+        await _listAppService.InitialiseAssignedList(initListDto);
     }
 
     [HttpPost]
@@ -222,15 +226,8 @@ public partial class WmsTimezonesAppService : quadavanHolidaysTimezonesCommonLis
             throw new UserFriendlyException(L("DeviceNotFound"));
         }
 
-        var timeAttManager = DevicePanelDeterminer.DeterminePanelControllerType(ctrl);
-        // Controllers whose capabilities do not allow timezones are refused before the slot check
-        // runs.
-        if (!timeAttManager.CapabilityProvider.CapabilitiesDictionary[DatabaseMasterKey.Timezone].Item1)
-        {
-            throw new UserFriendlyException(L("DesktopCannotAddTimezoneToControllers"));
-        }
-
-        if (!await CheckTzAssignmentLimit(new List<int> { tzId }))
+        _timezoneId = tzId;
+        if (!await CheckTzAssignmentLimit(await _listAppService.GetSelectedList()))
         {
             throw new UserFriendlyException(L("ControllersExceeded"));
         }
@@ -239,10 +236,7 @@ public partial class WmsTimezonesAppService : quadavanHolidaysTimezonesCommonLis
         _tenantId = AbpSession.TenantId;
 
         var regionIds = await _regionsAppService.GetRegionIdsByOperatorAsync(_userId);
-        var currentPermission = await _userRegionsAppService.GetUserPermissionInfo((IList<int>)regionIds);
-
-        var sourceId = await _listAppService.EnforceQueueItemAdd(_timezoneId, CustomMapDetailType.PassbackTz,
-            CustomMapDetailType.PassbackTz);
+        _operatorRegionId = await _regionsAppService.GetInternalGeneratedRegionAsync(regionIds);
 
         // After commit, the order is config messages, then the audit log, then an operator audit
         // entry. Any failure is only logged at Info level, so the committed assignment stands. The
@@ -255,10 +249,6 @@ public partial class WmsTimezonesAppService : quadavanHolidaysTimezonesCommonLis
                 {
                     await PanelCommsServiceClient.SendMultipleConfigRequestAsync(_configMsgs);
                     await SendAuditLog();
-
-                    _ = _operatorAuditRepository.InsertAsync(new OperatorAuditLog(_operatorRegionId.Value,
-                        OperatorEventCreator.GetOperatorEventCreator(OperatorEvent.PassbackTzAssignedToControllers,
-                            _userId)));
                 }
                 catch
                 {
@@ -267,7 +257,7 @@ public partial class WmsTimezonesAppService : quadavanHolidaysTimezonesCommonLis
             }
         };
 
-        return await AssignToController(tzId, sourceId, currentPermission.InternalRegionIdString);
+        return await AssignSelectedItems(tzId, DeviceType.Controller);
     }
 
     private async Task ProcessAssignedControllersBackground()
@@ -291,26 +281,26 @@ public partial class WmsTimezonesAppService : quadavanHolidaysTimezonesCommonLis
         _tenantId = AbpSession.TenantId;
 
         var regionIds = await _regionsAppService.GetRegionIdsByOperatorAsync(_userId);
-        var currentPermission = await _userRegionsAppService.GetUserPermissionInfo((IList<int>)regionIds);
+        var currentPermission = await _servicePermissionManager.GetUserLoginPermissionAsync(_userId);
 
         var tzLinkQuery = _tzLinkRepository.GetAll();
-        var tzQuery = _tzRepository.GetAll();
+        var tzQuery = _deviceRepository.GetAll();
         var deviceQuery = _deviceRepository.GetAll();
 
-        var linkedQuery = tzLinkQuery.Join(tzQuery, tzLink => tzLink.TzId, tz => tz.Id, (tzLink, tz) => new { tzLink, tz })
+        var linkedQuery = tzLinkQuery.Join(tzQuery, tzLink => tzLink.DeviceId, tz => tz.Id, (tzLink, tz) => new { tzLink, tz })
            .Join(deviceQuery, tzLinkInst => tzLinkInst.tzLink.ControllerId, dev => dev.Id, (tzLinkInst, dev) => new { tzLinkInst.tzLink, tzLinkInst.tz, dev })
-           .Where(link => link.tz.DeviceId == _timezoneId && link.dev.RegionIds.Contains("[" + currentPermission.InternalRegionIdString + "]"))
+           .Where(link => link.tz.Id == input.DeviceId && (currentPermission.FullAccess || link.dev.RegionId == null || currentPermission.RegionIds.Contains(link.dev.RegionId.Value)))
             .Select(link => new
             {
                 link.tzLink.Id,
                 link.tzLink.ControllerId,
-                link.dev.ControllerName,
+                ControllerName = link.dev.Name,
                 IsGranted = false,
-                ModelType = link.dev.ModelTypeId,
-                ModelTypeName = link.dev.ModelTypeId == (int)PanelModel.AC535 ? "AC525"
-                    : link.dev.ModelTypeId == (int)PanelModel.ACC320 ? "ACCP320C"
-                    : link.dev.ModelType.Name,
-                AllDescription = ((link.dev.ControllerName != null ? (link.dev.ModelTypeId == (int)PanelModel.AC535 ? "AC525" : link.dev.ModelTypeId == (int)PanelModel.ACC320 ? "ACCP320C" : link.dev.ModelType.Name) : "xxx") + ", " + link.dev.SerialNumber),
+                ModelType = link.dev.Model,
+                ModelTypeName = link.dev.Model == (int)PanelModel.AC535 ? "AC525"
+                    : link.dev.Model == (int)PanelModel.ACC320 ? "ACCP320C"
+                    : link.dev.ModelPartNumber,
+                AllDescription = ((link.dev.Name != null ? (link.dev.Model == (int)PanelModel.AC535 ? "AC525" : link.dev.Model == (int)PanelModel.ACC320 ? "ACCP320C" : link.dev.ModelPartNumber) : "xxx") + ", " + link.dev.SerialNumber),
             });
 
         var pagedAndFilteredRecords = linkedQuery.OrderBy(input.Sorting ?? "id asc")
@@ -331,22 +321,22 @@ public partial class WmsTimezonesAppService : quadavanHolidaysTimezonesCommonLis
         else
         {
             pagedAndFilteredRecords = deviceQuery
-                .Where(controller => !assignedList.Contains(controller.Id))
+                .Where(controller => controller.Type == DeviceType.Controller && !assignedList.Contains(controller.Id))
                 .Where(x => string.IsNullOrWhiteSpace(input.Filter) ||
-                            (x.ControllerName.Contains(input.Filter) ||
-                            (x.ModelType.Name.Contains(input.Filter)) ||
+                            (x.Name.Contains(input.Filter) ||
+                            (x.ModelPartNumber.Contains(input.Filter)) ||
                             (x.SerialNumber != null && x.SerialNumber.Contains(input.Filter))))
                .Select(x => new
                {
                    Id = 0,
                    ControllerId = x.Id,
-                   ControllerName = x.ControllerName,
+                   ControllerName = x.Name,
                    IsGranted = false,
-                   ModelType = x.ModelTypeId,
-                   ModelTypeName = x.ModelTypeId == (int)PanelModel.AC535 ? "AC525"
-                       : x.ModelTypeId == (int)PanelModel.ACC320 ? "ACCP320C"
-                       : x.ModelType.Name,
-                   AllDescription = ((x.ControllerName != null ? (x.ModelTypeId == (int)PanelModel.AC535 ? "AC525" : x.ModelTypeId == (int)PanelModel.ACC320 ? "ACCP320C" : x.ModelType.Name) : "xxx") + ", " + x.SerialNumber),
+                   ModelType = x.Model,
+                   ModelTypeName = x.Model == (int)PanelModel.AC535 ? "AC525"
+                       : x.Model == (int)PanelModel.ACC320 ? "ACCP320C"
+                       : x.ModelPartNumber,
+                   AllDescription = ((x.Name != null ? (x.Model == (int)PanelModel.AC535 ? "AC525" : x.Model == (int)PanelModel.ACC320 ? "ACCP320C" : x.ModelPartNumber) : "xxx") + ", " + x.SerialNumber),
                })
                 .OrderBy(input.Sorting ?? "ControllerName asc");
         }

@@ -19,6 +19,8 @@ using System.Linq.Dynamic.Core;
 using quadavan.ServiceCore.Api;
 using quadavan.ServiceCore.Messages;
 using quadavan.ServiceCore.Shared;
+using quadavan.EntityFrameworkCore;
+using quadavan.Services;
 
 namespace quadavan.Entities;
 
@@ -51,7 +53,8 @@ public partial class WmsTimezonesAppService : quadavanHolidaysTimezonesCommonLis
         {
             // A result of zero or less is treated as no free record number, so that controller is
             // skipped and flagged.
-            int recordNo = await GetNextAvailableNumber(curr.ControllerId);
+            using var db = quadavanServiceDbContext.CreateDbContext();
+            int recordNo = await GetNextAvailableNumber(db, curr.ControllerId);
             if (recordNo > 0)
             {
                 _logger.LogInformation($"Add timezone {destId} from controller {curr.ControllerId}");
@@ -93,7 +96,7 @@ public partial class WmsTimezonesAppService : quadavanHolidaysTimezonesCommonLis
         var controllerId = input.ControllerId;
 
         _userId = (int)GetCurrentUser().Id;
-        var currTzs = await GetCurrentTimezones(controllerId);
+        var currTzs = await GetTimezoneHollidayLinkListAsync(controllerId);
         foreach (var curr in currTzs)
         {
             // These links are kept, and their record numbers stay taken: any device still
@@ -128,7 +131,7 @@ public partial class WmsTimezonesAppService : quadavanHolidaysTimezonesCommonLis
             // devices.
             var exists = currTzs.Any(x => x.DeviceId == newId);
             var device1 = await _deviceRepository
-                .FirstOrDefaultAsync(x => x.Id == newId && x.Type == (int)DeviceType.Timezone);
+                .FirstOrDefaultAsync(x => x.Id == newId && x.Type == DeviceType.Timezone);
             if (!exists && device1 != null)
             {
                 var newTz = new TimezoneHolidayLink();
@@ -180,13 +183,13 @@ public partial class WmsTimezonesAppService : quadavanHolidaysTimezonesCommonLis
         int userId, int operatorRegionId)
     {
         var controllerId = input.ControllerId;
-        var currTzs = await GetCurrentTimezones(controllerId);
+        var currTzs = await GetTimezoneHollidayLinkListAsync(controllerId);
         using quadavanDbContext _context =
-            (quadavanDbContext)await _dbContextProvider.GetDbContextAsync();
+            quadavanServiceDbContext.CreateDbContext();
         // Timezone device ids are loaded once, so selected ids of any other type are ignored when
         // adding.
-        var deviceIds = _context.Device
-            .Where(d => d.Type == (int)DeviceType.Timezone)
+        var deviceIds = _context.Devices
+            .Where(d => d.Type == DeviceType.Timezone)
             .Select(d => d.Id)
             .ToList();
 
@@ -205,8 +208,8 @@ public partial class WmsTimezonesAppService : quadavanHolidaysTimezonesCommonLis
                     // links give 4. The save on the next lines puts the new row in the database
                     // before the following device's count runs, so each device gets a different
                     // number.
-                    newTz.RecordNo = _context.TimezoneHolidayLink.Count(t => t.ControllerId == input.ControllerId) + 1;
-                    _context.TimezoneHolidayLink.Add(newTz);
+                    newTz.RecordNo = _context.TimezoneHolidayLinks.Count(t => t.ControllerId == input.ControllerId) + 1;
+                    _context.TimezoneHolidayLinks.Add(newTz);
                     await _context.SaveChangesAsync();
                     var uid = UidHelper.BuildDeviceUid(DeviceType.Timezone, input.ControllerId, newTz.RecordNo);
                     _configMsgs.Add(new SendConfigMsg
@@ -214,8 +217,8 @@ public partial class WmsTimezonesAppService : quadavanHolidaysTimezonesCommonLis
                         ConfigCommand = ConfigCommand.Add,
                         DeviceUid = uid
                     });
-                    _umsAuditInfo = await AuditHelper.CreateUmsAuditInfoBackground(_context, uid, CQRSCore.DbActionType.Added,
-                        userId, operatorRegionId);
+                    _umsAuditInfo = await AuditHelper.CreateUmsAuditInfoBackground(await _context.Devices.FirstOrDefaultAsync(d => d.Id == newId), uid, DbActionType.Added,
+                        _context, userId, operatorRegionId);
                 }
             }
         }
@@ -227,7 +230,7 @@ public partial class WmsTimezonesAppService : quadavanHolidaysTimezonesCommonLis
             {
                 if (input.Devices.Contains(x.DeviceId))
                 {
-                    _context.TimezoneHolidayLink.Remove(x);
+                    _context.TimezoneHolidayLinks.Remove(x);
                 }
             });
             await _context.SaveChangesAsync();
@@ -241,15 +244,15 @@ public partial class WmsTimezonesAppService : quadavanHolidaysTimezonesCommonLis
                 const string sql = @"SELECT * FROM timezone_holiday_link AS t 
             INNER JOIN device AS d ON t.device_id = d.id 
             WHERE t.controller_id = {0} ORDER BY record_no";
-                var auditInfoList = _context.TimezoneHolidayLink.FromSqlRaw(sql, input.ControllerId)
-                    .Join(_context.Device, t => t.DeviceId, dev => dev.Id, (t, dev) => new { t, dev })
+                var auditInfoList = _context.TimezoneHolidayLinks.FromSqlRaw(sql, input.ControllerId)
+                    .Join(_context.Devices, t => t.DeviceId, dev => dev.Id, (t, dev) => new { t, dev })
                     .Where(o => input.Devices.Contains(o.dev.Id) && o.t.DeviceId != 0 && 
                                 o.t.RecordNo != 0 && TcUtility.IsTimezoneRange(o.t.RecordNo))
-                    .Select(i=> (i.t, i.dev))
+                    .Select(i=> new { i.t, i.dev })
                     .ToList()
-                    .Select(x => AuditHelper.CreateUmsAuditInfo(x.t, x.dev.Name, CQRSCore.DbActionType.Deleted,
-                        userId, operatorRegionId));
-                await _context.UmsAuditInfo.AddRangeAsync(auditInfoList);
+                    .Select(x => AuditHelper.CreateUmsAuditInfoBackground(x.dev, UidHelper.BuildDeviceUid(DeviceType.Timezone, input.ControllerId, x.t.RecordNo), DbActionType.Deleted,
+                        _context, userId, operatorRegionId));
+                foreach (var auditInfo in auditInfoList) await AuditHelper.SendAuditLog(await auditInfo);
                 await _context.SaveChangesAsync();
             }
             //remove with audit end

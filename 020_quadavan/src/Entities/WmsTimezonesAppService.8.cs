@@ -44,7 +44,7 @@ namespace quadavan.Entities
             // Занятые recNo на контроллере, плюс зарезервированные 25–41
             var usedRecNos = await db.TimezoneHolidayLinks
                 .Join(db.Devices, link => link.DeviceId, dev => dev.Id, (link, dev) => new { link, dev })
-                .Where(x => x.link.ControllerId == controllerId && x.dev.Type == DeviceType.UMSTimezone)
+                .Where(x => x.link.ControllerId == controllerId && x.dev.Type == DeviceType.Timezone)
                 .Select(x => x.link.RecordNo)
                 .ToListAsync();
 
@@ -67,7 +67,7 @@ namespace quadavan.Entities
             // Находим deviceId по контроллеру и адресу
             var deviceId = await _tzLinkRepository.GetAll()
                 .Join(_deviceRepository.GetAll(), link => link.DeviceId, dev => dev.Id, (link, dev) => new { link, dev })
-                .Where(x => x.link.ControllerId == input.ControllerId && x.dev.Type == DeviceType.UMSTimezone && x.link.RecordNo == input.Address)
+                .Where(x => x.link.ControllerId == input.ControllerId && x.dev.Type == DeviceType.Timezone && x.link.RecordNo == input.Address)
                 .Select(x => x.dev.Id)
                 .FirstOrDefaultAsync();
 
@@ -98,7 +98,7 @@ namespace quadavan.Entities
             var result = new List<ListItem>[2];
             // Filtering by controller as well keeps links of this timezone on other controllers
             // out of both lists.
-            var holidayTimezoneLinkInfo = await _tzLinkRepository.GetAllListAsync(g => g.DeviceId == initListDto.TimezoneId &&
+            var holidayTimezoneLinkInfo = await _tzLinkRepository.GetAllListAsync(g => g.DeviceId == initListDto.RecordId &&
                                                                                        g.ControllerId == initListDto.TimezoneControllerId);
             await base.BaseGetAvailableHolidayList(holidayTimezoneLinkInfo, result, initListDto.TimezoneControllerId);
             return result;
@@ -131,6 +131,7 @@ namespace quadavan.Entities
 
         #region New ones
 
+#if false // repeat of GetTimezoneForEdit and CreateOrEdit in WmsTimezonesAppService.cs (the copies built)
         public async Task<TimezoneForEditDto> GetTimezoneForEdit(EntityDto<int> entityDto)
         {
             return await base.BaseGetTimezoneForEdit(entityDto);
@@ -140,6 +141,7 @@ namespace quadavan.Entities
         {
             await base.BaseCreateOrEdit(input);
         }
+#endif
 
 
         /// <summary>

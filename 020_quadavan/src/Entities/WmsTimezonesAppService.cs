@@ -358,7 +358,7 @@ namespace quadavan.Entities
             // insert returned a real key.
             if (input.CopyEntityId > 0 && insertedId > 0)
             {
-                await this.CopyAssignedControllers(input.CopyEntityId, insertedId);
+                await this.AddTimezoneFromControllerToAnother(input.CopyEntityId, insertedId);
             }
         }
 

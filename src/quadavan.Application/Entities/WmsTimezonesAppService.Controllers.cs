@@ -15,18 +15,11 @@ namespace quadavan.Entities
     public partial class WmsTimezonesAppService
     {
         /// <summary>
-        /// The time zone the controller holds at the given record number (address), as GetTimezoneForEdit
-        /// gives it; null when none is linked there.
+        /// IWmsTimezonesAppService.GetTimezoneByAddressForEdit: the time zone lookup of GetTimeZoneByAddressAsync.
         /// </summary>
-        public async Task<TimezoneForEditDto> GetTimezoneByAddressForEdit(UmsDeviceLinkedInput input)
+        public Task<TimezoneForEditDto> GetTimezoneByAddressForEdit(UmsDeviceLinkedInput input)
         {
-            var deviceId = await _tzLinkRepository.GetAll()
-                .Join(_deviceRepository.GetAll(), link => link.DeviceId, dev => dev.Id, (link, dev) => new { link, dev })
-                .Where(x => x.link.ControllerId == input.ControllerId && x.dev.Type == DeviceType.Timezone && x.link.RecordNo == input.Address)
-                .Select(x => x.dev.Id)
-                .FirstOrDefaultAsync();
-
-            return deviceId > 0 ? await GetTimezoneForEdit(new EntityDto(deviceId)) : null;
+            return GetTimeZoneByAddressAsync(input);
         }
 
         /// <summary>
@@ -93,50 +86,13 @@ namespace quadavan.Entities
         }
 
         /// <summary>
-        /// Gives the new time zone destId the controllers of time zone sourceId, each at its lowest free record
-        /// number; a controller without a free one is left out and the create reports it
-        /// (_unableToAssignToControllers).
+        /// After the unit of work of EditController has completed: the queued panel config messages go out.
         /// </summary>
-        private async Task CopyAssignedControllers(int sourceId, int destId)
+        private async void AsyncCompleted(object sender, System.EventArgs args)
         {
-            _unitOfWorkManager.Current.Completed += async (sender, args) =>
+            if (!_configMsgs.IsNullOrEmpty())
             {
-                if (!_configMsgs.IsNullOrEmpty())
-                {
-                    await PanelCommsServiceClient.SendMultipleConfigRequestAsync(_configMsgs);
-                }
-            };
-            _configMsgs = new List<SendConfigMsg>();
-
-            var links = await (from link in _tzLinkRepository.GetAll()
-                               join dev in _deviceRepository.GetAll() on link.DeviceId equals dev.Id
-                               where link.DeviceId == sourceId
-                               select link).ToListAsync();
-
-            foreach (var link in links)
-            {
-                var recordNo = await GetMaxTimezoneIdByControllerAsync(link.ControllerId);
-                if (recordNo > 0)
-                {
-                    _logger.LogInformation("Add timezone {id} to controller {cid}", destId, link.ControllerId);
-                    await _tzLinkRepository.InsertAsync(new TimezoneHolidayLink
-                    {
-                        RecordNo = recordNo,
-                        ControllerId = link.ControllerId,
-                        DeviceId = destId
-                    });
-                    await CurrentUnitOfWork.SaveChangesAsync();
-                    _configMsgs.Add(new SendConfigMsg
-                    {
-                        ConfigCommand = ConfigCommand.Insert,
-                        DeviceUid = UidHelper.BuildDeviceUid(DeviceType.Timezone, link.ControllerId, recordNo)
-                    });
-                }
-                else
-                {
-                    _unableToAssignToControllers = true;
-                    _logger.LogWarning("Unable to add timezone {id} to controller {cid}", destId, link.ControllerId);
-                }
+                await PanelCommsServiceClient.SendMultipleConfigRequestAsync(_configMsgs);
             }
         }
 

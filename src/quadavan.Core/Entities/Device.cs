@@ -126,6 +126,11 @@ namespace quadavan.Entities
         /// </summary>
         public int? IngressEgressDirectionId { get; set; }
 
+        /// <summary>
+        /// Whether the device editor offers adding child devices under this one.
+        /// </summary>
+        public bool AddChildSupported { get; set; }
+
         public ICollection<DeviceConfig> DeviceConfigs { get; set; }
 
         public ICollection<DeviceRelay> DeviceRelays { get; set; }

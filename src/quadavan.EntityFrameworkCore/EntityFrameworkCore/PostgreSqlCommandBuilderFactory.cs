@@ -25,9 +25,11 @@ namespace quadavan.EntityFrameworkCore
         private static readonly Regex Top = new Regex(@"^(\s*select\s+(?:distinct\s+)?)top\s*\(?\s*(\d+)\s*\)?\s+(.*?)\s*;?\s*$", Options);
         // [Name] -> "name" (the schema's names are lower case); not an array subscript such as a[1]
         private static readonly Regex Bracketed = new Regex(@"(?<![\w)\]""])\[([A-Za-z_]\w*)\]", Options);
-        private static readonly Regex Dbo = new Regex(@"\bdbo\.", Options);
+        private static readonly Regex Dbo = new Regex(@"(?:""dbo""|\bdbo)\.", Options);
         private static readonly Regex GetUtcDate = new Regex(@"\bGETUTCDATE\(\)", Options);
         private static readonly Regex GetDate = new Regex(@"\bGETDATE\(\)", Options);
+        // IsDeleted = 0 / 1 (a bit on SQL Server)  ->  isdeleted = false / true
+        private static readonly Regex IsDeletedBit = new Regex(@"(\bisdeleted""?\s*=\s*)([01])\b", Options);
 
         public PostgreSqlCommandBuilderFactory(RelationalCommandBuilderDependencies dependencies)
             : base(dependencies)
@@ -43,6 +45,7 @@ namespace quadavan.EntityFrameworkCore
             sql = Bracketed.Replace(sql, m => "\"" + m.Groups[1].Value.ToLowerInvariant() + "\"");
             sql = Dbo.Replace(sql, string.Empty);
             sql = GetUtcDate.Replace(sql, "(now() at time zone 'utc')");
+            sql = IsDeletedBit.Replace(sql, m => m.Groups[1].Value + (m.Groups[2].Value == "1" ? "true" : "false"));
             return GetDate.Replace(sql, "localtimestamp");
         }
 

@@ -146,5 +146,6 @@ namespace quadavan.Entities.Dtos
         /// Type of the device's parent (of the parent's parent when the parent is a reader).
         /// </summary>
         public DeviceType? ParentType { get; set; }
+        public bool AddChildSupported { get; set; }
     }
 }

@@ -4,7 +4,7 @@ using quadavan.ServiceCore.Shared;
 
 namespace quadavan.Entities.Dtos
 {
-    public class InitListDto
+    public partial class InitListDto
     {
         // RecordId has different meaning in different cases
         // HsuId or SiteCodeAddress or CardholderId

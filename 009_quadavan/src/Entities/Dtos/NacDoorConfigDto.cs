@@ -29,7 +29,7 @@ namespace quadavan.Entities.Dtos
     /// <summary>
     /// Lift data plus its readers and its floor input and output mappings.
     /// </summary>
-    public class NacLiftCombinedDto : NacLiftGroupedData
+    public partial class NacLiftCombinedDto : NacLiftGroupedData
     {
         public IList<NacDoorLiftReaderDto> Readers { get; set; }
         public IList<NacLiftMappedInputsDto> MappedInputs { get; set; }

@@ -5,7 +5,7 @@ namespace quadavan.Entities.Dtos
     /// <summary>
     /// Two counts for one controller, for example Count 3 beside TotalDeviceCount 8.
     /// </summary>
-    public class RegionControllerAssignedCount
+    public partial class RegionControllerAssignedCount
     {
         public int ControllerId { get; set; }
         public int Count { get; set; }

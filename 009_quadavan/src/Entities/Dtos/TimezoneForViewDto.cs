@@ -6,7 +6,7 @@ namespace quadavan.Entities.Dtos
     /// <summary>
     /// Id is never null here, unlike in the edit shape.
     /// </summary>
-    public class TimezoneForViewDto : EntityDto, ITimezoneDto
+    public partial class TimezoneForViewDto : EntityDto, ITimezoneDto
     {
         public string Name { get; set; }
 

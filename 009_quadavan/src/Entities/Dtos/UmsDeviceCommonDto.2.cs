@@ -17,7 +17,7 @@ namespace quadavan.Entities.Dtos
     /// <summary>
     /// Adds the device's ConfigData as a string to the common device fields.
     /// </summary>
-    public class UmsDeviceConfigCommon : UmsDeviceCommonDto, IEntityDto
+    public partial class UmsDeviceConfigCommon : UmsDeviceCommonDto, IEntityDto
     {
         public string ConfigData { get; set; }
     }

@@ -19,5 +19,15 @@ namespace quadavan.Entities.Dtos
         public string Summary { get; set; }
 
         public int RegionId { get; set; }
+
+        public int ControllerId { get; set; }
+
+        public bool IsGranted { get; set; }
+
+        public int? ModelType { get; set; }
+
+        public string ModelTypeName { get; set; }
+
+        public string AllDescription { get; set; }
     }
 }
