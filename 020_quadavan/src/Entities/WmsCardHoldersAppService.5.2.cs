@@ -13,6 +13,7 @@ using Microsoft.Extensions.Configuration;
 using quadavan.Entities.Common;
 using quadavan.ServiceCore.Shared;
 using quadavan.Authorization;
+using quadavan.Configuration;
 
 namespace quadavan.Entities
 {
@@ -62,7 +63,7 @@ namespace quadavan.Entities
             // Base query
             var query = _cardHolderRepository.GetAll();
 
-            var canSeeAllCardholders = HasPermission(AppPermissions.Pages_CardHolders_CanSeeAllCardholders);
+            var canSeeAllCardholders = PermissionChecker.IsGranted(AppPermissions.Pages_CardHolders_CanSeeAllCardholders);
 
             var expiredDelayDays = 
                 await GetSettingValueForIntWithDefault(AppSettings.Configuration.ExpiredDelayDays, "0") ;
@@ -82,7 +83,7 @@ namespace quadavan.Entities
 
             if (accessList != null && accessList.Count > 0)
             {
-                query = query.Where(x => accessList.Contains(x.CardHolderCardId));
+                query = query.Where(x => accessList.Contains(x.Id));
             }
             else
             {
@@ -106,18 +107,18 @@ namespace quadavan.Entities
                     Id = character.Id,
                     FirstName = character.FirstName,
                     LastName = character.LastName,
-                    Pin = character.CardHolderCardId,
+                    Pin = character.Id,
                     Status = character.Status,
                     StartDate = character.StartDate,
-                    EndDate = character.EndDate,
+                    EndDate = character.ExpireDate,
                 });
         }
 
-        private async Task<IQueryable<DeviceDto>> BuildCardsQuery(ListCommonInput input)
+        private async Task<IQueryable<CredentialForViewDto>> BuildCardsQuery(ListCommonInput input)
         {
-            var query = _deviceRepository.GetAll();
+            var query = _credentialRepository.GetAll();
 
-            var canSeeAllCards = HasPermission(AppPermissions.Pages_WMS_Card_CanSeeAllCards);
+            var canSeeAllCards = PermissionChecker.IsGranted(AppPermissions.Pages_WMS_Card_CanSeeAllCards);
             // 2) Apply owner filter early (adds WHERE IN (...) when array is known)
             if (canSeeAllCards && input.isMyCards == false)
             {
@@ -148,15 +149,15 @@ namespace quadavan.Entities
             }
 
             return query.AsNoTracking()
-              .Select(character => new DeviceDto
+              .Select(character => new CredentialForViewDto
               {
                   Id = character.Id,
                   Name = character.Name,
-                  CardTypeId = character.CardTypeId,
-                  IsLost = character.IsLost,
-                  IsExpired = character.IsExpired,
+                  CredentialGroupId = character.CredentialGroupId,
+                  IsLost = character.Status == CredentialStatus.Void,
+                  IsExpired = character.Status == CredentialStatus.Expired,
                   Status = character.Status,
-                  CardRawData = character.CardRawData,
+                  RawData = character.RawData,
                   isAllowedCustomCardNumber = character.isAllowedCustomCardNumber,
                   StartDate = character.StartDate,
                   EndDate = character.EndDate,

@@ -53,7 +53,7 @@ namespace quadavan.Entities
             // report mappings for this card holder match, and the first one is used.
             var result = await (from cust in _customFieldRepository.GetAll()
                                 join map in _customMapRepository.GetAll()
-                                on new bt<int, MappingType>(cust.Id, MappingType.Report) equals new bt<int, MappingType>(map.ItemId, map.MapType)
+                                on new { Id = cust.Id, MapType = ServiceCore.Shared.MappingType.Report } equals new { Id = map.ItemId, map.MapType }
                                 where (cust.Id == customFieldId && map.PrimaryId == cardHolderId)
                                 select new fo<CustomDataType, CustomMap>(cust.CustomType, map)).FirstOrDefaultAsync();
 

@@ -91,13 +91,13 @@ namespace quadavan.Entities
                     .Where(x => !string.IsNullOrWhiteSpace(x.Label))
                     .ToList();
 
-                var userData = await Context.UserDefinedDatas
-                    .Where(x => x.ItemType == (int)CustomDataType.CardHolder && cardholderIds.Contains(x.ItemId))
+                var userData = await Context.CustomMaps
+                    .Where(x => x.MapType == MappingType.UserDefinedData && cardholderIds.Contains(x.PrimaryId))
                     .Select(x => new
                     {
-                        x.ItemId,
-                        x.CustomFieldType,
-                        x.CustomSField
+                        ItemId = x.PrimaryId,
+                        CustomFieldType = x.ItemId,
+                        CustomSField = x.Text
                     })
                     .ToListAsync();
 
@@ -436,6 +436,7 @@ namespace quadavan.Entities
             return cardholders;
         }
 
+#if false // another data model: packets keyed by DbType/DbKeyNo, the account service's HasChildren, the UUG service's GetUnassignedUAGAndCardholders, CardHolder.CustomDataItems, AccessLevelToSchedules/AccessLevels tables; no caller
         /// <summary>
         ///     Get cardholder list
         /// </summary>
@@ -701,6 +702,7 @@ namespace quadavan.Entities
             // Draw is echoed back so the datatable client can match this response to its request.
             return new DatatableResult(input.Draw, totalCount, filteredForViews);
         }
+#endif
 
         /// <summary>
         /// Applies all filter conditions from the input to produce a filtered, projected cardholders query.
@@ -746,15 +748,15 @@ namespace quadavan.Entities
                         EmployeeId = employee.EmployeeId,
                         FirstName = employee.FirstName,
                         LastName = employee.LastName,
-                        DepartmentId = employee.DepartmentId,
+                        DepartmentId = employee.DepartmentId ?? 0,
                         TimeZoneId = employee.TimeZoneId,
                         UAGId = employee.UAGId,
                         UAGName = uagOut.Name,
                         AlternativeUagId = employee.AlternativeUagId,
                         AlternativeUagName = employee.AlternativeUagName,
-                        AssociatedStatus = employee.AssociatedStatus,
+                        Status = employee.Status,
                         AssociatedStatusName = "Leave it alone",
-                        ActivationDate = employee.ActivationDate,
+                        StartDate = employee.StartDate,
                         ExpireDate = employee.ExpireDate,
                         IsEnabled = employee.IsEnabled,
                         IsAPBAdmin = employee.IsAPBAdmin,
@@ -764,22 +766,25 @@ namespace quadavan.Entities
                         TrueFalse = employee.TrueFalse,
                         PhotoTimestamp = employee.PhotoTimestamp,
                         PhotoId = employee.PhotoId,
-                        CompanyName = employee.CompanyName
+                        CompanyName = employee.CompanyName,
+                        LastModified = employee.LastModificationTime,
+                        CreationTime = employee.CreationTime
                     }).Where(x => string.IsNullOrEmpty(searchQuery) || x.FirstName.ToLower().Contains(searchQuery.ToLower().Trim()) || x.LastName.ToLower().Contains(searchQuery.ToLower())).WhereIf(selectDepartmentId != null, x => selectDepartmentId == x.DepartmentId)
                    .WhereIf(isEnabled != null, x => isEnabled == x.IsEnabled)
-                   .WhereIf(!string.IsNullOrEmpty(cardExpireState), x => x.AssociatedStatus == Convert.ToInt32(cardExpireState))
+                   .WhereIf(!string.IsNullOrEmpty(cardExpireState), x => (int)x.Status == Convert.ToInt32(cardExpireState))
                    .WhereIf((cardExpireRange != 0 && cardExpireRange != null && cardExpireDate != null), x => x.ExpireDate <= DateTime.Now.AddDays(-(double)cardExpireRange))
                    .WhereIf(cardExpireDate != null, x => x.ExpireDate.HasValue && x.ExpireDate.Value.Date <= cardExpireDate.Value.Date)
 
                    #region Filter CDF
                    .WhereIf(cDataFilterDateType == 1, x => x.ExpireDate >= cDataFilterFromDate && x.ExpireDate <= cDataFilterToDate)
-                   .WhereIf(cDataFilterDateType == 9, x => x.ModifiedDate != null && x.ModifiedDate.Value.Date <= DateTime.Now.AddDays(-(double)cardExpireRange))
+                   .WhereIf(cDataFilterDateType == 9, x => x.LastModified != null && x.LastModified.Value.Date <= DateTime.Now.AddDays(-(double)cardExpireRange))
                    .WhereIf(cDataFilterDateType == 10, x => x.CreationTime >= cDataFilterFromDate && x.CreationTime <= cDataFilterToDate)
-                   .WhereIf(cDataFilterDateType == 11, x => x.ModifiedDate >= cDataFilterFromDate && x.ModifiedDate <= cDataFilterToDate)
+                   .WhereIf(cDataFilterDateType == 11, x => x.LastModified >= cDataFilterFromDate && x.LastModified <= cDataFilterToDate)
                    #endregion
                    ;
         }
 
+#if false // SetDefaultUAGIfdelete has no definition, and with no argument nothing tells what it sets; no caller
         /// <summary>
         ///     Delete Cardholder
         /// </summary>
@@ -801,6 +806,7 @@ namespace quadavan.Entities
                 throw new UserFriendlyException(err.Message, L(err.ToString()));
             }
         }
+#endif
 
         /// <summary>
         ///     Get cardholder by keyword
@@ -850,6 +856,7 @@ namespace quadavan.Entities
             return model.CustomFields;
         }
 
+#if false // another data model: create/edit through company contacts and clipping rules, expiry notification schedules (RepetitionInfo), avatar generation, conditional access zone maps, PA user groups, keyword/note tables and a flat CardHolderForEditDto (the built one bundles CardHolderEdit); no caller
         /// <summary>
         /// Order matters here. Group membership and packet checks run first, the stored activation
         /// date is read before the mapping overwrites it, and the UAG is written and saved before
@@ -1113,6 +1120,7 @@ namespace quadavan.Entities
                 }
             }
         }
+#endif
         #endregion
 
         /// <summary>

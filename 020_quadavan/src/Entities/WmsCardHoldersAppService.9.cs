@@ -149,11 +149,11 @@ namespace quadavan.Entities
                 await SetListCommonInput(input, regionIds, controllerIds);
 
             // Devices are limited to controllers in tenants the current user is a member of.
-            var usersTenants = await _userTenantRepository.GetAll().Where(t => t.UserId == AbpSession.UserId).Select(t => t.TenantId).ToListAsync();
+            var usersTenants = await UserManager.Users.Where(t => t.Id == AbpSession.UserId).Select(t => t.TenantId).ToListAsync();
 
             // One row per logger reader, so a controller with two logger readers appears twice.
-            var query = _controllerRepository.GetAll().Where(cont => usersTenants.Contains(cont.TenantId))
-                .Join(_cardReaderRepository.GetAll(), ctl => ctl.Id, rdr => rdr.ControllerId, (ctl, rdr) => new { ctl, rdr }).Where(t => t.rdr.Mode == (short)ReaderMode.Logger).Select(t => t.ctl);
+            var query = _deviceRepository.GetAll().Where(cont => usersTenants.Contains(cont.TenantId))
+                .Join(_deviceRepository.GetAll(), ctl => (int?)ctl.Id, rdr => rdr.ParentId, (ctl, rdr) => new { ctl, rdr }).Where(t => t.rdr.Mode == (short)ReaderMode.Logger).Select(t => t.ctl);
 
             if (input.MaxDeviceInputFilter != null)
             {
@@ -176,7 +176,7 @@ namespace quadavan.Entities
             if (IsPBACEnabled)
             {
                 if (input.RegionIds.Any() && !input.ControllerIds.Any())
-                    query = query.Where(t => regionIds.Contains(t.RegionId));
+                    query = query.Where(t => regionIds.Contains(t.RegionId.Value));
 
                 if (!input.RegionIds.Any() && input.ControllerIds.Any())
                     query = query.Where(t => controllerIds.Contains(t.Id));
@@ -185,8 +185,8 @@ namespace quadavan.Entities
             return query.Select(t => new DeviceDto
             {
                 Id = t.Id,
-                DisplayName = t.DisplayName,
-                UnitNo = t.UnitNo
+                Name = t.Name,
+                Address = t.Address
             });
         }
 
@@ -199,13 +199,13 @@ namespace quadavan.Entities
             if (input.RegionIds.Any() || input.ControllerIds.Any())
                 await SetListCommonInput(input, regionIds, controllerIds);
 
-            var usersTenants = await _userTenantRepository.GetAll()
-                .Where(t => t.UserId == AbpSession.UserId).Select(t => t.TenantId).ToListAsync();
+            var usersTenants = await UserManager.Users
+                .Where(t => t.Id == AbpSession.UserId).Select(t => t.TenantId).ToListAsync();
 
             // Same as the logger query but with card-reader mode readers. A controller appears
             // once per matching reader.
-            var query = _controllerRepository.GetAll().Where(cont => usersTenants.Contains(cont.TenantId))
-                .Join(_cardReaderRepository.GetAll(), ctl => ctl.Id, rdr => rdr.ControllerId, (ctl, rdr) => new { ctl, rdr }).Where(t => t.rdr.Mode == (short)ReaderMode.CardReader).Select(t => t.ctl);
+            var query = _deviceRepository.GetAll().Where(cont => usersTenants.Contains(cont.TenantId))
+                .Join(_deviceRepository.GetAll(), ctl => (int?)ctl.Id, rdr => rdr.ParentId, (ctl, rdr) => new { ctl, rdr }).Where(t => t.rdr.Mode == (short)ReaderMode.CardReader).Select(t => t.ctl);
 
 
             if (input.MaxDeviceInputFilter != null)
@@ -227,7 +227,7 @@ namespace quadavan.Entities
             if (IsPBACEnabled)
             {
                 if (input.RegionIds.Any() && !input.ControllerIds.Any())
-                    query = query.Where(t => regionIds.Contains(t.RegionId));
+                    query = query.Where(t => regionIds.Contains(t.RegionId.Value));
 
                 if (!input.RegionIds.Any() && input.ControllerIds.Any())
                     query = query.Where(t => controllerIds.Contains(t.Id));
@@ -236,12 +236,13 @@ namespace quadavan.Entities
             return query.Select(t => new DeviceDto
             {
                 Id = t.Id,
-                DisplayName = t.DisplayName,
-                UnitNo = t.UnitNo,
+                Name = t.Name,
+                Address = t.Address,
             });
         }
 
         #region Private methods
+#if false // calls a stored procedure CheckAccessSpaceForCardHolder in each of the user's tenant databases (Tenant.DataBaseName, a database per tenant): no schema here has either; no caller
         private async Task<string> Theredoesnotexistanyexistingcardholderonanycontroller(int cardholderId)
         {
 
@@ -313,6 +314,7 @@ namespace quadavan.Entities
                 return "";
             }
         }
+#endif
         #endregion
     }
 }

@@ -70,14 +70,6 @@ namespace quadavan.Entities
         UAG = 2
     }
 
-    public enum CardHolderStatus
-    {
-        Active,
-        NotYetActive,
-        EndDate,
-        SuspendAccess
-    }
-
     public enum TimezoneTypes
     {
         Timezone,

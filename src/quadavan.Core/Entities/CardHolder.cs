@@ -7,7 +7,7 @@ using Abp.Domain.Entities.Auditing;
 namespace quadavan.Entities
 {
     [Table("UmsCardHolder")]
-    public class CardHolder : FullAuditedEntity, IMayHaveTenant
+    public partial class CardHolder : FullAuditedEntity, IMayHaveTenant
     {
         public int? TenantId { get; set; }
 

@@ -8,7 +8,7 @@ namespace quadavan.Entities
     /// An access group (MELLALIO) of one controller: door, floor and alarm group numbers.
     /// </summary>
     [Table("UmsMELLALIO")]
-    public class ControllerAccessGroup : FullAuditedEntity, IMayHaveTenant
+    public partial class ControllerAccessGroup : FullAuditedEntity, IMayHaveTenant
     {
         public int? TenantId { get; set; }
 

@@ -6,7 +6,7 @@ using quadavan.ServiceCore.Shared;
 namespace quadavan.Entities
 {
     [Table("UmsCustomField")]
-    public class CustomField : FullAuditedEntity, IMayHaveTenant
+    public partial class CustomField : FullAuditedEntity, IMayHaveTenant
     {
         public int? TenantId { get; set; }
 

@@ -13,7 +13,7 @@ namespace quadavan.Entities
     /// favourite, ...) is a row of UmsDevice, told apart by Type.
     /// </summary>
     [Table("UmsDevice")]
-    public class Device : FullAuditedEntity, IMayHaveTenant
+    public partial class Device : FullAuditedEntity, IMayHaveTenant
     {
         public int? TenantId { get; set; }
 

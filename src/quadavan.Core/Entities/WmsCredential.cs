@@ -10,7 +10,7 @@ namespace quadavan.Entities
     /// A card or PIN of a card holder.
     /// </summary>
     [Table("UmsCredential")]
-    public class WmsCredential : FullAuditedEntity, IMayHaveTenant
+    public partial class WmsCredential : FullAuditedEntity, IMayHaveTenant
     {
         public int? TenantId { get; set; }
 

@@ -3,7 +3,7 @@ using quadavan.ServiceCore.Shared;
 
 namespace quadavan.Entities.Common
 {
-    public class ListCommonInput : PagedAndSortedResultRequestDto
+    public partial class ListCommonInput : PagedAndSortedResultRequestDto
     {
         public int Id { get; set; }
         public string Filter { get; set; }

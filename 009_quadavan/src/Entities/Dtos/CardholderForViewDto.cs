@@ -7,7 +7,7 @@ namespace quadavan.Entities.Dtos
     /// View shape with extras that CardHolderEdit lacks (DepartmentName, Selected,
     /// CustomFieldsInfo, LastModified). Both implement ICardHolderDto.
     /// </summary>
-    public class CardHolderForViewDto : EntityDto, ICardHolderDto
+    public partial class CardHolderForViewDto : EntityDto, ICardHolderDto
     {
         public string LastName { get; set; }
 

@@ -9,7 +9,7 @@ namespace quadavan.Entities.Dtos
     /// View shape that carries display text (TechnologyText, StatusText) beside the raw values.
     /// Technology is a plain int, not an enum.
     /// </summary>
-    public class CredentialForViewDto : EntityDto, ICredentialDto
+    public partial class CredentialForViewDto : EntityDto, ICredentialDto
     {
         public string Name { get; set; }
 

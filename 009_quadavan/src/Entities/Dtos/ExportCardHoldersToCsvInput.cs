@@ -3,7 +3,7 @@ namespace quadavan.Entities.Dtos
     /// <summary>
     /// Include flags default to false, so set each column wanted in the export.
     /// </summary>
-    public class ExportCardHoldersToCsvInput
+    public partial class ExportCardHoldersToCsvInput
     {
         public string Filter { get; set; }
 

@@ -1,0 +1,10 @@
+namespace quadavan.Entities
+{
+    public enum CardHolderStatus
+    {
+        Active,
+        NotYetActive,
+        EndDate,
+        SuspendAccess
+    }
+}
