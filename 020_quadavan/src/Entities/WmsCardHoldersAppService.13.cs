@@ -118,7 +118,7 @@ namespace quadavan.Entities
                     if (!string.IsNullOrEmpty(email) && cardholder.Email != email) { cardholder.Email = email; changed = true; }
 
                     // The current department is passed as the fallback, so an empty path keeps it.
-                    var (newDeptId, newUAGId, newUAGLinked) = await ResolveDeptAndUagAsync(db, departmentPath, uagName, cardholder.DepartmentId);
+                    var (newDeptId, newUAGId, newUAGLinked) = await ResolveDeptAndUagAsync(db, departmentPath, uagName, cardholder.DepartmentId ?? 0);
                     if (newDeptId != cardholder.DepartmentId) { cardholder.DepartmentId = newDeptId; changed = true; }
                     // When the resolver returns no UAG id, the existing UAG link is kept.
                     if (newUAGId.HasValue && (cardholder.UAGId != newUAGId || cardholder.UAGLinked != newUAGLinked))

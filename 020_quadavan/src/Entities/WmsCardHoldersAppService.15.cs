@@ -4,6 +4,8 @@ using System.Threading.Tasks;
 using Abp.Authorization;
 using Microsoft.EntityFrameworkCore;
 using quadavan.Entities.Dtos;
+using quadavan.ServiceCore.Shared;
+using quadavan.Services;
 
 namespace quadavan.Entities;
 
@@ -18,12 +20,13 @@ public partial class WmsCardHoldersAppService : quadavanMELLALIOAppServiceBase<D
     /// </summary>
     public async Task AssignCardHolderToUAGAsync(int newUagId, int cardholderId)
     {
+        using var db = quadavanServiceDbContext.CreateDbContext();
         var newControllerIds = await db.MELLALIOMaps
             .Join(db.ControllerAccessGroups,
                 m => m.MELLALIOId,
                 mellalio => mellalio.Id,
                 (m, mellalio) => new { m, mellalio })
-            .Where(x => x.m.MapType == 1
+            .Where(x => x.m.MapType == MELLALIOMapType.UAG
                      && x.m.PrimaryId == newUagId
                      && !x.m.IsDeleted)
             .Select(x => x.mellalio.ControllerId)

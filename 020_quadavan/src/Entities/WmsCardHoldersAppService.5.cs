@@ -33,41 +33,31 @@ public partial class WmsCardHoldersAppService :
         // ControllerAccessGroups or the full ControllerPanel list.
         if (cardholder.UAGId.HasValue && cardholder.UAGId.Value > 0)
         {
-            var mapType = (int)cardHolderUtils.MapTypeBasedOnCurrentGroupType(cardholder);
-            if (mapType == (int)MappingType.ControllerAccessGroup)
             {
-                ids = await db.ControllerAccessGroups
-                    .Where(x => x.AccessGroupId == cardholder.UAGId)
-                    .Select(x => x.Id)
+                ids = await db.MELLALIOMaps
+                    .Where(x => x.MapType == MELLALIOMapType.UAG && x.PrimaryId == cardholder.UAGId)
+                    .Select(x => x.MELLALIO.ControllerId)
                     .ToListAsync();
-            }
-            else if (mapType == (int)MappingType.ControllerPanel)
-            {
-                // As a side effect this fills UAGControllerPanelIds on the passed entity. A null
-                // result adds nothing.
-                await AssignUAGControllerPanelIdsAsync(cardholder, db);
-                if (cardholder.UAGControllerPanelIds != null)
-                    ids.AddRange(cardholder.UAGControllerPanelIds);
             }
         }
 
         // WMSQP CardholderAccessGroup rows (per-credential access-rights precedence).
-        var mellalioControllerIds = await db.CardholderAccessGroups
-            .Where(c => c.CardholderId == cardholder.Id && c.CurrentUagId > 0)
+        var mellalioControllerIds = await db.MELLALIOMaps
+            .Where(c => c.MapType == MELLALIOMapType.Cardholder && c.PrimaryId == cardholder.Id && c.MELLALIOId > 0)
             .Join(db.ControllerAccessGroups,
-                  c => c.CurrentUagId,
-                  mellalio => mellalio.AccessGroupId,
-                  (c, mellalio) => mellalio.Id)
+                  c => c.MELLALIOId,
+                  mellalio => mellalio.Id,
+                  (c, mellalio) => mellalio.ControllerId)
             .ToListAsync();
         ids.AddRange(mellalioControllerIds);
 
         // CardholderTmp — temporary access rights.
-        var tmpControllerIds = await db.CardholderTmps
-            .Where(t => t.CardHolderId == cardholder.Id && t.CurrentUagId > 0)
+        var tmpControllerIds = await db.MELLALIOMaps
+            .Where(t => t.MapType == MELLALIOMapType.Cardholder && t.PrimaryId == cardholder.Id && t.MELLALIOId > 0)
             .Join(db.ControllerAccessGroups,
-                  t => t.CurrentUagId,
-                  mellalio => mellalio.AccessGroupId,
-                  (t, mellalio) => mellalio.Id)
+                  t => t.MELLALIOId,
+                  mellalio => mellalio.Id,
+                  (t, mellalio) => mellalio.ControllerId)
             .ToListAsync();
         ids.AddRange(tmpControllerIds);
 
@@ -88,34 +78,34 @@ public partial class WmsCardHoldersAppService :
     {
         // Soft-deleted rows are hidden by the default query filter here, so their controllers are
         // treated as new.
-        var existingControllerIds = await db.ControllerChecks
-            .Where(c => c.CardholderId == cardholderId)
+        var existingControllerIds = await db.UserNumbers
+            .Where(c => db.Credentials.Any(cred => cred.Id == c.CredentialId && cred.CardHolderId == cardholderId))
             .Select(c => c.ControllerId)
             .ToHashSetAsync();
 
-        var newControllerIds = await db.ControllerAccessGroups
-            .Where(x => x.AccessGroupId == newUagId)
-            .Select(x => x.Id)
+        var newControllerIds = await db.MELLALIOMaps
+            .Where(x => x.MapType == MELLALIOMapType.UAG && x.PrimaryId == newUagId)
+            .Select(x => x.MELLALIO.ControllerId)
             .ToListAsync();
 
         // Include controllers granted via CardholderAccessGroup / CardholderTmp
         // for this cardholder — these reach the controller, so a Membership Removed
         // must be followed by an Add packet to restore access from those rows.
-        var mellalioIds = await db.CardholderAccessGroups
-            .Where(c => c.CardholderId == cardholderId && c.CurrentUagId > 0)
+        var mellalioIds = await db.MELLALIOMaps
+            .Where(c => c.MapType == MELLALIOMapType.Cardholder && c.PrimaryId == cardholderId && c.MELLALIOId > 0)
             .Join(db.ControllerAccessGroups,
-                c => c.CurrentUagId,
-                mellalio => mellalio.AccessGroupId,
-                (c, mellalio) => mellalio.Id)
+                  c => c.MELLALIOId,
+                  mellalio => mellalio.Id,
+                  (c, mellalio) => mellalio.ControllerId)
             .ToListAsync();
         newControllerIds.AddRange(mellalioIds);
 
-        var tmpIds = await db.CardholderTmps
-            .Where(t => t.CardHolderId == cardholderId && t.CurrentUagId > 0)
+        var tmpIds = await db.MELLALIOMaps
+            .Where(t => t.MapType == MELLALIOMapType.Cardholder && t.PrimaryId == cardholderId && t.MELLALIOId > 0)
             .Join(db.ControllerAccessGroups,
-                t => t.CurrentUagId,
-                mellalio => mellalio.AccessGroupId,
-                (t, mellalio) => mellalio.Id)
+                t => t.MELLALIOId,
+                mellalio => mellalio.Id,
+                (t, mellalio) => mellalio.ControllerId)
             .ToListAsync();
         newControllerIds.AddRange(tmpIds);
 
@@ -126,41 +116,11 @@ public partial class WmsCardHoldersAppService :
             .Distinct()
             .ToList();
 
-        foreach (var controllerId in newControllerIds)
+        // The card holder is sent once: the comms service gives it a user number on each new controller.
+        if (newControllerIds.Count > 0)
         {
-            // Query filters are bypassed here, so a soft-deleted row for this pair is revived
-            // rather than duplicated. existingControllerIds was read with filters on, so
-            // soft-deleted pairs still count as new.
-            var check = await db.ControllerChecks
-                .IgnoreQueryFilters()
-                .FirstOrDefaultAsync(c => c.CardholderId == cardholderId && c.ControllerId == controllerId);
-
-            if (check == null)
-            {
-                check = new ControllerCheck
-                {
-                    ControllerId = controllerId,
-                    CardholderId = cardholderId,
-                    TenantId = AbpSession.TenantId
-                };
-                // Added and revived rows are only tracked. Nothing in this method saves db, so
-                // they reach the database when the caller saves.
-                db.ControllerChecks.Add(check);
-            }
-            else
-            {
-                if (check.IsDeleted) check.IsDeleted = false;
-                check.ControllerId = controllerId;
-            }
-
-            var packet = check.ConnectRecord();
-            packet.SetCommand(new AddUsers { Cardholders = new[] { new Cardholder { Id = cardholderId } } });
-            await packet.Send();
+            await CardHolderServiceClient.SendUserConfigRequestAsync(cardholderId);
         }
-
-        // Caches are reloaded even when no controller was added.
-        await CachedManager.Instance.ReloadCheckMaps(cardholderId);
-        await CachedManager.Instance.ReloadUserNumberMaps(cardholderId);
     }
 
     /// <summary>
@@ -178,40 +138,30 @@ public partial class WmsCardHoldersAppService :
         int cardholderId,
         int newUagId)
     {
-        var oldControllerIds = await db.ControllerChecks
-            .Where(c => c.CardholderId == cardholderId)
+        var oldControllerIds = await db.UserNumbers
+            .Where(c => db.Credentials.Any(cred => cred.Id == c.CredentialId && cred.CardHolderId == cardholderId))
             .Select(c => c.ControllerId)
             .ToHashSetAsync();
 
         var newControllerIds = new HashSet<int>();
-        await db.ControllerAccessGroups
-            .Where(x => x.AccessGroupId == newUagId)
-            .Select(x => x.Id)
+        await db.MELLALIOMaps
+            .Where(x => x.MapType == MELLALIOMapType.UAG && x.PrimaryId == newUagId)
+            .Select(x => x.MELLALIO.ControllerId)
             .ForEachAsync(id => newControllerIds.Add(id));
 
         // MELLALIO / CardholderTmp providers reach the controller, so their controllers
         // count toward "newly routed" too — membership removed packet must NOT fire
         // for controllers they still cover.
-        var cardholder = new CardHolder { Id = cardholderId, UAGId = newUagId, ControllerCheckMaps = [] };
         var credentialGroupsInNewUag = new HashSet<int>();
-        // MELLALIO and Tmp group ids are read in one concatenated query. The HashSet drops ids that
-        // appear in both.
-        await foreach (var id in db.CardholderAccessGroups
-            .Where(c => c.CardholderId == cardholderId && c.CurrentUagId > 0)
-            .Select(c => c.CurrentUagId)
-            .Concat(db.CardholderTmps.Where(t => t.CardHolderId == cardholderId && t.CurrentUagId > 0).Select(t => t.CurrentUagId))
+        // The card holder's own MELLALIO groups are read here. The HashSet drops controllers that
+        // appear twice.
+        await foreach (var id in db.MELLALIOMaps
+            .Where(c => c.MapType == MELLALIOMapType.Cardholder && c.PrimaryId == cardholderId && c.MELLALIOId > 0)
+            .Select(c => c.MELLALIO.ControllerId)
             .AsAsyncEnumerable())
         {
             credentialGroupsInNewUag.Add(id);
-            cardholder.CardHolderAccessGroupMaps.Add(new CardholderAccessGroupMap { AccessGroupId = id, SourceAccessGroupId = id });
-        }
-        // The controller lookup is skipped when the cardholder has no MELLALIO or Tmp group.
-        if (credentialGroupsInNewUag.Count > 0)
-        {
-            await AssignCardholderAccessGroupIdsAndControllerIdsAsync(cardholder, db);
-            if (cardholder.CardholderAccessGroupIds != null)
-                foreach (var id in cardholder.CardholderAccessGroupIds)
-                    newControllerIds.Add(id);
+            newControllerIds.Add(id);
         }
 
         // Removed: per-controller delete + membership-removed priority row.
@@ -224,67 +174,19 @@ public partial class WmsCardHoldersAppService :
         foreach (var controllerId in removedControllerIds)
         {
             var userNumbers = await db.UserNumbers
-                .Include(u => u.WmsCredential)
-                .Where(u => u.CardholderId == cardholderId && u.ControllerId == controllerId)
+                .Where(u => db.Credentials.Any(cred => cred.Id == u.CredentialId && cred.CardHolderId == cardholderId) && u.ControllerId == controllerId)
                 .ToListAsync();
 
             var deleteUserNumbers = userNumbers
-                .Select(u => (IDeviceUserNumber)new DeleteUserNumber { Id = u.Id })
+                .Select(u => u.UserNo)
                 .ToList();
 
             if (deleteUserNumbers.Count > 0)
             {
                 // A Delete packet goes out only when the cardholder has user numbers on this
                 // controller.
-                var packet = db.Controllers.Where(c => c.Id == controllerId).ConnectRecord();
-                packet.SetCommand(new DeleteUsers
-                {
-                    Cardholders = new[] { new Cardholder { Id = cardholderId, UserNumbers = deleteUserNumbers.ToArray() } }
-                });
-                await packet.Send();
-            }
-
-            // Mirrors WmsCredentialsAppService.RemoveCredentialNumberGroupFromControllerAsync.
-            var userId = int.Parse(cardholder.Id.ToString() + "000");
-            // Sent for every removed controller, even when no user numbers were found for it.
-            var priorityPacket = db.Controllers.Where(c => c.Id == controllerId).ConnectRecord();
-            priorityPacket.SetCommand(new AddUsers
-            {
-                Cardholders = new[]
-                {
-                    new Cardholder { Id = userId, Firstname = "NULL", CardholdersToUnifiedAccessGroups = new[] { new CardholdersToUnifiedAccessGroup { UnifiedAccessGroupId = 0, AccessGroupStatus = (byte)GrantedAccessGroupStatus.CoReaderLoss } } }
-                }
-            });
-            await priorityPacket.Send();
-
-            // Send kills on other user numbers of the same credentials.
-            foreach (var credentialGroup in userNumbers.GroupBy(u => u.CredentialId))
-            {
-                // Rows are grouped by CredentialId, so every row in a group shares one credential.
-                // A group whose first row has no loaded credential is skipped.
-                var credential = credentialGroup.FirstOrDefault()?.WmsCredential;
-                if (credential == null) continue;
-
-                var groupUserIds = (await db.CredentialGroupUserNumbers
-                    .Where(x => x.CredentialGroupId == credential.CredentialGroupId)
-                    .Where(x => x.UserNumberPacketStatus == UserNumberPacketStatus.Send || x.UserNumberPacketStatus == UserNumberPacketStatus.AddedToController)
-                    .Select(x => x.UserId)
-                    .ToListAsync())
-                    .Where(id => id >= 1000 && id <= 99999)
-                    .ToList();
-
-                foreach (var itemUserId in groupUserIds)
-                {
-                    var kp = db.Controllers.Where(c => c.Id == controllerId).ConnectRecord();
-                    kp.SetCommand(new AddUsers
-                    {
-                        Cardholders = new[]
-                        {
-                            new Cardholder { Id = int.Parse(itemUserId.ToString() + "000"), Firstname = "NULL", CardholdersToUnifiedAccessGroups = new[] { new CardholdersToUnifiedAccessGroup { UnifiedAccessGroupId = 0, AccessGroupStatus = (byte)GrantedAccessGroupStatus.CoReaderLoss } } }
-                        }
-                    });
-                    await kp.Send();
-                }
+                foreach (var userNo in deleteUserNumbers)
+                    await CardHolderServiceClient.DeleteUserRequestAsync(controllerId, userNo);
             }
         }
 
@@ -329,7 +231,7 @@ public partial class WmsCardHoldersAppService :
 
         cardholder.RegionId = regionIds.Count == 1 
             ? regionIds[0] 
-            : await _regionsAppService.GetInternalGeneratedRegionBackgroundAsync(regionIds);
+            : await _regionsAppService.GetInternalGeneratedRegionAsync(regionIds);
     }
 
     /// <summary>
@@ -368,7 +270,7 @@ public partial class WmsCardHoldersAppService :
         else
         {
             // Two or more remaining memberships resolve to one generated region.
-            cardholder.RegionId = await _regionsAppService.GetInternalGeneratedRegionBackgroundAsync(remainingRegionIds);
+            cardholder.RegionId = await _regionsAppService.GetInternalGeneratedRegionAsync(remainingRegionIds);
         }
     }
 
@@ -381,51 +283,12 @@ public partial class WmsCardHoldersAppService :
             .Select(m => m.RegionId)
             .ToListAsync();
 
-        // CardholderMaps directly-assigned (TemplateType.None).
-        var directCardholderMapIds = await db.CardholderMaps
-            .Where(m => m.MapType == MappingType.TemplateType
-                && m.TemplateType == TemplateType.None
-                && m.PrimaryId == cardholderId)
-            .Select(m => m.RegionId)
-            .ToListAsync();
-
-        // Generated regions for this cardholder → their ancestors (children of assigned groups).
-        var generatedRegionIds = await db.CardholderGeneratedRegionMaps
-            .Where(m => m.CardholderId == cardholderId)
-            .Select(m => m.RegionId)
-            .Distinct()
-            .ToListAsync();
-
         var names = new List<string>();
         if (regionMapIds.Count > 0)
         {
             // Deleted regions are dropped for every source.
             var list = await db.Regions
                 .Where(r => regionMapIds.Contains(r.Id) && !r.IsDeleted)
-                .Select(r => r.Name)
-                .ToListAsync();
-            names.AddRange(list);
-        }
-        if (directCardholderMapIds.Count > 0)
-        {
-            var list = await db.Regions
-                .Where(r => directCardholderMapIds.Contains(r.Id) && !r.IsDeleted)
-                .Select(r => r.Name)
-                .ToListAsync();
-            names.AddRange(list);
-        }
-
-        if (generatedRegionIds.Count > 0)
-        {
-            // Keeps only those generated region ids that appear as RegionId in any RegionMap,
-            // whatever its MapType. The names read are those of the same regions.
-            var parentMapIds = await db.RegionMaps
-                .Where(m => generatedRegionIds.Contains(m.RegionId))
-                .Select(m => m.RegionId)
-                .Distinct()
-                .ToListAsync();
-            var list = await db.Regions
-                .Where(r => parentMapIds.Contains(r.Id) && !r.IsDeleted)
                 .Select(r => r.Name)
                 .ToListAsync();
             names.AddRange(list);
@@ -472,7 +335,11 @@ public partial class WmsCardHoldersAppService :
         // background method reaches its first incomplete await. The operator event below is
         // therefore raised while rows are still being imported. The background method reads the
         // instance fields set above.
-        await Task.Factory.StartNew(() => ProcessImportCardholderDataBackground(defaultDepartmentId), CancellationToken.None);
+        // The request's unit of work does not flow into the background, which outlives it.
+        Task<Task> background;
+        using (ExecutionContext.SuppressFlow())
+            background = Task.Factory.StartNew(() => ProcessImportCardholderDataBackground(defaultDepartmentId), CancellationToken.None);
+        await background;
 
         var regionIds = await GetRegionIdsByOperatorAsync(AbpSession.UserId.Value);
         var regionId = await _regionsAppService.GetInternalGeneratedRegionAsync(regionIds);
@@ -481,11 +348,14 @@ public partial class WmsCardHoldersAppService :
 
     private async Task ProcessImportCardholderDataBackground(int defaultDepartmentId)
     {
+        // The rows are imported in a session and unit of work of their own.
+        using var session = AbpSession.Use(_tenantId, _userId);
+        using var uow = _unitOfWorkManager.Begin(System.Transactions.TransactionScopeOption.Suppress);
         // Cards parsed from F106 ajax_save for #credential.
         var createdCardholders = new List<CardHolder>();
         var createdControllerCheckLists = new List<List<int>>();
 
-        using (var db = new quadavanDbContext())
+        using (var db = quadavanServiceDbContext.CreateDbContext())
         {
             // Blank lines are dropped and the first remaining line is taken as the header.
             var lines = _csvContent.Split(new[] { "\r\n", "\n" }, StringSplitOptions.RemoveEmptyEntries);
@@ -536,9 +406,9 @@ public partial class WmsCardHoldersAppService :
                         Email = email,
                         EmployeeId = employeeId,
                         Title = fields.Length > 8 ? fields[8].Trim() : null,
-                        Company = fields.Length > 9 ? fields[9].Trim() : null,
+                        CompanyName = fields.Length > 9 ? fields[9].Trim() : null,
                         UAGId = rowUagId ?? 0,
-                        HasUAGManuallyAssigned = uagManuallyAssigned,
+                        UAGLinked = uagManuallyAssigned,
                         RegionId = 0,
                         TenantId = _tenantId
                     };
@@ -548,8 +418,6 @@ public partial class WmsCardHoldersAppService :
                     // cardholder stored and logs FAILURE.
                     await db.SaveChangesAsync();
 
-                    cardholder.PopulateWmsCardholder();
-
                     // Department: explicit Dept column → otherwise pick a Department attached to this UAG
                     // (Department.UAGId → Department.RegionMaps); attached dept IDs are cached per UAG across
                     // successful CSV rows (FillEmployeeIdAndRegion when Cardholder.DepartmentId == 0).
@@ -557,7 +425,7 @@ public partial class WmsCardHoldersAppService :
                     {
                         // With a UAG, DepartmentId is cleared and the resolved department id is
                         // stored instead as the RegionId of a CardholderMap RegionMap.
-                        cardholder.DepartmentId = 0;
+                        cardholder.DepartmentId = null;
                         db.RegionMaps.Add(new RegionMap
                         {
                             MapType = RegionMapType.CardholderMap,
@@ -592,16 +460,16 @@ public partial class WmsCardHoldersAppService :
                     }
                     else
                     {
-                        var deptRegionId = await db.DepartmentRegionMaps
-                            .Where(x => x.MapType == DepartmentMapType.Region && x.PrimaryId == rowDepartmentId)
-                            .Select(x => (int?)x.RegionId)
+                        var deptRegionId = await db.Departments
+                            .Where(x => x.Id == rowDepartmentId)
+                            .Select(x => x.UAG.RegionId)
                             .FirstOrDefaultAsync();
 
                         // Uses the department's first Region map. Without one, the operator's
                         // regions are used.
                         cardholder.RegionId = deptRegionId.HasValue
-                            ? await _regionsAppService.GetInternalGeneratedRegionBackgroundAsync(new List<int> { deptRegionId.Value })
-                            : await _regionsAppService.GetInternalGeneratedRegionBackgroundAsync(
+                            ? await _regionsAppService.GetInternalGeneratedRegionAsync(new List<int> { deptRegionId.Value })
+                            : await _regionsAppService.GetInternalGeneratedRegionAsync(
                                 await GetRegionIdsByOperatorAsync(AbpSession.UserId));
                     }
                     await db.SaveChangesAsync();
@@ -611,28 +479,9 @@ public partial class WmsCardHoldersAppService :
                     // A resolved UAG is assigned directly. Otherwise access rights come from the
                     // provider callback.
                     if (uagManuallyAssigned && rowUagId.HasValue)
-                        await AssignRegularAccessLevelsAsync(cardholder, rowUagId.Value, db);
+                        await AssignCardHolderToUAGAsync(rowUagId.Value, cardholder.Id);
                     else
-                        await CallbackHelper.CallbackToCardholderPovidersAsync(
-                            new DeferredCardholderWmsAccessRightRecomputeExecutor(db),
-                            cardholder, CacheRegistry.EventType.CreateCardHolder);
-
-                    // Send all UnifiedAccessGroups for credential template UAGs
-                    var isCredTemplateUAG = await db.UnifiedAccessGroups
-                        .AsNoTracking()
-                        .Where(x => x.Id == cardholder.UAGId && !x.IsDeleted)
-                        .Select(x => x.IsCredentialTemplateUAG)
-                        .FirstOrDefaultAsync();
-
-                    // This is also false when UAGId is 0 or the group is deleted, because
-                    // FirstOrDefaultAsync yields false when no row matches.
-                    if (isCredTemplateUAG)
-                        // Aggregate MELLALIO + Tmp controllers that CallbackToEnrollmentProvidersAsync
-                        // cached on cardholder.CardholderControllerIds (which is [Ignore]'d and
-                        // doesn't survive entity reload). The send-to-controller flow uses it
-                        // via CachedManager.GetControllerIds(checkDto) to enforce the "same
-                        // controller as existing credentials" rule for CNC/credential-group UAGs.
-                        createdControllerCheckLists.Add(cardholder.CardholderControllerIds ?? new List<int>());
+                        await CardHolderServiceClient.SendUserConfigRequestAsync(cardholder.Id);
 
                     // Write imported card to WmsCredential (AddCredentialRow fires inside commit)
                     if (!string.IsNullOrEmpty(rawCardData))
@@ -654,14 +503,9 @@ public partial class WmsCardHoldersAppService :
                                 .AsNoTracking()
                                 .FirstOrDefaultAsync(g => g.Name == credentialGroupName && !g.IsDeleted);
 
-                            if (credGroup?.IsPINCompatible == true)
+                            if (credGroup?.Type is ControllerCredentialType.PinOnly or ControllerCredentialType.CardOrPin or ControllerCredentialType.CardAndPin or ControllerCredentialType.PIN)
                             {
-                                var checkDto = new ControllerCheck
-                                {
-                                    WmsCardholder = CloneWmsCardholder(cardholder),
-                                    IsNewCardHolder = false
-                                };
-                                var controllerIds = CachedManager.Instance.GetControllerIds(checkDto);
+                                var controllerIds = await GetControllerIdsForCardholderCurrentUagAsync(db, cardholder);
                                 encPin = await CheckImportPinDuplicateAsync(db, parsedData[1].Trim(), controllerIds, null, cardholder);
                                 // continue skips the rest of this row, so no credential is queued
                                 // and no SUCCESS line is written. The cardholder saved above stays
@@ -679,10 +523,8 @@ public partial class WmsCardHoldersAppService :
 
                             var addCred = new WmsCredential
                             {
-                                CardholderId = cardholder.Id,
-                                CredentialType = Convert.ToByte(parsedData[0]),
-                                Status = (byte)CredentialStatus.Active,
-                                CredentialGroupName = credentialGroupName
+                                CardHolderId = cardholder.Id,
+                                Status = CredentialStatus.Active
                             };
 
                             switch (parsedData[0])
@@ -691,11 +533,10 @@ public partial class WmsCardHoldersAppService :
                                     // Missing or unparsable numbers fall back: TapCount and
                                     // IssueLevel to 1, FacilityCode to 0. IssueLevel is cast to
                                     // byte without a range check.
-                                    addCred.TapCount = int.TryParse(splitData.ElementAtOrDefault(0), out var tc) ? tc : 1;
                                     addCred.IssueLevel = (byte)(int.TryParse(splitData.ElementAtOrDefault(1), out var il) ? il : 1);
                                     break;
                                 case "1":
-                                    addCred.FacilityCode = int.TryParse(splitData.ElementAtOrDefault(0), out var fc) ? fc : 0;
+                                    addCred.SiteCode = ulong.TryParse(splitData.ElementAtOrDefault(0), out var fc) ? fc : 0;
                                     addCred.CardNumber = splitData.ElementAtOrDefault(1) ?? "";
                                     addCred.IssueLevel = (byte)(int.TryParse(splitData.ElementAtOrDefault(2), out var il1) ? il1 : 1);
                                     break;
@@ -703,19 +544,15 @@ public partial class WmsCardHoldersAppService :
                                     // encPin is non-null only when the group is PIN-compatible and
                                     // the duplicate check passed. In every other case PinCode
                                     // stays null.
-                                    addCred.PinCode = encPin;
-                                    addCred.DuressCode1 = splitData.ElementAtOrDefault(1);
-                                    addCred.DuressCode2 = splitData.ElementAtOrDefault(2);
                                     addCred.IssueLevel = (byte)(int.TryParse(splitData.ElementAtOrDefault(3), out var il2) ? il2 : 1);
                                     break;
                                 case "3":
-                                    addCred.Facility = splitData.ElementAtOrDefault(0);
+                                    addCred.SiteCode = ulong.TryParse(splitData.ElementAtOrDefault(0), out var f3) ? f3 : null;
                                     addCred.CardNumber = splitData.ElementAtOrDefault(1) ?? "";
                                     addCred.IssueLevel = (byte)(int.TryParse(splitData.ElementAtOrDefault(2), out var il3) ? il3 : 1);
                                     break;
                                 case "4":
-                                    addCred.Manufacturer = splitData.ElementAtOrDefault(0);
-                                    addCred.CardholderUid = splitData.ElementAtOrDefault(1);
+                                    addCred.CardNumber = splitData.ElementAtOrDefault(1);
                                     addCred.IssueLevel = (byte)(int.TryParse(splitData.ElementAtOrDefault(2), out var il4) ? il4 : 1);
                                     break;
                                 case "5":
@@ -723,7 +560,6 @@ public partial class WmsCardHoldersAppService :
                                     // text, so "1A" becomes "26". Non-hex input throws, and the
                                     // row catch logs FAILURE.
                                     addCred.CardNumber = Convert.ToInt64(splitData[0], 16).ToString() ?? "";
-                                    addCred.DecimalCardNumber = splitData.ElementAtOrDefault(1);
                                     addCred.IssueLevel = (byte)(int.TryParse(splitData.ElementAtOrDefault(2), out var il5) ? il5 : 1);
                                     break;
                                 case "6":
@@ -733,15 +569,12 @@ public partial class WmsCardHoldersAppService :
                             }
 
                             // Import-specific duplicate window: 2 seconds instead of 2 hours.
-                            var existingCredential = await WmsCredential.Queryable(db, AbpSession)
+                            var existingCredential = await db.Credentials
                                 .FirstOrDefaultAsync(c =>
-                                    c.CredentialType == addCred.CredentialType &&
-                                    c.DecimalCardNumber == addCred.DecimalCardNumber &&
-                                    c.PinCode == addCred.PinCode &&
-                                    c.DuressCode1 == addCred.DuressCode1 &&
-                                    c.DuressCode2 == addCred.DuressCode2 &&
+                                    c.CardNumber == addCred.CardNumber &&
+                                    c.SiteCode == addCred.SiteCode &&
                                     c.CreationTime.AddSeconds(2) >= addCred.CreationTime &&
-                                    !c.IsCompromised);
+                                    c.Status != CredentialStatus.Void);
 
                             // A match skips to the next segment, not to the next row.
                             if (existingCredential != null) continue;
@@ -749,10 +582,10 @@ public partial class WmsCardHoldersAppService :
                             // Track parsed cards for the per-cardholder diff/send pass below.
                             // No DB write here — CredentialAppService.CreateCredentialAsync
                             // handles persistence + AddCredentialRow via CallbackHelper.
-                            var credObj = Enum.ToObject(typeof(WmsCredential.CredentialTypes), Convert.ToInt32(parsedData[0]));
+                            var credObj = Enum.ToObject(typeof(ControllerCredentialType), Convert.ToInt32(parsedData[0]));
                             // Enum.ToObject accepts undefined values. GetName then returns null,
                             // and the cardholder is not queued for allocation.
-                            var credTypeName = Enum.GetName(typeof(WmsCredential.CredentialTypes), credObj);
+                            var credTypeName = Enum.GetName(typeof(ControllerCredentialType), credObj);
                             if (credTypeName != null)
                                 createdCardholders.Add(cardholder);
                             break;
@@ -785,24 +618,20 @@ public partial class WmsCardHoldersAppService :
         // commits, outside the per-row db scope.
         // ------------------------------------------------------------------
 
-        void addHelper(int cidIdx, Action op)
+        async Task addHelper(int cidIdx, Func<Task> op)
         {
             var card = createdCardholders[cidIdx];
             // Skips cardholders without a saved Id.
             if (card.Id <= 0) return;
-            op();
+            await op();
         }
 
         for (int cidIdx = 0; cidIdx < createdCardholders.Count; cidIdx++)
         {
-            addHelper(cidIdx, () =>
+            await addHelper(cidIdx, async () =>
             {
-                var diffDto = new ControllerCheck()
-                {
-                    WmsCardholder = CloneWmsCardholder(createdCardholders[cidIdx]),
-                    IsNewCardHolder = false
-                };
-                var controllerIds = CachedManager.Instance.GetControllerIds(diffDto);
+                using var checkDb = quadavanServiceDbContext.CreateDbContext();
+                var controllerIds = await GetControllerIdsForCardholderCurrentUagAsync(checkDb, createdCardholders[cidIdx]);
 
                 // Exactly one controller counts as allocated. More than one raises the
                 // multiple-controller event, and zero does nothing.
@@ -815,14 +644,8 @@ public partial class WmsCardHoldersAppService :
                 switch (allocationResult)
                 {
                     case OperationResult.TooManyControllerFound:
-                        using (var scopeDb = new quadavanDbContext())
-                        {
-                            var currentUser150 = scopeDb.CardHolders.FirstOrDefault(x => x.TenantId == _tenantId && x.IsAdmin == true);
-                            // The event is attributed to the KeyfobCode of the tenant's first
-                            // admin cardholder.
-                            scopeDb.AddEvent(EventCode._150_MultipleControllerFoundForCardHolderCode, createdCardholders[cidIdx].TenantId, createdCardholders[cidIdx].Id, 0, currentUser150.KeyfobCode, system: true);
-                            scopeDb.SaveChanges();
-                        }
+                        // The event is attributed to the operator who ran the import.
+                        await EventServiceClient.RaiseOperatorEventAsync(EventCode._150_MultipleControllerFoundForCardHolderCode, _userId, createdCardholders[cidIdx].Id.ToString());
                         break;
 
                     case OperationResult.Allocated:
@@ -838,11 +661,8 @@ public partial class WmsCardHoldersAppService :
         // Nothing is dispatched when no row queued a credential.
         if (createdCardholders.Count == 0) return;
 
-        using var levelDb = new quadavanDbContext();
-        var level = new LevelAdjustment(levelDb);
-
-        // Dispatch in background.
-        _ = Task.Run(() => _ = level.BulkAdd(createdCardholders, createdControllerCheckLists));
+        // Dispatch in background: the comms service sends each card holder to its controllers.
+        _ = Task.Run(() => _ = Task.WhenAll(createdCardholders.Select(c => CardHolderServiceClient.SendUserConfigRequestAsync(c.Id))));
     }
 
     private async Task<string?> CheckImportPinDuplicateAsync(
@@ -884,7 +704,7 @@ public partial class WmsCardHoldersAppService :
     /// earlier value.
     /// </summary>
     private async Task<(int DepartmentId, int? UagId, bool uagManuallyAssigned)> ResolveDeptAndUagAsync(
-        quadavanDbContext db, string? deptName, string? uagName, int fallbackDeptId, int? fallbackUagId)
+        quadavanDbContext db, string? deptName, string? uagName, int fallbackDeptId, int? fallbackUagId = null)
     {
         int departmentId = fallbackDeptId;
         int? uagId = fallbackUagId;
@@ -938,10 +758,10 @@ public partial class WmsCardHoldersAppService :
             // Lookup errors are swallowed, leaving that column unmapped.
             try
             {
-                var fields = await _customFieldsAppService.GetAllListAsync(new GetAllWmsCustomFieldsInput { Filter = label, SkipPaging = true });
-                var match = fields.Items.FirstOrDefault(x => x.Name == label && x.ObjectType == ObjectTypes.Cardholder);
+                var fields = await _customFieldsAppService.GetAll(new GetAllWmsCommonsInput { Filter = label });
+                var match = fields.Items.FirstOrDefault(x => x.TranslatedResText == label);
                 if (match != null)
-                    result[i] = (match.Id, (CustomDataType)match.DataType);
+                    result[i] = (match.Id, (CustomDataType)match.CustomType);
             }
             catch { }
         }
@@ -958,7 +778,7 @@ public partial class WmsCardHoldersAppService :
         var culture = new CultureInfo("en-AU");
         var dateFormats = new[] { "d/MM/yyyy", "dd/MM/yyyy", "d/M/yyyy", "dd/M/yyyy" };
         var existingMaps = await db.CustomMaps
-            .Where(m => m.MapType == MappingType.CustomField && m.PrimaryId == cardholderId)
+            .Where(m => m.MapType == MappingType.Cardholder && m.PrimaryId == cardholderId)
             .ToListAsync();
 
         bool anyChanged = false;
@@ -977,7 +797,7 @@ public partial class WmsCardHoldersAppService :
             // A new map row is added even if the value then fails to parse.
             if (map == null)
             {
-                map = new CustomMap { MapType = MappingType.CustomField, PrimaryId = cardholderId, ItemId = fieldId, TenantId = _tenantId };
+                map = new CustomMap { MapType = MappingType.Cardholder, PrimaryId = cardholderId, ItemId = fieldId, TenantId = _tenantId };
                 db.CustomMaps.Add(map);
                 anyChanged = true;
             }

@@ -7,10 +7,13 @@ using Abp.Application.Services;
 using Microsoft.Extensions.Logging;
 using Abp.Dependency;
 using Abp.Threading;
+using Abp.Domain.Repositories;
+using Abp.Linq.Extensions;
 using System.Collections.Concurrent;
 using Abp.Application.Services.Dto;
 using quadavan.ServiceCore.Shared;
 using quadavan.ServiceCore.Api;
+using quadavan.ServiceCore.Messages;
 using System.Text.Json;
 using Microsoft.AspNetCore.Http;
 using Abp.Authorization;
@@ -38,7 +41,7 @@ namespace quadavan.Entities
         /// Pushes the pending change held in _configUid to the hardware, then flushes the audit
         /// logs. When no config UID has been set, nothing is sent, not even the audit logs.
         /// </summary>
-        private async void HandleChangedEntity(int deviceId, ChangedEntityTypes changedEntityType, string timezone = null)
+        private async void HandleChangedEntity(int deviceId, DeviceType changedEntityType, string timezone = null)
         {
             if (string.IsNullOrEmpty(_configUid))
             {
@@ -112,16 +115,16 @@ namespace quadavan.Entities
         /// This is a lightweight lookup returning only Id, Identity and type, read without change
         /// tracking. An empty type list returns an empty list.
         /// </summary>
-        public async Task<List<DeviceLight>> GetAllDeviceLightsForObserverAsync
+        public async Task<List<DeviceDto>> GetAllDeviceLightsForObserverAsync
             (List<DeviceType> deviceTypeIds)
         {
             var deviceQuery = _deviceRepository.GetAll().AsNoTracking()
-                    .Where(d => deviceTypeIds.Contains(d.DeviceType))
-                    .Select(d => new DeviceLight
+                    .Where(d => deviceTypeIds.Contains(d.Type))
+                    .Select(d => new DeviceDto
                     {
                         Identity = d.Identity,
                         Id = d.Id,
-                        DeviceType = d.DeviceType
+                        DeviceType = d.Type
                     });
 
             var devices = await deviceQuery.ToListAsync();
@@ -140,7 +143,7 @@ namespace quadavan.Entities
             // IN list is fixed at call time. Rows added later are not picked up when the query is
             // enumerated.
             var matchedIds = await _deviceRepository.GetAll().AsNoTracking()
-                .Where(d => deviceTypeIds.Contains(d.DeviceType))
+                .Where(d => deviceTypeIds.Contains(d.Type))
                 .Select(d => d.Id)
                 .ToListAsync();
 
@@ -164,11 +167,13 @@ namespace quadavan.Entities
 
             // When Method or Path is set, the call comes from report export, and this ordering
             // replaces the sort applied above, so export pages come out highest Id first.
+#if false // GetWmsDevicesInput has no Method/Path (nothing marks a report export call)
             if (!string.IsNullOrEmpty(input.Method) || !string.IsNullOrEmpty(input.Path))
             {
                 // This is internal - Export Report call
                 query = query.OrderByDescending(a => a.Id);
             }
+#endif
             
             // This count is taken before paging, so it is the total across all pages.
             int recordCount = await query.CountAsync();
@@ -196,29 +201,42 @@ namespace quadavan.Entities
                 && !deviceTypeIds.Contains(DeviceType.Controller))
             {
                 deviceQuery = _deviceRepository.GetAll()
-                    .Where(x => deviceTypeIds.Contains(x.DeviceType))
+                    .Where(x => deviceTypeIds.Contains(x.Type))
                     .Select(x => new DeviceDto
                     {
+#if false // Device and DeviceDto have none of these (panel comms, keypad, ethernet, modem, timing and anti-passback settings, online/licence state of another data model)
                         AutoTimeSync = false,
-                        ConfigData = string.Empty,
+#endif
+                        configurationData = string.Empty,
+#if false // Device and DeviceDto have none of these (panel comms, keypad, ethernet, modem, timing and anti-passback settings, online/licence state of another data model)
                         DeviceOnline = false,
+#endif
                         Identity = x.Identity,
+#if false // Device and DeviceDto have none of these (panel comms, keypad, ethernet, modem, timing and anti-passback settings, online/licence state of another data model)
                         LicenseStatus = 0,
                         MacID = string.Empty,
+#endif
                         Id = x.Id,
-                        DeviceType = x.DeviceType,
+                        DeviceType = x.Type,
                         ParentId = x.ParentId,
-                        DeviceName = x.DeviceName,
+                        Name = x.Name,
+#if false // Device and DeviceDto have none of these (panel comms, keypad, ethernet, modem, timing and anti-passback settings, online/licence state of another data model)
                         Location = x.Location,
+#endif
                         SerialNumber = x.SerialNumber,
+#if false // Device and DeviceDto have none of these (panel comms, keypad, ethernet, modem, timing and anti-passback settings, online/licence state of another data model)
                         Vender = x.Vender,
                         CommunicationType = x.CommunicationType,
                         CommTestLaterMinutes = x.CommTestLaterMinutes,
                         CommunicationPriority = x.CommunicationPriority,
                         PortStatus = x.PortStatus,
-                        IPAddress = x.IPAddress,
+#endif
+                        Ip = x.IPAddress,
+#if false // Device and DeviceDto have none of these (panel comms, keypad, ethernet, modem, timing and anti-passback settings, online/licence state of another data model)
                         KeypadProtocol = x.KeypadProtocol,
-                        Comment = x.Comment,
+#endif
+                        Description = x.Description,
+#if false // Device and DeviceDto have none of these (panel comms, keypad, ethernet, modem, timing and anti-passback settings, online/licence state of another data model)
                         SiteGMTRule = x.SiteGMTRule,
                         LoopCount = x.LoopCount,
                         LoopAddress = x.LoopAddress,
@@ -268,7 +286,8 @@ namespace quadavan.Entities
                         ViewSubName = x.ViewSubName,
                         DeviceStatus = DeviceStatuses.Active,
                         WirelessDevicesLink = x.WirelessDevicesLink,
-                        ConfigUid = x.ConfigUid
+#endif
+                        DeviceUid = x.DeviceUid
                     });
             }
             else
@@ -276,15 +295,22 @@ namespace quadavan.Entities
                 // On this branch AntiPassback is always 0, while the other branch copies the
                 // stored value.
                 IQueryable<ExtendedDeviceDto> devQuery = _deviceRepository.GetAll()
-                    .Where(x => deviceTypeIds.Contains(x.DeviceType))
+                    .Where(x => deviceTypeIds.Contains(x.Type))
                     .Select(x => new ExtendedDeviceDto
                     {
+#if false // Device and DeviceDto have none of these (panel comms, keypad, ethernet, modem, timing and anti-passback settings, online/licence state of another data model)
                         AutoTimeSync = false,
-                        ConfigData = string.Empty,
+#endif
+                        configurationData = string.Empty,
+#if false // Device and DeviceDto have none of these (panel comms, keypad, ethernet, modem, timing and anti-passback settings, online/licence state of another data model)
                         DeviceOnline = false,
+#endif
                         Identity = x.Identity,
+#if false // Device and DeviceDto have none of these (panel comms, keypad, ethernet, modem, timing and anti-passback settings, online/licence state of another data model)
                         LicenseStatus = 0,
                         MacID = string.Empty,
+#endif
+#if false // Device has no D3000Type (nothing reads panelData)
                         panelData = (from cg in _deviceRepository.GetAll() // panel
                                      where cg.Id == x.ParentId.Value
                                      select new PanelData
@@ -293,20 +319,28 @@ namespace quadavan.Entities
                                          // device with no matching parent gets null panelData.
                                          D3000Type = cg.D3000Type
                                      }).FirstOrDefault(),
+#endif
                         Id = x.Id,
-                        DeviceType = x.DeviceType,
+                        DeviceType = x.Type,
                         ParentId = x.ParentId,
-                        DeviceName = x.DeviceName,
+                        Name = x.Name,
+#if false // Device and DeviceDto have none of these (panel comms, keypad, ethernet, modem, timing and anti-passback settings, online/licence state of another data model)
                         Location = x.Location,
+#endif
                         SerialNumber = x.SerialNumber,
+#if false // Device and DeviceDto have none of these (panel comms, keypad, ethernet, modem, timing and anti-passback settings, online/licence state of another data model)
                         Vender = x.Vender,
                         CommunicationType = x.CommunicationType,
                         CommTestLaterMinutes = x.CommTestLaterMinutes,
                         CommunicationPriority = x.CommunicationPriority,
                         PortStatus = x.PortStatus,
-                        IPAddress = x.IPAddress,
+#endif
+                        Ip = x.IPAddress,
+#if false // Device and DeviceDto have none of these (panel comms, keypad, ethernet, modem, timing and anti-passback settings, online/licence state of another data model)
                         KeypadProtocol = x.KeypadProtocol,
-                        Comment = x.Comment,
+#endif
+                        Description = x.Description,
+#if false // Device and DeviceDto have none of these (panel comms, keypad, ethernet, modem, timing and anti-passback settings, online/licence state of another data model)
                         SiteGMTRule = x.SiteGMTRule,
                         LoopCount = x.LoopCount,
                         LoopAddress = x.LoopAddress,
@@ -356,7 +390,8 @@ namespace quadavan.Entities
                         ViewSubName = x.ViewSubName,
                         DeviceStatus = DeviceStatuses.Active,
                         WirelessDevicesLink = x.WirelessDevicesLink,
-                        ConfigUid = x.ConfigUid
+#endif
+                        DeviceUid = x.DeviceUid
                     });
 
                 // The second projection maps back to DeviceDto. SiteAntiPassbackTimerName comes
@@ -364,26 +399,39 @@ namespace quadavan.Entities
                 deviceQuery = devQuery
                     .Select(x => new DeviceDto
                     {
+#if false // Device and DeviceDto have none of these (panel comms, keypad, ethernet, modem, timing and anti-passback settings, online/licence state of another data model)
                         AutoTimeSync = false,
-                        ConfigData = string.Empty,
+#endif
+                        configurationData = string.Empty,
+#if false // Device and DeviceDto have none of these (panel comms, keypad, ethernet, modem, timing and anti-passback settings, online/licence state of another data model)
                         DeviceOnline = false,
+#endif
                         Identity = x.Identity,
+#if false // Device and DeviceDto have none of these (panel comms, keypad, ethernet, modem, timing and anti-passback settings, online/licence state of another data model)
                         LicenseStatus = 0,
                         MacID = string.Empty,
+#endif
                         Id = x.Id,
                         DeviceType = x.DeviceType,
                         ParentId = x.ParentId,
-                        DeviceName = x.DeviceName,
+                        Name = x.Name,
+#if false // Device and DeviceDto have none of these (panel comms, keypad, ethernet, modem, timing and anti-passback settings, online/licence state of another data model)
                         Location = x.Location,
+#endif
                         SerialNumber = x.SerialNumber,
+#if false // Device and DeviceDto have none of these (panel comms, keypad, ethernet, modem, timing and anti-passback settings, online/licence state of another data model)
                         Vender = x.Vender,
                         CommunicationType = x.CommunicationType,
                         CommTestLaterMinutes = x.CommTestLaterMinutes,
                         CommunicationPriority = x.CommunicationPriority,
                         PortStatus = x.PortStatus,
-                        IPAddress = x.IPAddress,
+#endif
+                        Ip = x.Ip,
+#if false // Device and DeviceDto have none of these (panel comms, keypad, ethernet, modem, timing and anti-passback settings, online/licence state of another data model)
                         KeypadProtocol = x.KeypadProtocol,
-                        Comment = x.Comment,
+#endif
+                        Description = x.Description,
+#if false // Device and DeviceDto have none of these (panel comms, keypad, ethernet, modem, timing and anti-passback settings, online/licence state of another data model)
                         SiteGMTRule = x.SiteGMTRule,
                         LoopCount = x.LoopCount,
                         LoopAddress = x.LoopAddress,
@@ -433,7 +481,8 @@ namespace quadavan.Entities
                         ViewSubName = x.ViewSubName,
                         DeviceStatus = DeviceStatuses.Active,
                         WirelessDevicesLink = x.WirelessDevicesLink,
-                        ConfigUid = x.ConfigUid
+#endif
+                        DeviceUid = x.DeviceUid
                     });
             }
 
@@ -563,29 +612,37 @@ namespace quadavan.Entities
             };
 
             var deviceQuery = _deviceRepository.GetAll()
-                .Where(x => deviceTypeIds.Contains(x.DeviceType));
+                .Where(x => deviceTypeIds.Contains(x.Type));
 
             // This list is loaded into memory first so the projection below can test membership in
             // a fixed id list, which Entity Framework sends as an IN list.
+#if false // Device has no HT or alarm mode (the list feeds only the HTMode/AlarmMode columns below)
             var panelIdList = await _deviceRepository.GetAll()
                 .Where(d => d.DeviceType == DeviceType.Panel)
                 .Where(d => d.HTMode == ServerHTMode.Enabled || d.AlarmMode == ServerAlarmMode.Enabled)
                 .Select(d => d.Id)
                 .ToListAsync();
+#endif
 
             var q = deviceQuery.Select(x => new DeviceControlDto
             {
                 Id = x.Id,
-                DeviceType = x.DeviceType,
+                DeviceType = x.Type,
+#if false // Device and DeviceControlDto have none of these (panel mode, location, vendor, HT/alarm modes, state of another data model)
                 PanelMode = x.DeviceType == DeviceType.Panel ? (x.PanelMode - 1) : x.PanelMode,
+#endif
                 ParentId = x.ParentId,
-                DeviceName = x.DeviceName,
+                Name = x.Name,
+#if false // Device and DeviceControlDto have none of these (panel mode, location, vendor, HT/alarm modes, state of another data model)
                 Location = x.Location,
+#endif
                 SerialNumber = x.SerialNumber,
+#if false // Device and DeviceControlDto have none of these (panel mode, location, vendor, HT/alarm modes, state of another data model)
                 Vender = x.Vender,
                 HTMode = panelIdList.Contains(x.Id) ? (int)ServerHTMode.Enabled : (int)ServerHTMode.Disabled,
                 AlarmMode = validModes.Contains(x.PanelMode) && panelIdList.Contains(x.Id) ? (int)ServerAlarmMode.Enabled : (int)ServerAlarmMode.Disabled,
                 State = x.DeviceStatus
+#endif
             });
 
             // The count is taken before ordering and paging, so it covers every panel and
@@ -613,27 +670,35 @@ namespace quadavan.Entities
             int[] validModes = { 40, 50, 63, 63, 63, 63, 63 };
 
             var deviceQuery = _deviceRepository.GetAll()
-                .Where(x => deviceTypeIds.Contains(x.DeviceType));
+                .Where(x => deviceTypeIds.Contains(x.Type));
 
+#if false // Device has no HT or alarm mode (the list feeds only the HTMode/AlarmMode columns below)
             var panelIdList = await _deviceRepository.GetAll()
                 .Where(d => d.DeviceType == DeviceType.Panel)
                 .Where(d => d.HTMode == ServerHTMode.Enabled || d.AlarmMode == ServerAlarmMode.Enabled)
                 .Select(d => d.Id)
                 .ToListAsync();
+#endif
 
             var q = deviceQuery.Select(x => new DeviceControlDto
             {
                 Id = x.Id,
-                DeviceType = x.DeviceType,
+                DeviceType = x.Type,
+#if false // Device and DeviceControlDto have none of these (panel mode, location, vendor, HT/alarm modes, state of another data model)
                 PanelMode = x.DeviceType == DeviceType.Panel ? (x.PanelMode - 1) : x.PanelMode,
+#endif
                 ParentId = x.ParentId,
-                DeviceName = x.DeviceName,
+                Name = x.Name,
+#if false // Device and DeviceControlDto have none of these (panel mode, location, vendor, HT/alarm modes, state of another data model)
                 Location = x.Location,
+#endif
                 SerialNumber = x.SerialNumber,
+#if false // Device and DeviceControlDto have none of these (panel mode, location, vendor, HT/alarm modes, state of another data model)
                 Vender = x.Vender,
                 HTMode = panelIdList.Contains(x.Id) ? (int)ServerHTMode.Enabled : (int)ServerHTMode.Disabled,
                 AlarmMode = validModes.Contains(x.PanelMode) && panelIdList.Contains(x.Id) ? (int)ServerAlarmMode.Enabled : (int)ServerAlarmMode.Disabled,
                 State = x.DeviceStatus
+#endif
             });
 
             return q;
@@ -694,13 +759,13 @@ namespace quadavan.Entities
                         }
                         // The type comes from the config row, not the device row. Types not listed
                         // here add no children.
-                        switch ((DeviceType)config.DeviceType)
+                        switch ((DeviceType)(config.SubType ?? 0))
                         {
                             case DeviceType.Root:
                                 {
                                     // A Root region expands to every panel in the repository.
                                     List<Device> rootFilteredQuery2 = await deviceRepository.GetAll()
-                                        .Where(d => d.DeviceType == DeviceType.Panel).ToListAsync();
+                                        .Where(d => d.Type == DeviceType.Panel).ToListAsync();
                                     deviceList.AddRange(rootFilteredQuery2);
                                     break;
                                 }
@@ -715,7 +780,7 @@ namespace quadavan.Entities
                                     if (siteUids?.Any() == true)
                                     {
                                         List<Device> panelFilteredQuery2 = await deviceRepository.GetAll()
-                                            .Where(d => siteUids.Contains(d.Identity) && d.DeviceType == DeviceType.Panel).ToListAsync();
+                                            .Where(d => siteUids.Contains(d.Identity) && d.Type == DeviceType.Panel).ToListAsync();
                                         deviceList.AddRange(panelFilteredQuery2);
 
                                     }
@@ -753,29 +818,42 @@ namespace quadavan.Entities
                 // and Site regions are always panels, so controllers come only from region ids
                 // that name them directly.
                 query = filteredQuery
-                .Where(x => deviceTypeIds.Contains(x.DeviceType))
+                .Where(x => deviceTypeIds.Contains(x.Type))
                 .Select(x => new DeviceDto
                 {
+#if false // Device and DeviceDto have none of these (panel comms, keypad, ethernet, modem, timing and anti-passback settings, online/licence state of another data model)
                     AutoTimeSync = false,
-                    ConfigData = string.Empty,
+#endif
+                    configurationData = string.Empty,
+#if false // Device and DeviceDto have none of these (panel comms, keypad, ethernet, modem, timing and anti-passback settings, online/licence state of another data model)
                     DeviceOnline = false,
+#endif
                     Identity = x.Identity,
+#if false // Device and DeviceDto have none of these (panel comms, keypad, ethernet, modem, timing and anti-passback settings, online/licence state of another data model)
                     LicenseStatus = 0,
                     MacID = string.Empty,
+#endif
                     Id = x.Id,
-                    DeviceType = x.DeviceType,
+                    DeviceType = x.Type,
                     ParentId = x.ParentId,
-                    DeviceName = x.DeviceName,
+                    Name = x.Name,
+#if false // Device and DeviceDto have none of these (panel comms, keypad, ethernet, modem, timing and anti-passback settings, online/licence state of another data model)
                     Location = x.Location,
+#endif
                     SerialNumber = x.SerialNumber,
+#if false // Device and DeviceDto have none of these (panel comms, keypad, ethernet, modem, timing and anti-passback settings, online/licence state of another data model)
                     Vender = x.Vender,
                     CommunicationType = x.CommunicationType,
                     CommTestLaterMinutes = x.CommTestLaterMinutes,
                     CommunicationPriority = x.CommunicationPriority,
                     PortStatus = x.PortStatus,
-                    IPAddress = x.IPAddress,
+#endif
+                    Ip = x.IPAddress,
+#if false // Device and DeviceDto have none of these (panel comms, keypad, ethernet, modem, timing and anti-passback settings, online/licence state of another data model)
                     KeypadProtocol = x.KeypadProtocol,
-                    Comment = x.Comment,
+#endif
+                    Description = x.Description,
+#if false // Device and DeviceDto have none of these (panel comms, keypad, ethernet, modem, timing and anti-passback settings, online/licence state of another data model)
                     SiteGMTRule = x.SiteGMTRule,
                     LoopCount = x.LoopCount,
                     LoopAddress = x.LoopAddress,
@@ -825,36 +903,50 @@ namespace quadavan.Entities
                     ViewSubName = x.ViewSubName,
                     DeviceStatus = DeviceStatuses.Active,
                     WirelessDevicesLink = x.WirelessDevicesLink,
-                    ConfigUid = x.ConfigUid
+#endif
+                    DeviceUid = x.DeviceUid
                 })
                 .AsQueryable();
             }
             else
             {
                 query = _deviceRepository.GetAll()
-                .Where(x => deviceTypeIds.Contains(x.DeviceType))
+                .Where(x => deviceTypeIds.Contains(x.Type))
                 .Select(x => new DeviceDto
                 {
+#if false // Device and DeviceDto have none of these (panel comms, keypad, ethernet, modem, timing and anti-passback settings, online/licence state of another data model)
                     AutoTimeSync = false,
-                    ConfigData = string.Empty,
+#endif
+                    configurationData = string.Empty,
+#if false // Device and DeviceDto have none of these (panel comms, keypad, ethernet, modem, timing and anti-passback settings, online/licence state of another data model)
                     DeviceOnline = false,
+#endif
                     Identity = x.Identity,
+#if false // Device and DeviceDto have none of these (panel comms, keypad, ethernet, modem, timing and anti-passback settings, online/licence state of another data model)
                     LicenseStatus = 0,
                     MacID = string.Empty,
+#endif
                     Id = x.Id,
-                    DeviceType = x.DeviceType,
+                    DeviceType = x.Type,
                     ParentId = x.ParentId,
-                    DeviceName = x.DeviceName,
+                    Name = x.Name,
+#if false // Device and DeviceDto have none of these (panel comms, keypad, ethernet, modem, timing and anti-passback settings, online/licence state of another data model)
                     Location = x.Location,
+#endif
                     SerialNumber = x.SerialNumber,
+#if false // Device and DeviceDto have none of these (panel comms, keypad, ethernet, modem, timing and anti-passback settings, online/licence state of another data model)
                     Vender = x.Vender,
                     CommunicationType = x.CommunicationType,
                     CommTestLaterMinutes = x.CommTestLaterMinutes,
                     CommunicationPriority = x.CommunicationPriority,
                     PortStatus = x.PortStatus,
-                    IPAddress = x.IPAddress,
+#endif
+                    Ip = x.IPAddress,
+#if false // Device and DeviceDto have none of these (panel comms, keypad, ethernet, modem, timing and anti-passback settings, online/licence state of another data model)
                     KeypadProtocol = x.KeypadProtocol,
-                    Comment = x.Comment,
+#endif
+                    Description = x.Description,
+#if false // Device and DeviceDto have none of these (panel comms, keypad, ethernet, modem, timing and anti-passback settings, online/licence state of another data model)
                     SiteGMTRule = x.SiteGMTRule,
                     LoopCount = x.LoopCount,
                     LoopAddress = x.LoopAddress,
@@ -904,7 +996,8 @@ namespace quadavan.Entities
                     ViewSubName = x.ViewSubName,
                     DeviceStatus = DeviceStatuses.Active,
                     WirelessDevicesLink = x.WirelessDevicesLink,
-                    ConfigUid = x.ConfigUid
+#endif
+                    DeviceUid = x.DeviceUid
                 });
             }
 
@@ -939,26 +1032,39 @@ namespace quadavan.Entities
             query = _deviceRepository.GetAll()
                 .Select(x => new DeviceDto
                 {
+#if false // Device and DeviceDto have none of these (panel comms, keypad, ethernet, modem, timing and anti-passback settings, online/licence state of another data model)
                     AutoTimeSync = false,
-                    ConfigData = string.Empty,
+#endif
+                    configurationData = string.Empty,
+#if false // Device and DeviceDto have none of these (panel comms, keypad, ethernet, modem, timing and anti-passback settings, online/licence state of another data model)
                     DeviceOnline = false,
+#endif
                     Identity = x.Identity,
+#if false // Device and DeviceDto have none of these (panel comms, keypad, ethernet, modem, timing and anti-passback settings, online/licence state of another data model)
                     LicenseStatus = 0,
                     MacID = string.Empty,
+#endif
                     Id = x.Id,
-                    DeviceType = x.DeviceType,
+                    DeviceType = x.Type,
                     ParentId = x.ParentId,
-                    DeviceName = x.DeviceName,
+                    Name = x.Name,
+#if false // Device and DeviceDto have none of these (panel comms, keypad, ethernet, modem, timing and anti-passback settings, online/licence state of another data model)
                     Location = x.Location,
+#endif
                     SerialNumber = x.SerialNumber,
+#if false // Device and DeviceDto have none of these (panel comms, keypad, ethernet, modem, timing and anti-passback settings, online/licence state of another data model)
                     Vender = x.Vender,
                     CommunicationType = x.CommunicationType,
                     CommTestLaterMinutes = x.CommTestLaterMinutes,
                     CommunicationPriority = x.CommunicationPriority,
                     PortStatus = x.PortStatus,
-                    IPAddress = x.IPAddress,
+#endif
+                    Ip = x.IPAddress,
+#if false // Device and DeviceDto have none of these (panel comms, keypad, ethernet, modem, timing and anti-passback settings, online/licence state of another data model)
                     KeypadProtocol = x.KeypadProtocol,
-                    Comment = x.Comment,
+#endif
+                    Description = x.Description,
+#if false // Device and DeviceDto have none of these (panel comms, keypad, ethernet, modem, timing and anti-passback settings, online/licence state of another data model)
                     SiteGMTRule = x.SiteGMTRule,
                     LoopCount = x.LoopCount,
                     LoopAddress = x.LoopAddress,
@@ -1008,7 +1114,8 @@ namespace quadavan.Entities
                     ViewSubName = x.ViewSubName,
                     DeviceStatus = DeviceStatuses.Active,
                     WirelessDevicesLink = x.WirelessDevicesLink,
-                    ConfigUid = x.ConfigUid
+#endif
+                    DeviceUid = x.DeviceUid
                 });
 
             return query;
@@ -1026,29 +1133,42 @@ namespace quadavan.Entities
             // This returns the same panel and controller set as GetWmsDevicesAsync, with
             // AntiPassback fixed at 0.
             IQueryable<DeviceDto> deviceQuery = _deviceRepository.GetAll()
-                .Where(x => deviceTypeIds.Contains(x.DeviceType))
+                .Where(x => deviceTypeIds.Contains(x.Type))
                 .Select(x => new DeviceDto
                 {
+#if false // Device and DeviceDto have none of these (panel comms, keypad, ethernet, modem, timing and anti-passback settings, online/licence state of another data model)
                     AutoTimeSync = false,
-                    ConfigData = string.Empty,
+#endif
+                    configurationData = string.Empty,
+#if false // Device and DeviceDto have none of these (panel comms, keypad, ethernet, modem, timing and anti-passback settings, online/licence state of another data model)
                     DeviceOnline = false,
+#endif
                     Identity = x.Identity,
+#if false // Device and DeviceDto have none of these (panel comms, keypad, ethernet, modem, timing and anti-passback settings, online/licence state of another data model)
                     LicenseStatus = 0,
                     MacID = string.Empty,
+#endif
                     Id = x.Id,
-                    DeviceType = x.DeviceType,
+                    DeviceType = x.Type,
                     ParentId = x.ParentId,
-                    DeviceName = x.DeviceName,
+                    Name = x.Name,
+#if false // Device and DeviceDto have none of these (panel comms, keypad, ethernet, modem, timing and anti-passback settings, online/licence state of another data model)
                     Location = x.Location,
+#endif
                     SerialNumber = x.SerialNumber,
+#if false // Device and DeviceDto have none of these (panel comms, keypad, ethernet, modem, timing and anti-passback settings, online/licence state of another data model)
                     Vender = x.Vender,
                     CommunicationType = x.CommunicationType,
                     CommTestLaterMinutes = x.CommTestLaterMinutes,
                     CommunicationPriority = x.CommunicationPriority,
                     PortStatus = x.PortStatus,
-                    IPAddress = x.IPAddress,
+#endif
+                    Ip = x.IPAddress,
+#if false // Device and DeviceDto have none of these (panel comms, keypad, ethernet, modem, timing and anti-passback settings, online/licence state of another data model)
                     KeypadProtocol = x.KeypadProtocol,
-                    Comment = x.Comment,
+#endif
+                    Description = x.Description,
+#if false // Device and DeviceDto have none of these (panel comms, keypad, ethernet, modem, timing and anti-passback settings, online/licence state of another data model)
                     SiteGMTRule = x.SiteGMTRule,
                     LoopCount = x.LoopCount,
                     LoopAddress = x.LoopAddress,
@@ -1098,7 +1218,8 @@ namespace quadavan.Entities
                     ViewSubName = x.ViewSubName,
                     DeviceStatus = DeviceStatuses.Active,
                     WirelessDevicesLink = x.WirelessDevicesLink,
-                    ConfigUid = x.ConfigUid
+#endif
+                    DeviceUid = x.DeviceUid
                 });
 
             return deviceQuery;

@@ -419,7 +419,7 @@ namespace quadavan.Entities
         {
             try
             {
-                var parser = ConfigDataFactory.Instance.GetHandler(DeviceType.NacCombined, 0);
+                var parser = ConfigDataFactory.Instance.GetHandler(DeviceType.AllNacConfigFlag, 0);
                 var serialised = parser?.Serialise(configData);
                 // With no handler or a null serialisation, the method returns before any delete,
                 // so the stored sub-devices stay as they were.

@@ -162,7 +162,7 @@ namespace quadavan.Entities
                         deviceNoData = floorInputNo;
                     }
 
-                    NacSubDevice nf = CreateNacSubDevice(nacLiftDoor, DeviceType.NACLiftFloorInput, floor);
+                    Device nf = CreateNacSubDevice(nacLiftDoor, DeviceType.NACLiftFloorInput, floor);
                     await AddSubDeviceConfigAsync(nf, JsonSerializer.Serialize(new NacLiftFloorInputMappingData
                     {
                         MappedInput = new NacMappingData
@@ -199,7 +199,7 @@ namespace quadavan.Entities
                         deviceNoData = floorRelayNo;
                     }
 
-                    NacSubDevice nf = CreateNacSubDevice(nacLiftDoor, DeviceType.NACLiftFloorOutput, floor);
+                    Device nf = CreateNacSubDevice(nacLiftDoor, DeviceType.NACLiftFloorOutput, floor);
                     await AddSubDeviceConfigAsync(nf, JsonSerializer.Serialize(new NacLiftFloorOutputMappingData
                     {
                         MappedOutput = new NacMappingData

@@ -70,6 +70,14 @@ namespace quadavan.Entities
         UAG = 2
     }
 
+    /// <summary>How many controllers an imported card holder reaches: one is allocated, none or several are not.</summary>
+    public enum OperationResult
+    {
+        Allocated,
+        Unallocated,
+        TooManyControllerFound
+    }
+
     public enum TimezoneTypes
     {
         Timezone,

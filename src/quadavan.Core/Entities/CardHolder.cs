@@ -23,6 +23,8 @@ namespace quadavan.Entities
 
         public string CompanyName { get; set; }
 
+        public string Title { get; set; }
+
         public string WebPassword { get; set; }
 
         public DateTime? ExpireDate { get; set; }

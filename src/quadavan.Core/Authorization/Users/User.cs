@@ -17,5 +17,12 @@ namespace quadavan.Authorization.Users
         /// The user takes one of the reserved seats of the licence.
         /// </summary>
         public virtual bool UseReservedSeat { get; set; }
+
+        /// <summary>
+        /// The operator's session template (TemplateType: 1 department, 2 UAG) and its key, the fallbacks of the card holder import.
+        /// </summary>
+        public virtual int TemplateTypeId { get; set; }
+
+        public virtual int TemplateKeyId { get; set; }
     }
 }

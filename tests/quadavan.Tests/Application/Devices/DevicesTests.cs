@@ -203,6 +203,26 @@ namespace quadavan.Tests.Application.Devices
             Assert.Empty(await InUnitOfWork(() => queue.GetCommandQueueInfo(new EntityDto(controllerId))));
         }
 
+        [Fact]
+        public async Task Nac_config_of_a_created_ras_line_stores_its_assigned_rases()
+        {
+            var controllerId = MakeController();
+            var config = new NacConfigCombinedDto
+            {
+                NacAssignedRases = new List<NacAssignedRasDto> { new NacAssignedRasDto { Address = 2, Name = "RAS 2", Options = 1 } }
+            };
+
+            await InUnitOfWork(() => Service.CreateOrEdit(new CreateOrEditDeviceDto
+            {
+                Type = DeviceType.RasLine, ParentId = controllerId, Address = 1, Name = UniqueName(), Enabled = true,
+                ConfigData = JsonSerializer.Serialize(config)
+            }));
+
+            var ras = UsingDbContext(db => db.Devices.IgnoreQueryFilters().Single(d => d.ParentId == controllerId && d.Type == DeviceType.NacAssignedRas));
+            Assert.Equal(UidHelper.BuildDeviceUid(DeviceType.NacAssignedRas, controllerId, 1, 2), ras.DeviceUid);
+            Assert.True(ras.Enabled);
+        }
+
         private Task<int> Create(DeviceType type, int controllerId, int address, string name) =>
             InUnitOfWork(async () => (await Service.CreateOrEdit(new CreateOrEditDeviceDto
             {
