@@ -3,7 +3,7 @@ namespace quadavan.ServiceCore.Shared
     /// <summary>
     /// Adds panel identity, owner and model to the enrolment settings.
     /// </summary>
-    public class PanelData : EnrollmentConfig
+    public partial class PanelData : EnrollmentConfig
     {
         public int Id { get; set; }
         /// <summary>

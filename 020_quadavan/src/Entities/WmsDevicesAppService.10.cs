@@ -167,13 +167,11 @@ namespace quadavan.Entities
 
             // When Method or Path is set, the call comes from report export, and this ordering
             // replaces the sort applied above, so export pages come out highest Id first.
-#if false // GetWmsDevicesInput has no Method/Path (nothing marks a report export call)
             if (!string.IsNullOrEmpty(input.Method) || !string.IsNullOrEmpty(input.Path))
             {
                 // This is internal - Export Report call
                 query = query.OrderByDescending(a => a.Id);
             }
-#endif
             
             // This count is taken before paging, so it is the total across all pages.
             int recordCount = await query.CountAsync();
@@ -204,39 +202,26 @@ namespace quadavan.Entities
                     .Where(x => deviceTypeIds.Contains(x.Type))
                     .Select(x => new DeviceDto
                     {
-#if false // Device and DeviceDto have none of these (panel comms, keypad, ethernet, modem, timing and anti-passback settings, online/licence state of another data model)
                         AutoTimeSync = false,
-#endif
                         configurationData = string.Empty,
-#if false // Device and DeviceDto have none of these (panel comms, keypad, ethernet, modem, timing and anti-passback settings, online/licence state of another data model)
                         DeviceOnline = false,
-#endif
                         Identity = x.Identity,
-#if false // Device and DeviceDto have none of these (panel comms, keypad, ethernet, modem, timing and anti-passback settings, online/licence state of another data model)
                         LicenseStatus = 0,
                         MacID = string.Empty,
-#endif
                         Id = x.Id,
                         DeviceType = x.Type,
                         ParentId = x.ParentId,
                         Name = x.Name,
-#if false // Device and DeviceDto have none of these (panel comms, keypad, ethernet, modem, timing and anti-passback settings, online/licence state of another data model)
                         Location = x.Location,
-#endif
                         SerialNumber = x.SerialNumber,
-#if false // Device and DeviceDto have none of these (panel comms, keypad, ethernet, modem, timing and anti-passback settings, online/licence state of another data model)
                         Vender = x.Vender,
                         CommunicationType = x.CommunicationType,
                         CommTestLaterMinutes = x.CommTestLaterMinutes,
                         CommunicationPriority = x.CommunicationPriority,
                         PortStatus = x.PortStatus,
-#endif
                         Ip = x.IPAddress,
-#if false // Device and DeviceDto have none of these (panel comms, keypad, ethernet, modem, timing and anti-passback settings, online/licence state of another data model)
                         KeypadProtocol = x.KeypadProtocol,
-#endif
                         Description = x.Description,
-#if false // Device and DeviceDto have none of these (panel comms, keypad, ethernet, modem, timing and anti-passback settings, online/licence state of another data model)
                         SiteGMTRule = x.SiteGMTRule,
                         LoopCount = x.LoopCount,
                         LoopAddress = x.LoopAddress,
@@ -286,7 +271,6 @@ namespace quadavan.Entities
                         ViewSubName = x.ViewSubName,
                         DeviceStatus = DeviceStatuses.Active,
                         WirelessDevicesLink = x.WirelessDevicesLink,
-#endif
                         DeviceUid = x.DeviceUid
                     });
             }
@@ -298,19 +282,12 @@ namespace quadavan.Entities
                     .Where(x => deviceTypeIds.Contains(x.Type))
                     .Select(x => new ExtendedDeviceDto
                     {
-#if false // Device and DeviceDto have none of these (panel comms, keypad, ethernet, modem, timing and anti-passback settings, online/licence state of another data model)
                         AutoTimeSync = false,
-#endif
                         configurationData = string.Empty,
-#if false // Device and DeviceDto have none of these (panel comms, keypad, ethernet, modem, timing and anti-passback settings, online/licence state of another data model)
                         DeviceOnline = false,
-#endif
                         Identity = x.Identity,
-#if false // Device and DeviceDto have none of these (panel comms, keypad, ethernet, modem, timing and anti-passback settings, online/licence state of another data model)
                         LicenseStatus = 0,
                         MacID = string.Empty,
-#endif
-#if false // Device has no D3000Type (nothing reads panelData)
                         panelData = (from cg in _deviceRepository.GetAll() // panel
                                      where cg.Id == x.ParentId.Value
                                      select new PanelData
@@ -319,28 +296,20 @@ namespace quadavan.Entities
                                          // device with no matching parent gets null panelData.
                                          D3000Type = cg.D3000Type
                                      }).FirstOrDefault(),
-#endif
                         Id = x.Id,
                         DeviceType = x.Type,
                         ParentId = x.ParentId,
                         Name = x.Name,
-#if false // Device and DeviceDto have none of these (panel comms, keypad, ethernet, modem, timing and anti-passback settings, online/licence state of another data model)
                         Location = x.Location,
-#endif
                         SerialNumber = x.SerialNumber,
-#if false // Device and DeviceDto have none of these (panel comms, keypad, ethernet, modem, timing and anti-passback settings, online/licence state of another data model)
                         Vender = x.Vender,
                         CommunicationType = x.CommunicationType,
                         CommTestLaterMinutes = x.CommTestLaterMinutes,
                         CommunicationPriority = x.CommunicationPriority,
                         PortStatus = x.PortStatus,
-#endif
                         Ip = x.IPAddress,
-#if false // Device and DeviceDto have none of these (panel comms, keypad, ethernet, modem, timing and anti-passback settings, online/licence state of another data model)
                         KeypadProtocol = x.KeypadProtocol,
-#endif
                         Description = x.Description,
-#if false // Device and DeviceDto have none of these (panel comms, keypad, ethernet, modem, timing and anti-passback settings, online/licence state of another data model)
                         SiteGMTRule = x.SiteGMTRule,
                         LoopCount = x.LoopCount,
                         LoopAddress = x.LoopAddress,
@@ -390,7 +359,6 @@ namespace quadavan.Entities
                         ViewSubName = x.ViewSubName,
                         DeviceStatus = DeviceStatuses.Active,
                         WirelessDevicesLink = x.WirelessDevicesLink,
-#endif
                         DeviceUid = x.DeviceUid
                     });
 
@@ -399,39 +367,26 @@ namespace quadavan.Entities
                 deviceQuery = devQuery
                     .Select(x => new DeviceDto
                     {
-#if false // Device and DeviceDto have none of these (panel comms, keypad, ethernet, modem, timing and anti-passback settings, online/licence state of another data model)
                         AutoTimeSync = false,
-#endif
                         configurationData = string.Empty,
-#if false // Device and DeviceDto have none of these (panel comms, keypad, ethernet, modem, timing and anti-passback settings, online/licence state of another data model)
                         DeviceOnline = false,
-#endif
                         Identity = x.Identity,
-#if false // Device and DeviceDto have none of these (panel comms, keypad, ethernet, modem, timing and anti-passback settings, online/licence state of another data model)
                         LicenseStatus = 0,
                         MacID = string.Empty,
-#endif
                         Id = x.Id,
                         DeviceType = x.DeviceType,
                         ParentId = x.ParentId,
                         Name = x.Name,
-#if false // Device and DeviceDto have none of these (panel comms, keypad, ethernet, modem, timing and anti-passback settings, online/licence state of another data model)
                         Location = x.Location,
-#endif
                         SerialNumber = x.SerialNumber,
-#if false // Device and DeviceDto have none of these (panel comms, keypad, ethernet, modem, timing and anti-passback settings, online/licence state of another data model)
                         Vender = x.Vender,
                         CommunicationType = x.CommunicationType,
                         CommTestLaterMinutes = x.CommTestLaterMinutes,
                         CommunicationPriority = x.CommunicationPriority,
                         PortStatus = x.PortStatus,
-#endif
                         Ip = x.Ip,
-#if false // Device and DeviceDto have none of these (panel comms, keypad, ethernet, modem, timing and anti-passback settings, online/licence state of another data model)
                         KeypadProtocol = x.KeypadProtocol,
-#endif
                         Description = x.Description,
-#if false // Device and DeviceDto have none of these (panel comms, keypad, ethernet, modem, timing and anti-passback settings, online/licence state of another data model)
                         SiteGMTRule = x.SiteGMTRule,
                         LoopCount = x.LoopCount,
                         LoopAddress = x.LoopAddress,
@@ -481,7 +436,6 @@ namespace quadavan.Entities
                         ViewSubName = x.ViewSubName,
                         DeviceStatus = DeviceStatuses.Active,
                         WirelessDevicesLink = x.WirelessDevicesLink,
-#endif
                         DeviceUid = x.DeviceUid
                     });
             }
@@ -616,33 +570,25 @@ namespace quadavan.Entities
 
             // This list is loaded into memory first so the projection below can test membership in
             // a fixed id list, which Entity Framework sends as an IN list.
-#if false // Device has no HT or alarm mode (the list feeds only the HTMode/AlarmMode columns below)
             var panelIdList = await _deviceRepository.GetAll()
-                .Where(d => d.DeviceType == DeviceType.Panel)
+                .Where(d => d.Type == DeviceType.Panel)
                 .Where(d => d.HTMode == ServerHTMode.Enabled || d.AlarmMode == ServerAlarmMode.Enabled)
                 .Select(d => d.Id)
                 .ToListAsync();
-#endif
 
             var q = deviceQuery.Select(x => new DeviceControlDto
             {
                 Id = x.Id,
                 DeviceType = x.Type,
-#if false // Device and DeviceControlDto have none of these (panel mode, location, vendor, HT/alarm modes, state of another data model)
-                PanelMode = x.DeviceType == DeviceType.Panel ? (x.PanelMode - 1) : x.PanelMode,
-#endif
+                PanelMode = x.Type == DeviceType.Panel ? (x.PanelMode - 1) : x.PanelMode,
                 ParentId = x.ParentId,
                 Name = x.Name,
-#if false // Device and DeviceControlDto have none of these (panel mode, location, vendor, HT/alarm modes, state of another data model)
                 Location = x.Location,
-#endif
                 SerialNumber = x.SerialNumber,
-#if false // Device and DeviceControlDto have none of these (panel mode, location, vendor, HT/alarm modes, state of another data model)
                 Vender = x.Vender,
                 HTMode = panelIdList.Contains(x.Id) ? (int)ServerHTMode.Enabled : (int)ServerHTMode.Disabled,
                 AlarmMode = validModes.Contains(x.PanelMode) && panelIdList.Contains(x.Id) ? (int)ServerAlarmMode.Enabled : (int)ServerAlarmMode.Disabled,
                 State = x.DeviceStatus
-#endif
             });
 
             // The count is taken before ordering and paging, so it covers every panel and
@@ -672,33 +618,25 @@ namespace quadavan.Entities
             var deviceQuery = _deviceRepository.GetAll()
                 .Where(x => deviceTypeIds.Contains(x.Type));
 
-#if false // Device has no HT or alarm mode (the list feeds only the HTMode/AlarmMode columns below)
             var panelIdList = await _deviceRepository.GetAll()
-                .Where(d => d.DeviceType == DeviceType.Panel)
+                .Where(d => d.Type == DeviceType.Panel)
                 .Where(d => d.HTMode == ServerHTMode.Enabled || d.AlarmMode == ServerAlarmMode.Enabled)
                 .Select(d => d.Id)
                 .ToListAsync();
-#endif
 
             var q = deviceQuery.Select(x => new DeviceControlDto
             {
                 Id = x.Id,
                 DeviceType = x.Type,
-#if false // Device and DeviceControlDto have none of these (panel mode, location, vendor, HT/alarm modes, state of another data model)
-                PanelMode = x.DeviceType == DeviceType.Panel ? (x.PanelMode - 1) : x.PanelMode,
-#endif
+                PanelMode = x.Type == DeviceType.Panel ? (x.PanelMode - 1) : x.PanelMode,
                 ParentId = x.ParentId,
                 Name = x.Name,
-#if false // Device and DeviceControlDto have none of these (panel mode, location, vendor, HT/alarm modes, state of another data model)
                 Location = x.Location,
-#endif
                 SerialNumber = x.SerialNumber,
-#if false // Device and DeviceControlDto have none of these (panel mode, location, vendor, HT/alarm modes, state of another data model)
                 Vender = x.Vender,
                 HTMode = panelIdList.Contains(x.Id) ? (int)ServerHTMode.Enabled : (int)ServerHTMode.Disabled,
                 AlarmMode = validModes.Contains(x.PanelMode) && panelIdList.Contains(x.Id) ? (int)ServerAlarmMode.Enabled : (int)ServerAlarmMode.Disabled,
                 State = x.DeviceStatus
-#endif
             });
 
             return q;
@@ -821,39 +759,26 @@ namespace quadavan.Entities
                 .Where(x => deviceTypeIds.Contains(x.Type))
                 .Select(x => new DeviceDto
                 {
-#if false // Device and DeviceDto have none of these (panel comms, keypad, ethernet, modem, timing and anti-passback settings, online/licence state of another data model)
                     AutoTimeSync = false,
-#endif
                     configurationData = string.Empty,
-#if false // Device and DeviceDto have none of these (panel comms, keypad, ethernet, modem, timing and anti-passback settings, online/licence state of another data model)
                     DeviceOnline = false,
-#endif
                     Identity = x.Identity,
-#if false // Device and DeviceDto have none of these (panel comms, keypad, ethernet, modem, timing and anti-passback settings, online/licence state of another data model)
                     LicenseStatus = 0,
                     MacID = string.Empty,
-#endif
                     Id = x.Id,
                     DeviceType = x.Type,
                     ParentId = x.ParentId,
                     Name = x.Name,
-#if false // Device and DeviceDto have none of these (panel comms, keypad, ethernet, modem, timing and anti-passback settings, online/licence state of another data model)
                     Location = x.Location,
-#endif
                     SerialNumber = x.SerialNumber,
-#if false // Device and DeviceDto have none of these (panel comms, keypad, ethernet, modem, timing and anti-passback settings, online/licence state of another data model)
                     Vender = x.Vender,
                     CommunicationType = x.CommunicationType,
                     CommTestLaterMinutes = x.CommTestLaterMinutes,
                     CommunicationPriority = x.CommunicationPriority,
                     PortStatus = x.PortStatus,
-#endif
                     Ip = x.IPAddress,
-#if false // Device and DeviceDto have none of these (panel comms, keypad, ethernet, modem, timing and anti-passback settings, online/licence state of another data model)
                     KeypadProtocol = x.KeypadProtocol,
-#endif
                     Description = x.Description,
-#if false // Device and DeviceDto have none of these (panel comms, keypad, ethernet, modem, timing and anti-passback settings, online/licence state of another data model)
                     SiteGMTRule = x.SiteGMTRule,
                     LoopCount = x.LoopCount,
                     LoopAddress = x.LoopAddress,
@@ -903,7 +828,6 @@ namespace quadavan.Entities
                     ViewSubName = x.ViewSubName,
                     DeviceStatus = DeviceStatuses.Active,
                     WirelessDevicesLink = x.WirelessDevicesLink,
-#endif
                     DeviceUid = x.DeviceUid
                 })
                 .AsQueryable();
@@ -914,39 +838,26 @@ namespace quadavan.Entities
                 .Where(x => deviceTypeIds.Contains(x.Type))
                 .Select(x => new DeviceDto
                 {
-#if false // Device and DeviceDto have none of these (panel comms, keypad, ethernet, modem, timing and anti-passback settings, online/licence state of another data model)
                     AutoTimeSync = false,
-#endif
                     configurationData = string.Empty,
-#if false // Device and DeviceDto have none of these (panel comms, keypad, ethernet, modem, timing and anti-passback settings, online/licence state of another data model)
                     DeviceOnline = false,
-#endif
                     Identity = x.Identity,
-#if false // Device and DeviceDto have none of these (panel comms, keypad, ethernet, modem, timing and anti-passback settings, online/licence state of another data model)
                     LicenseStatus = 0,
                     MacID = string.Empty,
-#endif
                     Id = x.Id,
                     DeviceType = x.Type,
                     ParentId = x.ParentId,
                     Name = x.Name,
-#if false // Device and DeviceDto have none of these (panel comms, keypad, ethernet, modem, timing and anti-passback settings, online/licence state of another data model)
                     Location = x.Location,
-#endif
                     SerialNumber = x.SerialNumber,
-#if false // Device and DeviceDto have none of these (panel comms, keypad, ethernet, modem, timing and anti-passback settings, online/licence state of another data model)
                     Vender = x.Vender,
                     CommunicationType = x.CommunicationType,
                     CommTestLaterMinutes = x.CommTestLaterMinutes,
                     CommunicationPriority = x.CommunicationPriority,
                     PortStatus = x.PortStatus,
-#endif
                     Ip = x.IPAddress,
-#if false // Device and DeviceDto have none of these (panel comms, keypad, ethernet, modem, timing and anti-passback settings, online/licence state of another data model)
                     KeypadProtocol = x.KeypadProtocol,
-#endif
                     Description = x.Description,
-#if false // Device and DeviceDto have none of these (panel comms, keypad, ethernet, modem, timing and anti-passback settings, online/licence state of another data model)
                     SiteGMTRule = x.SiteGMTRule,
                     LoopCount = x.LoopCount,
                     LoopAddress = x.LoopAddress,
@@ -996,7 +907,6 @@ namespace quadavan.Entities
                     ViewSubName = x.ViewSubName,
                     DeviceStatus = DeviceStatuses.Active,
                     WirelessDevicesLink = x.WirelessDevicesLink,
-#endif
                     DeviceUid = x.DeviceUid
                 });
             }
@@ -1032,39 +942,26 @@ namespace quadavan.Entities
             query = _deviceRepository.GetAll()
                 .Select(x => new DeviceDto
                 {
-#if false // Device and DeviceDto have none of these (panel comms, keypad, ethernet, modem, timing and anti-passback settings, online/licence state of another data model)
                     AutoTimeSync = false,
-#endif
                     configurationData = string.Empty,
-#if false // Device and DeviceDto have none of these (panel comms, keypad, ethernet, modem, timing and anti-passback settings, online/licence state of another data model)
                     DeviceOnline = false,
-#endif
                     Identity = x.Identity,
-#if false // Device and DeviceDto have none of these (panel comms, keypad, ethernet, modem, timing and anti-passback settings, online/licence state of another data model)
                     LicenseStatus = 0,
                     MacID = string.Empty,
-#endif
                     Id = x.Id,
                     DeviceType = x.Type,
                     ParentId = x.ParentId,
                     Name = x.Name,
-#if false // Device and DeviceDto have none of these (panel comms, keypad, ethernet, modem, timing and anti-passback settings, online/licence state of another data model)
                     Location = x.Location,
-#endif
                     SerialNumber = x.SerialNumber,
-#if false // Device and DeviceDto have none of these (panel comms, keypad, ethernet, modem, timing and anti-passback settings, online/licence state of another data model)
                     Vender = x.Vender,
                     CommunicationType = x.CommunicationType,
                     CommTestLaterMinutes = x.CommTestLaterMinutes,
                     CommunicationPriority = x.CommunicationPriority,
                     PortStatus = x.PortStatus,
-#endif
                     Ip = x.IPAddress,
-#if false // Device and DeviceDto have none of these (panel comms, keypad, ethernet, modem, timing and anti-passback settings, online/licence state of another data model)
                     KeypadProtocol = x.KeypadProtocol,
-#endif
                     Description = x.Description,
-#if false // Device and DeviceDto have none of these (panel comms, keypad, ethernet, modem, timing and anti-passback settings, online/licence state of another data model)
                     SiteGMTRule = x.SiteGMTRule,
                     LoopCount = x.LoopCount,
                     LoopAddress = x.LoopAddress,
@@ -1114,7 +1011,6 @@ namespace quadavan.Entities
                     ViewSubName = x.ViewSubName,
                     DeviceStatus = DeviceStatuses.Active,
                     WirelessDevicesLink = x.WirelessDevicesLink,
-#endif
                     DeviceUid = x.DeviceUid
                 });
 
@@ -1136,39 +1032,26 @@ namespace quadavan.Entities
                 .Where(x => deviceTypeIds.Contains(x.Type))
                 .Select(x => new DeviceDto
                 {
-#if false // Device and DeviceDto have none of these (panel comms, keypad, ethernet, modem, timing and anti-passback settings, online/licence state of another data model)
                     AutoTimeSync = false,
-#endif
                     configurationData = string.Empty,
-#if false // Device and DeviceDto have none of these (panel comms, keypad, ethernet, modem, timing and anti-passback settings, online/licence state of another data model)
                     DeviceOnline = false,
-#endif
                     Identity = x.Identity,
-#if false // Device and DeviceDto have none of these (panel comms, keypad, ethernet, modem, timing and anti-passback settings, online/licence state of another data model)
                     LicenseStatus = 0,
                     MacID = string.Empty,
-#endif
                     Id = x.Id,
                     DeviceType = x.Type,
                     ParentId = x.ParentId,
                     Name = x.Name,
-#if false // Device and DeviceDto have none of these (panel comms, keypad, ethernet, modem, timing and anti-passback settings, online/licence state of another data model)
                     Location = x.Location,
-#endif
                     SerialNumber = x.SerialNumber,
-#if false // Device and DeviceDto have none of these (panel comms, keypad, ethernet, modem, timing and anti-passback settings, online/licence state of another data model)
                     Vender = x.Vender,
                     CommunicationType = x.CommunicationType,
                     CommTestLaterMinutes = x.CommTestLaterMinutes,
                     CommunicationPriority = x.CommunicationPriority,
                     PortStatus = x.PortStatus,
-#endif
                     Ip = x.IPAddress,
-#if false // Device and DeviceDto have none of these (panel comms, keypad, ethernet, modem, timing and anti-passback settings, online/licence state of another data model)
                     KeypadProtocol = x.KeypadProtocol,
-#endif
                     Description = x.Description,
-#if false // Device and DeviceDto have none of these (panel comms, keypad, ethernet, modem, timing and anti-passback settings, online/licence state of another data model)
                     SiteGMTRule = x.SiteGMTRule,
                     LoopCount = x.LoopCount,
                     LoopAddress = x.LoopAddress,
@@ -1218,7 +1101,6 @@ namespace quadavan.Entities
                     ViewSubName = x.ViewSubName,
                     DeviceStatus = DeviceStatuses.Active,
                     WirelessDevicesLink = x.WirelessDevicesLink,
-#endif
                     DeviceUid = x.DeviceUid
                 });
 

@@ -124,7 +124,7 @@ namespace quadavan.Entities.Dtos
     /// Extends DeviceDto with status text, supported commands and the chosen command for a control
     /// screen.
     /// </summary>
-    public class DeviceControlDto : DeviceDto
+    public partial class DeviceControlDto : DeviceDto
     {
         public string ParentName { get; set; }
         public IList<string> Statuses { get; set; }

@@ -64,7 +64,7 @@ namespace quadavan.Entities.Dtos
         public IList<StatusFilter> StatusFilters { get; set; }
     }
 
-    public class GetWmsDevicesInput : GetWmsDevicesInputBase
+    public partial class GetWmsDevicesInput : GetWmsDevicesInputBase
     {
         public DeviceType DeviceTypeFilter { get; set; }
         public string SearchString { get; set; }
