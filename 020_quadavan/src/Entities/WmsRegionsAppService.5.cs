@@ -74,6 +74,7 @@ namespace quadavan.Entities
         {
             var userId = AbpSession.UserId;
             _regionId = input.RegionId ?? input.Id;
+            _matchedIngressEgressDeviceTypesByTextFilter = _matchedIngressEgressDeviceTypes.Where(t => !input.Filter.IsNullOrWhiteSpace() && t.ToString().ToLower().Contains(input.Filter.Trim().ToLower())).ToList();
 
             var query = await PrepareIngreeEgressDevicesQuery(input);
 
@@ -107,6 +108,7 @@ namespace quadavan.Entities
         {
             var userId = AbpSession.UserId;
             _regionId = input.RegionId ?? input.Id;
+            _matchedIngressEgressDeviceTypesByTextFilter = _matchedIngressEgressDeviceTypes.Where(t => !input.Filter.IsNullOrWhiteSpace() && t.ToString().ToLower().Contains(input.Filter.Trim().ToLower())).ToList();
 
             var query = await PrepareIngreeEgressDevicesQuery(input);
             

@@ -45,8 +45,10 @@ namespace quadavan.Entities
         private int _regionId;
         private List<DeviceType> _matchedTypes;
         private bool _assignSelectedItems = false;
+#if false // repeat of _matchedIngressEgressDeviceTypes(ByTextFilter) in quadavanOperationListAppServiceBase.cs (the copy built)
         private List<DeviceType> _matchedIngressEgressDeviceTypes;
         private List<DeviceType> _matchedIngressEgressDeviceTypesByTextFilter;
+#endif
 
         public WmsRegionsAppService(IListAppService listAppService, IWmsDevicesAppService devicesAppService,
             IDeviceControlAppService deviceControlAppService,
@@ -83,6 +85,12 @@ namespace quadavan.Entities
             _regionAuditHelper = new RegionAuditHelper();
             _uagRepository = uagRepository;
             _mellalioRepository = mellalioRepository;
+            _matchedIngressEgressDeviceTypes = new List<DeviceType>
+            {
+               DeviceType.Elevator, DeviceType.Escalators, DeviceType.SlidingGate,
+               DeviceType.Turnstiles_BT, DeviceType.Turnstiles_HPM, DeviceType.Turnstiles_TTM,
+               DeviceType.DryContact, DeviceType.ElevatorRTU_DryContact, DeviceType.WmsController_RtuEmulator
+            };
         }
 
         private async Task<IQueryable<RegionDto>> GetAllQuery(GetAllWmsCommonsInput input)

@@ -22,14 +22,17 @@ namespace quadavan.Entities
         protected int CheckAccessibleSitesCount => AccessibleSiteIds.Count;
 
         /// <summary>
-        /// Devices of the given type (every type for Unknown) that lie in no region or in one of
+        /// Devices of the given type (every type for Unknown; for a region's Ingress or Egress list,
+        /// the ingress/egress device types the service matched) that lie in no region or in one of
         /// the operator's regions.
         /// </summary>
         protected async Task<IQueryable<Device>> GetAccessibleDevices(DeviceType deviceType)
         {
             var regionIds = await GetRegionIdsFilterAsync();
+            var ingressEgress = deviceType == DeviceType.Ingress || deviceType == DeviceType.Egress;
             var devices = _deviceRepository.GetAll()
-                .WhereIf(deviceType != DeviceType.Unknown, d => d.Type == deviceType)
+                .WhereIf(deviceType != DeviceType.Unknown && !ingressEgress, d => d.Type == deviceType)
+                .WhereIf(ingressEgress, d => _matchedIngressEgressDeviceTypes.Contains(d.Type))
                 .WhereIf(regionIds != null, d => d.RegionId == null || regionIds.Contains(d.RegionId.Value));
 
             AccessibleSiteIds = regionIds == null
