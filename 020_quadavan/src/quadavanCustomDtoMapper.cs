@@ -25,6 +25,7 @@ namespace quadavan
             configuration.CreateMap<UnifiedAccessGroup, UAGForEditDto>();
 
             configuration.CreateMap<CardHolderEdit, CardHolder>().ReverseMap();
+            configuration.CreateMap<CardHolderForEditDto, CardHolder>().IncludeMembers(s => s.CardHolderDto);
 
             configuration.CreateMap<CardHolder, CardHolderForViewDto>();
             configuration.CreateMap<WmsCredential, CredentialForViewDto>();

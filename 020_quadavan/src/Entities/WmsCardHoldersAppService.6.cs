@@ -856,7 +856,6 @@ namespace quadavan.Entities
             return model.CustomFields;
         }
 
-#if false // another data model: create/edit through company contacts and clipping rules, expiry notification schedules (RepetitionInfo), avatar generation, conditional access zone maps, PA user groups, keyword/note tables and a flat CardHolderForEditDto (the built one bundles CardHolderEdit); no caller
         /// <summary>
         /// Order matters here. Group membership and packet checks run first, the stored activation
         /// date is read before the mapping overwrites it, and the UAG is written and saved before
@@ -865,26 +864,26 @@ namespace quadavan.Entities
         protected virtual async Task UpdateCardholderForEdit(CardHolderForEditDto cardholderInput)
         {
             // A UAGId of 0 leaves group membership alone.
-            if (cardholderInput.UAGId != 0)
+            if (cardholderInput.CardHolderDto.UAGId > 0)
             {
-                int newAssignUagId = cardholderInput.UAGId;
-                await AddSpecificCardholderToPAUserGroup(cardholderInput.Id, newAssignUagId);
+                int newAssignUagId = cardholderInput.CardHolderDto.UAGId.Value;
+                await AddSpecificCardholderToPAUserGroup((int)cardholderInput.CardHolderDto.Id, newAssignUagId);
             }
 
             if (cardholderInput.IsOfflineAccessAllowed)
             {
-                await CheckUserExistInCardholderPacket(cardholderInput.Id);
+                await CheckUserExistInCardholderPacket((int)cardholderInput.CardHolderDto.Id);
             }
 
             // The stored activation date is read before ObjectMapper.Map below overwrites the
             // entity, so the comparison sees the old value. An unknown id makes
             // FirstOrDefaultAsync return null, and reading ActivationDate then throws
             // NullReferenceException.
-            DateTime? originalActivationDate = (await _cardHolderRepository.FirstOrDefaultAsync((int)cardholderInput.Id)).ActivationDate;
-            DateTime? newActivationDate = cardholderInput.ActivationDate;
+            DateTime? originalActivationDate = (await _cardHolderRepository.FirstOrDefaultAsync((int)cardholderInput.CardHolderDto.Id)).StartDate;
+            DateTime? newActivationDate = cardholderInput.StartDate;
             if (originalActivationDate != newActivationDate)
             {
-                await SendActivateChangedToAssociatedUg(cardholderInput.Id, newActivationDate);
+                await SendActivateChangedToAssociatedUg((int)cardholderInput.CardHolderDto.Id, newActivationDate);
             }
 
             if (cardholderInput.Keywords != null)
@@ -892,53 +891,53 @@ namespace quadavan.Entities
                 // Keywords are split on a comma followed by a space only, so "a,b" stays a single
                 // keyword.
                 IEnumerable<string> keyword = (cardholderInput.Keywords).Split(", ").ToList();
-                await UpdateKeyword(cardholderInput.Id, keyword);
+                await UpdateKeyword((int)cardholderInput.CardHolderDto.Id, keyword);
             }
 
-            if (cardholderInput.Notes != null)
+            if (cardholderInput.CardHolderDto.Notes != null)
             {
-                await UpdateNote(cardholderInput.Id, cardholderInput.Notes);
+                await UpdateNote((int)cardholderInput.CardHolderDto.Id, cardholderInput.CardHolderDto.Notes);
             }
 
             if (cardholderInput.TimeZoneId != 0)
             {
                 // ExecuteUpdateAsync writes straight to the database outside the change tracker,
                 // before the entity is loaded and mapped below.
-                await Context.CardHolders.Where(x => x.Id == cardholderInput.Id).ExecuteUpdateAsync(x => x.SetProperty(p => p.TimeZoneId, cardholderInput.TimeZoneId));
+                await Context.CardHolders.Where(x => x.Id == (int)cardholderInput.CardHolderDto.Id).ExecuteUpdateAsync(x => x.SetProperty(p => p.TimeZoneId, cardholderInput.TimeZoneId));
             }
 
-            var cardholder = await _cardHolderRepository.GetAll().Where(x => x.Id == cardholderInput.Id).FirstOrDefaultAsync();
+            var cardholder = await _cardHolderRepository.GetAll().Where(x => x.Id == (int)cardholderInput.CardHolderDto.Id).FirstOrDefaultAsync();
             ObjectMapper.Map(cardholderInput, cardholder);
 
             // Saves the mapped fields before the UAG is set separately below.
             await CurrentUnitOfWork.SaveChangesAsync();
 
-            if (cardholderInput.UAGId != 0)
+            if (cardholderInput.CardHolderDto.UAGId > 0)
             {
-                int newAssignUagId = cardholderInput.UAGId;
+                int newAssignUagId = cardholderInput.CardHolderDto.UAGId.Value;
 
-                var cardholderInsideDb = await _cardHolderRepository.FirstOrDefaultAsync(cardholderInput.Id);
+                var cardholderInsideDb = await _cardHolderRepository.FirstOrDefaultAsync((int)cardholderInput.CardHolderDto.Id);
                 cardholderInsideDb.UAGId = newAssignUagId;
                 // Saved before AddSpecificCardholderToPAUserGroup, so the stored row already
                 // carries the new UAG.
                 await Context.SaveChangesAsync();
 
-                await AddSpecificCardholderToPAUserGroup(cardholderInput.Id, newAssignUagId);
+                await AddSpecificCardholderToPAUserGroup((int)cardholderInput.CardHolderDto.Id, newAssignUagId);
             }
 
-            await UpdateUserDefinedField(CustomDataType.CardHolder, cardholderInput.Id, cardholderInput.CustomFields);
+            await UpdateUserDefinedField(CustomDataType.CardHolder, (int)cardholderInput.CardHolderDto.Id, cardholderInput.CardHolderDto.UserDefinedDataDtos);
 
             // A company name without a contact creates a contact and links it. With a contact,
             // only the clipping rule is updated.
             if (cardholderInput.CompanyName != null && cardholderInput.CompanyContact == null)
             {
-                var assignedCompanyContact = await CreateNewCompanyContact(cardholderInput.Id, cardholderInput.CompanyName, cardholderInput, false);
-                await UpdateClippingRule(cardholderInput.Id, cardholderInput.CompanyName);
-                await UpdateCompanyContactId(cardholderInput.Id, assignedCompanyContact);
+                var assignedCompanyContact = await CreateNewCompanyContact((int)cardholderInput.CardHolderDto.Id, cardholderInput.CompanyName, cardholder, false);
+                await UpdateClippingRule((int)cardholderInput.CardHolderDto.Id, cardholderInput.CompanyName);
+                await UpdateCompanyContactId((int)cardholderInput.CardHolderDto.Id, assignedCompanyContact);
             }
             else if (cardholderInput.CompanyName != null && cardholderInput.CompanyContact != null)
             {
-                await UpdateClippingRule(cardholderInput.Id, cardholderInput.CompanyName);
+                await UpdateClippingRule((int)cardholderInput.CardHolderDto.Id, cardholderInput.CompanyName);
             }
             else
             {
@@ -956,7 +955,7 @@ namespace quadavan.Entities
                     RepetitionIndex = 1
                 };
 
-                await SendExpiredNotificationEvent(cardholderInput.Id, cardholderInput.ExpireDate.Value, expireRepInfo, 15);
+                await SendExpiredNotificationEvent((int)cardholderInput.CardHolderDto.Id, cardholderInput.ExpireDate.Value, expireRepInfo, 15);
 
                 RepetitionInfo expiredRepInfo = new()
                 {
@@ -964,7 +963,7 @@ namespace quadavan.Entities
                     RepetitionIndex = 5
                 };
 
-                await SendExpiredNotificationEvent(cardholderInput.Id, cardholderInput.ExpireDate.Value, expiredRepInfo, 13);
+                await SendExpiredNotificationEvent((int)cardholderInput.CardHolderDto.Id, cardholderInput.ExpireDate.Value, expiredRepInfo, 13);
             }
         }
 
@@ -980,7 +979,7 @@ namespace quadavan.Entities
             await task;
 
             // Falls back to 0 when no time zone is named "Default".
-            cardholder.TimeZoneId = (from timezone in Context.TimeZones where timezone.Name == "Default" select timezone.Id).FirstOrDefault();
+            cardholder.TimeZoneId = (from timezone in Context.Devices where timezone.Type == DeviceType.Timezone && timezone.Name == "Default" select timezone.Id).FirstOrDefault();
 
             #region Creating cardholder template or not
             if (cardholderInput.IdempotencyKey == null)
@@ -1031,7 +1030,7 @@ namespace quadavan.Entities
                 await UpdateClippingRule(cardholder.Id, cardholder.CompanyName);
             }
 
-            _updatedcardholderId = cardholder.Id;
+            _cardholderId = cardholder.Id;
 
             if (cardholderInput.IsOfflineAccessAllowed)
             {
@@ -1080,9 +1079,9 @@ namespace quadavan.Entities
             await CurrentUnitOfWork.SaveChangesAsync();
 
             // Adding entry to Custom Data Table
-            if (cardholderInput.CustomFields != null)
+            if (cardholderInput.CardHolderDto.UserDefinedDataDtos != null)
             {
-                await AddCustomData(CustomDataType.CardHolder, cardholder.Id, cardholderInput.CustomFields);
+                await AddCustomData(CustomDataType.CardHolder, cardholder.Id, cardholderInput.CardHolderDto.UserDefinedDataDtos);
             }
 
             if (cardholderInput.CustomBlobFields != null)
@@ -1120,7 +1119,6 @@ namespace quadavan.Entities
                 }
             }
         }
-#endif
         #endregion
 
         /// <summary>

@@ -35,5 +35,8 @@ namespace quadavan.Entities
         public DateTime? PhotoTimestamp { get; set; }
 
         public int? PhotoId { get; set; }
+
+        /// <summary>The client's key of the create that added the card holder (CreateCardholder).</summary>
+        public string IdempotencyKey { get; set; }
     }
 }

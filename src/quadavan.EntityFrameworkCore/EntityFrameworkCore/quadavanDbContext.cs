@@ -37,6 +37,7 @@ namespace quadavan.EntityFrameworkCore
         public virtual DbSet<CredentialGroup> CredentialGroups { get; set; }
         public virtual DbSet<WmsCredential> Credentials { get; set; }
         public virtual DbSet<CardHolder> CardHolders { get; set; }
+        public virtual DbSet<ConditionalAccessZoneMap> ConditionalAccessZoneMaps { get; set; }
         public virtual DbSet<WmsImportFile> WmsImportFiles { get; set; }
         public virtual DbSet<CardholderActivity> CardholderActivities { get; set; }
         public virtual DbSet<UserNumber> UserNumbers { get; set; }

@@ -5,7 +5,7 @@ namespace quadavan.Entities.Dtos
     /// <summary>
     /// Bundles a card holder with its CAGs, credentials and assigned region ids.
     /// </summary>
-    public class CardHolderForEditDto
+    public partial class CardHolderForEditDto
     {
         public CardHolderEdit CardHolderDto { get; set; }
 

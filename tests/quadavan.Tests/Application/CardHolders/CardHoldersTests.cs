@@ -159,6 +159,39 @@ namespace quadavan.Tests.Application.CardHolders
             Assert.False(UsingDbContext(db => db.CardHolders.IgnoreQueryFilters().Any(c => c.LastName == name)));
         }
 
+        [Fact]
+        public async Task Card_holder_created_for_edit_gets_its_company_contact_and_avatar_and_takes_edited_names()
+        {
+            var service = Resolve<WmsCardHoldersAppService>();
+            Task Call(string method, CardHolderForEditDto input) => (Task)typeof(WmsCardHoldersAppService)
+                .GetMethod(method, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
+                .Invoke(service, new object[] { input });
+            var departmentId = MakeDepartment();
+            var name = UniqueName();
+
+            await InUnitOfWork(() => Call("CreateCardholder", new CardHolderForEditDto
+            {
+                CardHolderDto = new CardHolderEdit { LastName = name, FirstName = "Ann", DepartmentId = departmentId },
+                CompanyName = "Acme " + name, AutoGenerate = true, Salutation = "Ms", ExpireDate = DateTime.Today.AddDays(30)
+            }));
+
+            var created = UsingDbContext(db => db.CardHolders.IgnoreQueryFilters().Single(c => c.LastName == name));
+            Assert.Equal("Acme " + name, created.CompanyName);
+            Assert.Contains(name, created.CompanyContact);
+            Assert.Equal(DateTime.Today.AddDays(30), created.ExpireDate);
+            Assert.True(UsingDbContext(db => db.BlobDatas.Any(b => b.Id == created.PhotoId && b.RefId == created.Id && b.BlobType == BlobType.Photo)));
+
+            var newName = UniqueName();
+            await InUnitOfWork(() => Call("UpdateCardholderForEdit", new CardHolderForEditDto
+            {
+                CardHolderDto = new CardHolderEdit { Id = created.Id, LastName = newName, FirstName = "Bea", DepartmentId = departmentId }
+            }));
+
+            var stored = UsingDbContext(db => db.CardHolders.IgnoreQueryFilters().Single(c => c.Id == created.Id));
+            Assert.Equal(newName, stored.LastName);
+            Assert.Equal("Bea", stored.FirstName);
+        }
+
         private Task<int> Create(string lastName, int departmentId) =>
             InUnitOfWork(() => Service.CreateOrEdit(new CreateOrEditCardHolderDto
             {
