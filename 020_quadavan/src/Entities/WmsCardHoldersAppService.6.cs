@@ -436,7 +436,6 @@ namespace quadavan.Entities
             return cardholders;
         }
 
-#if false // another data model: packets keyed by DbType/DbKeyNo, the account service's HasChildren, the UUG service's GetUnassignedUAGAndCardholders, CardHolder.CustomDataItems, AccessLevelToSchedules/AccessLevels tables; no caller
         /// <summary>
         ///     Get cardholder list
         /// </summary>
@@ -468,7 +467,7 @@ namespace quadavan.Entities
             // off the TrueFalse filter in both branches below.
             bool? filterTrueFalse = int.TryParse(input.SelectedTrueFalse, out int trueFalse2) ? (trueFalse2 == 1) : null;
 
-            Task<List<int>> hasChildrenListTask = _accountAppService.HasChildren(userId);
+            Task<List<int>> hasChildrenListTask = HasChildren(userId);
             await hasChildrenListTask;
             List<int> hasChildrenList = hasChildrenListTask.Result;
             // A single entry in the list is treated as unrestricted. Otherwise the entries are
@@ -488,15 +487,14 @@ namespace quadavan.Entities
             var userPacket = userPacketsForCardHolder;
 
 
-            // Both branches keep only "CH" packets and join them to cardholders on DbKeyNo and
-            // matching UserNo, so a cardholder without a packet for its UserNo is not listed.
+            // Both branches keep only packets with a user number and join them to the filtered
+            // cardholders on Id, so a cardholder that is no user on a controller is not listed.
             query = allSelected switch
             {
                 true => (from p in userPacket
-                         join c in Context.CardHolders.WhereIf(filterTrueFalse.HasValue, x => filterTrueFalse.Equals(x.TrueFalse == 1))
-                         on p.DbKeyNo equals c.Id
-                         where (p.DbType == "CH")
-                         && c.UserNo == p.UserNo
+                         join c in query.WhereIf(filterTrueFalse.HasValue, x => filterTrueFalse.Equals(x.TrueFalse == 1))
+                         on p.Id equals c.Id
+                         where (p.UserNo != null)
                          select new
                          {
                              c
@@ -509,12 +507,12 @@ namespace quadavan.Entities
                              DepartmentId = x.c.DepartmentId,
                              TimeZoneId = x.c.TimeZoneId,
                              UAGId = x.c.UAGId,
-                             UAGName = x.c.UAG.Name,
+                             UAGName = x.c.UAGName,
                              AlternativeUagId = x.c.AlternativeUagId,
                              AlternativeUagName = x.c.AlternativeUagName,
-                             AssociatedStatus = x.c.AssociatedStatus,
+                             Status = x.c.Status,
                              AssociatedStatusName = "Leave it alone",
-                             ActivationDate = x.c.ActivationDate,
+                             StartDate = x.c.StartDate,
                              ExpireDate = x.c.ExpireDate,
                              IsEnabled = x.c.IsEnabled,
                              IsAPBAdmin = x.c.IsAPBAdmin,
@@ -525,11 +523,10 @@ namespace quadavan.Entities
                          }).AsQueryable(),
 
                 _ => (from p in userPacket
-                      join c in Context.CardHolders.WhereIf(filterTrueFalse.HasValue, x => filterTrueFalse.Equals(x.TrueFalse == 1))
-                      on p.DbKeyNo equals c.Id
-                      where (p.DbType == "CH")
-                      && c.UserNo == p.UserNo
-                      && (hasChildrenList.Contains(c.DepartmentId) || hasChildrenList.Contains(c.UAGId))
+                      join c in query.WhereIf(filterTrueFalse.HasValue, x => filterTrueFalse.Equals(x.TrueFalse == 1))
+                      on p.Id equals c.Id
+                      where (p.UserNo != null)
+                      && (hasChildrenList.Contains(c.DepartmentId) || hasChildrenList.Contains(c.UAGId ?? 0))
                       select new
                       {
                           // Unlike the first branch, rows are kept only when the cardholder's
@@ -545,12 +542,12 @@ namespace quadavan.Entities
                           DepartmentId = x.c.DepartmentId,
                           TimeZoneId = x.c.TimeZoneId,
                           UAGId = x.c.UAGId,
-                          UAGName = x.c.UAG.Name,
+                          UAGName = x.c.UAGName,
                           AlternativeUagId = x.c.AlternativeUagId,
                           AlternativeUagName = x.c.AlternativeUagName,
-                          AssociatedStatus = x.c.AssociatedStatus,
+                          Status = x.c.Status,
                           AssociatedStatusName = "Leave it alone",
-                          ActivationDate = x.c.ActivationDate,
+                          StartDate = x.c.StartDate,
                           ExpireDate = x.c.ExpireDate,
                           IsEnabled = x.c.IsEnabled,
                           IsAPBAdmin = x.c.IsAPBAdmin,
@@ -568,7 +565,7 @@ namespace quadavan.Entities
             //insert code checjing full access group
             if (input.SelectedMELLALIOId == 0)
             {
-                var userMELLALIOList = await _uUGService.GetUnassignedUAGAndCardholders<CardHolder, int>(new ListCommonInput { TargetType = (int)MELLALIOMapType.CardHolder, UserId = userId }, (selectedUAGList, SelectAllNotEqualCount) =>
+                var userMELLALIOList = await GetUnassignedUAGAndCardholders<CardHolder, int>(new ListCommonInput { DeviceType = DeviceType.CardHolder, Id = userId }, (selectedUAGList, SelectAllNotEqualCount) =>
                 {
                     return from c in Context.CardHolders
                            where selectedUAGList.Contains((int)c.UAGId) && c.IsDeleted == false
@@ -584,17 +581,17 @@ namespace quadavan.Entities
             }
 
             // Without a sort, the list is ordered by first name ascending.
-            var pagedAndFiltered = query.OrderBy(sorting: input.Sorting ?? "firstName asc").PageBy(input).AsNoTracking();
-            var filteredForViews = await pagedAndFiltered.ToListAsync();
+            var pagedAndFiltered = query.OrderBy(sorting: input.Sorting ?? "firstName asc", input.AllowedSorting).PageBy(input).AsNoTracking();
+            var filteredForViews = pagedAndFiltered.ToList();
             // With full access, the total counts every cardholder in the repository rather than
             // the filtered query.
-            var totalCount = fullAccess == true ? await _cardHolderRepository.GetAll().CountAsync() : await query.CountAsync();
+            var totalCount = fullAccess == true ? await _cardHolderRepository.GetAll().CountAsync() : query.Count();
 
             var cardholderPin = from c in _cardHolderRepository.GetAll()
                                 select new
                                 {
                                     c.Id,
-                                    CustomPIN = c.CustomDataItems.Where(x => x.CustomType == (int)CustomDataType.PIN).Select(x => x.Data).FirstOrDefault()
+                                    CustomPIN = Context.CustomMaps.Where(x => x.MapType == MappingType.Cardholder && x.PrimaryId == c.Id && Context.CustomFields.Any(f => f.Id == x.ItemId && f.CustomType == CustomDataType.PIN)).Select(x => x.Text).FirstOrDefault()
                                 };
 
             var cardholderAndUAG = from c in _cardHolderRepository.GetAll()
@@ -607,7 +604,7 @@ namespace quadavan.Entities
 
             //UDF id column for header
             var customFieldListJsoned = await _customFieldRepository.GetAll().Where(x => x.ItemType == (int)CustomDataType.CardHolder && x.CustomType != CustomDataType.Blob)
-                .Select(x => new { PrimaryId = x.Id, CustomType = (CustomDataType)x.CustomType, SecondaryId = x.ResourceLabels, x.DefaultValue, x.CreationTime, x.LastModificationTime }).ToListAsync();
+                .Select(x => new { PrimaryId = x.Id, CustomType = (CustomDataType)x.CustomType, SecondaryId = x.ResourceLabels, x.CreationTime, x.LastModificationTime }).ToListAsync();
             foreach (var item in filteredForViews)
             {
                 if (!(string.Empty.Equals(item.FirstName) && string.Empty.Equals(item.LastName)))
@@ -616,34 +613,33 @@ namespace quadavan.Entities
                     item.UAGName = cardholderAndUAG.FirstOrDefault(c => c.Id == item.Id)?.UAGName;
                 }
 
-                item.CustomFileds = string.Empty;
+                item.CustomFieldsInfo = string.Empty;
                 List<string> resourceLabelsList = null;
                 List<UserDefinedDataDto> userDefined = new List<UserDefinedDataDto>();
-                List<UserDefinedData> userDefinedDataLinq = Context.UserDefinedDatas.Where(x => x.ItemId == item.Id && x.CustomFieldType != (int)CustomDataType.Blob).ToList();
-                foreach (UserDefinedData item2 in userDefinedDataLinq)
+                List<CustomMap> userDefinedDataLinq = Context.CustomMaps.Where(x => x.MapType == MappingType.Cardholder && x.PrimaryId == item.Id && Context.CustomFields.Any(f => f.Id == x.ItemId && f.CustomType != CustomDataType.Blob)).ToList();
+                foreach (CustomMap item2 in userDefinedDataLinq)
                 {
                     UserDefinedDataDto userDefinedDto = new UserDefinedDataDto();
                     userDefinedDto.Id = item2.Id;
-                    userDefinedDto.ItemType = item2.ItemType;
-                    userDefinedDto.ItemId = item2.ItemId;
-                    userDefinedDto.CustomFieldType = item2.CustomFieldType;
-                    userDefinedDto.CustomSField = item2.CustomSField;
-                    userDefinedDto.CustomMField = item2.CustomMField;
-                    userDefinedDto.CustomIField = item2.CustomIField;
+                    userDefinedDto.UserDefinedDataId = item2.ItemId;
+                    userDefinedDto.Text = item2.Text;
+                    userDefinedDto.Number = item2.Number;
+                    userDefinedDto.DateTime1 = item2.DateTime1;
                     userDefined.Add(userDefinedDto);
                 }
 
-                var schedule = from accessLevelToSchedule in Context.AccessLevelToSchedules where accessLevelToSchedule.PrimaryId == 3882 && accessLevelToSchedule.ScheduleId != 0 select new { AccessLevelId = accessLevelToSchedule.AccessLevelId };
+                var schedule = from accessLevelToSchedule in Context.MELLALIOMaps where accessLevelToSchedule.PrimaryId == 3882 && accessLevelToSchedule.MELLALIOId != 0 select new { AccessLevelId = accessLevelToSchedule.MELLALIOId };
 
-                foreach (var cfid in filteredForViews.Select(key => key.CustomFileds).ToList())
+                foreach (var cfid in userDefined)
                 {
-                    UserDefinedDataDto userDefinedDataDto = userDefined.Where(x => x.Id == item.Id).Select(x => new UserDefinedDataDto
+                    UserDefinedDataDto userDefinedDataDto = userDefined.Where(x => x.Id == cfid.Id).Select(x => new UserDefinedDataDto
                     {
                         Id = x.Id,
-                        CustomSField = x.CustomSField
+                        Text = x.Text,
+                        DateTime1 = x.DateTime1
                     }).FirstOrDefault();
 
-                    var customDataTypes = customFieldListJsoned.FirstOrDefault(x => x.PrimaryId == item.Id);
+                    var customDataTypes = customFieldListJsoned.FirstOrDefault(x => x.PrimaryId == cfid.UserDefinedDataId);
 
                     if (userDefinedDataDto != null)
                     {
@@ -657,37 +653,37 @@ namespace quadavan.Entities
                         }
                         var cfLabel = resourceLabelsList[0];
 
-                        if (!string.IsNullOrEmpty(userDefinedDataDto.CustomSField))
+                        if (!string.IsNullOrEmpty(userDefinedDataDto.Text))
                         {
                             if (customDataTypes.CustomType == CustomDataType.Boolean)
                             {
-                                var value = string.Equals(userDefinedDataDto.CustomSField, "1", StringComparison.OrdinalIgnoreCase) ||
-                                        string.Equals(userDefinedDataDto.CustomSField, "true", StringComparison.OrdinalIgnoreCase);
+                                var value = string.Equals(userDefinedDataDto.Text, "1", StringComparison.OrdinalIgnoreCase) ||
+                                        string.Equals(userDefinedDataDto.Text, "true", StringComparison.OrdinalIgnoreCase);
 
-                                item.CustomFileds += $" {cfLabel}: {(value ? "True" : "False")}";
+                                item.CustomFieldsInfo += $" {cfLabel}: {(value ? "True" : "False")}";
                             }
                             else if (customDataTypes.CustomType == CustomDataType.ScheduleCombo)
                             {
                                 var gettingSchedule = schedule.ToList();
-                                var finalSchedule = gettingSchedule.Where(x => userDefinedDataDto.CustomSField == x.AccessLevelId.ToString()).ToList();
-                                var scheduleName = from accessLevel in Context.AccessLevels where finalSchedule.Select(x => x.AccessLevelId).Contains(accessLevel.Id) select new { accessLevel.Name };
-                                item.CustomFileds += $" {cfLabel}: {(scheduleName.Any() ? scheduleName.Select(x => x.Name).FirstOrDefault() : string.Empty)}";
+                                var finalSchedule = gettingSchedule.Where(x => userDefinedDataDto.Text == x.AccessLevelId.ToString()).ToList();
+                                var scheduleName = from accessLevel in Context.ControllerAccessGroups where finalSchedule.Select(x => x.AccessLevelId).Contains(accessLevel.Id) select new { accessLevel.Name };
+                                item.CustomFieldsInfo += $" {cfLabel}: {(scheduleName.Any() ? scheduleName.Select(x => x.Name).FirstOrDefault() : string.Empty)}";
                             }
                             else
                             {
-                                item.CustomFileds += $" {cfLabel}: {userDefinedDataDto.CustomSField}";
+                                item.CustomFieldsInfo += $" {cfLabel}: {userDefinedDataDto.Text}";
                             }
                         }
-                        else if (userDefinedDataDto.CustomIField?.Year != null && userDefinedDataDto.CustomIField?.Month != null)
+                        else if (userDefinedDataDto.DateTime1?.Year != null && userDefinedDataDto.DateTime1?.Month != null)
                         {
                             if (customDataTypes.CustomType == CustomDataType.Date)
                             {
-                                item.CustomFileds += $" {cfLabel}: {item.ExpireDate}";
+                                item.CustomFieldsInfo += $" {cfLabel}: {item.ExpireDate}";
                             }
                             else
                             {
-                                string dateOnly = userDefinedDataDto.CustomIField.Value.Date.ToString("dd-MMM-yyyy");
-                                item.CustomFileds += $" {cfLabel}: {dateOnly}";
+                                string dateOnly = userDefinedDataDto.DateTime1.Value.Date.ToString("dd-MMM-yyyy");
+                                item.CustomFieldsInfo += $" {cfLabel}: {dateOnly}";
                             }
                         }
                     }
@@ -702,7 +698,6 @@ namespace quadavan.Entities
             // Draw is echoed back so the datatable client can match this response to its request.
             return new DatatableResult(input.Draw, totalCount, filteredForViews);
         }
-#endif
 
         /// <summary>
         /// Applies all filter conditions from the input to produce a filtered, projected cardholders query.
@@ -784,7 +779,6 @@ namespace quadavan.Entities
                    ;
         }
 
-#if false // SetDefaultUAGIfdelete has no definition, and with no argument nothing tells what it sets; no caller
         /// <summary>
         ///     Delete Cardholder
         /// </summary>
@@ -795,7 +789,7 @@ namespace quadavan.Entities
                 // Loading first makes an unknown id fail before the default UAG step runs, since
                 // GetAsync throws for a missing entity.
                 var cardholder = await _cardHolderRepository.GetAsync((int)input.Id);
-                SetDefaultUAGIfdelete();
+                await SetDefaultUAGIfdelete(cardholder);
                 await _cardHolderRepository.DeleteAsync(input.Id);
 
             }
@@ -806,7 +800,6 @@ namespace quadavan.Entities
                 throw new UserFriendlyException(err.Message, L(err.ToString()));
             }
         }
-#endif
 
         /// <summary>
         ///     Get cardholder by keyword

@@ -15,6 +15,13 @@ namespace quadavan.Entities
     /// </summary>
     public partial class WmsCardHoldersAppService
     {
+        /// <summary>The controller users of every card holder.</summary>
+        private IQueryable<UserPacket> GetUserPacketsForCardholder()
+        {
+            return BuildUserPacketsQuery(null, _cardHolderRepository.GetAll(), _mellalioMapRepository.GetAll(),
+                _mellalioRepository.GetAll(), _credentialRepository.GetAll(), _userNumberRepository.GetAll());
+        }
+
         private IQueryable<UserPacket> GetUserPacketsForCardholder(int cardHolderId)
         {
             return BuildUserPacketsQuery(cardHolderId, _cardHolderRepository.GetAll(), _mellalioMapRepository.GetAll(),
@@ -38,12 +45,12 @@ namespace quadavan.Entities
                 .ToListAsync();
         }
 
-        private static IQueryable<UserPacket> BuildUserPacketsQuery(int cardHolderId, IQueryable<CardHolder> cardHolders,
+        private static IQueryable<UserPacket> BuildUserPacketsQuery(int? cardHolderId, IQueryable<CardHolder> cardHolders,
             IQueryable<MELLALIOMap> mellalioMaps, IQueryable<ControllerAccessGroup> mellalios,
             IQueryable<WmsCredential> credentials, IQueryable<UserNumber> userNumbers)
         {
             return from holder in cardHolders
-                   where holder.Id == cardHolderId
+                   where cardHolderId == null || holder.Id == cardHolderId
                    from map in mellalioMaps
                    where (map.MapType == MELLALIOMapType.Cardholder && map.PrimaryId == holder.Id)
                       || (map.MapType == MELLALIOMapType.UAG && holder.UAGLinked == true && map.PrimaryId == holder.UAGId)

@@ -68,6 +68,12 @@ namespace quadavan.Entities.Dtos
 
         public string Sorting { get; set; }
 
+        /// <summary>The columns the list may be sorted by.</summary>
+        public IReadOnlyCollection<string> AllowedSorting { get; } = new[]
+        {
+            "FirstName", "LastName", "EmployeeId", "UAGName", "CompanyName", "ExpireDate", "StartDate"
+        };
+
         public string SelectedTrueFalse { get; set; }
 
         public string SearchQuery { get; set; }
