@@ -507,7 +507,7 @@ namespace quadavan.ServiceCore.Shared
         public byte EOLResitor { get; set; }
     }
 
-    public class V8ControllerOptionsGroupedData
+    public partial class V8ControllerOptionsGroupedData
     {
         public DgpData CommonDgpOptions { get; set; }
         public V8ControllerOptionsData V8ControllerOptions { get; set; }

@@ -165,7 +165,6 @@ namespace quadavan.Entities
 
 
 
-#if false // no caller; built on a gateway conversion model nothing here has: GetCombinedConfigData and ConfigLevel.Gateway, Device.IsGateway/GatewayType, UMSApp timing/intrusion/system/reader option types (some 40 timer and schedule fields) on V8ControllerOptionsGroupedData and ConversionData.DeviceObj/TargetType/Timing/UMSGateway; no type or member of the code stands for any of them
         /// <summary>
         /// Returns null only when zeroTiming is false and the combined gateway config is null. The
         /// zeroTiming branch always returns a value.
@@ -295,7 +294,6 @@ namespace quadavan.Entities
 
             return null;
         }
-#endif
 
 
 

@@ -580,7 +580,6 @@ namespace quadavan.Entities
             return true;
         }
 
-#if false // no caller; loads a config's registers (DeviceConfig.DeviceConfigRegs, each with a Data row, through a LoadIfNot) and drops them: this model keeps no config registers, nothing reads or writes any, and no entity or table can stand for them
         private async Task<bool> ValidateHelper(Device umsDevice, ConvertDeviceType targetType)
         {
             //these can be converted to anything if they are not used by anything else
@@ -610,7 +609,6 @@ namespace quadavan.Entities
             }
             return true;
         }
-#endif
 
         private async Task CreateBusConfiguration(Device bus, BusConfigData busConfig, int addr)
         {

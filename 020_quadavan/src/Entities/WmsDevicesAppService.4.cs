@@ -627,10 +627,8 @@ namespace quadavan.Entities
 
                 //capture all the usage
                 output.UsageInfos = await GetUsageInfos(umsDevice);
-#if false // nothing tells what the General and SolutionConfig (feature management) tabs hold: no type, member, caller or client names their content, so GetGeneralTabsInfo/GetSolutionConfigInfo can't be written from the code
                 output.General = await GetGeneralTabsInfo(umsDevice, deviceConfig);
                 output.SolutionConfig = await GetSolutionConfigInfo(umsDevice, deviceConfig); //for feature management
-#endif
 
             }
             catch (JsonException jex)

@@ -921,12 +921,10 @@ namespace quadavan.Entities
                         return finalPartialSummaryFinal;
                     }
 
-#if false // HandleFloorSite is named nowhere else: its result is discarded and it can't change the query it is given, so nothing tells what it would do
                     if (parent != null)
                     {
                         HandleFloorSite(parent, userId, excludeLiftFloorNPanelFloor, queryFinalFinal, fields);
                     }
-#endif
                     return queryFinalFinal;
                 }
             }

@@ -76,10 +76,9 @@ public partial class WmsDevicesAppService : quadavanOperationListAppServiceBase<
         return new PagedResultDto<DeviceDto>(totalCount, output);
     }
 
-#if false // written for timezones that hold holidays (TimezoneHolidayLink.TimezoneNo, Device.AddressType, GetHolidayContainerTz); here a controller's holidays belong to no timezone: WmsDevicesAppService.HolidayTimezoneLinks.cs lists them over this model's links
     /// <summary>
-    /// Lists the holidays linked to a timezone. The timezone is stored as a Door row under the
-    /// controller, with Address equal to the record number taken from TimezoneUid.
+    /// Lists the holidays linked to a timezone: the controller's holidays whose types the segments
+    /// of the timezone record taken from TimezoneUid name.
     /// </summary>
     private async Task<PagedResultDto<DeviceDto>> GetHolidayDevicesInfo(GetWmsDevicesInput input)
     {
@@ -87,15 +86,15 @@ public partial class WmsDevicesAppService : quadavanOperationListAppServiceBase<
         Check.NotNull(input.TimezoneUid, nameof(input.TimezoneUid));
         var ctrlid = UidHelper.GetControllerId(input.TimezoneUid);
         var tzrecordno = UidHelper.GetDeviceNumber(input.TimezoneUid);
-        var tz = await _deviceRepository.FirstOrDefaultAsync(d => d.ParentId == ctrlid && d.Address == tzrecordno && d.Type == DeviceType.Door);
-        // A missing row, or one whose AddressType is not Holiday, is rejected with error 8.
-        if (tz == null || tz.AddressType != AddressType.Holiday)
+        var tz = await _deviceRepository.FirstOrDefaultAsync(d => _tzLinkRepository.GetAll().Any(l => l.DeviceId == d.Id && l.ControllerId == ctrlid && l.RecordNo == tzrecordno) && d.Type == DeviceType.Timezone);
+        // A missing record, or a timezone whose segments name no holiday type, is rejected with error 8.
+        if (tz == null || await GetHolidayTypes(tz) == 0)
         {
             throw new UserFriendlyException(8, L("InvalidHolidayTimezone"));
         }
-        // Links are looked up through the container timezone, not the one named in the input.
-        tz = tz.GetHolidayContainerTz();
-        var query = _tzLinkRepository.GetAll().Where(x => x.ControllerId == tz.ParentId && x.TimezoneNo == tz.Address);
+        // Links are looked up through the holiday types the timezone holds, not the timezone itself.
+        var holidayIds = await GetLinkedIdsOfHolidayTypes(ctrlid, DeviceType.Holidays, await GetHolidayTypes(tz));
+        var query = _tzLinkRepository.GetAll().Where(x => x.ControllerId == ctrlid && holidayIds.Contains(x.DeviceId));
         var output = await query.Select(x => new DeviceDto { Type = DeviceType.Holiday, RecordNo = x.RecordNo, Name = x.Name }).ToListAsync();
         PreFilterAndSort(output);
         // Paging is done in memory. The total is read after PreFilterAndSort, so it counts the
@@ -105,8 +104,8 @@ public partial class WmsDevicesAppService : quadavanOperationListAppServiceBase<
     }
 
     /// <summary>
-    /// This is the reverse of the holiday listing. Each link for the holiday record comes back as a
-    /// Door-typed row whose RecordNo and Address are both the TimezoneNo.
+    /// This is the reverse of the holiday listing. Each timezone record of the controller holding the
+    /// holiday's types comes back as a Door-typed row whose RecordNo and Address are both its record number.
     /// </summary>
     private async Task<PagedResultDto<DeviceDto>> GetTimezoneDevicesInfo(GetWmsDevicesInput input)
     {
@@ -114,13 +113,14 @@ public partial class WmsDevicesAppService : quadavanOperationListAppServiceBase<
         Check.NotNull(input.HolidayUid, nameof(input.HolidayUid));
         var ctrlid = UidHelper.GetControllerId(input.HolidayUid);
         var holidayrecordno = UidHelper.GetDeviceNumber(input.HolidayUid);
-        var query = _tzLinkRepository.GetAll().Where(x => x.ControllerId == ctrlid && x.RecordNo == holidayrecordno);
-        var output = await query.Select(x => new DeviceDto { Type = DeviceType.Door, RecordNo = x.TimezoneNo, Name = x.Name, Address = x.TimezoneNo, ParentId = x.ControllerId }).ToListAsync();
+        var holiday = await _deviceRepository.FirstOrDefaultAsync(d => _tzLinkRepository.GetAll().Any(l => l.DeviceId == d.Id && l.ControllerId == ctrlid && l.RecordNo == holidayrecordno) && d.Type == DeviceType.Holidays);
+        var timezoneIds = await GetLinkedIdsOfHolidayTypes(ctrlid, DeviceType.Timezone, holiday == null ? 0 : await GetHolidayTypes(holiday));
+        var query = _tzLinkRepository.GetAll().Where(x => x.ControllerId == ctrlid && timezoneIds.Contains(x.DeviceId));
+        var output = await query.Select(x => new DeviceDto { Type = DeviceType.Door, RecordNo = x.RecordNo, Name = x.Name, Address = x.RecordNo, ParentId = x.ControllerId }).ToListAsync();
         PreFilterAndSort(output);
         var pagedAndFilteredParticipants = output.AsQueryable().PageBy(input);
         return new PagedResultDto<DeviceDto>(output.Count, pagedAndFilteredParticipants.ToList());
     }
-#endif
 
     public virtual async Task<int> SelectAll(GetWmsDevicesInput input)
     {

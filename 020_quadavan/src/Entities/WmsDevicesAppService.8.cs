@@ -161,7 +161,7 @@ namespace quadavan.Entities
             public byte? _preferredCamera;      // nullable
         }
 
-        private class ConversionData
+        private partial class ConversionData
         {
             public DeviceConfig deviceConfig = new DeviceConfig();
             public NacConfigCombinedDto nacConfig = new NacConfigCombinedDto()

@@ -1,9 +1,7 @@
+using System.Collections.Generic;
 using System.Linq;
+using System.Text.Json;
 using System.Threading.Tasks;
-using Abp;
-using Abp.Application.Services.Dto;
-using Abp.Linq.Extensions;
-using Abp.UI;
 using Microsoft.EntityFrameworkCore;
 using quadavan.Entities.Dtos;
 using quadavan.ServiceCore.Shared;
@@ -13,47 +11,51 @@ namespace quadavan.Entities
     public partial class WmsDevicesAppService
     {
         /// <summary>
-        /// Lists the holiday records of the controller that holds the timezone named by TimezoneUid
-        /// (a controller record links each holiday or timezone to it: TimezoneHolidayLink). The
-        /// timezone record must exist on that controller.
+        /// The holiday types (bits) a timezone holds (those its segments name) or a holiday has,
+        /// read from its config; 0 without one.
         /// </summary>
-        private async Task<PagedResultDto<DeviceDto>> GetHolidayDevicesInfo(GetWmsDevicesInput input)
+        private async Task<int> GetHolidayTypes(Device device)
         {
-            Check.NotNull(input.TimezoneUid, nameof(input.TimezoneUid));
-            var ctrlid = UidHelper.GetControllerId(input.TimezoneUid);
-            var tzrecordno = UidHelper.GetDeviceNumber(input.TimezoneUid);
-            var tzLink = await (from link in _tzLinkRepository.GetAll()
-                                join dev in _deviceRepository.GetAll() on link.DeviceId equals dev.Id
-                                where link.ControllerId == ctrlid && link.RecordNo == tzrecordno && dev.Type == DeviceType.Timezone
-                                select link).FirstOrDefaultAsync();
-            if (tzLink == null)
-            {
-                throw new UserFriendlyException(8, L("InvalidHolidayTimezone"));
-            }
+            var config = await _deviceConfigRepository.FirstOrDefaultAsync(x => x.DeviceId == device.Id && x.ConfigData != null);
+            return GetHolidayTypes(device.Type, config?.ConfigData);
+        }
 
-            var output = await (from link in _tzLinkRepository.GetAll()
-                                join dev in _deviceRepository.GetAll() on link.DeviceId equals dev.Id
-                                where link.ControllerId == ctrlid && dev.Type == DeviceType.Holidays
-                                orderby link.RecordNo
-                                select new DeviceDto { Type = DeviceType.Holiday, RecordNo = link.RecordNo, Name = link.Name }).ToListAsync();
-            return new PagedResultDto<DeviceDto>(output.Count, output.AsQueryable().PageBy(input).ToList());
+        private static int GetHolidayTypes(DeviceType type, string configData)
+        {
+            if (string.IsNullOrEmpty(configData))
+            {
+                return 0;
+            }
+            if (type == DeviceType.Timezone)
+            {
+                var segments = JsonSerializer.Deserialize<TimezoneData>(configData)?.Segments;
+                return segments == null ? 0 : segments.Aggregate(0, (types, segment) => types | segment.HolidayTypes);
+            }
+            return JsonSerializer.Deserialize<HolidayData>(configData)?.HolidayTypes ?? 0;
         }
 
         /// <summary>
-        /// The reverse of the holiday listing: the timezone records of the controller that holds the
-        /// holiday named by HolidayUid, each as a Door-typed row whose RecordNo and Address are the
-        /// timezone's record number.
+        /// The devices of the given type (timezones or holidays) linked to a controller that share
+        /// one of the given holiday types.
         /// </summary>
-        private async Task<PagedResultDto<DeviceDto>> GetTimezoneDevicesInfo(GetWmsDevicesInput input)
+        private async Task<List<int>> GetLinkedIdsOfHolidayTypes(int controllerId, DeviceType type, int holidayTypes)
         {
-            Check.NotNull(input.HolidayUid, nameof(input.HolidayUid));
-            var ctrlid = UidHelper.GetControllerId(input.HolidayUid);
-            var output = await (from link in _tzLinkRepository.GetAll()
-                                join dev in _deviceRepository.GetAll() on link.DeviceId equals dev.Id
-                                where link.ControllerId == ctrlid && dev.Type == DeviceType.Timezone
-                                orderby link.RecordNo
-                                select new DeviceDto { Type = DeviceType.Door, RecordNo = link.RecordNo, Name = link.Name, Address = link.RecordNo, ParentId = link.ControllerId }).ToListAsync();
-            return new PagedResultDto<DeviceDto>(output.Count, output.AsQueryable().PageBy(input).ToList());
+            var configs = await (from link in _tzLinkRepository.GetAll()
+                                 join dev in _deviceRepository.GetAll() on link.DeviceId equals dev.Id
+                                 join cfg in _deviceConfigRepository.GetAll() on dev.Id equals cfg.DeviceId
+                                 where link.ControllerId == controllerId && dev.Type == type
+                                 select new { dev.Id, cfg.ConfigData }).ToListAsync();
+            return configs.Where(x => (GetHolidayTypes(type, x.ConfigData) & holidayTypes) != 0).Select(x => x.Id).Distinct().ToList();
+        }
+
+        /// <summary>
+        /// One row per controller record (a record linked twice is listed once), in record order.
+        /// </summary>
+        private static void PreFilterAndSort(List<DeviceDto> output)
+        {
+            var records = new HashSet<int?>();
+            output.RemoveAll(x => !records.Add(x.RecordNo));
+            output.Sort((a, b) => Comparer<int?>.Default.Compare(a.RecordNo, b.RecordNo));
         }
     }
 }

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations.Schema;
 using Abp.Domain.Entities;
 using Abp.Domain.Entities.Auditing;
@@ -26,5 +27,7 @@ namespace quadavan.Entities
         /// set (none of the 47 places that make a config sets it, and the readers take Version.Value).
         /// </summary>
         public int? Version { get; set; } = 0;
+
+        public ICollection<DeviceConfigReg> DeviceConfigRegs { get; set; }
     }
 }

@@ -25,6 +25,7 @@ namespace quadavan.EntityFrameworkCore
 
         public virtual DbSet<Device> Devices { get; set; }
         public virtual DbSet<DeviceConfig> DeviceConfigs { get; set; }
+        public virtual DbSet<DeviceConfigReg> DeviceConfigRegs { get; set; }
         public virtual DbSet<DeviceStatus> DeviceStatuses { get; set; }
         public virtual DbSet<Site> Sites { get; set; }
         public virtual DbSet<Region> Regions { get; set; }

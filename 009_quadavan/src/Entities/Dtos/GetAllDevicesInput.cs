@@ -133,7 +133,7 @@ namespace quadavan.Entities.Dtos
     /// <summary>
     /// Returns the device together with the usages found for it.
     /// </summary>
-    public class CreateOrEditDeviceDtoOutput
+    public partial class CreateOrEditDeviceDtoOutput
     {
         public CreateOrEditDeviceDto Device { get; set; }
         public IList<UsageInfo> UsageInfos { get; set; }
