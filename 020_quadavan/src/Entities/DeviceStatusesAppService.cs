@@ -56,7 +56,8 @@ namespace quadavan.Entities
                     p.DeviceUid,
                     p.Name,
                     p.RegionId,
-                    p.Model
+                    p.Model,
+                    p.AutoStatus
                 }).ToList();
                 if(regionIdList.Count > 0)
                     dvInfos = dvInfos.Where(x=>!x.RegionId.HasValue || regionIdList.Contains(x.RegionId.Value)).ToList();
@@ -75,26 +76,21 @@ namespace quadavan.Entities
                             StatusText = L(item.ResourceText)
                         }
                         ).ToList();
-#if false // alarm statuses of an auto-status device: nothing in the code holds Device.AutoStatus, an alarm header's category, title, door, details or date range (AlarmHeader has AlarmUid, AlarmState, AlarmData), AlarmTransaction.AlarmCategoryId/Details/EventDetailId, EventCategory.DeviceType or EventCategoryEnum
                         if (dv.AutoStatus)
                         {
-                            var alarms = _alarmRepository.GetAll().Where(x => x.DeviceUid == dv.DeviceUid && !x.IsResolved)
+                            var alarms = _alarmRepository.GetAll().Where(x => x.AlarmUid == dv.DeviceUid)
                                 .Select(t => new
                                 {
                                     hid = t.Id,
-                                    t.AlarmCategoryId,
-                                    t.Title,
-                                    t.Description,
-                                    t.DoorId,
-                                    t.Details,
-                                    t.FromDate,
-                                    t.ToDate
+                                    AlarmCategoryId = _eventCategoryRepository.GetAll().Where(cat => cat.DeviceId == dv.Id && _alarmTransactionRepository.GetAll().Any(p => p.AlarmHeaderId == t.Id && p.AlarmIndex == t.AlarmIndex && p.EventCode == cat.EventCode)).Select(cat => cat.Id).FirstOrDefault(),
+                                    AlarmEventCode = _alarmTransactionRepository.GetAll().Where(p => p.AlarmHeaderId == t.Id && p.AlarmIndex == t.AlarmIndex).Select(p => p.EventCode).FirstOrDefault(),
+                                    FromDate = t.CreationTime
                                 }).ToList();
 
                             var alarmContactEvents = from p in _alarmTransactionRepository.GetAll()
                                                      where alarms.Select(x => x.hid).Contains(p.AlarmHeaderId)
                                                      join cat in _eventCategoryRepository.GetAll()
-                                                     on p.AlarmCategoryId equals cat.Id
+                                                     on new { p.EventCode, DeviceId = dv.Id } equals new { cat.EventCode, cat.DeviceId }
                                                      select new { p, cat };
                             var alTrans = alarmContactEvents.ToList();
                             foreach (var al in alarms)
@@ -107,29 +103,28 @@ namespace quadavan.Entities
                                     StatusText = L("ALARM"),
                                     DoorNo = ""
                                 };
-                                statusItem.Comment = L(al.AlarmCategoryId);
-                                statusItem.EventCode = (short)EventCategoryEnum.Alarm;
+                                statusItem.Comment = L("E" + al.AlarmEventCode);
+                                statusItem.EventCode = (short)EventCode.Alarm;
                                 statusItem.EventCategoryId = al.AlarmCategoryId;
                                 var trns = alTrans.Where(x => x.p.AlarmHeaderId == al.hid).ToList();
                                 foreach (var tr in trns)
                                 {
-                                    if (tr.cat.DeviceType == (int)DeviceType.ContactAddaptor)
+                                    if (tr.p.DeviceType == DeviceType.ContactAddaptor)
                                     {
-                                        if (tr.p.Details.ToLower().Contains("close"))
-                                            statusItem.EventCategoryId = (int)EventCategoryEnum.AlarmDoorClosed;
+                                        if (tr.p.AlarmDescription.ToLower().Contains("close"))
+                                            statusItem.EventCategoryId = (int)EventCode.DoorClosed;
                                         else
-                                            statusItem.EventCategoryId = (int)EventCategoryEnum.Alarm;
+                                            statusItem.EventCategoryId = (int)EventCode.Alarm;
                                     }
                                     else
                                     {
-                                        statusItem.AttributeId = tr.p.EventDetailId;
-                                        statusItem.DoorNo = tr.p.Details;
+                                        statusItem.AttributeId = (int)tr.p.EventCode;
+                                        statusItem.DoorNo = tr.p.AlarmDescription;
                                     }
                                 }
                                 devStatus.Statuses.Add(statusItem);
                             }
                         }
-#endif
                         devStatuses.Add(devStatus);
                     }
 

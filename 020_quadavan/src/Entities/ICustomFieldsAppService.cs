@@ -6,7 +6,7 @@ using quadavan.Entities.Dtos;
 
 namespace quadavan.Entities
 {
-    public interface ICustomFieldsAppService : IApplicationService
+    public partial interface ICustomFieldsAppService : IApplicationService
     {
         Task<PagedResultDto<CustomFieldDto>> GetAll(GetAllWmsCommonsInput input);
 

@@ -576,7 +576,6 @@ namespace quadavan.Entities
                 }
             }
         }
-#if false // Sensei trace/safe custom field definitions (GetAllSenseiStoreCustomFieldDefinitions, GetListByMapType with CustomMapped labels), the Sensei trace data table and CardHolderForViewDto.CardHolderEdit.CustomFieldsList: nothing in the code holds them; the copy built, which fills CustomFieldsInfo from the custom maps, is in src/quadavan.Application/Entities/WmsCardHoldersAppService.CustomFields.cs
         /// <summary>
         /// All custom data rows that have a cardholder are loaded once, then filtered per item in
         /// memory. This avoids one query per cardholder.
@@ -590,20 +589,20 @@ namespace quadavan.Entities
             });
             var safeFields = await _customFieldAppService.GetListByMapType(MappingType.CustomToCardHolder, MappingType.CustomToCardHolder, MappingType.CustomToCredential, MappingType.CustomToCredential);
 
-            var safeCardData = _customDataRepository.GetAll().Where(x => x.CardHolderId.HasValue).ToList();
-            var senstraceCardData = _senseiTraceRepository.GetAll().Where(x => x.CardHolderId.HasValue).ToList();
+            var safeCardData = _customMapRepository.GetAll().Where(x => x.MapType == MappingType.Cardholder).ToList();
+            var senstraceCardData = _customMapRepository.GetAll().Where(x => x.MapType == MappingType.SenseiTraceDataToCardHolder).ToList();
 
             foreach (var item in items)
             {
-                var cardHolder = item.CardHolderEdit;
+                var cardHolder = item;
 
                 if (senseiTraceCustomFieldDefinitions is not null)
                 {
-                    var senstoreData = senstraceCardData.Where(x => x.CardHolderId == cardHolder.Id).ToList();
+                    var senstoreData = senstraceCardData.Where(x => x.PrimaryId == cardHolder.Id).ToList();
 
                     foreach (var f in senseiTraceCustomFieldDefinitions)
                     {
-                        var customData = senstoreData.FirstOrDefault(x => x.CustomFieldId == f.CustomFieldId);
+                        var customData = senstoreData.FirstOrDefault(x => x.ItemId == f.CustomFieldId);
 
                         // Only definitions mapped as SenseiTraceDataToCardHolder are added, and
                         // they are added even when the cardholder has no data for them (values
@@ -615,8 +614,8 @@ namespace quadavan.Entities
                                 CustomFieldId = f.CustomFieldId,
                                 Label = f.LabelName,
                                 CustomValue = customData?.Text ?? null,
-                                Property1 = customData?.CustomProperty1 ?? null,
-                                Property2 = customData?.CustomProperty2 ?? null
+                                Property1 = customData?.Number ?? null,
+                                Property2 = customData?.Text ?? null
                             });
                         }
                     }
@@ -627,26 +626,26 @@ namespace quadavan.Entities
                 {
                     // Label fields never read data rows. Their value comes only from the custom
                     // map.
-                    var data = f.CustomType != CustomDataType.Label ? safeCardData.Where(x => x.CardHolderId == cardHolder.Id).ToList().Find(c => c.CustomFieldId == f.Id) : null;
+                    var data = f.CustomType != CustomDataType.Label ? safeCardData.Where(x => x.PrimaryId == cardHolder.Id).ToList().Find(c => c.ItemId == f.Id) : null;
                     // If custom map has label info, get custom value from there, otherwise get the value from custom data table.
                     var customMapped = f.CustomMapped;
                     // Text on the custom map takes precedence over the cardholder's own stored
                     // value.
-                    var customValue = customMapped?.Text ?? FormatCustomFieldValue(f.CustomType, data?.Text, data?.Property1, data?.DateTime1, data?.DateTime2);
+                    var customValue = customMapped?.Text ?? FormatCustomFieldValue(f.CustomType, data?.Text, data?.Number, data?.DateTime1, data?.DateTime2);
 
                     cardHolder.CustomFieldsList.Add(new CardHolderEditCustomFieldDto
                     {
                         CustomFieldId = f.Id,
                         Label = customMapped?.Label ?? f.Name,
                         CustomValue = customValue,
-                        Property1 = data?.Property1 ?? null,
-                        Property2 = data?.Property2 ?? null
+                        Property1 = data?.Number ?? null,
+                        Property2 = data?.Text ?? null
                     });
                 }
+                item.CustomFieldsInfo = string.Join(";", cardHolder.CustomFieldsList.Select(x => x.CustomValue).Where(v => !string.IsNullOrEmpty(v)));
             }
         }
 
-#endif
 
         private static string FormatCustomFieldValue(CustomDataType customType, string text, int? number, DateTime? dateTime1, DateTime? dateTime2)
         {

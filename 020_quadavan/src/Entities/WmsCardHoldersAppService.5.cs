@@ -758,7 +758,7 @@ public partial class WmsCardHoldersAppService :
             // Lookup errors are swallowed, leaving that column unmapped.
             try
             {
-                var fields = await _customFieldsAppService.GetAll(new GetAllWmsCommonsInput { Filter = label });
+                var fields = await _customFieldAppService.GetAll(new GetAllWmsCommonsInput { Filter = label });
                 var match = fields.Items.FirstOrDefault(x => x.TranslatedResText == label);
                 if (match != null)
                     result[i] = (match.Id, (CustomDataType)match.CustomType);

@@ -242,17 +242,16 @@ namespace quadavan.Entities
         }
 
         #region Private methods
-#if false // calls a stored procedure CheckAccessSpaceForCardHolder in each of the user's tenant databases (Tenant.DataBaseName, a database per tenant): no schema here has either; no caller
         private async Task<string> Theredoesnotexistanyexistingcardholderonanycontroller(int cardholderId)
         {
 
             // A separate context, disposed when the method returns.
-            using var db = new quadavanDbContext();
-            var userNumberRaw = await db.UserNumbers.Where(t => t.CardHolderId == cardholderId).Select(t => t.AllRawUserNumbers).FirstOrDefaultAsync();
+            using var db = quadavan.Services.quadavanServiceDbContext.CreateDbContext();
+            var userNumberRaw = string.Join(",", await db.UserNumbers.Where(t => db.Credentials.Any(c => c.Id == t.CredentialId && c.CardHolderId == cardholderId)).Select(t => t.UserNo).ToListAsync());
 
-            var usernumberdata = await db.CardHolders.Where(ch => ch.Id == cardholderId).Select(c => new { c.Id, c.RegionId, c.UserNumberRaw, c.Barcode, c.IsCredential }).FirstOrDefaultAsync();
+            var usernumberdata = await db.CardHolders.Where(ch => ch.Id == cardholderId).Select(c => new { c.Id, c.RegionId, UserNumberRaw = userNumberRaw, Barcode = c.Credentials.Select(x => x.RawData).FirstOrDefault(), IsCredential = c.Credentials.Any() }).FirstOrDefaultAsync();
 
-            var connectionStrings = await _userTenantRepository.GetAll().Where(t => t.UserId == AbpSession.UserId).Join(_tenantManager.TenantManager.TenantRepository.GetAll(), t => t.TenantId, tt => tt.Id, (t, tt) => tt.DataBaseName).ToListAsync();
+            var connectionStrings = await db.Users.Where(t => t.Id == AbpSession.UserId).Join(db.Tenants, t => t.TenantId, tt => (int?)tt.Id, (t, tt) => tt.ConnectionString).ToListAsync();
 
 
             if (usernumberdata != null)
@@ -314,7 +313,6 @@ namespace quadavan.Entities
                 return "";
             }
         }
-#endif
         #endregion
     }
 }

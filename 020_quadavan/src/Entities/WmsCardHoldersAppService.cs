@@ -50,6 +50,7 @@ namespace quadavan.Entities
         private readonly IRepository<UserNumber> _userNumberRepository;
         private readonly IRepository<UnifiedAccessGroup> _uagRepository;
         private readonly IRepository<CustomField> _customFieldRepository;
+        private readonly ICustomFieldsAppService _customFieldAppService;
 
         private readonly IWmsCredentialsAppService _credAppService;
         private readonly ICardHoldersCsvExporter _cardHoldersCsvExporter;
@@ -103,7 +104,8 @@ namespace quadavan.Entities
             ITempFileCacheManager tempFileCacheManager,
             IWmsCredentialsAppService credentialsAppService,
             ICardHoldersCsvExporter cardHoldersCsvExporter,
-            ILordavoAppNotifier appNotifier)
+            ILordavoAppNotifier appNotifier,
+            ICustomFieldsAppService customFieldAppService)
             : base(listAppService, mellalioRepository, customMapRepository, siteRepository)
         {
             _logger = logger;
@@ -131,6 +133,7 @@ namespace quadavan.Entities
             _credAppService = credentialsAppService;
             _cardHoldersCsvExporter = cardHoldersCsvExporter;
             _appNotifier = appNotifier;
+            _customFieldAppService = customFieldAppService;
         }
 
         private async Task<IQueryable<CardHolderForViewDto>> GetAllQuery(GetAllWmsCommonsInput input)
@@ -788,21 +791,19 @@ namespace quadavan.Entities
 
         }
 
-#if false // UAG members (UnifiedAccessGroup.SelectedUsers with their credentials), a UAG's ElevatorAccessList and a RegionId per user packet: nothing in the code holds them (card holders point at their UAG by UAGId, its access groups are MELLALIO maps); AddUserDeletePacketsForUag in WmsCardHoldersAppService.4.2.cs builds these packets from the MELLALIO maps (the copy built)
         private async Task BuildDeletePacketsForUagChanged(int cardHolderId, int newUagId)
         {
           
 
-            var newUagUsers = await _uagRepository.GetAll()
-                                        .Where(x => x.Id == _uagId)
-                                        .Include(x => x.SelectedUsers).Include("SelectedUsers.Credential")
-                                        .Include("SelectedUsers.CardHolder")
-                                        .Select(user => new UserPacket()
+            var newUagUsers = await _cardHolderRepository.GetAll()
+                                        .Where(x => x.UAGId == _uagId)
+                                        .Include(x => x.Credentials)
+                                        .Select(user => new
                                         {
                                             Id = user.Id,
                                             RecordID = user.Id,
-                                            ControllerAccessGroups = GetMellalioJsonString(user.CardHolderId, user.Id),
-                                            DeviceType = !string.IsNullOrWhiteSpace(user.ElevatorAccessList) ? DeviceType.ControllerAccessGroup : DeviceType.UnifiedAccessGroup
+                                            ControllerAccessGroups = GetMellalioJsonString(user.Id, user.UAGId.Value),
+                                            DeviceType = _mellalioMapRepository.GetAll().Any(map => map.MapType == MELLALIOMapType.UAG && map.PrimaryId == user.UAGId && map.MELLALIO.FloorGroupNo > 0) ? DeviceType.ControllerAccessGroup : DeviceType.UnifiedAccessGroup
                                         })
                                         .ToListAsync();
 
@@ -815,17 +816,16 @@ namespace quadavan.Entities
                   {
                     if(uag.DeviceType == DeviceType.UnifiedAccessGroup)
                     {
-                      newUagControllerCags.AddRange(JsonUtil.DeserializeToList<UserPacket>(uag.ControllerAccessGroups));
+                      newUagControllerCags.AddRange(JsonSerializer.Deserialize<List<UserPacket>>(uag.ControllerAccessGroups));
                     }
                   }
             }
             var removedUsers = await GetUserPacketsForCardholder(cardHolderId)
-                .Where(card => newUagControllerCags.All(user => user.RegionId != card.RegionId))
+                .Where(card => !newUagControllerCags.Select(user => user.ControllerId).Contains(card.ControllerId))
                               .Where(user => user.UserNo != null)
                               .ToListAsync();
             _userDeletePacket.AddRange(removedUsers);
         }
-#endif
     }
 
 

@@ -70,7 +70,7 @@ namespace quadavan.Entities.Dtos
         public string StatusText { get; set; }
     }
 
-    public class StatusDto
+    public partial class StatusDto
     {
         public int EventCode { get; set; }
 
