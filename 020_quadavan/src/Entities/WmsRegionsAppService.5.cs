@@ -31,7 +31,7 @@ namespace quadavan.Entities
             return;
         }
 
-#if false // repeat of PrepareIngreeEgressDevicesQuery in quadavanOperationListAppServiceBase.cs (the copy built)
+#if false // another form of PrepareIngreeEgressDevicesQuery in quadavanOperationListAppServiceBase.cs (the copy built, which its callers here use), written for storage devices with ingress/egress region ids and a comma-string device type, which nothing has
         private async Task<IQueryable<Device>> PrepareIngreeEgressDevicesQuery(ListCommonInput input)
         {
             var currentPermission = CurrentPermission;
