@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.IO.Compression;
 using System.Linq;
 using System.Text.Json;
 using System.Threading.Tasks;
@@ -17,6 +16,8 @@ using quadavan.Notifications;
 using quadavan.ServiceCore.Api;
 using quadavan.ServiceCore.Messages;
 using quadavan.ServiceCore.Shared;
+using SixLabors.ImageSharp;
+using SixLabors.ImageSharp.PixelFormats;
 
 namespace quadavan.Entities
 {
@@ -264,72 +265,13 @@ namespace quadavan.Entities
                 return Task.FromResult(path);
             }
 
-            const int size = 128;
             var hash = (uint)HashCode.Combine(cardholderId, salutation ?? string.Empty);
-            var raw = new byte[size * (1 + size * 3)];
-            for (var y = 0; y < size; y++)
+            using (var image = new Image<Rgb24>(128, 128, new Rgb24((byte)(hash >> 16), (byte)(hash >> 8), (byte)hash)))
             {
-                for (var x = 0; x < size; x++)
-                {
-                    var offset = y * (1 + size * 3) + 1 + x * 3;
-                    raw[offset] = (byte)(hash >> 16);
-                    raw[offset + 1] = (byte)(hash >> 8);
-                    raw[offset + 2] = (byte)hash;
-                }
+                image.SaveAsPng(path);
             }
 
-            using var file = File.Create(path);
-            file.Write(new byte[] { 137, 80, 78, 71, 13, 10, 26, 10 });
-            var header = new byte[13];
-            WriteBigEndian(header, 0, size);
-            WriteBigEndian(header, 4, size);
-            header[8] = 8; // bit depth
-            header[9] = 2; // RGB
-            WritePngChunk(file, "IHDR", header);
-            using (var compressed = new MemoryStream())
-            {
-                using (var zlib = new ZLibStream(compressed, CompressionLevel.Optimal, true))
-                {
-                    zlib.Write(raw);
-                }
-
-                WritePngChunk(file, "IDAT", compressed.ToArray());
-            }
-
-            WritePngChunk(file, "IEND", Array.Empty<byte>());
             return Task.FromResult(path);
-        }
-
-        private static void WritePngChunk(Stream stream, string type, byte[] data)
-        {
-            var chunk = new byte[12 + data.Length];
-            WriteBigEndian(chunk, 0, data.Length);
-            for (var i = 0; i < 4; i++)
-            {
-                chunk[4 + i] = (byte)type[i];
-            }
-
-            Array.Copy(data, 0, chunk, 8, data.Length);
-            var crc = 0xFFFFFFFFu;
-            for (var i = 4; i < 8 + data.Length; i++)
-            {
-                crc ^= chunk[i];
-                for (var bit = 0; bit < 8; bit++)
-                {
-                    crc = (crc & 1) != 0 ? 0xEDB88320u ^ (crc >> 1) : crc >> 1;
-                }
-            }
-
-            WriteBigEndian(chunk, 8 + data.Length, (int)~crc);
-            stream.Write(chunk);
-        }
-
-        private static void WriteBigEndian(byte[] buffer, int offset, int value)
-        {
-            buffer[offset] = (byte)(value >> 24);
-            buffer[offset + 1] = (byte)(value >> 16);
-            buffer[offset + 2] = (byte)(value >> 8);
-            buffer[offset + 3] = (byte)value;
         }
     }
 }
