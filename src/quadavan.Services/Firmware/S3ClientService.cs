@@ -142,7 +142,6 @@ namespace quadavan.Firmware
             finally
             {
                 await _rmq.ReplyToClient(ea, response);
-                _rmq.AckMessage(ea.DeliveryTag);
             }
         }
     }

@@ -341,7 +341,6 @@ namespace quadavan.Services
             finally
             {
                 await _rmq.ReplyToClient(ea, response);
-                _rmq.AckMessage(ea.DeliveryTag);
             }
         }
 

@@ -216,9 +216,7 @@ namespace quadavan.Tests.Services.Comms
 
             // as the panel service's action worker and the web host ask for them, over the firmware queue
             var firmwares = await FirmwareServiceClient.GetAvailableFirmwaresAsync(FirmwareType.TS1016);
-            var path = Assert.Single(firmwares).path;
-            // a request the broker hands on while an earlier test's consumer of the queue is going away gets no reply (null after 30 s)
-            var content = await FirmwareServiceClient.FetchFirmwareContentAsync(path) ?? await FirmwareServiceClient.FetchFirmwareContentAsync(path);
+            var content = await FirmwareServiceClient.FetchFirmwareContentAsync(Assert.Single(firmwares).path);
 
             Assert.Equal(image, Convert.FromBase64String(content));
             cts.Cancel();
