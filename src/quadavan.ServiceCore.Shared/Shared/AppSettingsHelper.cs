@@ -1,10 +1,11 @@
-using System.Text.Json;
+using Microsoft.Extensions.Configuration;
 
 namespace quadavan.ServiceCore.Shared;
 
 /// <summary>
-/// Reads the host's appsettings.json and the environment file named by GetAppSettingsFileName
-/// from the application folder; a value in the environment file overrides the main one.
+/// Reads the settings the hosts read, in the order ASP.NET Core's configuration applies them: the
+/// application folder's appsettings.json, the environment file named by GetAppSettingsFileName, then
+/// environment variables (ConnectionStrings__Default and the like); a later source overrides an earlier one.
 /// </summary>
 public static class AppSettingsHelper
 {
@@ -27,30 +28,11 @@ public static class AppSettingsHelper
     /// </summary>
     public static string GetRuntimeEncryptionKey() => GetValue("App:RuntimeEncryptionKey") ?? string.Empty;
 
-    private static string GetValue(string path)
-    {
-        string value = null;
-        foreach (var fileName in new[] { "appsettings.json", GetAppSettingsFileName() })
-        {
-            var filePath = Path.Combine(AppContext.BaseDirectory, fileName);
-            if (!File.Exists(filePath))
-                continue;
-
-            using var document = JsonDocument.Parse(File.ReadAllText(filePath),
-                new JsonDocumentOptions { CommentHandling = JsonCommentHandling.Skip, AllowTrailingCommas = true });
-            var element = document.RootElement;
-            var found = true;
-            foreach (var name in path.Split(':'))
-            {
-                if (element.ValueKind != JsonValueKind.Object || !element.TryGetProperty(name, out element))
-                {
-                    found = false;
-                    break;
-                }
-            }
-            if (found && element.ValueKind == JsonValueKind.String)
-                value = element.GetString();
-        }
-        return value;
-    }
+    private static string GetValue(string path) =>
+        new ConfigurationBuilder()
+            .SetBasePath(AppContext.BaseDirectory)
+            .AddJsonFile("appsettings.json", optional: true)
+            .AddJsonFile(GetAppSettingsFileName(), optional: true)
+            .AddEnvironmentVariables()
+            .Build()[path];
 }

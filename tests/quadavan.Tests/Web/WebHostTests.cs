@@ -75,6 +75,12 @@ namespace quadavan.Tests.Web
             var sites = await _client.GetFromJsonAsync<JsonElement>("api/services/app/WmsSites/GetAll?MaxResultCount=100");
             var site = sites.GetProperty("result").GetProperty("items").EnumerateArray().Single(s => s.GetProperty("id").GetInt32() == id);
             Assert.Equal("North site", site.GetProperty("name").GetString());
+
+            // ConnectionStrings__Default points the whole host, the services' own contexts included, at the test's database
+            var builder = new DbContextOptionsBuilder<quadavanDbContext>();
+            quadavanDbContextConfigurer.Configure(builder, ConnectionString);
+            using var db = new quadavanDbContext(builder.Options);
+            Assert.Equal("North site", db.Sites.IgnoreQueryFilters().Single(s => s.Id == id).Name);
         }
 
         private async Task WaitForLine(string text)
