@@ -2,6 +2,7 @@ using System;
 using System.Text;
 using Abp.AspNetCore;
 using Abp.AspNetCore.Configuration;
+using Abp.AspNetCore.SignalR;
 using Abp.AspNetZeroCore.Web;
 using Abp.Modules;
 using Abp.Reflection.Extensions;
@@ -17,12 +18,14 @@ namespace quadavan.Web.Startup
 {
     /// <summary>
     /// Serves the app services of the application assembly as controllers (/api/services/app/...) and holds the
-    /// settings of the JWT bearer tokens that TokenAuthController issues.
+    /// settings of the JWT bearer tokens that TokenAuthController issues. ABP's SignalR module pushes each published
+    /// notification to the user's connections on ABP's common hub (mapped by Startup).
     /// </summary>
     [DependsOn(
         typeof(quadavanApplicationModule),
         typeof(quadavanEntityFrameworkCoreModule),
         typeof(AbpAspNetCoreModule),
+        typeof(AbpAspNetCoreSignalRModule),
         typeof(AbpAspNetZeroCoreWebModule))]
     public class quadavanWebCoreModule : AbpModule
     {

@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using Abp.AspNetCore;
 using Abp.AspNetCore.Dependency;
+using Abp.AspNetCore.SignalR.Hubs;
 using Asp.Versioning;
 using Castle.Facilities.Logging;
 using Microsoft.AspNetCore.Builder;
@@ -47,6 +48,7 @@ namespace quadavan.Web.Startup
             // TokenAuthController is in quadavan.Web.Core.
             .AddApplicationPart(typeof(TokenAuthController).Assembly)
             .AddAbpNewtonsoftJson();
+            services.AddSignalR();
 
             IdentityRegistrar.Register(services);
             AuthConfigurer.Configure(services, _appConfiguration);
@@ -144,6 +146,8 @@ namespace quadavan.Web.Startup
             app.UseEndpoints(endpoints =>
             {
                 endpoints.MapControllers();
+                // ABP's real-time notifications (getNotification) to the signed-in user's connections
+                endpoints.MapHub<AbpCommonHub>("/signalr");
             });
         }
 

@@ -9,8 +9,10 @@ using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Text;
 using System.Text.Json;
 using System.Threading.Tasks;
+using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.EntityFrameworkCore;
 using quadavan.EntityFrameworkCore;
 using Xunit;
@@ -81,6 +83,37 @@ namespace quadavan.Tests.Web
             quadavanDbContextConfigurer.Configure(builder, ConnectionString);
             using var db = new quadavanDbContext(builder.Options);
             Assert.Equal("North site", db.Sites.IgnoreQueryFilters().Single(s => s.Id == id).Name);
+        }
+
+        [Fact]
+        public async Task The_admin_hears_on_the_hub_that_a_report_is_done_and_downloads_its_PDF()
+        {
+            await WaitForLine("Application started");
+            var signIn = await _client.PostAsJsonAsync("api/TokenAuth/Authenticate", new { userNameOrEmailAddress = "admin", password = "123qwe" });
+            var token = (await signIn.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("result").GetProperty("accessToken").GetString();
+            _client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
+
+            // as the operator's browser connects: the bearer token in the hub's query string
+            var notifications = new BlockingCollection<JsonElement>();
+            await using var hub = new HubConnectionBuilder().WithUrl(new Uri(_client.BaseAddress, "signalr?access_token=" + token)).Build();
+            hub.On<JsonElement>("getNotification", n => notifications.Add(n));
+            await hub.StartAsync();
+
+            var generated = await _client.PostAsJsonAsync("api/services/app/Reports/GenerateReport", new { reportType = 0, parameters = Array.Empty<object>() });
+            generated.EnsureSuccessStatusCode();
+
+            JsonElement notification;
+            do
+            {
+                Assert.True(notifications.TryTake(out notification, TimeSpan.FromSeconds(60)), "no report-complete notification came");
+            }
+            while (notification.GetProperty("notification").GetProperty("notificationName").GetString() != "App.ReportCompleteMessage");
+            var report = JsonDocument.Parse(notification.GetProperty("notification").GetProperty("data").GetProperty("properties").GetProperty("Message").GetString()).RootElement;
+
+            // the file token it carries downloads the PDF through the File controller
+            var pdf = await _client.GetByteArrayAsync("File/DownloadTempFile?fileType=" + Uri.EscapeDataString(report.GetProperty("FileType").GetString()) +
+                "&fileToken=" + report.GetProperty("FileToken").GetString() + "&fileName=" + Uri.EscapeDataString(report.GetProperty("FileName").GetString()));
+            Assert.Equal("%PDF", Encoding.ASCII.GetString(pdf, 0, 4));
         }
 
         private async Task WaitForLine(string text)

@@ -14,7 +14,8 @@ namespace quadavan.Web.Authentication.JwtBearer
     {
         /// <summary>
         /// JWT bearer authentication with the key, issuer and audience of Authentication:JwtBearer; a token whose
-        /// validity key was revoked (LogOut) or never issued is refused.
+        /// validity key was revoked (LogOut) or never issued is refused. On the SignalR hub's path (/signalr) the token may
+        /// come as the query string's access_token, as browsers can't set a header on a WebSocket.
         /// </summary>
         public static void Configure(IServiceCollection services, IConfiguration configuration)
         {
@@ -43,6 +44,14 @@ namespace quadavan.Web.Authentication.JwtBearer
                 };
                 options.Events = new JwtBearerEvents
                 {
+                    OnMessageReceived = context =>
+                    {
+                        if (context.Request.Path.StartsWithSegments("/signalr"))
+                        {
+                            context.Token ??= context.Request.Query["access_token"];
+                        }
+                        return Task.CompletedTask;
+                    },
                     OnTokenValidated = CheckTokenValidityKeyAsync
                 };
             });
