@@ -6,6 +6,8 @@ using System.Windows.Forms;
 using ServerStatus.Properties;
 using System.Drawing;
 using Microsoft.Data.SqlClient;
+using System.Data.Common;
+using Npgsql;
 using System.Timers;
 using Microsoft.Web.Administration;
 using System.Security.Principal;
@@ -799,7 +801,8 @@ namespace ServerStatus
             // configured string must not end in a way that breaks the appended "; key=value"
             // pairs.
             string connString = AppSettingsHelper.GetDbConnection() + "; Encrypt=true; Trusted_Connection=True; TrustServerCertificate=True;";
-            using (SqlConnection conn = new SqlConnection(connString))
+            // With the DatabaseType setting "PostgreSQL", Npgsql opens the configured string as it is.
+            using (DbConnection conn = AppSettingsHelper.IsPostgreSql ? new NpgsqlConnection(AppSettingsHelper.GetDbConnection()) : new SqlConnection(connString))
             {
                 ServerState dbServerState = ServerState.Unknown;
                 try

@@ -9,12 +9,18 @@ namespace quadavan.ServiceCore.Shared
     /// </summary>
     public static class AppSettingsHelper
     {
-        private static readonly Lazy<IAppConfigurationAccessor> _configuration =
-            new Lazy<IAppConfigurationAccessor>(() => new DefaultAppConfigurationAccessor());
+        /// <summary>Read at each call, as the hosts' AppSettingsHelper does.</summary>
+        private static IConfigurationRoot Configuration => new DefaultAppConfigurationAccessor().Configuration;
 
         public static string GetDbConnection()
         {
-            return _configuration.Value.Configuration.GetConnectionString("Default");
+            return Configuration.GetConnectionString("Default");
         }
+
+        /// <summary>
+        /// The DatabaseType setting, as the hosts read it: "PostgreSQL" checks the database with Npgsql,
+        /// anything else with SqlClient.
+        /// </summary>
+        public static bool IsPostgreSql => string.Equals(Configuration["DatabaseType"], "PostgreSQL", StringComparison.OrdinalIgnoreCase);
     }
 }
