@@ -237,7 +237,6 @@ public enum IpcMsgType
     EventCosAdded = 72,
     EventCosInfo = 73,
     GetControllerComponentVersions = 75,
-    GetDeviceInfo_Req = 76,
     GetDiagnosticsInfo = 77,
     GetRegisterInfo = 78,
     GetSystemInfo = 79,
@@ -259,8 +258,6 @@ public enum IpcMsgType
     SendConfig = 102,
     StatusUpdate = 104,
     StatusUpdateInfo = 105,
-    UpdateController_Req = 106,
-    UpdateLicense = 107,
     UserEvent = 108,
     VerifyPanelByTuid = 109,
     // Other spellings of the members above, named by the callers in 001/011/014/019/023.
@@ -279,6 +276,10 @@ public enum IpcMsgType
     // 019 DataServiceHandler's names of the requests DataServiceClient sends (MsgIpcType.E_DataStore, GetCardFormat).
     DataRequest = RequestData,
     GetCardFormatRequest = GetCardFormatSupport,
+    // 019 ServiceDistribution's and LicenseServiceHandler's names of the licence messages ServiceDistributionClient sends.
+    UpdateLicense = UpdateLordaVoLicense,
+    UpdateController_Req = UpdateLordaVoLicense,
+    GetDeviceInfo_Req = GetLordaVoLicense,
     None = Unknown,
     Null = Unknown,
     SendMultipleConfigs = SendMultipleConfig,

@@ -242,12 +242,14 @@ namespace quadavan.Services
             });
             connection.CommsDisconnected += OnCommsDisconnected;
 
+            // the service distribution answers whether the licensed controller count takes the controller
+            if (_queueName != null && !(bool.TryParse(await ServiceDistributionClient.RegisterPanelConnectionAsync(PathSignature(panelData.Id), _queueName), out var registered) && registered))
+            {
+                _logger.LogWarning("Controller {id} connection is refused by the service distribution", panelData.Id);
+                return;
+            }
             _panels[panelData.Id] = panelData;
             _connections[panelData.Id] = connection;
-            if (_queueName != null)
-            {
-                await ServiceDistributionClient.RegisterPanelConnectionAsync(PathSignature(panelData.Id), _queueName);
-            }
             connection.Start();
         }
 

@@ -109,6 +109,20 @@ namespace quadavan.Tests.Services.Comms
         }
 
         [Fact]
+        public async Task A_controller_whose_connection_the_service_distribution_refuses_is_not_connected()
+        {
+            int controllerId = AddController(PanelPassword);
+            using var distribution = await FullServiceDistribution.StartAsync(controllerId);
+
+            await _panelService.RunAsync();   // registers, then starts the controllers the distribution gives it
+
+            await Task.Delay(1000);
+            Assert.Equal(1, distribution.Refused);
+            Assert.Null(_panelService.GetCommsConnection(controllerId));
+            Assert.DoesNotContain(_panelOutput, line => line.StartsWith("Connected"));
+        }
+
+        [Fact]
         public async Task Remote_control_unlocks_and_locks_a_door_and_the_panel_reports_the_change()
         {
             int controllerId = await ConnectAsync();
@@ -319,6 +333,57 @@ namespace quadavan.Tests.Services.Comms
             public ConfigurationAccessor(IConfigurationRoot configuration) => Configuration = configuration;
 
             public IConfigurationRoot Configuration { get; }
+        }
+
+        /// <summary>
+        /// Answers the panel service's requests to the service distribution (servicedistribution.panelservice) as the
+        /// distribution does once the licensed controller count is used up: the panel server registers and is given
+        /// the controller, and the controller's connection registration (IncrementServerActiveCount) is refused.
+        /// </summary>
+        private sealed class FullServiceDistribution : IDisposable
+        {
+            private const string QueueName = "quadavan.PanelComms_9001";
+            private readonly IConnection _connection;
+            private readonly IChannel _channel;
+            public int Refused;
+
+            private FullServiceDistribution(IConnection connection, IChannel channel)
+            {
+                _connection = connection;
+                _channel = channel;
+            }
+
+            public static async Task<FullServiceDistribution> StartAsync(int controllerId)
+            {
+                var connection = await new ConnectionFactory { HostName = "localhost" }.CreateConnectionAsync();
+                var channel = await connection.CreateChannelAsync();
+                await channel.ExchangeDeclareAsync(RmqSettings.ExchangeName.Topic, ExchangeType.Topic, durable: true);
+                var queue = await channel.QueueDeclareAsync("", durable: false, exclusive: true, autoDelete: true);
+                await channel.QueueBindAsync(queue.QueueName, RmqSettings.ExchangeName.Topic, "servicedistribution.panelservice");
+                var distribution = new FullServiceDistribution(connection, channel);
+                var consumer = new AsyncEventingBasicConsumer(channel);
+                consumer.ReceivedAsync += async (_, ea) =>
+                {
+                    var request = JsonSerializer.Deserialize<IpcMsg<JsonElement>>(ea.Body.Span);
+                    if (request.Header.MessageType == IpcMessageType.TransactionRegisterIn) distribution.Refused++;
+                    string answer = request.Header.MessageType switch
+                    {
+                        IpcMessageType.RegisterPanelService => JsonSerializer.Serialize(new ServiceRegisterResponseMsg { ServerId = 9001, QueueName = QueueName }),
+                        IpcMessageType.GetServiceRegisteredInfo => request.Body.GetProperty("Id").GetInt32() == controllerId ? QueueName : string.Empty,
+                        _ => false.ToString(),   // TransactionRegisterIn: no room left within the licensed controller count
+                    };
+                    await channel.BasicPublishAsync(string.Empty, ea.BasicProperties.ReplyTo, false,
+                        new BasicProperties { CorrelationId = ea.BasicProperties.CorrelationId }, Encoding.UTF8.GetBytes(answer));
+                };
+                await channel.BasicConsumeAsync(queue.QueueName, autoAck: true, consumer: consumer);
+                return distribution;
+            }
+
+            public void Dispose()
+            {
+                _channel.Dispose();
+                _connection.Dispose();
+            }
         }
 
         /// <summary>

@@ -8,9 +8,15 @@ using System.Net.Sockets;
 using System.Text.Json;
 using System.Threading.Tasks;
 using Abp.Dependency;
+using Microsoft.Extensions.Caching.Distributed;
+using Microsoft.Extensions.Caching.Memory;
+using Microsoft.Extensions.Logging.Abstractions;
+using Microsoft.Extensions.Options;
 using quadavan.Configuration;
 using quadavan.Entities;
 using quadavan.EntityFrameworkCore;
+using quadavan.ServiceCore.Api;
+using quadavan.ServiceCore.Messages;
 using quadavan.ServiceCore.Shared;
 using quadavan.Services;
 using quadavan.Tests.Services.CommsConfig;
@@ -92,6 +98,37 @@ namespace quadavan.Tests.Services.Host
 
             await WaitForLine("Panel service is not registered with the service distribution NotLicensed");
             Assert.False(_host.HasExited);
+        }
+
+        /// <summary>
+        /// The licence update that LicenseAppService.ApplyLicenseInfo sends (ServiceDistributionClient.UpdateLordaVoLicense),
+        /// looked up as the service distribution looks up its handler, runs LicenseServiceHandler's update: with no
+        /// licence in the database the cached copy goes.
+        /// </summary>
+        [Fact]
+        public async Task The_licence_update_an_operator_applies_reaches_the_licence_handler()
+        {
+            var cache = new MemoryDistributedCache(Options.Create(new MemoryDistributedCacheOptions()));
+            await cache.SetStringAsync(ServiceDistnConsts.WmsPlusLicenseKey, "a copy the database no longer holds");
+            var update = new IpcMsg<object>(IpcMessageType.UpdateLordaVoLicenseCache);
+
+            var handler = ServiceFactory.Instance.CreateServiceHandler((IpcMsgType)update.Header.MessageType, cache, NullLogger.Instance);
+            await handler.HandleServiceRequestAsync(JsonSerializer.SerializeToUtf8Bytes(update));
+
+            Assert.Null(await cache.GetStringAsync(ServiceDistnConsts.WmsPlusLicenseKey));
+        }
+
+        [Fact]
+        public async Task Without_a_licence_an_applied_licence_update_leaves_the_services_unlicensed()
+        {
+            _host = Start("quadavan.ServiceCore.dll", "");
+            await WaitForLine("Panel service is not registered with the service distribution NotLicensed");
+
+            await ServiceDistributionClient.UpdateLordaVoLicense();   // as LicenseAppService.ApplyLicenseInfo sends it
+            await WaitForLine("HandleServiceRequestAsync Update");
+
+            Assert.Null(await ServiceDistributionClient.GetLordaVoLicense());   // as the video and alarm services ask
+            await WaitForLine("Panel service is not registered with the service distribution NotLicensed");
         }
 
         [Fact]
