@@ -9,10 +9,17 @@ using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Text;
 using System.Text.Json;
 using System.Threading.Tasks;
 using Microsoft.EntityFrameworkCore;
+using quadavan.Entities;
 using quadavan.EntityFrameworkCore;
+using quadavan.ServiceCore.Ipc;
+using quadavan.ServiceCore.Messages;
+using quadavan.ServiceCore.Shared;
+using RabbitMQ.Client;
+using RabbitMQ.Client.Events;
 using Xunit;
 
 namespace quadavan.Tests.Web
@@ -63,10 +70,7 @@ namespace quadavan.Tests.Web
             var wrong = await _client.PostAsJsonAsync("api/TokenAuth/Authenticate", new { userNameOrEmailAddress = "admin", password = "wrong" });
             Assert.Equal(HttpStatusCode.Unauthorized, wrong.StatusCode);
 
-            var signIn = await _client.PostAsJsonAsync("api/TokenAuth/Authenticate", new { userNameOrEmailAddress = "admin", password = "123qwe" });
-            signIn.EnsureSuccessStatusCode();
-            var token = (await signIn.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("result").GetProperty("accessToken").GetString();
-            _client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
+            await SignInAsAdmin();
 
             var created = await _client.PostAsJsonAsync("api/services/app/WmsSites/CreateOrEdit", new { name = "North site" });
             created.EnsureSuccessStatusCode();
@@ -81,6 +85,58 @@ namespace quadavan.Tests.Web
             quadavanDbContextConfigurer.Configure(builder, ConnectionString);
             using var db = new quadavanDbContext(builder.Options);
             Assert.Equal("North site", db.Sites.IgnoreQueryFilters().Single(s => s.Id == id).Name);
+        }
+
+        [Fact]
+        public async Task The_admin_opens_a_door_and_the_request_leaves_for_the_comms_service_but_an_undeclared_command_is_refused()
+        {
+            var doorUid = UidHelper.BuildDeviceUid(DeviceType.Door, 7, 3);
+            var builder = new DbContextOptionsBuilder<quadavanDbContext>();
+            quadavanDbContextConfigurer.Configure(builder, ConnectionString);
+            using (var db = new quadavanDbContext(builder.Options))
+            {
+                db.Devices.Add(new Device { DeviceUid = doorUid, Type = DeviceType.Door, Address = 3, Name = "Front door", Enabled = true, TenantId = 1 });
+                db.SaveChanges();
+            }
+            // a queue of the test's own on the topic the service distribution's requests go to
+            using var connection = await new ConnectionFactory { HostName = "localhost" }.CreateConnectionAsync();
+            using var channel = await connection.CreateChannelAsync();
+            await channel.ExchangeDeclareAsync(RmqSettings.ExchangeName.Topic, ExchangeType.Topic, durable: true);
+            var queue = await channel.QueueDeclareAsync("", durable: false, exclusive: true, autoDelete: true);
+            await channel.QueueBindAsync(queue.QueueName, RmqSettings.ExchangeName.Topic, "servicedistribution.request");
+            var requests = new BlockingCollection<IpcMsg<DeviceActionMsg>>();
+            var consumer = new AsyncEventingBasicConsumer(channel);
+            consumer.ReceivedAsync += (_, ea) =>
+            {
+                var msg = JsonSerializer.Deserialize<IpcMsg<DeviceActionMsg>>(Encoding.UTF8.GetString(ea.Body.ToArray()));
+                if (msg.Header.MessageType == (int)IpcMsgType.DeviceAction) requests.Add(msg);
+                return Task.CompletedTask;
+            };
+            await channel.BasicConsumeAsync(queue.QueueName, autoAck: true, consumer: consumer);
+            await WaitForLine("Application started");
+            await SignInAsAdmin();
+
+            // DoorControl declares DoorClose for DoorA to DoorC, not for Door
+            var refused = await _client.PostAsJsonAsync("api/services/app/DeviceControl/CommonDeviceControl", new { deviceUid = doorUid, controlCommand = ControlCommand.DoorClose });
+            Assert.False(refused.IsSuccessStatusCode);
+            var error = (await refused.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("error");
+            Assert.Equal((int)ErrorCode.PermissionDenied, error.GetProperty("code").GetInt32());
+
+            // no comms service answers the request here (the call ends after the RPC's 30 s): the broker shows it left
+            _ = _client.PostAsJsonAsync("api/services/app/DeviceControl/CommonDeviceControl", new { deviceUid = doorUid, controlCommand = ControlCommand.DoorOpen });
+            Assert.True(requests.TryTake(out var request, TimeSpan.FromSeconds(20)));
+            var action = Assert.Single(request.Body.Actions);
+            Assert.Equal(ControlCommand.DoorOpen, action.ControlCommand);
+            Assert.Equal(doorUid, action.DeviceUid);
+            Assert.Equal(7, request.Body.ControllerId);
+        }
+
+        private async Task SignInAsAdmin()
+        {
+            var signIn = await _client.PostAsJsonAsync("api/TokenAuth/Authenticate", new { userNameOrEmailAddress = "admin", password = "123qwe" });
+            signIn.EnsureSuccessStatusCode();
+            var token = (await signIn.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("result").GetProperty("accessToken").GetString();
+            _client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
         }
 
         private async Task WaitForLine(string text)
