@@ -14,7 +14,13 @@ using System.Text.Json;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.EntityFrameworkCore;
+using quadavan.Entities;
 using quadavan.EntityFrameworkCore;
+using quadavan.ServiceCore.Ipc;
+using quadavan.ServiceCore.Messages;
+using quadavan.ServiceCore.Shared;
+using RabbitMQ.Client;
+using RabbitMQ.Client.Events;
 using Xunit;
 
 namespace quadavan.Tests.Web
@@ -65,10 +71,7 @@ namespace quadavan.Tests.Web
             var wrong = await _client.PostAsJsonAsync("api/TokenAuth/Authenticate", new { userNameOrEmailAddress = "admin", password = "wrong" });
             Assert.Equal(HttpStatusCode.Unauthorized, wrong.StatusCode);
 
-            var signIn = await _client.PostAsJsonAsync("api/TokenAuth/Authenticate", new { userNameOrEmailAddress = "admin", password = "123qwe" });
-            signIn.EnsureSuccessStatusCode();
-            var token = (await signIn.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("result").GetProperty("accessToken").GetString();
-            _client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
+            await SignInAsAdmin();
 
             var created = await _client.PostAsJsonAsync("api/services/app/WmsSites/CreateOrEdit", new { name = "North site" });
             created.EnsureSuccessStatusCode();
@@ -89,9 +92,7 @@ namespace quadavan.Tests.Web
         public async Task An_exported_file_is_downloaded_by_its_token_and_an_unknown_token_is_not_found()
         {
             await WaitForLine("Application started");
-            var signIn = await _client.PostAsJsonAsync("api/TokenAuth/Authenticate", new { userNameOrEmailAddress = "admin", password = "123qwe" });
-            var token = (await signIn.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("result").GetProperty("accessToken").GetString();
-            _client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
+            await SignInAsAdmin();
 
             var file = (await _client.GetFromJsonAsync<JsonElement>("api/services/app/WmsSites/GetSitesToExcel")).GetProperty("result");
             var url = $"File/DownloadTempFile?fileType={Uri.EscapeDataString(file.GetProperty("fileType").GetString())}&fileName={file.GetProperty("fileName").GetString()}&fileToken=";
@@ -108,9 +109,7 @@ namespace quadavan.Tests.Web
         public async Task The_admin_hears_on_the_hub_that_a_report_is_done_and_downloads_its_PDF()
         {
             await WaitForLine("Application started");
-            var signIn = await _client.PostAsJsonAsync("api/TokenAuth/Authenticate", new { userNameOrEmailAddress = "admin", password = "123qwe" });
-            var token = (await signIn.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("result").GetProperty("accessToken").GetString();
-            _client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
+            var token = await SignInAsAdmin();
 
             // as the operator's browser connects: the bearer token in the hub's query string
             var notifications = new BlockingCollection<JsonElement>();
@@ -133,6 +132,59 @@ namespace quadavan.Tests.Web
             var pdf = await _client.GetByteArrayAsync("File/DownloadTempFile?fileType=" + Uri.EscapeDataString(report.GetProperty("FileType").GetString()) +
                 "&fileToken=" + report.GetProperty("FileToken").GetString() + "&fileName=" + Uri.EscapeDataString(report.GetProperty("FileName").GetString()));
             Assert.Equal("%PDF", Encoding.ASCII.GetString(pdf, 0, 4));
+        }
+
+        [Fact]
+        public async Task The_admin_opens_a_door_and_the_request_leaves_for_the_comms_service_but_an_undeclared_command_is_refused()
+        {
+            var doorUid = UidHelper.BuildDeviceUid(DeviceType.Door, 7, 3);
+            var builder = new DbContextOptionsBuilder<quadavanDbContext>();
+            quadavanDbContextConfigurer.Configure(builder, ConnectionString);
+            using (var db = new quadavanDbContext(builder.Options))
+            {
+                db.Devices.Add(new Device { DeviceUid = doorUid, Type = DeviceType.Door, Address = 3, Name = "Front door", Enabled = true, TenantId = 1 });
+                db.SaveChanges();
+            }
+            // a queue of the test's own on the topic the service distribution's requests go to
+            using var connection = await new ConnectionFactory { HostName = "localhost" }.CreateConnectionAsync();
+            using var channel = await connection.CreateChannelAsync();
+            await channel.ExchangeDeclareAsync(RmqSettings.ExchangeName.Topic, ExchangeType.Topic, durable: true);
+            var queue = await channel.QueueDeclareAsync("", durable: false, exclusive: true, autoDelete: true);
+            await channel.QueueBindAsync(queue.QueueName, RmqSettings.ExchangeName.Topic, "servicedistribution.request");
+            var requests = new BlockingCollection<IpcMsg<DeviceActionMsg>>();
+            var consumer = new AsyncEventingBasicConsumer(channel);
+            consumer.ReceivedAsync += (_, ea) =>
+            {
+                var msg = JsonSerializer.Deserialize<IpcMsg<DeviceActionMsg>>(Encoding.UTF8.GetString(ea.Body.ToArray()));
+                if (msg.Header.MessageType == (int)IpcMsgType.DeviceAction) requests.Add(msg);
+                return Task.CompletedTask;
+            };
+            await channel.BasicConsumeAsync(queue.QueueName, autoAck: true, consumer: consumer);
+            await WaitForLine("Application started");
+            await SignInAsAdmin();
+
+            // DoorControl declares DoorClose for DoorA to DoorC, not for Door
+            var refused = await _client.PostAsJsonAsync("api/services/app/DeviceControl/CommonDeviceControl", new { deviceUid = doorUid, controlCommand = ControlCommand.DoorClose });
+            Assert.False(refused.IsSuccessStatusCode);
+            var error = (await refused.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("error");
+            Assert.Equal((int)ErrorCode.PermissionDenied, error.GetProperty("code").GetInt32());
+
+            // no comms service answers the request here (the call ends after the RPC's 30 s): the broker shows it left
+            _ = _client.PostAsJsonAsync("api/services/app/DeviceControl/CommonDeviceControl", new { deviceUid = doorUid, controlCommand = ControlCommand.DoorOpen });
+            Assert.True(requests.TryTake(out var request, TimeSpan.FromSeconds(20)));
+            var action = Assert.Single(request.Body.Actions);
+            Assert.Equal(ControlCommand.DoorOpen, action.ControlCommand);
+            Assert.Equal(doorUid, action.DeviceUid);
+            Assert.Equal(7, request.Body.ControllerId);
+        }
+
+        private async Task<string> SignInAsAdmin()
+        {
+            var signIn = await _client.PostAsJsonAsync("api/TokenAuth/Authenticate", new { userNameOrEmailAddress = "admin", password = "123qwe" });
+            signIn.EnsureSuccessStatusCode();
+            var token = (await signIn.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("result").GetProperty("accessToken").GetString();
+            _client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
+            return token;
         }
 
         private async Task WaitForLine(string text)
