@@ -1,16 +1,19 @@
 using quadavan.Services;
 using System;
 using System.Collections.Generic;
+using System.Threading.Tasks;
 using Abp.AspNetCore;
 using Abp.AspNetCore.Dependency;
 using Asp.Versioning;
 using Castle.Facilities.Logging;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc.ApiExplorer;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.OpenApi;
+using quadavan.CardProgrammer;
 using quadavan.Configuration;
 using quadavan.EntityFrameworkCore;
 using quadavan.Identity;
@@ -136,6 +139,7 @@ namespace quadavan.Web.Startup
                 }
             });
 
+            app.UseWebSockets();
             app.UseRouting();
             app.UseAuthentication();
             app.UseAuthorization();
@@ -143,8 +147,27 @@ namespace quadavan.Web.Startup
 
             app.UseEndpoints(endpoints =>
             {
+                endpoints.Map("/scp", ScpAsync);
                 endpoints.MapControllers();
             });
+        }
+
+        /// <summary>
+        /// The card programmer's link (022's ScpComms connects to wss://&lt;server&gt;/scp): the socket goes to
+        /// ICardProgrammer, and the request stays open until the programmer's session ends. No key is passed: it would come
+        /// from the product's key resource, which the first commit lacks.
+        /// </summary>
+        private static async Task ScpAsync(HttpContext context)
+        {
+            if (!context.WebSockets.IsWebSocketRequest)
+            {
+                context.Response.StatusCode = StatusCodes.Status400BadRequest;
+                return;
+            }
+            using var webSocket = await context.WebSockets.AcceptWebSocketAsync();
+            var session = new TaskCompletionSource<object>();
+            await context.RequestServices.GetRequiredService<ICardProgrammer>().AddSocket(webSocket, session, null);
+            await session.Task;
         }
 
         /// <summary>The RabbitMQ broker of the IPC between the web host and the services (section RabbitMQ).</summary>

@@ -8,11 +8,15 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Net.Sockets;
+using System.Net.WebSockets;
 using System.Reflection;
+using System.Text;
 using System.Text.Json;
+using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.EntityFrameworkCore;
 using quadavan.EntityFrameworkCore;
+using quadavan.ServiceCore.Shared;
 using Xunit;
 
 namespace quadavan.Tests.Web
@@ -28,6 +32,7 @@ namespace quadavan.Tests.Web
         private readonly BlockingCollection<string> _output = new BlockingCollection<string>();
         private readonly Process _host;
         private readonly HttpClient _client;
+        private readonly int _port = FreePort();
 
         public WebHostTests()
         {
@@ -40,18 +45,17 @@ namespace quadavan.Tests.Web
                 db.Database.EnsureModelCreated();
             }
 
-            var port = FreePort();
             var dir = typeof(WebHostTests).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().Single(a => a.Key == "WebHostDir").Value;
             var start = new ProcessStartInfo("dotnet", "quadavan.Web.Host.dll")
             {
                 RedirectStandardOutput = true, UseShellExecute = false, WorkingDirectory = dir,
             };
             start.Environment["ConnectionStrings__Default"] = ConnectionString;
-            start.Environment["Kestrel__Endpoints__Http__Url"] = $"http://localhost:{port}";
+            start.Environment["Kestrel__Endpoints__Http__Url"] = $"http://localhost:{_port}";
             _host = Process.Start(start);
             _host.OutputDataReceived += (_, e) => { if (e.Data != null) _output.Add(e.Data); };
             _host.BeginOutputReadLine();
-            _client = new HttpClient { BaseAddress = new Uri($"http://localhost:{port}/") };
+            _client = new HttpClient { BaseAddress = new Uri($"http://localhost:{_port}/") };
             _client.DefaultRequestHeaders.Add("Abp-TenantId", "1");
         }
 
@@ -81,6 +85,25 @@ namespace quadavan.Tests.Web
             quadavanDbContextConfigurer.Configure(builder, ConnectionString);
             using var db = new quadavanDbContext(builder.Options);
             Assert.Equal("North site", db.Sites.IgnoreQueryFilters().Single(s => s.Id == id).Name);
+        }
+
+        /// <summary>
+        /// A card programmer's link, /scp (022's ScpComms connects to it), reaches CardProgrammerService, which decrypts the
+        /// programmer's first message with the key of the product's key resource. The first commit lacks that resource, so
+        /// the host passes no key and no programmer gets a session: the host ends the socket.
+        /// </summary>
+        [Fact]
+        public async Task A_card_programmer_on_scp_gets_no_session_without_the_products_key()
+        {
+            await WaitForLine("Application started");
+            var programmer = new ClientWebSocket();
+            using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(30));
+            await programmer.ConnectAsync(new Uri($"ws://localhost:{_port}/scp"), timeout.Token);
+
+            var connect = CryptoHelper.Encrypt(JsonSerializer.Serialize(new { ApiKey = "scp-key-1" }), new byte[32]);
+            await programmer.SendAsync(Encoding.UTF8.GetBytes(Convert.ToBase64String(connect)), WebSocketMessageType.Text, true, timeout.Token);
+
+            await Assert.ThrowsAsync<WebSocketException>(() => programmer.ReceiveAsync(new byte[8192], timeout.Token));
         }
 
         private async Task WaitForLine(string text)
