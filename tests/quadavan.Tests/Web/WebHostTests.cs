@@ -83,6 +83,25 @@ namespace quadavan.Tests.Web
             Assert.Equal("North site", db.Sites.IgnoreQueryFilters().Single(s => s.Id == id).Name);
         }
 
+        [Fact]
+        public async Task An_exported_file_is_downloaded_by_its_token_and_an_unknown_token_is_not_found()
+        {
+            await WaitForLine("Application started");
+            var signIn = await _client.PostAsJsonAsync("api/TokenAuth/Authenticate", new { userNameOrEmailAddress = "admin", password = "123qwe" });
+            var token = (await signIn.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("result").GetProperty("accessToken").GetString();
+            _client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
+
+            var file = (await _client.GetFromJsonAsync<JsonElement>("api/services/app/WmsSites/GetSitesToExcel")).GetProperty("result");
+            var url = $"File/DownloadTempFile?fileType={Uri.EscapeDataString(file.GetProperty("fileType").GetString())}&fileName={file.GetProperty("fileName").GetString()}&fileToken=";
+
+            var download = await _client.GetAsync(url + file.GetProperty("fileToken").GetString());
+            download.EnsureSuccessStatusCode();
+            Assert.Equal(file.GetProperty("fileType").GetString(), download.Content.Headers.ContentType.MediaType);
+            Assert.Equal("PK", System.Text.Encoding.ASCII.GetString((await download.Content.ReadAsByteArrayAsync())[..2]));
+
+            Assert.Equal(HttpStatusCode.NotFound, (await _client.GetAsync(url + Guid.NewGuid().ToString("N"))).StatusCode);
+        }
+
         private async Task WaitForLine(string text)
         {
             var sw = Stopwatch.StartNew();
