@@ -20,6 +20,9 @@ namespace Abp.EntityFrameworkCore
     {
         public override void PreInitialize()
         {
+            // Repositories are conventional unit-of-work classes in every host, the web host too (whose
+            // AddAbpWithoutCreatingServiceProvider removes the conventional selectors): a call outside a unit of work runs in one of its own.
+            Configuration.UnitOfWork.ConventionalUowSelectors.Add(type => typeof(IRepository).IsAssignableFrom(type));
             IocManager.Register<IAbpEfCoreConfiguration, AbpEfCoreConfiguration>();
             IocManager.IocContainer.Register(
                 Component.For<IUnitOfWork>().ImplementedBy<EfCoreUnitOfWork>().LifestyleTransient().IsDefault(),
