@@ -20,6 +20,7 @@ namespace quadavan.Entities
 {
     public partial class WmsCardHoldersAppService : quadavanMELLALIOAppServiceBase<DeviceDto>, IWmsCardHoldersAppService
     {
+#if false // repeat of GetCardHolderForEdit in WmsCardHoldersAppService.2.cs (the copy built, the one IWmsCardHoldersAppService declares)
         public async Task<CardHolderForEditDto> GetCardHolderForEdit(int id)
         {
             var ch = await _cardHolderRepository.FirstOrDefaultAsync(id);
@@ -56,6 +57,7 @@ namespace quadavan.Entities
                 throw new UserFriendlyException(L("RecordNotFoundMessage", objName, id));
             }
         }
+#endif
 
         /// <summary>
         /// This method stores the controller pin inside cusom map for the given credential
