@@ -1163,7 +1163,7 @@ namespace quadavan.ServiceCore.Shared
         Summary = 3860,
         Supervisory_Relay = 3861,
         Supervisory_Relay_Virtual = 3862,
-        System = 3863,
+        System = WmsPlusSystem, // the one system device of a tenant, which the seed makes as WmsPlusSystem
         SystemConfigurationNetaxs123 = 3864,
         SystemDiskSpaceWarning = 3865,
         SystemEvent = 3866,

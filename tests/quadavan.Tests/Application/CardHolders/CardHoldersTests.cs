@@ -112,15 +112,7 @@ namespace quadavan.Tests.Application.CardHolders
         [Fact]
         public async Task Maintenance_settings_are_saved_and_read_for_edit()
         {
-            UsingDbContext(db =>
-            {
-                if (!db.Devices.IgnoreQueryFilters().Any(d => d.Type == DeviceType.System && d.TenantId == 1))
-                {
-                    db.Devices.Add(new Device { TenantId = 1, Type = DeviceType.System, Name = "System" });
-                }
-
-                return 0;
-            });
+            // the system device is the one the seed makes
             var service = Resolve<ICardholderMaintenanceAppService>();
 
             await InUnitOfWork(() => service.CreateOrEdit(new CreateOrEditCardholderMaintenanceDto
