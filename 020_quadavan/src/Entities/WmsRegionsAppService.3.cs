@@ -38,7 +38,7 @@ namespace quadavan.Entities
         {
             var filteredRegions = _regionRepository.GetAll().WhereIf(!input.Filter.IsNullOrEmpty(),
                 rg => rg.Name.Contains(input.Filter) || rg.Notes.Contains(input.Filter))
-                .Where(rg => rg.ParentId == input.Id);
+                .Where(rg => _regionMapRepository.GetAll().Any(m => m.MapType == RegionMapType.SubRegion && m.RegionId == input.Id && m.PrimaryId == rg.Id));
 
 
             var pagedFilteredRegions = filteredRegions

@@ -23,7 +23,7 @@ namespace quadavan.Entities
         public int? CardholdersInRegionLimit { get; set; }
 
         /// <summary>
-        /// The region this one is a sub-region of (set by the region assignment, listed by GetSubRegionsForView).
+        /// The region this one is a sub-region of (set by the region assignment of WmsRegionsAppService's selection list).
         /// </summary>
         public int? ParentId { get; set; }
     }

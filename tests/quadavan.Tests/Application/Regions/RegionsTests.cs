@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Abp.Application.Services.Dto;
@@ -25,6 +26,24 @@ namespace quadavan.Tests.Application.Regions
             Assert.Equal("north wing", listed.Notes);
             var edit = await service.GetRegionForEdit(new EntityDto(id));
             Assert.Equal(name, edit.Region.Name);
+        }
+
+        [Fact]
+        public async Task Sub_region_set_by_the_assignment_update_is_listed_under_its_region()
+        {
+            var service = Resolve<IWmsRegionsAppService>();
+            var name = NewName("Parent");
+            var parentId = await service.CreateOrEdit(new CreateOrEditRegionDto { Name = name });
+            var childId = await service.CreateOrEdit(new CreateOrEditRegionDto { Name = NewName("Child") });
+
+            await service.UpdateRegionAssigneds(new UpdateDeviceAssignedsDto
+            {
+                Id = parentId, Name = name, AssignedRegionIds = new List<int> { childId }, DeviceRegionnUpdateDtos = new List<DeviceRegionnUpdateDto>()
+            });
+
+            var view = await service.GetSubRegionsForView(new GetSubRegionsInput { Id = parentId });
+            Assert.Equal(childId, Assert.Single(view.Regions).Id);
+            Assert.Equal(1, view.TotalCount);
         }
 
         [Fact]
