@@ -13,6 +13,7 @@ using System.Text.Json;
 using System.Threading.Tasks;
 using Microsoft.EntityFrameworkCore;
 using quadavan.EntityFrameworkCore;
+using quadavan.ServiceCore.Shared;
 using Xunit;
 
 namespace quadavan.Tests.Web
@@ -100,6 +101,71 @@ namespace quadavan.Tests.Web
             Assert.Equal("PK", System.Text.Encoding.ASCII.GetString((await download.Content.ReadAsByteArrayAsync())[..2]));
 
             Assert.Equal(HttpStatusCode.NotFound, (await _client.GetAsync(url + Guid.NewGuid().ToString("N"))).StatusCode);
+        }
+
+        [Fact]
+        public async Task A_renamed_door_is_saved_and_the_host_stays_up_for_the_next_request()
+        {
+            await SignIn();
+            var controllerId = UsingDbContext(db =>
+            {
+                var controller = new Entities.Device { TenantId = 1, Type = DeviceType.Controller, Name = "Controller", Enabled = true };
+                db.Devices.Add(controller);
+                db.SaveChanges();
+                controller.Address = controller.Id;
+                controller.DeviceUid = UidHelper.BuildDeviceUid(DeviceType.Controller, 0, controller.Id);
+                return controller.Id;
+            });
+            var created = await _client.PostAsJsonAsync("api/services/app/WmsDevices/CreateOrEdit",
+                new { type = (int)DeviceType.Door, parentId = controllerId, address = 1, name = "Door", enabled = true });
+            var id = (await created.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("result").GetProperty("id").GetInt32();
+            var renamed = await _client.PostAsJsonAsync("api/services/app/WmsDevices/CreateOrEdit",
+                new { id, type = (int)DeviceType.Door, parentId = controllerId, address = 1, name = "Front door", enabled = true });
+            renamed.EnsureSuccessStatusCode();
+
+            // the saved device's Completed handler (its UltraSync lookup) has run by now; the host is still there
+            await Task.Delay(1000);
+            var edit = await _client.GetFromJsonAsync<JsonElement>($"api/services/app/WmsDevices/GetDeviceForEdit?Id={id}");
+            Assert.Equal("Front door", edit.GetProperty("result").GetProperty("device").GetProperty("name").GetString());
+            Assert.False(_host.HasExited);
+        }
+
+        [Fact]
+        public async Task The_card_holder_edit_form_opens_and_a_missing_card_holder_is_reported()
+        {
+            await SignIn();
+            var departmentId = UsingDbContext(db =>
+            {
+                var department = new Entities.Department { TenantId = 1, Name = "Sales" };
+                db.Departments.Add(department);
+                db.SaveChanges();
+                return department.Id;
+            });
+            var created = await _client.PostAsJsonAsync("api/services/app/WmsCardHolders/CreateOrEdit",
+                new { cardHolderDto = new { lastName = "Smith", firstName = "Ann", departmentId } });
+            var id = (await created.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("result").GetInt32();
+
+            var edit = await _client.GetFromJsonAsync<JsonElement>($"api/services/app/WmsCardHolders/GetCardHolderForEdit?Id={id}");
+            Assert.Equal("Smith", edit.GetProperty("result").GetProperty("cardHolderDto").GetProperty("lastName").GetString());
+
+            var missing = await (await _client.GetAsync("api/services/app/WmsCardHolders/GetCardHolderForEdit?Id=999999")).Content.ReadFromJsonAsync<JsonElement>();
+            Assert.Contains("999999", missing.GetProperty("error").GetProperty("message").GetString());
+        }
+
+        private async Task SignIn()
+        {
+            await WaitForLine("Application started");
+            var signIn = await _client.PostAsJsonAsync("api/TokenAuth/Authenticate", new { userNameOrEmailAddress = "admin", password = "123qwe" });
+            var token = (await signIn.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("result").GetProperty("accessToken").GetString();
+            _client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
+        }
+
+        private static T UsingDbContext<T>(Func<quadavanDbContext, T> func)
+        {
+            var builder = new DbContextOptionsBuilder<quadavanDbContext>();
+            quadavanDbContextConfigurer.Configure(builder, ConnectionString);
+            using var db = new quadavanDbContext(builder.Options);
+            return func(db);
         }
 
         private async Task WaitForLine(string text)
