@@ -14,6 +14,7 @@ using quadavan.Storage;
 using Abp.Authorization;
 using quadavan.Authorization.Users;
 using Abp.UI;
+using quadavan.Service.Devices;
 using quadavan.ServiceCore.Shared;
 using quadavan.ServiceCore;
 using Abp.Domain.Entities;
@@ -25,7 +26,11 @@ using quadavan.Authorization.Roles;
 using Abp.ObjectMapping;
 using Abp.Net.Mail;
 using Abp.UI.Inputs;
+using quadavan.AuditLogging;
 using Castle.Core.Internal;
+using quadavan.DataCleanService.Domino;
+using quadavan.DataCleanupService.Dtos.Sqlite;
+using quadavan.Core.Configuration;
 using quadavan.Core;
 
 namespace quadavan.Entities

@@ -3,13 +3,16 @@ using System.Linq;
 using System.Text.Json;
 using System.Threading.Tasks;
 using Abp.Authorization;
+using quadavan.Linq.Extensions;
 using Abp.Domain.Repositories;
 using Abp.Events.Bus;
 using Abp.UI;
 using Microsoft.EntityFrameworkCore;
 using quadavan.Authorization;
+using quadavan.Entities.Configurators;
 using quadavan.ServiceCore.Shared;
 using quadavan.Entities.Dtos;
+using quadavan.Authentication.JwtBearer;
 
 namespace quadavan.Entities
 {
@@ -162,7 +165,7 @@ namespace quadavan.Entities
                         deviceNoData = floorInputNo;
                     }
 
-                    Device nf = CreateNacSubDevice(nacLiftDoor, DeviceType.NACLiftFloorInput, floor);
+                    NacSubDevice nf = CreateNacSubDevice(nacLiftDoor, DeviceType.NACLiftFloorInput, floor);
                     await AddSubDeviceConfigAsync(nf, JsonSerializer.Serialize(new NacLiftFloorInputMappingData
                     {
                         MappedInput = new NacMappingData
@@ -199,7 +202,7 @@ namespace quadavan.Entities
                         deviceNoData = floorRelayNo;
                     }
 
-                    Device nf = CreateNacSubDevice(nacLiftDoor, DeviceType.NACLiftFloorOutput, floor);
+                    NacSubDevice nf = CreateNacSubDevice(nacLiftDoor, DeviceType.NACLiftFloorOutput, floor);
                     await AddSubDeviceConfigAsync(nf, JsonSerializer.Serialize(new NacLiftFloorOutputMappingData
                     {
                         MappedOutput = new NacMappingData
