@@ -686,9 +686,10 @@ namespace quadavan.ServiceCore.Shared
         /// follower bytes out and checks the CRC. A frame whose CRC fails and that is followed by
         /// another sync is dropped. Returns the frame (with header and CRC) and in eaten how many
         /// buffer bytes it and anything dropped before it took; returns null and eaten 0 when no
-        /// whole frame is there yet.
+        /// whole frame is there yet. headerLength is the shortest header a frame has (the card
+        /// programmer's is shorter).
         /// </summary>
-        public static List<byte> ExtractPacket(byte[] buffer, int length, out int eaten)
+        public static List<byte> ExtractPacket(byte[] buffer, int length, out int eaten, int headerLength = HeaderLength)
         {
             eaten = 0;
             if (buffer == null)
@@ -734,7 +735,7 @@ namespace quadavan.ServiceCore.Shared
                     }
                 }
 
-                if (IsCrcValid(frame))
+                if (IsCrcValid(frame, headerLength))
                 {
                     eaten = i;
                     return frame;
@@ -752,9 +753,9 @@ namespace quadavan.ServiceCore.Shared
             return buffer[index] == Sync && (index + 1 >= length || buffer[index + 1] != SyncFollower);
         }
 
-        public static bool IsCrcValid(IList<byte> frame)
+        public static bool IsCrcValid(IList<byte> frame, int headerLength = HeaderLength)
         {
-            if (frame == null || frame.Count < HeaderLength + CrcLength)
+            if (frame == null || frame.Count < headerLength + CrcLength)
             {
                 return false;
             }

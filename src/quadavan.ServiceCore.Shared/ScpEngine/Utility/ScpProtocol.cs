@@ -125,77 +125,15 @@ public static class ScpProtocol
     public static void AddSyncFollower(List<byte> packet) => quadavan.ServiceCore.Shared.TecomProtocol.AddSyncFollower(packet);
 
     /// <summary>
-    /// Takes the first whole frame from the first count bytes of buffer: bytes before a Sync are
-    /// skipped, followers are taken out and the CRC is checked. A frame whose CRC fails is dropped
-    /// once the next Sync shows where it ends. Returns the frame with header and CRC, and in
-    /// bytesConsumed the buffer bytes it and anything dropped before it took; returns null and 0
-    /// while no whole frame is there.
+    /// Takes the first whole frame from the first count bytes of buffer, as the panel protocol
+    /// does, with this link's shorter header.
     /// </summary>
-    public static List<byte>? ExtractPacket(byte[] buffer, int count, out int bytesConsumed)
-    {
-        bytesConsumed = 0;
-        count = Math.Min(count, buffer.Length);
-        int start = 0;
-        while (true)
-        {
-            while (start < count && !(buffer[start] == Sync && (start + 1 >= count || buffer[start + 1] != SyncFollower)))
-            {
-                start++;
-            }
-            if (start >= count)
-                return null;
-
-            var frame = new List<byte> { Sync };
-            int i = start + 1;
-            bool nextFrame = false;
-            while (i < count)
-            {
-                if (buffer[i] == Sync)
-                {
-                    if (i + 1 >= count)
-                        return null;
-                    if (buffer[i + 1] != SyncFollower)
-                    {
-                        nextFrame = true;
-                        break;
-                    }
-                    frame.Add(Sync);
-                    i += 2;
-                }
-                else
-                {
-                    frame.Add(buffer[i++]);
-                }
-            }
-
-            if (IsCrcValid(frame))
-            {
-                bytesConsumed = i;
-                return frame;
-            }
-            if (!nextFrame)
-                return null;
-            start = i;
-        }
-    }
-
-    private static bool IsCrcValid(List<byte> frame)
-    {
-        if (frame.Count < HeaderLength + CrcLength)
-            return false;
-        var crc = ComputeCRC(frame.Take(frame.Count - CrcLength).ToArray());
-        return frame[^2] == (byte)crc && frame[^1] == (byte)(crc >> 8);
-    }
+    public static List<byte>? ExtractPacket(byte[] buffer, int count, out int bytesConsumed) => quadavan.ServiceCore.Shared.TecomProtocol.ExtractPacket(buffer, count, out bytesConsumed, HeaderLength);
 
     /// <summary>
     /// The pppp code of a reply, or -1 when there is no reply.
     /// </summary>
-    public static int GetPpppResponse(byte[]? packet)
-    {
-        if (packet == null || packet.Length < 2)
-            return -1;
-        return packet[1] & 0x0F;
-    }
+    public static int GetPpppResponse(byte[]? packet) => quadavan.ServiceCore.Shared.TecomProtocol.GetPpppResponse(packet);
 
     public static List<byte> BuildOpenConnectionPacket(string connectionPassword)
     {
@@ -205,24 +143,7 @@ public static class ScpProtocol
         return data;
     }
 
-    /// <summary>
-    /// Packs the digits of text two to a byte, first digit in the high nibble, using at most
-    /// maxLength digits; an odd last digit is followed by 0xF.
-    /// </summary>
-    public static List<byte> ConvertStrToBCD(string text, int maxLength)
-    {
-        var result = new List<byte>();
-        var digits = (text ?? string.Empty).Where(char.IsAsciiDigit).Take(maxLength).Select(c => c - '0').ToList();
-        for (int i = 0; i < digits.Count; i += 2)
-        {
-            int low = i + 1 < digits.Count ? digits[i + 1] : 0xF;
-            result.Add((byte)((digits[i] << 4) | low));
-        }
-        return result;
-    }
+    public static List<byte> ConvertStrToBCD(string text, int maxLength) => quadavan.ServiceCore.Shared.TcUtility.ConvertStrToBCD(text, maxLength);
 
-    public static byte GetByte(byte[] data, int index, byte defaultValue)
-    {
-        return data != null && index >= 0 && index < data.Length ? data[index] : defaultValue;
-    }
+    public static byte GetByte(byte[] data, int index, byte defaultValue) => quadavan.ServiceCore.Shared.TcUtility.GetByte(data, index, defaultValue);
 }
