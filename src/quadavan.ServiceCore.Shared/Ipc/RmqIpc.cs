@@ -40,10 +40,11 @@ public abstract class RmqIpc : IRmqIpcCommon
     public bool IsValid => _valid && _channel != null && _channel.IsOpen;
 
     /// <summary>
-    /// A fanout exchange type gets the fanout exchange; any other type gets the topic exchange.
+    /// A fanout exchange type gets the fanout exchange, a direct one the default exchange (which
+    /// routes to the queue of that name); any other type gets the topic exchange.
     /// </summary>
     public static string GetExchangeName(string exchangeType) =>
-        exchangeType == ExchangeType.Fanout ? RmqSettings.ExchangeName.Fanout : RmqSettings.ExchangeName.Topic;
+        exchangeType == ExchangeType.Fanout ? RmqSettings.ExchangeName.Fanout : exchangeType == ExchangeType.Direct ? string.Empty : RmqSettings.ExchangeName.Topic;
 
     public virtual async Task ConnectAsync()
     {
