@@ -4,15 +4,10 @@ using System.IO;
 using System.Linq;
 using System.Text.Json;
 using System.Threading.Tasks;
-using Abp;
-using Abp.BackgroundJobs;
-using Abp.Dependency;
-using Abp.Notifications;
 using Abp.Timing;
 using Microsoft.EntityFrameworkCore;
 using quadavan.Entities.Dtos;
 using quadavan.Auditing;
-using quadavan.Notifications;
 using quadavan.ServiceCore.Api;
 using quadavan.ServiceCore.Messages;
 using quadavan.ServiceCore.Shared;
@@ -34,38 +29,10 @@ namespace quadavan.Entities
         Daily = 1
     }
 
-    public class CardholderExpiryNotificationArgs
-    {
-        public int? TenantId { get; set; }
-
-        public long UserId { get; set; }
-
-        public int CardholderId { get; set; }
-
-        public DateTime ExpireDate { get; set; }
-    }
-
-    /// <summary>Tells the operator who set a card holder's expire date that the card holder expires.</summary>
-    public class CardholderExpiryNotificationJob : AsyncBackgroundJob<CardholderExpiryNotificationArgs>, ITransientDependency
-    {
-        private readonly ILordavoAppNotifier _appNotifier;
-
-        public CardholderExpiryNotificationJob(ILordavoAppNotifier appNotifier)
-        {
-            _appNotifier = appNotifier;
-        }
-
-        public override Task ExecuteAsync(CardholderExpiryNotificationArgs args)
-        {
-            return _appNotifier.SendNotificationAsync(new UserIdentifier(args.TenantId, args.UserId),
-                "App.CardholderExpiryMessage", $"{args.CardholderId}:{args.ExpireDate:O}", NotificationSeverity.Warn);
-        }
-    }
-
     /// <summary>
     /// The steps UpdateCardholderForEdit and CreateCardholder (WmsCardHoldersAppService.6.cs) take on this data model:
-    /// the card holder's UAG and its panel users, keywords, notes, custom values, company contact, expiry
-    /// notifications, photo and avatar.
+    /// the card holder's UAG and its panel users, keywords, notes, custom values, company contact, photo
+    /// and avatar.
     /// </summary>
     public partial class WmsCardHoldersAppService
     {
@@ -220,28 +187,10 @@ namespace quadavan.Entities
         }
 
         /// <summary>
-        /// Schedules the notifications of the card holder's expiry for the current operator: RepetitionIndex of them,
-        /// one RepetitionInterval apart, the first on the expire date at <paramref name="hour"/> o'clock; none in the past.
+        /// The card holder's expiry notifications: nothing in the first commit schedules or handles them, so the call
+        /// does nothing.
         /// </summary>
-        private async Task SendExpiredNotificationEvent(int cardholderId, DateTime expireDate, RepetitionInfo repetitionInfo, int hour)
-        {
-            var interval = TimeSpan.FromDays(repetitionInfo.RepetitionInterval == (int)ScheduledRepetitionInterval.Daily ? 1 : repetitionInfo.RepetitionInterval);
-            for (var index = 0; index < repetitionInfo.RepetitionIndex; index++)
-            {
-                var delay = expireDate.Date.AddHours(hour) + interval * index - Clock.Now;
-                if (delay < TimeSpan.Zero)
-                {
-                    continue;
-                }
-
-                await BackgroundJobManager.EnqueueAsync<CardholderExpiryNotificationJob, CardholderExpiryNotificationArgs>(
-                    new CardholderExpiryNotificationArgs { TenantId = AbpSession.TenantId, UserId = AbpSession.UserId ?? 0, CardholderId = cardholderId, ExpireDate = expireDate },
-                    delay: delay);
-            }
-        }
-
-        /// <summary>Property-injected: the card holder service's constructor is the first commit's.</summary>
-        public IBackgroundJobManager BackgroundJobManager { get; set; }
+        private Task SendExpiredNotificationEvent(int cardholderId, DateTime expireDate, RepetitionInfo repetitionInfo, int hour) => Task.CompletedTask;
 
         /// <summary>Stores the picture as the card holder's photo blob and records the photo's id and time on the card holder.</summary>
         private void CardHolderPhotoIdAssign(CardHolder cardholder, CustomDataType dataType, CardHolderAvatarDtoBase64String avatar)
