@@ -1,6 +1,5 @@
 namespace quadavan.Services.Controls;
 
-using GalbevexProtocol = quadavan.ServiceCore.Shared.TecomProtocol;
 using ServiceCore.Shared;
 using ServiceCore.Shared.Protocol;
 using Services;

@@ -1,6 +1,5 @@
 namespace quadavan.Services.Controls;
 
-using GalbevexProtocol = quadavan.ServiceCore.Shared.TecomProtocol;
 using System.Collections.Generic;
 using System.Text.Json;
 using System.Threading.Tasks;

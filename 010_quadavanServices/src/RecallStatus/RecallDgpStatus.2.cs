@@ -1,5 +1,4 @@
-using GalbevexProtocol = quadavan.ServiceCore.Shared.TecomProtocol;
-using quadavan.ServiceCore.Shared;
+using quadavan.ServiceCommon.Helpers;
 using quadavan.ServiceCommon;
 using quadavan.ServiceCommon.Shared;
 using quadavan.ServiceCore.Messages;

@@ -1,4 +1,3 @@
-using GalbevexProtocol = quadavan.ServiceCore.Shared.TecomProtocol;
 using System.Collections.Generic;
 using quadavan.ServiceCore;
 using quadavan.ServiceCore.Messages;

@@ -1,4 +1,3 @@
-using GalbevexProtocol = quadavan.ServiceCore.Shared.TecomProtocol;
 using Abp.Dependency;
 using Abp.Domain.Uow;
 using Abp.Extensions;

@@ -1,4 +1,3 @@
-using GalbevexProtocol = quadavan.ServiceCore.Shared.TecomProtocol;
 using Abp.EntityFrameworkCore.Uow;
 using System.Linq;
 using System.Text.Json;

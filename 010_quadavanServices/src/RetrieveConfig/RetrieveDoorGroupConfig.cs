@@ -1,4 +1,3 @@
-using GalbevexProtocol = quadavan.ServiceCore.Shared.TecomProtocol;
 using quadavan.Entities;
 using System;
 using System.Collections.Generic;

@@ -1,6 +1,5 @@
-using static quadavan.ServiceCore.Shared.TecomProtocol;
-using GalbevexProtocol = quadavan.ServiceCore.Shared.TecomProtocol;
 using System.Text.Json;
+using static quadavan.ServiceCore.Shared.TecomProtocol;
 using Abp.Domain.Repositories;
 using quadavan.ServiceCore.Shared;
 

@@ -1,4 +1,3 @@
-using GalbevexProtocol = quadavan.ServiceCore.Shared.TecomProtocol;
 using System.Linq.Expressions;
 using quadavan.EntityFrameworkCore;
 using quadavan.Entities;

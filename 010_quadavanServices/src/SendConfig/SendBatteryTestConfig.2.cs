@@ -1,4 +1,3 @@
-using GalbevexProtocol = quadavan.ServiceCore.Shared.TecomProtocol;
 using System.Text.Json;
 using quadavan.ServiceCommon;
 using quadavan.ServiceCore.Shared;

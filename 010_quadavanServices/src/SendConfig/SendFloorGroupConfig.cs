@@ -1,4 +1,3 @@
-using GalbevexProtocol = quadavan.ServiceCore.Shared.TecomProtocol;
 using Microsoft.EntityFrameworkCore;
 using quadavan.ServiceCore.Messages;
 using quadavan.ServiceCore.Shared;

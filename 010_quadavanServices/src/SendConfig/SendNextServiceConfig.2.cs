@@ -1,4 +1,3 @@
-using GalbevexProtocol = quadavan.ServiceCore.Shared.TecomProtocol;
 using System;
 using System.Linq;
 using System.Collections.Generic;

@@ -1,4 +1,3 @@
-using GalbevexProtocol = quadavan.ServiceCore.Shared.TecomProtocol;
 using quadavan.ServiceCommon;
 using quadavan.ServiceCore.Shared;
 using static quadavan.ServiceCore.Shared.TecomProtocol;

@@ -1,7 +1,6 @@
+using System.Text.Json;
 using Abp.Collections.Extensions;
 using Microsoft.Extensions.Logging;
-using GalbevexProtocol = quadavan.ServiceCore.Shared.TecomProtocol;
-using System.Text.Json;
 using quadavan.Services.RetrieveConfig;
 using quadavan.ServiceCore.Messages;
 using quadavan.ServiceCore.Shared;
