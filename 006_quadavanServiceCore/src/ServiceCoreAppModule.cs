@@ -107,6 +107,21 @@ namespace quadavan.ServiceCore
                 serviceCollection.AddSingleton<ILoggerFactory>(EmbeddedServiceSettings.LoggerFactory);
 
 
+            AddServices(serviceCollection);
+            serviceCollection.AddHostedService<WmsBackgroundService>();
+
+            // Every registration has to be added before this call, which hands the collection to
+            // the Windsor container.
+            WindsorRegistrationHelper.CreateServiceProvider(IocManager.IocContainer, serviceCollection);
+        }
+
+        /// <summary>
+        /// The cache and the services of the comms engine: this module's, and the web host's, which runs the engine in
+        /// its own process when ServiceSettings:EmbeddedCommsEngine is true (the host starts them itself, not through
+        /// WmsBackgroundService).
+        /// </summary>
+        public static void AddServices(IServiceCollection serviceCollection)
+        {
             // 2. SQL Server DistributedCache
             // PostgreSQL stands in for SQL Server when the DatabaseType setting says so.
             if (quadavanDbContextConfigurer.IsPostgreSql)
@@ -148,14 +163,9 @@ namespace quadavan.ServiceCore
             // The background service runs whichever host is registered here. The video module
             // registers WmsVideoServiceHost instead.
             serviceCollection.AddSingleton<IWmsPlusServiceHost, WmsPlusServiceHost>();
-            serviceCollection.AddHostedService<WmsBackgroundService>();
             
             serviceCollection.AddTransient<IWmsPlusDataService, WmsPlusDataService>();
             serviceCollection.AddTransient<IServiceDistribution, ServiceDistribution>();
-
-            // Every registration has to be added before this call, which hands the collection to
-            // the Windsor container.
-            WindsorRegistrationHelper.CreateServiceProvider(IocManager.IocContainer, serviceCollection);
         }
 
         private static bool IsEmbeddedInWebHost()

@@ -30,7 +30,7 @@ namespace quadavan.Firmware
     /// </summary>
     public class S3ClientService : UmsServiceBase, IS3FirmwareService, ISingletonDependency
     {
-        private readonly ILogger _logger = ServiceLogger.Instance.GetLogger();
+        private ILogger _logger => ServiceLogger.Instance.GetLogger();
         private readonly IConfigurationSection _settings;
 
         public S3ClientService(IAppConfigurationAccessor appConfigurationAccessor)

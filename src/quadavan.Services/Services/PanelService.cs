@@ -30,7 +30,7 @@ namespace quadavan.Services
     {
         private const int KeepAliveInterval = 10 * 1000;
 
-        private readonly ILogger _logger = ServiceLogger.Instance.GetLogger();
+        private ILogger _logger => ServiceLogger.Instance.GetLogger();
         private readonly IServiceResourceManager _serviceResourceManager;
         private readonly IAppConfigurationAccessor _appConfigurationAccessor;
         private readonly ConcurrentDictionary<int, ICommsConnection> _connections = new ConcurrentDictionary<int, ICommsConnection>();

@@ -1,5 +1,3 @@
-using quadavan.Services;
-using System;
 using System.Collections.Generic;
 using Abp.AspNetCore;
 using Abp.AspNetCore.Dependency;
@@ -12,8 +10,8 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.OpenApi;
 using quadavan.Configuration;
-using quadavan.EntityFrameworkCore;
 using quadavan.Identity;
+using quadavan.ServiceCore;
 using quadavan.ServiceCore.Configs;
 using quadavan.Web.Authentication.JwtBearer;
 using quadavan.Web.Controllers;
@@ -51,33 +49,10 @@ namespace quadavan.Web.Startup
             IdentityRegistrar.Register(services);
             AuthConfigurer.Configure(services, _appConfiguration);
 
-            // The report and video services that quadavanWebHostModule runs and the app services call, registered as the
-            // service hosts register them.
-            services.AddTransient<IReportService, ReportService>();
-            services.AddSingleton<IVideoService, VideoService>();
-
-            // The UmsCache table of the database, as the services use it (SQL Server; PostgreSQL when DatabaseType says so).
-            if (quadavanDbContextConfigurer.IsPostgreSql)
-            {
-                services.AddDistributedPostgresCache(options =>
-                {
-                    options.ConnectionString = _appConfiguration.GetConnectionString("Default");
-                    options.SchemaName = "public";
-                    options.TableName = "UmsCache";
-                    options.CreateIfNotExists = true;
-                    options.DefaultSlidingExpiration = TimeSpan.FromDays(30);
-                });
-            }
-            else
-            {
-                services.AddDistributedSqlServerCache(options =>
-                {
-                    options.ConnectionString = _appConfiguration.GetConnectionString("Default");
-                    options.SchemaName = "dbo";
-                    options.TableName = "UmsCache";
-                    options.DefaultSlidingExpiration = TimeSpan.FromDays(30);
-                });
-            }
+            // The report and video services that quadavanWebHostModule runs and the app services call, the comms engine it
+            // runs when ServiceSettings:EmbeddedCommsEngine is true, and the UmsCache table of the database, registered as
+            // the services' module registers them.
+            ServiceCoreAppModule.AddServices(services);
 
             // /////////////////////EXTERNAL API//////////////////////
             // The API versions (v1 unless marked) that the Swagger documents are grouped by.
