@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -16,8 +17,10 @@ using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.EntityFrameworkCore;
+using quadavan.DeviceControls;
 using quadavan.Entities;
 using quadavan.EntityFrameworkCore;
+using quadavan.ServiceCore.Api;
 using quadavan.ServiceCore.Ipc;
 using quadavan.ServiceCore.Messages;
 using quadavan.ServiceCore.Shared;
@@ -36,7 +39,7 @@ namespace quadavan.Tests.Web
     {
         private const string ConnectionString = "Host=localhost;Database=quadavan_webhost_tests;Username=quadavan;Password=quadavan";
         private readonly BlockingCollection<string> _output = new BlockingCollection<string>();
-        private readonly Process _host;
+        private Process _host;
         private readonly HttpClient _client;
         private readonly int _port = FreePort();
 
@@ -51,6 +54,13 @@ namespace quadavan.Tests.Web
                 db.Database.EnsureModelCreated();
             }
 
+            _client = new HttpClient { BaseAddress = new Uri($"http://localhost:{_port}/") };
+            _client.DefaultRequestHeaders.Add("Abp-TenantId", "1");
+        }
+
+        /// <summary>Starts the host with its settings and these (environment variables).</summary>
+        private void Start(params (string Name, string Value)[] settings)
+        {
             var dir = typeof(WebHostTests).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().Single(a => a.Key == "WebHostDir").Value;
             var start = new ProcessStartInfo("dotnet", "quadavan.Web.Host.dll")
             {
@@ -58,16 +68,17 @@ namespace quadavan.Tests.Web
             };
             start.Environment["ConnectionStrings__Default"] = ConnectionString;
             start.Environment["Kestrel__Endpoints__Http__Url"] = $"http://localhost:{_port}";
+            foreach (var setting in settings)
+                start.Environment[setting.Name] = setting.Value;
             _host = Process.Start(start);
             _host.OutputDataReceived += (_, e) => { if (e.Data != null) _output.Add(e.Data); };
             _host.BeginOutputReadLine();
-            _client = new HttpClient { BaseAddress = new Uri($"http://localhost:{_port}/") };
-            _client.DefaultRequestHeaders.Add("Abp-TenantId", "1");
         }
 
         [Fact]
         public async Task The_seeded_admin_gets_a_token_and_creates_and_lists_a_site()
         {
+            Start();
             await WaitForLine("Application started");
 
             var wrong = await _client.PostAsJsonAsync("api/TokenAuth/Authenticate", new { userNameOrEmailAddress = "admin", password = "wrong" });
@@ -93,6 +104,7 @@ namespace quadavan.Tests.Web
         [Fact]
         public async Task An_exported_file_is_downloaded_by_its_token_and_an_unknown_token_is_not_found()
         {
+            Start();
             await WaitForLine("Application started");
             await SignInAsAdmin();
 
@@ -110,6 +122,7 @@ namespace quadavan.Tests.Web
         [Fact]
         public async Task The_admin_hears_on_the_hub_that_a_report_is_done_and_downloads_its_PDF()
         {
+            Start();
             await WaitForLine("Application started");
             var token = await SignInAsAdmin();
 
@@ -162,6 +175,7 @@ namespace quadavan.Tests.Web
                 return Task.CompletedTask;
             };
             await channel.BasicConsumeAsync(queue.QueueName, autoAck: true, consumer: consumer);
+            Start();
             await WaitForLine("Application started");
             await SignInAsAdmin();
 
@@ -197,6 +211,7 @@ namespace quadavan.Tests.Web
         [Fact]
         public async Task A_card_programmer_on_scp_gets_no_session_without_the_products_key()
         {
+            Start();
             await WaitForLine("Application started");
             var programmer = new ClientWebSocket();
             using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(30));
@@ -211,6 +226,7 @@ namespace quadavan.Tests.Web
         [Fact]
         public async Task A_renamed_door_is_saved_and_the_host_stays_up_for_the_next_request()
         {
+            Start();
             await WaitForLine("Application started");
             await SignInAsAdmin();
             var controllerId = UsingDbContext(db =>
@@ -239,6 +255,7 @@ namespace quadavan.Tests.Web
         [Fact]
         public async Task The_card_holder_edit_form_opens_and_a_missing_card_holder_is_reported()
         {
+            Start();
             await WaitForLine("Application started");
             await SignInAsAdmin();
             var departmentId = UsingDbContext(db =>
@@ -257,6 +274,35 @@ namespace quadavan.Tests.Web
 
             var missing = await (await _client.GetAsync("api/services/app/WmsCardHolders/GetCardHolderForEdit?Id=999999")).Content.ReadFromJsonAsync<JsonElement>();
             Assert.Contains("999999", missing.GetProperty("error").GetProperty("message").GetString());
+        }
+
+        /// <summary>
+        /// ServiceSettings:EmbeddedCommsEngine runs the comms engine in the web host (quadavanWebHostModule): the panel
+        /// service gets as far as the service distribution's NotLicensed refusal (no licence is made), and the firmware
+        /// store (S3Firmware settings, at the S3 stand-in) answers on its queue.
+        /// </summary>
+        [Fact]
+        public async Task The_embedded_comms_engine_starts_the_panel_service_and_the_firmware_store()
+        {
+            var folder = Directory.CreateTempSubdirectory("firmware").FullName;
+            Directory.CreateDirectory(Path.Combine(folder, "firmware"));
+            File.WriteAllText(Path.Combine(folder, "firmware", "firmware.json"), JsonSerializer.Serialize(new FirmwareRepoJson
+            {
+                firmware_list = new List<FirmwareInfo> { new FirmwareInfo { version = "10.1.900002", firmware_type = FirmwareType.TS1016, path = "ts1016.bin" } }
+            }));
+            int s3Port = FreePort();
+            using var store = new S3StandIn.ObjectStore(folder, s3Port);
+            using var cts = new CancellationTokenSource();
+            _ = store.RunAsync(cts.Token);
+
+            Start(("ServiceSettings__EmbeddedCommsEngine", "true"), ("S3Firmware__ServiceUrl", $"http://127.0.0.1:{s3Port}"));
+
+            await WaitForLine("Panel service is not registered with the service distribution NotLicensed");
+            // the host starts its firmware store after the panel service: a query sent before it listens goes unanswered
+            var firmwares = await FirmwareServiceClient.GetAvailableFirmwaresAsync(FirmwareType.TS1016)
+                ?? await FirmwareServiceClient.GetAvailableFirmwaresAsync(FirmwareType.TS1016);
+            Assert.Equal("10.1.900002", Assert.Single(firmwares).version);
+            cts.Cancel();
         }
 
         private static T UsingDbContext<T>(Func<quadavanDbContext, T> func)
@@ -292,7 +338,7 @@ namespace quadavan.Tests.Web
         public void Dispose()
         {
             _client.Dispose();
-            if (!_host.HasExited) _host.Kill(entireProcessTree: true);
+            if (_host != null && !_host.HasExited) _host.Kill(entireProcessTree: true);
         }
     }
 }
