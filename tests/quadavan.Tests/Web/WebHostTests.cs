@@ -58,8 +58,8 @@ namespace quadavan.Tests.Web
             _client.DefaultRequestHeaders.Add("Abp-TenantId", "1");
         }
 
-        /// <summary>Starts the host with its settings and these (environment variables).</summary>
-        private void Start(params (string Name, string Value)[] settings)
+        /// <summary>Starts the host with its settings and these (environment variables), and waits until it listens.</summary>
+        private async Task StartAsync(params (string Name, string Value)[] settings)
         {
             var dir = typeof(WebHostTests).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().Single(a => a.Key == "WebHostDir").Value;
             var start = new ProcessStartInfo("dotnet", "quadavan.Web.Host.dll")
@@ -73,13 +73,13 @@ namespace quadavan.Tests.Web
             _host = Process.Start(start);
             _host.OutputDataReceived += (_, e) => { if (e.Data != null) _output.Add(e.Data); };
             _host.BeginOutputReadLine();
+            await WaitForLine("Application started");
         }
 
         [Fact]
         public async Task The_seeded_admin_gets_a_token_and_creates_and_lists_a_site()
         {
-            Start();
-            await WaitForLine("Application started");
+            await StartAsync();
 
             var wrong = await _client.PostAsJsonAsync("api/TokenAuth/Authenticate", new { userNameOrEmailAddress = "admin", password = "wrong" });
             Assert.Equal(HttpStatusCode.Unauthorized, wrong.StatusCode);
@@ -95,17 +95,13 @@ namespace quadavan.Tests.Web
             Assert.Equal("North site", site.GetProperty("name").GetString());
 
             // ConnectionStrings__Default points the whole host, the services' own contexts included, at the test's database
-            var builder = new DbContextOptionsBuilder<quadavanDbContext>();
-            quadavanDbContextConfigurer.Configure(builder, ConnectionString);
-            using var db = new quadavanDbContext(builder.Options);
-            Assert.Equal("North site", db.Sites.IgnoreQueryFilters().Single(s => s.Id == id).Name);
+            Assert.Equal("North site", UsingDbContext(db => db.Sites.IgnoreQueryFilters().Single(s => s.Id == id).Name));
         }
 
         [Fact]
         public async Task An_exported_file_is_downloaded_by_its_token_and_an_unknown_token_is_not_found()
         {
-            Start();
-            await WaitForLine("Application started");
+            await StartAsync();
             await SignInAsAdmin();
 
             var file = (await _client.GetFromJsonAsync<JsonElement>("api/services/app/WmsSites/GetSitesToExcel")).GetProperty("result");
@@ -122,8 +118,7 @@ namespace quadavan.Tests.Web
         [Fact]
         public async Task The_admin_hears_on_the_hub_that_a_report_is_done_and_downloads_its_PDF()
         {
-            Start();
-            await WaitForLine("Application started");
+            await StartAsync();
             var token = await SignInAsAdmin();
 
             // as the operator's browser connects: the bearer token in the hub's query string
@@ -153,13 +148,7 @@ namespace quadavan.Tests.Web
         public async Task The_admin_opens_a_door_and_the_request_leaves_for_the_comms_service_but_an_undeclared_command_is_refused()
         {
             var doorUid = UidHelper.BuildDeviceUid(DeviceType.Door, 7, 3);
-            var builder = new DbContextOptionsBuilder<quadavanDbContext>();
-            quadavanDbContextConfigurer.Configure(builder, ConnectionString);
-            using (var db = new quadavanDbContext(builder.Options))
-            {
-                db.Devices.Add(new Device { DeviceUid = doorUid, Type = DeviceType.Door, Address = 3, Name = "Front door", Enabled = true, TenantId = 1 });
-                db.SaveChanges();
-            }
+            UsingDbContext(db => db.Devices.Add(new Device { DeviceUid = doorUid, Type = DeviceType.Door, Address = 3, Name = "Front door", Enabled = true, TenantId = 1 }).Context.SaveChanges());
             // a queue of the test's own on the topic the service distribution's requests go to
             using var connection = await new ConnectionFactory { HostName = "localhost" }.CreateConnectionAsync();
             using var channel = await connection.CreateChannelAsync();
@@ -175,8 +164,7 @@ namespace quadavan.Tests.Web
                 return Task.CompletedTask;
             };
             await channel.BasicConsumeAsync(queue.QueueName, autoAck: true, consumer: consumer);
-            Start();
-            await WaitForLine("Application started");
+            await StartAsync();
             await SignInAsAdmin();
 
             // DoorControl declares DoorClose for DoorA to DoorC, not for Door
@@ -211,8 +199,7 @@ namespace quadavan.Tests.Web
         [Fact]
         public async Task A_card_programmer_on_scp_gets_no_session_without_the_products_key()
         {
-            Start();
-            await WaitForLine("Application started");
+            await StartAsync();
             var programmer = new ClientWebSocket();
             using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(30));
             await programmer.ConnectAsync(new Uri($"ws://localhost:{_port}/scp"), timeout.Token);
@@ -226,8 +213,7 @@ namespace quadavan.Tests.Web
         [Fact]
         public async Task A_renamed_door_is_saved_and_the_host_stays_up_for_the_next_request()
         {
-            Start();
-            await WaitForLine("Application started");
+            await StartAsync();
             await SignInAsAdmin();
             var controllerId = UsingDbContext(db =>
             {
@@ -255,8 +241,7 @@ namespace quadavan.Tests.Web
         [Fact]
         public async Task The_card_holder_edit_form_opens_and_a_missing_card_holder_is_reported()
         {
-            Start();
-            await WaitForLine("Application started");
+            await StartAsync();
             await SignInAsAdmin();
             var departmentId = UsingDbContext(db =>
             {
@@ -295,7 +280,7 @@ namespace quadavan.Tests.Web
             using var cts = new CancellationTokenSource();
             _ = store.RunAsync(cts.Token);
 
-            Start(("ServiceSettings__EmbeddedCommsEngine", "true"), ("S3Firmware__ServiceUrl", $"http://127.0.0.1:{s3Port}"));
+            await StartAsync(("ServiceSettings__EmbeddedCommsEngine", "true"), ("S3Firmware__ServiceUrl", $"http://127.0.0.1:{s3Port}"));
 
             await WaitForLine("Panel service is not registered with the service distribution NotLicensed");
             // the host starts its firmware store after the panel service: a query sent before it listens goes unanswered
