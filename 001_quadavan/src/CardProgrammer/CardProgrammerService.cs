@@ -82,14 +82,14 @@ namespace quadavan.CardProgrammer
         }
 
         /// <summary>
-        /// Removes the finished worker from the map. Because the removal is by uid, it could remove
-        /// a newer worker that was registered under the same uid.
+        /// Removes the finished worker from the map. Only the entry that still holds this worker is
+        /// removed, so a newer worker registered under the same uid is kept.
         /// </summary>
         private void Worker_TaskCompleted(object? sender, ScpEventArgs e)
         {
             _logger.LogInformation("Card programer comms ended {id}", e.ScpUid);
-            _workerTasks.TryRemove(e.ScpUid, out IProgrammerComms? programmerHandler);
-            if (programmerHandler != null)
+            if (sender is IProgrammerComms programmerHandler
+                && ((ICollection<KeyValuePair<string, IProgrammerComms>>)_workerTasks).Remove(new KeyValuePair<string, IProgrammerComms>(e.ScpUid, programmerHandler)))
             {
                 programmerHandler.CancelTask();
             }
