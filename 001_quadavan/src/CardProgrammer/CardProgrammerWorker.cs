@@ -173,11 +173,13 @@ namespace quadavan.CardProgrammer
             if (_inProgressSemaphore.CurrentCount==0 && checkForBusy)
             {
                 _logger.LogWarning("Scp interface is busy");
+                _sequenceNumber--;
                 return 55;
             }
 
 
             await _inProgressSemaphore.WaitAsync();
+            while (_wsSemaphore.Wait(0)) { }
             int returnStatus = 50;
             try
             {
@@ -313,11 +315,11 @@ namespace quadavan.CardProgrammer
 
         public Task<int> UpdateConnectionPasswordAsync(string connectionPassword)
         {
-            // No sequence number is set here, so the reply matches only if _sequenceNumber still
-            // holds that property's default value.
+            // Carries a fresh sequence number so the reply can be matched.
             var request = new UpdateConnectionPasswordMsg
             {
                 RequestType = RequestType.UpdateConnectionPassword,
+                SequenceNumber = ++_sequenceNumber,
                 ConnectionPassword = connectionPassword                
             };
 
@@ -327,10 +329,11 @@ namespace quadavan.CardProgrammer
 
         public Task<int> EnableScpInterfaceAsync()
         {
-            // Also has no sequence number. See UpdateConnectionPasswordAsync.
+            // Also carries a fresh sequence number. See UpdateConnectionPasswordAsync.
             var request = new MessageHeader
             {
-                RequestType = RequestType.EnableScpInterface
+                RequestType = RequestType.EnableScpInterface,
+                SequenceNumber = ++_sequenceNumber
             };
 
             var reqStr = JsonSerializer.Serialize(request);
