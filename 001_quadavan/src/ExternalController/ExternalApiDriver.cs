@@ -57,39 +57,52 @@ class ExternalApiDriver : IExternalApiComms
 
    private async Task RunTask()
    {
-      _tokenSource.Token.ThrowIfCancellationRequested();
-      // A message is decoded from a single receive into this 4096-byte buffer, so longer messages
-      // are split across reads and each part is parsed on its own.
-      var buffer = new byte[1024 * 4];
-      while (!_tokenSource.IsCancellationRequested)
+      try
       {
-         var receiveResult = await _webSocket.ReceiveAsync(new ArraySegment<byte>(buffer), _tokenSource.Token);
-         if (receiveResult.CloseStatus.HasValue)
+         _tokenSource.Token.ThrowIfCancellationRequested();
+         // Reads into this 4096-byte buffer are gathered until the end of the message, so longer
+         // messages are parsed whole.
+         var buffer = new byte[1024 * 4];
+         while (!_tokenSource.IsCancellationRequested)
          {
-            break;
-         }
-
-         var jsonString = System.Text.Encoding.UTF8.GetString(buffer, 0, receiveResult.Count);
-         _logger.LogDebug("Websocket data received: {data}", jsonString);
-         var apiHeader = JsonSerializer.Deserialize<ApiMessageHeader>(jsonString);
-         if (apiHeader.MessageType == ApiMessageType.Response)
-         {
-            // A response with any other sequence number is dropped, so a late reply to a timed-out
-            // command cannot wake the current sender.
-            if (apiHeader.SequenceNumber == _sequenceNumber)
+            WebSocketReceiveResult receiveResult;
+            var message = new List<byte>();
+            do
             {
-               _respondedMsg = JsonSerializer.Deserialize<ResponseMsg>(jsonString);
-               _wsSemaphore.Release();
+               receiveResult = await _webSocket.ReceiveAsync(new ArraySegment<byte>(buffer), _tokenSource.Token);
+               message.AddRange(new ArraySegment<byte>(buffer, 0, receiveResult.Count));
+            } while (!receiveResult.EndOfMessage && !receiveResult.CloseStatus.HasValue);
+            if (receiveResult.CloseStatus.HasValue)
+            {
+               break;
+            }
+
+            var jsonString = System.Text.Encoding.UTF8.GetString(message.ToArray());
+            _logger.LogDebug("Websocket data received: {data}", jsonString);
+            var apiHeader = JsonSerializer.Deserialize<ApiMessageHeader>(jsonString);
+            if (apiHeader.MessageType == ApiMessageType.Response)
+            {
+               // A response with any other sequence number is dropped, so a late reply to a timed-out
+               // command cannot wake the current sender.
+               if (apiHeader.SequenceNumber == _sequenceNumber)
+               {
+                  _respondedMsg = JsonSerializer.Deserialize<ResponseMsg>(jsonString);
+                  _wsSemaphore.Release();
+               }
+            }
+            else if (apiHeader.MessageType == ApiMessageType.Event)
+            {
+               var evtMsg = JsonSerializer.Deserialize<EventCosInfo>(jsonString);
+               // The panel does not report its own id, so the controller id derived from the
+               // connection uid is stamped on the event.
+               evtMsg.ControllerId = ControllerId;
+               await EventServiceClient.RaiseEventAsync(evtMsg, true);
             }
          }
-         else if (apiHeader.MessageType == ApiMessageType.Event)
-         {
-            var evtMsg = JsonSerializer.Deserialize<EventCosInfo>(jsonString);
-            // The panel does not report its own id, so the controller id derived from the
-            // connection uid is stamped on the event.
-            evtMsg.ControllerId = ControllerId;
-            await EventServiceClient.RaiseEventAsync(evtMsg, true);
-         }
+      }
+      catch (Exception ex)
+      {
+         _logger.LogWarning("Receive loop ended: " + ex.Message);
       }
       OnTaskCompleted(new ApiEventArgs(_uId));
    }
@@ -128,8 +141,8 @@ class ExternalApiDriver : IExternalApiComms
          }
          else
          {
-            //Timeout release for next command 
-            _inProgressSemaphore.Release();
+            //Timeout; finally releases for next command 
+            _logger.LogWarning("SendApiMessageAsync timed out waiting for response");
          }
       }
       catch (Exception e)
@@ -138,10 +151,8 @@ class ExternalApiDriver : IExternalApiComms
       }
       finally
       {
-         // Releases only when the count is zero, so the timeout branch plus finally never raise
-         // the count above one.
-         if (_inProgressSemaphore.CurrentCount == 0)
-            _inProgressSemaphore.Release();
+         // Releases exactly once per acquired slot, so the count never rises above one.
+         _inProgressSemaphore.Release();
       }
       return string.Empty;
    }
