@@ -48,6 +48,8 @@ class ExternalApiWorker : IWorkerTask
       // Raised before any work is done, so whoever waits on the tcs resumes as soon as draining
       // begins.
       OnTaskStart(new WorkerStartedEventArgs(_tcs));
+      try
+      {
       _tokenSource.Token.ThrowIfCancellationRequested();
       using var context = quadavanServiceDbContext.CreateDbContext();
       context.ChangeTracker.AutoDetectChangesEnabled = false;
@@ -61,7 +63,8 @@ class ExternalApiWorker : IWorkerTask
          var requests = context.RequestQueues
             .Where(re => re.RequestType == RequestQueueType.Device && re.DeviceUid == _uid)
             .OrderBy(e => e.Id)
-            .Take(loadBatchSize);
+            .Take(loadBatchSize)
+            .ToList();
          if (!requests.Any())
          {
             break;
@@ -82,8 +85,7 @@ class ExternalApiWorker : IWorkerTask
             forRemoval.Add(request.Id);
          }
 
-         // Calling ToArray runs the query again; rows queued meanwhile with a lower Id would also
-         // be deleted.
+         // Only the rows loaded for this pass are deleted.
          context.RequestQueues.RemoveRange(requests.ToArray());
          context.SaveChanges();
                   
@@ -92,7 +94,11 @@ class ExternalApiWorker : IWorkerTask
             _tokenSource.Token.ThrowIfCancellationRequested();
          }
       }
-      OnTaskCompleted(new WorkerEventArgs(_uid));
+      }
+      finally
+      {
+         OnTaskCompleted(new WorkerEventArgs(_uid));
+      }
    }
 
    private async void ProcessSendData(DeviceActionMsg requestInfo)
