@@ -52,7 +52,14 @@ public class ExternalControllerService : UmsServiceBase, IExternalControllerServ
 
    async void OnTimerActivated(Object state)
    {
-      await ServiceDistributionClient.KeepAliveAsync(_rmq.QueueName);
+      try
+      {
+         await ServiceDistributionClient.KeepAliveAsync(_rmq.QueueName);
+      }
+      catch (Exception e)
+      {
+         _logger.LogInformation(e.ToString());
+      }
       _keepAliveTimer.Change(KeepAliveInterval, 0);
    }
 
