@@ -27,7 +27,7 @@ namespace quadavan.Service.ConfigDataParser
     {
         public override Object Parse(string configData, int param)
         {
-            var v = JsonSerializer.Deserialize<NacLiftControlLevelDataCTPlus>(configData);
+            var v = JsonSerializer.Deserialize<NacRegionDataCTPlus>(configData);
             v.NacId = param;
             return v;
         }
