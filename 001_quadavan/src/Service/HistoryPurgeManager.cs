@@ -63,12 +63,19 @@ namespace quadavan.Service
         }
 
         /// <summary>
-        /// Async void so it fits the timer callback; an exception thrown here is not observed by
-        /// any caller.
+        /// Async void so it fits the timer callback; exceptions are caught and logged here since
+        /// no caller observes them.
         /// </summary>
         private async void OnPurgeTimer(object o)
         {
-            await OnPurge();
+            try
+            {
+                await OnPurge();
+            }
+            catch (Exception ex)
+            {
+                Abp.Logging.LogHelper.LogException(ex);
+            }
         }
 
         public async Task OnPurge()
