@@ -3,6 +3,7 @@ using System;
 using Abp.Authorization;
 using Abp.Configuration;
 using Abp.Dependency;
+using Abp.Logging;
 using System.Linq;
 using System.Threading;
 using quadavan.Entities;
@@ -86,6 +87,8 @@ namespace quadavan.Service
 
         private async void OnTrackingTimer(object o)
         {
+            try
+            {
             using var dbContext = quadavanServiceDbContext.CreateDbContext();
             var mem = await GetServerMemory(dbContext);
             if (mem != null)
@@ -191,6 +194,11 @@ namespace quadavan.Service
                         await dbContext.SaveChangesAsync();
                     }
                 }
+            }
+            }
+            catch (Exception ex)
+            {
+                LogHelper.LogException(ex);
             }
         }
 
