@@ -47,9 +47,8 @@ namespace quadavan.Services
             _semSyncSendOnTimer = new SemaphoreSlim(1, 1);
         }
         /// <summary>
-        /// async void, because a timer callback cannot return a Task. Only
-        /// OperationCanceledException is caught here; any other exception escapes to the thread
-        /// pool.
+        /// async void, because a timer callback cannot return a Task. OperationCanceledException
+        /// is ignored here; any other exception is logged so it cannot escape to the thread pool.
         /// </summary>
         private async void OnTimerActivated(Object? state)
         {
@@ -72,6 +71,10 @@ namespace quadavan.Services
             catch (OperationCanceledException)
             {
                 // Do nothing
+            }
+            catch (Exception ex)
+            {
+                _logger.LogWarning($"Failed status notification pass:{ex.Message}");
             }
             finally
             {

@@ -85,6 +85,10 @@ namespace quadavan.Services
             {
                 return;
             }
+            catch (Exception ex)
+            {
+                _logger.LogWarning($"Failed status notification pass:{ex.Message}");
+            }
             finally
             {
                 _semSyncSendOnTimer.Release();
