@@ -384,13 +384,14 @@ namespace quadavan
             // Updates are saved only when Complete is reached.
             using (var unitOfWork = _unitOfWorkManager.Begin())
             {
-                // Only controllers whose status is already one of these offline-type codes are
-                // rewritten, all to the single Offline code; other states are untouched.
+                // Controllers whose status is not already one of these offline-type codes (or
+                // Disabled) are rewritten to the single Offline code; the others are untouched.
                 var list = new List<int>
                 {
                     (int)EventCode.Offline,
                     (int)EventCode.DeviceOffline,
-                    (int)EventCode.DeviceNotPresent
+                    (int)EventCode.DeviceNotPresent,
+                    (int)EventCode.Disabled
                 };
                 var status = _deviceStatusRepository.GetAll();
                 var devices = _deviceRepository.GetAll();
@@ -402,7 +403,7 @@ namespace quadavan
                     stat => stat.StatusUid,
                     dev => dev.DeviceUid,
                     (stat, dev) => new { stat, dev })
-                    .Where(w => list.Contains(w.stat.EventCode) && w.dev.Type == DeviceType.Controller).Select(s => s.stat).ToList())
+                    .Where(w => !list.Contains(w.stat.EventCode) && w.dev.Type == DeviceType.Controller).Select(s => s.stat).ToList())
                 {
                     stat.EventCode = (int)EventCode.Offline;
                     // The filter and resource text are rebuilt so they agree with the new code.
