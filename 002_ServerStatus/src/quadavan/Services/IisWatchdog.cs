@@ -60,10 +60,11 @@ public class IisWatchdog : ISingletonDependency
 
         CheckEventLog();
 
-        // _restartLordaVo is never reset in this class, so once set every later enabled run
-        // restarts the application again.
+        // _restartLordaVo is cleared once the restart has been requested, so a single detection
+        // restarts the application once.
         if (_debugRestartLordaVo || _restartLordaVo) {
             Instance.GetServerManagerHelper.RestartLordaVo();
+            _restartLordaVo = false;
         }
     }
 
@@ -231,6 +232,8 @@ public class IisWatchdog : ISingletonDependency
         }
         catch (Exception ex) {
             Instance.OnIisStatusUpdate(ServerState.Unknown);
+            _prevIisState = ServerState.Unknown;
+            _prevAppPoolState = ServerState.Unknown;
 
             // Detects missing administrator rights by message text, which depends on the exception
             // message wording and language.
