@@ -197,7 +197,7 @@ namespace quadavan.Services
                         :
                         // RegionId is specified 
                         // Region filter include RegionIds = 1 (site not specify region)
-                        (regionIdFilter > 0 && ((regionIdsFilter != null && regionIdsFilter.Contains((int)t.RegionId)) || (int)t.RegionId == 1)))
+                        (regionIdFilter > 0 && ((regionIdsFilter != null && t.RegionId == regionIdFilter && regionIdsFilter.Contains((int)t.RegionId)) || (int)t.RegionId == 1)))
                 .Where(t => siteIdFilter == null || t.SiteId == siteIdFilter.Value)
                 .Where(t => operatorIdFilter == null || t.OperatorId == operatorIdFilter.Value)
                 .Where(t => (cardholderFilter == null || t.CardHolderId == cardholderFilter.Value))
