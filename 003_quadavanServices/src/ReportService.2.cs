@@ -133,7 +133,7 @@ namespace quadavan.Services
             using var db = quadavanServiceDbContext.CreateDbContext();
             return await db.CredentialUserAssociations
                 .Include(cua => cua.Credential)
-                .Include(cua => cua.CardHolderId)
+                .Include(cua => cua.CardHolder)
                 .Select(cua => new CredentialForViewDto()
                 {
                     Credential = ObjectMapper.Map<CredentialDto>(cua.Credential),
@@ -443,14 +443,13 @@ namespace quadavan.Services
             foreach (var controllerGroup in groupedByController)
             {
                 var controllerId = controllerGroup.Key;
-                // Devices are grouped by number alone, so a door and a floor that share a number
-                // on one controller fall into one group. That group takes its type from its first
-                // record.
-                var groupedByDevice = controllerGroup.GroupBy(r => r.DeviceNumber);
+                // Devices are grouped by number and type, so a door and a floor that share a number
+                // on one controller stay in separate groups.
+                var groupedByDevice = controllerGroup.GroupBy(r => new { r.DeviceNumber, r.DevType });
                 var deviceCardholders = new List<DeviceCardholders>();
                 foreach (var deviceGroup in groupedByDevice)
                 {
-                    var deviceNumber = deviceGroup.Key;
+                    var deviceNumber = deviceGroup.Key.DeviceNumber;
                     var deviceMatched = false;
                     var deviceName = string.Empty;
                     var devType = deviceGroup.First().DevType;
