@@ -324,7 +324,9 @@ namespace quadavan.Services
                     int controllerId = controllerGroup.Key;
 
                     // Access applies only on controllers that hold one of the cardholder's credentials
-                    if (cardCredentials == null || !cardCredentials.Any(c => credGroupControllerSet.Contains((c.CredentialGroupId, controllerId))))
+                    if (cardCredentials == null || !cardCredentials.Any(c => c.CredentialGroupId > 0
+                            ? credGroupControllerSet.Contains((c.CredentialGroupId, controllerId))
+                            : credentialGroupMaps.Any(m => m.CredentialId == c.CredentialId && m.ControllerId == controllerId)))
                         continue;
 
                     var doorDevices = new List<(int DeviceNumber, int Timezone)>();
@@ -743,21 +745,21 @@ namespace quadavan.Services
         
         private async Task<List<CardholderDeviceAccess>> TransformCardholderDeviceAccessData(List<CardholderDeviceAccessRecord> cardholderDeviceAccessData, quadavanDbContext db, Device devFilter)
         {
-            // Doors and floors sharing a number on one controller fall into one device group. The
-            // type of the first record picks the name lookup and the filter match for the whole
-            // group.
+            // Records are grouped by device number and type, so a door and a floor sharing a
+            // number on one controller stay apart. The type picks the name lookup and the filter
+            // match for the group.
             var controllerGroups = cardholderDeviceAccessData.GroupBy(r => r.ControllerId);
             var result = new List<CardholderDeviceAccess>();
 
             foreach (var controllerGroup in controllerGroups)
             {
                 var controllerId = controllerGroup.Key;
-                var deviceGroups = controllerGroup.GroupBy(r => r.DeviceNumber);
+                var deviceGroups = controllerGroup.GroupBy(r => new { r.DeviceNumber, r.DevType });
                 var deviceCardholders = new List<DeviceCardholders>();
 
                 foreach (var deviceGroup in deviceGroups)
                 {
-                    var deviceNumber = deviceGroup.Key;
+                    var deviceNumber = deviceGroup.Key.DeviceNumber;
                     bool deviceMatched = false;
                     string deviceName = string.Empty;
 
@@ -880,7 +882,7 @@ namespace quadavan.Services
                 {
                     ControllerId = record.Value.ControllerId,
                     MellalioName = record.Key.Name,
-                    CardholderId = record.Key.Id,
+                    CardholderId = record.Value.Id,
                     ConfigData = record.Value.QueryConfig
                 }).ToListAsync();
 
