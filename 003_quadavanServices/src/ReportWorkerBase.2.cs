@@ -727,8 +727,8 @@ namespace quadavan.Services
         }
 
         /// <summary>
-        /// Despite its name, this looks up a device by id. An id that is missing or not positive
-        /// returns "". A positive id with no matching device throws when ag.Name is read.
+        /// Despite its name, this looks up a device by id. An id that is missing or not positive,
+        /// or that matches no device, returns "".
         /// </summary>
         protected string GetAccessGroupName(int? deviceIdFilter)
         {
@@ -737,7 +737,7 @@ namespace quadavan.Services
                 using (var db = quadavanServiceDbContext.CreateDbContext())
                 {
                     var ag = db.Devices.FirstOrDefault(g => g.Id == deviceIdFilter);
-                    return " : " + ag.Name;
+                    return ag == null ? "" : " : " + ag.Name;
                 }
             }
             else
@@ -747,8 +747,7 @@ namespace quadavan.Services
         }
 
         /// <summary>
-        /// A missing or non-positive id returns "". A positive id with no matching MELLALIO throws when
-        /// its Name is read.
+        /// A missing or non-positive id, or one with no matching MELLALIO, returns "".
         /// </summary>
         protected string GetMellalioName(int? mellalioId)
         {
@@ -757,7 +756,7 @@ namespace quadavan.Services
                 using (var db = quadavanServiceDbContext.CreateDbContext())
                 {
                     var mellalio = db.ControllerAccessGroups.Where(g => g.Id == mellalioId).FirstOrDefault();
-                    return mellalio.Name ?? "";
+                    return mellalio?.Name ?? "";
                 }
             }
             else

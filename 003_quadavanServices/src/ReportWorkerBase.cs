@@ -901,7 +901,7 @@ abstract partial class ReportWorkerBase : IReportHandler
         {
             using var db = quadavanServiceDbContext.CreateDbContext();
             var mellalio = db.Devices.Where(g => g.Id == deviceIdFilter).FirstOrDefault();
-            return $" : {mellalio.Name}";
+            return mellalio == null ? "" : $" : {mellalio.Name}";
         }
 
         return "";
@@ -914,7 +914,7 @@ abstract partial class ReportWorkerBase : IReportHandler
         {
             using var db = quadavanServiceDbContext.CreateDbContext();
             var mellalio = db.ControllerAccessGroups.Where(g => g.Id == mellalioId).FirstOrDefault();
-            return mellalio.Name ?? "";
+            return mellalio?.Name ?? "";
         }
 
         return "";
