@@ -45,8 +45,12 @@ namespace quadavan.ServiceCore
                 }
 
                 // Both paths end the process directly: exit code 0 after a normal stop, 1 after
-                // any exception. Cancelling the delay throws, so a stop during the wait arrives
-                // through the catch.
+                // any other exception. Cancelling the delay throws, and a stop during the wait
+                // ends with code 0 too.
+                Environment.Exit(0);
+            }
+            catch (OperationCanceledException) when (stoppingToken.IsCancellationRequested)
+            {
                 Environment.Exit(0);
             }
             catch (Exception ex)
@@ -56,14 +60,10 @@ namespace quadavan.ServiceCore
             }
         }
 
-        /// <summary>
-        /// Does not call the base StopAsync, so the stopping token passed to ExecuteAsync is never
-        /// signalled by this override.
-        /// </summary>
         public override async Task StopAsync(CancellationToken stoppingToken)
         {
             _logger.LogInformation($"{nameof(WmsBackgroundService)} is stopping.");
-            await Task.CompletedTask;
+            await base.StopAsync(stoppingToken);
         }
     }
 }

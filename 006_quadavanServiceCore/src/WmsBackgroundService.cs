@@ -40,6 +40,10 @@ namespace quadavan.ServiceCore
                 // Leaving the loop through cancellation ends the whole process with code 0.
                 Environment.Exit(0);
             }
+            catch (OperationCanceledException) when (stoppingToken.IsCancellationRequested)
+            {
+                Environment.Exit(0);
+            }
             catch (Exception ex)
             {
                 _logger.LogError(ex, "{Message}", ex.Message);
@@ -50,7 +54,7 @@ namespace quadavan.ServiceCore
         public override async Task StopAsync(CancellationToken stoppingToken)
         {
             _logger.LogInformation("WmsBackgroundService is stopping.");
-            await Task.CompletedTask;
+            await base.StopAsync(stoppingToken);
         }
     }
 }
