@@ -78,7 +78,7 @@ namespace quadavan.ServiceCore
                     if (serviceSettings.LogServerRegistration)
                         logger.LogInformation($"Processing IsServerRegistered, currentServers {cachedValue}");
 
-                    return currentServers.Any(x => ServiceDistnHelper.GetPanelServerQueue(serverReg.ServerId) == serverReg.QueueName);
+                    return currentServers.Any(x => ServiceDistnHelper.GetPanelServerQueue(x.ServerId) == serverReg.QueueName);
                 }
             }
             return false;
@@ -99,7 +99,7 @@ namespace quadavan.ServiceCore
                     if (serviceSettings.LogServerRegistration)
                         logger.LogInformation($"Processing IsServerRegistered, currentServers {cachedValue}");
 
-                    return currentServers.Any(x => ServiceDistnHelper.GetEventServerQueue(serverReg.ServerId) == serverReg.QueueName);
+                    return currentServers.Any(x => ServiceDistnHelper.GetEventServerQueue(x.ServerId) == serverReg.QueueName);
                 }
             }
             return false;
