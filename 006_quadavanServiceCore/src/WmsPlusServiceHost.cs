@@ -89,7 +89,7 @@ namespace quadavan.ServiceCore
                     if (serviceSettings.LogServerRegistration)
                         logger.LogInformation("Processing IsServerRegistered, currentServers " + cachedValue);
 
-                    return currentServers.Any(x => ServiceDistnHelper.GetPanelServerQueue(serverReg.ServerId) == serverReg.QueueName);
+                    return currentServers.Any(x => ServiceDistnHelper.GetPanelServerQueue(x.ServerId) == serverReg.QueueName);
                 }
             }
             return false;
@@ -111,7 +111,7 @@ namespace quadavan.ServiceCore
                     if (serviceSettings.LogServerRegistration)
                         logger.LogInformation("Processing IsServerRegistered, currentServers " + cachedValue);
 
-                    return currentServers.Any(x => ServiceDistnHelper.GetEventServerQueue(serverReg.ServerId) == serverReg.QueueName);
+                    return currentServers.Any(x => ServiceDistnHelper.GetEventServerQueue(x.ServerId) == serverReg.QueueName);
                 }
             }
             return false;
