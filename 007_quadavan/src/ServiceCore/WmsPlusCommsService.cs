@@ -43,6 +43,10 @@ namespace quadavan.ServiceCore
                     await Task.Delay(TimeSpan.FromMinutes(1), stoppingToken);
                 }
             }
+            catch (OperationCanceledException) when (stoppingToken.IsCancellationRequested)
+            {
+                // Host is stopping.
+            }
             catch (Exception ex)
             {
                 _logger.LogError(ex, "{Message}", ex.Message);
