@@ -24,7 +24,17 @@ namespace quadavan.ServiceCore
 
         public void Run()
         {
-             Task.Run(async () => await _panelService.RunAsync());
+             Task.Run(async () =>
+             {
+                 try
+                 {
+                     await _panelService.RunAsync();
+                 }
+                 catch (Exception ex)
+                 {
+                     _logger.LogCritical(ex, "Panel comms service stopped with an exception.");
+                 }
+             });
         }
     }
 }
