@@ -199,9 +199,12 @@ namespace quadavan.Web.Startup
                 {
                     if (_callRate.TryGetValue(key, out var times))
                     {
-                        if (times.All(x => requestTime - x > limit.Item1))
+                        lock (times)
                         {
-                            _callRate.TryRemove(key, out _);
+                            if (times.All(x => requestTime - x > limit.Item1))
+                            {
+                                _callRate.TryRemove(key, out _);
+                            }
                         }
                     }
                 }
@@ -233,7 +236,11 @@ namespace quadavan.Web.Startup
                 // Only accepted calls are recorded. A refused call does not extend the window, so
                 // the address can make calls again once its older entries age out.
                 newTimes.Add(requestTime);
-                _callRate[remoteKey] = newTimes;
+                times2.Clear();
+                foreach (var t in newTimes)
+                {
+                    times2.Add(t);
+                }
             }
 
 
