@@ -238,17 +238,24 @@ namespace quadavan.Web.Startup
                     // service host and firmware. Each one waits for the previous to finish.
                     Task.Factory.StartNew(async () =>
                     {
-                        var serviceDistribution = IocManager.Resolve<IServiceDistribution>();
-                        await serviceDistribution.StartAsync(true);
+                        try
+                        {
+                            var serviceDistribution = IocManager.Resolve<IServiceDistribution>();
+                            await serviceDistribution.StartAsync(true);
 
-                        var eventService = IocManager.Resolve<IWmsPlusDataService>();
-                        await eventService.RunAsync();
+                            var eventService = IocManager.Resolve<IWmsPlusDataService>();
+                            await eventService.RunAsync();
 
-                        var eventHost = IocManager.Resolve<IWmsPlusServiceHost>();
-                        await eventHost.RunAsync();
+                            var eventHost = IocManager.Resolve<IWmsPlusServiceHost>();
+                            await eventHost.RunAsync();
 
-                        var firmware = IocManager.Resolve<IS3FirmwareService>();
-                        await firmware.RunAsync();
+                            var firmware = IocManager.Resolve<IS3FirmwareService>();
+                            await firmware.RunAsync();
+                        }
+                        catch (Exception ex)
+                        {
+                            Logger.Error("Embedded comms engine startup failed.", ex);
+                        }
                     });
                 }
             }

@@ -313,9 +313,16 @@ namespace quadavan.Web.Startup
                     // resolved only after the previous RunAsync has completed.
                     _ = Task.Factory.StartNew(async () =>
                     {
-                        await IocManager.Resolve<IWmsPlusDataService>().RunAsync();
-                        await IocManager.Resolve<IWmsPlusServiceHost>().RunAsync();
-                        await IocManager.Resolve<IS3FirmwareService>().RunAsync();
+                        try
+                        {
+                            await IocManager.Resolve<IWmsPlusDataService>().RunAsync();
+                            await IocManager.Resolve<IWmsPlusServiceHost>().RunAsync();
+                            await IocManager.Resolve<IS3FirmwareService>().RunAsync();
+                        }
+                        catch (Exception ex)
+                        {
+                            Logger.Error("Embedded comms engine startup failed.", ex);
+                        }
                     });
                 }
             }
