@@ -49,7 +49,8 @@ namespace quadavan.Services
 
             try
             {
-                await firmwareUpgradeHandler!.ExecuteCommandAsync(_commsConnection, _tokenSource.Token);
+                if (firmwareUpgradeHandler != null)
+                    await firmwareUpgradeHandler.ExecuteCommandAsync(_commsConnection, _tokenSource.Token);
             }
             catch (OperationCanceledException ex)
             {
