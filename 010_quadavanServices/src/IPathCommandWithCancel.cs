@@ -4,11 +4,6 @@ using quadavan.ServiceCore.Shared;
 
 namespace quadavan.Services
 {
-    public interface ICommsCommand
-    {
-        Task<ErrorCode> ExecuteCommandAsync(ICommsConnection commsConnection);
-    }
-
     /// <summary>
     /// Adds a token-taking overload, while the token-less ExecuteCommandAsync remains required.
     /// </summary>
