@@ -153,8 +153,7 @@ namespace quadavan.Services.RecallStatus
                 if (bsy)
                     await Task.Delay(2000);
                 rtn = await _commsConnection.SendPacketAsync(packet.ToArray());
-                if (rtn != null)
-                    bsy = TecomProtocol.GetResponseCode(rtn) == ResponseCode.Busy;
+                bsy = rtn != null && TecomProtocol.GetResponseCode(rtn) == ResponseCode.Busy;
             } while (bsy);
 
             // The error code comes from the last reply, or from a null reply, and is what
