@@ -117,10 +117,7 @@ internal abstract class BaseRecallStatus : IRetrieveCommand
             }
 
             response = await _commsConnection.SendPacketAsync(packet.ToArray());
-            if (response != null)
-            {
-                busy = TecomProtocol.GetResponseCode(response) == ResponseCode.Busy;
-            }
+            busy = response != null && TecomProtocol.GetResponseCode(response) == ResponseCode.Busy;
         }
         while (busy);
 
