@@ -56,9 +56,8 @@ namespace quadavan.Services.RecallStatus
                 await EventServiceClient.RaiseEventAsync(ev, false);
             }
             await RaiseRequestingEventAsync(EventCode.RecallCompleted);
-            // Returns Success even when the earlier sends failed. `_returnErrorCode` is not used
-            // here.
-            return ErrorCode.Success;
+            // Returns the error code stored by the earlier sends (`_returnErrorCode`).
+            return _returnErrorCode;
         }
 
         protected override async Task ProcessRecallResponse(byte[] response)

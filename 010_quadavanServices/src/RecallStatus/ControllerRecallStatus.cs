@@ -27,7 +27,7 @@ internal class ControllerRecallStatus : BaseRecallStatus
 
     /// <summary>
     /// Always asks only for record 16, whatever range the message named. It then reads the panel
-    /// name and reports Success whatever the replies held.
+    /// name and returns the error code stored by the sends.
     /// </summary>
     public override async Task<ErrorCode> ExecuteCommandAsync()
     {
@@ -63,7 +63,7 @@ internal class ControllerRecallStatus : BaseRecallStatus
 
         // Raise Requested Recall Status event
         await RaiseRequestingEventAsync(EventCode.RequestedRecallStatus);
-        return ErrorCode.Success;
+        return _returnErrorCode;
     }
 
     protected override async Task ProcessRecallResponse(byte[] response)
