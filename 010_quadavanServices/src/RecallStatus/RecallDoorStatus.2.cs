@@ -137,6 +137,7 @@ namespace quadavan.Services.RecallStatus
             // set again for every new message.
             _startRecordNo = UidHelper.GetDeviceNumber(_msg.StartUid);
             _doorLiftType = UidHelper.GetDeviceType(_msg.StartUid);
+            _dgpNo = 16;
             _statusLength = (_doorLiftType == DeviceType.ReaderLift ||
                 _doorLiftType == DeviceType.ReaderTerminal) ? 2 : 6;
         }
@@ -323,8 +324,8 @@ namespace quadavan.Services.RecallStatus
 
                         // DCP Input Alarm
                         dcpEvents.Add(TcUtility.IsBitSet(eventFlag, 8 + alarmNo - 1) ?
-                            EventCode.DcpInputSecure :
-                            EventCode.DcpInputActive);
+                            EventCode.DcpInputActive :
+                            EventCode.DcpInputSecure);
 
                         // Template Status
                         dcpEvents.Add(TcUtility.IsBitSet(eventFlag, 16 + alarmNo - 1) ?

@@ -154,7 +154,7 @@ class RecallDoorStatus : BaseRecallStatus
 
     protected override void AddRecordNumber(List<byte> payload, int doorNo)
     {
-        // Door types keep whatever _dgpNo was last set, initially 16.
+        // Door types keep _dgpNo at 16, as SetParameterAsync sets it for each message.
         if (!TcUtility.IsRasRange(doorNo) && _doorLiftType != DeviceType.Door
             && _doorLiftType != DeviceType.IntegratedDoor)
             _dgpNo = NacHelper.GetDgpNumberForNac(doorNo, _msg.StartUid);
@@ -169,6 +169,7 @@ class RecallDoorStatus : BaseRecallStatus
         await base.SetParameterAsync(msg);
         _startRecordNo = UidHelper.GetDeviceNumber(_msg.StartUid);
         _doorLiftType = UidHelper.GetDeviceType(_msg.StartUid);
+        _dgpNo = 16;
         _statusLength = _doorLiftType == DeviceType.Lift || _doorLiftType == DeviceType.IntegratedLift ? 2 : 6;
     }
 
