@@ -194,8 +194,10 @@ class RecallDoorStatus : BaseRecallStatus
                 TcUtility.IsBitSet(statusData, 6) ? EventCode.PanelDoorNoisy : EventCode.PanelDoorNotNoisy
             };
 
-            Int32 doorFlags = (int)TcUtility.GetUInt32(response, index);
-            eventCodes.Add(TcUtility.IsBitSet(doorFlags, 0) ? EventCode.InputDisabled : EventCode.InputNotDisabled);
+            bool isLiftStatus = _doorLiftType == DeviceType.Lift || _doorLiftType == DeviceType.IntegratedLift;
+            Int32 doorFlags = isLiftStatus ? 0 : (int)TcUtility.GetUInt32(response, index);
+            if (!isLiftStatus)
+                eventCodes.Add(TcUtility.IsBitSet(doorFlags, 0) ? EventCode.InputDisabled : EventCode.InputNotDisabled);
 
             if (_doorLiftType == DeviceType.Lift || _doorLiftType == DeviceType.IntegratedLift)
             {
