@@ -5,7 +5,7 @@ using static quadavan.ServiceCore.Shared.TcUtility;
 
 namespace quadavan.Services.RetrieveConfig;
 
-[Config(DeviceType.Zone)]
+[Config(DeviceType.Automation)]
 internal class RetrieveAutomationConfig : RetrieveCommonConfig
 {
     public RetrieveAutomationConfig(ICommsConnection commsConnection)
