@@ -465,10 +465,7 @@ namespace quadavan.Services.RetrieveConfig
                 }
 
                 response = await _commsConnection.SendPacketAsync(packet.ToArray());
-                if (response != null)
-                {
-                    busy = TecomProtocol.GetResponseCode(response) == ResponseCode.Busy;
-                }
+                busy = response != null && TecomProtocol.GetResponseCode(response) == ResponseCode.Busy;
             }
             while (busy);
 

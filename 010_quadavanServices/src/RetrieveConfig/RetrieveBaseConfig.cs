@@ -432,8 +432,8 @@ internal abstract class RetrieveBaseConfig
 
         bool isBusy = false;
         byte[] response = null;
-        // There is no retry limit. A null reply leaves isBusy unchanged, so a null that follows a
-        // Busy reply is retried as well.
+        // There is no retry limit while the panel answers Busy. A null reply ends the loop and is
+        // returned.
         do
         {
             if (isBusy)
@@ -442,10 +442,7 @@ internal abstract class RetrieveBaseConfig
             }
 
             response = await _commsConnection.SendPacketAsync(packet.ToArray());
-            if (response is not null)
-            {
-                isBusy = GalbevexProtocol.GetResponseCode(response) == ResponseCode.Busy;
-            }
+            isBusy = response is not null && GalbevexProtocol.GetResponseCode(response) == ResponseCode.Busy;
 
         } while (isBusy);
 

@@ -373,11 +373,11 @@ namespace quadavan.Services.SendConfig
                     await Task.Delay(GetBusyDelayTime());
                 }
                 response = await _commsConnection.SendPacketAsync(packet.ToArray());
+                // A null response (no reply) ends the loop, and ConvertResponseToErrorCode
+                // then reports a timeout.
+                busy = response != null && TecomProtocol.GetResponseCode(response) == ResponseCode.Busy;
                 if (response != null)
                 {
-                    // A null response (no reply) ends the loop, and ConvertResponseToErrorCode
-                    // then reports a timeout.
-                    busy = TecomProtocol.GetResponseCode(response) == ResponseCode.Busy;
                     // Nak_BadPingAck raises the failed-command event here, and the response still
                     // goes on to be converted into an error code.
                     if (TecomProtocol.GetResponseCode(response) == ResponseCode.Nak_BadPingAck)

@@ -412,9 +412,9 @@ namespace quadavan.Services.SendConfig
                     await Task.Delay(GetBusyDelayTime());
                 }
                 response = await _commsConnection.SendPacketAsync(packet.ToArray());
+                busy = response != null && GalbevexProtocol.GetResponseCode(response) == ResponseCode.Busy;
                 if (response != null)
                 {
-                    busy = GalbevexProtocol.GetResponseCode(response) == ResponseCode.Busy;
                     if (GalbevexProtocol.GetResponseCode(response) == ResponseCode.Fail)
                     {
                         // A Fail response raises the failure event but is still returned, so the
