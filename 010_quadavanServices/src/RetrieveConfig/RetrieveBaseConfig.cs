@@ -351,7 +351,7 @@ internal abstract class RetrieveBaseConfig
         // false sorts before true, so a config with the exact SubType is chosen ahead of one with
         // a null SubType.
         var config = await _dbContext.DeviceConfigs.OrderBy(item => item.SubType != subType)
-                        .FirstOrDefaultAsync(item => item.DeviceId == entity.Id && (item.SubType == null || item.SubType == subType) && item.IsDeleted);
+                        .FirstOrDefaultAsync(item => item.DeviceId == entity.Id && (item.SubType == null || item.SubType == subType) && !item.IsDeleted);
 
         if (config is null)
         {
