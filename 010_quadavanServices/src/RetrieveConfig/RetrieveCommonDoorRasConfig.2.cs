@@ -43,8 +43,7 @@ namespace quadavan.Services.RetrieveConfig
                     doorStart = 8;
 
                 // The node at address 16 limits how many doors the group holds; its model lowers
-                // doorEnd to 4 or 2. doorStart is not lowered, so a start above that end leaves a
-                // reversed range.
+                // doorEnd to at most 4 or 2, and doorStart is lowered to no more than that end.
                 var model = _dbContext.Devices.Where(x => x.Address == 16 && x.ParentId == _controllerData.Id && x.IsDeleted == false)
                     .Select(x => x.Model).FirstOrDefault();
 
@@ -54,14 +53,19 @@ namespace quadavan.Services.RetrieveConfig
                     {
                         case DgpModel.TS2020RdrV8Ext:
                         case DgpModel.RM500V8:
-                            doorEnd = 4;
+                            if (doorEnd > 4)
+                                doorEnd = 4;
                             break;
 
                         case DgpModel.RM700V8:
                         case DgpModel.RM900V8:
-                            doorEnd = 2;
+                            if (doorEnd > 2)
+                                doorEnd = 2;
                             break;
                     }
+
+                    if (doorStart > doorEnd)
+                        doorStart = doorEnd;
                 }
 
                 // NAC only need to retrieve Door/Lift
