@@ -497,11 +497,11 @@ namespace quadavan.Services.RetrieveConfig
             ErrorCode erc = ErrorCode.NoError;
 
             // All four interface types are requested regardless of earlier results. The returned
-            // code is the result of the Wi-Fi request alone.
-            erc = await RetrieveDiscoveryInterfaceAsync((byte)i, (byte)SubHeader.DiscoveryEthernetCommsHardwareInterfaceSettingsData);
-            erc = await RetrieveDiscoveryInterfaceAsync((byte)i, (byte)SubHeader.DiscoverySerialCommsHardwareInterfaceSettingsData);
-            erc = await RetrieveDiscoveryInterfaceAsync((byte)i, (byte)SubHeader.Discovery4GCommsHardwareInterfaceSettingsData);
-            erc = await RetrieveDiscoveryInterfaceAsync((byte)i, (byte)SubHeader.DiscoveryWifiCommsHardwareInterfaceSettingsData);
+            // code reports a failure if any of the requests failed.
+            if (await RetrieveDiscoveryInterfaceAsync((byte)i, (byte)SubHeader.DiscoveryEthernetCommsHardwareInterfaceSettingsData) != ErrorCode.NoError) erc = ErrorCode.RetrieveConfigurationFailed;
+            if (await RetrieveDiscoveryInterfaceAsync((byte)i, (byte)SubHeader.DiscoverySerialCommsHardwareInterfaceSettingsData) != ErrorCode.NoError) erc = ErrorCode.RetrieveConfigurationFailed;
+            if (await RetrieveDiscoveryInterfaceAsync((byte)i, (byte)SubHeader.Discovery4GCommsHardwareInterfaceSettingsData) != ErrorCode.NoError) erc = ErrorCode.RetrieveConfigurationFailed;
+            if (await RetrieveDiscoveryInterfaceAsync((byte)i, (byte)SubHeader.DiscoveryWifiCommsHardwareInterfaceSettingsData) != ErrorCode.NoError) erc = ErrorCode.RetrieveConfigurationFailed;
 
             return erc;
         }

@@ -470,12 +470,13 @@ namespace quadavan.Services.RetrieveConfig
 
 		async Task<ErrorCode> RetrieveDiscoveryUsbInterfaces(int i)
 		{
-			// Errors from the first three requests are not checked. Only the WiFi result is
-			// returned.
-			await RetrieveDiscoveryInterfaceAsync((byte)i, (byte)SubHeader.EthernetInterfaceType2);
-			await RetrieveDiscoveryInterfaceAsync((byte)i, (byte)SubHeader.SerialInterfaceType);
-			await RetrieveDiscoveryInterfaceAsync((byte)i, (byte)SubHeader._4GInterfaceType);
-			return await RetrieveDiscoveryInterfaceAsync((byte)i, (byte)SubHeader.WiFiInterfaceType2);
+			// All four are requested; a failure of any of them is returned.
+			var erc = ErrorCode.NoError;
+			if (await RetrieveDiscoveryInterfaceAsync((byte)i, (byte)SubHeader.EthernetInterfaceType2) != ErrorCode.NoError) erc = ErrorCode.RetrieveConfigurationFailed;
+			if (await RetrieveDiscoveryInterfaceAsync((byte)i, (byte)SubHeader.SerialInterfaceType) != ErrorCode.NoError) erc = ErrorCode.RetrieveConfigurationFailed;
+			if (await RetrieveDiscoveryInterfaceAsync((byte)i, (byte)SubHeader._4GInterfaceType) != ErrorCode.NoError) erc = ErrorCode.RetrieveConfigurationFailed;
+			if (await RetrieveDiscoveryInterfaceAsync((byte)i, (byte)SubHeader.WiFiInterfaceType2) != ErrorCode.NoError) erc = ErrorCode.RetrieveConfigurationFailed;
+			return erc;
 		}
 
 		async Task<ErrorCode> RetrieveDiscoveryInterfaceAsync(byte location, byte interfaceType)
