@@ -171,13 +171,13 @@ namespace quadavan.Services.RetrieveConfig
 
         private string DecodeCommsPathEncryptionSettingPacket(byte[] packet, SubHeader subType)
         {
-            // This packet is read from offset 1, unlike the others, so the device byte here is at
-            // offset 2.
+            // Byte 1 holds the data length, so the encryption type, the last byte, sits at index
+            // length + 1.
             int offset = 1;
 
             int index = TcUtility.GetByte(packet, ref offset, 0) + 1;
 
-            byte encryptionType = TcUtility.GetByte(packet, ref offset, 0);
+            byte encryptionType = TcUtility.GetByte(packet, index, 0);
 
             // Only updates existing encryption data; since it is cleared per device before
             // decoding, nothing changes unless it was set elsewhere.
