@@ -179,10 +179,9 @@ namespace quadavan.Services.RetrieveConfig
 
             byte encryptionType = TcUtility.GetByte(packet, index, 0);
 
-            // Only updates existing encryption data; since it is cleared per device before
-            // decoding, nothing changes unless it was set elsewhere.
-            if (_commsPathGroupData.EncryptionData is not null &&
-                _commsPathGroupData.EncryptionData.EncryptionType != encryptionType)
+            // Encryption data is created when absent, then updated.
+            _commsPathGroupData.EncryptionData ??= new CommsPathEncryptionData() { SubType = (byte)subType };
+            if (_commsPathGroupData.EncryptionData.EncryptionType != encryptionType)
             {
                 _commsPathGroupData.EncryptionData.EncryptionType = encryptionType;
                 //you need to update again key manually

@@ -139,7 +139,11 @@ namespace quadavan.Services.RetrieveConfig
             offset = NumberOfItems + 1;
             byte encryption = TcUtility.GetByte(packet, ref offset);
 
-            // Only existing encryption data is updated; a type of 0 also clears the key.
+            // Encryption data is created when absent, then updated; a type of 0 also clears the key.
+            if (_commsPathGroupData.EncryptionData == null)
+            {
+                _commsPathGroupData.EncryptionData = new() { SubType = (byte)subType };
+            }
             if (_commsPathGroupData.EncryptionData != null)
             {
                 if (_commsPathGroupData.EncryptionData.EncryptionType != encryption)
