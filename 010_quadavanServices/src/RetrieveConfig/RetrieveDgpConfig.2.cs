@@ -142,7 +142,7 @@ namespace quadavan.Services.RetrieveConfig
                             // When no V8 controller or Dgp232 sits at the next address, this NAC
                             // unit also owns the next block, so eight door numbers are cleared.
                             // For address 1 that is doors 17 to 24 instead of 17 to 20.
-                            if (this._dbContext.Devices.FirstOrDefault<Device>((x => x.Address == device.Address + (int?) 1 && (x.Type == DeviceType.ControllerV8 || x.Type == DeviceType.ControllerV8Serial || x.Type == DeviceType.Dgp232))) == null)
+                            if (this._dbContext.Devices.FirstOrDefault<Device>((x => x.ParentId == device.ParentId && x.Address == device.Address + (int?) 1 && (x.Type == DeviceType.ControllerV8 || x.Type == DeviceType.ControllerV8Serial || x.Type == DeviceType.Dgp232))) == null)
                                 num2 = 8;
                             for (int doorNo = num1; doorNo < num1 + num2; ++doorNo)
                             {
@@ -225,28 +225,31 @@ namespace quadavan.Services.RetrieveConfig
                     // its mismatch has already been raised as an event.
                     if (dgpConfig.MismatchTypeDetected)
                         continue;
-                    // Models not listed here have no further options to fetch. Each fetch
-                    // overwrites errorCode, so only the last result decides the save event below.
+                    // Models not listed here have no further options to fetch. The first
+                    // failure is kept in errorCode and decides the save event below.
+                    ErrorCode optionCode = ErrorCode.Success;
                     switch ((DgpModel) dgpConfig.Model)
                     {
                         case DgpModel.StdEth:
                         case DgpModel.StdRS232:
-                            errorCode = await this.RetrieveStdDgpOptions(dgpConfig);
+                            optionCode = await this.RetrieveStdDgpOptions(dgpConfig);
                             break;
                         case DgpModel.NacEth:
                         case DgpModel.NacMdm:
                         case DgpModel.NacRS485:
-                            errorCode = await this.RetrieveAllNacOptions(dgpConfig);
+                            optionCode = await this.RetrieveAllNacOptions(dgpConfig);
                             break;
                         case DgpModel.V8Eth:
                         case DgpModel.V8RS485:
                         case DgpModel.V8Mdm:
-                            errorCode = await this.RetrieveV8ControllerOptions(dgpConfig);
+                            optionCode = await this.RetrieveV8ControllerOptions(dgpConfig);
                             break;
                     }
+                    if (errorCode == ErrorCode.Success)
+                        errorCode = optionCode;
                 }
             }
-            // The save-to-flash event is raised only when the final step succeeded.
+            // The save-to-flash event is raised only when every step succeeded.
             if (errorCode == ErrorCode.Success)
                 await this.RaiseRetrievingEventAsync(EventCode.SAVE_PROV_TO_FLASH, (object) null);
             return errorCode;

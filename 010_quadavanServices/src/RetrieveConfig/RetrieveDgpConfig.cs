@@ -272,9 +272,8 @@ namespace quadavan.Services.RetrieveConfig
             else
             {
                 error = await base.ExecuteCommandAsync();
-                // _retrievedDgps was filled by DecodePacket during the base retrieval. Each call
-                // below overwrites error, so the value returned is the result of the last options
-                // retrieval that ran.
+                // _retrievedDgps was filled by DecodePacket during the base retrieval. The first
+                // failure is kept in error and is the value returned.
                 foreach (DgpConfig dgpConfig in _retrievedDgps)
                 {
                     //Skip if DGP type mismatched
@@ -284,6 +283,7 @@ namespace quadavan.Services.RetrieveConfig
                         // stored type and the panel's type disagree, so options are not fetched.
                         continue;
                     }
+                    ErrorCode optionError = ErrorCode.Success;
                     switch ((DgpModel)dgpConfig.Model)
                     {
                         case DgpModel.DGP_LSA:
@@ -297,19 +297,21 @@ namespace quadavan.Services.RetrieveConfig
                         case DgpModel.DGP_MODEL_DGP32V8:
                         case DgpModel.DGP_MODEL_DGPM32PROV8:
                         case DgpModel.DGPV2_MODEL_16D16L:
-                            error = await RetrieveV8ControllerOptions(dgpConfig);
+                            optionError = await RetrieveV8ControllerOptions(dgpConfig);
                             break;
                         case DgpModel.DGP_MODEL_DGP32:
                         case DgpModel.DGP_MODEL_DGP32H:
                         case DgpModel.DGP_MODEL_DGP32HV2:
-                            error = await RetrieveStdDgpOptions(dgpConfig);
+                            optionError = await RetrieveStdDgpOptions(dgpConfig);
                             break;
                         case DgpModel.DGP_MODEL_NAC:
                         case DgpModel.DGPV2_MODEL_NAC:
                         case DgpModel.DGPV3_MODEL_NAC:
-                            error = await RetrieveAllNacOptions(dgpConfig);
+                            optionError = await RetrieveAllNacOptions(dgpConfig);
                             break;
                     }
+                    if (error == ErrorCode.Success)
+                        error = optionError;
                 }
             }
             if (error == ErrorCode.Success)
