@@ -180,6 +180,7 @@ namespace quadavan.Services.RetrieveConfig
                                     int doorIncr = 4;
 
                                     Device ctlrNacDgp = _dbContext.Devices.FirstOrDefault(x => x.Address == dev.Address + 1
+                                    && x.ParentId == dev.ParentId
                                     && (x.Type == DeviceType.NetworkDgpV8Config ||
                                     x.Type == DeviceType.NetworkDgpV8ProConfig ||
                                     x.Type == DeviceType.DgpHConfig ||
