@@ -70,10 +70,15 @@ namespace quadavan.Services.RetrieveConfig
             }
             while (erc == ErrorCode.AreaCommandInProgress);
 
-            erc = await base.ExecuteCommandAsync();
-            // Unregistering happens only after the base call returns. If the base call throws, the
-            // key stays registered.
-            await PanelCommsServiceClient.UnregisterRetrieveInProgress(_inProgressKey);
+            try
+            {
+                erc = await base.ExecuteCommandAsync();
+            }
+            finally
+            {
+                // Unregistering happens once the base call ends, whether it returns or throws.
+                await PanelCommsServiceClient.UnregisterRetrieveInProgress(_inProgressKey);
+            }
 
             return erc;
         }
