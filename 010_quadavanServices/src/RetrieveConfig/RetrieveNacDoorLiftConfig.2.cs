@@ -21,6 +21,7 @@ internal class RetrieveNacDoorLiftConfig : RetrieveSubHeaderDeviceConfig
     private List<string> _retrievedDoorsLifts;
     private NacDoorGroupedData _doorOptions;
     private NacLiftGroupedData _liftOptions;
+    private Dictionary<string, NacDoorAccessOptionsData> _accessOptionsByUid;
 
     public RetrieveNacDoorLiftConfig(ICommsConnection commsConnection) :
         base(commsConnection, true)
@@ -30,6 +31,7 @@ internal class RetrieveNacDoorLiftConfig : RetrieveSubHeaderDeviceConfig
         _retrievedDoorsLifts = new List<string>();
         _doorOptions = new NacDoorGroupedData();
         _liftOptions = new NacLiftGroupedData();
+        _accessOptionsByUid = new Dictionary<string, NacDoorAccessOptionsData>();
         RetrieveEventFlagTrigger = true;
     }
 
@@ -44,11 +46,15 @@ internal class RetrieveNacDoorLiftConfig : RetrieveSubHeaderDeviceConfig
         var offset = 4;
         var liftDeviceTypeData = TcUtility.GetByte(packet, ref offset);
         // A byte value of 1 at offset 4 marks the record as a lift. Lifts never fetch door event
-        // flag triggers, so that retrieval is switched off here.
+        // flag triggers, so that retrieval is switched off here and back on for other records.
         if (liftDeviceTypeData == 1)
         {
             deviceType = DeviceType.Lift;
             RetrieveEventFlagTrigger = false;
+        }
+        else
+        {
+            RetrieveEventFlagTrigger = true;
         }
 
         return deviceType;
@@ -85,6 +91,7 @@ internal class RetrieveNacDoorLiftConfig : RetrieveSubHeaderDeviceConfig
         // read in this pass.
         _retrievedDoorsLifts.Add(GetDeviceUid(deviceType, recordNo));
         await base.StoreRecord(packet, recordNo);
+        _accessOptionsByUid[GetDeviceUid(deviceType, recordNo)] = _doorOptions.AccessOptionsData;
     }
 
     protected override string DecodePacket(byte[] packet)
@@ -132,6 +139,7 @@ internal class RetrieveNacDoorLiftConfig : RetrieveSubHeaderDeviceConfig
     {
         // Cleared so UIDs from an earlier run are not processed again.
         _retrievedDoorsLifts.Clear();
+        _accessOptionsByUid.Clear();
         var result = await base.ExecuteCommandAsync();
         if (result == ErrorCode.NoError)
         {
@@ -156,7 +164,7 @@ internal class RetrieveNacDoorLiftConfig : RetrieveSubHeaderDeviceConfig
                 {
                     // Lifts reuse the access options decoded from the default options packet, so
                     // they are copied into the lift group before any lift handler serialises it.
-                    _liftOptions.AccessOptionsData = _doorOptions.AccessOptionsData;
+                    _liftOptions.AccessOptionsData = _accessOptionsByUid[doorLift];
                     await RetrieveLiftGeneralData(doorLift);
                     await RetrieveLiftHLLOptionsData(doorLift);
                     await RetrieveLiftOverrideData(doorLift);
@@ -164,10 +172,13 @@ internal class RetrieveNacDoorLiftConfig : RetrieveSubHeaderDeviceConfig
                     await RetrieveNacLiftFloorOutputMappingData(doorLift);
                 }
 
-                // Only the reader result is kept per device. A failure on one device is
-                // overwritten by the result for the next one, and the final device decides the
-                // return value.
-                result = await RetrieveReaders(doorLift);
+                // The reader result is kept only while no earlier failure has been recorded, so
+                // the first failure decides the return value.
+                var readerResult = await RetrieveReaders(doorLift);
+                if (result == ErrorCode.NoError)
+                {
+                    result = readerResult;
+                }
             }
         }
 
