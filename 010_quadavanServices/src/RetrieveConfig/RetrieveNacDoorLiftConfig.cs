@@ -20,10 +20,11 @@ namespace quadavan.Services.RetrieveConfig
 
         /// <summary>
         /// One grouped object is shared by all sub-section handlers, so each adds its part to the
-        /// same JSON. It is reused for every record, so later records overwrite earlier sections.
+        /// same JSON. It is replaced for every device before that device's sections are fetched.
         /// </summary>
         NacDoorGroupedData _doorOptions;
         NacLiftGroupedData _liftOptions;
+        Dictionary<string, NacDoorAccessOptionsData> _accessOptionsByUid;
         public RetrieveNacDoorLiftConfig(ICommsConnection commsConnection) :
             base(commsConnection, true)
         {
@@ -32,8 +33,8 @@ namespace quadavan.Services.RetrieveConfig
             _retrievedDoorsLifts = new List<string>();
             _doorOptions = new NacDoorGroupedData();
             _liftOptions = new NacLiftGroupedData();
-            // Only the constructor sets this to true. Once a lift record is decoded it stays false
-            // for the rest of this instance.
+            _accessOptionsByUid = new Dictionary<string, NacDoorAccessOptionsData>();
+            // A lift record sets this to false and any other record back to true.
             RetrieveEventFlagTrigger = true;
         }
 
@@ -53,6 +54,10 @@ namespace quadavan.Services.RetrieveConfig
             {
                 deviceType = DeviceType.LIFT;
                 RetrieveEventFlagTrigger = false;
+            }
+            else
+            {
+                RetrieveEventFlagTrigger = true;
             }
             return deviceType;
         }
@@ -88,6 +93,7 @@ namespace quadavan.Services.RetrieveConfig
             // ExecuteCommandAsync covers this device.
             _retrievedDoorsLifts.Add(GetDeviceUid(deviceType, recordNo));
             await base.StoreRecord(packet, recordNo);
+            _accessOptionsByUid[GetDeviceUid(deviceType, recordNo)] = _doorOptions.AccessOptionsData;
         }
 
         protected override string DecodePacket(byte[] packet)
@@ -137,14 +143,17 @@ namespace quadavan.Services.RetrieveConfig
             // Cleared so that a reused instance does not fetch sub-data for devices from an
             // earlier run.
             _retrievedDoorsLifts.Clear();
+            _accessOptionsByUid.Clear();
             var errorCode = await base.ExecuteCommandAsync();
             if (errorCode == ErrorCode.SUCCESS)
             {
                 foreach (var retrievedDoorUid in _retrievedDoorsLifts)
                 {
                     var deviceType = UidHelper.GetDeviceType(retrievedDoorUid);
-                    // Event flag data is fetched only while the last step succeeded. At this point
-                    // errorCode holds the previous device's readers result.
+                    _accessOptionsByUid.TryGetValue(retrievedDoorUid, out var accessOptionsData);
+                    _doorOptions = new NacDoorGroupedData { AccessOptionsData = accessOptionsData };
+                    // Event flag data is fetched only while no step has failed. At this point
+                    // errorCode holds the first failure, if any.
                     if (deviceType == DeviceType.DOOR && errorCode == ErrorCode.SUCCESS)
                     {
                         errorCode = await RetrieveDoorEventFlagTriggerData();
@@ -159,9 +168,9 @@ namespace quadavan.Services.RetrieveConfig
                     }
                     else
                     {
-                        // Lifts reuse the access options section that decoding wrote into the
-                        // shared door group.
-                        _liftOptions.AccessOptionsData = _doorOptions.AccessOptionsData;
+                        // Lifts take the access options section that decoding stored for this
+                        // record.
+                        _liftOptions = new NacLiftGroupedData { AccessOptionsData = accessOptionsData };
                         await RetrieveLiftGeneralData(retrievedDoorUid);
                         await RetrieveLiftHLLOptionsData(retrievedDoorUid);
                         await RetrieveLiftOverrideData(retrievedDoorUid);
@@ -169,9 +178,13 @@ namespace quadavan.Services.RetrieveConfig
                         await RetrieveNacLiftFloorOutputMappingData(retrievedDoorUid);
                     }
 
-                    // Readers are fetched for doors and lifts alike. The last device's readers
-                    // result becomes the method's result.
-                    errorCode = await RetrieveReaders(retrievedDoorUid);
+                    // Readers are fetched for doors and lifts alike. Their result is kept only while
+                    // no earlier step has failed, so the first failure is returned.
+                    var readersResult = await RetrieveReaders(retrievedDoorUid);
+                    if (errorCode == ErrorCode.SUCCESS)
+                    {
+                        errorCode = readersResult;
+                    }
                 }
             }
             return errorCode;
