@@ -358,7 +358,11 @@ namespace quadavan.Services.RetrieveConfig
                     EndUid = deviceUid,
                 });
 
-                await cmdHandler.ExecuteCommandAsync();
+                ErrorCode eCommsResult = await cmdHandler.ExecuteCommandAsync();
+                if (eCommsResult != ErrorCode.NoError)
+                {
+                    throw new Exception($"{eCommsResult}");
+                }
 
                 // CommonSettings from the comm-path command becomes the filter and test-call data
                 // when the older protocol is used.

@@ -262,7 +262,11 @@ class RetrieveUltraSyncOptionsConfig : RetrieveCommonSingleConfig, IRetrieveComm
             retrieveCommsPathConfig.SetUltraSyncPath();
             string uid = UidHelper.BuildDeviceUid(DeviceType.Path, _controllerData.Id, uploadPathNo);
             await retrieveCommsPathConfig.SetParameterAsync(new RetrieveDeviceMsg { StartUid = uid, EndUid = uid });
-            await retrieveCommsPathConfig.ExecuteCommandAsync();
+            var pathResult = await retrieveCommsPathConfig.ExecuteCommandAsync();
+            if (pathResult != ErrorCode.NoError)
+            {
+                throw new Exception($"{pathResult}");
+            }
             // Each call replaces the previous value, so when both paths are enabled, the radio
             // path's settings remain.
             _ultraSyncOptionsData.FilterAndTestCallData = retrieveCommsPathConfig.CommonSettings;
