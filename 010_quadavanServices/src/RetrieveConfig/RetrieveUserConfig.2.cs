@@ -284,16 +284,21 @@ namespace quadavan.Services.RetrieveConfig
 
             // A card conflict stops the whole update: the credential, PINs and user number are
             // left unsaved and -1 is returned.
+            var cardChanged = credential.RawData != userInfo.RawCardData;
+            credential.RawData = userInfo.RawCardData;
             if (await ValidateCard(credential, userInfo))
             {
                 await ValidatePinCode(userInfo, credential.Id);
                 // A changed card can belong to a different format, so its credential group is
                 // resolved again; an unchanged card only needs its existing group linked to this
                 // controller.
-                if (credential.RawData != userInfo.RawCardData)
+                if (cardChanged)
                 {
-                    credential.RawData = userInfo.RawCardData;
-                    await CheckAndCreateCredentialGroupAsync(context, userInfo);
+                    var credGrpId = await CheckAndCreateCredentialGroupAsync(context, userInfo);
+                    if (credGrpId > 0)
+                    {
+                        credential.CredentialGroupId = credGrpId;
+                    }
                 }
                 else
                 {
@@ -753,11 +758,11 @@ namespace quadavan.Services.RetrieveConfig
                 }
 
                 // Access groups are resolved after the credential is saved. New cardholders are
-                // mapped by credentialId, which holds the saved row count from the calls above.
+                // mapped by the panel user number, which is the cardholder id.
                 int mellalioId = CheckAndCreateMELLALIO(userInfo);
                 if (cardholder == null)
                 {
-                    await AssignUserMELLALIO(context, mellalioId, credentialId, false);
+                    await AssignUserMELLALIO(context, mellalioId, userInfo.UserNumber, false);
                 }
                 else
                 {
@@ -905,9 +910,11 @@ namespace quadavan.Services.RetrieveConfig
                 {
                     int matchType = userInfo.CardInfo != null ? userInfo.CardInfo.Technology : (int)CardTechnology.NotDefined;
                     var cardBitLength = userInfo.CardInfo != null ? userInfo.CardInfo.BitLength : 0;
-                    // Groups are matched by technology alone; ordering by IsDeleted prefers a live
-                    // group over a deleted one.
-                    var credgrp = await context.CredentialGroups.Where(credgrp => credgrp.Technology == matchType).
+                    // Groups are matched by technology, and also by bit length for 26, 27 and 32
+                    // bits; ordering by IsDeleted prefers a live group over a deleted one.
+                    var matchBitLength = IsNoParityBitLength(cardBitLength);
+                    var credgrp = await context.CredentialGroups.Where(credgrp => credgrp.Technology == matchType &&
+                        (!matchBitLength || credgrp.BitLength == cardBitLength)).
                         OrderBy(credgrp => credgrp.IsDeleted).FirstOrDefaultAsync();
                     credGroupId = credgrp != null ? credgrp.Id : 0;
                     if (credGroupId == 0)
