@@ -346,7 +346,11 @@ namespace quadavan.Services.RetrieveConfig
             if (credential.RawData != userInfo.RawCardData)
             {
                 credential.RawData = userInfo.RawCardData;
-                await CheckAndCreateCredentialGroupAsync(context, userInfo);
+                var credGrpId = await CheckAndCreateCredentialGroupAsync(context, userInfo);
+                if (credGrpId > 0)
+                {
+                    credential.CredentialGroupId = credGrpId;
+                }
             }
             else
             {
@@ -848,8 +852,8 @@ namespace quadavan.Services.RetrieveConfig
         {
             int builtUserId = 0;
             CardHolder entity = null;
-            var credentialTask = _dbContext.Credentials.Where(x => x.RawData == userInfo.RawCardData).ToListAsync();
-            var userNoTask = _dbContext.UserNumbers.Where(x => x.UserNo == userInfo.UserNumber && x.ControllerId == _controllerData.Id).ToListAsync();
+            var credentialTask = Task.FromResult(await _dbContext.Credentials.Where(x => x.RawData == userInfo.RawCardData).ToListAsync());
+            var userNoTask = Task.FromResult(await _dbContext.UserNumbers.Where(x => x.UserNo == userInfo.UserNumber && x.ControllerId == _controllerData.Id).ToListAsync());
             await Task.WhenAll(credentialTask, userNoTask);
 
             var userNumber = userNoTask.Result.FirstOrDefault(x => x.UserNo == userInfo.UserNumber);
@@ -909,7 +913,8 @@ namespace quadavan.Services.RetrieveConfig
             entity.LastName = userInfo.LastName;
             entity.FirstName = userInfo.FirstName;
             entity.PanelUserName = userInfo.PanelUserName;
-            entity.UAGId = 0;
+            if (entity.UAGId == null)
+                entity.UAGId = 0;
             entity.TenantId = _controllerData.TenantId;
             var trans = DistributionDataProvider.Instance.GetUserEventTranslation(_controllerData.TenantId);
             if (trans != null)
