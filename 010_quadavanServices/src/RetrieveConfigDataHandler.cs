@@ -168,9 +168,13 @@ namespace quadavan.Services
                     }
                     catch (Exception ex)
                     {
-                        // Any exception ends the run. The error code keeps its last value, so the
-                        // end event reports completion if the last request succeeded.
+                        // Any exception ends the run. Apart from cancellation, it is reported as a
+                        // failed run.
                         moreToDo = false;
+                        if (ex is not OperationCanceledException)
+                        {
+                            erc = ErrorCode.FailedToProcessRequest;
+                        }
                         _logger.LogWarning("Failed to ProcessRetrieveOrRecallData " + ex.Message, null);
                     }
                 }
