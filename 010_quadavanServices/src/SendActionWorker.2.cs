@@ -79,11 +79,15 @@ internal class SendActionWorker :TaskWorkerBase, IWorkerTask
                                   _updateAllDeviceStatusSavedCmds.TryAdd(controllerId, new List<RequestQueue>(){req});
                               }
                            }
+                           if (cmdReq.Actions.Any(x => x.ControlCommand != ControlCommand.ReadStatus))
+                           {
+                              erc = ErrorCode.DeviceOffline;
+                           }
                          }
                      }
 
-                     // erc is never reassigned in this method, so it stays Ok and every fetched
-                     // row is removed.
+                     // erc becomes DeviceOffline when a non-status command hit an offline
+                     // controller; that row is kept for a later run.
                      if (erc != ErrorCode.DeviceOffline)
                      {
                         //do not remove record if only device offline
@@ -93,7 +97,8 @@ internal class SendActionWorker :TaskWorkerBase, IWorkerTask
                      else
                      {
                         //break loop if panel offline
-                        //do not set moreToDo to false, as we might have save task
+                        //stop this run; the kept record is retried on a later run
+                        moreToDo = false;
                         break;
                      }
                   }
