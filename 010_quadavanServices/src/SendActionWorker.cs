@@ -82,6 +82,12 @@ internal class SendActionWorker : TaskWorkerBase, IWorkerTask
                                             _updateAllDeviceStatusSavedCmds.TryAdd(currentControllerId, new List<RequestQueue>{record});
                                         }
                                     }
+                                    else
+                                    {
+                                        // Keep the record queued so it is sent on a later run.
+                                        iterateMore = false;
+                                        break;
+                                    }
                                 }
                             }
 
