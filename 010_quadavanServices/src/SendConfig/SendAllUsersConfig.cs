@@ -24,7 +24,7 @@ internal class SendAllUsersConfig : SendAllAccessGroupsConfig
         int option = UidHelper.GetDeviceNumber(_msg.DeviceUid);
         await SendConfigAsync(UidHelper.BuildDeviceUid(DeviceType.DEVICE_FirmwareVersion, _controllerId, 0), ConfigCommand.PUT, 0);
         await SendConfigAsync(UidHelper.BuildDeviceUid(DeviceType.DEVICE_MCConfiguration, _controllerId, 0), ConfigCommand.PUT, 0);
-        await base.ExecuteCommandAsync();
+        ErrorCode result = await base.ExecuteCommandAsync();
         //if option is Deleteall or DeleteallandSendAll, send the delete all usercount config
         if (option == 2 || option == 0)
         {
@@ -33,6 +33,6 @@ internal class SendAllUsersConfig : SendAllAccessGroupsConfig
             await SendConfigAsync(UidHelper.BuildDeviceUid(DeviceType.USER_USER_COUNT, _controllerId, 0), ConfigCommand.PUT, 0);
         }
 
-        return ErrorCode.SUCCESSFUL;
+        return result;
     }
 }
