@@ -24,7 +24,7 @@ namespace quadavan.Services.SendConfig
             }
             else
             {
-                await SendDeleteConfig(_msg.DeviceUid);
+                retVal = await SendDeleteConfig(_msg.DeviceUid);
             }
             return retVal;
         }

@@ -31,8 +31,7 @@ namespace quadavan.Services.SendConfig
             {
                 return await QueryAndSendAreaGroup();
             }
-            await SendDeleteConfig(_msg.DeviceUid);
-            return ErrorCode.NoError;
+            return await SendDeleteConfig(_msg.DeviceUid);
         }
 
         private async Task<ErrorCode> QueryAndSendAreaGroup()

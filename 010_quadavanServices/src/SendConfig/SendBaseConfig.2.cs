@@ -239,10 +239,12 @@ namespace quadavan.Services.SendConfig
                     catch (JsonException ex)
                     {
                         _logger.LogError("Failed to parse config data " + queryData.ConfigData + ":" + ex.Message);
+                        return ErrorCode.DataError;
                     }
                     catch (Exception ex)
                     {
                         _logger.LogError("Failed to send config data " + queryData.ConfigData + ":" + ex.Message);
+                        return ErrorCode.FailedSendToController;
                     }
                 }
             }
@@ -259,9 +261,8 @@ namespace quadavan.Services.SendConfig
             }
             else
             {
-                // The delete result is not returned, so a delete command always reports Success to
-                // the caller.
-                await SendDeleteConfig(_msg.DeviceUid);
+                // The delete result is returned to the caller.
+                errorCode = await SendDeleteConfig(_msg.DeviceUid);
             }
             return errorCode;
         }

@@ -271,8 +271,8 @@ namespace quadavan.Services.SendConfig
         }
 
         /// <summary>
-        /// Get sends the stored config; every other command deletes it. The delete result is not
-        /// returned, so non-Get commands report Success.
+        /// Get sends the stored config; every other command deletes it and returns the delete
+        /// result.
         /// </summary>
         public virtual async Task<ErrorCode> ExecuteCommandAsync()
         {
@@ -283,7 +283,7 @@ namespace quadavan.Services.SendConfig
             }
             else
             {
-                await SendDeleteConfig(_msg.DeviceUid);
+                erc = await SendDeleteConfig(_msg.DeviceUid);
             }
 
             return erc;

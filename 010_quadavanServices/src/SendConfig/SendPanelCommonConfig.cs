@@ -18,8 +18,8 @@ namespace quadavan.Services.SendConfig
         }
 
         /// <summary>
-        /// Query reads the stored settings and sends them. Any other command sends a delete, and
-        /// the result is always Success.
+        /// Query reads the stored settings and sends them. Any other command sends a delete and
+        /// returns its result.
         /// </summary>
         public override async Task<ErrorCode> ExecuteCommandAsync()
         {
@@ -34,7 +34,7 @@ namespace quadavan.Services.SendConfig
             }
             else
             {
-                await SendDeleteConfig(_msg.DeviceUid);
+                erc = await SendDeleteConfig(_msg.DeviceUid);
             }
             return erc;
         }
