@@ -233,8 +233,8 @@ namespace quadavan.Services.SendConfig
         }
 
         /// <summary>
-        /// No stored config, or any exception while encoding or sending, yields Success; exceptions
-        /// are only logged.
+        /// No stored config yields Success; an exception while encoding or sending is logged and
+        /// returns an error code.
         /// </summary>
         protected async Task<ErrorCode> SendDeviceConfigAsync(string deviceUid)
         {
@@ -260,10 +260,12 @@ namespace quadavan.Services.SendConfig
                 catch (JsonException e)
                 {
                     _logger.LogError("Failed to parse config data " + data.ConfigData + ":" + e.Message);
+                    return ErrorCode.DeviceNotSupport_1006;
                 }
                 catch (Exception e2)
                 {
                     _logger.LogError("Failed to send config data " + data.ConfigData + ":" + e2.Message);
+                    return ErrorCode.ConnectionError_1000;
                 }
             }
 
