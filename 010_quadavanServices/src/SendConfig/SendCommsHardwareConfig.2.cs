@@ -227,7 +227,7 @@ namespace quadavan.Services.SendConfig
                 {
                     packets.Add(DecodeRS232EthernetWifiInterfaceSettings(commsHardwarePacket.RS232EthernetWifiData));
                 }
-                else
+                else if (commsHardwarePacket.SimsData != null)
                 {
                     // Each SIM produces its own packet, all carrying the same enabled flag.
                     foreach (byte[] packet in DecodeSimInterfaceSettings(commsHardwarePacket.SimsData, _deviceEnabled))

@@ -158,8 +158,8 @@ namespace quadavan.Services.SendConfig
 
         /// <summary>
         /// Older layout: location 1 sends only on-board data. Any other location sends
-        /// RS232/Ethernet/Wi-Fi data if present, else one frame per SIM. SimsData must then be
-        /// non-null, since a foreach over null throws.
+        /// RS232/Ethernet/Wi-Fi data if present, else one frame per SIM; no SIM list sends
+        /// nothing.
         /// </summary>
         void DecodeChplusInterfaceSettings(IList<byte[]> packets, CommsHardwareGroupData commsHardwarePacket, int location)
         {
@@ -172,7 +172,7 @@ namespace quadavan.Services.SendConfig
             {
                 if (commsHardwarePacket.RS232EthernetWifiData != null)
                     packets.Add(DecodeRS232EthernetWifiInterfaceSettings(commsHardwarePacket.RS232EthernetWifiData));
-                else
+                else if (commsHardwarePacket.SimsData != null)
                 {
                     // The device's enabled flag is copied into every SIM frame.
                     foreach (byte[] packet in DecodeSimInterfaceSettings(commsHardwarePacket.SimsData, _deviceEnabled))
