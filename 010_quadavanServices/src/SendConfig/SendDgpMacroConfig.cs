@@ -74,7 +74,7 @@ namespace quadavan.Services.SendConfig
 
         /// <summary>
         /// The delete packet is header, record length, unit number, and a shell header when the
-        /// panel model needs one. Success is returned in every case, including when the header is
+        /// panel model needs one. The send result is returned, and Success when the header is
         /// Error and nothing is sent.
         /// </summary>
         protected override async Task<ErrorCode> SendDeleteConfig(string deviceUid)
@@ -96,7 +96,7 @@ namespace quadavan.Services.SendConfig
                 {
                     AddUnitShellHeader(packet, parentNo);
                 }
-                await SendPacketToController(packet);
+                eCode = await SendPacketToController(packet);
             }
             return eCode;
         }
