@@ -87,6 +87,7 @@ namespace quadavan.Services.SendConfig
         private List<byte> PackDgpOptionsData()
         {
             // With no options in the data, a default DgpOptionsData is packed instead of failing.
+            _dgpOptionsGroupedData ??= new DgpOptionsGroupedData();
             if (_dgpOptionsGroupedData.DgpOptions == null)
             {
                 _dgpOptionsGroupedData.DgpOptions = new DgpOptionsData();
