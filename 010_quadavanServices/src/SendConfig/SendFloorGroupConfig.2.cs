@@ -21,7 +21,7 @@ namespace quadavan.Services.SendConfig
 
         /// <summary>
         /// Create queries the floor group and sends it; every other command is treated as a delete.
-        /// The delete result is not returned, so a delete always reports Success.
+        /// The delete result is returned to the caller.
         /// </summary>
         public override async Task<ErrorCode> ExecuteCommandAsync()
         {
@@ -33,7 +33,7 @@ namespace quadavan.Services.SendConfig
             }
             else
             {
-                await SendDeleteConfig(_msg.DeviceUid);
+                erc = await SendDeleteConfig(_msg.DeviceUid);
             }
             return erc;
         }
@@ -145,9 +145,13 @@ namespace quadavan.Services.SendConfig
                                 sendData.AddRange(sendData2);
                             }
 
-                            // Only the last sub-packet's result is returned; earlier failures do
-                            // not stop the loop. No entity name is sent on NAC models.
+                            // A failed sub-packet stops the loop and its result is returned.
+                            // No entity name is sent on NAC models.
                             erc = await SendPayload(GalbevexProtocol.Header.NacCommand, sendData);
+                            if (erc != ErrorCode.Success)
+                            {
+                                break;
+                            }
                             if (sendData2.Count > 96)
                             {
                                 sendData2.RemoveRange(0, 96);
