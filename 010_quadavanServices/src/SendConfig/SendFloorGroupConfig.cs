@@ -28,7 +28,7 @@ class SendFloorGroupConfig : SendNacBaseConfig
         }
         else
         {
-            await SendDeleteConfig(_msg.DeviceUid);
+            erc = await SendDeleteConfig(_msg.DeviceUid);
         }
 
         return erc;
@@ -130,7 +130,7 @@ class SendFloorGroupConfig : SendNacBaseConfig
                             floorTimeZones.RemoveRange(0, maxFloorTzBytesPerFrame);
                         else
                             floorTimeZones.Clear();
-                    } while (floorTimeZones.Count > 0);
+                    } while (floorTimeZones.Count > 0 && erc == ErrorCode.NoError);
                 }
                 else
                 {
