@@ -56,7 +56,7 @@ namespace quadavan.Services.SendConfig
             }
             else
             {
-                await SendDeleteConfig(_msg.DeviceUid);
+                erc = await SendDeleteConfig(_msg.DeviceUid);
             }
             return erc;
         }
@@ -98,6 +98,10 @@ namespace quadavan.Services.SendConfig
             foreach (var result in holidayList)
             {
                 var holidayNo = UidHelper.GetDeviceNumber(result.DeviceUid);
+                if (result.DeviceUid != UidHelper.BuildDeviceUid(DeviceType.HolidayDefinition, controllerId, holidayNo))
+                {
+                    continue;
+                }
                 // recordNo 0 selects all holidays under the controller; otherwise only the
                 // matching one. Holidays without config data are skipped.
                 if (recordNo == 0 || recordNo == holidayNo)
