@@ -55,7 +55,7 @@ class SendHolidayConfig : SendNacBaseConfig
         }
         else
         {
-            await SendDeleteConfig(_msg.DeviceUid);
+            erc = await SendDeleteConfig(_msg.DeviceUid);
         }
 
         return erc;
