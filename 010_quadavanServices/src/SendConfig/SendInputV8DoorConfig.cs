@@ -230,7 +230,7 @@ class SendV8LiftConfig : SendV8DoorConfig
             lstConfigData.Add(PackLiftConfigData(v8LiftData));
             return Task.FromResult<IList<byte[]>>(lstConfigData);
         }
-        return null;
+        return Task.FromResult<IList<byte[]>>(new List<byte[]>());
     }
 
     protected byte[] PackLiftConfigData(V8LiftData v8LiftData)
