@@ -21,7 +21,7 @@ internal class SendNacDoorLiftConfig : SendSubHeaderDeviceConfig
 
     /// <summary>
     /// Readers are resent only if the door's own packets went through. On delete, the result of
-    /// SendDeleteConfig is not read, so Success is returned.
+    /// SendDeleteConfig is returned.
     /// </summary>
     public override async Task<ErrorCode> ExecuteCommandAsync()
     {
@@ -36,7 +36,7 @@ internal class SendNacDoorLiftConfig : SendSubHeaderDeviceConfig
         }
         else
         {
-            await SendDeleteConfig(_msg.DeviceUid);
+            erc = await SendDeleteConfig(_msg.DeviceUid);
         }
 
         return erc;
