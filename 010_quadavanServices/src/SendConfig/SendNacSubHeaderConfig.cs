@@ -82,7 +82,7 @@ internal class SendNameOnlyConfig : SendBaseConfig
     protected override Task<ErrorCode> SendEntityNameAsync(string deviceUid, string name)
     {
         if ((UidHelper.GetDeviceType(deviceUid) == DeviceType.NacSpeechRequest ||
-             UidHelper.GetDeviceType(deviceUid) == DeviceType.NacSpeechMessage ||
+             UidHelper.GetDeviceType(deviceUid) == DeviceType.NacPreRecordedSpeech ||
              UidHelper.GetDeviceType(deviceUid) == DeviceType.NacSpeechAnnunciators) &&
             _nodeType != PanelModel.SIMON_XTL_PLUS)
             return Task.FromResult(ErrorCode.None);
@@ -97,7 +97,7 @@ internal class SendNameOnlyConfig : SendBaseConfig
     protected override Task<ErrorCode> DeleteEntityNameAsync(string deviceUid)
     {
         if ((UidHelper.GetDeviceType(deviceUid) == DeviceType.NacSpeechRequest ||
-             UidHelper.GetDeviceType(deviceUid) == DeviceType.NacSpeechMessage ||
+             UidHelper.GetDeviceType(deviceUid) == DeviceType.NacPreRecordedSpeech ||
              UidHelper.GetDeviceType(deviceUid) == DeviceType.NacSpeechAnnunciators) &&
             _nodeType != PanelModel.SIMON_XTL_PLUS)
             return Task.FromResult(ErrorCode.None);
