@@ -18,13 +18,13 @@ internal class SendPanelCommonConfig : SendBaseConfig
         // it.
         _deviceType = UidHelper.GetDeviceType(_msg.DeviceUid);
 
-        // A ConfigCommand of zero sends the stored config. Any other value deletes it, and the
-        // delete path always reports ErrorNone.
+        // A ConfigCommand of zero sends the stored config. Any other value deletes it and
+        // returns the delete result.
         if (_msg.ConfigCommand == 0)
             erc = await QueryAndSendConfig();
         else
         {
-            await SendDeleteConfig(_msg.DeviceUid);
+            erc = await SendDeleteConfig(_msg.DeviceUid);
         }
 
         return erc;
@@ -40,7 +40,7 @@ internal class SendPanelCommonConfig : SendBaseConfig
         // devices are skipped.
         var configJson = await _dbContext.Devices.Join(_dbContext.DeviceConfigs,
             dev => dev.Id, cfg => cfg.DeviceId, (dev, cfg) => new { dev, cfg })
-            .Where(x => x.dev.Id == _controllerId
+            .Where(x => x.dev.ParentId == _controllerId
                         && x.cfg.SubType == (int?)_deviceType
                         && !x.dev.IsDeleted)
             .Select(x => new { x.dev.Name, x.cfg.ConfigData })
