@@ -26,6 +26,7 @@ namespace quadavan.Services.SendConfig
         byte _ethernetPathNo;
         byte _radioPathNo;
         byte _radioExpanderLocation;
+        bool _updatingRadioPath;
         public SendUltraSyncOptionsConfig(ICommsConnection commsConnection) : base(commsConnection)
         {
         }
@@ -267,6 +268,7 @@ namespace quadavan.Services.SendConfig
                         // Do not DO OVER-WRITE.
                         // Please do it manually to the object.
                         CommsPathCommonData oldCommonData = commsPathGroupData.CommonData;
+                        _updatingRadioPath = isRadioPath;
                         UpdateFilterAndTestCallSettings(commsPathGroupData, filterAndTestCallData);
                         commsPathGroupData.CommonData = oldCommonData;
 
@@ -337,9 +339,8 @@ namespace quadavan.Services.SendConfig
 
                     authData.Username = "";
                     authData.Password = "";
-                    // The radio path takes priority. If any radio path number is set, cellular
-                    // settings apply to this path even when it is the ethernet path.
-                    if (_radioPathNo > 0)
+                    // Cellular settings apply only when the path being updated is the radio path.
+                    if (_updatingRadioPath)
                     {
                         byte slot = 2;
                         // Expander location 2 moves the slot from 2 to 3.
@@ -366,7 +367,7 @@ namespace quadavan.Services.SendConfig
                     ipData = new CommsPathIPData();
                 }
                 ipData.CISIP = "0.0.0.0";
-                if (_radioPathNo > 0)
+                if (_updatingRadioPath)
                 {
                     ipData.ListenPort = 8081;
                     ipData.SendPort = 8081;
