@@ -25,6 +25,7 @@ namespace quadavan.Services.SendConfig
         private byte _ethernetPathNo;
         private byte _radioPathNo;
         private byte _radioExpanderLocation;
+        private bool _isRadioPathUpdate;
 
         public SendUltraSyncOptionsConfig(ICommsConnection commsConnection)
             : base(commsConnection)
@@ -120,11 +121,11 @@ namespace quadavan.Services.SendConfig
 
             byte options = deserialized.Options;
             commandData.Add(options);
-            _ethernetPathNo = deserialized.EthernetCommPath;
-            // The path number is sent only when the path is enabled. The field keeps it either
-            // way, so the update at 130 still targets a disabled path.
+            _ethernetPathNo = (deserialized.EthernetPathEnabled ?? false) ? deserialized.EthernetCommPath : (byte)0;
+            // The path number is sent only when the path is enabled. A disabled path leaves the
+            // field at 0, so the update at 130 skips it.
             commandData.Add((deserialized.EthernetPathEnabled ?? false)? _ethernetPathNo : (byte)0);
-            _radioPathNo = deserialized.RadioCommPath;
+            _radioPathNo = (deserialized.RadioPathEnabled ?? false) ? deserialized.RadioCommPath : (byte)0;
             commandData.Add((deserialized.RadioPathEnabled ?? false) ? _radioPathNo : (byte)0);
 
             _radioExpanderLocation = deserialized.RadioExpanderLocation;
@@ -303,6 +304,7 @@ namespace quadavan.Services.SendConfig
                     // Only the CommonData reference is restored. Field edits made in place on the
                     // existing object are kept.
                     var backupCommonData = commsPathGroupData.CommonData;
+                    _isRadioPathUpdate = isRadioPath;
                     UpdateFilterAndTestCallSettings(commsPathGroupData, filterAndTestCallData);
                     commsPathGroupData.CommonData = backupCommonData;
 
@@ -373,10 +375,10 @@ namespace quadavan.Services.SendConfig
                 userAuthenData.Username = "";
                 userAuthenData.Password = "";
 
-                // This uses the _radioPathNo field, not the isRadioPath argument. A radio path
+                // This uses the isRadioPath argument of the caller. A radio path
                 // gets location 2, or 3 when the expander location is 2, with slot 4. Otherwise it
                 // gets location 1, slot 2.
-                if (_radioPathNo > 0)
+                if (_isRadioPathUpdate)
                 {
                     byte location = 2;
                     if (_radioExpanderLocation == 2)
@@ -400,10 +402,9 @@ namespace quadavan.Services.SendConfig
                 iPData = new CommsPathIPData();
             }
 
-            // The radio branch uses port 8081 and the ethernet branch uses 443, both taken from
-            // _radioPathNo.
+            // The radio path uses port 8081 and the ethernet path uses 443.
             iPData.CISIP = "0.0.0.0";
-            if (_radioPathNo > 0)
+            if (_isRadioPathUpdate)
             {
                 iPData.ListenPort = 8081;
                 iPData.SendPort = 8081;
