@@ -30,9 +30,16 @@ namespace quadavan.Services.SendConfig
             // then skipped.
             if (configData != null)
             {
-                var grouped = JsonSerializer.Deserialize<V8ControllerOptionsGroupedData>(configData);
+                V8ControllerOptionsGroupedData grouped = null;
+                try
+                {
+                    grouped = JsonSerializer.Deserialize<V8ControllerOptionsGroupedData>(configData);
+                }
+                catch (JsonException)
+                {
+                }
 
-                if (grouped != null)
+                if (grouped != null && grouped.CommonDgpOptions != null)
                 {
                     // This is kept for ExecuteCommandAsync, which sends it after the common
                     // options.

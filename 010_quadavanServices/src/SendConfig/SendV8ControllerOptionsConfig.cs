@@ -28,12 +28,12 @@ namespace quadavan.Services.SendConfig
         protected override Task<IList<byte[]>> EncodeConfigDataAsync(string? configData)
         {
             // Grouped JSON splits into two parts: common DGP options packed as one block here, and
-            // V8 options kept for a later packet. Null or unreadable data falls back to the base
-            // encoding.
+            // V8 options kept for a later packet. Null data, or JSON without the common options,
+            // falls back to the base encoding.
             if (configData != null)
             {
                 var configJson = System.Text.Json.JsonSerializer.Deserialize<V8ControllerOptionsGroupedData>(configData);
-                if (configJson != null)
+                if (configJson != null && configJson.CommonDgpOptions != null)
                 {
                     _v8ControllerOptionsData = configJson.V8ControllerOptions;
                     var data = PackCommonDgpOptions(configJson.CommonDgpOptions);
