@@ -42,7 +42,7 @@ internal class SendV8LiftConfig : SendV8DoorConfig
             return Task.FromResult<IList<byte[]>>(ret);
         }
 
-        return null;
+        return Task.FromResult<IList<byte[]>>(null);
     }
     
     protected byte[] PackLiftConfigData(V8LiftData v8LiftData)
