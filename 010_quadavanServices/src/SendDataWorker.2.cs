@@ -72,10 +72,10 @@ internal class SendDataWorker(string panelUid, ICommsConnection commsConnection,
                         // same type are handled in insertion order.
                         var list = query.OrderBy(e => e.RequestType).ThenBy(e => e.Id).Take(recordLimit);
                         var records = list.ToArray();
-                        // When a SendPanel row shares a batch with other rows, every SendPanel row
-                        // in that batch is left in the queue; it is removed only when it comes
-                        // back in a batch of one.
-                        var skipRemove = records.Any(x => x.RequestType == (short)RequestType.SendPanel) && records.Count() > 1;
+                        // When a SendPanel row shares a batch with rows of another type, every
+                        // SendPanel row in that batch is left in the queue; it is removed only when
+                        // it comes back in a batch holding SendPanel rows alone.
+                        var skipRemove = records.Any(x => x.RequestType == (short)RequestType.SendPanel) && records.Any(x => x.RequestType != (short)RequestType.SendPanel);
 
                         foreach (var req in records)
                         {
@@ -88,8 +88,15 @@ internal class SendDataWorker(string panelUid, ICommsConnection commsConnection,
                             }
                             else
                             {
-                                var requestInfo = JsonSerializer.Deserialize<SendConfigMsg>(req.RequestInfo!);
-                                erc = await ProcessSendData(requestInfo!);
+                                SendConfigMsg? requestInfo = null;
+                                try
+                                {
+                                    requestInfo = JsonSerializer.Deserialize<SendConfigMsg>(req.RequestInfo!);
+                                }
+                                catch (JsonException)
+                                {
+                                }
+                                erc = requestInfo == null ? ErrorCode.UnexpectedCommand : await ProcessSendData(requestInfo);
                             }
                             // Any result other than CommsFailure, including other errors, removes
                             // the row, so only a comms failure leaves it queued for a retry.
@@ -124,9 +131,10 @@ internal class SendDataWorker(string panelUid, ICommsConnection commsConnection,
                 }
                 catch (Exception ex)
                 {
-                    // A failure is only logged, and the row that caused it stays queued; the next
-                    // pass opens a new DbContext.
+                    // A failure is logged and reported as a failed run, and the row that caused it
+                    // stays queued; the next pass opens a new DbContext.
                     moreToDo = false;
+                    erc = ErrorCode.UnexpectedCommand;
                     _logger.LogWarning("Failed to ProcessSendData " + ex.Message);
                 }
             }
