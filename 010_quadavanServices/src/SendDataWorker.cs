@@ -76,11 +76,11 @@ namespace quadavan.Services
                             // Each pass takes at most recordLimit rows, ordered by RequestType and
                             // then Id.
                             var requests = query.OrderBy(e => e.RequestType).ThenBy(e => e.Id).Take(recordLimit).ToArray();
-                            // SendConfig rows are left queued when the batch holds any other row.
-                            // For example, [cmd, cmd, cfg] processes and removes both cmd rows and
-                            // keeps cfg. A batch of a single SendConfig row removes it without
+                            // SendConfig rows are left queued when the batch holds a row of another
+                            // type. For example, [cmd, cmd, cfg] processes and removes both cmd rows
+                            // and keeps cfg. A batch of SendConfig rows alone removes them without
                             // sending anything.
-                            var skipRemove = requests.Any(x => x.RequestType == (short)RequestType.SendConfig) && requests.Count() > 1;
+                            var skipRemove = requests.Any(x => x.RequestType == (short)RequestType.SendConfig) && requests.Any(x => x.RequestType != (short)RequestType.SendConfig);
                             foreach (var req in requests)
                             {
                                 if (req.RequestType == (short)RequestType.SendConfig)
@@ -129,9 +129,13 @@ namespace quadavan.Services
                     }
                     catch (Exception ex)
                     {
-                        // Any exception ends the run. erc keeps the value from the last processed
-                        // row, and that value decides the outcome event.
+                        // Any exception ends the run and counts as a failed outcome. A failure
+                        // code already held in erc is kept.
                         moreToDo = false;
+                        if (erc == ErrorCode.Success)
+                        {
+                            erc = ErrorCode.CommonsError;
+                        }
                         _logger.LogWarning("Failed to ProcessSendData " + ex.Message);
                     }
                 }
