@@ -595,11 +595,11 @@ namespace quadavan.Services
 
             if (_previousCosMsgNum != receivedMsgNum)
             {
-                _previousCosMsgNum = receivedMsgNum;
                 // send to CoS event handling
                 _logger.LogDebug($"Begin PublishCosEventAsync {ControllerId}");
                 if (await PublishCosEventAsync(ControllerId, packet))
                 {
+                    _previousCosMsgNum = receivedMsgNum;
                     _logger.LogDebug($"End PublishCosEventAsync {ControllerId}");
                     await SendNullAcknowledge(receivedMsgNum, TecomProtocol.ProtocolHeaderType.EncryptedCosAcknowledge);
                 }
@@ -1766,7 +1766,6 @@ namespace quadavan.Services
                             Array.Copy(decryptResult, 0, tmpBuff, 0, payloadLen);
                             newFrags.Add(tmpBuff);
                             //Update it to _buffer
-                            Array.Copy(_buffer, 16, _buffer, 0, wholePacketLen);
 
                             if (_byteRead > wholePacketLen)
                             {
