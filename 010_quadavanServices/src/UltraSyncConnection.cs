@@ -184,6 +184,13 @@ namespace quadavan.Services
                             _kickStartTimer?.Change(ReconnectionInterval, 0);
                         }
                     }
+                    else
+                    {
+                        var errorMsg = $"Failed to connect to webauth: {response.StatusCode}";
+                        await RaisePanelStatusChangedEvent(EventCode.WebAuthFailed, errorMsg);
+                        _logger.LogWarning(errorMsg);
+                        _kickStartTimer?.Change(ReconnectionInterval, 0);
+                    }
                 }
                 catch (Exception ex)
                 {
@@ -266,12 +273,16 @@ namespace quadavan.Services
                     else
                     {
                         // Must restart connection process
+                        sslStream.Close();
+                        tcpclient.Close();
                         _kickStartTimer?.Change(ReconnectionInterval, 0);
                     }
                 }
                 else
                 {                         
                     UltraSyncErrorResponse errorResult = JsonSerializer.Deserialize<UltraSyncErrorResponse>(serverMessage)!;
+                    sslStream.Close();
+                    tcpclient.Close();
                     await RaisePanelStatusChangedEvent(EventCode.WebAuthFailed, errorResult?.error.message);
                     _kickStartTimer?.Change(ReconnectionInterval, 0);
                 }
@@ -292,6 +303,12 @@ namespace quadavan.Services
                 {
                     _kickStartTimer.Change(ReconnectionInterval, 0);
                 }
+            }
+            catch (Exception)
+            {
+                sslStream.Close();
+                tcpclient.Close();
+                throw;
             }
         }
 
