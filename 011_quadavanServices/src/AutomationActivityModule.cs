@@ -52,6 +52,12 @@ namespace quadavan.Services
             return t.DayOfWeek != DayOfWeek.Sunday && t.DayOfWeek != DayOfWeek.Saturday;
         }
 
+        private static DateTime LocalToUtc(DateTime localTime, TimeZoneInfo tzi)
+        {
+            // A local time skipped by a clock change is taken with the zone's standard offset.
+            return tzi.IsInvalidTime(localTime) ? DateTime.SpecifyKind(localTime - tzi.BaseUtcOffset, DateTimeKind.Utc) : TimeZoneInfo.ConvertTimeToUtc(localTime, tzi);
+        }
+
         private DateTime? GetTriggerTime(DateTime currentTime, AutomationTrigger tr)
         {
             TimeZoneInfo tzi = TimeZoneInfo.Utc;
@@ -87,6 +93,9 @@ namespace quadavan.Services
 
             // Work on UTC complete date-time.
             DateTime utcTime = TimeZoneInfo.ConvertTimeToUtc(tr.TriggerTime, tzi);
+            // Day, week and month steps are taken in local time, so the local clock time stays
+            // the same across clock changes.
+            DateTime localTime = tr.TriggerTime;
             // Advance the candidate until it lands on an allowed day in the trigger's local zone
             // and is no earlier than currentTime. Day checks use local time, so a trigger at 23:30
             // local in a zone ahead of UTC is judged by its local date, not its UTC date. Example:
@@ -108,17 +117,22 @@ namespace quadavan.Services
                     case RepeatType.SpecificDaysOfMonth:
                     case RepeatType.FirstDayOfMonth:
                     case RepeatType.LastDayOfMonth:
-                        utcTime = utcTime.AddDays(1);
+                        localTime = localTime.AddDays(1);
+                        utcTime = LocalToUtc(localTime, tzi);
                         break;
                     case RepeatType.WeekWise:
-                        utcTime = utcTime.AddDays(7);
+                        localTime = localTime.AddDays(7);
+                        utcTime = LocalToUtc(localTime, tzi);
                         break;
                     case RepeatType.Monthly:
-                        utcTime = utcTime.AddMonths(1);
+                        localTime = localTime.AddMonths(1);
+                        utcTime = LocalToUtc(localTime, tzi);
                         break;
                     case RepeatType.Recurring:
-                        // An Interval of zero or below never moves utcTime forward, so this loop
-                        // would not end while utcTime is behind currentTime.
+                        // An Interval of zero or below never moves utcTime forward, so such a
+                        // trigger has no later run.
+                        if (tr.Interval <= 0)
+                            return null;
                         utcTime = utcTime.AddMinutes(tr.Interval);
                         break;
                     default:
@@ -222,15 +236,22 @@ namespace quadavan.Services
         }
 
         /// <summary>
-        /// async void: any exception thrown by OnTimerHelper escapes this method and is not caught
-        /// here. In that case UpdateTimer is not reached, and no further tick is scheduled.
+        /// async void: any exception thrown by OnTimerHelper is logged here, and UpdateTimer is
+        /// still reached so the next tick is scheduled.
         /// </summary>
         private async void OnTimer(object o)
         {
             var currentTime = DateTime.UtcNow;
             if (o is DateTime prevTime)
             {
-                await OnTimerHelper(currentTime, prevTime);
+                try
+                {
+                    await OnTimerHelper(currentTime, prevTime);
+                }
+                catch (Exception ex)
+                {
+                    _logger.LogError($"Failed to run automation timer: {ex.Message}");
+                }
             }
             // Rescheduling starts from the same currentTime used as the end of this window, so the
             // next window begins exactly where this one ended.
@@ -346,8 +367,17 @@ namespace quadavan.Services
                         {
                             continue;
                         }
-                        var favouriteConfig = JsonSerializer.Deserialize<FavouriteConfigDto>(deviceConfig.ConfigData);
-                        if (favouriteConfig == null) continue;
+                        FavouriteConfigDto favouriteConfig;
+                        try
+                        {
+                            favouriteConfig = JsonSerializer.Deserialize<FavouriteConfigDto>(deviceConfig.ConfigData);
+                        }
+                        catch (Exception ex)
+                        {
+                            _logger.LogError($"Failed to parse favourite config for command {action.ControlCommand}: {ex.Message}");
+                            continue;
+                        }
+                        if (favouriteConfig?.ActionItems == null) continue;
                         // Each favourite item runs on its own. ExecuteDeviceAction logs its own
                         // failures, so one bad item does not stop the rest.
                         foreach (var t in favouriteConfig.ActionItems)
