@@ -112,7 +112,14 @@ namespace quadavan.Services
             var activitydata = _cachedCardholderActivities.Where(x => !x.Value.Expired && x.Value.TimeStamped < compareDateTime && !x.Value.InactivityExempted).Select(x => x);
             foreach (var item in activitydata)
             {
-                await ProcessCardholderActivity(item.Value, checkingDateTime);
+                try
+                {
+                    await ProcessCardholderActivity(item.Value, checkingDateTime);
+                }
+                catch (Exception ex)
+                {
+                    _logger.LogError(ex, "Inactivity check failed for cardholder {CardholderId}", item.Value.CardholderId);
+                }
             }
             var nextCheckingTime = TcUtility.GetTimeSpanForTomorrow();
             // Rescheduling follows every check, and the delay is cast to int milliseconds, which
