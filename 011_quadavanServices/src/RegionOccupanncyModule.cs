@@ -86,6 +86,10 @@ namespace quadavan.Services
                     await UpdateActiveCount(regionId);
                 }
             }
+            catch (Exception ex)
+            {
+                _logger.LogError(ex, "Region occupancy notification pass failed");
+            }
             finally
             {
                 // Cleared even when a send failed, so regions not yet sent in that pass are
@@ -107,11 +111,19 @@ namespace quadavan.Services
         /// </summary>
         async Task LoadRegionOccupancySettings(int? regionId = null)
         {
-            // Start a new list for accumulating region configurations.
-            _cachedRegionLimitInfo.Clear();
-            // Both caches are wiped even when only one region is reloaded, so a reload by region
-            // id leaves only that region cached.
-            _cachedDeviceRegionInfo.Clear();
+            // Start a new list for accumulating region configurations, or drop only the region
+            // being reloaded so other regions stay cached.
+            if (regionId == null)
+            {
+                _cachedRegionLimitInfo.Clear();
+                _cachedDeviceRegionInfo.Clear();
+            }
+            else
+            {
+                _cachedRegionLimitInfo.TryRemove(regionId.Value, out _);
+                foreach (var deviceRegions in _cachedDeviceRegionInfo.Values)
+                    deviceRegions.RemoveAll(x => x.RegionId == regionId.Value);
+            }
 
             // Load all active region
             using (var db = quadavanServiceDbContext.CreateDbContext())
