@@ -327,7 +327,7 @@ internal partial class CryptoPrivate
     }
     static ManagementScope _cachedScope;
 
-    public static (string newPin, string decoyPin) GetDuressPinCodes(string PinCode)
+    public static (string decoyPin, string newPin) GetDuressPinCodes(string PinCode)
     {
         if (!string.IsNullOrEmpty(PinCode))
         {
