@@ -21,6 +21,7 @@ namespace quadavan.Services.Video.Providers
 
         private Timer? _reconnectTimer;
         private VideoIntegrationConfig? _config;
+        private readonly SemaphoreSlim _connectLock = new SemaphoreSlim(1, 1);
 
         // ── IVideoIntegration ──
 
@@ -39,7 +40,7 @@ namespace quadavan.Services.Video.Providers
         // ── Public ──
 
         /// <summary>
-        /// Saves the new config and disconnects/reconnects the provider so it uses
+        /// Saves the new config and, while enabled, disconnects/reconnects the provider so it uses
         /// the updated connection settings (e.g. ApiGatewayUrl).
         /// Re-arms the reconnect timer if it exists.
         /// </summary>
@@ -48,8 +49,18 @@ namespace quadavan.Services.Video.Providers
             // The config is stored before the awaits, so a reconnect tick during them uses the new
             // settings.
             _config = config;
-            await DisconnectInternalAsync();
-            IsConnected = await ConnectInternalAsync(config);
+            await _connectLock.WaitAsync();
+            try
+            {
+                if (!_enabled)
+                    return;
+                await DisconnectInternalAsync();
+                IsConnected = await ConnectInternalAsync(config);
+            }
+            finally
+            {
+                _connectLock.Release();
+            }
             if (fireConnectionEvent)
                 ConnectionStateChanged?.Invoke(this, IsConnected);
             // This only pushes back an existing timer; it never creates one. The full interval
@@ -82,8 +93,16 @@ namespace quadavan.Services.Video.Providers
             // Cleared before the await so a tick during disconnect skips reconnecting. The timer
             // keeps ticking through the else branch.
             _enabled = false;
-            await DisconnectInternalAsync();
-            IsConnected = false;
+            await _connectLock.WaitAsync();
+            try
+            {
+                await DisconnectInternalAsync();
+                IsConnected = false;
+            }
+            finally
+            {
+                _connectLock.Release();
+            }
             EnabledStateChanged?.Invoke(this, false);
         }
 
@@ -100,8 +119,16 @@ namespace quadavan.Services.Video.Providers
             _reconnectTimer?.Dispose();
             _reconnectTimer = null;
 
-            await DisconnectInternalAsync();
-            IsConnected = false;
+            await _connectLock.WaitAsync();
+            try
+            {
+                await DisconnectInternalAsync();
+                IsConnected = false;
+            }
+            finally
+            {
+                _connectLock.Release();
+            }
         }
 
         // ── Protected helpers ──
@@ -143,11 +170,22 @@ namespace quadavan.Services.Video.Providers
                 {
                     try
                     {
-                        // Tear down any dead session from the prior attempt before
-                        // re-logging in.
-                        await DisconnectInternalAsync();
-                        IsConnected = await ConnectInternalAsync(_config);
-                        ConnectionStateChanged?.Invoke(this, IsConnected);
+                        await _connectLock.WaitAsync();
+                        try
+                        {
+                            if (!IsConnected && _enabled && _reconnectTimer != null && _config != null)
+                            {
+                                // Tear down any dead session from the prior attempt before
+                                // re-logging in.
+                                await DisconnectInternalAsync();
+                                IsConnected = await ConnectInternalAsync(_config);
+                                ConnectionStateChanged?.Invoke(this, IsConnected);
+                            }
+                        }
+                        finally
+                        {
+                            _connectLock.Release();
+                        }
                     }
                     finally
                     {
