@@ -57,13 +57,18 @@ namespace ServerStatus
 			var mgmtClass = new ManagementClass(mgmtScope, new ManagementPath("Win32_Process"), options);
 
 			var inParams = mgmtClass.GetMethodParameters("Create");
-			// The command line is passed unquoted, so a path containing spaces splits at the first
-			// space.
-			inParams["CommandLine"] = batchFilePath;
+			// The command line is quoted, so a path containing spaces stays whole.
+			inParams["CommandLine"] = "\"" + batchFilePath + "\"";
 			inParams["CurrentDirectory"] = Path.GetDirectoryName(batchFilePath); //working folder
 			inParams["ProcessStartupInformation"] = null;
 
-			mgmtClass.InvokeMethod("Create", inParams, null);
+			var outParams = mgmtClass.InvokeMethod("Create", inParams, null);
+			var returnValue = Convert.ToUInt32(outParams["ReturnValue"]);
+			if (returnValue != 0)
+			{
+				Console.WriteLine($"{DateTime.Now} Failed to start process, return code {returnValue}.");
+				return;
+			}
 			Console.WriteLine($"{DateTime.Now} Started elevated process.");
 		}
 
