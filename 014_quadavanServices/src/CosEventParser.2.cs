@@ -30,14 +30,14 @@ namespace quadavan.Services
                 }
                 else
                 {
-                    // With no handler for this CosType, a generic access-granted event is still
+                    // With no handler for this CosType, a generic event is still
                     // produced so the message is not dropped.
                     cosInfo = new EventCosInfo
                     {
                         DeviceUid = UidHelper.BuildDeviceUid(DeviceType.ACCESS_PANEL, 0, parsedCommsMsg.ControllerId),
                         ControllerId = parsedCommsMsg.ControllerId,
                         OccurredTime = cosTime,
-                        EventCode = EventCode.CARDHOLDER_ACCESS_GRANTED,
+                        EventCode = EventCode.Event,
                         TimezoneId = parsedCommsMsg.TimezoneId,
                         EventInfoData = new EventInfoData()
                     };
