@@ -119,7 +119,7 @@ namespace quadavan.Services.CosEvents
                 var areaDevUid = UidHelper.BuildDeviceUid(DeviceType.Area, controllerId, areaNumber);
                 CachedInfo areaInfo = CachedManager.Instance.GetDeviceInfo(areaDevUid);
                 // Area 0 means no area, and the label is left unset.
-                _eventCosInfo.EventInfoData.AreaInfo = GetDeviceLabelForCos(controllerId, areaInfo.Name,DeviceType.Area, areaNumber);
+                _eventCosInfo.EventInfoData.AreaInfo = GetDeviceLabelForCos(controllerId, areaInfo != null ? areaInfo.Name : $"{DeviceType.Area} {areaNumber}",DeviceType.Area, areaNumber);
             }
         }
 
@@ -324,7 +324,7 @@ namespace quadavan.Services.CosEvents
                     string readerUid = UidHelper.BuildDeviceUid(DeviceType.Reader, controllerId, parentNumber, readerNumber);
                     CachedInfo readerInfo = CachedManager.Instance.GetDeviceInfo(readerUid);
 
-                    readerName = GetDeviceLabelForCos(controllerId, readerInfo.Name ,DeviceType.Reader, readerNumber);
+                    readerName = GetDeviceLabelForCos(controllerId, readerInfo != null ? readerInfo.Name : $"Reader {readerNumber}" ,DeviceType.Reader, readerNumber);
                     readerName += ((0b10000000 & readerInOut) != 0) ? " IN" : " OUT";
                     _eventCosInfo.EventInfoData.OtherInfo = $"{_deviceType} {parentNumber}";
                 }

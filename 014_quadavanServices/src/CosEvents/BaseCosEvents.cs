@@ -120,7 +120,7 @@ abstract class BaseCosEvent
         {
             var areaUid = UidHelper.BuildDeviceUid(DeviceType.Area, controllerId, areaNumber);
             var deviceInfo = CachedManager.Instance.GetDeviceInfo(areaUid);
-            _eventCosInfo.EventInfoData.AreaInfo = GetDeviceLabelForCos(controllerId, deviceInfo.Name, DeviceType.Area, areaNumber);
+            _eventCosInfo.EventInfoData.AreaInfo = GetDeviceLabelForCos(controllerId, deviceInfo != null ? deviceInfo.Name : $"{DeviceType.Area} {areaNumber}", DeviceType.Area, areaNumber);
         }
     }
 
@@ -334,7 +334,7 @@ abstract class BaseCosEvent
             {
                 var readerUid = UidHelper.BuildDeviceUid(DeviceType.Reader, controllerId, parentNumber, readerNumber);
                 var deviceInfo = CachedManager.Instance.GetDeviceInfo(readerUid);
-                readerInfo = GetDeviceLabelForCos(controllerId, deviceInfo.Name, DeviceType.Reader, readerNumber);
+                readerInfo = GetDeviceLabelForCos(controllerId, deviceInfo != null ? deviceInfo.Name : $"Reader {readerNumber}", DeviceType.Reader, readerNumber);
                 readerInfo += (0x80 & b) == 0 ? " OUT" : " IN";
                 // For doors and floors the reader is looked up under its parent, and OtherInfo
                 // names that parent, e.g. "Door 5".
