@@ -533,19 +533,24 @@ class CommsHardwareCos : DgpCos
         
         // some comms hardware (panel) belongs to Panel controllers
         // which could belongs to NAC controllers
-        HandleCommsHardwareDeviceName(controllerId, deviceInfo);
+        if (deviceInfo is not null)
+        {
+            HandleCommsHardwareDeviceName(controllerId, deviceInfo);
+        }
 
         _eventCosInfo = new EventCosInfo
         {
             DeviceUid = uid,
             ControllerId = controllerId,
-            RegionId = GetRegionId(deviceInfo, controllerId),
+            RegionId = deviceInfo is not null
+                ? GetRegionId(deviceInfo, controllerId)
+                : CachedManager.Instance.GetDeviceInfo(UidHelper.BuildDeviceUid(DeviceType.Panel, default, controllerId))?.RegionId,
             EventCode = _eventCode,
             OccurredTime = GalbevexProtocol.ExtractCosDateTime(cosPacket, DateTimeOffset),
 
             EventInfoData = new EventInfoData(),
             DeviceAddress = _locationNo,
-            DeviceName = deviceInfo.Name
+            DeviceName = deviceInfo?.Name ?? _location
         };
 
         // some comms hardware belongs to NAC panel
