@@ -99,11 +99,14 @@ internal class CommsHardwareCos : DgpCos
 
     private void ProcessCommsHardwareCosInfo(int controllerId, byte[] cosPacket, int subDgpNo = 0)
     {
-        // Same one-based numbering as in ProcessDgpCosInfo. deviceInfo is dereferenced below
-        // without a null check, so the cache must hold this UID.
+        // Same one-based numbering as in ProcessDgpCosInfo. When the cache does not hold this UID
+        // the location text is used as the device name.
         var deviceUid = UidHelper.BuildDeviceUid(_deviceType, controllerId, _locationNo + 1);
         var deviceInfo = CachedManager.Instance.GetDeviceInfo(deviceUid);
-        HandleCommsHardwareDeviceName(controllerId, deviceInfo);
+        if (deviceInfo != null)
+        {
+            HandleCommsHardwareDeviceName(controllerId, deviceInfo);
+        }
 
         _eventCosInfo = new EventCosInfo
         {
@@ -114,7 +117,7 @@ internal class CommsHardwareCos : DgpCos
             OccurredTime = cosPacket.ExtractCosDateTime(7),
             EventInfoData = new EventInfoData(),
             DeviceAddress = _locationNo,
-            DeviceName = deviceInfo.Name,
+            DeviceName = deviceInfo?.Name ?? _location,
         };
 
         // Only NAC controllers get the DGP and sub-DGP detail, even when subDgpNo is 0.
