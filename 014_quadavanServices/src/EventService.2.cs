@@ -107,7 +107,7 @@ namespace quadavan.Services
                         erc = await ProcessEventRequest(body);
                         break;
                     case (int)IpcMsgType.MsgType_OperatorActionEventHandling:
-                        await ProcessOperatorActionEvent(body);
+                        erc = await ProcessOperatorActionEvent(body);
                         break;
                     case (int)IpcMsgType.MsgType_UpdateStatus:
                         await ProcessUpdateStatusRequest(body);
@@ -227,7 +227,7 @@ namespace quadavan.Services
         /// ProcessEventRequest, EventInfoData is never defaulted here, so it must be present in the
         /// message.
         /// </summary>
-        private async Task ProcessOperatorActionEvent(byte[] info)
+        private async Task<ErrorCode> ProcessOperatorActionEvent(byte[] info)
         {
             var eventMsg = JsonSerializer.Deserialize<IpcMsg<EventMsg>>(Encoding.UTF8.GetString(info)).Body;
             try
@@ -309,12 +309,14 @@ namespace quadavan.Services
                     eventInfo.EventInfoData.UserInfo = operatorInfo.Name;
                 }
 
-                await ProcessEventInfo(eventInfo);
+                return await ProcessEventInfo(eventInfo);
             }
             catch (JsonException)
             {
                 _logger.LogError("Failed to deserialise EventCosInfo " + eventMsg.EventInfo);
             }
+
+            return ErrorCode.OperationCompleted;
         }
 
         /// <summary>
@@ -659,7 +661,7 @@ namespace quadavan.Services
                     }
 
                     // don't log history if it is a recalled event
-                    if (!eventInfo.IsRecalled || compCatInfo.AlarmEvent)
+                    if (compCatInfo.LogToHistory && (!eventInfo.IsRecalled || compCatInfo.AlarmEvent))
                     {
                         await _dataManager.LogHistoryEventAsync(compCatInfo.DisplayFormatResx, eventInfo, translatedEventDescription);
                         _logger.LogDebug("Event logged to history {text}", compCatInfo.DisplayFormatResx);

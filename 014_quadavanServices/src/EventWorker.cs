@@ -670,7 +670,7 @@ namespace quadavan.Services
                     }
 
                     //  Log to history database
-                    if (!eventInfo.IsRecalled || compCatInfo.AlarmEvent)
+                    if (compCatInfo.LogToHistory && (!eventInfo.IsRecalled || compCatInfo.AlarmEvent))
                     {
                         var historyStart = _metrics != null ? DateTime.UtcNow.Ticks : 0;
                         // translatedEventDescription is null unless the alarm branch above ran.
