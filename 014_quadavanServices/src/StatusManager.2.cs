@@ -66,12 +66,13 @@ namespace quadavan.Services
         }
 
         /// <summary>
-        /// The permit is released only on the normal path. An exception from the lookup or data
-        /// calls would leave the semaphore held and block every later update.
+        /// The permit is released on every path, including when the lookup or data calls throw.
         /// </summary>
         public async Task UpdateStatus(IStatusInfo statusInfo)
         {
             await _semaphore.WaitAsync();
+            try
+            {
             var deviceType = UidHelper.GetDeviceType(statusInfo.DeviceUid);
             //Get clearance by comp cat
             var ccatKey = CachedManager.GetCCatKey(deviceType, statusInfo.EventCode);
@@ -103,7 +104,11 @@ namespace quadavan.Services
                     _dataManager.ClearDeviceStatus(statusInfo.DeviceUid, ccatInfo.ResetList);
                 }
             }
-            _semaphore.Release();
+            }
+            finally
+            {
+                _semaphore.Release();
+            }
         }
 
         public async Task UpdateStatusAsync(StatusInfoMsg statusInfoMsg)
