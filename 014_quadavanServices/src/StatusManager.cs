@@ -83,6 +83,8 @@ internal class StatusManager : IStatusManager
     public async Task UpdateStatus(IStatusInfo statusInfo)
     {
         await _semaphore.WaitAsync();
+        try
+        {
         var deviceType = UidHelper.GetDeviceType(statusInfo.DeviceUid);
         var key = CachedManager.GetCCatKey(deviceType, statusInfo.EventCode);
         // If there is no component category for this device type and code, the update is ignored,
@@ -132,7 +134,11 @@ internal class StatusManager : IStatusManager
                 }
             }
         }
-        _semaphore.Release();
+        }
+        finally
+        {
+            _semaphore.Release();
+        }
     }
 
     /// <summary>
