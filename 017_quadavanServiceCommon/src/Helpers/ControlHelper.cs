@@ -72,7 +72,7 @@ namespace quadavan.ServiceCore.Shared {
         }
 
         public static DateTime? ParseParameterDateTime(ActionParameter actionParameter, string timeZoneId = null) {
-            return ParseParameterDateTime(actionParameter.Value, timeZoneId);
+            return ParseParameterDateTime(ParseParameter(actionParameter), timeZoneId);
         }
 
         /// <summary>
