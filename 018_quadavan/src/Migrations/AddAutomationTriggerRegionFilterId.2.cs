@@ -18,7 +18,7 @@ namespace quadavan.Migrations
             // new column.
             migrationBuilder.AddColumn<int>(
                 name: "RegionFilterId",
-                table: "AutomationTrigger",
+                table: "UmsAutomationTrigger",
                 type: "int",
                 nullable: true);
         }
@@ -30,7 +30,7 @@ namespace quadavan.Migrations
             // column back empty.
             migrationBuilder.DropColumn(
                 name: "RegionFilterId",
-                table: "AutomationTrigger");
+                table: "UmsAutomationTrigger");
         }
     }
 }
