@@ -7,8 +7,6 @@ using quadavan.EntityFrameworkCore;
 
 namespace quadavan.Migrations
 {
-    [DbContext(typeof(quadavanDbContext))]
-    [Migration("20250521005758_AutomationNewFeatures")]
     public partial class AutomationNewFeatures : Migration
     {
 
