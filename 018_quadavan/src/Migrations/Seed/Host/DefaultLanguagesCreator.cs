@@ -16,8 +16,8 @@ public class DefaultLanguagesCreator
 
     private static List<ApplicationLanguage> GetInitialLanguages()
     {
-        // Every language is stored under tenant Id 1.
-        const int host = 1;
+        // Every language is stored for the host (null tenant Id).
+        int? host = null;
 
         return new List<ApplicationLanguage>
         {
