@@ -195,13 +195,13 @@ public class UmsDefaultTenantBuilder : UmsDefaultBuilder
     // This is sample default user permissions, Only need when define new user role.
     public void CreateDefaultUserPermissions()
     {
-        var userRole = _context.Roles.Where(r => r.Name == StaticRoleNames.Tenants.User).FirstOrDefault();
+        var userRole = _context.Roles.IgnoreQueryFilters().Where(r => r.TenantId == _tenantId && !r.IsDeleted && r.Name == StaticRoleNames.Tenants.User).FirstOrDefault();
         if (userRole != null)
         {
             var roleId = userRole.Id;
             // Only the Pages grant is checked. If it exists, none of the five grants are added. If
             // it is missing, all five are added, even those already present.
-            var user = _context.RolePermissions.Where(p => p.Name == AppPermissions.Pages && p.TenantId == _tenantId && p.RoleId == roleId).FirstOrDefault();
+            var user = _context.RolePermissions.IgnoreQueryFilters().Where(p => p.Name == AppPermissions.Pages && p.TenantId == _tenantId && p.RoleId == roleId).FirstOrDefault();
             if (user == null)
             {
                 _context.Permissions.Add(new RolePermissionSetting
