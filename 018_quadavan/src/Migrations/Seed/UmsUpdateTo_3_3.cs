@@ -34,7 +34,7 @@ BEGIN
     delete u from UmsUserNumber u
     join UmsCredential c on u.CredentialId = c.id
     join UmsCardHolder h on c.CardHolderId = h.Id
-    where ControllerId = @ControllerId and 
+    where ControllerId = @ControllerId and (
     ((h.UAGLinked is null or h.UAGLinked = 0) and h.Id not in (
 	    select m.PrimaryId from UmsMELLALIOMap m
 	    join UmsMELLALIO a on m.MELLALIOId = a.Id
@@ -43,7 +43,7 @@ BEGIN
 	    select m.PrimaryId from UmsMELLALIOMap m
 	    join UmsMELLALIO a on m.MELLALIOId = a.Id
 	    where MapType = 1 and a.ControllerId = @ControllerId
-    ))
+    )))
 
     FETCH NEXT FROM cursor_name INTO @ControllerId;
 END
