@@ -529,7 +529,7 @@ namespace quadavan.Services
             if (cardTechnology >= 1000) {
                 if (!_cachedCardFormatInfo.ContainsKey(cardTechnology)) {
                     using (var context = quadavanServiceDbContext.CreateDbContext()) {
-                        var cardCustomFormat = context.Devices.FirstOrDefault(x => x.Type == DeviceType.CustomCardFormat && x.Address == cardTechnology);
+                        var cardCustomFormat = context.Devices.FirstOrDefault(x => x.Type == DeviceType.CustomCardFormat && x.Address == cardTechnology && x.IsDeleted == false);
                         if (cardCustomFormat != null) {
                             AddCustomFormatToCache(cardCustomFormat);
                         }
