@@ -42,6 +42,7 @@ namespace quadavan.Services
         private const int NAC_AddressBase_RAS = 0x3000000;
 
         private ConcurrentDictionary<string, IWorkerTask> _importTasks = new ConcurrentDictionary<string, IWorkerTask>();
+        private static readonly SemaphoreSlim _registerServerLock = new SemaphoreSlim(1, 1);
 
         public ControllerServiceHandler(IDistributedCache distributedCache, ILogger logger)
         {
@@ -475,6 +476,9 @@ namespace quadavan.Services
 
             var msg = JsonSerializer.Deserialize<IpcMsg<ServiceRegisterServerMsg>>(System.Text.Encoding.UTF8.GetString(payload)).Body;
 
+            await _registerServerLock.WaitAsync();
+            try
+            {
             var propValue = await _distributedCache.GetStringAsync(StrKey.RegisteredPanelServers);
             if (propValue != null)
             {
@@ -498,6 +502,11 @@ namespace quadavan.Services
 
                 await AddServerToListAsync(currentServers, nextServer, msg.Capacity, ServiceDistnHelper.GetPanelServerQueue(nextServer), StrKey.RegisteredPanelServers);
             }
+            }
+            finally
+            {
+                _registerServerLock.Release();
+            }
 
             var queName = ServiceDistnHelper.GetPanelServerQueue(nextServer);
             return JsonSerializer.Serialize(new ServiceRegisterResponseMsg()
@@ -514,6 +523,9 @@ namespace quadavan.Services
 
             var msg = JsonSerializer.Deserialize<IpcMsg<ServiceRegisterServerMsg>>(System.Text.Encoding.UTF8.GetString(payload)).Body;
 
+            await _registerServerLock.WaitAsync();
+            try
+            {
             var propValue = await _distributedCache.GetStringAsync(StrKey.RegisteredEventServers);
             if (propValue != null)
             {
@@ -534,6 +546,11 @@ namespace quadavan.Services
                 var currentServers = new List<ControllerServerInfo>();
 
                 await AddServerToListAsync(currentServers, nextServer, msg.Capacity, ServiceDistnHelper.GetEventServerQueue(nextServer), StrKey.RegisteredEventServers);
+            }
+            }
+            finally
+            {
+                _registerServerLock.Release();
             }
 
             var queName = ServiceDistnHelper.GetEventServerQueue(nextServer);
