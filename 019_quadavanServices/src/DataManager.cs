@@ -288,6 +288,8 @@ namespace quadavan.Services
                 // One semaphore guards every key, so only one category lookup runs at a time
                 // across all devices and event codes.
                 await _semaphore.WaitAsync();
+                try
+                {
                 using (var db = quadavanServiceDbContext.CreateDbContext())
                 {
                     var ec = await (from x in db.Devices
@@ -323,7 +325,11 @@ namespace quadavan.Services
                 // returns null from the cache on later calls, without another query, until
                 // ClearCustomEventCat removes the key.
                 _cachedCustomEventInfo[ccatKey] = cCatEventInfo;
-                _semaphore.Release();
+                }
+                finally
+                {
+                    _semaphore.Release();
+                }
             }
 
             return cCatEventInfo;
