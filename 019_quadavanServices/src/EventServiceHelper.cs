@@ -34,8 +34,8 @@ namespace quadavan.Services
             if (eventCode == 253)
             {
                 //if rrecordtype is apb violetation L23xx check events
-                string[] infos = eventInfoLocal.OtherInfo.Split(';');
-                eventInfoLocal.OtherInfo = string.Empty;
+                string[] infos = eventInfoLocal.OtherInfo?.Split(';') ?? Array.Empty<string>();
+                if (infos.Length > 0) eventInfoLocal.OtherInfo = string.Empty;
                 foreach (var info in infos)
                 {
                     string tranlatedInfo = info.Contains(' ') ? info : localizationSource?.GetString(info);
@@ -80,6 +80,10 @@ namespace quadavan.Services
                         {
                             eventInfoLocal.OtherInfo = localizationSource?.GetString($"{DeviceType.ReaderKeypadSc}");
                         }
+                        else
+                        {
+                            eventInfoLocal.OtherInfo = localizationSource?.GetString(eventInfoLocal.OtherInfo);
+                        }
                     }
                     else
                     {
@@ -98,7 +102,7 @@ namespace quadavan.Services
             }
             else if (eventCode == (int)EventCode.ConfigurationAction)
             {
-                if (eventInfoLocal.DeviceInfo.StartsWith($"{DeviceType.Acs}"))
+                if (eventInfoLocal.DeviceInfo?.StartsWith($"{DeviceType.Acs}") == true)
                 {
                     var acsCode = $"{DeviceType.Acs}";
                     eventInfoLocal.DeviceInfo = eventInfoLocal.DeviceInfo.StartsWith(acsCode) ? localizationSource?.GetString(acsCode) ?? "" : eventInfoLocal.DeviceInfo;
