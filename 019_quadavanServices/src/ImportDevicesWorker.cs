@@ -36,7 +36,18 @@ namespace quadavan.Services
         {
             // The cancellation token only stops the task if it is cancelled before the task
             // starts; after that cancellation is seen only at the two explicit checks.
-            Task.Factory.StartNew(() => this.QueWorkerTask(), _tokenSource.Token);
+            Task.Factory.StartNew(() => this.QueWorkerTask(), _tokenSource.Token)
+                .ContinueWith(t =>
+                {
+                    if (t.IsCanceled)
+                        _tcs?.TrySetCanceled();
+                    else if (t.IsFaulted)
+                    {
+                        _logger.LogError(t.Exception, $"{this} failed for {_uid}");
+                        _tcs?.TrySetException(t.Exception.InnerExceptions);
+                    }
+                    OnTaskCompleted(new WorkerEventArgs(_uid));
+                }, TaskContinuationOptions.NotOnRanToCompletion);
         }
         private void QueWorkerTask()
         {
@@ -53,8 +64,9 @@ namespace quadavan.Services
                 //firstly remove all existing devices under this controller
                 var existingDevices = db.Devices.Where(e => e.ParentId == _importDevicesMsg.ControllerId);
                 // Every existing child device of the controller is deleted and saved before the
-                // import, so a failure part way leaves the controller with only the devices
-                // imported so far.
+                // import, inside one transaction, so a failure part way leaves the existing devices
+                // in place.
+                using var transaction = db.Database.BeginTransaction();
                 db.RemoveRange(existingDevices);
                 db.SaveChanges();
 
@@ -90,10 +102,11 @@ namespace quadavan.Services
                     }
                 }                 
 
+                transaction.Commit();
             }
 
             // Cancellation during the import is only noticed here, after all rows are written, and
-            // then TaskCompleted is skipped.
+            // TaskCompleted is then raised by StartTask's continuation.
             if (_tokenSource.Token.IsCancellationRequested)
                 _tokenSource.Token.ThrowIfCancellationRequested();
 
