@@ -42,7 +42,7 @@ namespace quadavan.Services
         private const int NAC_AddressBase_RAS = 0x3000000;
 
         private ConcurrentDictionary<string, IWorkerTask> _importTasks = new ConcurrentDictionary<string, IWorkerTask>();
-        private static readonly SemaphoreSlim _registerServerLock = new SemaphoreSlim(1, 1);
+        private static readonly SemaphoreSlim _registerServerLock = ServiceDistnHelper._serverListLock;
 
         public ControllerServiceHandler(IDistributedCache distributedCache, ILogger logger)
         {
@@ -738,6 +738,9 @@ namespace quadavan.Services
         {
             var success = false;
 
+            await _registerServerLock.WaitAsync();
+            try
+            {
             var propValue = await _distributedCache.GetStringAsync(StrKey.RegisteredPanelServers);
             if (propValue != null)
             {
@@ -763,6 +766,11 @@ namespace quadavan.Services
                 {
                     await _distributedCache.SetStringAsync(StrKey.RegisteredPanelServers, JsonSerializer.Serialize(currentServers));
                 }
+            }
+            }
+            finally
+            {
+                _registerServerLock.Release();
             }
 
             return success;

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using quadavan.EntityFrameworkCore;
 using quadavan.ServiceCore;
@@ -23,6 +24,7 @@ namespace quadavan.Services
     /// </summary>
     public class ServiceDistnHelper
     {
+        internal static readonly SemaphoreSlim _serverListLock = new SemaphoreSlim(1, 1);
         /// <summary>
         /// Get the queue name for the panel server
         /// </summary>
@@ -96,6 +98,9 @@ namespace quadavan.Services
             {
                 controllerLicensed = ParseControllerLicensed(licenceInfoDto);
             }
+            await _serverListLock.WaitAsync();
+            try
+            {
             var json = await distributedCache.GetStringAsync("RegisteredPanelServers");
             if (json != null)
             {
@@ -123,11 +128,15 @@ namespace quadavan.Services
                         break;
                     }
                 }
-                // This is a read-modify-write of the shared list with no lock, so two concurrent
-                // registrations can each read the same counts and one update can overwrite the
-                // other.
+                // This read-modify-write of the shared list is serialised by a lock within this
+                // process.
                 if (success)
                     await distributedCache.SetStringAsync("RegisteredPanelServers", JsonSerializer.Serialize(serverList));
+            }
+            }
+            finally
+            {
+                _serverListLock.Release();
             }
             return success;
         }
