@@ -84,6 +84,18 @@ namespace quadavan.Services
         {
             SaveChangesCalled?.Invoke(this, e);
         }
+
+        public override void Dispose()
+        {
+            _idleTimer?.Dispose();
+            base.Dispose();
+        }
+
+        public override System.Threading.Tasks.ValueTask DisposeAsync()
+        {
+            _idleTimer?.Dispose();
+            return base.DisposeAsync();
+        }
         /// <summary>
         /// Returns a plain context without the bulk-save throttling.
         /// </summary>
