@@ -324,7 +324,7 @@ namespace quadavan.Auditing
                         // be read under its own spelling.
                         var actualKey = parentKeys.Item2 == "DotlRelay" ? "DOTLRelay" : parentKeys.Item2;
                         // The Item2 object must be present on both sides before its field is read.
-                        if (xptParentToken[parentKeys.Item2][fieldName] != null && actParentToken[actualKey][fieldName] != null)
+                        if (xptParentToken[parentKeys.Item2]?[fieldName] != null && actParentToken[actualKey]?[fieldName] != null)
                         {
                             var xptValue = xptParentToken[parentKeys.Item2][fieldName].Value<int>();
                             var actValue = actParentToken[actualKey][fieldName].Value<int>();
