@@ -205,7 +205,7 @@ namespace quadavan.Auditing
         
         private void AddMacroInputTypeFieldChangesLog(Dictionary<byte, string> flags, long oldFlags, long newFlags, string flagsName)
         {
-            if (flags.ContainsKey((byte)oldFlags) && flags.ContainsKey((byte)newFlags))
+            if (Enumerable.Range(0, 4).All(i => flags.ContainsKey((byte)i)))
             {
                 var oldInput = GetMacroInputTypeFieldStrs(flags, oldFlags);
                 var newInput = GetMacroInputTypeFieldStrs(flags, newFlags);
@@ -242,7 +242,7 @@ namespace quadavan.Auditing
 
         private void AddMacroLogicFieldChangesLog(Dictionary<byte, string> flags, long oldFlags, long newFlags, string flagsName)
         {
-            if (flags.ContainsKey((byte)oldFlags) && flags.ContainsKey((byte)newFlags))
+            if (Enumerable.Range(0, 8).All(i => flags.ContainsKey((byte)i)))
             {
                 var oldLogic = GetMacroLogicFieldStrs(flags, oldFlags);
                 var newLogic = GetMacroLogicFieldStrs(flags, newFlags);
@@ -403,7 +403,7 @@ namespace quadavan.Auditing
                 var inputNameProp = inputProps.Find(e => e.HasValues && e.Name == fieldName);
                 var nameProp =  configDataProps.Find(e => e.HasValues && e.Name == fieldName);
                 
-                if (inputNameProp != null && nameProp != null && inputNameProp.Value.HasValues && nameProp.Value.HasValues && nameProp.Value.Value<long>() != inputNameProp.Value.Value<long>())
+                if (inputNameProp != null && nameProp != null && inputNameProp.Value.Type != JTokenType.Null && nameProp.Value.Type != JTokenType.Null && nameProp.Value.Value<long>() != inputNameProp.Value.Value<long>())
                 {
                     // Only the selected bit range of the selected byte is compared as an
                     // enumeration value.
@@ -515,7 +515,7 @@ namespace quadavan.Auditing
 
             // Current items with no incoming counterpart are logged with their old value and an
             // empty new text.
-            var removedArray = actFlagsArray.Where<JToken>(a => !xptFlagsArray.Contains(a)).ToList();
+            var removedArray = actFlagsArray.Where<JToken>(a => !xptFlagsArray.Any(x => GetDeviceNameKey(x) == GetDeviceNameKey(a))).ToList();
             if (removedArray != null)
             {
                 foreach (var flag in removedArray)
@@ -523,11 +523,11 @@ namespace quadavan.Auditing
                     var fieldNameStr = $"{parentFieldName} {GetDeviceNameKey(flag)} {fieldName}";
                     if (fieldType == FieldType.FLAGS)
                     {
-                        AddFlagsRemovedLog(flagsEnums, flag[fieldName].Value<long>(), fieldNameStr);
+                        AddFlagsRemovedLog(flagsEnums, flag[subFieldName].Value<long>(), fieldNameStr);
                     }
                     else
                     {
-                        AddEnumsChangesLog(flagsEnums, flag[fieldName].Value<long>(),null, fieldNameStr);
+                        AddEnumsChangesLog(flagsEnums, flag[subFieldName].Value<long>(),null, fieldNameStr);
                     }
                     AddExcludeProp(fieldNameStr);
                 }
