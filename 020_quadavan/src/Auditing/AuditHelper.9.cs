@@ -246,7 +246,7 @@ namespace quadavan.Auditing
                 bool isPlusDevice = false;
 
                 // Deserialize the existing UltraSyncOptionsData into a typed object
-                var ultraSyncOptionsData = JsonSerializer.Deserialize<UltraSyncOptionsData>(deviceConfig.ConfigData);
+                var ultraSyncOptionsData = string.IsNullOrEmpty(deviceConfig.ConfigData) ? null : JsonSerializer.Deserialize<UltraSyncOptionsData>(deviceConfig.ConfigData);
 
                 // Check if the deserialized object contains the "UltraSyncFilterAndTestCallData" property
                 if (ultraSyncOptionsData != null)
