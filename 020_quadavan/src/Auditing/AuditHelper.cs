@@ -227,7 +227,7 @@ namespace quadavan.Auditing
 
             // the handling of one or the other being Jarray and the other not hinged upon behaving differently with HolidayTypes, and Days.
 
-            foreach (var item in oldArr)
+            foreach (var item in oldArr.Concat(newArr))
             {
                 if (item is JValue)
                 {
@@ -467,7 +467,7 @@ namespace quadavan.Auditing
             var ci = new System.Globalization.CultureInfo("en-AU");
             // Non-local output gets a " UTC" suffix unless dateOnly. DateTime.ToLocalTime treats
             // an Unspecified kind as UTC.
-            return dateTimeToDisplay.ToString(dateOnly ? "dd/MM/yyyy" : "dd/MM/yyyy" + (toLocalTime ? "" : " UTC"), ci);
+            return dateTimeToDisplay.ToString(dateOnly ? "dd/MM/yyyy" : "dd/MM/yyyy HH:mm:ss" + (toLocalTime ? "" : " UTC"), ci);
         }
 
         public static string ApplyDateTimeFormat(string dateTimeString, bool dateOnly = false)
@@ -477,7 +477,7 @@ namespace quadavan.Auditing
             if (DateTime.TryParse(dateTimeString, out DateTime actual))
             {
                 var ci = new System.Globalization.CultureInfo("en-AU");
-                return actual.ToString(dateOnly ? "dd/MM/yyyy" : "dd/MM/yyyy", ci);
+                return actual.ToString(dateOnly ? "dd/MM/yyyy" : "dd/MM/yyyy HH:mm:ss", ci);
             }
             return string.Empty;
         }
