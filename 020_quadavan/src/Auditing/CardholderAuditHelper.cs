@@ -86,7 +86,7 @@ namespace quadavan.Auditing
         public void InitCardHolderAudit(CreateOrEditCardHolderDto input, 
             CardHolder? cardHolder, int operatorId, quadavan.ServiceCore.Shared.DbActionType dbActionType)
         {
-            var id = input != null ? input.CardHolderDto.Id : cardHolder?.Id;
+            var id = input?.CardHolderDto.Id ?? cardHolder?.Id;
 
             if (id != null)
             {
@@ -383,7 +383,7 @@ namespace quadavan.Auditing
                 {
                     existing.Add(ConvertCustomData(item));
                 }
-                foreach (var item in userDefinedDataDtos)
+                foreach (var item in userDefinedDataDtos ?? Enumerable.Empty<UserDefinedDataDto>())
                 {
                     updated.Add(ConvertCustomData(item));
                 }
