@@ -22,9 +22,9 @@ namespace quadavan.Auditing
         /// pair with the same key, removed pairs have no new pair with the same key, and updated
         /// pairs share a key but differ in full text.
         /// </summary>
-        protected override async void CompareArrays(string parentFieldName, JArray oldArr, JArray newArr, List<Tuple<string, string>> oldStrArr, List<Tuple<string, string>> newStrArr)
+        protected override void CompareArrays(string parentFieldName, JArray oldArr, JArray newArr, List<Tuple<string, string>> oldStrArr, List<Tuple<string, string>> newStrArr)
         {
-            await DoTuples(parentFieldName, oldArr, newArr, oldStrArr, newStrArr);
+            DoTuples(parentFieldName, oldArr, newArr, oldStrArr, newStrArr).GetAwaiter().GetResult();
 
             RemoveCommonItems(ref oldStrArr, ref newStrArr);
             
