@@ -209,8 +209,9 @@ namespace quadavan.Auditing
             var deviceType = device.Type;
             var controllerId = UidHelper.GetControllerId(device.DeviceUid);
             string deviceName = device.Name;
-            // The controller lookup runs only when controllerId is positive and _deviceRepository
-            // was set by an earlier call.
+            _deviceRepository = deviceRepository ?? _deviceRepository;
+            // The controller lookup runs only when controllerId is positive and a repository
+            // was passed here or set by an earlier call.
             if (controllerId > 0 && _deviceRepository is not null)
             {
                 var dev = await _deviceRepository.GetAsync(controllerId);
