@@ -294,10 +294,12 @@ namespace quadavan.DataService
                                 transaction.Commit();
 
                                 // The response echoes the request with its plain secrets and the
-                                // new Id. Its DeviceUid is the value that was sent, not the one
-                                // built above.
+                                // new Id. Its DeviceUid and TenantId are the stored values built
+                                // above.
                                 panelInfo = requestInfo;
                                 panelInfo.Id = panelInfoFinal.Id;
+                                panelInfo.DeviceUid = panelInfoFinal.DeviceUid;
+                                panelInfo.TenantId = panelInfoFinal.TenantId;
 
                             }
                         }
