@@ -73,7 +73,7 @@ public class DbBackupWorker : PeriodicBackgroundWorkerBase, ISingletonDependency
                 connection.Open();
 
                 // Parameters keep the database name and path out of the SQL text.
-                using (var command = new SqlCommand("BACKUP DATABASE @dbName TO DISK = @backupPath", connection))
+                using (var command = new SqlCommand("BACKUP DATABASE @dbName TO DISK = @backupPath WITH INIT", connection))
                 {
                     command.Parameters.AddWithValue("@dbName", (object)_dbName ?? DBNull.Value);
                     command.Parameters.AddWithValue("@backupPath", (object)backupPath ?? DBNull.Value);
