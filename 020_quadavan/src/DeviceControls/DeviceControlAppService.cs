@@ -105,7 +105,7 @@ namespace quadavan.DeviceControls
         /// </summary>
         public async Task<SupportFirmwaresDto> GetAvailableFirmwares()
         {
-            var availableFirmwares = await _s3FirmwareService.GetAvailableFirmwares(FirmwareType.Unknow);
+            var availableFirmwares = await _s3FirmwareService.GetAvailableFirmwares(FirmwareType.Unknown);
 
             var filteredResult = new SupportFirmwaresDto();
             filteredResult.SupportFirmwares = new List<SupportFirmwareInfo>();
