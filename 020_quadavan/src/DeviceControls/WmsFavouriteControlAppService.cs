@@ -69,10 +69,11 @@ namespace quadavan.DeviceControls
         [AbpAuthorize(AppPermissions.Pages_DeviceControls_Favourite_Delete)]
         private async Task Update(CreateOrEditFavouriteDto input)
         {
+            await PermissionChecker.AuthorizeAsync(AppPermissions.Pages_DeviceControls_Favourite_Delete);
             await CheckAllowedRegionPermission(input.RegionId);
 
             var favourite = await _deviceRepository.FirstOrDefaultAsync((int)input.Id);
-            if (favourite != null)
+            if (favourite != null && favourite.Type == DeviceType.Favourites)
             {
                 favourite.Type = DeviceType.Favourites;
                 favourite.Name = input.Name;
@@ -145,6 +146,9 @@ namespace quadavan.DeviceControls
         [AbpAuthorize(AppPermissions.Pages_DeviceControls_Favourite_Create)]
         private async Task Create(CreateOrEditFavouriteDto input)
         {
+            await PermissionChecker.AuthorizeAsync(AppPermissions.Pages_DeviceControls_Favourite_Create);
+            await CheckAllowedRegionPermission(input.RegionId);
+
             var favourite = new Device();
 
             if (AbpSession.TenantId != null)
