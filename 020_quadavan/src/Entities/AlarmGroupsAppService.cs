@@ -296,10 +296,12 @@ namespace quadavan.Entities
             AddConfigRecordHandle();
             if (input.Id > 0)
             {
+                await PermissionChecker.AuthorizeAsync("Pages.CAGs.Edit");
                 await Update(input);
             }
             else
             {
+                await PermissionChecker.AuthorizeAsync("Pages.CAGs.Create");
                 await Create(input);
             }
             return input.Address.Value;
@@ -471,8 +473,6 @@ namespace quadavan.Entities
                 {
                     var data = JsonSerializer.Deserialize<ServiceCore.Shared.AlarmGroupData>(ag.ConfigData);
                     if (
-                        data.AreaGroup == alarmGroup.Address ||
-                        data.Area == alarmGroup.Address ||
                         data.AlternateAlarmGroup == alarmGroup.Address
                         )
                     {
