@@ -340,6 +340,8 @@ namespace quadavan.Entities
                 }
             }
 
+            await PermissionChecker.AuthorizeAsync("Pages.CAGs.Create");
+
             var newAddress = await GetNextAvailableNumber(input.ControllerId);
 
             await SaveAreaGroup(new CreateOrEditAreaGroupDto
