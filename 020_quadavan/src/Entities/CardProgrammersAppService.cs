@@ -47,6 +47,7 @@ namespace quadavan.Entities
 
         private static string _scpInterfaceInstallerZipFile = "ScpInterfaceInstaller.zip";
         private static string _outputSubFolder = "ScpInterfaceInstaller\\Output";
+        private static readonly object _installerLock = new object();
 
         
         public CardProgrammersAppService(IRepository<Device> deviceRepository
@@ -79,10 +80,12 @@ namespace quadavan.Entities
             _unitOfWorkManager.Current.Completed += Current_Completed;
             if (input.Id > 0)
             {
+                await PermissionChecker.AuthorizeAsync(AppPermissions.Pages_Administration_CardProgrammers_Edit);
                 await Update(input);
             }
             else
             {
+                await PermissionChecker.AuthorizeAsync(AppPermissions.Pages_Administration_CardProgrammers_Create);
                 await Create(input);
             }
 
@@ -155,6 +158,7 @@ namespace quadavan.Entities
             {
 
                 await CheckAllowedRegionPermission(umsDevice.RegionId);
+                await CheckAllowedRegionPermission(input.RegionId);
 
 
                 // Audit entries are gathered before ObjectMapper.Map overwrites umsDevice.
@@ -384,6 +388,8 @@ namespace quadavan.Entities
      /// </summary>
      private async void Current_Completed(object sender, EventArgs e)
         {
+            try
+            {
             if (_updateSetting != null)
             {
 
@@ -411,6 +417,11 @@ namespace quadavan.Entities
 
             // Sent on every completion, after both pushes.
             await _scpAuditHelper.SendAuditLog();
+            }
+            catch (Exception ex)
+            {
+                Logger.Error("Card programmer update after unit of work completion failed.", ex);
+            }
 
         }
 
@@ -423,11 +434,15 @@ namespace quadavan.Entities
 
             // Copies the installer template into a fixed temp folder, overwriting earlier copies,
             // before the ini file is written into it.
+            FileDto fileDto;
+            lock (_installerLock)
+            {
             CopyFilesRecursively(sourcePath, destPath);
 
             SaveScpInterfaceIniFile(scpApiKey, serverURL);
 
-            var fileDto = GetScpInterfaceInstallerFilesDto();
+            fileDto = GetScpInterfaceInstallerFilesDto();
+            }
 
             await NotificationServiceClient.NotifyReportCompleteAsync(new ReportNotificationMsg()
             {
@@ -519,8 +534,8 @@ namespace quadavan.Entities
                         // folder.
                         using (var stream1 = archive.CreateEntry(fileInfo.Name).Open())
                         {
-                            // ReadWrite sharing lets the file be read while another request may be
-                            // writing it.
+                            // ReadWrite sharing lets the file be read even while it is open for
+                            // writing elsewhere.
                             using var stream2 = new FileStream(fileInfo.FullName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, 4096, FileOptions.SequentialScan);
                             stream2.CopyTo(stream1);
                             stream1.Flush();
