@@ -474,7 +474,7 @@ namespace quadavan.Entities
 
             var listMatchedText = await GetTextMatchIdList(input.Filter);
 
-            var assigned = _customMapRepository.GetAll().Where(x => x.MapType == MappingType.UserCustomField).Select(x=> x.PrimaryId).ToList();
+            var assigned = _customMapRepository.GetAll().Where(x => x.MapType == MappingType.UserCustomField && x.ItemId == input.RecordId).Select(x=> x.PrimaryId).ToList();
             var selectedList = _listAppService.GetSelectedIds((int)AbpSession.UserId, (DeviceType)input.DeviceType); //userid is used as primaryId
 
             var departments = _departmentRepository.GetAll().Where(x=> !(assigned.Contains(x.Id)) && !(selectedList.Contains(x.Id)));
