@@ -84,13 +84,13 @@ namespace quadavan.Entities
                         // short-circuit then skips the exact test for every later door, so those
                         // doors go only through the delta comparison below. While every door so
                         // far is exact, found equals exactMatched.
-                        found = exactMatched && (exactMatched =
+                        found = exactMatched && (exactMatched = data.AssignedDoors != null &&
                             data.AssignedDoors.Any(x => x.ItemNo == inputParam.ItemNo && x.Timezone == inputParam.Timezone));
                         // A DeltaTimeMinute of 0 accepts exact matches only. A non-exact door
                         // leaves found false and ends the search for this group.
                         if (!exactMatched && input.DeltaTimeMinute != 0)
                         {
-                            found = data.AssignedDoors.Any(x => x.ItemNo == inputParam.ItemNo);
+                            found = data.AssignedDoors != null && data.AssignedDoors.Any(x => x.ItemNo == inputParam.ItemNo);
                             if (found)
                             {
                                 var dev = data.AssignedDoors.First(x => x.ItemNo == inputParam.ItemNo);
