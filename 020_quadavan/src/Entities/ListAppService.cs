@@ -53,13 +53,16 @@ namespace quadavan.Entities
 
         private async Task ClearSelection(InitListDto initListDto)
         {
-            // Release is deferred until the unit of work completes, so the lock covers the commit.
+            // Release is deferred until the unit of work ends, whether its commit succeeds or fails,
+            // so the lock covers the commit.
             // The count check stops a second Release going past the maximum of 1, which would
             // throw SemaphoreFullException.
-            _unitOfWorkManager.Current.Completed += (sender, args) =>
+            var released = false;
+            _unitOfWorkManager.Current.Disposed += (sender, args) =>
             {
-                if (_syncSemaphore.CurrentCount == 0)
+                if (!released && _syncSemaphore.CurrentCount == 0)
                 {
+                    released = true;
                     _syncSemaphore.Release();
                 }
             };
@@ -91,6 +94,7 @@ namespace quadavan.Entities
             catch
             {
                 // On failure the lock is released here and the exception is rethrown.
+                released = true;
                 _syncSemaphore.Release();
                 throw;
             }
