@@ -709,10 +709,9 @@ namespace quadavan.Entities
         {
             long userId = AbpSession.UserId.Value;
             var user = await _servicePermissionManager.GetUserLoginPermissionAsync(userId);
-            // Min() runs before the access check, so an empty list throws
-            // InvalidOperationException even for a full-access user. Full-access users get the
-            // system default region; all others get the lowest region id they hold.
-            int retId =regionIds.Min();
+            // Full-access users get the system default region; all others get the lowest region
+            // id they hold.
+            int retId;
             if (user != null && user.FullAccess == true)
             {
                 retId = Services.CachedManager.Instance.GetSystemDefaultRegionId();
