@@ -120,11 +120,11 @@ namespace quadavan.Entities
                 List<int> mapList = new List<int>();
                 foreach (int id in ids)
                 {
-                    AutomationTrigger? trigger = await db.AutomationTriggers.FirstOrDefaultAsync(x => x.AutomationId == id);
-                    if (trigger != null) { db.AutomationTriggers.Remove(trigger); }
+                    List<AutomationTrigger> triggers = await db.AutomationTriggers.Where(x => x.AutomationId == id).ToListAsync();
+                    db.AutomationTriggers.RemoveRange(triggers);
 
-                    AutomationAction? action = await db.AutomationActions.FirstOrDefaultAsync(x => x.AutomationId == id);
-                    if (action != null) { db.AutomationActions.Remove(action); }
+                    List<AutomationAction> actions = await db.AutomationActions.Where(x => x.AutomationId == id).ToListAsync();
+                    db.AutomationActions.RemoveRange(actions);
 
                     Device? device = await db.Devices.FirstOrDefaultAsync(x => x.Id == id);
                     if (device != null)
