@@ -342,6 +342,7 @@ namespace quadavan.Entities
                                             TenantId = _tenantId,
                                             CreationTime = DateTime.Now
                                         });
+                                        await db.SaveChangesAsync();
                                         changed = true;
                                     }
                                 }
