@@ -30,6 +30,7 @@ public partial class WmsCardHoldersAppService : quadavanMELLALIOAppServiceBase<D
                      && x.m.PrimaryId == newUagId
                      && !x.m.IsDeleted)
             .Select(x => x.mellalio.ControllerId)
+            .Distinct()
             .ToListAsync();
 
         var credentialIds = await db.Credentials
@@ -72,8 +73,8 @@ public partial class WmsCardHoldersAppService : quadavanMELLALIOAppServiceBase<D
                         .Where(u => u.ControllerId == controllerId)
                         .Select(u => u.UserNo)
                         .ToListAsync();
-                    // New rows stay unsaved until the final save, so numbers picked for earlier
-                    // credentials must be counted too, or two credentials could share a number.
+                    // New rows are saved while the semaphore is held; any row still unsaved must be
+                    // counted too, or two credentials could share a number.
                     usedNumbers.AddRange(db.UserNumbers.Local
                         .Where(u => u.ControllerId == controllerId && db.Entry(u).State == EntityState.Added)
                         .Select(u => u.UserNo));
@@ -107,6 +108,7 @@ public partial class WmsCardHoldersAppService : quadavanMELLALIOAppServiceBase<D
                         TenantId = _tenantId,
                         CreationTime = DateTime.Now
                     });
+                    await db.SaveChangesAsync();
                 }
                 finally
                 {
