@@ -23,7 +23,6 @@ namespace quadavan.Entities
                 IList<UserDefinedDataDto> userDefinedDataDtos)
         {
             // The projected copies are not tracked by EF Core, so UpdateAsync has to attach them.
-            // Columns left out of the projection hold default values.
             var existingData = _customMapRepository
                 .GetAll()
                 .Where(map => map.PrimaryId == cardholder.Id && map.MapType == 0)
@@ -37,6 +36,9 @@ namespace quadavan.Entities
                     Number = map.Number,
                     DateTime1 = map.DateTime1,
                     DateTime2 = map.DateTime2,
+                    CreationTime = map.CreationTime,
+                    TenantId = map.TenantId,
+                    CreatorUserId = map.CreatorUserId,
                 })
                 .ToList();
 
@@ -67,10 +69,8 @@ namespace quadavan.Entities
                         item.DateTime1 = existingDto.DateTime1;
                         item.DateTime2 = existingDto.DateTime2;
 
-                        // TenantId and CreatorUserId are not copied by the projection, so they are
-                        // set from the session before writing.
-                        item.TenantId = AbpSession.TenantId;
-                        item.CreatorUserId = AbpSession.UserId;
+                        // TenantId, CreatorUserId and CreationTime are copied by the projection, so
+                        // the stored values are kept when writing.
                         await _customMapRepository.UpdateAsync(item);
                         // This mutates the caller's list. Afterwards it holds only entries with no
                         // stored row, which the insert loop below relies on.
