@@ -150,9 +150,8 @@ namespace quadavan.Entities
             var tempFilter = input.Filter;
             // simple checkbox is set for disabled cardholders, so overwrite filter to true
             globalSearch = input.FilterType is FilterType.WildCard or FilterType.CaseSensitive;
-            // SimpleFilter must not be null here, because Equals is called on it. "Disabled" turns
-            // the filter into "True" before validation.
-            if (input.SimpleFilter.Equals("Disabled"))
+            // "Disabled" turns the filter into "True" before validation.
+            if (input.SimpleFilter == "Disabled")
             {
                 tempFilter = "True";
             }
@@ -345,11 +344,11 @@ namespace quadavan.Entities
                                        ((_filterTrueFalse ?? false) && Convert.ToBoolean(cardholder.Enabled) == _filterTrueFalse) ||
                                          cardholder.FirstName.Contains(globalSearch ? input.Filter : input.Filter.ToLower()) ||
                                        cardholder.LastName.Contains(globalSearch ? input.Filter : input.Filter.ToLower()) ||
-                                       (regionFilter == null || regionFilter.Name == null || regionFilter.Name == string.Empty || regionFilter.Name.Contains(globalSearch ? input.Filter : input.Filter.ToLower())) ||
-                                       (deptFilter == null || deptFilter.Title == null || deptFilter.Title == string.Empty || deptFilter.Title.Contains(globalSearch ? input.Filter : input.Filter.ToLower())) ||
-                                       (deptFilter == null || deptFilter.Id == null || deptFilter.Id == 0 || deptFilter.Id.ToString().Contains(globalSearch ? input.Filter : input.Filter.ToLower())) ||
-                                       (regionFilter == null || regionFilter.Id == null || regionFilter.Id == 0 || regionFilter.Id.ToString().Contains(globalSearch ? input.Filter : input.Filter.ToLower())) ||
-                                       (uagFilter == null || uagFilter.Title == null || uagFilter.Title == string.Empty || uagFilter.Title.Contains(globalSearch ? input.Filter : input.Filter.ToLower())) ||
+                                       (regionFilter != null && regionFilter.Name != null && regionFilter.Name != string.Empty && regionFilter.Name.Contains(globalSearch ? input.Filter : input.Filter.ToLower())) ||
+                                       (deptFilter != null && deptFilter.Title != null && deptFilter.Title != string.Empty && deptFilter.Title.Contains(globalSearch ? input.Filter : input.Filter.ToLower())) ||
+                                       (deptFilter != null && deptFilter.Id != null && deptFilter.Id != 0 && deptFilter.Id.ToString().Contains(globalSearch ? input.Filter : input.Filter.ToLower())) ||
+                                       (regionFilter != null && regionFilter.Id != null && regionFilter.Id != 0 && regionFilter.Id.ToString().Contains(globalSearch ? input.Filter : input.Filter.ToLower())) ||
+                                       (uagFilter != null && uagFilter.Title != null && uagFilter.Title != string.Empty && uagFilter.Title.Contains(globalSearch ? input.Filter : input.Filter.ToLower())) ||
                                        cardholder.Id.ToString().Contains(globalSearch ? input.Filter : input.Filter.ToLower()) ||
                                        (cardholder.AlarmAreaId.ToString()).Contains(globalSearch ? input.Filter : input.Filter.ToLower()) ||
                                        (_filterTrueFalse ?? false) && Convert.ToBoolean(cardholder.Enabled) == _filterTrueFalse ||
@@ -579,8 +578,8 @@ namespace quadavan.Entities
             // This uses a fresh context instead of the injected repositories, whose unit of work
             // has already completed when this runs.
             using var db = quadavanServiceDbContext.CreateDbContext();
-            // ItemId of each InProgess row is taken as the cardholder id to delete.
-            var data = await db.CustomMaps.Where(x => x.MapType == MapType.InProgess && x.PrimaryId == _userId).Select(x => x.ItemId).ToListAsync();
+            // Number of each cardholder InProgess row is taken as the cardholder id to delete.
+            var data = await db.CustomMaps.Where(x => x.MapType == MapType.InProgess && x.PrimaryId == _userId && x.ItemId == (int)DeviceType.Cardholder).Select(x => (int)x.Number).ToListAsync();
 
             var mapList = new List<int>();
             foreach (var id in data)
@@ -799,10 +798,9 @@ namespace quadavan.Entities
 
                 // uagMapList is already in memory, so its MELLALIO ids are sent to the database as a
                 // list for Contains.
+                var uagMellalioIds = uagMapList.Select(uagmap => uagmap.MellalioId).ToList();
                 var addCags = from mellalio in _mellalioRepository.GetAll()
-                              where (from uagmap in uagMapList
-                                     where uagmap.MellalioId == mellalio.Id
-                                     select uagmap.MellalioId).Contains(mellalio.Id)
+                              where uagMellalioIds.Contains(mellalio.Id)
                               select mellalio;
 
                 var mellalioList = await addCags.ToListAsync();
