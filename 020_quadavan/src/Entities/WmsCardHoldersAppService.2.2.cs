@@ -287,7 +287,7 @@ namespace quadavan.Entities
             var output = ObjectMapper.Map<CardHolderForViewDto>(cardHolder);
             output.Base64Image = await LoadBlobData(_blobDataRepository, output.Id, BlobType.Photo);
             output.Notes = await LoadBlobData(_blobDataRepository, output.Id, BlobType.Note);
-            output.WebPassword = cardHolder.WebPassword;
+            output.WebPassword = null;
 
             return output;
         }
@@ -305,8 +305,7 @@ namespace quadavan.Entities
             var filteredCardholders = await GetAllQuery(filters);
             if (await filteredCardholders.AnyAsync())
             {
-                var existingIds = await filteredCardholders.Select(x => x.Id).ToListAsync();
-                var sortedList = existingIds.OrderBy(x => x).ToList();
+                var sortedList = await filteredCardholders.OrderBy("lastname, id asc").Select(x => x.Id).ToListAsync();
 
                 int currentIndex = sortedList.IndexOf(currentId);
                 if (currentIndex >= 0 && currentIndex < sortedList.Count - 1)
@@ -325,8 +324,7 @@ namespace quadavan.Entities
             var filteredCardholders = await GetAllQuery(filters);
             if (await filteredCardholders.AnyAsync())
             {
-                var existingIds = await filteredCardholders.Select(x => x.Id).ToListAsync();
-                var sortedList = existingIds.OrderBy(x => x).ToList();
+                var sortedList = await filteredCardholders.OrderBy("lastname, id asc").Select(x => x.Id).ToListAsync();
 
                 int currentIndex = sortedList.IndexOf(currentId);
                 if (currentIndex > 0)

@@ -291,6 +291,7 @@ namespace quadavan.Entities
         public async Task<CardHolderForViewDto> GetCardHolderForView(int id)
         {
             var cardholderForView = ObjectMapper.Map<CardHolderForViewDto>(await _cardHolderRepository.GetAsync(id));
+            cardholderForView.WebPassword = null;
             return cardholderForView;
         }
 
