@@ -127,45 +127,53 @@ namespace quadavan.Entities
             using (var db = quadavanServiceDbContext.CreateDbContext())
             {
                 // Skip first/header line.
-                using (StringReader reader = new StringReader(_csvContent))
+                try
                 {
-                    bool firstLine = true;
-                    string? line;
-                    while ((line = reader.ReadLine()) != null)
+                    using (StringReader reader = new StringReader(_csvContent))
                     {
-                        // The columns are first name, last name, raw card data, card format, site
-                        // code and card number. The split ignores quoting, and a line with fewer
-                        // than six fields throws when indexed.
-                        string[] items = line.Split(',');
-                        if (!firstLine)
+                        bool firstLine = true;
+                        string? line;
+                        while ((line = reader.ReadLine()) != null)
                         {
-                            ImportedCardholder importedCardholder = new ImportedCardholder() { 
-                                FirstName = items[0], LastName = items[1], RawCardData = items[2],
-                                CardFormat = items[3], SiteCode = items[4], CardNumber = items[5]
-                            };
-                            // When both raw data and card format are given, raw data is tried
-                            // first. The format, site code and card number are used only if that
-                            // finds no match.
-                            if (!string.IsNullOrEmpty(importedCardholder.RawCardData) && !string.IsNullOrEmpty(importedCardholder.CardFormat))
+                            // The columns are first name, last name, raw card data, card format, site
+                            // code and card number. The split ignores quoting, and a line with fewer
+                            // than six fields throws when indexed.
+                            string[] items = line.Split(',');
+                            if (!firstLine)
                             {
-                                if (!await MatchRawCardData(db, importedCardholder))
+                                ImportedCardholder importedCardholder = new ImportedCardholder() { 
+                                    FirstName = items[0], LastName = items[1], RawCardData = items[2],
+                                    CardFormat = items[3], SiteCode = items[4], CardNumber = items[5]
+                                };
+                                // When both raw data and card format are given, raw data is tried
+                                // first. The format, site code and card number are used only if that
+                                // finds no match.
+                                if (!string.IsNullOrEmpty(importedCardholder.RawCardData) && !string.IsNullOrEmpty(importedCardholder.CardFormat))
+                                {
+                                    if (!await MatchRawCardData(db, importedCardholder))
+                                    {
+                                        await MatchCardFormat(db, importedCardholder);
+                                    }
+                                }
+                                else if (!string.IsNullOrEmpty(importedCardholder.RawCardData))
+                                {
+                                    await MatchRawCardData(db, importedCardholder);
+                                }
+                                else if (!string.IsNullOrEmpty(importedCardholder.CardFormat))
                                 {
                                     await MatchCardFormat(db, importedCardholder);
                                 }
                             }
-                            else if (!string.IsNullOrEmpty(importedCardholder.RawCardData))
-                            {
-                                await MatchRawCardData(db, importedCardholder);
-                            }
-                            else if (!string.IsNullOrEmpty(importedCardholder.CardFormat))
-                            {
-                                await MatchCardFormat(db, importedCardholder);
-                            }
+                            // The flag is cleared after the check, so only the first line is skipped
+                            // as a header.
+                            firstLine = false;
                         }
-                        // The flag is cleared after the check, so only the first line is skipped
-                        // as a header.
-                        firstLine = false;
                     }
+                }
+                catch (Exception ex)
+                {
+                    // A failed row ends the import; the log so far still goes to the user below.
+                    Logger.Error("Cardholder name import failed", ex);
                 }
                 // The log is cached under a file token, and the notification carries that token so
                 // the user can fetch the file.
@@ -401,7 +409,7 @@ namespace quadavan.Entities
                         {
                             CustomFieldData fieldData = await GetPropertyFieldData(cardHolder.Id, item.CustomFieldId);
                             // Text fields read Property1 and number fields read Property2.
-                            item.PreviewValue = fieldData.Property1;
+                            item.PreviewValue = fieldData?.Property1;
                         }
                         else
                         {
@@ -412,7 +420,7 @@ namespace quadavan.Entities
                         if (assignedCustomFields.Contains(item.CustomFieldId))
                         {
                             CustomFieldData fieldData = await GetPropertyFieldData(cardHolder.Id, item.CustomFieldId);
-                            item.PreviewValue = fieldData.Property2;
+                            item.PreviewValue = fieldData?.Property2;
                         }
                         else
                         {

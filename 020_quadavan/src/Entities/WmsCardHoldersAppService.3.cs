@@ -262,53 +262,61 @@ namespace quadavan.Entities
             // The background pass opens and disposes its own DbContext rather than using the
             // request's repositories.
             using var db = quadavanServiceDbContext.CreateDbContext();
-            using (var reader = new StringReader(_csvContent))
+            try
             {
-                // The first line is always treated as a header and skipped, whatever it holds.
-                bool isFirst = true;
-                string line;
-
-                while ((line = reader.ReadLine()) != null)
+                using (var reader = new StringReader(_csvContent))
                 {
-                    // Split the line by comma
-                    var values = line.Split(',');
+                    // The first line is always treated as a header and skipped, whatever it holds.
+                    bool isFirst = true;
+                    string line;
 
-                    if (!isFirst)
+                    while ((line = reader.ReadLine()) != null)
                     {
-                        var importedCardholder = new ImportedCardholder()
-                        {
-                            FirstName = values[0],
-                            LastName = values[1],
-                            RawCardData = values[2],
-                            CardFormat = values[3],
-                            SiteCode = values[4],
-                            CardNumber = values[5],
-                        };
+                        // Split the line by comma
+                        var values = line.Split(',');
 
-                        // When both are present, raw card data is tried first and the format, site
-                        // code and number route is only a fallback. A row with neither value is
-                        // skipped.
-                        if (!string.IsNullOrEmpty(importedCardholder.RawCardData) && 
-                             !string.IsNullOrEmpty(importedCardholder.CardFormat))
+                        if (!isFirst)
                         {
-                            if (await MatchRawCardData(db, importedCardholder) == false)
+                            var importedCardholder = new ImportedCardholder()
                             {
-                                // no match by raw card data,  matching by card format, sitecode and card number
-                                await MatchCardFormat(db, importedCardholder);   
+                                FirstName = values[0],
+                                LastName = values[1],
+                                RawCardData = values[2],
+                                CardFormat = values[3],
+                                SiteCode = values[4],
+                                CardNumber = values[5],
+                            };
+
+                            // When both are present, raw card data is tried first and the format, site
+                            // code and number route is only a fallback. A row with neither value is
+                            // skipped.
+                            if (!string.IsNullOrEmpty(importedCardholder.RawCardData) && 
+                                 !string.IsNullOrEmpty(importedCardholder.CardFormat))
+                            {
+                                if (await MatchRawCardData(db, importedCardholder) == false)
+                                {
+                                    // no match by raw card data,  matching by card format, sitecode and card number
+                                    await MatchCardFormat(db, importedCardholder);   
+                                }
+                            }
+                            else if (!string.IsNullOrEmpty(importedCardholder.RawCardData))
+                            {
+                                await MatchRawCardData(db,importedCardholder);
+                            }
+                            else if (!string.IsNullOrEmpty(importedCardholder.CardFormat))
+                            {
+                                await MatchCardFormat(db, importedCardholder);
                             }
                         }
-                        else if (!string.IsNullOrEmpty(importedCardholder.RawCardData))
-                        {
-                            await MatchRawCardData(db,importedCardholder);
-                        }
-                        else if (!string.IsNullOrEmpty(importedCardholder.CardFormat))
-                        {
-                            await MatchCardFormat(db, importedCardholder);
-                        }
-                    }
 
-                    isFirst = false;
+                        isFirst = false;
+                    }
                 }
+            }
+            catch (Exception ex)
+            {
+                // A failed row ends the import; the log so far still goes to the user below.
+                Logger.Error("Cardholder name import failed", ex);
             }
 
             // The log is cached as a temporary file under the token made here. The notification
