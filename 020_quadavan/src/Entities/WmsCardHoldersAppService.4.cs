@@ -287,7 +287,7 @@ namespace quadavan.Entities
                     // unchanged".
                     if (input.DepartmentId is > 0)
                         cardholderDto.DepartmentId = input.DepartmentId.Value;
-                    if (input.UAGId is > 0)
+                    if (!input.InheritUagFromDepartment && input.UAGId is > 0)
                     {
                         cardholderDto.UAGId = input.UAGId.Value;
                         cardholderDto.UAGLinked = true;
@@ -396,8 +396,18 @@ namespace quadavan.Entities
             }
             catch (Exception ex)
             {
-                // Failures are only logged, and the notification is not sent.
+                // Failures are logged and the in-progress entries are cleared, so a later bulk edit
+                // is not refused.
                 Logger.Error($"[BulkEdit] ProcessBulkEditBackground failed: userId={_userId} error={ex.Message}", ex);
+                try
+                {
+                    using var cleanupDb = quadavanServiceDbContext.CreateDbContext();
+                    await cleanupDb.Database.ExecuteSqlInterpolatedAsync($"delete from UmsCustomMap where PrimaryId = {_userId} and MapType = {CustomMapType.ListInProgress}");
+                }
+                catch (Exception cleanupEx)
+                {
+                    Logger.Error($"[BulkEdit] Cleanup after failure failed: userId={_userId} error={cleanupEx.Message}", cleanupEx);
+                }
             }
         }
 
