@@ -56,6 +56,9 @@ namespace quadavan.Entities
             {
                 Id = map.Id,
                 ItemId = map.ItemId,
+                CreationTime = map.CreationTime,
+                TenantId = map.TenantId,
+                CreatorUserId = map.CreatorUserId,
                 PrimaryId = map.PrimaryId,
                 MapType = map.MapType,
                 Text = map.Text,
@@ -74,21 +77,19 @@ namespace quadavan.Entities
             {
                 // A null list clears every stored field. If two rows share an ItemId, the first
                 // takes the matching entry and the second is deleted.
-                if (userDefinedDataDtos == null || userDefinedDataDtos.FirstOrDefault(f => f.UserDefinedDataId == item.ItemId) == null)
+                if (userDefinedDataDtos == null || userDefinedDataDtos.FirstOrDefault(f => f.Id == item.ItemId) == null)
                 {
                     await _customMapRepository.DeleteAsync(item.Id);
                     deleted = true;
                     continue;
                 }
-                var userdefined = userDefinedDataDtos.FirstOrDefault(f => f.UserDefinedDataId == item.ItemId);
+                var userdefined = userDefinedDataDtos.FirstOrDefault(f => f.Id == item.ItemId);
                 if (userdefined != null)
                 {
                     item.Text = userdefined.Text;
                     item.Number = userdefined.Number;
                     item.DateTime1 = userdefined.DateTime1;
                     item.DateTime2 = userdefined.DateTime2;
-                    item.TenantId = AbpSession.TenantId;
-                    item.CreatorUserId = AbpSession.UserId;
                     await _customMapRepository.UpdateAsync(item);
                     // Removing the matched entry leaves only unmatched ones for the insert loop.
                     // If two entries share an id, only the first is removed, so the second is
