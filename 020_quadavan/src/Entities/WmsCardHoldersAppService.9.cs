@@ -280,6 +280,8 @@ namespace quadavan.Entities
                         // Picks the first result that is not null, not an empty JSON array and not
                         // the JSON literal null.
                         json = results.FirstOrDefault(t => t != null && t != "[]" && t != "null");
+                        if (json == null)
+                            continue;
                         var doc = JsonDocument.Parse(json ?? "");
                         if (doc.RootElement.ValueKind == JsonValueKind.Array)
                         {
