@@ -44,7 +44,7 @@ namespace quadavan.Entities
             // the caller gets false.
             await NotificationServiceClient.NotifyToastMessageAsync(new ToastNotificationMsg
             {
-                UserId = this._userId,
+                UserId = (int)GetCurrentUser().Id,
                 TenantId = this._tenantId,
                 ResourceTextMessage = "UnableToAssignHoliday"
             });
@@ -76,7 +76,7 @@ namespace quadavan.Entities
             }
             await NotificationServiceClient.NotifyToastMessageAsync(new ToastNotificationMsg
             {
-                UserId = this._userId,
+                UserId = (int)GetCurrentUser().Id,
                 TenantId = this._tenantId,
                 ResourceTextMessage = "UnableToAssignTimezone"
             });
