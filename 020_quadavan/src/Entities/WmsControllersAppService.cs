@@ -293,7 +293,7 @@ namespace quadavan.Entities
                 HasSubDevice = false,
                 GallagherSetup = (x.Type == DeviceType.GallagherController),
                 ROKEnabled = x.DeviceConfigs != null && x.DeviceConfigs.Count > 0 && x.DeviceConfigs.First().ConfigData != null
-                         && JsonSerializer.Deserialize<EnrollmentConfig>(x.DeviceConfigs.First().ConfigData)
+                         && JsonSerializer.Deserialize<EnrollmentConfig>(x.DeviceConfigs.First().ConfigData, (JsonSerializerOptions)null)
                                             .RexInEnable == 1,
             });
 
@@ -487,7 +487,8 @@ namespace quadavan.Entities
 
                     // Every tenth id, the ids gathered so far go to ClearInProgessList and pending
                     // changes are saved. With 25 ids this happens after the 10th and 20th; the
-                    // final SaveChangesAsync writes the rest.
+                    // remaining ids are cleared after the loop and the final SaveChangesAsync
+                    // writes the rest.
                     if (mapList.Count == 10)
                     {
                         await ClearInProgessList(db, mapList);
@@ -496,6 +497,11 @@ namespace quadavan.Entities
                         await db.SaveChangesAsync();
                     }
 
+                }
+
+                if (mapList.Count > 0)
+                {
+                    await ClearInProgessList(db, mapList);
                 }
 
                 // This clears the user's whole AssignDevice selection after the loop, including
