@@ -184,9 +184,10 @@ namespace quadavan.Entities
             {
                 await CheckCardholderPermission(input.CardHolderId!.Value);
             }
+            await CheckCardholderPermission(credential.CardHolderId);
             // Remove users from old cardholder controllers
             var oldUserUids = credential.CardHolderId != null ? await GetUserUids(input.CredentialId) : null;
-            if (oldUserUids != null && credential.CardHolderId != null && input.CardHolderId != null && credential.CardHolderId != input.CardHolderId)
+            if (oldUserUids != null && credential.CardHolderId != null && input.CardHolderId != null)
             {
                 var newCardholderControllers = await GetAccessControllers(input.CredentialId, input.CardHolderId!.Value);
                 if (newCardholderControllers != null)
@@ -660,6 +661,7 @@ namespace quadavan.Entities
         public async Task<CredentialForViewDto> GetCredentialForView(int id)
         {
             var credential = await _credentialRepository.GetAsync(id);
+            await CheckCardholderPermission(credential.CardHolderId);
             var output = ObjectMapper.Map<CredentialForViewDto>(credential);
             return output;
         }
@@ -1032,6 +1034,7 @@ namespace quadavan.Entities
                             newUserNumber.PinCode = encryptedPin;
                             newUserNumber.DuressCode1 = duressCode1;
                             newUserNumber.DuressCode2 = duressCode2;
+                            _credentialId = input.Id;
                             var logMessage = await GetCredentialPinCodeDescription(input, credential, cardholderName);
                             await RaiseDbActionEventAsync(DeviceType.Credential, DbActionType.Added, input.Id, logMessage);
                         }
