@@ -281,7 +281,8 @@ namespace quadavan.Entities
                     DeviceObj = umsDevice,
                     TargetType = (quadavan.ServiceCore.Shared.ConvertDeviceType)targetType,
                     UserId = (long)userId,
-                    Timing = !zeroTiming ? umsV8Data : new V8ControllerOptionsGroupedData()
+                    Timing = umsV8Data,
+                    DeferAssignedSave = deferAssignedSave
                 };
                 convertionData.UMSGateway = false;
                 var configData =
