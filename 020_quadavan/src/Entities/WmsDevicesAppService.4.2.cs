@@ -473,7 +473,7 @@ namespace quadavan.Entities
                 if (ultraSyncConfig != null)
                 {
                     var interfaceSetting = ultraSyncConfig.InterfaceSettingsData;
-                    interfaceSetting.Passcode = CryptoPrivate.DecryptCypherText(interfaceSetting.Passcode);
+                    interfaceSetting.Passcode = CryptoPrivate.Encrypt(interfaceSetting.Passcode);
 
                     input.ConfigData = JsonSerializer.Serialize(ultraSyncConfig);
                 }
