@@ -486,7 +486,7 @@ public partial class WmsDevicesAppService : quadavanOperationListAppServiceBase<
             if (data != null)
             {
                 var interfaceSettingsData = data.InterfaceSettingsData;
-                interfaceSettingsData.Passcode = CryptoPrivate.DecryptCypherText(interfaceSettingsData.Passcode);
+                interfaceSettingsData.Passcode = CryptoPrivate.Encrypt(interfaceSettingsData.Passcode);
                 input.ConfigData = JsonSerializer.Serialize(data);
             }
         }
