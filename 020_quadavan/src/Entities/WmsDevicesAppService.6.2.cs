@@ -153,6 +153,7 @@ namespace quadavan.Entities
                     // When no door relay, REX or reader sits at the next address, the sweep widens
                     // to eight doors.
                     if (await _deviceRepository.FirstOrDefaultAsync(x =>
+                        x.ParentId == umsDevice.ParentId &&
                         x.Address == umsDevice.Address + 1 &&
                         (x.Type == DeviceType.DoorRelay ||
                          x.Type == DeviceType.NacRex ||
@@ -171,7 +172,7 @@ namespace quadavan.Entities
                                 x.Address == doorNo);
                         if (doorLift != null)
                         {
-                            await DeleteNacDoorLiftSubDeviceAsync(umsDevice);
+                            await DeleteNacDoorLiftSubDeviceAsync(doorLift);
 
                             await _deviceRepository.DeleteAsync(doorLift.Id);
                         }
@@ -293,12 +294,12 @@ namespace quadavan.Entities
             await db.Database.ExecuteSqlInterpolatedAsync($"delete from UmsDevice where ParentId={controllerId}");
 
             //Delete Device Status
-            await db.Database.ExecuteSqlInterpolatedAsync($"delete from UmsDeviceStatus where StatusUid like '1.0.{controllerId}'");
-            await db.Database.ExecuteSqlInterpolatedAsync($"delete from UmsDeviceStatus where charindex('.{controllerId}.', StatusUid, charindex('.', StatusUid)) > 0");
+            await db.Database.ExecuteSqlInterpolatedAsync($"delete from UmsDeviceStatus where StatusUid like {$"1.0.{controllerId}"}");
+            await db.Database.ExecuteSqlInterpolatedAsync($"delete from UmsDeviceStatus where charindex({$".{controllerId}."}, StatusUid, charindex('.', StatusUid)) > 0");
 
             //Delete Request Queue
-            await db.Database.ExecuteSqlInterpolatedAsync($"delete from UmsRequestQueue where DeviceUid like '1.0.{controllerId}'");
-            await db.Database.ExecuteSqlInterpolatedAsync($"delete from UmsRequestQueue where charindex('.{controllerId}.', DeviceUid, charindex('.', DeviceUid)) > 0");
+            await db.Database.ExecuteSqlInterpolatedAsync($"delete from UmsRequestQueue where DeviceUid like {$"1.0.{controllerId}"}");
+            await db.Database.ExecuteSqlInterpolatedAsync($"delete from UmsRequestQueue where charindex({$".{controllerId}."}, DeviceUid, charindex('.', DeviceUid)) > 0");
 
             //Delete Custom Map
             await db.Database.ExecuteSqlInterpolatedAsync($"delete from UmsCustomMap where PrimaryId = {controllerId} and MapType = {(int)quadavan.ServiceCore.Shared.MapType.Controller}");
