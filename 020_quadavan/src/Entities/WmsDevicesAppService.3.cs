@@ -39,8 +39,8 @@ namespace quadavan.Entities
 
         private string DoHoidayTypeAuditLog(CreateOrEditDeviceDto holidayDevice, Device oldDevice)
         {
-            // Holiday types are addressed by id with parent 0; a DTO without an Id throws here.
-            int holidayId = holidayDevice.Id.Value;
+            // Holiday types are addressed by id with parent 0; a new one has no Id yet and gets 0.
+            int holidayId = holidayDevice.Id ?? 0;
             string holidayUid = UidHelper.BuildDeviceUid(DeviceType.Holidaytype, 0, holidayId);
             // The audit info is replaced before AddDeviceNameChangeLog runs, and the count below
             // reads this new list.

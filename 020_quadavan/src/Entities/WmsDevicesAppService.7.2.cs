@@ -185,7 +185,7 @@ namespace quadavan.Entities
 
         private string DoHoidayTypeAuditLog(CreateOrEditDeviceDto holidayDevice, Device? oldDevice)
         {
-            var slot = holidayDevice.Id!.Value;
+            var slot = holidayDevice.Id ?? 0;
             var eventUid = UidHelper.BuildDeviceUid(DeviceType.Holiday, 0, slot);
             _umsAuditInfo = new UmsAuditInfo
             {
