@@ -290,9 +290,9 @@ public partial class WmsDevicesAppService : quadavanOperationListAppServiceBase<
                 var startDoorNo = ServiceCoreConsts.NacStartDoorNo(umsDevice.Address!.Value);
                 var DoorCount = 4;
 
-                // Any lift-type device at Address + 1 limits the range to 4 doors; otherwise 8.
+                // Any lift-type device under the same parent at Address + 1 limits the range to 4 doors; otherwise 8.
                 // For example, if NacStartDoorNo returns 5, doors 5–8 or 5–12 are removed.
-                if (await _deviceRepository.FirstOrDefaultAsync(x => x.Address == umsDevice.Address + 1 && ((int)x.Type == (int)DeviceType.Lift || (int)x.Type == (int)DeviceType.LiftOneDev || (int)x.Type == (int)DeviceType.PeripheralLift || (int)x.Type == (int)DeviceType.PeripheralLiftOneDev)) == null)
+                if (await _deviceRepository.FirstOrDefaultAsync(x => x.ParentId == umsDevice.ParentId && x.Address == umsDevice.Address + 1 && ((int)x.Type == (int)DeviceType.Lift || (int)x.Type == (int)DeviceType.LiftOneDev || (int)x.Type == (int)DeviceType.PeripheralLift || (int)x.Type == (int)DeviceType.PeripheralLiftOneDev)) == null)
                 {
                     DoorCount = 8;
                 }
