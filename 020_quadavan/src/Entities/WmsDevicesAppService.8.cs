@@ -192,7 +192,7 @@ namespace quadavan.Entities
                                        where link.ControllerId == controllerId && (int)dev.Type == (int)deviceType
                                        select link.RecordNo).ToListAsync();
 
-            var firstAvailableNo = Enumerable.Range(deviceRangeMin, deviceRangeMax)
+            var firstAvailableNo = Enumerable.Range(deviceRangeMin, deviceRangeMax - deviceRangeMin + 1)
                                              .Except(usedDeviceNos)
                                              .FirstOrDefault();
 
@@ -225,7 +225,7 @@ namespace quadavan.Entities
             for (int i = 25; i <= 41; i++)
                 interfaceBlock.Add(i);
 
-            var firstAvailableNo = Enumerable.Range(deviceRangeMin, deviceRangeMax)
+            var firstAvailableNo = Enumerable.Range(deviceRangeMin, deviceRangeMax - deviceRangeMin + 1)
                                              .Except(interfaceBlock)
                                              .Except(usedDeviceNos)
                                              .FirstOrDefault();
