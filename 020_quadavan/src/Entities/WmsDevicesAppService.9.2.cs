@@ -12,7 +12,7 @@ namespace quadavan.Entities
     public partial class WmsDevicesAppService : quadavanOperationListAppServiceBase<DeviceDto>, IWmsDevicesAppService
     {
                         /// <summary>
-                        /// Returns true when Enumerable.Range(deviceRangeMin, deviceRangeMax)
+                        /// Returns true when the range deviceRangeMin to deviceRangeMax inclusive
                         /// yields a positive slot that is neither system reserved nor already used
                         /// by a link of this device type on the controller. FirstOrDefault gives 0
                         /// when nothing is left, which reads as false.
@@ -36,7 +36,7 @@ namespace quadavan.Entities
             {
                 systemReservedReaderSlots.Add(i);
             }
-            if (Enumerable.Range(deviceRangeMin, deviceRangeMax).Except(systemReservedReaderSlots).Except(existingDeviceRange).FirstOrDefault() > 0)
+            if (Enumerable.Range(deviceRangeMin, deviceRangeMax - deviceRangeMin + 1).Except(systemReservedReaderSlots).Except(existingDeviceRange).FirstOrDefault() > 0)
             {
                 return true;
             }
