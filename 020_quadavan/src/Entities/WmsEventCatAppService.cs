@@ -26,6 +26,7 @@ using quadavan.Entities.Dtos;
 using quadavan.ServiceCore.Shared;
 using quadavan.Services;
 using System.Linq.Expressions;
+using System.Text.RegularExpressions;
 
 namespace quadavan.Entities
 {
@@ -259,8 +260,9 @@ namespace quadavan.Entities
             if (!(string.IsNullOrEmpty(unselected)))
             {
                 // Rows whose Id appears in the unselected string are left out.
+                var unselectedItems = SplitItems(unselected);
                 queryResult = queryResult.Where(quer => !(
-                (unselected).Contains(quer.Id.ToString()))
+                (unselectedItems).Contains(quer.Id.ToString()))
                 );
             }
 
@@ -343,7 +345,8 @@ namespace quadavan.Entities
             if (OnlySelected)
             {
                 // Only event codes found in the selected string are kept.
-                allQueryResult = allQueryResult.Where(quer => (selected).Contains(quer.EventCode.ToString())
+                var selectedItems = SplitItems(selected);
+                allQueryResult = allQueryResult.Where(quer => (selectedItems).Contains(quer.EventCode.ToString())
                 ).ToList().AsQueryable();
 
             }
@@ -352,8 +355,9 @@ namespace quadavan.Entities
                 // In the default mode this read also writes. Whenever the unselected string is not
                 // empty it is stored through CreateOrUpdateUserDefaultEventCat, so every call
                 // without OnlySelected has a persistent side effect.
+                var unselectedItems = SplitItems(unselected);
                 allQueryResult = allQueryResult.Where(quer => !(
-                (unselected).Contains(quer.EventCode.ToString()))
+                (unselectedItems).Contains(quer.EventCode.ToString()))
                 );
 
                 // No need to add / update the record(s) if there are no changes
@@ -561,6 +565,10 @@ namespace quadavan.Entities
             eventCat.Id = 0; // Create new
             return await _eventCategoryRepository.InsertAndGetIdAsync(eventCat);
         }
+        private static List<string> SplitItems(string items)
+        {
+            return Regex.Split(items, @"\W+").Where(s => s.Length > 0).ToList();
+        }
         private string GetEventcatDescription(Device device, EventCode eventCode)
         {
             if (device == null)
@@ -675,7 +683,7 @@ namespace quadavan.Entities
                         CustomText = category.CustomText,
                         Icon = category.Icon,
                         AlarmMonitor = category.AlarmMonitor,
-                        RespondeRequired = category.RestoralRequired,
+                        RespondeRequired = category.RespondeRequired,
                         AckRequired = category.AckRequired,
                         RestoralRequired = category.RestoralRequired,
                         FollowUpAckRequired = category.FollowUpAckRequired,
@@ -712,7 +720,7 @@ namespace quadavan.Entities
 
         protected override async Task<int> GetAllQueryCount<T>(T filterParam)
         {
-            var q = (await GetDeviceEventsQuery(new GetDeviceEventsInput()));
+            var q = (await GetDeviceEventsQuery(new GetDeviceEventsInput { DeviceId = (filterParam as GetDeviceEventsInput)?.DeviceId ?? 0 }));
             return await q.CountAsync();
         }
         protected override async Task<IList<int>> GetAllQuery<T>(T filterParam)
