@@ -25,6 +25,8 @@ using quadavan.ServiceCore.Ipc;
 using quadavan.ServiceCore.Messages;
 using quadavan.ServiceCore.Shared;
 using quadavan.Services;
+using quadavan.Services.Drivers;
+using quadavan.Services.RecallStatus;
 using quadavan.Tests.Services.CommsConfig;
 using RabbitMQ.Client;
 using RabbitMQ.Client.Events;
@@ -202,6 +204,37 @@ namespace quadavan.Tests.Services.Comms
         }
 
         [Fact]
+        public async Task A_status_recall_ends_when_the_panel_stops_answering_after_a_busy_reply()
+        {
+            var handler = RecallStatusFactory.Instance.GetRecallHandler(DeviceType.Door, new BusyThenSilentConnection());
+            await handler.SetParameterAsync(new RetrieveDeviceMsg { StartUid = UidHelper.BuildDeviceUid(DeviceType.Door, 0, 2) });
+
+            // no reply is a timeout
+            Assert.Equal(ErrorCode.CommandTimedout, await handler.ExecuteCommandAsync().WaitAsync(TimeSpan.FromSeconds(20)));
+        }
+
+        [Fact]
+        public async Task A_firmware_upgrade_that_has_ended_lets_the_panel_be_upgraded_again()
+        {
+            int controllerId = await ConnectAsync();
+            // as PanelCommsServiceClient.UpgradeFirmwareAsync asks
+            var upgrade = Request(IpcMsgType.SendFirmware, new FirmwareUpgardeMsg
+            {
+                FirmwareCommand = FirmwareCommand.UpgradeFirmware,
+                DeviceUid = UidHelper.BuildDeviceUid(DeviceType.Controller, 0, controllerId),
+                FirmwareContentBase64 = Convert.ToBase64String(Encoding.ASCII.GetBytes("image"))
+            });
+            Assert.Equal("Firmware upgrade started", await _panelService.ProcessRequestAsync(upgrade));
+
+            // no upgrade command is declared for the panel's type, so the first upgrade ends at once
+            var sw = Stopwatch.StartNew();
+            string again;
+            while ((again = await _panelService.ProcessRequestAsync(upgrade)) == "InProgress" && sw.Elapsed < TimeSpan.FromSeconds(20))
+                await Task.Delay(100);
+            Assert.Equal("Firmware upgrade started", again);
+        }
+
+        [Fact]
         public async Task The_firmware_store_lists_and_hands_out_the_files_of_its_folder()
         {
             var folder = Directory.CreateTempSubdirectory("firmware").FullName;
@@ -326,6 +359,28 @@ namespace quadavan.Tests.Services.Comms
             public IList<SupportFormat> GetSupportCardFormats() => throw new NotSupportedException();
             public SystemInfoDto GetQuadavanSystemInfo() => throw new NotSupportedException();
             public IList<StatusFiltersInfo> GetStatusFilters(DeviceType deviceType) => throw new NotSupportedException();
+        }
+
+        /// <summary>A panel that answers Busy once and then nothing, as when the link drops.</summary>
+        private sealed class BusyThenSilentConnection : ICommsConnection
+        {
+            private int _sent;
+            public int ControllerId => 0;
+            public int WorkerId => 0;
+            public string TimezoneId => null;
+            public Task<byte[]> SendPacketAsync(byte[] data) =>
+                Task.FromResult(_sent++ == 0 ? new byte[] { 0, (byte)TecomProtocol.ResponsePppp.Busy, 0, 0, 0 } : null);
+            public Task<byte[]> SendPacketAsync(byte[] data, int customTimeout) => SendPacketAsync(data);
+            public bool IsOnline() => true;
+            public bool IsStopped() => false;
+            public void Start() { }
+            public void StopConnection() { }
+            public void StartConnection(Stream ns) { }
+            public Task SetConnectionInfo(IConnectionInfo connectionInfo) => Task.CompletedTask;
+            public IConnectionInfo GetConnectionInfo() => null;
+            public Task UpdateLicenseStatusAsync() => Task.CompletedTask;
+            public bool HasMultiMellalio() => false;
+            public long? GetGroupCodeA(IList<long?> groupBits) => null;
         }
 
         private sealed class ConfigurationAccessor : IAppConfigurationAccessor
