@@ -115,6 +115,25 @@ namespace quadavan.Tests.Services.CommsConfig
         }
 
         [Fact]
+        public async Task Retrieving_a_door_again_updates_its_stored_config()
+        {
+            await SendDoorAsync(new V8DoorData { AccessTime = 4, Areas = new byte[13].ToList() }, "Lobby door");
+            var handler = RetrieveConfigFactory.Instance.GetRetieveConfigHandler(DeviceType.Door, _connection);
+            await handler.SetParameterAsync(new RetrieveDeviceMsg { StartUid = DoorUid });
+            Assert.Equal(ErrorCode.Success, await handler.ExecuteCommandAsync());
+            int stored;
+            using (var db = quadavanServiceDbContext.CreateDbContext())
+                stored = db.DeviceConfigs.Count(c => c.Device.DeviceUid == DoorUid);
+
+            handler = RetrieveConfigFactory.Instance.GetRetieveConfigHandler(DeviceType.Door, _connection);
+            await handler.SetParameterAsync(new RetrieveDeviceMsg { StartUid = DoorUid });
+            Assert.Equal(ErrorCode.Success, await handler.ExecuteCommandAsync());
+
+            using var check = quadavanServiceDbContext.CreateDbContext();
+            Assert.Equal(stored, check.DeviceConfigs.Count(c => c.Device.DeviceUid == DoorUid));
+        }
+
+        [Fact]
         public async Task Sending_a_changed_door_name_changes_it_in_the_panel()
         {
             await SendDoorAsync(new V8DoorData { AccessTime = 5, Areas = new byte[13].ToList() }, "Back door");
