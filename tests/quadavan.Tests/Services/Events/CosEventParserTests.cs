@@ -70,6 +70,15 @@ namespace quadavan.Tests.Services.Events
         }
 
         [Fact]
+        public void A_stored_frame_of_a_cos_type_that_no_handler_takes_is_not_reported_as_access_granted()
+        {
+            var info = CosEventParser.ParseEvent(JsonSerializer.Serialize(Msg(CosFrame(96, DoorNo))));   // as EventCosWorker reads a stored row
+
+            Assert.Equal(EventCode.Event, info.EventCode);
+            Assert.Equal("0x60", info.EventInfoData.OtherInfo);
+        }
+
+        [Fact]
         public async Task A_frame_too_short_for_its_type_gives_a_debug_event()
         {
             var frame = CosFrame(134, DoorNo)[..9];
