@@ -89,6 +89,19 @@ namespace quadavan.Tests.Services.Host
         }
 
         [Fact]
+        public async Task A_disabled_provider_stays_disconnected_when_its_settings_change()
+        {
+            var provider = new MilestoneVideoIntegration(NullLogger<MilestoneVideoIntegration>.Instance);
+            Assert.True(await provider.ConnectAsync(Config("secret")));
+            await provider.DisableAsync();
+
+            await provider.UpdateConfigAsync(Config("secret"), true);
+
+            Assert.False(provider.IsConnected);
+            await provider.DisconnectAsync();
+        }
+
+        [Fact]
         public async Task Without_a_video_licence_the_service_registers_no_video_system()
         {
             var videoService = new VideoService(NullLogger<VideoService>.Instance, NullLoggerFactory.Instance,
