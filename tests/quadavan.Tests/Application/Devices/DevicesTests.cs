@@ -177,6 +177,21 @@ namespace quadavan.Tests.Application.Devices
         }
 
         [Fact]
+        public async Task Favourite_edit_given_an_ordinary_device_leaves_that_device_as_it_is()
+        {
+            var controllerId = MakeController();
+            var name = UniqueName();
+            var doorId = await Create(DeviceType.Door, controllerId, 1, name);
+            await InUnitOfWork(() => Resolve<IListAppService>().ClearSelection(DeviceType.Favourites));
+
+            await InUnitOfWork(() => Resolve<IWmsFavouriteControlAppService>().CreateOrEdit(new CreateOrEditFavouriteDto { Id = doorId, Name = UniqueName() }));
+
+            var door = UsingDbContext(db => db.Devices.IgnoreQueryFilters().Single(d => d.Id == doorId));
+            Assert.Equal(DeviceType.Door, door.Type);
+            Assert.Equal(name, door.Name);
+        }
+
+        [Fact]
         public async Task Command_queue_lists_and_clears_a_controllers_requests()
         {
             var queue = Resolve<ICommandQueueAppService>();
