@@ -39,6 +39,22 @@ namespace quadavan.Tests.Application.AccessGroups
         }
 
         [Fact]
+        public async Task Door_group_search_skips_a_group_saved_without_doors()
+        {
+            var name = NewName();
+            var controller = MakeController(name);
+            var service = Resolve<IDoorGroupsAppService>();
+            await InUnitOfWork(() => service.CreateOrEdit(new CreateOrEditDoorGroupDto { ControllerId = controller.Id, Name = name }));
+
+            var matched = await InUnitOfWork(() => service.FindMatchedDoorGroups(new GetMatchedDoorGroupInput
+            {
+                ControllerId = controller.Id, AssignedDoors = new List<AssignedItemTimzone> { new AssignedItemTimzone { ItemNo = 1, Timezone = 1 } }
+            }));
+
+            Assert.Empty(matched);
+        }
+
+        [Fact]
         public async Task A_second_access_group_with_the_same_groups_on_a_controller_is_refused()
         {
             var name = NewName();
