@@ -103,6 +103,40 @@ namespace quadavan.Tests.Application.Events
             Assert.True(IsDeleted(actionId));
         }
 
+        [Fact]
+        public async Task Batch_delete_removes_every_trigger_of_the_selected_automation()
+        {
+            var automationId = await MakeAutomation();
+            await AddDoorTriggers(automationId, 2);
+            var list = Resolve<IListAppService>();
+            await InUnitOfWork(() => list.ClearSelection(DeviceType.Automation));
+            await InUnitOfWork(() => list.UpdateSelection(new ListSelectionDto { ListItems = new List<ListItem> { new ListItem { Id = automationId, Checked = true } } }));
+
+            await InUnitOfWork(() => Resolve<IWmsAutomationsAppService>().DeleteSelectedItems());
+
+            // The delete runs in the background once the request's unit of work has completed.
+            for (var i = 0; i < 100 && LiveTriggers(automationId) > 0; i++)
+            {
+                await Task.Delay(200);
+            }
+            Assert.Equal(0, LiveTriggers(automationId));
+        }
+
+        private async Task AddDoorTriggers(int automationId, int count)
+        {
+            for (var i = 0; i < count; i++)
+            {
+                var door = MakeDevice(DeviceType.Door, UniqueName("Door"));
+                await InUnitOfWork(() => Resolve<IWmsAutomationTriggersAppService>().CreateOrEdit(new CreateOrEditAutomationTriggerDto
+                {
+                    AutomationId = automationId, TriggerType = TriggerType.EventTrigger, EventCode = EventCode.DoorForced, DeviceUid = door.DeviceUid
+                }));
+            }
+        }
+
+        private int LiveTriggers(int automationId) =>
+            UsingDbContext(db => db.AutomationTriggers.IgnoreQueryFilters().Count(t => t.AutomationId == automationId && !t.IsDeleted));
+
         private bool IsDeleted(int actionId) =>
             UsingDbContext(db => db.AutomationActions.IgnoreQueryFilters().Single(a => a.Id == actionId).IsDeleted);
 
