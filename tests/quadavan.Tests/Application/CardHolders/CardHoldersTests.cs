@@ -184,6 +184,42 @@ namespace quadavan.Tests.Application.CardHolders
             Assert.Equal("Bea", stored.FirstName);
         }
 
+        [Fact]
+        public async Task Access_group_with_two_controller_groups_on_one_controller_gives_a_card_one_user_number()
+        {
+            var (uagId, controllerId, cardholderId, credentialId) = UsingDbContext(db =>
+            {
+                var controller = new Device { TenantId = 1, Type = DeviceType.Controller, Name = UniqueName(), Enabled = true };
+                var group = new CredentialGroup { TenantId = 1, Name = UniqueName() };
+                var cardholder = new CardHolder { TenantId = 1, FirstName = "Ann", LastName = UniqueName() };
+                db.Devices.Add(controller);
+                db.CredentialGroups.Add(group);
+                db.CardHolders.Add(cardholder);
+                db.SaveChanges();
+                var first = new ControllerAccessGroup { TenantId = 1, ControllerId = controller.Id, Name = UniqueName() };
+                var second = new ControllerAccessGroup { TenantId = 1, ControllerId = controller.Id, Name = UniqueName() };
+                var credential = new WmsCredential
+                {
+                    TenantId = 1, CardHolderId = cardholder.Id, CredentialGroupId = group.Id, Name = "Card",
+                    RawData = Guid.NewGuid().ToString("N"), Status = CredentialStatus.Active
+                };
+                db.ControllerAccessGroups.AddRange(first, second);
+                db.Credentials.Add(credential);
+                db.SaveChanges();
+                var uag = 1000000 + cardholder.Id;
+                db.MELLALIOMaps.Add(new MELLALIOMap { TenantId = 1, MapType = MELLALIOMapType.UAG, PrimaryId = uag, MELLALIOId = first.Id });
+                db.MELLALIOMaps.Add(new MELLALIOMap { TenantId = 1, MapType = MELLALIOMapType.UAG, PrimaryId = uag, MELLALIOId = second.Id });
+                db.SaveChanges();
+                return (uag, controller.Id, cardholder.Id, credential.Id);
+            });
+
+            await InUnitOfWork(() => Resolve<WmsCardHoldersAppService>().AssignCardHolderToUAGAsync(uagId, cardholderId));
+
+            var numbers = UsingDbContext(db => db.UserNumbers.IgnoreQueryFilters().Where(u => u.CredentialId == credentialId).ToList());
+            var number = Assert.Single(numbers);
+            Assert.Equal(controllerId, number.ControllerId);
+        }
+
         private Task<int> Create(string lastName, int departmentId) =>
             InUnitOfWork(() => Service.CreateOrEdit(new CreateOrEditCardHolderDto
             {
