@@ -32,5 +32,26 @@ namespace quadavan.Tests.Application.Events
             Assert.Equal(new[] { (EventCode)2001, (EventCode)2002 }, forced.ResetList);
             Assert.Contains(list.Items, x => x.EventCode == EventCode.DoorOpen && x.EventText == $"E{EventCode.DoorOpen}");
         }
+
+        [Fact]
+        public async Task Category_copied_to_another_device_keeps_its_response_required_setting()
+        {
+            var source = MakeDevice(DeviceType.Door, UniqueName("Door"));
+            var target = MakeDevice(DeviceType.Door, UniqueName("Door"));
+            var sourceId = UsingDbContext(db =>
+            {
+                var category = new EventCategory { TenantId = 1, DeviceId = source.Id, EventCode = EventCode.DoorForced, Priority = 2, RespondeRequired = true, RestoralRequired = false };
+                db.EventCategories.Add(category);
+                db.SaveChanges();
+                return category.Id;
+            });
+            var service = Resolve<IWmsEventCatAppService>();
+
+            var copyId = await InUnitOfWork(() => service.CreateOrUpdateEventCat(new EditDeviceEventsInput { DeviceId = target.Id, Priority = 2, CustomText = UniqueName("Forced") }, sourceId));
+
+            var copy = UsingDbContext(db => db.EventCategories.Single(e => e.Id == copyId));
+            Assert.Equal(target.Id, copy.DeviceId);
+            Assert.True(copy.RespondeRequired);
+        }
     }
 }
