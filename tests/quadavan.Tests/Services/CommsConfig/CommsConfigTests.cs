@@ -164,6 +164,19 @@ namespace quadavan.Tests.Services.CommsConfig
             Assert.Equal(ErrorCode.ConnectionError_1000, erc);
         }
 
+        [Fact]
+        public async Task A_delete_for_a_disabled_controller_reports_a_connection_error()
+        {
+            using (var db = quadavanServiceDbContext.CreateDbContext())
+            {
+                db.Devices.Single(d => d.Type == DeviceType.Controller).Enabled = false;
+                db.SaveChanges();
+            }
+            var sender = SendConfigFactory.Instance.GetSendConfigHandler(DeviceType.Door, _connection);
+            await sender.SetParameterAsync(new SendConfigMsg { ConfigCommand = ConfigCommand.Delete, DeviceUid = DoorUid });
+            Assert.Equal(ErrorCode.ConnectionError_1000, await sender.ExecuteCommandAsync());
+        }
+
         private string DoorUid => UidHelper.BuildDeviceUid(DeviceType.Door, ControllerId, DoorNo);
 
         /// <summary>Stores the door as the web host does, then sends it with the SendConfig command of its type.</summary>
