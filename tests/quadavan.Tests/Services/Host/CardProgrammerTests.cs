@@ -97,6 +97,57 @@ namespace quadavan.Tests.Services.Host
             Assert.Equal(1, await writing);
         }
 
+        /// <summary>Connects the programmer with its key and reads its configuration.</summary>
+        private async Task<WebSocket> ConnectAsync(ICardProgrammer cardProgrammer, string apiKey, TaskCompletionSource<object> session)
+        {
+            var (service, programmer) = await SocketPairAsync();
+            var adding = cardProgrammer.AddSocket(service, session, SessionKey);
+            await SendEncryptedAsync(programmer, JsonSerializer.Serialize(new { ApiKey = apiKey }));
+            await ReceiveAsync(programmer);
+            await adding;
+            return programmer;
+        }
+
+        /// <summary>Reads the next command and answers it with the given response code.</summary>
+        private async Task ReplyAsync(WebSocket programmer, int responseCode)
+        {
+            var command = JsonNode.Parse(CryptoHelper.DecryptToString(Convert.FromBase64String(await ReceiveAsync(programmer)), _key).Trim('\0'));
+            await SendEncryptedAsync(programmer, JsonSerializer.Serialize(new { RequestType = command["RequestType"].GetValue<int>(), SequenceNumber = command["SequenceNumber"].GetValue<int>(), ResponseCode = responseCode }));
+        }
+
+        [Fact]
+        public async Task A_programmer_that_reconnects_still_gets_card_commands_after_its_old_session_ends()
+        {
+            AddProgrammer("scp-key-2", "scp-2", enabled: true);
+            var cardProgrammer = _fixture.Resolve<ICardProgrammer>();
+            var firstSession = new TaskCompletionSource<object>();
+            await ConnectAsync(cardProgrammer, "scp-key-2", firstSession);
+            var programmer = await ConnectAsync(cardProgrammer, "scp-key-2", new TaskCompletionSource<object>());
+            await firstSession.Task;
+            await Task.Delay(500);
+
+            var writing = cardProgrammer.WriteCardAsync("scp-2", 1, 300, 4660, false);
+            await ReplyAsync(programmer, 1);
+
+            Assert.Equal(1, await writing);
+        }
+
+        [Fact]
+        public async Task A_changed_connection_password_after_a_card_write_gets_the_programmers_reply()
+        {
+            AddProgrammer("scp-key-3", "scp-3", enabled: true);
+            var cardProgrammer = _fixture.Resolve<ICardProgrammer>();
+            var programmer = await ConnectAsync(cardProgrammer, "scp-key-3", new TaskCompletionSource<object>());
+            var writing = cardProgrammer.WriteCardAsync("scp-3", 1, 300, 4660, false);
+            await ReplyAsync(programmer, 1);
+            Assert.Equal(1, await writing);
+
+            var updating = cardProgrammer.UpdateProgrammerConnectionAsync(new ScpConnectionDto { ScpUid = "scp-3", Enabled = true, ConnectionPasswordChanged = true, ConnectionPassword = "5678" });
+            await ReplyAsync(programmer, 1);
+
+            Assert.Equal(1, await updating);
+        }
+
         [Fact]
         public async Task An_unknown_key_gets_no_session_and_commands_find_no_programmer()
         {
