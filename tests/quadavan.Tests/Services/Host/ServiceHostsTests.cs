@@ -118,6 +118,21 @@ namespace quadavan.Tests.Services.Host
             Assert.Null(await cache.GetStringAsync(ServiceDistnConsts.WmsPlusLicenseKey));
         }
 
+        /// <summary>
+        /// The hosts' keep-alive asks whether their server is still in the service distribution's list; one the
+        /// list no longer holds must register again.
+        /// </summary>
+        [Fact]
+        public async Task A_comms_server_no_longer_in_the_registered_list_is_not_taken_as_registered()
+        {
+            var cache = new MemoryDistributedCache(Options.Create(new MemoryDistributedCacheOptions()));
+            await cache.SetStringAsync("RegisteredPanelServers", JsonSerializer.Serialize(new[] { new ControllerServerInfo { ServerId = 2 } }));
+            var registration = new ServiceRegisterResponseMsg { ServerId = 1, QueueName = ServiceDistnHelper.GetPanelServerQueue(1) };
+
+            Assert.False(await quadavan.ServiceCore.WmsPlusServiceHost.IsCommServerRegistered(registration, cache, NullLogger<ServiceHostsTests>.Instance, new ServiceSettings()));
+            Assert.True(await quadavan.ServiceCore.WmsPlusServiceHost.IsCommServerRegistered(new ServiceRegisterResponseMsg { ServerId = 2, QueueName = ServiceDistnHelper.GetPanelServerQueue(2) }, cache, NullLogger<ServiceHostsTests>.Instance, new ServiceSettings()));
+        }
+
         [Fact]
         public async Task Without_a_licence_an_applied_licence_update_leaves_the_services_unlicensed()
         {
