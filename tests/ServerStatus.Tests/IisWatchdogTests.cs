@@ -95,5 +95,21 @@ namespace ServerStatus.Tests
                 Assert.StartsWith("An error occurred while checking the status of the IIS server", StatusLine(form));
             }
         }
+
+        [Fact]
+        public void After_a_failing_IIS_check_the_unchanged_site_state_is_shown_again()
+        {
+            WriteIis($"<site name=\"{Site}\" state=\"Stopped\" />", "Started");
+            using (var form = NewForm())
+            {
+                Check(form);
+                File.Delete(_iisFile);
+                Check(form);
+
+                WriteIis($"<site name=\"{Site}\" state=\"Stopped\" />", "Started");
+                Check(form);
+                Assert.Equal("IIS stopped", StatusLine(form));
+            }
+        }
     }
 }
