@@ -239,10 +239,12 @@ namespace quadavan.Services.SendConfig
                     catch (JsonException ex)
                     {
                         _logger.LogError("Failed to parse config data " + queryData.ConfigData + ":" + ex.Message);
+                        return ErrorCode.DataError;
                     }
                     catch (Exception ex)
                     {
                         _logger.LogError("Failed to send config data " + queryData.ConfigData + ":" + ex.Message);
+                        return ErrorCode.FailedSendToController;
                     }
                 }
             }
@@ -259,9 +261,8 @@ namespace quadavan.Services.SendConfig
             }
             else
             {
-                // The delete result is not returned, so a delete command always reports Success to
-                // the caller.
-                await SendDeleteConfig(_msg.DeviceUid);
+                // The delete result is returned to the caller.
+                errorCode = await SendDeleteConfig(_msg.DeviceUid);
             }
             return errorCode;
         }
@@ -373,11 +374,11 @@ namespace quadavan.Services.SendConfig
                     await Task.Delay(GetBusyDelayTime());
                 }
                 response = await _commsConnection.SendPacketAsync(packet.ToArray());
+                // A null response (no reply) ends the loop, and ConvertResponseToErrorCode
+                // then reports a timeout.
+                busy = response != null && TecomProtocol.GetResponseCode(response) == ResponseCode.Busy;
                 if (response != null)
                 {
-                    // A null response (no reply) ends the loop, and ConvertResponseToErrorCode
-                    // then reports a timeout.
-                    busy = TecomProtocol.GetResponseCode(response) == ResponseCode.Busy;
                     // Nak_BadPingAck raises the failed-command event here, and the response still
                     // goes on to be converted into an error code.
                     if (TecomProtocol.GetResponseCode(response) == ResponseCode.Nak_BadPingAck)

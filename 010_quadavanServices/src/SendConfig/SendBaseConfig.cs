@@ -233,8 +233,8 @@ namespace quadavan.Services.SendConfig
         }
 
         /// <summary>
-        /// No stored config, or any exception while encoding or sending, yields Success; exceptions
-        /// are only logged.
+        /// No stored config yields Success; an exception while encoding or sending is logged and
+        /// returns an error code.
         /// </summary>
         protected async Task<ErrorCode> SendDeviceConfigAsync(string deviceUid)
         {
@@ -260,10 +260,12 @@ namespace quadavan.Services.SendConfig
                 catch (JsonException e)
                 {
                     _logger.LogError("Failed to parse config data " + data.ConfigData + ":" + e.Message);
+                    return ErrorCode.DeviceNotSupport_1006;
                 }
                 catch (Exception e2)
                 {
                     _logger.LogError("Failed to send config data " + data.ConfigData + ":" + e2.Message);
+                    return ErrorCode.ConnectionError_1000;
                 }
             }
 
@@ -271,8 +273,8 @@ namespace quadavan.Services.SendConfig
         }
 
         /// <summary>
-        /// Get sends the stored config; every other command deletes it. The delete result is not
-        /// returned, so non-Get commands report Success.
+        /// Get sends the stored config; every other command deletes it and returns the delete
+        /// result.
         /// </summary>
         public virtual async Task<ErrorCode> ExecuteCommandAsync()
         {
@@ -283,7 +285,7 @@ namespace quadavan.Services.SendConfig
             }
             else
             {
-                await SendDeleteConfig(_msg.DeviceUid);
+                erc = await SendDeleteConfig(_msg.DeviceUid);
             }
 
             return erc;
@@ -412,9 +414,9 @@ namespace quadavan.Services.SendConfig
                     await Task.Delay(GetBusyDelayTime());
                 }
                 response = await _commsConnection.SendPacketAsync(packet.ToArray());
+                busy = response != null && GalbevexProtocol.GetResponseCode(response) == ResponseCode.Busy;
                 if (response != null)
                 {
-                    busy = GalbevexProtocol.GetResponseCode(response) == ResponseCode.Busy;
                     if (GalbevexProtocol.GetResponseCode(response) == ResponseCode.Fail)
                     {
                         // A Fail response raises the failure event but is still returned, so the

@@ -120,7 +120,7 @@ abstract class BaseCosEvent
         {
             var areaUid = UidHelper.BuildDeviceUid(DeviceType.Area, controllerId, areaNumber);
             var deviceInfo = CachedManager.Instance.GetDeviceInfo(areaUid);
-            _eventCosInfo.EventInfoData.AreaInfo = GetDeviceLabelForCos(controllerId, deviceInfo.Name, DeviceType.Area, areaNumber);
+            _eventCosInfo.EventInfoData.AreaInfo = GetDeviceLabelForCos(controllerId, deviceInfo != null ? deviceInfo.Name : $"{DeviceType.Area} {areaNumber}", DeviceType.Area, areaNumber);
         }
     }
 
@@ -334,7 +334,7 @@ abstract class BaseCosEvent
             {
                 var readerUid = UidHelper.BuildDeviceUid(DeviceType.Reader, controllerId, parentNumber, readerNumber);
                 var deviceInfo = CachedManager.Instance.GetDeviceInfo(readerUid);
-                readerInfo = GetDeviceLabelForCos(controllerId, deviceInfo.Name, DeviceType.Reader, readerNumber);
+                readerInfo = GetDeviceLabelForCos(controllerId, deviceInfo != null ? deviceInfo.Name : $"Reader {readerNumber}", DeviceType.Reader, readerNumber);
                 readerInfo += (0x80 & b) == 0 ? " OUT" : " IN";
                 // For doors and floors the reader is looked up under its parent, and OtherInfo
                 // names that parent, e.g. "Door 5".
@@ -533,19 +533,24 @@ class CommsHardwareCos : DgpCos
         
         // some comms hardware (panel) belongs to Panel controllers
         // which could belongs to NAC controllers
-        HandleCommsHardwareDeviceName(controllerId, deviceInfo);
+        if (deviceInfo is not null)
+        {
+            HandleCommsHardwareDeviceName(controllerId, deviceInfo);
+        }
 
         _eventCosInfo = new EventCosInfo
         {
             DeviceUid = uid,
             ControllerId = controllerId,
-            RegionId = GetRegionId(deviceInfo, controllerId),
+            RegionId = deviceInfo is not null
+                ? GetRegionId(deviceInfo, controllerId)
+                : CachedManager.Instance.GetDeviceInfo(UidHelper.BuildDeviceUid(DeviceType.Panel, default, controllerId))?.RegionId,
             EventCode = _eventCode,
             OccurredTime = GalbevexProtocol.ExtractCosDateTime(cosPacket, DateTimeOffset),
 
             EventInfoData = new EventInfoData(),
             DeviceAddress = _locationNo,
-            DeviceName = deviceInfo.Name
+            DeviceName = deviceInfo?.Name ?? _location
         };
 
         // some comms hardware belongs to NAC panel
