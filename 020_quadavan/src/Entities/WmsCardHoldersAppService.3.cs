@@ -264,54 +264,54 @@ namespace quadavan.Entities
             using var db = quadavanServiceDbContext.CreateDbContext();
             try
             {
-                using (var reader = new StringReader(_csvContent))
+            using (var reader = new StringReader(_csvContent))
+            {
+                // The first line is always treated as a header and skipped, whatever it holds.
+                bool isFirst = true;
+                string line;
+
+                while ((line = reader.ReadLine()) != null)
                 {
-                    // The first line is always treated as a header and skipped, whatever it holds.
-                    bool isFirst = true;
-                    string line;
+                    // Split the line by comma
+                    var values = line.Split(',');
 
-                    while ((line = reader.ReadLine()) != null)
+                    if (!isFirst)
                     {
-                        // Split the line by comma
-                        var values = line.Split(',');
-
-                        if (!isFirst)
+                        var importedCardholder = new ImportedCardholder()
                         {
-                            var importedCardholder = new ImportedCardholder()
-                            {
-                                FirstName = values[0],
-                                LastName = values[1],
-                                RawCardData = values[2],
-                                CardFormat = values[3],
-                                SiteCode = values[4],
-                                CardNumber = values[5],
-                            };
+                            FirstName = values[0],
+                            LastName = values[1],
+                            RawCardData = values[2],
+                            CardFormat = values[3],
+                            SiteCode = values[4],
+                            CardNumber = values[5],
+                        };
 
-                            // When both are present, raw card data is tried first and the format, site
-                            // code and number route is only a fallback. A row with neither value is
-                            // skipped.
-                            if (!string.IsNullOrEmpty(importedCardholder.RawCardData) && 
-                                 !string.IsNullOrEmpty(importedCardholder.CardFormat))
+                        // When both are present, raw card data is tried first and the format, site
+                        // code and number route is only a fallback. A row with neither value is
+                        // skipped.
+                        if (!string.IsNullOrEmpty(importedCardholder.RawCardData) && 
+                             !string.IsNullOrEmpty(importedCardholder.CardFormat))
+                        {
+                            if (await MatchRawCardData(db, importedCardholder) == false)
                             {
-                                if (await MatchRawCardData(db, importedCardholder) == false)
-                                {
-                                    // no match by raw card data,  matching by card format, sitecode and card number
-                                    await MatchCardFormat(db, importedCardholder);   
-                                }
-                            }
-                            else if (!string.IsNullOrEmpty(importedCardholder.RawCardData))
-                            {
-                                await MatchRawCardData(db,importedCardholder);
-                            }
-                            else if (!string.IsNullOrEmpty(importedCardholder.CardFormat))
-                            {
-                                await MatchCardFormat(db, importedCardholder);
+                                // no match by raw card data,  matching by card format, sitecode and card number
+                                await MatchCardFormat(db, importedCardholder);   
                             }
                         }
-
-                        isFirst = false;
+                        else if (!string.IsNullOrEmpty(importedCardholder.RawCardData))
+                        {
+                            await MatchRawCardData(db,importedCardholder);
+                        }
+                        else if (!string.IsNullOrEmpty(importedCardholder.CardFormat))
+                        {
+                            await MatchCardFormat(db, importedCardholder);
+                        }
                     }
+
+                    isFirst = false;
                 }
+            }
             }
             catch (Exception ex)
             {

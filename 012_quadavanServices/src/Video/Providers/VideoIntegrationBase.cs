@@ -93,16 +93,7 @@ namespace quadavan.Services.Video.Providers
             // Cleared before the await so a tick during disconnect skips reconnecting. The timer
             // keeps ticking through the else branch.
             _enabled = false;
-            await _connectLock.WaitAsync();
-            try
-            {
-                await DisconnectInternalAsync();
-                IsConnected = false;
-            }
-            finally
-            {
-                _connectLock.Release();
-            }
+            await DisconnectUnderLockAsync();
             EnabledStateChanged?.Invoke(this, false);
         }
 
@@ -119,6 +110,11 @@ namespace quadavan.Services.Video.Providers
             _reconnectTimer?.Dispose();
             _reconnectTimer = null;
 
+            await DisconnectUnderLockAsync();
+        }
+
+        private async Task DisconnectUnderLockAsync()
+        {
             await _connectLock.WaitAsync();
             try
             {
