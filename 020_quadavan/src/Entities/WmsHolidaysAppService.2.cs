@@ -42,12 +42,19 @@ namespace quadavan.Entities
             // The handler reads _configMsgs when it runs, so it sees the list assigned below.
             _unitOfWorkManager.Current.Completed += async (sender, args) =>
             {
-                if (!_configMsgs.IsNullOrEmpty())
+                try
                 {
-                    await PanelCommsServiceClient.SendMultipleConfigRequestAsync(_configMsgs);
-                }
+                    if (!_configMsgs.IsNullOrEmpty())
+                    {
+                        await PanelCommsServiceClient.SendMultipleConfigRequestAsync(_configMsgs);
+                    }
 
-                await SendAuditLog();
+                    await SendAuditLog();
+                }
+                catch (Exception ex)
+                {
+                    _logger.LogError(ex, "Unable to send controller holiday configuration to panels");
+                }
             };
             _configMsgs = new List<SendConfigMsg>();
 

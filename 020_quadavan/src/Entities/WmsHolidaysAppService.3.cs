@@ -31,8 +31,15 @@ namespace quadavan.Entities
             // work completes, so panels get updates only after the database work commits.
             _unitOfWorkManager.Current.Completed += async (sender, args) =>
             {
-                if(!_configHolidays.IsNullOrEmpty())
-                    await PanelCommsServiceClient.SendMultipleConfigRequestAsync(_configHolidays);
+                try
+                {
+                    if(!_configHolidays.IsNullOrEmpty())
+                        await PanelCommsServiceClient.SendMultipleConfigRequestAsync(_configHolidays);
+                }
+                catch (Exception ex)
+                {
+                    _logger.LogError(ex, "Unable to send holiday configuration to panels");
+                }
             };
 
             // A fresh list per call, so queued messages contain only this mirror's assignments.
