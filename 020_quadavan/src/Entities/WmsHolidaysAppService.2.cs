@@ -122,12 +122,15 @@ namespace quadavan.Entities
                     TimezoneHolidayLink link = new TimezoneHolidayLink();
                     link.ControllerId = input.ControllerId;
                     link.DeviceId = newId;
-                    // An explicit start address is used as given and counts up per new link. For
-                    // example, Address 5 with three new holidays gives 5, 6 and 7. Null or 0 falls
-                    // back to the lowest free number.
+                    // An explicit start address counts up per new link, past numbers already taken
+                    // and no higher than holidayMax. For example, Address 5 with three new holidays
+                    // and 6 taken gives 5, 7 and 8. Null or 0 falls back to the lowest free number.
                     if (addr.HasValue && addr != 0)
                     {
-                        link.RecordNo = (int)addr;
+                        while (usedHolidays.Contains((int)addr))
+                            addr++;
+                        if (addr <= holidayMax)
+                            link.RecordNo = (int)addr;
                         addr++;
                     }
                     else

@@ -123,7 +123,10 @@ namespace quadavan.Entities
 						};
 						if (newAddress != null && newAddress.Value != 0)
 						{
-							tz.RecordNo = newAddress.Value;
+							while (addresses.Contains(newAddress.Value))
+								newAddress++;
+							if (newAddress.Value <= holidayNum)
+								tz.RecordNo = newAddress.Value;
 							newAddress++;
 						}
 						else

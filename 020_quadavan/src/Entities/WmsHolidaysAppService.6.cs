@@ -86,7 +86,7 @@ namespace quadavan.Entities
             links.ForEach(link =>
             {
                 controllerHolidaysDto.Devices.Add(
-                    new DeviceAssignedDto { DeviceId = link.DeviceId, Name = link.Name, RecordNo = link.RecordNo }
+                    new DeviceAssignedDto { Id = link.DeviceId, Address = link.RecordNo, DeviceId = link.DeviceId, Name = link.Name, RecordNo = link.RecordNo }
                     );
             });
             return controllerHolidaysDto;
@@ -123,7 +123,7 @@ namespace quadavan.Entities
             links.ForEach(link =>
             {
                 controllerHolidaysDto.Devices.Add(
-                    new DeviceAssignedDto { DeviceId = link.DeviceId, Name = link.Name, RecordNo = link.RecordNo }
+                    new DeviceAssignedDto { Id = link.DeviceId, Address = link.RecordNo, DeviceId = link.DeviceId, Name = link.Name, RecordNo = link.RecordNo }
                     );
             });
             return controllerHolidaysDto;
