@@ -32,9 +32,9 @@ namespace quadavan.Entities
                 OnlySelected = input.OnlySelected
             });
 
-            // Matches on the link's own Id, not its DeviceId. The resulting RecordNo is then
-            // shared by every controller row below.
-            var recordNo = _tzLinkRepository.GetAll().Where(link => link.Id == input.DeviceId).Select(link => link.RecordNo).ToArray();
+            // Matches on the link's DeviceId. Each controller row below looks up its own RecordNo
+            // for this device.
+            var recordNo = _tzLinkRepository.GetAll().Where(link => link.DeviceId == input.DeviceId).Select(link => link.RecordNo).ToArray();
 
             // Only the first match is used; with no matching link the value stays null.
             int? nodeRecordNo = recordNo.IsNullOrEmpty() ? null : recordNo[0];
@@ -61,7 +61,7 @@ namespace quadavan.Entities
                     Id = controller.Id,
                     DeviceCount = deviceCount,
                     Selected = controller.Selected,
-                    RecordNo = nodeRecordNo
+                    RecordNo = nodeRecordNo == null ? null : _tzLinkRepository.GetAll().Where(link => link.DeviceId == input.DeviceId && link.ControllerId == controller.Id).Select(link => (int?)link.RecordNo).FirstOrDefault()
                 };
                 controllersDto.Add(controllerDto);
             }
