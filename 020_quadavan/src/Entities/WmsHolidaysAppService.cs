@@ -159,18 +159,27 @@ namespace quadavan.Entities
         [AbpAuthorize(AppPermissions.Pages_Holidays_Edit)]
         private async Task Update(CreateOrEditHolidayDto input)
         {
-            _unitOfWorkManager.Current.Completed += async (sender, args) =>
-            {
-                if (!string.IsNullOrEmpty(_globalHolidayUid))
-                {
-                    await CardHolderServiceClient.UpdateMellalioConfigRequestAsync(_globalHolidayUid, ConfigCommand.Update);
-                }
-                await SendAuditLog();
-            };
+            await PermissionChecker.AuthorizeAsync(AppPermissions.Pages_Holidays_Edit);
 
             var holiday = await _deviceRepository.FirstOrDefaultAsync(input.Id.Value);
             if (holiday != null)
             {
+                _unitOfWorkManager.Current.Completed += async (sender, args) =>
+                {
+                    try
+                    {
+                        if (!string.IsNullOrEmpty(_globalHolidayUid))
+                        {
+                            await CardHolderServiceClient.UpdateMellalioConfigRequestAsync(_globalHolidayUid, ConfigCommand.Update);
+                        }
+                        await SendAuditLog();
+                    }
+                    catch (Exception ex)
+                    {
+                        _logger.LogError(ex, "Post-commit holiday update failed");
+                    }
+                };
+
                 _globalHolidayUid = UidHelper.BuildDeviceUid(DeviceType.GlobalHoliday, 0, input.Id.Value);
                 _userId = (int)GetCurrentUser().Id;
                 var regionIds = await _regionsAppService.GetRegionIdsByOperatorAsync(_userId);
@@ -326,6 +335,7 @@ namespace quadavan.Entities
         [AbpAuthorize(AppPermissions.Pages_Holidays_Create)]
         private async Task Create(CreateOrEditHolidayDto input)
         {
+            await PermissionChecker.AuthorizeAsync(AppPermissions.Pages_Holidays_Create);
             _userId = (int)GetCurrentUser().Id;
             var regionIds = await _regionsAppService.GetRegionIdsByOperatorAsync(_userId);
             var holiday = new Device
