@@ -102,6 +102,7 @@ namespace quadavan.Entities
             await _deviceRepository.UpdateAsync(umsDevice);
             if (input.CopyEntityId > 0 && insertedId > 0)
             {
+                await CheckMapRegionPermission((int)input.CopyEntityId);
                 var image = await _blobDataRepository.FirstOrDefaultAsync(x => x.RefId == input.CopyEntityId && x.BlobType == BlobType.MapImage);
                 if (image != null)
                 {
@@ -110,7 +111,7 @@ namespace quadavan.Entities
                 var mapElements = await _mapElementRepository.GetAll().Where(x => x.MapId == input.CopyEntityId).ToListAsync();
                 foreach (var mapElement in mapElements)
                 {
-                    await _mapElementRepository.InsertOrUpdateAsync(new MapElement
+                    var newElementId = await _mapElementRepository.InsertAndGetIdAsync(new MapElement
                     {
                         MapId = insertedId,
                         Data = mapElement.Data,
@@ -124,6 +125,11 @@ namespace quadavan.Entities
                         Rotation = mapElement.Rotation,
                         Text = mapElement.Text
                     });
+                    var elementImage = await _blobDataRepository.FirstOrDefaultAsync(x => x.RefId == mapElement.Id && x.BlobType == BlobType.StaticImage);
+                    if (elementImage != null)
+                    {
+                        await _blobDataRepository.InsertAsync(new BlobData { BlobType = elementImage.BlobType, Content = elementImage.Content, RefId = newElementId });
+                    }
                 }
             }
             await RaiseDbActionEventAsync(DeviceType.Map, DbActionType.Added, insertedId, input.Name, null);
@@ -192,6 +198,7 @@ namespace quadavan.Entities
                             Name = e.Name,
                             RegionId = e.RegionId,
                         };
+            query = query.WhereIf(!input.Filter.IsNullOrWhiteSpace(), e => e.Name.Contains(input.Filter));
             if (AbpSession.UserId != null)
             {
                 var currentPermission = await _servicePermissionManager.GetUserLoginPermissionAsync(GetCurrentUser().Id);
