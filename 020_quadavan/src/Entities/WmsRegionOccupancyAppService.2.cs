@@ -150,7 +150,14 @@ namespace quadavan.Entities
             // the handler to.
             _unitOfWorkManager.Current.Completed += async (sender, args) =>
             {
-                await Task.Factory.StartNew(ProcessBatchDeleteBackgound, CancellationToken.None);
+                try
+                {
+                    await Task.Factory.StartNew(ProcessBatchDeleteBackgound, CancellationToken.None).Unwrap();
+                }
+                catch (Exception ex)
+                {
+                    _logger.LogError(ex, "Region occupancy batch delete failed for region {RegionId}", _regionId);
+                }
             };
 
             // The background delete reads _regionId and _userId from this instance. Both are
@@ -171,7 +178,7 @@ namespace quadavan.Entities
             var input = filterParam as ListCommonInput;
 
             var collection = (await GetAllQuery(input))
-                .OrderBy(string.IsNullOrEmpty(input.Sorting) ? "name asc" : input.Sorting);
+                .OrderBy(string.IsNullOrEmpty(input.Sorting) ? "regionName asc" : input.Sorting);
 
             // At most the first 5000 region ids are returned, regardless of the caller's paging.
             PagedResultRequestDto pagedAndSortedResultRequestDto = new PagedResultRequestDto { MaxResultCount = 5000, SkipCount = 0 };
@@ -307,7 +314,7 @@ namespace quadavan.Entities
             var query = await GetAllQuery(input);
 
             var pagedAndFilteredCardholders = query
-                .OrderBy(string.IsNullOrEmpty(input.Sorting) ? "lastname asc" : input.Sorting)
+                .OrderBy(string.IsNullOrEmpty(input.Sorting) ? "regionName asc" : input.Sorting)
                 .PageBy(input);
 
             // The total is counted on the unpaged query, so it covers every matching region rather

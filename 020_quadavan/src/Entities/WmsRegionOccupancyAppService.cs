@@ -159,7 +159,14 @@ public class WmsRegionOccupancyAppService : quadavanOperationListAppServiceBase<
         // before the handler can fire.
         _unitOfWorkManager.Current.Completed += async (sender, args) =>
         {
-            await Task.Factory.StartNew(ProcessBatchDeleteBackgound, CancellationToken.None);
+            try
+            {
+                await Task.Factory.StartNew(ProcessBatchDeleteBackgound, CancellationToken.None).Unwrap();
+            }
+            catch (Exception ex)
+            {
+                _logger.LogError(ex, "Region occupancy batch delete failed for region {RegionId}", _regionId);
+            }
         };
         _regionId = regionId;
         await PrepareSelectedList(DeviceType.CustomCode);
