@@ -63,7 +63,7 @@ namespace quadavan.Entities
             }
 
             // Whatever is left in existDevices is mapped but not requested, and is removed below.
-            existDevices.RemoveAll(x => input.DeviceIds.Contains(x));
+            existDevices.RemoveAll(x => input.DeviceIds != null && input.DeviceIds.Contains(x));
 
             foreach (var remove in existDevices)
             {
