@@ -194,9 +194,16 @@ namespace quadavan.Entities
             _unitOfWorkManager.Current.Completed += _unitOfWorkManager_CompletedAsync;
             async void _unitOfWorkManager_CompletedAsync(object? sender, EventArgs args)
             {
-                if (_regionAuditHelper.GetUmsAuditInfo().ChangeLogs?.Count > 0)
+                try
                 {
-                    await _regionAuditHelper.SendAuditLog();
+                    if (_regionAuditHelper.GetUmsAuditInfo().ChangeLogs?.Count > 0)
+                    {
+                        await _regionAuditHelper.SendAuditLog();
+                    }
+                }
+                catch (Exception ex)
+                {
+                    Logger.Error(ex.Message, ex);
                 }
             }
 
@@ -207,7 +214,11 @@ namespace quadavan.Entities
 
                 await _regionMapRepository.GetAll().Where(x => x.MapType == RegionMapType.device && x.PrimaryId == input.Id).ExecuteDeleteAsync();
 
-                if (input.RegionIds.Count == 1)
+                if (input.RegionIds.Count == 0)
+                {
+                    device.RegionId = CachedManager.Instance.GetSystemDefaultRegionId();
+                }
+                else if (input.RegionIds.Count == 1)
                 {
                     device.RegionId = input.RegionIds[0];
                 }
@@ -298,7 +309,8 @@ namespace quadavan.Entities
             if (cardHolder != null)
             {
                 var assignedRegionIds = await _regionMapRepository.GetAll().Where(map => map.MapType == RegionMapType.cardholders && map.PrimaryId == input.Id).Select(map => map.RegionId).ToListAsync();
-                assignedRegionIds?.AddRange(input.RegionIds);
+                var newRegionIds = input.RegionIds.Except(assignedRegionIds).ToList();
+                assignedRegionIds?.AddRange(newRegionIds);
 
                 if (assignedRegionIds == null || assignedRegionIds.Count == 0)
                 {
@@ -315,7 +327,7 @@ namespace quadavan.Entities
                     {
                         cardHolder.RegionId = await GetInternalGeneratedRegionAsync(assignedRegionIds);
                     }
-                    foreach (var reg in input.RegionIds)
+                    foreach (var reg in newRegionIds)
                     {
                         await _regionMapRepository.InsertAsync(new RegionMap { MapType = RegionMapType.cardholders, RegionId = reg, PrimaryId = cardHolder.Id });
                     }
@@ -332,7 +344,8 @@ namespace quadavan.Entities
             if (cardHolder != null)
             {
                 var assignedRegionIds = await db.RegionMaps.Where(map => map.MapType == RegionMapType.cardholders && map.PrimaryId == input.Id).Select(map => map.RegionId).ToListAsync();
-                assignedRegionIds?.AddRange(input.RegionIds);
+                var newRegionIds = input.RegionIds.Except(assignedRegionIds).ToList();
+                assignedRegionIds?.AddRange(newRegionIds);
 
                 if (assignedRegionIds == null || assignedRegionIds.Count == 0)
                 {
@@ -349,7 +362,7 @@ namespace quadavan.Entities
                     {
                         cardHolder.RegionId = await GetInternalGeneratedRegionAsync(assignedRegionIds, db);
                     }
-                    foreach (var reg in input.RegionIds)
+                    foreach (var reg in newRegionIds)
                     {
                         await db.RegionMaps.AddRangeAsync(new List<RegionMap> { new RegionMap { MapType = RegionMapType.cardholders, RegionId = reg, PrimaryId = cardHolder.Id } });
                     }

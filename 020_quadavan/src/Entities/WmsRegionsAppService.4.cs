@@ -326,16 +326,16 @@ public partial class WmsRegionsAppService : quadavanOperationListAppServiceBase<
                 var allAssignedRegionIds = addOrRemove
                         ? assignedRegionsOld.Union(input.RegionIds).ToList()
                         : assignedRegionsOld.Except(input.RegionIds).ToList();
-                // A single region is stored directly on the device. Any other count goes through a
-                // composite internal region.
-                if (allAssignedRegionIds.Count == 1)
+                // A single region is stored directly on the device, several go through a composite
+                // internal region, and none gives the system default region.
+                if (allAssignedRegionIds.Count == 0)
+                {
+                    device.RegionId = CachedManager.Instance.GetSystemDefaultRegionId();
+                } else if (allAssignedRegionIds.Count == 1)
                 {
                     device.RegionId = allAssignedRegionIds[0];
                 } else
                 {
-                    // This branch is also taken when the list is empty. In that case the name
-                    // serialises to "[]" and an internal region with that name is found or
-                    // created.
                     device.RegionId = await GetInternalGeneratedRegionAsync(allAssignedRegionIds, db);
                 }
 
