@@ -162,10 +162,7 @@ namespace quadavan.Entities
                     throw new UserFriendlyException((int)QuadaVanExceptionCodes.Region_NotAllowedToDeleted,
                      L("NotAllowedToDeleted"));
                 }
-                // AnySelectedRegionInUse reads the stored selection again inside its own
-                // transaction rather than using the list built here, so on the delete-all path it
-                // checks what is stored for this user, not the ids loaded at the line before.
-                if (await AnySelectedRegionInUse())
+                if (await AnySelectedRegionInUse(selectedList))
                 {
                     throw new UserFriendlyException((int)QuadaVanExceptionCodes.Region_InUseCantNotDelete,
                        L("Region_InUse_Cant_Delete"));
@@ -175,7 +172,7 @@ namespace quadavan.Entities
             }
         }
 
-        private async Task<bool> AnySelectedRegionInUse()
+        private async Task<bool> AnySelectedRegionInUse(List<int> selectedList)
         {
             using (var uow = _unitOfWorkManager.Begin(new UnitOfWorkOptions
             {
@@ -183,7 +180,6 @@ namespace quadavan.Entities
                 Scope = TransactionScopeOption.RequiresNew
             }))
             {
-                var selectedList = await GetUserSelectedList();
                 if (selectedList.Count > 0)
                 {
                     // Region rows stored as devices are excluded, so only real devices assigned to
@@ -486,7 +482,7 @@ namespace quadavan.Entities
 
             // Every visible link missing from AssignedRegionIds is removed. For example, existing
             // {2,5,7} with assigned {5,9} inserts 9 and deletes 2 and 7.
-            subRegionIds.RemoveAll(x => input.AssignedRegionIds.Contains(x));
+            subRegionIds.RemoveAll(x => input.AssignedRegionIds == null || input.AssignedRegionIds.Contains(x));
             if (subRegionIds.Count > 0)
             {
                 await _regionMapRepository.DeleteAsync(x => x.MapType == RegionMapType.SubRegion && x.RegionId == region.Id && subRegionIds.Contains(x.PrimaryId));
@@ -532,6 +528,10 @@ namespace quadavan.Entities
             if (_regionAuditHelper.GetUmsAuditInfo() == null)
             {
                 _regionAuditHelper.InitRegionAudit(region, _userId);
+            }
+            if (input.DeviceRegionnUpdateDtos == null)
+            {
+                return;
             }
             foreach (var d in input.DeviceRegionnUpdateDtos)
             {
