@@ -138,12 +138,11 @@ namespace quadavan.Entities
             var regionIds = await _regionsAppService.GetRegionIdsByOperatorAsync(_userId);
             var currentPermission = await _servicePermissionManager.GetUserLoginPermissionAsync(_userId);
             
-            // This joins on ControllerId, so the type and region filters test the controller
-            // device itself, not the linked device.
+            // This joins on DeviceId, so the type and region filters test the linked device.
             var linkQuery = _tzLinkRepository.GetAll()
                 .Join(
                     _deviceRepository.GetAll(),
-                    link => link.ControllerId,
+                    link => link.DeviceId,
                     dev => dev.Id,
                     (link, dev) => new { link, dev }
                 )
