@@ -151,7 +151,7 @@ namespace quadavan.Entities
             {
                 StatusCode = _unableToAssignToControllers ? StatusCode.PartialFault : StatusCode.Success,
                 ReturnValue = input.Id.Value,
-                Message = "UnableToAssignToControllers"
+                Message = _unableToAssignToControllers ? "UnableToAssignToControllers" : null
             };
         }
 

@@ -146,7 +146,10 @@ namespace quadavan.Entities
             };
             // For an update, Id is already above zero. For a create, Create has set it.
             result.ReturnValue = input.Id.Value;
-            result.Message = "UnableToAssignToControllers";
+            if (_unableToAssignToControllers)
+            {
+                result.Message = "UnableToAssignToControllers";
+            }
             return result;
         }
 
