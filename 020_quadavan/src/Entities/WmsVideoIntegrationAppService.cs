@@ -260,6 +260,8 @@ namespace quadavan.Entities
                 throw new UserFriendlyException(5, L("RecordNotExists"));
             }
 
+            await CheckAllowedRegionPermission(device.RegionId);
+
             var wasEnabled = device.Enabled ?? false;
             var wasName = device.Name;
             var wasRegionId = device.RegionId;
