@@ -119,7 +119,7 @@ namespace quadavan.Entities
                                 Id = item,
                                 Checked = true,
                             });
-                            ++excludedCount;
+                            --excludedCount;
                         }
                     }
                     else
@@ -233,7 +233,7 @@ namespace quadavan.Entities
                                 Id = item,
                                 Checked = true,
                             });
-                            ++excludedCount;
+                            --excludedCount;
                         }
                     }
                     else
