@@ -46,7 +46,10 @@ namespace quadavan.Entities
             {
                 Name = mellalio.Name,
                 Id = mellalio.Id,
-                ControllerId = mellalio.ControllerId
+                ControllerId = mellalio.ControllerId,
+                DoorGroupNo = mellalio.DoorGroupNo,
+                AlarmGroupNo = mellalio.AlarmGroupNo,
+                FloorGroupNo = mellalio.FloorGroupNo
             };
 
             await AddNameToDto(item);
@@ -60,9 +63,8 @@ namespace quadavan.Entities
 
         protected async Task AddNameToDto(MELLALIOForViewDto item)
         {
-            // The item is built with only Name, Id and ControllerId, so these group numbers are
-            // null here unless MELLALIOForViewDto sets them itself; a null or zero number leaves its
-            // group name unset.
+            // The group numbers are copied from the access group when the item is built; a null or
+            // zero number leaves its group name unset.
             if (item.DoorGroupNo > 0) item.DoorGroupName = await GetDeviceName(item.ControllerId, item.DoorGroupNo.Value, DeviceType.DoorGroup);
 
             if (item.AlarmGroupNo > 0) item.AlarmGroupName = await GetDeviceName(item.ControllerId, item.AlarmGroupNo.Value, DeviceType.AlarmGroup);

@@ -54,7 +54,10 @@ namespace quadavan.Entities
             {
                 Name = mellalio.Name,
                 Id = mellalio.Id,
-                ControllerId = mellalio.ControllerId
+                ControllerId = mellalio.ControllerId,
+                DoorGroupNo = mellalio.DoorGroupNo,
+                AlarmGroupNo = mellalio.AlarmGroupNo,
+                FloorGroupNo = mellalio.FloorGroupNo
             };
 
             await AddNameToDto(item);
@@ -92,6 +95,9 @@ namespace quadavan.Entities
                     Name = item.Name,
                     Id = item.Id,
                     ControllerId = item.ControllerId,
+                    DoorGroupNo = item.DoorGroupNo,
+                    AlarmGroupNo = item.AlarmGroupNo,
+                    FloorGroupNo = item.FloorGroupNo,
                     RegionId = item.RegionId
                 });
 
@@ -109,6 +115,9 @@ namespace quadavan.Entities
                             Name = item.Name,
                             Id = item.Id,
                             ControllerId = item.ControllerId,
+                            DoorGroupNo = item.DoorGroupNo,
+                            AlarmGroupNo = item.AlarmGroupNo,
+                            FloorGroupNo = item.FloorGroupNo,
                             RegionId = item.RegionId
                         }));
             }
