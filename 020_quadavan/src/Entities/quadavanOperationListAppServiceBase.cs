@@ -85,8 +85,8 @@ namespace quadavan.Entities
         protected async Task<IQueryable<Device>> PrepareIngreeEgressDevicesQuery(ListCommonInput input)
         {
             // A null or blank filter skips both text filters below, so only the site restriction
-            // applies. The fields are lower-cased for comparison, but the filter is only trimmed.
-            var filter = input.Filter?.Trim();
+            // applies. The fields and the trimmed filter are lower-cased for comparison.
+            var filter = input.Filter?.Trim().ToLower();
             // Both lists must be set before this runs, or reading Count throws. With a
             // text-matched type list, a device matches by name whether or not its type is matched
             // (devices have no subtype here). IP address and model number are checked in every case.
