@@ -377,6 +377,11 @@ namespace quadavan.Reports
             if (regionIdsFilter != null)
             {
                 var pFRid = input.Parameters.Where(p => p.ActionParameterType == ActionParameterType.FilterRegionIds).FirstOrDefault();
+                if (pFRid == null)
+                {
+                    pFRid = new ActionParameter { ActionParameterType = ActionParameterType.FilterRegionIds };
+                    input.Parameters.Add(pFRid);
+                }
                 pFRid.Value = string.Join(",", regionIdsFilter);
             }
         }
@@ -426,6 +431,7 @@ namespace quadavan.Reports
             return Task.FromResult(new PagedResultDto<ReportTemplateDto>(result.Count(), result));
         }
 
+        [AbpAuthorize(AppPermissions.Pages_Reports)]
         public async Task<int> CreateOrUpdateReportTemplate(ReportTemplateDto input)
         {
             // A null or non-positive Id creates a new template.
@@ -446,6 +452,7 @@ namespace quadavan.Reports
         /// <summary>
         /// Delete report template record
         /// </summary>
+        [AbpAuthorize(AppPermissions.Pages_Reports)]
         public async Task DeleteReportTemplate(EntityDto input)
         {
             // Only rows of type Report are deleted. An unknown id is a no-op and raises no event.
