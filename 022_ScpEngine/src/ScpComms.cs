@@ -4,6 +4,7 @@ using quadavan.ServiceCommon.Shared;
 using quadavan.ServiceCore.Shared;
 using System.IO.Ports;
 using System.Net.Security;
+using System.Diagnostics.CodeAnalysis;
 using System.Net.WebSockets;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
@@ -143,7 +144,7 @@ namespace ScpEngine
             return Task.Run(async () => {
                 try
                 {
-                    var uri = new Uri("wss://" + _umsHost + "/scp");
+                    var uri = new Uri((_useSSL ? "wss://" : "ws://") + _umsHost + "/scp");
                     await _webSocket.ConnectAsync(uri, _tokenSource.Token);
 
                     var success = await AuthenticateConnection();
@@ -176,8 +177,10 @@ namespace ScpEngine
                 var message = await GetMessageFromServer();
                 if (!string.IsNullOrEmpty(message))
                 {
-                    _pendingMessages.Enqueue(message);
-                    _commStateMachine = CommStateMachine.ProcessMessageQueue;
+                    lock (_pendingMessages)
+                    {
+                        _pendingMessages.Enqueue(message);
+                    }
                     _semaphore.Release();
                 }
             }
@@ -198,6 +201,10 @@ namespace ScpEngine
                 { 
                     var maxWaitPeriod =  _commStateMachine == CommStateMachine.PollForResponse ? PollForResponseInterval : NoActivityPeriod;
                     success = await _semaphore.WaitAsync(maxWaitPeriod, _tokenSource.Token);
+                    if (success && _pendingMessages.Count > 0)
+                    {
+                        _commStateMachine = CommStateMachine.ProcessMessageQueue;
+                    }
                 }
 
                 if (success || _commStateMachine == CommStateMachine.PollForResponse) 
@@ -279,10 +286,18 @@ namespace ScpEngine
             }
         }
 
+        private bool TryDequeueMessage([MaybeNullWhen(false)] out string message)
+        {
+            lock (_pendingMessages)
+            {
+                return _pendingMessages.TryDequeue(out message);
+            }
+        }
+
         private CommStateMachine ProcessPendingMessageQueue()
         {
             var stateMachine = CommStateMachine.Idle;
-            if (_pendingMessages.TryDequeue(out var message))
+            if (TryDequeueMessage(out var message))
             {
                 var parsedMessage = JsonSerializer.Deserialize<MessageHeader>(message);
                 _pendingResponse = new ResponseMsg()
@@ -377,6 +392,7 @@ namespace ScpEngine
                     case RequestType.EnableScpInterface:
                         CommsEnableScpInterface?.Invoke(this, EventArgs.Empty);
                         _pendingResponse.ResponseCode = 0x01;
+                        stateMachine = CommStateMachine.ReplyToServer;
                         break;
                     default:
                         _pendingResponse.ResponseCode = 0x33; // Unknown command
