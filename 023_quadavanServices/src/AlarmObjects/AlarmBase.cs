@@ -106,8 +106,7 @@ class AlarmBase : IAlarmHandler
 
         _index = alarmInfoMsg.Index;
 
-        // If the database is unreachable no header is built, so _alarmHeader stays null and later
-        // calls will fail on it.
+        // If the database is unreachable no header can be built, so construction fails.
         if (CheckDbConnection())
         {
             _alarmHeader = new AlarmHeader
@@ -177,6 +176,10 @@ class AlarmBase : IAlarmHandler
             // Runs after AlarmData was serialized, so the stored JSON keeps the untrimmed list
             // until the next update rewrites it.
             InitialiseResetList(alarmInfoMsg.EventCode);
+        }
+        else
+        {
+            throw new InvalidOperationException("Database is unreachable; the alarm header could not be created.");
         }
     }
     
@@ -381,6 +384,10 @@ class AlarmBase : IAlarmHandler
 
             await NotificationServiceClient.NotifyStatusChangedAsync(new StatusInfoMsg
                 { DeviceUid = _alarmHeader.AlarmUid, EventCodes = new List<int>() });
+        }
+        else
+        {
+            throw new InvalidOperationException("Database is unreachable; the alarm header could not be deleted.");
         }
     }
 
