@@ -22,7 +22,9 @@ class ControllerAlarm : DgpAlarm
     /// </summary>
     protected override void InitialiseResetList(EventCode alarmCode)
     {
-        // Only the battery failure entry changes; other faults keep their received reset lists.
+        base.InitialiseResetList(alarmCode);
+
+        // Beyond the Dgp rule, only the battery failure entry changes here.
         if (alarmCode == EventCode.BatteryFailure)
         {
             foreach (var resetEvent in _resetAlarmData.ResetEventList.Where(resetEvent => 
