@@ -5,6 +5,7 @@ using Abp.Application.Services.Dto;
 using Abp.Runtime.Validation;
 using quadavan.Entities;
 using quadavan.Entities.Dtos;
+using quadavan.ServiceCore.Shared;
 using Xunit;
 
 namespace quadavan.Tests.Application.Regions
@@ -44,6 +45,43 @@ namespace quadavan.Tests.Application.Regions
             var view = await service.GetSubRegionsForView(new GetSubRegionsInput { Id = parentId });
             Assert.Equal(childId, Assert.Single(view.Regions).Id);
             Assert.Equal(1, view.TotalCount);
+        }
+
+        [Fact]
+        public async Task Assignment_update_without_lists_keeps_the_sub_regions()
+        {
+            var service = Resolve<IWmsRegionsAppService>();
+            var name = NewName("Parent");
+            var parentId = await service.CreateOrEdit(new CreateOrEditRegionDto { Name = name });
+            var childId = await service.CreateOrEdit(new CreateOrEditRegionDto { Name = NewName("Child") });
+            await service.UpdateRegionAssigneds(new UpdateDeviceAssignedsDto
+            {
+                Id = parentId, Name = name, AssignedRegionIds = new List<int> { childId }, DeviceRegionnUpdateDtos = new List<DeviceRegionnUpdateDto>()
+            });
+
+            await service.UpdateRegionAssigneds(new UpdateDeviceAssignedsDto { Id = parentId, Name = name, Notes = "renamed" });
+
+            var view = await service.GetSubRegionsForView(new GetSubRegionsInput { Id = parentId });
+            Assert.Equal(childId, Assert.Single(view.Regions).Id);
+        }
+
+        [Fact]
+        public async Task Adding_an_assigned_region_again_keeps_the_cardholder_in_it()
+        {
+            var service = Resolve<IWmsRegionsAppService>();
+            var regionId = await service.CreateOrEdit(new CreateOrEditRegionDto { Name = NewName("Lobby") });
+            var cardholderId = UsingDbContext(db =>
+            {
+                var cardholder = new CardHolder { TenantId = 1, FirstName = "Assigned", LastName = NewName("Twice") };
+                db.CardHolders.Add(cardholder);
+                db.SaveChanges();
+                return cardholder.Id;
+            });
+            var input = new AssignRegionsDto { Id = cardholderId, RegionIds = new List<int> { regionId } };
+            await service.AddCardholderAssignedRegions(input);
+
+            Assert.Equal(regionId, await service.AddCardholderAssignedRegions(input));
+            Assert.Equal(1, UsingDbContext(db => db.RegionMaps.Count(m => m.MapType == RegionMapType.cardholders && m.PrimaryId == cardholderId)));
         }
 
         [Fact]
