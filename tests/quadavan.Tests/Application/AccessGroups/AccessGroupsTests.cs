@@ -39,6 +39,23 @@ namespace quadavan.Tests.Application.AccessGroups
         }
 
         [Fact]
+        public async Task Controller_access_group_view_carries_its_group_numbers()
+        {
+            var name = NewName();
+            var controller = MakeController(name);
+            var service = Resolve<IWmsCAGsAppService>();
+            var id = await InUnitOfWork(() => service.CreateOrEdit(new CreateOrEditMELLALIODto
+            {
+                ControllerId = controller.Id, Name = name, DoorGroupNo = 3, FloorGroupNo = 2
+            }));
+
+            var view = await InUnitOfWork(() => service.GetMELLALIOForView(id));
+
+            Assert.Equal(3, view.DoorGroupNo);
+            Assert.Equal(2, view.FloorGroupNo);
+        }
+
+        [Fact]
         public async Task Door_group_search_skips_a_group_saved_without_doors()
         {
             var name = NewName();

@@ -1,6 +1,13 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
+using Abp.Authorization;
+using Abp.Domain.Uow;
+using Abp.IdentityFramework;
+using quadavan.Authorization;
+using quadavan.Authorization.Roles;
+using quadavan.Authorization.Users;
 using quadavan.Entities.Dtos;
 using quadavan.Reports;
 using quadavan.Reports.Dtos;
@@ -29,6 +36,31 @@ namespace quadavan.Tests.Application.Events
             Assert.Equal(id, template.Id);
             Assert.Contains(template.Parameters, p => p.ActionParameterType == ActionParameterType.FilterRegionIds);
             Assert.Contains(template.Parameters, p => p.ActionParameterType == ActionParameterType.OperatorId);
+        }
+
+        [Fact]
+        public async Task A_user_with_only_the_history_logs_page_may_not_save_a_report_template()
+        {
+            var name = "logs" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            var userId = await InUnitOfWork(async () =>
+            {
+                var role = new Role(1, name, name);
+                (await Resolve<RoleManager>().CreateAsync(role)).CheckErrors();
+                await Resolve<IUnitOfWorkManager>().Current.SaveChangesAsync();
+                await Resolve<RoleManager>().GrantPermissionAsync(role, Resolve<IPermissionManager>().GetPermission(AppPermissions.Pages_HistoryLogs));
+                var user = new User { TenantId = 1, UserName = name, Name = "Logs", Surname = "Reader", EmailAddress = name + "@example.com", IsActive = true };
+                (await Resolve<UserManager>().CreateAsync(user, "Reader-123")).CheckErrors();
+                await Resolve<IUnitOfWorkManager>().Current.SaveChangesAsync();
+                (await Resolve<UserManager>().AddToRoleAsync(user, role.Name)).CheckErrors();
+                return user.Id;
+            });
+
+            using (Session.Use(1, userId))
+            {
+                // as the web host's authorization filter checks the action
+                await Assert.ThrowsAsync<AbpAuthorizationException>(() => InUnitOfWork(() => Resolve<IAuthorizationHelper>().AuthorizeAsync(
+                    typeof(ReportsAppService).GetMethod(nameof(ReportsAppService.CreateOrUpdateReportTemplate)), typeof(ReportsAppService))));
+            }
         }
     }
 }

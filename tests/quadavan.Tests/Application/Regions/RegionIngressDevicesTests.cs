@@ -44,5 +44,29 @@ namespace quadavan.Tests.Application.Regions
             Assert.Equal(new[] { mappedId }, await List(ListOperationType.Assign));
             Assert.Equal(new[] { freeId }, await List(ListOperationType.Unassign));
         }
+
+        [Fact]
+        public async Task Region_ingress_device_list_matches_a_filter_typed_in_capitals()
+        {
+            var name = NewName("gate");
+            var (regionId, deviceId) = UsingDbContext(db =>
+            {
+                var region = new Region { TenantId = 1, Name = name };
+                var device = new Device { TenantId = 1, Type = DeviceType.SlidingGate, Name = name + " yard", Enabled = true };
+                db.AddRange(region, device);
+                db.SaveChanges();
+                return (region.Id, device.Id);
+            });
+
+            using (var uow = Resolve<IUnitOfWorkManager>().Begin())
+            {
+                var page = await Resolve<WmsRegionsAppService>().GetOperationList(new ListOperationInput
+                {
+                    Id = regionId, DeviceType = DeviceType.Ingress, ListOperationType = ListOperationType.Unassign, Filter = name.ToUpper(), MaxResultCount = 100
+                });
+                await uow.CompleteAsync();
+                Assert.Equal(new[] { deviceId }, page.Items.Select(x => x.Id).ToArray());
+            }
+        }
     }
 }

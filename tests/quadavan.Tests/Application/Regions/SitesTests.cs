@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Threading.Tasks;
 using Abp.Application.Services.Dto;
 using quadavan.Entities;
@@ -22,6 +23,23 @@ namespace quadavan.Tests.Application.Regions
             Assert.Equal(id, listed.Id);
             Assert.Equal("Level 2", listed.Location);
             Assert.Equal(name, (await service.GetSiteForEdit(new EntityDto(id))).Name);
+        }
+
+        [Fact]
+        public async Task Select_all_by_filter_takes_the_matched_sites_off_the_left_out_ones()
+        {
+            var service = Resolve<IWmsSitesAppService>();
+            var name = NewName("Site");
+            var a = await service.CreateOrEdit(new CreateOrEditSiteDto { Name = name + " a" });
+            var b = await service.CreateOrEdit(new CreateOrEditSiteDto { Name = name + " b" });
+
+            var all = await service.SelectAll(new GetAllWmsCommonsInput());
+            await Resolve<IListAppService>().UpdateSelection(new ListSelectionDto
+            {
+                ListItems = new List<ListItem> { new ListItem { Id = a }, new ListItem { Id = b } }
+            });
+
+            Assert.Equal(all - 1, await service.SelectAll(new GetAllWmsCommonsInput { Filter = name + " a" }));
         }
     }
 }
