@@ -12,6 +12,7 @@ using quadavan.ServiceCore.Api;
 using quadavan.ServiceCore.Messages;
 using quadavan.ServiceCore.Shared;
 using quadavan.Services;
+using quadavan.Services.AlarmObjects;
 using Xunit;
 
 namespace quadavan.Tests.Services.Events
@@ -60,6 +61,25 @@ namespace quadavan.Tests.Services.Events
             Assert.Equal(41, reply);   // the alarm service's answer (its last incident), so the request got there
             using var db = quadavanServiceDbContext.CreateDbContext();
             Assert.Empty(db.AlarmHeaders.ToList());
+        }
+
+        [Fact]
+        public async Task A_controller_battery_failure_is_not_cleared_by_battery_back_to_normal()
+        {
+            var alarm = new ControllerAlarm(new AlarmInfoMsg
+            {
+                AlarmUid = UidHelper.BuildDeviceUid(DeviceType.Controller, 1, 1),
+                EventCode = EventCode.BatteryFailure,
+                AlarmEvent = true,
+                Priority = 1,
+                TenantId = 1,
+                ResetEvents = new List<EventCode> { EventCode.BatteryBackToNormal, EventCode.BackupBatteryOk },
+            }, 42);
+            await alarm.AcknowledgeAsync();
+            await alarm.ResetEventAsync(EventCode.ResetAction);
+
+            Assert.False(await alarm.ResetEventAsync(EventCode.BatteryBackToNormal));   // the Dgp rule holds for controllers too
+            Assert.True(await alarm.ResetEventAsync(EventCode.BackupBatteryOk));
         }
 
         public void Dispose()
