@@ -106,8 +106,9 @@ namespace quadavan.Entities
 					}
 				}
 
-				// A non-zero input.Address gives consecutive record numbers, starting at that
-				// value. Null or 0 means each holiday takes the lowest free slot.
+				// A non-zero input.Address gives consecutive free record numbers, starting at
+				// that value and no higher than holidayNum. Null or 0 means each holiday takes the
+				// lowest free slot.
 				int? newAddress = input.Address;
 				foreach (var newId in newIds)
 				{

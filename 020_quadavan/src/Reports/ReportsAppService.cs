@@ -373,7 +373,7 @@ namespace quadavan.Reports
             List<int> regionIdsFilter = await this.GetRegionIdsFilterAsync(regionId);
 
             // A null result leaves FilterRegionIds as it is. Otherwise regions [3,5] are stored as
-            // "3,5". An existing FilterRegionIds entry is expected.
+            // "3,5". A template without a FilterRegionIds entry gets one.
             if (regionIdsFilter != null)
             {
                 var pFRid = input.Parameters.Where(p => p.ActionParameterType == ActionParameterType.FilterRegionIds).FirstOrDefault();
