@@ -1,9 +1,0 @@
-namespace quadavan.ServiceCore.Shared;
-
-public enum AccessGroupType
-{
-    NoFilter,
-    AlarmGroup,
-    DoorGroup,
-    FloorGroup,
-}
