@@ -217,7 +217,7 @@ namespace quadavan.Entities
             );
         }
 
-#if false // repeat of GetCardHoldersToCsv in WmsCardHoldersAppService.8.cs (the copy built, which reads the fields ExportCardHoldersToCsvInput has); the import log goes out from ImportCardholderNamesFromCvs
+#if false // repeat of GetCardHoldersToCsv in WmsCardHoldersAppService.CsvExport.cs (the copy built, which reads the fields ExportCardHoldersToCsvInput has); the import log goes out from ImportCardholderNamesFromCvs
         [HttpPost]
         public async Task<FileDto> ExportCardholdersToCsv(ExportCardHoldersToCsvInput input)
         {

@@ -30,7 +30,7 @@ namespace quadavan.Entities
     }
 
     /// <summary>
-    /// The steps UpdateCardholderForEdit and CreateCardholder (WmsCardHoldersAppService.6.cs) take on this data model:
+    /// The steps UpdateCardholderForEdit and CreateCardholder (WmsCardHoldersAppService.ListExportAndSave.cs) take on this data model:
     /// the card holder's UAG and its panel users, keywords, notes, custom values, company contact, photo
     /// and avatar.
     /// </summary>

@@ -5,7 +5,7 @@ namespace quadavan.Entities.Dtos
 {
     /// <summary>
     /// The card holder's edit inputs beside its CardHolderDto that UpdateCardholderForEdit and CreateCardholder
-    /// (WmsCardHoldersAppService.6.cs) read.
+    /// (WmsCardHoldersAppService.ListExportAndSave.cs) read.
     /// </summary>
     public partial class CardHolderForEditDto
     {

@@ -189,7 +189,7 @@ namespace quadavan.Entities
                 input.CDataFilterToDate);
         }
 
-#if false // repeat of FindControllerUser in WmsCardHoldersAppService.4.2.cs (the copy built, which reads the fields FindControllerUserInput has)
+#if false // repeat of FindControllerUser in WmsCardHoldersAppService.ControllerUserLookup.cs (the copy built, which reads the fields FindControllerUserInput has)
         /// <summary>
         ///     Get controller users
         /// </summary>

@@ -14,7 +14,7 @@ namespace quadavan.Entities
 {
     public partial class WmsCardHoldersAppService : quadavanMELLALIOAppServiceBase<DeviceDto>, IWmsCardHoldersAppService
     {
-#if false // repeat of GetCardHolderForView in WmsCardHoldersAppService.2.cs (the copy built)
+#if false // repeat of GetCardHolderForView in WmsCardHoldersAppService.Crud.cs (the copy built)
         public async Task<CardHolderForViewDto> GetCardHolderForView(int id)
         {
             var output = await (

@@ -20,7 +20,7 @@ namespace quadavan.Entities
 {
     public partial class WmsCardHoldersAppService : quadavanMELLALIOAppServiceBase<DeviceDto>, IWmsCardHoldersAppService
     {
-#if false // repeat of GetCardHolderForEdit in WmsCardHoldersAppService.2.cs (the copy built, the one IWmsCardHoldersAppService declares)
+#if false // repeat of GetCardHolderForEdit in WmsCardHoldersAppService.Crud.cs (the copy built, the one IWmsCardHoldersAppService declares)
         public async Task<CardHolderForEditDto> GetCardHolderForEdit(int id)
         {
             var ch = await _cardHolderRepository.FirstOrDefaultAsync(id);

@@ -217,7 +217,7 @@ namespace quadavan.Entities
             return isUnassigned;
         }
 
-#if false // repeat of FindControllerUser in WmsCardHoldersAppService.4.2.cs (the copy built, which reads the fields FindControllerUserInput has)
+#if false // repeat of FindControllerUser in WmsCardHoldersAppService.ControllerUserLookup.cs (the copy built, which reads the fields FindControllerUserInput has)
         public async Task<int> FindControllerUser(FindControllerUserInput input)
         {
             return await FindUserAccess(input.Id, input.ControllerId);
@@ -792,7 +792,7 @@ namespace quadavan.Entities
             };
         }
 
-#if false // repeat of SetControllerPinCode in WmsCardHoldersAppService.8.2.cs (the copy built, which reads the fields SetControllerPinCodeInput has)
+#if false // repeat of SetControllerPinCode in WmsCardHoldersAppService.SetControllerPinCode.cs (the copy built, which reads the fields SetControllerPinCodeInput has)
         public async Task SetControllerPinCode(SetControllerPinCodeInput input)
         {
             var credentialId = input.Id;

@@ -14,7 +14,7 @@ namespace quadavan.Entities
 {
     public partial class WmsCardHoldersAppService : quadavanMELLALIOAppServiceBase<DeviceDto>, IWmsCardHoldersAppService
     {
-#if false // repeat of GetAllAssignedRegionsQuery in WmsCardHoldersAppService.4.cs (the copy built)
+#if false // repeat of GetAllAssignedRegionsQuery in WmsCardHoldersAppService.RegionAssignmentAndBulkEdit.cs (the copy built)
         private async Task<IList<int>> GetAllAssignedRegionsQuery<T>(T param)
         {
             // param must be a ListCommonInput, or input is null here.
@@ -39,7 +39,7 @@ namespace quadavan.Entities
         }
 #endif
 
-#if false // repeat of SelectAllUnassigned in WmsCardHoldersAppService.4.cs (the copy built)
+#if false // repeat of SelectAllUnassigned in WmsCardHoldersAppService.RegionAssignmentAndBulkEdit.cs (the copy built)
         protected override async Task<int> SelectAllUnassigned(ListCommonInput input)
         {
             var result =
@@ -57,7 +57,7 @@ namespace quadavan.Entities
         }
 #endif
 
-#if false // repeat of GetAllUnassignedRegionsQuery in WmsCardHoldersAppService.4.cs (the copy built)
+#if false // repeat of GetAllUnassignedRegionsQuery in WmsCardHoldersAppService.RegionAssignmentAndBulkEdit.cs (the copy built)
         private async Task<IList<int>> GetAllUnassignedRegionsQuery<T>(T param)
         {
             var input = param as ListCommonInput;

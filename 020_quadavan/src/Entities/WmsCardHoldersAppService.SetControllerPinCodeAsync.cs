@@ -18,7 +18,7 @@ namespace quadavan.Entities
 {
     public partial class WmsCardHoldersAppService : quadavanMELLALIOAppServiceBase<DeviceDto>, IWmsCardHoldersAppService
     {
-#if false // repeat of GetCardHolderForEdit in WmsCardHoldersAppService.2.cs (the copy built)
+#if false // repeat of GetCardHolderForEdit in WmsCardHoldersAppService.Crud.cs (the copy built)
         public async Task<CardHolderForEditDto> GetCardHolderForEdit(EntityDto input)
         {
             var cardHolder = await _cardHolderRepository.FirstOrDefaultAsync(input.Id);

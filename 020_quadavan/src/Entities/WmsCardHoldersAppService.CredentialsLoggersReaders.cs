@@ -23,7 +23,7 @@ namespace quadavan.Entities
 {
     public partial class WmsCardHoldersAppService : quadavanMELLALIOAppServiceBase<DeviceDto>, IWmsCardHoldersAppService
     {
-#if false // repeat of FindControllerUser in WmsCardHoldersAppService.4.2.cs (the copy built, which reads the fields FindControllerUserInput has)
+#if false // repeat of FindControllerUser in WmsCardHoldersAppService.ControllerUserLookup.cs (the copy built, which reads the fields FindControllerUserInput has)
         public async Task<int> FindControllerUser(FindControllerUserInput input)
         {
             // With no raw card data the cardholder is found through the controller's user number;
