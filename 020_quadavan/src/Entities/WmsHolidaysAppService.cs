@@ -372,7 +372,7 @@ namespace quadavan.Entities
 
         }
 
-#if false // repeat of Delete in WmsHolidaysAppService.5.cs (the copy built)
+#if false // repeat of Delete in WmsHolidaysAppService.DeleteAndUsage.cs (the copy built)
         [AbpAuthorize(AppPermissions.Pages_Holidays_Delete)]
         public Task<ApiResponse> Delete(EntityDto input)
             => DeleteDevice(input.Id, DeviceType.Holidays);
