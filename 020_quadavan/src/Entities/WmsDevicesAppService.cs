@@ -1,38 +1,27 @@
+using Abp.Application.Features;
+using Abp.Application.Services;
+using Abp.Domain.Repositories;
+using Abp.Extensions;
+using Abp.Linq.Extensions;
+using Abp.Localization;
+using Abp.UI;
+using quadavan.Auditing;
+using quadavan.DeviceControls;
+using quadavan.Entities.Dtos;
+using quadavan.Features;
+using quadavan.ServiceCore.Shared;
+using quadavan.Services.ConfigDataParser;
+using Microsoft.AspNetCore.Identity;
+using Microsoft.EntityFrameworkCore;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Linq.Dynamic.Core;
 using System.Text.Json;
 using System.Threading.Tasks;
-using Abp.Application.Services.Dto;
-using Abp.Authorization;
-using Abp.Collections.Extensions;
-using Abp.Domain.Repositories;
-using Abp.EntityFrameworkCore;
-using Abp.Extensions;
-using Abp.Linq.Extensions;
-using Abp.UI;
-using Microsoft.EntityFrameworkCore;
-using quadavan.Auditing;
-using quadavan.Authorization;
-using quadavan.DeviceControls;
-using quadavan.Dto;
-using quadavan.Entities.Dtos;
-using Abp.Localization;
-using quadavan.Authorization.Users;
-using quadavan.Configuration;
-using quadavan.Services.ConfigDataParser;
-using quadavan.ServiceCore;
-using quadavan.ServiceCore.Shared;
-using quadavan.WebHooks;
-using WarningLevels = quadavan.Entities.Dtos.WarningLevels;
-using Abp.Domain.Entities;
 
 namespace quadavan.Entities
 {
-    public partial class WmsDevicesAppService :
-        quadavanOperationListAppServiceBase<DeviceDto>,
-        IWmsDevicesAppService
+    public partial class WmsDevicesAppService : quadavanOperationListAppServiceBase<DeviceDto>, IWmsDevicesAppService
     {
         protected IRepository<Site> _siteRepository;
         private readonly IServiceResourceManager _serviceWmsPlusResourceManager;
@@ -47,386 +36,498 @@ namespace quadavan.Entities
         private readonly IRepository<RequestQueue> _requestQueueRepository;
         private readonly IRepository<AutomationAction> _automationActionRepository;
         private readonly IRepository<AutomationTrigger> _automationTriggerRepository;
-        private bool _skipSendToPanel = false; // For restored devices which we don't want to send back to panels (as they have just come from there)        
-        private bool _controllerTimezoneChanged = false;
-        private int _commsOptions = 0;
-
-        // advanced auditing
+        private bool _skipSendToPanel;
+        private bool _controllerTimezoneChanged;
+        private int _commsOptions;
         private DoorGroupAuditHelper _doorGroupAuditHelper;
         private AreaGroupAuditHelper _areaGroupAuditHelper;
-
         private List<string> _holidayTypeUids;
         private string _error;
 
         /// <summary>
-        /// Lists every setting on the parent controller whose event flag number equals this
-        /// device's Address. One config can add several entries, for example both Event and
-        /// SecondEvent. A device with no parent gets an empty list.
+        /// Lists every place on the parent panel that refers to this event flag's address. There is
+        /// one entry per matching field, so a single config can appear several times. A flag with
+        /// no parent yields an empty list.
         /// </summary>
         private async Task<IList<UsageInfo>> GetChEventUsageInfo(Device umsDevice)
         {
-
             var result = new List<UsageInfo>();
-
-            if (umsDevice.ParentId == null)
+            if (!umsDevice.ParentId.HasValue)
             {
                 return result;
             }
 
-            // 21.07a - extend for CHR non-window sectors
             var types = new List<DeviceType>
             {
                 DeviceType.Input,
                 DeviceType.Area,
-                DeviceType.Rasx00,
-                DeviceType.Masx00,
-                DeviceType.Exp10,
-                DeviceType.Sp10,
+                DeviceType.Ras,
+                DeviceType.PanelMacro,
+                DeviceType.InputShunt,
+                DeviceType.Automation,
                 DeviceType.Relay,
-                DeviceType.SkeletonCDF
+                DeviceType.StandardDoor
             };
 
-            var configData = await GetDeviceConfigDataAsync(umsDevice.ParentId.Value, types);
-
-            foreach (var device in configData)
+            // Only configs of these types on the parent panel are scanned. A config whose type has
+            // no parser, or whose data parses to null, is skipped.
+            foreach (var config in await GetDeviceConfigDataAsync(umsDevice.ParentId.Value, types))
             {
-                // 21.07a - NB. parser expects DeviceType.None for ras, region, mga, etc.
-                var parser = ConfigDataFactory.Instance.GetHandler(device.Type);
-                // A type with no parser, or config that parses to null, is skipped rather than
-                // failing the whole lookup.
-                var data = parser == null ? null : parser.Parse((string)device.ConfigData);
-
-                if (data == null)
+                var parser = ConfigDataFactory.Instance.GetHandler(config.Type, 0);
+                var parsed = parser?.Parse((string)config.ConfigData);
+                if (parsed == null)
                 {
                     continue;
                 }
 
-                // Every type in the list above needs a case here, otherwise its parsed data is
-                // loaded and then ignored.
-                switch (device.Type)
+                switch (config.Type)
                 {
-                    case DeviceType.SkeletonCDF:
-                        // These casts rely on the parser returning the data class that matches
-                        // device.Type; a mismatch throws InvalidCastException.
-                        var skeletonCdfData = (StandardDoorData)data;
-                        if (skeletonCdfData.EventFlagTriggerData != null && skeletonCdfData.EventFlagTriggerData.DoorEventFlag == umsDevice.Address)
-                            result.Add(BuildUsageInfo("DoorEventFlag", device));
-                        break;
+                    case DeviceType.StandardDoor:
+                        {
+                            var door = (StandardDoorData)parsed;
+                            if (door.EventFlagTriggerData != null && door.EventFlagTriggerData.DoorEventFlag == umsDevice.Address)
+                            {
+                                result.Add(BuildUsageInfo("DoorEventFlag", config));
+                            }
+                            break;
+                        }
                     case DeviceType.Input:
-                        var inputData = (InputData)data;
-
-                        // see getEventFlag
-                        if (inputData.E_Programmable == umsDevice.Address)
-                            result.Add(BuildUsageInfo("Event", device));
-
-                        if (inputData.E_SecondProgrammable == umsDevice.Address)
-                            result.Add(BuildUsageInfo("SecondEvent", device));
-
-                        // see getSecureAlarmEventFlag
-                        if (2 == umsDevice.Address && (inputData.InputFlags & 0x02) != 0) result.Add(BuildUsageInfo("SecureAlarm2", device));
-                        if (3 == umsDevice.Address && (inputData.InputFlags & 0x04) != 0) result.Add(BuildUsageInfo("SecureAlarm3", device));
-                        if (4 == umsDevice.Address && (inputData.InputFlags & 0x08) != 0) result.Add(BuildUsageInfo("SecureAlarm4", device));
-                        if (5 == umsDevice.Address && (inputData.InputFlags & 0x10) != 0) result.Add(BuildUsageInfo("SecureAlarm5", device));
-                        if (6 == umsDevice.Address && (inputData.InputFlags & 0x20) != 0) result.Add(BuildUsageInfo("SecureAlarm6", device));
-                        if (7 == umsDevice.Address && (inputData.InputFlags & 0x40) != 0) result.Add(BuildUsageInfo("SecureAlarm7", device));
-                        // Flag 8 with bit 0x80 is reported as Alarm24Hr, not as a secure alarm.
-                        if (8 == umsDevice.Address && (inputData.InputFlags & 0x80) != 0) result.Add(BuildUsageInfo("Alarm24Hr", device));
-                        if (9 == umsDevice.Address && (inputData.InputFlags & 0x100) != 0) result.Add(BuildUsageInfo("SecureAlarm9", device));
-                        if (10 == umsDevice.Address && (inputData.InputFlags & 0x200) != 0) result.Add(BuildUsageInfo("SecureAlarm10", device));
-                        if (11 == umsDevice.Address && (inputData.InputFlags & 0x400) != 0) result.Add(BuildUsageInfo("SecureAlarm11", device));
-                        // 20.12.05, no longer have secure alarm 12 e.g. 24/72hr event
-                        if (13 == umsDevice.Address && (inputData.InputFlags & 0x1000) != 0) result.Add(BuildUsageInfo("AccessAlarm13", device));
-                        // Flag 1 is reported as ExternalSiren and uses bit 0x4000.
-                        if (1 == umsDevice.Address && (inputData.InputFlags & 0x4000) != 0) result.Add(BuildUsageInfo("ExternalSiren", device));
-                        break;
+                        {
+                            var input = (InputData)parsed;
+                            if (input.E_Programmable == umsDevice.Address)
+                            {
+                                result.Add(BuildUsageInfo("Event", config));
+                            }
+                            if (input.E_SecondProgrammable == umsDevice.Address)
+                            {
+                                result.Add(BuildUsageInfo("SecondEvent", config));
+                            }
+                            // Input flag bits map to fixed event flag addresses. Address n checks
+                            // mask 1 << (n - 1) for addresses 2 to 11 and 13, so address 5 checks
+                            // 16 and address 13 checks 4096. Address 12 has no check here.
+                            if (umsDevice.Address == 2 && (input.InputFlags & 2) != 0)
+                            {
+                                result.Add(BuildUsageInfo("SecureAlarm2", config));
+                            }
+                            if (umsDevice.Address == 3 && (input.InputFlags & 4) != 0)
+                            {
+                                result.Add(BuildUsageInfo("SecureAlarm3", config));
+                            }
+                            if (umsDevice.Address == 4 && (input.InputFlags & 8) != 0)
+                            {
+                                result.Add(BuildUsageInfo("SecureAlarm4", config));
+                            }
+                            if (umsDevice.Address == 5 && (input.InputFlags & 16) != 0)
+                            {
+                                result.Add(BuildUsageInfo("SecureAlarm5", config));
+                            }
+                            if (umsDevice.Address == 6 && (input.InputFlags & 32) != 0)
+                            {
+                                result.Add(BuildUsageInfo("SecureAlarm6", config));
+                            }
+                            if (umsDevice.Address == 7 && (input.InputFlags & 64) != 0)
+                            {
+                                result.Add(BuildUsageInfo("SecureAlarm7", config));
+                            }
+                            // Address 8 follows the same pattern (mask 128) but is reported as the
+                            // 24-hour alarm, not as a secure alarm.
+                            if (umsDevice.Address == 8 && (input.InputFlags & 128) != 0)
+                            {
+                                result.Add(BuildUsageInfo("Alarm24Hr", config));
+                            }
+                            if (umsDevice.Address == 9 && (input.InputFlags & 256) != 0)
+                            {
+                                result.Add(BuildUsageInfo("SecureAlarm9", config));
+                            }
+                            if (umsDevice.Address == 10 && (input.InputFlags & 512) != 0)
+                            {
+                                result.Add(BuildUsageInfo("SecureAlarm10", config));
+                            }
+                            if (umsDevice.Address == 11 && (input.InputFlags & 1024) != 0)
+                            {
+                                result.Add(BuildUsageInfo("SecureAlarm11", config));
+                            }
+                            if (umsDevice.Address == 13 && (input.InputFlags & 4096) != 0)
+                            {
+                                result.Add(BuildUsageInfo("AccessAlarm13", config));
+                            }
+                            // Address 1 breaks the shift pattern. It checks mask 16384, not 1.
+                            if (umsDevice.Address == 1 && (input.InputFlags & 16384) != 0)
+                            {
+                                result.Add(BuildUsageInfo("ExternalSiren", config));
+                            }
+                            break;
+                        }
                     case DeviceType.Area:
-                        var areaData = (AreaData)data;
-
-                        // see getEventFlag
-                        if (areaData.E_Access == umsDevice.Address)
-                            result.Add(BuildUsageInfo("AreaAccessed", device));
-
-                        if (areaData.E_Unsealed == umsDevice.Address)
-                            result.Add(BuildUsageInfo("InputUnsealed", device));
-
-                        if (areaData.E_Isolate == umsDevice.Address)
-                            result.Add(BuildUsageInfo("InputIsolated", device));
-
-                        // see getAlarmEventFlag
-                        if (areaData.E_SecureAlarm == umsDevice.Address)
-                            result.Add(BuildUsageInfo("SecureAlarm", device));
-
-                        if (areaData.E_AccessAlarm == umsDevice.Address)
-                            result.Add(BuildUsageInfo("AccessAlarm", device));
-
-                        if (areaData.E_Entry == umsDevice.Address)
-                            result.Add(BuildUsageInfo("EntryTimer", device));
-
-                        if (areaData.E_Exit == umsDevice.Address)
-                            result.Add(BuildUsageInfo("ExitTimer", device));
-
-                        if (areaData.E_LocalAlarm == umsDevice.Address)
-                            result.Add(BuildUsageInfo("LocalAlarm", device));
-
-                        if (areaData.E_Warning == umsDevice.Address)
-                            result.Add(BuildUsageInfo("WarningTimer", device));
-
-                        if (areaData.E_PreAlarm == umsDevice.Address)
-                            result.Add(BuildUsageInfo("PreAlarmTimer", device));
-
-                        if (areaData.E_Siren == umsDevice.Address)
-                            result.Add(BuildUsageInfo("Siren", device));
-
-                        if (areaData.E_Camera == umsDevice.Address)
-                            result.Add(BuildUsageInfo("Camera", device));
-                        break;
-                    case DeviceType.Rasx00:
-                        var rasData = (RasData)data;
-
-                        if (rasData.DoorEvent == umsDevice.Address)
-                            result.Add(BuildUsageInfo("DoorEventFlag", device));
-
-                        // The door event flag can be set in two places on a door, and each match
-                        // is reported under its own label.
-                        if (rasData.EventFlagTriggerData != null && rasData.EventFlagTriggerData.DoorEventFlag == umsDevice.Address)
-                            result.Add(BuildUsageInfo("DoorEventFlag2", device));
-                        break;
-                    case DeviceType.Masx00:
-                        var macroData = (PanelMacroData)data;
-
-                        // Address is cast to ushort before comparing, so 65537 wraps to 1 and
-                        // would match flag 1. Input N counts only while its MacroInputType bit
-                        // (0x0001 for input 1, 0x0008 for input 4) is clear.
-                        if (macroData.Input1No == (ushort)umsDevice.Address && (macroData.MacroInputType & 0x0001) == 0) result.Add(BuildUsageInfo("WhenEventFlag1", device));
-                        if (macroData.Input2No == (ushort)umsDevice.Address && (macroData.MacroInputType & 0x0002) == 0) result.Add(BuildUsageInfo("WhenEventFlag2", device));
-                        if (macroData.Input3No == (ushort)umsDevice.Address && (macroData.MacroInputType & 0x0004) == 0) result.Add(BuildUsageInfo("WhenEventFlag3", device));
-                        if (macroData.Input4No == (ushort)umsDevice.Address && (macroData.MacroInputType & 0x0008) == 0) result.Add(BuildUsageInfo("WhenEventFlag4", device));
-
-                        // The macro output counts only when OutputType is exactly 0.
-                        if (macroData.OutputNo == (ushort)umsDevice.Address && macroData.OutputType == 0) result.Add(BuildUsageInfo("ActivateEventFlag", device));
-
-                        break;
-                    case DeviceType.Exp10:
-                        var inputShuntData = (InputShuntData)data;
-
-                        if (inputShuntData.ShuntEvent == umsDevice.Address)
-                            result.Add(BuildUsageInfo("ShuntEventFlag", device));
-
-                        if (inputShuntData.WarningEvent == umsDevice.Address)
-                            result.Add(BuildUsageInfo("WarningEventFlag", device));
-                        break;
+                        {
+                            var area = (AreaData)parsed;
+                            if (area.E_Access == umsDevice.Address)
+                            {
+                                result.Add(BuildUsageInfo("AreaAccessed", config));
+                            }
+                            if (area.E_Unsealed == umsDevice.Address)
+                            {
+                                result.Add(BuildUsageInfo("InputUnsealed", config));
+                            }
+                            if (area.E_Isolate == umsDevice.Address)
+                            {
+                                result.Add(BuildUsageInfo("InputIsolated", config));
+                            }
+                            if (area.E_SecureAlarm == umsDevice.Address)
+                            {
+                                result.Add(BuildUsageInfo("SecureAlarm", config));
+                            }
+                            if (area.E_AccessAlarm == umsDevice.Address)
+                            {
+                                result.Add(BuildUsageInfo("AccessAlarm", config));
+                            }
+                            if (area.E_Entry == umsDevice.Address)
+                            {
+                                result.Add(BuildUsageInfo("EntryTimer", config));
+                            }
+                            if (area.E_Exit == umsDevice.Address)
+                            {
+                                result.Add(BuildUsageInfo("ExitTimer", config));
+                            }
+                            if (area.E_LocalAlarm == umsDevice.Address)
+                            {
+                                result.Add(BuildUsageInfo("LocalAlarm", config));
+                            }
+                            if (area.E_Warning == umsDevice.Address)
+                            {
+                                result.Add(BuildUsageInfo("WarningTimer", config));
+                            }
+                            if (area.E_PreAlarm == umsDevice.Address)
+                            {
+                                result.Add(BuildUsageInfo("PreAlarmTimer", config));
+                            }
+                            if (area.E_Siren == umsDevice.Address)
+                            {
+                                result.Add(BuildUsageInfo("Siren", config));
+                            }
+                            if (area.E_Camera == umsDevice.Address)
+                            {
+                                result.Add(BuildUsageInfo("Camera", config));
+                            }
+                            break;
+                        }
+                    case DeviceType.Ras:
+                        {
+                            var ras = (RasData)parsed;
+                            if (ras.DoorEvent == umsDevice.Address)
+                            {
+                                result.Add(BuildUsageInfo("DoorEventFlag", config));
+                            }
+                            // A RAS can reference the flag twice, directly and through its trigger
+                            // data, and each match is reported on its own.
+                            if (ras.EventFlagTriggerData != null && ras.EventFlagTriggerData.DoorEventFlag == umsDevice.Address)
+                            {
+                                result.Add(BuildUsageInfo("DoorEventFlag2", config));
+                            }
+                            break;
+                        }
+                    case DeviceType.PanelMacro:
+                        {
+                            var macro = (PanelMacroData)parsed;
+                            // Address.Value throws when the flag has no address. The ushort cast
+                            // keeps only the low 16 bits, so an address of 65537 compares as 1. A
+                            // macro input counts as an event flag only while its bit in
+                            // MacroInputType is clear: input 1 uses bit 1, input 2 uses 2, input 3
+                            // uses 4 and input 4 uses 8.
+                            if (macro.Input1No == (ushort)umsDevice.Address.Value && (macro.MacroInputType & 1) == 0)
+                            {
+                                result.Add(BuildUsageInfo("WhenEventFlag1", config));
+                            }
+                            if (macro.Input2No == (ushort)umsDevice.Address.Value && (macro.MacroInputType & 2) == 0)
+                            {
+                                result.Add(BuildUsageInfo("WhenEventFlag2", config));
+                            }
+                            if (macro.Input3No == (ushort)umsDevice.Address.Value && (macro.MacroInputType & 4) == 0)
+                            {
+                                result.Add(BuildUsageInfo("WhenEventFlag3", config));
+                            }
+                            if (macro.Input4No == (ushort)umsDevice.Address.Value && (macro.MacroInputType & 8) == 0)
+                            {
+                                result.Add(BuildUsageInfo("WhenEventFlag4", config));
+                            }
+                            // The macro output is reported only when OutputType is 0. Any other
+                            // output type is not matched here.
+                            if (macro.OutputNo == (ushort)umsDevice.Address.Value && macro.OutputType == 0)
+                            {
+                                result.Add(BuildUsageInfo("ActivateEventFlag", config));
+                            }
+                            break;
+                        }
+                    case DeviceType.InputShunt:
+                        {
+                            var shunt = (InputShuntData)parsed;
+                            if (shunt.ShuntEvent == umsDevice.Address)
+                            {
+                                result.Add(BuildUsageInfo("ShuntEventFlag", config));
+                            }
+                            if (shunt.WarningEvent == umsDevice.Address)
+                            {
+                                result.Add(BuildUsageInfo("WarningEventFlag", config));
+                            }
+                            break;
+                        }
                     case DeviceType.Relay:
-                        var relayData = (RelayData)data;
-                        if (relayData.EventNo == umsDevice.Address)
-                            result.Add(BuildUsageInfo("EventFlag", device));
-                        break;
-                    case DeviceType.Sp10:
-                        var automationData = (AutomationData)data;
-
-                        if (automationData.E_Trigger == umsDevice.Address)
-                            result.Add(BuildUsageInfo("TriggerEventFlag", device));
-
-                        if (automationData.E_Output == umsDevice.Address)
-                            result.Add(BuildUsageInfo("ActivateEventFlag", device));
-                        break;
+                        {
+                            var relay = (RelayData)parsed;
+                            if (relay.EventNo == umsDevice.Address)
+                            {
+                                result.Add(BuildUsageInfo("EventFlag", config));
+                            }
+                            break;
+                        }
+                    case DeviceType.Automation:
+                        {
+                            var automation = (AutomationData)parsed;
+                            if (automation.E_Trigger == umsDevice.Address)
+                            {
+                                result.Add(BuildUsageInfo("TriggerEventFlag", config));
+                            }
+                            if (automation.E_Output == umsDevice.Address)
+                            {
+                                result.Add(BuildUsageInfo("ActivateEventFlag", config));
+                            }
+                            break;
+                        }
                 }
             }
 
-            // check summaries; hard-coded but worth a change to do it specifically
-            object parsedConfig = await LoadPanelConfigData(umsDevice.ParentId.Value, DeviceType.GpEvent);
-
-            // A null result skips the summary checks, but a result of any other type makes this
-            // cast throw.
-            var sumData = (SummaryEventFlagsData)parsedConfig;
-
-            if (sumData != null)
+            // Summary event flags live in the panel's own config, not in a sub-device. Their
+            // entries are therefore labelled with a DTO built from the panel's name and address,
+            // and that DTO is never saved.
+            var summary = (SummaryEventFlagsData)await LoadPanelConfigData(umsDevice.ParentId.Value, DeviceType.SummaryEventFlags);
+            if (summary != null)
             {
-                // don't need other details sans name for audit
-                var controller = await _deviceRepository.FirstOrDefaultAsync(umsDevice.ParentId.Value);
-                // This DTO exists only to label the usage entries with the controller's name and
-                // address under the GpEvent type.
-                var controllerDevice = new CreateOrEditDeviceDto { Type = DeviceType.GpEvent, Name = controller.Name, Address = controller.Address };
+                // The panel is read only when summary data exists.
+                var panel = await _deviceRepository.FirstOrDefaultAsync(umsDevice.ParentId.Value);
+                var panelConfig = new CreateOrEditDeviceDto
+                {
+                    Type = DeviceType.SummaryEventFlags,
+                    Name = panel.Name,
+                    Address = panel.Address
+                };
 
-                if (sumData.MainsFailEvent == umsDevice.Address) result.Add(BuildUsageInfo("MainsFail", controllerDevice));
-                if (sumData.LowBatteryEvent == umsDevice.Address) result.Add(BuildUsageInfo("LowBattery", controllerDevice));
-                if (sumData.FuseFailEvent == umsDevice.Address) result.Add(BuildUsageInfo("FuseFail", controllerDevice));
-                if (sumData.TamperEvent == umsDevice.Address) result.Add(BuildUsageInfo("Tamper", controllerDevice));
-                if (sumData.SirenFailEvent == umsDevice.Address) result.Add(BuildUsageInfo("SirenFail", controllerDevice));
-                if (sumData.DgpIsolatedEvent == umsDevice.Address) result.Add(BuildUsageInfo("DgpIsolated", controllerDevice));
-                if (sumData.DgpOffLineEvent == umsDevice.Address) result.Add(BuildUsageInfo("DgpOffLine", controllerDevice));
-                if (sumData.AreaSearchRunningEvent == umsDevice.Address) result.Add(BuildUsageInfo("AreaSearchRunning", controllerDevice));
-                if (sumData.RasOfflineEvent == umsDevice.Address) result.Add(BuildUsageInfo("RasOffline", controllerDevice));
-                if (sumData.DuressEvent == umsDevice.Address) result.Add(BuildUsageInfo("Duress", controllerDevice));
-                if (sumData.FilmOutEvent == umsDevice.Address) result.Add(BuildUsageInfo("FilmOut", controllerDevice));
-                if (sumData.ReportFailEvent == umsDevice.Address) result.Add(BuildUsageInfo("ReportFail", controllerDevice));
-                if (sumData.TestModeEvent == umsDevice.Address) result.Add(BuildUsageInfo("TestMode", controllerDevice));
-                if (sumData.AllSecuredEvent == umsDevice.Address) result.Add(BuildUsageInfo("AllSecured", controllerDevice));
-                if (sumData.ConsoleTriggeredEvent == umsDevice.Address) result.Add(BuildUsageInfo("ConsoleTriggered", controllerDevice));
-                if (sumData.AreaSearchDoneEvent == umsDevice.Address) result.Add(BuildUsageInfo("AreaSearchDone", controllerDevice));
+                if (summary.MainsFailEvent == umsDevice.Address)
+                {
+                    result.Add(BuildUsageInfo("MainsFail", panelConfig));
+                }
+                if (summary.LowBatteryEvent == umsDevice.Address)
+                {
+                    result.Add(BuildUsageInfo("LowBattery", panelConfig));
+                }
+                if (summary.FuseFailEvent == umsDevice.Address)
+                {
+                    result.Add(BuildUsageInfo("FuseFail", panelConfig));
+                }
+                if (summary.TamperEvent == umsDevice.Address)
+                {
+                    result.Add(BuildUsageInfo("Tamper", panelConfig));
+                }
+                if (summary.SirenFailEvent == umsDevice.Address)
+                {
+                    result.Add(BuildUsageInfo("SirenFail", panelConfig));
+                }
+                if (summary.DgpIsolatedEvent == umsDevice.Address)
+                {
+                    result.Add(BuildUsageInfo("DgpIsolated", panelConfig));
+                }
+                if (summary.DgpOffLineEvent == umsDevice.Address)
+                {
+                    result.Add(BuildUsageInfo("DgpOffLine", panelConfig));
+                }
+                if (summary.AreaSearchRunningEvent == umsDevice.Address)
+                {
+                    result.Add(BuildUsageInfo("AreaSearchRunning", panelConfig));
+                }
+                if (summary.RasOfflineEvent == umsDevice.Address)
+                {
+                    result.Add(BuildUsageInfo("RasOffline", panelConfig));
+                }
+                if (summary.DuressEvent == umsDevice.Address)
+                {
+                    result.Add(BuildUsageInfo("Duress", panelConfig));
+                }
+                if (summary.FilmOutEvent == umsDevice.Address)
+                {
+                    result.Add(BuildUsageInfo("FilmOut", panelConfig));
+                }
+                if (summary.ReportFailEvent == umsDevice.Address)
+                {
+                    result.Add(BuildUsageInfo("ReportFail", panelConfig));
+                }
+                if (summary.TestModeEvent == umsDevice.Address)
+                {
+                    result.Add(BuildUsageInfo("TestMode", panelConfig));
+                }
+                if (summary.AllSecuredEvent == umsDevice.Address)
+                {
+                    result.Add(BuildUsageInfo("AllSecured", panelConfig));
+                }
+                if (summary.ConsoleTriggeredEvent == umsDevice.Address)
+                {
+                    result.Add(BuildUsageInfo("ConsoleTriggered", panelConfig));
+                }
+                if (summary.AreaSearchDoneEvent == umsDevice.Address)
+                {
+                    result.Add(BuildUsageInfo("AreaSearchDone", panelConfig));
+                }
             }
 
             return result;
         }
 
+        /// <summary>
+        /// Fills in the network controller's configuration on the output DTO in place.
+        /// </summary>
         private async Task LoadNacConfigDataAsync(CreateOrEditDeviceDtoOutput umsDevice)
         {
-            // This cast throws if ConfigData is not NacGroupedData.
-            var createSubDevicesData = (NacGroupedData)umsDevice.Device.ConfigData;
-
-            var dvc = ObjectMapper.Map<Device>(umsDevice.Device);
-            // The DTO's ConfigData is replaced by the result loaded through the mapped Device
-            // entity.
-            umsDevice.Device.ConfigData = await LoadNacConfigDataAsync(dvc, createSubDevicesData);
+            // ConfigData must already hold NacGroupedData; the cast throws otherwise.
+            var groupedData = (NacGroupedData)umsDevice.Device.ConfigData;
+            // The DTO is mapped to an entity only to call the entity-based loader. The loaded data
+            // replaces ConfigData on the same DTO the caller holds.
+            var device = ObjectMapper.Map<Device>(umsDevice.Device);
+            var deviceDto = umsDevice.Device;
+            deviceDto.ConfigData = await LoadNacConfigDataAsync(device, groupedData);
         }
 
+        /// <summary>
+        /// Stores a sub-device and its configuration as two rows that share the device's tenant.
+        /// </summary>
         private async Task AddSubDeviceConfigAsync(Device umsDevice, string configData)
         {
-            // The device is inserted first because its new Id is needed both for the region link
-            // and as the config's DeviceId.
-            int insertedId = await _deviceRepository.InsertAndGetIdAsync(umsDevice);
-            await AssignRegionToDevice(umsDevice, insertedId);
-
-            // then create config
-            var deviceConfig = new DeviceConfig();
-            deviceConfig.DeviceId = insertedId;
-            // The config takes its tenant from the device so both rows stay under the same tenant.
-            deviceConfig.TenantId = umsDevice.TenantId;
-            deviceConfig.ConfigData = configData;
+            // The device is inserted first because DeviceConfig.DeviceId needs the id it is given.
+            var deviceId = await _deviceRepository.InsertAndGetIdAsync(umsDevice);
+            var deviceConfig = new DeviceConfig
+            {
+                DeviceId = deviceId,
+                TenantId = umsDevice.TenantId,
+                ConfigData = configData
+            };
             await _deviceConfigRepository.InsertAsync(deviceConfig);
         }
 
         /// <summary>
-        /// Rebuilds each NAC group as separate sub-device records, each holding its own JSON
-        /// config. Groups run in a fixed order: input mappings, output mappings, regions, RAS,
-        /// DGPs, alarm levels, lift levels.
+        /// Rebuilds all stored sub-devices of a network controller from configData. These are the
+        /// input and output mappings, regions, assigned RASes and DGPs, and alarm and lift control
+        /// levels.
         /// </summary>
         private async Task SaveNacConfigDataAsync(Device umsDevice, object configData)
         {
             try
             {
-                IConfigDataParser parser = ConfigDataFactory.Instance.GetHandler(DeviceType.Nac);
-                string serialised = parser?.Serialise(configData);
-
-                if (serialised != null)
+                var parser = ConfigDataFactory.Instance.GetHandler(DeviceType.AllNacConfigFlag, 0);
+                var serialised = parser?.Serialise(configData);
+                // With no handler or a null serialisation, the method returns before any delete,
+                // so the stored sub-devices stay as they were.
+                if (serialised == null)
                 {
-                    // Serialising and parsing back turns whatever object was passed in into a
-                    // NacConfigCombinedDto. If there is no parser or it serialises to null,
-                    // nothing is deleted or saved.
-                    var nacCombinedConfig = (NacConfigCombinedDto)parser.Parse(serialised);
+                    return;
+                }
 
-                    // input mappings
-                    await _deviceRepository.HardDeleteAsync(x => x.DeviceUid.StartsWith($"{(int)DeviceType.NacInputMapping}.{umsDevice.ParentId}.{umsDevice.Address}."));
-                    if (nacCombinedConfig.NacInputMappings != null)
+                // Serialising and then parsing turns whatever shape configData has into the
+                // combined DTO. The cast throws if the handler parses to another type.
+                var nacCombinedConfig = (NacConfigCombinedDto)parser.Parse(serialised);
+
+                // Each sub-device category is rebuilt the same way. First every device whose uid
+                // starts with "type.parentId.address." is hard-deleted, then the list is inserted
+                // afresh. The trailing dot keeps controller 1 from matching controller 12, because
+                // "T.5.1." is not a prefix of "T.5.12.".
+                await _deviceRepository.HardDeleteAsync(x => x.DeviceUid.StartsWith(string.Format("{0}.{1}.{2}.", (int)DeviceType.NacInputMapping, umsDevice.ParentId, umsDevice.Address)));
+                // A null list leaves this category empty after the delete above. The rows that
+                // were there before are not kept.
+                if (nacCombinedConfig.NacInputMappings != null)
+                {
+                    foreach (var mapping in nacCombinedConfig.NacInputMappings)
                     {
-                        foreach (var mapping in nacCombinedConfig.NacInputMappings)
-                        {
-                            var subDevice = CreateNacSubDevice(umsDevice, DeviceType.NacInputMapping, mapping.Address);
-
-                            var subDeviceConfig = ObjectMapper.Map<NacInputMappingData>(mapping);
-                            await AddSubDeviceConfigAsync(subDevice, JsonSerializer.Serialize(subDeviceConfig));
-                        }
+                        var subDevice = CreateNacSubDevice(umsDevice, DeviceType.NacInputMapping, mapping.Address, null, null);
+                        var data = ObjectMapper.Map<NacInputMappingData>(mapping);
+                        await AddSubDeviceConfigAsync(subDevice, JsonSerializer.Serialize(data));
                     }
+                }
 
-                    // output mappings
-                    await _deviceRepository.HardDeleteAsync(x => x.DeviceUid.StartsWith($"{(int)DeviceType.NacOutputMapping}.{umsDevice.ParentId}.{umsDevice.Address}."));
-                    if (nacCombinedConfig.NacOutputMappings != null)
+                await _deviceRepository.HardDeleteAsync(x => x.DeviceUid.StartsWith(string.Format("{0}.{1}.{2}.", (int)DeviceType.NacOutputMapping, umsDevice.ParentId, umsDevice.Address)));
+                if (nacCombinedConfig.NacOutputMappings != null)
+                {
+                    foreach (var mapping in nacCombinedConfig.NacOutputMappings)
                     {
-                        foreach (var mapping in nacCombinedConfig.NacOutputMappings)
-                        {
-                            var subDevice = CreateNacSubDevice(umsDevice, DeviceType.NacOutputMapping, mapping.Address);
-
-                            var subDeviceConfig = ObjectMapper.Map<NacOutputMappingData>(mapping);
-                            await AddSubDeviceConfigAsync(subDevice, JsonSerializer.Serialize(subDeviceConfig));
-                        }
+                        var subDevice = CreateNacSubDevice(umsDevice, DeviceType.NacOutputMapping, mapping.Address, null, null);
+                        var data = ObjectMapper.Map<NacOutputMappingData>(mapping);
+                        await AddSubDeviceConfigAsync(subDevice, JsonSerializer.Serialize(data));
                     }
+                }
 
-                    // regions
-                    await _deviceRepository.HardDeleteAsync(x => x.DeviceUid.StartsWith($"{(int)DeviceType.NacRegion}.{umsDevice.ParentId}.{umsDevice.Address}."));
-                    if (nacCombinedConfig.NacRegions != null)
+                await _deviceRepository.HardDeleteAsync(x => x.DeviceUid.StartsWith(string.Format("{0}.{1}.{2}.", (int)DeviceType.NacRegion, umsDevice.ParentId, umsDevice.Address)));
+                if (nacCombinedConfig.NacRegions != null)
+                {
+                    foreach (var region in nacCombinedConfig.NacRegions)
                     {
-                        foreach (var region in nacCombinedConfig.NacRegions)
-                        {
-                            // Regions and RAS use a direct cast where the other groups map through
-                            // ObjectMapper, so an element of another type throws here.
-                            var subDeviceConfig = (NacRegionData)region;
-                            var subDevice = CreateNacSubDevice(umsDevice, DeviceType.NacRegion, region.Address);
-
-                            // Serialize uses the declared type NacRegionData, so properties that
-                            // exist only on a derived runtime type are left out of the stored
-                            // JSON.
-                            await AddSubDeviceConfigAsync(subDevice, JsonSerializer.Serialize(subDeviceConfig));
-                        }
+                        NacRegionData data = region;
+                        var subDevice = CreateNacSubDevice(umsDevice, DeviceType.NacRegion, region.Address, null, null);
+                        await AddSubDeviceConfigAsync(subDevice, JsonSerializer.Serialize(data));
                     }
+                }
 
-                    // areas and dors
-                    await _deviceRepository.HardDeleteAsync(x => x.DeviceUid.StartsWith($"{(int)DeviceType.NacAssignedRas}.{umsDevice.ParentId}.{umsDevice.Address}."));
-                    if (nacCombinedConfig.NacAssignedRases != null)
+                await _deviceRepository.HardDeleteAsync(x => x.DeviceUid.StartsWith(string.Format("{0}.{1}.{2}.", (int)DeviceType.NacAssignedRas, umsDevice.ParentId, umsDevice.Address)));
+                if (nacCombinedConfig.NacAssignedRases != null)
+                {
+                    foreach (var ras in nacCombinedConfig.NacAssignedRases)
                     {
-                        foreach (var ras in nacCombinedConfig.NacAssignedRases)
-                        {
-                            var subDeviceConfig = (NacAssignedRasData)ras;
-
-                            // areas have arm switch option, therefore need sub-device for touch reader schedules etc.
-                            bool isArea = (subDeviceConfig.Options & 0x0001) > 0;
-                            var subDevice = CreateNacSubDevice(umsDevice, DeviceType.NacAssignedRas, ras.Address, ras.Name, isArea);
-
-                            // As with regions, the JSON holds only the members declared on
-                            // NacAssignedRasData.
-                            string subDeviceConfigJson = JsonSerializer.Serialize(subDeviceConfig);
-                            await AddSubDeviceConfigAsync(subDevice, subDeviceConfigJson);
-                        }
+                        NacAssignedRasData data = ras;
+                        // Bit 1 of Options marks the RAS as enabled. The flag is kept on the
+                        // sub-device as well as inside the serialised data.
+                        var enabled = (data.Options & 1) > 0;
+                        var subDevice = CreateNacSubDevice(umsDevice, DeviceType.NacAssignedRas, ras.Address, ras.Name, enabled);
+                        var json = JsonSerializer.Serialize(data);
+                        await AddSubDeviceConfigAsync(subDevice, json);
                     }
+                }
 
-                    // dgps
-                    await _deviceRepository.HardDeleteAsync(x => x.DeviceUid.StartsWith($"{(int)DeviceType.NacAssignedDgp}.{umsDevice.ParentId}.{umsDevice.Address}."));
-                    if (nacCombinedConfig.NacAssignedDgps != null)
+                await _deviceRepository.HardDeleteAsync(x => x.DeviceUid.StartsWith(string.Format("{0}.{1}.{2}.", (int)DeviceType.NacAssignedDgp, umsDevice.ParentId, umsDevice.Address)));
+                if (nacCombinedConfig.NacAssignedDgps != null)
+                {
+                    foreach (var dgp in nacCombinedConfig.NacAssignedDgps)
                     {
-                        foreach (var dgp in nacCombinedConfig.NacAssignedDgps)
-                        {
-                            var subDeviceConfig = ObjectMapper.Map<NacAssignedDgpData>(dgp);
-
-                            // areas have arm switch option, therefore need sub-device for touch reader schedules etc.
-                            bool isArea = (subDeviceConfig.Options & 0x0001) > 0;
-                            var subDevice = CreateNacSubDevice(umsDevice, DeviceType.NacAssignedDgp, dgp.Address, dgp.Name, isArea);
-
-                            string subDeviceConfigJson = JsonSerializer.Serialize(subDeviceConfig);
-                            await AddSubDeviceConfigAsync(subDevice, subDeviceConfigJson);
-                        }
+                        var data = ObjectMapper.Map<NacAssignedDgpData>(dgp);
+                        // Bit 1 of Options marks the DGP as enabled, as for assigned RASes.
+                        var enabled = (data.Options & 1) > 0;
+                        var subDevice = CreateNacSubDevice(umsDevice, DeviceType.NacAssignedDgp, dgp.Address, dgp.Name, enabled);
+                        var json = JsonSerializer.Serialize(data);
+                        await AddSubDeviceConfigAsync(subDevice, json);
                     }
+                }
 
-                    // alarm control levels
-                    await _deviceRepository.HardDeleteAsync(x => x.DeviceUid.StartsWith($"{(int)DeviceType.NacAlarmControlLevel}.{umsDevice.ParentId}.{umsDevice.Address}."));
-                    if (nacCombinedConfig.NacAlarmControlLevels != null)
+                await _deviceRepository.HardDeleteAsync(x => x.DeviceUid.StartsWith(string.Format("{0}.{1}.{2}.", (int)DeviceType.NacAlarmControlLevel, umsDevice.ParentId, umsDevice.Address)));
+                if (nacCombinedConfig.NacAlarmControlLevels != null)
+                {
+                    foreach (var level in nacCombinedConfig.NacAlarmControlLevels)
                     {
-                        foreach (var level in nacCombinedConfig.NacAlarmControlLevels)
-                        {
-                            var subDeviceConfig = ObjectMapper.Map<NacAlarmControlLevelData>(level);
-                            var subDevice = CreateNacSubDevice(umsDevice, DeviceType.NacAlarmControlLevel, level.Address, level.Name);
-
-                            await AddSubDeviceConfigAsync(subDevice, JsonSerializer.Serialize(subDeviceConfig));
-                        }
+                        var data = ObjectMapper.Map<NacAlarmControlLevelData>(level);
+                        var subDevice = CreateNacSubDevice(umsDevice, DeviceType.NacAlarmControlLevel, level.Address, level.Name, null);
+                        await AddSubDeviceConfigAsync(subDevice, JsonSerializer.Serialize(data));
                     }
+                }
 
-                    // lift control levels
-                    await _deviceRepository.HardDeleteAsync(x => x.DeviceUid.StartsWith($"{(int)DeviceType.NacLiftControlLevel}.{umsDevice.ParentId}.{umsDevice.Address}."));
-                    if (nacCombinedConfig.NacLiftControlLevels != null)
+                await _deviceRepository.HardDeleteAsync(x => x.DeviceUid.StartsWith(string.Format("{0}.{1}.{2}.", (int)DeviceType.NacLiftControlLevel, umsDevice.ParentId, umsDevice.Address)));
+                if (nacCombinedConfig.NacLiftControlLevels != null)
+                {
+                    foreach (var level in nacCombinedConfig.NacLiftControlLevels)
                     {
-                        foreach (var level in nacCombinedConfig.NacLiftControlLevels)
-                        {
-                            var subDeviceConfig = ObjectMapper.Map<NacLiftControlLevelData>(level);
-                            var subDevice = CreateNacSubDevice(umsDevice, DeviceType.NacLiftControlLevel, level.Address, level.Name);
-
-                            await AddSubDeviceConfigAsync(subDevice, JsonSerializer.Serialize(subDeviceConfig));
-                        }
+                        var data = ObjectMapper.Map<NacLiftControlLevelData>(level);
+                        var subDevice = CreateNacSubDevice(umsDevice, DeviceType.NacLiftControlLevel, level.Address, level.Name, null);
+                        await AddSubDeviceConfigAsync(subDevice, JsonSerializer.Serialize(data));
                     }
                 }
             }
-            catch (JsonException pe)
+            catch (JsonException ex)
             {
-                // Only JSON errors become a user-facing error with code 1; any other exception
-                // propagates unchanged. Deletes and inserts made before the failure are not undone
-                // here.
-                throw new UserFriendlyException(1, pe.Message);
+                // Only JSON failures become a user-facing error with code 1; other exceptions
+                // propagate unchanged. Nothing here undoes the categories already deleted and
+                // rebuilt before the failure.
+                throw new UserFriendlyException(1, ex.Message);
             }
         }
     }

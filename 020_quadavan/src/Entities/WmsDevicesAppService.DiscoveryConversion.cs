@@ -24,7 +24,7 @@ namespace quadavan.Entities
 {
     public partial class WmsDevicesAppService: quadavanOperationListAppServiceBase<DeviceDto>, IWmsDevicesAppService
     {
-#if false // repeat of CreateBusConfiguration in WmsDevicesAppService.3.cs (the copy built)
+#if false // repeat of CreateBusConfiguration in WmsDevicesAppService.ControllerConfigAndAssets.cs (the copy built)
         private async Task CreateBusConfiguration(Device bus, BusConfigData busConfig, int addr)
         {
             // The caller passes the same Device instance for every bus, and the insert fills in
@@ -50,7 +50,7 @@ namespace quadavan.Entities
         }
 #endif
 
-#if false // repeat of SetToNone in WmsDevicesAppService.3.cs (the copy built)
+#if false // repeat of SetToNone in WmsDevicesAppService.ControllerConfigAndAssets.cs (the copy built)
         private void SetToNone(Device path, CommsPathGroupData commsPathData)
         {
             commsPathData.CommonData.Location = (int)PathType.Bus;

@@ -18,7 +18,7 @@ namespace quadavan.Entities
 {
     public partial class WmsDevicesAppService : quadavanOperationListAppServiceBase<DeviceDto>, IWmsDevicesAppService
     {
-#if false // repeat of LoadNacConfigDataAsync in WmsDevicesAppService.11.2.cs (the copy built)
+#if false // repeat of LoadNacConfigDataAsync in WmsDevicesAppService.NacCombinedData.cs (the copy built)
         private async Task<NacConfigCombinedDto> LoadNacConfigDataAsync(Device device, NacGroupedData groupedData)
         {
             var nacData = new NacConfigCombinedDto();
