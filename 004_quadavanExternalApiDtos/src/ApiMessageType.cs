@@ -11,7 +11,7 @@ namespace quadavan.ExternalApiDtos
 		Control,
 		Config,
 		ReportEvent,
-		// Named by the callers in 001 (values chosen here).
+		// Named by the callers (values chosen here).
 		Action = 6,
 		Event = 7,
 		Response = 8,

@@ -40,12 +40,12 @@ namespace quadavan.DeviceControls
         TS1016LE_PLUS,
         TS1067,
         TS6000,
-        // Named by the callers in 020 (values chosen here).
+        // Named by the callers (values chosen here).
         ASI = 14,
         DGP = 15,
         Dialler = 16,
         V10 = 17,
-        // Other spellings of the members above, named by the callers in 020.
+        // Other spellings of the members above, named by the callers.
         Unknow = Unknown,
     }
 }

@@ -28,7 +28,7 @@ public class DataServiceClient : CommonServiceClient
             }
         };
 
-        // All requests in this class share the data service queue (019 WmsPlusDataService). The receiver tells them apart by
+        // All requests in this class share the data service queue (WmsPlusDataService). The receiver tells them apart by
         // MsgIpcType, Model and RequestCommand.
         return SendRequestMessageAsync("quadavan.DataServiceQueue", JsonSerializer.Serialize(msg));
     }

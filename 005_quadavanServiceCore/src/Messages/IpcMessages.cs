@@ -10,7 +10,7 @@ public enum ConfigCommand
     Add,
     Delete,
     Void,
-    // Named by the callers in 010/011/019/020 (values chosen here).
+    // Named by the callers (values chosen here).
     AddMultiple = 3,
     AddToController = 4,
     AddUser = 5,
@@ -48,7 +48,7 @@ public enum ConfigCommand
     Unassign = 37,
     Update = 38,
     None = 39,
-    // Other spellings of the members above, named by the callers in 010/011/019/020.
+    // Other spellings of the members above, named by the callers.
     DELETE = Delete,
 }
 
@@ -65,13 +65,13 @@ public enum DataModelType
     E_CardProgrammer,
     E_RecallStatusQueue,
     E_ControlActionQueue,
-    // Named by the callers in 019 (values chosen here).
+    // Named by the callers (values chosen here).
     ControllerInfoRequest = 8,
     DeviceActionRequest = 9,
     SendControllerConfigRequest = 16,
     UmsPanels = 17,
     UploadUserData = 18,
-    // The names 019 DataServiceHandler switches on for the models DataServiceClient sends.
+    // The names DataServiceHandler switches on for the models DataServiceClient sends.
     ControlAction = E_ControlActionQueue,
     GetCardProgrammerData = E_CardProgrammer,
     GetLicenseData = E_LicenseData,
@@ -98,7 +98,7 @@ public enum DataRequestCommand
     E_EnableDisablePanel,
     E_UpdatePanelEnrollData,
     E_UpdatePanelTimezone,
-    // Named by the callers in 019/020 (values chosen here).
+    // Named by the callers (values chosen here).
     Add = 11,
     AddRequest = 12,
     EnableDisable = 13,
@@ -121,7 +121,7 @@ public enum FirmwareCommand
 {
     UpgradeFirmware,
     CancelTask,
-    // Named by the handlers in 010: the client sends UpgradeFirmware for a request/start.
+    // Named by the handlers: the client sends UpgradeFirmware for a request/start.
     Request = UpgradeFirmware,
     Start = UpgradeFirmware,
 }
@@ -131,7 +131,7 @@ public enum InProgressCommand
 {
     Register,
     Unregister,
-    // 019 ServiceDistribution's name of Register (PanelCommsServiceClient.RegisterRetrieveInProgress sends it).
+    // ServiceDistribution's name of Register (PanelCommsServiceClient.RegisterRetrieveInProgress sends it).
     Start = Register,
 }
 
@@ -228,7 +228,7 @@ public enum IpcMsgType
     LordaVoEventOfflineServiceCheck = GetLordaVoEventServiceStatus,
     ToastMessage = ToastMessageNotification,
     EmailOnEvent = SendEmailNotification,
-    // Named by the callers in 001/011/014/019/023 (values chosen here).
+    // Named by the callers (values chosen here).
     CheckController = 64,
     CheckTokenResp = 65,
     ConvertDevice = 66,
@@ -260,8 +260,8 @@ public enum IpcMsgType
     StatusUpdateInfo = 105,
     UserEvent = 108,
     VerifyPanelByTuid = 109,
-    // Other spellings of the members above, named by the callers in 001/011/014/019/023.
-    // 001 StatusServerHost's names of the notifications NotificationServiceClient sends.
+    // Other spellings of the members above, named by the callers.
+    // StatusServerHost's names of the notifications NotificationServiceClient sends.
     NotificationMsg = SendNotification,
     StatusInfoMsg = StatusChangedNotification,
     RegisterNotificationMsg = StatusChangedRegistration,
@@ -273,10 +273,10 @@ public enum IpcMsgType
     IsEventCommsServerOfflineMsg = GetLordaVoEventServiceStatus,
     EmailOnEventNotification = SendEmailNotification,
     HistoryRetentionChangeNotification = HistoryRetentionChange,
-    // 019 DataServiceHandler's names of the requests DataServiceClient sends (MsgIpcType.E_DataStore, GetCardFormat).
+    // DataServiceHandler's names of the requests DataServiceClient sends (MsgIpcType.E_DataStore, GetCardFormat).
     DataRequest = RequestData,
     GetCardFormatRequest = GetCardFormatSupport,
-    // 019 ServiceDistribution's and LicenseServiceHandler's names of the licence messages ServiceDistributionClient sends.
+    // ServiceDistribution's and LicenseServiceHandler's names of the licence messages ServiceDistributionClient sends.
     UpdateLicense = UpdateLordaVoLicense,
     UpdateController_Req = UpdateLordaVoLicense,
     GetDeviceInfo_Req = GetLordaVoLicense,

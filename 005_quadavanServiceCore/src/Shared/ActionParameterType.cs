@@ -70,7 +70,7 @@ namespace quadavan.ServiceCore.Shared
         /// The last device uid of a run of devices (TcUtility.CreateUpdateStatusGroupAction).
         /// </summary>
         DEVICE_UID = 55,
-        // Named by the callers in 003/010/011/019/020 (values chosen here).
+        // Named by the callers (values chosen here).
         AccessGroup = 56,
         AccessGroupType = 57,
         AssetType = 58,
@@ -215,7 +215,7 @@ namespace quadavan.ServiceCore.Shared
         UseDeviceTimeFlag = 199,
         UserId = 200,
         UserNumber = 201,
-        // Other spellings of the members above, named by the callers in 003/010/011/019/020.
+        // Other spellings of the members above, named by the callers.
         CardHolderId = CardholderId,
         DeviceId = DeviceID,
         DeviceUid = DEVICE_UID,

@@ -7,7 +7,7 @@ namespace quadavan.ServiceCore.Shared
     {
         LastAccess = 0,
         RegionOccupancy = 1,
-        // Named by the callers in 011/020 (values chosen here).
+        // Named by the callers (values chosen here).
         CardholderAccess = 2,
         InRegion = 3,
         NotSpecified = 4,

@@ -8,9 +8,9 @@ namespace quadavan.ServiceCore.Shared
         Unacknowledged = 0,
         FollowUp = 1,
         WaitingForFollowUpAck = 2,
-        // Named by the callers in 020/023 (values chosen here).
+        // Named by the callers (values chosen here).
         Acknowledged = 3,
-        // Other spellings of the members above, named by the callers in 020/023.
+        // Other spellings of the members above, named by the callers.
         Acked = Acknowledged,
         UnAcked = Unacknowledged,
     }

@@ -9,7 +9,7 @@ namespace quadavan.ServiceCore.Shared
         UnacknowledgedAlarm = 219,
         FollowUpAlarm = 220,
         AllAlarm=218,
-        // Other spellings of the members above, named by the callers in 020.
+        // Other spellings of the members above, named by the callers.
         AlarmsAll = AllAlarm,
         AlarmsFollowUp = FollowUpAlarm,
         AlarmsUnAcked = UnacknowledgedAlarm,

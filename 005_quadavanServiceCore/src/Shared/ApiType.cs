@@ -9,7 +9,7 @@ namespace quadavan.ServiceCore.Shared
         CardholderApi = 300,
         ThirdPartyApi = 301,
         VideoApi = 302,
-        // Named by the callers in 001/020 (values chosen here).
+        // Named by the callers (values chosen here).
         AlarmRx = 303,
         AlarmTx = 304,
         ApiReadOnly = 305,
@@ -17,7 +17,7 @@ namespace quadavan.ServiceCore.Shared
         LordaVo = 307,
         RemoteVideoLiveApi = 308,
         ThirdParty = 309,
-        // Other spellings of the members above, named by the callers in 001/020.
+        // Other spellings of the members above, named by the callers.
         Lordavo = LordaVo,
     }
 }

@@ -10,7 +10,7 @@ namespace quadavan.ServiceCore.Shared
         MapImage = 2,
         CardDesign = 3,
         MapElementStaticImage = 4,
-        // Named by the callers in 020 (values chosen here).
+        // Named by the callers (values chosen here).
         CardHolderImage = 5,
         CardHolderPhoto = 6,
         Departments = 7,
@@ -21,7 +21,7 @@ namespace quadavan.ServiceCore.Shared
         Card_Image = 12,
         Card_Note = 13,
         PhotoImage = 14,
-        // Other spellings of the members above, named by the callers in 020.
+        // Other spellings of the members above, named by the callers.
         Notes = Note,
     }
 }

@@ -23,10 +23,10 @@ namespace quadavan.ServiceCore.Shared
         Verex36 = 14,
         Verex40 = 15,
         PinOnly = 16,
-        // Named by the callers in 010 (values chosen here).
+        // Named by the callers (values chosen here).
         NotDefined = 17,
         Wiegand = 18,
-        // Named by the callers in 020 (value chosen here): a credential group whose card data is custom.
+        // Named by the callers (value chosen here): a credential group whose card data is custom.
         CUSTOM = 19,
     }
 }

@@ -69,7 +69,7 @@ namespace quadavan.ServiceCore.Shared
         Email = 56,
         ViewLive = 57,
         ViewRecorded = 58,
-        // Named by the callers in 010/011/016/019/020/023 (values chosen here).
+        // Named by the callers (values chosen here).
         ACTION_UPDATE_LORDAVO = 59,
         ASIAssociation = 60,
         AllPlayerOffline = 61,
@@ -194,7 +194,7 @@ namespace quadavan.ServiceCore.Shared
         Webhook = 180,
         WriteDefaultConfigurationCard = 181,
         WriteDoorReaderOutput = 182,
-        // Other spellings of the members above, named by the callers in 010/011/016/019/020/023.
+        // Other spellings of the members above, named by the callers.
         ACCESS = Access,
         ACTIVATE = Activate,
         ARM = Arm,

@@ -8,7 +8,7 @@ namespace quadavan.ServiceCore.Shared
         TcpClient = 3,
         UltraSync = 5,
         NotSpecified = 255,
-        // Named by the callers in 014/019 (values chosen here).
+        // Named by the callers (values chosen here).
         Halted = 6,
         Inhibited = 7,
         Okdio = 8,

@@ -10,7 +10,7 @@ namespace quadavan.ServiceCore.Shared
         CardOnly = 1,
         CardOrPin = 2,
         CardAndPin = 3,
-        // Named by the callers in 003/010 (values chosen here).
+        // Named by the callers (values chosen here).
         CSN = 4,
         None = 5,
         PIN = 6,

@@ -10,7 +10,7 @@ namespace quadavan.ServiceCore.Shared
         TS1066withDWI=1,
         TS1067=2,
         Discovery =3,
-        // Named by the callers in 019/020 (values chosen here).
+        // Named by the callers (values chosen here).
         CBCModule = 4,
         CPM = 5,
         Controller = 6,
@@ -27,7 +27,7 @@ namespace quadavan.ServiceCore.Shared
         V8LT = 17,
         V8Templated = 18,
         V9 = 19,
-        // Other spellings of the members above, named by the callers in 019/020.
+        // Other spellings of the members above, named by the callers.
         DeviceTypeTs1066 = TS1066,
         DeviceTypeTs1067 = TS1067,
     }

@@ -9,7 +9,7 @@ namespace quadavan.ServiceCore.Shared
         Void = 1,
         Expired = 2,
         Pending = 3,
-        // Named by the callers in 010/011/020 (values chosen here).
+        // Named by the callers (values chosen here).
         Active = 4,
         Deleted = 5,
         Disabled = 6,
@@ -19,7 +19,7 @@ namespace quadavan.ServiceCore.Shared
         Suspended = 10,
         Terminated = 11,
         Valid = 12,
-        // Other spellings of the members above, named by the callers in 010/011/020.
+        // Other spellings of the members above, named by the callers.
         Delete = Deleted,
     }
 }

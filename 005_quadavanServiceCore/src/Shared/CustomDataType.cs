@@ -10,7 +10,7 @@ namespace quadavan.ServiceCore.Shared
         DateOnly = 2,
         License = 3,
         DateRange = 4,
-        // Named by the callers in 020 (values chosen here).
+        // Named by the callers (values chosen here).
         Blob = 5,
         Boolean = 6,
         CardHolder = 7,

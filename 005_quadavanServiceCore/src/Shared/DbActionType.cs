@@ -9,7 +9,7 @@ namespace quadavan.ServiceCore.Shared
         Modified = 1,
         Deleted = 2,
         Acknowledge = 3,
-        // Named by the callers in 011/020 (values chosen here).
+        // Named by the callers (values chosen here).
         Cardholder = 4,
         Create = 5,
         CreateOrUpdate = 6,
@@ -17,7 +17,7 @@ namespace quadavan.ServiceCore.Shared
         RegionChange = 8,
         Trunc = 9,
         Update = 10,
-        // Other spellings of the members above, named by the callers in 011/020.
+        // Other spellings of the members above, named by the callers.
         Add = Added,
         DELETED = Deleted,
         Delete = Deleted,

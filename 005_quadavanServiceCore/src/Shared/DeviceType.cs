@@ -299,7 +299,7 @@ namespace quadavan.ServiceCore.Shared
         LIFT = 2060,
         PIN = 2070,
         RAWPIN = 2071,
-        // Named by the callers in 001/003/010/011/012/014/016/018/019/020/023 (values chosen here; NotifyMobileProgress follows the device types, 016 loads resources up to it).
+        // Named by the callers (values chosen here; NotifyMobileProgress follows the device types, ServiceResourceManager loads resources up to it).
         AA_NAC = 3000,
         ACCESSPaneltype = 3001,
         ACCESS_PANEL = 3002,
@@ -1329,7 +1329,7 @@ namespace quadavan.ServiceCore.Shared
         RJ45_TwistedPair_Bridge = 4026,
         MODBUS = 4027,
         RESTfulAPI = 4028,
-        // Named by the callers in 010/020 (values chosen here, in the free 55 to 68, below NotifyMobileProgress).
+        // Named by the callers (values chosen here, in the free 55 to 68, below NotifyMobileProgress).
         ACURD2EXP = 55,
         AssignedDGP = 56,
         AssignedRAS = 57,
@@ -1344,7 +1344,7 @@ namespace quadavan.ServiceCore.Shared
         TecomVaultArea = 66,
         TimezoneName = 67,
         comm = 68,
-        // Other spellings of the members above, named by the callers in 001/003/010/011/012/014/016/018/019/020/023.
+        // Other spellings of the members above, named by the callers.
         AREA = Area,
         AUX = Aux,
         Accessgroup = AccessGroup,
@@ -1411,11 +1411,11 @@ namespace quadavan.ServiceCore.Shared
         V8_DOOR = V8Door,
         V8_LIFT = V8Lift,
         doorGroup = DoorGroup,
-        // Other names in 019 PanelDataHandler of the devices 020's copy of it names (Expander, Tenant, ZKTecoCitrus).
+        // Other names in the services' PanelDataHandler of the devices the web app's copy of it names (Expander, Tenant, ZKTecoCitrus).
         VirtualLcm = Expander,
         SmartController = Tenant,
         Puller = ZKTecoCitrus,
-        // 019 LicenseServiceHandler: the device that holds the licence (Identity).
+        // LicenseServiceHandler: the device that holds the licence (Identity).
         DB_CONFIG = License,
         NotSet = Unknown,
         OutPut = Output,

@@ -25,7 +25,7 @@ namespace quadavan.ServiceCore.Shared
         /// ushort.MaxValue is 65535, the all-ones 16-bit value. The enum itself is int-backed.
         /// </summary>
         NoneProgrammed = ushort.MaxValue,
-        // Named by the callers in 010/019/020 (values chosen here).
+        // Named by the callers (values chosen here).
         AIRDGP = 23,
         DA6003 = 24,
         DA6006 = 25,
@@ -87,7 +87,7 @@ namespace quadavan.ServiceCore.Shared
         V8Eth = 81,
         V8Mdm = 82,
         V8RS485 = 83,
-        // Other spellings of the members above, named by the callers in 010/019/020.
+        // Other spellings of the members above, named by the callers.
         StdDGP = StandardDGP,
         StdDgp = StandardDGP,
     }

@@ -12,7 +12,7 @@ namespace quadavan.ServiceCore.Shared
         Weeks = 3,
         Months = 4,
         Years = 5,
-        // Named by the callers in 003/020 (values chosen here).
+        // Named by the callers (values chosen here).
         Custom = 6,
         None = 7,
         Today = 8,

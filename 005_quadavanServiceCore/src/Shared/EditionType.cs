@@ -9,7 +9,7 @@ namespace quadavan.ServiceCore.Shared
         EditionStandard = 1,
         EditionAdvanced = 2,
         Unlimited = 3,
-        // Named by the callers in 018 (values chosen here).
+        // Named by the callers (values chosen here).
         Standard = 4,
     }
 }

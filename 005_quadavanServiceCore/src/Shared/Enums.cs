@@ -20,7 +20,7 @@ public enum AccessGroupType
     AlarmGroup,
     DoorGroup,
     FloorGroup,
-    // Named by the callers in 003 (values chosen here).
+    // Named by the callers (values chosen here).
     None = 4,
     Undefined = 5,
 }

@@ -38,7 +38,7 @@ namespace quadavan.ServiceCore.Shared
         RetrieveDataInComplete = 1007,
         BufferFull = 1008,
         ControllerDisabled = 1009,
-        // Named by the callers in 001/010/011/014/019/020/023 and src/quadavan.Services (values chosen here).
+        // Named by the callers (values chosen here).
         APIInvalidLicense = 18,
         ApiLicenseNotAvailable = 19,
         ApiNotEnabled = 20,
@@ -145,7 +145,7 @@ namespace quadavan.ServiceCore.Shared
         UserHasNoPermission = 121,
         VideoStreamInfoFailed = 122,
         CouldNotAccess = 123,
-        // Other spellings of the members above, named by the callers in 001/010/011/014/019/020/023 and src/quadavan.Services.
+        // Other spellings of the members above, named by the callers.
         DeviceNotSupport_1006 = UnsupportRequest,
         ERROR_CODE_SUCCESS = NoError,
         ErrorNone = NoError,
@@ -164,7 +164,7 @@ namespace quadavan.ServiceCore.Shared
         Success = NoError,
         TN_OK = NoError,
         UnsupportedRequest = UnsupportRequest,
-        // 019 ServiceDistribution: another retrieve holds the in-progress key.
+        // ServiceDistribution: another retrieve holds the in-progress key.
         ErrorCachingInProgress = Busy,
     }
 }

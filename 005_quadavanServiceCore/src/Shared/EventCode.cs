@@ -446,7 +446,7 @@ namespace quadavan.ServiceCore.Shared
         BatteryFaultReset = 1016,
         HighLoadShed = 1017,
         HighLoadShedReset = 1018,
-        // Named by the callers in 001/003/010/011/012/014/019/020/023 (values chosen here).
+        // Named by the callers (values chosen here).
         ACCESS_OUT_OFF = 2000,
         ACCESS_OUT_ON = 2001,
         ACU_Online = 2002,
@@ -1433,7 +1433,7 @@ namespace quadavan.ServiceCore.Shared
         WebAuthFailed = 2983,
         _258_PerformedCardholdersImportCode = 2984,
         privilegedOpenClear = 2985,
-        // Named by the callers in 010/012/020/023 (values chosen here).
+        // Named by the callers (values chosen here).
         IntegrationDisabled = 2986,
         IntegrationEnabled = 2987,
         CredentialsDownloadFinished = 2988,
@@ -1442,7 +1442,7 @@ namespace quadavan.ServiceCore.Shared
         EvtUnacknowledgedAlarmExist = 2991,
         UserDownloadFailed = 2992,
         _150_MultipleControllerFoundForCardHolderCode = 2993,
-        // Other spellings of the members above, named by the callers in 001/003/010/011/012/014/019/020/023.
+        // Other spellings of the members above, named by the callers.
         CardholderChange = CardHolderChanged,
         DGP_AC_FAIL = DgpAcFail,
         DoorReaderTamperRestored = DoorReaderTamperRestore,

@@ -7,7 +7,7 @@ namespace quadavan.ServiceCore.Shared
     {
         Cardholder = 0,
         UAG = 1,
-        // Named by the callers in 003/010/020 (values chosen here).
+        // Named by the callers (values chosen here).
         AccessControllerGroup = 2,
         CardHolderMELLALIO = 3,
         MELLALIO = 4,
@@ -19,7 +19,7 @@ namespace quadavan.ServiceCore.Shared
         card = 11,
         finger = 12,
         ControllerAccessGroup = 13,
-        // Other spellings of the members above, named by the callers in 003/010/020.
+        // Other spellings of the members above, named by the callers.
         CardHolder = Cardholder,
         CardholderMELLALIO = CardHolderMELLALIO,
         Uags = UAG,

@@ -22,7 +22,7 @@ namespace quadavan.ServiceCore.Shared
         CredentialStatusText = 103,
         ServiceModeInProgress = 104,
         ModifyingPinCode = 105,
-        // Named by the callers in 010/011/020 (values chosen here).
+        // Named by the callers (values chosen here).
         ActionSelection = 106,
         AssignDevice = 107,
         CardHolderDepartment = 108,
@@ -57,15 +57,15 @@ namespace quadavan.ServiceCore.Shared
         UmsCredentialGroupMap = CredentialGroup, // controller (PrimaryId) to credential group (ItemId), as CREDENTIAL_CREDENTIALGROUP
         UserCustomField = 138,
         UserDefaultMapping = 139,
-        User_CredentialGroup = CredentialGroup, // the same map, as 010 RetrieveUserConfig writes it
+        User_CredentialGroup = CredentialGroup, // the same map, as RetrieveUserConfig writes it
         WmsController = InprogressPanelList, // WmsControllersAppService batch delete
         C = 142,
         Report = 143,
         TemplateType = 144,
         LIFTFLOOR = 145, // a controller's (PrimaryId) lift-floor custom maps, which WmsDevicesAppService deletes with the controller
-        // Other spellings of the members above, named by the callers in 010/011/020.
+        // Other spellings of the members above, named by the callers.
         CardHolder = Cardholder,
-        // 019: a credential group mapped to a controller (ItemId = group, PrimaryId = controller).
+        // ControllerServiceHandler: a credential group mapped to a controller (ItemId = group, PrimaryId = controller).
         CREDENTIAL_CREDENTIALGROUP = CredentialGroup,
     }
 }

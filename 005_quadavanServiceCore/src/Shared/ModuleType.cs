@@ -15,7 +15,7 @@ namespace quadavan.ServiceCore.Shared
         ModIntegrationsSupport = 8,
         ModExternalApiVideo = 9,
         Doors = 10, Cards = 11, Operators = 12,
-        // Named by the callers in 001/018/019/020 (values chosen here).
+        // Named by the callers (values chosen here).
         AIVisionAIProduct = 13,
         APIV3 = 14,
         AdvancedFinance = 15,
@@ -36,10 +36,10 @@ namespace quadavan.ServiceCore.Shared
         UiTheme = 30,
         VideoAuditTrail = 31,
         WmsPlus = 32,
-        // Named by the callers in 012 (values chosen here).
+        // Named by the callers (values chosen here).
         VmsIntegration = 33,
         Alarms = 34,
-        // Other spellings of the members above, named by the callers in 001/018/019/020.
+        // Other spellings of the members above, named by the callers.
         Controller = ModController,
         Operator = ModOperator,
         WMSPlus = WmsPlus,

@@ -14,7 +14,7 @@ namespace quadavan.ServiceCore.Shared
         Extended_8D_via_IP = 5,
         Standard_2D = 6,
         Extended_2D_via_IP = 7,
-        // Named by the callers in 010/019/020 (values chosen here).
+        // Named by the callers (values chosen here).
         AccessModule = 8,
         Active = 9,
         Combined = 10,
@@ -43,7 +43,7 @@ namespace quadavan.ServiceCore.Shared
         Suprema = 33,
         ThreeReaders = 34,
         TwoReaders = 35,
-        // Other spellings of the members above, named by the callers in 010/019/020.
+        // Other spellings of the members above, named by the callers.
         None = Unknown,
 
     }

@@ -22,7 +22,7 @@ namespace quadavan.ServiceCore.Shared
         NETWORK_ACCESS_CONTROLLER = NAC_1066,
         NETWORK_ACCESS_CONTROLLER_TSLINK = NAC_1067,
         HONEYWELL_SERIES_B = 100,
-        // Named by the callers in 010/019/020 (values chosen here).
+        // Named by the callers (values chosen here).
         AC535 = 101,
         ACC320 = 102,
         ACM8 = 103,
@@ -99,7 +99,7 @@ namespace quadavan.ServiceCore.Shared
         WildFireX = 174,
         nano = 175,
         p199Verified = 176,
-        // Other spellings of the members above, named by the callers in 010/019/020.
+        // Other spellings of the members above, named by the callers.
         CHPlus = ChPlus,
         None = Unknown,
         Undefined = Unknown,

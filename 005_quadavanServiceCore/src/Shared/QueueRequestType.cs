@@ -10,7 +10,7 @@ namespace quadavan.ServiceCore.Shared
         /// SendInProgressMarker stands apart at 101 from the request kinds at 0 to 3.
         /// </summary>
         SendInProgressMarker = 101,
-        // Named by the callers in 019/020 (values chosen here).
+        // Named by the callers (values chosen here).
         ControlAction = 4,
         RetrieveConfiguration = 5,
         RetrieveDeviceStatus = 6,

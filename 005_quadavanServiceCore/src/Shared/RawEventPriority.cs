@@ -23,7 +23,7 @@ namespace quadavan.ServiceCore.Shared
         /// on 1 may return either name.
         /// </summary>
         EnrollingMarker = 1,
-        // Named by the callers in 010/011/014 (values chosen here).
+        // Named by the callers (values chosen here).
         CARDHOLDER_CARD_EXTRACT = 4,
         COS = 5,
         EVENT_COS = 6,
@@ -36,7 +36,7 @@ namespace quadavan.ServiceCore.Shared
         OPERATION_LOG_2 = 13,
         SYSTEM_LOG = 14,
         WIEGAND_COS = 15,
-        // Other spellings of the members above, named by the callers in 010/011/014.
+        // Other spellings of the members above, named by the callers.
         Cos = COS,
         PostEvents = PostEvent,
     }

@@ -11,7 +11,7 @@ namespace quadavan.ServiceCore.Shared
         CardHolder = 3,
         IngressDevice = 4,
         EgressDevice = 5,
-        // Named by the callers in 011/020 (values chosen here; a name for rows the first commit's
+        // Named by the callers (values chosen here; a name for rows the source's
         // writers/readers keep under a member above stands for that member).
         Assignment = SubRegion,
         Both = 7,
@@ -38,7 +38,7 @@ namespace quadavan.ServiceCore.Shared
         WmsController_Perimeter = 28,
         user = Permission,
         SmartTableCctvRegion = 30,
-        // Other spellings of the members above, named by the callers in 011/020.
+        // Other spellings of the members above, named by the callers.
         Cardholder = CardHolder,
         Devices = Device,
         cardholders = CardHolder,

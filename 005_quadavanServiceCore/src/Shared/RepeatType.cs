@@ -15,7 +15,7 @@ namespace quadavan.ServiceCore.Shared
         SpecificDaysOfMonth = 8,
         FirstDayOfMonth = 9,
         LastDayOfMonth = 10,
-        // Named by the callers in 011/020 (values chosen here).
+        // Named by the callers (values chosen here).
         ExactInterval = 11,
         HourlyInterval = 12,
         MonthlyRelative = 13,
@@ -24,7 +24,7 @@ namespace quadavan.ServiceCore.Shared
         WeekWise = 16,
         WeeklyBiWeekly = 17,
         YearlyRelative = 18,
-        // Other spellings of the members above, named by the callers in 011/020.
+        // Other spellings of the members above, named by the callers.
         FirstDaysOfMonth = FirstDayOfMonth,
         LastDaysOfMonth = LastDayOfMonth,
         Weekend = Weekends,

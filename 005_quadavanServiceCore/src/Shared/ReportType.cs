@@ -22,7 +22,7 @@ namespace quadavan.ServiceCore.Shared
         CardholderDeviceAccessReport = 13,
         CardholderInMellalioReport = 14,
         AllCardholdersAccessAuditReport = 15,
-        // Named by the callers in 003/020 (values chosen here).
+        // Named by the callers (values chosen here).
         AccessControlByCompany = 16,
         AccssControlDetail = 17,
         AllCardholdersAccess = 18,
@@ -43,7 +43,7 @@ namespace quadavan.ServiceCore.Shared
         Sites = 33,
         UagSummary = 34,
         ViewAllCardholdersGrantedAccessToMELLALIO = 35,
-        // Other spellings of the members above, named by the callers in 003/020.
+        // Other spellings of the members above, named by the callers.
         Asset = AssetReport,
         Assets = AssetReport,
         AssignedCredential = AssignedCredentialReport,

@@ -11,7 +11,7 @@ namespace quadavan.ServiceCore.Shared
         UnableToAssignToControllers = 3,
         LordaVoServiceOffline = 4,
         ControllerOffline = 101,
-        // Named by the callers in 020 (values chosen here).
+        // Named by the callers (values chosen here).
         DataNotExist = 5,
         Error = 6,
         IncompleteSettings = 7,
@@ -24,7 +24,7 @@ namespace quadavan.ServiceCore.Shared
         RecordIsReferencedError = 14,
         ResourceExceedMaximum = 15,
         UnexpectedCondition = 16,
-        // Other spellings of the members above, named by the callers in 020.
+        // Other spellings of the members above, named by the callers.
         OK = Okay,
         RecordNotExists = RecordNotExist,
         Success = Okay,

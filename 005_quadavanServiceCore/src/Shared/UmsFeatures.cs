@@ -32,7 +32,7 @@ public enum TriggerType
     /// Intended for individual host detection.
     /// </summary>
     RegionEvent = 3,
-    // Named by the callers in 020 (values chosen here).
+    // Named by the callers (values chosen here).
     EventTrigger = 4,
     Schedule = 5,
     ScheduledTrigger = 6,
@@ -71,7 +71,7 @@ public enum UserCredentialType
 
     /// <summary>Visitor credential.</summary>
     Visitor = 0x04,
-    // Named by the callers in 020 (values chosen here).
+    // Named by the callers (values chosen here).
     FESCard = 5,
     StandardCard = 6,
 }

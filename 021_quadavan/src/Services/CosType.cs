@@ -407,7 +407,7 @@ namespace quadavan.Services
         CardNotInIUMExtended = 0xED,
 
         /// <summary>
-        /// Names the 014 handlers' [Event] attributes use: where a code above has the same meaning the name is
+        /// Names the COS handlers' [Event] attributes use: where a code above has the same meaning the name is
         /// an alias of it (so the panel's code reaches that handler); the others have no panel code here and
         /// take new values from 0x1000 up, which no single-byte COS type can reach.
         /// </summary>

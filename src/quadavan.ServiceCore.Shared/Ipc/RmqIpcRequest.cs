@@ -4,7 +4,7 @@ using quadavan.ServiceCore.Shared;
 namespace quadavan.ServiceCore.Ipc;
 
 /// <summary>
-/// Request and reply straight to a named queue: 005's RmqRpcRequest on the default exchange, one
+/// Request and reply straight to a named queue: RmqRpcRequest on the default exchange, one
 /// instance per queue, with its 30 s timeout.
 /// </summary>
 public class RmqIpcRequest : IRmqIpcRequest

@@ -5,7 +5,7 @@ namespace quadavan.ServiceCore.Shared
     /// <summary>
     /// Configuration of the controller's onboard I/O module (device type Network): the reader bus
     /// options and, for OSDP buses, the reader LED features. RetrieveOnboardConfig fills it and
-    /// SendOnboardConfig sends it back; 020 encrypts the reader keys in it.
+    /// SendOnboardConfig sends it back; WmsDevicesAppService encrypts the reader keys in it.
     /// </summary>
     public class PanelOnboardData
     {
