@@ -1,4 +1,4 @@
-// Namespaces that files of 001, 003, 012 and 019 name in a using directive but that hold none of the
+// Namespaces that some files of this project name in a using directive but that hold none of the
 // types those files use (the types they need live in quadavan.Services, quadavan.Core and the shared
 // library). Declaring them here keeps those usings valid without editing the files.
 namespace quadavan.Common { }

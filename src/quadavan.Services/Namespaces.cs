@@ -16,7 +16,7 @@ namespace quadavan.Services.Host { }
 namespace quadavan.Services.Devices { }
 namespace quadavan.Services.Core { }
 namespace RequestNetworkMessage { }
-// Named in usings of the event parts (014, 011, 023, 021/Services); no type of theirs lives there.
+// Named in usings of the event, module and service-base files; no type of theirs lives there.
 namespace quadavan.Application.Shared { }
 namespace quadavan.Core.Utils { }
 namespace quadavan.DataTransferObject { }
@@ -30,7 +30,7 @@ namespace quadavan.ServiceCore.Plugins { }
 namespace quadavan.ServiceCore.Redis { }
 namespace quadavan.ServiceCore.Shared.Common { }
 namespace quadavan.ServiceCore.Database { }
-// Named in usings of 003 ReportService.2.cs, outside its namespace.
+// Named in usings of ReportService.2.cs, outside its namespace.
 namespace ServiceCore.Shared.Common { }
 namespace ServiceCore.Shared.Database { }
 namespace ServiceCore.Shared.Messages { }

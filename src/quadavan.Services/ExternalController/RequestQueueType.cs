@@ -4,7 +4,7 @@ namespace quadavan.ExternalController
 {
     /// <summary>
     /// RequestType of the UmsRequestQueue rows that ExternalApiWorker drains for a panel: the device
-    /// control actions (DeviceActionMsg) that the data service (019 DataServiceHandler) queues on the
+    /// control actions (DeviceActionMsg) that the data service (DataServiceHandler) queues on the
     /// panel's uid.
     /// </summary>
     internal static class RequestQueueType

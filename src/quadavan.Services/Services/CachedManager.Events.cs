@@ -8,7 +8,7 @@ using quadavan.ServiceCore.Shared;
 namespace quadavan.Services
 {
     /// <summary>
-    /// The members of ICachedManager that the first commit's CachedManager lacks and the event pipeline
+    /// The members of ICachedManager that the source's CachedManager lacks and the event pipeline
     /// (EventWorker, the COS handlers, StatusManager) calls: device and panel user lookups, the controllers'
     /// service mode and the swipe-and-show codes.
     /// </summary>

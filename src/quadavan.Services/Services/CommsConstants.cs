@@ -4,7 +4,7 @@ namespace quadavan.Services
 {
     /// <summary>
     /// RequestType values of the UmsRequestQueue rows that the send workers drain: the
-    /// QueueRequestType values that the data service (019 DataServiceHandler) writes them with,
+    /// QueueRequestType values that the data service (DataServiceHandler) writes them with,
     /// control actions (DeviceActionMsg) for SendActionWorker, send-configuration requests
     /// (SendConfigMsg) for SendDataWorker, and the in-progress marker that SendDataWorker leaves queued.
     /// </summary>

@@ -11,7 +11,7 @@ using quadavan.ServiceCore.Shared;
 namespace quadavan.Services
 {
     /// <summary>
-    /// The EventCode under which an IP device reports its activation; no event of the first commit carries it,
+    /// The EventCode under which an IP device reports its activation; no event of the source carries it,
     /// so it takes a code that no EventCode member uses.
     /// </summary>
     internal static class umsEventType
@@ -20,7 +20,7 @@ namespace quadavan.Services
     }
 
     /// <summary>
-    /// The part of CredentialsExpiryModule that the first commit lacks.
+    /// The part of CredentialsExpiryModule that the source lacks.
     /// </summary>
     internal partial class CredentialsExpiryModule
     {

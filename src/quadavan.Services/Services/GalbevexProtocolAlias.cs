@@ -1,2 +1,2 @@
-// The comms code of 010 and 014 names the panel protocol GalbevexProtocol, another name of TecomProtocol.
+// The comms code names the panel protocol GalbevexProtocol, another name of TecomProtocol.
 global using GalbevexProtocol = quadavan.ServiceCore.Shared.TecomProtocol;

@@ -13,7 +13,7 @@ using quadavan.ServiceCore.Shared;
 namespace quadavan.Services
 {
     /// <summary>
-    /// The part of InactivityCardholderModule that the first commit lacks: its settings and the events it records.
+    /// The part of InactivityCardholderModule that the source lacks: its settings and the events it records.
     /// </summary>
     internal partial class InactivityCardholderModule
     {

@@ -5,7 +5,7 @@ namespace quadavan.Services
 {
     /// <summary>
     /// The named-queue receiver of UmsService/UmsServiceBase, its queue also bound under bindingKey to the exchange
-    /// that the 005 service clients publish to (AlarmServiceClient: RPC "alarm.request" on the topic exchange;
+    /// that the ServiceCore.Api service clients publish to (AlarmServiceClient: RPC "alarm.request" on the topic exchange;
     /// AutoActionServiceClient.NotifiyEventLogged: "notification.event" on the fanout exchange), so their
     /// messages reach the queue.
     /// </summary>

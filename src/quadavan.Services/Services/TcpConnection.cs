@@ -6,7 +6,7 @@ using quadavan.ServiceCore.Shared;
 namespace quadavan.Services
 {
     /// <summary>
-    /// The members of ICommsConnection that the first commit's TcpConnection lacks.
+    /// The members of ICommsConnection that the source's TcpConnection lacks.
     /// </summary>
     internal partial class TcpConnection
     {

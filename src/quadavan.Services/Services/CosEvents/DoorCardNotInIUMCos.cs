@@ -8,7 +8,7 @@ using quadavan.ServiceCore.Shared;
 namespace quadavan.Services.CosEvents;
 
 /// <summary>
-/// The part of DoorCardNotInIUMCos that the first commit lacks.
+/// The part of DoorCardNotInIUMCos that the source lacks.
 /// </summary>
 internal partial class DoorCardNotInIUMCos
 {

@@ -4,7 +4,7 @@ namespace quadavan.Services
 {
     /// <summary>
     /// Constants of the panel drivers. HMAC_KEY is the key UltraSyncConnection signs its web
-    /// authentication request with; the first commit does not carry it, so the host sets it (empty
+    /// authentication request with; the source does not carry it, so the host sets it (empty
     /// until then, and the relay server then refuses the request).
     /// </summary>
     public static class DriverConsts

@@ -3,8 +3,8 @@ using static quadavan.ServiceCore.Shared.TecomProtocol;
 
 namespace quadavan.Services.RetrieveConfig;
 
-// Names the RetrieveConfig commands use and no file of the first commit defines. Their numbers are
-// not in the first commit: each comes from what the callers and their neighbours say.
+// Names the RetrieveConfig commands use and no file of the source defines. Their numbers are
+// not in the source: each comes from what the callers and their neighbours say.
 
 internal static class Constants
 {

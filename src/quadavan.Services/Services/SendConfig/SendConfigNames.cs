@@ -3,8 +3,8 @@ using static quadavan.ServiceCore.Shared.TecomProtocol;
 
 namespace quadavan.Services.SendConfig
 {
-    // Names the SendConfig commands use and no file of the first commit defines. Their numbers are
-    // not in the first commit: each comes from what the callers and the matching retrieve code say.
+    // Names the SendConfig commands use and no file of the source defines. Their numbers are
+    // not in the source: each comes from what the callers and the matching retrieve code say.
 
     internal enum PacketReceived : byte
     {
