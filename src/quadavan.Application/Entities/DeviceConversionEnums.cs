@@ -1,7 +1,7 @@
 namespace quadavan.Entities
 {
-    // Names the device conversions (WmsDevicesAppService.8.2.cs) use and no file of the first commit
-    // defines. Where the first commit shows a number it is used (SetToNone in WmsDevicesAppService.3.cs
+    // Names the device conversions (WmsDevicesAppService.8.2.cs) use and no file of the source
+    // defines. Where the source shows a number it is used (SetToNone in WmsDevicesAppService.3.cs
     // writes Location 1 and Slot 0 for "bus, no slot"; the services' ControllerServiceHandler converts
     // times with bit 0x80 / mask 0x7F, alarm options 3 -> 0 and 4 -> 3, card formats 2 -> 1 and
     // 4 -> 2); the other members are numbered in order.

@@ -187,7 +187,7 @@ namespace quadavan.Entities
         }
 
         /// <summary>
-        /// The card holder's expiry notifications: nothing in the first commit schedules or handles them, so the call
+        /// The card holder's expiry notifications: nothing in the source schedules or handles them, so the call
         /// does nothing.
         /// </summary>
         private Task SendExpiredNotificationEvent(int cardholderId, DateTime expireDate, RepetitionInfo repetitionInfo, int hour) => Task.CompletedTask;

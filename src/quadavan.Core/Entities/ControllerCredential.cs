@@ -7,7 +7,7 @@ using quadavan.ServiceCore.Shared;
 namespace quadavan.Entities
 {
     /// <summary>
-    /// A credential as programmed in one controller (the services' access reports, 003 ReportService):
+    /// A credential as programmed in one controller (the services' access reports, ReportService):
     /// the card, PIN or phone credential, the cardholder or credential group it belongs to, its
     /// validity window and whether it must be on that controller.
     /// </summary>

@@ -72,7 +72,7 @@ namespace quadavan.Entities
         public int? Camera2 { get; set; }
 
         /// <summary>
-        /// Network address and port of a controller that the comms service connects to (020 lists
+        /// Network address and port of a controller that the comms service connects to (WmsDevicesAppService lists
         /// them with the device statuses); without a port the enrolment config's NetworkPort is used.
         /// </summary>
         public string IPAddress { get; set; }

@@ -57,15 +57,15 @@ namespace quadavan.EntityFrameworkCore
         public virtual DbSet<HistoryLog> HistoryLogs { get; set; }
         public virtual DbSet<RawEvent> RawEvents { get; set; }
         public virtual DbSet<AreaMapping> AreaMapping { get; set; }
-        // The services' access and occupancy reports (003 ReportService).
+        // The services' access and occupancy reports (ReportService).
         public virtual DbSet<ControllerCredential> ControllerCredentials { get; set; }
         public virtual DbSet<ControllerAccessGroupMapping> ControllerAccessGroupMappings { get; set; }
         public virtual DbSet<ControllerCardMellalioGroupMap> ControllerCardMellalioGroupMaps { get; set; }
         public virtual DbSet<RegionOccupancy> RegionOccupancy { get; set; }
-        // The privilege templates a user packet names (010 SendUserConfig.GetAccessGroups).
+        // The privilege templates a user packet names (SendUserConfig.GetAccessGroups).
         public virtual DbSet<PrivilegeTemplate> PrivilegeTemplates { get; set; }
         public virtual DbSet<PrivilegeTemplateItem> PrivilegeTemplateItems { get; set; }
-        // Smart switch relays and irrigation valves that the site's controller list counts (020 WmsSitesAppService).
+        // Smart switch relays and irrigation valves that the site's controller list counts (WmsSitesAppService).
         public virtual DbSet<DeviceRelay> DeviceRelays { get; set; }
         public virtual DbSet<IrrigationValveMap> IrrigationValveMaps { get; set; }
 

@@ -132,9 +132,9 @@ namespace quadavan.Web.Startup
         }
 
         /// <summary>
-        /// The card programmer's link (022's ScpComms connects to wss://&lt;server&gt;/scp): the socket goes to
+        /// The card programmer's link (ScpComms connects to wss://&lt;server&gt;/scp): the socket goes to
         /// ICardProgrammer, and the request stays open until the programmer's session ends. No key is passed: it would come
-        /// from the product's key resource, which the first commit lacks.
+        /// from the product's key resource, which the source lacks.
         /// </summary>
         private static async Task ScpAsync(HttpContext context)
         {

@@ -52,7 +52,7 @@ namespace quadavan.Entities.Dtos
         /// </summary>
         public DateTime? LastModified { get; set; }
 
-        // Read by the services' assigned-credentials report (003 ReportService).
+        // Read by the services' assigned-credentials report (ReportService).
         public ControllerCardStatus ControllerCardStatus { get; set; }
 
         public ControllerCredentialType CredentialType { get; set; }

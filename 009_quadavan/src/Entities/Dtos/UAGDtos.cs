@@ -52,7 +52,7 @@ namespace quadavan.Entities.Dtos
         public string UagName { get; set; }
         public string ControllerName { get; set; }
         public string AssignedMellalioName { get; set; }
-        // Read by the services' UAG summary report (003 ReportService.GetUagRecords).
+        // Read by the services' UAG summary report (ReportService.GetUagRecords).
         public string CardholderName { get; set; }
     }
 
