@@ -9,7 +9,7 @@ namespace Abp.AspNetZeroCore
     {
         public static IAspNetZeroConfig AspNetZero(this IModuleConfigurations configurations)
         {
-            // The service hosts of 006/007 call this without depending on AbpAspNetZeroCoreModule.
+            // The service hosts call this without depending on AbpAspNetZeroCoreModule.
             EnsureRegistered(configurations.AbpConfiguration.IocManager);
             return configurations.AbpConfiguration.Get<IAspNetZeroConfig>();
         }

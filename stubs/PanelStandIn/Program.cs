@@ -668,7 +668,7 @@ internal sealed class Panel
     }
 
     /// <summary>
-    /// COS frame as 014's parsers read it: 0x0F, length, date (7-10), COS type (11), device (12),
+    /// COS frame as the COS parsers read it: 0x0F, length, date (7-10), COS type (11), device (12),
     /// 13, area (14), user (15-16), 17, reader (18).
     /// </summary>
     private async Task SendCosAsync(int cosType, int device)

@@ -192,8 +192,8 @@ namespace quadavan.Tests.Web
         }
 
         /// <summary>
-        /// A card programmer's link, /scp (022's ScpComms connects to it), reaches CardProgrammerService, which decrypts the
-        /// programmer's first message with the key of the product's key resource. The first commit lacks that resource, so
+        /// A card programmer's link, /scp (ScpComms connects to it), reaches CardProgrammerService, which decrypts the
+        /// programmer's first message with the key of the product's key resource. The source lacks that resource, so
         /// the host passes no key and no programmer gets a session: the host ends the socket.
         /// </summary>
         [Fact]

@@ -81,7 +81,7 @@ namespace quadavan.Tests.Services.Comms
             _panel.BeginOutputReadLine();
             WaitForLine("listening").GetAwaiter().GetResult();
 
-            // ServiceResourceManager cannot be made without the system resources, which the first commit lacks
+            // ServiceResourceManager cannot be made without the system resources, which the source lacks
             _panelService = new PanelService(new ServiceResources(), IocManager.Instance.Resolve<IAppConfigurationAccessor>());
         }
 

@@ -53,7 +53,7 @@ namespace quadavan.Tests.Services.Host
         /// <summary>
         /// A controller connection of the panel service to the panel stand-in (stubs/PanelStandIn), opened as the comms
         /// tests open it: a door that the stand-in unlocks reaches the event host over RabbitMQ and is written to the
-        /// history log. The resource of the device types' default event categories is not in the first commit, so the
+        /// history log. The resource of the device types' default event categories is not in the source, so the
         /// door carries the event category an operator gives a device (UmsEventCategory).
         /// </summary>
         [Fact]

@@ -11,7 +11,7 @@ namespace Abp.AspNetZeroCore.Web.Authentication.External.Microsoft
         private readonly string _consumerSecret;
         private readonly string _userInfoEndpoint;
 
-        // 008 passes the endpoint as null in one copy and leaves it out in the other.
+        // quadavanWebHostModule passes the endpoint as null in one copy and leaves it out in the other.
         public MicrosoftExternalLoginInfoProvider(string consumerKey, string consumerSecret, string userInfoEndpoint = null)
         {
             _consumerKey = consumerKey;
