@@ -1,4 +1,4 @@
-// Namespaces that files of the services parts name in a using directive but that hold none of the
+// Namespaces that files of this project name in a using directive but that hold none of the
 // types those files use (the types they need live in quadavan.Services and the shared library).
 // Declaring them here keeps those usings valid without editing the files.
 namespace quadavan.Services.Common { }
@@ -34,3 +34,19 @@ namespace quadavan.ServiceCore.Database { }
 namespace ServiceCore.Shared.Common { }
 namespace ServiceCore.Shared.Database { }
 namespace ServiceCore.Shared.Messages { }
+// Named in usings of other files of this project; the types they need live in quadavan.Services, quadavan.Core and the
+// shared library.
+namespace quadavan.Common { }
+namespace quadavan.Configurations { }
+namespace quadavan.DeviceDtos { }
+namespace quadavan.Dtos { }
+namespace quadavan.Entities.Xrm { }
+namespace quadavan.EntityFrameworkCore.UmsClasses { }
+namespace quadavan.RestHelper { }
+namespace quadavan.Runtime { }
+namespace quadavan.ServiceCommon.Messages { }
+namespace quadavan.ServiceCore.Core { }
+namespace quadavan.ServiceCore.Entities { }
+namespace quadavan.ServiceCore.Messages.Notify { }
+namespace quadavan.ServiceCore.Shared.Services { }
+namespace quadavan.Zones { }
