@@ -1,69 +1,74 @@
-using quadavan.Dto;
+using Abp.Runtime.Session;
+using Abp.Timing.Timezone;
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using Abp.Timing.Timezone;
-using Abp.Runtime.Session;
 using quadavan.DataExporting.Excel.MiniExcel;
+using quadavan.Dto;
 using quadavan.Entities.Dtos;
-using quadavan.Storage;
 using quadavan.ServiceCore.Api;
 using quadavan.ServiceCore.Shared;
-using Newtonsoft.Json;
+using quadavan.Storage;
 
 namespace quadavan.Entities.Exporting
 {
-	/// <summary>
-	/// Writes one row per credential under localized column titles.
-	/// </summary>
-	public class AssignedCredentialReportExcelExporter : MiniExcelExcelExporterBase, IAssignedCredentialReportExcelExporter
-	{
-		private readonly ITimeZoneConverter _timeZoneConverter;
-		private readonly IAbpSession _abpSession;
+    /// <summary>
+    /// Exports assigned credentials one row per record, and tags a report-viewed event with the
+    /// operator's region.
+    /// </summary>
+    public class AssignedCredentialReportExcelExporter : MiniExcelExcelExporterBase, IAssignedCredentialReportExcelExporter
+    {
+        private readonly ITimeZoneConverter _timeZoneConverter;
+        private readonly IAbpSession _abpSession;
         private readonly IWmsRegionsAppService _regionsAppService;
 
         public AssignedCredentialReportExcelExporter(
-			ITimeZoneConverter timeZoneConverter, IAbpSession abpSession, IWmsRegionsAppService regionsAppService, ITempFileCacheManager tempFileCacheManager) :
-			base(tempFileCacheManager)
-		{
-			_timeZoneConverter = timeZoneConverter;
-			_abpSession = abpSession;
+            ITimeZoneConverter timeZoneConverter,
+            IAbpSession abpSession,
+            IWmsRegionsAppService regionsAppService,
+            ITempFileCacheManager tempFileCacheManager) : base(tempFileCacheManager)
+        {
+            _timeZoneConverter = timeZoneConverter;
+            _abpSession = abpSession;
             _regionsAppService = regionsAppService;
-
         }
 
+        /// <summary>
+        /// Needs an authenticated user, because a null session UserId makes .Value throw before
+        /// anything is exported.
+        /// </summary>
         public async Task<FileDto> ExportToFile(List<CredentialForViewDto> records)
         {
-            var reportName = L(ReportType.AssignedCredential.ToString());
-            var fileName = "AssignedCredentialReport.xlsx";
-            // Needs a logged-in operator, because UserId.Value throws when the session has no
-            // user.
-            var regionsForOperator = await _regionsAppService.GetRegionIdsByOperatorAsync(_abpSession.UserId.Value);
-            var region = await _regionsAppService.GetInternalGeneratedRegionAsync(regionsForOperator);
+            var ReportName = L(nameof(ReportType.AssignedCredentialReport));
 
-            // Logged before the file is built, so the event stands even if building fails.
-            await EventServiceClient.RaiseOperatorEventAsync(EventCode.UserReportDownloaded, _abpSession.UserId.Value, reportName + " " + fileName, region);
+            string fileName = "AssignedCredentialReport.xlsx";
 
-            var result = new List<Dictionary<string, object>>();
+            var regionIds = await _regionsAppService.GetRegionIdsByOperatorAsync(_abpSession.UserId!.Value);
+            var regionId = await _regionsAppService.GetInternalGeneratedRegionAsync(regionIds);
+            // The event text is the localised report name, a space, then the file name, for
+            // example "name AssignedCredentialReport.xlsx". It is sent even when records is empty.
+            await EventServiceClient.RaiseOperatorEventAsync(
+                EventCode.ReportsViewed,
+                _abpSession.UserId!.Value,
+                ReportName + " " + fileName,
+                regionId);
 
-            foreach (var record in records)
+            var mapData = new List<Dictionary<string, object>>();
+            foreach (var item in records)
             {
-
-                // Index initializers overwrite on a repeated key. If two labels localize to the
-                // same text, they collapse into one column that holds the later value.
-                result.Add(new Dictionary<string, object>
+                // The localised headers are dictionary keys, so two that resolve to the same text
+                // would throw on Add.
+                mapData.Add(new Dictionary<string, object>
                 {
-                    [L("CredentialName")] = record.Name,
-                    [L("CredentialFormat")] = record.TechnologyText,
-                    [L("CrdentialSiteCode")] = record.SiteCode,
-                    [L("CredentialCardNumber")] = record.CardNo,
-                    [L("CredentialStatus")] = record.Status,
-                    [L("AssignedCardholder")] = record.ExtraInfo,
+                    { L("CredentialName"), item.Name },
+                    { L("CredentialFormat"), item.TechnologyText },
+                    { L("CrdentialSiteCode"), item.SiteCode },
+                    { L("CredentialCardNumber"), item.CardNo },
+                    { L("CredentialStatus"), item.Status },
+                    { L("AssignedCardholder"), item.ExtraInfo }
                 });
             }
 
-            var dt = await CreateExcelPackageAsync(fileName, result);
-
-            return dt;
+            return await CreateExcelPackageAsync(fileName, mapData);
         }
     }
 }
