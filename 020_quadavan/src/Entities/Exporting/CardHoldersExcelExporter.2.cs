@@ -1,69 +1,67 @@
 using System.Collections.Generic;
-using System.Threading.Tasks;
-using Abp.Runtime.Session;
+using quadavan.Entities.Dtos;
 using Abp.Timing.Timezone;
+using Abp.Runtime.Session;
+
+using System.Threading.Tasks;
 using quadavan.DataExporting.Excel.MiniExcel;
 using quadavan.Dto;
-using quadavan.Entities.Dtos;
+using quadavan.Storage;
 using quadavan.ServiceCore.Api;
 using quadavan.ServiceCore.Shared;
-using quadavan.Storage;
+using Newtonsoft.Json;
+
 
 namespace quadavan.Entities.Exporting
 {
-    /// <summary>
-    /// Exports cardholders as last name, first name and employee id, one row each.
-    /// </summary>
-    public class CardHoldersExcelExporter : MiniExcelExcelExporterBase, ICardHoldersExcelExporter
-    {
-        private readonly ITimeZoneConverter _timeZoneConverter;
-        private readonly IAbpSession _abpSession;
+	/// <summary>
+	/// Exports only last name, first name and employee id, one row per cardholder.
+	/// </summary>
+	public class CardHoldersExcelExporter : MiniExcelExcelExporterBase, ICardHoldersExcelExporter
+	{
+		private readonly ITimeZoneConverter _timeZoneConverter;
+		private readonly IAbpSession _abpSession;
         private readonly IWmsRegionsAppService _regionsAppService;
 
-
         public CardHoldersExcelExporter(
-            ITimeZoneConverter timeZoneConverter,
-            IAbpSession abpSession,
-            IWmsRegionsAppService regionsAppService,
-            ITempFileCacheManager tempFileCacheManager) : base(tempFileCacheManager)
-        {
-            _timeZoneConverter = timeZoneConverter;
-            _abpSession = abpSession;
+			ITimeZoneConverter timeZoneConverter, IAbpSession abpSession, IWmsRegionsAppService regionsAppService, ITempFileCacheManager tempFileCacheManager) :
+			base(tempFileCacheManager)
+		{
+			_timeZoneConverter = timeZoneConverter;
+			_abpSession = abpSession;
             _regionsAppService = regionsAppService;
+
         }
 
-        /// <summary>
-        /// Requires a logged-in user, because UserId!.Value throws when the session has none.
-        /// </summary>
         public async Task<FileDto> ExportToFile(List<CardHolderForViewDto> cardHolders)
         {
-            var ReportName = L($"{ReportType.CardholderReport}");
+            var reportName = L(ReportType.CardHolders.ToString());
+            var fileName = "CardHolders.xlsx";
+            // Needs a logged-in operator, because UserId.Value throws when the session has no
+            // user.
+            var regionsForOperator = await _regionsAppService.GetRegionIdsByOperatorAsync(_abpSession.UserId.Value);
+            var region = await _regionsAppService.GetInternalGeneratedRegionAsync(regionsForOperator);
 
-            string fileName = "CardHolders.xlsx";
+            // Logged before the file is built, so the event stands even if building fails.
+            await EventServiceClient.RaiseOperatorEventAsync(EventCode.UserReportDownloaded, _abpSession.UserId.Value, reportName + " " + fileName, region);
 
-            var regionIds = await _regionsAppService.GetRegionIdsByOperatorAsync(_abpSession.UserId!.Value);
-            var regionId = await _regionsAppService.GetInternalGeneratedRegionAsync(regionIds);
-            // The event carries the region derived from the operator's regions, and it is sent
-            // even if cardHolders is empty.
-            await EventServiceClient.RaiseOperatorEventAsync(
-                EventCode.ReportsViewed,
-                _abpSession.UserId!.Value,
-                ReportName + " " + fileName,
-                regionId);
+            var result = new List<Dictionary<string, object>>();
 
-            var mapData = new List<Dictionary<string, object>>();
-            foreach (var item in cardHolders)
+            foreach (var cardHolder in cardHolders)
             {
-                // The header texts are keys, so two that translate identically would make Add
-                // throw.
-                mapData.Add(new Dictionary<string, object>
+                
+                // An empty list still yields a file, with no data rows.
+                result.Add(new Dictionary<string, object>
                 {
-                    { L("LastName"), item.LastName },
-                    { L("FirstName"), item.FirstName },
-                    { L("EmployeeId"), item.EmployeeId },
+                    [L("LastName")] = cardHolder.LastName,
+                    [L("FirstName")] = cardHolder.FirstName,
+                    [L("EmployeeId")] = cardHolder.EmployeeId,
                 });
             }
-            return await CreateExcelPackageAsync(fileName, mapData);
+
+            var dt = await CreateExcelPackageAsync(fileName, result);
+
+            return dt;
         }
     }
 }

@@ -1,67 +1,69 @@
 using System.Collections.Generic;
-using quadavan.Entities.Dtos;
-using Abp.Timing.Timezone;
-using Abp.Runtime.Session;
-
 using System.Threading.Tasks;
+using Abp.Runtime.Session;
+using Abp.Timing.Timezone;
 using quadavan.DataExporting.Excel.MiniExcel;
 using quadavan.Dto;
-using quadavan.Storage;
+using quadavan.Entities.Dtos;
 using quadavan.ServiceCore.Api;
 using quadavan.ServiceCore.Shared;
-using Newtonsoft.Json;
-
+using quadavan.Storage;
 
 namespace quadavan.Entities.Exporting
 {
-	/// <summary>
-	/// Exports only last name, first name and employee id, one row per cardholder.
-	/// </summary>
-	public class CardHoldersExcelExporter : MiniExcelExcelExporterBase, ICardHoldersExcelExporter
-	{
-		private readonly ITimeZoneConverter _timeZoneConverter;
-		private readonly IAbpSession _abpSession;
+    /// <summary>
+    /// Exports cardholders as last name, first name and employee id, one row each.
+    /// </summary>
+    public class CardHoldersExcelExporter : MiniExcelExcelExporterBase, ICardHoldersExcelExporter
+    {
+        private readonly ITimeZoneConverter _timeZoneConverter;
+        private readonly IAbpSession _abpSession;
         private readonly IWmsRegionsAppService _regionsAppService;
 
-        public CardHoldersExcelExporter(
-			ITimeZoneConverter timeZoneConverter, IAbpSession abpSession, IWmsRegionsAppService regionsAppService, ITempFileCacheManager tempFileCacheManager) :
-			base(tempFileCacheManager)
-		{
-			_timeZoneConverter = timeZoneConverter;
-			_abpSession = abpSession;
-            _regionsAppService = regionsAppService;
 
+        public CardHoldersExcelExporter(
+            ITimeZoneConverter timeZoneConverter,
+            IAbpSession abpSession,
+            IWmsRegionsAppService regionsAppService,
+            ITempFileCacheManager tempFileCacheManager) : base(tempFileCacheManager)
+        {
+            _timeZoneConverter = timeZoneConverter;
+            _abpSession = abpSession;
+            _regionsAppService = regionsAppService;
         }
 
+        /// <summary>
+        /// Requires a logged-in user, because UserId!.Value throws when the session has none.
+        /// </summary>
         public async Task<FileDto> ExportToFile(List<CardHolderForViewDto> cardHolders)
         {
-            var reportName = L(ReportType.CardHolders.ToString());
-            var fileName = "CardHolders.xlsx";
-            // Needs a logged-in operator, because UserId.Value throws when the session has no
-            // user.
-            var regionsForOperator = await _regionsAppService.GetRegionIdsByOperatorAsync(_abpSession.UserId.Value);
-            var region = await _regionsAppService.GetInternalGeneratedRegionAsync(regionsForOperator);
+            var ReportName = L($"{ReportType.CardholderReport}");
 
-            // Logged before the file is built, so the event stands even if building fails.
-            await EventServiceClient.RaiseOperatorEventAsync(EventCode.UserReportDownloaded, _abpSession.UserId.Value, reportName + " " + fileName, region);
+            string fileName = "CardHolders.xlsx";
 
-            var result = new List<Dictionary<string, object>>();
+            var regionIds = await _regionsAppService.GetRegionIdsByOperatorAsync(_abpSession.UserId!.Value);
+            var regionId = await _regionsAppService.GetInternalGeneratedRegionAsync(regionIds);
+            // The event carries the region derived from the operator's regions, and it is sent
+            // even if cardHolders is empty.
+            await EventServiceClient.RaiseOperatorEventAsync(
+                EventCode.ReportsViewed,
+                _abpSession.UserId!.Value,
+                ReportName + " " + fileName,
+                regionId);
 
-            foreach (var cardHolder in cardHolders)
+            var mapData = new List<Dictionary<string, object>>();
+            foreach (var item in cardHolders)
             {
-                
-                // An empty list still yields a file, with no data rows.
-                result.Add(new Dictionary<string, object>
+                // The header texts are keys, so two that translate identically would make Add
+                // throw.
+                mapData.Add(new Dictionary<string, object>
                 {
-                    [L("LastName")] = cardHolder.LastName,
-                    [L("FirstName")] = cardHolder.FirstName,
-                    [L("EmployeeId")] = cardHolder.EmployeeId,
+                    { L("LastName"), item.LastName },
+                    { L("FirstName"), item.FirstName },
+                    { L("EmployeeId"), item.EmployeeId },
                 });
             }
-
-            var dt = await CreateExcelPackageAsync(fileName, result);
-
-            return dt;
+            return await CreateExcelPackageAsync(fileName, mapData);
         }
     }
 }
