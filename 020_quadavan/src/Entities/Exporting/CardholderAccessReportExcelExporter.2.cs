@@ -1,75 +1,75 @@
-using Abp.Runtime.Session;
-using Abp.Timing.Timezone;
 using System.Collections.Generic;
+using quadavan.Services;
+
 using System.Threading.Tasks;
+using Abp.Timing.Timezone;
+using Abp.Runtime.Session;
+
+
+
 using quadavan.DataExporting.Excel.MiniExcel;
 using quadavan.Dto;
-using quadavan.Entities.Dtos;
-using quadavan.Services;
+using quadavan.Storage;
 using quadavan.ServiceCore.Api;
 using quadavan.ServiceCore.Shared;
-using quadavan.Storage;
+using Newtonsoft.Json;
 
 namespace quadavan.Entities.Exporting
 {
-    /// <summary>
-    /// Flattens cardholder access into one row per entry in each record's CardholderDetails.
-    /// </summary>
-    public class CardholderAccessReportExcelExporter : MiniExcelExcelExporterBase, ICardholderAccessReportExcelExporter
-    {
-        private readonly ITimeZoneConverter _timeZoneConverter;
-        private readonly IAbpSession _abpSession;
+	/// <summary>
+	/// Flattens each cardholder into one row per entry in CardholderDetails. The cardholder and UAG
+	/// names repeat on each of those rows.
+	/// </summary>
+	public class CardholderAccessReportExcelExporter : MiniExcelExcelExporterBase, ICardholderAccessReportExcelExporter
+	{
+		private readonly ITimeZoneConverter _timeZoneConverter;
+		private readonly IAbpSession _abpSession;
         private readonly IWmsRegionsAppService _regionsAppService;
 
         public CardholderAccessReportExcelExporter(
-            ITimeZoneConverter timeZoneConverter,
-            IAbpSession abpSession,
-            IWmsRegionsAppService regionsAppService,
-            ITempFileCacheManager tempFileCacheManager) : base(tempFileCacheManager)
-        {
-            _timeZoneConverter = timeZoneConverter;
-            _abpSession = abpSession;
+			ITimeZoneConverter timeZoneConverter, IAbpSession abpSession, IWmsRegionsAppService regionsAppService, ITempFileCacheManager tempFileCacheManager) :
+			base(tempFileCacheManager)
+		{
+			_timeZoneConverter = timeZoneConverter;
+			_abpSession = abpSession;
             _regionsAppService = regionsAppService;
+
         }
 
-        /// <summary>
-        /// Requires a logged-in user, because UserId!.Value throws otherwise.
-        /// </summary>
         public async Task<FileDto> ExportToFile(List<CardholderAccess> records)
         {
-            var ReportName = L($"{ReportType.CardholderAccess}");
+            var reportName = L(ReportType.CardholderAccess.ToString());
+            var fileName = "CardholderAccessReport.xlsx";
+            // Needs a logged-in operator, because UserId.Value throws when the session has no
+            // user.
+            var regionsForOperator = await _regionsAppService.GetRegionIdsByOperatorAsync(_abpSession.UserId.Value);
+            var region = await _regionsAppService.GetInternalGeneratedRegionAsync(regionsForOperator);
 
-            string fileName = "CardholderAccessReport.xlsx";
+            // Logged before the file is built, so the event stands even if building fails.
+            await EventServiceClient.RaiseOperatorEventAsync(EventCode.UserReportDownloaded, _abpSession.UserId.Value, reportName + " " + fileName, region);
 
-            var regionIds = await _regionsAppService.GetRegionIdsByOperatorAsync(_abpSession.UserId!.Value);
-            var regionId = await _regionsAppService.GetInternalGeneratedRegionAsync(regionIds);
-            // This is logged before the rows exist, so it is sent for an empty export too.
-            await EventServiceClient.RaiseOperatorEventAsync(
-                EventCode.ReportsViewed,
-                _abpSession.UserId!.Value,
-                ReportName + " " + fileName,
-                regionId);
+            var result = new List<Dictionary<string, object>>();
 
-            var mapData = new List<Dictionary<string, object>>();
-            foreach (var item in records)
+            foreach (var record in records)
             {
-                // Rows come only from the details, so a cardholder with no details is absent from
-                // the sheet. One with three details gives three rows, each repeating its name and
-                // UAG. A null CardholderDetails throws.
-                foreach (var details in item.CardholderDetails)
+                // A cardholder with an empty CardholderDetails list gets no row, and a null list
+                // throws. Two cardholders with 2 and 0 details give 2 rows.
+                foreach (var cardholdersDetail in record.CardholderDetails)
                 {
-                    mapData.Add(new Dictionary<string, object>
+                    result.Add(new Dictionary<string, object>
                     {
-                        { L("CardHolder"), item.CardholderName },
-                        { L("UAG_Name"), item.UagName },
-                        { L("ControllerName"), details.ControllerName },
-                        { L("MELLALIO_Name"), details.MellalioName },
-                        { L("UserNumber"), details.UserNumbers }
+                        [L("CardHolder")] = record.CardholderName,
+                        [L("UAG_Name")] = record.UagName,
+                        [L("ControllerName")] = cardholdersDetail.ControllerName,
+                        [L("MELLALIO_Name")] = cardholdersDetail.MellalioName,
+                        [L("UserNumber")] = cardholdersDetail.UserNumbers,
                     });
                 }
             }
 
-            return await CreateExcelPackageAsync(fileName, mapData);
+            var dt = await CreateExcelPackageAsync(fileName, result);
+
+            return dt;
         }
     }
 }
