@@ -1,79 +1,79 @@
-using Abp.Runtime.Session;
-using Abp.Timing.Timezone;
+using System;
 using System.Collections.Generic;
-using System.Threading.Tasks;
-using quadavan.DataExporting.Excel.MiniExcel;
-using quadavan.Dto;
-using quadavan.Entities.Dtos;
 using quadavan.Services;
+
+using System.Threading.Tasks;
+using Abp.Timing.Timezone;
+using Abp.Runtime.Session;
+
+
+
+using Newtonsoft.Json;
+using quadavan.DataExporting.Excel.MiniExcel;
+using quadavan.Entities.Dtos;
+using quadavan.Dto;
+using quadavan.Storage;
 using quadavan.ServiceCore.Api;
 using quadavan.ServiceCore.Shared;
-using quadavan.Storage;
 
 namespace quadavan.Entities.Exporting
 {
     /// <summary>
-    /// Flattens three levels, controller then device then cardholder, into rows.
+    /// Writes one row per controller, device and cardholder combination.
     /// </summary>
     public class CardholderDeviceAccessReportExcelExporter : MiniExcelExcelExporterBase, ICardholderDeviceAccessReportExcelExporter
-    {
-        private readonly ITimeZoneConverter _timeZoneConverter;
-        private readonly IAbpSession _abpSession;
+	{
+		private readonly ITimeZoneConverter _timeZoneConverter;
+		private readonly IAbpSession _abpSession;
         private readonly IWmsRegionsAppService _regionsAppService;
 
-
         public CardholderDeviceAccessReportExcelExporter(
-            ITimeZoneConverter timeZoneConverter,
-            IAbpSession abpSession,
-            IWmsRegionsAppService regionsAppService,
-            ITempFileCacheManager tempFileCacheManager) : base(tempFileCacheManager)
-        {
-            _timeZoneConverter = timeZoneConverter;
-            _abpSession = abpSession;
+			ITimeZoneConverter timeZoneConverter, IAbpSession abpSession, IWmsRegionsAppService regionsAppService, ITempFileCacheManager tempFileCacheManager) :
+			base(tempFileCacheManager)
+		{
+			_timeZoneConverter = timeZoneConverter;
+			_abpSession = abpSession;
             _regionsAppService = regionsAppService;
+
         }
 
-        /// <summary>
-        /// A session with no user throws at UserId!.Value.
-        /// </summary>
         public async Task<FileDto> ExportToFile(List<CardholderDeviceAccess> records)
         {
-            var ReportName = L(nameof(ReportType.CardholderDeviceAccessReport));
+            var reportName = L(ReportType.CardholderDeviceAccess.ToString());
+            var fileName = "CardholderDeviceAccessReport.xlsx";
+            // Needs a logged-in operator, because UserId.Value throws when the session has no
+            // user.
+            var regionsForOperator = await _regionsAppService.GetRegionIdsByOperatorAsync(_abpSession.UserId.Value);
+            var region = await _regionsAppService.GetInternalGeneratedRegionAsync(regionsForOperator);
 
-            string fileName = "CardholderDeviceAccessReport.xlsx";
+            // Logged before the file is built, so the event stands even if building fails.
+            await EventServiceClient.RaiseOperatorEventAsync(EventCode.UserReportDownloaded, _abpSession.UserId.Value, reportName + " " + fileName, region);
 
-            var regionIds = await _regionsAppService.GetRegionIdsByOperatorAsync(_abpSession.UserId!.Value);
-            var regionId = await _regionsAppService.GetInternalGeneratedRegionAsync(regionIds);
-            // This is raised before mapping, so it fires even when no rows result.
-            await EventServiceClient.RaiseOperatorEventAsync(
-                EventCode.ReportsViewed,
-                _abpSession.UserId!.Value,
-                ReportName + " " + fileName,
-                regionId);
+            var result = new List<Dictionary<string, object>>();
 
-            var mapData = new List<Dictionary<string, object>>();
-            foreach (var item in records)
+            foreach (var record in records)
             {
-                // Writes one row per cardholder per device. For example, a controller with two
-                // devices holding 3 and 0 cardholders yields 3 rows, each repeating the controller
-                // and device names. Empty inner lists add nothing, and null ones throw.
-                foreach (var details in item.DeviceCardholders)
+                // Row count is the sum of cardholders over all devices. Devices holding 3 and 0
+                // cardholders give 3 rows, and the empty device does not appear. A null list
+                // throws.
+                foreach (var deviceCardholders in record.DeviceCardholders)
                 {
-                    foreach (var card in details.Cardholders)
+                    foreach (var cardholder in deviceCardholders.Cardholders)
                     {
-                        mapData.Add(new Dictionary<string, object>
+                        result.Add(new Dictionary<string, object>
                         {
-                            { L("Controller"), item.ControllerName },
-                            { L("Device"), details.DeviceName },
-                            { L("CardHolder"), card.CardholderName },
-                            { L("MELLALIO_Name"), card.MellalioName },
-                            { L("Timezone"), card.TimezoneName },
+                            [L("Controller")] = record.ControllerName,
+                            [L("Device")] = deviceCardholders.DeviceName,
+                            [L("CardHolder")] = cardholder.CardholderName,
+                            [L("MELLALIO_Name")] = cardholder.MellalioName,
+                            [L("Timezone")] = cardholder.TimezoneName,
                         });
                     }
                 }
             }
+            var dt = await CreateExcelPackageAsync(fileName, result);
 
-            return await CreateExcelPackageAsync(fileName, mapData);
+            return dt;
         }
     }
 }
