@@ -1,72 +1,74 @@
-using Abp.Runtime.Session;
+using System;
 using System.Collections.Generic;
-using System.Threading.Tasks;
-using quadavan.DataExporting.Excel.MiniExcel;
-using quadavan.Dto;
-using quadavan.Entities.Dtos;
 using quadavan.Services;
+
+using System.Threading.Tasks;
+using Abp.Timing.Timezone;
+using Abp.Runtime.Session;
+
+
+
+using Newtonsoft.Json;
+using quadavan.DataExporting.Excel.MiniExcel;
+using quadavan.Entities.Dtos;
+using quadavan.Dto;
+using quadavan.Storage;
 using quadavan.ServiceCore.Api;
 using quadavan.ServiceCore.Shared;
-using quadavan.Storage;
 
 namespace quadavan.Entities.Exporting
 {
     /// <summary>
-    /// Lists cardholders per MELLALIO per controller, one row per cardholder.
+    /// Writes one row per controller, MELLALIO and cardholder combination.
     /// </summary>
     public class CardholderInMellalioReportExcelExporter : MiniExcelExcelExporterBase, ICardholderInMellalioReportExcelExporter
-    {
-        private readonly IAbpSession _abpSession;
+	{
+		private readonly IAbpSession _abpSession;
         private readonly IWmsRegionsAppService _regionsAppService;
 
-
         public CardholderInMellalioReportExcelExporter(
-            IAbpSession abpSession,
-            IWmsRegionsAppService regionsAppService,
-            ITempFileCacheManager tempFileCacheManager) : base(tempFileCacheManager)
-        {
-            _abpSession = abpSession;
+			IAbpSession abpSession, IWmsRegionsAppService regionsAppService, ITempFileCacheManager tempFileCacheManager) :
+			base(tempFileCacheManager)
+		{
+			_abpSession = abpSession;
             _regionsAppService = regionsAppService;
+
         }
 
-        /// <summary>
-        /// Needs a session user, because UserId!.Value throws if there is none.
-        /// </summary>
         public async Task<FileDto> ExportToFile(List<CardholdersInMellalio> records)
         {
-            var ReportName = L($"{ReportType.ViewAllCardholdersGrantedAccessToMELLALIO}");
+            var reportName = L(ReportType.CardholderInMellalio.ToString());
+            var fileName = "CardholderInMellalioReport.xlsx";
+            // Needs a logged-in operator, because UserId.Value throws when the session has no
+            // user.
+            var regionsForOperator = await _regionsAppService.GetRegionIdsByOperatorAsync(_abpSession.UserId.Value);
+            var region = await _regionsAppService.GetInternalGeneratedRegionAsync(regionsForOperator);
 
-            string fileName = "CardholderInMellalioReport.xlsx";
+            // Logged before the file is built, so the event stands even if building fails.
+            await EventServiceClient.RaiseOperatorEventAsync(EventCode.UserReportDownloaded, _abpSession.UserId.Value, reportName + " " + fileName, region);
 
-            var regionIds = await _regionsAppService.GetRegionIdsByOperatorAsync(_abpSession.UserId!.Value);
-            var regionId = await _regionsAppService.GetInternalGeneratedRegionAsync(regionIds);
-            // This is sent before the rows are built, so it fires for empty input too.
-            await EventServiceClient.RaiseOperatorEventAsync(
-                EventCode.ReportsViewed,
-                _abpSession.UserId!.Value,
-                ReportName + " " + fileName,
-                regionId);
+            var result = new List<Dictionary<string, object>>();
 
-            var mapData = new List<Dictionary<string, object>>();
-            foreach (var item in records)
+            foreach (var record in records)
             {
-                foreach (var details in item.MellalioCardholders)
+                // A MELLALIO with no cardholders produces no row and so is absent from the file. Two
+                // CAGs holding 4 and 0 cardholders give 4 rows.
+                foreach (var mellalioCardholder in record.MellalioCardholders)
                 {
-                    // Controller and MELLALIO names repeat on every cardholder row. A MELLALIO with no
-                    // cardholders produces no row, so it does not appear at all.
-                    foreach (var card in details.Cardholders)
+                    foreach (var cardholder in mellalioCardholder.Cardholders)
                     {
-                        mapData.Add(new Dictionary<string, object>
+                        result.Add(new Dictionary<string, object>
                         {
-                            { L("Controller"), item.ControllerName },
-                            { L("Mellalio"), details.MellalioName },
-                            { L("CardHolder"), card.CardholderName },
+                            [L("Controller")] = record.ControllerName,
+                            [L("Mellalio")] = mellalioCardholder.MellalioName,
+                            [L("CardHolder")] = cardholder.CardholderName,
                         });
                     }
                 }
             }
+            var dt = await CreateExcelPackageAsync(fileName, result);
 
-            return await CreateExcelPackageAsync(fileName, mapData);
+            return dt;
         }
     }
 }

@@ -1,74 +1,72 @@
-using System;
-using System.Collections.Generic;
-using quadavan.Services;
-
-using System.Threading.Tasks;
-using Abp.Timing.Timezone;
 using Abp.Runtime.Session;
-
-
-
-using Newtonsoft.Json;
+using System.Collections.Generic;
+using System.Threading.Tasks;
 using quadavan.DataExporting.Excel.MiniExcel;
-using quadavan.Entities.Dtos;
 using quadavan.Dto;
-using quadavan.Storage;
+using quadavan.Entities.Dtos;
+using quadavan.Services;
 using quadavan.ServiceCore.Api;
 using quadavan.ServiceCore.Shared;
+using quadavan.Storage;
 
 namespace quadavan.Entities.Exporting
 {
     /// <summary>
-    /// Writes one row per controller, MELLALIO and cardholder combination.
+    /// Lists cardholders per MELLALIO per controller, one row per cardholder.
     /// </summary>
     public class CardholderInMellalioReportExcelExporter : MiniExcelExcelExporterBase, ICardholderInMellalioReportExcelExporter
-	{
-		private readonly IAbpSession _abpSession;
+    {
+        private readonly IAbpSession _abpSession;
         private readonly IWmsRegionsAppService _regionsAppService;
 
-        public CardholderInMellalioReportExcelExporter(
-			IAbpSession abpSession, IWmsRegionsAppService regionsAppService, ITempFileCacheManager tempFileCacheManager) :
-			base(tempFileCacheManager)
-		{
-			_abpSession = abpSession;
-            _regionsAppService = regionsAppService;
 
+        public CardholderInMellalioReportExcelExporter(
+            IAbpSession abpSession,
+            IWmsRegionsAppService regionsAppService,
+            ITempFileCacheManager tempFileCacheManager) : base(tempFileCacheManager)
+        {
+            _abpSession = abpSession;
+            _regionsAppService = regionsAppService;
         }
 
+        /// <summary>
+        /// Needs a session user, because UserId!.Value throws if there is none.
+        /// </summary>
         public async Task<FileDto> ExportToFile(List<CardholdersInMellalio> records)
         {
-            var reportName = L(ReportType.CardholderInMellalio.ToString());
-            var fileName = "CardholderInMellalioReport.xlsx";
-            // Needs a logged-in operator, because UserId.Value throws when the session has no
-            // user.
-            var regionsForOperator = await _regionsAppService.GetRegionIdsByOperatorAsync(_abpSession.UserId.Value);
-            var region = await _regionsAppService.GetInternalGeneratedRegionAsync(regionsForOperator);
+            var ReportName = L($"{ReportType.ViewAllCardholdersGrantedAccessToMELLALIO}");
 
-            // Logged before the file is built, so the event stands even if building fails.
-            await EventServiceClient.RaiseOperatorEventAsync(EventCode.UserReportDownloaded, _abpSession.UserId.Value, reportName + " " + fileName, region);
+            string fileName = "CardholderInMellalioReport.xlsx";
 
-            var result = new List<Dictionary<string, object>>();
+            var regionIds = await _regionsAppService.GetRegionIdsByOperatorAsync(_abpSession.UserId!.Value);
+            var regionId = await _regionsAppService.GetInternalGeneratedRegionAsync(regionIds);
+            // This is sent before the rows are built, so it fires for empty input too.
+            await EventServiceClient.RaiseOperatorEventAsync(
+                EventCode.ReportsViewed,
+                _abpSession.UserId!.Value,
+                ReportName + " " + fileName,
+                regionId);
 
-            foreach (var record in records)
+            var mapData = new List<Dictionary<string, object>>();
+            foreach (var item in records)
             {
-                // A MELLALIO with no cardholders produces no row and so is absent from the file. Two
-                // CAGs holding 4 and 0 cardholders give 4 rows.
-                foreach (var mellalioCardholder in record.MellalioCardholders)
+                foreach (var details in item.MellalioCardholders)
                 {
-                    foreach (var cardholder in mellalioCardholder.Cardholders)
+                    // Controller and MELLALIO names repeat on every cardholder row. A MELLALIO with no
+                    // cardholders produces no row, so it does not appear at all.
+                    foreach (var card in details.Cardholders)
                     {
-                        result.Add(new Dictionary<string, object>
+                        mapData.Add(new Dictionary<string, object>
                         {
-                            [L("Controller")] = record.ControllerName,
-                            [L("Mellalio")] = mellalioCardholder.MellalioName,
-                            [L("CardHolder")] = cardholder.CardholderName,
+                            { L("Controller"), item.ControllerName },
+                            { L("Mellalio"), details.MellalioName },
+                            { L("CardHolder"), card.CardholderName },
                         });
                     }
                 }
             }
-            var dt = await CreateExcelPackageAsync(fileName, result);
 
-            return dt;
+            return await CreateExcelPackageAsync(fileName, mapData);
         }
     }
 }
