@@ -1,72 +1,71 @@
-using Abp.Runtime.Session;
-using Abp.Timing.Timezone;
 using System.Collections.Generic;
+using quadavan.Services;
+
 using System.Threading.Tasks;
+using Abp.Timing.Timezone;
+using Abp.Runtime.Session;
+
+
+
 using quadavan.DataExporting.Excel.MiniExcel;
 using quadavan.Dto;
-using quadavan.Entities.Dtos;
-using quadavan.Services;
+using quadavan.Storage;
 using quadavan.ServiceCore.Api;
 using quadavan.ServiceCore.Shared;
-using quadavan.Storage;
+using Newtonsoft.Json;
 
 namespace quadavan.Entities.Exporting
 {
     /// <summary>
-    /// Lists cardholders per UAG as one two-column row per cardholder name.
+    /// Writes one row per UAG and cardholder pair, repeating the UAG name on each row.
     /// </summary>
     public class CardholderInUagReportExcelExporter : MiniExcelExcelExporterBase, ICardholderInUagReportExcelExporter
-    {
-        private readonly ITimeZoneConverter _timeZoneConverter;
-        private readonly IAbpSession _abpSession;
+	{
+		private readonly ITimeZoneConverter _timeZoneConverter;
+		private readonly IAbpSession _abpSession;
         private readonly IWmsRegionsAppService _regionsAppService;
 
-
         public CardholderInUagReportExcelExporter(
-            ITimeZoneConverter timeZoneConverter,
-            IAbpSession abpSession,
-            IWmsRegionsAppService regionsAppService,
-            ITempFileCacheManager tempFileCacheManager) : base(tempFileCacheManager)
-        {
-            _timeZoneConverter = timeZoneConverter;
-            _abpSession = abpSession;
+			ITimeZoneConverter timeZoneConverter, IAbpSession abpSession, IWmsRegionsAppService regionsAppService, ITempFileCacheManager tempFileCacheManager) :
+			base(tempFileCacheManager)
+		{
+			_timeZoneConverter = timeZoneConverter;
+			_abpSession = abpSession;
             _regionsAppService = regionsAppService;
+
         }
 
-        /// <summary>
-        /// Throws when the session has no user, via UserId!.Value.
-        /// </summary>
         public async Task<FileDto> ExportToFile(List<CardholdersInUag> records)
         {
-            var ReportName = L($"{ReportType.CardholdersInUag}");
+            var reportName = L(ReportType.CardholdersInUag.ToString());
+            var fileName = "CardholdersInUagReport.xlsx";
+            // Needs a logged-in operator, because UserId.Value throws when the session has no
+            // user.
+            var regionsForOperator = await _regionsAppService.GetRegionIdsByOperatorAsync(_abpSession.UserId.Value);
+            var region = await _regionsAppService.GetInternalGeneratedRegionAsync(regionsForOperator);
 
-            string fileName = "CardholdersInUagReport.xlsx";
+            // Logged before the file is built, so the event stands even if building fails.
+            await EventServiceClient.RaiseOperatorEventAsync(EventCode.UserReportDownloaded, _abpSession.UserId.Value, reportName + " " + fileName, region);
 
-            var regionIds = await _regionsAppService.GetRegionIdsByOperatorAsync(_abpSession.UserId!.Value);
-            var regionId = await _regionsAppService.GetInternalGeneratedRegionAsync(regionIds);
-            // This is raised ahead of mapping, so an empty list still logs the view.
-            await EventServiceClient.RaiseOperatorEventAsync(
-                EventCode.ReportsViewed,
-                _abpSession.UserId!.Value,
-                ReportName + " " + fileName,
-                regionId);
+            var result = new List<Dictionary<string, object>>();
 
-            var mapData = new List<Dictionary<string, object>>();
-            foreach (var item in records)
+            foreach (var record in records)
             {
-                // A UAG with an empty CardholderNames list adds no row, so it is missing from the
-                // sheet. A UAG with four names gives four rows sharing its name.
-                foreach (var details in item.CardholderNames)
+                // A UAG with an empty CardholderNames list is left out entirely. A null list
+                // throws.
+                foreach (var cardholderName in record.CardholderNames)
                 {
-                    mapData.Add(new Dictionary<string, object>
+                    result.Add(new Dictionary<string, object>
                     {
-                        { L("UAG_Name"), item.UagName },
-                        { L("CardHolders"), details.CardholderName },
+                        [L("UAG_Name")] = record.UagName,
+                        [L("CardHolders")] = cardholderName.CardholderName,
                     });
                 }
             }
 
-            return await CreateExcelPackageAsync(fileName, mapData);
+            var dt = await CreateExcelPackageAsync(fileName, result);
+
+            return dt;
         }
     }
 }

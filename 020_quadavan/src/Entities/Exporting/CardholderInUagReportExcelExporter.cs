@@ -1,71 +1,72 @@
-using System.Collections.Generic;
-using quadavan.Services;
-
-using System.Threading.Tasks;
-using Abp.Timing.Timezone;
 using Abp.Runtime.Session;
-
-
-
+using Abp.Timing.Timezone;
+using System.Collections.Generic;
+using System.Threading.Tasks;
 using quadavan.DataExporting.Excel.MiniExcel;
 using quadavan.Dto;
-using quadavan.Storage;
+using quadavan.Entities.Dtos;
+using quadavan.Services;
 using quadavan.ServiceCore.Api;
 using quadavan.ServiceCore.Shared;
-using Newtonsoft.Json;
+using quadavan.Storage;
 
 namespace quadavan.Entities.Exporting
 {
     /// <summary>
-    /// Writes one row per UAG and cardholder pair, repeating the UAG name on each row.
+    /// Lists cardholders per UAG as one two-column row per cardholder name.
     /// </summary>
     public class CardholderInUagReportExcelExporter : MiniExcelExcelExporterBase, ICardholderInUagReportExcelExporter
-	{
-		private readonly ITimeZoneConverter _timeZoneConverter;
-		private readonly IAbpSession _abpSession;
+    {
+        private readonly ITimeZoneConverter _timeZoneConverter;
+        private readonly IAbpSession _abpSession;
         private readonly IWmsRegionsAppService _regionsAppService;
 
-        public CardholderInUagReportExcelExporter(
-			ITimeZoneConverter timeZoneConverter, IAbpSession abpSession, IWmsRegionsAppService regionsAppService, ITempFileCacheManager tempFileCacheManager) :
-			base(tempFileCacheManager)
-		{
-			_timeZoneConverter = timeZoneConverter;
-			_abpSession = abpSession;
-            _regionsAppService = regionsAppService;
 
+        public CardholderInUagReportExcelExporter(
+            ITimeZoneConverter timeZoneConverter,
+            IAbpSession abpSession,
+            IWmsRegionsAppService regionsAppService,
+            ITempFileCacheManager tempFileCacheManager) : base(tempFileCacheManager)
+        {
+            _timeZoneConverter = timeZoneConverter;
+            _abpSession = abpSession;
+            _regionsAppService = regionsAppService;
         }
 
+        /// <summary>
+        /// Throws when the session has no user, via UserId!.Value.
+        /// </summary>
         public async Task<FileDto> ExportToFile(List<CardholdersInUag> records)
         {
-            var reportName = L(ReportType.CardholdersInUag.ToString());
-            var fileName = "CardholdersInUagReport.xlsx";
-            // Needs a logged-in operator, because UserId.Value throws when the session has no
-            // user.
-            var regionsForOperator = await _regionsAppService.GetRegionIdsByOperatorAsync(_abpSession.UserId.Value);
-            var region = await _regionsAppService.GetInternalGeneratedRegionAsync(regionsForOperator);
+            var ReportName = L($"{ReportType.CardholdersInUag}");
 
-            // Logged before the file is built, so the event stands even if building fails.
-            await EventServiceClient.RaiseOperatorEventAsync(EventCode.UserReportDownloaded, _abpSession.UserId.Value, reportName + " " + fileName, region);
+            string fileName = "CardholdersInUagReport.xlsx";
 
-            var result = new List<Dictionary<string, object>>();
+            var regionIds = await _regionsAppService.GetRegionIdsByOperatorAsync(_abpSession.UserId!.Value);
+            var regionId = await _regionsAppService.GetInternalGeneratedRegionAsync(regionIds);
+            // This is raised ahead of mapping, so an empty list still logs the view.
+            await EventServiceClient.RaiseOperatorEventAsync(
+                EventCode.ReportsViewed,
+                _abpSession.UserId!.Value,
+                ReportName + " " + fileName,
+                regionId);
 
-            foreach (var record in records)
+            var mapData = new List<Dictionary<string, object>>();
+            foreach (var item in records)
             {
-                // A UAG with an empty CardholderNames list is left out entirely. A null list
-                // throws.
-                foreach (var cardholderName in record.CardholderNames)
+                // A UAG with an empty CardholderNames list adds no row, so it is missing from the
+                // sheet. A UAG with four names gives four rows sharing its name.
+                foreach (var details in item.CardholderNames)
                 {
-                    result.Add(new Dictionary<string, object>
+                    mapData.Add(new Dictionary<string, object>
                     {
-                        [L("UAG_Name")] = record.UagName,
-                        [L("CardHolders")] = cardholderName.CardholderName,
+                        { L("UAG_Name"), item.UagName },
+                        { L("CardHolders"), details.CardholderName },
                     });
                 }
             }
 
-            var dt = await CreateExcelPackageAsync(fileName, result);
-
-            return dt;
+            return await CreateExcelPackageAsync(fileName, mapData);
         }
     }
 }
