@@ -1,71 +1,71 @@
 using System.Collections.Generic;
-using quadavan.Entities.Dtos;
-using Abp.Timing.Timezone;
-using Abp.Runtime.Session;
-
 using System.Threading.Tasks;
+using Abp.Runtime.Session;
+using Abp.Timing.Timezone;
 using quadavan.DataExporting.Excel.MiniExcel;
 using quadavan.Dto;
-using quadavan.Storage;
+using quadavan.Entities.Dtos;
 using quadavan.ServiceCore.Api;
 using quadavan.ServiceCore.Shared;
-using Newtonsoft.Json;
-
+using quadavan.Storage;
 
 namespace quadavan.Entities.Exporting
 {
-	/// <summary>
-	/// Writes one row per device from its nested Device object.
-	/// </summary>
-	public class DevicesExcelExporter : MiniExcelExcelExporterBase, IDevicesExcelExporter
-	{
-		private readonly ITimeZoneConverter _timeZoneConverter;
-		private readonly IAbpSession _abpSession;
+    /// <summary>
+    /// Exports devices one row per entry, reading every column from the entry's Device property.
+    /// </summary>
+    public class DevicesExcelExporter : MiniExcelExcelExporterBase, IDevicesExcelExporter
+    {
+        private readonly ITimeZoneConverter _timeZoneConverter;
+        private readonly IAbpSession _abpSession;
         private readonly IWmsRegionsAppService _regionsAppService;
 
-        public DevicesExcelExporter(
-			ITimeZoneConverter timeZoneConverter, IAbpSession abpSession, IWmsRegionsAppService regionsAppService, ITempFileCacheManager tempFileCacheManager) :
-			base(tempFileCacheManager)
-		{
-			_timeZoneConverter = timeZoneConverter;
-			_abpSession = abpSession;
-            _regionsAppService = regionsAppService;
 
+        public DevicesExcelExporter(
+            ITimeZoneConverter timeZoneConverter,
+            IAbpSession abpSession,
+            IWmsRegionsAppService regionsAppService,
+            ITempFileCacheManager tempFileCacheManager) : base(tempFileCacheManager)
+        {
+            _timeZoneConverter = timeZoneConverter;
+            _abpSession = abpSession;
+            _regionsAppService = regionsAppService;
         }
 
+        /// <summary>
+        /// UserId!.Value throws when there is no session user, before any export work.
+        /// </summary>
         public async Task<FileDto> ExportToFile(List<GetDeviceForViewDto> devices)
         {
-            var reportName = L(ReportType.Devices.ToString());
-            var fileName = "Devices.xlsx";
-            // Needs a logged-in operator, because UserId.Value throws when the session has no
-            // user.
-            var regionsForOperator = await _regionsAppService.GetRegionIdsByOperatorAsync(_abpSession.UserId.Value);
-            var region = await _regionsAppService.GetInternalGeneratedRegionAsync(regionsForOperator);
+            var ReportName = L($"{ReportType.DeviceReport}");
 
-            // Logged before the file is built, so the event stands even if building fails.
-            await EventServiceClient.RaiseOperatorEventAsync(EventCode.UserReportDownloaded, _abpSession.UserId.Value, reportName + " " + fileName, region);
+            string fileName = "Devices.xlsx";
 
-            var result = new List<Dictionary<string, object>>();
+            var regionIds = await _regionsAppService.GetRegionIdsByOperatorAsync(_abpSession.UserId!.Value);
+            var regionId = await _regionsAppService.GetInternalGeneratedRegionAsync(regionIds);
+            // This is sent before rows are built, so it fires for an empty list as well.
+            await EventServiceClient.RaiseOperatorEventAsync(
+                EventCode.ReportsViewed,
+                _abpSession.UserId!.Value,
+                ReportName + " " + fileName,
+                regionId);
 
-            foreach (var device in devices)
+            var mapData = new List<Dictionary<string, object>>();
+            foreach (var item in devices)
             {
-                
-                // Values are written as stored, not translated. An item whose Device is null
-                // throws NullReferenceException and stops the export.
-                result.Add(new Dictionary<string, object>
+                // A null Device on any entry throws and fails the whole file. ParentId, Type and
+                // SiteId are written as raw values, not localised text.
+                mapData.Add(new Dictionary<string, object>
                 {
-                    [L("ParentId")] = device.Device.ParentId,
-                    [L("DeviceType")] = device.Device.Type,
-                    [L("Identity")] = device.Device.Identity,
-                    [L("Address")] = device.Device.Address,
-                    [L("Name")] = device.Device.Name,
-                    [L("SiteId")] = device.Device.SiteId,
+                    { L("ParentId"), item.Device.ParentId },
+                    { L("DeviceType"), item.Device.Type },
+                    { L("Identity"), item.Device.Identity },
+                    { L("Address"), item.Device.Address },
+                    { L("Name"), item.Device.Name },
+                    { L("SiteId"), item.Device.SiteId },
                 });
             }
-
-            var dt = await CreateExcelPackageAsync(fileName, result);
-
-            return dt;
+            return await CreateExcelPackageAsync(fileName, mapData);
         }
     }
 }
