@@ -1,73 +1,70 @@
-using Abp.Runtime.Session;
-using Abp.Timing.Timezone;
 using System.Collections.Generic;
+using quadavan.Entities.Dtos;
+using Abp.Timing.Timezone;
+using Abp.Runtime.Session;
+
 using System.Threading.Tasks;
 using quadavan.DataExporting.Excel.MiniExcel;
 using quadavan.Dto;
-using quadavan.Entities.Dtos;
-using quadavan.Services;
+using quadavan.Storage;
 using quadavan.ServiceCore.Api;
 using quadavan.ServiceCore.Shared;
-using quadavan.Storage;
+using Newtonsoft.Json;
+
 
 namespace quadavan.Entities.Exporting
 {
-    /// <summary>
-    /// Exports MELLALIO summaries, one row per record with five name columns.
-    /// </summary>
-    public class MellalioSummaryReportExcelExporter : MiniExcelExcelExporterBase, IMellalioSummaryReportExcelExporter
-    {
-        private readonly ITimeZoneConverter _timeZoneConverter;
-        private readonly IAbpSession _abpSession;
+	/// <summary>
+	/// Writes one row per summary record: controller, MELLALIO, and the alarm, door and floor group
+	/// names.
+	/// </summary>
+	public class MellalioSummaryReportExcelExporter : MiniExcelExcelExporterBase, IMellalioSummaryReportExcelExporter
+	{
+		private readonly ITimeZoneConverter _timeZoneConverter;
+		private readonly IAbpSession _abpSession;
         private readonly IWmsRegionsAppService _regionsAppService;
 
         public MellalioSummaryReportExcelExporter(
-            ITimeZoneConverter timeZoneConverter,
-            IAbpSession abpSession,
-            IWmsRegionsAppService regionsAppService,
-            ITempFileCacheManager tempFileCacheManager) : base(tempFileCacheManager)
-        {
-            _timeZoneConverter = timeZoneConverter;
-            _abpSession = abpSession;
+			ITimeZoneConverter timeZoneConverter, IAbpSession abpSession, IWmsRegionsAppService regionsAppService, ITempFileCacheManager tempFileCacheManager) :
+			base(tempFileCacheManager)
+		{
+			_timeZoneConverter = timeZoneConverter;
+			_abpSession = abpSession;
             _regionsAppService = regionsAppService;
+
         }
 
-        /// <summary>
-        /// A session without a user throws at UserId!.Value, before the region lookup or the event.
-        /// </summary>
         public async Task<FileDto> ExportToFile(List<MELLALIOSummary> records)
         {
-            var ReportName = L($"{ReportType.MELLALIOSummaryReport}");
+            var reportName = L(ReportType.MellalioSummary.ToString());
+            var fileName = "MellalioSummaryReport.xlsx";
+            // Needs a logged-in operator, because UserId.Value throws when the session has no
+            // user.
+            var regionsForOperator = await _regionsAppService.GetRegionIdsByOperatorAsync(_abpSession.UserId.Value);
+            var region = await _regionsAppService.GetInternalGeneratedRegionAsync(regionsForOperator);
 
-            string fileName = "MellalioSummaryReport.xlsx";
+            // Logged before the file is built, so the event stands even if building fails.
+            await EventServiceClient.RaiseOperatorEventAsync(EventCode.UserReportDownloaded, _abpSession.UserId.Value, reportName + " " + fileName, region);
 
-            var regionIds = await _regionsAppService.GetRegionIdsByOperatorAsync(_abpSession.UserId!.Value);
-            var regionId = await _regionsAppService.GetInternalGeneratedRegionAsync(regionIds);
-            // This is sent before mapping, so an empty records list still logs a viewed report.
-            // The region id comes from the operator's own regions.
-            await EventServiceClient.RaiseOperatorEventAsync(
-                EventCode.ReportsViewed,
-                _abpSession.UserId!.Value,
-                ReportName + " " + fileName,
-                regionId);
+            var result = new List<Dictionary<string, object>>();
 
-
-            var mapData = new List<Dictionary<string, object>>();
-            foreach (var item in records)
+            foreach (var record in records)
             {
-                // The localised column titles are the keys, and duplicates after translation would
-                // throw on Add.
-                mapData.Add(new Dictionary<string, object>
+
+                // An empty record list still produces a file, with no data rows.
+                result.Add(new Dictionary<string, object>
                 {
-                    { L("ControllerName"), item.ControllerName },
-                    { L("MELLALIO_Name"), item.MellalioName },
-                    { L("AlarmGroupName"), item.AlarmGroupName },
-                    { L("DoorGroupName"), item.DoorGroupName },
-                    { L("FloorGroupName"), item.FloorGroupName }
+                    [L("ControllerName")] = record.ControllerName,
+                    [L("MELLALIO_Name")] = record.MellalioName,
+                    [L("AlarmGroupName")] = record.AlarmGroupName,
+                    [L("DoorGroupName")] = record.DoorGroupName,
+                    [L("FloorGroupName")] = record.FloorGroupName,
                 });
             }
 
-            return await CreateExcelPackageAsync(fileName, mapData);
+            var dt = await CreateExcelPackageAsync(fileName, result);
+
+            return dt;
         }
     }
 }
