@@ -74,10 +74,10 @@ namespace quadavan.Auditing
                 }
                 if (content["Flags"] != null)
                 {
-                    var flag = HandleFlags(content["Flags"].Value<int>());
-                    if (!string.IsNullOrEmpty(flag))
+                    var flagsText = HandleFlags(content["Flags"].Value<int>());
+                    if (!string.IsNullOrEmpty(flagsText))
                     {
-                        sb.Append($", Flags:[{flag}]");
+                        sb.Append($", Flags:[{flagsText}]");
                     }
                 }
                 if (content["AreaControlList"] != null)

@@ -518,16 +518,16 @@ namespace quadavan.Auditing
             var removedArray = actFlagsArray.Where<JToken>(a => !xptFlagsArray.Any(x => GetDeviceNameKey(x) == GetDeviceNameKey(a))).ToList();
             if (removedArray != null)
             {
-                foreach (var flag in removedArray)
+                foreach (var removedItem in removedArray)
                 {
-                    var fieldNameStr = $"{parentFieldName} {GetDeviceNameKey(flag)} {fieldName}";
+                    var fieldNameStr = $"{parentFieldName} {GetDeviceNameKey(removedItem)} {fieldName}";
                     if (fieldType == FieldType.FLAGS)
                     {
-                        AddFlagsRemovedLog(flagsEnums, flag[subFieldName].Value<long>(), fieldNameStr);
+                        AddFlagsRemovedLog(flagsEnums, removedItem[subFieldName].Value<long>(), fieldNameStr);
                     }
                     else
                     {
-                        AddEnumsChangesLog(flagsEnums, flag[subFieldName].Value<long>(),null, fieldNameStr);
+                        AddEnumsChangesLog(flagsEnums, removedItem[subFieldName].Value<long>(),null, fieldNameStr);
                     }
                     AddExcludeProp(fieldNameStr);
                 }

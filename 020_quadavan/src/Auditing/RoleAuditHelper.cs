@@ -110,18 +110,18 @@ namespace quadavan.Auditing
             if (updatedItems != null && System.Linq.Enumerable.Any(updatedItems))
             {
                 list.Clear();
-                List<string> list2 = new List<string>();
+                List<string> newPermissionNames = new List<string>();
                 foreach (var item in updatedItems)
                 {
                     // Each updated pair splits into an old and a new list kept index-aligned.
                     list.Add(item.Item1);
-                    list2.Add(item.Item2);
+                    newPermissionNames.Add(item.Item2);
                 }
                 _umsAuditInfo.ChangeLogs.Add(new ChangeLog()
                 {
                     Field = _localizationSource.GetString("GrantedPermissionNames"),
                     Old = TranslatePermissions(list),
-                    New = TranslatePermissions(list2)
+                    New = TranslatePermissions(newPermissionNames)
                 });
             }
         }

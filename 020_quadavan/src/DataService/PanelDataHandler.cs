@@ -330,7 +330,7 @@ namespace quadavan.DataService
                 DeviceConfigs = p.DeviceConfigs,
             });
 
-            var array1 = new List<PanelData>();
+            var panels = new List<PanelData>();
             if (query.Any())
             {
                 var points = query.ToArray();
@@ -364,13 +364,13 @@ namespace quadavan.DataService
 
 
                             DecryptControllerSecrets(panelDataSrc, panelInfo);
-                            array1.Add(panelInfo);
+                            panels.Add(panelInfo);
                         }
                     }
                 }
             }
 
-            return JsonSerializer.Serialize(array1);
+            return JsonSerializer.Serialize(panels);
         }
 
         /// <summary>

@@ -109,9 +109,9 @@ namespace quadavan.Entities
 
             if (input.RawCardData.IsNullOrEmpty())
             {
-                query = from num in _userNumberRepository.GetAll()
-                        join cred in _credentialRepository.GetAll() on num.CredentialId equals cred.Id
-                        where num.ControllerId == input.ControllerId && num.UserNo == input.UserNumber
+                query = from userNumber in _userNumberRepository.GetAll()
+                        join cred in _credentialRepository.GetAll() on userNumber.CredentialId equals cred.Id
+                        where userNumber.ControllerId == input.ControllerId && userNumber.UserNo == input.UserNumber
                         select cred.CardHolderId;
             }
             else

@@ -805,7 +805,7 @@ public partial class WmsCardHoldersAppService :
             switch (fieldType)
             {
                 case CustomDataType.Number:
-                    if (int.TryParse(rawValue, out var num) && map.Number != num) { map.Number = num; anyChanged = true; }
+                    if (int.TryParse(rawValue, out var number) && map.Number != number) { map.Number = number; anyChanged = true; }
                     break;
                 case CustomDataType.Date:
                     // DateTime equality ignores Kind, so re-importing the same date counts as

@@ -30,8 +30,8 @@ namespace quadavan.Entities
             // otherwise the raw card data alone decides and ControllerId and UserNumber are
             // ignored. No match gives -1.
             int cardHolderId = (input.RawCardData.IsNullOrEmpty() ? await _userNumberRepository.GetAll()
-                 .Join(_credentialRepository.GetAll(), num => num.CredentialId, cred => cred.Id, (num, cred) => new { num, cred })
-                 .Where(h => h.num.ControllerId == input.ControllerId && h.num.UserNo == input.UserNumber)
+                 .Join(_credentialRepository.GetAll(), userNumber => userNumber.CredentialId, cred => cred.Id, (userNumber, cred) => new { userNumber, cred })
+                 .Where(h => h.userNumber.ControllerId == input.ControllerId && h.userNumber.UserNo == input.UserNumber)
                  .Select(h => h.cred.CardHolderId).FirstOrDefaultAsync() : await _credentialRepository.GetAll().Where(cred => cred.RawData == input.RawCardData)
                 .Select(cred => cred.CardHolderId).FirstOrDefaultAsync()) ?? -1;
             // The region permission check runs only for a found cardholder, so -1 is returned

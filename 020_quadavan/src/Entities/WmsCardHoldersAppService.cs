@@ -486,7 +486,7 @@ namespace quadavan.Entities
                     .Select(ch => ch.UAGId.Value)
                     .ToListAsync();
 
-                var listItems = await _uagRepository.GetAll().Where(obj => uagIds.Contains(obj.Id))
+                var listItems = await _uagRepository.GetAll().Where(uag => uagIds.Contains(uag.Id))
                     .Select(uag => new ListItem
                     {
                         Id = uag.Id,

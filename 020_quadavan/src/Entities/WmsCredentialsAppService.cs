@@ -257,32 +257,32 @@ namespace quadavan.Entities
               | Card Flags - has high security user               |  7   |              | 
               | Access options  Default                           |  16  |              | 
             */
-            var flag = (int)input.UserCredType & 0x07; // Maintain the previous card user types VIP/PL/HSU
+            var cardFlags = (int)input.UserCredType & 0x07; // Maintain the previous card user types VIP/PL/HSU
             if (input.Trace.HasValue)
             {
-                flag = input.Trace.Value ? flag | 0x08 : flag;
+                cardFlags = input.Trace.Value ? cardFlags | 0x08 : cardFlags;
             }
             if (input.CardOnly.HasValue)
             {
-                flag = input.CardOnly.Value ? flag | 0x10 : flag;
+                cardFlags = input.CardOnly.Value ? cardFlags | 0x10 : cardFlags;
             }
             if (input.Privileged.HasValue)
             {
-                flag = input.Privileged.Value ? flag | 0x20 : flag;
+                cardFlags = input.Privileged.Value ? cardFlags | 0x20 : cardFlags;
             }
             if (input.LongAccess.HasValue)
             {
-                flag = input.LongAccess.Value ? flag | 0x40 : flag;
+                cardFlags = input.LongAccess.Value ? cardFlags | 0x40 : cardFlags;
             }
             if (input.HSU.HasValue)
             {
-                flag = input.HSU.Value ? flag | 0x80 : flag;
+                cardFlags = input.HSU.Value ? cardFlags | 0x80 : cardFlags;
             }
             if (input.Default.HasValue)
             {
-                flag = input.Default.Value ? flag | 0x10000 : flag;
+                cardFlags = input.Default.Value ? cardFlags | 0x10000 : cardFlags;
             }
-            output.Flags = flag;
+            output.Flags = cardFlags;
             if (input.CardNo > 0)
                 output.CardNumber = CryptoPrivate.Encrypt(input.CardNo!.ToString());
         }
@@ -740,7 +740,7 @@ namespace quadavan.Entities
             var dtos = await pagedAndFilteredCardHolders.ToListAsync();
             foreach (var credential in dtos)
             {
-                credential.CardNo = ulong.TryParse(CryptoPrivate.DecryptCypherText(credential.ExtraInfo), out var num) ? num : null;
+                credential.CardNo = ulong.TryParse(CryptoPrivate.DecryptCypherText(credential.ExtraInfo), out var cardNo) ? cardNo : null;
                 credential.ExtraInfo = null;
                 ConvertCredentialDatetimeToUtc(credential);
             }
@@ -1108,13 +1108,13 @@ namespace quadavan.Entities
         public async Task<ControllerPinCodeDto> GetControllerPinCode(ControllerPinCodeInput input)
         {
             var controllerPindCode = await _userNumberRepository.GetAll()
-                                     .Join(_deviceRepository.GetAll(), num => num.ControllerId, dev => dev.Id, (num, dev) => new { num, dev })
-                                     .Where(x => x.num.CredentialId == input.Id && x.num.ControllerId == input.ControllerId)
+                                     .Join(_deviceRepository.GetAll(), userNumber => userNumber.ControllerId, dev => dev.Id, (userNumber, dev) => new { userNumber, dev })
+                                     .Where(x => x.userNumber.CredentialId == input.Id && x.userNumber.ControllerId == input.ControllerId)
                                      .Select(x => new ControllerPinCodeDto
                                      {
-                                         Id = x.num.CredentialId ?? 0,
-                                         ControllerId = x.num.ControllerId,
-                                         PinCode = x.num.PinCode,
+                                         Id = x.userNumber.CredentialId ?? 0,
+                                         ControllerId = x.userNumber.ControllerId,
+                                         PinCode = x.userNumber.PinCode,
                                          ControllerName = x.dev.Name
                                      }
                                      ).FirstOrDefaultAsync();

@@ -78,55 +78,55 @@ namespace quadavan.Entities
                     {
                         case DeviceType.InputMapping:
                             {
-                                var obj = JsonSerializer.Deserialize<NacInputMappingDto>(d.ConfigData);
-                                obj.Address = d.Address.Value;
-                                nacData.NacInputMappings.Add(obj);
+                                var inputMapping = JsonSerializer.Deserialize<NacInputMappingDto>(d.ConfigData);
+                                inputMapping.Address = d.Address.Value;
+                                nacData.NacInputMappings.Add(inputMapping);
                             }
                             break;
                         case DeviceType.OutPut:
                             {
-                                var obj = JsonSerializer.Deserialize<NacOutputMappingDto>(d.ConfigData);
-                                obj.Address = d.Address.Value;
-                                nacData.NacOutputMappings.Add(obj);
+                                var outputMapping = JsonSerializer.Deserialize<NacOutputMappingDto>(d.ConfigData);
+                                outputMapping.Address = d.Address.Value;
+                                nacData.NacOutputMappings.Add(outputMapping);
                             }
                             break;
                         case DeviceType.Region:
                             {
-                                var obj = JsonSerializer.Deserialize<NacRegionDto>(d.ConfigData);
-                                obj.Address = d.Address.Value;
-                                nacData.NacRegions.Add(obj);
+                                var region = JsonSerializer.Deserialize<NacRegionDto>(d.ConfigData);
+                                region.Address = d.Address.Value;
+                                nacData.NacRegions.Add(region);
                             }
                             break;
                         case DeviceType.AssignedRAS:
                             {
-                                var obj = JsonSerializer.Deserialize<NacAssignedRasDto>(d.ConfigData);
-                                obj.Address = d.Address.Value;
-                                obj.Name = d.Name;
-                                nacData.NacAssignedRases.Add(obj);
+                                var assignedRas = JsonSerializer.Deserialize<NacAssignedRasDto>(d.ConfigData);
+                                assignedRas.Address = d.Address.Value;
+                                assignedRas.Name = d.Name;
+                                nacData.NacAssignedRases.Add(assignedRas);
                             }
                             break;
                         case DeviceType.AssignedDGP:
                             {
-                                var obj = JsonSerializer.Deserialize<NacAssignedDgpDto>(d.ConfigData);
-                                obj.Address = d.Address.Value;
-                                obj.Name = d.Name;
-                                nacData.NacAssignedDgps.Add(obj);
+                                var assignedDgp = JsonSerializer.Deserialize<NacAssignedDgpDto>(d.ConfigData);
+                                assignedDgp.Address = d.Address.Value;
+                                assignedDgp.Name = d.Name;
+                                nacData.NacAssignedDgps.Add(assignedDgp);
                             }
                             break;
                         case DeviceType.AlarmControlLevel:
                             {
-                                var obj = JsonSerializer.Deserialize<NacAlarmControlLevelDto>(d.ConfigData);
-                                obj.Address = d.Address.Value;
-                                obj.Name = d.Name;
-                                nacData.NacAlarmControlLevels.Add(obj);
+                                var alarmControlLevel = JsonSerializer.Deserialize<NacAlarmControlLevelDto>(d.ConfigData);
+                                alarmControlLevel.Address = d.Address.Value;
+                                alarmControlLevel.Name = d.Name;
+                                nacData.NacAlarmControlLevels.Add(alarmControlLevel);
                             }
                             break;
                         case DeviceType.LiftControlLevel:
                             {
-                                var obj = JsonSerializer.Deserialize<NacLiftControlLevelDto>(d.ConfigData);
-                                obj.Address = d.Address.Value;
-                                obj.Name = d.Name;
-                                nacData.NacLiftControlLevels.Add(obj);
+                                var liftControlLevel = JsonSerializer.Deserialize<NacLiftControlLevelDto>(d.ConfigData);
+                                liftControlLevel.Address = d.Address.Value;
+                                liftControlLevel.Name = d.Name;
+                                nacData.NacLiftControlLevels.Add(liftControlLevel);
                             }
                             break;
                     }
@@ -175,10 +175,10 @@ namespace quadavan.Entities
             {
                 if (!string.IsNullOrEmpty(d.ConfigData) && d.Type == DeviceType.ReaderDevice)
                 {
-                    var obj = JsonSerializer.Deserialize<NacDoorLiftReaderDto>(d.ConfigData);
-                    obj.Address = d.Address.Value;
-                    obj.Name = d.Name;
-                    nacData.Readers.Add(obj);
+                    var reader = JsonSerializer.Deserialize<NacDoorLiftReaderDto>(d.ConfigData);
+                    reader.Address = d.Address.Value;
+                    reader.Name = d.Name;
+                    nacData.Readers.Add(reader);
                 }
             }
 
@@ -218,10 +218,10 @@ namespace quadavan.Entities
             {
                 if (!string.IsNullOrEmpty(d.ConfigData) && d.Type == DeviceType.LiftFloors)
                 {
-                    var obj = JsonSerializer.Deserialize<NacLiftFloorDto>(d.ConfigData);
-                    obj.Address = d.Address.Value;
-                    obj.Name = d.Name;
-                    nacData.LiftFloors.Add(obj);
+                    var liftFloor = JsonSerializer.Deserialize<NacLiftFloorDto>(d.ConfigData);
+                    liftFloor.Address = d.Address.Value;
+                    liftFloor.Name = d.Name;
+                    nacData.LiftFloors.Add(liftFloor);
                 }
             }
 

@@ -136,9 +136,9 @@ namespace quadavan.Entities
                 {
                     var ser = ConfigDataFactory.Instance.GetHandler(deviceType, 1);
                     var handler = ConfigDataFactory.Instance.GetHandler(deviceType, (int)UltrasyncOptionsDataVersion.Version2);
-                    var obj = ser.Parse(configObj.ConfigData);
-                    obj = handler.Upgrade(obj);
-                    return obj;
+                    var config = ser.Parse(configObj.ConfigData);
+                    config = handler.Upgrade(config);
+                    return config;
                 }
                 else
                 {

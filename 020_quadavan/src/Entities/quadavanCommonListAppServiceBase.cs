@@ -501,7 +501,7 @@ namespace quadavan.Entities
 
                 }
                 //get used user numbers from database
-                IQueryable<int> usedNos = userNumberRepository.GetAll().Where(num => num.ControllerId == user.ControllerId).OrderBy(num => num.UserNo).Select(num => num.UserNo);
+                IQueryable<int> usedNos = userNumberRepository.GetAll().Where(userNumber => userNumber.ControllerId == user.ControllerId).OrderBy(userNumber => userNumber.UserNo).Select(userNumber => userNumber.UserNo);
                 //check if used user numbers smaller max users
                 if (usedNos.Count() < maxUser)
                 {

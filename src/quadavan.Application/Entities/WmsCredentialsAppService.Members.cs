@@ -85,14 +85,14 @@ namespace quadavan.Entities
         /// </summary>
         public async Task<PagedResultDto<ControllerUsersDto>> GetControllerUsers(GetControllerLinkInput input)
         {
-            var query = from num in _userNumberRepository.GetAll()
-                        join cred in _credentialRepository.GetAll() on num.CredentialId equals cred.Id
-                        where num.ControllerId == input.DeviceId
+            var query = from userNumber in _userNumberRepository.GetAll()
+                        join cred in _credentialRepository.GetAll() on userNumber.CredentialId equals cred.Id
+                        where userNumber.ControllerId == input.DeviceId
                         select new ControllerUsersDto
                         {
                             Id = cred.Id,
                             Name = cred.Name,
-                            UserNo = num.UserNo
+                            UserNo = userNumber.UserNo
                         };
             query = query.WhereIf(!input.Filter.IsNullOrWhiteSpace(), x => x.Name.Contains(input.Filter));
 
