@@ -174,9 +174,9 @@ namespace quadavan.Services
                 try
                 {
                     using var doc = JsonDocument.Parse(configData);
-                    if (doc.RootElement.TryGetProperty(propertyName, out JsonElement array))
+                    if (doc.RootElement.TryGetProperty(propertyName, out JsonElement itemsElement))
                     {
-                        foreach (JsonElement item in array.EnumerateArray())
+                        foreach (JsonElement item in itemsElement.EnumerateArray())
                         {
                             items.Add((item.GetProperty("ItemNo").GetInt32(), item.GetProperty("Timezone").GetInt32()));
                         }
@@ -195,9 +195,9 @@ namespace quadavan.Services
                 try
                 {
                     using var doc = JsonDocument.Parse(configData);
-                    if (doc.RootElement.TryGetProperty("AssignedAreas", out JsonElement array))
+                    if (doc.RootElement.TryGetProperty("AssignedAreas", out JsonElement areasElement))
                     {
-                        areas.UnionWith(JsonSerializer.Deserialize<List<AssignedArea>>(array.GetRawText())
+                        areas.UnionWith(JsonSerializer.Deserialize<List<AssignedArea>>(areasElement.GetRawText())
                             .Where(a => a.Area > 0)
                             .Select(a => a.Area));
                     }

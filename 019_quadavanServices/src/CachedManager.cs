@@ -450,15 +450,15 @@ namespace quadavan.Services
             // 8 with "F" and positions 7 down to 0, most significant first.
             for (int j = 0; j < setting.SiteCodeLength; j++)
             {
-                int num12 = (setting.SiteCodeStartBit - 1) + j;
-                x[num12] = "F";
-                y[num12] = $"{setting.SiteCodeLength - j - 1}";
+                int bitIndex = (setting.SiteCodeStartBit - 1) + j;
+                x[bitIndex] = "F";
+                y[bitIndex] = $"{setting.SiteCodeLength - j - 1}";
             }
             for (int j = 0; j < setting.CardLength; j++)
             {
-                int num12 = (setting.CardStartBit - 1) + j;
-                x[num12] = "C";
-                y[num12] = $"{setting.CardLength - j - 1}";
+                int bitIndex = (setting.CardStartBit - 1) + j;
+                x[bitIndex] = "C";
+                y[bitIndex] = $"{setting.CardLength - j - 1}";
             }
             int paritieIndex = 0;
             foreach (var item in setting.Parities)

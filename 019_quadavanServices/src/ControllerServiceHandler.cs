@@ -395,9 +395,9 @@ namespace quadavan.Services
                 {
                     //now retrieve controller user numbers of the deleted credential
                     var query = from cred in db.Credentials
-                        join num in db.UserNumbers on cred.Id equals num.CredentialId
+                        join userNumber in db.UserNumbers on cred.Id equals userNumber.CredentialId
                         where cred.Id == credentialId && cred.Status == default && cred.IsDeleted
-                        select num;
+                        select userNumber;
 
                     var updateNumbers = query.ToList();
                     foreach (var userNum in updateNumbers)

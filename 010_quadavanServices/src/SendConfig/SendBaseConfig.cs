@@ -165,11 +165,11 @@ namespace quadavan.Services.SendConfig
                     }
                     else
                     {
-                        string text = TcUtility.FilterTextString(name);
+                        string filteredName = TcUtility.FilterTextString(name);
                         // The filtered name is cut to 30 characters.
-                        string text2 = ((text.Length <= 30) ? text : text.Substring(0, 30));
-                        namePacket.Add((byte)text2.Length);
-                        namePacket.AddRange(Encoding.UTF8.GetBytes(text2));
+                        string truncatedName = ((filteredName.Length <= 30) ? filteredName : filteredName.Substring(0, 30));
+                        namePacket.Add((byte)truncatedName.Length);
+                        namePacket.AddRange(Encoding.UTF8.GetBytes(truncatedName));
                     }
                 }
             }

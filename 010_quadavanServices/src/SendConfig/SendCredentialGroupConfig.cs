@@ -41,13 +41,13 @@ namespace quadavan.Services.SendConfig
                 // flagged deleted are removed.
                 var numbers = await _dbContext.UserNumbers.Join(
                                     _dbContext.Credentials,
-                                    num => new { num.CredentialId, num.ControllerId },
+                                    userNumber => new { userNumber.CredentialId, userNumber.ControllerId },
                                     card => new { CredentialId = (int?)card.Id, ControllerId = _controllerId },
-                                    (num, card) => new { num, card })
+                                    (userNumber, card) => new { userNumber, card })
 
                                 .Where(pair => pair.card.CredentialGroupId == credentialGroupId &&
                                                     pair.card.IsDeleted == false)
-                                .Select(pair => pair.num.UserNo).ToListAsync();
+                                .Select(pair => pair.userNumber.UserNo).ToListAsync();
                 // eCode is overwritten on each pass, so the result is that of the last delete;
                 // with no users it stays Success.
                 foreach (var userId in numbers)

@@ -334,9 +334,9 @@ namespace quadavan.Services.SendConfig
         protected async Task<int> GetNextAvailableUserNumber()
         {
             // Numbers are counted per controller, whatever the credential.
-            var usersQuery = from num in _dbContext.UserNumbers
-                             where num.ControllerId == _controllerId
-                             select num.UserNo;
+            var usersQuery = from userNumber in _dbContext.UserNumbers
+                             where userNumber.ControllerId == _controllerId
+                             select userNumber.UserNo;
 
             var nextUserNum = 0;
             var userNumbers = await usersQuery.ToListAsync();

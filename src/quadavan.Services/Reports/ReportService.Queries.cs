@@ -95,9 +95,9 @@ namespace quadavan.Services
                            UAGId = cardholder.UAGId,
                            ControllerId = mellalio.ControllerId,
                            UserNumber = (from cred in db.Credentials
-                                         join num in db.UserNumbers on cred.Id equals num.CredentialId
-                                         where cred.CardHolderId == cardholder.Id && num.ControllerId == mellalio.ControllerId
-                                         select num.UserNo).FirstOrDefault(),
+                                         join userNumber in db.UserNumbers on cred.Id equals userNumber.CredentialId
+                                         where cred.CardHolderId == cardholder.Id && userNumber.ControllerId == mellalio.ControllerId
+                                         select userNumber.UserNo).FirstOrDefault(),
                            QueryConfig = db.Devices
                                .Where(d => d.ParentId == mellalio.ControllerId && d.Type == DeviceType.DoorGroup && d.Address == mellalio.DoorGroupNo)
                                .SelectMany(d => d.DeviceConfigs).Select(c => c.ConfigData).FirstOrDefault()

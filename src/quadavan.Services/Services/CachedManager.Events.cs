@@ -76,9 +76,9 @@ namespace quadavan.Services
             var controller = GetDeviceInfo(UidHelper.BuildDeviceUid(DeviceType.Controller, 0, controllerId));
             using (var db = quadavanServiceDbContext.CreateDbContext())
             {
-                var user = (from num in db.UserNumbers
-                            join cred in db.Credentials on num.CredentialId equals cred.Id
-                            where num.ControllerId == controller.RecordId && num.UserNo == userNo
+                var user = (from userNumber in db.UserNumbers
+                            join cred in db.Credentials on userNumber.CredentialId equals cred.Id
+                            where userNumber.ControllerId == controller.RecordId && userNumber.UserNo == userNo
                             select new { cred.Name, cred.CardHolderId, cred.TenantId, cred.CardHolder.FirstName, cred.CardHolder.LastName }).FirstOrDefault();
                 if (user != null)
                 {

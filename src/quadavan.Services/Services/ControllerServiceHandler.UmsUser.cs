@@ -37,9 +37,9 @@ namespace quadavan.Services
                 else
                 {
                     var updateNumbers = await (from cred in db.Credentials
-                        join num in db.UserNumbers on cred.Id equals num.CredentialId
+                        join userNumber in db.UserNumbers on cred.Id equals userNumber.CredentialId
                         where cred.CardHolderId == cardholderId
-                        select num).ToListAsync();
+                        select userNumber).ToListAsync();
                     foreach (var userNum in updateNumbers)
                     {
                         await ProcessControllerConfigAsync(userNum.ControllerId, new SendConfigMsg()
