@@ -148,49 +148,49 @@ namespace quadavan.ServiceCore.Shared
 
         public static int GetUInt24(byte[] packet, ref int offset)
         {
-            UInt32 num = 0;
+            UInt32 value = 0;
             if (packet.Length > offset)
             {
-                num = packet[offset++];
+                value = packet[offset++];
                 if (packet.Length > offset)
                 {
                     // Three little-endian bytes; missing high bytes count as zero.
-                    num += (UInt32)(packet[offset++] << 8);
+                    value += (UInt32)(packet[offset++] << 8);
                     if (packet.Length > offset)
-                        num += (UInt32)(packet[offset++] << 16);
+                        value += (UInt32)(packet[offset++] << 16);
                 }
             }
 
-            return (int)num;
+            return (int)value;
         }
 
         public static UInt32 GetUInt32(this byte[] packet, int offset)
         {
-            UInt32 num = 0;
+            UInt32 value = 0;
             for (int shift = 0; shift < 4; shift++)
             {
                 if (packet.Length > offset + shift)
                 {
-                    num += (UInt32)(packet[offset + shift] << (8 * shift));
+                    value += (UInt32)(packet[offset + shift] << (8 * shift));
                 }
             }
 
-            return num;
+            return value;
         }
 
         public static UInt32 GetUInt32NacDevice(byte[] packet, int offset)
         {
-            uint num = 0;
+            uint value = 0;
             if (packet.Length > offset + 3)
             {
                 int byte1 = GetByte(packet, offset, 0);
                 int byte2 = GetByte(packet, offset + 1, 0);
                 // NAC devices put the top two bytes first, high byte then next byte, and the low
                 // 16 bits little-endian after them; bytes 01 02 34 12 give 0x01021234.
-                num = (uint)(GetUInt16(packet, offset + 2) | (byte1 << 24) | (byte2 << 16));
+                value = (uint)(GetUInt16(packet, offset + 2) | (byte1 << 24) | (byte2 << 16));
             }
 
-            return num;
+            return value;
         }
 
         public static void AddNacDevice(List<byte> payload, int value)
@@ -211,18 +211,18 @@ namespace quadavan.ServiceCore.Shared
 
         public static int GetInt(byte[] packet, int offset)
         {
-            int num = 0;
+            int value = 0;
             for (int shift = 0; shift < 4; shift++)
             {
                 if (packet.Length > offset + shift)
                 {
                     // Bytes above the packet's end count as zero; a top byte of 0x80 or more gives
                     // a negative result.
-                    num += packet[offset + shift] << (8 * shift);
+                    value += packet[offset + shift] << (8 * shift);
                 }
             }
 
-            return num;
+            return value;
         }
         public static string GetName(this byte[] packet, int offset, int maxLength)
         {
