@@ -151,7 +151,7 @@ public class IisWatchdog : ISingletonDependency
         // Sized for the whole log and trimmed afterwards, so no list is needed; an empty match
         // gives a zero-length array, never null.
         var filtered = new EventLogEntry[entryCollection.Count];
-        var num = 0;
+        var matchCount = 0;
 
         // Walks from the newest entry back, so callers see recent entries first and their loops
         // stop at the first fresh match.
@@ -160,11 +160,11 @@ public class IisWatchdog : ISingletonDependency
             // InstanceId also carries severity and facility bits, so an entry matches only when
             // those bits are zero and the value equals the bare event id.
             if (eventLogEntry.InstanceId == eventId) {
-                filtered[num++] = eventLogEntry;
+                filtered[matchCount++] = eventLogEntry;
             }
         }
 
-        Array.Resize(ref filtered, num);
+        Array.Resize(ref filtered, matchCount);
         return filtered;
     }
 
