@@ -387,16 +387,16 @@ namespace quadavan.Auditing
                 {
                     updated.Add(ConvertCustomData(item));
                 }
-                var json1 = JsonSerializer.Serialize(existing);
-                var json2 = JsonSerializer.Serialize(updated);
+                var existingJson = JsonSerializer.Serialize(existing);
+                var updatedJson = JsonSerializer.Serialize(updated);
 
-                var arr1 = Newtonsoft.Json.Linq.JArray.Parse(json1);
-                var arr2 = Newtonsoft.Json.Linq.JArray.Parse(json2);
+                var existingArray = Newtonsoft.Json.Linq.JArray.Parse(existingJson);
+                var updatedArray = Newtonsoft.Json.Linq.JArray.Parse(updatedJson);
 
                 var removedList = new List<Tuple<string, string>>();
                 var addedList = new List<Tuple<string, string>>();
 
-                CompareArrays(parentFieldName, arr1, arr2, removedList, addedList);
+                CompareArrays(parentFieldName, existingArray, updatedArray, removedList, addedList);
             }            
         }
     }

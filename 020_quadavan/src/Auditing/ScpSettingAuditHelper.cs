@@ -31,9 +31,9 @@ namespace quadavan.Auditing
             {
                 // Both sides use the same default System.Text.Json settings so the diff compares
                 // like with like; stored settings go first, incoming second.
-                var json1 = JsonSerializer.Serialize(programmerSettings);
-                var json2 = JsonSerializer.Serialize(input.ProgrammerSetting);
-                DoJsonDiff(json1, json2, "");
+                var storedJson = JsonSerializer.Serialize(programmerSettings);
+                var incomingJson = JsonSerializer.Serialize(input.ProgrammerSetting);
+                DoJsonDiff(storedJson, incomingJson, "");
             }
         }
     }

@@ -617,14 +617,14 @@ namespace quadavan.Entities
                 List<string> resourceLabelsList = null;
                 List<UserDefinedDataDto> userDefined = new List<UserDefinedDataDto>();
                 List<CustomMap> userDefinedDataLinq = Context.CustomMaps.Where(x => x.MapType == MappingType.Cardholder && x.PrimaryId == item.Id && Context.CustomFields.Any(f => f.Id == x.ItemId && f.CustomType != CustomDataType.Blob)).ToList();
-                foreach (CustomMap item2 in userDefinedDataLinq)
+                foreach (CustomMap customMap in userDefinedDataLinq)
                 {
                     UserDefinedDataDto userDefinedDto = new UserDefinedDataDto();
-                    userDefinedDto.Id = item2.Id;
-                    userDefinedDto.UserDefinedDataId = item2.ItemId;
-                    userDefinedDto.Text = item2.Text;
-                    userDefinedDto.Number = item2.Number;
-                    userDefinedDto.DateTime1 = item2.DateTime1;
+                    userDefinedDto.Id = customMap.Id;
+                    userDefinedDto.UserDefinedDataId = customMap.ItemId;
+                    userDefinedDto.Text = customMap.Text;
+                    userDefinedDto.Number = customMap.Number;
+                    userDefinedDto.DateTime1 = customMap.DateTime1;
                     userDefined.Add(userDefinedDto);
                 }
 
