@@ -155,9 +155,9 @@ namespace ScpEngine
                             _serialPort.Close();
                         }
                         _scpProtocolHandler = new ScpSerialDriver(this, _serialPort, _connectionPassword);
-                        var task1 = HandleIncomingMessage();
-                        var task2 = RunStateMachine();
-                        Task.WaitAll([task1, task2]);
+                        var incomingMessageTask = HandleIncomingMessage();
+                        var stateMachineTask = RunStateMachine();
+                        Task.WaitAll([incomingMessageTask, stateMachineTask]);
                     }
                 }
                 catch (Exception ex) {
@@ -377,8 +377,8 @@ namespace ScpEngine
                         break;
                     case RequestType.UpdateConnectionPassword:
                         var updateMsg = JsonSerializer.Deserialize<UpdateConnectionPasswordMsg>(message);
-                        var result2 = _scpProtocolHandler!.UpdateConnectionPassword(updateMsg!.ConnectionPassword);
-                        if (result2)
+                        var passwordUpdated = _scpProtocolHandler!.UpdateConnectionPassword(updateMsg!.ConnectionPassword);
+                        if (passwordUpdated)
                         {
                             _pendingResponse.ResponseCode = 0x01;
                             _connectionPassword = updateMsg!.ConnectionPassword;

@@ -42,7 +42,7 @@ public class ActionParameter
     /// anything else gives null.
     /// </summary>
     [System.Text.Json.Serialization.JsonIgnore]
-    public int? Number => int.TryParse(Value, out var number) ? number : bool.TryParse(Value, out var flag) ? (flag ? 1 : 0) : null;
+    public int? Number => int.TryParse(Value, out var number) ? number : bool.TryParse(Value, out var boolValue) ? (boolValue ? 1 : 0) : null;
 }
 
 // main info
