@@ -74,19 +74,19 @@ namespace quadavan.Auditing
             // removed or updated names becomes one change log, with "None" standing for the
             // missing side.
             var changesTracker = new ChangesTracker<string, string>(oldGrantedPermissionNames, input.GrantedPermissionNames, AreEqual);
-            List<string> list = new List<string>();
+            List<string> permissionNames = new List<string>();
             var addedItems = changesTracker.GetAddedItemsList();
             if (addedItems != null && System.Linq.Enumerable.Any(addedItems))
             {
                 foreach (var item in addedItems)
                 {
-                    list.Add(item);
+                    permissionNames.Add(item);
                 }
                 _umsAuditInfo.ChangeLogs.Add(new ChangeLog()
                 {
                     Field = _localizationSource.GetString("GrantedPermissionNames"),
                     Old = "None",
-                    New = TranslatePermissions(list)
+                    New = TranslatePermissions(permissionNames)
                 });
             }
             var removedItems = changesTracker.GetRemovedItemsList();
@@ -94,33 +94,33 @@ namespace quadavan.Auditing
             {
                 // The list is shared across groups; clearing keeps added names out of the removed
                 // and updated entries.
-                list.Clear();
+                permissionNames.Clear();
                 foreach (var item in removedItems)
                 {
-                    list.Add(item);
+                    permissionNames.Add(item);
                 }
                 _umsAuditInfo.ChangeLogs.Add(new ChangeLog()
                 {
                     Field = _localizationSource.GetString("GrantedPermissionNames"),
-                    Old = TranslatePermissions(list),
+                    Old = TranslatePermissions(permissionNames),
                     New = "None"
                 });
             }
             var updatedItems = changesTracker.GetUpdatedItemsList();
             if (updatedItems != null && System.Linq.Enumerable.Any(updatedItems))
             {
-                list.Clear();
+                permissionNames.Clear();
                 List<string> newPermissionNames = new List<string>();
                 foreach (var item in updatedItems)
                 {
                     // Each updated pair splits into an old and a new list kept index-aligned.
-                    list.Add(item.Item1);
+                    permissionNames.Add(item.Item1);
                     newPermissionNames.Add(item.Item2);
                 }
                 _umsAuditInfo.ChangeLogs.Add(new ChangeLog()
                 {
                     Field = _localizationSource.GetString("GrantedPermissionNames"),
-                    Old = TranslatePermissions(list),
+                    Old = TranslatePermissions(permissionNames),
                     New = TranslatePermissions(newPermissionNames)
                 });
             }

@@ -222,8 +222,8 @@ namespace quadavan.Entities
                 result = triggerResults.AsEnumerable().Union(result).AsQueryable();
                 if (input.TriggerType != TriggerType.ScheduledTrigger)
                 {
-                    var query2 = from tr in filteredEventTriggerList where tr.DeviceUid == input.Filter orderby tr.EventCode select tr;
-                    var eventTriggerListTemp = (from tr in query2 orderby tr.EventCode select tr).ToList();
+                    var deviceTriggersQuery = from tr in filteredEventTriggerList where tr.DeviceUid == input.Filter orderby tr.EventCode select tr;
+                    var eventTriggerListTemp = (from tr in deviceTriggersQuery orderby tr.EventCode select tr).ToList();
                     eventTriggerList.Clear();
                     eventTriggerList.AddRange(eventTriggerListTemp);
                     var eventTriggerResults = from v in eventTriggerList

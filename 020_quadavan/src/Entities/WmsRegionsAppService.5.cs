@@ -82,12 +82,12 @@ namespace quadavan.Entities
 
             bool? filterTrueFalse = string.IsNullOrEmpty(input.mCustomStr1) ? null : Convert.ToBoolean(input.mCustomStr1);
 
-            var query3 = query.WhereIf(!input.Filter.IsNullOrEmpty(), x => x.Id.ToString() == input.Filter ||
+            var filteredQuery = query.WhereIf(!input.Filter.IsNullOrEmpty(), x => x.Id.ToString() == input.Filter ||
                                                  x.Name.ToLower().Contains(input.Filter.ToLower()) ||
                                                  x.IPAddress.ToLower().Contains(input.Filter.ToLower()));
 
             // Only devices with an ingress (egress) region map to _regionId count as assigned.
-            var query4 = from x in query3
+            var assignedQuery = from x in filteredQuery
 
                          join regionItem in _regionMapRepository.GetAll().Where(e=>e.RegionId ==_regionId && e.MapType == (input.DeviceType == DeviceType.Egress ? RegionMapType.Egress : RegionMapType.Ingress)) on x.Id equals regionItem.PrimaryId
                          select new DeviceDto { Id = x.Id, ParentId = x.ParentId, Type = x.Type, Name = x.Name, Address = x.Address, DeviceUid = x.DeviceUid, RegionId = x.RegionId, SiteId = x.SiteId, SiteName = x.Site.Name, RegionName = x.Region.Name };
@@ -96,12 +96,12 @@ namespace quadavan.Entities
 
             // The three conditions are OR-ed, so a device passes if it has no site, matches the
             // associated site, or has a listed type.
-            query4 = query4
+            assignedQuery = assignedQuery
                          .Where(x => x.SiteId == null || AccessibleSiteIds.Contains(x.SiteId)  ||
                                 devTypeFiltersList.Contains(x.Type));
 
 
-            return query4;
+            return assignedQuery;
         }
 
         private async Task<IQueryable<DeviceDto>> GetAllIngressEgressDevicesUnassignedQuery(ListCommonInput input)
@@ -117,25 +117,25 @@ namespace quadavan.Entities
             bool? filterTrueFalse = string.IsNullOrEmpty(input.mCustomStr1) ? null : Convert.ToBoolean(input.mCustomStr1);
 
             // Controllers are never offered for assignment.
-            var query3 = query.Where(e=> e.Type != DeviceType.Controller).WhereIf(!input.Filter.IsNullOrEmpty(), x => x.Id.ToString() == input.Filter ||
+            var filteredQuery = query.Where(e=> e.Type != DeviceType.Controller).WhereIf(!input.Filter.IsNullOrEmpty(), x => x.Id.ToString() == input.Filter ||
                                                  x.Name.ToLower().Contains(input.Filter.ToLower()) ||
                                                  x.IPAddress.ToLower().Contains(input.Filter.ToLower()));
 
             // Left anti-join: casting to int? makes a missing region item come back as null rather
             // than 0, so only devices with no item in _regionId pass.
-            var query4 = from x in query3
+            var unassignedQuery = from x in filteredQuery
                          from y in _regionMapRepository.GetAll().Where(e => e.PrimaryId == x.Id && e.RegionId == _regionId && e.MapType == (input.DeviceType == DeviceType.Egress ? RegionMapType.Egress : RegionMapType.Ingress)).Select(e => (int?)e.PrimaryId).DefaultIfEmpty()
                          where y == null
                          select new DeviceDto { Id = x.Id, ParentId = x.ParentId, Type = x.Type, Name = x.Name, Address = x.Address, DeviceUid = x.DeviceUid, RegionId = x.RegionId, SiteId = x.SiteId, SiteName = x.Site.Name, RegionName = x.Region.Name };
 
 
 
-            query4 = query4
+            unassignedQuery = unassignedQuery
                          .Where(x => x.SiteId == null || AccessibleSiteIds.Contains(x.SiteId)  ||
                                 devTypeFiltersList.Contains(x.Type));
 
 
-            return query4;
+            return unassignedQuery;
         }
 
         private async Task<IList<int>> GetAllIngressEgressDevicesAssignedItemsQuery<T>(T param)

@@ -184,10 +184,10 @@ namespace quadavan.Entities
             {
                 // The empty input applies no filters, so this counts every controller without the
                 // record. Example: 120 unassigned with result.Count 5 gives 115.
-                var query2 = await GetAllUnassignedQuery(new ListCommonInput
+                var unassignedQuery = await GetAllUnassignedQuery(new ListCommonInput
                 {
                 });
-                result.Count = await query2.CountAsync() - result.Count;
+                result.Count = await unassignedQuery.CountAsync() - result.Count;
             }
 
             return result.Count; // new count
