@@ -31,25 +31,25 @@ namespace quadavan.Services.RetrieveConfig
 			await RetrieveConfigAsync(DeviceType.AreaGroup, 1, 255);
 			await RetrieveConfigAsync(DeviceType.Cardholder, 1, 255);
 			// NAC models allow larger tables, for example 10000 card codes against 255.
-			int max = (TcUtility.IsNACModel(_controllerData.Model) ? 10000 : 255);
-			await RetrieveConfigAsync(DeviceType.CardCode, 1, max);
-			int max2 = (TcUtility.IsNACModel(_controllerData.Model) ? 1000 : 128);
-			await RetrieveConfigAsync(DeviceType.Keypad, 1, max2);
+			int maxCardCodes = (TcUtility.IsNACModel(_controllerData.Model) ? 10000 : 255);
+			await RetrieveConfigAsync(DeviceType.CardCode, 1, maxCardCodes);
+			int maxKeypads = (TcUtility.IsNACModel(_controllerData.Model) ? 1000 : 128);
+			await RetrieveConfigAsync(DeviceType.Keypad, 1, maxKeypads);
 			// Mobile credentials are fetched only for option 0 or 2.
 			if (option == 2 || option == 0)
 			{
-				int max3 = (TcUtility.IsNACModel(_controllerData.Model) ? 250000 : 65535);
-				return await RetrieveConfigAsync(DeviceType.MobileMomBLE, 1, max3);
+				int maxMobileCredentials = (TcUtility.IsNACModel(_controllerData.Model) ? 250000 : 65535);
+				return await RetrieveConfigAsync(DeviceType.MobileMomBLE, 1, maxMobileCredentials);
 			}
 			return ErrorCode.Success;
 		}
 
 		protected async Task RetrieveTimezoneAndHolidayConfigAsync()
 		{
-			int max = (TcUtility.IsNACModel(_controllerData.Model) ? 2000 : 63);
-			await RetrieveConfigAsync(DeviceType.Holiday, 1, max);
-			int max2 = (TcUtility.IsNACModel(_controllerData.Model) ? 100 : 24);
-			await RetrieveConfigAsync(DeviceType.Timezone, 1, max2);
+			int maxHolidays = (TcUtility.IsNACModel(_controllerData.Model) ? 2000 : 63);
+			await RetrieveConfigAsync(DeviceType.Holiday, 1, maxHolidays);
+			int maxTimezones = (TcUtility.IsNACModel(_controllerData.Model) ? 100 : 24);
+			await RetrieveConfigAsync(DeviceType.Timezone, 1, maxTimezones);
 		}
 
 		/// <summary>
