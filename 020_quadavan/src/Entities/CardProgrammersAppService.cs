@@ -532,13 +532,13 @@ namespace quadavan.Entities
                     {
                         // Entries are named by file name only, giving a flat archive of the Output
                         // folder.
-                        using (var stream1 = archive.CreateEntry(fileInfo.Name).Open())
+                        using (var entryStream = archive.CreateEntry(fileInfo.Name).Open())
                         {
                             // ReadWrite sharing lets the file be read even while it is open for
                             // writing elsewhere.
-                            using var stream2 = new FileStream(fileInfo.FullName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, 4096, FileOptions.SequentialScan);
-                            stream2.CopyTo(stream1);
-                            stream1.Flush();
+                            using var fileStream = new FileStream(fileInfo.FullName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, 4096, FileOptions.SequentialScan);
+                            fileStream.CopyTo(entryStream);
+                            entryStream.Flush();
                         }
                     }
                 }
