@@ -90,12 +90,12 @@ namespace quadavan.Auditing
             var newValuesList = newValues.IsNullOrEmpty() ? new List<T2>() : newValues!.ToList();
             var newCount = newValuesList.Count();
 
-            var oldValuesList1 = oldValuesList.Where(o => !deletedItems.Contains(o)).ToList(); // only include old values after deleted ones. its safe to just remove based on position since removals are always done after updates.
+            var remainingOldValues = oldValuesList.Where(o => !deletedItems.Contains(o)).ToList(); // only include old values after deleted ones. its safe to just remove based on position since removals are always done after updates.
 
             List<Tuple<T1, T2>> output = new List<Tuple<T1, T2>>();
-            for (int i = 0; i < oldValuesList1.Count() && i < newCount; i++)
+            for (int i = 0; i < remainingOldValues.Count() && i < newCount; i++)
             {
-                var oldValue = oldValuesList1[i];
+                var oldValue = remainingOldValues[i];
                 var newValue = newValuesList[i];
                 if (!areEqual(oldValue, newValue))
                     output.Add(new Tuple<T1, T2>(oldValue, newValue));
