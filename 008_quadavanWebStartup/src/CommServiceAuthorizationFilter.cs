@@ -210,14 +210,14 @@ namespace quadavan.Web.Startup
                 }
             }
 
-            var times2 = _callRate.GetOrAdd(remoteKey, _ => new List<long>());
-            lock (times2)
+            var remoteCallTimes = _callRate.GetOrAdd(remoteKey, _ => new List<long>());
+            lock (remoteCallTimes)
             {
                 // This is a sliding window per address. With the defaults (Duration 3000 ms, Limit
                 // 48), an address may make 48 calls in any 3 seconds, and the 49th is answered
                 // with 429.
                 long cutoff = requestTime - limit.Item1;
-                var newTimes = times2.Where(x => x > cutoff).ToList();
+                var newTimes = remoteCallTimes.Where(x => x > cutoff).ToList();
                 int maxLimit = limit.Item2;
                 // Account calls get a tenth of the limit, using integer division. With the default
                 // Limit of 48 this gives 4, so a 5th account call inside the window is refused.
@@ -236,10 +236,10 @@ namespace quadavan.Web.Startup
                 // Only accepted calls are recorded. A refused call does not extend the window, so
                 // the address can make calls again once its older entries age out.
                 newTimes.Add(requestTime);
-                times2.Clear();
+                remoteCallTimes.Clear();
                 foreach (var t in newTimes)
                 {
-                    times2.Add(t);
+                    remoteCallTimes.Add(t);
                 }
             }
 
