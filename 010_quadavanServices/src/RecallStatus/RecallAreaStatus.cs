@@ -26,18 +26,18 @@ internal class RecallAreaStatus : BaseRecallStatus
             var number = response.GetByte(ref offset);
             var uid = UidHelper.BuildDeviceUid(DeviceType.Area, _controllerData.Id, number);
             int data = response.GetUInt16(ref offset);
-            var eventCodes2 = new List<EventCode>();
+            var eventCodes = new List<EventCode>();
 
             //highest priority event
             if (data.IsBitSet(8) == true)
             {
-                eventCodes2.Add(EventCode.AreaAmbushedEvent);
+                eventCodes.Add(EventCode.AreaAmbushedEvent);
             }
             else
             {
-                eventCodes2.Add(data.IsBitSet(7) == true ? EventCode.ArmedState : EventCode.DisarmedState);
+                eventCodes.Add(data.IsBitSet(7) == true ? EventCode.ArmedState : EventCode.DisarmedState);
             }
-            await EventServiceClient.AddMultiStatusChangedToQueue(uid, eventCodes2, _commsConnection.WorkerId);
+            await EventServiceClient.AddMultiStatusChangedToQueue(uid, eventCodes, _commsConnection.WorkerId);
         }
     }
 }
