@@ -1,56 +1,46 @@
+using System;
+using System.Linq;
 using System.Reflection;
+using System.Collections.Generic;
 using quadavan.ServiceCore.Shared;
 
 namespace quadavan.Services.ConfigDataParser
 {
     /// <summary>
-    /// Extended factory pattern to dynamically create config data parser object based on metadata from implementer of IConfigDataParser interface
+    /// Lazy singleton that maps "type.subType" keys to parser types found in this assembly. The map
+    /// is built once, on first access to Instance.
     /// </summary>
-    public class ConfigDataFactory: IConfigDataFactory
+    public class ConfigDataFactory : IConfigDataFactory
     {
         private static readonly Lazy<IConfigDataFactory> _lazy = new Lazy<IConfigDataFactory>(() => new ConfigDataFactory());
+        Dictionary<string, Type> _commandTypeMapper;
 
-        /// <summary>
-        /// Singleton
-        /// </summary>
-        public static IConfigDataFactory Instance => _lazy.Value;
-
-        private Dictionary<string, Type> _commandTypeMapper;
-
-        /// <summary>
-        /// Use reflection to create a Dictionary of Type mapper
-        /// </summary>
         private ConfigDataFactory()
         {
             _commandTypeMapper = new Dictionary<string, Type>();
-
-            //get all type in the same assembly where this class is defined
-            IEnumerable<Type> typeCollection = Assembly.GetExecutingAssembly().GetTypes().Where(t => !t.IsAbstract && t.GetInterface(nameof(IConfigDataParser)) != null).ToList();
-
-            foreach (var type in typeCollection)
+            // Only concrete classes that implement an interface named IConfigDataParser and carry
+            // ConfigDataAttribute are mapped.
+            foreach (Type type in Assembly.GetExecutingAssembly().GetTypes().Where(t => t.IsAbstract == false && t.GetInterface("IConfigDataParser") != null).ToList())
             {
-                var customAttributes = (ConfigDataAttribute[])type.GetCustomAttributes(typeof(ConfigDataAttribute), false);
-                if (customAttributes.Any())
+                var attrs = (ConfigDataAttribute[])type.GetCustomAttributes(typeof(ConfigDataAttribute), false);
+                if (attrs.Any())
                 {
-                    foreach(var typeConfig in customAttributes)
+                    foreach (ConfigDataAttribute attr in attrs)
                     {
-                        // The key is the numeric device type, a dot, and the sub type. Example: a
-                        // type with value 3 and sub type 2 gives "3.2".
-                        var key = GetKey(typeConfig.Type, typeConfig.SubType);
+                        string key = GetKey(attr.Type, attr.SubType);
                         try
                         {
+                            // Two parsers claiming the same pair make construction throw an
+                            // exception naming both, so the factory fails on first use.
                             _commandTypeMapper.Add(key, type);
                         }
                         catch (ArgumentException ex)
                         {
-                            Type existType;
-                            _commandTypeMapper.TryGetValue(key, out existType);
-                            if (existType != null)
+                            Type typeConflict;
+                            _commandTypeMapper.TryGetValue(key, out typeConflict);
+                            if (typeConflict != null)
                             {
-                                // Two parsers claiming the same key stop the factory from being
-                                // built at all, so every call to Instance fails, not just the
-                                // lookup for that key.
-                                throw new ArgumentException(string.Format($"Conflicting config data type between: {type.Name} and {existType}"), ex);
+                                throw new ArgumentException(String.Format($"Conflicting config data type between: {type.Name} and {typeConflict}"), ex);
                             }
                             throw;
                         }
@@ -58,28 +48,32 @@ namespace quadavan.Services.ConfigDataParser
                 }
             }
         }
-
         private string GetKey(DeviceType type, int subType)
         {
-            return string.Format("{0}.{1}", (int)type, subType);
+            // For example, a device type with enum value 3 and sub-type 0 gives "3.0".
+            return String.Format("{0}.{1}",(int) type, subType);
+        }
+
+        public static IConfigDataFactory Instance
+        {
+            get
+            {
+                return _lazy.Value;
+            }
         }
 
         /// <summary>
-        /// Creator method finding implementer of IConfigDataParser interface that match with respective device type and sub type
+        /// Creates a new parser on each call, which needs a public parameterless constructor.
+        /// Returns null for an unmapped pair.
         /// </summary>
-        /// <param name="deviceType"></param>
-        /// <param name="subType"></param>
-        /// <returns></returns>
         public IConfigDataParser GetHandler(DeviceType deviceType, int subType)
         {
             var key = GetKey(deviceType, subType);
-            if (_commandTypeMapper.ContainsKey(key))
+            if (_commandTypeMapper.ContainsKey(key) == true)     
             {
-                // Needs a public parameterless constructor on the parser. A key with no parser
-                // returns null, and callers must check for that.
                 return (IConfigDataParser)Activator.CreateInstance(_commandTypeMapper[key]);
             }
-            return null;
+            return null;           
         }
     }
 }
