@@ -30,7 +30,7 @@ namespace quadavan.ServiceCore.Plugins { }
 namespace quadavan.ServiceCore.Redis { }
 namespace quadavan.ServiceCore.Shared.Common { }
 namespace quadavan.ServiceCore.Database { }
-// Named in usings of 003 ReportService.2.cs, outside its namespace.
+// Named in usings of 003 ReportService.RegionOccupancy.cs, outside its namespace.
 namespace ServiceCore.Shared.Common { }
 namespace ServiceCore.Shared.Database { }
 namespace ServiceCore.Shared.Messages { }
