@@ -1,3 +1,4 @@
+using System.Text;
 using System.Text.Json;
 using quadavan.ServiceCore;
 using quadavan.ServiceCore.Messages;
@@ -7,20 +8,22 @@ namespace quadavan.Services
     internal class SendPanelDataRequest : IProcessPanelRequest
     {
         private IPanelComms _panelComms;
-
         public SendPanelDataRequest(IPanelComms panelComms)
         {
             _panelComms = panelComms;
         }
+
         /// <summary>
-        /// The CommsMsg body goes to the panel as it is. The reply string is whatever
-        /// SendPanelDataAsync returns.
+        /// Forwards the message body straight to the panel comms layer; the returned task holds the
+        /// panel's response.
         /// </summary>
         public Task<string> ProcessDataRequestAsync(byte[] request)
         {
-            var json = System.Text.Encoding.UTF8.GetString(request);
-            var requestMsg = JsonSerializer.Deserialize<IpcMsg<CommsMsg>>(json);
-            return _panelComms.SendPanelDataAsync(requestMsg.Body);
+            var json = Encoding.UTF8.GetString(request);
+            var jsonMsg = JsonSerializer.Deserialize<IpcMsg<CommsMsg>>(json);
+
+            return _panelComms.SendPanelDataAsync(jsonMsg!.Body);
         }
+
     }
 }
