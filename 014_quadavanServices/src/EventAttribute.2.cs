@@ -1,23 +1,24 @@
 using System;
 using quadavan.ServiceCore.Shared;
 
-namespace quadavan.Services;
-
-/// <summary>
-/// AllowMultiple lets one handler class be registered for several CosTypes.
-/// </summary>
-[AttributeUsage(AttributeTargets.Class, AllowMultiple = true, Inherited = false)]
-public sealed class EventAttribute : Attribute
+namespace quadavan.Services
 {
     /// <summary>
-    /// cosType becomes the factory lookup key; eventCode is passed to the handler's constructor.
+    /// AllowMultiple lets one handler class serve several CosTypes. Each CosType must still be
+    /// unique across the assembly.
     /// </summary>
-    public EventAttribute(CosType cosType, EventCode eventCode)
+    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true, Inherited = false)]
+    public sealed class EventAttribute : Attribute
     {
-        EventIndex = cosType;
-        EventCode = eventCode;
-    }
+        public EventAttribute(CosType cosType,
+                              EventCode eventCode)
+        {
+            EventIndex = cosType;
+            EventCode = eventCode;
+        }
 
-    public CosType EventIndex { get; set; }
-    public EventCode EventCode { get; set; }
+        public CosType EventIndex { get; set; }
+
+        public EventCode EventCode { get; set; }
+    }
 }
