@@ -3,21 +3,14 @@ using Microsoft.Extensions.Logging;
 using System;
 using System.Threading;
 using System.Threading.Tasks;
-using Abp.Collections.Extensions;
-using Microsoft.Extensions.Hosting.WindowsServices;
 
 namespace quadavan.ServiceCore
 {
-    /// <summary>
-    /// Hosted service that starts the chosen host once, then logs a heartbeat every minute until
-    /// the service is stopped.
-    /// </summary>
     public sealed class WmsBackgroundService : BackgroundService
     {
         private readonly IWmsPlusServiceHost _wmsPlusServiceHost;
         private readonly ILogger<WmsBackgroundService> _logger;
         private bool _running = false;
-
         public WmsBackgroundService(ILogger<WmsBackgroundService> logger, IWmsPlusServiceHost wmsPlusServiceHost)
         {
             _wmsPlusServiceHost = wmsPlusServiceHost;
@@ -30,23 +23,21 @@ namespace quadavan.ServiceCore
             {
                 while (!stoppingToken.IsCancellationRequested)
                 {
-                    _logger.LogInformation($"{nameof(WmsBackgroundService)} running....");
-
-                    // The flag is set only after RunAsync completes, so a failed start is not
-                    // retried; it goes to the catch and the process exits.
-                    if (!_running)
+                    _logger.LogInformation("WmsBackgroundService running....");
+                    // The host runs only once. _running is set only after RunAsync completes, so
+                    // an exception from it goes to the catch and the process exits with code 1.
+                    if(!_running)
                     {
                         await _wmsPlusServiceHost.RunAsync();
                         _running = true;
                     }
-
-                    if (!stoppingToken.IsCancellationRequested)
+                    
+                    // After startup, the loop's only work is one log line per minute.
+                    if(!stoppingToken.IsCancellationRequested)
                         await Task.Delay(TimeSpan.FromMinutes(1), stoppingToken);
                 }
 
-                // Both paths end the process directly: exit code 0 after a normal stop, 1 after
-                // any other exception. Cancelling the delay throws, and a stop during the wait
-                // ends with code 0 too.
+                // Leaving the loop through cancellation ends the whole process with code 0.
                 Environment.Exit(0);
             }
             catch (OperationCanceledException) when (stoppingToken.IsCancellationRequested)
@@ -62,7 +53,7 @@ namespace quadavan.ServiceCore
 
         public override async Task StopAsync(CancellationToken stoppingToken)
         {
-            _logger.LogInformation($"{nameof(WmsBackgroundService)} is stopping.");
+            _logger.LogInformation("WmsBackgroundService is stopping.");
             await base.StopAsync(stoppingToken);
         }
     }
