@@ -1,89 +1,49 @@
+using System;
+using System.Threading.Tasks;
+using quadavan.ServiceCore.Shared;
 using Abp;
-using Abp.AspNetCore;
 using Abp.AspNetCore.Dependency;
 using Abp.Dependency;
-using Abp.Extensions;
-using Microsoft.Extensions.Configuration;
+using Abp.Modules;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.FileProviders;
 using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Logging;
 using Serilog;
-using System;
-using System.IO;
-using System.Threading.Tasks;
-using quadavan.Configuration;
-using quadavan.Services.Host;
-using quadavan.Identity;
-using Microsoft.Extensions.Hosting.WindowsServices;
-using Serilog.Settings.Configuration;
 
 namespace quadavan.ServiceCore
 {
-    internal class Program
+    class Program
     {
-        /// <summary>
-        /// Not the entry point; Main below is the one the runtime uses.
-        /// </summary>
-        private static async Task _Main(string[] args)
+        public static async Task Main(string[] args)
         {
-            await SomeTest.TestEvents();
-        }
-
-        /// <summary>
-        /// The bootstrap logger gives console and daily startup-file output before host
-        /// configuration loads; UseSerilog replaces it later.
-        /// </summary>
-        private static Task Main(string[] args)
-        {
-            // Initialize static Log.Logger with bootstrap logger
-
+            // This bootstrap logger covers startup before the host configuration is read. The
+            // daily rolling interval adds the date to the file name.
             Log.Logger = new LoggerConfiguration()
-                .WriteTo.Console()
-                .WriteTo.File("logs/startup-.txt",
-                    rollingInterval: RollingInterval.Day,  // Creates a new file each day
-                    outputTemplate: "{Timestamp:yyyy-MM-dd HH:mm:ss.fff zzz} [{Level:u3}] {Message:lj}{NewLine}{Exception}")
-                .CreateBootstrapLogger();
+            .WriteTo.Console()
+            .WriteTo.File("logs/startup-.txt", rollingInterval: RollingInterval.Day)
+            .CreateBootstrapLogger();
 
             Log.Information("Starting up LordaVo");
-
-            // Builds the host with the comms module and "Communications Service", so the Windows
-            // service name becomes "LordaVo Communications Service"; a first argument of "Event" or
-            // "Video" starts the event or video module instead.
-            var host = (args.Length > 0 ? args[0].ToLowerInvariant() : null) switch
-            {
-                "event" => CreateHostBuilder<WmsEventServiceAppModule>(args, "Event Service").Build(),
-                "video" => CreateHostBuilder<WmsVideoServiceAppModule>(args, "Video Service").Build(),
-                _ => CreateHostBuilder<WmsCommsServiceAppModule>(args, "Communications Service").Build()
-            };
-
-            return host.RunAsync();
+            var host = CreateHostBuilder<WmsCommsServiceAppModule>(args, "Communications Service").Build();
+            await host.RunAsync();
         }
 
-        
-        private static IHostBuilder CreateHostBuilder<TStartupModule>(string[] args, string servicePostfix) where TStartupModule : Abp.Modules.AbpModule
+        private static IHostBuilder CreateHostBuilder<TStartupModule>(string[] args, string servicePostfix) where TStartupModule : AbpModule => Host
+        .CreateDefaultBuilder(args)
+        .UseWindowsService(options =>
         {
-            return Host.CreateDefaultBuilder(args)
-
-            // Configure Windows Service
-            .UseWindowsService(options =>
-            {
-                options.ServiceName = $"LordaVo {servicePostfix}";
-            })
-
-
-                // Add Serilog
-                .UseSerilog((context, configuration) =>
-                    configuration.ReadFrom.Configuration(context.Configuration))
-                .ConfigureServices(services =>
-                {
-                    // The ABP bootstrapper is created and initialized while services are
-                    // configured, so all modules are ready before the host resolves hosted
-                    // services.
-                    var bootstrapper = AbpBootstrapper.Create<TStartupModule>();
-                    services.AddSingleton(bootstrapper);
-                    bootstrapper.Initialize();
-                })
-                .UseCastleWindsor(IocManager.Instance.IocContainer);
-        }
+            // With the postfix passed from Main, this gives "LordaVo Communications Service".
+            options.ServiceName = $"LordaVo {servicePostfix}";
+        })
+        .UseSerilog((context, configuration) => configuration.ReadFrom.Configuration(context.Configuration))
+        .ConfigureServices((IServiceCollection services) =>
+        {
+            // The modules are initialized here so that they register into IocManager.Instance, the
+            // container that UseCastleWindsor then uses.
+            var bootstrapper = AbpBootstrapper.Create<TStartupModule>();
+            services.AddSingleton(bootstrapper);
+            bootstrapper.Initialize();
+        })
+        .UseCastleWindsor(IocManager.Instance.IocContainer);
     }
 }
