@@ -1,16 +1,22 @@
-using Abp.UI;
-
 using quadavan.ServiceCore.Shared;
 
 namespace quadavan.Entities.Dtos
 {
     /// <summary>
-    /// Holds one CardTechnology and one PanelModel, each defaulting to the enum's 0 value.
+    /// Groups two enums in one DTO so both can be sent to clients together.
     /// </summary>
     public class EnumsDto
     {
         public CardTechnology CardTechnology { get; set; }
-
         public PanelModel PanelModel { get; set; }
+    }
+
+    public class FirstLastDto
+    {
+        /// <summary>
+        /// Marks the first and last id of a range.
+        /// </summary>
+        public int FirstId { get; set; }
+        public int LastId { get; set; }
     }
 }
