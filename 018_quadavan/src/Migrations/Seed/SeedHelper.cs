@@ -1,90 +1,94 @@
 using System;
+using System.Transactions;
 using Abp.Dependency;
+using Abp.Domain.Uow;
 using Abp.EntityFrameworkCore.Uow;
 using Abp.MultiTenancy;
-using Abp.Domain.Uow;
 using Microsoft.EntityFrameworkCore;
-using quadavan.Configuration;
 using quadavan.EntityFrameworkCore;
 using quadavan.Migrations.Seed.Host;
 using quadavan.Migrations.Seed.Tenants;
-using quadavan.Users;
 
-namespace quadavan.Migrations.Seed
+namespace quadavan.Migrations.Seed;
+
+public static class SeedHelper
 {
-    public static class SeedHelper
-    {
-        /// <summary>
-        /// Resolves a host-side context inside its own unit of work and runs the seed with it.
-        /// </summary>
-        public static void SeedHostDb(IIocResolver iocResolver)
-        {
-            WithDbContext<quadavanDbContext>(iocResolver, SeedHostDb);
-        }
+     public static void SeedHostDb(IIocResolver iocResolver)
+     {
+         // Runs the seed inside a unit of work so the context comes from the host side of the
+         // multi-tenant setup.
+         WithDbContext<quadavanDbContext>(iocResolver, SeedHostDb);
+     }
 
-        public static void SeedHostDb(quadavanDbContext context)
-        {
-            // Keeps the TenantId values the builders set instead of having one filled in
-            // automatically, so host rows can stay null.
-            context.SuppressAutoSetTenantId = true;
+     public static void SeedHostDb(quadavanDbContext context)
+     {
+         // Stops the context from stamping the current tenant on new rows, so host rows keep their
+         // own TenantId.
+         context.SuppressAutoSetTenantId = true;
 
-            // Host seed
-            new InitialHostDbBuilder(context).Create();
+         // The given migrations are partial and written for SQL Server; elsewhere the schema comes
+         // from the model.
+         if (!context.Database.IsSqlServer())
+         {
+             context.Database.EnsureModelCreated();
+         }
 
-            // Default tenant seed (in host database).
-            new DefaultTenantBuilder(context).Create();
-            // Runs after DefaultTenantBuilder so that tenant 1 exists before its roles and users
-            // are added.
-            new TenantRoleAndUserBuilder(context, 1).Create();
+         //Host seed
+         new InitialHostDbBuilder(context).Create();
 
-            LordavoSeedHostDb(context);
-        }
+         //Default tenant seed (in host database).
+         new DefaultTenantBuilder(context).Create();
+         // Tenant id 1 is passed as a fixed value and assumes the default tenant created just
+         // above gets Id 1.
+         new TenantRoleAndUserBuilder(context, 1).Create();
 
-        private static void WithDbContext<TDbContext>(IIocResolver iocResolver, Action<TDbContext> contextAction)
-            where TDbContext : DbContext
-        {
-            using (var uowManager = iocResolver.ResolveAsDisposable<IUnitOfWorkManager>())
-            {
-                // Suppress starts the unit of work outside any ambient transaction. If the seed
-                // throws, Complete is skipped.
-                using (var uow = uowManager.Object.Begin(System.Transactions.TransactionScopeOption.Suppress))
-                {
-                    var context = uowManager.Object.Current.GetDbContext<TDbContext>(MultiTenancySides.Host);
+         //Lordavo Host seed
+         LordavoSeedHostDb(context);
+     }
 
-                    contextAction(context);
+     private static void WithDbContext<TDbContext>(IIocResolver iocResolver, Action<TDbContext> contextAction)
+         where TDbContext : DbContext
+     {
+         using (var uowManager = iocResolver.ResolveAsDisposable<IUnitOfWorkManager>())
+         {
+             // Suppresses any ambient transaction, so each SaveChanges and raw SQL statement
+             // commits on its own; a failure partway leaves earlier steps applied.
+             using (var uow = uowManager.Object.Begin(TransactionScopeOption.Suppress))
+             {
+                 var context = uowManager.Object.Current.GetDbContext<TDbContext>(MultiTenancySides.Host);
 
-                    uow.Complete();
-                }
-            }
-        }
+                 contextAction(context);
 
-        private static void LordavoSeedHostDb(quadavanDbContext context)
-        {
-            var umsDefaultTenantBuilder = new UmsDefaultTenantBuilder(context, 1);
-            umsDefaultTenantBuilder.Create();
+                 // Without Complete the unit of work is treated as failed when disposed.
+                 uow.Complete();
+             }
+         }
+     }
 
-            UpdateHostDb(context);
+     private static void LordavoSeedHostDb(quadavanDbContext context)
+     {
+         new UmsDefaultTenantBuilder(context, 1).Create();
+         // Runs after the default tenant data exists, because the update steps read regions and
+         // devices.
+         UpdateHostDb(context);
+     }
 
-            // Runs after the updates, so it sees permission names as the updates leave them.
-            umsDefaultTenantBuilder.CreateDefaultUserPermissions();
-        }
+     private static void UpdateHostDb(quadavanDbContext context)
+     {
+         // The update steps are T-SQL upgrades of older SQL Server databases; a database created
+         // from the current model has nothing to upgrade.
+         if (!context.Database.IsSqlServer())
+         {
+             return;
+         }
 
-        private static void UpdateHostDb(quadavanDbContext context)
-        {
-            // Taken before any update, so only roles with full access at the start of the run are
-            // counted.
-            var fullAccessRoleIds = UmsGrantFullAccessRolePermissions.SnapshotFullAccessRoles(context);
-
-            new UmsUpdate1_2_To_2_2(context).Update();
-            new UmsUpdateTo_3_0(context).Update();
-            new UmsUpdateTo_3_2(context).Update();
-            new UmsUpdateTo_3_3(context).Update();
-            new UmsUpdateTo_4_0(context).Update();
-
-            UmsGrantFullAccessRolePermissions.GrantMissingPermissions(context, fullAccessRoleIds);
-
-            // Kept last because each update skips itself by the version read from the Host device.
-            new UmsUpdateVersion(context).Update();
-        }
-    }
+         // Order matters: each step reads the stored version and skips itself once it is reached,
+         // and UmsUpdateVersion must run last or the later steps would be skipped on the next
+         // start.
+         new UmsUpdate1_2_To_2_2(context).Update();
+         new UmsUpdateTo_3_0(context).Update();
+         new UmsUpdateTo_3_2(context).Update();
+         new UmsUpdateTo_3_3(context).Update();
+         new UmsUpdateVersion(context).Update();
+     }
 }
