@@ -1,62 +1,71 @@
 using System.Linq;
 using Abp.Collections.Extensions;
-using quadavan.Entities;
 using quadavan.EntityFrameworkCore;
+using quadavan.Entities;
 using quadavan.ServiceCore.Shared;
 
-namespace quadavan.Migrations.Seed;
-
-public abstract class UmsUpdateBase
+namespace quadavan.Migrations.Seed
 {
-    private readonly quadavanDbContext _context;
-
-    public UmsUpdateBase(quadavanDbContext context)
+    public abstract class UmsUpdateBase
     {
-        _context = context;
-    }
+        private readonly quadavanDbContext _context;
 
-    /// <summary>
-    /// Convert a version string like "2.2.0.1" into a 3 digit integer (202)
-    /// </summary>
-    public static int ExtractVersionNumber(string version)
-    {
-        var result = 0;
-        if (!string.IsNullOrEmpty(version))
+        public UmsUpdateBase(quadavanDbContext context)
         {
-            var strNumbers = version.Split('.');
-            if (strNumbers.Length > 2)
+            _context = context;
+        }
+
+        /// <summary>
+        /// Gives major * 100 + minor and needs at least three parts: "3.2.1" gives 302, "3.2" gives
+        /// 0. A part that doesn't parse counts as 0.
+        /// </summary>
+        public static int ExtractVersionNumber(string version)
+        {
+            int returnVersion = 0;
+            if (!string.IsNullOrEmpty(version))
             {
-                _= int.TryParse(strNumbers[0], out int major);
-                _= int.TryParse(strNumbers[1], out int minor);
-                result = major * 100 + minor;
+                string[] parts = version.Split('.');
+                if (parts.Length > 2)
+                {
+                    int.TryParse(parts[0], out var majorVer);
+                    int.TryParse(parts[1], out var minorVer);
+                    returnVersion = majorVer * 100 + minorVer;
+                }
             }
-        }
-        return result;
-    }
 
-    /// <summary>
-    /// The version is stored in the Identity column of the first Controller device. With no such
-    /// device the result is 0, so every update step runs.
-    /// </summary>
-    protected int GetCurrentVersion()
-    {
-        var result = 0;
-        var versionDevice = _context.Devices.FirstOrDefault(x => (int)x.Type == (int)DeviceType.Controller);
-        if (versionDevice != null && !versionDevice.Identity.IsNullOrEmpty())
-        {
-            result = ExtractVersionNumber(versionDevice.Identity);
+            return returnVersion;
         }
-        return result;
-    }
 
-    protected int GetDefaultRegion()
-    {
-        var result = 2;
-        var region = _context.Regions.FirstOrDefault(region => region.Internal == false && region.ReadOnly == true);
-        if (region != null)
+        /// <summary>
+        /// Reads the first Host device's Identity. With no Host device or an empty Identity it
+        /// returns 0, so every update step runs.
+        /// </summary>
+        protected int GetCurrentVersion()
         {
-            result = region.Id;
+            int currentVersion = 0;
+            var host = _context.Devices.FirstOrDefault(x => x.Type == DeviceType.Host);
+            if (host != null && !host.Identity.IsNullOrEmpty())
+            {
+                currentVersion = ExtractVersionNumber(host.Identity);
+            }
+
+            return currentVersion;
         }
-        return result;
+
+        /// <summary>
+        /// Region 2, unless a region that is not internal and is read-only exists.
+        /// </summary>
+        protected int GetDefaultRegion()
+        {
+            int regionId = 2;  // Root region.
+            var originalRegion = _context.Regions.FirstOrDefault(
+                region => region.Internal == false && region.ReadOnly == true);
+            if (originalRegion != null)
+            {
+                regionId = originalRegion.Id; // User's configured default region.
+            }
+
+            return regionId;
+        }
     }
 }

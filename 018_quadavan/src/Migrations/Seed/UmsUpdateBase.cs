@@ -1,71 +1,62 @@
 using System.Linq;
 using Abp.Collections.Extensions;
-using quadavan.EntityFrameworkCore;
 using quadavan.Entities;
+using quadavan.EntityFrameworkCore;
 using quadavan.ServiceCore.Shared;
 
-namespace quadavan.Migrations.Seed
+namespace quadavan.Migrations.Seed;
+
+public abstract class UmsUpdateBase
 {
-    public abstract class UmsUpdateBase
+    private readonly quadavanDbContext _context;
+
+    public UmsUpdateBase(quadavanDbContext context)
     {
-        private readonly quadavanDbContext _context;
+        _context = context;
+    }
 
-        public UmsUpdateBase(quadavanDbContext context)
+    /// <summary>
+    /// Convert a version string like "2.2.0.1" into a 3 digit integer (202)
+    /// </summary>
+    public static int ExtractVersionNumber(string version)
+    {
+        var result = 0;
+        if (!string.IsNullOrEmpty(version))
         {
-            _context = context;
-        }
-
-        /// <summary>
-        /// Gives major * 100 + minor and needs at least three parts: "3.2.1" gives 302, "3.2" gives
-        /// 0. A part that doesn't parse counts as 0.
-        /// </summary>
-        public static int ExtractVersionNumber(string version)
-        {
-            int returnVersion = 0;
-            if (!string.IsNullOrEmpty(version))
+            var strNumbers = version.Split('.');
+            if (strNumbers.Length > 2)
             {
-                string[] parts = version.Split('.');
-                if (parts.Length > 2)
-                {
-                    int.TryParse(parts[0], out var majorVer);
-                    int.TryParse(parts[1], out var minorVer);
-                    returnVersion = majorVer * 100 + minorVer;
-                }
+                _= int.TryParse(strNumbers[0], out int major);
+                _= int.TryParse(strNumbers[1], out int minor);
+                result = major * 100 + minor;
             }
-
-            return returnVersion;
         }
+        return result;
+    }
 
-        /// <summary>
-        /// Reads the first Host device's Identity. With no Host device or an empty Identity it
-        /// returns 0, so every update step runs.
-        /// </summary>
-        protected int GetCurrentVersion()
+    /// <summary>
+    /// The version is stored in the Identity column of the first Controller device. With no such
+    /// device the result is 0, so every update step runs.
+    /// </summary>
+    protected int GetCurrentVersion()
+    {
+        var result = 0;
+        var versionDevice = _context.Devices.FirstOrDefault(x => (int)x.Type == (int)DeviceType.Controller);
+        if (versionDevice != null && !versionDevice.Identity.IsNullOrEmpty())
         {
-            int currentVersion = 0;
-            var host = _context.Devices.FirstOrDefault(x => x.Type == DeviceType.Host);
-            if (host != null && !host.Identity.IsNullOrEmpty())
-            {
-                currentVersion = ExtractVersionNumber(host.Identity);
-            }
-
-            return currentVersion;
+            result = ExtractVersionNumber(versionDevice.Identity);
         }
+        return result;
+    }
 
-        /// <summary>
-        /// Region 2, unless a region that is not internal and is read-only exists.
-        /// </summary>
-        protected int GetDefaultRegion()
+    protected int GetDefaultRegion()
+    {
+        var result = 2;
+        var region = _context.Regions.FirstOrDefault(region => region.Internal == false && region.ReadOnly == true);
+        if (region != null)
         {
-            int regionId = 2;  // Root region.
-            var originalRegion = _context.Regions.FirstOrDefault(
-                region => region.Internal == false && region.ReadOnly == true);
-            if (originalRegion != null)
-            {
-                regionId = originalRegion.Id; // User's configured default region.
-            }
-
-            return regionId;
+            result = region.Id;
         }
+        return result;
     }
 }
