@@ -181,7 +181,7 @@ namespace Abp.EntityFrameworkCore
 
             var userId = GetAuditUserId();
             var tenantId = CurrentTenantId;
-            var auditFields = (IReadOnlyList<AuditFieldConfiguration>)CurrentUnitOfWorkProvider?.Current?.AuditFieldConfiguration
+            var auditFields = CurrentUnitOfWorkProvider?.Current?.AuditFieldConfiguration
                               ?? Array.Empty<AuditFieldConfiguration>();
 
             foreach (var entry in ChangeTracker.Entries().ToList())
