@@ -217,8 +217,7 @@ namespace quadavan.ServiceCore.Ipc
 
             try
             {
-                var response = await tcs.Task;
-                return response;
+                return await tcs.Task;
             }
             catch (TaskCanceledException)
             {
