@@ -539,7 +539,7 @@ namespace ScpEngine
             {
                 if (ScpProtocol.GetPpppResponse(response) == (byte)ScpProtocol.ProtocolHeaderType.Response && response[3] == 121)
                 {
-                    byte response_code = (byte)response[(int)ScpProtocol.DataIndex.Data];
+                    byte response_code = response[(int)ScpProtocol.DataIndex.Data];
                     if (response_code == (byte)ScpProtocol.CardProgResponseCode.WriteCard ||
                         response_code == (byte)ScpProtocol.CardProgResponseCode.OverWriteCard ||
                         response_code == (byte)ScpProtocol.CardProgResponseCode.ReadCard)
