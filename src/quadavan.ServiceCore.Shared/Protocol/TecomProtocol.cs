@@ -761,7 +761,7 @@ namespace quadavan.ServiceCore.Shared
             }
             var data = frame.Take(frame.Count - CrcLength).ToArray();
             ushort crc = ComputeCRC(data);
-            return frame[frame.Count - 2] == (byte)crc && frame[frame.Count - 1] == (byte)(crc >> 8);
+            return frame[frame.Count - CrcLength] == (byte)crc && frame[frame.Count - 1] == (byte)(crc >> 8);
         }
 
         /// <summary>
