@@ -35,8 +35,7 @@ namespace quadavan.Services
              // worker is started.
              if (controllerId > 0)
             {
-                var result = await StartWorkerProcessAsync(controllerId, tcs);
-                return result;
+                return await StartWorkerProcessAsync(controllerId, tcs);
             }
             else
                 throw new System.ArgumentException("Invalid action request");

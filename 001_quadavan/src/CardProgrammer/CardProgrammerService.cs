@@ -340,8 +340,7 @@ namespace quadavan.CardProgrammer
             {
                 try
                 {
-                    var result = await _workerTasks[scpUid].RetrieveProgrammerSettingsAsync();
-                    return result;
+                    return await _workerTasks[scpUid].RetrieveProgrammerSettingsAsync();
                 }
                 catch (Exception ex)
                 {

@@ -21,8 +21,7 @@ internal class RecallAutomationStatus : BaseRecallStatus
     {
         // Scales a 0..255 level to 0..100, rounding half up. For example, 128 gives 50.2 + 0.5, so
         // 50, and 255 gives 100.
-        var result = (int)(((float)value * 100d) / 0xFF + 0.5);
-        return result;
+        return (int)(((float)value * 100d) / 0xFF + 0.5);
     }
 
     protected override async Task ProcessRecallResponse(byte[] response)

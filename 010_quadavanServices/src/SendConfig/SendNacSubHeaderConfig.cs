@@ -36,8 +36,7 @@ internal class SendNacSubHeaderConfig : SendBaseConfig
         // The delete is addressed through the parent DGP, like a send.
         int dgpNo = UidHelper.GetParentNumber(deviceUid);
         List<byte> msg = DoNacPacket(payload, dgpNo);
-        var result = await SendPacketToController(msg);
-        return result;
+        return await SendPacketToController(msg);
     }
 
     /// <summary>

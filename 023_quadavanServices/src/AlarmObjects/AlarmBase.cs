@@ -457,8 +457,7 @@ class AlarmBase : IAlarmHandler
 
         // Called even when the database check failed, so the event may still clear entries and
         // update the header.
-        var completed = await ResetEventAsync(alarmInfoMsg.EventCode, alarmInfoMsg.AlarmEvent);
-        return completed;
+        return await ResetEventAsync(alarmInfoMsg.EventCode, alarmInfoMsg.AlarmEvent);
     }
 
     public void SetLastTransactionIndex(int lastTransactionIndex)
