@@ -610,9 +610,9 @@ class CommsPathCos : DgpCos
         ParseCosInfo(controllerId, deviceNo, cosPacket);
 
         // update device name as backup of the data is not available
-        if (deviceNo == 12 || deviceNo == 13)
+        if (deviceNo == DgpCos.DiscoveryUltraSyncPreferedPath || deviceNo == DgpCos.DiscoveryUltraSyncAlternatePath)
         {
-            var deviceName = deviceNo == 12 ? "UltraSync preferred path" : "UltraSync alternate path";
+            var deviceName = deviceNo == DgpCos.DiscoveryUltraSyncPreferedPath ? "UltraSync preferred path" : "UltraSync alternate path";
             _eventCosInfo.DeviceName = deviceName;
         }
 
