@@ -334,7 +334,7 @@ namespace quadavan
                     {
                         if( ! results.Contains(c.UserId.Value))
                         {
-                            results.Add((long) c.UserId.Value);
+                            results.Add(c.UserId.Value);
                         }
                     }
                 }

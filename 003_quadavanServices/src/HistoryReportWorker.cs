@@ -72,7 +72,7 @@ namespace quadavan.Services
         private List<HistoryLogDto> FilterByLinqToEntities(IList<ActionParameter> parameters)
         {
             DateTime startDate = DateTime.Now;
-            using (var objDbContext = (quadavanDbContext)quadavanServiceDbContext.CreateDbContext())
+            using (var objDbContext = quadavanServiceDbContext.CreateDbContext())
             {
                 var description = ControlHelper.ParseParameter(parameters, ActionParameterType.EventDescription);
                 var regionIdFilter = ControlHelper.ParseParameterNumber(parameters, ActionParameterType.Region);

@@ -36,7 +36,7 @@ namespace quadavan.Services
                 using var context = quadavanServiceDbContext.CreateDbContext();
                 // The entry is keyed by the controller's panel UID rather than the requested
                 // device UID. Its body is stored as JSON and deserialized again by the worker.
-                context.Add(new RequestQueue { DeviceUid = startUid, RequestType = (short)CmdTypeDef.RetrieveConfigData, RequestInfo = JsonSerializer.Serialize(msgBody) });
+                context.Add(new RequestQueue { DeviceUid = startUid, RequestType = CmdTypeDef.RetrieveConfigData, RequestInfo = JsonSerializer.Serialize(msgBody) });
                 context.SaveChanges();
             }
 
@@ -104,8 +104,8 @@ namespace quadavan.Services
 
             while (moreToDo)
             {
-                short retrieveType = (short)CmdTypeDef.RetrieveConfigData;
-                short recallType = (short)CmdTypeDef.RecallStatus;
+                short retrieveType = CmdTypeDef.RetrieveConfigData;
+                short recallType = CmdTypeDef.RecallStatus;
 
                 using (var db = quadavanServiceDbContext.CreateDbContext())
                 {

@@ -58,8 +58,8 @@ namespace quadavan.Services
                     try
                     {
                          var query = db.RequestQueues
-                            .Where(req => (req.RequestType == (short)RequestType.DeviceCommand
-                             || req.RequestType == (short)RequestType.SendConfig) && req.DeviceUid == _uid);
+                            .Where(req => (req.RequestType == RequestType.DeviceCommand
+                             || req.RequestType == RequestType.SendConfig) && req.DeviceUid == _uid);
 
                         if (query.Any())
                         {
@@ -80,10 +80,10 @@ namespace quadavan.Services
                             // type. For example, [cmd, cmd, cfg] processes and removes both cmd rows
                             // and keeps cfg. A batch of SendConfig rows alone removes them without
                             // sending anything.
-                            var skipRemove = requests.Any(x => x.RequestType == (short)RequestType.SendConfig) && requests.Any(x => x.RequestType != (short)RequestType.SendConfig);
+                            var skipRemove = requests.Any(x => x.RequestType == RequestType.SendConfig) && requests.Any(x => x.RequestType != RequestType.SendConfig);
                             foreach (var req in requests)
                             {
-                                if (req.RequestType == (short)RequestType.SendConfig)
+                                if (req.RequestType == RequestType.SendConfig)
                                 {
                                     if (skipRemove)
                                         continue;

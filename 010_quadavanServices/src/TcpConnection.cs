@@ -180,17 +180,17 @@ namespace quadavan.Services
                 if (result != null)
                 {
                     if (_accountCode == 0)
-                        _accountCode = TcUtility.GetUInt32(result, (int)TecomProtocol.PosAccountCode);
+                        _accountCode = TcUtility.GetUInt32(result, TecomProtocol.PosAccountCode);
 
-                    var recordIdx = TcUtility.GetByte(result, (int)TecomProtocol.PosRecordIndex, 0);
-                    _ackTimeout = TcUtility.GetUInt16(result, recordIdx + (int)TecomProtocol.PosAckTimeout + 2);
+                    var recordIdx = TcUtility.GetByte(result, TecomProtocol.PosRecordIndex, 0);
+                    _ackTimeout = TcUtility.GetUInt16(result, recordIdx + TecomProtocol.PosAckTimeout + 2);
                     if (_ackTimeout < 5000) _ackTimeout = 5000;
-                    ProcessHeartbeatTimeout(TcUtility.GetUInt16(result, (int)TecomProtocol.PosHearbeatTimeout));
+                    ProcessHeartbeatTimeout(TcUtility.GetUInt16(result, TecomProtocol.PosHearbeatTimeout));
 
-                    _pathNumber = 1 + TcUtility.GetByte(result, (int)TecomProtocol.PosPathNumber, 0);
+                    _pathNumber = 1 + TcUtility.GetByte(result, TecomProtocol.PosPathNumber, 0);
 
-                    PanelModel hwNodeType = (PanelModel)TcUtility.GetByte(result, (int)TecomProtocol.PosEnrolNodeType, 0);
-                    var version = TcUtility.GetName(result, (int)TecomProtocol.PosEnrolAppVersion, 12);
+                    PanelModel hwNodeType = (PanelModel)TcUtility.GetByte(result, TecomProtocol.PosEnrolNodeType, 0);
+                    var version = TcUtility.GetName(result, TecomProtocol.PosEnrolAppVersion, 12);
                     var serialLen = TcUtility.GetByte(result, recordIdx + 46, 0);
                     var versionOffset = recordIdx + 46 + serialLen + 1;
                     var crcResult = result.Take(result.Length - 2).ToArray(); // exclude CRC
@@ -202,7 +202,7 @@ namespace quadavan.Services
 
                     if (await ValidateNodeTypeAsync(hwNodeType, verNumber))
                     {
-                        UInt16 newTimezoneId = TcUtility.GetUInt16(result, recordIdx + (int)TecomProtocol.PosEnrolLocationTimezone);
+                        UInt16 newTimezoneId = TcUtility.GetUInt16(result, recordIdx + TecomProtocol.PosEnrolLocationTimezone);
                         await UpdateControllerTimezone(newTimezoneId);
 
                         //time (ack), heartbeat timeout (ack), Unit model (ack), Boot Version number

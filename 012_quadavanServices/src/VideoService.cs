@@ -308,23 +308,23 @@ public class VideoService : LordavoRpcServiceBase, IVideoService
             var msg = JsonSerializer.Deserialize<IpcMsg<object>>(qMessage);
             if (msg == null) return string.Empty;
 
-            if (msg.Header.MessageType == (int)IpcMessageType.AlarmClosed)
+            if (msg.Header.MessageType == IpcMessageType.AlarmClosed)
             {
                 var alarmMsg = JsonSerializer.Deserialize<IpcMsg<string>>(qMessage);
                 if (alarmMsg?.Body != null)
                     await CloseAlarmAsync(alarmMsg.Body);
             }
-            else if (msg.Header.MessageType == (int)IpcMessageType.DisconnectVideoSystem)
+            else if (msg.Header.MessageType == IpcMessageType.DisconnectVideoSystem)
             {
                 var typed = JsonSerializer.Deserialize<IpcMsg<int>>(qMessage)!;
                 await DisconnectVideoIntegrationAsync(typed.Body);
             }
-            else if (msg.Header.MessageType == (int)IpcMessageType.DisableVideoSystem)
+            else if (msg.Header.MessageType == IpcMessageType.DisableVideoSystem)
             {
                 var typed = JsonSerializer.Deserialize<IpcMsg<int>>(qMessage)!;
                 await DisableVideoIntegrationAsync(typed.Body);
             }
-            else if (msg.Header.MessageType == (int)IpcMessageType.EnableVideoSystem)
+            else if (msg.Header.MessageType == IpcMessageType.EnableVideoSystem)
             {
                 // Body contains DeviceId + Config
                 var typed = JsonSerializer.Deserialize<IpcMsg<EnableVideoIntegrationMsg>>(qMessage);

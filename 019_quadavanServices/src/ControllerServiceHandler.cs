@@ -146,21 +146,21 @@ namespace quadavan.Services
             string result = string.Empty;
             foreach (var action in msg.Actions)
             {
-                var toDeviceType = UidHelper.GetDeviceType((string)action.DeviceUid);
+                var toDeviceType = UidHelper.GetDeviceType(action.DeviceUid);
 
                 //For backward compatibitlity, for V8 Controller fire alarm and e-gate
                 //  re-route it back to Controller service for processing as before.
-                if (ControlHelper.IsControllerCommands((ControlCommand)action.ControlCommand) &&
+                if (ControlHelper.IsControllerCommands(action.ControlCommand) &&
                     toDeviceType == DeviceType.Controller)
                 {
-                    if ((ControlCommand)action.ControlCommand == ControlCommand.Panel_Activate ||
-                        (ControlCommand)action.ControlCommand == ControlCommand.Panel_Deactivate)
+                    if (action.ControlCommand == ControlCommand.Panel_Activate ||
+                        action.ControlCommand == ControlCommand.Panel_Deactivate)
                     {
 
                         var enableMsg = new PanelEnableDisableMsg()
                         {
                             PanelId = msg.ControllerId,
-                            EnableOrDisble = (ControlCommand)action.ControlCommand == ControlCommand.Panel_Activate
+                            EnableOrDisble = action.ControlCommand == ControlCommand.Panel_Activate
                         };
 
                         //Update Panel is_enabled
@@ -170,10 +170,10 @@ namespace quadavan.Services
                     //handle controller cmd, and wait for response
                     result = await SendControlActionAsync(action);
                 }
-                else if ((ControlCommand)action.ControlCommand == ControlCommand.Controller_Send_Config || (ControlCommand)action.ControlCommand == ControlCommand.Controller_Retrieve_Config)
+                else if (action.ControlCommand == ControlCommand.Controller_Send_Config || action.ControlCommand == ControlCommand.Controller_Retrieve_Config)
                 {
                     string uidKey = toDeviceType == DeviceType.Controller ? ControlHelper.BuildControllerSendRetrieveRequestUid(action) : action.DeviceUid;
-                    if ((ControlCommand)action.ControlCommand == ControlCommand.Controller_Send_Config)
+                    if (action.ControlCommand == ControlCommand.Controller_Send_Config)
                     {
                         var sendMsg = new SendConfigMsg()
                         {
@@ -183,7 +183,7 @@ namespace quadavan.Services
 
                         //Check if sending configuration to controller is already in progress and avoid duplicates
                         bool inProgress = false;
-                        var controllerId = UidHelper.GetControllerId((string)uidKey);
+                        var controllerId = UidHelper.GetControllerId(uidKey);
                         var controllerUid = UidHelper.BuildDeviceUid(DeviceType.ControllerOptions, controllerId, 0);
                         if (uidKey == controllerUid)
                         {
@@ -268,7 +268,7 @@ namespace quadavan.Services
             var controllerId = UidHelper.GetControllerId(msg.DeviceUid);
             // Only Panel_Activate may claim the next server with spare capacity when the panel has
             // no queue yet.
-            var nextAvailable = (ControlCommand)msg.ControlCommand == ControlCommand.Panel_Activate;
+            var nextAvailable = msg.ControlCommand == ControlCommand.Panel_Activate;
 
             var queName = await ProcessGetPanelRegisterInfo(new ServiceGetRegisterInfoMsg() { Id = controllerId, NextAvailable = nextAvailable });
             string responseCode;
@@ -354,7 +354,7 @@ namespace quadavan.Services
             }
 
             //clear data in cache regarding this device
-            await EventServiceClient.ClearDeviceCacheAsync((string)msg.DeviceUid);
+            await EventServiceClient.ClearDeviceCacheAsync(msg.DeviceUid);
 
             return string.Empty;
         }
@@ -1591,7 +1591,7 @@ namespace quadavan.Services
             await db.SaveChangesAsync();
 
             DeviceConfig umsConfig = new DeviceConfig();
-            umsConfig.DeviceId = (int)umsDevice.Id;
+            umsConfig.DeviceId = umsDevice.Id;
             umsConfig.TenantId = umsDevice.TenantId;
             umsConfig.ConfigData = configData;
             await db.DeviceConfigs.AddAsync(umsConfig);

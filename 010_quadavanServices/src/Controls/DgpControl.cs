@@ -115,7 +115,7 @@ namespace quadavan.Services.Controls
             }
 
             var body = new List<byte>();
-            body.Add((byte)Protocol.CommandRb);
+            body.Add(Protocol.CommandRb);
             // The length covers only commandBody, not the two leading bytes. For example, header,
             // device 0x01 and switch 0x00 give a length byte of 3.
             body.Add((byte)commandBody.Count);
@@ -174,7 +174,7 @@ namespace quadavan.Services.Controls
             }
 
             var body = new List<byte>();
-            body.Add((byte)Protocol.CommandRbV2);
+            body.Add(Protocol.CommandRbV2);
             body.Add((byte)commandBody.Count);
             body.AddRange(commandBody);
             return ParseResponseResult(await commsConnection.SendPacketAsync(body.ToArray()));

@@ -38,16 +38,16 @@ namespace quadavan.Services.Controls
         {
             _command = controlCommand;
             _commandProtocolMap = new Dictionary<ControlCommand, byte>();
-            _commandProtocolMap.Add(ControlCommand.DoorClose, (byte)Protocol.DoorClose);
-            _commandProtocolMap.Add(ControlCommand.DoorForceClose, (byte)Protocol.DoorForceClose);
-            _commandProtocolMap.Add(ControlCommand.DoorTimeout, (byte)Protocol.DoorTimeout);
-            _commandProtocolMap.Add(ControlCommand.DoorOpen, (byte)Protocol.DoorOpen);
-            _commandProtocolMap.Add(ControlCommand.DoorOpenStop, (byte)Protocol.DoorOpenStop);
-            _commandProtocolMap.Add(ControlCommand.DoorEnable, (byte)Protocol.DoorEnable);
-            _commandProtocolMap.Add(ControlCommand.DoorModeRequest, (byte)Protocol.DoorModeRequest);
-            _commandProtocolMap.Add(ControlCommand.DoorModeRequestOff, (byte)Protocol.DoorModeRequestOff);
-            _commandProtocolMap.Add(ControlCommand.DoorTemporaryClose, (byte)Protocol.DoorTemporaryClose);
-            _commandProtocolMap.Add(ControlCommand.DoorTemporaryOpen, (byte)Protocol.DoorTemporaryOpen);
+            _commandProtocolMap.Add(ControlCommand.DoorClose, Protocol.DoorClose);
+            _commandProtocolMap.Add(ControlCommand.DoorForceClose, Protocol.DoorForceClose);
+            _commandProtocolMap.Add(ControlCommand.DoorTimeout, Protocol.DoorTimeout);
+            _commandProtocolMap.Add(ControlCommand.DoorOpen, Protocol.DoorOpen);
+            _commandProtocolMap.Add(ControlCommand.DoorOpenStop, Protocol.DoorOpenStop);
+            _commandProtocolMap.Add(ControlCommand.DoorEnable, Protocol.DoorEnable);
+            _commandProtocolMap.Add(ControlCommand.DoorModeRequest, Protocol.DoorModeRequest);
+            _commandProtocolMap.Add(ControlCommand.DoorModeRequestOff, Protocol.DoorModeRequestOff);
+            _commandProtocolMap.Add(ControlCommand.DoorTemporaryClose, Protocol.DoorTemporaryClose);
+            _commandProtocolMap.Add(ControlCommand.DoorTemporaryOpen, Protocol.DoorTemporaryOpen);
         }
 
         /// <summary>
@@ -87,7 +87,7 @@ namespace quadavan.Services.Controls
         protected async Task<ErrorCode> SendControlCommandAsync(ICommsConnection commsConnection, IList<byte> body)
         {
             var controlCommand = new List<byte>();
-            controlCommand.Add((byte)Protocol.CommandTc);
+            controlCommand.Add(Protocol.CommandTc);
             // The length covers only the body, not the two leading bytes. For example, DoorTimeout
             // with the default gives a body of header, device, 5, so the frame is CommandTc, 3,
             // then those three bytes.

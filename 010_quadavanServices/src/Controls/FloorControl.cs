@@ -51,7 +51,7 @@ internal class FloorControl : BaseControl
             data.Add((byte)7);                                  // length
             data.Add((byte)DataCommand.TCPInputControl);        // $02
             data.Add((byte)driverAddress);                      //driver number DgpNum
-            data.Add((byte)this.GetCommandHeader());            //IsOn
+            data.Add(this.GetCommandHeader());            //IsOn
             data.Add((byte)0);
             data.Add((byte)0);
             data.Add((byte)0);
@@ -63,7 +63,7 @@ internal class FloorControl : BaseControl
             // 3 covers IsOn, driver and input number only; here the message id itself acts as the
             // command.
             data.Add((byte)3);
-            data.Add((byte)this.GetCommandHeader());            // IsOn
+            data.Add(this.GetCommandHeader());            // IsOn
             data.Add((byte)driverAddress);                      // driver number DgpNum
             data.Add((byte)deviceAddress);                      // InputNumber
         }

@@ -39,7 +39,7 @@ internal class LiftControl : DoorControl
     public override async Task<ErrorCode> ExecuteCommandAsync(ICommsConnection commsConnection, string deviceUid)
     {
         List<byte> data = new List<byte>();
-        data.Add((byte)GetCommandHeader());
+        data.Add(GetCommandHeader());
         // Only the device number is sent, truncated to its low byte; the parent number is not
         // included.
         data.Add((byte)UidHelper.GetDeviceNumber(deviceUid));

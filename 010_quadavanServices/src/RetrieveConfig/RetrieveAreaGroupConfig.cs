@@ -39,7 +39,7 @@ namespace quadavan.Services.RetrieveConfig
                 // Check if this area is assigned
                 if ((TcUtility.GetByte(packet, recordPointer + update_byte_offset) & (1 << pos_offset)) != 0)
                 {
-                    assignedArea.Area = (int)(i + 1);
+                    assignedArea.Area = i + 1;
 
                     // The arm, disarm, reset and timed bits are read only for assigned areas.
                     assignedArea.Arm = (TcUtility.GetByte(packet, PriLocked_pointer + update_byte_offset) & (1 << pos_offset)) != 0;

@@ -165,8 +165,8 @@ namespace quadavan.Services.RetrieveConfig
             {
                 int currentPos = 3;
                 dataObj.DoorEventFlag = TcUtility.GetByte(packet, ref currentPos);
-                dataObj.ActiveTime = (ushort)TcUtility.GetUInt16(packet, ref currentPos);
-                dataObj.PreferredCamera = (byte)TcUtility.GetByte(packet, ref currentPos);
+                dataObj.ActiveTime = TcUtility.GetUInt16(packet, ref currentPos);
+                dataObj.PreferredCamera = TcUtility.GetByte(packet, ref currentPos);
             }
             
             return dataObj;

@@ -115,12 +115,12 @@ namespace quadavan.Services.RetrieveConfig
                 // twice.
                 if (doorTimezone != null)
                 {
-                    doorTimezone.Timezone = (int)timezone;
+                    doorTimezone.Timezone = timezone;
                 }
                 else
                 {
                     //Add new door item to the list
-                    var item = new AssignedItemTimzone { ItemNo = (int)doorNo, Timezone = (int)timezone };
+                    var item = new AssignedItemTimzone { ItemNo = (int)doorNo, Timezone = timezone };
                     _doorGroupPackets[doorGroupId].AssignedDoors.Add(item);
                 }
             }

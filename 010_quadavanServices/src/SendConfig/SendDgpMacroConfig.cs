@@ -23,7 +23,7 @@ namespace quadavan.Services.SendConfig
             packet.Add((byte)dgpNumber);                    // db 000h
             // Bit 6 marks an output type above zero and bit 7 an inverted output. For example,
             // macro type 3, output type 1 and invert true give 0xC3.
-            byte status = (byte)(macroData.MacroType ?? 0);               // db 001h. macro No and status
+            byte status = macroData.MacroType ?? 0;               // db 001h. macro No and status
             if ((macroData.OutputType ?? 0) > 0)
             {
                 status |= 0x40;

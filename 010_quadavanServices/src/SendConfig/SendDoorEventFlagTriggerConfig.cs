@@ -35,7 +35,7 @@ namespace quadavan.Services.SendConfig
                 body.Add(doorEventFlagTrigerData.DoorEventFlag);
                 TcUtility.AddUInt16(body, doorEventFlagTrigerData.ActiveTime);
                 // A missing preferred camera is sent as 0.
-                body.Add((byte)doorEventFlagTrigerData.PreferredCamera.GetValueOrDefault());
+                body.Add(doorEventFlagTrigerData.PreferredCamera.GetValueOrDefault());
             }
             pkt.Add((byte)(body.Count));
             pkt.AddRange(body);

@@ -30,7 +30,7 @@ namespace quadavan.Services.SendConfig
             // The low bits carry the macro type. Bit 6 is set when OutputType is above 0, and bit
             // 7 when InvertOutput is true. Null counts as not set. For example, type 3, output
             // type 1, inverted gives 0xC3.
-            byte outType = (byte)(macroData.MacroType ?? 0);
+            byte outType = macroData.MacroType ?? 0;
 
             if (macroData.OutputType is not null)
             {
@@ -45,7 +45,7 @@ namespace quadavan.Services.SendConfig
                 }
             }
 
-            pkt.Add((byte)outType);
+            pkt.Add(outType);
             pkt.Add(macroData.MacroTime);
             TcUtility.AddUInt16(pkt, macroData.OutputNo);
             pkt.Add(macroData.MacroLogic);

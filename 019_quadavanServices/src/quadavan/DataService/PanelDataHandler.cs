@@ -90,7 +90,7 @@ class PanelDataHandler
     {
         PanelData panelData = new PanelData { Id = -1 };
 
-        switch ((DataRequestCommand)request.RequestCommand)
+        switch (request.RequestCommand)
         {
             case DataRequestCommand.GetById:
                 // A non-numeric id skips the lookup and the reply keeps Id -1.
