@@ -136,8 +136,7 @@ namespace quadavan
                     return null;
                 }
 
-                var viewableRegionIds = new List<int>(userPermissionInfo.RegionIds);
-                return viewableRegionIds;
+                return new List<int>(userPermissionInfo.RegionIds);
             }
             else
             {

@@ -109,8 +109,7 @@ namespace quadavan.Auditing
             string endTime = $"{segment.EndHour:D2}:{segment.EndMinute:D2}";
             // Example: 08:05 to 17:30 with SegmentDays 3 and no holiday bits gives "Start 08:05,
             // End 17:30 Sun Mon  None".
-            var timevalueStr = $"Start {startTime}, End {endTime} {segmentDaysStr} {holidayTypeStr}";
-            return timevalueStr;
+            return $"Start {startTime}, End {endTime} {segmentDaysStr} {holidayTypeStr}";
         }
 
         private void Handle4DCDoorLandingFloors(string parentFieldName, JArray oldArr, JArray newArr)

@@ -316,20 +316,17 @@ namespace quadavan.Entities
                 o.DtoResourceLabels = trans;
                 o.TranslatedResText = string.Join(", ",trans.ToArray());
             }
-            var userListDtos = new PagedResultDto<CustomFieldDto>(await filteredCustomFields.CountAsync(),output);
-            return userListDtos;
+            return new PagedResultDto<CustomFieldDto>(await filteredCustomFields.CountAsync(),output);
 
         }
         public async Task<int> SelectAll(GetAllWmsCommonsInput input)
         {
-            var totalCount =await UpdateSelectAll(input,!string.IsNullOrWhiteSpace(input.Filter)); 
-            return totalCount;
+            return await UpdateSelectAll(input,!string.IsNullOrWhiteSpace(input.Filter));
         }
         protected override async Task<int> GetAllQueryCount<T>(T filterParam)
         {
             var filteredCustomFields = await GetAllQuery(new GetAllWmsCommonsInput());
-            var filteredCustomFieldsCount =await filteredCustomFields.CountAsync();
-            return filteredCustomFieldsCount;
+            return await filteredCustomFields.CountAsync();
         }
 
         protected override async Task<IList<int>> GetAllQuery<T>(T filterParam)

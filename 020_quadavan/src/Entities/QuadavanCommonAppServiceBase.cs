@@ -357,8 +357,7 @@ namespace quadavan.Entities
             var installed = await _deviceRepository.GetAll().Where(dev => dev.ParentId == controllerId && dev.Type == deviceType).Select(dev => dev.Address.Value).ToListAsync();
 
             int count = max - min + 1;
-            var next = Enumerable.Range(min, count).Except(installed).FirstOrDefault();
-            return next;
+            return Enumerable.Range(min, count).Except(installed).FirstOrDefault();
         }
 
         protected Task<int> DeviceCount(int controllerId, DeviceType deviceType)

@@ -298,8 +298,7 @@ namespace quadavan.Entities
         [AbpAuthorize(AppPermissions.Pages_CardHolders)]
         public async Task<CardHolderForEditDto> GetCardHolderForEdit(EntityDto input)
         {
-            var cardholderForEditDto = await ReadCardHolderData(input.Id);
-            return cardholderForEditDto;
+            return await ReadCardHolderData(input.Id);
         }
 
        [AbpAuthorize(AppPermissions.Pages_CardHolders)]

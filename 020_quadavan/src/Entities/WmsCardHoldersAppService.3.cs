@@ -880,8 +880,7 @@ namespace quadavan.Entities
             // This counts user-number rows, not distinct controllers.
             // User numbers belong to the cardholder through its credentials.
             var credentialIds = _credentialRepository.GetAll().Where(c => c.CardHolderId == cardholderId).Select(c => (int?)c.Id);
-            var count = await _userNumberRepository.CountAsync(x => credentialIds.Contains(x.CredentialId));
-            return count;
+            return await _userNumberRepository.CountAsync(x => credentialIds.Contains(x.CredentialId));
         }
 
         [HttpPost]

@@ -807,8 +807,7 @@ namespace quadavan.Entities
         public async Task<List<KeyValueUserDto>> GetCardholderByKeyword()
         {
             // Returns every cardholder, with no filter or paging.
-            var combinedQuery = await _cardHolderRepository.GetAll().Select(x => new KeyValueUserDto { Id = x.Id, FirstName = x.FirstName, LastName = x.LastName }).ToListAsync();
-            return combinedQuery;
+            return await _cardHolderRepository.GetAll().Select(x => new KeyValueUserDto { Id = x.Id, FirstName = x.FirstName, LastName = x.LastName }).ToListAsync();
         }
 
         /// <summary>
@@ -816,8 +815,7 @@ namespace quadavan.Entities
         /// </summary>
         public async Task<List<KeyValueUserDto>> GetCardholder()
         {
-            var combinedQuery = await _cardHolderRepository.GetAll().Select(x => new KeyValueUserDto { Id = x.Id, FirstName = x.FirstName, LastName = x.LastName }).ToListAsync();
-            return combinedQuery;
+            return await _cardHolderRepository.GetAll().Select(x => new KeyValueUserDto { Id = x.Id, FirstName = x.FirstName, LastName = x.LastName }).ToListAsync();
         }
 
         /// <summary>

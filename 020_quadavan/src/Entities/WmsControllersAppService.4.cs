@@ -42,8 +42,7 @@ namespace quadavan.Entities
                 .PageBy(new PagedResultRequestDto { MaxResultCount = 5000, SkipCount = 0 });
 
             var regions = await pagedAndFilteredRegions.ToListAsync();
-            var resultList = regions.Select(x => x.Id).ToList();
-            return resultList;
+            return regions.Select(x => x.Id).ToList();
         }
 
         public async Task<int> SelectAllUnassignedRegions(ListCommonInput input)
@@ -223,8 +222,7 @@ namespace quadavan.Entities
                 .PageBy(new PagedResultRequestDto { MaxResultCount = 5000, SkipCount = 0 });
 
             var devices = await pagedAndFilteredTimezones.ToListAsync();
-            var resultList = devices.Select(x => x.Id).ToList();
-            return resultList;
+            return devices.Select(x => x.Id).ToList();
         }
 
         private async Task<int> SelectAllUnassignedTimezones(ListCommonInput input)
@@ -258,8 +256,7 @@ namespace quadavan.Entities
                 .PageBy(new PagedResultRequestDto { MaxResultCount = 5000, SkipCount = 0 });
 
             var devices = await pagedAndFilteredTimezones.ToListAsync();
-            var resultList = devices.Select(x => x.Id).ToList();
-            return resultList;
+            return devices.Select(x => x.Id).ToList();
         }
 
         #endregion Timezones

@@ -628,8 +628,7 @@ namespace quadavan.Entities
                 CardNumber = input.CardNumber,
                 CardOffset = input.CardOffset,
             });
-            var result = new CardDataDto { RawData = rawData };
-            return result;
+            return new CardDataDto { RawData = rawData };
         }
         private async Task CheckCardholderPermission(int? cardholderId)
         {
@@ -662,8 +661,7 @@ namespace quadavan.Entities
         {
             var credential = await _credentialRepository.GetAsync(id);
             await CheckCardholderPermission(credential.CardHolderId);
-            var output = ObjectMapper.Map<CredentialForViewDto>(credential);
-            return output;
+            return ObjectMapper.Map<CredentialForViewDto>(credential);
         }
         public async Task<SupportCardFormatsDto> GetSupportCardFormats()
         {
@@ -848,8 +846,7 @@ namespace quadavan.Entities
             var cardholderName = GetCardholderName(cardholder);
             string credentialName = string.IsNullOrWhiteSpace(credential.Name) ? "" : this.L("Credential") + " '" + credential.Name + "'";
             var forCardholderName = string.IsNullOrWhiteSpace(cardholderName) ? "" : $" {this.L("For")} {this.L("CardHolder")} '{cardholderName}'";
-            var logMessage = $"{credentialName}{forCardholderName}";
-            return logMessage;
+            return $"{credentialName}{forCardholderName}";
         }
 
         #region Pin Code Handlers

@@ -292,8 +292,7 @@ namespace quadavan.Entities
         public async Task<DepartmentEditDto> GetDepartmentForEdit(EntityDto input)
         {
             var department = await _departmentRepository.FirstOrDefaultAsync(input.Id);
-            var output = ObjectMapper.Map<DepartmentEditDto>(department);
-            return output;
+            return ObjectMapper.Map<DepartmentEditDto>(department);
         }
         
         public async Task<int> CreateOrEdit(DepartmentEditDto input)

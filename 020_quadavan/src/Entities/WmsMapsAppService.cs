@@ -229,8 +229,7 @@ namespace quadavan.Entities
         {
             var input = param as GetAllWmsCommonsInput;
             var filteredRecords = (await GetAllQuery(input)).OrderBy(string.IsNullOrEmpty(input.Sorting) ? "name asc" : input.Sorting);
-            var result = (await filteredRecords.PageBy(new PagedResultRequestDto { MaxResultCount = 5000, SkipCount = 0 }).ToListAsync()).Select(x => x.Id).ToList();
-            return result;
+            return (await filteredRecords.PageBy(new PagedResultRequestDto { MaxResultCount = 5000, SkipCount = 0 }).ToListAsync()).Select(x => x.Id).ToList();
         }
         protected override async Task<int> GetAllQueryCount<T>(T param)
         {

@@ -97,8 +97,7 @@ namespace quadavan.Entities
         {
             this.BlockInformationMenus = new List<string>() { nameof(AppPermissions.Pages_WmsRegions_BlockInformation_Events) };
             this.InputFilter = input;
-            var query = await this.CreateQuery("Region_List_Query", dbSet => from q in dbSet select q);
-            return query;
+            return await this.CreateQuery("Region_List_Query", dbSet => from q in dbSet select q);
         }
 
         public async Task<PagedResultDto<RegionDto>> GetAll(GetAllWmsCommonsInput input)
@@ -125,8 +124,7 @@ namespace quadavan.Entities
         protected override async Task<int> GetAllQueryCount<T>(T param)
         {
             // The count uses a fresh default input, so any filter in param is ignored.
-            var count = await (await GetAllQuery(new GetAllWmsCommonsInput())).CountAsync();
-            return count;
+            return await (await GetAllQuery(new GetAllWmsCommonsInput())).CountAsync();
         }
 
         protected override async Task<IList<int>> GetAllQuery<T>(T param)
@@ -134,8 +132,7 @@ namespace quadavan.Entities
             var input = param as GetAllWmsCommonsInput;
             var query = (await GetAllQuery(input)).OrderBy(input.Sorting.IsNullOrEmpty() ? $"name asc" : input.Sorting);
             // At most 5000 ids are returned, always starting from the first row.
-            var ids = (await query.PageBy(new PagedResultRequestDto() { MaxResultCount = 5000, SkipCount = 0 }).ToListAsync()).Select(x => x.Id).ToList();
-            return ids;
+            return (await query.PageBy(new PagedResultRequestDto() { MaxResultCount = 5000, SkipCount = 0 }).ToListAsync()).Select(x => x.Id).ToList();
         }
 
         public async Task DeleteSelectedItems()
@@ -185,8 +182,7 @@ namespace quadavan.Entities
                     // Region rows stored as devices are excluded, so only real devices assigned to
                     // a selected region block the delete.
                     var query = _deviceRepository.GetAll().Where(x => x.RegionId != null && x.Type != DeviceType.Region && selectedList.Contains(x.RegionId.Value));
-                    var any = await query.AnyAsync();
-                    return any;
+                    return await query.AnyAsync();
                 }//  any device in ums device assigned to the delete list device= reject delete
                 return false;
             }

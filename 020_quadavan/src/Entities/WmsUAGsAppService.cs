@@ -323,8 +323,7 @@ namespace quadavan.Entities
         {
             var mellalio = await _mellalioRepository.FirstOrDefaultAsync(mellalioId);
             var controllerName = await _auditHelper.GetControllerName(mellalio.ControllerId, db);
-            var converted = ConvertMellalioToString(mellalio, controllerName);
-            return converted;
+            return ConvertMellalioToString(mellalio, controllerName);
         }
 
         private static string ConvertMellalioToString(ControllerAccessGroup mellalio, string controllerName)

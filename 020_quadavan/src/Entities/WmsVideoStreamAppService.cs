@@ -128,8 +128,7 @@ namespace quadavan.Entities
         private async Task<int?> GetOperatorRegionIdAsync()
         {
             var regionIdsByOperator = await _regionsAppService.GetRegionIdsByOperatorAsync(AbpSession.UserId.Value);
-            var regionId = await _regionsAppService.GetInternalGeneratedRegionAsync(regionIdsByOperator);
-            return regionId;
+            return await _regionsAppService.GetInternalGeneratedRegionAsync(regionIdsByOperator);
         }
     }
 }

@@ -105,8 +105,7 @@ namespace quadavan.LordaVo.ExternalAPIs
 
             var apiResult = await _cardHolderAppService.GetCardHolderForEdit(input);
             // Only the CardHolderDto part of the edit result is returned to the caller.
-            var result = ObjectMapper.Map<ApiCardHolderEdit>(apiResult.CardHolderDto);
-            return result;
+            return ObjectMapper.Map<ApiCardHolderEdit>(apiResult.CardHolderDto);
         }
 
         [ApiVersion("1")]

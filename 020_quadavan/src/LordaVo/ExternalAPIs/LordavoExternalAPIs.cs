@@ -46,8 +46,7 @@ namespace quadavan.LordaVo.ExternalAPIs
                 throw new LordavoException((int)ErrorCode.UnauthorizedAccess, L("ApiRecordIsDisabled"));
             }
 
-            var result = await _apiServiceManager.RegisterApiKey(AbpSession.UserId.Value, input.ApiKey);
-            return result;
+            return await _apiServiceManager.RegisterApiKey(AbpSession.UserId.Value, input.ApiKey);
         }
     }
 }
