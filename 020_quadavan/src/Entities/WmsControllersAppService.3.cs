@@ -38,7 +38,7 @@ namespace quadavan.Entities
                         .WhereIf(!string.IsNullOrWhiteSpace(input.Filter), e => e.Name != null && e.Name.ToLower().Contains(input.Filter.ToLower()));
 
             filteredCredGroups = filteredCredGroups
-                        .Where(e => _customMapRepository.GetAll().Any(c => c.MapType == (MappingType)(int)MapType.ControllerCredGroup && c.PrimaryId == input.Id && c.ItemId == e.Id))
+                        .Where(e => _customMapRepository.GetAll().Any(c => c.MapType == MapType.ControllerCredGroup && c.PrimaryId == input.Id && c.ItemId == e.Id))
                         .WhereIf(_selectedList != null && _selectedList.Count > 0, p => _selectedList.Contains(p.Id)) // Allow _selectedList cred groups only if it's not empty.
                         .WhereIf(_deselectedList != null && _deselectedList.Count > 0, p => !_deselectedList.Contains(p.Id)); // Exclude _deselectedList cred groups only if it's not empty.
 
@@ -66,7 +66,7 @@ namespace quadavan.Entities
                 .WhereIf(!string.IsNullOrWhiteSpace(input.Filter), e => e.Name != null && e.Name.ToLower().Contains(input.Filter.ToLower()));
             
             filteredCredGroups = filteredCredGroups
-                .Where(e => !_customMapRepository.GetAll().Any(c => c.MapType == (MappingType)(int)MapType.ControllerCredGroup && c.PrimaryId == input.Id && c.ItemId == e.Id))
+                .Where(e => !_customMapRepository.GetAll().Any(c => c.MapType == MapType.ControllerCredGroup && c.PrimaryId == input.Id && c.ItemId == e.Id))
                 .WhereIf(_selectedList != null && _selectedList.Count > 0, p => _selectedList.Contains(p.Id)) // Allow _selectedList cred groups only if it's not empty.
                 .WhereIf(_deselectedList != null && _deselectedList.Count > 0, p => !_deselectedList.Contains(p.Id)); // Exclude _deselectedList cred groups only if it's not empty.
             
@@ -203,7 +203,7 @@ namespace quadavan.Entities
         private async Task UpdateAssignedCredentialGroupsBackground(int controllerId, int userId, int? tenantId, bool addOrRemove, int regionId)
         {
             using var db = quadavanServiceDbContext.CreateDbContext();
-            await db.CustomMaps.Where(map => map.MapType == (MappingType)(int)MapType.ControllerCredGroup && map.PrimaryId == controllerId).Select(map => map.ItemId).ToListAsync();
+            await db.CustomMaps.Where(map => map.MapType == MapType.ControllerCredGroup && map.PrimaryId == controllerId).Select(map => map.ItemId).ToListAsync();
             var updateList = new List<SendConfigMsg>();
             // If the controller is null, maps are still added or removed, but no operator events
             // or config messages are produced.
@@ -255,7 +255,7 @@ namespace quadavan.Entities
             {
                 CustomMap cmap = new CustomMap()
                 {
-                    MapType = (MappingType)(int)MapType.ControllerCredGroup,
+                    MapType = MapType.ControllerCredGroup,
                     ItemId = item,
                     PrimaryId = controllerId,
                     TenantId = tenantId
