@@ -40,7 +40,7 @@ namespace quadavan
         {
             // The operator and tenant are taken from the current session, with the tenant id
             // narrowed to int?.
-            return await RaiseDbActionEventAsync(deviceType, dbActionType, id, name, AbpSession.UserId, (int?)AbpSession.TenantId, regionId);
+            return await RaiseDbActionEventAsync(deviceType, dbActionType, id, name, AbpSession.UserId, AbpSession.TenantId, regionId);
         }
 
         protected virtual async Task<bool> RaiseDbActionEventAsync(DeviceType deviceType, DbActionType dbActionType, int id, string name, long? userId, int? tenantId, int? regionId = null)

@@ -427,8 +427,8 @@ namespace quadavan.Auditing
             var xptParentToken = flagsOrEnumsInArraysDto.XptParentToken;
             var fieldType = flagsOrEnumsInArraysDto.FieldType;
             var flagsEnums = flagsOrEnumsInArraysDto.FlagsEnums;
-            var xptFlagsArray = ((JToken)xptParentToken).Children().ToList();
-            var actFlagsArray = ((JToken)actParentToken).Children().ToList();
+            var xptFlagsArray = xptParentToken.Children().ToList();
+            var actFlagsArray = actParentToken.Children().ToList();
             // The copies are taken before the Except calls below. Each side is then filtered
             // against the complete other list, not against one that has already been reduced.
             var xptActBothFlagsArray = new List<JToken>();

@@ -85,7 +85,7 @@ namespace quadavan.DeviceControls
             var favourite = new Device();
             if (AbpSession.TenantId != null)
             {
-                favourite.TenantId = (int?)AbpSession.TenantId;
+                favourite.TenantId = AbpSession.TenantId;
             }
             favourite.Type = input.StoreType;
             favourite.Name = input.Name;

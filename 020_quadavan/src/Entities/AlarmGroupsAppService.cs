@@ -41,7 +41,7 @@ namespace quadavan.Entities
         public static int AlarmGroupMenuIsolate = 9;  //if this is on and if the arrow is on, gives menu for isolating points 
         public static int AlarmGroupMenuDeisolate = 10;//if this is on and if the arrow is on, gives menu for de-isolating points 
         public static uint DefaultOptionsForAreaGoup = (1U << AlarmGroupAlarmControlBit) | (1U << AlarmGroupUserBit) | (1U << AlarmGroupPromptBit) | (1U << AlarmGroupForcedArmBit);
-        public static uint DefaultOptions = (uint)DefaultOptionsForAreaGoup | ((1U << AlarmGroupAlarmControlBit) | (1U << AlarmGroupUserBit) | (1U << AlarmGroupForcedArmBit));
+        public static uint DefaultOptions = DefaultOptionsForAreaGoup | ((1U << AlarmGroupAlarmControlBit) | (1U << AlarmGroupUserBit) | (1U << AlarmGroupForcedArmBit));
         public static uint DefaultMenus = (1U << AlarmGroupMenuPanelStatus) | (1U << AlarmGroupMenuHistory) | (1U << AlarmGroupMenuInputText) | (1U << AlarmGroupMenuIsolate) | (1U << AlarmGroupMenuDeisolate);
         private readonly IRepository<ControllerAccessGroup> _mellalioRepository;
         private readonly IAreaGroupsAppService _areaGroupsAppService;

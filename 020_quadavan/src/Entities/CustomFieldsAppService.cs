@@ -104,7 +104,7 @@ namespace quadavan.Entities
             var customField = ObjectMapper.Map<CustomField>(input);
             if (AbpSession.TenantId != null)
             {
-                customField.TenantId = (int?)AbpSession.TenantId;
+                customField.TenantId = AbpSession.TenantId;
             }
             customField.ResourceLabels = await ProcessResourceLabelData(input.ResourceLabelTexts);
             int insertedId =await _customFieldRepository.InsertAndGetIdAsync(customField);
@@ -418,8 +418,8 @@ namespace quadavan.Entities
             var userId = (int)AbpSession.UserId;
             int customFieldId = (int)input.RecordId;
             var listMatchedText = await GetTextMatchIdList(input.Filter);
-            var selectedList = _listAppService.GetSelectedIds(userId, (DeviceType)input.DeviceType); //userid is used as primaryId
-            bool allSelected = await _listAppService.IsAllSelected(userId, (DeviceType)input.DeviceType);
+            var selectedList = _listAppService.GetSelectedIds(userId, input.DeviceType); //userid is used as primaryId
+            bool allSelected = await _listAppService.IsAllSelected(userId, input.DeviceType);
 
             var departments = _departmentRepository.GetAll();
             var cmaps = _customMapRepository.GetAll();
@@ -472,7 +472,7 @@ namespace quadavan.Entities
             var listMatchedText = await GetTextMatchIdList(input.Filter);
 
             var assigned = _customMapRepository.GetAll().Where(x => x.MapType == MappingType.UserCustomField && x.ItemId == input.RecordId).Select(x=> x.PrimaryId).ToList();
-            var selectedList = _listAppService.GetSelectedIds((int)AbpSession.UserId, (DeviceType)input.DeviceType); //userid is used as primaryId
+            var selectedList = _listAppService.GetSelectedIds((int)AbpSession.UserId, input.DeviceType); //userid is used as primaryId
 
             var departments = _departmentRepository.GetAll().Where(x=> !(assigned.Contains(x.Id)) && !(selectedList.Contains(x.Id)));
             var filteredDepartments = departments.Select(x => new DepartmentForViewDto

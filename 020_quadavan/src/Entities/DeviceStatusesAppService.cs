@@ -199,7 +199,7 @@ namespace quadavan.Entities
         {
             RegisterNotificationMsg msg = new RegisterNotificationMsg
             {
-                UserId = (long)AbpSession.UserId.Value,
+                UserId = AbpSession.UserId.Value,
                 NotifyInterval = input.NotifyInterval,
                 DeviceUids = input.DeviceUids,
                 TenantId = AbpSession.TenantId

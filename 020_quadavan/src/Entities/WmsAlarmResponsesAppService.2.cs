@@ -205,7 +205,7 @@ namespace quadavan.Entities
             var alarmResponse = ObjectMapper.Map<AlarmResponse>(input);
             if (AbpSession.TenantId != null)
             {
-                alarmResponse.TenantId = (int?)AbpSession.TenantId;
+                alarmResponse.TenantId = AbpSession.TenantId;
             }
             int entityId = await _alarmResponseRepository.InsertAndGetIdAsync(alarmResponse);
             input.Id = entityId;

@@ -323,7 +323,7 @@ namespace quadavan.Entities
         private async Task<string> Describe(AutomationAction act, quadavanDbContext db)
         {
             string desc = "Command:";
-            desc += ((ControlCommand)act.ControlCommand).ToString();
+            desc += act.ControlCommand.ToString();
             desc += ", Device:";
             if (act.ControlCommand == ControlCommand.SendEmail)
             {

@@ -217,7 +217,7 @@ namespace quadavan.Entities
                         }
                     }
                     filteredEventTriggerList.RemoveAll(w => w.EventCode == fe.EventCode);
-                    matchedEventCodes.Add((EventCode)fe.EventCode);
+                    matchedEventCodes.Add(fe.EventCode);
                 }
                 result = triggerResults.AsEnumerable().Union(result).AsQueryable();
                 if (input.TriggerType != TriggerType.ScheduledTrigger)

@@ -130,9 +130,9 @@ namespace quadavan.Entities
                         ControllerId = mellalio.ControllerId,
                         Name = mellalio.Name,
                         MELLALIOUniqueKey = mellalio.MELLALIOUniqueKey,
-                        DoorGroupNo = (int)TcUtility.GetMELLALIODoorGroup(mellalio.MELLALIOUniqueKey),
-                        AlarmGroupNo = (int)TcUtility.GetMELLALIOAlarmGroup(mellalio.MELLALIOUniqueKey),
-                        FloorGroupNo = (int)TcUtility.GetMELLALIOFloorGroup(mellalio.MELLALIOUniqueKey),
+                        DoorGroupNo = TcUtility.GetMELLALIODoorGroup(mellalio.MELLALIOUniqueKey),
+                        AlarmGroupNo = TcUtility.GetMELLALIOAlarmGroup(mellalio.MELLALIOUniqueKey),
+                        FloorGroupNo = TcUtility.GetMELLALIOFloorGroup(mellalio.MELLALIOUniqueKey),
                         SiteName = siteName
                     };
 
@@ -171,9 +171,9 @@ namespace quadavan.Entities
 
             var output = ObjectMapper.Map<CreateOrEditMELLALIODto>(mellalio);
             // display door group separated
-            output.DoorGroupNo = (int)TcUtility.GetMELLALIODoorGroup(mellalio.MELLALIOUniqueKey);
-            output.AlarmGroupNo = (int)TcUtility.GetMELLALIOAlarmGroup(mellalio.MELLALIOUniqueKey);
-            output.FloorGroupNo = (int)TcUtility.GetMELLALIOFloorGroup(mellalio.MELLALIOUniqueKey);
+            output.DoorGroupNo = TcUtility.GetMELLALIODoorGroup(mellalio.MELLALIOUniqueKey);
+            output.AlarmGroupNo = TcUtility.GetMELLALIOAlarmGroup(mellalio.MELLALIOUniqueKey);
+            output.FloorGroupNo = TcUtility.GetMELLALIOFloorGroup(mellalio.MELLALIOUniqueKey);
 
             return output;
         }
@@ -323,14 +323,14 @@ namespace quadavan.Entities
 
         private void DoConfigDataChangeLogs(CreateOrEditMELLALIODto input, ControllerAccessGroup mellalio)
         {
-            int doorGroupNo = (int)(input.DoorGroupNo ?? 0);
-            int alarmGroupNo = (int)(input.AlarmGroupNo ?? 0);
-            int floorGroupNo = (int)(input.FloorGroupNo ?? 0);
+            int doorGroupNo = input.DoorGroupNo ?? 0;
+            int alarmGroupNo = input.AlarmGroupNo ?? 0;
+            int floorGroupNo = input.FloorGroupNo ?? 0;
 
             long mellalioUid = TcUtility.GetPanelAccessGroup(doorGroupNo, alarmGroupNo, floorGroupNo);
-            int existingDg = (int)TcUtility.GetMELLALIODoorGroup(mellalio.MELLALIOUniqueKey);
-            int existingAg = (int)TcUtility.GetMELLALIOAlarmGroup(mellalio.MELLALIOUniqueKey);
-            int existingFg = (int)TcUtility.GetMELLALIOFloorGroup(mellalio.MELLALIOUniqueKey);
+            int existingDg = TcUtility.GetMELLALIODoorGroup(mellalio.MELLALIOUniqueKey);
+            int existingAg = TcUtility.GetMELLALIOAlarmGroup(mellalio.MELLALIOUniqueKey);
+            int existingFg = TcUtility.GetMELLALIOFloorGroup(mellalio.MELLALIOUniqueKey);
 
             // only add for changes
             if (mellalioUid != mellalio.MELLALIOUniqueKey)
@@ -1012,7 +1012,7 @@ namespace quadavan.Entities
 
                             await db.SaveChangesAsync();
 
-                            await SendDeleteMELLALIOMapMessages(db, (int)_MELLALIOId, cardHolderId, sendMessages);
+                            await SendDeleteMELLALIOMapMessages(db, _MELLALIOId, cardHolderId, sendMessages);
                         }
                     }
 

@@ -158,7 +158,7 @@ namespace quadavan.Entities
 
             if (AbpSession.TenantId != null)
             {
-                cardholder.TenantId = (int?)AbpSession.TenantId;
+                cardholder.TenantId = AbpSession.TenantId;
             }
 
             cardholder.PanelUserName = TcUtility.BuildPanelUserName(cardholder.FirstName, cardholder.LastName);
@@ -265,7 +265,7 @@ namespace quadavan.Entities
                 }
             };
 
-            var cardholder = await _cardHolderRepository.FirstOrDefaultAsync((int)input.Id);
+            var cardholder = await _cardHolderRepository.FirstOrDefaultAsync(input.Id);
             if (cardholder != null)
             {
                 await CheckAllowedRegionPermission(cardholder.RegionId);

@@ -388,8 +388,8 @@ namespace quadavan.Entities
                 if (input.AssignRegionId is > 0 || input.UnassignRegionId is > 0)
                 {
                     var changedRegionIds = new List<int>();
-                    if (input.AssignRegionId is > 0) changedRegionIds.Add((int)input.AssignRegionId.Value);
-                    if (input.UnassignRegionId is > 0) changedRegionIds.Add((int)input.UnassignRegionId.Value);
+                    if (input.AssignRegionId is > 0) changedRegionIds.Add(input.AssignRegionId.Value);
+                    if (input.UnassignRegionId is > 0) changedRegionIds.Add(input.UnassignRegionId.Value);
                     // Permissions are refreshed only for the regions named in the edit.
                     _servicePermissionManager.RefreshRegionsPermission(changedRegionIds);
                 }

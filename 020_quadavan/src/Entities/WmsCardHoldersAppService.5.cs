@@ -391,8 +391,8 @@ public partial class WmsCardHoldersAppService :
                     // The session template sets the fallbacks. Its key is the fallback department
                     // when the template is Department. It is the fallback UAG only when the
                     // template is UAG and the key is positive.
-                    var sessionDeptId = (int)sessionUser.TemplateTypeId == (int)TemplateType.Department ? sessionUser.TemplateKeyId : 0;
-                    var sessionUagId = (int)sessionUser.TemplateTypeId == (int)TemplateType.UAG && sessionUser.TemplateKeyId > 0 ? sessionUser.TemplateKeyId : (int?)null;
+                    var sessionDeptId = sessionUser.TemplateTypeId == (int)TemplateType.Department ? sessionUser.TemplateKeyId : 0;
+                    var sessionUagId = sessionUser.TemplateTypeId == (int)TemplateType.UAG && sessionUser.TemplateKeyId > 0 ? sessionUser.TemplateKeyId : (int?)null;
                     var (rowDepartmentId, rowUagId, uagManuallyAssigned) = await ResolveDeptAndUagAsync(
                         db, fields.Length > 6 ? fields[6].Trim() : null,
                         fields.Length > 7 ? fields[7].Trim() : null,
@@ -761,7 +761,7 @@ public partial class WmsCardHoldersAppService :
                 var fields = await _customFieldAppService.GetAll(new GetAllWmsCommonsInput { Filter = label });
                 var match = fields.Items.FirstOrDefault(x => x.TranslatedResText == label);
                 if (match != null)
-                    result[i] = (match.Id, (CustomDataType)match.CustomType);
+                    result[i] = (match.Id, match.CustomType);
             }
             catch { }
         }

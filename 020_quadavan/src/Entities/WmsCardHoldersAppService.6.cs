@@ -788,7 +788,7 @@ namespace quadavan.Entities
             {
                 // Loading first makes an unknown id fail before the default UAG step runs, since
                 // GetAsync throws for a missing entity.
-                var cardholder = await _cardHolderRepository.GetAsync((int)input.Id);
+                var cardholder = await _cardHolderRepository.GetAsync(input.Id);
                 await SetDefaultUAGIfdelete(cardholder);
                 await _cardHolderRepository.DeleteAsync(input.Id);
 

@@ -114,7 +114,7 @@ namespace quadavan.Entities
             // store the pincode for the specific controller and credential combination
             else
             {
-                await StoreControllerPinInCustomMap(userId, (int)input.CredentialId, (int)input.ControllerId, pinCode);
+                await StoreControllerPinInCustomMap(userId, (int)input.CredentialId, input.ControllerId, pinCode);
             }
         }
 

@@ -211,7 +211,7 @@ namespace quadavan.Entities
 
             if (AbpSession.TenantId != null)
             {
-                credType.TenantId = (int?)AbpSession.TenantId;
+                credType.TenantId = AbpSession.TenantId;
             }
 
             await UpdateBitLengthAsync(credType);

@@ -318,7 +318,7 @@ namespace quadavan.Entities
             var credential = ObjectMapper.Map<WmsCredential>(input);
             if (AbpSession.TenantId != null)
             {
-                credential.TenantId = (int?)AbpSession.TenantId;
+                credential.TenantId = AbpSession.TenantId;
             }
             UpdateCredentialStatus(credential);
             ConvertCardNoAndFlags(input, credential);
@@ -777,7 +777,7 @@ namespace quadavan.Entities
             var paging = new PagedResultRequestDto { MaxResultCount = 5000, SkipCount = 0 };
 
             var result = await itemsQuery.PageBy(paging).ToListAsync();
-            return result.Select(x => ((CredentialForViewDto)x).Id).ToList();
+            return result.Select(x => x.Id).ToList();
         }
         private async Task<IList<int>> GetAllUnassignedQuery<T>(T param)
         {
@@ -788,7 +788,7 @@ namespace quadavan.Entities
             var paging = new PagedResultRequestDto { MaxResultCount = 5000, SkipCount = 0 };
 
             var result = await itemsQuery.PageBy(paging).ToListAsync();
-            return result.Select(x => ((CredentialForViewDto)x).Id).ToList();
+            return result.Select(x => x.Id).ToList();
         }
 
         protected override async Task<int> GetAllQueryCount<T>(T param)

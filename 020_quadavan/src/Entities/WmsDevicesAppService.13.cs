@@ -49,9 +49,9 @@ namespace quadavan.Entities
                                         where dev.ParentId == device.ParentId
                                               && cfg.ConfigData != null
                                               &&
-                                              (dev.Type == (DeviceType)DeviceType.LIFTINPUT 
-                                              ||dev.Type == (DeviceType)DeviceType.LIFTOUTPUT 
-                                              ||dev.Type == (DeviceType)DeviceType.DOOR_LIFT_READER)
+                                              (dev.Type == DeviceType.LIFTINPUT 
+                                              ||dev.Type == DeviceType.LIFTOUTPUT 
+                                              ||dev.Type == DeviceType.DOOR_LIFT_READER)
                                               && (dev.DeviceUid.Contains(uidInputMapPrefix) ||
                                                   dev.DeviceUid.Contains(uidOutputPrefix) ||
                                                   dev.DeviceUid.Contains(uidReaderPrefix))
@@ -125,7 +125,7 @@ namespace quadavan.Entities
             var parsedData = handler.Parse(configEntity.ConfigData);
 
             // Special case for systemOptions - need to add TZ
-            if (parsedData != null && deviceType == (quadavan.ServiceCore.Shared.DeviceType)DeviceType.SYSTEM_OPTIONS)
+            if (parsedData != null && deviceType == DeviceType.SYSTEM_OPTIONS)
             {
                 // The handler for SYSTEM_OPTIONS must return SystemOptionsData, or this cast
                 // throws InvalidCastException.
@@ -192,7 +192,7 @@ namespace quadavan.Entities
                 var convertionData = new ConversionData
                 {
                     DeviceObj = umsDevice,
-                    TargetType = (quadavan.ServiceCore.Shared.ConvertDeviceType)targetType,
+                    TargetType = targetType,
                     UserId = (long)userId,
                     Timing = !zeroTiming ? umsV8Data : new V8ControllerOptionsGroupedData(),
                     DeferAssignedSave = deferAssignedSave
@@ -279,7 +279,7 @@ namespace quadavan.Entities
                 var convertionData = new ConversionData
                 {
                     DeviceObj = umsDevice,
-                    TargetType = (quadavan.ServiceCore.Shared.ConvertDeviceType)targetType,
+                    TargetType = targetType,
                     UserId = (long)userId,
                     Timing = umsV8Data,
                     DeferAssignedSave = deferAssignedSave
@@ -290,7 +290,7 @@ namespace quadavan.Entities
                         ConfigLevel.Gateway);
                 convertionData.UMSGateway = false;
 
-                return ((ConversionData)convertionData, umsDevice);
+                return (convertionData, umsDevice);
             }
 
             return null;

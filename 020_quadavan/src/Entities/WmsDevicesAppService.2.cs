@@ -443,7 +443,7 @@ namespace quadavan.Entities
                 }
             }
             else
-                throw new UserFriendlyException((int)ExceptionCodes.RecordNotExists, L("RecordNotExists"));
+                throw new UserFriendlyException(ExceptionCodes.RecordNotExists, L("RecordNotExists"));
         }
 
         private async Task SyncPanelFloorName(Device umsDevice)

@@ -81,7 +81,7 @@ namespace quadavan.Entities
                 // The requested type replaces the mapped device type, so the branches below follow
                 // what the caller asked to edit.
                 output.Device.Type = input.DeviceType;
-                if ((DeviceType)input.DeviceType == DeviceType.PanelOptions)
+                if (input.DeviceType == DeviceType.PanelOptions)
                 {
                     // Each option group comes from its own config row. A group with no row stays
                     // null, and a handler returning another type throws InvalidCastException on
@@ -104,11 +104,11 @@ namespace quadavan.Entities
                     // UltraSync and Reader secrets are stored encrypted and are decrypted here
                     // before they go to the editor.
                     output.Device.ConfigData = await LoadPanelConfigData(umsDevice.Id, input.DeviceType);
-                    if ((DeviceType)output.Device.Type == DeviceType.UltraSyncOption)
+                    if (output.Device.Type == DeviceType.UltraSyncOption)
                     {
                         DecryptUltraSyncOptionsSecrets(ref output);
                     }
-                    else if ((DeviceType)output.Device.Type == DeviceType.Reader)
+                    else if (output.Device.Type == DeviceType.Reader)
                     {
                         DecryptReaderOptionsSecrets(output);
                     }

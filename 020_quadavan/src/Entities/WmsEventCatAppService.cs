@@ -341,7 +341,7 @@ namespace quadavan.Entities
                     filterTrueFalse, allSelected, how.Event, filteredItems);
 
             // A null OnlySelected is treated as false.
-            bool OnlySelected = input.OnlySelected == null ? false : (bool)input.OnlySelected;
+            bool OnlySelected = input.OnlySelected == null ? false : input.OnlySelected;
             if (OnlySelected)
             {
                 // Only event codes found in the selected string are kept.
@@ -436,7 +436,7 @@ namespace quadavan.Entities
             string unselected = await GetUnselected(selection, null, selection2, null, typeof(UserDefaultEventCat).ToString(), true, userId,
                     filterTrueFalse, allSelected, how.Event, filteredItems);
 
-            bool OnlySelected = input.OnlySelected == null ? false : (bool)input.OnlySelected;
+            bool OnlySelected = input.OnlySelected == null ? false : input.OnlySelected;
             if (OnlySelected)
             {
                 allQueryResult = allQueryResult.Where(quer => (selected).Contains(quer.EventCode.ToString())

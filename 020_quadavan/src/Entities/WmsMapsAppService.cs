@@ -98,11 +98,11 @@ namespace quadavan.Entities
             mapInput.Id = insertedId;
             input.Id = insertedId;
             umsDevice.DeviceUid = UidHelper.BuildDeviceUid(mapInput.Type, 0, insertedId);
-            umsDevice.Id = (int)insertedId;
+            umsDevice.Id = insertedId;
             await _deviceRepository.UpdateAsync(umsDevice);
             if (input.CopyEntityId > 0 && insertedId > 0)
             {
-                await CheckMapRegionPermission((int)input.CopyEntityId);
+                await CheckMapRegionPermission(input.CopyEntityId);
                 var image = await _blobDataRepository.FirstOrDefaultAsync(x => x.RefId == input.CopyEntityId && x.BlobType == BlobType.MapImage);
                 if (image != null)
                 {

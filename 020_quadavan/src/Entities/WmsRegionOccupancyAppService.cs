@@ -229,7 +229,7 @@ public class WmsRegionOccupancyAppService : quadavanOperationListAppServiceBase<
                     var cardholderActivity = ca;
                     db.CardholderActivities.Remove(ca);
                     cardholderList.Add(ca.CardholderId);
-                    regionId = (int)ca.RegionId;
+                    regionId = ca.RegionId;
 
                     if (!regionInfoRetrieved)
                     {

@@ -613,7 +613,7 @@ namespace quadavan.Entities
             {
                 // TenantId is set only when the session has a tenant; otherwise the mapped value
                 // stays.
-                region.TenantId = (int?)AbpSession.TenantId;
+                region.TenantId = AbpSession.TenantId;
             }
             var insertedId = await _regionRepository.InsertAndGetIdAsync(region);
             input.Id = insertedId;
