@@ -104,7 +104,7 @@ namespace quadavan.Entities
             var customField = ObjectMapper.Map<CustomField>(input);
             if (AbpSession.TenantId != null)
             {
-                customField.TenantId = (int?)AbpSession.TenantId;
+                customField.TenantId = AbpSession.TenantId;
             }
             customField.ResourceLabels = await ProcessResourceLabelData(input.ResourceLabelTexts);
             int insertedId =await _customFieldRepository.InsertAndGetIdAsync(customField);
@@ -316,20 +316,17 @@ namespace quadavan.Entities
                 o.DtoResourceLabels = trans;
                 o.TranslatedResText = string.Join(", ",trans.ToArray());
             }
-            var userListDtos = new PagedResultDto<CustomFieldDto>(await filteredCustomFields.CountAsync(),output);
-            return userListDtos;
+            return new PagedResultDto<CustomFieldDto>(await filteredCustomFields.CountAsync(),output);
 
         }
         public async Task<int> SelectAll(GetAllWmsCommonsInput input)
         {
-            var totalCount =await UpdateSelectAll(input,!string.IsNullOrWhiteSpace(input.Filter)); 
-            return totalCount;
+            return await UpdateSelectAll(input,!string.IsNullOrWhiteSpace(input.Filter));
         }
         protected override async Task<int> GetAllQueryCount<T>(T filterParam)
         {
             var filteredCustomFields = await GetAllQuery(new GetAllWmsCommonsInput());
-            var filteredCustomFieldsCount =await filteredCustomFields.CountAsync();
-            return filteredCustomFieldsCount;
+            return await filteredCustomFields.CountAsync();
         }
 
         protected override async Task<IList<int>> GetAllQuery<T>(T filterParam)
@@ -421,8 +418,8 @@ namespace quadavan.Entities
             var userId = (int)AbpSession.UserId;
             int customFieldId = (int)input.RecordId;
             var listMatchedText = await GetTextMatchIdList(input.Filter);
-            var selectedList = _listAppService.GetSelectedIds(userId, (DeviceType)input.DeviceType); //userid is used as primaryId
-            bool allSelected = await _listAppService.IsAllSelected(userId, (DeviceType)input.DeviceType);
+            var selectedList = _listAppService.GetSelectedIds(userId, input.DeviceType); //userid is used as primaryId
+            bool allSelected = await _listAppService.IsAllSelected(userId, input.DeviceType);
 
             var departments = _departmentRepository.GetAll();
             var cmaps = _customMapRepository.GetAll();
@@ -475,7 +472,7 @@ namespace quadavan.Entities
             var listMatchedText = await GetTextMatchIdList(input.Filter);
 
             var assigned = _customMapRepository.GetAll().Where(x => x.MapType == MappingType.UserCustomField && x.ItemId == input.RecordId).Select(x=> x.PrimaryId).ToList();
-            var selectedList = _listAppService.GetSelectedIds((int)AbpSession.UserId, (DeviceType)input.DeviceType); //userid is used as primaryId
+            var selectedList = _listAppService.GetSelectedIds((int)AbpSession.UserId, input.DeviceType); //userid is used as primaryId
 
             var departments = _departmentRepository.GetAll().Where(x=> !(assigned.Contains(x.Id)) && !(selectedList.Contains(x.Id)));
             var filteredDepartments = departments.Select(x => new DepartmentForViewDto

@@ -182,7 +182,7 @@ namespace quadavan.Entities
 
             if (AbpSession.TenantId != null)
             {
-                alarmResponse.TenantId = (int?)AbpSession.TenantId;
+                alarmResponse.TenantId = AbpSession.TenantId;
             }
 
             var id = await _alarmResponseRepository.InsertAndGetIdAsync(alarmResponse);

@@ -788,7 +788,7 @@ namespace quadavan.Entities
             {
                 // Loading first makes an unknown id fail before the default UAG step runs, since
                 // GetAsync throws for a missing entity.
-                var cardholder = await _cardHolderRepository.GetAsync((int)input.Id);
+                var cardholder = await _cardHolderRepository.GetAsync(input.Id);
                 await SetDefaultUAGIfdelete(cardholder);
                 await _cardHolderRepository.DeleteAsync(input.Id);
 
@@ -807,8 +807,7 @@ namespace quadavan.Entities
         public async Task<List<KeyValueUserDto>> GetCardholderByKeyword()
         {
             // Returns every cardholder, with no filter or paging.
-            var combinedQuery = await _cardHolderRepository.GetAll().Select(x => new KeyValueUserDto { Id = x.Id, FirstName = x.FirstName, LastName = x.LastName }).ToListAsync();
-            return combinedQuery;
+            return await _cardHolderRepository.GetAll().Select(x => new KeyValueUserDto { Id = x.Id, FirstName = x.FirstName, LastName = x.LastName }).ToListAsync();
         }
 
         /// <summary>
@@ -816,8 +815,7 @@ namespace quadavan.Entities
         /// </summary>
         public async Task<List<KeyValueUserDto>> GetCardholder()
         {
-            var combinedQuery = await _cardHolderRepository.GetAll().Select(x => new KeyValueUserDto { Id = x.Id, FirstName = x.FirstName, LastName = x.LastName }).ToListAsync();
-            return combinedQuery;
+            return await _cardHolderRepository.GetAll().Select(x => new KeyValueUserDto { Id = x.Id, FirstName = x.FirstName, LastName = x.LastName }).ToListAsync();
         }
 
         /// <summary>

@@ -98,11 +98,11 @@ namespace quadavan.Entities
             mapInput.Id = insertedId;
             input.Id = insertedId;
             umsDevice.DeviceUid = UidHelper.BuildDeviceUid(mapInput.Type, 0, insertedId);
-            umsDevice.Id = (int)insertedId;
+            umsDevice.Id = insertedId;
             await _deviceRepository.UpdateAsync(umsDevice);
             if (input.CopyEntityId > 0 && insertedId > 0)
             {
-                await CheckMapRegionPermission((int)input.CopyEntityId);
+                await CheckMapRegionPermission(input.CopyEntityId);
                 var image = await _blobDataRepository.FirstOrDefaultAsync(x => x.RefId == input.CopyEntityId && x.BlobType == BlobType.MapImage);
                 if (image != null)
                 {
@@ -229,8 +229,7 @@ namespace quadavan.Entities
         {
             var input = param as GetAllWmsCommonsInput;
             var filteredRecords = (await GetAllQuery(input)).OrderBy(string.IsNullOrEmpty(input.Sorting) ? "name asc" : input.Sorting);
-            var result = (await filteredRecords.PageBy(new PagedResultRequestDto { MaxResultCount = 5000, SkipCount = 0 }).ToListAsync()).Select(x => x.Id).ToList();
-            return result;
+            return (await filteredRecords.PageBy(new PagedResultRequestDto { MaxResultCount = 5000, SkipCount = 0 }).ToListAsync()).Select(x => x.Id).ToList();
         }
         protected override async Task<int> GetAllQueryCount<T>(T param)
         {
