@@ -114,7 +114,7 @@ namespace quadavan.LordaVo.ExternalAPIs
         }
 
         [ApiVersion("2")]
-        [AbpAuthorize(new string[] { AppPermissions.Pages_Administration_Regions_Create, AppPermissions.Pages_Administration_Regions_Edit })]
+        [AbpAuthorize(AppPermissions.Pages_Administration_Regions)]
         public async Task<PagedResultDto<ApiRegionDto>> GetRegions(GetAllWmsCommonsInput input)
         {
             await AuthorisationCheckAsync(ApiType.ApiReadOnly);
@@ -135,7 +135,7 @@ namespace quadavan.LordaVo.ExternalAPIs
         }
 
         [ApiVersion("3")]
-        [AbpAuthorize(AppPermissions.Pages_Administration_Regions)]
+        [AbpAuthorize(new string[] { AppPermissions.Pages_Administration_Regions_Create, AppPermissions.Pages_Administration_Regions_Edit })]
         public async Task<int> CreateOrUpdateRegion(ApiEditRegionDto input)
         {
             await AuthorisationCheckAsync(ApiType.ApiReadOnly);

@@ -1,4 +1,11 @@
+using System;
 using System.Threading.Tasks;
+using Abp.Authorization;
+using Abp.Domain.Uow;
+using Abp.IdentityFramework;
+using quadavan.Authorization;
+using quadavan.Authorization.Roles;
+using quadavan.Authorization.Users;
 using quadavan.Entities;
 using quadavan.Entities.ExternalAPIs;
 using quadavan.LordaVo;
@@ -10,7 +17,8 @@ namespace quadavan.Tests.Application.Events
 {
     /// <summary>
     /// The external API (LordavoExternalAPIs) and the third-party API (Lordavo3rdPartyAppService): a key
-    /// is taken only from an API operator, and the API answers only a registered one.
+    /// is taken only from an API operator, the API answers only a registered one, and its region endpoints
+    /// ask the region permission of their kind (view to list, create or edit to save).
     /// </summary>
     [Collection(ApplicationDatabaseCollection.Name)]
     public class ExternalApisTests : EventsTestBase
@@ -38,6 +46,33 @@ namespace quadavan.Tests.Application.Events
             var refused = await Assert.ThrowsAsync<LordavoException>(() =>
                 InUnitOfWork(() => Resolve<Lordavo3rdPartyAppService>().GetDeviceStatusByUid(door.DeviceUid)));
             Assert.Equal(401, refused.Code);
+        }
+
+        [Fact]
+        public async Task Third_party_api_lets_a_region_viewer_list_regions_but_not_create_or_update_one()
+        {
+            var name = "regions" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            var userId = await InUnitOfWork(async () =>
+            {
+                var role = new Role(1, name, name);
+                (await Resolve<RoleManager>().CreateAsync(role)).CheckErrors();
+                await Resolve<IUnitOfWorkManager>().Current.SaveChangesAsync();
+                await Resolve<RoleManager>().GrantPermissionAsync(role, Resolve<IPermissionManager>().GetPermission(AppPermissions.Pages_Administration_Regions));
+                var user = new User { TenantId = 1, UserName = name, Name = "Regions", Surname = "Viewer", EmailAddress = name + "@example.com", IsActive = true };
+                (await Resolve<UserManager>().CreateAsync(user, "Viewer-123")).CheckErrors();
+                await Resolve<IUnitOfWorkManager>().Current.SaveChangesAsync();
+                (await Resolve<UserManager>().AddToRoleAsync(user, role.Name)).CheckErrors();
+                return user.Id;
+            });
+
+            using (Session.Use(1, userId))
+            {
+                // as the web host's authorization filter checks the action
+                var type = typeof(Lordavo3rdPartyAppService);
+                await InUnitOfWork(() => Resolve<IAuthorizationHelper>().AuthorizeAsync(type.GetMethod(nameof(Lordavo3rdPartyAppService.GetRegions)), type));
+                await Assert.ThrowsAsync<AbpAuthorizationException>(() => InUnitOfWork(() => Resolve<IAuthorizationHelper>().AuthorizeAsync(
+                    type.GetMethod(nameof(Lordavo3rdPartyAppService.CreateOrUpdateRegion)), type)));
+            }
         }
     }
 }
