@@ -143,11 +143,11 @@ internal class RetrieveCommonDoorRasConfig : RetrieveCommonConfig
                         }
                         else
                         {
+                            int lastDevNo = (endDevNo < (dgpMaxDoor + stepDevNo) ? endDevNo : (dgpMaxDoor + stepDevNo) - 1);
                             // From here dgpMaxDoor holds the first door to read, clamped up to the
                             // request. For example, with a first door of 17, a step of 2 and a
                             // request of 18..40, doors 18..18 are read.
                             dgpMaxDoor = startDevNo < dgpMaxDoor ? dgpMaxDoor : startDevNo;
-                            int lastDevNo = (endDevNo < (dgpMaxDoor + stepDevNo) ? endDevNo : (dgpMaxDoor + stepDevNo) - 1);
                             if (deviceType == DeviceType.Nac5EkiTouchMultiCardReader || deviceType == DeviceType.Nac5LfIcMultiCardReader)
                             {
                                 errorCode = await RetrieveStandardDoorLiftData(dgpMaxDoor, lastDevNo);

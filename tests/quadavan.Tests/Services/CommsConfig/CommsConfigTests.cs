@@ -177,6 +177,28 @@ namespace quadavan.Tests.Services.CommsConfig
             Assert.Equal(ErrorCode.ConnectionError_1000, await sender.ExecuteCommandAsync());
         }
 
+        [Fact]
+        public async Task Retrieving_doors_from_inside_a_two_door_module_keeps_the_door_past_its_block()
+        {
+            // a multi-card reader on DGP 1 holds doors 17 and 18; door 19 is not one of its doors
+            using (var db = quadavanServiceDbContext.CreateDbContext())
+            {
+                db.Devices.Add(new Device { DeviceUid = UidHelper.BuildDeviceUid(DeviceType.Door, ControllerId, 19), Type = DeviceType.Door, ParentId = ControllerId, Address = 19, Name = "Door 19", Enabled = true });
+                var reader = new Device { DeviceUid = UidHelper.BuildDeviceUid(DeviceType.Nac5EkiTouchMultiCardReader, ControllerId, 1), Type = DeviceType.Nac5EkiTouchMultiCardReader, ParentId = ControllerId, Address = 1, Enabled = true };
+                db.Devices.Add(reader);
+                db.SaveChanges();
+                db.DeviceConfigs.Add(new DeviceConfig { DeviceId = reader.Id, ConfigData = JsonSerializer.Serialize(new NacGroupedData { CommonDgpOptions = new DgpData { Flags = 0x80 } }) });
+                db.SaveChanges();
+            }
+
+            var handler = RetrieveConfigFactory.Instance.GetRetieveConfigHandler(DeviceType.CommonDoor, _connection);
+            await handler.SetParameterAsync(new RetrieveDeviceMsg { StartUid = UidHelper.BuildDeviceUid(DeviceType.CommonDoor, ControllerId, 18), EndUid = UidHelper.BuildDeviceUid(DeviceType.CommonDoor, ControllerId, 40) });
+            Assert.Equal(ErrorCode.Success, await handler.ExecuteCommandAsync());
+
+            using var check = quadavanServiceDbContext.CreateDbContext();
+            Assert.True(check.Devices.Any(d => d.Type == DeviceType.Door && d.Address == 19 && !d.IsDeleted));
+        }
+
         private string DoorUid => UidHelper.BuildDeviceUid(DeviceType.Door, ControllerId, DoorNo);
 
         /// <summary>Stores the door as the web host does, then sends it with the SendConfig command of its type.</summary>
