@@ -48,13 +48,14 @@ class RetrieveDgpOptionsConfig : RetrieveCommonSingleConfig
         retVal.DgpOptions = dgpOptions;
 
         var dgpDeviceType = UidHelper.GetDeviceType(_msg.StartUid);
-        // The first non-deleted device of the DGP type under this controller supplies the stored
-        // common options. The new reply replaces only the per-DGP options.
+        var dgpNo = UidHelper.GetDeviceNumber(_msg.StartUid);
+        // The non-deleted device of the DGP type and address under this controller supplies the
+        // stored common options. The new reply replaces only the per-DGP options.
         var cfg = _dbContext.Devices.Join(_dbContext.DeviceConfigs,
                 dev => dev.Id,
                 cfg => cfg.DeviceId,
                 (dev, cfg) => new { dev, cfg })
-            .Where(h => h.dev.ParentId == _controllerData.Id && h.dev.Type == dgpDeviceType && h.dev.IsDeleted == false)
+            .Where(h => h.dev.ParentId == _controllerData.Id && h.dev.Address == dgpNo && h.dev.Type == dgpDeviceType && h.dev.IsDeleted == false)
             .Select(h => new { ConfigData = h.cfg.ConfigData })
             .FirstOrDefault();
 
