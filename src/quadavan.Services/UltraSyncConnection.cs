@@ -248,7 +248,7 @@ namespace quadavan.Services
 
                     if (!_skipRepeatUltraSyncEstablishedEvent)
                     {
-                        await RaisePanelStatusChangedEvent(EventCode.WebAuthFailed, msg);
+                        await RaisePanelStatusChangedEvent(EventCode.UltraSyncCommsStatusOk, msg);
                         _skipRepeatUltraSyncEstablishedEvent = true;
                     }
 
