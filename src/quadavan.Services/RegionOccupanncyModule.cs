@@ -257,11 +257,10 @@ namespace quadavan.Services
             }
         }
 
-        Task RaiseSendingEventAsync(int cardholderId, EventCode eventCode, string? reason = null)
+        Task RaiseSendingEventAsync(int regionId, EventCode eventCode, string? reason = null)
         {
-            // Builds the uid as a cardholder device from the id passed in; UpdateActiveCount
-            // passes a region id here.
-            string deviceUid = UidHelper.BuildDeviceUid(DeviceType.Cardholder, 0, cardholderId);
+            // Builds the uid of the region, as the status notification of the region does.
+            string deviceUid = UidHelper.BuildDeviceUid(DeviceType.Region, 0, regionId);
             return base.RaiseEventAsync(deviceUid, eventCode, reason);
         }
 
