@@ -29,6 +29,8 @@ namespace quadavan.Services
         /// first element.
         /// </summary>
         private List<ServiceModeData> _serviceControllers;
+        // Taken by the timer callback and the event paths around every use of the list.
+        private readonly object _listLock = new object();
         public ServiceModeModule(ILogger logger)
         {
             _logger = logger;
@@ -47,29 +49,32 @@ namespace quadavan.Services
 
         private void OnCheckForServiceDuration(object state)
         {
-            long currentTicks = DateTime.UtcNow.Ticks;
-            // Deferred query: it is evaluated again in IsNullOrEmpty, in the loop and in
-            // RemoveAll, each time against the current list.
-            var expiredList = _serviceControllers.Where(x=>x.ExpiredTicks<=currentTicks).Select(x=>x);
-            if (!expiredList.IsNullOrEmpty())
+            lock (_listLock)
             {
-                foreach (var item in expiredList)
+                long currentTicks = DateTime.UtcNow.Ticks;
+                // Deferred query: it is evaluated again in IsNullOrEmpty, in the loop and in
+                // RemoveAll, each time against the current list.
+                var expiredList = _serviceControllers.Where(x=>x.ExpiredTicks<=currentTicks).Select(x=>x);
+                if (!expiredList.IsNullOrEmpty())
                 {
-                    // Fire and forget: a failed status event is not awaited, and the entry is
-                    // removed anyway.
-                    _ = Task.Run(async () =>
+                    foreach (var item in expiredList)
                     {
-                        await EventServiceClient.UpdateControllerStatusEvent(item.ControllerId, EventCode.OutServiceMode);
-                    });
+                        // Fire and forget: a failed status event is not awaited, and the entry is
+                        // removed anyway.
+                        _ = Task.Run(async () =>
+                        {
+                            await EventServiceClient.UpdateControllerStatusEvent(item.ControllerId, EventCode.OutServiceMode);
+                        });
+                    }
+                    // The expired entries are removed from the list only; their database rows are left
+                    // as they are.
+                    _serviceControllers.RemoveAll(x => expiredList.Contains(x));
                 }
-                // The expired entries are removed from the list only; their database rows are left
-                // as they are.
-                _serviceControllers.RemoveAll(x => expiredList.Contains(x));
-            }
 
-            // Rearms for the next earliest entry; with an empty list the timer stays idle until a
-            // new event arrives.
-            AdjustActivateTimer();
+                // Rearms for the next earliest entry; with an empty list the timer stays idle until a
+                // new event arrives.
+                AdjustActivateTimer();
+            }
         }
 
         private void AdjustActivateTimer()
@@ -97,21 +102,25 @@ namespace quadavan.Services
                 // For example, 30 minutes is 30 × 600,000,000 ticks added to the current UTC
                 // ticks.
                 long expiredTicks = CommonHelper.ConvertMintueToTick(eventCosInfo.DeviceAddress.Value) + DateTime.UtcNow.Ticks;
-                var controller = _serviceControllers.FirstOrDefault(x => x.ControllerId == eventCosInfo.ControllerId);
-                if (controller != null)
+                ServiceModeData controller;
+                lock (_listLock)
                 {
-                    // A repeated event for the same controller restarts its countdown and adds no
-                    // second entry.
-                    controller.ExpiredTicks = expiredTicks;
-                }
-                else
-                {
-                    controller = new ServiceModeData()
+                    controller = _serviceControllers.FirstOrDefault(x => x.ControllerId == eventCosInfo.ControllerId);
+                    if (controller != null)
                     {
-                        ControllerId = eventCosInfo.ControllerId.Value,
-                        ExpiredTicks = expiredTicks
-                    };
-                    _serviceControllers.Add(controller);
+                        // A repeated event for the same controller restarts its countdown and adds no
+                        // second entry.
+                        controller.ExpiredTicks = expiredTicks;
+                    }
+                    else
+                    {
+                        controller = new ServiceModeData()
+                        {
+                            ControllerId = eventCosInfo.ControllerId.Value,
+                            ExpiredTicks = expiredTicks
+                        };
+                        _serviceControllers.Add(controller);
+                    }
                 }
 
                 // Persisted before sorting and rearming, so a database failure throws here and the
@@ -119,15 +128,18 @@ namespace quadavan.Services
                 await CreateOrUpdateServiceMode(controller);
                 // Re-sorting keeps index 0 the earliest expiry after an insert or an extended
                 // deadline.
-                _serviceControllers.Sort(comparison: (x, y) =>
+                lock (_listLock)
                 {
-                    if (x.ExpiredTicks == y.ExpiredTicks)
-                        return 0;
-                    else if (x.ExpiredTicks <= y.ExpiredTicks)
-                        return -1;
-                    else return 1;
-                });
-                AdjustActivateTimer();
+                    _serviceControllers.Sort(comparison: (x, y) =>
+                    {
+                        if (x.ExpiredTicks == y.ExpiredTicks)
+                            return 0;
+                        else if (x.ExpiredTicks <= y.ExpiredTicks)
+                            return -1;
+                        else return 1;
+                    });
+                    AdjustActivateTimer();
+                }
             }
             else
             {
@@ -160,19 +172,22 @@ namespace quadavan.Services
                     await db.SaveChangesAsync();
                 }
 
-                var serviceData = _serviceControllers.FirstOrDefault(x => x.ControllerId == controllerId);
-                if (serviceData != null)
+                lock (_listLock)
                 {
-                    _serviceControllers.Remove(serviceData);
-                    _serviceControllers.Sort(comparison: (x, y) =>
+                    var serviceData = _serviceControllers.FirstOrDefault(x => x.ControllerId == controllerId);
+                    if (serviceData != null)
                     {
-                        if (x.ExpiredTicks == y.ExpiredTicks)
-                            return 0;
-                        else if (x.ExpiredTicks <= y.ExpiredTicks)
-                            return -1;
-                        else return 1;
-                    });
-                    AdjustActivateTimer();
+                        _serviceControllers.Remove(serviceData);
+                        _serviceControllers.Sort(comparison: (x, y) =>
+                        {
+                            if (x.ExpiredTicks == y.ExpiredTicks)
+                                return 0;
+                            else if (x.ExpiredTicks <= y.ExpiredTicks)
+                                return -1;
+                            else return 1;
+                        });
+                        AdjustActivateTimer();
+                    }
                 }
 
                 // Runs even when the controller was not in the in-memory list, so every
@@ -226,8 +241,11 @@ namespace quadavan.Services
                                            ControllerId = panel.Id,
                                            ExpiredTicks = map.DateTime1.Value.Ticks
                                        }).ToListAsync();
-                _serviceControllers = eventList;
-                AdjustActivateTimer();
+                lock (_listLock)
+                {
+                    _serviceControllers = eventList;
+                    AdjustActivateTimer();
+                }
             }
 
         }
