@@ -338,8 +338,8 @@ namespace quadavan.Services.CosEvents
                     _eventCosInfo.EventInfoData.OtherInfo = "";
                 }
 
-                // _rasLabel is built last, from the final device name, and the "added" handlers
-                // use it. It is only set where GetEventCosInfo runs.
+                // _rasLabel is built last, from the final device name. The "added" handlers build
+                // their own from their device name.
                 _rasLabel = GetDeviceLabelForCos(controllerId, _eventCosInfo.DeviceName, _deviceType, deviceNo);
 
                 return _eventCosInfo;
@@ -378,8 +378,8 @@ namespace quadavan.Services.CosEvents
                 var deviceNo = cosPacket[13];
                 var dgp = cosPacket[12];
 
-                // This path repeats the GetEventCosInfo steps without the name merge or _rasLabel
-                // update. _rasLabel holds whatever an earlier call on this instance set, or null.
+                // This path repeats the GetEventCosInfo steps without the name merge or user info,
+                // and builds _rasLabel from the device name before the text below.
                 GetDeviceType(controllerId, deviceNo, dgp);
 
                 DoCosInfo(controllerId, dgp, deviceNo, cosPacket);
@@ -399,6 +399,7 @@ namespace quadavan.Services.CosEvents
                 var doorGroup = CachedManager.Instance.GetDeviceInfo(deviceUid);
                 var doorGroupLabel = GetDeviceLabelForCos(controllerId, doorGroup.Name, DeviceType.DoorGroup, addedDoorGroup);
 
+                _rasLabel = GetDeviceLabelForCos(controllerId, _eventCosInfo.DeviceName, _deviceType, deviceNo);
                 _eventCosInfo.EventInfoData.OtherInfo = $"{_rasLabel} {doorGroupLabel} added";
 
                 return _eventCosInfo;
@@ -432,6 +433,7 @@ namespace quadavan.Services.CosEvents
                 var deviceUid = UidHelper.BuildDeviceUid(DeviceType.FloorGroup, controllerId, addedFloorGroup);
                 var floorGroup = CachedManager.Instance.GetDeviceInfo(deviceUid);
                 var floorGroupLabel = GetDeviceLabelForCos(controllerId, floorGroup.Name, DeviceType.FloorGroup, addedFloorGroup);
+                _rasLabel = GetDeviceLabelForCos(controllerId, _eventCosInfo.DeviceName, _deviceType, deviceNo);
                 _eventCosInfo.EventInfoData.OtherInfo = $"{_rasLabel} {floorGroupLabel} added";
                 return _eventCosInfo;
             }
@@ -464,6 +466,7 @@ namespace quadavan.Services.CosEvents
                 var deviceUid = UidHelper.BuildDeviceUid(DeviceType.Holiday, controllerId, addedHoliday);
                 var holiday = CachedManager.Instance.GetDeviceInfo(deviceUid);
                 var holidayLabel = GetDeviceLabelForCos(controllerId, holiday.Name, DeviceType.Holiday, addedHoliday);
+                _rasLabel = GetDeviceLabelForCos(controllerId, _eventCosInfo.DeviceName, _deviceType, deviceNo);
                 _eventCosInfo.EventInfoData.OtherInfo = $"{_rasLabel} {holidayLabel} added";
                 return _eventCosInfo;
             }
@@ -498,6 +501,7 @@ namespace quadavan.Services.CosEvents
                 var menu = TcUtility.GetByte(cosPacket, 15);
                 var item = TcUtility.GetUInt16(cosPacket, 16);
 
+                _rasLabel = GetDeviceLabelForCos(controllerId, _eventCosInfo.DeviceName, _deviceType, deviceNo);
                 _eventCosInfo.EventInfoData.OtherInfo = $"{_rasLabel} Install menu {menu} item {item}";
 
                 return _eventCosInfo;

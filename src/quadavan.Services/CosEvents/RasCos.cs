@@ -114,7 +114,7 @@ namespace quadavan.Services.CosEvents
                 _eventCosInfo.EventInfoData.OtherInfo = "";
             }
 
-            // Stored for subclasses that put the RAS label into their own OtherInfo.
+            // Built last, from the final device name; the "added" subclasses build their own.
             _rasLabel = GetDeviceLabelForCos(controllerId, _eventCosInfo.DeviceName, _deviceType, deviceNo);
 
             return _eventCosInfo;

@@ -37,6 +37,7 @@ namespace quadavan.Services.CosEvents
             var deviceUid = UidHelper.BuildDeviceUid(DeviceType.RasDoorGroup,controllerId, doorGroupNumber);
             var doorGroupInfo = CachedManager.Instance.GetDeviceInfo(deviceUid);
             var doorGroupLabel = GetDeviceLabelForCos(controllerId, doorGroupInfo.Name, DeviceType.RasDoorGroup, doorGroupNumber);
+            _rasLabel = GetDeviceLabelForCos(controllerId, _eventCosInfo.DeviceName, _deviceType, deviceNo);
             // Resulting text is "<RAS label> <door group label> added".
             _eventCosInfo.EventInfoData.OtherInfo = $"{_rasLabel} {doorGroupLabel} added";
 
@@ -75,6 +76,7 @@ namespace quadavan.Services.CosEvents
             var deviceUid = UidHelper.BuildDeviceUid(DeviceType.RasFloorGroup, controllerId, floorGroupNumber);
             var floorGroupInfo = CachedManager.Instance.GetDeviceInfo(deviceUid);
             var floorGroupLabel = GetDeviceLabelForCos(controllerId, floorGroupInfo.Name, DeviceType.RasFloorGroup, floorGroupNumber);
+            _rasLabel = GetDeviceLabelForCos(controllerId, _eventCosInfo.DeviceName, _deviceType, deviceNo);
             _eventCosInfo.EventInfoData.OtherInfo = $"{_rasLabel} {floorGroupLabel} added";
 
             return Task.FromResult(_eventCosInfo);
@@ -113,6 +115,7 @@ namespace quadavan.Services.CosEvents
             var deviceUid = UidHelper.BuildDeviceUid(DeviceType.RasHoliday, controllerId, holidayNumber);
             var doorGroupInfo = CachedManager.Instance.GetDeviceInfo(deviceUid);
             var holidayLabel = GetDeviceLabelForCos(controllerId, doorGroupInfo.Name, DeviceType.RasHoliday, holidayNumber);
+            _rasLabel = GetDeviceLabelForCos(controllerId, _eventCosInfo.DeviceName, _deviceType, deviceNo);
             _eventCosInfo.EventInfoData.OtherInfo = $"{_rasLabel} {holidayLabel} added";
 
             return Task.FromResult(_eventCosInfo);
@@ -148,6 +151,7 @@ namespace quadavan.Services.CosEvents
             var menuNumber = TcUtility.GetByte(cosPacket, 15);
             var itemNo = TcUtility.GetUInt16(cosPacket, 16);
 
+            _rasLabel = GetDeviceLabelForCos(controllerId, _eventCosInfo.DeviceName, _deviceType, deviceNo);
             _eventCosInfo.EventInfoData.OtherInfo = $"{_rasLabel} Install menu {menuNumber} item {itemNo}";
 
             return Task.FromResult(_eventCosInfo);

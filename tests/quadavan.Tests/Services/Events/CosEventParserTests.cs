@@ -89,6 +89,21 @@ namespace quadavan.Tests.Services.Events
             Assert.StartsWith(Convert.ToHexString(frame), info.EventInfoData.OtherInfo);
         }
 
+        [Fact]
+        public async Task A_door_group_added_at_a_ras_names_the_ras_in_its_text()
+        {
+            using (var db = quadavanServiceDbContext.CreateDbContext())
+            {
+                db.Devices.Add(new Device { DeviceUid = UidHelper.BuildDeviceUid(DeviceType.Ras, ControllerId, 0), Type = DeviceType.Ras, Name = "Lobby RAS", Enabled = true, TenantId = 1 });
+                db.SaveChanges();
+            }
+
+            var info = await CosEventParser.ParseEventAsync(Msg(CosFrame(205, 16)), 0);   // 205: DoorGroupAdded, DGP 16 (the panel), RAS 0
+
+            Assert.Equal(EventCode.RasDoorGroupAdded, info.EventCode);
+            Assert.StartsWith("Lobby RAS ", info.EventInfoData.OtherInfo);
+        }
+
         private static string DoorUid => UidHelper.BuildDeviceUid(DeviceType.Door, ControllerId, DoorNo);
 
         private static CommsMsg Msg(byte[] frame) =>
