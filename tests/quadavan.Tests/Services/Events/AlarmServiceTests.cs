@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text.Json;
@@ -9,10 +10,12 @@ using Microsoft.Extensions.Logging.Abstractions;
 using quadavan.Entities;
 using quadavan.EntityFrameworkCore;
 using quadavan.ServiceCore.Api;
+using quadavan.ServiceCore.Ipc;
 using quadavan.ServiceCore.Messages;
 using quadavan.ServiceCore.Shared;
 using quadavan.Services;
 using quadavan.Services.AlarmObjects;
+using RabbitMQ.Client;
 using Xunit;
 
 namespace quadavan.Tests.Services.Events
@@ -80,6 +83,42 @@ namespace quadavan.Tests.Services.Events
 
             Assert.False(await alarm.ResetEventAsync(EventCode.BatteryBackToNormal));   // the Dgp rule holds for controllers too
             Assert.True(await alarm.ResetEventAsync(EventCode.BackupBatteryOk));
+        }
+
+        [Fact]
+        public async Task A_region_past_its_limit_raises_the_limit_alarm_for_the_region()
+        {
+            using var rmq = await new ConnectionFactory { HostName = "localhost" }.CreateConnectionAsync();
+            using var channel = await rmq.CreateChannelAsync();
+            await channel.ExchangeDeclareAsync(RmqSettings.ExchangeName.Topic, ExchangeType.Topic, durable: true);
+            var queue = await channel.QueueDeclareAsync("", durable: false, exclusive: true, autoDelete: true);
+            await channel.QueueBindAsync(queue.QueueName, RmqSettings.ExchangeName.Topic, "event.#");
+            string doorUid = UidHelper.BuildDeviceUid(DeviceType.Door, 1, 1);
+            var region = new Region { Name = "Car park", CardholdersInRegionLimit = 1 };
+            var holders = new[] { new CardHolder { FirstName = "Ann" }, new CardHolder { FirstName = "Bob" } };
+            using (var db = quadavanServiceDbContext.CreateDbContext())
+            {
+                db.Regions.Add(region);
+                db.CardHolders.AddRange(holders);
+                db.SaveChanges();
+                db.AreaMapping.Add(new AreaMapping { RegionId = region.Id, DeviceId = doorUid, RegionMapType = RegionMapType.OccupancyLimit, EntryType = 1, State = true });   // 1: in through this door
+                db.SaveChanges();
+            }
+            var module = new RegionOccupanncyModule(NullLogger.Instance);
+            await module.RunAsync();
+
+            foreach (var holder in holders)
+                await module.ProcessActivityEvent(new EventCosInfo { EventCode = EventCode.RequestAccessGranted, CardHolderId = holder.Id, DeviceUid = doorUid, OccurredTime = DateTime.UtcNow, EventInfoData = new EventInfoData() });
+
+            EventCosInfo alarm = null;
+            for (var sw = Stopwatch.StartNew(); alarm == null && sw.Elapsed < TimeSpan.FromSeconds(10); await Task.Delay(100))
+            {
+                var got = await channel.BasicGetAsync(queue.QueueName, autoAck: true);
+                var info = got == null ? null : JsonSerializer.Deserialize<EventCosInfo>(JsonSerializer.Deserialize<IpcMsg<EventMsg>>(got.Body.Span).Body.EventInfo);
+                if (info?.EventCode == EventCode.RegionLimitReached) alarm = info;
+            }
+            Assert.NotNull(alarm);
+            Assert.Equal(UidHelper.BuildDeviceUid(DeviceType.Region, 0, region.Id), alarm.DeviceUid);
         }
 
         public void Dispose()
