@@ -9,7 +9,7 @@ internal class RetrieveInputShuntConfig : RetrieveDiscoveryEntityName
 {
     public RetrieveInputShuntConfig(ICommsConnection commsConnection) : base(commsConnection)
     {
-		_header = GalbevexProtocol.Header.PIR_CONFIG;
+		_header = GalbevexProtocol.Header.INPUT_SHUNT_CFG;
 	}
 
     /// <summary>

@@ -177,6 +177,47 @@ namespace quadavan.Tests.Services.CommsConfig
             Assert.Equal(ErrorCode.ConnectionError_1000, await sender.ExecuteCommandAsync());
         }
 
+        [Fact]
+        public async Task Retrieving_an_input_shunt_gives_the_record_the_panel_holds()
+        {
+            // the panel holds shunt 5: input 512, shunt time 30, relay 7
+            await _connection.SendPacketAsync(new byte[] { (byte)TecomProtocol.Header.INPUT_SHUNT_CFG, 11, 5, 0x00, 0x02, 30, 0, 7, 0, 0, 0, 0, 0 });
+            string shuntUid = UidHelper.BuildDeviceUid(DeviceType.InputShunt, ControllerId, 5);
+            using (var stored = quadavanServiceDbContext.CreateDbContext())
+            {
+                stored.Devices.Add(new Device { DeviceUid = shuntUid, Type = DeviceType.InputShunt, ParentId = ControllerId, Address = 5, Enabled = true, Name = "Shunt 5" });
+                stored.SaveChanges();
+            }
+
+            var handler = RetrieveConfigFactory.Instance.GetRetieveConfigHandler(DeviceType.InputShunt, _connection);
+            await handler.SetParameterAsync(new RetrieveDeviceMsg { StartUid = shuntUid });
+            Assert.Equal(ErrorCode.Success, await handler.ExecuteCommandAsync());
+
+            using var db = quadavanServiceDbContext.CreateDbContext();
+            var config = db.DeviceConfigs.Where(c => c.Device.DeviceUid == shuntUid).OrderByDescending(c => c.Id).FirstOrDefault();
+            Assert.NotNull(config);
+            var shunt = JsonSerializer.Deserialize<InputShuntData>(config.ConfigData);
+            Assert.Equal(512, shunt.InputNo);
+            Assert.Equal(30, shunt.ShuntTime);
+            Assert.Equal(7, shunt.RelayNo);
+        }
+
+        [Fact]
+        public async Task Deleting_a_door_group_removes_its_floor_group_record_from_the_panel_too()
+        {
+            // the panel holds door group 6 and the floor group 6 that goes with it
+            await _connection.SendPacketAsync(new byte[] { (byte)TecomProtocol.Header.DoorGroup, 3, 6, 1, 1 });
+            await _connection.SendPacketAsync(new byte[] { (byte)TecomProtocol.Header.UserFloorGroup, 3, 6, 1, 1 });
+
+            var sender = SendConfigFactory.Instance.GetSendConfigHandler(DeviceType.NACDoorGroup, _connection);
+            await sender.SetParameterAsync(new SendConfigMsg { ConfigCommand = ConfigCommand.Delete, DeviceUid = UidHelper.BuildDeviceUid(DeviceType.DoorGroup, ControllerId, 6) });
+            await sender.ExecuteCommandAsync();
+
+            // asked for floor group 6, the panel has no record of it to give
+            var reply = await _connection.SendPacketAsync(new byte[] { (byte)TecomProtocol.Header.CMD_ENTITY_REQ, 3, (byte)TecomProtocol.Header.UserFloorGroup, 6, 6 });
+            Assert.NotEqual((byte)TecomProtocol.Header.UserFloorGroup, reply.ElementAtOrDefault(5));
+        }
+
         private string DoorUid => UidHelper.BuildDeviceUid(DeviceType.Door, ControllerId, DoorNo);
 
         /// <summary>Stores the door as the web host does, then sends it with the SendConfig command of its type.</summary>
