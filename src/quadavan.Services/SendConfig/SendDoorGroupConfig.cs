@@ -31,7 +31,7 @@ namespace quadavan.Services.SendConfig
                 if (!TcUtility.IsNACModel(_nodeType))
                 {
                     // for Spectra, delete confirmsd with the first door also
-                    await SendDeleteConfig(UidHelper.BuildDeviceUid(DeviceType.NACDTUD, UidHelper.GetControllerId(_msg.DeviceUid), UidHelper.GetDeviceNumber(_msg.DeviceUid)));
+                    await SendDeleteConfig(UidHelper.BuildDeviceUid(DeviceType.FloorGroup, UidHelper.GetControllerId(_msg.DeviceUid), UidHelper.GetDeviceNumber(_msg.DeviceUid)));
                 }
             }
 
