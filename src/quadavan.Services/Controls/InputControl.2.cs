@@ -1,5 +1,6 @@
 using quadavan.ServiceCommon;
 using quadavan.ServiceCore.Shared;
+using quadavan.ServiceCore.Shared.Protocol;
 using System.Collections.Generic;
 
 namespace quadavan.Services.Controls
@@ -36,10 +37,10 @@ namespace quadavan.Services.Controls
 
             int deviceNumber = UidHelper.GetDeviceNumber(deviceUid);
 
-            // The packet is the PRODUCTION and IPSET selectors, then the command byte, then the
-            // device number.
-            responseBytes.Add((byte)GALBEVEX_CONFIG.PRODUCTION);
-            responseBytes.Add((byte)DEVICE_PRODUCTION_CONFIG.IPSET);
+            // The packet is the input control header and its length (3: the command byte and the
+            // two device number bytes), then the command byte, then the device number.
+            responseBytes.Add((byte)DataMessageIds.HeaderMessage);
+            responseBytes.Add(3);
 
             responseBytes.Add(GetCommandHeader());
             // The device number goes low byte first, then high byte. For example, 300 is sent as
