@@ -45,7 +45,7 @@ namespace quadavan.Services.RecallStatus
 
         public override async Task<ErrorCode> ExecuteCommandAsync()
         {
-            // Suppresses the base completion event; FireAlarmRequested is raised once, after all
+            // Suppresses the base completion event; StatusRequestComplete is raised once, after all
             // version replies are handled.
             this._skipRaisingCompleteEvent = true;
             ErrorCode erc = await base.ExecuteCommandAsync();
@@ -73,7 +73,7 @@ namespace quadavan.Services.RecallStatus
                 }
             }
 
-            await this.RaiseRequestingEventAsync(EventCode.FireAlarmRequested);
+            await this.RaiseRequestingEventAsync(EventCode.StatusRequestComplete);
 
             return erc;
         }
