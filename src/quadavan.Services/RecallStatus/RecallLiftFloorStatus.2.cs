@@ -41,7 +41,7 @@ namespace quadavan.Services.RecallStatus
         {
             ErrorCode erc = ErrorCode.NoError;
             // Set before the base call so the door-status pass does not raise its own completion
-            // event; only FireAlarmRequested is raised, after the lift pass.
+            // event; only StatusRequestComplete is raised, after the lift pass.
             this._skipRaisingCompleteEvent = true;
 
             // The base door-status error code is returned even if the lift pass that follows
@@ -53,7 +53,7 @@ namespace quadavan.Services.RecallStatus
             // status length from it.
             this._header = Header.UmsDoorLiftStatus;
             await this.RunCommand();
-            await this.RaiseRequestingEventAsync(EventCode.FireAlarmRequested);
+            await this.RaiseRequestingEventAsync(EventCode.StatusRequestComplete);
 
             return erc;
         }
