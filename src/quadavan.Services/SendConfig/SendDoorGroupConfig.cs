@@ -13,7 +13,7 @@ namespace quadavan.Services.SendConfig
     /// On NAC models this sends a generic NAC record. On other models it sends a door group packet
     /// plus a DoorRangeExpansion packet for doors above 64.
     /// </summary>
-    [Config(DeviceType.NACDoorGroup)]
+    [Config(DeviceType.DoorGroup)]
     class SendDoorGroupConfig : SendNacBaseConfig
     {
         public SendDoorGroupConfig(ICommsConnection commsConnection) : base(commsConnection)

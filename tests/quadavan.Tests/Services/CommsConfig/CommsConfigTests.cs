@@ -231,7 +231,7 @@ namespace quadavan.Tests.Services.CommsConfig
             await _connection.SendPacketAsync(new byte[] { (byte)TecomProtocol.Header.DoorGroup, 3, 6, 1, 1 });
             await _connection.SendPacketAsync(new byte[] { (byte)TecomProtocol.Header.UserFloorGroup, 3, 6, 1, 1 });
 
-            var sender = SendConfigFactory.Instance.GetSendConfigHandler(DeviceType.NACDoorGroup, _connection);
+            var sender = SendConfigFactory.Instance.GetSendConfigHandler(DeviceType.DoorGroup, _connection);
             await sender.SetParameterAsync(new SendConfigMsg { ConfigCommand = ConfigCommand.Delete, DeviceUid = UidHelper.BuildDeviceUid(DeviceType.DoorGroup, ControllerId, 6) });
             await sender.ExecuteCommandAsync();
 
