@@ -284,7 +284,7 @@ namespace quadavan.Entities
                 var auditHelper = new AlarmAuditHelper();
                 // The audit type is taken from the state before deletion. The entry is sent only
                 // if the alarm service reports success.
-                auditHelper.InitAlarmAudit(alarm.AlarmState == AlarmState.UnAcked ? AlarmType.AlarmsUnAcked : AlarmType.AlarmsFollowUp, new AlarmViewDto() { Id = alarm.Id, AlarmDescription = alarmDesc }, _userId, DbActionType.Deleted);
+                auditHelper.InitAlarmAudit(alarm.AlarmState == AlarmState.UnAcked ? AlarmType.AlarmsUnAcked : AlarmType.AlarmsFollowUp, new AlarmViewDto() { Id = alarm.Id, AlarmDescription = alarmDesc }, (int)GetCurrentUser().Id, DbActionType.Deleted);
                 var result = await AlarmServiceClient.DeleteAlarm(alarm.AlarmUid);
                 if (result)
                 {
