@@ -300,7 +300,7 @@ namespace quadavan.Entities
             GetAutomationTrigger input = filterParam as GetAutomationTrigger;
             var result = await GetAllQuery(input);
             var pageInput = new PagedResultRequestDto { MaxResultCount = 5000, SkipCount = 0 };
-            var list = await result.OrderBy(string.IsNullOrEmpty(input.Sorting) ? "TriggerType asc" : input.Sorting).PageBy(pageInput).ToListAsync();
+            var list = result.OrderBy(string.IsNullOrEmpty(input.Sorting) ? "TriggerType asc" : input.Sorting).PageBy(pageInput).ToList();
             return list.Select(x => x.Id).ToList();
         }
         private async Task ProcessBatchDeleteBackgound()

@@ -122,6 +122,21 @@ namespace quadavan.Tests.Application.Events
             Assert.Equal(0, LiveTriggers(automationId));
         }
 
+        [Fact]
+        public async Task Select_all_of_scheduled_triggers_with_a_filter_gives_the_selection_count()
+        {
+            var automationId = await MakeAutomation();
+            var service = Resolve<IWmsAutomationTriggersAppService>();
+            await InUnitOfWork(() => Resolve<IListAppService>().ClearSelection(DeviceType.AutomationTrigger));
+
+            var count = await InUnitOfWork(() => service.SelectAll(new GetAutomationTrigger
+            {
+                AutomationId = automationId, TriggerType = TriggerType.ScheduledTrigger, Filter = UniqueName("Lobby")
+            }));
+
+            Assert.Equal(0, count);
+        }
+
         private async Task AddDoorTriggers(int automationId, int count)
         {
             for (var i = 0; i < count; i++)
