@@ -859,9 +859,12 @@ namespace quadavan.Entities
 
         private async Task ProcessAssignCardHoldersBackground(quadavanDbContext db)
         {
-            // clear existing map for MELLALIO
-            await db.Database.ExecuteSqlRawAsync($"{Sql.MELLALIOMapsDeleteByDevice}",
-                parameters: new[] { new SqlParameter("@mellalioId", _MELLALIOId) });
+            // clear existing map for MELLALIO when assigning; an unassign removes only the selected card holders below
+            if (_Assign == ListOperationType.ADD)
+            {
+                await db.Database.ExecuteSqlRawAsync($"{Sql.MELLALIOMapsDeleteByDevice}",
+                    parameters: new[] { new SqlParameter("@mellalioId", _MELLALIOId) });
+            }
 
             // build delete queries to send config updates before the mappings are changed
             var sendMessages = new List<SendConfigMsg>();
@@ -898,7 +901,7 @@ namespace quadavan.Entities
                     var primaryMap = await db.MELLALIOMaps.FromSqlRaw($"{Sql.PrimaryMellalioMapsByMELLALIOIdCardId}",
                         parameters: primaryParms.ToArray()).ToListAsync();
 
-                    if (primaryMap.Count == 0)
+                    if (primaryMap.Count == 0 && _Assign == ListOperationType.ADD)
                     {
                         // check for matching ungrouped UAG
                         var uagParms = new List<SqlParameter>
@@ -957,7 +960,7 @@ namespace quadavan.Entities
 
                         await db.SaveChangesAsync();
                     }
-                    else if (primaryMap.Count == 1)
+                    else if (primaryMap.Count == 1 && _Assign == ListOperationType.ADD)
                     {
                         // get related accesss group for UAG
                         var secondaryParms = new List<SqlParameter>
