@@ -62,7 +62,7 @@ namespace quadavan.Entities
 
             if (cardholder != null)
             {
-                var mapType = cardholder.UAGLinked.GetValueOrDefault() ? MELLALIOMapType.UAG : MELLALIOMapType.Personnel;
+                var mapType = cardholder.UAGLinked.GetValueOrDefault() ? MELLALIOMapType.UAG : MELLALIOMapType.Cardholder;
                 var primaryId = cardholder.UAGLinked.GetValueOrDefault() ? cardholder.UAGId.Value : cardholder.Id;
 
                 count = await (from mellalio in _mellalioRepository.GetAll()

@@ -44,7 +44,7 @@ namespace quadavan.Entities
             {
                 var controllers = await (from m in db.MELLALIOMaps
                                          join mellalio in db.ControllerAccessGroups on m.MELLALIOId equals mellalio.Id
-                                         where (int)m.MapType == (int)MELLALIOMapType.MELLALIO && m.PrimaryId == cardholder.Id
+                                         where (int)m.MapType == (int)MELLALIOMapType.Cardholder && m.PrimaryId == cardholder.Id
                                          select mellalio.ControllerId
                     ).ToListAsync();
 

@@ -220,6 +220,28 @@ namespace quadavan.Tests.Application.CardHolders
             Assert.Equal(controllerId, number.ControllerId);
         }
 
+        [Fact]
+        public async Task Access_groups_of_a_card_holder_without_a_user_access_group_are_counted()
+        {
+            var cardholderId = UsingDbContext(db =>
+            {
+                var controller = new Device { TenantId = 1, Type = DeviceType.Controller, Name = UniqueName(), Enabled = true };
+                var cardholder = new CardHolder { TenantId = 1, FirstName = "Ann", LastName = UniqueName() };
+                db.Devices.Add(controller);
+                db.CardHolders.Add(cardholder);
+                db.SaveChanges();
+                var group = new ControllerAccessGroup { TenantId = 1, ControllerId = controller.Id, Name = UniqueName() };
+                db.ControllerAccessGroups.Add(group);
+                db.SaveChanges();
+                db.MELLALIOMaps.Add(new MELLALIOMap { TenantId = 1, MapType = MELLALIOMapType.Cardholder, PrimaryId = cardholder.Id, MELLALIOId = group.Id });
+                return cardholder.Id;
+            });
+
+            var count = await InUnitOfWork(() => Resolve<WmsCardHoldersAppService>().GetControllerAccessGroupCount(cardholderId));
+
+            Assert.Equal(1, count);
+        }
+
         private Task<int> Create(string lastName, int departmentId) =>
             InUnitOfWork(() => Service.CreateOrEdit(new CreateOrEditCardHolderDto
             {
