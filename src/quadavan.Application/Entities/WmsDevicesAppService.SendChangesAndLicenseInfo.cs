@@ -30,7 +30,7 @@ namespace quadavan.Entities
 {
 	public partial class WmsDevicesAppService : quadavanOperationListAppServiceBase<DeviceDto>, IWmsDevicesAppService
 	{
-		private async void SendChanges()
+		private async Task SendChanges()
 		{
 			// With no config uid nothing goes to a panel, but the audit logs below are still sent.
 			if (!string.IsNullOrEmpty(_configUid))
