@@ -515,6 +515,7 @@ namespace quadavan.Entities
                     case DeviceType.EmbeddedGateway:
                         if (deviceConfig != null && !string.IsNullOrEmpty(deviceConfig.ConfigData))
                         {
+                            output.Device.ConfigData = handler != null ? handler.Parse(deviceConfig.ConfigData) : deviceConfig.ConfigData;
                             DecryptReaderOptionsSecrets(output);
                         }
                         break;
@@ -522,6 +523,7 @@ namespace quadavan.Entities
                     case DeviceType.DGP:
                         if (deviceConfig != null && !string.IsNullOrEmpty(deviceConfig.ConfigData))
                         {
+                            output.Device.ConfigData = handler != null ? handler.Parse(deviceConfig.ConfigData) : deviceConfig.ConfigData;
                             DecryptReaderOptionsSecrets(output);
                         }
                         break;

@@ -128,6 +128,25 @@ namespace quadavan.Tests.Application.Devices
         }
 
         [Fact]
+        public async Task Stored_panel_config_is_read_back_for_edit()
+        {
+            var controllerId = MakeController();
+            var config = JsonSerializer.Serialize(new PanelOnboardData());
+            var panelId = UsingDbContext(db =>
+            {
+                var panel = new Device { TenantId = 1, Type = DeviceType.Panel, Name = UniqueName(), ParentId = controllerId, Address = 1, Enabled = true };
+                db.Devices.Add(panel);
+                db.SaveChanges();
+                db.DeviceConfigs.Add(new DeviceConfig { TenantId = 1, DeviceId = panel.Id, ConfigData = config });
+                return panel.Id;
+            });
+
+            var edit = await InUnitOfWork(() => Service.GetDeviceForEdit(new EntityDto(panelId)));
+
+            Assert.Equal(config, edit.Device.ConfigData);
+        }
+
+        [Fact]
         public async Task Second_door_at_the_same_address_is_refused()
         {
             var controllerId = MakeController();
