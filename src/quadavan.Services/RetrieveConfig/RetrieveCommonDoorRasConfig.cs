@@ -85,7 +85,7 @@ internal class RetrieveCommonDoorRasConfig : RetrieveCommonConfig
             {
                 var data = from device in _dbContext.Devices
                            join cfg in _dbContext.DeviceConfigs on device.Id equals cfg.DeviceId
-                           where device.Type >= DeviceType.Nac5EkiTouchMultiCardReader && device.Type <= DeviceType.Nac5LfIcMultiCardReader && device.ParentId == UidHelper.GetControllerId(_msg.StartUid)
+                           where (device.Type == DeviceType.Nac5EkiTouchMultiCardReader || device.Type == DeviceType.Nac5LfIcMultiCardReader || device.Type == DeviceType.NacController || device.Type == DeviceType.SmartDoorController || device.Type == DeviceType.SmartLiftController) && device.ParentId == UidHelper.GetControllerId(_msg.StartUid)
                            && device.IsDeleted == false
                            select new { device.DeviceUid, cfg.ConfigData };
                 if (data.Any()) // V8 multi doors

@@ -199,6 +199,32 @@ namespace quadavan.Tests.Services.CommsConfig
             Assert.True(check.Devices.Any(d => d.Type == DeviceType.Door && d.Address == 19 && !d.IsDeleted));
         }
 
+        [Fact]
+        public async Task Retrieving_doors_of_a_smart_door_controller_reads_its_v8_doors_from_the_panel()
+        {
+            // the panel holds V8 door 17; a smart door controller on DGP 1 holds doors 17 to 20
+            await SendDoorAsync(new V8DoorData { AccessTime = 7, Areas = new byte[13].ToList() }, "Side door");
+            string smartDoorUid = UidHelper.BuildDeviceUid(DeviceType.SmartDoor, ControllerId, 17);
+            using (var db = quadavanServiceDbContext.CreateDbContext())
+            {
+                db.Devices.Add(new Device { DeviceUid = smartDoorUid, Type = DeviceType.SmartDoor, ParentId = ControllerId, Address = 17, Name = "Side door", Enabled = true });
+                var module = new Device { DeviceUid = UidHelper.BuildDeviceUid(DeviceType.SmartDoorController, ControllerId, 1), Type = DeviceType.SmartDoorController, ParentId = ControllerId, Address = 1, Enabled = true };
+                db.Devices.Add(module);
+                db.SaveChanges();
+                db.DeviceConfigs.Add(new DeviceConfig { DeviceId = module.Id, ConfigData = JsonSerializer.Serialize(new NacGroupedData { CommonDgpOptions = new DgpData { Flags = 0x80 } }) });
+                db.SaveChanges();
+            }
+
+            var handler = RetrieveConfigFactory.Instance.GetRetieveConfigHandler(DeviceType.CommonDoor, _connection);
+            await handler.SetParameterAsync(new RetrieveDeviceMsg { StartUid = UidHelper.BuildDeviceUid(DeviceType.CommonDoor, ControllerId, 17), EndUid = UidHelper.BuildDeviceUid(DeviceType.CommonDoor, ControllerId, 20) });
+            Assert.Equal(ErrorCode.Success, await handler.ExecuteCommandAsync());
+
+            using var check = quadavanServiceDbContext.CreateDbContext();
+            var config = check.DeviceConfigs.Where(c => c.Device.DeviceUid == smartDoorUid).OrderByDescending(c => c.Id).FirstOrDefault();
+            Assert.NotNull(config);
+            Assert.Equal(7, JsonSerializer.Deserialize<V8DoorData>(config.ConfigData).AccessTime);
+        }
+
         private string DoorUid => UidHelper.BuildDeviceUid(DeviceType.Door, ControllerId, DoorNo);
 
         /// <summary>Stores the door as the web host does, then sends it with the SendConfig command of its type.</summary>
