@@ -10,8 +10,9 @@ using ConfigData = quadavan.Services.ConfigDataParser.ConfigDataAttribute;
 namespace quadavan.Service.ConfigDataParser
 {
     /// <summary>
-    /// One parser serves both DgpOptions and DgpOptions1PP, which share DgpOptionsGroupedData.
+    /// One parser serves the DGP itself, DgpOptions and DgpOptions1PP, which share DgpOptionsGroupedData.
     /// </summary>
+    [ConfigData(DeviceType.Dgp)]
     [ConfigData(DeviceType.DgpOptions)]
     [ConfigData(DeviceType.DgpOptions1PP)]
     class DgpOptionsDataParser : ConfigDataParserBase<DgpOptionsGroupedData>, Services.ConfigDataParser.IConfigDataParser

@@ -147,6 +147,27 @@ namespace quadavan.Tests.Application.Devices
         }
 
         [Fact]
+        public async Task Saved_dgp_options_are_read_back_for_edit_with_the_reader_key()
+        {
+            var controllerId = MakeController();
+            string Config(short eolResistor) => JsonSerializer.Serialize(new DgpOptionsGroupedData
+            {
+                DgpOptions = new DgpOptionsData { EolResistor = eolResistor },
+                ReaderOptions = new List<BusConfigData> { new BusConfigData { BusId = 1, EncryptionKey = "reader-key" } }
+            });
+            var dgp = new CreateOrEditDeviceDto { Type = DeviceType.DGP, ParentId = controllerId, Address = 2, Name = UniqueName(), Enabled = true, ConfigData = Config(1) };
+            dgp.Id = await InUnitOfWork(async () => (await Service.CreateOrEdit(dgp)).Id);
+            dgp.ConfigData = Config(2);
+            await InUnitOfWork(() => Service.CreateOrEdit(dgp));
+
+            var edit = await InUnitOfWork(() => Service.GetDeviceForEdit(new EntityDto(dgp.Id.Value)));
+
+            var options = Assert.IsType<DgpOptionsGroupedData>(edit.Device.ConfigData);
+            Assert.Equal(2, options.DgpOptions.EolResistor);
+            Assert.Equal("reader-key", Assert.Single(options.ReaderOptions).EncryptionKey);
+        }
+
+        [Fact]
         public async Task Second_door_at_the_same_address_is_refused()
         {
             var controllerId = MakeController();
