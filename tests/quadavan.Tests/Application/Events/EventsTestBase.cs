@@ -1,6 +1,10 @@
 using System;
 using System.Threading.Tasks;
+using Abp.Authorization;
 using Abp.Domain.Uow;
+using Abp.IdentityFramework;
+using quadavan.Authorization.Roles;
+using quadavan.Authorization.Users;
 using quadavan.Entities;
 using quadavan.ServiceCore.Shared;
 
@@ -44,6 +48,24 @@ namespace quadavan.Tests.Application.Events
                 await uow.CompleteAsync();
                 return result;
             }
+        }
+
+        /// <summary>A user of tenant 1 whose one role grants only the given permission.</summary>
+        protected Task<long> MakeUserWithOnly(string permission)
+        {
+            var name = "only" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            return InUnitOfWork(async () =>
+            {
+                var role = new Role(1, name, name);
+                (await Resolve<RoleManager>().CreateAsync(role)).CheckErrors();
+                await Resolve<IUnitOfWorkManager>().Current.SaveChangesAsync();
+                await Resolve<RoleManager>().GrantPermissionAsync(role, Resolve<IPermissionManager>().GetPermission(permission));
+                var user = new User { TenantId = 1, UserName = name, Name = "Only", Surname = "One", EmailAddress = name + "@example.com", IsActive = true };
+                (await Resolve<UserManager>().CreateAsync(user, "Only-123")).CheckErrors();
+                await Resolve<IUnitOfWorkManager>().Current.SaveChangesAsync();
+                (await Resolve<UserManager>().AddToRoleAsync(user, role.Name)).CheckErrors();
+                return user.Id;
+            });
         }
     }
 }

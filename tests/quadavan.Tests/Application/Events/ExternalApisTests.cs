@@ -51,19 +51,7 @@ namespace quadavan.Tests.Application.Events
         [Fact]
         public async Task Third_party_api_lets_a_region_viewer_list_regions_but_not_create_or_update_one()
         {
-            var name = "regions" + Guid.NewGuid().ToString("N").Substring(0, 8);
-            var userId = await InUnitOfWork(async () =>
-            {
-                var role = new Role(1, name, name);
-                (await Resolve<RoleManager>().CreateAsync(role)).CheckErrors();
-                await Resolve<IUnitOfWorkManager>().Current.SaveChangesAsync();
-                await Resolve<RoleManager>().GrantPermissionAsync(role, Resolve<IPermissionManager>().GetPermission(AppPermissions.Pages_Administration_Regions));
-                var user = new User { TenantId = 1, UserName = name, Name = "Regions", Surname = "Viewer", EmailAddress = name + "@example.com", IsActive = true };
-                (await Resolve<UserManager>().CreateAsync(user, "Viewer-123")).CheckErrors();
-                await Resolve<IUnitOfWorkManager>().Current.SaveChangesAsync();
-                (await Resolve<UserManager>().AddToRoleAsync(user, role.Name)).CheckErrors();
-                return user.Id;
-            });
+            var userId = await MakeUserWithOnly(AppPermissions.Pages_Administration_Regions);
 
             using (Session.Use(1, userId))
             {

@@ -41,19 +41,7 @@ namespace quadavan.Tests.Application.Events
         [Fact]
         public async Task A_user_with_only_the_history_logs_page_may_not_save_a_report_template()
         {
-            var name = "logs" + Guid.NewGuid().ToString("N").Substring(0, 8);
-            var userId = await InUnitOfWork(async () =>
-            {
-                var role = new Role(1, name, name);
-                (await Resolve<RoleManager>().CreateAsync(role)).CheckErrors();
-                await Resolve<IUnitOfWorkManager>().Current.SaveChangesAsync();
-                await Resolve<RoleManager>().GrantPermissionAsync(role, Resolve<IPermissionManager>().GetPermission(AppPermissions.Pages_HistoryLogs));
-                var user = new User { TenantId = 1, UserName = name, Name = "Logs", Surname = "Reader", EmailAddress = name + "@example.com", IsActive = true };
-                (await Resolve<UserManager>().CreateAsync(user, "Reader-123")).CheckErrors();
-                await Resolve<IUnitOfWorkManager>().Current.SaveChangesAsync();
-                (await Resolve<UserManager>().AddToRoleAsync(user, role.Name)).CheckErrors();
-                return user.Id;
-            });
+            var userId = await MakeUserWithOnly(AppPermissions.Pages_HistoryLogs);
 
             using (Session.Use(1, userId))
             {
