@@ -1,11 +1,7 @@
 using System;
 using System.Threading.Tasks;
 using Abp.Authorization;
-using Abp.Domain.Uow;
-using Abp.IdentityFramework;
 using quadavan.Authorization;
-using quadavan.Authorization.Roles;
-using quadavan.Authorization.Users;
 using quadavan.Entities;
 using quadavan.Entities.ExternalAPIs;
 using quadavan.LordaVo;
