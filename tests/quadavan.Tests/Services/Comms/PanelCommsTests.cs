@@ -444,7 +444,7 @@ namespace quadavan.Tests.Services.Comms
         /// <summary>
         /// Reads what the comms code publishes for the event workers (topic event.{worker}.cos).
         /// </summary>
-        private sealed class EventBus : IDisposable
+        internal sealed class EventBus : IDisposable
         {
             private readonly IConnection _connection;
             private readonly IChannel _channel;

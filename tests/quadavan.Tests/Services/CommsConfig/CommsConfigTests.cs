@@ -181,15 +181,8 @@ namespace quadavan.Tests.Services.CommsConfig
         public async Task Retrieving_doors_from_inside_a_two_door_module_keeps_the_door_past_its_block()
         {
             // a multi-card reader on DGP 1 holds doors 17 and 18; door 19 is not one of its doors
-            using (var db = quadavanServiceDbContext.CreateDbContext())
-            {
-                db.Devices.Add(new Device { DeviceUid = UidHelper.BuildDeviceUid(DeviceType.Door, ControllerId, 19), Type = DeviceType.Door, ParentId = ControllerId, Address = 19, Name = "Door 19", Enabled = true });
-                var reader = new Device { DeviceUid = UidHelper.BuildDeviceUid(DeviceType.Nac5EkiTouchMultiCardReader, ControllerId, 1), Type = DeviceType.Nac5EkiTouchMultiCardReader, ParentId = ControllerId, Address = 1, Enabled = true };
-                db.Devices.Add(reader);
-                db.SaveChanges();
-                db.DeviceConfigs.Add(new DeviceConfig { DeviceId = reader.Id, ConfigData = JsonSerializer.Serialize(new NacGroupedData { CommonDgpOptions = new DgpData { Flags = 0x80 } }) });
-                db.SaveChanges();
-            }
+            StoreWithModule(new Device { DeviceUid = UidHelper.BuildDeviceUid(DeviceType.Door, ControllerId, 19), Type = DeviceType.Door, ParentId = ControllerId, Address = 19, Name = "Door 19", Enabled = true },
+                DeviceType.Nac5EkiTouchMultiCardReader);
 
             var handler = RetrieveConfigFactory.Instance.GetRetieveConfigHandler(DeviceType.CommonDoor, _connection);
             await handler.SetParameterAsync(new RetrieveDeviceMsg { StartUid = UidHelper.BuildDeviceUid(DeviceType.CommonDoor, ControllerId, 18), EndUid = UidHelper.BuildDeviceUid(DeviceType.CommonDoor, ControllerId, 40) });
@@ -246,15 +239,8 @@ namespace quadavan.Tests.Services.CommsConfig
             // the panel holds V8 door 17; a smart door controller on DGP 1 holds doors 17 to 20
             await SendDoorAsync(new V8DoorData { AccessTime = 7, Areas = new byte[13].ToList() }, "Side door");
             string smartDoorUid = UidHelper.BuildDeviceUid(DeviceType.SmartDoor, ControllerId, 17);
-            using (var db = quadavanServiceDbContext.CreateDbContext())
-            {
-                db.Devices.Add(new Device { DeviceUid = smartDoorUid, Type = DeviceType.SmartDoor, ParentId = ControllerId, Address = 17, Name = "Side door", Enabled = true });
-                var module = new Device { DeviceUid = UidHelper.BuildDeviceUid(DeviceType.SmartDoorController, ControllerId, 1), Type = DeviceType.SmartDoorController, ParentId = ControllerId, Address = 1, Enabled = true };
-                db.Devices.Add(module);
-                db.SaveChanges();
-                db.DeviceConfigs.Add(new DeviceConfig { DeviceId = module.Id, ConfigData = JsonSerializer.Serialize(new NacGroupedData { CommonDgpOptions = new DgpData { Flags = 0x80 } }) });
-                db.SaveChanges();
-            }
+            StoreWithModule(new Device { DeviceUid = smartDoorUid, Type = DeviceType.SmartDoor, ParentId = ControllerId, Address = 17, Name = "Side door", Enabled = true },
+                DeviceType.SmartDoorController);
 
             var handler = RetrieveConfigFactory.Instance.GetRetieveConfigHandler(DeviceType.CommonDoor, _connection);
             await handler.SetParameterAsync(new RetrieveDeviceMsg { StartUid = UidHelper.BuildDeviceUid(DeviceType.CommonDoor, ControllerId, 17), EndUid = UidHelper.BuildDeviceUid(DeviceType.CommonDoor, ControllerId, 20) });
@@ -267,6 +253,18 @@ namespace quadavan.Tests.Services.CommsConfig
         }
 
         private string DoorUid => UidHelper.BuildDeviceUid(DeviceType.Door, ControllerId, DoorNo);
+
+        /// <summary>Stores the device, and a module of the type on DGP 1 whose config (flag 0x80) has its doors read.</summary>
+        private void StoreWithModule(Device device, DeviceType moduleType)
+        {
+            using var db = quadavanServiceDbContext.CreateDbContext();
+            db.Devices.Add(device);
+            var module = new Device { DeviceUid = UidHelper.BuildDeviceUid(moduleType, ControllerId, 1), Type = moduleType, ParentId = ControllerId, Address = 1, Enabled = true };
+            db.Devices.Add(module);
+            db.SaveChanges();
+            db.DeviceConfigs.Add(new DeviceConfig { DeviceId = module.Id, ConfigData = JsonSerializer.Serialize(new NacGroupedData { CommonDgpOptions = new DgpData { Flags = 0x80 } }) });
+            db.SaveChanges();
+        }
 
         /// <summary>Stores the door as the web host does, then sends it with the SendConfig command of its type.</summary>
         private async Task<ErrorCode> SendDoorAsync(V8DoorData data, string name)

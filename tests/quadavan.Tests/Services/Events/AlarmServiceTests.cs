@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text.Json;
@@ -10,12 +9,11 @@ using Microsoft.Extensions.Logging.Abstractions;
 using quadavan.Entities;
 using quadavan.EntityFrameworkCore;
 using quadavan.ServiceCore.Api;
-using quadavan.ServiceCore.Ipc;
 using quadavan.ServiceCore.Messages;
 using quadavan.ServiceCore.Shared;
 using quadavan.Services;
 using quadavan.Services.AlarmObjects;
-using RabbitMQ.Client;
+using quadavan.Tests.Services.Comms;
 using Xunit;
 
 namespace quadavan.Tests.Services.Events
@@ -88,11 +86,7 @@ namespace quadavan.Tests.Services.Events
         [Fact]
         public async Task A_region_past_its_limit_raises_the_limit_alarm_for_the_region()
         {
-            using var rmq = await new ConnectionFactory { HostName = "localhost" }.CreateConnectionAsync();
-            using var channel = await rmq.CreateChannelAsync();
-            await channel.ExchangeDeclareAsync(RmqSettings.ExchangeName.Topic, ExchangeType.Topic, durable: true);
-            var queue = await channel.QueueDeclareAsync("", durable: false, exclusive: true, autoDelete: true);
-            await channel.QueueBindAsync(queue.QueueName, RmqSettings.ExchangeName.Topic, "event.#");
+            using var bus = await PanelCommsTests.EventBus.WatchAsync();
             string doorUid = UidHelper.BuildDeviceUid(DeviceType.Door, 1, 1);
             var region = new Region { Name = "Car park", CardholdersInRegionLimit = 1 };
             var holders = new[] { new CardHolder { FirstName = "Ann" }, new CardHolder { FirstName = "Bob" } };
@@ -110,14 +104,7 @@ namespace quadavan.Tests.Services.Events
             foreach (var holder in holders)
                 await module.ProcessActivityEvent(new EventCosInfo { EventCode = EventCode.RequestAccessGranted, CardHolderId = holder.Id, DeviceUid = doorUid, OccurredTime = DateTime.UtcNow, EventInfoData = new EventInfoData() });
 
-            EventCosInfo alarm = null;
-            for (var sw = Stopwatch.StartNew(); alarm == null && sw.Elapsed < TimeSpan.FromSeconds(10); await Task.Delay(100))
-            {
-                var got = await channel.BasicGetAsync(queue.QueueName, autoAck: true);
-                var info = got == null ? null : JsonSerializer.Deserialize<EventCosInfo>(JsonSerializer.Deserialize<IpcMsg<EventMsg>>(got.Body.Span).Body.EventInfo);
-                if (info?.EventCode == EventCode.RegionLimitReached) alarm = info;
-            }
-            Assert.NotNull(alarm);
+            var alarm = await bus.WaitFor(e => e.EventCode == EventCode.RegionLimitReached);
             Assert.Equal(UidHelper.BuildDeviceUid(DeviceType.Region, 0, region.Id), alarm.DeviceUid);
         }
 
