@@ -1442,6 +1442,7 @@ namespace quadavan.ServiceCore.Shared
         EvtUnacknowledgedAlarmExist = 2991,
         UserDownloadFailed = 2992,
         _150_MultipleControllerFoundForCardHolderCode = 2993,
+        AccessDeniedSlaveReaderDoorForced = 2994,
         // Other spellings of the members above, named by the callers.
         CardholderChange = CardHolderChanged,
         DGP_AC_FAIL = DgpAcFail,

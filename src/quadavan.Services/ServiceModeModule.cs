@@ -236,6 +236,7 @@ namespace quadavan.Services
                 var eventList = await (from panel in db.Devices
                                        join map in db.CustomMaps on new { Id = panel.Id, Matched = true } equals new { Id = map.PrimaryId, Matched = (int)map.MapType == (int)MappingType.PanelMode }
                                        where !panel.IsDeleted && map.DateTime1 != null
+                                       orderby map.DateTime1
                                        select new ServiceModeData
                                        {
                                            ControllerId = panel.Id,

@@ -22,7 +22,7 @@ namespace quadavan.Services.CosEvents;
 [Event(CosType.DOOR_LOCKED_COS, EventCode.DoorOutputRestored)]
 [Event(CosType.DOOR_LOCKED_COS2, EventCode.DoorOutput2Restored)]
 [Event(CosType.DOOR_ACCESSDENIED_SLAVE_READER_DOOR_CLOSED_COS, EventCode.DoorSlaveReaderDoorClosed)] // 154,
-[Event(CosType.DOOR_ACCESSDENIED_SLAVE_READER_DOOR_FORCED_COS, EventCode.AccessGranted)] // 175,
+[Event(CosType.DOOR_ACCESSDENIED_SLAVE_READER_DOOR_FORCED_COS, EventCode.AccessDeniedSlaveReaderDoorForced)] // 175,
 [Event(CosType.DOOR_ACCESSDENIED_MASTER_READER_DOOR_CLOSED_COS, EventCode.AccessDeniedMasterReaderDoorClosed)] // 218,
 [Event(CosType.DOOR_ACCESSDENIED_MASTER_READER_DOOR_FORCED_COS, EventCode.AccessDeniedMasterReaderDoorForced)] // 219,
 [Event(CosType.DOOR_AUTO_RELOCK_DISABLED_COS, EventCode.AutoRelockDisabled)]

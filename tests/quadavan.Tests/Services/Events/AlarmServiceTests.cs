@@ -108,6 +108,27 @@ namespace quadavan.Tests.Services.Events
             Assert.Equal(UidHelper.BuildDeviceUid(DeviceType.Region, 0, region.Id), alarm.DeviceUid);
         }
 
+        [Fact]
+        public async Task After_a_restart_the_saved_service_mode_that_ends_first_is_ended_first()
+        {
+            using var bus = await PanelCommsTests.EventBus.WatchAsync();
+            var later = new Device { DeviceUid = UidHelper.BuildDeviceUid(DeviceType.Controller, 0, 71), Type = DeviceType.Controller, Name = "Later", Enabled = true, TenantId = 1 };
+            var sooner = new Device { DeviceUid = UidHelper.BuildDeviceUid(DeviceType.Controller, 0, 72), Type = DeviceType.Controller, Name = "Sooner", Enabled = true, TenantId = 1 };
+            using (var db = quadavanServiceDbContext.CreateDbContext())
+            {
+                db.Devices.AddRange(later, sooner);
+                db.SaveChanges();
+                db.CustomMaps.Add(new CustomMap { MapType = MappingType.PanelMode, PrimaryId = later.Id, DateTime1 = DateTime.UtcNow.AddHours(1) });
+                db.CustomMaps.Add(new CustomMap { MapType = MappingType.PanelMode, PrimaryId = sooner.Id, DateTime1 = DateTime.UtcNow.AddSeconds(2) });
+                db.SaveChanges();
+            }
+
+            await new ServiceModeModule(NullLogger.Instance).RunAsync();
+
+            var ended = await bus.WaitFor(e => e.EventCode == EventCode.OutServiceMode);
+            Assert.Equal(sooner.Id, ended.ControllerId);
+        }
+
         public void Dispose()
         {
             _bootstrapper.Dispose();

@@ -104,6 +104,16 @@ namespace quadavan.Tests.Services.Events
             Assert.StartsWith("Lobby RAS ", info.EventInfoData.OtherInfo);
         }
 
+        [Fact]
+        public async Task An_access_denied_at_the_slave_reader_with_the_door_forced_is_not_reported_as_access_granted()
+        {
+            var handler = CosEventFactory.Instance.GetEventCosHandler(CosType.DOOR_ACCESSDENIED_SLAVE_READER_DOOR_FORCED_COS, 0);   // no one-byte panel code: asked of the factory
+
+            var info = await handler.ParseCosInfoAsync(ControllerId, CosFrame(0, DoorNo));
+
+            Assert.Equal(EventCode.AccessDeniedSlaveReaderDoorForced, info.EventCode);
+        }
+
         private static string DoorUid => UidHelper.BuildDeviceUid(DeviceType.Door, ControllerId, DoorNo);
 
         private static CommsMsg Msg(byte[] frame) =>
