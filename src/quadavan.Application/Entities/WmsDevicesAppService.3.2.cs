@@ -193,7 +193,7 @@ namespace quadavan.Entities
             {
                 var config = (UltraSyncOptionsData)output.Device.ConfigData;
 
-                if (config != null)
+                if (config?.InterfaceSettingsData != null)
                 {
                     var interfaceSettingsData = config.InterfaceSettingsData;
                     interfaceSettingsData.Passcode = CryptoPrivate.DecryptCypherText(interfaceSettingsData.Passcode);

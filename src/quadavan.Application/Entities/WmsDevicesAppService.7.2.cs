@@ -633,7 +633,7 @@ namespace quadavan.Entities
                 if (deviceConfig != null)
                 {
                     UltraSyncOptionsData configData = JsonSerializer.Deserialize<UltraSyncOptionsData>(deviceConfig.ConfigData);
-                    if (configData != null)
+                    if (configData?.InterfaceSettingsData != null)
                     {
                         if (configData.InterfaceSettingsData.EthernetPathEnabled.HasValue)
                         {

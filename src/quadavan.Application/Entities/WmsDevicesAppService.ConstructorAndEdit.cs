@@ -260,7 +260,7 @@ namespace quadavan.Entities
                 // The direct cast requires ConfigData to be parsed into UltraSyncOptionsData
                 // already, which is why it is called after handler.Parse.
                 var config = (UltraSyncOptionsData)output.Device.ConfigData;
-                if (config != null)
+                if (config?.InterfaceSettingsData != null)
                 {
                     var data = config.InterfaceSettingsData;
                     data.Passcode = CryptoPrivate.DecryptCypherText(data.Passcode);

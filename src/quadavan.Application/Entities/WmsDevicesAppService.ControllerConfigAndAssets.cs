@@ -549,7 +549,7 @@ namespace quadavan.Entities
                 if (configObj != null)
                 {
                     var usOps = JsonSerializer.Deserialize<UltraSyncOptionsData>(configObj.ConfigData);
-                    if (usOps != null)
+                    if (usOps?.InterfaceSettingsData != null)
                     {
                         // A path counts only when it is enabled and its comm path equals the given
                         // number. A null number never matches.

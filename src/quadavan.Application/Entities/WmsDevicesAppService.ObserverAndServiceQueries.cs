@@ -678,7 +678,7 @@ namespace quadavan.Entities
                 List<string> siteUids = new List<string>();
 
                 // First, fetch matches for the regions' main device type.
-                var mainTypeMatches = await deviceRepository.GetAll()
+                var mainTypeMatches = await deviceRepository.GetAll().Include(d => d.SiteAntiPassbackTimer)
                             .Where(d => fitleredRegionIds.Contains(d.Id)).ToListAsync();
                 deviceList.AddRange(mainTypeMatches);
 
@@ -702,7 +702,7 @@ namespace quadavan.Entities
                             case DeviceType.Root:
                                 {
                                     // A Root region expands to every panel in the repository.
-                                    List<Device> rootFilteredQuery2 = await deviceRepository.GetAll()
+                                    List<Device> rootFilteredQuery2 = await deviceRepository.GetAll().Include(d => d.SiteAntiPassbackTimer)
                                         .Where(d => d.Type == DeviceType.Panel).ToListAsync();
                                     deviceList.AddRange(rootFilteredQuery2);
                                     break;
@@ -717,7 +717,7 @@ namespace quadavan.Entities
 
                                     if (siteUids?.Any() == true)
                                     {
-                                        List<Device> panelFilteredQuery2 = await deviceRepository.GetAll()
+                                        List<Device> panelFilteredQuery2 = await deviceRepository.GetAll().Include(d => d.SiteAntiPassbackTimer)
                                             .Where(d => siteUids.Contains(d.Identity) && d.Type == DeviceType.Panel).ToListAsync();
                                         deviceList.AddRange(panelFilteredQuery2);
 
@@ -734,7 +734,7 @@ namespace quadavan.Entities
                                     if (i != 0)
                                     {
                                         panelIds.Add(i);
-                                        List<Device> panelFilteredQuery3 = await deviceRepository.GetAll()
+                                        List<Device> panelFilteredQuery3 = await deviceRepository.GetAll().Include(d => d.SiteAntiPassbackTimer)
                                             .Where(d => d.Id == i).ToListAsync();
                                         deviceList.AddRange(panelFilteredQuery3);
                                     }
@@ -823,7 +823,7 @@ namespace quadavan.Entities
                     SiteAntiPassBackDurationMins = x.SiteAntiPassBackDurationMins,
                     SiteAntiPassBackToleranceMins = x.SiteAntiPassBackToleranceMins,
                     SiteAntiPassbackTimerId = x.SiteAntiPassbackTimerId,
-                    SiteAntiPassbackTimerName = x.SiteAntiPassbackTimer.Name,
+                    SiteAntiPassbackTimerName = x.SiteAntiPassbackTimer?.Name,
                     ViewName = x.ViewName,
                     ViewSubName = x.ViewSubName,
                     DeviceStatus = DeviceStatuses.Active,

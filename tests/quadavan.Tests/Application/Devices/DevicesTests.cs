@@ -4,6 +4,7 @@ using System.Linq;
 using System.Text.Json;
 using System.Threading.Tasks;
 using Abp.Application.Services.Dto;
+using Abp.Domain.Repositories;
 using Abp.Domain.Uow;
 using Abp.UI;
 using Microsoft.EntityFrameworkCore;
@@ -165,6 +166,55 @@ namespace quadavan.Tests.Application.Devices
             var options = Assert.IsType<DgpOptionsGroupedData>(edit.Device.ConfigData);
             Assert.Equal(2, options.DgpOptions.EolResistor);
             Assert.Equal("reader-key", Assert.Single(options.ReaderOptions).EncryptionKey);
+        }
+
+        [Fact]
+        public async Task Stored_ultrasync_options_without_interface_settings_are_read_for_edit_and_use_no_path()
+        {
+            var controllerId = MakeController();
+            UsingDbContext(db => db.DeviceConfigs.Add(new DeviceConfig
+            {
+                TenantId = 1, DeviceId = controllerId, SubType = (int)DeviceType.UltraSyncOption,
+                ConfigData = JsonSerializer.Serialize(new UltraSyncOptionsData())
+            }));
+
+            var edit = await InUnitOfWork(() => Service.GetControllerConfigForEdit(new GetConfigForEditInput
+            {
+                Id = controllerId, DeviceType = DeviceType.UltraSyncOption
+            }));
+
+            Assert.Null(Assert.IsType<UltraSyncOptionsData>(edit.Device.ConfigData).InterfaceSettingsData);
+            var service = Resolve<WmsDevicesAppService>();
+            Assert.False(await InUnitOfWork(() => (Task<bool>)typeof(WmsDevicesAppService)
+                .GetMethod("UsedByUltrasync", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
+                .Invoke(service, new object[] { 1, controllerId })));
+        }
+
+        [Fact]
+        public async Task Devices_of_the_filtered_regions_carry_their_anti_passback_timer_name()
+        {
+            var controllerId = MakeController();
+            var timerName = UniqueName();
+            var (withTimer, withoutTimer) = UsingDbContext(db =>
+            {
+                var timer = new Device { TenantId = 1, Type = DeviceType.Timers, Name = timerName, ParentId = controllerId, Enabled = true };
+                db.Devices.Add(timer);
+                db.SaveChanges();
+                var panel = new Device { TenantId = 1, Type = DeviceType.Panel, Name = UniqueName(), ParentId = controllerId, Address = 1, Enabled = true, SiteAntiPassbackTimerId = timer.Id };
+                var other = new Device { TenantId = 1, Type = DeviceType.Panel, Name = UniqueName(), ParentId = controllerId, Address = 2, Enabled = true };
+                db.Devices.AddRange(panel, other);
+                db.SaveChanges();
+                return (panel.Id, other.Id);
+            });
+            var service = Resolve<WmsDevicesAppService>();
+
+            var rows = await InUnitOfWork(async () => (await (Task<IQueryable<DeviceDto>>)typeof(WmsDevicesAppService)
+                .GetMethod("GetAllCommonAsync", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
+                .Invoke(service, new object[] { null, false, false, new List<int> { withTimer, withoutTimer },
+                    Resolve<IRepository<Device>>(), Resolve<IRepository<DeviceConfig>>(), null, null, 0, null, false })).ToList());
+
+            Assert.Equal(timerName, rows.Single(r => r.Id == withTimer).SiteAntiPassbackTimerName);
+            Assert.Null(rows.Single(r => r.Id == withoutTimer).SiteAntiPassbackTimerName);
         }
 
         [Fact]
