@@ -256,7 +256,7 @@ public partial class WmsTimezonesAppService : quadavanHolidaysTimezonesCommonLis
                 await _context.SaveChangesAsync();
             }
             //remove with audit end
-            _configMsgs.AddRange(currTzs.Where(c => c.RecordNo != 0 && TcUtility.IsTimezoneRange(c.RecordNo)).Select(x =>
+            _configMsgs.AddRange(filteredTzs.Select(x =>
             {
                 var uid = UidHelper.BuildDeviceUid(DeviceType.Timezone, input.ControllerId, x.RecordNo);
                 return new SendConfigMsg

@@ -41,7 +41,7 @@ namespace quadavan.Entities
                         _configMsgs.Add(new SendConfigMsg
                         {
                             ConfigCommand = ConfigCommand.SendSingleItem,
-                            DeviceUid = UidHelper.BuildDeviceUid(DeviceType.Cp, item.ControllerId, item.RecordNo)
+                            DeviceUid = UidHelper.BuildDeviceUid(DeviceType.Timezone, item.ControllerId, item.RecordNo)
                         });
                     }
 

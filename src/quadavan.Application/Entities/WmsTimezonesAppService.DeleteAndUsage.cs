@@ -57,7 +57,7 @@ namespace quadavan.Entities
 					_configMsgs.Add(new SendConfigMsg
 					{
 						ConfigCommand = ConfigCommand.Delete,
-						DeviceUid = UidHelper.BuildDeviceUid(DeviceType.EacController, link.ControllerId, link.RecordNo)
+						DeviceUid = UidHelper.BuildDeviceUid(DeviceType.Timezone, link.ControllerId, link.RecordNo)
 					});
 				}
 

@@ -341,7 +341,7 @@ public partial class WmsTimezonesAppService : quadavanHolidaysTimezonesCommonLis
                 .OrderBy(input.Sorting ?? "ControllerName asc");
         }
 
-        var totalCount = await linkedQuery.CountAsync();
+        var totalCount = await pagedAndFilteredRecords.CountAsync();
 
         var selected = await pagedAndFilteredRecords.ToListAsync();
 

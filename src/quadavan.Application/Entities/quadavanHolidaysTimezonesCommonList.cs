@@ -475,8 +475,13 @@ namespace quadavan.Entities
                 var input = new ListCommonInput
                 {
                     Id = _recordId,
-
-                    OnlySelected = true
+                    DeviceGroups = [],
+                    DeviceInterlockGroups = [],
+                    DeviceIoLinkGroups = [],
+                    DeviceTypes = [],
+                    DeviceStatusList = [],
+                    OnlySelected = true,
+                    OnlySelectedIds = base.GetSelectedItemsQuery(_deviceRepository, DeviceType.Controller).ToList()
                 };
                 Task<IQueryable<Device>>? results = null;
                 // Assigning selects from controllers that lack the record; removing selects from

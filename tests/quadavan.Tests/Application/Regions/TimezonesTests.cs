@@ -1,9 +1,12 @@
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading.Tasks;
 using Abp.Application.Services.Dto;
 using Abp.Domain.Uow;
 using quadavan.Entities;
+using quadavan.Entities.Common;
 using quadavan.Entities.Dtos;
+using quadavan.ServiceCore.Messages;
 using quadavan.ServiceCore.Shared;
 using Xunit;
 
@@ -56,5 +59,123 @@ namespace quadavan.Tests.Application.Regions
                 await uow.CompleteAsync();
             }
         }
+
+        [Fact]
+        public async Task Bulk_removal_of_a_time_zone_the_controller_lacks_queues_no_delete_for_its_linked_ones()
+        {
+            var name = NewName("Timezone");
+            var (controllerId, otherId) = UsingDbContext(db =>
+            {
+                var controller = new Device { Type = DeviceType.Controller, Name = name + " panel", TenantId = 1 };
+                var linked = new Device { Type = DeviceType.Timezone, Name = name + " linked", TenantId = 1 };
+                var other = new Device { Type = DeviceType.Timezone, Name = name + " other", TenantId = 1 };
+                db.Devices.AddRange(controller, linked, other);
+                db.SaveChanges();
+                db.TimezoneHolidayLinks.Add(new TimezoneHolidayLink { ControllerId = controller.Id, DeviceId = linked.Id, RecordNo = 1, TenantId = 1 });
+                return (controller.Id, other.Id);
+            });
+
+            var service = (WmsTimezonesAppService)Resolve<IWmsTimezonesAppService>();
+            using (var uow = Resolve<IUnitOfWorkManager>().Begin())
+            {
+                await service.SaveControllerTimezoneHolidaysFromBulk(new ControllerTimezonesForEditDto { ControllerId = controllerId, Devices = new List<int> { otherId } }, false, (int)Session.UserId.Value, 0);
+                await uow.CompleteAsync();
+            }
+
+            Assert.Empty(QueuedConfigMessages(service));
+        }
+
+        [Fact]
+        public async Task Unassigned_controllers_list_counts_the_controllers_it_lists()
+        {
+            var name = NewName("Timezone");
+            var timezoneId = UsingDbContext(db =>
+            {
+                var linked = new Device { Type = DeviceType.Controller, Name = name + " linked", TenantId = 1 };
+                var timezone = new Device { Type = DeviceType.Timezone, Name = name, TenantId = 1 };
+                db.Devices.AddRange(linked, timezone,
+                    new Device { Type = DeviceType.Controller, Name = name + " free 1", TenantId = 1 },
+                    new Device { Type = DeviceType.Controller, Name = name + " free 2", TenantId = 1 });
+                db.SaveChanges();
+                db.TimezoneHolidayLinks.Add(new TimezoneHolidayLink { ControllerId = linked.Id, DeviceId = timezone.Id, RecordNo = 1, TenantId = 1 });
+                return timezone.Id;
+            });
+
+            var service = Resolve<IWmsTimezonesAppService>();
+            using (var uow = Resolve<IUnitOfWorkManager>().Begin())
+            {
+                var page = await service.GetAllControllers(new GetControllerLinkInput { DeviceId = timezoneId, Filter = name, OnlySelected = false });
+                Assert.Equal(2, page.Items.Count);
+                Assert.Equal(2, page.TotalCount);
+                await uow.CompleteAsync();
+            }
+        }
+
+        [Fact]
+        public async Task Deleting_a_linked_time_zone_queues_a_delete_of_the_time_zone_record()
+        {
+            var name = NewName("Timezone");
+            var (controllerId, timezoneId) = UsingDbContext(db =>
+            {
+                var controller = new Device { Type = DeviceType.Controller, Name = name + " panel", TenantId = 1 };
+                var timezone = new Device { Type = DeviceType.Timezone, Name = name, TenantId = 1 };
+                db.Devices.AddRange(controller, timezone);
+                db.SaveChanges();
+                db.TimezoneHolidayLinks.Add(new TimezoneHolidayLink { ControllerId = controller.Id, DeviceId = timezone.Id, RecordNo = 3, TenantId = 1 });
+                return (controller.Id, timezone.Id);
+            });
+
+            var service = (WmsTimezonesAppService)Resolve<IWmsTimezonesAppService>();
+            using (var uow = Resolve<IUnitOfWorkManager>().Begin())
+            {
+                await service.DeleteTimezoneAsync(new EntityDto(timezoneId));
+                await uow.CompleteAsync();
+            }
+
+            var sent = Assert.Single(QueuedConfigMessages(service));
+            Assert.Equal((ConfigCommand.Delete, UidHelper.BuildDeviceUid(DeviceType.Timezone, controllerId, 3)), (sent.ConfigCommand, sent.DeviceUid));
+        }
+
+        [Fact]
+        public async Task Unassigning_with_select_all_removes_the_time_zone_from_its_controllers()
+        {
+            var name = NewName("Timezone");
+            var timezoneId = UsingDbContext(db =>
+            {
+                var controller = new Device { Type = DeviceType.Controller, Name = name + " panel", TenantId = 1 };
+                var timezone = new Device { Type = DeviceType.Timezone, Name = name, TenantId = 1 };
+                db.Devices.AddRange(controller, timezone);
+                db.SaveChanges();
+                db.TimezoneHolidayLinks.Add(new TimezoneHolidayLink { ControllerId = controller.Id, DeviceId = timezone.Id, RecordNo = 1, TenantId = 1 });
+                return timezone.Id;
+            });
+
+            var service = (WmsTimezonesAppService)Resolve<IWmsTimezonesAppService>();
+            using (var uow = Resolve<IUnitOfWorkManager>().Begin())
+            {
+                await service.InitialiseList(new InitListDto { DeviceType = DeviceType.Controller, RecordId = timezoneId });
+                await uow.CompleteAsync();
+            }
+            using (var uow = Resolve<IUnitOfWorkManager>().Begin())
+            {
+                await Resolve<IListAppService>().SelectAll();
+                await uow.CompleteAsync();
+            }
+            using (var uow = Resolve<IUnitOfWorkManager>().Begin())
+            {
+                Assert.True(await service.ApplySelectedList(new ApplyListInput { Id = timezoneId, ListOperationType = ListOperationType.Unassign, DeviceType = DeviceType.Controller }));
+                await uow.CompleteAsync();
+            }
+
+            for (var i = 0; i < 100 && UsingDbContext(db => db.TimezoneHolidayLinks.Any(l => l.DeviceId == timezoneId)); i++)
+            {
+                await Task.Delay(100);
+            }
+            Assert.False(UsingDbContext(db => db.TimezoneHolidayLinks.Any(l => l.DeviceId == timezoneId)));
+        }
+
+        private static List<SendConfigMsg> QueuedConfigMessages(WmsTimezonesAppService service) => (List<SendConfigMsg>)typeof(WmsTimezonesAppService)
+            .GetField("_configMsgs", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
+            .GetValue(service);
     }
 }
