@@ -186,6 +186,11 @@ namespace quadavan.Entities
                 // record. Example: 120 unassigned with result.Count 5 gives 115.
                 var unassignedQuery = await GetAllUnassignedQuery(new ListCommonInput
                 {
+                    DeviceGroups = [],
+                    DeviceInterlockGroups = [],
+                    DeviceIoLinkGroups = [],
+                    DeviceTypes = [],
+                    DeviceStatusList = []
                 });
                 result.Count = await unassignedQuery.CountAsync() - result.Count;
             }
