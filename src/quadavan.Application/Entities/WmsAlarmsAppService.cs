@@ -111,9 +111,9 @@ namespace quadavan.Entities
                     decodedFilter = string.Empty;
                 }
                 // Left join to transactions yields one row per transaction returned by
-                // GetAllAlarmTrans. A header without one still appears, with null transaction
-                // fields. Uncheck is true only when the current user has an AlarmUncheck map for
-                // the alarm.
+                // GetAllAlarmTrans. A header without one still appears, at its own creation time,
+                // with no description, priority 0 and EventCode.Undefined. Uncheck is true only when
+                // the current user has an AlarmUncheck map for the alarm.
                 var query = from p in GetAllAlarmHeaders(fitleredRegionIds) where input.AlarmState == null ? true : (p.AlarmState == input.AlarmState)
                             join c in GetAllAlarmTrans() on p.Id equals c.AlarmHeaderId into gc from c in gc.DefaultIfEmpty()
                             where string.IsNullOrEmpty(decodedFilter) ||
@@ -125,11 +125,11 @@ namespace quadavan.Entities
                             {
                                 Id = p.Id,
                                 AlarmUid = p.AlarmUid,
-                                CreationTime = c.CreationTime,
+                                CreationTime = (DateTime?)c.CreationTime ?? p.CreationTime,
                                 AlarmDescription = c.AlarmDescription,
                                 AlarmState = p.AlarmState,
-                                Priority = c.Priority,
-                                EventCode = c.EventCode,
+                                Priority = (short?)c.Priority ?? 0,
+                                EventCode = (EventCode?)c.EventCode ?? EventCode.Undefined,
                                 Uncheck = cp == null ? false : true
                             };
                 return query;
@@ -143,11 +143,11 @@ namespace quadavan.Entities
                 {
                     Id = p.Id,
                     AlarmUid = p.AlarmUid,
-                    CreationTime = c.CreationTime,
+                    CreationTime = (DateTime?)c.CreationTime ?? p.CreationTime,
                     AlarmDescription = c.AlarmDescription,
                     AlarmState = p.AlarmState,
-                    Priority = c.Priority,
-                    EventCode = c.EventCode,
+                    Priority = (short?)c.Priority ?? 0,
+                    EventCode = (EventCode?)c.EventCode ?? EventCode.Undefined,
                     Uncheck = cp == null ? false : true
                 };
                 return query;
@@ -280,7 +280,7 @@ namespace quadavan.Entities
             var alarm = await _alarmRepository.FirstOrDefaultAsync(input.Id);
             if (alarm != null)
             {
-                var alarmDesc = _alarmTransactionRepository.GetAll().Where(e => e.AlarmHeaderId == alarm.Id).FirstOrDefault().AlarmDescription;
+                var alarmDesc = _alarmTransactionRepository.GetAll().Where(e => e.AlarmHeaderId == alarm.Id).Select(x => x.AlarmDescription).FirstOrDefault();
                 var auditHelper = new AlarmAuditHelper();
                 // The audit type is taken from the state before deletion. The entry is sent only
                 // if the alarm service reports success.
@@ -367,7 +367,7 @@ namespace quadavan.Entities
             var alarm = await _alarmRepository.FirstOrDefaultAsync(input.Id);
             if (alarm != null)
             {
-                var alarmDesc = _alarmTransactionRepository.GetAll().Where(e => e.AlarmHeaderId == alarm.Id).FirstOrDefault().AlarmDescription;
+                var alarmDesc = _alarmTransactionRepository.GetAll().Where(e => e.AlarmHeaderId == alarm.Id).Select(x => x.AlarmDescription).FirstOrDefault();
                 var auditHelper = new AlarmAuditHelper();
                 // The audit category reflects the state before acknowledging. The response text is
                 // recorded with the entry.

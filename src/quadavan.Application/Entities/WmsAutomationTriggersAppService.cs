@@ -253,7 +253,7 @@ namespace quadavan.Entities
                 }
             }
 
-            var regionFilter = (from r in _regionRepository.GetAll() where r.Name.Contains(input.Filter) select r.Id).ToList();
+            var regionFilter = input.Filter.IsNullOrEmpty() ? new List<int>() : (from r in _regionRepository.GetAll() where r.Name.Contains(input.Filter) select r.Id).ToList();
             return result.WhereIf(!input.Filter.IsNullOrEmpty(), (w) => w.DeviceUid == input.Filter).WhereIf(!regionFilter.IsNullOrEmpty(), w => regionFilter.Contains(UidHelper.GetDeviceNumber(w.DeviceUid)));
         }
 

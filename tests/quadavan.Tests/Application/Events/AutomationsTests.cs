@@ -50,6 +50,23 @@ namespace quadavan.Tests.Application.Events
         }
 
         [Fact]
+        public async Task Event_trigger_is_listed_under_an_empty_filter()
+        {
+            var automationId = await MakeAutomation();
+            var door = MakeDevice(DeviceType.Door, UniqueName("Door"), address: 999999);
+            UsingDbContext(db => db.Regions.Add(new Region { TenantId = 1, Name = UniqueName("Lobby") }).Context.SaveChanges());
+            var service = Resolve<IWmsAutomationTriggersAppService>();
+            var triggerId = await InUnitOfWork(() => service.CreateOrEdit(new CreateOrEditAutomationTriggerDto
+            {
+                AutomationId = automationId, TriggerType = TriggerType.EventTrigger, EventCode = EventCode.DoorForced, DeviceUid = door.DeviceUid
+            }));
+
+            var list = await InUnitOfWork(() => service.GetAll(new GetAutomationTrigger { AutomationId = automationId, TriggerType = TriggerType.EventTrigger, Filter = "", MaxResultCount = 1000 }));
+
+            Assert.Contains(list.Items, x => x.Id == triggerId);
+        }
+
+        [Fact]
         public async Task Weekly_trigger_without_days_is_refused()
         {
             var automationId = await MakeAutomation();
