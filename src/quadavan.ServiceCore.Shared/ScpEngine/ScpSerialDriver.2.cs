@@ -195,6 +195,7 @@ namespace ScpEngine
         public byte[] SendPacket(byte[] data, bool skipResponse = false)
         {
             byte[] reply = null;
+            _manualResetEvent.Reset();
 
             if (data != null)
             {
@@ -217,9 +218,6 @@ namespace ScpEngine
 
             if (!skipResponse)
             {
-                // The event is reset after the send. A reply that arrives between the write and
-                // this reset is cleared, and the wait can then time out.
-                _manualResetEvent.Reset();
                 if (_manualResetEvent.WaitOne(_ackTimeout))
                 {
                     // The reply is copied so that a packet arriving later cannot change what the

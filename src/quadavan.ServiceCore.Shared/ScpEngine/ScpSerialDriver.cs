@@ -205,6 +205,7 @@ namespace ScpEngine
         public byte[]? SendPacket(byte[]? data, bool skipResponse = false)
         {
             byte[]? response = null;
+            _manualResetEvent.Reset();
 
             if (data != null)
             {
@@ -227,7 +228,6 @@ namespace ScpEngine
             if (!skipResponse)
             {
                 //wait for response
-                _manualResetEvent.Reset();
                 if (_manualResetEvent.WaitOne(_ackTimeout))
                 {
                     response = new byte[_repliedMessage!.Length];

@@ -83,11 +83,16 @@ internal class RetrieveHolidayConfig : RetrieveCommonConfig
             }
         } while (erc is ErrorCode.CouldNotAccess);
 
-        // Now we can proceed with the standard retrieve process
-        erc = await base.ExecuteCommandAsync();
-
-        // No matter what the error code we should unregister the service
-        await PanelCommsServiceClient.UnregisterRetrieveInProgress(_inProgressKey);
+        try
+        {
+            // Now we can proceed with the standard retrieve process
+            erc = await base.ExecuteCommandAsync();
+        }
+        finally
+        {
+            // No matter what the error code, or an exception, we should unregister the service
+            await PanelCommsServiceClient.UnregisterRetrieveInProgress(_inProgressKey);
+        }
 
         // Now that we are done we can return the original error code
         return erc;

@@ -80,17 +80,21 @@ class SendHolidayConfig : SendNacBaseConfig
     private async Task<ErrorCode> QueryAndSendHoidays(int controllerId, int recordNo)
     {
         var erc = ErrorCode.NoError;
-        // Loads every non-deleted year holiday, not only the one in the message. Each is sent with
-        // the recordNo passed in.
+        // Loads the non-deleted year holidays linked to this controller, all of them or only the one
+        // in the record asked for. Each is sent with the record number of its link.
         var holidays = await (from dev in _dbContext.Devices
                 join cfg in _dbContext.DeviceConfigs on dev.Id equals cfg.DeviceId
+                join link in _dbContext.TimezoneHolidayLinks on dev.Id equals link.DeviceId
                 where (int)dev.Type == (int)DeviceType.Holiday &&
-                      cfg.SubType == (byte)HolidayType.YearHoliday &&
-                      dev.IsDeleted != true
+                      (cfg.SubType ?? 0) == (byte)HolidayType.YearHoliday &&
+                      dev.IsDeleted != true &&
+                      link.ControllerId == controllerId &&
+                      (recordNo == GalbevexProtocol.AllRecordsEntry || link.RecordNo == recordNo)
                 select new
                 {
                     configData = cfg.ConfigData,
-                    Name = dev.Name
+                    Name = dev.Name,
+                    link.RecordNo
                 })
             .ToListAsync();
 
@@ -103,11 +107,11 @@ class SendHolidayConfig : SendNacBaseConfig
                 {
                     if (TcUtility.IsNACModel(_nodeType))
                     {
-                        erc = await SendNacHolidayDataToController(recordNo, holidayData);
+                        erc = await SendNacHolidayDataToController(holidayGroup.RecordNo, holidayData);
                     }
                     else
                     {
-                        erc = await SendHolidayDataToController(controllerId, recordNo, holidayGroup.Name, holidayData);
+                        erc = await SendHolidayDataToController(controllerId, holidayGroup.RecordNo, holidayGroup.Name, holidayData);
                     }
 
                     // Stops at the first failure. Holidays already sent stay on the panel.

@@ -99,6 +99,20 @@ public sealed class ScpSerialDriverTests : IDisposable
     }
 
     [Fact]
+    public async Task A_reply_that_comes_before_the_request_is_fully_written_is_taken()
+    {
+        // larger than the terminal's buffer: the write ends only once the programmer reads it, after its reply
+        var result = Task.Run(() => _driver.SendPacket(new byte[100000]));
+
+        Thread.Sleep(300);
+        _pty.Reply(ScpProtocol.ResponsePppp.Ack);
+        Thread.Sleep(300);
+        _pty.ReadFrame();
+
+        Assert.NotNull(await result);
+    }
+
+    [Fact]
     public async Task Keep_alive_is_lost_when_the_programmer_answers_protocol_mismatch()
     {
         var result = Task.Run(() => _driver.KeepAlive());

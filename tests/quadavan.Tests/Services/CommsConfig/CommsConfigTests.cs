@@ -252,6 +252,31 @@ namespace quadavan.Tests.Services.CommsConfig
             Assert.Equal(7, JsonSerializer.Deserialize<V8DoorData>(config.ConfigData).AccessTime);
         }
 
+        [Fact]
+        public async Task Sending_all_holidays_puts_each_in_its_own_record_of_the_panel()
+        {
+            StoreHoliday(ControllerId, 1, 3);
+            StoreHoliday(ControllerId, 2, 4);
+
+            Assert.Equal(ErrorCode.NoError, await SendHolidayAsync(TecomProtocol.AllRecordsEntry));
+
+            // record request reply: type, length, record number, start day
+            Assert.Equal(3, (await _connection.SendPacketAsync(new byte[] { (byte)TecomProtocol.Header.CMD_ENTITY_REQ, 3, (byte)TecomProtocol.Header.Holiday, 1, 1 })).ElementAtOrDefault(8));
+            Assert.Equal(4, (await _connection.SendPacketAsync(new byte[] { (byte)TecomProtocol.Header.CMD_ENTITY_REQ, 3, (byte)TecomProtocol.Header.Holiday, 2, 2 })).ElementAtOrDefault(8));
+        }
+
+        [Fact]
+        public async Task Sending_a_holiday_record_sends_no_holiday_of_another_controller()
+        {
+            // only another controller has a holiday in record 2
+            StoreHoliday(ControllerId + 1, 2, 9);
+
+            await SendHolidayAsync(2);
+
+            var reply = await _connection.SendPacketAsync(new byte[] { (byte)TecomProtocol.Header.CMD_ENTITY_REQ, 3, (byte)TecomProtocol.Header.Holiday, 2, 2 });
+            Assert.NotEqual((byte)TecomProtocol.Header.Holiday, reply.ElementAtOrDefault(5));
+        }
+
         private string DoorUid => UidHelper.BuildDeviceUid(DeviceType.Door, ControllerId, DoorNo);
 
         /// <summary>Stores the device, and a module of the type on DGP 1 whose config (flag 0x80) has its doors read.</summary>
@@ -264,6 +289,25 @@ namespace quadavan.Tests.Services.CommsConfig
             db.SaveChanges();
             db.DeviceConfigs.Add(new DeviceConfig { DeviceId = module.Id, ConfigData = JsonSerializer.Serialize(new NacGroupedData { CommonDgpOptions = new DgpData { Flags = 0x80 } }) });
             db.SaveChanges();
+        }
+
+        /// <summary>Stores a year holiday starting on the given day, linked to the controller's record.</summary>
+        private static void StoreHoliday(int controllerId, int recordNo, byte startDay)
+        {
+            using var db = quadavanServiceDbContext.CreateDbContext();
+            var holiday = new Device { Type = DeviceType.Holiday, Name = $"Holiday {startDay}", Enabled = true };
+            db.Devices.Add(holiday);
+            db.SaveChanges();
+            db.DeviceConfigs.Add(new DeviceConfig { DeviceId = holiday.Id, ConfigData = JsonSerializer.Serialize(new HolidayData { StartDay = startDay, StartMonth = 1, EndDay = startDay, EndMonth = 1 }) });
+            db.TimezoneHolidayLinks.Add(new TimezoneHolidayLink { ControllerId = controllerId, DeviceId = holiday.Id, RecordNo = recordNo });
+            db.SaveChanges();
+        }
+
+        private async Task<ErrorCode> SendHolidayAsync(int recordNo)
+        {
+            var sender = SendConfigFactory.Instance.GetSendConfigHandler(DeviceType.Holiday, _connection);
+            await sender.SetParameterAsync(new SendConfigMsg { ConfigCommand = ConfigCommand.Update, DeviceUid = UidHelper.BuildDeviceUid(DeviceType.Holiday, ControllerId, recordNo) });
+            return await sender.ExecuteCommandAsync();
         }
 
         /// <summary>Stores the door as the web host does, then sends it with the SendConfig command of its type.</summary>
