@@ -339,7 +339,7 @@ namespace quadavan.Entities
         }
         protected override IQueryable<int> GetSelectedItemsQuery(IRepository<Device> repo, DeviceType checkDeviceType)
         {
-            return base.GetSelectedItemsQuery(_customFieldRepository);
+            return _assignDepartment ? base.GetSelectedItemsQuery(_departmentRepository) : base.GetSelectedItemsQuery(_customFieldRepository);
         }
         public async Task DeleteSelectedItems()
         {
@@ -506,7 +506,7 @@ namespace quadavan.Entities
             };
             _customFieldId = customFieldId;
             _assignDepartment = true;
-            await PrepareSelectedList(DeviceType.Wall);
+            await PrepareSelectedList(DeviceType.Department);
             _assignDepartment = false;
             return true;
         }
@@ -518,7 +518,7 @@ namespace quadavan.Entities
             };
             _customFieldId = customFieldId;
             _assignDepartment = true;
-            await PrepareSelectedList(DeviceType.Wall);
+            await PrepareSelectedList(DeviceType.Department);
             _assignDepartment = false;
             return true;
         }

@@ -741,16 +741,25 @@ namespace quadavan.Entities
             if (uagId is > 0)
                 _uagId = uagId.Value;
 
+            _tenantId = AbpSession.TenantId;
+            _userId = (int)GetCurrentUser().Id;
+
             // The work waits for commit, so it reads the cardholder's saved UagId rather than the
-            // pending one.
+            // pending one. The request's unit of work does not flow into the background, which outlives it.
             _unitOfWorkManager.Current.Completed += async (sender, args) =>
             {
-                await Task.Factory.StartNew(ProcessAssignedCAGsBackground);
+                Task<Task> background;
+                using (System.Threading.ExecutionContext.SuppressFlow())
+                    background = Task.Factory.StartNew(ProcessAssignedCAGsBackground);
+                await background;
             };
         }
 
         private async Task ProcessAssignedCAGsBackground()
         {
+            // The repositories below are used in a session and unit of work of their own.
+            using var session = AbpSession.Use(_tenantId, _userId);
+            using var uow = _unitOfWorkManager.Begin(System.Transactions.TransactionScopeOption.Suppress);
             using var db = quadavanServiceDbContext.CreateDbContext();
 
             // This selects the cardholder's direct MELLALIO maps that the tenant can reach, or all of
@@ -768,6 +777,7 @@ namespace quadavan.Entities
 
             // FirstAsync throws if no cardholder has _cardholderId.
             var changedUagId = await db.CardHolders.Where(x => x.Id == _cardholderId).Select(x => x.UagId).FirstAsync();
+            _userDeletePacket = new List<UserPacket>();
             // For example, with a stored 5 and a new null or 0, every user number is queued for
             // deletion. With a stored 5 and a new 7, the numbers on the new UAG's controller
             // locations are queued. When the values are equal, no delete packets are built.

@@ -137,9 +137,9 @@ namespace quadavan.Entities
                         {
                             // The columns are first name, last name, raw card data, card format, site
                             // code and card number. The split ignores quoting, and a line with fewer
-                            // than six fields throws when indexed.
+                            // than six fields is skipped.
                             string[] items = line.Split(',');
-                            if (!firstLine)
+                            if (!firstLine && items.Length >= 6)
                             {
                                 ImportedCardholder importedCardholder = new ImportedCardholder() { 
                                     FirstName = items[0], LastName = items[1], RawCardData = items[2],
@@ -522,12 +522,12 @@ namespace quadavan.Entities
             else
             {
                 // Saving the credential.
-                var currentAssignedControllerIds = await GetCredentialsForController(input.ControllerId);
+                var currentAssignedControllerIds = await _credAppService.GetAccessControllers(credentialId) ?? new List<int>();
                 var previousAssignedControllerIds = await _credAppService.GetCredentialControllerIds(credentialId);
 
                 // If this credential has no user number on the controller, the PIN is blanked so
                 // nothing is stored in the custom map for it.
-                if (!currentAssignedControllerIds.Contains(credentialId))
+                if (!(await GetCredentialsForController(input.ControllerId)).Contains(credentialId))
                 {
                     // Reassigning the credential to another controller.
                     // There is no need to remove the PIN itself as the credential logic will remove controller credentials not assigned to them.

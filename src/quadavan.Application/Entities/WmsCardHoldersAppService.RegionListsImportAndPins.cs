@@ -275,7 +275,7 @@ namespace quadavan.Entities
                     // Split the line by comma
                     var values = line.Split(',');
 
-                    if (!isFirst)
+                    if (!isFirst && values.Length >= 6)
                     {
                         var importedCardholder = new ImportedCardholder()
                         {

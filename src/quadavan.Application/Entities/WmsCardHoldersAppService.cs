@@ -552,11 +552,16 @@ namespace quadavan.Entities
             _cardholderId = cardholderId.Value;
             _uagId = uagId;
             _userId = (int)GetCurrentUser().Id;
+            _tenantId = AbpSession.TenantId;
             var deviceList = await _listAppService.GetSelectedList();
 
             _unitOfWorkManager.Current.Completed += async (sender, args) =>
             {
-                await Task.Factory.StartNew(ProcessAssignedCAGsBackground, CancellationToken.None);
+                // The request's unit of work does not flow into the background, which outlives it.
+                Task<Task> background;
+                using (ExecutionContext.SuppressFlow())
+                    background = Task.Factory.StartNew(ProcessAssignedCAGsBackground, CancellationToken.None);
+                await background;
             };
 
             await _listAppService.StartExecute(deviceList);
@@ -565,6 +570,9 @@ namespace quadavan.Entities
 
         private async Task ProcessAssignedCAGsBackground()
         {
+            // The delete packets are read through the repositories, in a session and unit of work of their own.
+            using var session = AbpSession.Use(_tenantId, _userId);
+            using var uow = _unitOfWorkManager.Begin(System.Transactions.TransactionScopeOption.Suppress);
             using (var db = quadavanServiceDbContext.CreateDbContext())
             {
                 var count = await db.CardHolders.CountAsync(p => p.Id == _cardholderId);
@@ -583,6 +591,7 @@ namespace quadavan.Entities
 
                 if (cardholder.UAGId != newUAGId)
                 {
+                    _userDeletePacket = new List<UserPacket>();
                     cardholder.UAGId = newUAGId;
                     await db.SaveChangesAsync();
 

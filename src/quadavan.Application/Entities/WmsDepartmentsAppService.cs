@@ -589,7 +589,7 @@ namespace quadavan.Entities
                                  {
                                      Id = x.Id,
                                      TypeId = x.CustomType,
-                                     TypeText = TranslateResourceLabels(x.ResourceLabels)
+                                     TypeText = x.ResourceLabels.IsNullOrEmpty() ? string.Empty : TranslateResourceLabels(x.ResourceLabels)
                                  })
                                  .WhereIf(!input.Filter.IsNullOrEmpty(), input.Filter?.ToUpper().UpperBetweenExcept<CustomFieldDto>(input.ExactMatch, e => e.TypeText));
 
@@ -755,7 +755,7 @@ namespace quadavan.Entities
                             {
                                 Id = custom.Id,
                                 CustomType = custom.CustomType,
-                                ResourceLabels = TranslateResourceLabels(custom.ResourceLabels),
+                                ResourceLabels = custom.ResourceLabels.IsNullOrEmpty() ? string.Empty : TranslateResourceLabels(custom.ResourceLabels),
                                 TenantId = custom.TenantId
                             };
 
@@ -791,7 +791,7 @@ namespace quadavan.Entities
                             {
                                 Id = custom.Id,
                                 CustomType = custom.CustomType,
-                                ResourceLabels = TranslateResourceLabels(custom.ResourceLabels),
+                                ResourceLabels = custom.ResourceLabels.IsNullOrEmpty() ? string.Empty : TranslateResourceLabels(custom.ResourceLabels),
                                 TenantId = custom.TenantId
                             };
 

@@ -7,6 +7,7 @@ using Abp.UI;
 using quadavan.Core.Shared.Enums;
 using quadavan.Entities;
 using quadavan.Entities.Dtos;
+using quadavan.Entities.Common;
 using quadavan.ServiceCore.Shared;
 using Xunit;
 
@@ -139,6 +140,53 @@ namespace quadavan.Tests.Application.AccessGroups
         }
 
         [Fact]
+        public async Task Department_ticked_in_a_custom_fields_list_is_assigned_to_it()
+        {
+            var service = Resolve<CustomFieldsAppService>();
+            var fieldId = await InUnitOfWork(() => service.CreateOrEdit(new CreateOrEditCustomFieldDto
+            {
+                CustomType = CustomDataType.Text, ResourceLabelTexts = new List<string> { NewName() }
+            }));
+            var departmentId = await InUnitOfWork(() => Resolve<IWmsDepartmentsAppService>().CreateOrEdit(new DepartmentEditDto { Name = NewName() }));
+
+            await InUnitOfWork(async () =>
+            {
+                await service.InitialiseList(new InitListDto { DeviceType = DeviceType.Department, RecordId = fieldId });
+                await Resolve<IListAppService>().UpdateSelection(new ListSelectionDto { ListItems = new List<ListItem> { new ListItem { Id = departmentId, Checked = true } } });
+                return 0;
+            });
+            await InUnitOfWork(() => service.ApplySelectedList(new ApplyListInput { Id = fieldId, ListOperationType = ListOperationType.Assign }));
+
+            Assert.True(await Eventually(() => UsingDbContext(db => db.CustomMaps.Any(m =>
+                m.MapType == MappingType.UserCustomField && m.PrimaryId == departmentId && m.ItemId == fieldId))));
+        }
+
+        [Fact]
+        public async Task Custom_field_without_labels_is_assigned_to_a_department()
+        {
+            var fieldId = UsingDbContext(db =>
+            {
+                var field = new CustomField { TenantId = 1, CustomType = CustomDataType.Text };
+                db.CustomFields.Add(field);
+                db.SaveChanges();
+                return field.Id;
+            });
+            var service = Resolve<WmsDepartmentsAppService>();
+            var departmentId = await InUnitOfWork(() => service.CreateOrEdit(new DepartmentEditDto { Name = NewName() }));
+
+            await InUnitOfWork(async () =>
+            {
+                await Resolve<IListAppService>().ClearSelection(DeviceType.CustomFields);
+                await Resolve<IListAppService>().UpdateSelection(new ListSelectionDto { ListItems = new List<ListItem> { new ListItem { Id = fieldId, Checked = true } } });
+                return 0;
+            });
+            await InUnitOfWork(() => service.ApplySelectedList(new ApplyListInput { Id = departmentId, ListOperationType = ListOperationType.Assign }));
+
+            Assert.True(await Eventually(() => UsingDbContext(db => db.CustomMaps.Any(m =>
+                m.MapType == MappingType.CardHolderDepartment && m.PrimaryId == departmentId && m.ItemId == fieldId))));
+        }
+
+        [Fact]
         public async Task Credential_group_is_listed_by_its_name()
         {
             var name = NewName();
@@ -201,6 +249,16 @@ namespace quadavan.Tests.Application.AccessGroups
                 db.SaveChanges();
                 return device;
             });
+        }
+
+        /// <summary>Waits up to ten seconds for work the app service left running in the background.</summary>
+        private static async Task<bool> Eventually(Func<bool> done)
+        {
+            for (var i = 0; i < 100 && !done(); i++)
+            {
+                await Task.Delay(100);
+            }
+            return done();
         }
 
         private async Task<T> InUnitOfWork<T>(Func<Task<T>> action)

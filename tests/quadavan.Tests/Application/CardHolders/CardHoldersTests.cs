@@ -242,6 +242,37 @@ namespace quadavan.Tests.Application.CardHolders
             Assert.Equal(1, count);
         }
 
+        [Fact]
+        public async Task Access_group_ticked_with_a_new_user_access_group_is_assigned_to_the_card_holder()
+        {
+            var (uagId, groupId, cardholderId) = UsingDbContext(db =>
+            {
+                var controller = new Device { TenantId = 1, Type = DeviceType.Controller, Name = UniqueName(), Enabled = true };
+                var uag = new UnifiedAccessGroup { TenantId = 1, Name = UniqueName() };
+                var cardholder = new CardHolder { TenantId = 1, FirstName = "Ann", LastName = UniqueName() };
+                db.AddRange(controller, uag, cardholder);
+                db.SaveChanges();
+                var group = new ControllerAccessGroup { TenantId = 1, ControllerId = controller.Id, Name = UniqueName() };
+                db.ControllerAccessGroups.Add(group);
+                db.SaveChanges();
+                return (uag.Id, group.Id, cardholder.Id);
+            });
+
+            await InUnitOfWork(async () =>
+            {
+                await Resolve<IListAppService>().UpdateSelection(new ListSelectionDto { ListItems = new List<ListItem> { new ListItem { Id = groupId, Checked = true } } });
+                await Service.UpdateAssignedAccessGroups(cardholderId, uagId);
+            });
+
+            var assigned = false;
+            for (var i = 0; i < 100 && !assigned; i++)
+            {
+                await Task.Delay(100);
+                assigned = UsingDbContext(db => db.MELLALIOMaps.Any(m => m.MapType == MELLALIOMapType.Cardholder && m.PrimaryId == cardholderId && m.MELLALIOId == groupId));
+            }
+            Assert.True(assigned);
+        }
+
         private Task<int> Create(string lastName, int departmentId) =>
             InUnitOfWork(() => Service.CreateOrEdit(new CreateOrEditCardHolderDto
             {
