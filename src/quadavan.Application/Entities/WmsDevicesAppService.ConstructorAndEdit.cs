@@ -81,6 +81,8 @@ namespace quadavan.Entities
             _auditHelper = new AuditHelper(localizationManager);
         }
 
+        public Abp.Threading.ICancellationTokenProvider CancellationTokenProvider { get; set; } = Abp.Threading.NullCancellationTokenProvider.Instance;
+
         /// <summary>
         /// Runs after the unit of work commits. It either triggers an UltraSync resync or sends
         /// kiosk data for the device, never both. Its only inputs are fields of this instance,
@@ -93,6 +95,10 @@ namespace quadavan.Entities
                 return;
 
             int deviceId = _savedDeviceId;
+            // The calls below may run after the request has ended: they keep its user and tenant,
+            // and read no cancellation from it.
+            using var session = AbpSession.Use(AbpSession.TenantId, AbpSession.UserId);
+            using var requestToken = CancellationTokenProvider.Use(System.Threading.CancellationToken.None);
 
             var enabled = await IsUltraSyncEnabled(deviceId);
             if (enabled)
