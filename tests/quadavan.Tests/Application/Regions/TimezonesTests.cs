@@ -174,6 +174,36 @@ namespace quadavan.Tests.Application.Regions
             Assert.False(UsingDbContext(db => db.TimezoneHolidayLinks.Any(l => l.DeviceId == timezoneId)));
         }
 
+        [Fact]
+        public async Task Select_all_of_the_controllers_a_time_zone_lacks_counts_them()
+        {
+            var name = NewName("Timezone");
+            var timezoneId = UsingDbContext(db =>
+            {
+                var timezone = new Device { Type = DeviceType.Timezone, Name = name, TenantId = 1 };
+                db.Devices.AddRange(new Device { Type = DeviceType.Controller, Name = name + " panel", TenantId = 1 }, timezone);
+                db.SaveChanges();
+                return timezone.Id;
+            });
+
+            var service = (WmsTimezonesAppService)Resolve<IWmsTimezonesAppService>();
+            using (var uow = Resolve<IUnitOfWorkManager>().Begin())
+            {
+                await service.InitialiseList(new InitListDto { DeviceType = DeviceType.Controller, RecordId = timezoneId });
+                await Resolve<IListAppService>().SelectAll();
+                await uow.CompleteAsync();
+            }
+            using (var uow = Resolve<IUnitOfWorkManager>().Begin())
+            {
+                Assert.True(await service.SelectAllOperationList(new ListOperationInput
+                {
+                    Id = timezoneId, ListOperationType = ListOperationType.Unassign,
+                    DeviceGroups = [], DeviceInterlockGroups = [], DeviceIoLinkGroups = [], DeviceTypes = [], DeviceStatusList = []
+                }) > 0);
+                await uow.CompleteAsync();
+            }
+        }
+
         private static List<SendConfigMsg> QueuedConfigMessages(WmsTimezonesAppService service) => (List<SendConfigMsg>)typeof(WmsTimezonesAppService)
             .GetField("_configMsgs", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
             .GetValue(service);
