@@ -115,15 +115,7 @@ namespace quadavan.Tests.Application.Regions
         public async Task Deleting_a_linked_time_zone_queues_a_delete_of_the_time_zone_record()
         {
             var name = NewName("Timezone");
-            var (controllerId, timezoneId) = UsingDbContext(db =>
-            {
-                var controller = new Device { Type = DeviceType.Controller, Name = name + " panel", TenantId = 1 };
-                var timezone = new Device { Type = DeviceType.Timezone, Name = name, TenantId = 1 };
-                db.Devices.AddRange(controller, timezone);
-                db.SaveChanges();
-                db.TimezoneHolidayLinks.Add(new TimezoneHolidayLink { ControllerId = controller.Id, DeviceId = timezone.Id, RecordNo = 3, TenantId = 1 });
-                return (controller.Id, timezone.Id);
-            });
+            var (controllerId, timezoneId) = LinkedTimezone(name, 3);
 
             var service = (WmsTimezonesAppService)Resolve<IWmsTimezonesAppService>();
             using (var uow = Resolve<IUnitOfWorkManager>().Begin())
@@ -140,15 +132,7 @@ namespace quadavan.Tests.Application.Regions
         public async Task Unassigning_with_select_all_removes_the_time_zone_from_its_controllers()
         {
             var name = NewName("Timezone");
-            var timezoneId = UsingDbContext(db =>
-            {
-                var controller = new Device { Type = DeviceType.Controller, Name = name + " panel", TenantId = 1 };
-                var timezone = new Device { Type = DeviceType.Timezone, Name = name, TenantId = 1 };
-                db.Devices.AddRange(controller, timezone);
-                db.SaveChanges();
-                db.TimezoneHolidayLinks.Add(new TimezoneHolidayLink { ControllerId = controller.Id, DeviceId = timezone.Id, RecordNo = 1, TenantId = 1 });
-                return timezone.Id;
-            });
+            var timezoneId = LinkedTimezone(name, 1).TimezoneId;
 
             var service = (WmsTimezonesAppService)Resolve<IWmsTimezonesAppService>();
             using (var uow = Resolve<IUnitOfWorkManager>().Begin())
@@ -203,6 +187,17 @@ namespace quadavan.Tests.Application.Regions
                 await uow.CompleteAsync();
             }
         }
+
+        /// <summary>A controller "name panel" and a time zone "name", linked at the given record number.</summary>
+        private (int ControllerId, int TimezoneId) LinkedTimezone(string name, int recordNo) => UsingDbContext(db =>
+        {
+            var controller = new Device { Type = DeviceType.Controller, Name = name + " panel", TenantId = 1 };
+            var timezone = new Device { Type = DeviceType.Timezone, Name = name, TenantId = 1 };
+            db.Devices.AddRange(controller, timezone);
+            db.SaveChanges();
+            db.TimezoneHolidayLinks.Add(new TimezoneHolidayLink { ControllerId = controller.Id, DeviceId = timezone.Id, RecordNo = recordNo, TenantId = 1 });
+            return (controller.Id, timezone.Id);
+        });
 
         private static List<SendConfigMsg> QueuedConfigMessages(WmsTimezonesAppService service) => (List<SendConfigMsg>)typeof(WmsTimezonesAppService)
             .GetField("_configMsgs", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
