@@ -315,15 +315,15 @@ namespace quadavan.Entities
                 // is rendered.
                 var schedule = from accessLevelToSchedule in Context.AccessLevelToSchedules where accessLevelToSchedule.PrimaryId == 3882 && accessLevelToSchedule.ScheduleId != 0 select new { AccessLevelId = accessLevelToSchedule.AccessLevelId };
 
-                foreach (var cfid in filteredForViews.Select(key => key.CustomFileds))
+                foreach (var cfid in userDefined)
                 {
-                    UserDefinedDataDto userDefinedDataDto = userDefined.Where(x => x.Id == CardHolderForViewDto.Id).Select(x => new UserDefinedDataDto
+                    UserDefinedDataDto userDefinedDataDto = userDefined.Where(x => x.Id == cfid.Id).Select(x => new UserDefinedDataDto
                     {
                         Id = x.Id,
                         CustomSField = x.CustomSField
                     }).FirstOrDefault();
 
-                    var customDataTypes = customFieldListJsoned.FirstOrDefault(x => x.PrimaryId == CardHolderForViewDto.Id);
+                    var customDataTypes = customFieldListJsoned.FirstOrDefault(x => x.PrimaryId == cfid.CustomFieldType);
 
                     if (userDefinedDataDto != null)
                     {
@@ -410,16 +410,16 @@ namespace quadavan.Entities
                 return new List<CardHolderDataDto>();
             }
 
-            // Escape special characters and add wildcard for prefix matching
-            var searchPattern = CsvLine.Escape(input.SearchText, System.Text.Encoding.UTF8, string.Empty) + "*";
+            // Prefix matching in lower case; StartsWith escapes the LIKE wildcards itself
+            var searchPattern = input.SearchText.ToLower();
 
             // Query cardholders
             var cardholders = await _cardHolderRepository.GetAll()
                 .Include(x => x.Department)
-                .Where(ch => EF.Functions.FreeText(ch.FirstName, searchPattern) ||
-                            EF.Functions.FreeText(ch.LastName, searchPattern))
-                .OrderByDescending(ch => EF.Functions.FreeText(ch.FirstName, searchPattern))
-                .OrderByDescending(ch => EF.Functions.FreeText(ch.LastName, searchPattern))
+                .Where(ch => ch.FirstName.ToLower().StartsWith(searchPattern) ||
+                            ch.LastName.ToLower().StartsWith(searchPattern))
+                .OrderByDescending(ch => ch.FirstName.ToLower().StartsWith(searchPattern))
+                .OrderByDescending(ch => ch.LastName.ToLower().StartsWith(searchPattern))
                 .Select(ch => new CardHolderDataDto
                 {
                     Id = ch.Id,

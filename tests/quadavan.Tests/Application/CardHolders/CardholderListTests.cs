@@ -58,6 +58,17 @@ namespace quadavan.Tests.Application.CardHolders
             Assert.Equal(name, row.LastName);
         }
 
+        [Fact]
+        public async Task SuggestCardholders_finds_the_card_holder_by_a_prefix_of_the_last_name()
+        {
+            var name = UniqueName();
+            var id = await Create(name);
+
+            var result = await InUnitOfWork(() => Service.SuggestCardholders(new SuggestCardholdersInput { SearchText = name.Substring(0, 11) }));
+
+            Assert.Contains(result, c => c.Id == id && c.LastName == name);
+        }
+
         private Task<int> Create(string lastName) =>
             InUnitOfWork(() => Service.CreateOrEdit(new CreateOrEditCardHolderDto
             {
