@@ -217,7 +217,6 @@ namespace quadavan.Entities
                 {
                     OperatorId = (int)AbpSession.UserId,
                     DeviceName = input.Name,
-                    EventUid = UidHelper.BuildDeviceUid(DeviceType.AccessGroup, mellalio.ControllerId, mellalio.Id),
                     DeviceType = DeviceType.AccessGroup,
                     DbActionType = DbActionType.Added,
                     SiteId = controller?.SiteId,
@@ -246,6 +245,7 @@ namespace quadavan.Entities
                     else
                     {
                         input.Id = await _mellalioRepository.InsertAndGetIdAsync(mellalio);
+                        _umsAuditInfo.EventUid = UidHelper.BuildDeviceUid(DeviceType.AccessGroup, mellalio.ControllerId, mellalio.Id);
                     }
                 }
                 else
@@ -822,7 +822,7 @@ namespace quadavan.Entities
             // look for additional cags and deactivate where necessary
             var remainCags = 
                 from cardHolder in db.CardHolders
-                where cardHolder.Id != cardholderId
+                where cardHolder.Id == cardholderId
                 from primaryMap in db.MELLALIOMaps
                     .Where(x => x.MapType == ConnectionMapType.Primary)
                     .Where(x => x.PrimaryId == cardHolder.Id)

@@ -89,6 +89,20 @@ namespace quadavan.Tests.Application.AccessGroups
         }
 
         [Fact]
+        public async Task New_controller_access_group_is_audited_under_its_own_uid()
+        {
+            var name = NewName();
+            var controller = MakeController(name);
+            var service = (WmsCAGsAppService)Resolve<IWmsCAGsAppService>();
+
+            var id = await InUnitOfWork(() => service.CreateOrEdit(new CreateOrEditMELLALIODto { ControllerId = controller.Id, Name = name, DoorGroupNo = 4 }));
+
+            var audit = (UmsAuditInfo)typeof(quadavanCommonAppServiceBase)
+                .GetField("_umsAuditInfo", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(service);
+            Assert.Equal(UidHelper.BuildDeviceUid(DeviceType.AccessGroup, controller.Id, id), audit.EventUid);
+        }
+
+        [Fact]
         public async Task Unified_access_group_is_listed_with_its_access_groups()
         {
             var name = NewName();
