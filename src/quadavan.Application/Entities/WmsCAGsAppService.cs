@@ -799,6 +799,7 @@ namespace quadavan.Entities
                 throw new UserFriendlyException((int)StatusCode.RecordNotExists,
                         L("RecordNotExists"));
             }
+            _mellalioUid = UidHelper.BuildDeviceUid(DeviceType.AccessGroup, mellalio.ControllerId, mellalio.Id);
 
             CustomMap customMap;
 
