@@ -209,7 +209,7 @@ internal class SendActionWorker : TaskWorkerBase, IWorkerTask
                 RetrieveDeviceMsg msg = new RetrieveDeviceMsg
                 {
                     StartUid = action.DeviceUid,
-                    EndUid = ControlHelper.ParseParameter(action.ExtraParameters, ActionParameterType.DeviceSize)
+                    EndUid = ControlHelper.ParseParameter(action.ExtraParameters, ActionParameterType.EndDeviceUid)
                 };
 
                 await handler.SetParameterAsync(msg);

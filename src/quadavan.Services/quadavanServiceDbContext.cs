@@ -1,5 +1,6 @@
 using System;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Logging;
 using quadavan.EntityFrameworkCore;
 using quadavan.ServiceCore.Shared;
 
@@ -34,7 +35,7 @@ namespace quadavan.Services
 
         /// <summary>
         /// Serialised by the semaphore, since both callers and the idle timer's thread can enter.
-        /// Returns 0 when the save is deferred or fails.
+        /// Returns 0 when the save is deferred or fails; a failure is logged.
         /// </summary>
         public int BulkSaveChanges()
         {
@@ -62,10 +63,10 @@ namespace quadavan.Services
                         ret = base.SaveChanges();
                         this.OnSaveChangesCalled(new EventArgs());
                     }
-                    catch
+                    catch (Exception ex)
                     {
-                        // A failed save is retried by the timer after one second; the exception is
-                        // swallowed.
+                        // A failed save is logged and retried by the timer after one second.
+                        ServiceLogger.Instance.GetLogger()?.LogError("Failed to BulkSaveChanges " + ex.Message);
                         _idleTimer.Change(1000, 0);
                     }
                 }

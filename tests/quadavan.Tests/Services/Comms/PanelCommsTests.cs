@@ -14,6 +14,7 @@ using Abp;
 using Abp.Dependency;
 using Abp.Modules;
 using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 using quadavan.Configuration;
 using quadavan.DeviceControls;
@@ -204,6 +205,65 @@ namespace quadavan.Tests.Services.Comms
         }
 
         [Fact]
+        public async Task A_queued_status_recall_of_a_door_range_reports_the_range_end_door()
+        {
+            int controllerId = await ConnectAsync();
+            await _panelService.ProcessRequestAsync(Request(IpcMsgType.RemoteControl,
+                new DeviceCommandAction { ControlCommand = ControlCommand.DoorOpen, DeviceUid = UidHelper.BuildDeviceUid(DeviceType.Door, controllerId, 3) }));
+            await WaitForLine("Door 3 unlocked");
+            string endUid = UidHelper.BuildDeviceUid(DeviceType.NacDoor, controllerId, 3);
+            // a RetrieveDevice action for doors 1 to 3, queued as a DeviceActionRequest
+            using (var db = quadavanServiceDbContext.CreateDbContext())
+            {
+                db.RequestQueues.Add(new RequestQueue
+                {
+                    DeviceUid = UidHelper.BuildDeviceUid(DeviceType.Panel, 0, controllerId),
+                    RequestType = (short)QueueRequestType.ControlAction,
+                    RequestInfo = JsonSerializer.Serialize(new DeviceActionMsg
+                    {
+                        ControllerId = controllerId,
+                        TimeStamped = DateTime.UtcNow.Ticks,
+                        Actions = new List<DeviceCommandAction>
+                        {
+                            new DeviceCommandAction
+                            {
+                                ControlCommand = ControlCommand.RetrieveDevice, DeviceUid = UidHelper.BuildDeviceUid(DeviceType.NacDoor, controllerId, 1),
+                                ExtraParameters = new List<ActionParameter> { new ActionParameter { ActionParameterType = ActionParameterType.EndDeviceUid, Value = endUid } }
+                            }
+                        }
+                    })
+                });
+                db.SaveChanges();
+            }
+            using var bus = await EventBus.WatchAsync();
+
+            await _panelService.ProcessRequestAsync(Request(IpcMsgType.SendDeviceAction,
+                new DeviceCommandAction { ControlCommand = ControlCommand.None, DeviceUid = UidHelper.BuildDeviceUid(DeviceType.StartCommsWorker, controllerId, 0) }));
+
+            var unlocked = await bus.WaitFor(e => e.DeviceUid == endUid && (e.EventCode == EventCode.DoorUnlocked || e.EventCode == EventCode.DoorLocked));
+            Assert.Equal(EventCode.DoorUnlocked, unlocked.EventCode);
+        }
+
+        [Fact]
+        public async Task A_bulk_save_the_database_refuses_is_logged()
+        {
+            int controllerId = AddController(PanelPassword);
+            var log = new ErrorLog();
+            ServiceLogger.Instance.RegisterLogger(log);
+            try
+            {
+                using var db = quadavanServiceDbContext.CreateDbContextWithBulkSave();
+                db.Devices.Add(new Device { Id = controllerId, Type = DeviceType.Controller, Name = "Same key" });
+                db.BulkSaveChanges();   // the first call defers: the timer saves 250 ms later
+                await WaitFor(() => !log.Errors.IsEmpty);
+            }
+            finally
+            {
+                ServiceLogger.Instance.RegisterLogger(NullLogger.Instance);
+            }
+        }
+
+        [Fact]
         public async Task A_status_recall_ends_when_the_panel_stops_answering_after_a_busy_reply()
         {
             var handler = RecallStatusFactory.Instance.GetRecallHandler(DeviceType.Door, new BusyThenSilentConnection());
@@ -381,6 +441,18 @@ namespace quadavan.Tests.Services.Comms
             public Task UpdateLicenseStatusAsync() => Task.CompletedTask;
             public bool HasMultiMellalio() => false;
             public long? GetGroupCodeA(IList<long?> groupBits) => null;
+        }
+
+        /// <summary>The errors logged through ServiceLogger.</summary>
+        private sealed class ErrorLog : ILogger
+        {
+            public readonly ConcurrentQueue<string> Errors = new ConcurrentQueue<string>();
+            public IDisposable BeginScope<TState>(TState state) where TState : notnull => null;
+            public bool IsEnabled(LogLevel logLevel) => true;
+            public void Log<TState>(LogLevel logLevel, EventId eventId, TState state, Exception exception, Func<TState, Exception, string> formatter)
+            {
+                if (logLevel >= LogLevel.Error) Errors.Enqueue(formatter(state, exception));
+            }
         }
 
         private sealed class ConfigurationAccessor : IAppConfigurationAccessor
