@@ -970,8 +970,8 @@ namespace quadavan.Services.RetrieveConfig
 
         private async Task CheckAndAssignCredentialGroup(quadavanDbContext context, int credGroupId)
         {
-            // _assingedFormats only holds groups that need no bit-length mapping, so groups of 26,
-            // 27 or 32 bits are checked against the database each time.
+            // _assingedFormats holds one group per bit length of 26, 27 or 32; a further group of
+            // such a length is checked against the database each time.
             if (!_assingedFormats.ContainsKey(credGroupId))
             {
                 if (!context.CustomMaps.Any(x => x.MapType == MappingType.CredentialGroup && x.PrimaryId == _controllerData.Id && x.ItemId == credGroupId))
@@ -985,11 +985,11 @@ namespace quadavan.Services.RetrieveConfig
                 }
 
                 var cg = await context.CredentialGroups.FirstOrDefaultAsync(x => x.Id == credGroupId);
-                if (cg != null && !IsNoParityBitLength(cg.BitLength))
+                if (cg != null)
                 {
-                    // Only the first group of each bit length is cached, so LookupCardInfo sees
-                    // one group per bit length.
-                    if (!_assingedFormats.Any(x => x.Value.BitLength == cg.BitLength))
+                    // Only the first group of each bit length of 26, 27 or 32 is cached, so
+                    // LookupCardInfo sees one group per such bit length.
+                    if (!IsNoParityBitLength(cg.BitLength) || !_assingedFormats.Any(x => x.Value.BitLength == cg.BitLength))
                     {
                         _assingedFormats[cg.Id] = cg;
                     }

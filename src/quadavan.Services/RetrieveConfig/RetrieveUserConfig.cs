@@ -1136,9 +1136,9 @@ namespace quadavan.Services.RetrieveConfig
         }
 
         /// <summary>
-        /// Adds the controller-to-group map once. The group is cached as assigned only when its bit
-        /// length is not 26, 27 or 32 and no cached group has that length. Other groups are checked
-        /// against the database on each call.
+        /// Adds the controller-to-group map once. The group is cached as assigned, except a group of
+        /// 26, 27 or 32 bits when a cached group already has that length, so LookupCardInfo sees one
+        /// group per such bit length. Groups not cached are checked against the database on each call.
         /// </summary>
         async Task CheckAndAssignCredentialGroup(quadavanDbContext context, int credGroupId)
         {
@@ -1156,7 +1156,7 @@ namespace quadavan.Services.RetrieveConfig
                     });
                 }
                 var cg = await context.CredentialGroups.FirstOrDefaultAsync(x => x.Id == credGroupId);
-                if (cg != null && !IsNoParityBitLength(cg.BitLength) && !_assingedFormats.Any(x => x.Value.BitLength == cg.BitLength))
+                if (cg != null && (!IsNoParityBitLength(cg.BitLength) || !_assingedFormats.Any(x => x.Value.BitLength == cg.BitLength)))
                 {
                     _assingedFormats[cg.Id] = cg;
                 }

@@ -409,13 +409,13 @@ namespace quadavan.Services.SendConfig
 
         protected TecomProtocol.SubHeader GetConfigSubType()
         {
-            return (TecomProtocol.SubHeader)(byte)_dbContext.Devices.Join(_dbContext.DeviceConfigs,
+            return (TecomProtocol.SubHeader)(byte)(_dbContext.Devices.Join(_dbContext.DeviceConfigs,
                     dev => dev.Id,
                     cfg => cfg.DeviceId,
                     (dev, cfg) => new { dev, cfg })
                 .Where(h => h.dev.DeviceUid == _msg.DeviceUid)
                 .Select(h => new { SubType = h.cfg.SubType })
-                .FirstOrDefault().SubType;
+                .FirstOrDefault()?.SubType ?? 0);
         }
 
         protected virtual string GetDeviceName()

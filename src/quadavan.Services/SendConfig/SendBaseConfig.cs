@@ -452,18 +452,18 @@ namespace quadavan.Services.SendConfig
         }
 
         /// <summary>
-        /// Expects a config row with a SubType for the current DeviceUid; the value is cast to a
-        /// byte before becoming a SubHeader.
+        /// The SubType of the config row of the current DeviceUid, cast to a byte before becoming a
+        /// SubHeader; a device with no config row or no SubType gives 0.
         /// </summary>
         protected GalbevexProtocol.SubHeader GetConfigSubType()
         {
-            return (GalbevexProtocol.SubHeader)(byte)(from dev in _dbContext.Devices
+            return (GalbevexProtocol.SubHeader)(byte)((from dev in _dbContext.Devices
                                              join cfg in _dbContext.DeviceConfigs on dev.Id equals cfg.DeviceId
                                              where dev.DeviceUid == _msg.DeviceUid
                                              select new
                                              {
                                                  SubType = cfg.SubType
-                                             }).FirstOrDefault()!.SubType!.Value;
+                                             }).FirstOrDefault()?.SubType ?? 0);
         }
 
         /// <summary>

@@ -240,7 +240,7 @@ namespace quadavan.Services.SendConfig
 
         /// <summary>
         /// Merges the filter and test-call settings into the stored JSON of the comms path, saves
-        /// it, then resends that path's config in the background without awaiting the result.
+        /// it, then resends that path's config before returning; an exception reaches the caller.
         /// </summary>
         void SendFilterAndTestCallSettings(string configData, int pathNo, bool isRadioPath = false)
         {
@@ -284,13 +284,8 @@ namespace quadavan.Services.SendConfig
                                     _dbContext.DeviceConfigs.Update(deviceConfig);
                                     _dbContext.SaveChanges();
                                     SendCommsPathConfig handler = new(_commsConnection);
-                                    // Fire-and-forget: errors in the resend are not seen by this
-                                    // caller, and this method returns before the resend finishes.
-                                    _ = Task.Run(async () =>
-                                    {
-                                        await handler.SetParameterAsync(new SendConfigMsg { DeviceUid = deviceUid });
-                                        await handler.DoCommandAsync(true);
-                                    });
+                                    handler.SetParameterAsync(new SendConfigMsg { ConfigCommand = ConfigCommand.RequestWrite, DeviceUid = deviceUid }).GetAwaiter().GetResult();
+                                    handler.DoCommandAsync(true).GetAwaiter().GetResult();
 
 
                                 }

@@ -145,7 +145,7 @@ namespace quadavan.Services.SendConfig
 
             // This must stay after the assignments at 110 and 112, because the filter and
             // test-call update reads _ethernetPathNo and _radioPathNo. Its return value is
-            // discarded; it writes database records and starts a background send.
+            // discarded; it writes database records and sends the comms paths.
             SendFilterAndTestCallSettings(configData);
 
             return data.ToArray();
@@ -322,13 +322,10 @@ namespace quadavan.Services.SendConfig
                                 _dbContext.SaveChanges();
                                 // Send comms path config to the device
                                 var handler = new SendCommsPathConfig(_commsConnection);
-                                // This is not awaited, so this packet can be returned before the
-                                // comms path config has been sent to the device.
-                                Task.Run(async () =>
-                                {
-                                    await handler.SetParameterAsync(new SendConfigMsg { DeviceUid = deviceUid });
-                                    await handler.DoCommandAsync(true);
-                                });
+                                // Sent before this packet is returned, on the same connection; an
+                                // exception reaches the caller.
+                                handler.SetParameterAsync(new SendConfigMsg { ConfigCommand = ConfigCommand.RequestWrite, DeviceUid = deviceUid }).GetAwaiter().GetResult();
+                                handler.DoCommandAsync(true).GetAwaiter().GetResult();
                             }
                         }
                     }

@@ -2,7 +2,10 @@
 
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using System.Text.Json;
 using System.Threading.Tasks;
+using Microsoft.EntityFrameworkCore;
 using quadavan;
 using quadavan.ServiceCommon;
 using quadavan.ServiceCore.Shared;
@@ -37,6 +40,10 @@ namespace quadavan.Services.SendConfig
                 // rest are skipped without affecting the result.
                 if (await CheckAndApplyDefaultCredentialAsync(userId))
                 {
+                    // The message carries this user's credentials on the controller, as the base sends them.
+                    var packets = await GetUserPacketsQuery(null).Where(p => p.Id == userId).ToListAsync();
+                    packets.AddRange(await GetUserPacketsQuery(null, true).Where(p => p.Id == userId).ToListAsync());
+                    _msg.DeviceData = JsonSerializer.Serialize(packets);
                     erc = await base.ExecuteCommandAsync();
                     // First send error ends the loop and is returned; with no users, or none
                     // passing the check, the result is NoError.

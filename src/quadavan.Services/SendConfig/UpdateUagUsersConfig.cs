@@ -5,6 +5,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net.Http;
+using System.Text.Json;
 using System.Threading.Tasks;
 using quadavan.EntityFrameworkCore;
 using quadavan.Entities;
@@ -24,12 +25,13 @@ internal class UpdateUagUsersConfig : SendCredentialConfig
     {
         var mellalioId = UidHelper.GetDeviceNumber(_msg.DeviceUid);
 
-        // Both queries join on cardholder Id and require UAGLinked; they differ only in MapType.
+        // Both queries require UAGLinked. A Primary map holds a UAG id (joined on the cardholder's
+        // UAGId); an Additional map holds a cardholder id.
         var usersToUpdate = await _dbContext.MELLALIOMaps.Join
             (
                 _dbContext.CardHolders,
                 map => map.PrimaryId,
-                u => u.Id,
+                u => u.UAGId,
                 (map, u) => new { map, u }
                 ).Where(x => (int)x.map.MapType == (int)CardHolderUAGMapTypeEnum.Primary
                     && x.u.IsDeleted == false
@@ -65,6 +67,10 @@ internal class UpdateUagUsersConfig : SendCredentialConfig
             // so an all-complete list returns NoError.
             if (await CheckAndApplyDefaultCredentialAsync(userId))
             {
+                // The message carries this user's credentials on the controller, as the base sends them.
+                var packets = await GetUserPacketsQuery(null).Where(p => p.Id == userId).ToListAsync();
+                packets.AddRange(await GetUserPacketsQuery(null, true).Where(p => p.Id == userId).ToListAsync());
+                _msg.DeviceData = JsonSerializer.Serialize(packets);
                 erc = await base.ExecuteCommandAsync();
                 // The first failed send ends the loop, so later users are not sent.
                 if (erc != ErrorCode.NoError)

@@ -277,6 +277,24 @@ namespace quadavan.Tests.Services.CommsConfig
             Assert.NotEqual((byte)TecomProtocol.Header.Holiday, reply.ElementAtOrDefault(5));
         }
 
+        [Fact]
+        public async Task Updating_an_access_group_sends_the_credential_of_a_cardholder_mapped_to_it()
+        {
+            Assert.Equal(ErrorCode.NoError, await SendAccessGroupMemberAsync(throughUag: false));
+
+            var reply = await _connection.SendPacketAsync(new byte[] { (byte)TecomProtocol.Header.CMD_ENTITY_REQ, 1, (byte)TecomProtocol.Header.DownUserData });
+            Assert.Equal((byte)TecomProtocol.Header.DownUserData, reply.ElementAtOrDefault(5));
+        }
+
+        [Fact]
+        public async Task Updating_an_access_group_sends_the_credential_of_a_member_of_its_uag()
+        {
+            Assert.Equal(ErrorCode.NoError, await SendAccessGroupMemberAsync(throughUag: true));
+
+            var reply = await _connection.SendPacketAsync(new byte[] { (byte)TecomProtocol.Header.CMD_ENTITY_REQ, 1, (byte)TecomProtocol.Header.DownUserData });
+            Assert.Equal((byte)TecomProtocol.Header.DownUserData, reply.ElementAtOrDefault(5));
+        }
+
         private string DoorUid => UidHelper.BuildDeviceUid(DeviceType.Door, ControllerId, DoorNo);
 
         /// <summary>Stores the device, and a module of the type on DGP 1 whose config (flag 0x80) has its doors read.</summary>
@@ -289,6 +307,34 @@ namespace quadavan.Tests.Services.CommsConfig
             db.SaveChanges();
             db.DeviceConfigs.Add(new DeviceConfig { DeviceId = module.Id, ConfigData = JsonSerializer.Serialize(new NacGroupedData { CommonDgpOptions = new DgpData { Flags = 0x80 } }) });
             db.SaveChanges();
+        }
+
+        /// <summary>
+        /// Stores an access group of the controller and a UAG-linked cardholder with one active
+        /// credential, mapped to the group directly or through its UAG (whose id is not the
+        /// cardholder's), then sends the group's user update.
+        /// </summary>
+        private async Task<ErrorCode> SendAccessGroupMemberAsync(bool throughUag)
+        {
+            int groupId;
+            using (var db = quadavanServiceDbContext.CreateDbContext())
+            {
+                var uag = new UnifiedAccessGroup { Name = "Staff" };
+                var group = new ControllerAccessGroup { ControllerId = ControllerId, Name = "Group", MELLALIOUniqueKey = 1 };
+                var credentialGroup = new CredentialGroup { Name = "Cards", BitLength = 26 };
+                db.AddRange(new UnifiedAccessGroup { Name = "Other" }, uag, group, credentialGroup);
+                db.SaveChanges();
+                var holder = new CardHolder { FirstName = "Ann", LastName = "Lee", PanelUserName = "Ann Lee", UAGId = uag.Id, UAGLinked = true };
+                db.CardHolders.Add(holder);
+                db.SaveChanges();
+                db.Credentials.Add(new WmsCredential { CardHolderId = holder.Id, CredentialGroupId = credentialGroup.Id, Name = "Card 1", Status = CredentialStatus.Active });
+                db.MELLALIOMaps.Add(new MELLALIOMap { MapType = throughUag ? MELLALIOMapType.UAG : MELLALIOMapType.Cardholder, PrimaryId = throughUag ? uag.Id : holder.Id, MELLALIOId = group.Id });
+                db.SaveChanges();
+                groupId = group.Id;
+            }
+            var sender = SendConfigFactory.Instance.GetSendConfigHandler(DeviceType.US3000MELLALIO, _connection);
+            await sender.SetParameterAsync(new SendConfigMsg { ConfigCommand = ConfigCommand.Update, DeviceUid = UidHelper.BuildDeviceUid(DeviceType.US3000MELLALIO, ControllerId, groupId) });
+            return await sender.ExecuteCommandAsync();
         }
 
         /// <summary>Stores a year holiday starting on the given day, linked to the controller's record.</summary>
