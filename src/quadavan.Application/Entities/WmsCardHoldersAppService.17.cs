@@ -672,6 +672,7 @@ namespace quadavan.Entities
             {
                 ListItems = credentialit,
             };
+            await _listAppService.UpdateSelection(listSelectionDto);
         }
 
         private async Task InitialiseAccessGroupList(InitListDto initListDto)
@@ -724,8 +725,8 @@ namespace quadavan.Entities
             {
                 ListItems = regionit
             };
-            // Only the region branch submits its list to UpdateSelection, so the region's existing
-            // maps come back as checked items.
+            // The region branch, like the credential branch, submits its list to UpdateSelection, so the
+            // region's existing maps come back as checked items.
             await _listAppService.UpdateSelection(listSelectionDto);
 
         }
@@ -778,6 +779,7 @@ namespace quadavan.Entities
             // FirstAsync throws if no cardholder has _cardholderId.
             var changedUagId = await db.CardHolders.Where(x => x.Id == _cardholderId).Select(x => x.UagId).FirstAsync();
             _userDeletePacket = new List<UserPacket>();
+            _userConfigs = new List<SendConfigMsg>();
             // For example, with a stored 5 and a new null or 0, every user number is queued for
             // deletion. With a stored 5 and a new 7, the numbers on the new UAG's controller
             // locations are queued. When the values are equal, no delete packets are built.
@@ -829,6 +831,24 @@ namespace quadavan.Entities
 
                 // A single save covers all the inserts above.
                 await _mellalioMapRepository.MemberSaveChangesAsync();
+            }
+
+            // As CreateOrEdit sends them: the delete packets first, then the cardholder's users as they now are.
+            var configs = _userDeletePacket.Where(user => user.UserNo > 0).Select(user => new SendConfigMsg
+            {
+                DeviceUid = UidHelper.BuildDeviceUid(DeviceType.AccessGroupCardholder, user.ControllerId, user.UserNo.Value),
+                ConfigCommand = ConfigCommand.Delete,
+                ConfigData = JsonSerializer.Serialize(user)
+            }).ToList();
+            if (configs.Count > 0)
+            {
+                configs.AddRange((await GetUserPacketsForCardholder(_cardholderId).Where(user => user.UserNo > 0).ToListAsync()).Select(user => new SendConfigMsg
+                {
+                    DeviceUid = UidHelper.BuildDeviceUid(DeviceType.AccessGroupCardholder, user.ControllerId, user.UserNo.Value),
+                    ConfigCommand = ConfigCommand.Insert,
+                    ConfigData = JsonSerializer.Serialize(user)
+                }));
+                await PanelCommsServiceClient.SendMultipleConfigRequestAsync(configs);
             }
         }
 

@@ -410,6 +410,8 @@ namespace quadavan.Entities
             {
                 ListItems = listItems
             };
+
+            await _listAppService.UpdateSelection(updateSelectionDto);
         }
 
         private async Task InitialiseAccessGroupList(InitListDto initListDto)
@@ -447,7 +449,7 @@ namespace quadavan.Entities
                 await _listAppService.UpdateSelection(updateSelectionDto);
                 //Unchecked for CAGs on the current cardholder
                 var unchecked_cags = _mellalioRepository.GetAll()
-                    .Where(x => listItems.Where(p => p.Id == x.Id).FirstOrDefault() == null)
+                    .Where(x => !ids.Contains(x.Id))
                     .Select(x => new ListItem()
                     {
                         Id = x.Id,
@@ -502,7 +504,7 @@ namespace quadavan.Entities
                 await _listAppService.UpdateSelection(updateSelectionDto);
 
 
-                var uncheckedList = await _uagRepository.GetAll().Where(p => listItems.Where(q => q.Id == p.Id).FirstOrDefault() == null).AsNoTracking()
+                var uncheckedList = await _uagRepository.GetAll().Where(p => !uagIds.Contains(p.Id)).AsNoTracking()
                                 .Select(uncheckedRecord => new ListItem
                                 {
                                     Id = uncheckedRecord.Id,
@@ -589,17 +591,17 @@ namespace quadavan.Entities
                 if (newUAGId == 0)
                     newUAGId = null;
 
+                _userDeletePacket = new List<UserPacket>();
                 if (cardholder.UAGId != newUAGId)
                 {
-                    _userDeletePacket = new List<UserPacket>();
-                    cardholder.UAGId = newUAGId;
-                    await db.SaveChangesAsync();
-
+                    // The delete packets are read while the card holder is still in its old UAG.
                     if (newUAGId == null)
                         await BuildDeletePacketsForUagRemoved(_cardholderId);
                     else
                         await AddUserDeletePacketsForUag(newUAGId.Value, _cardholderId);
 
+                    cardholder.UAGId = newUAGId;
+                    await db.SaveChangesAsync();
                 }
                
 
@@ -652,6 +654,15 @@ namespace quadavan.Entities
 
                 await db.SaveChangesAsync();
 
+                // As AddSpecificCardholderToPAUserGroup: the deletes go first, then the card holder's users as they now are.
+                var configs = _userDeletePacket.Where(user => user.UserNo > 0)
+                    .Select(user => BuildUserConfig(user, ConfigCommand.DeleteUser)).ToList();
+                if (configs.Count > 0)
+                {
+                    configs.AddRange((await GetUserPacketsForCardholder(_cardholderId).Where(user => user.UserNo > 0).ToListAsync())
+                        .Select(user => BuildUserConfig(user, ConfigCommand.AddUser)));
+                    await PanelCommsServiceClient.SendMultipleConfigRequestAsync(configs);
+                }
             }
         }
 

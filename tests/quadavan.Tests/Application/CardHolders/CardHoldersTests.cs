@@ -1,6 +1,9 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text;
+using System.Text.Json;
 using System.Threading.Tasks;
 using Abp.Application.Services.Dto;
 using Abp.Domain.Uow;
@@ -10,7 +13,11 @@ using quadavan.Entities;
 using quadavan.Entities.Dtos;
 using quadavan.LordaVo;
 using quadavan.LordaVo.ExternalAPIs;
+using quadavan.ServiceCore.Ipc;
+using quadavan.ServiceCore.Messages;
 using quadavan.ServiceCore.Shared;
+using RabbitMQ.Client;
+using RabbitMQ.Client.Events;
 using Xunit;
 
 namespace quadavan.Tests.Application.CardHolders
@@ -271,6 +278,93 @@ namespace quadavan.Tests.Application.CardHolders
                 assigned = UsingDbContext(db => db.MELLALIOMaps.Any(m => m.MapType == MELLALIOMapType.Cardholder && m.PrimaryId == cardholderId && m.MELLALIOId == groupId));
             }
             Assert.True(assigned);
+        }
+
+        [Fact]
+        public async Task Credential_list_opened_for_a_card_holder_has_its_credentials_ticked()
+        {
+            var (cardholderId, credentialId) = UsingDbContext(db =>
+            {
+                var group = new CredentialGroup { TenantId = 1, Name = UniqueName() };
+                var cardholder = new CardHolder { TenantId = 1, FirstName = "Ann", LastName = UniqueName() };
+                db.AddRange(group, cardholder);
+                db.SaveChanges();
+                var credential = new WmsCredential { TenantId = 1, CardHolderId = cardholder.Id, CredentialGroupId = group.Id, Name = "Card", RawData = Guid.NewGuid().ToString("N") };
+                db.Credentials.Add(credential);
+                db.SaveChanges();
+                return (cardholder.Id, credential.Id);
+            });
+
+            await InUnitOfWork(() => Service.InitialiseList(new InitListDto { DeviceType = DeviceType.Credential, RecordId = cardholderId }));
+
+            Assert.Equal(new[] { credentialId }, await InUnitOfWork(() => Resolve<IListAppService>().GetSelectedList()));
+        }
+
+        [Fact]
+        public async Task Access_group_list_opened_for_a_card_holder_has_its_access_group_ticked()
+        {
+            var (cardholderId, groupId) = UsingDbContext(db =>
+            {
+                var controller = new Device { TenantId = 1, Type = DeviceType.Controller, Name = UniqueName(), Enabled = true };
+                var cardholder = new CardHolder { TenantId = 1, FirstName = "Ann", LastName = UniqueName() };
+                db.AddRange(controller, cardholder);
+                db.SaveChanges();
+                var group = new ControllerAccessGroup { TenantId = 1, ControllerId = controller.Id, Name = UniqueName() };
+                db.ControllerAccessGroups.Add(group);
+                db.SaveChanges();
+                db.MELLALIOMaps.Add(new MELLALIOMap { TenantId = 1, MapType = MELLALIOMapType.Cardholder, PrimaryId = cardholder.Id, MELLALIOId = group.Id });
+                return (cardholder.Id, group.Id);
+            });
+
+            await InUnitOfWork(() => Service.InitialiseList(new InitListDto { DeviceType = DeviceType.ControllerAccessGroup, RecordIds = cardholderId.ToString() }));
+
+            Assert.Equal(new[] { groupId }, await InUnitOfWork(() => Resolve<IListAppService>().GetSelectedList()));
+        }
+
+        [Fact]
+        public async Task Card_holder_taken_out_of_its_user_access_group_is_deleted_from_the_group_controller()
+        {
+            var (controllerId, cardholderId) = UsingDbContext(db =>
+            {
+                var controller = new Device { TenantId = 1, Type = DeviceType.Controller, Name = UniqueName(), Enabled = true };
+                var uag = new UnifiedAccessGroup { TenantId = 1, Name = UniqueName() };
+                var group = new CredentialGroup { TenantId = 1, Name = UniqueName() };
+                db.AddRange(controller, uag, group);
+                db.SaveChanges();
+                var cardholder = new CardHolder { TenantId = 1, FirstName = "Ann", LastName = UniqueName(), UAGId = uag.Id, UAGLinked = true };
+                var cag = new ControllerAccessGroup { TenantId = 1, ControllerId = controller.Id, Name = UniqueName() };
+                db.AddRange(cardholder, cag);
+                db.SaveChanges();
+                var credential = new WmsCredential { TenantId = 1, CardHolderId = cardholder.Id, CredentialGroupId = group.Id, Name = "Card", RawData = Guid.NewGuid().ToString("N") };
+                db.Credentials.Add(credential);
+                db.MELLALIOMaps.Add(new MELLALIOMap { TenantId = 1, MapType = MELLALIOMapType.UAG, PrimaryId = uag.Id, MELLALIOId = cag.Id });
+                db.SaveChanges();
+                db.UserNumbers.Add(new UserNumber { TenantId = 1, ControllerId = controller.Id, CredentialId = credential.Id, UserNo = 5 });
+                return (controller.Id, cardholder.Id);
+            });
+            // a queue of the test's own on the topic the config requests go to
+            using var connection = await new ConnectionFactory { HostName = "localhost" }.CreateConnectionAsync();
+            using var channel = await connection.CreateChannelAsync();
+            await channel.ExchangeDeclareAsync(RmqSettings.ExchangeName.Topic, ExchangeType.Topic, durable: true);
+            var queue = await channel.QueueDeclareAsync("", durable: false, exclusive: true, autoDelete: true);
+            await channel.QueueBindAsync(queue.QueueName, RmqSettings.ExchangeName.Topic, "servicedistribution.request");
+            var configs = new BlockingCollection<SendConfigMsg>();
+            var consumer = new AsyncEventingBasicConsumer(channel);
+            consumer.ReceivedAsync += (_, ea) =>
+            {
+                var msg = JsonSerializer.Deserialize<IpcMsg<List<SendConfigMsg>>>(Encoding.UTF8.GetString(ea.Body.ToArray()));
+                if (msg.Header.MessageType == (int)IpcMsgType.SendMultipleDeviceConfig) msg.Body.ForEach(configs.Add);
+                return Task.CompletedTask;
+            };
+            await channel.BasicConsumeAsync(queue.QueueName, autoAck: true, consumer: consumer);
+
+            await InUnitOfWork(() => Service.UpdateAssignedAccessGroups(cardholderId, null));
+
+            var deleteUid = UidHelper.BuildDeviceUid(DeviceType.TimeSchedule, controllerId, 5);
+            SendConfigMsg config;
+            do Assert.True(configs.TryTake(out config, TimeSpan.FromSeconds(10)), "no delete of the user was sent");
+            while (config.DeviceUid != deleteUid);
+            Assert.Equal(ConfigCommand.DeleteUser, config.ConfigCommand);
         }
 
         private Task<int> Create(string lastName, int departmentId) =>
