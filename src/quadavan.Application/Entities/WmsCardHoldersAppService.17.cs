@@ -704,6 +704,8 @@ namespace quadavan.Entities
             {
                 ListItems = cagit
             };
+
+            await _listAppService.UpdateSelection(listSelectionDto);
         }
 
         private async Task InitialiseRegionList(InitListDto initListDto)
