@@ -67,14 +67,14 @@ namespace quadavan.Entities
 			{
 				var userId = AbpSession.GetUserId();
 				var allSelected = await CheckAllSelected();
+				var selectItemIds = _unitOfWorkManager.Current.GetAllSelectedListIds(input.List, userId);
 
 				if (allSelected)
 				{
-					var selectItemIds = _unitOfWorkManager.Current.GetAllSelectedListIds(input.List, userId);
 					query = query.Where(x => !selectItemIds.Contains(x.Id));
 				}
 				else
-					query = query.Where(x => x.InProgress == true);
+					query = query.Where(x => selectItemIds.Contains(x.Id));
 			}
 			return query.AsNoTracking();
 		}

@@ -204,11 +204,12 @@ public partial class WmsTimezonesAppService : quadavanHolidaysTimezonesCommonLis
                     var newTz = new TimezoneHolidayLink();
                     newTz.ControllerId = input.ControllerId;
                     newTz.DeviceId = newId;
-                    // The number is the controller's current link count plus one, so 3 existing
-                    // links give 4. The save on the next lines puts the new row in the database
-                    // before the following device's count runs, so each device gets a different
-                    // number.
-                    newTz.RecordNo = _context.TimezoneHolidayLinks.Count(t => t.ControllerId == input.ControllerId) + 1;
+                    // The number is the controller's lowest free record number, so links at 1 and
+                    // 3 give 2; a device is skipped when none is free. The save on the next lines
+                    // puts the new row in the database before the following device's lookup runs,
+                    // so each device gets a different number.
+                    newTz.RecordNo = await GetNextAvailableNumber(_context, input.ControllerId);
+                    if (newTz.RecordNo <= 0) continue;
                     _context.TimezoneHolidayLinks.Add(newTz);
                     await _context.SaveChangesAsync();
                     var uid = UidHelper.BuildDeviceUid(DeviceType.Timezone, input.ControllerId, newTz.RecordNo);

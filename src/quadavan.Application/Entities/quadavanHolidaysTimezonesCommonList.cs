@@ -86,10 +86,9 @@ namespace quadavan.Entities
 
         async Task<PagedResultDto<DeviceDto>> ProcessResponseAsync(ListCommonInput input, IQueryable<Device> filteredDevices)
         {
-            // A null Sorting falls back to "name asc", but an empty string is passed through to
-            // dynamic ordering as it is.
+            // A null or empty Sorting falls back to "name asc".
             var pagedAndFilteredDevice = filteredDevices
-                .OrderBy(input.Sorting ?? "name asc")
+                .OrderBy(string.IsNullOrEmpty(input.Sorting) ? "name asc" : input.Sorting)
                 .PageBy(input);
 
             var resultQuery = pagedAndFilteredDevice
@@ -264,7 +263,15 @@ namespace quadavan.Entities
             _unitOfWorkManager.Current.Completed += async (sender, args) =>
             {
                 // Long work to be done here
-                await Task.Factory.StartNew(AssignedControllersBackground, CancellationToken.None);
+                // Unwrap awaits the background work itself, so its failure is logged, not lost.
+                try
+                {
+                    await Task.Factory.StartNew(AssignedControllersBackground, CancellationToken.None).Unwrap();
+                }
+                catch (Exception ex)
+                {
+                    _logger.LogError(ex, "Holiday/timezone controller list work failed for {id}", _recordId);
+                }
 
                 return;
             };
@@ -383,7 +390,15 @@ namespace quadavan.Entities
             _unitOfWorkManager.Current.Completed += async (sender, args) =>
             {
                 // Unassign holidays from controllers
-                await Task.Factory.StartNew(UnassignedControllersBackground, CancellationToken.None);
+                // Unwrap awaits the background work itself, so its failure is logged, not lost.
+                try
+                {
+                    await Task.Factory.StartNew(UnassignedControllersBackground, CancellationToken.None).Unwrap();
+                }
+                catch (Exception ex)
+                {
+                    _logger.LogError(ex, "Holiday/timezone controller list work failed for {id}", _recordId);
+                }
 
                 return;
             };

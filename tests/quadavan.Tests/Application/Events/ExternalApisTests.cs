@@ -1,8 +1,10 @@
 using System;
+using System.Collections.Generic;
 using System.Threading.Tasks;
 using Abp.Authorization;
 using quadavan.Authorization;
 using quadavan.Entities;
+using quadavan.Entities.Dtos;
 using quadavan.Entities.ExternalAPIs;
 using quadavan.LordaVo;
 using quadavan.LordaVo.ExternalAPIs;
@@ -42,6 +44,21 @@ namespace quadavan.Tests.Application.Events
             var refused = await Assert.ThrowsAsync<LordavoException>(() =>
                 InUnitOfWork(() => Resolve<Lordavo3rdPartyAppService>().GetDeviceStatusByUid(door.DeviceUid)));
             Assert.Equal(401, refused.Code);
+        }
+
+        [Fact]
+        public async Task Selected_items_only_lists_the_ticked_api_alone()
+        {
+            var regionId = UsingDbContext(db => db.Regions.Add(new Region { Name = UniqueName("Region"), TenantId = 1 }).Entity).Id;
+            var ticked = UsingDbContext(db => db.Devices.Add(new Device { TenantId = 1, Type = DeviceType.Cardholder_API, Name = UniqueName("Api"), Identity = UniqueName("key"), RegionId = regionId }).Entity).Id;
+            UsingDbContext(db => db.Devices.Add(new Device { TenantId = 1, Type = DeviceType.Cardholder_API, Name = UniqueName("Api"), Identity = UniqueName("key"), RegionId = regionId }));
+            var list = Resolve<IListAppService>();
+            await InUnitOfWork(() => list.ClearSelection(DeviceType.Cardholder_API));
+            await InUnitOfWork(() => list.UpdateSelection(new ListSelectionDto { ListItems = new List<ListItem> { new ListItem { Id = ticked, Checked = true } } }));
+
+            var page = await InUnitOfWork(() => Resolve<IWmsApisAppService>().GetAll(new GetApisInput { Filter = "SelectedItemsOnly", List = DeviceType.Cardholder_API, RegionIdsFilter = new List<int> { regionId } }));
+
+            Assert.Equal(ticked, Assert.Single(page.Items).Id);
         }
 
         [Fact]

@@ -188,6 +188,30 @@ namespace quadavan.Tests.Application.Regions
             }
         }
 
+        [Fact]
+        public async Task Bulk_adding_a_time_zone_takes_a_free_record_number_not_one_in_use()
+        {
+            var name = NewName("Timezone");
+            var controllerId = LinkedTimezone(name, 2).ControllerId;
+            var addedId = UsingDbContext(db =>
+            {
+                var added = new Device { Type = DeviceType.Timezone, Name = name + " added", TenantId = 1 };
+                db.Devices.Add(added);
+                db.SaveChanges();
+                return added.Id;
+            });
+
+            var service = (WmsTimezonesAppService)Resolve<IWmsTimezonesAppService>();
+            using (var uow = Resolve<IUnitOfWorkManager>().Begin())
+            {
+                await service.SaveControllerTimezoneHolidaysFromBulk(new ControllerTimezonesForEditDto { ControllerId = controllerId, Devices = new List<int> { addedId } }, true, (int)Session.UserId.Value, 0);
+                await uow.CompleteAsync();
+            }
+
+            var recordNos = UsingDbContext(db => db.TimezoneHolidayLinks.Where(l => l.ControllerId == controllerId).OrderBy(l => l.RecordNo).Select(l => l.RecordNo).ToList());
+            Assert.Equal(new[] { 1, 2 }, recordNos);
+        }
+
         /// <summary>A controller "name panel" and a time zone "name", linked at the given record number.</summary>
         private (int ControllerId, int TimezoneId) LinkedTimezone(string name, int recordNo) => UsingDbContext(db =>
         {
