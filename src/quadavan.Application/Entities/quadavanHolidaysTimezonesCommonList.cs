@@ -135,6 +135,9 @@ namespace quadavan.Entities
         
         protected override async Task<PagedResultDto<DeviceDto>> GetAssignedList(ListCommonInput input)
         {
+            // The list is of the holiday or time zone in input.Id, marked with the user's selection.
+            _recordId = input.Id;
+            await InitRegionFilterAndSelection();
 
             var filteredDevices = await GetAllAssignedQuery(input);
 
@@ -144,6 +147,7 @@ namespace quadavan.Entities
         }
         protected override async Task<int> SelectAllAssigned(ListCommonInput input)
         {
+            _recordId = input.Id;
             return await SelectAllAssignedHelper<Device>(input, GetAllAssignedItemsQuery<ListCommonInput>, GetAllAssignedQuery);
         }
         private async Task<IList<int>> GetAllAssignedItemsQuery<T>(T param)
@@ -166,6 +170,9 @@ namespace quadavan.Entities
 
         protected override async Task<PagedResultDto<DeviceDto>> GetUnassignedList(ListCommonInput input)
         {
+            // The list is of the holiday or time zone in input.Id, marked with the user's selection.
+            _recordId = input.Id;
+            await InitRegionFilterAndSelection();
 
             // Just get everything for filtered device
             var filteredDevices = await GetAllUnassignedQuery(input);
@@ -175,6 +182,7 @@ namespace quadavan.Entities
         }
         protected override async Task<int> SelectAllUnassigned(ListCommonInput input)
         {
+            _recordId = input.Id;
 
             // Get all selected items and remove selections
             var result = await this.UpdateSelectAll<ListCommonInput>(input, GetAllUnassignedItemsQuery<ListCommonInput>, assign: true);

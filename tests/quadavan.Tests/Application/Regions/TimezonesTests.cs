@@ -212,6 +212,25 @@ namespace quadavan.Tests.Application.Regions
             Assert.Equal(new[] { 1, 2 }, recordNos);
         }
 
+        [Fact]
+        public async Task Controllers_list_of_a_time_zone_lists_its_linked_controller_under_an_empty_sort()
+        {
+            var (controllerId, timezoneId) = LinkedTimezone(NewName("Timezone"), 1);
+
+            var service = (WmsTimezonesAppService)Resolve<IWmsTimezonesAppService>();
+            using (var uow = Resolve<IUnitOfWorkManager>().Begin())
+            {
+                await service.InitialiseList(new InitListDto { DeviceType = DeviceType.Controller, RecordId = timezoneId });
+                var page = await service.GetOperationList(new ListOperationInput
+                {
+                    Id = timezoneId, ListOperationType = ListOperationType.Assign, Sorting = "",
+                    DeviceGroups = [], DeviceInterlockGroups = [], DeviceIoLinkGroups = [], DeviceTypes = [], DeviceStatusList = []
+                });
+                Assert.Equal(controllerId, Assert.Single(page.Items).Id);
+                await uow.CompleteAsync();
+            }
+        }
+
         /// <summary>A controller "name panel" and a time zone "name", linked at the given record number.</summary>
         private (int ControllerId, int TimezoneId) LinkedTimezone(string name, int recordNo) => UsingDbContext(db =>
         {
