@@ -436,7 +436,7 @@ namespace quadavan.Entities
 
                 var avail = from l in list
                             from a in assigned.Where(r => r == l).DefaultIfEmpty()
-                            where a == 0
+                            where a == null
                             select l;
 
                 foreach (var host in avail)

@@ -41,7 +41,7 @@ namespace quadavan.Entities
         /// Pushes the pending change held in _configUid to the hardware, then flushes the audit
         /// logs. When no config UID has been set, nothing is sent, not even the audit logs.
         /// </summary>
-        private async void HandleChangedEntity(int deviceId, DeviceType changedEntityType, string timezone = null)
+        private async Task HandleChangedEntity(int deviceId, DeviceType changedEntityType, string timezone = null)
         {
             if (string.IsNullOrEmpty(_configUid))
             {

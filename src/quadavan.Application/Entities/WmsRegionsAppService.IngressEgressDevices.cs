@@ -45,15 +45,15 @@ namespace quadavan.Entities
             // IsBypassed equals the parsed bool are kept.
             bool? filterTrueFalse = string.IsNullOrEmpty(input.mCustomStr1) ? null : Convert.ToBoolean(input.mCustomStr1);
 
-            var query = _devices.GetAll().Where(e=>e.RegionId ==0).Where(x =>
-                                     x.Id == Convert.ToInt32(input.Filter) ||
+            var query = _devices.GetAll().Where(e=>e.RegionId ==0).WhereIf(!input.Filter.IsNullOrEmpty(), x =>
+                                     x.Id.ToString() == input.Filter ||
                                      x.Name.Contains(input.Filter) ||
                                      x.Code.Contains(input.Filter));
 
             // The device-type and bypass filters apply only to storage devices, not to the first
             // source.
             var query1 = _storageDevices.GetAll().Where(e => (e.IngressRegionId == 0) || (e.EgressRegionId== 0))
-                                            .Where(x => x.Id == Convert.ToInt32(input.Filter) ||
+                                            .WhereIf(!input.Filter.IsNullOrEmpty(), x => x.Id.ToString() == input.Filter ||
                                             x.Name.ToLowerInvariant().Contains(input.Filter.ToLowerInvariant()) ||
                                             x.Code.ToLowerInvariant().Contains(input.Filter.ToLowerInvariant()))
                                             .Where(x => devTypeFiltersList.Contains(x.DeviceType))

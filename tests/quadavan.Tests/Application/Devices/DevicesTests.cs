@@ -218,6 +218,28 @@ namespace quadavan.Tests.Application.Devices
         }
 
         [Fact]
+        public async Task Unassigned_bus_addresses_of_a_zbc_module_are_those_without_a_device()
+        {
+            // Tenant 2 holds only this module, not the model-less controllers other tests leave.
+            Session.TenantId = 2;
+            UsingDbContext(db =>
+            {
+                var module = new Device { TenantId = 2, Type = DeviceType.ZBC, Name = UniqueName(), Enabled = true };
+                db.Devices.Add(module);
+                db.SaveChanges();
+                db.Devices.Add(new Device { TenantId = 2, Type = DeviceType.Bus, Name = UniqueName(), ParentId = module.Id, Address = 8, Enabled = true });
+                return module.Id;
+            });
+            var service = Resolve<WmsDevicesAppService>();
+
+            var rows = await InUnitOfWork(async () => (await (Task<IQueryable<UmsDeviceConfigCommon>>)typeof(WmsDevicesAppService)
+                .GetMethod("GetAllUnassignedQuery", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
+                .Invoke(service, new object[] { new quadavan.Entities.Common.ListCommonInput(), DeviceType.Bus })).ToList());
+
+            Assert.Equal(Enumerable.Range(2, 30).Select(i => (int?)(i * 8)), rows.Select(r => r.Address).Order());
+        }
+
+        [Fact]
         public async Task Second_door_at_the_same_address_is_refused()
         {
             var controllerId = MakeController();
