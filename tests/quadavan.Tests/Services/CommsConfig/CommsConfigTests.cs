@@ -277,19 +277,12 @@ namespace quadavan.Tests.Services.CommsConfig
             Assert.NotEqual((byte)TecomProtocol.Header.Holiday, reply.ElementAtOrDefault(5));
         }
 
-        [Fact]
-        public async Task Updating_an_access_group_sends_the_credential_of_a_cardholder_mapped_to_it()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public async Task Updating_an_access_group_sends_the_credential_of_a_cardholder_mapped_to_it_directly_or_through_its_uag(bool throughUag)
         {
-            Assert.Equal(ErrorCode.NoError, await SendAccessGroupMemberAsync(throughUag: false));
-
-            var reply = await _connection.SendPacketAsync(new byte[] { (byte)TecomProtocol.Header.CMD_ENTITY_REQ, 1, (byte)TecomProtocol.Header.DownUserData });
-            Assert.Equal((byte)TecomProtocol.Header.DownUserData, reply.ElementAtOrDefault(5));
-        }
-
-        [Fact]
-        public async Task Updating_an_access_group_sends_the_credential_of_a_member_of_its_uag()
-        {
-            Assert.Equal(ErrorCode.NoError, await SendAccessGroupMemberAsync(throughUag: true));
+            Assert.Equal(ErrorCode.NoError, await SendAccessGroupMemberAsync(throughUag));
 
             var reply = await _connection.SendPacketAsync(new byte[] { (byte)TecomProtocol.Header.CMD_ENTITY_REQ, 1, (byte)TecomProtocol.Header.DownUserData });
             Assert.Equal((byte)TecomProtocol.Header.DownUserData, reply.ElementAtOrDefault(5));
