@@ -320,7 +320,8 @@ namespace quadavan.Entities
                     UserDefinedDataDto userDefinedDataDto = userDefined.Where(x => x.Id == cfid.Id).Select(x => new UserDefinedDataDto
                     {
                         Id = x.Id,
-                        CustomSField = x.CustomSField
+                        CustomSField = x.CustomSField,
+                        CustomIField = x.CustomIField
                     }).FirstOrDefault();
 
                     var customDataTypes = customFieldListJsoned.FirstOrDefault(x => x.PrimaryId == cfid.CustomFieldType);
@@ -373,7 +374,7 @@ namespace quadavan.Entities
                         {
                             if (customDataTypes.CustomType == CustomDataType.Date)
                             {
-                                CardHolderForViewDto.CustomFileds += $" {cfLabel}: {CardHolderForViewDto.ExpireDate}";
+                                CardHolderForViewDto.CustomFileds += $" {cfLabel}: {userDefinedDataDto.CustomIField}";
                             }
                             else
                             {
@@ -678,7 +679,7 @@ namespace quadavan.Entities
                         {
                             if (customDataTypes.CustomType == CustomDataType.Date)
                             {
-                                item.CustomFieldsInfo += $" {cfLabel}: {item.ExpireDate}";
+                                item.CustomFieldsInfo += $" {cfLabel}: {userDefinedDataDto.DateTime1}";
                             }
                             else
                             {

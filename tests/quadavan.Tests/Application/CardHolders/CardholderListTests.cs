@@ -46,6 +46,10 @@ namespace quadavan.Tests.Application.CardHolders
                 db.SaveChanges();
                 db.MELLALIOMaps.Add(new MELLALIOMap { TenantId = 1, MapType = MELLALIOMapType.Cardholder, PrimaryId = id, MELLALIOId = accessGroup.Id });
                 db.UserNumbers.Add(new UserNumber { TenantId = 1, ControllerId = controller.Id, CredentialId = credential.Id, UserNo = 7 });
+                var hired = new CustomField { TenantId = 1, CustomType = CustomDataType.Date, ResourceLabels = "[\"Hired\"]" };
+                db.CustomFields.Add(hired);
+                db.SaveChanges();
+                db.CustomMaps.Add(new CustomMap { TenantId = 1, MapType = MappingType.Cardholder, PrimaryId = id, ItemId = hired.Id, DateTime1 = new DateTime(2020, 5, 4) });
                 db.SaveChanges();
                 return 0;
             });
@@ -56,6 +60,7 @@ namespace quadavan.Tests.Application.CardHolders
             var row = Assert.Single(result.Data);
             Assert.Equal(id, row.Id);
             Assert.Equal(name, row.LastName);
+            Assert.Equal($" Hired: {new DateTime(2020, 5, 4)}", row.CustomFieldsInfo);
         }
 
         [Fact]
